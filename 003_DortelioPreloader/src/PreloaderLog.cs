@@ -1,0 +1,12 @@
+using BepInEx.Logging;
+using Dortelio.Console;
+
+namespace Dortelio.Preloader;
+
+internal static class PreloaderLog
+{
+	/// <summary>
+	/// Shared "Preloader" source, created once on first use of this class.
+	/// </summary>
+	internal static readonly ManualLogSource Log = Logger.CreateLogSource("Preloader");
+}

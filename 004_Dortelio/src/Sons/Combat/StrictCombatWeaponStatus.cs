@@ -1,0 +1,17 @@
+namespace Dortelio.Sons.Combat;
+
+/// <summary>
+/// Success is 0 and is the default status.
+/// </summary>
+public enum StrictCombatWeaponStatus
+{
+    Success,
+    Unavailable,
+    WrongThread,
+    AlreadyInWorld,
+    NativeActionObserved,
+    UnsupportedContext,
+    AlreadyOwned,
+    CapacityReached,
+    Failed,
+}

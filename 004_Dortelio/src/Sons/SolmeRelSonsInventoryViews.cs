@@ -1,0 +1,30 @@
+using System;
+
+namespace Dortelio.Sons
+{
+    public readonly struct InventoryViewSnapshot
+    {
+        internal InventoryViewSnapshot(TheForest.Items.Inventory.PlayerInventory.PlayerViews view)
+        {
+            // Raw native enum value.
+            NativeView = (int)view;
+            IsInventoryOpen = view == TheForest.Items.Inventory.PlayerInventory.PlayerViews.Inventory;
+            ObservedAt = DateTimeOffset.UtcNow;
+        }
+
+        public int NativeView { get; }
+        public bool IsInventoryOpen { get; }
+        public DateTimeOffset ObservedAt { get; }
+    }
+
+    /// <summary>
+    /// Distinct bits so kinds combine in RegisteredKinds; a new kind needs the next power of two.
+    /// </summary>
+    public enum InventoryActivityKind
+    {
+        PickedUp = 1,
+        Crafted = 2,
+        Consumed = 4,
+        ArmorEquipped = 8
+    }
+}

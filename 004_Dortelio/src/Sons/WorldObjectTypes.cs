@@ -1,0 +1,3 @@
+using Vector3 = UnityEngine.Vector3;
+
+namespace Dortelio.Sons;
