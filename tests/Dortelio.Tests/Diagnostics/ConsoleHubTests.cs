@@ -2,6 +2,7 @@ using Dortelio.Diagnostics;
 
 namespace Dortelio.Tests;
 
+[Collection(ProcessCollection.Name)]
 public class ConsoleHubTests
 {
     [Fact]
