@@ -112,7 +112,7 @@ public static class ConsoleHost {
         DateTimeOffset started; using (var current = Process.GetCurrentProcess()) started = current.StartTime.ToUniversalTime();
         // Bootstrap lines are filtered by their own timestamps. Native stderr has none, so its
         // trailing partial line is flushed instead.
-        var bootstrap = new DiagnosticTail(Path.Combine(root, "openacai-bootstrap.log"), "Bootstrap", "Debug", started, true);
+        var bootstrap = new DiagnosticTail(Path.Combine(root, "solmerel-bootstrap.log"), "Bootstrap", "Debug", started, true);
         var native = new DiagnosticTail(Path.Combine(root, "BepInEx", "ErrorLog.log"), "Native stderr", "Error", started, false);
         try { while (!token.IsCancellationRequested) { bootstrap.Poll(); native.Poll(); await Task.Delay(500, token).ConfigureAwait(false); } }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }

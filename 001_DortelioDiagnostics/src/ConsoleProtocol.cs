@@ -5,7 +5,7 @@ using System.Buffers.Binary;
 using System.IO.Pipes;
 using System.Text.Json;
 
-public enum ConsoleOrigin { Other, DesktopConsole, Host, GameLog, Bootstrap, NativeStderr, ServerConsole, RemoteConsole }
+public enum ConsoleOrigin { Other, DesktopConsole, Host, GameLog, Bootstrap, NativeStderr, ServerConsole, RemoteConsole, Peer = RemoteConsole }
 
 /// <summary>
 /// Command holds a single name and Arguments a single line. ConsoleHub.TrySubmit checks both rules

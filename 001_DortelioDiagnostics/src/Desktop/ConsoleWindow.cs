@@ -871,7 +871,7 @@ internal sealed class ConsoleWindow : IDisposable
         if (_visible.Count == 0 || _export is not null) return;
         Native.OpenFileName file = new()
         {
-            Size = unchecked((uint)Marshal.SizeOf<Native.OpenFileName>()), Owner = _window,
+            Owner = _window,
             Filter = "Text log (*.txt)\0*.txt\0All files (*.*)\0*.*\0\0", FilterIndex = 1,
             File = new StringBuilder("Dortelio-console-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt", 32768),
             MaxFile = 32768, Title = "Export visible log entries", DefaultExtension = "txt",
