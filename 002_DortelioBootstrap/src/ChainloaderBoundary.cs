@@ -8,8 +8,8 @@ namespace Dortelio.Bootstrap
     // those are eligible to load.
     internal static class ChainloaderBoundary
     {
-        const string StateFileName = "solmerel-chainloader-state.json";
-        const string Il2CppPreloaderStateFileName = "solmerel-il2cpp-preloader-state.json";
+        const string StateFileName = "openacai-chainloader-state.json";
+        const string Il2CppPreloaderStateFileName = "openacai-il2cpp-preloader-state.json";
         const string RuntimeCoreAssemblyName = "Dortelio.Loader.dll";
         const string BootstrapAssemblyName = "Dortelio.Bootstrap.dll";
 
@@ -30,7 +30,8 @@ namespace Dortelio.Bootstrap
             bool compatibilityBridgeReturned,
             string exceptionType,
             string detail,
-            bool solmeRelIl2CppChainloaderPortComplete = false)
+            bool solmeRelIl2CppChainloaderPortComplete = false,
+            bool pluginExecutionStarted = false)
         {
             try {
                 // Every default below derives from gameRoot, so a blank one makes the whole layout
@@ -95,6 +96,7 @@ namespace Dortelio.Bootstrap
                     "  \"owner\": \"SolmeRel\"," + Environment.NewLine +
                     "  \"mode\": \"" + StateJson.Escape(mode) + "\"," + Environment.NewLine +
                     "  \"chainloaderReady\": " + StateJson.JsonBool(chainloaderReady) + "," + Environment.NewLine +
+                    "  \"pluginExecutionStarted\": " + StateJson.JsonBool(pluginExecutionStarted) + "," + Environment.NewLine +
                     "  \"doorstopTargetOwnedBySolmeRel\": true," + Environment.NewLine +
                     "  \"nativeHostOwnedBySolmeRel\": true," + Environment.NewLine +
                     "  \"managedBootstrapOwnedBySolmeRel\": true," + Environment.NewLine +

@@ -15,8 +15,8 @@ namespace Dortelio.Bootstrap
     /// </summary>
     internal static class EnvironmentBannerWriter
     {
-        private const string ManifestFileName = "solmerel-loader.manifest.json";
-        private const string FileManifestFileName = "solmerel-loader-files.json";
+        private const string ManifestFileName = "openacai-loader.manifest.json";
+        private const string FileManifestFileName = "openacai-loader-files.json";
         private const string DefaultLoaderName = "Dortelio Loader";
         private const string DefaultLoaderVersion = "development";
         private const string BepInExCompatibilityRuntimeVersion = "6.0.0";

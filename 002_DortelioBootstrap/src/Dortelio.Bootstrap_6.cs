@@ -207,7 +207,7 @@ namespace Dortelio.Bootstrap
                 runtimeDirectory,
                 compatibilityDirectory,
                 bepInExCoreDirectory,
-                Path.Combine(gameRoot ?? "", "BepInEx", "plugins", "SolmeRelLoader"));
+                Path.Combine(gameRoot ?? "", "BepInEx", "plugins", "OpenACAILoader"));
 
             // A missing MonoMod.Core is not fatal here. Only an assembly that is found but lacks
             // Core110Runtime on runtime 11+ throws.

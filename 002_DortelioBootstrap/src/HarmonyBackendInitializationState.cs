@@ -14,6 +14,7 @@ namespace Dortelio.Bootstrap
         internal string EnvironmentValueBefore { get; set; } = "";
         internal string EnvironmentValueAfter { get; set; } = "";
         internal bool OpenAcaiOwned { get; set; }
+        internal bool SolmeRelOwned { get; set; }
         internal bool BepInExHarmonyBackendFixUsed { get; set; }
         internal bool EnvironmentApplied { get; set; }
         internal bool MonoModCorePresent { get; set; }

@@ -452,7 +452,7 @@ internal sealed class IL2CPPPreloaderRunner
             // false value can therefore mean that its phase has not run yet.
             StateJson.AppendProperty(builder, "interopServices", _preloaderServices?.CreateStateJson() ?? "null", false, 2, true);
             StateJson.AppendProperty(builder, "openAcaiIl2CppChainloaderPortComplete", StateJson.JsonBool(_openAcaiIl2CppChainloaderPortComplete), false, 2, true);
-            StateJson.AppendProperty(builder, "openAcaiHarmonyBackendOwned", StateJson.JsonBool(_harmonyBackendState?.OpenAcaiOwned ?? false), false, 2, true);
+            StateJson.AppendProperty(builder, "openAcaiHarmonyBackendOwned", StateJson.JsonBool(_harmonyBackendState?.SolmeRelOwned ?? false), false, 2, true);
             StateJson.AppendProperty(builder, "bepInExHarmonyBackendFixUsed", StateJson.JsonBool(_harmonyBackendState?.BepInExHarmonyBackendFixUsed ?? false), false, 2, true);
             StateJson.AppendProperty(builder, "harmonyBackendSource", _harmonyBackendState?.BackendSource ?? "", true, 2, true);
             StateJson.AppendProperty(builder, "harmonyBackend", _harmonyBackendState?.NormalizedBackend ?? "", true, 2, true);
@@ -462,7 +462,7 @@ internal sealed class IL2CPPPreloaderRunner
             StateJson.AppendProperty(builder, "monoModCore110RuntimeResolvable", StateJson.JsonBool(_harmonyBackendState?.MonoModCore110RuntimeResolvable ?? false), false, 2, true);
             StateJson.AppendProperty(builder, "monoModRuntimeBridgeStatus", _harmonyBackendState?.MonoModRuntimeBridgeStatus ?? "", true, 2, true);
             StateJson.AppendProperty(builder, "monoModRuntimeBridgeDetail", _harmonyBackendState?.MonoModRuntimeBridgeDetail ?? "", true, 2, true);
-            StateJson.AppendProperty(builder, "openAcaiConsoleOutputRedirectOwned", StateJson.JsonBool(_consoleOutputState?.OpenAcaiOwned ?? false), false, 2, true);
+            StateJson.AppendProperty(builder, "openAcaiConsoleOutputRedirectOwned", StateJson.JsonBool(_consoleOutputState?.SolmeRelOwned ?? false), false, 2, true);
             StateJson.AppendProperty(builder, "bepInExConsoleSetOutFixUsed", StateJson.JsonBool(_consoleOutputState?.BepInExConsoleSetOutFixUsed ?? false), false, 2, true);
             StateJson.AppendProperty(builder, "consoleLogSourceCreated", StateJson.JsonBool(_consoleOutputState?.ConsoleLogSourceCreated ?? false), false, 2, true);
             StateJson.AppendProperty(builder, "consoleLogSourceType", _consoleOutputState?.ConsoleLogSourceType ?? "", true, 2, true);
@@ -474,7 +474,7 @@ internal sealed class IL2CPPPreloaderRunner
             StateJson.AppendProperty(builder, "consoleOutTypeAfter", _consoleOutputState?.ConsoleOutTypeAfter ?? "", true, 2, true);
             StateJson.AppendProperty(builder, "consoleSetOutPatchSkipped", StateJson.JsonBool(_consoleOutputState?.SetOutPatchSkipped ?? false), false, 2, true);
             StateJson.AppendProperty(builder, "consoleSetOutPatchSkipReason", _consoleOutputState?.SetOutPatchSkipReason ?? "", true, 2, true);
-            StateJson.AppendProperty(builder, "openAcaiConsoleManagerOwned", StateJson.JsonBool(_consoleManagerState?.OpenAcaiOwned ?? false), false, 2, true);
+            StateJson.AppendProperty(builder, "openAcaiConsoleManagerOwned", StateJson.JsonBool(_consoleManagerState?.SolmeRelOwned ?? false), false, 2, true);
             StateJson.AppendProperty(builder, "bepInExConsoleManagerInitializeUsed", StateJson.JsonBool(_consoleManagerState?.BepInExConsoleManagerInitializeUsed ?? false), false, 2, true);
             StateJson.AppendProperty(builder, "consoleManagerAlreadyActiveRequested", StateJson.JsonBool(_consoleManagerState?.AlreadyActiveRequested ?? false), false, 2, true);
             StateJson.AppendProperty(builder, "consoleManagerUseManagedEncoder", StateJson.JsonBool(_consoleManagerState?.UseManagedEncoder ?? false), false, 2, true);
@@ -483,7 +483,7 @@ internal sealed class IL2CPPPreloaderRunner
             StateJson.AppendProperty(builder, "consoleManagerDriverInitialized", StateJson.JsonBool(_consoleManagerState?.DriverInitialized ?? false), false, 2, true);
             StateJson.AppendProperty(builder, "consoleManagerDriverBound", StateJson.JsonBool(_consoleManagerState?.DriverBound ?? false), false, 2, true);
             StateJson.AppendProperty(builder, "consoleManagerDriverReused", StateJson.JsonBool(_consoleManagerState?.DriverReused ?? false), false, 2, true);
-            StateJson.AppendProperty(builder, "consoleManagerDriverOpenAcaiOwned", StateJson.JsonBool(_consoleManagerState?.DriverOpenAcaiOwned ?? false), false, 2, true);
+            StateJson.AppendProperty(builder, "consoleManagerDriverOpenAcaiOwned", StateJson.JsonBool(_consoleManagerState?.DriverSolmeRelOwned ?? false), false, 2, true);
             StateJson.AppendProperty(builder, "consoleManagerStandardOutAvailable", StateJson.JsonBool(_consoleManagerState?.StandardOutAvailable ?? false), false, 2, true);
             StateJson.AppendProperty(builder, "consoleManagerConsoleOutAvailable", StateJson.JsonBool(_consoleManagerState?.ConsoleOutAvailable ?? false), false, 2, true);
             StateJson.AppendProperty(builder, "consoleManagerPlatform", _consoleManagerState?.Platform ?? "", true, 2, true);
@@ -517,7 +517,7 @@ internal sealed class IL2CPPPreloaderRunner
             StateJson.AppendProperty(builder, "unityInfoVersionRaw", _unityInfoState?.UnityVersionRaw ?? "", true, 2, true);
             StateJson.AppendProperty(builder, "unityInfoVersionSource", _unityInfoState?.UnityVersionSource ?? "", true, 2, true);
             StateJson.AppendProperty(builder, "unityInfoDetail", _unityInfoState?.Detail ?? "", true, 2, true);
-            StateJson.AppendProperty(builder, "openAcaiEnvironmentBannerOwned", StateJson.JsonBool(_environmentBannerState?.OpenAcaiOwned ?? false), false, 2, true);
+            StateJson.AppendProperty(builder, "openAcaiEnvironmentBannerOwned", StateJson.JsonBool(_environmentBannerState?.SolmeRelOwned ?? false), false, 2, true);
             StateJson.AppendProperty(builder, "bepInExChainloaderLogHelperUsed", StateJson.JsonBool(_environmentBannerState?.BepInExChainloaderLogHelperUsed ?? false), false, 2, true);
             StateJson.AppendProperty(builder, "environmentBannerWritten", StateJson.JsonBool(_environmentBannerState?.BannerWritten ?? false), false, 2, true);
             StateJson.AppendProperty(builder, "environmentBannerConsoleTitleSet", StateJson.JsonBool(_environmentBannerState?.ConsoleTitleSet ?? false), false, 2, true);
