@@ -1,0 +1,71 @@
+// Stand-in for the game's install folder: the files the bootstrap looks for, plus the built Dortelio and stand-in assemblies.
+using System.Text;
+
+namespace GameHost;
+
+/// <summary>
+/// A game folder as the installed game and loader leave it: the game executable, its data folder
+/// with the Unity version in globalgamemanagers, GameAssembly.dll, BepInEx/core with the
+/// stand-ins, and Dortelio/Runtime with the Dortelio assemblies.
+/// </summary>
+public sealed partial class GameFolder
+{
+    public const string ExecutableName = "SonsOfTheForest.exe";
+    public const string UnityVersion = "2022.3.62f1";
+    /// <summary>
+    /// Where the bootstrap's reader takes the version from in globalgamemanagers (it tries 20, then 48).
+    /// </summary>
+    public const int UnityVersionOffset = 48;
+
+    public GameFolder(string root)
+    {
+        Root = Path.GetFullPath(root);
+    }
+
+    public string Root { get; }
+    public string ExecutablePath => Path.Combine(Root, ExecutableName);
+    public string DataPath => Path.Combine(Root, Path.GetFileNameWithoutExtension(ExecutableName) + "_Data");
+    public string BepInExCorePath => Path.Combine(Root, "BepInEx", "core");
+    public string RuntimePath => Path.Combine(Root, "Dortelio", "Runtime");
+    public string BootstrapPath => Path.Combine(RuntimePath, "Dortelio.Bootstrap.dll");
+
+    /// <summary>
+    /// The payload that the build puts beside this assembly: payload/core and payload/Runtime.
+    /// </summary>
+    public static string DefaultPayload => Path.Combine(AppContext.BaseDirectory, "payload");
+
+    /// <summary>
+    /// Writes what is missing; files already there are kept, so a given game folder is used as it is.
+    /// </summary>
+    public GameFolder LayOut(string payload)
+    {
+        Directory.CreateDirectory(DataPath);
+        WriteIfMissing(ExecutablePath, Encoding.ASCII.GetBytes("MZ"));
+        WriteIfMissing(Path.Combine(Root, "GameAssembly.dll"), Encoding.ASCII.GetBytes("MZ"));
+        byte[] managers = new byte[UnityVersionOffset + UnityVersion.Length + 1 + 16];
+        Encoding.ASCII.GetBytes(UnityVersion).CopyTo(managers, UnityVersionOffset);
+        WriteIfMissing(Path.Combine(DataPath, "globalgamemanagers"), managers);
+        Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "plugins"));
+        Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "patchers"));
+        Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));
+        CopyAssemblies(Path.Combine(payload, "core"), BepInExCorePath);
+        CopyAssemblies(Path.Combine(payload, "Runtime"), RuntimePath);
+        return this;
+    }
+
+    private static void WriteIfMissing(string path, byte[] content)
+    {
+        if (!File.Exists(path)) File.WriteAllBytes(path, content);
+    }
+
+    private static void CopyAssemblies(string from, string to)
+    {
+        Directory.CreateDirectory(to);
+        if (!Directory.Exists(from)) return;
+        foreach (string file in Directory.EnumerateFiles(from, "*.dll"))
+        {
+            string target = Path.Combine(to, Path.GetFileName(file));
+            if (!File.Exists(target)) File.Copy(file, target);
+        }
+    }
+}
