@@ -35,7 +35,7 @@ public sealed partial class GameFolder
     public static string DefaultPayload => Path.Combine(AppContext.BaseDirectory, "payload");
 
     /// <summary>
-    /// Writes what is missing; files already there are kept, so a given game folder is used as it is.
+    /// Writes what is missing; files already there are kept.
     /// </summary>
     public GameFolder LayOut(string payload)
     {

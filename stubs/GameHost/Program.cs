@@ -7,8 +7,8 @@ public static partial class Program
 {
     /// <summary>
     /// GameHost [--game DIR]. Without --game a fresh folder "Game" beside GameHost.dll is laid
-    /// out; a given folder is used as it is, with only missing pieces added. Exit code 0 when
-    /// Doorstop.Entrypoint.Start returned, 1 when it threw.
+    /// out; a given folder that already holds the game executable is used as it is, any other is
+    /// laid out. Exit code 0 when Doorstop.Entrypoint.Start returned, 1 when it threw.
     /// </summary>
     public static int Main(string[] args)
     {
@@ -16,7 +16,8 @@ public static partial class Program
         string root = given >= 0 && given + 1 < args.Length ? args[given + 1] : Path.Combine(AppContext.BaseDirectory, "Game");
         if (given < 0 && Directory.Exists(root)) Directory.Delete(root, true);
 
-        GameFolder game = new GameFolder(root).LayOut(GameFolder.DefaultPayload);
+        GameFolder game = new GameFolder(root);
+        if (!File.Exists(game.ExecutablePath)) game.LayOut(GameFolder.DefaultPayload);
         Console.WriteLine("GameHost: game folder " + game.Root);
         DoorstopHost.SetEnvironment(game);
         int exitCode = 0;
