@@ -34,8 +34,6 @@ internal static class StdErrRedirector
 
         Type pathsType = loadRequiredType("BepInEx.Core", "BepInEx.Paths");
         string bepInExRoot = Convert.ToString(pathsType.GetProperty("BepInExRootPath", BindingFlags.Public | BindingFlags.Static)?.GetValue(null)) ?? "";
-        if (string.IsNullOrWhiteSpace(bepInExRoot))
-            throw new InvalidOperationException("Dortelio stderr redirect needs BepInEx.Paths.BepInExRootPath.");
         state.ErrorLogPath = Path.GetFullPath(Path.Combine(bepInExRoot, ErrorLogFileName));
 
         if (!state.Windows)

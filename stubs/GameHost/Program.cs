@@ -43,7 +43,7 @@ public static partial class Program
     /// </summary>
     private static void Report(GameFolder game)
     {
-        Console.WriteLine("GameHost: trace log " + Path.Combine(game.Root, "openacai-bootstrap.log"));
+        Console.WriteLine("GameHost: trace log " + Path.Combine(game.Root, "solmerel-bootstrap.log"));
         foreach (string file in Directory.EnumerateFiles(game.RuntimePath, "*-state.json").Order())
         {
             using JsonDocument state = JsonDocument.Parse(File.ReadAllText(file));

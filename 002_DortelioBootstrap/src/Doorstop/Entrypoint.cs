@@ -20,7 +20,7 @@ namespace Doorstop
         private const string CompatibilityBootstrapMode = "compatibility-bridge";
         private const string NativeBootstrapMode = "solmerel-native";
         private const string StateFileName = "solmerel-bootstrap-state.json";
-        private const string LogFileName = "openacai-bootstrap.log";
+        private const string LogFileName = "solmerel-bootstrap.log";
         private static readonly string DefaultCompatibilityBridgePath = Path.Combine("BepInEx", "core", "BepInEx.Unity.IL2CPP.dll");
         private static readonly object SyncRoot = new();
         private static StreamWriter? _traceWriter;
@@ -456,8 +456,8 @@ namespace Doorstop
             {
                 if (File.Exists(logPath))
                 {
-                    // Keeps one earlier log. openacai-bootstrap.log becomes
-                    // openacai-bootstrap.previous.log, replacing any older copy. If the move
+                    // Keeps one earlier log. solmerel-bootstrap.log becomes
+                    // solmerel-bootstrap.previous.log, replacing any older copy. If the move
                     // fails, the new lines are appended to the existing file.
                     File.Move(logPath, Path.ChangeExtension(logPath, ".previous.log"), true);
                 }

@@ -26,7 +26,7 @@ internal sealed class GameRun : IDisposable
     internal GameFolder Game { get; }
     internal int ExitCode { get; private set; }
     internal string Output { get; private set; } = "";
-    internal string TraceLog => File.ReadAllText(Path.Combine(Game.Root, "openacai-bootstrap.log"));
+    internal string TraceLog => File.ReadAllText(Path.Combine(Game.Root, "solmerel-bootstrap.log"));
 
     internal GameRun Start(params (string Name, string Value)[] environment)
     {
