@@ -71,6 +71,9 @@ public class BootstrapPartsTests
         finally
         {
             Environment.SetEnvironmentVariable("DOORSTOP_PROCESS_PATH", processPath);
+            try { Directory.Delete(root, true); }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
         }
     }
 

@@ -97,7 +97,7 @@ public class BootstrapStartTests
     }
 
     [Fact]
-    public void AssembliesResolveFromEverySearchFolder()
+    public void AssembliesResolveFromTheSearchFoldersBeyondBepInExCore()
     {
         using var run = new GameRun();
         run.Move("BepInEx/core/BepInEx.Core.dll", "Dortelio/Runtime/Compatibility/BepInEx.Core.dll");
