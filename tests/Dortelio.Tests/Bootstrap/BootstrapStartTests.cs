@@ -29,6 +29,9 @@ public class BootstrapStartTests
         Assert.Equal(finalStatus == "READY" ? 0 : 1, run.ExitCode);
         Assert.Equal(finalStatus, run.State(BootstrapState).GetProperty("status").GetString());
         Assert.Equal(finalStatus, run.PreloaderState.GetProperty("status").GetString());
+        // Each phase's state is read under the names its writer sets.
+        Assert.All(new[] { "openAcaiHarmonyBackendOwned", "openAcaiConsoleOutputRedirectOwned", "openAcaiConsoleManagerOwned" },
+            name => Assert.True(run.PreloaderState.GetProperty(name).GetBoolean(), name));
         // The chainloader boundary looks for the preloader state under the name the runner writes.
         Assert.True(run.State(ChainloaderState).GetProperty("il2CppPreloaderStateFileExists").GetBoolean());
         string trace = run.TraceLog;
