@@ -1,0 +1,35 @@
+// Stand-in for Il2Cppmscorlib (Il2CppSystem.Collections.Generic.Queue<T>): a wrapped queue over a managed queue.
+namespace Il2CppSystem.Collections.Generic;
+
+public partial class Queue<T> : Object, System.Collections.Generic.IEnumerable<T>
+{
+    private readonly System.Collections.Generic.Queue<T> _items = new();
+
+    public Queue(IntPtr pointer) : base(pointer)
+    {
+    }
+
+    public Queue()
+    {
+    }
+
+    public int Count => _items.Count;
+
+    public void Enqueue(T item) => _items.Enqueue(item);
+
+    public T Dequeue() => _items.Dequeue();
+
+    public T Peek() => _items.Peek();
+
+    public bool Contains(T item) => _items.Contains(item);
+
+    public void Clear() => _items.Clear();
+
+    public T[] ToArray() => _items.ToArray();
+
+    public System.Collections.Generic.Queue<T>.Enumerator GetEnumerator() => _items.GetEnumerator();
+
+    System.Collections.Generic.IEnumerator<T> System.Collections.Generic.IEnumerable<T>.GetEnumerator() => _items.GetEnumerator();
+
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _items.GetEnumerator();
+}

@@ -1,0 +1,66 @@
+// Stand-in for UnityEngine.CoreModule (UnityEngine.Component): a part of a GameObject.
+namespace UnityEngine;
+
+public partial class Component : Object
+{
+    public Component(IntPtr pointer) : base(pointer)
+    {
+    }
+
+    public Component()
+    {
+    }
+
+    /// <summary>The GameObject this is attached to (set by the GameObject when it adds the component).</summary>
+    internal GameObject? Owner { get; set; }
+
+    public GameObject gameObject => Owner!;
+
+    public Transform transform => Owner!.transform;
+
+    public string tag
+    {
+        get => gameObject.tag;
+        set => gameObject.tag = value;
+    }
+
+    public bool CompareTag(string tag) => gameObject.CompareTag(tag);
+
+    public T GetComponent<T>() => gameObject.GetComponent<T>();
+
+    public Component? GetComponent(Il2CppSystem.Type type) => gameObject.GetComponent(type);
+
+    public Component? GetComponent(string type) => gameObject.GetComponent(type);
+
+    public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
+
+    public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
+
+    public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
+
+    public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
+
+    public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
+
+    public T[] GetComponents<T>() => gameObject.GetComponents<T>();
+
+    public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
+
+    public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
+
+    public T[] GetComponentsInParent<T>() => gameObject.GetComponentsInParent<T>();
+
+    public T[] GetComponentsInParent<T>(bool includeInactive) => gameObject.GetComponentsInParent<T>(includeInactive);
+
+    public void SendMessage(string methodName) => gameObject.SendMessage(methodName);
+
+    public void SendMessage(string methodName, Il2CppSystem.Object? value) => gameObject.SendMessage(methodName, value);
+
+    internal override void DestroyNow()
+    {
+        if (IsDestroyed) return;
+        if (this is MonoBehaviour behaviour) behaviour.RunDestroy();
+        Owner?.ComponentList.Remove(this);
+        base.DestroyNow();
+    }
+}

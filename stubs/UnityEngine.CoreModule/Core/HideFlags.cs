@@ -1,0 +1,16 @@
+// Stand-in for UnityEngine.CoreModule (UnityEngine.HideFlags): object visibility and saving flags.
+namespace UnityEngine;
+
+[Flags]
+public enum HideFlags
+{
+    None = 0,
+    HideInHierarchy = 1,
+    HideInInspector = 2,
+    DontSaveInEditor = 4,
+    NotEditable = 8,
+    DontSaveInBuild = 16,
+    DontUnloadUnusedAsset = 32,
+    DontSave = 52,
+    HideAndDontSave = 61,
+}

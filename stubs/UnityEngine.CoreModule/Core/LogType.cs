@@ -1,0 +1,11 @@
+// Stand-in for UnityEngine.CoreModule (UnityEngine.LogType): kinds of log message.
+namespace UnityEngine;
+
+public enum LogType
+{
+    Error = 0,
+    Assert = 1,
+    Warning = 2,
+    Log = 3,
+    Exception = 4,
+}

@@ -1,0 +1,21 @@
+// Stand-in for UnityEngine.CoreModule (UnityEngine.Events.UnityAction<T0, T1, T2, T3>): an engine callback over a managed delegate.
+namespace UnityEngine.Events;
+
+public partial class UnityAction<T0, T1, T2, T3> : Il2CppSystem.MulticastDelegate
+{
+    public UnityAction(IntPtr pointer) : base(pointer)
+    {
+    }
+
+    protected UnityAction()
+    {
+    }
+
+    public void Invoke(T0 arg0, T1 arg1, T2 arg2, T3 arg3) => InvokeManaged(arg0, arg1, arg2, arg3);
+
+    public static implicit operator UnityAction<T0, T1, T2, T3>(System.Action<T0, T1, T2, T3>? managed) => managed == null ? null! : Wrap<UnityAction<T0, T1, T2, T3>>(managed);
+
+    public static UnityAction<T0, T1, T2, T3>? operator +(UnityAction<T0, T1, T2, T3>? a, UnityAction<T0, T1, T2, T3>? b) => (UnityAction<T0, T1, T2, T3>?)Combine(a, b);
+
+    public static UnityAction<T0, T1, T2, T3>? operator -(UnityAction<T0, T1, T2, T3>? a, UnityAction<T0, T1, T2, T3>? b) => (UnityAction<T0, T1, T2, T3>?)Remove(a, b);
+}

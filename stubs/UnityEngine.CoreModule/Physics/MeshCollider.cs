@@ -1,0 +1,21 @@
+// Stand-in for UnityEngine.PhysicsModule (UnityEngine.MeshCollider): a mesh shape.
+namespace UnityEngine;
+
+public partial class MeshCollider : Collider
+{
+    public MeshCollider(IntPtr pointer) : base(pointer)
+    {
+    }
+
+    public MeshCollider()
+    {
+    }
+
+    public Mesh? sharedMesh { get; set; }
+
+    public bool convex { get; set; }
+
+    internal override Vector3 LocalCenter => sharedMesh?.bounds.center ?? Vector3.zero;
+
+    internal override Vector3 LocalSize => sharedMesh?.bounds.size ?? Vector3.zero;
+}
