@@ -56,9 +56,12 @@ public partial class Component : Object
 
     public void SendMessage(string methodName, Il2CppSystem.Object? value) => gameObject.SendMessage(methodName, value);
 
+    /// <summary>A GameObject's own Transform goes with it, never on its own.</summary>
+    internal void MarkDestroyed() => base.DestroyNow();
+
     internal override void DestroyNow()
     {
-        if (IsDestroyed) return;
+        if (IsDestroyed || (this is Transform && Owner != null && !Owner.IsDestroyed)) return;
         if (this is MonoBehaviour behaviour) behaviour.RunDestroy();
         Owner?.ComponentList.Remove(this);
         base.DestroyNow();

@@ -242,11 +242,14 @@ public sealed partial class GameObject : Object
     internal override void DestroyNow()
     {
         if (IsDestroyed) return;
-        foreach (var child in transform.Children.ToList()) child.gameObject.DestroyNow();
+        var own = transform;
+        foreach (var child in own.Children.ToList()) child.gameObject.DestroyNow();
         foreach (var component in ComponentList.OfType<MonoBehaviour>().ToList()) component.DestroyNow();
-        foreach (var component in ComponentList.ToList()) component.DestroyNow();
-        transform.Detach();
+        foreach (var component in ComponentList.Skip(1).ToList()) component.DestroyNow();
+        own.Detach();
         base.DestroyNow();
+        SceneManagement.SceneManager.Reparented(this);
+        own.MarkDestroyed();
     }
 
     /// <summary>A deep copy of a GameObject, its components and children (Instantiate).</summary>
