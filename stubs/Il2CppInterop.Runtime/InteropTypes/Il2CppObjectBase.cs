@@ -23,12 +23,13 @@ public partial class Il2CppObjectBase
     /// <summary>A new object owned by managed code: it gets its own pointer.</summary>
     protected Il2CppObjectBase()
     {
-        var handle = GCHandle.Alloc(this, GCHandleType.Weak);
-        _pointer = GCHandle.ToIntPtr(handle);
-        Objects[_pointer] = handle;
+        AttachNewPointer();
     }
 
     public IntPtr Pointer => _pointer;
+
+    /// <summary>The native class of the object.</summary>
+    public IntPtr ObjectClass => IL2CPP.il2cpp_object_get_class(Pointer);
 
     public bool WasCollected => _pointer == IntPtr.Zero || (Objects.TryGetValue(_pointer, out var handle) && handle.Target == null);
 
@@ -42,6 +43,14 @@ public partial class Il2CppObjectBase
         if (_pointer != IntPtr.Zero && Objects.TryRemove(_pointer, out var handle))
             handle.Free();
         _pointer = IntPtr.Zero;
+    }
+
+    /// <summary>Gives the object a pointer of its own, as for an object made in managed code.</summary>
+    internal void AttachNewPointer()
+    {
+        var handle = GCHandle.Alloc(this, GCHandleType.Weak);
+        _pointer = GCHandle.ToIntPtr(handle);
+        Objects[_pointer] = handle;
     }
 
     public T Cast<T>() where T : Il2CppObjectBase =>

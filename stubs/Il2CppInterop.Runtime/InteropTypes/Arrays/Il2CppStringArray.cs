@@ -1,0 +1,15 @@
+// Stand-in for Il2CppInterop.Runtime (Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStringArray): only the members Dortelio calls.
+namespace Il2CppInterop.Runtime.InteropTypes.Arrays;
+
+public partial class Il2CppStringArray : Il2CppArrayBase<string?>
+{
+    public Il2CppStringArray(long size) : base(size)
+    {
+    }
+
+    public Il2CppStringArray(string?[] arr) : base(arr)
+    {
+    }
+
+    public static implicit operator Il2CppStringArray?(string?[]? arr) => arr == null ? null : new Il2CppStringArray(arr);
+}
