@@ -44,16 +44,16 @@ public static unsafe partial class IL2CPP
     public static extern IntPtr il2cpp_value_box(IntPtr klass, IntPtr data);
 
     [DllImport(GameAssembly, CallingConvention = CallingConvention.Cdecl)]
-    public static extern uint il2cpp_gchandle_new(IntPtr obj, [MarshalAs(UnmanagedType.I1)] bool pinned);
+    public static extern IntPtr il2cpp_gchandle_new(IntPtr obj, [MarshalAs(UnmanagedType.I1)] bool pinned);
 
     [DllImport(GameAssembly, CallingConvention = CallingConvention.Cdecl)]
-    public static extern uint il2cpp_gchandle_new_weakref(IntPtr obj, [MarshalAs(UnmanagedType.I1)] bool trackResurrection);
+    public static extern IntPtr il2cpp_gchandle_new_weakref(IntPtr obj, [MarshalAs(UnmanagedType.I1)] bool trackResurrection);
 
     [DllImport(GameAssembly, CallingConvention = CallingConvention.Cdecl)]
-    public static extern IntPtr il2cpp_gchandle_get_target(uint gchandle);
+    public static extern IntPtr il2cpp_gchandle_get_target(IntPtr gchandle);
 
     [DllImport(GameAssembly, CallingConvention = CallingConvention.Cdecl)]
-    public static extern void il2cpp_gchandle_free(uint gchandle);
+    public static extern void il2cpp_gchandle_free(IntPtr gchandle);
 
     [DllImport(GameAssembly, CallingConvention = CallingConvention.Cdecl)]
     public static extern void il2cpp_gc_wbarrier_set_field(IntPtr obj, IntPtr targetAddress, IntPtr gcObj);
