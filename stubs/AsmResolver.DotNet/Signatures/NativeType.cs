@@ -1,0 +1,38 @@
+// Stand-in for AsmResolver.DotNet (Signatures.NativeType): only the members Dortelio's Preloader calls, over Mono.Cecil.
+namespace AsmResolver.DotNet.Signatures;
+
+public enum NativeType : byte
+{
+    Boolean = 0x02,
+    I1 = 0x03,
+    U1 = 0x04,
+    I2 = 0x05,
+    U2 = 0x06,
+    I4 = 0x07,
+    U4 = 0x08,
+    I8 = 0x09,
+    U8 = 0x0a,
+    R4 = 0x0b,
+    R8 = 0x0c,
+    LPStr = 0x14,
+    LPWStr = 0x15,
+    LPTStr = 0x16,
+    FixedSysString = 0x17,
+    IUnknown = 0x19,
+    IDispatch = 0x1a,
+    Struct = 0x1b,
+    Interface = 0x1c,
+    SafeArray = 0x1d,
+    FixedArray = 0x1e,
+    SysInt = 0x1f,
+    SysUInt = 0x20,
+    Func = 0x26,
+    AsAny = 0x28,
+    LPArray = 0x2a,
+    LPStruct = 0x2b,
+    CustomMarshaller = 0x2c,
+    Error = 0x2d,
+    LPUTF8Str = 0x30,
+    BStr = 0x13,
+    Max = 0x50,
+}
