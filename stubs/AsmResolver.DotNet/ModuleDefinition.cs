@@ -51,6 +51,9 @@ public partial class ModuleDefinition : MetadataMember, IResolutionScope, IHasCu
 
     public string RuntimeVersion { get; set; } = "v4.0.30319";
 
+    /// <summary>File details of a module read from disk, written back with it.</summary>
+    internal CecilModuleInfo? CecilInfo { get; set; }
+
     public AssemblyDefinition? Assembly { get; private set; }
 
     AssemblyDefinition? IOwnedCollectionElement<AssemblyDefinition>.Owner { get => Assembly; set => Assembly = value; }

@@ -94,9 +94,8 @@ public partial class ReferenceImporter
 
     private AssemblyReference ImportReflectionAssembly(Assembly assembly)
     {
-        // Corlib types go to the module's own corlib reference, which forwards them at run time.
-        if (assembly == typeof(object).Assembly && TargetModule.CorLibTypeFactory.CorLibScope is AssemblyReference corLib)
-            return corLib;
+        // Corlib types keep their real assembly (System.Private.CoreLib): a facade such as System.Runtime
+        // forwards only part of them.
         var name = assembly.GetName();
         var token = name.GetPublicKeyToken();
         return ImportScope(new AssemblyReference(name.Name, name.Version ?? new Version(0, 0, 0, 0), false, token is { Length: > 0 } ? token : null)
