@@ -1,5 +1,4 @@
 // Stand-in for AsmResolver.DotNet (AssemblyResolverBase): only the members Dortelio's Preloader calls, over Mono.Cecil.
-using AsmResolver.DotNet.Signatures;
 using AsmResolver.IO;
 
 namespace AsmResolver.DotNet;
@@ -8,7 +7,7 @@ namespace AsmResolver.DotNet;
 public abstract partial class AssemblyResolverBase : IAssemblyResolver
 {
     private static readonly string[] Extensions = { ".dll", ".exe" };
-    private readonly Dictionary<AssemblyDescriptor, AssemblyDefinition> _cache = new(SignatureComparer.Default);
+    private readonly Dictionary<AssemblyDescriptor, AssemblyDefinition> _cache = new(AssemblyNameComparer.Instance);
 
     protected AssemblyResolverBase(IFileService fileService) => FileService = fileService;
 
@@ -87,6 +86,17 @@ public abstract partial class AssemblyResolverBase : IAssemblyResolver
         }
 
         return null;
+    }
+
+    /// <summary>Cache keys: the assembly name, case-insensitive (each corlib name is its own: facades forward only part).</summary>
+    private sealed class AssemblyNameComparer : IEqualityComparer<AssemblyDescriptor>
+    {
+        internal static readonly AssemblyNameComparer Instance = new();
+
+        public bool Equals(AssemblyDescriptor? x, AssemblyDescriptor? y) =>
+            string.Equals(x?.Name?.Value, y?.Name?.Value, StringComparison.OrdinalIgnoreCase);
+
+        public int GetHashCode(AssemblyDescriptor obj) => StringComparer.OrdinalIgnoreCase.GetHashCode(obj.Name?.Value ?? string.Empty);
     }
 
     /// <summary>Finds the assembly among the runtime's own libraries, or returns null.</summary>

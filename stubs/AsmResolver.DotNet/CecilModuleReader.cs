@@ -14,6 +14,7 @@ internal sealed partial class CecilModuleReader
     private readonly C.ModuleDefinition _source;
     private readonly ModuleDefinition _module;
     private readonly Dictionary<object, object> _map = new(ReferenceEqualityComparer.Instance);
+    private readonly List<(C.TypeReference Source, TypeReference Target)> _references = new();
 
     private CecilModuleReader(C.ModuleDefinition source, ModuleDefinition module)
     {
@@ -78,6 +79,10 @@ internal sealed partial class CecilModuleReader
         foreach (var resource in _source.Resources.OfType<C.EmbeddedResource>())
             _module.CecilInfo!.Resources.Add((resource.Name, (uint)resource.Attributes, resource.GetResourceData()));
         if (_source.EntryPoint is { } entryPoint) _module.CecilInfo!.EntryPoint = (MethodDefinition)_map[entryPoint];
+        // Mono.Cecil learns that a referenced type is a value type from the signatures it has read; a reference
+        // no signature marked resolves its kind when asked.
+        foreach (var (source, target) in _references)
+            if (source.IsValueType) target.IsValueType = true;
     }
 
     private static IEnumerable<C.TypeDefinition> AllTypes(IEnumerable<C.TypeDefinition> types)
@@ -297,7 +302,8 @@ internal sealed partial class CecilModuleReader
                 var scope = type.DeclaringType is { } declaring
                     ? ConvertTypeDefOrRef(declaring) as IResolutionScope ?? _module
                     : ConvertScope(type.Scope);
-                converted = new TypeReference(_module, scope, type.Namespace, type.Name) { IsValueType = type.IsValueType };
+                converted = new TypeReference(_module, scope, type.Namespace, type.Name);
+                _references.Add((type, (TypeReference)converted));
                 break;
         }
 

@@ -25,14 +25,16 @@ internal sealed partial class CecilModuleWriter
     private readonly Dictionary<object, object> _map = new(ReferenceEqualityComparer.Instance);
     private readonly C.TypeReference _typeParameterOwner;
     private readonly C.MethodReference _methodParameterOwner;
+    private readonly CecilEnumResolver _enums;
 
-    private CecilModuleWriter(ModuleDefinition module, C.ModuleDefinition target)
+    private CecilModuleWriter(ModuleDefinition module, C.ModuleDefinition target, CecilEnumResolver enums)
     {
         _module = module;
         _target = target;
+        _enums = enums;
         // Signatures name generic parameters by kind and position only; these owners supply parameters by position.
         _typeParameterOwner = new C.TypeReference(string.Empty, "<>GenericOwner", target, target);
-        _methodParameterOwner = new C.MethodReference("<>GenericOwner", target.TypeSystem.Void, _typeParameterOwner);
+        _methodParameterOwner = new C.MethodReference("<>GenericOwner", _typeParameterOwner, _typeParameterOwner);
     }
 
     internal static void Write(ModuleDefinition module, Stream stream)
@@ -41,10 +43,13 @@ internal sealed partial class CecilModuleWriter
         var info = module.CecilInfo;
         using var resolver = new C.DefaultAssemblyResolver();
         foreach (var directory in SearchDirectories(module)) resolver.AddSearchDirectory(directory);
+        var enums = new CecilEnumResolver(resolver);
         var parameters = new C.ModuleParameters
         {
+            MetadataResolver = enums,
             Kind = info?.Kind ?? C.ModuleKind.Dll,
-            Architecture = info?.Architecture ?? C.TargetArchitecture.I386,
+            // A precompiled image may carry an OS-specific machine value; IL keeps only the plain ones.
+            Architecture = info is not null && Enum.IsDefined(info.Architecture) ? info.Architecture : C.TargetArchitecture.I386,
             AssemblyResolver = resolver,
             Runtime = C.TargetRuntime.Net_4_0,
         };
@@ -63,10 +68,11 @@ internal sealed partial class CecilModuleWriter
         var target = targetAssembly.MainModule;
         target.Mvid = module.Mvid;
         target.RuntimeVersion = module.RuntimeVersion;
-        target.Attributes = info?.Attributes ?? C.ModuleAttributes.ILOnly;
+        // The written module is IL only: precompiled native code and a strong-name signature do not survive the rewrite.
+        target.Attributes = ((info?.Attributes ?? 0) | C.ModuleAttributes.ILOnly) & ~(C.ModuleAttributes.ILLibrary | C.ModuleAttributes.StrongNameSigned);
         target.Characteristics = info?.Characteristics ?? (C.ModuleCharacteristics.DynamicBase | C.ModuleCharacteristics.NoSEH
             | C.ModuleCharacteristics.NXCompat | C.ModuleCharacteristics.TerminalServerAware);
-        new CecilModuleWriter(module, target).Build(assembly);
+        new CecilModuleWriter(module, target, enums).Build(assembly);
         targetAssembly.Write(stream);
     }
 
@@ -186,14 +192,14 @@ internal sealed partial class CecilModuleWriter
         var owner = (C.TypeDefinition)_map[type];
         foreach (var field in type.Fields)
         {
-            var converted = new C.FieldDefinition(field.Name, (C.FieldAttributes)field.Attributes, _target.TypeSystem.Object);
+            var converted = new C.FieldDefinition(field.Name, (C.FieldAttributes)field.Attributes, _typeParameterOwner);
             _map[field] = converted;
             owner.Fields.Add(converted);
         }
 
         foreach (var method in type.Methods)
         {
-            var converted = new C.MethodDefinition(method.Name, (C.MethodAttributes)method.Attributes, _target.TypeSystem.Void)
+            var converted = new C.MethodDefinition(method.Name, (C.MethodAttributes)method.Attributes, _typeParameterOwner)
             {
                 ImplAttributes = (C.MethodImplAttributes)method.ImplAttributes,
             };
@@ -322,7 +328,7 @@ internal sealed partial class CecilModuleWriter
     private C.PropertyDefinition ConvertProperty(PropertyDefinition property)
     {
         var converted = new C.PropertyDefinition(property.Name, (C.PropertyAttributes)property.Attributes,
-            property.Signature is null ? _target.TypeSystem.Object : ConvertType(property.Signature.ReturnType))
+            property.Signature is null ? CorLibType(ElementType.Object) : ConvertType(property.Signature.ReturnType))
         {
             HasThis = property.Signature?.HasThis ?? false,
         };
@@ -348,7 +354,7 @@ internal sealed partial class CecilModuleWriter
     private C.EventDefinition ConvertEvent(EventDefinition @event)
     {
         var converted = new C.EventDefinition(@event.Name, (C.EventAttributes)@event.Attributes,
-            @event.EventType is null ? _target.TypeSystem.Object : ConvertTypeDefOrRef(@event.EventType));
+            @event.EventType is null ? CorLibType(ElementType.Object) : ConvertTypeDefOrRef(@event.EventType));
         foreach (var semantics in @event.Semantics)
         {
             if (semantics.Method is null || !_map.TryGetValue(semantics.Method, out var mapped)) continue;
@@ -391,11 +397,13 @@ internal sealed partial class CecilModuleWriter
                     if (declaring is C.TypeDefinition declaringDefinition)
                         return declaringDefinition.NestedTypes.FirstOrDefault(nested => nested.Name == reference.Name)
                             ?? throw new InvalidOperationException($"The nested type {reference.FullName} is not defined.");
-                    converted = new C.TypeReference(string.Empty, reference.Name, _target, declaring.Scope, reference.IsValueType) { DeclaringType = declaring };
+                    converted = new C.TypeReference(string.Empty, reference.Name, _target, declaring.Scope, reference.KnownValueType ?? false) { DeclaringType = declaring };
                 }
                 else
                 {
-                    converted = new C.TypeReference(reference.Namespace ?? string.Empty, reference.Name, _target, ConvertScope(reference.Scope), reference.IsValueType);
+                    // A TypeRef row does not say value or reference type; the signatures that use it do (ConvertType).
+                    converted = new C.TypeReference(reference.Namespace ?? string.Empty, reference.Name, _target, ConvertScope(reference.Scope),
+                        reference.KnownValueType ?? false);
                 }
 
                 break;
@@ -418,7 +426,7 @@ internal sealed partial class CecilModuleWriter
                 if (reference is not C.TypeDefinition && reference is not C.TypeSpecification) reference.IsValueType = named.IsValueType;
                 return reference;
             case GenericInstanceTypeSignature instance:
-                var generic = new C.GenericInstanceType(ConvertTypeDefOrRef(instance.GenericType));
+                var generic = new C.GenericInstanceType(ConvertTypeDefOrRef(instance.GenericType)) { IsValueType = instance.IsValueType };
                 if (generic.ElementType is not C.TypeDefinition) generic.ElementType.IsValueType = instance.IsValueType;
                 foreach (var argument in instance.TypeArguments) generic.GenericArguments.Add(ConvertType(argument));
                 return generic;
@@ -457,7 +465,28 @@ internal sealed partial class CecilModuleWriter
         }
     }
 
-    private C.TypeReference CorLibType(ElementType type) => type switch
+    private C.TypeReference CorLibType(ElementType type)
+    {
+        if (CorLibSelf is null) return CorLibFromTypeSystem(type);
+        // A corlib writes its own primitives: its definitions, marked with their element types.
+        var name = _module.CorLibTypeFactory.FromElementType(type)?.Name ?? "Object";
+        var definition = (C.TypeReference)ConvertTypeDefOrRef(_module.FindTopLevelType("System", name)
+            ?? throw new InvalidOperationException($"The corlib defines no System.{name}."));
+        ElementTypeField.SetValue(definition, Enum.ToObject(ElementTypeField.FieldType, (byte)type));
+        return definition;
+    }
+
+    private static readonly System.Reflection.FieldInfo ElementTypeField = typeof(C.TypeReference)
+        .GetField("etype", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+    /// <summary>The module itself when it is the corlib (it defines System.Object), else null.</summary>
+    private ModuleDefinition? CorLibSelf => _module.CorLibTypeFactory.CorLibScope == _module ? _module : null;
+
+    private C.TypeReference CorLibNamed(string name) => CorLibSelf is not null
+        ? ConvertTypeDefOrRef(_module.FindTopLevelType("System", name) ?? throw new InvalidOperationException($"The corlib defines no System.{name}."))
+        : new C.TypeReference("System", name, _target, _target.TypeSystem.CoreLibrary);
+
+    private C.TypeReference CorLibFromTypeSystem(ElementType type) => type switch
     {
         ElementType.Void => _target.TypeSystem.Void,
         ElementType.Boolean => _target.TypeSystem.Boolean,
@@ -532,7 +561,7 @@ internal sealed partial class CecilModuleWriter
     private C.MethodReference CreateMethodReference(string? name, ITypeDefOrRef? declaringType, MethodSignature? signature)
     {
         if (declaringType is null || signature is null) throw new InvalidOperationException($"The method reference {name} is incomplete.");
-        var converted = new C.MethodReference(name, _target.TypeSystem.Void, ConvertTypeDefOrRef(declaringType));
+        var converted = new C.MethodReference(name, _typeParameterOwner, ConvertTypeDefOrRef(declaringType));
         for (var i = 0; i < signature.GenericParameterCount; i++) converted.GenericParameters.Add(new C.GenericParameter(converted));
         FillMethodSignature(converted, signature);
         return converted;
@@ -664,7 +693,7 @@ internal sealed partial class CecilModuleWriter
 
     private C.CallSite CreateCallSite(MethodSignature signature)
     {
-        var site = new C.CallSite(_target.TypeSystem.Void);
+        var site = new C.CallSite(_typeParameterOwner);
         FillMethodSignature(site, signature);
         return site;
     }
@@ -726,13 +755,39 @@ internal sealed partial class CecilModuleWriter
             if (argument.IsNullArray) return new C.CustomAttributeArgument(type, null);
             var elementType = ConvertType(array.BaseType);
             return new C.CustomAttributeArgument(type, argument.Elements
-                .Select(element => element is CustomAttributeArgument nested
-                    ? new C.CustomAttributeArgument(elementType, ConvertArgument(nested))
-                    : new C.CustomAttributeArgument(elementType, ConvertElement(element)))
+                .Select(element =>
+                {
+                    if (element is CustomAttributeArgument nested) return new C.CustomAttributeArgument(elementType, ConvertArgument(nested));
+                    RegisterEnum(elementType, element);
+                    return new C.CustomAttributeArgument(elementType, ConvertElement(element));
+                })
                 .ToArray());
         }
 
+        RegisterEnum(type, argument.Element);
         return new C.CustomAttributeArgument(type, ConvertElement(argument.Element));
+    }
+
+    /// <summary>An argument of a non-primitive value type is an enum whose underlying type is the boxed value's.</summary>
+    private void RegisterEnum(C.TypeReference type, object? value)
+    {
+        if (!type.IsValueType || type.IsPrimitive || value is null || Type.GetTypeCode(value.GetType()) is var code
+            && code is not (TypeCode.Boolean or TypeCode.Char or >= TypeCode.SByte and <= TypeCode.UInt64))
+            return;
+        var underlying = code switch
+        {
+            TypeCode.Boolean => CorLibType(ElementType.Boolean),
+            TypeCode.Char => CorLibType(ElementType.Char),
+            TypeCode.SByte => CorLibType(ElementType.I1),
+            TypeCode.Byte => CorLibType(ElementType.U1),
+            TypeCode.Int16 => CorLibType(ElementType.I2),
+            TypeCode.UInt16 => CorLibType(ElementType.U2),
+            TypeCode.Int32 => CorLibType(ElementType.I4),
+            TypeCode.UInt32 => CorLibType(ElementType.U4),
+            TypeCode.Int64 => CorLibType(ElementType.I8),
+            _ => CorLibType(ElementType.U8),
+        };
+        _enums.Register(type, underlying, CorLibNamed("Enum"));
     }
 
     private object? ConvertElement(object? element) => element switch

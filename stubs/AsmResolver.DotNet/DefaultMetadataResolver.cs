@@ -46,7 +46,7 @@ public partial class DefaultMetadataResolver : IMetadataResolver
                 return FindTopLevel(module, reference.Namespace, reference.Name, depth);
             case AssemblyDescriptor assembly:
                 var context = reference.ContextModule;
-                var definition = context?.Assembly is { } own && SignatureComparer.Default.Equals(own, assembly) && own.Name == assembly.Name
+                var definition = context?.Assembly is { } own && string.Equals(own.Name, assembly.Name, StringComparison.OrdinalIgnoreCase)
                     ? own
                     : assembly as AssemblyDefinition ?? AssemblyResolver.Resolve(assembly);
                 return definition is null ? null : FindInAssembly(definition, reference.Namespace, reference.Name, depth);

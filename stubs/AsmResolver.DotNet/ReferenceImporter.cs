@@ -41,10 +41,7 @@ public partial class ReferenceImporter
 
     /// <summary>A declaring type as the scope of a nested type reference (a definition is named by a reference).</summary>
     private IResolutionScope AsScope(ITypeDefOrRef declaring) => declaring as IResolutionScope
-        ?? new TypeReference(TargetModule, declaring.DeclaringType is { } outer ? AsScope(outer) : ScopeOf(declaring), declaring.Namespace, declaring.Name)
-        {
-            IsValueType = declaring.IsValueType,
-        };
+        ?? new TypeReference(TargetModule, declaring.DeclaringType is { } outer ? AsScope(outer) : ScopeOf(declaring), declaring.Namespace, declaring.Name);
 
     private IResolutionScope? ScopeOf(ITypeDefOrRef type) =>
         type is TypeDefinition { DeclaringModule: { } module } && module != TargetModule && module.Assembly is { } assembly
@@ -66,7 +63,7 @@ public partial class ReferenceImporter
             case TypeReference reference:
                 return new TypeReference(TargetModule, ImportResolutionScope(reference.Scope, reference), reference.Namespace, reference.Name)
                 {
-                    IsValueType = reference.IsValueType,
+                    KnownValueType = reference.KnownValueType,
                 };
             case TypeSpecification specification:
                 return new TypeSpecification(specification.Signature is null ? null : ImportTypeSignature(specification.Signature));

@@ -45,6 +45,13 @@ public partial class TypeReference : MetadataMember, ITypeDefOrRef, IResolutionS
 
     private bool? _isValueType;
 
+    /// <summary>The kind as far as known without resolving (null: not known).</summary>
+    internal bool? KnownValueType
+    {
+        get => _isValueType;
+        set => _isValueType = value;
+    }
+
     public IList<CustomAttribute> CustomAttributes => _customAttributes;
 
     public ITypeDefOrRef? DeclaringType => Scope as ITypeDefOrRef;
