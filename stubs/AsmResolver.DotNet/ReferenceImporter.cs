@@ -273,6 +273,9 @@ public partial class ReferenceImporter
         return new MemberReference(ImportType(declaringType), method.Name, signature);
     }
 
+    /// <summary>Imports a reflection constructor; a constructor is never generic, so this is a member reference.</summary>
+    public ICustomAttributeType ImportMethod(ConstructorInfo constructor) => (ICustomAttributeType)ImportMethod((MethodBase)constructor);
+
     public IFieldDescriptor ImportField(FieldInfo field)
     {
         var declaringType = field.DeclaringType ?? throw new ArgumentException("The field has no declaring type.");
