@@ -89,7 +89,7 @@ public abstract partial class AssemblyResolverBase : IAssemblyResolver
     }
 
     /// <summary>Cache keys: the assembly name, case-insensitive (each corlib name is its own: facades forward only part).</summary>
-    private sealed class AssemblyNameComparer : IEqualityComparer<AssemblyDescriptor>
+    private sealed partial class AssemblyNameComparer : IEqualityComparer<AssemblyDescriptor>
     {
         internal static readonly AssemblyNameComparer Instance = new();
 

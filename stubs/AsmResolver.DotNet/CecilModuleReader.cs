@@ -65,7 +65,7 @@ internal sealed partial class CecilModuleReader
         foreach (var exported in _source.ExportedTypes)
         {
             if (exported.DeclaringType is not null) continue;
-            _module.ExportedTypes.Add(new ExportedType(ConvertScope(exported.Scope), exported.Namespace, exported.Name)
+            _module.ExportedTypes.Add(new ExportedType(ConvertScope(exported.Scope), NullIfEmpty(exported.Namespace), exported.Name)
             {
                 Attributes = (TypeAttributes)exported.Attributes,
             });
@@ -84,6 +84,9 @@ internal sealed partial class CecilModuleReader
         foreach (var (source, target) in _references)
             if (source.IsValueType) target.IsValueType = true;
     }
+
+    /// <summary>An empty name in the file is no name in the model.</summary>
+    private static string? NullIfEmpty(string? value) => string.IsNullOrEmpty(value) ? null : value;
 
     private static IEnumerable<C.TypeDefinition> AllTypes(IEnumerable<C.TypeDefinition> types)
     {
@@ -137,7 +140,7 @@ internal sealed partial class CecilModuleReader
 
     private TypeDefinition CreateTypeShell(C.TypeDefinition type)
     {
-        var converted = new TypeDefinition(type.Namespace, type.Name, (TypeAttributes)type.Attributes)
+        var converted = new TypeDefinition(NullIfEmpty(type.Namespace), type.Name, (TypeAttributes)type.Attributes)
         {
             MetadataToken = new MetadataToken(type.MetadataToken.ToUInt32()),
         };
@@ -247,7 +250,7 @@ internal sealed partial class CecilModuleReader
 
         foreach (var parameter in method.Parameters)
         {
-            var definition = new ParameterDefinition((ushort)(parameter.Index + 1), parameter.Name, (ParameterAttributes)parameter.Attributes);
+            var definition = new ParameterDefinition((ushort)(parameter.Index + 1), NullIfEmpty(parameter.Name), (ParameterAttributes)parameter.Attributes);
             if (parameter.HasConstant) definition.Constant = ConvertConstant(parameter.Constant);
             if (parameter.HasMarshalInfo) definition.MarshalDescriptor = new CecilMarshalDescriptor(parameter.MarshalInfo);
             ReadAttributes(parameter, definition);
@@ -302,7 +305,7 @@ internal sealed partial class CecilModuleReader
                 var scope = type.DeclaringType is { } declaring
                     ? ConvertTypeDefOrRef(declaring) as IResolutionScope ?? _module
                     : ConvertScope(type.Scope);
-                converted = new TypeReference(_module, scope, type.Namespace, type.Name);
+                converted = new TypeReference(_module, scope, NullIfEmpty(type.Namespace), type.Name);
                 _references.Add((type, (TypeReference)converted));
                 break;
         }

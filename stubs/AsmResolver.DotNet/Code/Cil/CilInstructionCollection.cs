@@ -189,7 +189,7 @@ public partial class CilInstructionCollection : IList<CilInstruction>, IReadOnly
     }
 
     /// <summary>The label past the last instruction; its offset follows the laid-out size.</summary>
-    private sealed class CilEndLabel : ICilLabel
+    private sealed partial class CilEndLabel : ICilLabel
     {
         private readonly CilInstructionCollection _owner;
 
