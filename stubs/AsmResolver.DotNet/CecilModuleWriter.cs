@@ -480,7 +480,9 @@ internal sealed partial class CecilModuleWriter
         .GetField("etype", BindingFlags.NonPublic | BindingFlags.Instance)!;
 
     /// <summary>The module itself when it is the corlib (it defines System.Object), else null.</summary>
-    private ModuleDefinition? CorLibSelf => _module.CorLibTypeFactory.CorLibScope == _module ? _module : null;
+    private ModuleDefinition? CorLibSelf => _module.CorLibTypeFactory.CorLibScope == _module || _module.FindTopLevelType("System", "Object") is not null
+        ? _module
+        : null;
 
     private C.TypeReference CorLibNamed(string name) => CorLibSelf is not null
         ? ConvertTypeDefOrRef(_module.FindTopLevelType("System", name) ?? throw new InvalidOperationException($"The corlib defines no System.{name}."))
