@@ -680,7 +680,14 @@ internal sealed partial class CecilModuleWriter
         foreach (var instruction in converted.Instructions)
             if (instruction.OpCode.OperandType == CC.OperandType.ShortInlineBrTarget)
                 instruction.OpCode = LongBranch(instruction.OpCode);
-        converted.OptimizeMacros();
+        try
+        {
+            converted.OptimizeMacros();
+        }
+        catch (Exception exception) when (exception is NullReferenceException or InvalidCastException or ArgumentException)
+        {
+            throw new InvalidOperationException($"{method.FullName}: an instruction has an operand that does not fit its opcode.", exception);
+        }
     }
 
     private object ConvertMember(object? operand, MethodDefinition method) => operand switch
