@@ -25,11 +25,12 @@ internal sealed partial class CecilModuleReader
     internal static AssemblyDefinition ReadAssembly(string? path, byte[]? bytes)
     {
         var directory = path is null ? null : Path.GetDirectoryName(Path.GetFullPath(path));
-        using var resolver = new C.DefaultAssemblyResolver();
+        var resolver = new C.DefaultAssemblyResolver();
         if (directory is not null) resolver.AddSearchDirectory(directory);
         resolver.AddSearchDirectory(Path.GetDirectoryName(typeof(object).Assembly.Location)!);
         var parameters = new C.ReaderParameters(C.ReadingMode.Deferred) { AssemblyResolver = resolver, InMemory = true, ReadSymbols = false };
-        using var source = path is not null
+        // The Cecil module stays open (in memory) for the method bodies, which are read when first used.
+        var source = path is not null
             ? C.ModuleDefinition.ReadModule(path, parameters)
             : C.ModuleDefinition.ReadModule(new MemoryStream(bytes!), parameters);
         var module = new ModuleDefinition(source.Name, true)
@@ -262,7 +263,13 @@ internal sealed partial class CecilModuleReader
                 (ImplementationMapAttributes)pinvoke.Attributes);
         foreach (var overridden in method.Overrides)
             owner.MethodImplementations.Add(new MethodImplementation((IMethodDefOrRef)ConvertMethod(overridden), converted));
-        if (method.HasBody) converted.CilMethodBody = ConvertBody(method.Body, converted);
+        if (method.HasBody)
+        {
+            converted.SetLazyBody(() =>
+            {
+                lock (this) return ConvertBody(method.Body, converted);
+            });
+        }
         ReadAttributes(method, converted);
     }
 

@@ -68,22 +68,37 @@ public partial class MethodDefinition : MetadataMember, IMethodDefOrRef, ICustom
     /// <summary>The CIL body; setting it makes this method its owner.</summary>
     public CilMethodBody? CilMethodBody
     {
-        get => _body;
+        get
+        {
+            if (_lazyBody is { } read)
+            {
+                _lazyBody = null;
+                CilMethodBody = read();
+            }
+
+            return _body;
+        }
         set
         {
+            _lazyBody = null;
             if (_body is not null && _body.Owner == this) _body.Owner = null;
             _body = value;
             if (value is not null) value.Owner = this;
         }
     }
 
+    /// <summary>A body read from a file is built when first asked for.</summary>
+    private Func<CilMethodBody?>? _lazyBody;
+
+    internal void SetLazyBody(Func<CilMethodBody?> read) => _lazyBody = read;
+
     public Code.MethodBody? MethodBody
     {
-        get => _body;
+        get => CilMethodBody;
         set => CilMethodBody = (CilMethodBody?)value;
     }
 
-    public bool HasMethodBody => _body is not null;
+    public bool HasMethodBody => _body is not null || _lazyBody is not null;
 
     public bool IsStatic
     {
