@@ -84,13 +84,16 @@ public partial class CorLibTypeFactory
 
     private CorLibTypeSignature Get(ElementType type)
     {
-        if (!_signatures.TryGetValue(type, out var signature))
+        lock (_signatures)
         {
-            var name = Known.First(known => known.Type == type).Name;
-            signature = new CorLibTypeSignature(CorLibScope, type, name);
-            _signatures[type] = signature;
-        }
+            if (!_signatures.TryGetValue(type, out var signature))
+            {
+                var name = Known.First(known => known.Type == type).Name;
+                signature = new CorLibTypeSignature(CorLibScope, type, name);
+                _signatures[type] = signature;
+            }
 
-        return signature;
+            return signature;
+        }
     }
 }
