@@ -264,7 +264,7 @@ internal sealed partial class CecilModuleWriter
         if (field.Signature is not null) converted.FieldType = ConvertType(field.Signature.FieldType);
         if (field.FieldOffset is { } offset) converted.Offset = offset;
         if (field.FieldRva is { } data) converted.InitialValue = ReadSegment(data);
-        if (field.Constant is { } constant) converted.Constant = constant.Value;
+        if (field.Constant is { } constant) converted.Constant = constant.Interpret();
         if (field.MarshalDescriptor is { } marshal) converted.MarshalInfo = ConvertMarshal(marshal);
         WriteAttributes(field, converted);
     }
@@ -300,7 +300,7 @@ internal sealed partial class CecilModuleWriter
                     (C.ParameterAttributes)(definition?.Attributes ?? 0), ConvertType(signature.ParameterTypes[i]));
                 if (definition is not null)
                 {
-                    if (definition.Constant is { } constant) parameter.Constant = constant.Value;
+                    if (definition.Constant is { } constant) parameter.Constant = constant.Interpret();
                     if (definition.MarshalDescriptor is { } marshal) parameter.MarshalInfo = ConvertMarshal(marshal);
                     WriteAttributes(definition, parameter);
                 }
@@ -314,7 +314,7 @@ internal sealed partial class CecilModuleWriter
             var returnType = converted.MethodReturnType;
             returnType.Attributes = (C.ParameterAttributes)returnDefinition.Attributes;
             if (returnDefinition.MarshalDescriptor is { } marshal) returnType.MarshalInfo = ConvertMarshal(marshal);
-            if (returnDefinition.Constant is { } constant) returnType.Constant = constant.Value;
+            if (returnDefinition.Constant is { } constant) returnType.Constant = constant.Interpret();
             WriteAttributes(returnDefinition, returnType);
         }
 
@@ -346,7 +346,7 @@ internal sealed partial class CecilModuleWriter
             }
         }
 
-        if (property.Constant is { } constant) converted.Constant = constant.Value;
+        if (property.Constant is { } constant) converted.Constant = constant.Interpret();
         WriteAttributes(property, converted);
         return converted;
     }

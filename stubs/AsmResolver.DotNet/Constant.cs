@@ -1,12 +1,13 @@
 // Stand-in for AsmResolver.DotNet (Constant): only the members Dortelio's Preloader calls, over Mono.Cecil.
+using AsmResolver.DotNet.Signatures;
 using AsmResolver.PE.DotNet.Metadata.Tables;
 
 namespace AsmResolver.DotNet;
 
-/// <summary>A default value of a field, parameter or property: its element type and its value.</summary>
+/// <summary>A default value of a field, parameter or property: its element type and its raw bytes.</summary>
 public partial class Constant : MetadataMember
 {
-    public Constant(ElementType type, object? value) : base(new MetadataToken(TableIndex.Constant, 0))
+    public Constant(ElementType type, DataBlobSignature? value) : base(new MetadataToken(TableIndex.Constant, 0))
     {
         Type = type;
         Value = value;
@@ -14,9 +15,9 @@ public partial class Constant : MetadataMember
 
     public ElementType Type { get; set; }
 
-    /// <summary>The boxed value (null for a null reference).</summary>
-    public object? Value { get; set; }
+    public DataBlobSignature? Value { get; set; }
 
+    /// <summary>The constant of a boxed primitive or string; null is a null reference (element type Class).</summary>
     public static Constant FromValue(object? value) => new(value switch
     {
         null => ElementType.Class,
@@ -34,7 +35,12 @@ public partial class Constant : MetadataMember
         double => ElementType.R8,
         string => ElementType.String,
         _ => throw new ArgumentException($"A constant cannot hold a {value.GetType()}."),
-    }, value);
+    }, DataBlobSignature.FromValue(value));
 
-    public override string ToString() => $"{Type}: {Value}";
+    /// <summary>The value the constant holds.</summary>
+    internal object? Interpret() => Value?.InterpretData(Type);
+
+    internal Constant Copy() => new(Type, Value is null ? null : new DataBlobSignature(Value.Data.ToArray()));
+
+    public override string ToString() => $"{Type}: {Interpret()}";
 }

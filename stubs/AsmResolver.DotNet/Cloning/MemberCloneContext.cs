@@ -50,7 +50,7 @@ internal sealed partial class MemberCloneContext : ReferenceImporter
         {
             FieldOffset = field.FieldOffset,
             FieldRva = field.FieldRva,
-            Constant = field.Constant is null ? null : new Constant(field.Constant.Type, field.Constant.Value),
+            Constant = field.Constant is null ? null : field.Constant.Copy(),
             MarshalDescriptor = field.MarshalDescriptor,
         };
         Map(field, clone);
@@ -65,7 +65,7 @@ internal sealed partial class MemberCloneContext : ReferenceImporter
         {
             clone.ParameterDefinitions.Add(new ParameterDefinition(definition.Sequence, definition.Name, definition.Attributes)
             {
-                Constant = definition.Constant is null ? null : new Constant(definition.Constant.Type, definition.Constant.Value),
+                Constant = definition.Constant is null ? null : definition.Constant.Copy(),
                 MarshalDescriptor = definition.MarshalDescriptor,
             });
         }
@@ -149,7 +149,7 @@ internal sealed partial class MemberCloneContext : ReferenceImporter
         var clone = new PropertyDefinition(property.Name, property.Attributes,
             property.Signature is null ? null : ImportPropertySignature(property.Signature))
         {
-            Constant = property.Constant is null ? null : new Constant(property.Constant.Type, property.Constant.Value),
+            Constant = property.Constant is null ? null : property.Constant.Copy(),
         };
         foreach (var semantics in property.Semantics)
             if (semantics.Method is not null && Clones.TryGetValue(semantics.Method, out var accessor))
