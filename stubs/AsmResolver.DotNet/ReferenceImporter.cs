@@ -53,6 +53,9 @@ public partial class ReferenceImporter
         if (type.IsImportedInModule(TargetModule)) return type;
         switch (type)
         {
+            case TypeDefinition { DeclaringModule: null } unattached:
+                // A type not yet added to any module can only be named by itself (it joins the target later).
+                return unattached;
             case TypeDefinition definition:
             {
                 IResolutionScope? scope = definition.DeclaringType is { } declaring

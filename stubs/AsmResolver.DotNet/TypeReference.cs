@@ -74,7 +74,7 @@ public partial class TypeReference : MetadataMember, ITypeDefOrRef, IResolutionS
         (TypeSignature?)ContextModule?.CorLibTypeFactory.FromType(this) ?? new TypeDefOrRefSignature(this, IsValueType);
 
     public bool IsImportedInModule(ModuleDefinition module) => ContextModule == module
-        && (Scope is null || Scope is ModuleDefinition || Scope is IImportable importable && importable.IsImportedInModule(module));
+        && (Scope is null || Scope is ModuleDefinition own && own == module || Scope is IImportable importable && importable.IsImportedInModule(module));
 
     public ITypeDefOrRef ImportWith(ReferenceImporter importer) => importer.ImportType(this);
 
