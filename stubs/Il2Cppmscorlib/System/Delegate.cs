@@ -1,4 +1,6 @@
 // Stand-in for Il2Cppmscorlib (Il2CppSystem.Delegate): a wrapped delegate over the managed delegate it calls.
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+
 namespace Il2CppSystem;
 
 public partial class Delegate : Object
@@ -55,8 +57,8 @@ public partial class Delegate : Object
     }
 
     /// <summary>One wrapped delegate per entry of the managed invocation list, each of this delegate's type.</summary>
-    public Delegate[] GetInvocationListArray() =>
-        ManagedDelegate?.GetInvocationList().Select(d => Wrap(GetType(), d)).ToArray() ?? System.Array.Empty<Delegate>();
+    public Il2CppReferenceArray<Delegate> GetInvocationList() =>
+        new(ManagedDelegate?.GetInvocationList().Select(d => Wrap(GetType(), d)).ToArray() ?? System.Array.Empty<Delegate>());
 
     protected object? InvokeManaged(params object?[] args) => ManagedDelegate?.DynamicInvoke(args);
 }

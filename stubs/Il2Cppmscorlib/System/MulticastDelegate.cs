@@ -1,4 +1,6 @@
 // Stand-in for Il2Cppmscorlib (Il2CppSystem.MulticastDelegate): the base of the wrapped delegate types.
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+
 namespace Il2CppSystem;
 
 public partial class MulticastDelegate : Delegate
@@ -10,4 +12,8 @@ public partial class MulticastDelegate : Delegate
     protected MulticastDelegate()
     {
     }
+
+    /// <summary>The combined delegates, or null when this holds a single one (as the runtime keeps it).</summary>
+    public Il2CppReferenceArray<Delegate>? delegates =>
+        ManagedDelegate != null && ManagedDelegate.GetInvocationList().Length > 1 ? GetInvocationList() : null;
 }

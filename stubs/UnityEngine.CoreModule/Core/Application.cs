@@ -21,14 +21,20 @@ public partial class Application
         public static implicit operator LogCallback(System.Action<string, string, LogType>? managed) =>
             managed == null ? null! : Wrap<LogCallback>(managed);
 
+        /// <summary>The managed handler inside (the same one each time, so unsubscribing finds it).</summary>
+        public static implicit operator System.Action<string, string, LogType>?(LogCallback? callback) =>
+            callback?.ManagedDelegate as System.Action<string, string, LogType>;
+
         public static LogCallback? operator +(LogCallback? a, LogCallback? b) => (LogCallback?)Combine(a, b);
 
         public static LogCallback? operator -(LogCallback? a, LogCallback? b) => (LogCallback?)Remove(a, b);
     }
 
-    public static LogCallback? logMessageReceived { get; set; }
+    /// <summary>Raised for each log message on the main thread (subscribers pass a LogCallback or a managed handler).</summary>
+    public static event System.Action<string, string, LogType>? logMessageReceived;
 
-    public static LogCallback? logMessageReceivedThreaded { get; set; }
+    /// <summary>Raised for each log message, from any thread.</summary>
+    public static event System.Action<string, string, LogType>? logMessageReceivedThreaded;
 
     public static Il2CppSystem.Action? quitting { get; set; }
 

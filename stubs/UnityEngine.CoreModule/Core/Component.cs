@@ -1,4 +1,6 @@
 // Stand-in for UnityEngine.CoreModule (UnityEngine.Component): a part of a GameObject.
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+
 namespace UnityEngine;
 
 public partial class Component : Object
@@ -42,15 +44,15 @@ public partial class Component : Object
 
     public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
 
-    public T[] GetComponents<T>() => gameObject.GetComponents<T>();
+    public Il2CppArrayBase<T> GetComponents<T>() => gameObject.GetComponents<T>();
 
-    public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
+    public Il2CppArrayBase<T> GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
 
-    public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
+    public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
-    public T[] GetComponentsInParent<T>() => gameObject.GetComponentsInParent<T>();
+    public Il2CppArrayBase<T> GetComponentsInParent<T>() => gameObject.GetComponentsInParent<T>();
 
-    public T[] GetComponentsInParent<T>(bool includeInactive) => gameObject.GetComponentsInParent<T>(includeInactive);
+    public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive) => gameObject.GetComponentsInParent<T>(includeInactive);
 
     public void SendMessage(string methodName) => gameObject.SendMessage(methodName);
 

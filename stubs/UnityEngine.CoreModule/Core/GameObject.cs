@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.CoreModule (UnityEngine.GameObject): a named object holding components, with a Transform hierarchy.
 using System.Reflection;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine;
 
@@ -137,10 +138,10 @@ public sealed partial class GameObject : Object
         return component != null;
     }
 
-    public T[] GetComponents<T>() => ComponentList.OfType<T>().ToArray();
+    public Il2CppArrayBase<T> GetComponents<T>() => new EngineArray<T>(ComponentList.OfType<T>());
 
-    public Component[] GetComponents(Il2CppSystem.Type type) =>
-        type.ManagedType == null ? System.Array.Empty<Component>() : ComponentList.Where(type.ManagedType.IsInstanceOfType).ToArray();
+    public Il2CppReferenceArray<Component> GetComponents(Il2CppSystem.Type type) =>
+        new(type.ManagedType == null ? System.Array.Empty<Component>() : ComponentList.Where(type.ManagedType.IsInstanceOfType).ToArray());
 
     public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
@@ -150,18 +151,18 @@ public sealed partial class GameObject : Object
         SelfAndDescendants(includeInactive).SelectMany(g => g.ComponentList)
             .FirstOrDefault(c => type.ManagedType != null && type.ManagedType.IsInstanceOfType(c));
 
-    public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+    public Il2CppArrayBase<T> GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
-    public T[] GetComponentsInChildren<T>(bool includeInactive) =>
-        SelfAndDescendants(includeInactive).SelectMany(g => g.ComponentList.OfType<T>()).ToArray();
+    public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) =>
+        new EngineArray<T>(SelfAndDescendants(includeInactive).SelectMany(g => g.ComponentList.OfType<T>()));
 
     public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
     public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault()!;
 
-    public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
+    public Il2CppArrayBase<T> GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
 
-    public T[] GetComponentsInParent<T>(bool includeInactive)
+    public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive)
     {
         var found = new List<T>();
         for (var t = transform; t != null; t = t.parent)
@@ -169,7 +170,7 @@ public sealed partial class GameObject : Object
             if (includeInactive || t.gameObject.activeInHierarchy) found.AddRange(t.gameObject.ComponentList.OfType<T>());
         }
 
-        return found.ToArray();
+        return new EngineArray<T>(found);
     }
 
     private IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
@@ -220,8 +221,8 @@ public sealed partial class GameObject : Object
     public static GameObject? FindGameObjectWithTag(string tag) =>
         LiveOf<GameObject>(typeof(GameObject)).FirstOrDefault(g => g.activeInHierarchy && g._tag == tag);
 
-    public static GameObject[] FindGameObjectsWithTag(string tag) =>
-        LiveOf<GameObject>(typeof(GameObject)).Where(g => g.activeInHierarchy && g._tag == tag).ToArray();
+    public static Il2CppReferenceArray<GameObject> FindGameObjectsWithTag(string tag) =>
+        new(LiveOf<GameObject>(typeof(GameObject)).Where(g => g.activeInHierarchy && g._tag == tag).ToArray());
 
     public static GameObject CreatePrimitive(PrimitiveType type)
     {

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.CoreModule (UnityEngine.Object): engine objects, their names, lifetime and lookup.
 using System.Reflection;
 using System.Runtime.InteropServices;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine;
 
@@ -57,6 +58,13 @@ public partial class Object : Il2CppSystem.Object
     private static void Track(Object o)
     {
         lock (Gate) Live.Add(o);
+    }
+
+    /// <summary>The live object with an instance id, or null.</summary>
+    internal static Object? FindByInstanceId(int id)
+    {
+        if (id == 0) return null;
+        lock (Gate) return Live.FirstOrDefault(o => o._instanceId == id);
     }
 
     /// <summary>Every live object of a type, in creation order.</summary>
@@ -199,13 +207,13 @@ public partial class Object : Il2CppSystem.Object
     public static Object? FindObjectOfType(Il2CppSystem.Type type) =>
         type.ManagedType == null ? null : LiveOf<Object>(type.ManagedType).FirstOrDefault(IsActiveObject);
 
-    public static T[] FindObjectsOfType<T>() where T : Object => LiveOf<T>(typeof(T)).Where(IsActiveObject).ToArray();
+    public static Il2CppArrayBase<T> FindObjectsOfType<T>() where T : Object => new EngineArray<T>(LiveOf<T>(typeof(T)).Where(IsActiveObject));
 
-    public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
-        LiveOf<T>(typeof(T)).Where(o => includeInactive || IsActiveObject(o)).ToArray();
+    public static Il2CppArrayBase<T> FindObjectsOfType<T>(bool includeInactive) where T : Object =>
+        new EngineArray<T>(LiveOf<T>(typeof(T)).Where(o => includeInactive || IsActiveObject(o)));
 
-    public static Object[] FindObjectsOfType(Il2CppSystem.Type type) =>
-        type.ManagedType == null ? System.Array.Empty<Object>() : LiveOf<Object>(type.ManagedType).Where(IsActiveObject).ToArray();
+    public static Il2CppReferenceArray<Object> FindObjectsOfType(Il2CppSystem.Type type) =>
+        new(type.ManagedType == null ? System.Array.Empty<Object>() : LiveOf<Object>(type.ManagedType).Where(IsActiveObject).ToArray());
 
     private static bool IsActiveObject(Object o) => o switch
     {

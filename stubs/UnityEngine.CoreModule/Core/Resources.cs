@@ -1,4 +1,6 @@
 // Stand-in for UnityEngine.CoreModule (UnityEngine.Resources): lookup of loaded objects and of assets the host registers by path.
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+
 namespace UnityEngine;
 
 public partial class Resources
@@ -21,19 +23,19 @@ public partial class Resources
     public static Object? Load(string path, Il2CppSystem.Type systemTypeInstance) =>
         Load(path) is { } asset && systemTypeInstance.ManagedType?.IsInstanceOfType(asset) == true ? asset : null;
 
-    public static T[] LoadAll<T>(string path) where T : Object
+    public static Il2CppArrayBase<T> LoadAll<T>(string path) where T : Object
     {
         lock (Assets)
         {
-            return Assets.Where(p => p.Key.StartsWith(path, StringComparison.OrdinalIgnoreCase) && p.Value)
-                .Select(p => p.Value).OfType<T>().ToArray();
+            return new EngineArray<T>(Assets.Where(p => p.Key.StartsWith(path, StringComparison.OrdinalIgnoreCase) && p.Value)
+                .Select(p => p.Value).OfType<T>().ToList());
         }
     }
 
-    public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.LiveOf<T>(typeof(T)).ToArray();
+    public static Il2CppArrayBase<T> FindObjectsOfTypeAll<T>() where T : Object => new EngineArray<T>(Object.LiveOf<T>(typeof(T)));
 
-    public static Object[] FindObjectsOfTypeAll(Il2CppSystem.Type type) =>
-        type.ManagedType == null ? System.Array.Empty<Object>() : Object.LiveOf<Object>(type.ManagedType).ToArray();
+    public static Il2CppReferenceArray<Object> FindObjectsOfTypeAll(Il2CppSystem.Type type) =>
+        new(type.ManagedType == null ? System.Array.Empty<Object>() : Object.LiveOf<Object>(type.ManagedType).ToArray());
 
     public static void UnloadAsset(Object assetToUnload)
     {

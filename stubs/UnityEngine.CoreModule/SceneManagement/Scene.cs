@@ -1,4 +1,6 @@
 // Stand-in for UnityEngine.CoreModule (UnityEngine.SceneManagement.Scene): a handle to a scene SceneManager keeps.
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+
 namespace UnityEngine.SceneManagement;
 
 public partial struct Scene : IEquatable<Scene>
@@ -26,7 +28,7 @@ public partial struct Scene : IEquatable<Scene>
 
     public bool IsValid() => SceneManager.Data(_handle) != null;
 
-    public GameObject[] GetRootGameObjects() => SceneManager.Roots(_handle).ToArray();
+    public Il2CppReferenceArray<GameObject> GetRootGameObjects() => new(SceneManager.Roots(_handle).ToArray());
 
     public static bool operator ==(Scene a, Scene b) => a._handle == b._handle;
 

@@ -1,64 +1,112 @@
 // Stand-in for Il2Cppmscorlib (Il2CppSystem.Collections.Generic.List<T>): a wrapped list over a managed list.
-using System.Collections;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace Il2CppSystem.Collections.Generic;
 
-public partial class List<T> : Object, System.Collections.Generic.IEnumerable<T>
+public partial class List<T> : IList<T>, System.Collections.Generic.IEnumerable<T>
 {
-    private readonly System.Collections.Generic.List<T> _items = new();
+    private readonly System.Collections.Generic.List<T> _list;
 
-    public List(IntPtr pointer) : base(pointer)
+    public List(IntPtr pointer) : this(new System.Collections.Generic.List<T>())
     {
     }
 
-    public List()
+    public List() : this(new System.Collections.Generic.List<T>())
     {
     }
 
-    public List(int capacity)
+    public List(int capacity) : this(new System.Collections.Generic.List<T>(capacity))
     {
-        _items.Capacity = capacity;
     }
 
-    public int Count => _items.Count;
+    private List(System.Collections.Generic.List<T> list) : base(list)
+    {
+        _list = list;
+    }
+
+    /// <summary>The backing store as the runtime's private field reads (a copy of the elements).</summary>
+    public Il2CppArrayBase<T> _items => new ManagedArray<T>(_list.ToArray());
+
+    public int _size => _list.Count;
+
+    /// <summary>Bumped on every change, as the runtime's private field is.</summary>
+    public int _version { get; private set; }
+
+    public new int Count => _list.Count;
 
     public int Capacity
     {
-        get => _items.Capacity;
-        set => _items.Capacity = value;
+        get => _list.Capacity;
+        set => _list.Capacity = value;
     }
 
-    public T this[int index]
+    public new T this[int index]
     {
-        get => _items[index];
-        set => _items[index] = value;
+        get => _list[index];
+        set
+        {
+            _list[index] = value;
+            _version++;
+        }
     }
 
-    public void Add(T item) => _items.Add(item);
+    public new void Add(T item)
+    {
+        _list.Add(item);
+        _version++;
+    }
 
-    public void AddRange(System.Collections.Generic.IEnumerable<T> items) => _items.AddRange(items);
+    public void AddRange(System.Collections.Generic.IEnumerable<T> items)
+    {
+        _list.AddRange(items);
+        _version++;
+    }
 
-    public void Insert(int index, T item) => _items.Insert(index, item);
+    public void Insert(int index, T item)
+    {
+        _list.Insert(index, item);
+        _version++;
+    }
 
-    public bool Remove(T item) => _items.Remove(item);
+    public new bool Remove(T item)
+    {
+        _version++;
+        return _list.Remove(item);
+    }
 
-    public void RemoveAt(int index) => _items.RemoveAt(index);
+    public void RemoveAt(int index)
+    {
+        _list.RemoveAt(index);
+        _version++;
+    }
 
-    public void RemoveRange(int index, int count) => _items.RemoveRange(index, count);
+    public void RemoveRange(int index, int count)
+    {
+        _list.RemoveRange(index, count);
+        _version++;
+    }
 
-    public bool Contains(T item) => _items.Contains(item);
+    public new bool Contains(T item) => _list.Contains(item);
 
-    public int IndexOf(T item) => _items.IndexOf(item);
+    public int IndexOf(T item) => _list.IndexOf(item);
 
-    public void Clear() => _items.Clear();
+    public new void Clear()
+    {
+        _list.Clear();
+        _version++;
+    }
 
-    public T[] ToArray() => _items.ToArray();
+    public T[] ToArray() => _list.ToArray();
 
-    public void Reverse() => _items.Reverse();
+    public void Reverse()
+    {
+        _list.Reverse();
+        _version++;
+    }
 
-    public System.Collections.Generic.List<T>.Enumerator GetEnumerator() => _items.GetEnumerator();
+    public new System.Collections.Generic.List<T>.Enumerator GetEnumerator() => _list.GetEnumerator();
 
-    System.Collections.Generic.IEnumerator<T> System.Collections.Generic.IEnumerable<T>.GetEnumerator() => _items.GetEnumerator();
+    System.Collections.Generic.IEnumerator<T> System.Collections.Generic.IEnumerable<T>.GetEnumerator() => _list.GetEnumerator();
 
-    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _items.GetEnumerator();
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _list.GetEnumerator();
 }

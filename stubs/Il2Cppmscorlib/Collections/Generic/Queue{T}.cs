@@ -1,4 +1,6 @@
 // Stand-in for Il2Cppmscorlib (Il2CppSystem.Collections.Generic.Queue<T>): a wrapped queue over a managed queue.
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+
 namespace Il2CppSystem.Collections.Generic;
 
 public partial class Queue<T> : Object, System.Collections.Generic.IEnumerable<T>
@@ -14,6 +16,15 @@ public partial class Queue<T> : Object, System.Collections.Generic.IEnumerable<T
     }
 
     public int Count => _items.Count;
+
+    /// <summary>The ring buffer as the runtime's private fields read (here always packed from the head).</summary>
+    public Il2CppArrayBase<T> _array => new ManagedArray<T>(_items.ToArray());
+
+    public int _head => 0;
+
+    public int _tail => _items.Count;
+
+    public int _size => _items.Count;
 
     public void Enqueue(T item) => _items.Enqueue(item);
 
