@@ -15,6 +15,14 @@ public partial class Collider : Component
 
     public bool isTrigger { get; set; }
 
+    public LayerMask includeLayers { get; set; }
+
+    public LayerMask excludeLayers { get; set; }
+
+    public int layerOverridePriority { get; set; }
+
+    public bool providesContacts { get; set; }
+
     public float contactOffset { get; set; } = 0.01f;
 
     public PhysicMaterial? material { get; set; }

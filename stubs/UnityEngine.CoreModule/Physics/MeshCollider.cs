@@ -15,6 +15,9 @@ public partial class MeshCollider : Collider
 
     public bool convex { get; set; }
 
+    public MeshColliderCookingOptions cookingOptions { get; set; } = MeshColliderCookingOptions.CookForFasterSimulation |
+        MeshColliderCookingOptions.EnableMeshCleaning | MeshColliderCookingOptions.WeldColocatedVertices | MeshColliderCookingOptions.UseFastMidphase;
+
     internal override Vector3 LocalCenter => sharedMesh?.bounds.center ?? Vector3.zero;
 
     internal override Vector3 LocalSize => sharedMesh?.bounds.size ?? Vector3.zero;

@@ -31,6 +31,47 @@ public partial class Rigidbody : Component
 
     public float maxAngularVelocity { get; set; } = 7f;
 
+    public float maxLinearVelocity { get; set; } = 1e16f;
+
+    public bool automaticCenterOfMass { get; set; } = true;
+
+    public bool automaticInertiaTensor { get; set; } = true;
+
+    public LayerMask includeLayers { get; set; }
+
+    public LayerMask excludeLayers { get; set; }
+
+    private Vector3 _accumulatedForce;
+    private Vector3 _accumulatedTorque;
+
+    public Vector3 GetAccumulatedForce() => _accumulatedForce;
+
+    public Vector3 GetAccumulatedForce(float step) => _accumulatedForce;
+
+    public Vector3 GetAccumulatedTorque() => _accumulatedTorque;
+
+    public Vector3 GetAccumulatedTorque(float step) => _accumulatedTorque;
+
+    /// <summary>Casts the body's colliders along a direction (their boxes, as Physics does).</summary>
+    public bool SweepTest(Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
+        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+    {
+        hitInfo = default;
+        var own = GetComponentsInChildren<Collider>();
+        foreach (var collider in own)
+        {
+            var box = collider.bounds;
+            if (Physics.SphereCast(box.center, box.extents.magnitude, direction, out var hit, maxDistance, Physics.DefaultRaycastLayers, queryTriggerInteraction)
+                && !own.Contains(hit.collider!))
+            {
+                hitInfo = hit;
+                return true;
+            }
+        }
+
+        return false;
+    }
+
     public float maxDepenetrationVelocity { get; set; } = 1e32f;
 
     public float sleepThreshold { get; set; } = 0.005f;
@@ -81,6 +122,7 @@ public partial class Rigidbody : Component
 
     public void AddForce(Vector3 force, ForceMode mode)
     {
+        if (mode == ForceMode.Force) _accumulatedForce += force;
         velocity += mode switch
         {
             ForceMode.Force => force * (Time.fixedDeltaTime / Math.Max(mass, 1e-6f)),
@@ -94,8 +136,11 @@ public partial class Rigidbody : Component
 
     public void AddTorque(Vector3 torque) => AddTorque(torque, ForceMode.Force);
 
-    public void AddTorque(Vector3 torque, ForceMode mode) =>
+    public void AddTorque(Vector3 torque, ForceMode mode)
+    {
+        if (mode == ForceMode.Force) _accumulatedTorque += torque;
         angularVelocity += mode is ForceMode.VelocityChange or ForceMode.Impulse ? torque : torque * Time.fixedDeltaTime;
+    }
 
     public void AddForceAtPosition(Vector3 force, Vector3 position) => AddForce(force);
 

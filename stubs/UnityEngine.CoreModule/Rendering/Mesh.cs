@@ -27,6 +27,17 @@ public sealed partial class Mesh : Object
 
     public bool isReadable { get; set; } = true;
 
+    public Matrix4x4[] bindposes { get; set; } = System.Array.Empty<Matrix4x4>();
+
+    /// <summary>Blend shape names, in index order.</summary>
+    public List<string> BlendShapes { get; } = new();
+
+    public int blendShapeCount => BlendShapes.Count;
+
+    public string GetBlendShapeName(int shapeIndex) => BlendShapes[shapeIndex];
+
+    public int GetBlendShapeIndex(string blendShapeName) => BlendShapes.IndexOf(blendShapeName);
+
     public void RecalculateBounds()
     {
         if (vertices.Length == 0)

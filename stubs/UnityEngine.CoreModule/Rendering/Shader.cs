@@ -18,6 +18,19 @@ public sealed partial class Shader : Object
 
     public bool isSupported => true;
 
+    /// <summary>The shader's properties (name and type), in index order.</summary>
+    public List<(string Name, Rendering.ShaderPropertyType Type)> Properties { get; } = new();
+
+    public int GetPropertyCount() => Properties.Count;
+
+    public string GetPropertyName(int propertyIndex) => Properties[propertyIndex].Name;
+
+    public Rendering.ShaderPropertyType GetPropertyType(int propertyIndex) => Properties[propertyIndex].Type;
+
+    public int GetPropertyNameId(int propertyIndex) => PropertyToID(Properties[propertyIndex].Name);
+
+    public int FindPropertyIndex(string propertyName) => Properties.FindIndex(p => p.Name == propertyName);
+
     public static Shader Find(string name)
     {
         lock (Shaders)

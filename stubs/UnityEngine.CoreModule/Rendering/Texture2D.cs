@@ -52,6 +52,17 @@ public sealed partial class Texture2D : Texture
 
     public Color[] GetPixels() => (Color[])_pixels.Clone();
 
+    /// <summary>Reads from the active render target; the stand-in has no pixels there, so the area reads as clear.</summary>
+    public void ReadPixels(Rect source, int destX, int destY)
+    {
+        for (var y = 0; y < (int)source.height; y++)
+        {
+            for (var x = 0; x < (int)source.width; x++) SetPixel(destX + x, destY + y, Color.clear);
+        }
+    }
+
+    public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) => ReadPixels(source, destX, destY);
+
     public void Apply()
     {
     }
