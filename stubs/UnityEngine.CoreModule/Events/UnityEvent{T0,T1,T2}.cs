@@ -1,0 +1,19 @@
+// Stand-in for UnityEngine.CoreModule (UnityEngine.Events.UnityEvent<T0, T1, T2>): an engine event with arguments.
+namespace UnityEngine.Events;
+
+public partial class UnityEvent<T0, T1, T2> : UnityEventBase
+{
+    public UnityEvent(IntPtr pointer) : base(pointer)
+    {
+    }
+
+    public UnityEvent()
+    {
+    }
+
+    public void AddListener(UnityAction<T0, T1, T2> call) => AddCall(call);
+
+    public void RemoveListener(UnityAction<T0, T1, T2> call) => RemoveCall(call);
+
+    public void Invoke(T0 arg0, T1 arg1, T2 arg2) => InvokeCalls(arg0, arg1, arg2);
+}
