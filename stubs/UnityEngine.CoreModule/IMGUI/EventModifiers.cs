@@ -1,0 +1,15 @@
+// Stand-in for UnityEngine.IMGUIModule (UnityEngine.EventModifiers): held modifier keys.
+namespace UnityEngine;
+
+[Flags]
+public enum EventModifiers
+{
+    None = 0,
+    Shift = 1,
+    Control = 2,
+    Alt = 4,
+    Command = 8,
+    Numeric = 16,
+    CapsLock = 32,
+    FunctionKey = 64,
+}
