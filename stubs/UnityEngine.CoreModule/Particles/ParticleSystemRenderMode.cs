@@ -1,0 +1,12 @@
+// Stand-in for UnityEngine.ParticleSystemModule (UnityEngine.ParticleSystemRenderMode): particle shapes.
+namespace UnityEngine;
+
+public enum ParticleSystemRenderMode
+{
+    Billboard = 0,
+    Stretch = 1,
+    HorizontalBillboard = 2,
+    VerticalBillboard = 3,
+    Mesh = 4,
+    None = 5,
+}

@@ -1,0 +1,15 @@
+// Stand-in for UnityEngine.CoreModule (Unity.Profiling.ProfilerRecorderOptions): how a recorder records.
+namespace Unity.Profiling;
+
+[Flags]
+public enum ProfilerRecorderOptions
+{
+    None = 0,
+    StartImmediately = 1,
+    KeepAliveDuringDomainReload = 2,
+    CollectOnlyOnCurrentThread = 4,
+    WrapAroundWhenCapacityReached = 8,
+    SumAllSamplesInFrame = 16,
+    GpuRecorder = 64,
+    Default = 24,
+}
