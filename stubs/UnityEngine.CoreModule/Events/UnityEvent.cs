@@ -15,5 +15,10 @@ public partial class UnityEvent : UnityEventBase
 
     public void RemoveListener(UnityAction call) => RemoveCall(call);
 
+    /// <summary>A managed listener (a lambda); it is wrapped as the engine callback.</summary>
+    public void AddListener(System.Action call) => AddCall((UnityAction)call);
+
+    public void RemoveListener(System.Action call) => RemoveCall((UnityAction)call);
+
     public void Invoke() => InvokeCalls();
 }
