@@ -802,7 +802,7 @@ public sealed class ConfigValueSnapshot
         string defaultValue,
         string tooltip,
         bool canEdit,
-        bool requiresRestart,
+        bool requiresRestart = false,
         double? minimum = null,
         double? maximum = null,
         double? step = null,

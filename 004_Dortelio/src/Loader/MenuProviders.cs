@@ -43,17 +43,3 @@ public interface IMenuSettingsProvider : IMenuProvider
         out CommandResultSnapshot result);
 }
 
-/// <summary>
-/// This repeats the provider members but does not extend IMenuProvider and has no Kind or Priority,
-/// so it is not an IMenuProvider.
-/// </summary>
-public interface IServerPolicyProvider
-{
-    string Id { get; }
-    string DisplayName { get; }
-    string Source { get; }
-    string Description { get; }
-    bool RequiresAuthorization { get; }
-    bool Enabled { get; }
-    ServerPolicySnapshot CreatePolicy();
-}

@@ -579,9 +579,9 @@ internal static class MenuViewBuilder
                         Kind = MenuRowKind.Credit,
                         Label = credit.Name,
                         Value = credit.Role,
-                        Status = credit.License,
-                        Detail = credit.Source,
-                        Tooltip = $"{credit.Name} - {credit.Source}"
+                        Status = credit.Note,
+                        Detail = credit.Detail,
+                        Tooltip = $"{credit.Name} - {credit.Detail}"
                     }).ToArray()
                 },
                 new MenuSection
@@ -592,8 +592,8 @@ internal static class MenuViewBuilder
                     {
                         Key = $"about/notes/{index}",
                         Kind = MenuRowKind.Info,
-                        Label = note.Label,
-                        Tooltip = note.Detail
+                        Label = note.Line,
+                        Tooltip = note.Tooltip
                     }).ToArray()
                 }
             ])

@@ -113,7 +113,7 @@ internal static class MenuText
     {
         if (entry == null) return "";
         if (!string.IsNullOrWhiteSpace(entry.Issue)) return entry.Issue!;
-        if (entry.HostedBySolmeRel) return "Running through Dortelio";
+        if (entry.HostedByOpenAcai) return "Running through Dortelio";
         if (entry.DataOnly) return "Data-only Dortelio library";
         if (string.Equals(entry.SourceFamily, "solmerel", StringComparison.OrdinalIgnoreCase)) return "Dortelio-native package detected";
         if (entry.Hostable) return "Detected and ready for controlled hosting";

@@ -13,7 +13,8 @@ internal enum MenuControlKind
     InputLive,
     Run,
     Open,
-    Swatches
+    Swatches,
+    Input
 }
 
 internal enum MenuIntentKind
@@ -31,7 +32,11 @@ internal enum MenuIntentKind
     Collapse,
     OpenConfigFile,
     OpenLiveSettings,
-    OpenModActions
+    OpenModActions,
+    ExpandRows,
+    CollapseRows,
+    ExpandSection,
+    CollapseSection
 }
 
 /// <summary>
@@ -51,7 +56,9 @@ internal enum MenuPageKind
     Home,
     Mod,
     Provider,
-    About
+    About,
+    Loading,
+    Card
 }
 
 internal enum MenuRowKind
@@ -65,7 +72,8 @@ internal enum MenuRowKind
     Input,
     Command,
     Credit,
-    FriendlyConfig
+    FriendlyConfig,
+    Toggle
 }
 
 internal enum MenuRowTemplate
@@ -108,5 +116,6 @@ internal enum ScreenPanelRowKind
     Choice,
     Toggle,
     Button,
-    Swatches
+    Swatches,
+    Label
 }
