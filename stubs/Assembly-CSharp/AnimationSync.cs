@@ -1,0 +1,16 @@
+// Stand-in for Assembly-CSharp (AnimationSync): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class AnimationSync : global::UnityEngine.MonoBehaviour
+{
+    public AnimationSync(nint pointer) : base(pointer) { }
+    public AnimationSync() : base(global::System.IntPtr.Zero) { }
+    public bool enabled;
+    public int _cachedThreadRunnerInstanceId;
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _driver;
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _driverMoveProxyInstance;
+    public object _data;
+    public object _syncParameterHashes;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RevalidateSyncData() {  }
+    public bool isActiveAndEnabled;
+    public global::UnityEngine.Transform transform;
+}

@@ -1,0 +1,12 @@
+// Stand-in for Assembly-CSharp (AutoTimer): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class AutoTimer : global::Il2CppSystem.Object
+{
+    public AutoTimer(nint pointer) : base(pointer) { }
+    public AutoTimer() : base(global::System.IntPtr.Zero) { }
+    public object OnFinished { get; set; }
+    public float _interval;
+    public bool _stopped;
+    public float _start;
+    public bool _runFinishedEvent;
+}

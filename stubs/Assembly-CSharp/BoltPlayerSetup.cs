@@ -1,0 +1,36 @@
+// Stand-in for Assembly-CSharp (BoltPlayerSetup): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class BoltPlayerSetup : global::UnityEngine.MonoBehaviour
+{
+    public BoltPlayerSetup(nint pointer) : base(pointer) { }
+    public BoltPlayerSetup() : base(global::System.IntPtr.Zero) { }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
+    public bool enabled;
+    public global::BoltEntity entity;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoteAttached() {  }
+    public static object Update { get; set; }
+    public static object UpdateState { get; set; }
+    public static object Attached { get; set; }
+    public global::PlayerStats _playerStats;
+    public global::Sons.Wearable.Armour.PlayerArmourSystem _armourSystem;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void AddHeldItem(global::Sons.Inventory.ItemInstance arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void TryAddRightHandItemPerishableState(global::Sons.Inventory.ItemInstance arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoveHeldItem(int arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnClothingEquipped(int arg0, object arg1) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnClothingUnequipped(int arg0, object arg1) {  }
+    public global::Sons.Weapon.DamageController _damageController;
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _entity;
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase gameObject;
+    public static object SendPlayerHit { get; set; }
+    public global::UnityEngine.Object _inventory;
+    public global::UnityEngine.Object _inventoryProps;
+    public global::UnityEngine.Object _clothingSystem;
+    public global::UnityEngine.Object _raceSystem;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
+    public bool isTrigger;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Object GetTargetAnimator() {  return default!; }
+    public global::UnityEngine.Object _playerAnimator;
+    public int _itemId;
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _storage;
+    public bool isKinematic;
+}

@@ -1,0 +1,16 @@
+// Stand-in for Assembly-CSharp (Construction.FreeFormGhostPrefab): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Construction
+{
+    public partial class FreeFormGhostPrefab : global::UnityEngine.MonoBehaviour
+    {
+        public FreeFormGhostPrefab(nint pointer) : base(pointer) { }
+        public FreeFormGhostPrefab() : base(global::System.IntPtr.Zero) { }
+        public bool enabled;
+        public bool _preserveBakedRandomRotation;
+        public static object _delayedCommandBatchProcessor;
+        public static bool _environmentCleanupManager;
+        public static object DeployFreeForm { get; set; }
+        public global::UnityEngine.Transform transform;
+    }
+}

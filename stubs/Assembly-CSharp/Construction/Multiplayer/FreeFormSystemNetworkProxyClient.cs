@@ -1,0 +1,13 @@
+// Stand-in for Assembly-CSharp (Construction.Multiplayer.FreeFormSystemNetworkProxyClient): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Construction.Multiplayer
+{
+    public partial class FreeFormSystemNetworkProxyClient : global::Il2CppSystem.Object
+    {
+        public FreeFormSystemNetworkProxyClient(nint pointer) : base(pointer) { }
+        public FreeFormSystemNetworkProxyClient() : base(global::System.IntPtr.Zero) { }
+        public static object LocallyAnticipatedStructures { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void RequestAllStructuresData() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LateUpdate() {  }
+    }
+}

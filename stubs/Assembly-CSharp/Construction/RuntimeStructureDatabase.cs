@@ -1,0 +1,22 @@
+// Stand-in for Assembly-CSharp (Construction.RuntimeStructureDatabase): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Construction
+{
+    public partial class RuntimeStructureDatabase : global::Il2CppSystem.Object
+    {
+        public RuntimeStructureDatabase(nint pointer) : base(pointer) { }
+        public RuntimeStructureDatabase() : base(global::System.IntPtr.Zero) { }
+        public static object LoadStructuresFromData { get; set; }
+        public static object ExecutePendingActions { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool TryGetStructure(int arg0, int arg1, out global::Construction.Structure arg2) { arg2 = default!; return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool TryGetInstance(out object arg0) { arg0 = default!; return default!; }
+        public static bool IsLoadingSave { get; set; }
+        public static bool IsLoadingPrefab { get; set; }
+        public static object StructureGenerators { get; set; }
+        public static global::Il2CppSystem.Collections.Generic.List<global::Construction.IStructure> DirtiedStructureCache { get; set; }
+        public static object RegisterStructureAction { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetStructureDirty(global::Construction.IStructure arg0, bool arg1) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ClearDirtiedStructuresCache() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Endnight_Animation_ILastUpdateProxyReceiver_LastUpdate() {  }
+    }
+}

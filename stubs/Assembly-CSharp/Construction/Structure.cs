@@ -1,0 +1,19 @@
+// Stand-in for Assembly-CSharp (Construction.Structure): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Construction
+{
+    public partial class Structure : global::UnityEngine.MonoBehaviour
+    {
+        public Structure(nint pointer) : base(pointer) { }
+        public Structure() : base(global::System.IntPtr.Zero) { }
+        public int TypeID { get; set; }
+        public uint? InstanceID { get; set; }
+        public global::UnityEngine.Transform ElementRoot { get; set; }
+        public object _structures;
+        public bool enabled;
+        public global::UnityEngine.GameObject gameObject;
+        public object SuperStructure { get; set; }
+        public global::UnityEngine.Transform transform;
+        public int LinkedStructureCount { get; set; }
+    }
+}

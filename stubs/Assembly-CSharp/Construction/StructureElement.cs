@@ -1,0 +1,13 @@
+// Stand-in for Assembly-CSharp (Construction.StructureElement): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Construction
+{
+    public partial class StructureElement : global::UnityEngine.MonoBehaviour
+    {
+        public StructureElement(nint pointer) : base(pointer) { }
+        public StructureElement() : base(global::System.IntPtr.Zero) { }
+        public bool _profile;
+        public global::UnityEngine.Vector3 _size;
+        public global::UnityEngine.Transform transform;
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Assembly-CSharp (ContainerItemSpawnerData): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class ContainerItemSpawnerData : global::Il2CppSystem.Object
+{
+    public ContainerItemSpawnerData(nint pointer) : base(pointer) { }
+    public ContainerItemSpawnerData() : base(global::System.IntPtr.Zero) { }
+}

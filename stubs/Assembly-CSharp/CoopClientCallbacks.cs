@@ -1,0 +1,8 @@
+// Stand-in for Assembly-CSharp (CoopClientCallbacks): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class CoopClientCallbacks : global::Il2CppSystem.Object
+{
+    public CoopClientCallbacks(nint pointer) : base(pointer) { }
+    public CoopClientCallbacks() : base(global::System.IntPtr.Zero) { }
+    public static object OnEvent { get; set; }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Assembly-CSharp (CoopConnectToken): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class CoopConnectToken : global::Il2CppSystem.Object
+{
+    public CoopConnectToken(nint pointer) : base(pointer) { }
+    public CoopConnectToken() : base(global::System.IntPtr.Zero) { }
+}

@@ -1,0 +1,26 @@
+// Stand-in for Assembly-CSharp (CoopMecanimReplicator): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class CoopMecanimReplicator : global::UnityEngine.MonoBehaviour
+{
+    public CoopMecanimReplicator(nint pointer) : base(pointer) { }
+    public CoopMecanimReplicator() : base(global::System.IntPtr.Zero) { }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SendTransitionEvent(int arg0, int arg1, float arg2, global::BoltEntity arg3, bool arg4) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ApplyHashToRemote(int arg0, int arg1, bool arg2, float arg3, bool arg4) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateMecanimPropertiesFromState() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LateUpdate() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetNextOrCurrentAnimatorState(int arg0) {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
+    public bool enabled;
+    public global::BoltEntity entity;
+    public static object UpdateOwner { get; set; }
+    public static object UpdateOwnerEventSync { get; set; }
+    public static object UpdateRemote { get; set; }
+    public static object ApplyTransitionRemote { get; set; }
+    public static object DoCrossFade { get; set; }
+    public static object SendStateEventsForCurrentState { get; set; }
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _entity;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase GetComponentInParent<TM0>(bool arg0) {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
+    public bool _hasSetLayerIndices;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Detached() {  }
+}

@@ -1,0 +1,18 @@
+// Stand-in for Assembly-CSharp (Crest.OceanRenderer): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Crest
+{
+    public partial class OceanRenderer : global::UnityEngine.MonoBehaviour
+    {
+        public OceanRenderer(nint pointer) : base(pointer) { }
+        public OceanRenderer() : base(global::System.IntPtr.Zero) { }
+        public static global::UnityEngine.Object _Instance_k__BackingField;
+        public bool isActiveAndEnabled;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
+        public global::UnityEngine.Object Root { get; set; }
+        public object _CollisionProvider_k__BackingField;
+        public float CurrentTime { get; set; }
+        public global::UnityEngine.Object _timeProvider;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _timeProviderDefault;
+    }
+}

@@ -1,0 +1,8 @@
+// Stand-in for Assembly-CSharp (DestroyPickUp): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class DestroyPickUp : global::Il2CppSystem.Object
+{
+    public DestroyPickUp(nint pointer) : base(pointer) { }
+    public DestroyPickUp() : base(global::System.IntPtr.Zero) { }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetPickUpEntityNetworkIdValue() {  return default!; }
+}

@@ -1,0 +1,19 @@
+// Stand-in for Assembly-CSharp (DirectionalTrigger): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class DirectionalTrigger : global::UnityEngine.MonoBehaviour
+{
+    public DirectionalTrigger(nint pointer) : base(pointer) { }
+    public DirectionalTrigger() : base(global::System.IntPtr.Zero) { }
+    public global::UnityEngine.Component _colliderA;
+    public global::UnityEngine.Component _colliderB;
+    public bool _useInnerBoundary;
+    public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _trackedA;
+    public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _trackedB;
+    public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _toRemoveA;
+    public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _toRemoveB;
+    public object _trackedObjects;
+    public object _trackedDirections;
+    public object _inTransitions;
+    public global::Il2CppSystem.Action _onExitedAEvent;
+    public global::Il2CppSystem.Action _onExitedBEvent;
+}

@@ -1,0 +1,8 @@
+// Stand-in for Assembly-CSharp (DismantleScrewStructure): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class DismantleScrewStructure : global::Il2CppSystem.Object
+{
+    public DismantleScrewStructure(nint pointer) : base(pointer) { }
+    public DismantleScrewStructure() : base(global::System.IntPtr.Zero) { }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetStructureNetworkIdValue() {  return default!; }
+}

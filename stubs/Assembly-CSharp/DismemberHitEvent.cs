@@ -1,0 +1,18 @@
+// Stand-in for Assembly-CSharp (DismemberHitEvent): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class DismemberHitEvent : global::Il2CppSystem.Object
+{
+    public DismemberHitEvent(nint pointer) : base(pointer) { }
+    public DismemberHitEvent() : base(global::System.IntPtr.Zero) { }
+    public object RaisedBy { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
+    public float Damage { get; set; }
+    public int PartId { get; set; }
+    public object PartPosition { get; set; }
+    public object PartRotation { get; set; }
+    public object Direction { get; set; }
+    public global::ImpactType ImpactType { get; set; }
+    public object SubImpactType { get; set; }
+    public object ImpactPos { get; set; }
+    public object ImpactDir { get; set; }
+}

@@ -1,0 +1,20 @@
+// Stand-in for Assembly-CSharp (DropItem): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class DropItem : global::Il2CppSystem.Object
+{
+    public DropItem(nint pointer) : base(pointer) { }
+    public DropItem() : base(global::System.IntPtr.Zero) { }
+    public int ItemCount { get; set; }
+    public global::Bolt.PrefabId PrefabId { get; set; }
+    public global::UnityEngine.Vector3 Position { get; set; }
+    public global::UnityEngine.Vector3 Rotation { get; set; }
+    public object Velocity { get; set; }
+    public object Torque { get; set; }
+    public object PreSpawned { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetPreSpawnedNetworkIdValue() {  return default!; }
+    public bool AvoidImpacts { get; set; }
+    public bool ShouldDespawn { get; set; }
+    public bool IsKinematic { get; set; }
+    public global::Il2CppSystem.Object ItemInstance { get; set; }
+    public object RaisedBy { get; set; }
+}

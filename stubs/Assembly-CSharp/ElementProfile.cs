@@ -1,0 +1,12 @@
+// Stand-in for Assembly-CSharp (ElementProfile): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class ElementProfile : global::Il2CppSystem.Object
+{
+    public ElementProfile(nint pointer) : base(pointer) { }
+    public ElementProfile() : base(global::System.IntPtr.Zero) { }
+    public object _id;
+    public bool _middleHoleProfile;
+    public object Prefab { get; set; }
+    public float _extremityToSnapPositionOffset;
+    public bool _ignoreInElementsCount;
+}

@@ -1,0 +1,16 @@
+// Stand-in for Assembly-CSharp (Endnight.Utilities.MainThreadRunner): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Endnight.Utilities
+{
+    public partial class MainThreadRunner : global::UnityEngine.MonoBehaviour
+    {
+        public MainThreadRunner(nint pointer) : base(pointer) { }
+        public MainThreadRunner() : base(global::System.IntPtr.Zero) { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void RemoveFromUpdate(ref int arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void RemoveFromFixedUpdate(ref int arg0) {  }
+        public static global::Endnight.Utilities.MainThreadRunner _instance;
+        public object _fixedUpdateActions;
+        public object _fixedUpdateActionKeys;
+        public static object ActionLinkType { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+// Stand-in for Assembly-CSharp (Endnight.Utilities.PlayerLocation): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Endnight.Utilities
+{
+    public partial class PlayerLocation : global::Il2CppSystem.Object
+    {
+        public PlayerLocation(nint pointer) : base(pointer) { }
+        public PlayerLocation() : base(global::System.IntPtr.Zero) { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static int GetLocalPlayerAreaMask() {  return default!; }
+    }
+}

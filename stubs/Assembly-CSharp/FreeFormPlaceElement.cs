@@ -1,0 +1,44 @@
+// Stand-in for Assembly-CSharp (FreeFormPlaceElement): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class FreeFormPlaceElement : global::Il2CppSystem.Object
+{
+    public FreeFormPlaceElement(nint pointer) : base(pointer) { }
+    public FreeFormPlaceElement() : base(global::System.IntPtr.Zero) { }
+    public int DBVersion { get; set; }
+    public int ModuleID { get; set; }
+    public int ItemID { get; set; }
+    public int TargetElementTransformIndex { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetPickupEntityNetworkIdValue() {  return default!; }
+    public int PlacementMode { get; set; }
+    public global::UnityEngine.Vector3 PlacePosition { get; set; }
+    public global::UnityEngine.Vector3 PlaceAxis { get; set; }
+    public global::UnityEngine.Vector3 HitNormal { get; set; }
+    public global::UnityEngine.Vector3 LookAtPos { get; set; }
+    public int TargetTypeID { get; set; }
+    public int TargetInstanceID { get; set; }
+    public int TargetDir { get; set; }
+    public int EditingTypeID { get; set; }
+    public int EditingInstanceID { get; set; }
+    public int EditingDir { get; set; }
+    public int Support1TypeID { get; set; }
+    public int Support1InstanceID { get; set; }
+    public int Support1Dir { get; set; }
+    public int Support2TypeID { get; set; }
+    public int Support2InstanceID { get; set; }
+    public int Support2Dir { get; set; }
+    public int Support3TypeID { get; set; }
+    public int Support3InstanceID { get; set; }
+    public int Support3Dir { get; set; }
+    public int Support4TypeID { get; set; }
+    public int Support4InstanceID { get; set; }
+    public int Support4Dir { get; set; }
+    public bool IsInvalid { get; set; }
+    public int PlaceActionNum { get; set; }
+    public bool IsPlacing { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetSendingPlayerEntityNetworkIdValue() {  return default!; }
+    public int AnticipatedStructuresFlags { get; set; }
+    public object TreeID { get; set; }
+    public int HeldOnlyItemCount { get; set; }
+    public object PickupEntity { get; set; }
+    public object SendingPlayerEntity { get; set; }
+}

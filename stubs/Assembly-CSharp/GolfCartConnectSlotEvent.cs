@@ -1,0 +1,9 @@
+// Stand-in for Assembly-CSharp (GolfCartConnectSlotEvent): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class GolfCartConnectSlotEvent : global::Bolt.Event
+{
+    public bool Disconnect { get; set; }
+    public int SlotIndex { get; set; }
+    public global::BoltEntity OccupiedEntity { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetOccupiedEntityNetworkIdValue() {  return default!; }
+}

@@ -1,0 +1,6 @@
+// Stand-in for Assembly-CSharp (GolfCartShoveEvent): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class GolfCartShoveEvent : global::Bolt.Event
+{
+    public object ShoveVector { get; set; }
+}

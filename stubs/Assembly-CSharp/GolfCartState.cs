@@ -1,0 +1,29 @@
+// Stand-in for Assembly-CSharp (GolfCartState): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class GolfCartState : global::Il2CppSystem.Object
+{
+    public GolfCartState(nint pointer) : base(pointer) { }
+    public GolfCartState() : base(global::System.IntPtr.Zero) { }
+    public global::NetworkArray_Entity ConnectedSlots { get; set; }
+    public global::Bolt.NetworkTransform Transform { get; set; }
+    public object Storage { get; set; }
+    public int OffsetStorage { get; set; }
+    public global::Bolt.NetworkTransform FrontLeftWheel { get; set; }
+    public global::Bolt.NetworkTransform FrontRightWheel { get; set; }
+    public global::Bolt.NetworkTransform BackLeftWheel { get; set; }
+    public global::Bolt.NetworkTransform BackRightWheel { get; set; }
+    public object Frames { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetDynamicInternal(string arg0, out int arg1) { arg1 = default!; }
+    public object Meta { get; set; }
+    public object RootObjects { get; set; }
+    public object RootState { get; set; }
+    public object OffsetProperties { get; set; }
+    public object AudioParams { get; set; }
+    public global::UnityEngine.Vector3 Velocity { get; set; }
+    public float SteeringWheelRotation { get; set; }
+    public float Power { get; set; }
+    public float FrontLeftWheelRpm { get; set; }
+    public float FrontRightWheelRpm { get; set; }
+    public float BackLeftWheelRpm { get; set; }
+    public float BackRightRpm { get; set; }
+}

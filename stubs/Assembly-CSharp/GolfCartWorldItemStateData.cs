@@ -1,0 +1,9 @@
+// Stand-in for Assembly-CSharp (GolfCartWorldItemStateData): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class GolfCartWorldItemStateData : global::Il2CppSystem.Object
+{
+    public GolfCartWorldItemStateData(nint pointer) : base(pointer) { }
+    public GolfCartWorldItemStateData() : base(global::System.IntPtr.Zero) { }
+    public float Power { get; set; }
+    public int StateDataTypeId { get; set; }
+}

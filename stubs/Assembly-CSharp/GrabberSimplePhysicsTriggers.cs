@@ -1,0 +1,12 @@
+// Stand-in for Assembly-CSharp (GrabberSimplePhysicsTriggers): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class GrabberSimplePhysicsTriggers : global::UnityEngine.MonoBehaviour
+{
+    public GrabberSimplePhysicsTriggers(nint pointer) : base(pointer) { }
+    public GrabberSimplePhysicsTriggers() : base(global::System.IntPtr.Zero) { }
+    public global::UnityEngine.Object gameObject;
+    public bool enabled;
+    public global::UnityEngine.Collider _collider;
+    public global::UnityEngine.Transform _distanceCheckTransform;
+    public int _pickupLayer;
+}

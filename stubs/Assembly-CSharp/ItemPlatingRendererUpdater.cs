@@ -1,0 +1,7 @@
+// Stand-in for Assembly-CSharp (ItemPlatingRendererUpdater): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class ItemPlatingRendererUpdater : global::Il2CppSystem.Object
+{
+    public ItemPlatingRendererUpdater(nint pointer) : base(pointer) { }
+    public ItemPlatingRendererUpdater() : base(global::System.IntPtr.Zero) { }
+}

@@ -1,0 +1,10 @@
+// Stand-in for Assembly-CSharp (ItemRemoveFromPlayer): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class ItemRemoveFromPlayer : global::Il2CppSystem.Object
+{
+    public ItemRemoveFromPlayer(nint pointer) : base(pointer) { }
+    public ItemRemoveFromPlayer() : base(global::System.IntPtr.Zero) { }
+    public int ItemId { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FreeStorage() {  }
+}

@@ -1,0 +1,12 @@
+// Stand-in for Assembly-CSharp (LocalPlayerAreaMaskTrigger): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class LocalPlayerAreaMaskTrigger : global::UnityEngine.MonoBehaviour
+{
+    public LocalPlayerAreaMaskTrigger(nint pointer) : base(pointer) { }
+    public LocalPlayerAreaMaskTrigger() : base(global::System.IntPtr.Zero) { }
+    public global::Sons.Areas.AreaMask _areaMask;
+    public int _appliedCount;
+    public object _previousMask;
+    public bool isActiveAndEnabled;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::System.Collections.Generic.List<global::UnityEngine.Collider> GetComponents<TM0>() {  return default!; }
+}

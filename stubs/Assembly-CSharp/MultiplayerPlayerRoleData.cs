@@ -1,0 +1,8 @@
+// Stand-in for Assembly-CSharp (MultiplayerPlayerRoleData): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class MultiplayerPlayerRoleData : global::Il2CppSystem.Object
+{
+    public MultiplayerPlayerRoleData(nint pointer) : base(pointer) { }
+    public MultiplayerPlayerRoleData() : base(global::System.IntPtr.Zero) { }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetData(ulong arg0, out object arg1) { arg1 = default!; return default!; }
+}

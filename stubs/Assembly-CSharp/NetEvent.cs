@@ -1,0 +1,11 @@
+// Stand-in for Assembly-CSharp (NetEvent): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class NetEvent : global::Il2CppSystem.Object
+{
+    public NetEvent(nint pointer) : base(pointer) { }
+    public NetEvent() : base(global::System.IntPtr.Zero) { }
+    public object Id { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetIdHash() {  return default!; }
+    public object Read { get; set; }
+    public object AllowClientRelay { get; set; }
+}

@@ -1,0 +1,8 @@
+// Stand-in for Assembly-CSharp (NetworkWeather): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class NetworkWeather : global::Il2CppSystem.Object
+{
+    public NetworkWeather(nint pointer) : base(pointer) { }
+    public NetworkWeather() : base(global::System.IntPtr.Zero) { }
+    public bool _isServer;
+}

@@ -1,0 +1,21 @@
+// Stand-in for Assembly-CSharp (ObjectPhysicsInteractionSfx): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class ObjectPhysicsInteractionSfx : global::UnityEngine.MonoBehaviour
+{
+    public ObjectPhysicsInteractionSfx(nint pointer) : base(pointer) { }
+    public ObjectPhysicsInteractionSfx() : base(global::System.IntPtr.Zero) { }
+    public global::UnityEngine.Rigidbody _rigidBody;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ValidateRigidBody() {  }
+    public int _contactPointCount;
+    public int _inWaterCount;
+    public object _requiredVelocityToTriggerSfx;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RefreshVelocityCache() {  }
+    public object _velocitySqrMagnitudeCache;
+    public object _physicsSfxData;
+    public bool _isAnItem;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetItemData() {  return default!; }
+    public static string MouseoverEventPath { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PlayEvent(string arg0, global::UnityEngine.Vector3 arg1) {  }
+    public global::UnityEngine.Transform transform;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void TryTriggerHardSurfaceImpact(global::UnityEngine.Collider arg0) {  }
+}

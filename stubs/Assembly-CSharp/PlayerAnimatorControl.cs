@@ -1,0 +1,99 @@
+// Stand-in for Assembly-CSharp (PlayerAnimatorControl): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
+{
+    public PlayerAnimatorControl(nint pointer) : base(pointer) { }
+    public PlayerAnimatorControl() : base(global::System.IntPtr.Zero) { }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
+    public bool IsSwimming { get; set; }
+    public global::UnityEngine.Object rootTr;
+    public global::UnityEngine.Object rb;
+    public global::UnityEngine.Object _animator;
+    public global::UnityEngine.Object _playerScriptSetup;
+    public global::UnityEngine.Object _aboveWaterGroup;
+    public global::UnityEngine.Object _underWaterGroup;
+    public bool introCutScene;
+    public bool _wasInWater;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisableSwimming() {  }
+    public bool onRope;
+    public float _disableSwimmingTimer;
+    public float _forceDisableSwimmingAfter;
+    public object _rootPosition;
+    public bool onRopeWithGroundBelow;
+    public object _waterMinHeightRange;
+    public bool _swimLayerChange;
+    public bool waterBlock;
+    public float _underWaterOffset;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateUnderSurface(object arg0) {  }
+    public bool _isUnderwater;
+    public float _absCamX;
+    public bool _isSwimmingUnderwater;
+    public bool _divingStarted;
+    public bool _divingStashedLeft;
+    public bool _divingStashedRight;
+    public bool IsSledding { get; set; }
+    public bool _swimmingStashedRight;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SwimmingStashItems() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetIsSwimming(bool arg0) {  }
+    public bool enabled;
+    public float _knockdownTime;
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _forceLocalPosZero;
+    public global::Il2CppSystem.Collections.Generic.List<global::IKnockDownReceiver> _knockDownReceivers;
+    public global::Il2CppSystem.Collections.Generic.List<global::ICutsceneDisconnectReceiver> _cutsceneDisconnectReceivers;
+    public global::UnityEngine.Rigidbody controller;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
+    public bool doingFullBodyAction;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object StopCoroutine(string arg0) {  return default!; }
+    public object OnActionInterrupted { get; set; }
+    public bool _spineBendEnabled;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SetPlayerLocked(bool arg0) {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Object GetComponentInParent<TM0>(bool arg0) {  return default!; }
+    public static object smoothEnableLayerNew;
+    public static object _smoothEnableLayerNew_d__286;
+    public bool IsUnderwater { get; set; }
+    public global::UnityEngine.Coroutine _smoothResetCameraYPositionRoutine;
+    public global::UnityEngine.Vector2 _lastInputMovement;
+    public bool _isNetworkPlayer;
+    public bool cliffClimb;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase GetComponent<TM0>() {  return default!; }
+    public bool _isSwimming;
+    public bool useRootMotion;
+    public bool lockGravity;
+    public global::UnityEngine.Object player;
+    public global::UnityEngine.Transform transform;
+    public float _maxInputSpeed;
+    public float _walkBlendSpeed;
+    public float _overallBlendSpeed;
+    public bool _IsSledding_k__BackingField;
+    public object _playerBaseState;
+    public bool _isConnectedToLogSled;
+    public bool fullyAttachedToSled;
+    public global::UnityEngine.Object _transform;
+    public global::UnityEngine.Object playerCollider;
+    public float _currentSledVelocity;
+    public float _sledHorizontalVelocity;
+    public float _sleddingBlendVal;
+    public float _smoothSleddingBlend;
+    public float _sleddingStopTimer;
+    public global::UnityEngine.Vector2 _originalCameraRotationRange;
+    public bool _forceStopSledding;
+    public bool _IsSleddingBelowTerrain_k__BackingField;
+    public object _layerMask;
+    public bool sitting;
+    public bool onRaft;
+    public bool standingOnRaft;
+    public bool enteringACave;
+    public bool endGameCutScene;
+    public bool useRootRotation;
+    public bool injured;
+    public bool _settingFullBodyWeightFromTransition;
+    public bool _doingGroundChop;
+    public bool _doingJumpCrouch;
+    public bool _playerUpperBodyInTransition;
+    public bool _playerInventoryUpperBodyInTransition;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsConnectedToLogSled() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsMidKnockdown() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsMidHitReact() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsMidSlideDown() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnAnimatorMove() {  }
+}

@@ -1,0 +1,131 @@
+// Stand-in for Assembly-CSharp (PlayerStats): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class PlayerStats : global::UnityEngine.MonoBehaviour
+{
+    public PlayerStats(nint pointer) : base(pointer) { }
+    public PlayerStats() : base(global::System.IntPtr.Zero) { }
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _inventory;
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _animator;
+    public object _dyingState;
+    public static object DyingState { get; set; }
+    public bool _playerIsDowned;
+    public bool _respawning;
+    public bool _healing;
+    public bool _isHealing;
+    public global::Sons.Wearable.Armour.PlayerArmourSystem _armourSystem;
+    public bool _isOnFire;
+    public float _burnTime;
+    public global::Vitals _vitals;
+    public global::IPlayerState _playerStateCache;
+    public int _playerDeathCount;
+    public global::Il2CppSystem.Action _onDeathCallback;
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _cameraFollow;
+    public global::Sons.Multiplayer.MultiplayerRespawnTimer _mpRespawnTimerGui;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object StopDyingMpAudio() {  return default!; }
+    public global::Il2CppSystem.Collections.Generic.List<global::IHitReactReceiver> _hitReactReceivers;
+    public bool _doFinalDeath;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CancelInvoke(string arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StopCoroutine(string arg0) {  }
+    public static object TryGetPlayerState { get; set; }
+    public static object ResetPlayerFromHeal { get; set; }
+    public static object _ResetPlayerFromHeal_d__264;
+    public static object _DyingMpAudio_d__248;
+    public static object _MultiplayerRespawnWorker_d__260;
+    public static object StartDeathRoutine { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object CheckDeath(global::Sons.Player.Stats.DeathType arg0) {  return default!; }
+    public static object DoBasicDeath { get; set; }
+    public static object CheckFirstDeathOption { get; set; }
+    public static object CheckFirstDeathRoutine { get; set; }
+    public static object KillPlayerWithRespawnPrompt { get; set; }
+    public static object KillPlayer { get; set; }
+    public static object SetDyingState { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object HealedMp(bool arg0) {  return default!; }
+    public global::System.Action StopBurning { get; set; }
+    public static object SetOnFireState { get; set; }
+    public static object StartResetFromHeal { get; set; }
+    public static object FinalizeResetFromHeal { get; set; }
+    public static object HitPoison { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking(string arg0) {  return default!; }
+    public static object HitFire { get; set; }
+    public global::Sons.Gameplay.PlayerEffects _playerEffects;
+    public bool _debugInstantRespawn;
+    public static bool _blockFinalDeath;
+    public int _maxDeathCount;
+    public bool _IsFreezing_k__BackingField;
+    public float _bodyTemperature;
+    public float _currentWetness;
+    public float _shiverAnimBlendDelta;
+    public float _stealthRating;
+    public float _treeCutDamageMultiplier;
+    public float _comfortRating;
+    public float _waterResistRating;
+    public float _thermalRating;
+    public float SoundRangeDampFactor { get; set; }
+    public float _hardSurvivalConsumableNegativeMultiplier;
+    public float _hardSurvivalConsumablePositiveMultiplier;
+    public float _externalWetnessLevel;
+    public global::UnityEngine.Object gameObject;
+    public bool enabled;
+    public global::UnityEngine.Transform transform;
+    public float _staminaRegenColdModifierSurvivalNormal;
+    public float _staminaRegenColdModifierSurvivalHard;
+    public float _staminaRegenStatModifierSurvivalNormal;
+    public float _staminaRegenStatModifierSurvivalHard;
+    public global::UnityEngine.Vector2 _indoorRestGainComfortRangeModifier;
+    public global::UnityEngine.Vector2 _outdoorRestGainComfortRangeModifier;
+    public float _staminaActionTime;
+    public bool _isExplode;
+    public float _jumpStaminaCost;
+    public float _staminaRecoverRate;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnJump() {  }
+    public float _skunkSprayTime;
+    public bool _isSeated;
+    public bool _IsBloody_k__BackingField;
+    public bool _insideTemperatureModifierVolume;
+    public bool _IsFightingBoss_k__BackingField;
+    public float _hardSettingStatsDamageMultiplier;
+    public float _starvationDamagePerTick;
+    public float _dehydrationDamagePerTick;
+    public float _gameSecondsBetweenStatDamageTicks;
+    public float _timeUntilNextStatDamageTick;
+    public float _energyLostFromLogs;
+    public float _energyLostFromCold;
+    public float _energyLostFromFreezing;
+    public float _energyLostFromHunger;
+    public float _energyLostFromStarvation;
+    public float _energyLostFromThirst;
+    public float _energyLostFromDehydration;
+    public float Flammable { get; set; }
+    public float DaySurvived { get; set; }
+    public float _currentEnergyDrain;
+    public float _tired;
+    public float _requiredDepthToBeConsideredInSnow;
+    public float _maxTempBoostFromThermalRating;
+    public float _bodyTemperatureChangeRate;
+    public float _coldAtTemperature;
+    public float _freezeAtTemperature;
+    public float _shiverAnimBlendSpeed;
+    public float _blendSpeedOfTemperatureVolumeModifiers;
+    public float _waterSoakInRate;
+    public float _snowSoakInRate;
+    public float _waterDryOffRate;
+    public float _maxTempDropFromWetness;
+    public float _maxDryOffTemperature;
+    public float _wetnessAffectsThermalRatingMultiplier;
+    public float _ambientAirTemperature;
+    public float _airTemperatureFromHeatSource;
+    public float _currentTempBoostFromThermalRating;
+    public float _currentTempDropFromWetness;
+    public float _temperatureModifierVolumeTemperature;
+    public float _currentModifiedTemperatureBlendDelta;
+    public float _thermalRatingAfterWetnessPenalty;
+    public global::Sons.Wearable.Armour.PlayerArmourSystem ArmourSystem { get; set; }
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _playerEntityCache;
+    public bool isAttached;
+    public int Id { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LoadSlotActivated(object arg0, object arg1) {  }
+    public bool isOwner;
+    public object networkId;
+    public global::UnityEngine.Object _damageController;
+}

@@ -1,0 +1,12 @@
+// Stand-in for Assembly-CSharp (PlayerZipLineAction): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class PlayerZipLineAction : global::UnityEngine.Behaviour
+{
+    public PlayerZipLineAction(nint pointer) : base(pointer) { }
+    public PlayerZipLineAction() : base(global::System.IntPtr.Zero) { }
+    public bool IsOnZipLine { get; set; }
+    public float _connectedHeightOffset;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EnterZipLineMode(global::UnityEngine.Transform arg0, global::Sons.Gameplay.ZipLines.ZipLineController arg1) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _zipLineController;
+}

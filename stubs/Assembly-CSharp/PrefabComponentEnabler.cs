@@ -1,0 +1,8 @@
+// Stand-in for Assembly-CSharp (PrefabComponentEnabler): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class PrefabComponentEnabler : global::Il2CppSystem.Object
+{
+    public PrefabComponentEnabler(nint pointer) : base(pointer) { }
+    public PrefabComponentEnabler() : base(global::System.IntPtr.Zero) { }
+    public object ComponentsToEnable { get; set; }
+}

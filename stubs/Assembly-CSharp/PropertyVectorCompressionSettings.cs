@@ -1,0 +1,11 @@
+// Stand-in for Assembly-CSharp (PropertyVectorCompressionSettings): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class PropertyVectorCompressionSettings : global::Il2CppSystem.Object
+{
+    public PropertyVectorCompressionSettings(nint pointer) : base(pointer) { }
+    public PropertyVectorCompressionSettings() : base(global::System.IntPtr.Zero) { }
+    public bool StrictComparison { get; set; }
+    public global::PropertyVectorCompressionSettings X { get; set; }
+    public global::PropertyVectorCompressionSettings Y { get; set; }
+    public global::PropertyVectorCompressionSettings Z { get; set; }
+}

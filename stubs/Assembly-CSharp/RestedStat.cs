@@ -1,0 +1,7 @@
+// Stand-in for Assembly-CSharp (RestedStat): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class RestedStat : global::Il2CppSystem.Object
+{
+    public RestedStat(nint pointer) : base(pointer) { }
+    public RestedStat() : base(global::System.IntPtr.Zero) { }
+}

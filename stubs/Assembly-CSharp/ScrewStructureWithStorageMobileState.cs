@@ -1,0 +1,16 @@
+// Stand-in for Assembly-CSharp (ScrewStructureWithStorageMobileState): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class ScrewStructureWithStorageMobileState : global::Il2CppSystem.Object
+{
+    public ScrewStructureWithStorageMobileState(nint pointer) : base(pointer) { }
+    public ScrewStructureWithStorageMobileState() : base(global::System.IntPtr.Zero) { }
+    public global::NetworkArray_Entity SupportingScrewStructures { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTranslationControllerNetworkIdValue() {  return default!; }
+    public global::Bolt.NetworkTransform Transform { get; set; }
+    public object VectorBuffer { get; set; }
+    public object StorageSlots { get; set; }
+    public object SlotAvailability { get; set; }
+    public bool GoldPlated { get; set; }
+    public int ElectricityConnectorNum { get; set; }
+    public bool IsActiveState { get; set; }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Assembly-CSharp (ScrewTreeLinker): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class ScrewTreeLinker : global::Il2CppSystem.Object
+{
+    public ScrewTreeLinker(nint pointer) : base(pointer) { }
+    public ScrewTreeLinker() : base(global::System.IntPtr.Zero) { }
+}

@@ -1,0 +1,9 @@
+// Stand-in for Assembly-CSharp (SledRelease): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class SledRelease : global::Bolt.Event
+{
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetPlayerNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetSledNetworkIdValue() {  return default!; }
+    public object Position { get; set; }
+    public object Rotation { get; set; }
+}

@@ -1,0 +1,21 @@
+// Stand-in for Assembly-CSharp (Sons.Ai.Vail.StimuliTypes.GolfCartStimuli): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Ai.Vail.StimuliTypes
+{
+    public partial class GolfCartStimuli : global::UnityEngine.MonoBehaviour
+    {
+        public GolfCartStimuli(nint pointer) : base(pointer) { }
+        public GolfCartStimuli() : base(global::System.IntPtr.Zero) { }
+        public object _golfCart;
+        public object _seats;
+        public partial class SeatInfo : global::Il2CppSystem.Object
+        {
+            public SeatInfo(nint pointer) : base(pointer) { }
+            public SeatInfo() : base(global::System.IntPtr.Zero) { }
+            public global::UnityEngine.Transform _seatTransform;
+            public global::UnityEngine.Transform _enterTransform;
+            public float _cooldownStart;
+            public global::Sons.Ai.Vail.VailActor _actor;
+        }
+    }
+}

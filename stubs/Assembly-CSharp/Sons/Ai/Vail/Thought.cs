@@ -1,0 +1,12 @@
+// Stand-in for Assembly-CSharp (Sons.Ai.Vail.Thought): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Ai.Vail
+{
+    public partial class Thought : global::Il2CppSystem.Object
+    {
+        public Thought(nint pointer) : base(pointer) { }
+        public Thought() : base(global::System.IntPtr.Zero) { }
+        public object _stimuliQuery;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CanRun(global::Sons.Ai.Vail.VailActor arg0, ref global::Sons.Ai.Vail.IStimuli arg1, global::ConditionSet arg2, bool arg3) {  }
+    }
+}

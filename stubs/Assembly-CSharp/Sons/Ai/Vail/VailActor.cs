@@ -1,0 +1,50 @@
+// Stand-in for Assembly-CSharp (Sons.Ai.Vail.VailActor): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Ai.Vail
+{
+    public partial class VailActor : global::UnityEngine.MonoBehaviour
+    {
+        public VailActor(nint pointer) : base(pointer) { }
+        public VailActor() : base(global::System.IntPtr.Zero) { }
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _actorNetworked;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
+        public object _id;
+        public int _worldSimUniqueId;
+        public bool isActiveAndEnabled;
+        public bool _isDead;
+        public global::Sons.Ai.Vail.State _currentState;
+        public global::Sons.Animation.Mae.MaeSequence _activeActionAsset;
+        public global::Sons.Animation.Mae.MaeSequence _activeActionInstance;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _activeStimuli;
+        public global::Sons.Weapon.DamageController _damageController;
+        public global::UnityEngine.Transform transform;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
+        public int UniqueId { get; set; }
+        public bool enabled;
+        public global::UnityEngine.GameObject gameObject;
+        public global::Sons.Ai.Vail.Thought _activeThought;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Characters.VailActorGolfCartAction GetComponentInChildren<TM0>(bool arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::System.Collections.Generic.List<global::Sons.Animation.IkTargetsController> GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
+        public global::Sons.Ai.Vail.StimuliTypes.GolfCartStimuli _golfCartStimuli;
+        public global::Sons.Ai.Vail.MonoBehaviourStimuli _capturedStimuli;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Ai.Vail.MonoBehaviourStimuli> _recentlySeenStimuli;
+        public global::VailStatsManager _statsManager;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetState() {  return default!; }
+        public object CurrentThoughtPriority { get; set; }
+        public object _activeGroup;
+        public bool _isFollowingSequence;
+        public object _nextInSequence;
+        public static object Tick { get; set; }
+        public static object UpdateActiveAction { get; set; }
+        public static object PerformAction { get; set; }
+        public static object ChooseNextAction { get; set; }
+        public static object Deactivate { get; set; }
+        public global::TypeId TypeId { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Ai.Vail.Group GetActiveGroup() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Ai.Vail.Thought GetActiveThought() {  return default!; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _meleeWeapons;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsDead() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsDying() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsRobbyInjured() {  return default!; }
+    }
+}

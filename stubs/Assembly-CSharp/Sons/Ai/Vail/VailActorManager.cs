@@ -1,0 +1,12 @@
+// Stand-in for Assembly-CSharp (Sons.Ai.Vail.VailActorManager): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Ai.Vail
+{
+    public partial class VailActorManager : global::Il2CppSystem.Object
+    {
+        public VailActorManager(nint pointer) : base(pointer) { }
+        public VailActorManager() : base(global::System.IntPtr.Zero) { }
+        public static global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _instance;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _activeActors;
+    }
+}

@@ -1,0 +1,15 @@
+// Stand-in for Assembly-CSharp (Sons.Ai.Vail.VailActorNetworked): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Ai.Vail
+{
+    public partial class VailActorNetworked : global::UnityEngine.MonoBehaviour
+    {
+        public VailActorNetworked(nint pointer) : base(pointer) { }
+        public VailActorNetworked() : base(global::System.IntPtr.Zero) { }
+        public global::BoltEntity entity;
+        public bool enabled;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _entity;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _vailActor;
+        public global::UnityEngine.Transform transform;
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for Assembly-CSharp (Sons.Ai.Vail.VailWorldSimulation): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Ai.Vail
+{
+    public partial class VailWorldSimulation : global::UnityEngine.Behaviour
+    {
+        public VailWorldSimulation(nint pointer) : base(pointer) { }
+        public VailWorldSimulation() : base(global::System.IntPtr.Zero) { }
+        public static global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _instance;
+        public object TimeInHours { get; set; }
+        public static object AddActor { get; set; }
+        public static object RemoveActor { get; set; }
+    }
+}

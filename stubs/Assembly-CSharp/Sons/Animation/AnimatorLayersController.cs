@@ -1,0 +1,14 @@
+// Stand-in for Assembly-CSharp (Sons.Animation.AnimatorLayersController): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Animation
+{
+    public partial class AnimatorLayersController : global::UnityEngine.MonoBehaviour
+    {
+        public AnimatorLayersController(nint pointer) : base(pointer) { }
+        public AnimatorLayersController() : base(global::System.IntPtr.Zero) { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RegisterLayerBehaviourDisabler(global::Sons.Animation.ILayerBehaviourActivator arg0) {  }
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _animator;
+        public object _layersData;
+        public static object LayerBehaviours { get; set; }
+    }
+}

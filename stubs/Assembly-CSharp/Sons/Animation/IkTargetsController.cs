@@ -1,0 +1,15 @@
+// Stand-in for Assembly-CSharp (Sons.Animation.IkTargetsController): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Animation
+{
+    public partial class IkTargetsController : global::UnityEngine.MonoBehaviour
+    {
+        public IkTargetsController(nint pointer) : base(pointer) { }
+        public IkTargetsController() : base(global::System.IntPtr.Zero) { }
+        public global::UnityEngine.Transform transform;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsSmoothTransitioning() {  return default!; }
+        public bool enabled;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _activeOperations;
+    }
+}

@@ -1,0 +1,18 @@
+// Stand-in for Assembly-CSharp (Sons.Animation.Mae.MaeSequence): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Animation.Mae
+{
+    public partial class MaeSequence : global::UnityEngine.MonoBehaviour
+    {
+        public MaeSequence(nint pointer) : base(pointer) { }
+        public MaeSequence() : base(global::System.IntPtr.Zero) { }
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _target;
+        public bool _InUse_k__BackingField;
+        public bool _ended;
+        public bool _interrupted;
+        public bool _failed;
+        public string name;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int? GetInstanceID() {  return default!; }
+        public int? _current;
+    }
+}

@@ -1,0 +1,16 @@
+// Stand-in for Assembly-CSharp (Sons.Areas.CaveEntranceManager): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Areas
+{
+    public partial class CaveEntranceManager : global::Il2CppSystem.Object
+    {
+        public CaveEntranceManager(nint pointer) : base(pointer) { }
+        public CaveEntranceManager() : base(global::System.IntPtr.Zero) { }
+        public static object CurrentAreaMask { get; set; }
+        public static bool IsInCaves { get; set; }
+        public static bool IsInDeepCaves { get; set; }
+        public static global::Il2CppSystem.Delegate _onAreaMaskChanged;
+        public static global::Il2CppSystem.Delegate _onAreaMaskChangedPersistent;
+        public static global::Il2CppSystem.Delegate _onDeepCavesChanged;
+    }
+}

@@ -1,0 +1,24 @@
+// Stand-in for Assembly-CSharp (Sons.Areas.CaveSystem): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Areas
+{
+    public partial class CaveSystem : global::UnityEngine.MonoBehaviour
+    {
+        public CaveSystem(nint pointer) : base(pointer) { }
+        public CaveSystem() : base(global::System.IntPtr.Zero) { }
+        public object _areaId;
+        public int _requestedCheckLeftExtentsFrame;
+        public object _extents;
+        public object _activeExtents;
+        public object _extentsCallbacks;
+        public static bool _requestCheckLeftExtentsDelayFrames;
+        public global::Il2CppSystem.Delegate _onCaveEnteredEvent;
+        public global::Il2CppSystem.Delegate _onCaveExitedEvent;
+        public global::Il2CppSystem.Delegate _onDeepCaveEnteredEvent;
+        public global::Il2CppSystem.Delegate _onDeepCaveExitedEvent;
+        public global::Il2CppSystem.Collections.Generic.List<global::CaveEntrance> _entrances;
+        public static int EnterCallbackIndex { get; set; }
+        public static int ExitCallbackIndex { get; set; }
+        public static int StayCallbackIndex { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for Assembly-CSharp (Sons.Characters.VailActorGolfCartAction): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Characters
+{
+    public partial class VailActorGolfCartAction : global::UnityEngine.MonoBehaviour
+    {
+        public VailActorGolfCartAction(nint pointer) : base(pointer) { }
+        public VailActorGolfCartAction() : base(global::System.IntPtr.Zero) { }
+        public global::Sons.Gameplay.GolfCartController _golfCartController;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
+        public bool enabled;
+        public int _slotIndex;
+    }
+}

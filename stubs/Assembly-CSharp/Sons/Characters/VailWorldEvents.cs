@@ -1,0 +1,19 @@
+// Stand-in for Assembly-CSharp (Sons.Characters.VailWorldEvents): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Characters
+{
+    public partial class VailWorldEvents : global::UnityEngine.Behaviour
+    {
+        public VailWorldEvents(nint pointer) : base(pointer) { }
+        public VailWorldEvents() : base(global::System.IntPtr.Zero) { }
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _queuedEvents;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RunEvent(global::Sons.Characters.VailWorldEventData.EventBase arg0, float arg1, int arg2, global::UnityEngine.Transform arg3) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RunEventNow(global::Sons.Characters.VailWorldEventData.EventBase arg0) {  }
+        public partial class QueuedEvent : global::Il2CppSystem.Object
+        {
+            public QueuedEvent(nint pointer) : base(pointer) { }
+            public QueuedEvent() : base(global::System.IntPtr.Zero) { }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for Assembly-CSharp (Sons.Crafting.BlueprintBookPageData): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Crafting
+{
+    public partial class BlueprintBookPageData : global::Il2CppSystem.Object
+    {
+        public BlueprintBookPageData(nint pointer) : base(pointer) { }
+        public BlueprintBookPageData() : base(global::System.IntPtr.Zero) { }
+    }
+}

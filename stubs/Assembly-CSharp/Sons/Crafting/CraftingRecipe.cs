@@ -1,0 +1,31 @@
+// Stand-in for Assembly-CSharp (Sons.Crafting.CraftingRecipe): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Crafting
+{
+    public partial class CraftingRecipe : global::UnityEngine.MonoBehaviour
+    {
+        public CraftingRecipe(nint pointer) : base(pointer) { }
+        public CraftingRecipe() : base(global::System.IntPtr.Zero) { }
+        public object _ingredients;
+        public object _resultingItems;
+        public bool _forceNewItemInstance;
+        public object _recipeType;
+        public static global::Sons.Items.Core.ArrowUpgradeItemData.Type Type { get; set; }
+        public bool _useContainerDataForResultingItems;
+        public global::ContainerItemSpawnerData _containerItemData;
+        public global::Sons.Items.Core.WeaponMod _weaponMod;
+        public string _animationStateName;
+        public string _craftCompleteAudioEvent;
+        public string _duringCraftJingleAudioEvent;
+        public object _arrowUpgradeType;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GenerateResultingItemList() {  }
+        public object _generatedResultingItems;
+        public string name;
+        public object Ingredients { get; set; }
+        public string Name { get; set; }
+        public object RecipeType { get; set; }
+        public bool HasCustomName { get; set; }
+        public string LocalizationId { get; set; }
+        public bool ForceNewItemInstance { get; set; }
+    }
+}

@@ -1,0 +1,24 @@
+// Stand-in for Assembly-CSharp (Sons.Crafting.Structures.StructureCraftingNode): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Crafting.Structures
+{
+    public partial class StructureCraftingNode : global::UnityEngine.MonoBehaviour
+    {
+        public StructureCraftingNode(nint pointer) : base(pointer) { }
+        public StructureCraftingNode() : base(global::System.IntPtr.Zero) { }
+        public global::Sons.Crafting.Structures.StructureRecipe _recipe;
+        public object OnStructureComplete { get; set; }
+        public object _craftingIngredientLinks;
+        public bool _pendingDestroy;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsStructureComplete() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetColliders() {  return default!; }
+        public global::UnityEngine.Transform transform;
+        public bool _isActive;
+        public bool _hasRuntimeIngredients;
+        public bool isActiveAndEnabled;
+        public bool entity;
+        public global::StructureCraftingSystem _structureCraftingSystem;
+        public static object StructureCompleted { get; set; }
+        public global::Sons.Crafting.Structures.StructureRecipe Recipe { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for Assembly-CSharp (Sons.Electricity.Wire): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Electricity
+{
+    public partial class Wire : global::UnityEngine.MonoBehaviour
+    {
+        public Wire(nint pointer) : base(pointer) { }
+        public Wire() : base(global::System.IntPtr.Zero) { }
+        public object _PowerGrid_k__BackingField;
+        public object _connectedWires;
+        public object _connectedPowerSources;
+        public object _connectedDevices;
+    }
+}

@@ -1,0 +1,13 @@
+// Stand-in for Assembly-CSharp (Sons.Gameplay.GolfCartGhostController): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Gameplay
+{
+    public partial class GolfCartGhostController : global::UnityEngine.MonoBehaviour
+    {
+        public GolfCartGhostController(nint pointer) : base(pointer) { }
+        public GolfCartGhostController() : base(global::System.IntPtr.Zero) { }
+        public bool enabled;
+        public global::BoltEntity entity;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
+    }
+}

@@ -1,0 +1,18 @@
+// Stand-in for Assembly-CSharp (Sons.Gameplay.PlayerGolfCartAction): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Gameplay
+{
+    public partial class PlayerGolfCartAction : global::UnityEngine.MonoBehaviour
+    {
+        public PlayerGolfCartAction(nint pointer) : base(pointer) { }
+        public PlayerGolfCartAction() : base(global::System.IntPtr.Zero) { }
+        public global::UnityEngine.Transform transform;
+        public global::Sons.Gameplay.GolfCartPlayerState _state;
+        public bool _hasSetupInputs;
+        public bool enabled;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
+        public global::UnityEngine.GameObject _inputStateHolder;
+        public global::UnityEngine.Transform _networkProxyConnectedTransform;
+    }
+}

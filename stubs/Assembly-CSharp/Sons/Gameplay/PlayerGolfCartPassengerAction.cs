@@ -1,0 +1,12 @@
+// Stand-in for Assembly-CSharp (Sons.Gameplay.PlayerGolfCartPassengerAction): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Gameplay
+{
+    public partial class PlayerGolfCartPassengerAction : global::Il2CppSystem.Object
+    {
+        public PlayerGolfCartPassengerAction(nint pointer) : base(pointer) { }
+        public PlayerGolfCartPassengerAction() : base(global::System.IntPtr.Zero) { }
+        public object _zoomMapAction;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LastUpdate() {  }
+    }
+}

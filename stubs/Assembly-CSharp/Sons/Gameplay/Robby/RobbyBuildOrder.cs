@@ -1,0 +1,10 @@
+// Stand-in for Assembly-CSharp (Sons.Gameplay.Robby.RobbyBuildOrder): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Gameplay.Robby
+{
+    public partial class RobbyBuildOrder : global::Il2CppSystem.Object
+    {
+        public RobbyBuildOrder(nint pointer) : base(pointer) { }
+        public RobbyBuildOrder() : base(global::System.IntPtr.Zero) { }
+    }
+}

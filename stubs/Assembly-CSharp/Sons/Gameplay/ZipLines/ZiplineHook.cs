@@ -1,0 +1,36 @@
+// Stand-in for Assembly-CSharp (Sons.Gameplay.ZipLines.ZiplineHook): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Gameplay.ZipLines
+{
+    public partial class ZiplineHook : global::UnityEngine.MonoBehaviour
+    {
+        public ZiplineHook(nint pointer) : base(pointer) { }
+        public ZiplineHook() : base(global::System.IntPtr.Zero) { }
+        public global::UnityEngine.Object _rigidbody;
+        public global::UnityEngine.Object entity;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase OnDetached { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
+        public bool enabled;
+        public object OnDetachRequested { get; set; }
+        public float _delayImpactCheckTime;
+        public global::UnityEngine.RigidbodyInterpolation _originalInterpolation;
+        public bool HasReachedDestination { get; set; }
+        public global::UnityEngine.Object DestinationAnchor { get; set; }
+        public global::UnityEngine.Object RiderTransform { get; set; }
+        public global::UnityEngine.Transform transform;
+        public object _riderColliders;
+        public object _raycastHits;
+        public float _accelerationForce;
+        public float _maxVelocitySqr;
+        public float _maxVelocity;
+        public float _playerGroundClearance;
+        public object _collideMask;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool CanClearGround(global::UnityEngine.Vector3 arg0, object arg1, object arg2, object arg3) {  return default!; }
+        public float _playerCollisionRadius;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool ShouldDetachToAvoidImpact(global::UnityEngine.Vector3 arg0, object arg1, object arg2, object arg3, object arg4, object arg5) {  return default!; }
+        public float _playerEvacuationDistanceToDestination;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Vector3 GetVelocity() {  return default!; }
+        public global::UnityEngine.GameObject gameObject;
+        public bool _riderIsAPlayer;
+    }
+}

@@ -1,0 +1,13 @@
+// Stand-in for Assembly-CSharp (Sons.Inventory.ArrowUpgradeItemInstanceModule): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Inventory
+{
+    public partial class ArrowUpgradeItemInstanceModule : global::Il2CppSystem.Object
+    {
+        public ArrowUpgradeItemInstanceModule(nint pointer) : base(pointer) { }
+        public ArrowUpgradeItemInstanceModule() : base(global::System.IntPtr.Zero) { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetType(object arg0) {  }
+        public object _upgradeType;
+        public object _data;
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for Assembly-CSharp (Sons.Inventory.BloodRevealItemInstanceModule): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Inventory
+{
+    public partial class BloodRevealItemInstanceModule : global::Il2CppSystem.Object
+    {
+        public BloodRevealItemInstanceModule(nint pointer) : base(pointer) { }
+        public BloodRevealItemInstanceModule() : base(global::System.IntPtr.Zero) { }
+    }
+}

@@ -1,0 +1,13 @@
+// Stand-in for Assembly-CSharp (Sons.Inventory.DismemberedLimbItemInstanceModule): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Inventory
+{
+    public partial class DismemberedLimbItemInstanceModule : global::Il2CppSystem.Object
+    {
+        public DismemberedLimbItemInstanceModule(nint pointer) : base(pointer) { }
+        public DismemberedLimbItemInstanceModule() : base(global::System.IntPtr.Zero) { }
+        public object ActorType { get; set; }
+        public int ActorSeed { get; set; }
+        public bool IsBloody { get; set; }
+    }
+}

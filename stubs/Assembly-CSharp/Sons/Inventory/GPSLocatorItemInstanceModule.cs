@@ -1,0 +1,10 @@
+// Stand-in for Assembly-CSharp (Sons.Inventory.GPSLocatorItemInstanceModule): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Inventory
+{
+    public partial class GPSLocatorItemInstanceModule : global::Il2CppSystem.Object
+    {
+        public GPSLocatorItemInstanceModule(nint pointer) : base(pointer) { }
+        public GPSLocatorItemInstanceModule() : base(global::System.IntPtr.Zero) { }
+    }
+}

@@ -1,0 +1,23 @@
+// Stand-in for Assembly-CSharp (Sons.Inventory.InWorldLayoutItemGroup): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Inventory
+{
+    public partial class InWorldLayoutItemGroup : global::UnityEngine.MonoBehaviour
+    {
+        public InWorldLayoutItemGroup(nint pointer) : base(pointer) { }
+        public InWorldLayoutItemGroup() : base(global::System.IntPtr.Zero) { }
+        public global::Sons.Inventory.StructureStorage _storage;
+        public int _itemId;
+        public bool isActiveAndEnabled;
+        public global::UnityEngine.GameObject gameObject;
+        public bool _validateArrowType;
+        public bool _mustBeFacingInteraction;
+        public object _facingThreshold;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _interactionCollider;
+        public bool _disableInteraction;
+        public bool _bypassPlayerInventoryUpdate;
+        public bool _forceEquip;
+        public int _transferAmount;
+        public bool _blockAddItemInteraction;
+    }
+}

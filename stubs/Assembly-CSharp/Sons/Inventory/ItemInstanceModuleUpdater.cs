@@ -1,0 +1,12 @@
+// Stand-in for Assembly-CSharp (Sons.Inventory.ItemInstanceModuleUpdater): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Inventory
+{
+    public partial class ItemInstanceModuleUpdater : global::Il2CppSystem.Object
+    {
+        public ItemInstanceModuleUpdater(nint pointer) : base(pointer) { }
+        public ItemInstanceModuleUpdater() : base(global::System.IntPtr.Zero) { }
+        public static object _instance;
+        public static bool HasInstance { get; set; }
+    }
+}

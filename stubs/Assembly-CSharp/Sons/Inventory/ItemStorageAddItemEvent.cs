@@ -1,0 +1,15 @@
+// Stand-in for Assembly-CSharp (Sons.Inventory.ItemStorageAddItemEvent): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Inventory
+{
+    public partial class ItemStorageAddItemEvent : global::Il2CppSystem.Object
+    {
+        public ItemStorageAddItemEvent(nint pointer) : base(pointer) { }
+        public ItemStorageAddItemEvent() : base(global::System.IntPtr.Zero) { }
+        public int Count { get; set; }
+        public int ItemId { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
+        public global::Bolt.IProtocolToken ItemInstance { get; set; }
+        public int StorageSlotIndex { get; set; }
+    }
+}

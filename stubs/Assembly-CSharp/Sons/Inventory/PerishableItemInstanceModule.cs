@@ -1,0 +1,25 @@
+// Stand-in for Assembly-CSharp (Sons.Inventory.PerishableItemInstanceModule): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Inventory
+{
+    public partial class PerishableItemInstanceModule : global::Il2CppSystem.Object
+    {
+        public PerishableItemInstanceModule(nint pointer) : base(pointer) { }
+        public PerishableItemInstanceModule() : base(global::System.IntPtr.Zero) { }
+        public object _currentState;
+        public bool _isInstantiated;
+        public bool _PauseDecay_k__BackingField;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetState(global::Sons.Items.Core.PerishableItemData.State arg0, float arg1, bool arg2) {  }
+        public float _remainingSecondsUntilDecay;
+        public object _CurrentStateData_k__BackingField;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetSaveData() {  return default!; }
+        public object _itemObject;
+        public int ItemId { get; set; }
+        public object _data;
+        public object CurrentStateData { get; set; }
+        public float TimeRemainingInState { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Decay() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LoadFromSave(global::Sons.Inventory.ItemInstanceModule.SaveData arg0) {  }
+    }
+}

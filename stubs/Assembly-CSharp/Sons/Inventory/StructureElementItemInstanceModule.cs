@@ -1,0 +1,10 @@
+// Stand-in for Assembly-CSharp (Sons.Inventory.StructureElementItemInstanceModule): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Inventory
+{
+    public partial class StructureElementItemInstanceModule : global::Il2CppSystem.Object
+    {
+        public StructureElementItemInstanceModule(nint pointer) : base(pointer) { }
+        public StructureElementItemInstanceModule() : base(global::System.IntPtr.Zero) { }
+    }
+}

@@ -1,0 +1,20 @@
+// Stand-in for Assembly-CSharp (Sons.Inventory.VolumeContainerItemInstanceModule): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Inventory
+{
+    public partial class VolumeContainerItemInstanceModule : global::Il2CppSystem.Object
+    {
+        public VolumeContainerItemInstanceModule(nint pointer) : base(pointer) { }
+        public VolumeContainerItemInstanceModule() : base(global::System.IntPtr.Zero) { }
+        public float _MaxVolume_k__BackingField;
+        public float _CurrentVolume_k__BackingField;
+        public bool _isInstantiated;
+        public global::Sons.Items.Core.VolumeContainerItemData _data;
+        public object OnVolumeChanged { get; set; }
+        public global::Sons.Items.Core.StatRecipe _statRecipe;
+        public float CurrentVolume { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Empty(float arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetContents(float arg0, global::Sons.Items.Core.StatRecipe arg1) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Refill(float arg0, global::Sons.Items.Core.StatRecipe arg1) {  }
+    }
+}

@@ -1,0 +1,17 @@
+// Stand-in for Assembly-CSharp (Sons.Inventory.WorldItemState): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Inventory
+{
+    public partial class WorldItemState : global::Il2CppSystem.Object
+    {
+        public WorldItemState(nint pointer) : base(pointer) { }
+        public WorldItemState() : base(global::System.IntPtr.Zero) { }
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase ItemStateData { get; set; }
+        public string ObjectNameId { get; set; }
+        public int State { get; set; }
+        public object Position { get; set; }
+        public object Rotation { get; set; }
+        public int ItemId { get; set; }
+        public bool RuntimeCreated { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+// Stand-in for Assembly-CSharp (Sons.Items.Core.ItemRenderable): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Items.Core
+{
+    public partial class ItemRenderable : global::UnityEngine.MonoBehaviour
+    {
+        public ItemRenderable(nint pointer) : base(pointer) { }
+        public ItemRenderable() : base(global::System.IntPtr.Zero) { }
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _cachedLoadedObject;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase gameObject;
+        public bool enabled;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnDestroy() {  }
+        public global::UnityEngine.Transform transform;
+    }
+}

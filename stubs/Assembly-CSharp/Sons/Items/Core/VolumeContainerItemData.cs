@@ -1,0 +1,10 @@
+// Stand-in for Assembly-CSharp (Sons.Items.Core.VolumeContainerItemData): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Items.Core
+{
+    public partial class VolumeContainerItemData : global::Il2CppSystem.Object
+    {
+        public VolumeContainerItemData(nint pointer) : base(pointer) { }
+        public VolumeContainerItemData() : base(global::System.IntPtr.Zero) { }
+    }
+}

@@ -1,0 +1,19 @@
+// Stand-in for Assembly-CSharp (Sons.Multiplayer.Client.CoopPlayerRemoteSetup): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Multiplayer.Client
+{
+    public partial class CoopPlayerRemoteSetup : global::UnityEngine.MonoBehaviour
+    {
+        public CoopPlayerRemoteSetup(nint pointer) : base(pointer) { }
+        public CoopPlayerRemoteSetup() : base(global::System.IntPtr.Zero) { }
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _playerAnimator;
+        public bool enabled;
+        public global::BoltEntity entity;
+        public global::UnityEngine.Transform transform;
+        public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _visibilityLinkedGameObjects;
+        public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _activeLinkedObjects;
+        public object _bodyDamageCollider;
+        public global::BoltEntity _entity;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Inventory.ItemInstance> _equippedItemInstances;
+    }
+}

@@ -1,0 +1,17 @@
+// Stand-in for Assembly-CSharp (Sons.Multiplayer.Client.updateMecanimRemoteState): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Multiplayer.Client
+{
+    public partial class updateMecanimRemoteState : global::Il2CppSystem.Object
+    {
+        public updateMecanimRemoteState(nint pointer) : base(pointer) { }
+        public updateMecanimRemoteState() : base(global::System.IntPtr.Zero) { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
+        public object RaisedBy { get; set; }
+        public global::BoltEntity Target { get; set; }
+        public int layer;
+        public int hash;
+        public bool anyState;
+        public float normalizedTime;
+    }
+}

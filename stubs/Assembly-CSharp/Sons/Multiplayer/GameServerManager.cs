@@ -1,0 +1,15 @@
+// Stand-in for Assembly-CSharp (Sons.Multiplayer.GameServerManager): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Multiplayer
+{
+    public partial class GameServerManager : global::Il2CppSystem.Object
+    {
+        public GameServerManager(nint pointer) : base(pointer) { }
+        public GameServerManager() : base(global::System.IntPtr.Zero) { }
+        public static bool IsDedicatedServer { get; set; }
+        public static int MaxPlayers { get; set; }
+        public static bool HasDedicatedState { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetRegisteredClient(object arg0, ref global::Steamworks.CSteamID arg1) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object GetRegisteredClientBoltConnectionId(object arg0, out object arg1) { arg1 = default!; return default!; }
+    }
+}

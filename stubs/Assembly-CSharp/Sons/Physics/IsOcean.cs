@@ -1,0 +1,10 @@
+// Stand-in for Assembly-CSharp (Sons.Physics.IsOcean): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Physics
+{
+    public partial class IsOcean : global::Il2CppSystem.Object
+    {
+        public IsOcean(nint pointer) : base(pointer) { }
+        public IsOcean() : base(global::System.IntPtr.Zero) { }
+    }
+}

@@ -1,0 +1,13 @@
+// Stand-in for Assembly-CSharp (Sons.StatSystem.HealthStat): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.StatSystem
+{
+    public partial class HealthStat : global::Il2CppSystem.Object
+    {
+        public HealthStat(nint pointer) : base(pointer) { }
+        public HealthStat() : base(global::System.IntPtr.Zero) { }
+        public int _currentValue;
+        public float _max;
+        public float _min;
+    }
+}

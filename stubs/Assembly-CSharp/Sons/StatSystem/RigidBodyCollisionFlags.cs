@@ -1,0 +1,32 @@
+// Stand-in for Assembly-CSharp (Sons.StatSystem.RigidBodyCollisionFlags): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.StatSystem
+{
+    public partial class RigidBodyCollisionFlags : global::UnityEngine.MonoBehaviour
+    {
+        public RigidBodyCollisionFlags(nint pointer) : base(pointer) { }
+        public RigidBodyCollisionFlags() : base(global::System.IntPtr.Zero) { }
+        public bool enabled;
+        public float GroundAngleVal { get; set; }
+        public global::UnityEngine.CapsuleCollider _targetCollider;
+        public global::UnityEngine.CapsuleCollider _capsuleCollider;
+        public global::UnityEngine.Transform _transform;
+        public object _collType;
+        public static object ColliderType { get; set; }
+        public float _heightOffset;
+        public float _groundAngleMaxConstruction;
+        public int _smoothedLayerMask;
+        public object _collFlags;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FixedUpdate() {  }
+        public bool AnyPointBelow { get; set; }
+        public global::UnityEngine.GameObject gameObject;
+        public object _collCheck;
+        public object _contacts;
+        public bool _anyPointBelow;
+        public bool _testBelow;
+        public bool _inContact;
+        public int _collisionCount;
+        public int _lowStuckPointCount;
+        public int _stuckPointCount;
+    }
+}

@@ -1,0 +1,13 @@
+// Stand-in for Assembly-CSharp (Sons.TerrainDetail.WorldObjectLocatorManager): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.TerrainDetail
+{
+    public partial class WorldObjectLocatorManager : global::UnityEngine.MonoBehaviour
+    {
+        public WorldObjectLocatorManager(nint pointer) : base(pointer) { }
+        public WorldObjectLocatorManager() : base(global::System.IntPtr.Zero) { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool TryGetInstance(out object arg0) { arg0 = default!; return default!; }
+        public static object _locatorHolders;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::Sons.TerrainDetail.WorldObjectLocatorGroupCache GetCache() {  return default!; }
+    }
+}

@@ -1,0 +1,11 @@
+// Stand-in for Assembly-CSharp (Sons.Weapon.DamageCallbackMono): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Weapon
+{
+    public partial class DamageCallbackMono : global::UnityEngine.MonoBehaviour
+    {
+        public DamageCallbackMono(nint pointer) : base(pointer) { }
+        public DamageCallbackMono() : base(global::System.IntPtr.Zero) { }
+        public object _impactReceivers;
+    }
+}

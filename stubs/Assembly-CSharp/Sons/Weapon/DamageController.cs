@@ -1,0 +1,12 @@
+// Stand-in for Assembly-CSharp (Sons.Weapon.DamageController): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Weapon
+{
+    public partial class DamageController : global::UnityEngine.MonoBehaviour
+    {
+        public DamageController(nint pointer) : base(pointer) { }
+        public DamageController() : base(global::System.IntPtr.Zero) { }
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Weapon.DamageNode> _damageNodes;
+        public global::Il2CppSystem.Delegate _impactReceivers;
+    }
+}

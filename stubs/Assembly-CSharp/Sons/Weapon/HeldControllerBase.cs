@@ -1,0 +1,9 @@
+// Stand-in for Assembly-CSharp (Sons.Weapon.HeldControllerBase): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Weapon
+{
+    public partial class HeldControllerBase : global::Sons.Weapon.RangedWeaponController
+    {
+        public static bool _forceFirstLook;
+    }
+}

@@ -1,0 +1,13 @@
+// Stand-in for Assembly-CSharp (Sons.Weapon.ImpactEffectManager): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Weapon
+{
+    public partial class ImpactEffectManager : global::Il2CppSystem.Object
+    {
+        public ImpactEffectManager(nint pointer) : base(pointer) { }
+        public ImpactEffectManager() : base(global::System.IntPtr.Zero) { }
+        public static global::Sons.Weapon.ImpactEffectManager _instance;
+        public float _maxActiveDistance;
+        public object _particleTypeDefinitions;
+    }
+}

@@ -1,0 +1,77 @@
+// Stand-in for Assembly-CSharp (Sons.Weapon.RangedWeaponController): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Weapon
+{
+    public partial class RangedWeaponController : global::UnityEngine.MonoBehaviour
+    {
+        public RangedWeaponController(nint pointer) : base(pointer) { }
+        public RangedWeaponController() : base(global::System.IntPtr.Zero) { }
+        public global::Sons.Weapon.RangedWeapon _rangedWeapon;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _itemInstance;
+        public bool _blockFiring;
+        public bool _mustAimToFire;
+        public bool IsAiming { get; set; }
+        public bool _isInitialised;
+        public bool _isUnequipping;
+        public bool _isStashing;
+        public bool _isDropping;
+        public bool _isEquippingPrevious;
+        public bool _firstLookIsRunning;
+        public object _reloadDelay;
+        public bool _reloadQueued;
+        public bool _isReloading;
+        public object _attackState;
+        public static object AttackState { get; set; }
+        public bool _isCharging;
+        public bool _itemWasThrown;
+        public bool _equipLeftHandWhenReloadIsDone;
+        public bool _stashedLeftHandToFire;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsLocalPlayer() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsItemIdle() {  return default!; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _playerAnimator;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _muzzleFlashPrefab;
+        public object _muzzleFlashInstance;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _ammoSpawn;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _ammoEmpty;
+        public global::UnityEngine.Transform transform;
+        public string _gunShotAudioEvent;
+        public global::UnityEngine.Vector3 _casingVelocity;
+        public global::UnityEngine.Vector3 _casingAngularVelocity;
+        public object _playFireAudio;
+        public static object FireAudio { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnMuzzleFlash() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SpawnCasing() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Items.Core.ItemRenderable GetComponent<TM0>() {  return default!; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _playerAnimatorControl;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _receiver;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _playerRootTransform;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _playerBaseTransform;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _cameraFovManager;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object RangeReloadCallback() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object RangeShootCallback() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object AttackStartCallback() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object AttackEndCallback() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object OnItemLeavesHandCallback() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object OnItemShowRenderable() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object OnItemHideRenderable() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object OnReloadAction(object arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object OnSecondaryAction(object arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object UnregisterEvents() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SetIsReloading(bool arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SetClampedSpine(bool arg0) {  return default!; }
+        public bool _shouldSuppressLeftHandFirstLook;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object StopAllCoroutines() {  return default!; }
+        public bool _isInstantDestroy;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object UnequipStartedHook() {  return default!; }
+        public global::AnimationSync _animationSync;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase gameObject;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _renderableTransform;
+        public bool enabled;
+        public float _fireDelay;
+        public bool _isChargedWeapon;
+        public bool _requiresTwoHandsToFire;
+        public bool _reloadSingleRound;
+        public bool _canInterruptReload;
+    }
+}

@@ -1,0 +1,41 @@
+// Stand-in for Assembly-CSharp (Sons.Wearable.Armour.PlayerArmourSystem): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Wearable.Armour
+{
+    public partial class PlayerArmourSystem : global::UnityEngine.MonoBehaviour
+    {
+        public PlayerArmourSystem(nint pointer) : base(pointer) { }
+        public PlayerArmourSystem() : base(global::System.IntPtr.Zero) { }
+        public object _armourSlotOrder;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Wearable.Armour.PlayerArmourSystem.ArmourSlotData> _armourSlotData;
+        public object _goldenArmourGeneralDamageMultiplier;
+        public object _goldenArmourDemonicDamageMultiplier;
+        public int _nextAvailableArmourSlotIndex;
+        public bool enabled;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryUnequipSlot(global::WearableSlots arg0, bool destroy) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
+        public global::Sons.Wearable.Clothing.PlayerClothingSystem _clothingSystem;
+        public global::Il2CppSystem.Action OnArmourBroken { get; set; }
+        public global::UnityEngine.Transform transform;
+        public static object EquipToNextAvailableSlot { get; set; }
+        public static object EquipToSlot { get; set; }
+        public static object CalculateRemainingDamageAfterArmourHit { get; set; }
+        public static object WearArmourList { get; set; }
+        public static object OnClothingEquippedEvent { get; set; }
+        public static object OnValidate { get; set; }
+        public static object CheckForTechArmour { get; set; }
+        public bool _techArmourComplete;
+        public global::Il2CppSystem.Delegate OnArmourEquipped { get; set; }
+        public global::Il2CppSystem.Delegate OnArmourUnequipped { get; set; }
+        public partial class ArmourSlotData : global::Il2CppSystem.Object
+        {
+            public ArmourSlotData(nint pointer) : base(pointer) { }
+            public ArmourSlotData() : base(global::System.IntPtr.Zero) { }
+            public float RemainingArmourpoints { get; set; }
+            public object Slot { get; set; }
+            public global::UnityEngine.Object ArmourPiece { get; set; }
+            public global::UnityEngine.Object ArmourInstance { get; set; }
+            public int Count { get; set; }
+        }
+    }
+}

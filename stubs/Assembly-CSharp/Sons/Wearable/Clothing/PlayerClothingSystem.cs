@@ -1,0 +1,17 @@
+// Stand-in for Assembly-CSharp (Sons.Wearable.Clothing.PlayerClothingSystem): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Wearable.Clothing
+{
+    public partial class PlayerClothingSystem : global::UnityEngine.MonoBehaviour
+    {
+        public PlayerClothingSystem(nint pointer) : base(pointer) { }
+        public PlayerClothingSystem() : base(global::System.IntPtr.Zero) { }
+        public global::UnityEngine.Transform transform;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsWearingItem(int arg0) {  return default!; }
+        public static object ApplyBlendShapeWeight { get; set; }
+        public object _clothingIdsCurrentlyLoading;
+        public object _delayedBlendShapeDataToApply;
+        public object _clothingHookupData;
+        public object OnClothingEquipped { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for Assembly-CSharp (SonsLaunch): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class SonsLaunch : global::Il2CppSystem.Object
+{
+    public SonsLaunch(nint pointer) : base(pointer) { }
+    public SonsLaunch() : base(global::System.IntPtr.Zero) { }
+    public static object Start { get; set; }
+    public object _titleSceneLoader;
+}

@@ -1,0 +1,10 @@
+// Stand-in for Assembly-CSharp (StaminaStat): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class StaminaStat : global::Il2CppSystem.Object
+{
+    public StaminaStat(nint pointer) : base(pointer) { }
+    public StaminaStat() : base(global::System.IntPtr.Zero) { }
+    public int _currentValue;
+    public float _min;
+    public float _max;
+}

@@ -1,0 +1,11 @@
+// Stand-in for Assembly-CSharp (StructureCraftingNodeAddIngredient): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class StructureCraftingNodeAddIngredient : global::Bolt.Event
+{
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
+    public int IngredientId { get; set; }
+    public int Amount { get; set; }
+    public int Targets { get; set; }
+    public object TargetEntity { get; set; }
+    public object TargetConnection { get; set; }
+}

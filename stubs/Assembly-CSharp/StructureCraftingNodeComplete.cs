@@ -1,0 +1,9 @@
+// Stand-in for Assembly-CSharp (StructureCraftingNodeComplete): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class StructureCraftingNodeComplete : global::Bolt.Event
+{
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
+    public int Targets { get; set; }
+    public object TargetEntity { get; set; }
+    public object TargetConnection { get; set; }
+}

@@ -1,0 +1,13 @@
+// Stand-in for Assembly-CSharp (StructureCraftingNodeCreate): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class StructureCraftingNodeCreate : global::Il2CppSystem.Object
+{
+    public StructureCraftingNodeCreate(nint pointer) : base(pointer) { }
+    public StructureCraftingNodeCreate() : base(global::System.IntPtr.Zero) { }
+    public global::Bolt.PrefabId PrefabId { get; set; }
+    public object Position { get; set; }
+    public object Rotation { get; set; }
+    public object TreeId { get; set; }
+    public bool PlaceBuilt { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetParentNetworkIdValue() {  return default!; }
+}

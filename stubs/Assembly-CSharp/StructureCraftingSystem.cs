@@ -1,0 +1,14 @@
+// Stand-in for Assembly-CSharp (StructureCraftingSystem): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class StructureCraftingSystem : global::UnityEngine.MonoBehaviour
+{
+    public StructureCraftingSystem(nint pointer) : base(pointer) { }
+    public StructureCraftingSystem() : base(global::System.IntPtr.Zero) { }
+    public object _activeStructureNodes;
+    public object _recipeDatabase;
+    public bool InBuildMode { get; set; }
+    public global::Sons.Crafting.Structures.StructureCraftingNode ActiveStructureNode { get; set; }
+    public bool InstantBuild { get; set; }
+    public bool _ghostsAreActive;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ActivateAllGhosts(bool arg0) {  }
+}

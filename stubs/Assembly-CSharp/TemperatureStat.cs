@@ -1,0 +1,11 @@
+// Stand-in for Assembly-CSharp (TemperatureStat): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class TemperatureStat : global::Il2CppSystem.Object
+{
+    public TemperatureStat(nint pointer) : base(pointer) { }
+    public TemperatureStat() : base(global::System.IntPtr.Zero) { }
+    public bool _interiorSpaceWarmth;
+    public float _currentValue;
+    public float _baseValue;
+    public float _freezingTemperature;
+}

@@ -1,0 +1,95 @@
+// Stand-in for Assembly-CSharp (TheForest.Items.Inventory.PlayerInventory): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace TheForest.Items.Inventory
+{
+    public partial class PlayerInventory : global::UnityEngine.MonoBehaviour
+    {
+        public PlayerInventory(nint pointer) : base(pointer) { }
+        public PlayerInventory() : base(global::System.IntPtr.Zero) { }
+        public global::InventoryProps _InventoryProps_k__BackingField;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase RightHandItem { get; set; }
+        public bool _blockRangedAttack_k__BackingField;
+        public global::TheForest.Items.Inventory.PlayerInventory.PlayerViews _currentView;
+        public object _currentEquipState;
+        public static object HandEquipState { get; set; }
+        public object _equipSequenceRight;
+        public bool _IsThrowing_k__BackingField;
+        public bool _IsInQuickSelect_k__BackingField;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetEquipped(int arg0, out object arg1) { arg1 = default!; return default!; }
+        public bool isActiveAndEnabled;
+        public global::Sons.Inventory.ItemInstanceManager _itemInstanceManager;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase OnItemRemovedEvent { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool AddItem(int arg0, int arg1, bool arg2, bool arg3, global::Sons.Inventory.ItemInstance arg4) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool Owns(int arg0, object arg1) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool Owns(object arg0) {  return default!; }
+        public global::Sons.Inventory.ItemInstance LeftHandItem { get; set; }
+        public bool enabled;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object Close(bool arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SetCurrentView(object arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Object GetComponentInParent<TM0>(bool arg0) {  return default!; }
+        public bool _suppressLeftHandFirstLookAts;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsSlotNextEmpty(object arg0) {  return default!; }
+        public object OnStashHeldItems { get; set; }
+        public object OnRightHandItemLit { get; set; }
+        public object HeldOnlyItemController { get; set; }
+        public static object MemorizeEquippedSlot { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UnequipItemAtSlot(global::Sons.Items.Core.EquipmentSlot arg0, bool arg1, bool arg2, bool arg3, bool arg4, bool arg5, bool arg6) {  }
+        public static object StashRightHandItem { get; set; }
+        public static object StashHeldItems { get; set; }
+        public static object EquipPreviousLeftHandItem { get; set; }
+        public static object EquipPreviousRightHandItem { get; set; }
+        public bool _suppressRightHandFirstLookAts;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void TryEquip(global::Sons.Inventory.ItemInstance arg0, bool arg1, bool arg2, object arg3, bool arg4, bool arg5) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object Sons_Save_ISaveGameSerializer_TheForest_Items_Inventory_PlayerInventory_PlayerInventorySaveData__OnSerialize() {  return default!; }
+        public global::UnityEngine.Object transform;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetItemInSlot(global::Sons.Items.Core.EquipmentSlot arg0, out global::Sons.Inventory.ItemInstance arg1) { arg1 = default!; return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetItemInNextSlot(global::Sons.Items.Core.EquipmentSlot arg0, out object arg1) { arg1 = default!; return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool? IsSlotLocked(global::Sons.Items.Core.EquipmentSlot arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
+        public global::Sons.Cutscenes.InventoryCutscene _inventoryCutscene;
+        public global::InventoryProps InventoryProps { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int AmountOf(int arg0, bool arg1, bool arg2) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool RemoveItem(int arg0, int arg1, bool arg2, bool arg3, bool arg4, global::Sons.Inventory.ItemInstance arg5, bool arg6) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void DropItemInternal(int arg0, global::Sons.Inventory.ItemInstance arg1, bool arg2, ref global::UnityEngine.GameObject arg3, int arg4) {  }
+        public object _equipmentSlotsIds;
+        public bool IsWeaponBurning { get; set; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _projectileItemInstances;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool HasRoomFor(int arg0, int arg1) {  return default!; }
+        public global::IHeldOnlyItemController _HeldOnlyItemController_k__BackingField;
+        public global::Sons.Inventory.InventoryCameraController CameraController { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetItemInSlot(global::Sons.Items.Core.EquipmentSlot arg0, out object arg1) { arg1 = default!; return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryEquip(int arg0, bool arg1, bool arg2, bool arg3) {  return default!; }
+        public partial class _EquipSequence_d__190 : global::Il2CppSystem.Object
+        {
+            public _EquipSequence_d__190(nint pointer) : base(pointer) { }
+            public _EquipSequence_d__190() : base(global::System.IntPtr.Zero) { }
+            public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase __4__this;
+            public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase itemInstance;
+            public global::Sons.Items.Core.EquipmentSlot slot;
+            public bool memorizePrevious;
+            public bool forceFirstLook;
+            public bool skipCreateItemObject;
+            public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase propDefinition;
+            public int __1__state;
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext() {  return default!; }
+        }
+        public partial class PlayerInventorySaveData : global::Il2CppSystem.Object
+        {
+            public PlayerInventorySaveData(nint pointer) : base(pointer) { }
+            public PlayerInventorySaveData() : base(global::System.IntPtr.Zero) { }
+        }
+        public enum PlayerViews
+        {
+            World,
+            Equipment,
+            Inventory,
+            RightHand,
+            DOUBLE_HAND,
+            ItemConsumption,
+            PlayerBackpack,
+            WORLD,
+            INVENTORY,
+            Building,
+        }
+    }
+}

@@ -1,0 +1,33 @@
+// Stand-in for Assembly-CSharp (TheForest.Player.Actions.PlayerConsumeItemAction): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace TheForest.Player.Actions
+{
+    public partial class PlayerConsumeItemAction : global::UnityEngine.MonoBehaviour
+    {
+        public PlayerConsumeItemAction(nint pointer) : base(pointer) { }
+        public PlayerConsumeItemAction() : base(global::System.IntPtr.Zero) { }
+        public global::UnityEngine.GameObject _cursorState;
+        public bool isActiveAndEnabled;
+        public float _inventoryUpperBodyBlendTime;
+        public bool _isConsuming;
+        public bool _updateHeldAnimator;
+        public global::UnityEngine.Object _heldInstance;
+        public global::UnityEngine.Object _heldAnimator;
+        public global::Sons.Inventory.ItemInstance _itemInstance;
+        public global::TheForest.Player.Actions.PlayerConsumeItemAction.OnConsumeComplete _onConsumeComplete;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StopAllCoroutines() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ClearPlayerState() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnInterrupted() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ConsumeItem(global::Sons.Inventory.ItemInstance arg0, bool arg1, global::TheForest.Player.Actions.PlayerConsumeItemAction.OnConsumeComplete arg2) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ApplyStats(global::Sons.Inventory.ItemInstance arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ConsumeComplete() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FadeInLayer(float arg0, int arg1) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FadeOutLayer(float arg0, int arg1) {  }
+        public partial class OnConsumeComplete : global::Il2CppSystem.Object
+        {
+            public OnConsumeComplete(nint pointer) : base(pointer) { }
+            public OnConsumeComplete() : base(global::System.IntPtr.Zero) { }
+            public OnConsumeComplete(global::Sons.Inventory.InventoryEdibleItem arg0, nint arg1) : base(global::System.IntPtr.Zero) {  }
+        }
+    }
+}

@@ -1,0 +1,13 @@
+// Stand-in for Assembly-CSharp (TheForest.UI.Multiplayer.ChatBox): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace TheForest.UI.Multiplayer
+{
+    public partial class ChatBox : global::UnityEngine.MonoBehaviour
+    {
+        public ChatBox(nint pointer) : base(pointer) { }
+        public ChatBox() : base(global::System.IntPtr.Zero) { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void AddLine(object arg0, string arg1, bool arg2) {  }
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _players;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SendLine(string arg0) {  }
+    }
+}

@@ -1,0 +1,11 @@
+// Stand-in for Assembly-CSharp (TheForest.Utils.Settings): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace TheForest.Utils
+{
+    public partial class Settings : global::Il2CppSystem.Object
+    {
+        public Settings(nint pointer) : base(pointer) { }
+        public Settings() : base(global::System.IntPtr.Zero) { }
+        public static object GameSettings { get; set; }
+    }
+}

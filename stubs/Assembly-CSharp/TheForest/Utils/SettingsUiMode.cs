@@ -1,0 +1,11 @@
+// Stand-in for Assembly-CSharp (TheForest.Utils.SettingsUiMode): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace TheForest.Utils
+{
+    public partial class SettingsUiMode : global::Il2CppSystem.Object
+    {
+        public SettingsUiMode(nint pointer) : base(pointer) { }
+        public SettingsUiMode() : base(global::System.IntPtr.Zero) { }
+        public static object ESettingsUiMode { get; set; }
+    }
+}

@@ -1,0 +1,32 @@
+// Stand-in for Assembly-CSharp (TheForest.World.WeatherSystem): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace TheForest.World
+{
+    public partial class WeatherSystem : global::UnityEngine.MonoBehaviour
+    {
+        public WeatherSystem(nint pointer) : base(pointer) { }
+        public WeatherSystem() : base(global::System.IntPtr.Zero) { }
+        public static global::TheForest.World.WeatherSystem Instance { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ForceRain(int arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object GetRainTypes() {  return default!; }
+        public object _wetnessOverrides;
+        public float _wetnessCurrent;
+        public object _cloudState;
+        public bool _isSnowing;
+        public object _rainIntensities;
+        public object _currentRainType;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
+        public bool isActiveAndEnabled;
+        public static global::UnityEngine.Object _rainTypesCache;
+        public float _triggerSnowAtDepth;
+        public object CloudStateValue { get; set; }
+        public bool _rainBlocked;
+        public object _cloudManager;
+        public object CurrentRainType { get; set; }
+        public bool IsSnowing { get; set; }
+        public int RainDiceRoll { get; set; }
+        public object _rainStartTime;
+        public float _activeRainDurationSeconds;
+        public float _baseTimeToWaitBeforeCheckingForRain;
+    }
+}

@@ -1,0 +1,15 @@
+// Stand-in for Assembly-CSharp (TheForest.World.WeatherSystemWetnessOverride): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace TheForest.World
+{
+    public partial class WeatherSystemWetnessOverride : global::UnityEngine.MonoBehaviour
+    {
+        public WeatherSystemWetnessOverride(nint pointer) : base(pointer) { }
+        public WeatherSystemWetnessOverride() : base(global::System.IntPtr.Zero) { }
+        public bool enabled;
+        public bool _wetnessOverride;
+        public bool _rainOverride;
+        public global::UnityEngine.Transform transform;
+        public global::UnityEngine.GameObject gameObject;
+    }
+}

@@ -1,0 +1,25 @@
+// Stand-in for Assembly-CSharp (VailHitEvent): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class VailHitEvent : global::Il2CppSystem.Object
+{
+    public VailHitEvent(nint pointer) : base(pointer) { }
+    public VailHitEvent() : base(global::System.IntPtr.Zero) { }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
+    public float Damage { get; set; }
+    public int DamageNodeId { get; set; }
+    public float Weight { get; set; }
+    public object Direction { get; set; }
+    public global::ImpactType ImpactType { get; set; }
+    public object SubImpactType { get; set; }
+    public object Velocity { get; set; }
+    public object SenderDir { get; set; }
+    public bool HitBehind { get; set; }
+    public bool ComboEnder { get; set; }
+    public bool Knockdown { get; set; }
+    public bool PowerAttack { get; set; }
+    public int StatusType { get; set; }
+    public float StatusDuration { get; set; }
+    public bool Blocked { get; set; }
+    public bool BlockedByArmor { get; set; }
+    public object RaisedBy { get; set; }
+}

@@ -1,0 +1,10 @@
+// Stand-in for Assembly-CSharp (VitalityStat): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class VitalityStat : global::Il2CppSystem.Object
+{
+    public VitalityStat(nint pointer) : base(pointer) { }
+    public VitalityStat() : base(global::System.IntPtr.Zero) { }
+    public float _currentValue;
+    public float _min;
+    public float _max;
+}

@@ -1,0 +1,75 @@
+// Stand-in for Assembly-CSharp (Vitals): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class Vitals : global::UnityEngine.MonoBehaviour
+{
+    public Vitals(nint pointer) : base(pointer) { }
+    public Vitals() : base(global::System.IntPtr.Zero) { }
+    public nint Pointer { get; set; }
+    public bool _hasDied;
+    public global::BreathingData LungBreathing { get; set; }
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _health;
+    public float _lowHealthThreshold;
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _sickness;
+    public static object SetHealth { get; set; }
+    public float _targetHealth;
+    public global::Sons.StatSystem.StatsManager _statsManager;
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _strength;
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _vitality;
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _stamina;
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _hydration;
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _fullness;
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _rested;
+    public global::Sons.Items.Core.StatRecipe _activeCookingBuffRecipe;
+    public object _cookingRecipeDatabase;
+    public float _hydrationDrainBuffModifier;
+    public float _fullnessDrainBuffModifier;
+    public float _restedDrainBuffModifier;
+    public float _currentHydrationBuffFactor;
+    public float _currentFullnessBuffFactor;
+    public float _currentRestedBuffFactor;
+    public float _lastCachedHydrationFactor;
+    public float _lastCachedFullnessFactor;
+    public float _lastCachedRestedFactor;
+    public float _remainingCookingBuffTime;
+    public float _strengthBoostModifier;
+    public global::TemperatureStat _temperature;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
+    public bool _isCold;
+    public bool enabled;
+    public global::UnityEngine.Transform transform;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void AdjustStamina(float arg0) {  }
+    public int _currentStrengthLevel;
+    public int _maxStrengthLevel;
+    public global::UnityEngine.Object gameObject;
+    public float _healthRegenColdModifierSurvivalNormal;
+    public float _healthRegenColdModifierSurvivalHard;
+    public float _healthRegenStatModifierSurvivalNormal;
+    public float _healthRegenStatModifierSurvivalHard;
+    public float _coldFactor;
+    public float _hungryNotificationThreshold;
+    public float _maxVitalityLostWhenFreezing;
+    public global::Sons.StatSystem.StatOverrideSet _playerAwakeStatOverrides;
+    public global::Sons.StatSystem.StatOverrideSet _playerAsleepStatOverrides;
+    public object ThirstSettings { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ValidateStats() {  }
+    public object Health { get; set; }
+    public object Sickness { get; set; }
+    public object Stamina { get; set; }
+    public object Vitality { get; set; }
+    public object Hydration { get; set; }
+    public object Fullness { get; set; }
+    public object Rested { get; set; }
+    public object Strength { get; set; }
+    public object Temperature { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void InitializeStats() {  }
+    public float _startingHealth;
+    public float _maxHealth;
+    public float _sicknessNotificationThreshold;
+    public float _requiredBaseStrengthPerLevel;
+    public float _requiredCurrentStrengthPerLevel;
+    public float _currentStrength;
+    public float _increasedMeleeDamageModifierPerStrengthLevel;
+    public float _increasedTreeDamageModifierPerStrengthLevel;
+    public float _strengthGainedForLiftingLogs;
+    public float _strengthGainedForLiftingStones;
+}

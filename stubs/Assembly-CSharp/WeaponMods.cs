@@ -1,0 +1,9 @@
+// Stand-in for Assembly-CSharp (WeaponMods): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class WeaponMods : global::UnityEngine.MonoBehaviour
+{
+    public WeaponMods(nint pointer) : base(pointer) { }
+    public WeaponMods() : base(global::System.IntPtr.Zero) { }
+    public object _modLocations;
+    public int Count { get; set; }
+}

@@ -1,0 +1,12 @@
+// Stand-in for Assembly-CSharp (WorldObjectLocatorData): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class WorldObjectLocatorData : global::UnityEngine.MonoBehaviour
+{
+    public WorldObjectLocatorData(nint pointer) : base(pointer) { }
+    public WorldObjectLocatorData() : base(global::System.IntPtr.Zero) { }
+    public object _lod0Prefab;
+    public object _lod1Prefab;
+    public object _lod2Prefab;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int? GetInstanceID() {  return default!; }
+    public global::Sons.Items.Core.ArrowUpgradeItemData.Type _type;
+}

@@ -1,0 +1,10 @@
+// Stand-in for Assembly-CSharp (WorldObjectLocatorState): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class WorldObjectLocatorState : global::Il2CppSystem.Object
+{
+    public WorldObjectLocatorState(nint pointer) : base(pointer) { }
+    public WorldObjectLocatorState() : base(global::System.IntPtr.Zero) { }
+    public int State { get; set; }
+    public object Targets { get; set; }
+    public object RaisedBy { get; set; }
+}

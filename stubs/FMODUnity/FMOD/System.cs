@@ -1,0 +1,11 @@
+// Stand-in for FMODUnity (FMOD.System): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace FMOD
+{
+    public partial class System : global::Il2CppSystem.Object
+    {
+        public System(nint pointer) : base(pointer) { }
+        public System() : base(global::System.IntPtr.Zero) { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::FMOD.RESULT createSound(string arg0, object arg1, out global::FMOD.Sound arg2) { arg2 = default!; return default!; }
+    }
+}

@@ -1,0 +1,13 @@
+// Stand-in for FMODUnity (FMOD.VECTOR): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace FMOD
+{
+    public partial class VECTOR : global::Il2CppSystem.Object
+    {
+        public VECTOR(nint pointer) : base(pointer) { }
+        public VECTOR() : base(global::System.IntPtr.Zero) { }
+        public object x;
+        public object y;
+        public object z;
+    }
+}

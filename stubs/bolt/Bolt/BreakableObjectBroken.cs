@@ -1,0 +1,9 @@
+// Stand-in for bolt (Bolt.BreakableObjectBroken): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Bolt
+{
+    public partial class BreakableObjectBroken : global::Bolt.Event
+    {
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetEntityNetworkIdValue() {  return default!; }
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for bolt (Bolt.DisablePickup): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Bolt
+{
+    public partial class DisablePickup : global::Il2CppSystem.Object
+    {
+        public DisablePickup(nint pointer) : base(pointer) { }
+        public DisablePickup() : base(global::System.IntPtr.Zero) { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetEntityNetworkIdValue() {  return default!; }
+        public int Num { get; set; }
+    }
+}

@@ -1,0 +1,35 @@
+// Stand-in for bolt (Bolt.Entity): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Bolt
+{
+    public partial class Entity : global::UnityEngine.MonoBehaviour
+    {
+        public Entity(nint pointer) : base(pointer) { }
+        public Entity() : base(global::System.IntPtr.Zero) { }
+        public bool IsOwner { get; set; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase Serializer { get; set; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase UnityObject { get; set; }
+        public object NetworkId { get; set; }
+        public bool IsAttached { get; set; }
+        public global::BoltConnection Source { get; set; }
+        public global::Bolt.PrefabId PrefabId { get; set; }
+        public global::BoltConnection Controller { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RevokeControl(object arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void AssignControl(global::BoltConnection arg0, object arg1) {  }
+        public bool HasControl { get; set; }
+        public static object TakeControl { get; set; }
+        public static object ReleaseControl { get; set; }
+        public static object Detach { get; set; }
+        public static object TakeControlInternal { get; set; }
+        public static object ReleaseControlInternal { get; set; }
+        public object Flags { get; set; }
+        public bool IsSceneObject { get; set; }
+        public bool IsFrozen { get; set; }
+        public object LastFrameReceived { get; set; }
+        public object UpdateRate { get; set; }
+        public bool isAttached;
+        public bool isOwner;
+        public object source;
+        public object networkId;
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for bolt (Bolt.EntityBehaviour): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Bolt
+{
+    public partial class EntityBehaviour<T0> : global::UnityEngine.MonoBehaviour
+    {
+        public EntityBehaviour(nint pointer) : base(pointer) { }
+        public EntityBehaviour() : base(global::System.IntPtr.Zero) { }
+        public global::Bolt.Entity entity;
+        public object state;
+    }
+}

@@ -1,0 +1,13 @@
+// Stand-in for bolt (Bolt.EntityProxy): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Bolt
+{
+    public partial class EntityProxy : global::Il2CppSystem.Object
+    {
+        public EntityProxy(nint pointer) : base(pointer) { }
+        public EntityProxy() : base(global::System.IntPtr.Zero) { }
+        public object NetworkId { get; set; }
+        public global::Bolt.Entity Entity { get; set; }
+        public object Connection { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for bolt (Bolt.EventDispatcher): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Bolt
+{
+    public partial class EventDispatcher : global::Il2CppSystem.Object
+    {
+        public EventDispatcher(nint pointer) : base(pointer) { }
+        public EventDispatcher() : base(global::System.IntPtr.Zero) { }
+        public static global::Il2CppSystem.Collections.Generic.Queue<global::Bolt.Event> _dispatchQueue;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Dispatch(global::Bolt.Event arg0) {  }
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for bolt (Bolt.NetworkObj): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Bolt
+{
+    public partial class NetworkObj : global::Bolt.NetworkState
+    {
+        public global::Bolt.NetworkObj_Meta Meta { get; set; }
+        public int OffsetStorage { get; set; }
+        public int OffsetProperties { get; set; }
+        public int OffsetObjects { get; set; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase RootState { get; set; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase Storage { get; set; }
+    }
+}

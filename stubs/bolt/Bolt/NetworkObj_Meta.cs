@@ -1,0 +1,9 @@
+// Stand-in for bolt (Bolt.NetworkObj_Meta): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Bolt
+{
+    public partial class NetworkObj_Meta : global::Bolt.Event_Meta
+    {
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase Properties { get; set; }
+    }
+}

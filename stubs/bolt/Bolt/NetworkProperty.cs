@@ -1,0 +1,14 @@
+// Stand-in for bolt (Bolt.NetworkProperty): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Bolt
+{
+    public partial class NetworkProperty : global::Bolt.NetworkProperty_Mecanim
+    {
+        public string PropertyName { get; set; }
+        public global::Bolt.NetworkObj_Meta PropertyMeta { get; set; }
+        public int OffsetStorage { get; set; }
+        public int OffsetProperties { get; set; }
+        public object Interpolation { get; set; }
+        public static object Read { get; set; }
+    }
+}

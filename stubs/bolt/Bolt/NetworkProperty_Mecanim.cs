@@ -1,0 +1,15 @@
+// Stand-in for bolt (Bolt.NetworkProperty_Mecanim): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Bolt
+{
+    public partial class NetworkProperty_Mecanim : global::Il2CppSystem.Object
+    {
+        public NetworkProperty_Mecanim(nint pointer) : base(pointer) { }
+        public NetworkProperty_Mecanim() : base(global::System.IntPtr.Zero) { }
+        public int OffsetStorage { get; set; }
+        public string PropertyName { get; set; }
+        public long OffsetProperties { get; set; }
+        public global::Bolt.MecanimMode MecanimMode { get; set; }
+        public global::Bolt.MecanimDirection MecanimDirection { get; set; }
+    }
+}

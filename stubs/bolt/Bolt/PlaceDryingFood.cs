@@ -1,0 +1,15 @@
+// Stand-in for bolt (Bolt.PlaceDryingFood): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Bolt
+{
+    public partial class PlaceDryingFood : global::Il2CppSystem.Object
+    {
+        public PlaceDryingFood(nint pointer) : base(pointer) { }
+        public PlaceDryingFood() : base(global::System.IntPtr.Zero) { }
+        public global::UnityEngine.Vector3 Position { get; set; }
+        public global::UnityEngine.Quaternion Rotation { get; set; }
+        public global::Bolt.PrefabId PrefabId { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetParentNetworkIdValue() {  return default!; }
+        public int? DecayState { get; set; }
+    }
+}

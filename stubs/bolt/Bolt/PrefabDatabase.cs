@@ -1,0 +1,14 @@
+// Stand-in for bolt (Bolt.PrefabDatabase): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Bolt
+{
+    public partial class PrefabDatabase : global::Il2CppSystem.Object
+    {
+        public PrefabDatabase(nint pointer) : base(pointer) { }
+        public PrefabDatabase() : base(global::System.IntPtr.Zero) { }
+        public static object _lookup;
+        public static object Instance { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::UnityEngine.GameObject Find(global::Bolt.PrefabId arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateLookup() {  }
+    }
+}

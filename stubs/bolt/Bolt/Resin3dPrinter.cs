@@ -1,0 +1,20 @@
+// Stand-in for bolt (Bolt.Resin3dPrinter): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Bolt
+{
+    public partial class Resin3dPrinter : global::UnityEngine.MonoBehaviour
+    {
+        public Resin3dPrinter(nint pointer) : base(pointer) { }
+        public Resin3dPrinter() : base(global::System.IntPtr.Zero) { }
+        public object CurrentResinVolume { get; set; }
+        public object MaxResinVolume { get; set; }
+        public bool IsPrinting { get; set; }
+        public bool IsPaused { get; set; }
+        public float PrintJobPercentComplete { get; set; }
+        public bool HasCompletedPrintsOnTheBed { get; set; }
+        public bool isActiveAndEnabled;
+        public global::UnityEngine.GameObject gameObject;
+        public global::UnityEngine.Object _connectedLaptop;
+        public global::BoltEntity entity;
+    }
+}

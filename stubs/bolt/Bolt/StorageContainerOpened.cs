@@ -1,0 +1,12 @@
+// Stand-in for bolt (Bolt.StorageContainerOpened): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Bolt
+{
+    public partial class StorageContainerOpened : global::Il2CppSystem.Object
+    {
+        public StorageContainerOpened(nint pointer) : base(pointer) { }
+        public StorageContainerOpened() : base(global::System.IntPtr.Zero) { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetContainerEntityNetworkIdValue() {  return default!; }
+        public int? ContentsSeed { get; set; }
+    }
+}

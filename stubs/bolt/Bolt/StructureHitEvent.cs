@@ -1,0 +1,16 @@
+// Stand-in for bolt (Bolt.StructureHitEvent): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Bolt
+{
+    public partial class StructureHitEvent : global::Il2CppSystem.Object
+    {
+        public StructureHitEvent(nint pointer) : base(pointer) { }
+        public StructureHitEvent() : base(global::System.IntPtr.Zero) { }
+        public object RaisedBy { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
+        public float Damage { get; set; }
+        public int ImpactType { get; set; }
+        public object Center { get; set; }
+        public float Radius { get; set; }
+    }
+}

@@ -1,0 +1,25 @@
+// Stand-in for bolt (BoltConnection): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class BoltConnection : global::Il2CppSystem.Object
+{
+    public BoltConnection(nint pointer) : base(pointer) { }
+    public BoltConnection() : base(global::System.IntPtr.Zero) { }
+    public uint ConnectionId { get; set; }
+    public global::UdpKit.UdpConnection _udp;
+    public global::Il2CppSystem.Object UserData { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Disconnect() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Disconnect(global::Bolt.IProtocolToken arg0) {  }
+    public object DisconnectToken { get; set; }
+    public object ConnectToken { get; set; }
+    public object BitsPerSecondIn { get; set; }
+    public object BitsPerSecondOut { get; set; }
+    public object _remoteFrameActual;
+    public object _remoteFrameEstimated;
+    public object _remoteFrameDiff;
+    public object _packetsReceived;
+    public global::Bolt.EntityChannel _entityChannel;
+    public object _channels;
+    public int? RemoteFrame { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PacketReceived(global::UdpKit.UdpPacket arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send() {  }
+}

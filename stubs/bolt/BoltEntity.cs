@@ -1,0 +1,30 @@
+// Stand-in for bolt (BoltEntity): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class BoltEntity : global::UnityEngine.MonoBehaviour
+{
+    public BoltEntity(nint pointer) : base(pointer) { }
+    public BoltEntity() : base(global::System.IntPtr.Zero) { }
+    public global::UnityEngine.Transform transform;
+    public object networkId;
+    public bool isAttached;
+    public global::Bolt.Entity _entity;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
+    public bool isOwner;
+    public global::Bolt.PrefabId prefabId;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Object GetComponent<TM0>() {  return default!; }
+    public global::BoltConnection source;
+    public global::UnityEngine.GameObject gameObject;
+    public bool isFrozen;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Freeze(bool arg0) {  }
+    public global::BoltConnection controller;
+    public string _serializerGuid;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetComponentsInChildren(bool arg0, global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Rigidbody> arg1) {  }
+    public bool _detachOnDisable;
+    public global::Bolt.UniqueId serializerGuid;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool StateIs<TM0>() {  return default!; }
+    public object sceneGuid;
+    public int _prefabId;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetComponents<TM0>() {  return default!; }
+    public bool hasControl;
+    public object Serializer { get; set; }
+}

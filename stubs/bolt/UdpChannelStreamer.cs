@@ -1,0 +1,9 @@
+// Stand-in for bolt (UdpChannelStreamer): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class UdpChannelStreamer : global::Il2CppSystem.Object
+{
+    public UdpChannelStreamer(nint pointer) : base(pointer) { }
+    public UdpChannelStreamer() : base(global::System.IntPtr.Zero) { }
+    public object Channel { get; set; }
+    public object Connection { get; set; }
+}

@@ -1,0 +1,9 @@
+// Stand-in for bolt (UdpEvent): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class UdpEvent : global::Il2CppSystem.Object
+{
+    public UdpEvent(nint pointer) : base(pointer) { }
+    public UdpEvent() : base(global::System.IntPtr.Zero) { }
+    public object Object1 { get; set; }
+    public object Object0 { get; set; }
+}

@@ -1,0 +1,17 @@
+// Stand-in for bolt (UdpKit.UdpSocket): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace UdpKit
+{
+    public partial class UdpSocket : global::Il2CppSystem.Object
+    {
+        public UdpSocket(nint pointer) : base(pointer) { }
+        public UdpSocket() : base(global::System.IntPtr.Zero) { }
+        public object State { get; set; }
+        public object streamChannels;
+        public global::UdpKit.UdpPipeConfig StreamPipeConfig { get; set; }
+        public object Mode { get; set; }
+        public global::UdpKit.UdpConfig Config { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetCurrentTime() {  return default!; }
+        public object PlatformSocket { get; set; }
+    }
+}

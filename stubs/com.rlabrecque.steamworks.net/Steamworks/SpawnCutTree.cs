@@ -1,0 +1,17 @@
+// Stand-in for com.rlabrecque.steamworks.net (Steamworks.SpawnCutTree): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Steamworks
+{
+    public partial class SpawnCutTree : global::Il2CppSystem.Object
+    {
+        public SpawnCutTree(nint pointer) : base(pointer) { }
+        public SpawnCutTree() : base(global::System.IntPtr.Zero) { }
+        public int CutPrefabId { get; set; }
+        public object Position { get; set; }
+        public object Rotation { get; set; }
+        public object Force { get; set; }
+        public object ForcePosition { get; set; }
+        public float UniformScale { get; set; }
+        public object RaisedBy { get; set; }
+    }
+}
