@@ -1,12 +1,8 @@
 // Stand-in for Assembly-CSharp (ChatEvent): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class ChatEvent : global::Il2CppSystem.Object
+public partial class ChatEvent : global::Bolt.Event
 {
-    public ChatEvent(nint pointer) : base(pointer) { }
-    public ChatEvent() : base(global::System.IntPtr.Zero) { }
     public string Message { get; set; }
     public global::NetworkId Sender { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send() {  }
-    public object RaisedBy { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FreeStorage() {  }
 }

@@ -4,6 +4,5 @@ public partial class CoopPlayerCallbacks : global::Il2CppSystem.Object
 {
     public CoopPlayerCallbacks(nint pointer) : base(pointer) { }
     public CoopPlayerCallbacks() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEvent() {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEvent(global::PlayerAddItem arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEvent(global::PlayerAddItem evnt) {  }
 }

@@ -1,10 +1,7 @@
 // Stand-in for Assembly-CSharp (DismemberHitEvent): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class DismemberHitEvent : global::Il2CppSystem.Object
+public partial class DismemberHitEvent : global::Bolt.Event
 {
-    public DismemberHitEvent(nint pointer) : base(pointer) { }
-    public DismemberHitEvent() : base(global::System.IntPtr.Zero) { }
-    public object RaisedBy { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
     public float Damage { get; set; }
     public int PartId { get; set; }

@@ -1,9 +1,7 @@
 // Stand-in for Assembly-CSharp (DropItem): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class DropItem : global::Il2CppSystem.Object
+public partial class DropItem : global::Bolt.Event
 {
-    public DropItem(nint pointer) : base(pointer) { }
-    public DropItem() : base(global::System.IntPtr.Zero) { }
     public int ItemCount { get; set; }
     public global::Bolt.PrefabId PrefabId { get; set; }
     public global::UnityEngine.Vector3 Position { get; set; }
@@ -16,5 +14,4 @@ public partial class DropItem : global::Il2CppSystem.Object
     public bool ShouldDespawn { get; set; }
     public bool IsKinematic { get; set; }
     public global::Il2CppSystem.Object ItemInstance { get; set; }
-    public object RaisedBy { get; set; }
 }

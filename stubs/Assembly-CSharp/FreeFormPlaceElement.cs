@@ -1,9 +1,7 @@
 // Stand-in for Assembly-CSharp (FreeFormPlaceElement): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class FreeFormPlaceElement : global::Il2CppSystem.Object
+public partial class FreeFormPlaceElement : global::Bolt.Event
 {
-    public FreeFormPlaceElement(nint pointer) : base(pointer) { }
-    public FreeFormPlaceElement() : base(global::System.IntPtr.Zero) { }
     public int DBVersion { get; set; }
     public int ModuleID { get; set; }
     public int ItemID { get; set; }

@@ -6,5 +6,5 @@ public partial class FreeFormSystemNetworkProxyBase : global::Il2CppSystem.Objec
     public FreeFormSystemNetworkProxyBase() : base(global::System.IntPtr.Zero) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetPlayerNetworkAnimation(global::BoltEntity arg0, out global::FreeFormPlayerNetworkAnimation arg1) { arg1 = default!; return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsDestroyedOrOutdatedStructure(int arg0, int arg1, ref int arg2) {  return default!; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEvent(global::FreeFormPlaceElement arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEvent(global::FreeFormPlaceElement evnt) {  }
 }

@@ -1,15 +1,11 @@
 // Stand-in for Assembly-CSharp (PlayerAddItem): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class PlayerAddItem : global::Il2CppSystem.Object
+public partial class PlayerAddItem : global::Bolt.Event
 {
-    public PlayerAddItem(nint pointer) : base(pointer) { }
-    public PlayerAddItem() : base(global::System.IntPtr.Zero) { }
     public global::BoltEntity Player { get; set; }
     public int ItemId { get; set; }
     public int Amount { get; set; }
     public global::Bolt.IProtocolToken ItemInstance { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send() {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FreeStorage() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetPlayerNetworkIdValue() {  return default!; }
-    public object RaisedBy { get; set; }
 }

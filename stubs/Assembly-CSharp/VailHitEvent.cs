@@ -1,9 +1,7 @@
 // Stand-in for Assembly-CSharp (VailHitEvent): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class VailHitEvent : global::Il2CppSystem.Object
+public partial class VailHitEvent : global::Bolt.Event
 {
-    public VailHitEvent(nint pointer) : base(pointer) { }
-    public VailHitEvent() : base(global::System.IntPtr.Zero) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
     public float Damage { get; set; }
     public int DamageNodeId { get; set; }
@@ -21,5 +19,4 @@ public partial class VailHitEvent : global::Il2CppSystem.Object
     public float StatusDuration { get; set; }
     public bool Blocked { get; set; }
     public bool BlockedByArmor { get; set; }
-    public object RaisedBy { get; set; }
 }

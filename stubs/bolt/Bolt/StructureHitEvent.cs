@@ -2,11 +2,8 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class StructureHitEvent : global::Il2CppSystem.Object
+    public partial class StructureHitEvent : global::Bolt.Event
     {
-        public StructureHitEvent(nint pointer) : base(pointer) { }
-        public StructureHitEvent() : base(global::System.IntPtr.Zero) { }
-        public object RaisedBy { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
         public float Damage { get; set; }
         public int ImpactType { get; set; }

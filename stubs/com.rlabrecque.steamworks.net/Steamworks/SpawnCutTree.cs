@@ -12,6 +12,5 @@ namespace Steamworks
         public object Force { get; set; }
         public object ForcePosition { get; set; }
         public float UniformScale { get; set; }
-        public object RaisedBy { get; set; }
     }
 }
