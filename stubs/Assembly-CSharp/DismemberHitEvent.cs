@@ -2,6 +2,8 @@
 #nullable disable
 public partial class DismemberHitEvent : global::Bolt.Event
 {
+    public DismemberHitEvent(nint pointer) : base(pointer) { }
+    public DismemberHitEvent() : base(global::System.IntPtr.Zero) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
     public float Damage { get; set; }
     public int PartId { get; set; }

@@ -2,6 +2,8 @@
 #nullable disable
 public partial class DropItem : global::Bolt.Event
 {
+    public DropItem(nint pointer) : base(pointer) { }
+    public DropItem() : base(global::System.IntPtr.Zero) { }
     public int ItemCount { get; set; }
     public global::Bolt.PrefabId PrefabId { get; set; }
     public global::UnityEngine.Vector3 Position { get; set; }

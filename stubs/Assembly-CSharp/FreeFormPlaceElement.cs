@@ -2,6 +2,8 @@
 #nullable disable
 public partial class FreeFormPlaceElement : global::Bolt.Event
 {
+    public FreeFormPlaceElement(nint pointer) : base(pointer) { }
+    public FreeFormPlaceElement() : base(global::System.IntPtr.Zero) { }
     public int DBVersion { get; set; }
     public int ModuleID { get; set; }
     public int ItemID { get; set; }

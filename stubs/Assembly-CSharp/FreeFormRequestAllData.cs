@@ -2,4 +2,6 @@
 #nullable disable
 public partial class FreeFormRequestAllData : global::Bolt.Event
 {
+    public FreeFormRequestAllData(nint pointer) : base(pointer) { }
+    public FreeFormRequestAllData() : base(global::System.IntPtr.Zero) { }
 }

@@ -2,6 +2,8 @@
 #nullable disable
 public partial class GolfCartConnectSlotEvent : global::Bolt.Event
 {
+    public GolfCartConnectSlotEvent(nint pointer) : base(pointer) { }
+    public GolfCartConnectSlotEvent() : base(global::System.IntPtr.Zero) { }
     public bool Disconnect { get; set; }
     public int SlotIndex { get; set; }
     public global::BoltEntity OccupiedEntity { get; set; }

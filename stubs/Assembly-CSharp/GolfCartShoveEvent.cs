@@ -2,5 +2,7 @@
 #nullable disable
 public partial class GolfCartShoveEvent : global::Bolt.Event
 {
+    public GolfCartShoveEvent(nint pointer) : base(pointer) { }
+    public GolfCartShoveEvent() : base(global::System.IntPtr.Zero) { }
     public object ShoveVector { get; set; }
 }

@@ -2,6 +2,8 @@
 #nullable disable
 public partial class PlayerAddItem : global::Bolt.Event
 {
+    public PlayerAddItem(nint pointer) : base(pointer) { }
+    public PlayerAddItem() : base(global::System.IntPtr.Zero) { }
     public global::BoltEntity Player { get; set; }
     public int ItemId { get; set; }
     public int Amount { get; set; }

@@ -2,6 +2,8 @@
 #nullable disable
 public partial class SledGrab : global::Bolt.Event
 {
+    public SledGrab(nint pointer) : base(pointer) { }
+    public SledGrab() : base(global::System.IntPtr.Zero) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetPlayerNetworkIdValue() {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetSledNetworkIdValue() {  return default!; }
 }

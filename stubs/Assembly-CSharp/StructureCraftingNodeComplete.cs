@@ -2,6 +2,8 @@
 #nullable disable
 public partial class StructureCraftingNodeComplete : global::Bolt.Event
 {
+    public StructureCraftingNodeComplete(nint pointer) : base(pointer) { }
+    public StructureCraftingNodeComplete() : base(global::System.IntPtr.Zero) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
     public int Targets { get; set; }
     public object TargetEntity { get; set; }

@@ -2,6 +2,8 @@
 #nullable disable
 public partial class VailHitEvent : global::Bolt.Event
 {
+    public VailHitEvent(nint pointer) : base(pointer) { }
+    public VailHitEvent() : base(global::System.IntPtr.Zero) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
     public float Damage { get; set; }
     public int DamageNodeId { get; set; }

@@ -2,5 +2,7 @@
 #nullable disable
 public partial class WorldItemStateData : global::GolfCartWorldItemStateData
 {
+    public WorldItemStateData(nint pointer) : base(pointer) { }
+    public WorldItemStateData() : base(global::System.IntPtr.Zero) { }
     public string Version { get; set; }
 }

@@ -4,6 +4,8 @@ namespace Bolt
 {
     public partial class BreakableObjectBroken : global::Bolt.Event
     {
+        public BreakableObjectBroken(nint pointer) : base(pointer) { }
+        public BreakableObjectBroken() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetEntityNetworkIdValue() {  return default!; }
     }
 }

@@ -4,6 +4,8 @@ namespace Bolt
 {
     public partial class NetworkObj : global::Bolt.NetworkState
     {
+        public NetworkObj(nint pointer) : base(pointer) { }
+        public NetworkObj() : base(global::System.IntPtr.Zero) { }
         public global::Bolt.NetworkObj_Meta Meta { get; set; }
         public int OffsetStorage { get; set; }
         public int OffsetProperties { get; set; }

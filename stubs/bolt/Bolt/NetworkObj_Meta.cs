@@ -4,6 +4,8 @@ namespace Bolt
 {
     public partial class NetworkObj_Meta : global::Bolt.Event_Meta
     {
+        public NetworkObj_Meta(nint pointer) : base(pointer) { }
+        public NetworkObj_Meta() : base(global::System.IntPtr.Zero) { }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase Properties { get; set; }
     }
 }

@@ -4,6 +4,8 @@ namespace Bolt
 {
     public partial class NetworkProperty : global::Bolt.NetworkProperty_Mecanim
     {
+        public NetworkProperty(nint pointer) : base(pointer) { }
+        public NetworkProperty() : base(global::System.IntPtr.Zero) { }
         public string PropertyName { get; set; }
         public global::Bolt.NetworkObj_Meta PropertyMeta { get; set; }
         public int OffsetStorage { get; set; }

@@ -4,6 +4,8 @@ namespace Bolt
 {
     public partial class StructureHitEvent : global::Bolt.Event
     {
+        public StructureHitEvent(nint pointer) : base(pointer) { }
+        public StructureHitEvent() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
         public float Damage { get; set; }
         public int ImpactType { get; set; }

@@ -4,6 +4,8 @@ namespace Sons.Weapon
 {
     public partial class HeldControllerBase : global::Sons.Weapon.RangedWeaponController
     {
+        public HeldControllerBase(nint pointer) : base(pointer) { }
+        public HeldControllerBase() : base(global::System.IntPtr.Zero) { }
         public static bool _forceFirstLook;
     }
 }
