@@ -258,7 +258,7 @@ namespace Dortelio.Loader
             TryReport(() => LoaderState.SetBepInExPluginHostState(result.CreateState()));
             TryReport(() => RuntimeEntryPoint.RequestLoaderStateRefresh(
                 "bepinex-dynamic-load",
-                expectRuntimeFlush: false));
+                false));
             return loaded;
         }
 
@@ -412,7 +412,7 @@ namespace Dortelio.Loader
                         selected.Info,
                         new CompletedPlugin(identity, createdPlugin));
                     LoadedPlugins.Add(new WeakReference<PluginInfo>(selected.Info));
-                    BepInExPluginCompatibility.MarkLoadedBySolmeRel(candidate);
+                    BepInExPluginCompatibility.MarkLoadedByOpenAcai(candidate);
                     loaded.Add(selected.Info);
                     reports.Add(CreateReport(candidate, "loaded", "BepInEx BasePlugin.Load completed through the Dortelio compatibility host.", type.FullName));
                     RecordHostLoad(selected, "loaded", loadStopwatch.Elapsed.TotalMilliseconds, null);

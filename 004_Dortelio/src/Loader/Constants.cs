@@ -156,7 +156,14 @@ public enum ModActivationState
     RedLoaderRegistered,
     RedLoaderUnregistered,
     BepInExLoadCompletedRegistered,
-    BepInExLoadCompletedUnregistered
+    BepInExLoadCompletedUnregistered,
+    Unknown,
+    Deferred,
+    Failed,
+    Stopped,
+    RedLoaderLoaded,
+    BepInExLoaded,
+    BepInExRegistered
 }
 
 public enum NativeRequirementStatus

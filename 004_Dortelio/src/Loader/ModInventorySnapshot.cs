@@ -68,6 +68,9 @@ public sealed class ModInfo
     public string? IssueCode { get; }
     public string Status { get; }
     public bool IsLibrary { get; }
+    public bool IsOpenAcai => ModLoaderTypes.IsOpenAcai(LoaderType);
+    public bool IsLegacyRedLoader => ModLoaderTypes.IsLegacyRedLoader(LoaderType);
+    public bool IsLegacyBepInEx => ModLoaderTypes.IsLegacyBepInEx(LoaderType);
     public bool HasIssue => !string.IsNullOrWhiteSpace(Issue) || !string.IsNullOrWhiteSpace(IssueCode);
 }
 

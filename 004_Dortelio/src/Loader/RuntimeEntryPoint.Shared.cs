@@ -49,6 +49,22 @@ internal static partial class RuntimeEntryPoint
     internal static string UseUpstreamRedLoaderBootstrapEnvironmentVariableName => "SOLMEREL_USE_UPSTREAM_REDLOADER_BOOTSTRAP";
     internal static string EnableRedLoaderModsButtonEnvironmentVariableName => "SOLMEREL_ENABLE_REDLOADER_MOD_BUTTON";
 
+    internal static void Load(ManualLogSource log)
+    {
+        LoadCore(log, plugin: null);
+    }
+
+    internal static void LoadPlugin(Plugin plugin)
+    {
+        LoadCore(plugin.Log, plugin);
+    }
+
+    /// <summary>
+    /// The core's start, in RuntimeEntryPoint.cs. That file needs Dortelio.Sons; while it is not
+    /// built, Load and LoadPlugin start nothing.
+    /// </summary>
+    static partial void LoadCore(ManualLogSource log, Plugin? plugin);
+
     /// <summary>
     /// Appends one timestamped line to a trace file. Any error opening or writing the file turns
     /// tracing off for the rest of the process, so tracing never throws into the loader.

@@ -28,17 +28,7 @@ internal static partial class RuntimeEntryPoint
     private static Harmony? _sonsMenuHarmony;
     private static HarmonySupportSnapshot _harmonySupportState;
 
-    internal static void Load(ManualLogSource log)
-    {
-        LoadCore(log, plugin: null);
-    }
-
-    internal static void LoadPlugin(Plugin plugin)
-    {
-        LoadCore(plugin.Log, plugin);
-    }
-
-    private static void LoadCore(ManualLogSource log, Plugin? plugin)
+    static partial void LoadCore(ManualLogSource log, Plugin? plugin)
     {
         ArgumentNullException.ThrowIfNull(log);
 

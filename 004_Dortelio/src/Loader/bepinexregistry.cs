@@ -10,7 +10,7 @@ namespace Dortelio.Loader
     /// Replaces the chainloader. Initialize and Execute always throw, so plugins enter only through
     /// LoadPlugins and LoadPlugin.
     /// </summary>
-    internal sealed class BepInExRegistry : IL2CPPChainloader
+    internal sealed partial class BepInExRegistry : IL2CPPChainloader
     {
         private readonly Action<string>? _addStartupWarning;
         /// <summary>
@@ -21,23 +21,6 @@ namespace Dortelio.Loader
         internal BepInExRegistry(Action<string>? addStartupWarning)
         {
             _addStartupWarning = addStartupWarning;
-        }
-
-        internal PluginInfo BeginCorePlugin()
-        {
-            Type type = typeof(Plugin);
-            PluginInfo info = new()
-            {
-                Metadata = MetadataHelper.GetMetadata(type),
-                Processes = MetadataHelper.GetAttributes<BepInProcess>(type),
-                Dependencies = MetadataHelper.GetDependencies(type),
-                Incompatibilities = MetadataHelper.GetAttributes<BepInIncompatibility>(type),
-                Location = type.Assembly.Location,
-                TypeName = type.FullName!,
-                TargettedBepInExVersion = typeof(BepInPlugin).Assembly.GetName().Version!
-            };
-            BeginPlugin(info);
-            return info;
         }
 
         internal void BeginPlugin(PluginInfo info)

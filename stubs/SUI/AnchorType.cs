@@ -1,0 +1,16 @@
+// Stand-in for SUI (SUI.AnchorType): only the members Dortelio calls.
+namespace SUI;
+
+public enum AnchorType
+{
+    TopLeft,
+    TopCenter,
+    TopRight,
+    MiddleLeft,
+    MiddleCenter,
+    MiddleRight,
+    BottomLeft,
+    BottomCenter,
+    BottomRight,
+    Fill
+}

@@ -1,0 +1,40 @@
+// Stand-in for SonsSdk (SonsSdk.SonsMod): only the members Dortelio calls.
+using System.Reflection;
+using RedLoader;
+using SonsSdk.Attributes;
+using SUI;
+
+namespace SonsSdk;
+
+public abstract partial class SonsMod : ModBase
+{
+    /// <summary>The registered mods that are SonsMods, in registration order.</summary>
+    /// <summary>The manifest the host read for this mod.</summary>
+    public ManifestData? Manifest { get; set; }
+
+    public static IReadOnlyList<SonsMod> RegisteredMods => RegisteredMelons.OfType<SonsMod>().ToList();
+
+    /// <summary>
+    /// The mod's [ModPanelAction] methods, each taking the clicked button, keyed by the attribute's
+    /// name or else the method name.
+    /// </summary>
+    public Dictionary<string, Action<SBgButtonOptions>> GetModPanelActions()
+    {
+        var actions = new Dictionary<string, Action<SBgButtonOptions>>(StringComparer.Ordinal);
+        foreach (MethodInfo method in GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
+        {
+            var attribute = method.GetCustomAttribute<ModPanelActionAttribute>(true);
+            ParameterInfo[] parameters = method.GetParameters();
+            if (attribute == null || method.ReturnType != typeof(void) || parameters.Length != 1
+                || !parameters[0].ParameterType.IsAssignableFrom(typeof(SBgButtonOptions)))
+            {
+                continue;
+            }
+
+            string name = string.IsNullOrWhiteSpace(attribute.Name) ? method.Name : attribute.Name;
+            actions.TryAdd(name, button => method.Invoke(this, [button]));
+        }
+
+        return actions;
+    }
+}
