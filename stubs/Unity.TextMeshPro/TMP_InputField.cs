@@ -76,6 +76,9 @@ public partial class TMP_InputField : Selectable
     public SelectionEvent onSelect { get; set; } = new();
     public SelectionEvent onDeselect { get; set; } = new();
     public TMP_Text? textComponent { get; set; }
+    public RectTransform? textViewport { get; set; }
+    public Scrollbar? verticalScrollbar { get; set; }
+    public float scrollSensitivity { get; set; } = 1f;
     public Graphic? placeholder { get; set; }
     public int characterLimit { get; set; }
     public ContentType contentType { get; set; }

@@ -29,8 +29,8 @@ public static partial class Addressables
         Object? asset;
         lock (Assets) Assets.TryGetValue(name, out asset);
         return asset is TObject typed && asset
-            ? new AsyncOperationHandle<TObject>(typed, null)
-            : new AsyncOperationHandle<TObject>(default!, new InvalidOperationException($"No asset of type {typeof(TObject).Name} under key '{name}'."));
+            ? new AsyncOperationHandle<TObject>(new AsyncOperationBase<TObject>(typed, null))
+            : new AsyncOperationHandle<TObject>(new AsyncOperationBase<TObject>(default!, new InvalidOperationException($"No asset of type {typeof(TObject).Name} under key '{name}'.")));
     }
 
     public static AsyncOperationHandle<IResourceLocator> LoadContentCatalogAsync(string catalogPath, string? providerSuffix = null) =>
@@ -39,13 +39,17 @@ public static partial class Addressables
     public static AsyncOperationHandle<IResourceLocator> LoadContentCatalogAsync(string catalogPath, bool autoReleaseHandle, string? providerSuffix = null)
     {
         if (!File.Exists(catalogPath))
-            return new AsyncOperationHandle<IResourceLocator>(null!, new FileNotFoundException("Catalog not found.", catalogPath));
+            return new AsyncOperationHandle<IResourceLocator>(new AsyncOperationBase<IResourceLocator>(null!, new FileNotFoundException("Catalog not found.", catalogPath)));
         var locator = new IResourceLocator(catalogPath);
         lock (Locators) Locators.Add(locator);
-        return new AsyncOperationHandle<IResourceLocator>(locator, null);
+        return new AsyncOperationHandle<IResourceLocator>(new AsyncOperationBase<IResourceLocator>(locator, null));
     }
 
-    public static void Release<TObject>(AsyncOperationHandle<TObject> handle) => handle.Invalidate();
+    public static void Release<TObject>(AsyncOperationHandle<TObject> handle)
+    {
+        if (!handle.IsValid()) throw new InvalidOperationException("Attempting to use an invalid operation handle");
+        handle.m_InternalOp!.Release();
+    }
 
     public static void Release<TObject>(TObject obj)
     {

@@ -1,43 +1,40 @@
-// Stand-in for Unity.ResourceManager (UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<TObject>): a load's state and result (a class, as the interop makes non-blittable structs).
+// Stand-in for Unity.ResourceManager (UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<TObject>): a handle on a load operation (a class, as the interop makes non-blittable structs).
 namespace UnityEngine.ResourceManagement.AsyncOperations;
 
 public partial class AsyncOperationHandle<TObject> : Il2CppSystem.ValueType
 {
-    private bool _valid = true;
-
     public AsyncOperationHandle(IntPtr pointer) : base(pointer)
     {
-        Result = default!;
     }
 
     public AsyncOperationHandle()
     {
-        Result = default!;
     }
 
-    internal AsyncOperationHandle(TObject result, Exception? failure)
+    internal AsyncOperationHandle(AsyncOperationBase<TObject> operation)
     {
-        Result = result;
-        OperationException = failure;
-        Status = failure == null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
-        IsDone = true;
+        m_InternalOp = operation;
+        m_Version = operation.m_Version;
     }
 
-    public TObject Result { get; }
+    public AsyncOperationBase<TObject>? m_InternalOp;
 
-    public AsyncOperationStatus Status { get; }
+    public int m_Version;
 
-    public bool IsDone { get; }
+    public TObject Result => m_InternalOp != null ? m_InternalOp.Result : default!;
+
+    public AsyncOperationStatus Status => m_InternalOp?.Status ?? AsyncOperationStatus.None;
+
+    public bool IsDone => m_InternalOp?.IsDone ?? false;
 
     public float PercentComplete => IsDone ? 1f : 0f;
 
-    public Exception? OperationException { get; }
+    public Exception? OperationException => m_InternalOp?.OperationException;
 
     public string DebugName { get; set; } = string.Empty;
 
-    public bool IsValid() => _valid;
+    /// <summary>Valid while the operation lives at the version the handle was made for.</summary>
+    public bool IsValid() => m_InternalOp != null && m_InternalOp.m_referenceCount > 0 && m_InternalOp.m_Version == m_Version;
 
     public TObject WaitForCompletion() => Result;
-
-    internal void Invalidate() => _valid = false;
 }

@@ -18,4 +18,13 @@ public sealed partial class AnimationClip : Object
     public bool legacy { get; set; }
 
     public bool isLooping { get; set; }
+
+    public WrapMode wrapMode { get; set; }
+
+    public bool humanMotion { get; set; }
+
+    /// <summary>Poses the object at a time (no curves here; counts the calls).</summary>
+    public int SampleCount { get; private set; }
+
+    public void SampleAnimation(GameObject go, float time) => SampleCount++;
 }

@@ -1,4 +1,6 @@
 // Stand-in for UnityEngine.AnimationModule (UnityEngine.Animator): parameters, layers and state the game sets and reads; no animation is played.
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+
 namespace UnityEngine;
 
 public partial class Animator : Behaviour
@@ -27,6 +29,8 @@ public partial class Animator : Behaviour
     public bool fireEvents { get; set; } = true;
     public bool logWarnings { get; set; } = true;
     public bool stabilizeFeet { get; set; }
+    public bool linearVelocityBlending { get; set; }
+    public bool layersAffectMassCenter { get; set; }
     public AnimatorUpdateMode updateMode { get; set; }
     public AnimatorCullingMode cullingMode { get; set; }
     public AnimatorRecorderMode recorderMode { get; set; }
@@ -40,7 +44,8 @@ public partial class Animator : Behaviour
     public float playbackTime { get; set; }
 
     /// <summary>The controller's parameters (the runtime controller's list, else none).</summary>
-    public AnimatorControllerParameter[] parameters => runtimeAnimatorController?.Parameters.ToArray() ?? System.Array.Empty<AnimatorControllerParameter>();
+    public Il2CppReferenceArray<AnimatorControllerParameter> parameters =>
+        new(runtimeAnimatorController?.Parameters.ToArray() ?? System.Array.Empty<AnimatorControllerParameter>());
 
     public int parameterCount => parameters.Length;
 

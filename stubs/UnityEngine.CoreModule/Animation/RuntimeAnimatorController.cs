@@ -1,4 +1,6 @@
 // Stand-in for UnityEngine.AnimationModule (UnityEngine.RuntimeAnimatorController): a controller's parameters, layers and clips.
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+
 namespace UnityEngine;
 
 public partial class RuntimeAnimatorController : Object
@@ -20,5 +22,5 @@ public partial class RuntimeAnimatorController : Object
     /// <summary>Hashes of the controller's states.</summary>
     public HashSet<int> States { get; } = new();
 
-    public AnimationClip[] animationClips { get; set; } = System.Array.Empty<AnimationClip>();
+    public Il2CppReferenceArray<AnimationClip> animationClips { get; set; } = new(0);
 }

@@ -46,6 +46,8 @@ public partial class Component : Object
 
     public Il2CppArrayBase<T> GetComponents<T>() => gameObject.GetComponents<T>();
 
+    public void GetComponents<T>(Il2CppSystem.Collections.Generic.List<T> results) => gameObject.GetComponents(results);
+
     public Il2CppArrayBase<T> GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
 
     public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);

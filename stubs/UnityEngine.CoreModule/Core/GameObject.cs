@@ -140,6 +140,13 @@ public sealed partial class GameObject : Object
 
     public Il2CppArrayBase<T> GetComponents<T>() => new EngineArray<T>(ComponentList.OfType<T>());
 
+    /// <summary>Fills a list with the components of a type (the list is cleared first).</summary>
+    public void GetComponents<T>(Il2CppSystem.Collections.Generic.List<T> results)
+    {
+        results.Clear();
+        foreach (var component in ComponentList.OfType<T>()) results.Add(component);
+    }
+
     public Il2CppReferenceArray<Component> GetComponents(Il2CppSystem.Type type) =>
         new(type.ManagedType == null ? System.Array.Empty<Component>() : ComponentList.Where(type.ManagedType.IsInstanceOfType).ToArray());
 

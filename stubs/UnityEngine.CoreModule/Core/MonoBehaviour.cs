@@ -51,10 +51,13 @@ public partial class MonoBehaviour : Behaviour
 
     public void StopAllCoroutines() => PlayerLoopHost.StopAll(this);
 
-    public void Invoke(string methodName, float time) => PlayerLoopHost.Schedule(this, methodName, time, -1f);
+    public void Invoke(string methodName, float time) => InvokeDelayed(this, methodName, time, -1f);
 
-    public void InvokeRepeating(string methodName, float time, float repeatRate) =>
-        PlayerLoopHost.Schedule(this, methodName, time, repeatRate);
+    public void InvokeRepeating(string methodName, float time, float repeatRate) => InvokeDelayed(this, methodName, time, repeatRate);
+
+    /// <summary>The engine call behind Invoke and InvokeRepeating (a negative repeat rate runs once).</summary>
+    public static void InvokeDelayed(MonoBehaviour self, string methodName, float time, float repeatRate) =>
+        PlayerLoopHost.Schedule(self, methodName, time, repeatRate);
 
     public void CancelInvoke() => PlayerLoopHost.CancelInvokes(this, null);
 

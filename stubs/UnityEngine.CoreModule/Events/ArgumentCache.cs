@@ -11,9 +11,16 @@ public partial class ArgumentCache : Il2CppSystem.Object
     {
     }
 
-    public Object? unityObjectArgument { get; set; }
-    public int intArgument { get; set; }
-    public float floatArgument { get; set; }
-    public string stringArgument { get; set; } = string.Empty;
-    public bool boolArgument { get; set; }
+    public Object? m_ObjectArgument;
+    public string m_ObjectArgumentAssemblyTypeName = string.Empty;
+    public int m_IntArgument;
+    public float m_FloatArgument;
+    public string m_StringArgument = string.Empty;
+    public bool m_BoolArgument;
+
+    public Object? unityObjectArgument { get => m_ObjectArgument; set => m_ObjectArgument = value; }
+    public int intArgument { get => m_IntArgument; set => m_IntArgument = value; }
+    public float floatArgument { get => m_FloatArgument; set => m_FloatArgument = value; }
+    public string stringArgument { get => m_StringArgument; set => m_StringArgument = value; }
+    public bool boolArgument { get => m_BoolArgument; set => m_BoolArgument = value; }
 }

@@ -1,10 +1,8 @@
-// Stand-in for UnityEngine.CoreModule (UnityEngine.Events.UnityEventBase): an engine event's listener list.
+// Stand-in for UnityEngine.CoreModule (UnityEngine.Events.UnityEventBase): an engine event's serialized and runtime listeners.
 namespace UnityEngine.Events;
 
 public abstract partial class UnityEventBase : Il2CppSystem.Object
 {
-    private readonly List<Il2CppSystem.Delegate> _listeners = new();
-
     protected UnityEventBase(IntPtr pointer) : base(pointer)
     {
     }
@@ -13,39 +11,44 @@ public abstract partial class UnityEventBase : Il2CppSystem.Object
     {
     }
 
-    /// <summary>Listeners added in the editor (the game's serialized calls); the host may add some.</summary>
-    public List<PersistentCall> PersistentCalls { get; } = new();
+    public InvokableCallList m_Calls = new();
 
-    public int GetPersistentEventCount() => PersistentCalls.Count;
+    public PersistentCallGroup m_PersistentCalls = new();
 
-    public string GetPersistentMethodName(int index) => PersistentCalls[index].methodName;
+    public int GetPersistentEventCount() => m_PersistentCalls.Count;
 
-    public Object? GetPersistentTarget(int index) => PersistentCalls[index].target;
+    public string GetPersistentMethodName(int index) => m_PersistentCalls.GetListener(index).methodName;
 
-    public void SetPersistentListenerState(int index, UnityEventCallState state) => PersistentCalls[index].callState = state;
+    public Object? GetPersistentTarget(int index) => m_PersistentCalls.GetListener(index).m_Target;
 
-    public UnityEventCallState GetPersistentListenerState(int index) => PersistentCalls[index].callState;
+    public void SetPersistentListenerState(int index, UnityEventCallState state) => m_PersistentCalls.GetListener(index).m_CallState = state;
 
-    /// <summary>The runtime listeners, in the order they were added.</summary>
-    public int ListenerCount => _listeners.Count;
+    public UnityEventCallState GetPersistentListenerState(int index) => m_PersistentCalls.GetListener(index).m_CallState;
 
-    public void RemoveAllListeners() => _listeners.Clear();
+    public void RemoveAllListeners() => m_Calls.m_RuntimeCalls.Clear();
 
     protected void AddCall(Il2CppSystem.Delegate? call)
     {
-        if (call != null) _listeners.Add(call);
+        if (call != null) m_Calls.m_RuntimeCalls.Add(call);
     }
 
     protected void RemoveCall(Il2CppSystem.Delegate? call)
     {
         if (call == null) return;
-        var index = _listeners.FindIndex(l => ReferenceEquals(l, call) || Equals(l.ManagedDelegate, call.ManagedDelegate));
-        if (index >= 0) _listeners.RemoveAt(index);
+        var calls = m_Calls.m_RuntimeCalls;
+        for (var i = 0; i < calls.Count; i++)
+        {
+            if (ReferenceEquals(calls[i], call) || Equals(calls[i].ManagedDelegate, call.ManagedDelegate))
+            {
+                calls.RemoveAt(i);
+                return;
+            }
+        }
     }
 
     protected void InvokeCalls(params object?[] args)
     {
-        foreach (var call in PersistentCalls.Where(c => c.callState != UnityEventCallState.Off).ToList()) call.Invoke(args);
-        foreach (var listener in _listeners.ToList()) listener.DynamicInvoke(args);
+        foreach (var call in m_PersistentCalls.m_Calls.ToArray()) call.Invoke(args);
+        foreach (var listener in m_Calls.m_RuntimeCalls.ToArray()) listener.DynamicInvoke(args);
     }
 }

@@ -13,5 +13,7 @@ public sealed partial class VisualEnvironment : VolumeComponent
 
     public IntParameter skyType { get; set; } = new(0);
 
+    public IntParameter cloudType { get; set; } = new(0);
+
     public SkyAmbientModeParameter skyAmbientMode { get; set; } = new(SkyAmbientMode.Dynamic);
 }

@@ -63,6 +63,9 @@ public partial struct Matrix4x4 : IEquatable<Matrix4x4>
         }
     }
 
+    public float determinant => new System.Numerics.Matrix4x4(
+        m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33).GetDeterminant();
+
     public Matrix4x4 transpose
     {
         get

@@ -24,6 +24,10 @@ public sealed partial class ParticleSystem : Component
         public float simulationSpeed { get => m_ParticleSystem.SimulationSpeed; set => m_ParticleSystem.SimulationSpeed = value; }
 
         public int maxParticles { get => m_ParticleSystem.MaxParticles; set => m_ParticleSystem.MaxParticles = value; }
+
+        public float startDelayMultiplier { get => m_ParticleSystem.StartDelay; set => m_ParticleSystem.StartDelay = value; }
+
+        public float startLifetimeMultiplier { get => m_ParticleSystem.StartLifetime; set => m_ParticleSystem.StartLifetime = value; }
     }
 
     public partial struct EmissionModule
@@ -72,6 +76,8 @@ public sealed partial class ParticleSystem : Component
     internal float Duration { get; set; } = 5f;
     internal float SimulationSpeed { get; set; } = 1f;
     internal int MaxParticles { get; set; } = 1000;
+    internal float StartDelay { get; set; }
+    internal float StartLifetime { get; set; } = 5f;
     internal bool EmissionEnabled { get; set; } = true;
     internal float RateOverTime { get; set; } = 10f;
     internal bool TriggerEnabled { get; set; }

@@ -37,6 +37,9 @@ public partial class Camera : Behaviour
     public bool allowHDR { get; set; } = true;
     public bool allowMSAA { get; set; } = true;
     public bool useOcclusionCulling { get; set; } = true;
+    public bool allowDynamicResolution { get; set; }
+
+    public void ResetAspect() => aspect = (float)pixelWidth / Math.Max(1, pixelHeight);
     public int pixelWidth => targetTexture?.width ?? Screen.width;
     public int pixelHeight => targetTexture?.height ?? Screen.height;
     public Matrix4x4 worldToCameraMatrix => transform.worldToLocalMatrix;

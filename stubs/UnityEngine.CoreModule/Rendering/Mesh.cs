@@ -1,4 +1,6 @@
 // Stand-in for UnityEngine.CoreModule (UnityEngine.Mesh): vertex and triangle data.
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+
 namespace UnityEngine;
 
 public sealed partial class Mesh : Object
@@ -11,13 +13,13 @@ public sealed partial class Mesh : Object
     {
     }
 
-    public Vector3[] vertices { get; set; } = System.Array.Empty<Vector3>();
+    public Il2CppStructArray<Vector3> vertices { get; set; } = new(0);
 
-    public Vector3[] normals { get; set; } = System.Array.Empty<Vector3>();
+    public Il2CppStructArray<Vector3> normals { get; set; } = new(0);
 
-    public Vector2[] uv { get; set; } = System.Array.Empty<Vector2>();
+    public Il2CppStructArray<Vector2> uv { get; set; } = new(0);
 
-    public int[] triangles { get; set; } = System.Array.Empty<int>();
+    public Il2CppStructArray<int> triangles { get; set; } = new(0);
 
     public Bounds bounds { get; set; }
 
@@ -27,7 +29,7 @@ public sealed partial class Mesh : Object
 
     public bool isReadable { get; set; } = true;
 
-    public Matrix4x4[] bindposes { get; set; } = System.Array.Empty<Matrix4x4>();
+    public Il2CppStructArray<Matrix4x4> bindposes { get; set; } = new(0);
 
     /// <summary>Blend shape names, in index order.</summary>
     public List<string> BlendShapes { get; } = new();
@@ -57,9 +59,9 @@ public sealed partial class Mesh : Object
 
     public void Clear()
     {
-        vertices = System.Array.Empty<Vector3>();
-        normals = System.Array.Empty<Vector3>();
-        uv = System.Array.Empty<Vector2>();
-        triangles = System.Array.Empty<int>();
+        vertices = new(0);
+        normals = new(0);
+        uv = new(0);
+        triangles = new(0);
     }
 }

@@ -1,4 +1,6 @@
 // Stand-in for UnityEngine.CoreModule (UnityEngine.Renderer): what draws a GameObject; holds its materials.
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+
 namespace UnityEngine;
 
 public partial class Renderer : Component
@@ -20,7 +22,7 @@ public partial class Renderer : Component
     public Material? material
     {
         get => materials.Length > 0 ? materials[0] : null;
-        set => materials = value == null ? System.Array.Empty<Material>() : new[] { value };
+        set => materials = new Il2CppReferenceArray<Material>(value == null ? System.Array.Empty<Material>() : new[] { value });
     }
 
     public Material? sharedMaterial
@@ -29,9 +31,9 @@ public partial class Renderer : Component
         set => material = value;
     }
 
-    public Material[] materials { get; set; } = System.Array.Empty<Material>();
+    public Il2CppReferenceArray<Material> materials { get; set; } = new(0);
 
-    public Material[] sharedMaterials
+    public Il2CppReferenceArray<Material> sharedMaterials
     {
         get => materials;
         set => materials = value;

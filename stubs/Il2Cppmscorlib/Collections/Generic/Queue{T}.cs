@@ -26,15 +26,30 @@ public partial class Queue<T> : Object, System.Collections.Generic.IEnumerable<T
 
     public int _size => _items.Count;
 
-    public void Enqueue(T item) => _items.Enqueue(item);
+    /// <summary>Bumped on every change, as the runtime's private field is.</summary>
+    public int _version { get; private set; }
 
-    public T Dequeue() => _items.Dequeue();
+    public void Enqueue(T item)
+    {
+        _items.Enqueue(item);
+        _version++;
+    }
+
+    public T Dequeue()
+    {
+        _version++;
+        return _items.Dequeue();
+    }
 
     public T Peek() => _items.Peek();
 
     public bool Contains(T item) => _items.Contains(item);
 
-    public void Clear() => _items.Clear();
+    public void Clear()
+    {
+        _items.Clear();
+        _version++;
+    }
 
     public T[] ToArray() => _items.ToArray();
 

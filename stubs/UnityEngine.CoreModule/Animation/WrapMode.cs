@@ -1,0 +1,12 @@
+// Stand-in for UnityEngine.CoreModule (UnityEngine.WrapMode): what an animation does past its end.
+namespace UnityEngine;
+
+public enum WrapMode
+{
+    Default = 0,
+    Once = 1,
+    Clamp = 1,
+    Loop = 2,
+    PingPong = 4,
+    ClampForever = 8,
+}
