@@ -1,4 +1,6 @@
 // Stand-in for Il2Cppmscorlib (Il2CppSystem.Collections.Generic.Queue<T>): a wrapped queue over a managed queue.
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+
 namespace Il2CppSystem.Collections.Generic;
 
 public partial class Queue<T> : Object, System.Collections.Generic.IEnumerable<T>
@@ -15,15 +17,39 @@ public partial class Queue<T> : Object, System.Collections.Generic.IEnumerable<T
 
     public int Count => _items.Count;
 
-    public void Enqueue(T item) => _items.Enqueue(item);
+    /// <summary>The ring buffer as the runtime's private fields read (here always packed from the head).</summary>
+    public Il2CppArrayBase<T> _array => new ManagedArray<T>(_items.ToArray());
 
-    public T Dequeue() => _items.Dequeue();
+    public int _head => 0;
+
+    public int _tail => _items.Count;
+
+    public int _size => _items.Count;
+
+    /// <summary>Bumped on every change, as the runtime's private field is.</summary>
+    public int _version { get; private set; }
+
+    public void Enqueue(T item)
+    {
+        _items.Enqueue(item);
+        _version++;
+    }
+
+    public T Dequeue()
+    {
+        _version++;
+        return _items.Dequeue();
+    }
 
     public T Peek() => _items.Peek();
 
     public bool Contains(T item) => _items.Contains(item);
 
-    public void Clear() => _items.Clear();
+    public void Clear()
+    {
+        _items.Clear();
+        _version++;
+    }
 
     public T[] ToArray() => _items.ToArray();
 

@@ -1,0 +1,9 @@
+// Stand-in for Assembly-CSharp (SledGrab): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class SledGrab : global::Bolt.Event
+{
+    public SledGrab(nint pointer) : base(pointer) { }
+    public SledGrab() : base(global::System.IntPtr.Zero) { }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetPlayerNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetSledNetworkIdValue() {  return default!; }
+}
