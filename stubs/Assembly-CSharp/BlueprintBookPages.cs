@@ -4,5 +4,5 @@ public partial class BlueprintBookPages : global::Il2CppSystem.Object
 {
     public BlueprintBookPages(nint pointer) : base(pointer) { }
     public BlueprintBookPages() : base(global::System.IntPtr.Zero) { }
-    public object _pages;
+    public global::Bolt.PrefabDatabase _pages;
 }

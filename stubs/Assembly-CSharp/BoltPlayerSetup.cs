@@ -19,7 +19,7 @@ public partial class BoltPlayerSetup : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnClothingEquipped(int arg0, object arg1) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnClothingUnequipped(int arg0, object arg1) {  }
     public global::Sons.Weapon.DamageController _damageController;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _entity;
+    public global::BoltEntity _entity;
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase gameObject;
     public static object SendPlayerHit { get; set; }
     public global::UnityEngine.Object _inventory;
@@ -31,6 +31,6 @@ public partial class BoltPlayerSetup : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Object GetTargetAnimator() {  return default!; }
     public global::UnityEngine.Object _playerAnimator;
     public int _itemId;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _storage;
+    public global::Sons.Inventory.StructureStorage _storage;
     public bool isKinematic;
 }

@@ -4,5 +4,5 @@ public partial class CommandChannel : global::Il2CppSystem.Object
 {
     public CommandChannel(nint pointer) : base(pointer) { }
     public CommandChannel() : base(global::System.IntPtr.Zero) { }
-    public object _cn;
+    public global::Il2CppSystem.Object _cn;
 }

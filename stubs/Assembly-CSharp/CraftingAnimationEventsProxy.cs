@@ -4,5 +4,5 @@ public partial class CraftingAnimationEventsProxy : global::UnityEngine.MonoBeha
 {
     public CraftingAnimationEventsProxy(nint pointer) : base(pointer) { }
     public CraftingAnimationEventsProxy() : base(global::System.IntPtr.Zero) { }
-    public object CurrentRecipe { get; set; }
+    public global::Il2CppSystem.Object CurrentRecipe { get; set; }
 }

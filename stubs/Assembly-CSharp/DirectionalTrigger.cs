@@ -4,8 +4,8 @@ public partial class DirectionalTrigger : global::UnityEngine.MonoBehaviour
 {
     public DirectionalTrigger(nint pointer) : base(pointer) { }
     public DirectionalTrigger() : base(global::System.IntPtr.Zero) { }
-    public global::UnityEngine.Component _colliderA;
-    public global::UnityEngine.Component _colliderB;
+    public global::FilterTriggerCollider _colliderA;
+    public global::FilterTriggerCollider _colliderB;
     public bool _useInnerBoundary;
     public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _trackedA;
     public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _trackedB;

@@ -11,7 +11,7 @@ public partial class FirstPersonCharacter : global::UnityEngine.MonoBehaviour
     public bool _activeHandlingLanded;
     public bool enabled;
     public bool _isInMidAction;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _rigidbody;
+    public global::UnityEngine.Rigidbody _rigidbody;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SetIsInMidAction(bool arg0) {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SetAnimatorJumpBool(bool arg0) {  return default!; }
@@ -33,7 +33,7 @@ public partial class FirstPersonCharacter : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Object GetComponentInParent<TM0>(bool arg0) {  return default!; }
     public float _fallDamageVelocity;
     public bool _allowFallDamage;
-    public global::UnityEngine.Object _primaryCollider;
+    public global::UnityEngine.Collider _primaryCollider;
     public bool Locked { get; set; }
     public bool _sitting;
     public bool _disableGravity;
@@ -54,7 +54,7 @@ public partial class FirstPersonCharacter : global::UnityEngine.MonoBehaviour
     public global::UnityEngine.Object setup;
     public float crouchHeight;
     public float _crouchColliderCenter;
-    public object _swimmingJumpTimer;
+    public global::Il2CppSystem.Object _swimmingJumpTimer;
     public bool _blockWaterJump;
     public float _swimSpeed;
     public float _swimSpeedMultiplier;

@@ -4,6 +4,6 @@ public partial class ForceLocalPosZero : global::Il2CppSystem.Object
 {
     public ForceLocalPosZero(nint pointer) : base(pointer) { }
     public ForceLocalPosZero() : base(global::System.IntPtr.Zero) { }
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase target;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase tr;
+    public global::UnityEngine.Transform target;
+    public global::UnityEngine.Transform tr;
 }

@@ -6,7 +6,7 @@ public partial class GolfCartState : global::Il2CppSystem.Object
     public GolfCartState() : base(global::System.IntPtr.Zero) { }
     public global::NetworkArray_Entity ConnectedSlots { get; set; }
     public global::Bolt.NetworkTransform Transform { get; set; }
-    public object Storage { get; set; }
+    public global::Bolt.NetworkStorage Storage { get; set; }
     public int OffsetStorage { get; set; }
     public global::Bolt.NetworkTransform FrontLeftWheel { get; set; }
     public global::Bolt.NetworkTransform FrontRightWheel { get; set; }
@@ -16,7 +16,7 @@ public partial class GolfCartState : global::Il2CppSystem.Object
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetDynamicInternal(string arg0, out int arg1) { arg1 = default!; }
     public object Meta { get; set; }
     public object RootObjects { get; set; }
-    public object RootState { get; set; }
+    public global::Il2CppSystem.Object RootState { get; set; }
     public object OffsetProperties { get; set; }
     public object AudioParams { get; set; }
     public global::UnityEngine.Vector3 Velocity { get; set; }

@@ -10,7 +10,7 @@ public partial class HangGliderSettings : global::UnityEngine.MonoBehaviour
     public float HeadingInputRate { get; set; }
     public float PitchInputRate { get; set; }
     public float TiltInputRate { get; set; }
-    public object ShapedPitchFactorCurve { get; set; }
+    public global::Il2CppSystem.Object ShapedPitchFactorCurve { get; set; }
     public float BaseDownPitchForce { get; set; }
     public float ConstantDownForce { get; set; }
     public float UpPitchDownForce { get; set; }

@@ -7,6 +7,6 @@ public partial class HudGui : global::UnityEngine.MonoBehaviour
     public static global::HudGui _instance;
     public global::PlayerTutorials _tutorials;
     public static global::HudGui Instance { get; set; }
-    public global::UnityEngine.Object Chatbox { get; set; }
+    public global::TheForest.UI.Multiplayer.ChatBox Chatbox { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisplayGeneralMessage(string arg0, float arg1, object arg2) {  }
 }

@@ -10,6 +10,6 @@ public partial class IScrewStructureWithStorageBase : global::UnityEngine.MonoBe
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void AddForce(global::UnityEngine.Vector3 arg0, object arg1) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void AddTorque(object arg0, object arg1) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetSourceStimuli(global::UnityEngine.Object arg0) {  }
-    public object _sourceStimuli;
+    public global::Il2CppSystem.Object _sourceStimuli;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetItemInstance(global::Sons.Inventory.ItemInstance arg0) {  }
 }

@@ -8,5 +8,5 @@ public partial class Input : global::Il2CppSystem.Object
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetMouseButtonDown(int arg0) {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetMouseButton(int arg0) {  return default!; }
     public static bool anyKeyDown;
-    public static object mouseScrollDelta;
+    public static global::FMOD.VECTOR mouseScrollDelta;
 }

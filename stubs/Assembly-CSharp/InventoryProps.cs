@@ -5,7 +5,6 @@ public partial class InventoryProps : global::UnityEngine.MonoBehaviour
     public InventoryProps(nint pointer) : base(pointer) { }
     public InventoryProps() : base(global::System.IntPtr.Zero) { }
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _playerInventory;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _playerAnimator;
     public object _gameObjectInstances;
     public object _leftHandWideBlendCoroutine;
     public global::PlayerAnimatorControl _playerAnimatorControl;

@@ -18,9 +18,9 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     public bool onRope;
     public float _disableSwimmingTimer;
     public float _forceDisableSwimmingAfter;
-    public object _rootPosition;
+    public global::FMOD.VECTOR _rootPosition;
     public bool onRopeWithGroundBelow;
-    public object _waterMinHeightRange;
+    public global::FMOD.VECTOR _waterMinHeightRange;
     public bool _swimLayerChange;
     public bool waterBlock;
     public float _underWaterOffset;
@@ -37,7 +37,7 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetIsSwimming(bool arg0) {  }
     public bool enabled;
     public float _knockdownTime;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _forceLocalPosZero;
+    public global::ForceLocalPosZero _forceLocalPosZero;
     public global::Il2CppSystem.Collections.Generic.List<global::IKnockDownReceiver> _knockDownReceivers;
     public global::Il2CppSystem.Collections.Generic.List<global::ICutsceneDisconnectReceiver> _cutsceneDisconnectReceivers;
     public global::UnityEngine.Rigidbody controller;

@@ -112,7 +112,7 @@ public partial class PlayerState : global::UnityEngine.MonoBehaviour
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase RootState { get; set; }
     public int OffsetProperties { get; set; }
     public int OffsetStorage { get; set; }
-    public object Storage { get; set; }
+    public global::Bolt.NetworkStorage Storage { get; set; }
     public global::Bolt.Entity Entity { get; set; }
     public object Animators { get; set; }
     public global::UnityEngine.Color PlayerColor { get; set; }

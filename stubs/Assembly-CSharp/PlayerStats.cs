@@ -4,10 +4,8 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
 {
     public PlayerStats(nint pointer) : base(pointer) { }
     public PlayerStats() : base(global::System.IntPtr.Zero) { }
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _inventory;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _animator;
-    public object _dyingState;
-    public static object DyingState { get; set; }
+    public global::UnityEngine.Object _inventory;
+    public global::PlayerStats.DyingState _dyingState;
     public bool _playerIsDowned;
     public bool _respawning;
     public bool _healing;
@@ -121,11 +119,24 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
     public float _currentModifiedTemperatureBlendDelta;
     public float _thermalRatingAfterWetnessPenalty;
     public global::Sons.Wearable.Armour.PlayerArmourSystem ArmourSystem { get; set; }
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _playerEntityCache;
+    public global::BoltEntity _playerEntityCache;
     public bool isAttached;
     public int Id { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LoadSlotActivated(object arg0, object arg1) {  }
     public bool isOwner;
     public object networkId;
     public global::UnityEngine.Object _damageController;
+    public bool _doGotCleanCheck;
+    public enum DyingState
+    {
+        Alive,
+        NotDying,
+        Downed,
+        FinalDeath,
+        Dying,
+        NONE,
+        Healthy,
+        None,
+        Dead,
+    }
 }

@@ -6,7 +6,7 @@ public partial class PlayerStructurePlaceAction : global::UnityEngine.MonoBehavi
     public PlayerStructurePlaceAction() : base(global::System.IntPtr.Zero) { }
     public bool InPlacementMode { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EnterPlacementMode(global::Sons.Crafting.Structures.StructureRecipe arg0, bool arg1, bool arg2, global::UnityEngine.Vector3 arg3) {  }
-    public object _activePlaceOperation;
+    public global::Il2CppSystem.Object _activePlaceOperation;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnCancelPlacement() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnPlaceStructureNode() {  }
     public object _inventory;

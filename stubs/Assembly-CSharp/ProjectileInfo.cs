@@ -15,4 +15,5 @@ public partial class ProjectileInfo : global::Il2CppSystem.Object
     public bool skipImpactObject;
     public bool floatsInLiquid;
     public bool ignoreInstigator;
+    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase sourceTransform;
 }

@@ -5,6 +5,6 @@ public partial class ScrewStructureWithStorage : global::UnityEngine.MonoBehavio
     public ScrewStructureWithStorage(nint pointer) : base(pointer) { }
     public ScrewStructureWithStorage() : base(global::System.IntPtr.Zero) { }
     public global::BoltEntity entity;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _storageSlots;
+    public global::Il2CppSystem.Collections.Generic.List<global::Sons.Inventory.StructureStorage> _storageSlots;
     public bool _isBusy;
 }

@@ -5,5 +5,5 @@ public partial class SonsLaunch : global::Il2CppSystem.Object
     public SonsLaunch(nint pointer) : base(pointer) { }
     public SonsLaunch() : base(global::System.IntPtr.Zero) { }
     public static object Start { get; set; }
-    public object _titleSceneLoader;
+    public global::TheForest.Utils.DisableAfterDelay _titleSceneLoader;
 }

@@ -5,7 +5,7 @@ public partial class StructureCraftingSystem : global::UnityEngine.MonoBehaviour
     public StructureCraftingSystem(nint pointer) : base(pointer) { }
     public StructureCraftingSystem() : base(global::System.IntPtr.Zero) { }
     public object _activeStructureNodes;
-    public object _recipeDatabase;
+    public global::Sons.Crafting.CraftingRecipeDatabase _recipeDatabase;
     public bool InBuildMode { get; set; }
     public global::Sons.Crafting.Structures.StructureCraftingNode ActiveStructureNode { get; set; }
     public bool InstantBuild { get; set; }

@@ -7,18 +7,18 @@ public partial class Vitals : global::UnityEngine.MonoBehaviour
     public nint Pointer { get; set; }
     public bool _hasDied;
     public global::BreathingData LungBreathing { get; set; }
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _health;
-    public float _lowHealthThreshold;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _sickness;
+    public global::Sons.StatSystem.Stat _health;
+    public int _lowHealthThreshold;
+    public global::Sons.StatSystem.Stat _sickness;
     public static object SetHealth { get; set; }
     public float _targetHealth;
     public global::Sons.StatSystem.StatsManager _statsManager;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _strength;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _vitality;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _stamina;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _hydration;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _fullness;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _rested;
+    public global::Sons.StatSystem.Stat _strength;
+    public global::Sons.StatSystem.Stat _vitality;
+    public global::Sons.StatSystem.Stat _stamina;
+    public global::Sons.StatSystem.Stat _hydration;
+    public global::Sons.StatSystem.Stat _fullness;
+    public global::Sons.StatSystem.Stat _rested;
     public global::Sons.Items.Core.StatRecipe _activeCookingBuffRecipe;
     public object _cookingRecipeDatabase;
     public float _hydrationDrainBuffModifier;

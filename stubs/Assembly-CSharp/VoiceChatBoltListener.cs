@@ -10,5 +10,5 @@ public partial class VoiceChatBoltListener : global::Il2CppSystem.Object
     public static global::UdpKit.UdpChannelName _voiceChannel;
     public object _talkingPlayers;
     public float _positionalVoiceAreaOfInterest;
-    public object _voicePlayer;
+    public global::Il2CppSystem.Object _voicePlayer;
 }

@@ -5,13 +5,12 @@ public partial class BoltEntity : global::UnityEngine.MonoBehaviour
     public BoltEntity(nint pointer) : base(pointer) { }
     public BoltEntity() : base(global::System.IntPtr.Zero) { }
     public global::UnityEngine.Transform transform;
-    public object networkId;
+    public global::Bolt.NetworkId networkId;
     public bool isAttached;
     public global::Bolt.Entity _entity;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
     public bool isOwner;
     public global::Bolt.PrefabId prefabId;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Object GetComponent<TM0>() {  return default!; }
     public global::BoltConnection source;
     public global::UnityEngine.GameObject gameObject;
     public bool isFrozen;
@@ -22,9 +21,10 @@ public partial class BoltEntity : global::UnityEngine.MonoBehaviour
     public bool _detachOnDisable;
     public global::Bolt.UniqueId serializerGuid;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool StateIs<TM0>() {  return default!; }
-    public object sceneGuid;
+    public global::Bolt.UniqueId sceneGuid;
     public int _prefabId;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetComponents<TM0>() {  return default!; }
     public bool hasControl;
     public object Serializer { get; set; }
+    public bool _allowInstantiateOnClient;
 }

@@ -11,7 +11,7 @@ namespace Ballistics
         public float MaximumDeltaTime { get; set; }
         public bool BulletDrop { get; set; }
         public bool BulletDrag { get; set; }
-        public object WindVelocity { get; set; }
+        public global::FMOD.VECTOR WindVelocity { get; set; }
         public float AirDensity { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace Ballistics
     {
         public BulletHandler(nint pointer) : base(pointer) { }
         public BulletHandler() : base(global::System.IntPtr.Zero) { }
-        public static global::UnityEngine.Object _instance;
-        public global::UnityEngine.Object ballisticSettings;
+        public static global::Ballistics.BulletHandler _instance;
+        public global::Ballistics.BallisticSettings ballisticSettings;
     }
 }

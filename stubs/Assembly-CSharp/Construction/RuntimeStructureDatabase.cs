@@ -14,9 +14,15 @@ namespace Construction
         public static bool IsLoadingPrefab { get; set; }
         public static object StructureGenerators { get; set; }
         public static global::Il2CppSystem.Collections.Generic.List<global::Construction.IStructure> DirtiedStructureCache { get; set; }
-        public static object RegisterStructureAction { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetStructureDirty(global::Construction.IStructure arg0, bool arg1) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ClearDirtiedStructuresCache() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Endnight_Animation_ILastUpdateProxyReceiver_LastUpdate() {  }
+        public partial class RegisterStructureAction : global::Il2CppSystem.Object
+        {
+            public RegisterStructureAction(nint pointer) : base(pointer) { }
+            public RegisterStructureAction() : base(global::System.IntPtr.Zero) { }
+            public static object Execute { get; set; }
+            public global::Construction.Structure Structure { get; set; }
+        }
     }
 }

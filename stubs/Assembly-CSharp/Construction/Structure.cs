@@ -6,7 +6,7 @@ namespace Construction
     {
         public Structure(nint pointer) : base(pointer) { }
         public Structure() : base(global::System.IntPtr.Zero) { }
-        public int TypeID { get; set; }
+        public ushort TypeID { get; set; }
         public uint? InstanceID { get; set; }
         public global::UnityEngine.Transform ElementRoot { get; set; }
         public object _structures;

@@ -6,6 +6,11 @@ namespace Sons
     {
         public Loading(nint pointer) : base(pointer) { }
         public Loading() : base(global::System.IntPtr.Zero) { }
-        public static object SonsSceneManager { get; set; }
+        public partial class SonsSceneManager : global::Il2CppSystem.Object
+        {
+            public SonsSceneManager(nint pointer) : base(pointer) { }
+            public SonsSceneManager() : base(global::System.IntPtr.Zero) { }
+            public static string OptionsMenuSceneName { get; set; }
+        }
     }
 }

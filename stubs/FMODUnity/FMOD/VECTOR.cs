@@ -6,8 +6,8 @@ namespace FMOD
     {
         public VECTOR(nint pointer) : base(pointer) { }
         public VECTOR() : base(global::System.IntPtr.Zero) { }
-        public object x;
-        public object y;
-        public object z;
+        public float x;
+        public float y;
+        public float z;
     }
 }

@@ -8,8 +8,8 @@ namespace Bolt
         public Entity() : base(global::System.IntPtr.Zero) { }
         public bool IsOwner { get; set; }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase Serializer { get; set; }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase UnityObject { get; set; }
-        public object NetworkId { get; set; }
+        public global::UnityEngine.Object UnityObject { get; set; }
+        public global::Bolt.NetworkId NetworkId { get; set; }
         public bool IsAttached { get; set; }
         public global::BoltConnection Source { get; set; }
         public global::Bolt.PrefabId PrefabId { get; set; }

@@ -6,7 +6,7 @@ namespace Bolt
     {
         public EntityChannel(nint pointer) : base(pointer) { }
         public EntityChannel() : base(global::System.IntPtr.Zero) { }
-        public object _incommingDict;
+        public global::Il2CppSystem.Object _incommingDict;
         public object _cn;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ReadUpdate(global::Bolt.Packet arg0) {  }
     }

@@ -6,8 +6,8 @@ namespace Bolt
     {
         public EntityProxy(nint pointer) : base(pointer) { }
         public EntityProxy() : base(global::System.IntPtr.Zero) { }
-        public object NetworkId { get; set; }
+        public global::Bolt.NetworkId NetworkId { get; set; }
         public global::Bolt.Entity Entity { get; set; }
-        public object Connection { get; set; }
+        public global::Il2CppSystem.Object Connection { get; set; }
     }
 }

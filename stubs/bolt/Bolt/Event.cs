@@ -10,7 +10,7 @@ namespace Bolt
         public int Targets { get; set; }
         public global::Bolt.Entity TargetEntity { get; set; }
         public global::BoltConnection TargetConnection { get; set; }
-        public object storage;
+        public global::Il2CppSystem.Object storage;
         public global::Bolt.Event_Meta Meta { get; set; }
         public uint Sequence { get; set; }
         public object Reliability { get; set; }

@@ -7,7 +7,7 @@ namespace Bolt
         public NetworkId(nint pointer) : base(pointer) { }
         public NetworkId() : base(global::System.IntPtr.Zero) { }
         public NetworkId(ulong arg0) : base(global::System.IntPtr.Zero) {  }
-        public int PackedValue { get; set; }
+        public ulong PackedValue { get; set; }
         public NetworkId(uint arg0, uint arg1) : base(global::System.IntPtr.Zero) {  }
     }
 }

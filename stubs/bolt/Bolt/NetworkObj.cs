@@ -11,6 +11,6 @@ namespace Bolt
         public int OffsetProperties { get; set; }
         public int OffsetObjects { get; set; }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase RootState { get; set; }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase Storage { get; set; }
+        public global::Bolt.NetworkStorage Storage { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace Bolt
     {
         public NetworkTransform(nint pointer) : base(pointer) { }
         public NetworkTransform() : base(global::System.IntPtr.Zero) { }
-        public object Clamper { get; set; }
+        public global::Il2CppSystem.Object Clamper { get; set; }
         public static object __c;
         public global::UnityEngine.Transform Simulate { get; set; }
         public global::UnityEngine.Transform Render { get; set; }

@@ -11,6 +11,11 @@ namespace Endnight.Utilities
         public static global::Endnight.Utilities.MainThreadRunner _instance;
         public object _fixedUpdateActions;
         public object _fixedUpdateActionKeys;
-        public static object ActionLinkType { get; set; }
+        public partial class ActionLinkType : global::Il2CppSystem.Object
+        {
+            public ActionLinkType(nint pointer) : base(pointer) { }
+            public ActionLinkType() : base(global::System.IntPtr.Zero) { }
+            public static object FixedAction { get; set; }
+        }
     }
 }

@@ -9,6 +9,11 @@ namespace Sons.Animation
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RegisterLayerBehaviourDisabler(global::Sons.Animation.ILayerBehaviourActivator arg0) {  }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _animator;
         public object _layersData;
-        public static object LayerBehaviours { get; set; }
+        public partial class LayerBehaviours : global::Il2CppSystem.Object
+        {
+            public LayerBehaviours(nint pointer) : base(pointer) { }
+            public LayerBehaviours() : base(global::System.IntPtr.Zero) { }
+            public static object Enable { get; set; }
+        }
     }
 }

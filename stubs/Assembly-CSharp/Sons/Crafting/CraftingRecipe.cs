@@ -6,8 +6,8 @@ namespace Sons.Crafting
     {
         public CraftingRecipe(nint pointer) : base(pointer) { }
         public CraftingRecipe() : base(global::System.IntPtr.Zero) { }
-        public object _ingredients;
-        public object _resultingItems;
+        public global::Il2CppSystem.Object _ingredients;
+        public global::Il2CppSystem.Object _resultingItems;
         public bool _forceNewItemInstance;
         public object _recipeType;
         public static global::Sons.Items.Core.ArrowUpgradeItemData.Type Type { get; set; }

@@ -11,7 +11,7 @@ namespace Sons.Crafting
         public object _OnCraftComplete_k__BackingField;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryCombineIngredients() {  return default!; }
         public global::CraftingAnimationEventsProxy _craftingAnimationEventsProxy;
-        public object _lastCraftedRecipe;
+        public global::Il2CppSystem.Object _lastCraftedRecipe;
         public bool _isInitialized;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetIngredientCount(int arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool CanHoldMoreOfIngredient(int arg0) {  return default!; }

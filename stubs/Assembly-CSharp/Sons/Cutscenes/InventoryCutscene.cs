@@ -14,6 +14,6 @@ namespace Sons.Cutscenes
         public bool _isCleaningUp;
         public bool _inQuickSelectMode;
         public bool _inConstructionMaterialMode;
-        public object _playerAnimator;
+        public global::Il2CppSystem.Object _playerAnimator;
     }
 }

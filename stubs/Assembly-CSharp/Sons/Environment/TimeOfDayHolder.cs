@@ -18,6 +18,6 @@ namespace Sons.Environment
         public object _jumpTime;
         public bool _jumpTimeStarted;
         public float _holdTime;
-        public object _overrideTimeOfDay;
+        public global::TimeOfDay _overrideTimeOfDay;
     }
 }

@@ -6,9 +6,9 @@ namespace Sons.Gameplay
     {
         public GolfCartController(nint pointer) : base(pointer) { }
         public GolfCartController() : base(global::System.IntPtr.Zero) { }
-        public global::AutoTimer _idleBrakeTimer;
-        public global::AutoTimer _shoveCooldownTimer;
-        public global::AutoTimer _reverseBeepTimer;
+        public global::Endnight.Utilities.Timer.AutoTimer _idleBrakeTimer;
+        public global::Endnight.Utilities.Timer.AutoTimer _shoveCooldownTimer;
+        public global::Endnight.Utilities.Timer.AutoTimer _reverseBeepTimer;
         public float _cloudFactor;
         public global::TimeOfDay _currentTimeOfDay;
         public bool _lightsOn;
@@ -23,13 +23,11 @@ namespace Sons.Gameplay
         public global::UnityEngine.Object _headlightRenderer;
         public object _headlightOnMaterials;
         public object _headlightOffMaterials;
-        public object _saver;
+        public global::Il2CppSystem.Object _saver;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectSlot(object arg0) {  }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _externalEntityTransforms;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _externalPlayerAnimators;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _externalVailActors;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _isLocalConnectedSlots;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _localConnectedActions;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _localConnectedActors;
         public bool _isInDeepWater;
         public object _lightSetCoroutine;
@@ -44,13 +42,13 @@ namespace Sons.Gameplay
         public global::FMOD.Studio.EventInstance _hornEventInstance;
         public object _wheelEventInstances;
         public object _disconnectPlayerLocators;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _localPlayerDriverAction;
+        public global::Sons.Gameplay.IGolfCartAction _localPlayerDriverAction;
         public global::BoltEntity _ownedGolfCartGhostEntity;
         public global::BoltEntity _externalGolfCartGhostEntity;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetToKinematic(bool arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetRootTransformSynced(bool arg0) {  }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _previousProcessedConnectedSlots;
-        public global::UnityEngine.Object entity;
+        public global::BoltEntity entity;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
         public object BoltEntityState { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetPlayerSeatPositionAndRotation(float arg0, ref global::UnityEngine.Vector3 arg1, ref global::UnityEngine.Quaternion arg2, int arg3) {  }
@@ -60,7 +58,7 @@ namespace Sons.Gameplay
         public global::Sons.Animation.IkTargetsController _currentDriverIkTargetsController;
         public global::Sons.Animation.IkTargetsController _externalDriverIkTargetsController;
         public global::Sons.Ai.Vail.StimuliTypes.GolfCartStimuli _robbyStimuli;
-        public object _definition;
+        public global::Il2CppSystem.Object _definition;
         public float _currentPower;
         public global::UnityEngine.GameObject _ownedGolfCartGhost;
         public global::Sons.Gameplay.GolfCartGhostController _ownedGolfCartGhostController;

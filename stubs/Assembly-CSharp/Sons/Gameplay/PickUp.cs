@@ -7,8 +7,8 @@ namespace Sons.Gameplay
         public PickUp(nint pointer) : base(pointer) { }
         public PickUp() : base(global::System.IntPtr.Zero) { }
         public int _itemId;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _ItemInstance_k__BackingField;
-        public object _amount;
+        public global::Sons.Inventory.ItemInstance _ItemInstance_k__BackingField;
+        public global::Il2CppSystem.Object _amount;
         public int _amountToAdd;
         public bool _infinite;
         public object _additionalItems;
@@ -35,5 +35,13 @@ namespace Sons.Gameplay
         public bool _needsFullBodyInteraction;
         public bool _poolManagerDespawnCreature;
         public object _spawnAfterPickupTr;
+        public bool isKinematic;
+        public global::UnityEngine.Vector3 position;
+        public global::UnityEngine.Quaternion rotation;
+        public global::UnityEngine.Object entity;
+        public global::UnityEngine.Object _armourSystem;
+        public global::UnityEngine.Object _clothingSystem;
+        public global::UnityEngine.Object _raceSystem;
+        public global::UnityEngine.Object _inventoryProps;
     }
 }

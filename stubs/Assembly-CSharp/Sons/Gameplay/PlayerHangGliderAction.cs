@@ -8,7 +8,7 @@ namespace Sons.Gameplay
         public PlayerHangGliderAction() : base(global::System.IntPtr.Zero) { }
         public bool _isGliding;
         public bool enabled;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _hangGliderTransform;
+        public global::UnityEngine.Transform _hangGliderTransform;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void BeginGliding() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StopGliding() {  }
         public global::UnityEngine.Rigidbody _rigidbody;

@@ -11,7 +11,7 @@ namespace Sons.Inventory
         public global::UnityEngine.GameObject gameObject;
         public global::UnityEngine.GameObject _objectToHideDuringConsumeAnimation;
         public bool _shouldAnimate;
-        public object _volumeModule;
+        public global::Il2CppSystem.Object _volumeModule;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void TryPerformAction(global::Sons.Inventory.ItemInstance arg0, bool arg1) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnConsumeComplete() {  }
     }

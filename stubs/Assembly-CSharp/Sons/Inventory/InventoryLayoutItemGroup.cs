@@ -9,9 +9,9 @@ namespace Sons.Inventory
         public global::UnityEngine.Object gameObject;
         public global::UnityEngine.Transform transform;
         public int _itemId;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetComponent<TM0>() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppSystem.Object GetComponent<TM0>() {  return default!; }
         public bool isActiveAndEnabled;
-        public global::UnityEngine.Object _inventory;
+        public global::TheForest.Items.Inventory.PlayerInventory _inventory;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetItemData() {  return default!; }
         public bool _isOneToOneCollection;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Inventory.InventoryLayoutItem> _layoutItems;

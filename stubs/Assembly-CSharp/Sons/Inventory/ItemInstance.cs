@@ -7,18 +7,17 @@ namespace Sons.Inventory
         public ItemInstance(nint pointer) : base(pointer) { }
         public ItemInstance() : base(global::System.IntPtr.Zero) { }
         public int _itemID;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _ItemObject_k__BackingField;
+        public global::UnityEngine.GameObject _ItemObject_k__BackingField;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetModule<TM0>(out global::Sons.Inventory.RangedWeaponItemInstanceModule arg0) { arg0 = default!; return default!; }
         public global::Sons.Items.Core.ItemData _data;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Inventory.ItemInstanceModule> _modules;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _itemRenderable;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetItemObject(object arg0, bool arg1) {  }
-        public global::UnityEngine.Object ItemObject { get; set; }
-        public global::UnityEngine.Object Data { get; set; }
+        public global::UnityEngine.GameObject ItemObject { get; set; }
+        public global::Sons.Items.Core.ItemData Data { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Inventory.ItemInstanceBoltDataToken GetBoltDataToken() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetModuleSaveData() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RefreshItemObject(bool arg0) {  }
-        public static object ItemInstanceModuleType { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetOrAddModule(out global::Sons.Inventory.BloodRevealItemInstanceModule arg0) { arg0 = default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetModule(out global::Sons.Inventory.RangedWeaponItemInstanceModule arg0) { arg0 = default!; return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetModule<TM0>(out global::Sons.Inventory.ArrowUpgradeItemInstanceModule arg0) { arg0 = default!; return default!; }
@@ -36,5 +35,18 @@ namespace Sons.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetModule<TM0>(out global::Sons.Inventory.ItemPlatingItemInstanceModule arg0) { arg0 = default!; return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetModule<TM0>(out global::Sons.Inventory.VisualVariantItemInstanceModule arg0) { arg0 = default!; return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetModule<TM0>(out global::Sons.Inventory.VolumeContainerItemInstanceModule arg0) { arg0 = default!; return default!; }
+        public enum ItemInstanceModuleType
+        {
+            BloodReveal,
+            DismemberedLimb,
+            GPSLocator,
+            Perishable,
+            RangedWeapon,
+            StructureElement,
+            VisualVariant,
+            VolumeContainer,
+            ItemPlating,
+            ArrowUpgrade,
+        }
     }
 }

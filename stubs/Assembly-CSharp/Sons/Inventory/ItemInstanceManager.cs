@@ -14,7 +14,7 @@ namespace Sons.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryAddItem(global::Sons.Inventory.ItemInstance arg0, bool arg1) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int RemoveItems(int arg0, int arg1, bool arg2) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryRemoveItem(global::Sons.Inventory.ItemInstance arg0) {  return default!; }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase ItemsAddedEvent { get; set; }
+        public global::Il2CppSystem.Action<int, int> ItemsAddedEvent { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetItemCount(int arg0) {  return default!; }
         public partial class ItemInstanceManagerSaveData : global::Il2CppSystem.Object
         {

@@ -6,7 +6,6 @@ namespace Sons.Inventory
     {
         public ItemInstanceModuleUpdater(nint pointer) : base(pointer) { }
         public ItemInstanceModuleUpdater() : base(global::System.IntPtr.Zero) { }
-        public static object _instance;
         public static bool HasInstance { get; set; }
     }
 }

@@ -12,11 +12,11 @@ namespace Sons.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetState(global::Sons.Items.Core.PerishableItemData.State arg0, float arg1, bool arg2) {  }
         public float _remainingSecondsUntilDecay;
         public object _CurrentStateData_k__BackingField;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetSaveData() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Inventory.ItemInstanceModule.SaveData GetSaveData() {  return default!; }
         public object _itemObject;
         public int ItemId { get; set; }
-        public object _data;
-        public object CurrentStateData { get; set; }
+        public global::Il2CppSystem.Object _data;
+        public global::Il2CppSystem.Object CurrentStateData { get; set; }
         public float TimeRemainingInState { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Decay() {  }

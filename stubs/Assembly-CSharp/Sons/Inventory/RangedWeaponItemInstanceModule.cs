@@ -6,7 +6,7 @@ namespace Sons.Inventory
     {
         public RangedWeaponItemInstanceModule(nint pointer) : base(pointer) { }
         public RangedWeaponItemInstanceModule() : base(global::System.IntPtr.Zero) { }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _rangedWeapon;
+        public global::Sons.Weapon.RangedWeapon _rangedWeapon;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _ammo;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Items.Core.WeaponMod> _weaponMods;
         public int _ammoType;

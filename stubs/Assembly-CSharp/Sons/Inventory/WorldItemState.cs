@@ -6,11 +6,10 @@ namespace Sons.Inventory
     {
         public WorldItemState(nint pointer) : base(pointer) { }
         public WorldItemState() : base(global::System.IntPtr.Zero) { }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase ItemStateData { get; set; }
         public string ObjectNameId { get; set; }
         public int State { get; set; }
-        public object Position { get; set; }
-        public object Rotation { get; set; }
+        public global::FMOD.VECTOR Position { get; set; }
+        public global::FMOD.VECTOR Rotation { get; set; }
         public int ItemId { get; set; }
         public bool RuntimeCreated { get; set; }
     }

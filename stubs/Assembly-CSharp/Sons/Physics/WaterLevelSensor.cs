@@ -6,7 +6,7 @@ namespace Sons.Physics
     {
         public WaterLevelSensor(nint pointer) : base(pointer) { }
         public WaterLevelSensor() : base(global::System.IntPtr.Zero) { }
-        public object _rigidBody;
+        public global::Il2CppSystem.Object _rigidBody;
         public bool _isInWater;
         public bool _isInOcean;
         public object _lastWaterCollider;

@@ -12,7 +12,6 @@ namespace Sons.StatSystem
         public global::UnityEngine.CapsuleCollider _capsuleCollider;
         public global::UnityEngine.Transform _transform;
         public object _collType;
-        public static object ColliderType { get; set; }
         public float _heightOffset;
         public float _groundAngleMaxConstruction;
         public int _smoothedLayerMask;
@@ -20,13 +19,20 @@ namespace Sons.StatSystem
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FixedUpdate() {  }
         public bool AnyPointBelow { get; set; }
         public global::UnityEngine.GameObject gameObject;
-        public object _collCheck;
-        public object _contacts;
+        public global::Bolt.NetworkStorage _collCheck;
+        public global::Bolt.NetworkStorage _contacts;
         public bool _anyPointBelow;
         public bool _testBelow;
         public bool _inContact;
         public int _collisionCount;
         public int _lowStuckPointCount;
         public int _stuckPointCount;
+        public partial class ColliderType : global::Il2CppSystem.Object
+        {
+            public ColliderType(nint pointer) : base(pointer) { }
+            public ColliderType() : base(global::System.IntPtr.Zero) { }
+            public static object CAPSULE { get; set; }
+            public static object TriAndHeight { get; set; }
+        }
     }
 }

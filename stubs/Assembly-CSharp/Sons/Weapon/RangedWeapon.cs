@@ -6,7 +6,7 @@ namespace Sons.Weapon
     {
         public RangedWeapon(nint pointer) : base(pointer) { }
         public RangedWeapon() : base(global::System.IntPtr.Zero) { }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _ammo;
+        public global::Sons.Weapon.RangedWeapon.Ammo _ammo;
         public int _weaponItemId;
         public bool _isLocalPlayer;
         public bool _controlledByAI;

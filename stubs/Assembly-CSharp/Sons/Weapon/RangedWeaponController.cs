@@ -21,14 +21,12 @@ namespace Sons.Weapon
         public bool _reloadQueued;
         public bool _isReloading;
         public object _attackState;
-        public static object AttackState { get; set; }
         public bool _isCharging;
         public bool _itemWasThrown;
         public bool _equipLeftHandWhenReloadIsDone;
         public bool _stashedLeftHandToFire;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsLocalPlayer() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsItemIdle() {  return default!; }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _playerAnimator;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _muzzleFlashPrefab;
         public object _muzzleFlashInstance;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _ammoSpawn;
@@ -38,13 +36,12 @@ namespace Sons.Weapon
         public global::UnityEngine.Vector3 _casingVelocity;
         public global::UnityEngine.Vector3 _casingAngularVelocity;
         public object _playFireAudio;
-        public static object FireAudio { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnMuzzleFlash() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SpawnCasing() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Items.Core.ItemRenderable GetComponent<TM0>() {  return default!; }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _playerAnimatorControl;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _receiver;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _playerRootTransform;
+        public global::PlayerAnimatorControl _playerAnimatorControl;
+        public global::Sons.Animation.AnimationEventReceiver _receiver;
+        public global::UnityEngine.Transform _playerRootTransform;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _playerBaseTransform;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _cameraFovManager;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object RangeReloadCallback() {  return default!; }
@@ -73,5 +70,17 @@ namespace Sons.Weapon
         public bool _requiresTwoHandsToFire;
         public bool _reloadSingleRound;
         public bool _canInterruptReload;
+        public partial class AttackState : global::Il2CppSystem.Object
+        {
+            public AttackState(nint pointer) : base(pointer) { }
+            public AttackState() : base(global::System.IntPtr.Zero) { }
+            public static object None { get; set; }
+        }
+        public partial class FireAudio : global::Il2CppSystem.Object
+        {
+            public FireAudio(nint pointer) : base(pointer) { }
+            public FireAudio() : base(global::System.IntPtr.Zero) { }
+            public static object MuzzleLight { get; set; }
+        }
     }
 }

@@ -6,6 +6,10 @@ namespace TheForest.Utils
     {
         public Items(nint pointer) : base(pointer) { }
         public Items() : base(global::System.IntPtr.Zero) { }
-        public static object ItemAnimatorHashHelper { get; set; }
+        public partial class ItemAnimatorHashHelper : global::Il2CppSystem.Object
+        {
+            public ItemAnimatorHashHelper(nint pointer) : base(pointer) { }
+            public ItemAnimatorHashHelper() : base(global::System.IntPtr.Zero) { }
+        }
     }
 }

@@ -6,6 +6,12 @@ namespace TheForest.Utils
     {
         public Settings(nint pointer) : base(pointer) { }
         public Settings() : base(global::System.IntPtr.Zero) { }
-        public static object GameSettings { get; set; }
+        public partial class GameSettings : global::Il2CppSystem.Object
+        {
+            public GameSettings(nint pointer) : base(pointer) { }
+            public GameSettings() : base(global::System.IntPtr.Zero) { }
+            public static object Survival { get; set; }
+            public static bool InitDone { get; set; }
+        }
     }
 }

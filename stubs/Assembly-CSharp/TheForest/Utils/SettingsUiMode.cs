@@ -6,6 +6,11 @@ namespace TheForest.Utils
     {
         public SettingsUiMode(nint pointer) : base(pointer) { }
         public SettingsUiMode() : base(global::System.IntPtr.Zero) { }
-        public static object ESettingsUiMode { get; set; }
+        public partial class ESettingsUiMode : global::Il2CppSystem.Object
+        {
+            public ESettingsUiMode(nint pointer) : base(pointer) { }
+            public ESettingsUiMode() : base(global::System.IntPtr.Zero) { }
+            public static object Blacklist { get; set; }
+        }
     }
 }

@@ -7,6 +7,6 @@ namespace Sons.Ai.Vail
         public Thought(nint pointer) : base(pointer) { }
         public Thought() : base(global::System.IntPtr.Zero) { }
         public object _stimuliQuery;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CanRun(global::Sons.Ai.Vail.VailActor arg0, ref global::Sons.Ai.Vail.IStimuli arg1, global::ConditionSet arg2, bool arg3) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CanRun(global::Sons.Ai.Vail.VailActor arg0, ref global::Sons.Ai.Vail.IStimuli arg1, global::Sons.Ai.Vail.StimuliQueries.ConditionSet arg2, bool arg3) {  }
     }
 }

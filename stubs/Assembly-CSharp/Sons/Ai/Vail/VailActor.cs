@@ -6,7 +6,7 @@ namespace Sons.Ai.Vail
     {
         public VailActor(nint pointer) : base(pointer) { }
         public VailActor() : base(global::System.IntPtr.Zero) { }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _actorNetworked;
+        public global::Sons.Ai.Vail.VailActorNetworked _actorNetworked;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
         public object _id;
         public int _worldSimUniqueId;

@@ -6,7 +6,7 @@ namespace Sons.Ai.Vail
     {
         public VailActorManager(nint pointer) : base(pointer) { }
         public VailActorManager() : base(global::System.IntPtr.Zero) { }
-        public static global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _instance;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _activeActors;
+        public static global::Sons.Ai.Vail.VailActorManager _instance;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Ai.Vail.VailActor> _activeActors;
     }
 }

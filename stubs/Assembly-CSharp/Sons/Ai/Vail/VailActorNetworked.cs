@@ -8,8 +8,8 @@ namespace Sons.Ai.Vail
         public VailActorNetworked() : base(global::System.IntPtr.Zero) { }
         public global::BoltEntity entity;
         public bool enabled;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _entity;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _vailActor;
+        public global::BoltEntity _entity;
+        public global::Sons.Ai.Vail.VailActor _vailActor;
         public global::UnityEngine.Transform transform;
     }
 }

@@ -6,6 +6,5 @@ namespace Sons.Ai.Vail
     {
         public VailTypes(nint pointer) : base(pointer) { }
         public VailTypes() : base(global::System.IntPtr.Zero) { }
-        public static global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _typeToClass;
     }
 }

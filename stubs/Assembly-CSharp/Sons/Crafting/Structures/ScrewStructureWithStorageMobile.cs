@@ -9,7 +9,7 @@ namespace Sons.Crafting.Structures
         public int? _Sons_Crafting_Structures_IScrewStructureSaveID_SaveId_k__BackingField;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _translationControllerTransform;
         public global::BoltEntity entity;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _storageSlots;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Inventory.StructureStorage> _storageSlots;
         public bool _isBusy;
     }
 }

@@ -11,7 +11,6 @@ namespace Sons.Crafting.Structures
         public int _id;
         public bool _useFreeFormStructures;
         public object _category;
-        public static object CategoryType { get; set; }
         public bool _autoFoundation;
         public bool _useOverridePlacementSize;
         public float _overridePlacementSize;
@@ -21,7 +20,6 @@ namespace Sons.Crafting.Structures
         public int Id { get; set; }
         public string _displayName;
         public bool _hybridFreeFormAndScrew;
-        public static object PlaceModeType { get; set; }
         public int _boltPrefabId;
         public object _placeMode;
         public bool _dynamicParentRecipeOverride;
@@ -30,5 +28,19 @@ namespace Sons.Crafting.Structures
         public bool _allowsTreePlacement;
         public bool _isTreeStructure;
         public bool UseFreeFormStructure { get; set; }
+        public partial class CategoryType : global::Il2CppSystem.Object
+        {
+            public CategoryType(nint pointer) : base(pointer) { }
+            public CategoryType() : base(global::System.IntPtr.Zero) { }
+            public static object FreeFormNode { get; set; }
+        }
+        public partial class PlaceModeType : global::Il2CppSystem.Object
+        {
+            public PlaceModeType(nint pointer) : base(pointer) { }
+            public PlaceModeType() : base(global::System.IntPtr.Zero) { }
+            public static global::Sons.Crafting.Structures.StructureRecipe.PlaceModeType StructurePlacement { get; set; }
+            public static global::Sons.Crafting.Structures.StructureRecipe.PlaceModeType MultipleStructurePointPlacement { get; set; }
+            public static global::Sons.Crafting.Structures.StructureRecipe.PlaceModeType FreeFormPlacement { get; set; }
+        }
     }
 }

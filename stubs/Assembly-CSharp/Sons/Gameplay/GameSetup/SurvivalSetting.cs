@@ -6,9 +6,25 @@ namespace Sons.Gameplay.GameSetup
     {
         public SurvivalSetting(nint pointer) : base(pointer) { }
         public SurvivalSetting() : base(global::System.IntPtr.Zero) { }
-        public static object Hard { get; set; }
         public int _intValue;
-        public static object Normal { get; set; }
-        public static object Off { get; set; }
+        public partial class Hard : global::Il2CppSystem.Object
+        {
+            public Hard(nint pointer) : base(pointer) { }
+            public Hard() : base(global::System.IntPtr.Zero) { }
+            public static int _intValue;
+        }
+        public partial class Normal : global::Il2CppSystem.Object
+        {
+            public Normal(nint pointer) : base(pointer) { }
+            public Normal() : base(global::System.IntPtr.Zero) { }
+            public static int _intValue;
+            public global::UnityEngine.Texture2D background;
+        }
+        public partial class Off : global::Il2CppSystem.Object
+        {
+            public Off(nint pointer) : base(pointer) { }
+            public Off() : base(global::System.IntPtr.Zero) { }
+            public static int _intValue;
+        }
     }
 }

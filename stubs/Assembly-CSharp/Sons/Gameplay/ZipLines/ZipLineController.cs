@@ -14,7 +14,7 @@ namespace Sons.Gameplay.ZipLines
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Gameplay.ZipLines.ZiplineHook CreateAndAttachToHook(global::UnityEngine.Transform arg0, global::Sons.Gameplay.ZipLines.ZipLineAnchor arg1, bool arg2, bool arg3, float arg4) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DetachRiderFromHook(global::UnityEngine.Transform arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Gameplay.ZipLines.ZipLineAnchor GetDestinationAnchor(global::UnityEngine.Vector3 arg0, global::UnityEngine.Vector3 arg1) {  return default!; }
-        public global::UnityEngine.Object entity;
+        public global::BoltEntity entity;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
         public object _hooks;
         public global::UnityEngine.GameObject gameObject;
@@ -25,7 +25,7 @@ namespace Sons.Gameplay.ZipLines
         public global::UnityEngine.Object _ziplineHookAsset;
         public global::UnityEngine.Quaternion _ropeDirection;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Vector3 CalculateClosestPointOnRope(global::UnityEngine.Vector3 arg0) {  return default!; }
-        public global::UnityEngine.Object _ropeTrigger;
+        public global::UnityEngine.Collider _ropeTrigger;
         public object _raycastHits;
         public float _playerGroundClearance;
         public object _collideMask;

@@ -6,20 +6,20 @@ namespace Sons.Gameplay.ZipLines
     {
         public ZiplineHook(nint pointer) : base(pointer) { }
         public ZiplineHook() : base(global::System.IntPtr.Zero) { }
-        public global::UnityEngine.Object _rigidbody;
-        public global::UnityEngine.Object entity;
+        public global::UnityEngine.Rigidbody _rigidbody;
+        public global::BoltEntity entity;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase OnDetached { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
         public bool enabled;
-        public object OnDetachRequested { get; set; }
+        public global::Il2CppSystem.Object OnDetachRequested { get; set; }
         public float _delayImpactCheckTime;
         public global::UnityEngine.RigidbodyInterpolation _originalInterpolation;
         public bool HasReachedDestination { get; set; }
-        public global::UnityEngine.Object DestinationAnchor { get; set; }
+        public global::Sons.Gameplay.ZipLines.ZipLineAnchor DestinationAnchor { get; set; }
         public global::UnityEngine.Object RiderTransform { get; set; }
         public global::UnityEngine.Transform transform;
-        public object _riderColliders;
-        public object _raycastHits;
+        public global::Il2CppSystem.Object _riderColliders;
+        public global::Il2CppSystem.Object _raycastHits;
         public float _accelerationForce;
         public float _maxVelocitySqr;
         public float _maxVelocity;

@@ -8,7 +8,7 @@ namespace Sons.Items.Core
         public ItemData() : base(global::System.IntPtr.Zero) { }
         public int _id;
         public global::UnityEngine.Transform PickupPrefab { get; set; }
-        public global::UnityEngine.Object _heldPrefab;
+        public global::UnityEngine.Transform _heldPrefab;
         public global::Sons.Items.Core.EquipmentSlot _equipmentSlot;
         public bool _eachInstanceIsUnique;
         public bool _alwaysDropOnUnequip;
@@ -42,6 +42,6 @@ namespace Sons.Items.Core
         public bool IsPerishable { get; set; }
         public bool CanBePlated { get; set; }
         public bool HasVisualVariant { get; set; }
-        public object _usedStatEffect;
+        public global::Il2CppSystem.Object _usedStatEffect;
     }
 }

@@ -6,8 +6,8 @@ namespace Sons.Items.Core
     {
         public ItemRenderable(nint pointer) : base(pointer) { }
         public ItemRenderable() : base(global::System.IntPtr.Zero) { }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _cachedLoadedObject;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase gameObject;
+        public global::UnityEngine.GameObject _cachedLoadedObject;
+        public global::UnityEngine.Object gameObject;
         public bool enabled;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnDestroy() {  }
         public global::UnityEngine.Transform transform;

@@ -33,8 +33,8 @@ namespace Sons.Wearable.Armour
             public ArmourSlotData() : base(global::System.IntPtr.Zero) { }
             public float RemainingArmourpoints { get; set; }
             public object Slot { get; set; }
-            public global::UnityEngine.Object ArmourPiece { get; set; }
-            public global::UnityEngine.Object ArmourInstance { get; set; }
+            public global::ArmourPiece ArmourPiece { get; set; }
+            public global::UnityEngine.Component ArmourInstance { get; set; }
             public int Count { get; set; }
         }
     }

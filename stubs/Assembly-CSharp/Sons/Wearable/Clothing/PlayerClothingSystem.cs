@@ -11,7 +11,10 @@ namespace Sons.Wearable.Clothing
         public static object ApplyBlendShapeWeight { get; set; }
         public object _clothingIdsCurrentlyLoading;
         public object _delayedBlendShapeDataToApply;
-        public object _clothingHookupData;
+        public global::Il2CppSystem.Object _clothingHookupData;
         public object OnClothingEquipped { get; set; }
+        public object _itemIdsToAddBackToInventory;
+        public object _itemInstancesToAddBackToInventory;
+        public object _cachedClothingPriorToGoldenArmour;
     }
 }

@@ -7,11 +7,10 @@ namespace TheForest.Items.Inventory
         public PlayerInventory(nint pointer) : base(pointer) { }
         public PlayerInventory() : base(global::System.IntPtr.Zero) { }
         public global::InventoryProps _InventoryProps_k__BackingField;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase RightHandItem { get; set; }
+        public global::Sons.Inventory.ItemInstance RightHandItem { get; set; }
         public bool _blockRangedAttack_k__BackingField;
         public global::TheForest.Items.Inventory.PlayerInventory.PlayerViews _currentView;
         public object _currentEquipState;
-        public static object HandEquipState { get; set; }
         public object _equipSequenceRight;
         public bool _IsThrowing_k__BackingField;
         public bool _IsInQuickSelect_k__BackingField;
@@ -31,17 +30,17 @@ namespace TheForest.Items.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsSlotNextEmpty(object arg0) {  return default!; }
         public object OnStashHeldItems { get; set; }
         public object OnRightHandItemLit { get; set; }
-        public object HeldOnlyItemController { get; set; }
-        public static object MemorizeEquippedSlot { get; set; }
+        public global::TheForest.Items.Special.HeldOnlyItemController HeldOnlyItemController { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void MemorizeEquippedSlot(global::Sons.Items.Core.EquipmentSlot arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UnequipItemAtSlot(global::Sons.Items.Core.EquipmentSlot arg0, bool arg1, bool arg2, bool arg3, bool arg4, bool arg5, bool arg6) {  }
-        public static object StashRightHandItem { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StashRightHandItem(bool arg0, bool arg1, bool arg2) {  }
         public static object StashHeldItems { get; set; }
-        public static object EquipPreviousLeftHandItem { get; set; }
-        public static object EquipPreviousRightHandItem { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EquipPreviousLeftHandItem(bool arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EquipPreviousRightHandItem(bool arg0) {  }
         public bool _suppressRightHandFirstLookAts;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void TryEquip(global::Sons.Inventory.ItemInstance arg0, bool arg1, bool arg2, object arg3, bool arg4, bool arg5) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object Sons_Save_ISaveGameSerializer_TheForest_Items_Inventory_PlayerInventory_PlayerInventorySaveData__OnSerialize() {  return default!; }
-        public global::UnityEngine.Object transform;
+        public global::UnityEngine.Transform transform;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetItemInSlot(global::Sons.Items.Core.EquipmentSlot arg0, out global::Sons.Inventory.ItemInstance arg1) { arg1 = default!; return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetItemInNextSlot(global::Sons.Items.Core.EquipmentSlot arg0, out object arg1) { arg1 = default!; return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool? IsSlotLocked(global::Sons.Items.Core.EquipmentSlot arg0) {  return default!; }
@@ -59,6 +58,9 @@ namespace TheForest.Items.Inventory
         public global::Sons.Inventory.InventoryCameraController CameraController { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetItemInSlot(global::Sons.Items.Core.EquipmentSlot arg0, out object arg1) { arg1 = default!; return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryEquip(int arg0, bool arg1, bool arg2, bool arg3) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool HasInSlotOrNextSlot(global::Sons.Items.Core.EquipmentSlot arg0, int arg1) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool HasInSlot(global::Sons.Items.Core.EquipmentSlot arg0, int arg1) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsRightHandEmpty() {  return default!; }
         public partial class _EquipSequence_d__190 : global::Il2CppSystem.Object
         {
             public _EquipSequence_d__190(nint pointer) : base(pointer) { }
@@ -72,6 +74,17 @@ namespace TheForest.Items.Inventory
             public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase propDefinition;
             public int __1__state;
             [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext() {  return default!; }
+        }
+        public partial class HandEquipState : global::Il2CppSystem.Object
+        {
+            public HandEquipState(nint pointer) : base(pointer) { }
+            public HandEquipState() : base(global::System.IntPtr.Zero) { }
+            public static object EquippingComplete { get; set; }
+            public static object Idle { get; set; }
+            public static object EquipStateComplete { get; set; }
+            public static object Equipped { get; set; }
+            public static object EquippedObject { get; set; }
+            public static object Unequipped { get; set; }
         }
         public partial class PlayerInventorySaveData : global::Il2CppSystem.Object
         {

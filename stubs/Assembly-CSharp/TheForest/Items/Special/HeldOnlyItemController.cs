@@ -6,11 +6,11 @@ namespace TheForest.Items.Special
     {
         public HeldOnlyItemController(nint pointer) : base(pointer) { }
         public HeldOnlyItemController() : base(global::System.IntPtr.Zero) { }
-        public object _heldOnlyItems;
+        public global::Il2CppSystem.Object _heldOnlyItems;
         public int _heldCount;
         public global::Sons.Inventory.ItemInstance _heldItemInstance;
-        public object _ItemAddedEvent_k__BackingField;
-        public object _ItemRemovedEvent_k__BackingField;
+        public global::Il2CppSystem.Object _ItemAddedEvent_k__BackingField;
+        public global::Il2CppSystem.Object _ItemRemovedEvent_k__BackingField;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool Lift(int arg0, global::Sons.Inventory.ItemInstance arg1) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool PutDown(bool arg0, bool arg1, bool arg2, object arg3, int arg4, int arg5) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoveHeldItem(bool arg0, bool arg1) {  }
@@ -20,11 +20,28 @@ namespace TheForest.Items.Special
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetInfiniteItemsHackSetting(bool arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetPlaceFullLoadHackSetting(bool arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetHeldItem() {  return default!; }
-        public global::UnityEngine.Object _player;
+        public global::TheForest.Items.Inventory.PlayerInventory _player;
         public float _logDropForce;
         public float _logDropUpForce;
         public global::UnityEngine.Transform transform;
         public int _heldItemId;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetControlledItem(int arg0) {  return default!; }
+        public global::UnityEngine.Vector3 _dropSpawnOffset;
+        public global::UnityEngine.Vector3 _dropSpawnRotationOffsetMin;
+        public global::UnityEngine.Vector3 _dropSpawnRotationOffsetMax;
+        public global::UnityEngine.Vector3 _logDropTorqueMin;
+        public global::UnityEngine.Vector3 _logDropTorqueMax;
+        public static object UpdateBoltEntity { get; set; }
+        public static object InitSettings { get; set; }
+        public static object Sons_Save_ISaveGameSerializer_TheForest_Items_Special_HeldOnlyItemController_HeldOnlyItemSaveData__OnDeserialize { get; set; }
+        public static object DelaySetActive { get; set; }
+        public static object SpawnDropItemDelayed { get; set; }
+        public static object SpawnHeldItemDrop { get; set; }
+        public int Amount { get; set; }
+        public bool InfiniteHack { get; set; }
+        public bool PlaceFullLoadHack { get; set; }
+        public bool HasItem { get; set; }
+        public global::Il2CppSystem.Object HeldItem { get; set; }
         public partial class __c__DisplayClass32_0 : global::Il2CppSystem.Object
         {
             public __c__DisplayClass32_0(nint pointer) : base(pointer) { }
@@ -33,18 +50,22 @@ namespace TheForest.Items.Special
             {
                 public ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObGacuObObUnique(nint pointer) : base(pointer) { }
                 public ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObGacuObObUnique() : base(global::System.IntPtr.Zero) { }
+                public static object MoveNext { get; set; }
             }
         }
         public partial class _DelaySetActive_d__36 : global::Il2CppSystem.Object
         {
             public _DelaySetActive_d__36(nint pointer) : base(pointer) { }
             public _DelaySetActive_d__36() : base(global::System.IntPtr.Zero) { }
+            public static object MoveNext { get; set; }
         }
         public partial class _SpawnDropItemDelayed_d__39 : global::Il2CppSystem.Object
         {
             public _SpawnDropItemDelayed_d__39(nint pointer) : base(pointer) { }
             public _SpawnDropItemDelayed_d__39() : base(global::System.IntPtr.Zero) { }
             public object __4__this;
+            public object _heldItemInstance_5__2;
+            public static object MoveNext { get; set; }
         }
         public partial class HeldOnlyItemSaveData : global::Il2CppSystem.Object
         {

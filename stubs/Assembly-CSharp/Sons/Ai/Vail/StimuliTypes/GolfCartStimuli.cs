@@ -6,7 +6,7 @@ namespace Sons.Ai.Vail.StimuliTypes
     {
         public GolfCartStimuli(nint pointer) : base(pointer) { }
         public GolfCartStimuli() : base(global::System.IntPtr.Zero) { }
-        public object _golfCart;
+        public global::Il2CppSystem.Object _golfCart;
         public object _seats;
         public partial class SeatInfo : global::Il2CppSystem.Object
         {

@@ -1,7 +1,0 @@
-// Stand-in for Assembly-CSharp (CastUtils): only the members Dortelio calls; plain fields, no game logic.
-#nullable disable
-public partial class CastUtils : global::Il2CppSystem.Object
-{
-    public CastUtils(nint pointer) : base(pointer) { }
-    public CastUtils() : base(global::System.IntPtr.Zero) { }
-}

@@ -1,0 +1,15 @@
+// Stand-in for Assembly-CSharp (Construction.Templates.ElementProfile): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Construction.Templates
+{
+    public partial class ElementProfile : global::Il2CppSystem.Object
+    {
+        public ElementProfile(nint pointer) : base(pointer) { }
+        public ElementProfile() : base(global::System.IntPtr.Zero) { }
+        public object _id;
+        public bool _middleHoleProfile;
+        public object Prefab { get; set; }
+        public float _extremityToSnapPositionOffset;
+        public bool _ignoreInElementsCount;
+    }
+}

@@ -1,8 +1,0 @@
-// Stand-in for Assembly-CSharp (CoopWeatherProxy): only the members Dortelio calls; plain fields, no game logic.
-#nullable disable
-public partial class CoopWeatherProxy : global::Il2CppSystem.Object
-{
-    public CoopWeatherProxy(nint pointer) : base(pointer) { }
-    public CoopWeatherProxy() : base(global::System.IntPtr.Zero) { }
-    public bool _isServer;
-}

@@ -1,8 +1,0 @@
-// Stand-in for Assembly-CSharp (DedicatedServerBoostrap): only the members Dortelio calls; plain fields, no game logic.
-#nullable disable
-public partial class DedicatedServerBoostrap : global::Il2CppSystem.Object
-{
-    public DedicatedServerBoostrap(nint pointer) : base(pointer) { }
-    public DedicatedServerBoostrap() : base(global::System.IntPtr.Zero) { }
-    public static object CreateDedicated { get; set; }
-}

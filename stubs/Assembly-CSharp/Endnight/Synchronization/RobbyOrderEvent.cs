@@ -1,0 +1,21 @@
+// Stand-in for Assembly-CSharp (Endnight.Synchronization.RobbyOrderEvent): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Endnight.Synchronization
+{
+    public partial class RobbyOrderEvent : global::Il2CppSystem.Object
+    {
+        public RobbyOrderEvent(nint pointer) : base(pointer) { }
+        public RobbyOrderEvent() : base(global::System.IntPtr.Zero) { }
+        public object RaisedBy { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FreeStorage() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GettargetNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetplayerEntityNetworkIdValue() {  return default!; }
+        public int orderEventType;
+        public int orderType;
+        public int orderSubType1;
+        public int orderSubType2;
+        public int Targets { get; set; }
+        public object playerEntity;
+        public object target;
+    }
+}

@@ -1,7 +1,0 @@
-// Stand-in for Assembly-CSharp (FovOffsetOptionGui): only the members Dortelio calls; plain fields, no game logic.
-#nullable disable
-public partial class FovOffsetOptionGui : global::Il2CppSystem.Object
-{
-    public FovOffsetOptionGui(nint pointer) : base(pointer) { }
-    public FovOffsetOptionGui() : base(global::System.IntPtr.Zero) { }
-}

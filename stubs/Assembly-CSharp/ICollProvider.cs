@@ -1,7 +1,0 @@
-// Stand-in for Assembly-CSharp (ICollProvider): only the members Dortelio calls; plain fields, no game logic.
-#nullable disable
-public partial class ICollProvider : global::Il2CppSystem.Object
-{
-    public ICollProvider(nint pointer) : base(pointer) { }
-    public ICollProvider() : base(global::System.IntPtr.Zero) { }
-}

@@ -1,7 +1,0 @@
-// Stand-in for Assembly-CSharp (OnCollisionEnterProxy): only the members Dortelio calls; plain fields, no game logic.
-#nullable disable
-public partial class OnCollisionEnterProxy : global::Il2CppSystem.Object
-{
-    public OnCollisionEnterProxy(nint pointer) : base(pointer) { }
-    public OnCollisionEnterProxy() : base(global::System.IntPtr.Zero) { }
-}

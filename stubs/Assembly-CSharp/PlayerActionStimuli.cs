@@ -1,9 +1,0 @@
-// Stand-in for Assembly-CSharp (PlayerActionStimuli): only the members Dortelio calls; plain fields, no game logic.
-#nullable disable
-public partial class PlayerActionStimuli : global::UnityEngine.MonoBehaviour
-{
-    public PlayerActionStimuli(nint pointer) : base(pointer) { }
-    public PlayerActionStimuli() : base(global::System.IntPtr.Zero) { }
-    public bool _foundNetworkId;
-    public object _playerNetworkId;
-}

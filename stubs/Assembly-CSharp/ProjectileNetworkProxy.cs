@@ -1,7 +1,0 @@
-// Stand-in for Assembly-CSharp (ProjectileNetworkProxy): only the members Dortelio calls; plain fields, no game logic.
-#nullable disable
-public partial class ProjectileNetworkProxy : global::Il2CppSystem.Object
-{
-    public ProjectileNetworkProxy(nint pointer) : base(pointer) { }
-    public ProjectileNetworkProxy() : base(global::System.IntPtr.Zero) { }
-}

@@ -1,0 +1,18 @@
+// Stand-in for Assembly-CSharp (Sons.Atmosphere.SeasonsManager): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Atmosphere
+{
+    public partial class SeasonsManager : global::UnityEngine.MonoBehaviour
+    {
+        public SeasonsManager(nint pointer) : base(pointer) { }
+        public SeasonsManager() : base(global::System.IntPtr.Zero) { }
+        public static object Instance { get; set; }
+        public static global::UnityEngine.Behaviour _Instance_k__BackingField;
+        public object _activeSeason;
+        public global::SeasonProperties _springProperties;
+        public object _summerProperties;
+        public object _fallProperties;
+        public object _winterProperties;
+        public static bool _seasonSwitchInstant;
+    }
+}

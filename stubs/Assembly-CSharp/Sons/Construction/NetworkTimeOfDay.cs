@@ -1,0 +1,10 @@
+// Stand-in for Assembly-CSharp (Sons.Construction.NetworkTimeOfDay): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Construction
+{
+    public partial class NetworkTimeOfDay : global::Il2CppSystem.Object
+    {
+        public NetworkTimeOfDay(nint pointer) : base(pointer) { }
+        public NetworkTimeOfDay() : base(global::System.IntPtr.Zero) { }
+    }
+}

@@ -1,0 +1,13 @@
+// Stand-in for Assembly-CSharp (Sons.Gameplay.StatusEffects.ExtrapolationVelocityModes): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Gameplay.StatusEffects
+{
+    public enum ExtrapolationVelocityModes
+    {
+        RIGIDBODY,
+        RIGIDBODY2D,
+        CHARACTER_CONTROLLER,
+        CalculateFromPosition,
+        CopyFromRigidbody,
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for Assembly-CSharp (Sons.Weapon.Projectile.FreeFormPlayerNetworkAnimation): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Weapon.Projectile
+{
+    public partial class FreeFormPlayerNetworkAnimation : global::Il2CppSystem.Object
+    {
+        public FreeFormPlayerNetworkAnimation(nint pointer) : base(pointer) { }
+        public FreeFormPlayerNetworkAnimation() : base(global::System.IntPtr.Zero) { }
+    }
+}

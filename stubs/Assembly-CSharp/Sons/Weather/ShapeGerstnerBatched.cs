@@ -1,0 +1,15 @@
+// Stand-in for Assembly-CSharp (Sons.Weather.ShapeGerstnerBatched): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Weather
+{
+    public partial class ShapeGerstnerBatched : global::UnityEngine.MonoBehaviour
+    {
+        public ShapeGerstnerBatched(nint pointer) : base(pointer) { }
+        public ShapeGerstnerBatched() : base(global::System.IntPtr.Zero) { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SampleHeight(ref global::UnityEngine.Vector3 arg0, float arg1, ref float arg2) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetSurfaceVelocity(ref global::UnityEngine.Vector3 arg0, float arg1, ref global::UnityEngine.Vector3 arg2) {  return default!; }
+        public bool isActiveAndEnabled;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
+        public global::UnityEngine.Object _spectrum;
+    }
+}

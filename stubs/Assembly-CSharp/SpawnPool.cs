@@ -1,8 +1,0 @@
-// Stand-in for Assembly-CSharp (SpawnPool): only the members Dortelio calls; plain fields, no game logic.
-#nullable disable
-public partial class SpawnPool : global::Il2CppSystem.Object
-{
-    public SpawnPool(nint pointer) : base(pointer) { }
-    public SpawnPool() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsSpawned(global::UnityEngine.Transform arg0) {  return default!; }
-}

@@ -1,0 +1,10 @@
+// Stand-in for Assembly-CSharp (TheForest.Buildings.Interfaces.ArrowUpgradeItemData): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace TheForest.Buildings.Interfaces
+{
+    public partial class ArrowUpgradeItemData : global::Il2CppSystem.Object
+    {
+        public ArrowUpgradeItemData(nint pointer) : base(pointer) { }
+        public ArrowUpgradeItemData() : base(global::System.IntPtr.Zero) { }
+    }
+}
