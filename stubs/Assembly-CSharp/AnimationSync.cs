@@ -13,4 +13,6 @@ public partial class AnimationSync : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RevalidateSyncData() {  }
     public bool isActiveAndEnabled;
     public global::UnityEngine.Transform transform;
+    public int Length { get; set; }
+    public global::AnimationSync this[int index] { get => default!; set { } }
 }

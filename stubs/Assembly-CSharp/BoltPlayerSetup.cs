@@ -33,4 +33,6 @@ public partial class BoltPlayerSetup : global::UnityEngine.MonoBehaviour
     public int _itemId;
     public global::Sons.Inventory.StructureStorage _storage;
     public bool isKinematic;
+    public int Length { get; set; }
+    public global::BoltPlayerSetup this[int index] { get => default!; set { } }
 }

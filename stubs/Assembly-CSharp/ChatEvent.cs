@@ -5,6 +5,6 @@ public partial class ChatEvent : global::Bolt.Event
     public ChatEvent(nint pointer) : base(pointer) { }
     public ChatEvent() : base(global::System.IntPtr.Zero) { }
     public string Message { get; set; }
-    public global::NetworkId Sender { get; set; }
+    public global::Bolt.NetworkId Sender { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send() {  }
 }

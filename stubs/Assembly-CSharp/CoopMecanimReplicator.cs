@@ -19,8 +19,10 @@ public partial class CoopMecanimReplicator : global::UnityEngine.MonoBehaviour
     public static object DoCrossFade { get; set; }
     public static object SendStateEventsForCurrentState { get; set; }
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _entity;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase GetComponentInParent<TM0>(bool arg0) {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentInParent<TM0>(bool arg0) {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
     public bool _hasSetLayerIndices;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Detached() {  }
+    public int Length { get; set; }
+    public global::CoopMecanimReplicator this[int index] { get => default!; set { } }
 }

@@ -4,5 +4,5 @@ public partial class DestroyPickUp : global::Il2CppSystem.Object
 {
     public DestroyPickUp(nint pointer) : base(pointer) { }
     public DestroyPickUp() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetPickUpEntityNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetPickUpEntityNetworkIdValue() {  return default!; }
 }

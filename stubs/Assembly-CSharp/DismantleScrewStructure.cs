@@ -4,5 +4,5 @@ public partial class DismantleScrewStructure : global::Il2CppSystem.Object
 {
     public DismantleScrewStructure(nint pointer) : base(pointer) { }
     public DismantleScrewStructure() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetStructureNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetStructureNetworkIdValue() {  return default!; }
 }

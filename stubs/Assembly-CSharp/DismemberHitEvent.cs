@@ -4,7 +4,7 @@ public partial class DismemberHitEvent : global::Bolt.Event
 {
     public DismemberHitEvent(nint pointer) : base(pointer) { }
     public DismemberHitEvent() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
     public float Damage { get; set; }
     public int PartId { get; set; }
     public object PartPosition { get; set; }

@@ -11,7 +11,7 @@ public partial class DropItem : global::Bolt.Event
     public object Velocity { get; set; }
     public object Torque { get; set; }
     public object PreSpawned { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetPreSpawnedNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetPreSpawnedNetworkIdValue() {  return default!; }
     public bool AvoidImpacts { get; set; }
     public bool ShouldDespawn { get; set; }
     public bool IsKinematic { get; set; }

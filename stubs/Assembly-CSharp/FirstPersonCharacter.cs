@@ -30,7 +30,7 @@ public partial class FirstPersonCharacter : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object UnLockView() {  return default!; }
     public bool _movementLocked;
     public global::UnityEngine.Transform transform;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Object GetComponentInParent<TM0>(bool arg0) {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentInParent<TM0>(bool arg0) {  return default!; }
     public float _fallDamageVelocity;
     public bool _allowFallDamage;
     public global::UnityEngine.Collider _primaryCollider;
@@ -103,4 +103,5 @@ public partial class FirstPersonCharacter : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnJumpInput(bool arg0) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void HandleSwimmingJumpInput(bool arg0) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateRun() {  }
+    public int Length { get; set; }
 }

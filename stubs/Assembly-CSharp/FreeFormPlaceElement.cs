@@ -8,7 +8,7 @@ public partial class FreeFormPlaceElement : global::Bolt.Event
     public int ModuleID { get; set; }
     public int ItemID { get; set; }
     public int TargetElementTransformIndex { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetPickupEntityNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetPickupEntityNetworkIdValue() {  return default!; }
     public int PlacementMode { get; set; }
     public global::UnityEngine.Vector3 PlacePosition { get; set; }
     public global::UnityEngine.Vector3 PlaceAxis { get; set; }
@@ -35,7 +35,7 @@ public partial class FreeFormPlaceElement : global::Bolt.Event
     public bool IsInvalid { get; set; }
     public int PlaceActionNum { get; set; }
     public bool IsPlacing { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetSendingPlayerEntityNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetSendingPlayerEntityNetworkIdValue() {  return default!; }
     public int AnticipatedStructuresFlags { get; set; }
     public object TreeID { get; set; }
     public int HeldOnlyItemCount { get; set; }

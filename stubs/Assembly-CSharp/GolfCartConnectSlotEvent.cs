@@ -7,5 +7,5 @@ public partial class GolfCartConnectSlotEvent : global::Bolt.Event
     public bool Disconnect { get; set; }
     public int SlotIndex { get; set; }
     public global::BoltEntity OccupiedEntity { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetOccupiedEntityNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetOccupiedEntityNetworkIdValue() {  return default!; }
 }

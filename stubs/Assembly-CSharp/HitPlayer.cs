@@ -7,7 +7,7 @@ public partial class HitPlayer : global::Il2CppSystem.Object
     public int Targets { get; set; }
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase TargetEntity { get; set; }
     public object TargetConnection { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
     public int Damage { get; set; }
     public int ImpactType { get; set; }
     public float Weight { get; set; }

@@ -8,5 +8,5 @@ public partial class LocalPlayerAreaMaskTrigger : global::UnityEngine.MonoBehavi
     public int _appliedCount;
     public object _previousMask;
     public bool isActiveAndEnabled;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::System.Collections.Generic.List<global::UnityEngine.Collider> GetComponents<TM0>() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponents<TM0>() {  return default!; }
 }

@@ -14,4 +14,6 @@ public partial class LogSledController : global::UnityEngine.MonoBehaviour
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _currentIkTargetsController;
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _currentBoltPlayerSetup;
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _playerCollidersInstance;
+    public int Length { get; set; }
+    public object this[int index] { get => default!; set { } }
 }

@@ -6,4 +6,5 @@ public partial class NetworkArray_Entity : global::Il2CppSystem.Object
     public NetworkArray_Entity() : base(global::System.IntPtr.Zero) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetValueNetworkId(int arg0) {  return default!; }
     public int Length { get; set; }
+    public global::BoltEntity this[int index] { get => default!; set { } }
 }

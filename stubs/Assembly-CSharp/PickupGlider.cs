@@ -8,7 +8,7 @@ public partial class PickupGlider : global::Il2CppSystem.Object
     public object gliderId;
     public global::UnityEngine.Vector3 dropPos;
     public global::UnityEngine.Vector3 dropRot;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GettargetEntityNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GettargetEntityNetworkIdValue() {  return default!; }
     public global::UnityEngine.Vector3 targetVelocity;
     public object targetEntity;
 }

@@ -47,7 +47,7 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     public object OnActionInterrupted { get; set; }
     public bool _spineBendEnabled;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SetPlayerLocked(bool arg0) {  return default!; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Object GetComponentInParent<TM0>(bool arg0) {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentInParent<TM0>(bool arg0) {  return default!; }
     public static object smoothEnableLayerNew;
     public static object _smoothEnableLayerNew_d__286;
     public bool IsUnderwater { get; set; }
@@ -55,7 +55,7 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     public global::UnityEngine.Vector2 _lastInputMovement;
     public bool _isNetworkPlayer;
     public bool cliffClimb;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase GetComponent<TM0>() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponent<TM0>() {  return default!; }
     public bool _isSwimming;
     public bool useRootMotion;
     public bool lockGravity;
@@ -96,4 +96,6 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsMidHitReact() {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsMidSlideDown() {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnAnimatorMove() {  }
+    public int Length { get; set; }
+    public global::PlayerAnimatorControl this[int index] { get => default!; set { } }
 }

@@ -7,7 +7,7 @@ public partial class PlayerHealed : global::Il2CppSystem.Object
     public int Targets { get; set; }
     public object TargetEntity { get; set; }
     public object TargetConnection { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetHealTargetNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetHealTargetNetworkIdValue() {  return default!; }
     public int HealingItemId { get; set; }
     public object HealTarget { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send() {  }

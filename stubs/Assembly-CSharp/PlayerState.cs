@@ -113,8 +113,6 @@ public partial class PlayerState : global::UnityEngine.MonoBehaviour
     public int OffsetProperties { get; set; }
     public int OffsetStorage { get; set; }
     public global::Bolt.NetworkStorage Storage { get; set; }
-    public global::Bolt.Entity Entity { get; set; }
-    public object Animators { get; set; }
     public global::UnityEngine.Color PlayerColor { get; set; }
     public global::UnityEngine.Vector3 LoopingEventPosition { get; set; }
     public object SharableStorage { get; set; }
@@ -125,10 +123,12 @@ public partial class PlayerState : global::UnityEngine.MonoBehaviour
     public global::Bolt.IProtocolToken LoadedAmmoVisualInstance { get; set; }
     public object HeldItemEquipSlotTransfer { get; set; }
     public global::BoltEntity RaftEntity { get; set; }
+    public global::Bolt.Entity Entity { get; set; }
     public object OnknockBackTrigger { get; set; }
     public string name;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetRaftEntityNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetRaftEntityNetworkIdValue() {  return default!; }
     public object Frames { get; set; }
+    public object Animators { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetCrafted(int arg0) {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool Get(string arg0, bool arg1) {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void IncCrafted(int arg0) {  }

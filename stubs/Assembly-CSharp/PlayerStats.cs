@@ -127,6 +127,7 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
     public object networkId;
     public global::UnityEngine.Object _damageController;
     public bool _doGotCleanCheck;
+    public int Length { get; set; }
     public enum DyingState
     {
         Alive,

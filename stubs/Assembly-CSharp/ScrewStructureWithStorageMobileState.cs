@@ -5,7 +5,7 @@ public partial class ScrewStructureWithStorageMobileState : global::Il2CppSystem
     public ScrewStructureWithStorageMobileState(nint pointer) : base(pointer) { }
     public ScrewStructureWithStorageMobileState() : base(global::System.IntPtr.Zero) { }
     public global::NetworkArray_Entity SupportingScrewStructures { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTranslationControllerNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTranslationControllerNetworkIdValue() {  return default!; }
     public global::Bolt.NetworkTransform Transform { get; set; }
     public object VectorBuffer { get; set; }
     public object StorageSlots { get; set; }

@@ -9,5 +9,5 @@ public partial class StructureCraftingNodeCreate : global::Il2CppSystem.Object
     public object Rotation { get; set; }
     public object TreeId { get; set; }
     public bool PlaceBuilt { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetParentNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetParentNetworkIdValue() {  return default!; }
 }

@@ -4,7 +4,7 @@ public partial class VailHitEvent : global::Bolt.Event
 {
     public VailHitEvent(nint pointer) : base(pointer) { }
     public VailHitEvent() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
     public float Damage { get; set; }
     public int DamageNodeId { get; set; }
     public float Weight { get; set; }

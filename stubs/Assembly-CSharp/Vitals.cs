@@ -72,4 +72,5 @@ public partial class Vitals : global::UnityEngine.MonoBehaviour
     public float _increasedTreeDamageModifierPerStrengthLevel;
     public float _strengthGainedForLiftingLogs;
     public float _strengthGainedForLiftingStones;
+    public int Length { get; set; }
 }

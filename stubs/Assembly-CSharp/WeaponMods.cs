@@ -6,4 +6,6 @@ public partial class WeaponMods : global::UnityEngine.MonoBehaviour
     public WeaponMods() : base(global::System.IntPtr.Zero) { }
     public object _modLocations;
     public int Count { get; set; }
+    public int Length { get; set; }
+    public global::WeaponMods this[int index] { get => default!; set { } }
 }

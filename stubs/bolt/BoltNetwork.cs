@@ -4,6 +4,7 @@ public partial class BoltNetwork : global::Il2CppSystem.Object
 {
     public BoltNetwork(nint pointer) : base(pointer) { }
     public BoltNetwork() : base(global::System.IntPtr.Zero) { }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::BoltEntity FindEntity(global::Bolt.NetworkId arg0) {  return default!; }
     public static bool isServer;
     public static bool isClient;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::BoltEntity Instantiate(global::Bolt.PrefabId arg0, global::UnityEngine.Vector3 arg1, global::UnityEngine.Quaternion arg2) {  return default!; }

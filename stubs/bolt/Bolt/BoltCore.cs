@@ -7,6 +7,7 @@ namespace Bolt
         public BoltCore(nint pointer) : base(pointer) { }
         public BoltCore() : base(global::System.IntPtr.Zero) { }
         public static global::UdpKit.UdpSocket _udpSocket;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::Bolt.Entity FindEntity(global::Bolt.NetworkId arg0) {  return default!; }
         public static object _connections;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void Detach(global::BoltEntity arg0, object arg1) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void Destroy(global::BoltEntity arg0, object arg1) {  }

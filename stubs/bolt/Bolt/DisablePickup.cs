@@ -6,7 +6,7 @@ namespace Bolt
     {
         public DisablePickup(nint pointer) : base(pointer) { }
         public DisablePickup() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetEntityNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetEntityNetworkIdValue() {  return default!; }
         public int Num { get; set; }
     }
 }

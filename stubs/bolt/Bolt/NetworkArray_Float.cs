@@ -7,5 +7,6 @@ namespace Bolt
         public NetworkArray_Float(nint pointer) : base(pointer) { }
         public NetworkArray_Float() : base(global::System.IntPtr.Zero) { }
         public int Length { get; set; }
+        public float this[int index] { get => default!; set { } }
     }
 }

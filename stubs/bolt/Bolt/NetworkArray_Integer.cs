@@ -7,5 +7,6 @@ namespace Bolt
         public NetworkArray_Integer(nint pointer) : base(pointer) { }
         public NetworkArray_Integer() : base(global::System.IntPtr.Zero) { }
         public int Length { get; set; }
+        public int this[int index] { get => default!; set { } }
     }
 }

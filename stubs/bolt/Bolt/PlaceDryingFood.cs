@@ -9,7 +9,7 @@ namespace Bolt
         public global::UnityEngine.Vector3 Position { get; set; }
         public global::UnityEngine.Quaternion Rotation { get; set; }
         public global::Bolt.PrefabId PrefabId { get; set; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetParentNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetParentNetworkIdValue() {  return default!; }
         public int? DecayState { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace Bolt
     {
         public PlayerRequestActorItem(nint pointer) : base(pointer) { }
         public PlayerRequestActorItem() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetActorNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetActorNetworkIdValue() {  return default!; }
         public int ItemId { get; set; }
         public int Amount { get; set; }
     }

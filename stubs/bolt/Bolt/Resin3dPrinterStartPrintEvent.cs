@@ -6,6 +6,6 @@ namespace Bolt
     {
         public Resin3dPrinterStartPrintEvent(nint pointer) : base(pointer) { }
         public Resin3dPrinterStartPrintEvent() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
     }
 }

@@ -6,7 +6,7 @@ namespace Bolt
     {
         public StorageContainerOpened(nint pointer) : base(pointer) { }
         public StorageContainerOpened() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetContainerEntityNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetContainerEntityNetworkIdValue() {  return default!; }
         public int? ContentsSeed { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace Bolt
     {
         public StructureHitEvent(nint pointer) : base(pointer) { }
         public StructureHitEvent() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
         public float Damage { get; set; }
         public int ImpactType { get; set; }
         public object Center { get; set; }

@@ -6,7 +6,6 @@ namespace Steamworks
     {
         public ArtifactStructureActivateEvent(nint pointer) : base(pointer) { }
         public ArtifactStructureActivateEvent() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
         public object Target { get; set; }
         public bool? Activate { get; set; }
     }

@@ -6,7 +6,6 @@ namespace Steamworks
     {
         public ItemPlatingStructureActivateEvent(nint pointer) : base(pointer) { }
         public ItemPlatingStructureActivateEvent() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetTargetNetworkIdValue() {  return default!; }
         public object Target { get; set; }
     }
 }

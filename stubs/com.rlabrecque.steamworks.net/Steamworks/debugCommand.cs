@@ -8,6 +8,5 @@ namespace Steamworks
         public debugCommand() : base(global::System.IntPtr.Zero) { }
         public string input;
         public string input2;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GettargetNetworkIdValue() {  return default!; }
     }
 }

@@ -9,7 +9,7 @@ namespace Endnight.Extensions
         public global::UnityEngine.Transform transform;
         public global::UnityEngine.Object gameObject;
         public bool enabled;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetComponents<TM0>() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponents<TM0>() {  return default!; }
     }
 }

@@ -8,8 +8,8 @@ namespace Endnight.Synchronization
         public RobbyOrderEvent() : base(global::System.IntPtr.Zero) { }
         public object RaisedBy { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FreeStorage() {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GettargetNetworkIdValue() {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetplayerEntityNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GettargetNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetplayerEntityNetworkIdValue() {  return default!; }
         public int orderEventType;
         public int orderType;
         public int orderSubType1;

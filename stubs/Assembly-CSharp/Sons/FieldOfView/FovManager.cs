@@ -6,5 +6,7 @@ namespace Sons.FieldOfView
     {
         public FovManager(nint pointer) : base(pointer) { }
         public FovManager() : base(global::System.IntPtr.Zero) { }
+        public int Length { get; set; }
+        public global::UnityEngine.Object this[int index] { get => default!; set { } }
     }
 }

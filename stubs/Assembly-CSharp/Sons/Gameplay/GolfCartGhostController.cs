@@ -9,5 +9,6 @@ namespace Sons.Gameplay
         public bool enabled;
         public global::BoltEntity entity;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
+        public int Length { get; set; }
     }
 }

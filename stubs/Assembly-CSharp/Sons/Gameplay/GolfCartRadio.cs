@@ -19,5 +19,7 @@ namespace Sons.Gameplay
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnLocalDriverConnected() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnNetworkDriverConnected(global::IPlayerState arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PushLocalPlayerRadioDataToNetwork() {  }
+        public int Length { get; set; }
+        public global::Sons.Gameplay.GolfCartRadio this[int index] { get => default!; set { } }
     }
 }

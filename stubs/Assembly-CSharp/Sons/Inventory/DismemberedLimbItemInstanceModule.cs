@@ -9,5 +9,7 @@ namespace Sons.Inventory
         public object ActorType { get; set; }
         public int ActorSeed { get; set; }
         public bool IsBloody { get; set; }
+        public bool _isFresh;
+        public object _bloodReveal;
     }
 }

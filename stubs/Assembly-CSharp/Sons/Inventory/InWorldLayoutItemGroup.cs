@@ -19,5 +19,7 @@ namespace Sons.Inventory
         public bool _forceEquip;
         public int _transferAmount;
         public bool _blockAddItemInteraction;
+        public int Length { get; set; }
+        public object this[int index] { get => default!; set { } }
     }
 }

@@ -9,7 +9,7 @@ namespace Sons.Inventory
         public global::UnityEngine.Object gameObject;
         public global::UnityEngine.Transform transform;
         public int _itemId;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppSystem.Object GetComponent<TM0>() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponent<TM0>() {  return default!; }
         public bool isActiveAndEnabled;
         public global::TheForest.Items.Inventory.PlayerInventory _inventory;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetItemData() {  return default!; }

@@ -8,7 +8,7 @@ namespace Sons.Inventory
         public ItemInstance() : base(global::System.IntPtr.Zero) { }
         public int _itemID;
         public global::UnityEngine.GameObject _ItemObject_k__BackingField;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetModule<TM0>(out global::Sons.Inventory.RangedWeaponItemInstanceModule arg0) { arg0 = default!; return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetModule<TM0>(out TM0 arg0) { arg0 = default!; return default!; }
         public global::Sons.Items.Core.ItemData _data;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Inventory.ItemInstanceModule> _modules;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _itemRenderable;
@@ -20,7 +20,6 @@ namespace Sons.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RefreshItemObject(bool arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetOrAddModule(out global::Sons.Inventory.BloodRevealItemInstanceModule arg0) { arg0 = default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetModule(out global::Sons.Inventory.RangedWeaponItemInstanceModule arg0) { arg0 = default!; return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetModule<TM0>(out global::Sons.Inventory.ArrowUpgradeItemInstanceModule arg0) { arg0 = default!; return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetOrAddModule(out global::Sons.Inventory.DismemberedLimbItemInstanceModule arg0) { arg0 = default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetOrAddModule(out global::Sons.Inventory.GPSLocatorItemInstanceModule arg0) { arg0 = default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetOrAddModule(out global::Sons.Inventory.PerishableItemInstanceModule arg0) { arg0 = default!; }
@@ -30,11 +29,6 @@ namespace Sons.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetOrAddModule(out global::Sons.Inventory.VolumeContainerItemInstanceModule arg0) { arg0 = default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetOrAddModule(out global::Sons.Inventory.ItemPlatingItemInstanceModule arg0) { arg0 = default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetOrAddModule(out global::Sons.Inventory.ArrowUpgradeItemInstanceModule arg0) { arg0 = default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetModule<TM0>(out global::Sons.Inventory.PerishableItemInstanceModule arg0) { arg0 = default!; return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetModule<TM0>(out global::Sons.Inventory.DismemberedLimbItemInstanceModule arg0) { arg0 = default!; return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetModule<TM0>(out global::Sons.Inventory.ItemPlatingItemInstanceModule arg0) { arg0 = default!; return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetModule<TM0>(out global::Sons.Inventory.VisualVariantItemInstanceModule arg0) { arg0 = default!; return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetModule<TM0>(out global::Sons.Inventory.VolumeContainerItemInstanceModule arg0) { arg0 = default!; return default!; }
         public enum ItemInstanceModuleType
         {
             BloodReveal,

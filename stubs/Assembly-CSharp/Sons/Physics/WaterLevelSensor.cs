@@ -26,7 +26,7 @@ namespace Sons.Physics
         public float _triggerStayCheckIntervalOffset;
         public int _cachedThreadRunnerInstanceId;
         public bool enabled;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Object GetComponentInParent<TM0>(bool arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentInParent<TM0>(bool arg0) {  return default!; }
         public object _tagFilter;
         public object _waterLayerMask;
         public object _blockerLayerMask;
@@ -34,5 +34,6 @@ namespace Sons.Physics
         public int _oceanInteraction;
         public float _objectWidth;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object RayCastWaterLevel(global::UnityEngine.Vector3 arg0, global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Collider> arg1, int arg2, int arg3, ref float arg4, ref float arg5, ref global::UnityEngine.Vector3 arg6, ref float arg7, ref global::UnityEngine.Collider arg8) {  return default!; }
+        public int Length { get; set; }
     }
 }

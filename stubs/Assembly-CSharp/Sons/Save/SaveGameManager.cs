@@ -11,12 +11,12 @@ namespace Sons.Save
         public static object ReadJsonFromFiles { get; set; }
         public static global::Il2CppSystem.Collections.Generic.List<global::Sons.Save.IRegisteredSerializer> _serializerQueue;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void RegisterSerializer(object arg0) {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object GetData<TM0>(object arg0, object arg1) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static TM0 GetData<TM0>(object arg0, object arg1) {  return default!; }
         public static bool _setupSavePaths;
         public static object _activeSaveGameType;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void RegisterSerializer(object arg0, bool arg1) {  }
         public bool _loadingInProgress;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object Deserialize<TM0>(string arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static TM0 Deserialize<TM0>(string arg0) {  return default!; }
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Save.IRegisteredSerializer> _serializers;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Load(string arg0, global::Sons.Save.SaveGameType arg1) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Save(string arg0, string arg1, bool arg2) {  }

@@ -27,6 +27,8 @@ namespace Sons.StatSystem
         public int _collisionCount;
         public int _lowStuckPointCount;
         public int _stuckPointCount;
+        public int Length { get; set; }
+        public object this[int index] { get => default!; set { } }
         public partial class ColliderType : global::Il2CppSystem.Object
         {
             public ColliderType(nint pointer) : base(pointer) { }

@@ -38,7 +38,7 @@ namespace Sons.Weapon
         public object _playFireAudio;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnMuzzleFlash() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SpawnCasing() {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Items.Core.ItemRenderable GetComponent<TM0>() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponent<TM0>() {  return default!; }
         public global::PlayerAnimatorControl _playerAnimatorControl;
         public global::Sons.Animation.AnimationEventReceiver _receiver;
         public global::UnityEngine.Transform _playerRootTransform;
@@ -61,7 +61,7 @@ namespace Sons.Weapon
         public bool _isInstantDestroy;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object UnequipStartedHook() {  return default!; }
         public global::AnimationSync _animationSync;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase gameObject;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _renderableTransform;
         public bool enabled;

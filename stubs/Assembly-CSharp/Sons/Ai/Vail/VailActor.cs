@@ -23,8 +23,8 @@ namespace Sons.Ai.Vail
         public bool enabled;
         public global::UnityEngine.GameObject gameObject;
         public global::Sons.Ai.Vail.Thought _activeThought;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Characters.VailActorGolfCartAction GetComponentInChildren<TM0>(bool arg0) {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::System.Collections.Generic.List<global::Sons.Animation.IkTargetsController> GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentInChildren<TM0>(bool arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
         public global::Sons.Ai.Vail.StimuliTypes.GolfCartStimuli _golfCartStimuli;
         public global::Sons.Ai.Vail.MonoBehaviourStimuli _capturedStimuli;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Ai.Vail.MonoBehaviourStimuli> _recentlySeenStimuli;

@@ -11,5 +11,7 @@ namespace Sons.Crafting.Structures
         public global::BoltEntity entity;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Inventory.StructureStorage> _storageSlots;
         public bool _isBusy;
+        public int Length { get; set; }
+        public object this[int index] { get => default!; set { } }
     }
 }

@@ -7,6 +7,6 @@ namespace Sons.Gameplay.GrabBag
         public PlayerActionStimuli(nint pointer) : base(pointer) { }
         public PlayerActionStimuli() : base(global::System.IntPtr.Zero) { }
         public bool _foundNetworkId;
-        public object _playerNetworkId;
+        public global::Bolt.NetworkId _playerNetworkId;
     }
 }

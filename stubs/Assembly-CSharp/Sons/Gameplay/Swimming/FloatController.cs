@@ -30,5 +30,6 @@ namespace Sons.Gameplay.Swimming
         public global::UnityEngine.Component _waterLevelSensor;
         public int _cachedThreadRunnerInstanceId;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEnable() {  }
+        public int Length { get; set; }
     }
 }

@@ -15,5 +15,7 @@ namespace Sons.Multiplayer.Client
         public object _bodyDamageCollider;
         public global::BoltEntity _entity;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Inventory.ItemInstance> _equippedItemInstances;
+        public int Length { get; set; }
+        public object this[int index] { get => default!; set { } }
     }
 }

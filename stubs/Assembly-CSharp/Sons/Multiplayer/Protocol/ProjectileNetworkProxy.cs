@@ -2,9 +2,10 @@
 #nullable disable
 namespace Sons.Multiplayer.Protocol
 {
-    public partial class ProjectileNetworkProxy : global::Il2CppSystem.Object
+    public partial class ProjectileNetworkProxy : global::UnityEngine.MonoBehaviour
     {
         public ProjectileNetworkProxy(nint pointer) : base(pointer) { }
         public ProjectileNetworkProxy() : base(global::System.IntPtr.Zero) { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetItemInstance(global::Sons.Inventory.ItemInstance arg0) {  }
     }
 }

@@ -2,9 +2,11 @@
 #nullable disable
 namespace Sons.StatSystem.Player
 {
-    public partial class ThrownLogDamage : global::Il2CppSystem.Object
+    public partial class ThrownLogDamage : global::UnityEngine.MonoBehaviour
     {
         public ThrownLogDamage(nint pointer) : base(pointer) { }
         public ThrownLogDamage() : base(global::System.IntPtr.Zero) { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetSourceStimuli(global::Sons.Ai.Vail.StimuliTypes.PlayerStimuli arg0) {  }
+        public global::Il2CppSystem.Object _sourceStimuli;
     }
 }
