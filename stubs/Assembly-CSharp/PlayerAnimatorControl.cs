@@ -18,9 +18,9 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     public bool onRope;
     public float _disableSwimmingTimer;
     public float _forceDisableSwimmingAfter;
-    public object _rootPosition;
+    public global::FMOD.VECTOR _rootPosition;
     public bool onRopeWithGroundBelow;
-    public object _waterMinHeightRange;
+    public global::FMOD.VECTOR _waterMinHeightRange;
     public bool _swimLayerChange;
     public bool waterBlock;
     public float _underWaterOffset;
@@ -37,7 +37,7 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetIsSwimming(bool arg0) {  }
     public bool enabled;
     public float _knockdownTime;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _forceLocalPosZero;
+    public global::ForceLocalPosZero _forceLocalPosZero;
     public global::Il2CppSystem.Collections.Generic.List<global::IKnockDownReceiver> _knockDownReceivers;
     public global::Il2CppSystem.Collections.Generic.List<global::ICutsceneDisconnectReceiver> _cutsceneDisconnectReceivers;
     public global::UnityEngine.Rigidbody controller;
@@ -47,7 +47,7 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     public object OnActionInterrupted { get; set; }
     public bool _spineBendEnabled;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SetPlayerLocked(bool arg0) {  return default!; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Object GetComponentInParent<TM0>(bool arg0) {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentInParent<TM0>(bool arg0) {  return default!; }
     public static object smoothEnableLayerNew;
     public static object _smoothEnableLayerNew_d__286;
     public bool IsUnderwater { get; set; }
@@ -55,7 +55,7 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     public global::UnityEngine.Vector2 _lastInputMovement;
     public bool _isNetworkPlayer;
     public bool cliffClimb;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase GetComponent<TM0>() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponent<TM0>() {  return default!; }
     public bool _isSwimming;
     public bool useRootMotion;
     public bool lockGravity;
@@ -96,4 +96,6 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsMidHitReact() {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsMidSlideDown() {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnAnimatorMove() {  }
+    public int Length { get; set; }
+    public global::PlayerAnimatorControl this[int index] { get => default!; set { } }
 }
