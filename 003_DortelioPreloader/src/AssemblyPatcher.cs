@@ -67,6 +67,23 @@ internal sealed class AssemblyPatcher : IDisposable
         AssemblyPatcherDiscovery.Discover(directory, Context, _log, _state, _resolver.ReaderParameters);
     }
 
+    /// <summary>
+    /// False for files that are not .NET assemblies; other read errors propagate.
+    /// </summary>
+    internal static bool TryLoadAssembly(string path, out AssemblyDefinition assembly)
+    {
+        try
+        {
+            assembly = AssemblyDefinition.ReadAssembly(path);
+            return true;
+        }
+        catch (BadImageFormatException)
+        {
+            assembly = null!;
+            return false;
+        }
+    }
+
     internal void ReadAssemblies(string directory) =>
         ReadAssemblyFiles(Directory.EnumerateFiles(directory, "*.dll"));
 

@@ -5,7 +5,6 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
-using MonoMod.RuntimeDetour;
 
 namespace Dortelio.Preloader;
 

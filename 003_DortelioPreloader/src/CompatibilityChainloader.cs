@@ -341,7 +341,7 @@ internal static class CompatibilityChainloaderLifecycle
 
         if (diskLogging.Value)
         {
-            Logger.Listeners.Add(new DiskLogListener(
+            Logger.Listeners.Add(new BepInEx.Logging.DiskLogListener(
                 "LogOutput.log",
                 diskLevels.Value,
                 diskAppend.Value,

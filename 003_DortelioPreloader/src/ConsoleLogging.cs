@@ -4,8 +4,6 @@ using System.Text;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using Dortelio.Diagnostics;
-using RedLoader;
-using RedLoader.Bootstrap;
 using System.Reflection.PortableExecutable;
 
     // Forwards BepInEx log events and captured console output to the shared

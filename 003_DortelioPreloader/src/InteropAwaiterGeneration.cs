@@ -6,7 +6,6 @@ using AsmResolver.DotNet.Code.Cil;
 using AsmResolver.DotNet.Signatures;
 using AsmResolver.PE.DotNet.Cil;
 using AsmResolver.PE.DotNet.Metadata.Tables;
-using AsmResolver.Utf8;
 using BepInEx.Logging;
 
 using System.Runtime.CompilerServices;

@@ -1,8 +1,5 @@
 using AsmResolver.DotNet;
 using Iced.Intel;
-using Cpp2IL.Core.InstructionSets;
-using Cpp2IL.Core.Utils;
-using Cpp2IL.Core.ISIL;
 
 namespace Dortelio.Preloader;
 

@@ -9,15 +9,9 @@ using AsmResolver.DotNet.Signatures;
 using AsmResolver.PE.DotNet.Cil;
 using AsmResolver.PE.DotNet.Metadata.Tables;
 
-using Cpp2IL.Core.Model.Contexts;
-using Cpp2IL.Core.ProcessingLayers;
-using Cpp2IL.Core.Utils.AsmResolver;
 
 using Il2CppInterop.Common.XrefScans;
 using Il2CppInterop.Runtime.XrefScans;
-using Il2CppInterop.Generator;
-using Il2CppInterop.Generator.Extensions;
-using Il2CppInterop.Generator.Runners;
 
 using Microsoft.Extensions.Logging;
 

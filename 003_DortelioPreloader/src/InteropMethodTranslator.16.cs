@@ -16,11 +16,7 @@ using AsmResolver.DotNet.Cloning;
 using AsmResolver.PE;
 using AsmResolver.PE.DotNet.Cil;
 using AsmResolver.PE.DotNet.Metadata.Tables;
-using Cpp2IL.Core;
-using Cpp2IL.Core.Model.Contexts;
-using LibCpp2IL;
 using Microsoft.Extensions.Logging.Abstractions;
-using Dortelio.Console;
 
 namespace Dortelio.Preloader;
 

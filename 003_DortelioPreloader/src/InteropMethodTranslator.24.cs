@@ -11,18 +11,6 @@ namespace Dortelio.Preloader;
 
 internal sealed partial class InteropMethodTranslator
 {
-    private readonly MethodDefinition target;
-    private readonly InteropTypeContext ownerType;
-    private readonly InteropRuntimeReferences imports;
-    private readonly InteropUnstripTypeResolver resolver;
-    private readonly CilInstructionCollection body;
-    private MethodDefinition sourceMethod;
-
-    private const string AnimationPlayableName = "UnityEngine.Animations." + "AnimationScriptPlayable";
-    private const string AnimationJobName = "UnityEngine.Animations." + "IAnimationJob";
-    private const string AnimationHandleName = "UnityEngine.Playables." + "PlayableHandle";
-    private const string AnimationGraphName = "UnityEngine.Playables." + "PlayableGraph";
-
     /// <summary>
     /// Accepts only the four known AnimationScriptPlayable members. The original must be a plain IL
     /// method on a non-generic struct, with one generic parameter constrained like an animation

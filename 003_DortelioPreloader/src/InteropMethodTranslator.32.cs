@@ -14,7 +14,6 @@ using AsmResolver.PE.DotNet.Cil;
 using AsmResolver.PE.DotNet.Metadata.Tables;
 using AsmResolver.PE.Exports;
 using AsmResolver.PE.File;
-using AsmResolver.PE.File.Headers;
 
 namespace Dortelio.Preloader;
 

@@ -220,7 +220,6 @@ internal sealed partial class InteropMethodTranslator {
         internal bool ReadOnly;
     }
 
-    private sealed partial record DelegateFactory(TypeSignature NativeType, TypeSignature ManagedType, IMethodDescriptor Callback, IMethodDescriptor SourceCallback, InteropTypeContext CallbackOwner, bool ManagedCallback, TypeSignature? BoundTargetBox);
 
     private bool TryResolveScopedAddressableType(TypeSignature? source, out TypeSignature? element, ref ScopedTypeInterpreter e) {
         element = null;

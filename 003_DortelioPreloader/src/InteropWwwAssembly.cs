@@ -9,7 +9,7 @@ using System.Linq;
 using AsmResolver.DotNet;
 using AsmResolver.DotNet.Builder;
 using AsmResolver.DotNet.Signatures;
-using AsmResolver.DotNet.Writer;
+using AsmResolver;
 
 namespace Dortelio.Preloader;
 

@@ -1,5 +1,4 @@
 using BepInEx.Logging;
-using Dortelio.Console;
 
 namespace Dortelio.Preloader;
 
