@@ -225,7 +225,7 @@ internal sealed class CompatibilityChainloader : ICompatibilityChainloader
 
                     _services.PreloadInteropAssemblies();
 
-                    Logger.Sources.Add(new IL2CPPLogSource());
+                    IL2CPPLogSource.Instance.Attach();
 
                     if (ConfigUnityLogging.Value)
                         Logger.Sources.Add(new IL2CPPUnityLogSource());

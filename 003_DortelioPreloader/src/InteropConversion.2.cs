@@ -1,13 +1,9 @@
 using System.Runtime.ExceptionServices;
 using Cpp2IL.Core;
 using Cpp2IL.Core.Api;
-using Cpp2IL.Core.ISIL;
 using Cpp2IL.Core.InstructionSets;
-using Cpp2IL.Core.Logging;
-using Cpp2IL.Core.Utils;
 using BepInEx.Unity.Common;
 using LibCpp2IL;
-using LibCpp2IL.Logging;
 
 namespace Dortelio.Preloader;
 

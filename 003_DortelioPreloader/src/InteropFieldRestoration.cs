@@ -570,7 +570,7 @@ internal static class InteropFieldRestoration
                     == "UnityEngine.Physics2DModule" &&
                 declaringType.DeclaringModule.Mvid ==
                 new Guid("32c35538-d8d0-4678-8be2-093f5a93ba33") =>
-                field.Name
+                field.Name?.Value
                     is "<alwaysShowColliders>k__BackingField"
                         or "<showCollidersFilled>k__BackingField"
                         or "<showColliderSleep>k__BackingField"
@@ -580,7 +580,7 @@ internal static class InteropFieldRestoration
                         == "UnityEngine.UIElementsModule" &&
                     declaringType.DeclaringModule.Mvid ==
                     new Guid("b6e504b1-20f0-43e3-9923-7045b32ad8bb") =>
-                field.Name is "m_IsMouseCapturedWarningEmitted" or "m_ReleaseMouseWarningEmitted",
+                field.Name?.Value is "m_IsMouseCapturedWarningEmitted" or "m_ReleaseMouseWarningEmitted",
             _ => false,
         };
         if (!restoresCachedFlag ||

@@ -38,7 +38,7 @@ internal sealed partial class InteropMethodRestoration
             || !InteropDelegateContracts.HasStandardConvention(source.Signature)
             || source.Parameters.Count != (read ? 1 : 2) || source.Signature.ParameterTypes.Count != source.Parameters.Count
             || source.Parameters[0].Definition?.Attributes != (read ? ParameterAttributes.Out : ParameterAttributes.In)
-            || !read && source.Parameters[1].Definition?.Attributes != ParameterAttributes.None
+            || !read && source.Parameters[1].Definition?.Attributes != default(ParameterAttributes)
             || source.Signature.ParameterTypes[0] is not ByReferenceTypeSignature displayParameter
             || displayParameter.BaseType.Resolve() is not { FullName: "UnityEngine.DisplayInfo" } displayType
             || displayType.DeclaringModule != source.DeclaringModule

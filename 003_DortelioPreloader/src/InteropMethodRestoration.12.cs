@@ -230,7 +230,7 @@ internal sealed partial class InteropMethodRestoration
             return false;
         }
         var parameter = method.Parameters[0].Definition;
-        if (parameter is null || parameter.Attributes != ParameterAttributes.None || parameter.MarshalDescriptor is not null ||
+        if (parameter is null || parameter.Attributes != default(ParameterAttributes) || parameter.MarshalDescriptor is not null ||
             parameter.Constant is not null || parameter.CustomAttributes.Count != 0 ||
             method.Signature.ParameterTypes[0] is not GenericInstanceTypeSignature { IsValueType: false } parameterType ||
             !HasScreenLayoutFrameworkType(parameterType.GenericType, "System.Collections.Generic.List`1") ||

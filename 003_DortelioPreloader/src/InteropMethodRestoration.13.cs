@@ -210,7 +210,7 @@ namespace Dortelio.Preloader
                 method.ImplAttributes != (injected ? MethodImplAttributes.InternalCall : MethodImplAttributes.IL) || method.HasMethodBody == injected ||
                 method.GenericParameters.Count != 0 || !InteropDelegateContracts.HasStandardConvention(method.Signature) || method.Signature is not { HasThis: false, GenericParameterCount: 0, ReturnType: CorLibTypeSignature { ElementType: ElementType.Void } } ||
                 method.Parameters.Count != parameters || method.Signature.ParameterTypes.Count != parameters || method.ParameterDefinitions.Count != parameters ||
-                method.Parameters.Any(parameter => parameter.Definition is not { Attributes: ParameterAttributes.None, MarshalDescriptor: null, Constant: null } || parameter.Definition.CustomAttributes.Count != 0))
+                method.Parameters.Any(parameter => parameter.Definition is not { Attributes: default(ParameterAttributes), MarshalDescriptor: null, Constant: null } || parameter.Definition.CustomAttributes.Count != 0))
                 return false;
             // For the plain variant, reference parameter 0 is Shader. For the collection variant,
             // parameter 0 is ShaderVariantCollection and parameter 1 is Shader.

@@ -111,7 +111,7 @@ internal sealed partial class InteropMethodRestoration
                     && owner.NewType!.BaseType?.FullName == "Il2CppSystem.ValueType"
                     && owner.NewType.DeclaringModule == imports.Module
                     && selectedNative is not null
-                    && owner.NewType.GenericParameters [ 0 ].Attributes == GenericParameterAttributes.None
+                    && owner.NewType.GenericParameters [ 0 ].Attributes == GenericParameterAttributes.NonVariant
                     && owner.NewType.GenericParameters [ 0 ].Constraints.Count == 1
                     && owner.NewType.GenericParameters [ 0 ].Constraints [ 0 ].Constraint?.Resolve ( ) == selectedNative.NewType
                     && GetUQueryNativeType ( context, resolver, sourceResult.GenericType.ToTypeSignature ( ) ) is not null
@@ -152,9 +152,9 @@ internal sealed partial class InteropMethodRestoration
                                 // The new method is a public instance void with one method generic
                                 // parameter. Names are copied from the source.
                                 var result0 = new MethodDefinition ( source.Name, MethodAttributes.Public | MethodAttributes.HideBySig, MethodSignature.CreateInstance ( imports.Module!.CorLibTypeFactory.Void, 1 ) ) { CilMethodBody = new ( ) };
-                                result0.GenericParameters.Add ( new ( source.GenericParameters [ 0 ].Name, GenericParameterAttributes.None ) );
-                                InteropMethodDeclarations.AddParameter ( result0, result, source.Parameters [ 0 ].Name, ParameterAttributes.None );
-                                InteropMethodDeclarations.AddParameter ( result0, predicate, source.Parameters [ 1 ].Name, ParameterAttributes.None );
+                                result0.GenericParameters.Add ( new ( source.GenericParameters [ 0 ].Name, GenericParameterAttributes.NonVariant ) );
+                                InteropMethodDeclarations.AddParameter ( result0, result, source.Parameters [ 0 ].Name, default(ParameterAttributes) );
+                                InteropMethodDeclarations.AddParameter ( result0, predicate, source.Parameters [ 1 ].Name, default(ParameterAttributes) );
                                 if ( !InteropMethodTranslator.ValidateGenericSignature ( source, result0, owner, imports, out var rejection ) )
                                 {
                                     entry.Set ( "signature-rejected", "managed-generic-contract", rejection );
@@ -225,7 +225,7 @@ internal sealed partial class InteropMethodRestoration
     {
         var factory = FindRuntimeStaticMethod ( imports, "Il2CppInterop.Runtime.Injection.NativeVisualQuery", "CreateProjection" );
         return factory is not null && HasPlainSignature ( factory, 2, 2 ) && IsObjectBaseParameter ( factory.GenericParameters [ 0 ] )
-            && factory.GenericParameters [ 1 ].Attributes == GenericParameterAttributes.None
+            && factory.GenericParameters [ 1 ].Attributes == GenericParameterAttributes.NonVariant
             && factory.GenericParameters [ 1 ].Constraints.Count == 0
             ? factory
             : null;
@@ -241,7 +241,7 @@ internal sealed partial class InteropMethodRestoration
             && type.IsValueType && !type.IsEnum && type.IsPublic && type.IsSealed && type.IsSequentialLayout && type.DeclaringType is null
             && HasUQueryElementConstraint ( type )
             && HasUQueryTraversalSignature ( source, 1, 2 )
-            && source.GenericParameters [ 0 ].Attributes == GenericParameterAttributes.None
+            && source.GenericParameters [ 0 ].Attributes == GenericParameterAttributes.NonVariant
             && source.GenericParameters [ 0 ].Constraints.Count == 0
             && source.Signature!.ParameterTypes [ 0 ] is GenericInstanceTypeSignature sourceResult
             && source.Signature.ParameterTypes [ 1 ] is GenericInstanceTypeSignature sourcePredicate
@@ -285,7 +285,7 @@ internal sealed partial class InteropMethodRestoration
             && method.Signature.ReturnType is CorLibTypeSignature { ElementType: ElementType.Void }
             && method.Signature.ParameterTypes.Count == parameters
             && method.Parameters.Count == parameters
-            && method.Parameters.All ( parameter => parameter.Definition is { Attributes: ParameterAttributes.None, MarshalDescriptor: null, Constant: null } );
+            && method.Parameters.All ( parameter => parameter.Definition is { Attributes: default(ParameterAttributes), MarshalDescriptor: null, Constant: null } );
     /// <summary>
     /// A matching type is a reference-type instance of the named generic from netstandard or
     /// mscorlib with the stated argument count.

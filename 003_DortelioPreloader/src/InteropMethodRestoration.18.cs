@@ -43,7 +43,7 @@ internal sealed partial class InteropMethodRestoration
         string name = "__DortelioInitializeValue_" + original.MetadataToken.ToInt32().ToString("X8");
         while (type.NewType.Methods.Any(method => method.Name == name)) name += "_";
         var factory = new MethodDefinition(name, MethodAttributes.Public | MethodAttributes.HideBySig, MethodSignature.CreateInstance(imports.Module.CorLibTypeFactory.Void)) { CilMethodBody = new CilMethodBody() };
-        foreach (var sourceParameter in constructor.Parameters) InteropMethodDeclarations.AddParameter(factory, sourceParameter.ParameterType, sourceParameter.Name, sourceParameter.Definition?.Attributes ?? ParameterAttributes.None);
+        foreach (var sourceParameter in constructor.Parameters) InteropMethodDeclarations.AddParameter(factory, sourceParameter.ParameterType, sourceParameter.Name, sourceParameter.Definition?.Attributes ?? default(ParameterAttributes));
         type.NewType.Methods.Add(factory);
         type.AddRestoredValueConstructor(original, factory);
         valueConstructorBodies.Add(constructor, factory);
@@ -229,7 +229,7 @@ internal sealed partial class InteropMethodRestoration
         if (owner.NewType.Methods.Any(method => method.Name == name) ||
             owner.TryGetRestoredBody(source) != null || owner.TryGetRestoredReferenceConstructor(source) != null) return false;
         var nativeMethod = new MethodDefinition(name, MethodAttributes.Private | MethodAttributes.HideBySig, MethodSignature.CreateInstance(imports.Module.CorLibTypeFactory.Void)) { CilMethodBody = new CilMethodBody() };
-        foreach (var sourceParameter in constructor.Parameters) InteropMethodDeclarations.AddParameter(nativeMethod, sourceParameter.ParameterType, sourceParameter.Name, sourceParameter.Definition?.Attributes ?? ParameterAttributes.None);
+        foreach (var sourceParameter in constructor.Parameters) InteropMethodDeclarations.AddParameter(nativeMethod, sourceParameter.ParameterType, sourceParameter.Name, sourceParameter.Definition?.Attributes ?? default(ParameterAttributes));
         owner.NewType.Methods.Add(constructor);
         owner.NewType.Methods.Add(nativeMethod);
         owner.AddRestoredReferenceConstructor(source, constructor, nativeMethod);

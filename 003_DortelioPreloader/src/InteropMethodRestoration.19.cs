@@ -15,7 +15,7 @@ namespace Dortelio.Preloader;
 
 internal sealed partial class InteropMethodRestoration
 {
-    private sealed partial record ReplayBinding;
+    private sealed record ReplayBinding(InteropTypeContext Owner, InteropRestorationEntry ConstructorEntry, (MethodDefinition Target, InteropRestorationEntry Entry)[] Methods);
 
     /// <summary>
     /// Record equality compares the Methods array by reference, so bindings with equal entries

@@ -526,7 +526,7 @@ namespace Dortelio.Preloader
                                 method,
                                 parameterType,
                                 parameter.Name,
-                                parameter.Definition?.Attributes ?? ParameterAttributes.None);
+                                parameter.Definition?.Attributes ?? default(ParameterAttributes));
                             if (InteropNativeWwwType.IsPrepared(type.OriginalType))
                             {
                                 // Default values are copied only for prepared WWW types, so their

@@ -95,7 +95,7 @@ internal sealed partial class InteropMethodRestoration
                 target,
                 resolver.Resolve(parameter.ParameterType),
                 parameter.Name,
-                ParameterAttributes.None);
+                default(ParameterAttributes));
         }
         // A wrapper with the same name and signature is left alone rather than replaced.
         if (owner.NewType.Methods.Any(
@@ -197,7 +197,7 @@ internal sealed partial class InteropMethodRestoration
             countSignature.ElementType != ElementType.I4 ||
             source.Parameters.Any(
                 parameter => parameter.Definition?.Attributes is
-                    not ParameterAttributes.None ||
+                    not default(ParameterAttributes) ||
                     parameter.Definition.MarshalDescriptor != null ||
                     parameter.Definition.Constant != null) ||
             source.CilMethodBody is not { } body ||

@@ -230,7 +230,7 @@ internal sealed partial class InteropMethodTranslator
 
         if (hidden != 0)
         {
-            InteropMethodDeclarations.AddParameter(adapter, nativeLocation, "receiver", ParameterAttributes.None);
+            InteropMethodDeclarations.AddParameter(adapter, nativeLocation, "receiver", default(ParameterAttributes));
             managedLocations[0] = ScopedParameter(SourceDeclaringType(original.DeclaringType!), type.SelfSubstitutedRef!.ToTypeSignature(), 0, arguments[0]);
         }
         TypeSignature referenceNativeLocation = nativeLocation;
@@ -244,7 +244,7 @@ internal sealed partial class InteropMethodTranslator
             Parameter parameter = InteropMethodDeclarations.AddParameter(adapter,
                 mapped ? referenceNativeLocation : restoredParameter.ParameterType,
                 restoredParameter.Name,
-                mapped ? ParameterAttributes.None : restoredParameter.Definition?.Attributes ?? ParameterAttributes.None);
+                mapped ? default(ParameterAttributes) : restoredParameter.Definition?.Attributes ?? default(ParameterAttributes));
             if (!mapped)
                 parameter.Definition!.Constant = restoredParameter.Definition?.Constant;
             else

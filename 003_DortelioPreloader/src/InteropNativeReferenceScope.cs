@@ -25,12 +25,12 @@ public sealed class InteropNativeReferenceScope : IDisposable
 	private bool disposed;
 
 	/// <summary>
-	/// Capacity is the most pins this scope may take. Every object owner reached while resolving,
-	/// including the end of a parent chain, uses one entry.
+	/// Pins is the most pins this scope may take. Every object owner reached while resolving,
+	/// including the end of a parent chain, uses one entry; one location takes one.
 	/// </summary>
-	public InteropNativeReferenceScope(int capacity)
+	public InteropNativeReferenceScope(int pins = 1)
 	{
-		handles = new nint[capacity];
+		handles = new nint[pins];
 	}
 	[DllImport("GameAssembly", CallingConvention = CallingConvention.Cdecl)]
 	private static extern uint il2cpp_array_object_header_size();

@@ -206,7 +206,7 @@ internal sealed class InteropRestorationPlan {
         if (type is CustomModifierTypeSignature modifier)
             return ContainsManagedOnlyStorage(modifier.BaseType);
         // Arrays, pointers and other wrappers are judged by their element type.
-        if (type is TypeSpecificationSignature spec and not GenericInstanceTypeSignature)
+        if (type is TypeSpecificationSignature spec)
             return ContainsManagedOnlyStorage(spec.BaseType);
         if (type is GenericInstanceTypeSignature generic) {
             return ContainsManagedOnlyStorage(generic.GenericType.ToTypeSignature()) ||
@@ -720,7 +720,7 @@ internal sealed class InteropRestorationPlan {
         }
     }
 
-    internal IEnumerable<(TypeDefinition Type, TypeDefinition Base)> ManagedBases() {
+    internal IEnumerable<(TypeDefinition Original, TypeDefinition BaseType)> ManagedBases() {
         foreach (var entry in entries.Values) {
             if (entry.Supported && entry.ManagedBase is not null)
                 yield return (entry.Type, entry.ManagedBase.Type);

@@ -140,7 +140,7 @@ internal static class InteropRestoredInterfaceSupport
                     destinationMethod,
                     Resolve(parameter.ParameterType, method),
                     parameter.Name,
-                    parameter.Definition?.Attributes ?? ParameterAttributes.None);
+                    parameter.Definition?.Attributes ?? default(ParameterAttributes));
                 if (parameter.Definition is not null)
                 {
                     CopyParameter(
@@ -420,7 +420,7 @@ internal static class InteropRestoredInterfaceSupport
                     bridge,
                     imports.ImportTypeSignature(targetSignature.ParameterTypes[parameterIndex]),
                     original.Name, (original.Definition?.Attributes ??
-                    ParameterAttributes.None) & (ParameterAttributes.In | ParameterAttributes.Out));
+                    default(ParameterAttributes)) & (ParameterAttributes.In | ParameterAttributes.Out));
             }
             bridge.CilMethodBody = new CilMethodBody();
             CilInstructionCollection instructions = bridge.CilMethodBody.Instructions;

@@ -56,12 +56,12 @@ namespace Dortelio.Preloader
                 || !HasNativeOwner(owner, OwnerName, ModuleName)
                 || resolver.ResolveRaw(declaring.ToTypeSignature(), true)?.Resolve() != owner.NewType
                 || owner.TryGetFieldByUnityAssemblyField(field) is not null
-                || owner.OriginalType.Fields.Any(candidate => candidate.Name is FieldName or PropertyName)
-                || owner.NewType.Fields.Any(candidate => candidate.Name is FieldName or PropertyName)
-                || owner.OriginalType.Properties.Any(candidate => candidate.Name is FieldName or PropertyName)
-                || owner.NewType.Properties.Any(candidate => candidate.Name is FieldName or PropertyName)
-                || owner.OriginalType.Methods.Any(candidate => candidate.Name is "get_ShaderRef_Sprite")
-                || owner.NewType.Methods.Any(candidate => candidate.Name is "get_ShaderRef_Sprite"))
+                || owner.OriginalType.Fields.Any(candidate => candidate.Name?.Value is FieldName or PropertyName)
+                || owner.NewType.Fields.Any(candidate => candidate.Name?.Value is FieldName or PropertyName)
+                || owner.OriginalType.Properties.Any(candidate => candidate.Name?.Value is FieldName or PropertyName)
+                || owner.NewType.Properties.Any(candidate => candidate.Name?.Value is FieldName or PropertyName)
+                || owner.OriginalType.Methods.Any(candidate => candidate.Name?.Value is "get_ShaderRef_Sprite")
+                || owner.NewType.Methods.Any(candidate => candidate.Name?.Value is "get_ShaderRef_Sprite"))
                 return false;
 
             // The field's Shader type must resolve to the generated CoreModule Shader type.
@@ -81,7 +81,7 @@ namespace Dortelio.Preloader
             if (!HasMethod(getter, "get_ShaderRef_Sprite", MethodAttributes.Assembly | MethodAttributes.SpecialName)
                 || !SignatureComparer.Default.Equals(getter.Signature.ReturnType, field.Signature.FieldType)
                 || owner.TryGetMethodByUnityAssemblyMethod(getter) is not null
-                || !HasMethod(constructor, ".cctor", MethodAttributes.Private | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName)
+                || !HasMethod(constructor, ".cctor", MethodAttributes.Private | MethodAttributes.SpecialName | MethodAttributes.RuntimeSpecialName)
                 || constructor.Signature.ReturnType is not CorLibTypeSignature { ElementType: ElementType.Void }
                 || !HasGetterBody(getter, owner, resolver))
                 return false;

@@ -415,7 +415,7 @@ internal static class InteropTreeViewFactoryCache
     {
         return parameter.Number == 0
             && parameter.Name == "T"
-            && parameter.Attributes == GenericParameterAttributes.None
+            && parameter.Attributes == GenericParameterAttributes.NonVariant
             && parameter.Constraints.Count == 0;
     }
 

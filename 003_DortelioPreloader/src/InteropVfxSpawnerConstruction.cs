@@ -43,7 +43,7 @@ internal static class InteropVfxSpawnerConstruction
 			|| sourceType.Interfaces.Count != 1 || !IsSystemType(sourceType.Interfaces[0].Interface, "System.IDisposable")
 			|| sourceType.Fields.Count != 3
 			|| source.MetadataToken.ToInt32() != 0x600008A
-			|| !HasSourceMethod(source, ".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, false, sourceType.DeclaringModule!.CorLibTypeFactory.Void)
+			|| !HasSourceMethod(source, ".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RuntimeSpecialName, false, sourceType.DeclaringModule!.CorLibTypeFactory.Void)
 			|| source.CilMethodBody!.LocalVariables.Count != 0 || source.CilMethodBody.ExceptionHandlers.Count != 0
 			|| owner.OriginalType is null || owner.OriginalType.IsValueType || owner.OriginalType.IsInterface
 			|| owner.OriginalType.IsAbstract || !owner.OriginalType.IsSealed || !IsOwner(owner.OriginalType)
@@ -70,7 +70,7 @@ internal static class InteropVfxSpawnerConstruction
 		var release = FindMethod(sourceType, 0x6000091);
 		var nativeFinalizer = FindMethod(sourceType, 0x6000092);
 		var disposeThunk = FindMethod(sourceType, 0x6000093);
-		if (!HasSourceMethod(handleConstructor, ".ctor", MethodAttributes.Assembly | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, false, types.Void, types.IntPtr, types.Boolean)
+		if (!HasSourceMethod(handleConstructor, ".ctor", MethodAttributes.Assembly | MethodAttributes.SpecialName | MethodAttributes.RuntimeSpecialName, false, types.Void, types.IntPtr, types.Boolean)
 			|| !HasSourceMethod(release, "Release", MethodAttributes.Private, false, types.Void)
 			|| !HasSourceMethod(nativeFinalizer, "Finalize", MethodAttributes.Family | MethodAttributes.Virtual | MethodAttributes.HideBySig, false, types.Void)
 			|| !HasSourceMethod(disposeThunk, "Dispose", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, false, types.Void)

@@ -53,7 +53,7 @@ internal static class InteropWebRequestConstruction
             type.DeclaringType is not null || type.GenericParameters.Count != 0 || type.ClassLayout is not null ||
             !IsSystemType(type.BaseType, "System.Object") || type.Interfaces.Count != 1 ||
             !IsSystemType(type.Interfaces[0].Interface, "System.IDisposable") ||
-            !HasSourceMethod(source!, ".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName,
+            !HasSourceMethod(source!, ".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RuntimeSpecialName,
                 kind, compilerGenerated: false) || source!.Signature!.ReturnType.ElementType != ElementType.Void ||
             !HasSimpleBody(source) || source.CilMethodBody!.InitializeLocals ||
             (kind > 0 && !IsSystemType(source.Signature.ParameterTypes[0].ToTypeDefOrRef(), "System.Uri")) ||

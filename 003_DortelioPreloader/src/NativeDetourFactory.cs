@@ -225,8 +225,7 @@ internal static class NativeDetourFactory
                 continue;
             throw new InvalidOperationException(
                 System.FormattableString.Invariant(
-                    $"A previous hook at 0x{(ulong)target:X} has unresolved activation or cleanup. " +
-                    "Restart the game before retrying."));
+                    $"A previous hook at 0x{(ulong)target:X} has unresolved activation or cleanup. Restart the game before retrying."));
         }
     }
 

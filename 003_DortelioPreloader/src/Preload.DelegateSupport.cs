@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using AsmResolver;
 using AsmResolver.DotNet;
+using AsmResolver.DotNet.Collections;
 using AsmResolver.DotNet.Signatures;
 using AsmResolver.PE.DotNet.Metadata.Tables;
 
@@ -112,7 +113,7 @@ internal static class InteropRestoredManagedDelegateSupport
         target.Methods.Add(new MethodDefinition(
             ".ctor",
             MethodAttributes.HideBySig |
-            MethodAttributes.RTSpecialName | MethodAttributes.SpecialName | MethodAttributes.Public,
+            MethodAttributes.RuntimeSpecialName | MethodAttributes.SpecialName | MethodAttributes.Public,
             MethodSignature.CreateInstance(
                 module.CorLibTypeFactory.Void,
                 module.CorLibTypeFactory.Object,
@@ -132,7 +133,7 @@ internal static class InteropRestoredManagedDelegateSupport
                 invoke,
                 Bind(parameter.ParameterType),
                 parameter.Name,
-                parameter.Definition?.Attributes ?? ParameterAttributes.None);
+                parameter.Definition?.Attributes ?? default(ParameterAttributes));
         // Bind can replace a type with one whose generic parameters carry different variance. So
         // the bound signature is checked again, and a failure throws before Invoke is added.
         if (!ValidateVariance(target, invoke.Signature!, definition => definition.Resolve(), false, out string varianceReason))
@@ -152,7 +153,7 @@ internal static class InteropRestoredManagedDelegateSupport
             var value = parameter.Attributes & GenericParameterAttributes.VarianceMask;
             // A value with both variance bits set is rejected.
             if (!IsVariance(value)) { reason = "managed-delegate-variance: Invalid variance flags on " + parameter.Name; return false; }
-            hasVariance |= value != GenericParameterAttributes.None;
+            hasVariance |= value != GenericParameterAttributes.NonVariant;
         }
         // With no variant type parameters, there is no variance contract to check, so the
         // signature is not inspected.
@@ -180,7 +181,7 @@ internal static class InteropRestoredManagedDelegateSupport
                     var declared = owner.GenericParameters[generic.Index].Attributes & GenericParameterAttributes.VarianceMask;
                     // An invariant type parameter fits any position. A variant one fits only the
                     // position that matches its own variance.
-                    return declared == GenericParameterAttributes.None || declared == position;
+                    return declared == GenericParameterAttributes.NonVariant || declared == position;
                 case GenericInstanceTypeSignature instance:
                     TypeDefinition definition = resolveDefinition(instance.GenericType);
                     // An unresolved generic type, or one whose arity differs from the instance,
@@ -195,8 +196,8 @@ internal static class InteropRestoredManagedDelegateSupport
                         // Only interfaces and delegates pass variance through to their arguments.
                         // Class and struct arguments, and arguments under a neutral position, are
                         // all treated as invariant.
-                        var argumentPosition = !constructedDelegate || position == GenericParameterAttributes.None
-                            ? GenericParameterAttributes.None
+                        var argumentPosition = !constructedDelegate || position == GenericParameterAttributes.NonVariant
+                            ? GenericParameterAttributes.NonVariant
                             : variance;
                         // Inside a contravariant position, the direction of a variant argument
                         // flips. For example, an Invoke parameter of type Func<T> puts T in a
@@ -206,7 +207,7 @@ internal static class InteropRestoredManagedDelegateSupport
                             {
                                 GenericParameterAttributes.Covariant => GenericParameterAttributes.Contravariant,
                                 GenericParameterAttributes.Contravariant => GenericParameterAttributes.Covariant,
-                                _ => GenericParameterAttributes.None
+                                _ => GenericParameterAttributes.NonVariant
                             };
                         if (!ValidPosition(instance.TypeArguments[index], argumentPosition, depth + 1)) return false;
                     }
@@ -215,14 +216,14 @@ internal static class InteropRestoredManagedDelegateSupport
                     // When nativeArrays is set, an array element is treated as invariant.
                     // Otherwise the element keeps the position of the array itself.
                     return ValidPosition(array.BaseType, nativeArrays
-                        ? GenericParameterAttributes.None
+                        ? GenericParameterAttributes.NonVariant
                         : position, depth + 1);
                 case ByReferenceTypeSignature reference:
                     // By-ref and pointer targets can be both read and written, so anything under
                     // them must be invariant.
-                    return ValidPosition(reference.BaseType, GenericParameterAttributes.None, depth + 1);
+                    return ValidPosition(reference.BaseType, GenericParameterAttributes.NonVariant, depth + 1);
                 case PointerTypeSignature pointer:
-                    return ValidPosition(pointer.BaseType, GenericParameterAttributes.None, depth + 1);
+                    return ValidPosition(pointer.BaseType, GenericParameterAttributes.NonVariant, depth + 1);
                 case CorLibTypeSignature:
                 case TypeDefOrRefSignature:
                     return true;
@@ -233,7 +234,7 @@ internal static class InteropRestoredManagedDelegateSupport
             }
         }
     }
-    private static bool IsVariance(GenericParameterAttributes value) => value == GenericParameterAttributes.None || value == GenericParameterAttributes.Covariant || value == GenericParameterAttributes.Contravariant;
+    private static bool IsVariance(GenericParameterAttributes value) => value == GenericParameterAttributes.NonVariant || value == GenericParameterAttributes.Covariant || value == GenericParameterAttributes.Contravariant;
 }
 
 internal static class InteropRestoredUnmanagedDelegateSupport
@@ -349,7 +350,7 @@ internal static class InteropRestoredUnmanagedDelegateSupport
         MethodDefinition ctor = new(
             ".ctor",
             MethodAttributes.HideBySig |
-            MethodAttributes.RTSpecialName | MethodAttributes.SpecialName | MethodAttributes.Public,
+            MethodAttributes.RuntimeSpecialName | MethodAttributes.SpecialName | MethodAttributes.Public,
             MethodSignature.CreateInstance(
                 module.CorLibTypeFactory.Void,
                 module.CorLibTypeFactory.Object,
@@ -370,7 +371,7 @@ internal static class InteropRestoredUnmanagedDelegateSupport
                 delegateInvoke,
                 module.CorLibTypeFactory.FromElementType(parameter.ParameterType.ElementType),
                 parameter.Name,
-                parameter.Definition?.Attributes ?? ParameterAttributes.None);
+                parameter.Definition?.Attributes ?? default(ParameterAttributes));
         result.Methods.Add(delegateInvoke);
         // The attribute is rebuilt on the new type from the validated convention value.
         result.CustomAttributes.Add(new CustomAttribute(

@@ -242,8 +242,8 @@ internal sealed class PreloaderLogging : ILogListener
 			// preference to a later write error.
 			return new
 			{
-				Name = Diagnostics.ConsoleLogging.Name,
-				Version = Diagnostics.ConsoleLogging.Version,
+				Name = typeof(Diagnostics.ConsoleHub).Assembly.GetName().Name,
+				Version = typeof(Diagnostics.ConsoleHub).Assembly.GetName().Version?.ToString(),
 				Mode = _mode,
 				Disposed = _disposed,
 				EventReceiver = LogEventDispatcher.CreateState(),

@@ -130,6 +130,56 @@ public sealed class PreloaderServices
             Volatile.Write(ref _nativeResolverInstalled, true);
         }
     }
+    /// <summary>
+    /// Makes the interop assemblies ready (cached or generated), installs the assembly resolvers
+    /// for them, publishes the native types and starts Il2CppInterop. Only the first call runs;
+    /// later calls only require that it succeeded.
+    /// </summary>
+    public void InitializeInterop()
+    {
+        ClaimOwnership();
+        if (Interlocked.Exchange(ref _initializationAttempted, 1) != 0)
+        {
+            RequireReadyRuntime();
+            return;
+        }
+        Volatile.Write(ref _initializationStatus, "starting");
+        try
+        {
+            _generation = new InteropGeneration(_settings);
+            _generation.EnsureReady();
+            Environment.SetEnvironmentVariable(DatabaseLocationVariable, InteropAssemblyPath);
+            AppDomain.CurrentDomain.AssemblyResolve += ResolveInteropAssembly;
+            System.Runtime.Loader.AssemblyLoadContext.Default.Resolving += ResolveManagedInteropAssembly;
+            _assemblyResolverInstalled = true;
+            // Publication must happen before the runtime starts, while MonoManager has not run.
+            Volatile.Write(ref _nativeTypePublication, InteropNativeTypeRegistration.TryPublish(GameAssemblyPath));
+            var unity = BepInEx.Unity.Common.UnityInfo.Version;
+            Il2CppInteropRuntime.Create(new RuntimeConfiguration
+                {
+                    UnityVersion = new Version(unity.Major, unity.Minor, unity.Build),
+                    DetourProvider = new InteropDetourProvider()
+                })
+                .AddLogger(new InteropLogger(Logger.CreateLogSource("Il2CppInterop")))
+                .AddHarmonySupport()
+                .Start();
+            _initializationDetail = _generation.State.Detail;
+            Volatile.Write(ref _initializationStatus, "ready");
+        }
+        catch (Exception error)
+        {
+            _initializationDetail = InteropGenerationDiagnostics.Message(error);
+            if (_assemblyResolverInstalled)
+                CleanupFailedInterop("assembly resolvers", () =>
+                {
+                    AppDomain.CurrentDomain.AssemblyResolve -= ResolveInteropAssembly;
+                    System.Runtime.Loader.AssemblyLoadContext.Default.Resolving -= ResolveManagedInteropAssembly;
+                    _assemblyResolverInstalled = false;
+                });
+            Volatile.Write(ref _initializationStatus, "failed");
+            throw;
+        }
+    }
     private static void CleanupFailedInterop(string operation, Action cleanup)
     {
         try

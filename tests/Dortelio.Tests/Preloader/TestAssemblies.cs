@@ -1,0 +1,137 @@
+using BepInEx;
+using BepInEx.Preloader.Core.Patching;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+using Mono.Collections.Generic;
+
+namespace Dortelio.Tests.Preloader;
+
+/// <summary>
+/// Writes the small assemblies the preloader tests feed to the code: plain libraries standing for
+/// interop assemblies, a BepInEx patcher plugin and BepInEx plugins, each made with Mono.Cecil.
+/// </summary>
+internal static class TestAssemblies
+{
+    /// <summary>A library with one public class per name, each with one method.</summary>
+    internal static string Library(string directory, string name, params string[] typeNames)
+    {
+        using var assembly = NewAssembly(name);
+        var module = assembly.MainModule;
+        foreach (var typeName in typeNames)
+        {
+            var type = new TypeDefinition("", typeName, TypeAttributes.Public | TypeAttributes.Class, module.TypeSystem.Object);
+            var method = new MethodDefinition("Touch", MethodAttributes.Public | MethodAttributes.Static, module.TypeSystem.Void);
+            method.Body.GetILProcessor().Emit(OpCodes.Ret);
+            type.Methods.Add(method);
+            module.Types.Add(type);
+        }
+        return Write(assembly, directory);
+    }
+
+    /// <summary>
+    /// A patcher plugin whose one assembly patch adds a public class named marker to its target,
+    /// or throws when failing is set.
+    /// </summary>
+    internal static string Patcher(string directory, string name, string guid, string target, string marker, bool failing = false)
+    {
+        using var assembly = NewAssembly(name);
+        var module = assembly.MainModule;
+        var patcher = new TypeDefinition("TestPatchers", name, TypeAttributes.Public | TypeAttributes.Class,
+            module.ImportReference(typeof(BasePatcher)));
+        patcher.CustomAttributes.Add(Attribute(module, typeof(PatcherPluginInfoAttribute), guid, name, "1.0.0"));
+        patcher.Methods.Add(Constructor(module, typeof(BasePatcher)));
+
+        var patch = new MethodDefinition("Patch", MethodAttributes.Public, module.TypeSystem.Void);
+        patch.Parameters.Add(new ParameterDefinition("assembly", ParameterAttributes.None, module.ImportReference(typeof(AssemblyDefinition))));
+        patch.CustomAttributes.Add(Attribute(module, typeof(TargetAssemblyAttribute), target));
+        var il = patch.Body.GetILProcessor();
+        if (failing)
+        {
+            il.Emit(OpCodes.Ldstr, "The test patch fails.");
+            il.Emit(OpCodes.Newobj, module.ImportReference(typeof(InvalidOperationException).GetConstructor([typeof(string)])));
+            il.Emit(OpCodes.Throw);
+        }
+        else
+        {
+            // assembly.MainModule.Types.Add(new TypeDefinition("", marker, Public | Class, assembly.MainModule.TypeSystem.Object))
+            var mainModule = module.ImportReference(typeof(AssemblyDefinition).GetProperty(nameof(AssemblyDefinition.MainModule))!.GetMethod);
+            il.Emit(OpCodes.Ldarg_1);
+            il.Emit(OpCodes.Callvirt, mainModule);
+            il.Emit(OpCodes.Callvirt, module.ImportReference(typeof(ModuleDefinition).GetProperty(nameof(ModuleDefinition.Types))!.GetMethod));
+            il.Emit(OpCodes.Ldstr, "");
+            il.Emit(OpCodes.Ldstr, marker);
+            il.Emit(OpCodes.Ldc_I4, (int)(TypeAttributes.Public | TypeAttributes.Class));
+            il.Emit(OpCodes.Ldarg_1);
+            il.Emit(OpCodes.Callvirt, mainModule);
+            il.Emit(OpCodes.Callvirt, module.ImportReference(typeof(ModuleDefinition).GetProperty(nameof(ModuleDefinition.TypeSystem))!.GetMethod));
+            il.Emit(OpCodes.Callvirt, module.ImportReference(typeof(TypeSystem).GetProperty(nameof(TypeSystem.Object))!.GetMethod));
+            il.Emit(OpCodes.Newobj, module.ImportReference(typeof(TypeDefinition).GetConstructor(
+                [typeof(string), typeof(string), typeof(TypeAttributes), typeof(TypeReference)])));
+            il.Emit(OpCodes.Callvirt, module.ImportReference(typeof(Collection<TypeDefinition>).GetMethod(nameof(Collection<TypeDefinition>.Add))));
+        }
+        il.Emit(OpCodes.Ret);
+        patcher.Methods.Add(patch);
+        module.Types.Add(patcher);
+        return Write(assembly, directory);
+    }
+
+    /// <summary>
+    /// A BepInEx plugin type deriving pluginBase with [BepInPlugin] and one hard
+    /// [BepInDependency] per dependency.
+    /// </summary>
+    internal static string Plugin(string directory, string name, Type pluginBase, string guid, string version, params string[] dependencies)
+    {
+        using var assembly = NewAssembly(name);
+        var module = assembly.MainModule;
+        var plugin = new TypeDefinition("TestPlugins", name, TypeAttributes.Public | TypeAttributes.Class,
+            module.ImportReference(pluginBase));
+        plugin.CustomAttributes.Add(Attribute(module, typeof(BepInPlugin), guid, name, version));
+        foreach (var dependency in dependencies)
+            plugin.CustomAttributes.Add(Attribute(module, typeof(BepInDependency), dependency));
+        plugin.Methods.Add(Constructor(module, pluginBase));
+        module.Types.Add(plugin);
+        return Write(assembly, directory);
+    }
+
+    private static AssemblyDefinition NewAssembly(string name) =>
+        AssemblyDefinition.CreateAssembly(new AssemblyNameDefinition(name, new Version(1, 0, 0, 0)), name, ModuleKind.Dll);
+
+    private static string Write(AssemblyDefinition assembly, string directory)
+    {
+        Directory.CreateDirectory(directory);
+        var path = Path.Combine(directory, assembly.Name.Name + ".dll");
+        assembly.Write(path);
+        return path;
+    }
+
+    /// <summary>An attribute whose constructor takes the given strings (a trailing flags argument keeps its default).</summary>
+    private static CustomAttribute Attribute(ModuleDefinition module, Type type, params string[] arguments)
+    {
+        var constructor = type.GetConstructors().First(candidate =>
+            candidate.GetParameters().Length >= arguments.Length
+            && candidate.GetParameters().Take(arguments.Length).All(parameter => parameter.ParameterType == typeof(string))
+            && candidate.GetParameters().Skip(arguments.Length).All(parameter => parameter.HasDefaultValue));
+        var attribute = new CustomAttribute(module.ImportReference(constructor));
+        foreach (var argument in arguments)
+            attribute.ConstructorArguments.Add(new CustomAttributeArgument(module.TypeSystem.String, argument));
+        foreach (var parameter in constructor.GetParameters().Skip(arguments.Length))
+            attribute.ConstructorArguments.Add(new CustomAttributeArgument(module.ImportReference(parameter.ParameterType),
+                Convert.ChangeType(parameter.DefaultValue, Enum.GetUnderlyingType(parameter.ParameterType))));
+        return attribute;
+    }
+
+    /// <summary>A public parameterless constructor that calls the base one.</summary>
+    private static MethodDefinition Constructor(ModuleDefinition module, Type baseType)
+    {
+        var constructor = new MethodDefinition(".ctor",
+            MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName,
+            module.TypeSystem.Void);
+        var il = constructor.Body.GetILProcessor();
+        il.Emit(OpCodes.Ldarg_0);
+        il.Emit(OpCodes.Call, module.ImportReference(baseType.GetConstructor(
+            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic,
+            Type.EmptyTypes)!));
+        il.Emit(OpCodes.Ret);
+        return constructor;
+    }
+}
