@@ -93,6 +93,49 @@ internal static class TestAssemblies
         return Write(assembly, directory);
     }
 
+    /// <summary>
+    /// A complete interop output as the generator leaves it: the two required wrapper assemblies
+    /// plus the given libraries, the method address map (every method at address 0) and an
+    /// empty xref scan database.
+    /// </summary>
+    internal static void InteropOutput(string directory, params string[] libraries)
+    {
+        var paths = new[] { "Il2Cppmscorlib", "UnityEngine.CoreModule" }.Concat(libraries)
+            .Select(name => Library(directory, name, name.Replace('.', '_') + "Type")).ToArray();
+        var names = new List<string>();
+        var tokens = new List<(int Token, int Module)>();
+        foreach (var path in paths)
+        {
+            using var file = new System.Reflection.PortableExecutable.PEReader(File.OpenRead(path));
+            var reader = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(file);
+            names.Add(reader.GetAssemblyDefinition().GetAssemblyName().FullName);
+            foreach (var method in reader.MethodDefinitions)
+                tokens.Add((System.Reflection.Metadata.Ecma335.MetadataTokens.GetToken(method), names.Count - 1));
+        }
+        using (var writer = new BinaryWriter(File.Create(Path.Combine(directory, "MethodAddressToToken.db"))))
+        {
+            writer.Write(0x4D544D55);
+            writer.Write(1);
+            writer.Write(names.Count);
+            writer.Write(tokens.Count);
+            writer.Write(0);
+            names.ForEach(writer.Write);
+            var tableOffset = (int)writer.BaseStream.Position;
+            tokens.ForEach(_ => writer.Write(0L));
+            foreach (var (token, module) in tokens)
+            {
+                writer.Write(token);
+                writer.Write(module);
+            }
+            writer.BaseStream.Position = 16;
+            writer.Write(tableOffset);
+        }
+        var header = new Il2CppInterop.Common.Maps.MethodXrefScanCache.FileHeader { Magic = 0x43584D55, Version = 1 };
+        var bytes = new byte[System.Runtime.InteropServices.Marshal.SizeOf(header)];
+        System.Runtime.InteropServices.MemoryMarshal.Write(bytes, in header);
+        File.WriteAllBytes(Path.Combine(directory, "MethodXrefScanCache.db"), bytes);
+    }
+
     private static AssemblyDefinition NewAssembly(string name) =>
         AssemblyDefinition.CreateAssembly(new AssemblyNameDefinition(name, new Version(1, 0, 0, 0)), name, ModuleKind.Dll);
 
