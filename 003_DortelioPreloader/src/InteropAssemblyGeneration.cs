@@ -38,6 +38,7 @@ internal static class InteropAssemblyGeneration
         foreach (var assembly in context.Assemblies)
             foreach (var type in assembly.Types.ToArray())
                 DeclareMembers(type);
+        InteropMethodBodies.Generate(context);
 
         Directory.CreateDirectory(options.OutputDir);
         foreach (var assembly in context.Assemblies)
@@ -179,6 +180,40 @@ internal static class InteropAssemblyGeneration
             target.Fields.Add(pointer);
             var fieldContext = new InteropFieldContext(type, field, field.Name!) { PointerField = pointer };
             type.AddField(fieldContext);
+        }
+
+        var index = 0;
+        foreach (var method in original.Methods)
+        {
+            if (method.IsConstructor && method.IsStatic)
+                continue;
+            var wrapper = new MethodDefinition(method.Name,
+                (method.Attributes & (MethodAttributes.Static | MethodAttributes.SpecialName
+                    | MethodAttributes.RuntimeSpecialName | MethodAttributes.HideBySig)) | MethodAttributes.Public,
+                new MethodSignature(method.Signature!.Attributes & ~CallingConventionAttributes.Generic,
+                    InteropTypeReferences.Rewrite(assembly, method.Signature.ReturnType), []))
+            {
+                CilMethodBody = new CilMethodBody(),
+            };
+            foreach (var parameter in method.GenericParameters)
+                wrapper.GenericParameters.Add(new GenericParameter(InteropNaming.MakeValidInSource(parameter.Name),
+                    InteropTypeReferences.StripValueTypeConstraint(parameter.Attributes)));
+            wrapper.Signature!.IsGeneric = wrapper.GenericParameters.Count != 0;
+            wrapper.Signature.GenericParameterCount = wrapper.GenericParameters.Count;
+            foreach (var parameter in method.Parameters)
+                InteropMethodDeclarations.AddParameter(wrapper, InteropTypeReferences.Rewrite(assembly, parameter.ParameterType),
+                    parameter.Name, parameter.Definition?.Attributes ?? default);
+            target.Methods.Add(wrapper);
+            var infoPointer = new FieldDefinition(
+                "NativeMethodInfoPtr_" + (method.IsConstructor ? "_ctor" : InteropNaming.MakeValidInSource(method.Name)) + "_" + index++,
+                FieldAttributes.Assembly | FieldAttributes.Static, factory.IntPtr);
+            target.Fields.Add(infoPointer);
+            type.AddMethod(new InteropMethodContext(type, method, wrapper)
+            {
+                NonGenericMethodInfoPointerField = infoPointer,
+                Rva = InteropAttributeValues.ExtractRva(method),
+                FileOffset = InteropAttributeValues.ExtractOffset(method),
+            });
         }
     }
 

@@ -4,7 +4,7 @@ using AsmResolver.DotNet.Collections;
 using AsmResolver.DotNet.Signatures;
 using AsmResolver.PE.DotNet.Cil;
 using AsmResolver.PE.DotNet.Metadata.Tables;
-using Il2CppInterop.Runtime.Injection.NativeJobHandles;
+using static Il2CppInterop.Runtime.Injection.NativeJobHandles;
 
 namespace Dortelio.Preloader;
 

@@ -136,6 +136,56 @@ internal static class TestAssemblies
         File.WriteAllBytes(Path.Combine(directory, "MethodXrefScanCache.db"), bytes);
     }
 
+    /// <summary>
+    /// The managed assemblies a stand-in game keeps in place of GameAssembly and its metadata: a
+    /// small mscorlib (Object, ValueType, Void) and UnityEngine.CoreModule with one class and one
+    /// struct, each class with a constructor and a method.
+    /// </summary>
+    internal static void GameAssemblies(string directory)
+    {
+        using (var corlib = NewAssembly("mscorlib"))
+        {
+            var module = corlib.MainModule;
+            var objectType = new TypeDefinition("System", "Object", TypeAttributes.Public | TypeAttributes.Class);
+            module.Types.Add(objectType);
+            module.Types.Add(new TypeDefinition("System", "ValueType", TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Class, objectType));
+            var voidType = new TypeDefinition("System", "Void", TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.SequentialLayout, module.Types[^1]);
+            module.Types.Add(voidType);
+            objectType.Methods.Add(Constructor(module, voidType, null));
+            Write(corlib, directory);
+        }
+        using var unity = NewAssembly("UnityEngine.CoreModule");
+        var unityModule = unity.MainModule;
+        var corlibReference = new AssemblyNameReference("mscorlib", new Version(1, 0, 0, 0));
+        unityModule.AssemblyReferences.Add(corlibReference);
+        var objectReference = new TypeReference("System", "Object", unityModule, corlibReference);
+        var voidReference = new TypeReference("System", "Void", unityModule, corlibReference, true);
+        var valueTypeReference = new TypeReference("System", "ValueType", unityModule, corlibReference);
+        var engineObject = new TypeDefinition("UnityEngine", "Object", TypeAttributes.Public | TypeAttributes.Class, objectReference);
+        engineObject.Methods.Add(Constructor(unityModule, voidReference, new MethodReference(".ctor", voidReference, objectReference) { HasThis = true }));
+        var touch = new MethodDefinition("Touch", MethodAttributes.Public, voidReference);
+        touch.Body.GetILProcessor().Emit(OpCodes.Ret);
+        engineObject.Methods.Add(touch);
+        unityModule.Types.Add(engineObject);
+        var vector = new TypeDefinition("UnityEngine", "Vector2Int", TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.SequentialLayout, valueTypeReference);
+        unityModule.Types.Add(vector);
+        Write(unity, directory);
+    }
+
+    private static MethodDefinition Constructor(ModuleDefinition module, TypeReference voidType, MethodReference? baseConstructor)
+    {
+        var constructor = new MethodDefinition(".ctor",
+            MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, voidType);
+        var il = constructor.Body.GetILProcessor();
+        if (baseConstructor != null)
+        {
+            il.Emit(OpCodes.Ldarg_0);
+            il.Emit(OpCodes.Call, baseConstructor);
+        }
+        il.Emit(OpCodes.Ret);
+        return constructor;
+    }
+
     private static AssemblyDefinition NewAssembly(string name) =>
         AssemblyDefinition.CreateAssembly(new AssemblyNameDefinition(name, new Version(1, 0, 0, 0)), name, ModuleKind.Dll);
 

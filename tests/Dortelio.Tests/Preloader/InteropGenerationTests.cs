@@ -1,0 +1,109 @@
+using System.IO.Compression;
+using System.Text.Json;
+using Dortelio.Tests.Bootstrap;
+using GameHost;
+
+namespace Dortelio.Tests.Preloader;
+
+/// <summary>
+/// Interop generation as the start runs it (phase 10, InitializeInterop): the Cpp2IL stand-in reads
+/// the game's managed assemblies, the Unity base libraries come from the local ZIP in unity-libs,
+/// and the output, the restoration report and the cache manifest land beside BepInEx/interop.
+/// </summary>
+public sealed class InteropGenerationTests : IDisposable
+{
+    private readonly GameRun _run = new();
+
+    private string BepInExRoot => Path.Combine(_run.Game.Root, "BepInEx");
+
+    private string Interop => Path.Combine(BepInExRoot, "interop");
+
+    private JsonElement Services => _run.PreloaderState.GetProperty("interopServices");
+
+    private string GenerationStatus => Services.GetProperty("generation").GetProperty("status").GetString()!;
+
+    public InteropGenerationTests()
+    {
+        // The game assembly under this platform's library name, as the preloader looks for it.
+        File.Copy(Path.Combine(_run.Game.Root, "GameAssembly.dll"),
+            Path.Combine(_run.Game.Root, "GameAssembly." + MonoMod.Utils.PlatformHelper.LibrarySuffix), true);
+        TestAssemblies.GameAssemblies(Path.Combine(_run.Game.DataPath, "Managed"));
+        var metadata = Path.Combine(_run.Game.DataPath, "il2cpp_data", "Metadata");
+        Directory.CreateDirectory(metadata);
+        File.WriteAllBytes(Path.Combine(metadata, "global-metadata.dat"), [0xAF, 0x1B, 0xB1, 0xFA]);
+        var libraries = Path.Combine(_run.Game.Root, "unity-libs-source");
+        TestAssemblies.Library(libraries, "UnityEngine.CoreModule", "Unstripped");
+        Directory.CreateDirectory(Path.Combine(BepInExRoot, "unity-libs"));
+        var version = GameFolder.UnityVersion[..GameFolder.UnityVersion.IndexOf('f')];
+        ZipFile.CreateFromDirectory(libraries, Path.Combine(BepInExRoot, "unity-libs", version + ".zip"));
+    }
+
+    [Fact]
+    public void FirstStartGeneratesTheInteropAssembliesReportAndCache()
+    {
+        _run.Start();
+
+        Assert.Equal("generated", GenerationStatus);
+        Assert.Equal("ready", Services.GetProperty("initialization").GetString());
+        Assert.True(File.Exists(Path.Combine(Interop, "Il2Cppmscorlib.dll")));
+        Assert.True(File.Exists(Path.Combine(Interop, "UnityEngine.CoreModule.dll")));
+        Assert.True(File.Exists(Path.Combine(Interop, "solmerel-interop-cache.json")));
+        Assert.True(File.Exists(Interop + ".restoration.json"));
+        Assert.Equal("completed", Services.GetProperty("assemblyPatching").GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public void SecondStartReusesTheCache()
+    {
+        _run.Start();
+        var written = File.GetLastWriteTimeUtc(Path.Combine(Interop, "Il2Cppmscorlib.dll"));
+
+        _run.Start();
+
+        Assert.Equal("cache-current", GenerationStatus);
+        Assert.Equal("ready", Services.GetProperty("initialization").GetString());
+        Assert.Equal(written, File.GetLastWriteTimeUtc(Path.Combine(Interop, "Il2Cppmscorlib.dll")));
+    }
+
+    [Fact]
+    public void AChangedInputRegenerates()
+    {
+        _run.Start();
+        var firstHash = Services.GetProperty("generation").GetProperty("inputHash").GetString();
+        File.AppendAllText(Path.Combine(_run.Game.DataPath, "il2cpp_data", "Metadata", "global-metadata.dat"), "changed");
+
+        _run.Start();
+
+        Assert.Equal("generated", GenerationStatus);
+        Assert.NotEqual(firstHash, Services.GetProperty("generation").GetProperty("inputHash").GetString());
+    }
+
+    [Fact]
+    public void AFailedGenerationKeepsThePreviousOutput()
+    {
+        _run.Start();
+        File.AppendAllText(Path.Combine(_run.Game.DataPath, "il2cpp_data", "Metadata", "global-metadata.dat"), "changed");
+        Directory.Delete(Path.Combine(_run.Game.DataPath, "Managed"), true);
+
+        _run.Start();
+
+        Assert.Equal("generation-failed-using-existing", GenerationStatus);
+        Assert.Equal("ready", Services.GetProperty("initialization").GetString());
+        Assert.True(File.Exists(Path.Combine(Interop, "Il2Cppmscorlib.dll")));
+        Assert.Empty(Directory.EnumerateDirectories(BepInExRoot, "interop.openacai-*"));
+    }
+
+    [Fact]
+    public void WithoutGameMetadataNothingIsGenerated()
+    {
+        File.Delete(Path.Combine(_run.Game.DataPath, "il2cpp_data", "Metadata", "global-metadata.dat"));
+
+        _run.Start();
+
+        Assert.Equal("failed", GenerationStatus);
+        Assert.Equal("failed", Services.GetProperty("initialization").GetString());
+        Assert.False(Directory.Exists(Interop));
+    }
+
+    public void Dispose() => _run.Dispose();
+}
