@@ -14,6 +14,7 @@ internal sealed partial class CecilModuleReader
     private readonly C.ModuleDefinition _source;
     private readonly ModuleDefinition _module;
     private readonly Dictionary<object, object> _map = new(ReferenceEqualityComparer.Instance);
+    private readonly List<(C.TypeReference Source, TypeReference Target)> _references = new();
 
     private CecilModuleReader(C.ModuleDefinition source, ModuleDefinition module)
     {
@@ -24,11 +25,12 @@ internal sealed partial class CecilModuleReader
     internal static AssemblyDefinition ReadAssembly(string? path, byte[]? bytes)
     {
         var directory = path is null ? null : Path.GetDirectoryName(Path.GetFullPath(path));
-        using var resolver = new C.DefaultAssemblyResolver();
+        var resolver = new C.DefaultAssemblyResolver();
         if (directory is not null) resolver.AddSearchDirectory(directory);
         resolver.AddSearchDirectory(Path.GetDirectoryName(typeof(object).Assembly.Location)!);
         var parameters = new C.ReaderParameters(C.ReadingMode.Deferred) { AssemblyResolver = resolver, InMemory = true, ReadSymbols = false };
-        using var source = path is not null
+        // The Cecil module stays open (in memory) for the method bodies, which are read when first used.
+        var source = path is not null
             ? C.ModuleDefinition.ReadModule(path, parameters)
             : C.ModuleDefinition.ReadModule(new MemoryStream(bytes!), parameters);
         var module = new ModuleDefinition(source.Name, true)
@@ -64,7 +66,7 @@ internal sealed partial class CecilModuleReader
         foreach (var exported in _source.ExportedTypes)
         {
             if (exported.DeclaringType is not null) continue;
-            _module.ExportedTypes.Add(new ExportedType(ConvertScope(exported.Scope), exported.Namespace, exported.Name)
+            _module.ExportedTypes.Add(new ExportedType(ConvertScope(exported.Scope), NullIfEmpty(exported.Namespace), exported.Name)
             {
                 Attributes = (TypeAttributes)exported.Attributes,
             });
@@ -78,7 +80,14 @@ internal sealed partial class CecilModuleReader
         foreach (var resource in _source.Resources.OfType<C.EmbeddedResource>())
             _module.CecilInfo!.Resources.Add((resource.Name, (uint)resource.Attributes, resource.GetResourceData()));
         if (_source.EntryPoint is { } entryPoint) _module.CecilInfo!.EntryPoint = (MethodDefinition)_map[entryPoint];
+        // Mono.Cecil learns that a referenced type is a value type from the signatures it has read; a reference
+        // no signature marked resolves its kind when asked.
+        foreach (var (source, target) in _references)
+            if (source.IsValueType) target.IsValueType = true;
     }
+
+    /// <summary>An empty name in the file is no name in the model.</summary>
+    private static string? NullIfEmpty(string? value) => string.IsNullOrEmpty(value) ? null : value;
 
     private static IEnumerable<C.TypeDefinition> AllTypes(IEnumerable<C.TypeDefinition> types)
     {
@@ -132,7 +141,7 @@ internal sealed partial class CecilModuleReader
 
     private TypeDefinition CreateTypeShell(C.TypeDefinition type)
     {
-        var converted = new TypeDefinition(type.Namespace, type.Name, (TypeAttributes)type.Attributes)
+        var converted = new TypeDefinition(NullIfEmpty(type.Namespace), type.Name, (TypeAttributes)type.Attributes)
         {
             MetadataToken = new MetadataToken(type.MetadataToken.ToUInt32()),
         };
@@ -242,7 +251,7 @@ internal sealed partial class CecilModuleReader
 
         foreach (var parameter in method.Parameters)
         {
-            var definition = new ParameterDefinition((ushort)(parameter.Index + 1), parameter.Name, (ParameterAttributes)parameter.Attributes);
+            var definition = new ParameterDefinition((ushort)(parameter.Index + 1), NullIfEmpty(parameter.Name), (ParameterAttributes)parameter.Attributes);
             if (parameter.HasConstant) definition.Constant = ConvertConstant(parameter.Constant);
             if (parameter.HasMarshalInfo) definition.MarshalDescriptor = new CecilMarshalDescriptor(parameter.MarshalInfo);
             ReadAttributes(parameter, definition);
@@ -254,7 +263,13 @@ internal sealed partial class CecilModuleReader
                 (ImplementationMapAttributes)pinvoke.Attributes);
         foreach (var overridden in method.Overrides)
             owner.MethodImplementations.Add(new MethodImplementation((IMethodDefOrRef)ConvertMethod(overridden), converted));
-        if (method.HasBody) converted.CilMethodBody = ConvertBody(method.Body, converted);
+        if (method.HasBody)
+        {
+            converted.SetLazyBody(() =>
+            {
+                lock (this) return ConvertBody(method.Body, converted);
+            });
+        }
         ReadAttributes(method, converted);
     }
 
@@ -297,7 +312,8 @@ internal sealed partial class CecilModuleReader
                 var scope = type.DeclaringType is { } declaring
                     ? ConvertTypeDefOrRef(declaring) as IResolutionScope ?? _module
                     : ConvertScope(type.Scope);
-                converted = new TypeReference(_module, scope, type.Namespace, type.Name) { IsValueType = type.IsValueType };
+                converted = new TypeReference(_module, scope, NullIfEmpty(type.Namespace), type.Name);
+                _references.Add((type, (TypeReference)converted));
                 break;
         }
 
