@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Dortelio.Loader.Shared.Core.State;
-using Dortelio.Loader.Shared.Facades;
 
 namespace Dortelio.Loader
 {

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Dortelio.Loader.Shared.Core.State;
-using Dortelio.Loader.Shared.Facades;
 using System.Linq;
 
 

@@ -183,7 +183,7 @@ internal static class RedLoaderHost
             TryReport(() => RuntimeEntryPoint.TraceCompat("Dortelio RedLoader host loaded 1 mod type from " + candidate.AssemblyPath));
         }
 
-        return RedLoaderHostResult.OpenAcai(loadedMods, candidates, reports);
+        return RedLoaderHostResult.SolmeRel(loadedMods, candidates, reports);
     }
 
     private static void RecordHostLoad(RedLoaderCandidate candidate, string status, double loadMs, string? error)
