@@ -4,7 +4,8 @@ namespace Dortelio.Tests.Loader;
 
 /// <summary>
 /// One game folder for all Loader tests, laid out once: the Loader resolves its paths (LoaderPaths,
-/// Host) once per process. It holds a RedLoader mod and library, a BepInEx plugin, and native
+/// Host) once per process. It holds a RedLoader mod and library, BepInEx plugins (FixturePlugins.dll:
+/// "fixture.plugin", and "fixture.dependent" that needs an absent plugin), a non-plugin dll, and native
 /// Dortelio mods: "good" (hooks Boot, Load, Enable), "needy" (requires a mod nobody installed),
 /// "shadowed" (another assembly of the same identity is already loaded) and "broken" (its manifest is
 /// not JSON).
@@ -16,6 +17,8 @@ internal static class LoaderGame
     internal static string NativeMods => Path.Combine(Root, "Dortelio", "Mods");
 
     internal static string GoodHooksLog => Path.Combine(NativeMods, "good", "hooks.log");
+
+    internal static string PluginsLog => Path.Combine(Root, "BepInEx", "plugins", "Fixture", "loaded.log");
 
     private static string Create()
     {
@@ -33,6 +36,7 @@ internal static class LoaderGame
         Write(root, "Libs/SharedLib/manifest.json", """{"id":"SharedLib","version":"2.0.0","type":"Library"}""");
         Copy(fixture, root, "Libs/SharedLib.dll", "SharedLib");
         Copy(fixture, root, "BepInEx/plugins/SomePlugin/SomePlugin.dll", "SomePlugin");
+        Copy(Path.Combine(AppContext.BaseDirectory, "BepInExPluginFixture.dll"), root, "BepInEx/plugins/Fixture/FixturePlugins.dll", "FixturePlugins");
         Write(root, "Dortelio/Mods/good/openacai.mod.json",
             """{"id":"fixture.good","name":"Good","version":"1.0.0","assembly":"GoodMod","entryType":"NativeModFixture.Mod","entryMethod":"Boot","lifecycle":"Load,Enable","lifecycleMethods":"Load=Load,Enable=Enable"}""");
         Copy(fixture, root, "Dortelio/Mods/good/GoodMod.dll", "GoodMod");
