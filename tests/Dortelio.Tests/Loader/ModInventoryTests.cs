@@ -18,7 +18,7 @@ public sealed class ModInventoryTests
         ModInventoryEntry good = Assert.Single(inventory.Entries, entry => entry.Id == "fixture.good");
         Assert.Equal("openacai-mod", good.LoaderType);
         Assert.Equal(Path.Combine(LoaderGame.NativeMods, "good", "GoodMod.dll"), good.AssemblyPath);
-        Assert.Equal((1, 1, 1), (inventory.Summary.Libraries, inventory.Summary.LegacyRedLoader, inventory.Summary.LegacyBepInEx));
+        Assert.Equal((1, 1, 2), (inventory.Summary.Libraries, inventory.Summary.LegacyRedLoader, inventory.Summary.LegacyBepInEx));
     }
 
     [Fact]
