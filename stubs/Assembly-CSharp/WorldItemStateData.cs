@@ -1,0 +1,8 @@
+// Stand-in for Assembly-CSharp (WorldItemStateData): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class WorldItemStateData : global::GolfCartWorldItemStateData
+{
+    public WorldItemStateData(nint pointer) : base(pointer) { }
+    public WorldItemStateData() : base(global::System.IntPtr.Zero) { }
+    public string Version { get; set; }
+}
