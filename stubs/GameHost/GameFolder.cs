@@ -16,6 +16,7 @@ public sealed partial class GameFolder
     /// Where the bootstrap's reader takes the version from in globalgamemanagers (it tries 20, then 48).
     /// </summary>
     public const int UnityVersionOffset = 48;
+    public const string LocalLibrarySource = "http://127.0.0.1/unity-libs/{VERSION}.zip";
 
     public GameFolder(string root)
     {
@@ -48,6 +49,10 @@ public sealed partial class GameFolder
         Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "plugins"));
         Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "patchers"));
         Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));
+        // The stand-in game has no download host: the Unity base libraries come from BepInEx/unity-libs,
+        // or from this local address.
+        WriteIfMissing(Path.Combine(Root, "BepInEx", "config", "BepInEx.cfg"),
+            Encoding.UTF8.GetBytes("[IL2CPP]\nUnityBaseLibrariesSource = " + LocalLibrarySource + "\n"));
         CopyAssemblies(Path.Combine(payload, "core"), BepInExCorePath);
         CopyAssemblies(Path.Combine(payload, "Runtime"), RuntimePath);
         return this;

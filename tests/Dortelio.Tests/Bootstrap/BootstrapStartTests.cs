@@ -168,7 +168,7 @@ public class BootstrapStartTests
     {
         using var run = new GameRun();
         if (preloaderSetting is not null)
-            File.WriteAllText(Path.Combine(run.Game.Root, "BepInEx", "config", "BepInEx.cfg"), "[Logging]\nHarmonyBackend = cecil\n\n[Preloader]\n# comment\n" + preloaderSetting + "\n");
+            File.AppendAllText(Path.Combine(run.Game.Root, "BepInEx", "config", "BepInEx.cfg"), "\n[Logging]\nHarmonyBackend = cecil\n\n[Preloader]\n# comment\n" + preloaderSetting + "\n");
         run.Start(variable is null ? Array.Empty<(string, string)>() : new[] { (variable, value!) });
 
         var state = run.PreloaderState;
