@@ -1,11 +1,12 @@
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.Json;
 
 namespace Dortelio.Tests.Bootstrap;
 
 /// <summary>
 /// Each test starts the stand-in game, whose Doorstop host stand-in calls Doorstop.Entrypoint.Start.
-/// Until Dortelio.Preloader builds, the preloader phases stop at the first one that needs it.
+/// The stand-in game has no interop output yet, so the phases stop at interop initialization.
 /// </summary>
 public class BootstrapStartTests
 {
@@ -198,5 +199,35 @@ public class BootstrapStartTests
         // Console.SetOut wraps the writer in the runtime's synchronized writer.
         Assert.True(state.GetProperty("consoleWriterWrappedByRuntime").GetBoolean());
         Assert.Contains("GameHost: Doorstop.Entrypoint.Start", run.Output);
+    }
+
+    [Fact]
+    public void StdErrRedirectTargetsTheBepInExErrorLogOnWindowsOnly()
+    {
+        using var run = new GameRun().Start();
+
+        var state = run.PreloaderState;
+        Assert.Equal("READY", run.PhaseStatus("openacai.stderr-redirect"));
+        Assert.Equal(Path.Combine(run.Game.Root, "BepInEx", "ErrorLog.log"), state.GetProperty("stdErrErrorLogPath").GetString());
+        Assert.Equal(OperatingSystem.IsWindows(), state.GetProperty("stdErrRedirectWindows").GetBoolean());
+        Assert.Equal(OperatingSystem.IsWindows(), state.GetProperty("stdErrRedirected").GetBoolean());
+        Assert.Equal(OperatingSystem.IsWindows(), File.Exists(Path.Combine(run.Game.Root, "BepInEx", "ErrorLog.log")));
+    }
+
+    [Fact]
+    public void EnvironmentBannerGoesToThePreloaderLogFromTheManifest()
+    {
+        using var run = new GameRun();
+        File.WriteAllText(Path.Combine(run.Game.RuntimePath, "openacai-loader.manifest.json"),
+            JsonSerializer.Serialize(new { name = "Dortelio Test Loader", version = "2.5", runtime = new { dotnetRuntime = "1.0.0" } }));
+        run.Start();
+
+        var state = run.PreloaderState;
+        Assert.True(state.GetProperty("environmentBannerWritten").GetBoolean());
+        Assert.Equal("Dortelio Test Loader", state.GetProperty("environmentBannerLoaderName").GetString());
+        Assert.StartsWith("Bootstrap 1.0.0, Preloader ", state.GetProperty("environmentBannerComponents").GetString());
+        string log = File.ReadAllText(Path.Combine(run.Game.Root, "BepInEx", "LogOutput.log"));
+        Assert.Contains("Dortelio Test Loader v2.5", log);
+        Assert.Contains("This loader package expects .NET 1.0.0", log);
     }
 }
