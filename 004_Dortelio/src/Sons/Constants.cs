@@ -752,13 +752,6 @@ internal enum DispatchVerdict
     Retain
 }
 
-public enum EndpointKind
-{
-    Unknown,
-    SteamP2P,
-    IPv4Udp
-}
-
 public enum EnrollmentEndReason
 {
     None,

@@ -19,6 +19,10 @@ public enum EndpointKind
     /// No recognised endpoint form.
     /// </summary>
     Unknown,
+
+    SteamP2P = Steam,
+
+    IPv4Udp = Ip,
 }
 
 /// <summary>

@@ -248,7 +248,7 @@ public sealed class ModuleStorageContainer
 }
 
 /// <summary>Current progress of a module storage transfer.</summary>
-public enum ModuleStorageOperationState { Preparing, Awaiting, Completed, Refused, Expired, Cancelled, Failed, NeedsDisconnectRecovery }
+public enum ModuleStorageOperationState { Pending, Preparing, Awaiting, Completed, Refused, Expired, Cancelled, Failed, NeedsDisconnectRecovery, Unconfirmed }
 /// <summary>Receipt for depositing a crafted result into module storage. Retry must inspect this before attempting execution again.</summary>
 public sealed class ModuleStorageCraftingReceipt
 {
@@ -258,8 +258,11 @@ public sealed class ModuleStorageCraftingReceipt
     public CraftingTransferResult Collection { get; }
     /// <summary>True when native collection returned a receipt.</summary>
     public bool CollectionSubmitted { get; }
+    public bool CollectionReceiptAvailable => CollectionSubmitted;
+    public bool CollectionConfirmed => Collection.Completed;
     /// <summary>Whether the collected instance was confirmed to be the exact native result.</summary>
     public bool ExactInstancePreserved { get; }
+    public bool ExactInstanceConfirmed => ExactInstancePreserved;
     /// <summary>Whether the deposit command was entered. True with failure means its outcome is unconfirmed.</summary>
     public bool DepositCallEntered { get; }
     /// <summary>True when the collected instance was submitted to module storage.</summary>

@@ -9,10 +9,8 @@ namespace Dortelio.Sons
 {
     public sealed partial class PlayerClientMovement : IDisposable
     {
-        public readonly partial struct NativeModeKey : IEquatable<NativeModeKey>
+        public readonly partial record struct NativeModeKey : IEquatable<NativeModeKey>
         {
-            public override bool Equals(object obj) => obj is NativeModeKey other && Equals(other);
-
             /// <summary>
             /// All four fields take part in equality, so a new TransitionSequence yields a
             /// different key even for the same mode, anchor and seat.
@@ -248,7 +246,7 @@ namespace Dortelio.Sons
             }
         }
 
-        private readonly partial struct RigPhysics : IEquatable<RigPhysics>
+        private readonly partial record struct RigPhysics : IEquatable<RigPhysics>
         {
             public RigPhysics(bool CharacterEnabled, bool Kinematic, bool Collisions, bool Gravity,
                 RigidbodyConstraints Constraints, RigidbodyInterpolation Interpolation,

@@ -355,7 +355,7 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
 
     private readonly record struct DropWriterState(bool Entered, Inventory.StoredDrop Drop);
 
-    private readonly partial struct ConsumptionHookState
+    private readonly partial record struct ConsumptionHookState
     {
         private readonly bool _entered;
         private readonly PlayerInventoryEnforcement _owner;

@@ -209,6 +209,11 @@ public sealed class DismemberHitRequest
         // Impact position and direction are sender-supplied values copied at construction.
         RequestedImpactPosition = UnityValue.Vector3(source.ImpactPos);
         RequestedImpactDirection = UnityValue.Vector3(source.ImpactDir);
+        RequestedDamage = source.Damage;
+        RequestedPartId = source.PartId;
+        RequestedPartPosition = UnityValue.Vector3(source.PartPosition);
+        var rotation = source.PartRotation;
+        RequestedPartRotation = new Quaternion(rotation.x, rotation.y, rotation.z, rotation.w);
         ReceivedAt = DateTimeOffset.UtcNow;
     }
 
@@ -221,6 +226,10 @@ public sealed class DismemberHitRequest
     public int RequestedSubImpactType { get; }
     public Vector3 RequestedImpactPosition { get; }
     public Vector3 RequestedImpactDirection { get; }
+    public float RequestedDamage { get; }
+    public int RequestedPartId { get; }
+    public Vector3 RequestedPartPosition { get; }
+    public Quaternion RequestedPartRotation { get; }
     public DateTimeOffset ReceivedAt { get; }
     public bool IsRejected => Volatile.Read(ref _rejected) != 0;
 

@@ -40,7 +40,7 @@ public static partial class ServerWorld
 
     #region Observation
 
-    private readonly partial struct EntityObservation : IEquatable<EntityObservation>
+    private readonly partial record struct EntityObservation : IEquatable<EntityObservation>
     {
         private bool PrintMembers(StringBuilder builder)
         {
@@ -65,36 +65,21 @@ public static partial class ServerWorld
             return true;
         }
 
-        public static bool operator !=(EntityObservation left, EntityObservation right)
-        {
-            return !(left == right);
-        }
-
-        public static bool operator ==(EntityObservation left, EntityObservation right)
-        {
-            return left.Equals(right);
-        }
-
         /// <summary>
         /// This combines the same nine fields as Equals, so equal observations hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            int hash = EqualityComparer<ulong>.Default.GetHashCode(egf);
-            hash = hash * -1521134295 + EqualityComparer<int>.Default.GetHashCode(egg);
-            hash = hash * -1521134295 + EqualityComparer<System.Numerics.Vector3>.Default.GetHashCode(egh);
-            hash = hash * -1521134295 + EqualityComparer<System.Numerics.Quaternion>.Default.GetHashCode(egi);
-            hash = hash * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(egj);
-            hash = hash * -1521134295 + EqualityComparer<uint?>.Default.GetHashCode(egk);
-            hash = hash * -1521134295 + EqualityComparer<uint?>.Default.GetHashCode(egl);
-            hash = hash * -1521134295 + EqualityComparer<ServerSession>.Default.GetHashCode(egm);
-            hash = hash * -1521134295 + EqualityComparer<ServerSession>.Default.GetHashCode(egn);
+            int hash = EqualityComparer<ulong>.Default.GetHashCode(NetworkId);
+            hash = hash * -1521134295 + EqualityComparer<int>.Default.GetHashCode(PrefabId);
+            hash = hash * -1521134295 + EqualityComparer<System.Numerics.Vector3>.Default.GetHashCode(Position);
+            hash = hash * -1521134295 + EqualityComparer<System.Numerics.Quaternion>.Default.GetHashCode(Rotation);
+            hash = hash * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(IsServerOwned);
+            hash = hash * -1521134295 + EqualityComparer<uint?>.Default.GetHashCode(SourceConnectionId);
+            hash = hash * -1521134295 + EqualityComparer<uint?>.Default.GetHashCode(ControllerConnectionId);
+            hash = hash * -1521134295 + EqualityComparer<ServerSession>.Default.GetHashCode(SourceSession);
+            hash = hash * -1521134295 + EqualityComparer<ServerSession>.Default.GetHashCode(ControllerSession);
             return hash;
-        }
-
-        public override bool Equals(object? obj)
-        {
-            return obj is EntityObservation other && Equals(other);
         }
 
         /// <summary>
@@ -103,15 +88,15 @@ public static partial class ServerWorld
         /// </summary>
         public bool Equals(EntityObservation other)
         {
-            return EqualityComparer<ulong>.Default.Equals(egf, other.egf)
-                && EqualityComparer<int>.Default.Equals(egg, other.egg)
-                && EqualityComparer<System.Numerics.Vector3>.Default.Equals(egh, other.egh)
-                && EqualityComparer<System.Numerics.Quaternion>.Default.Equals(egi, other.egi)
-                && EqualityComparer<bool>.Default.Equals(egj, other.egj)
-                && EqualityComparer<uint?>.Default.Equals(egk, other.egk)
-                && EqualityComparer<uint?>.Default.Equals(egl, other.egl)
-                && EqualityComparer<ServerSession>.Default.Equals(egm, other.egm)
-                && EqualityComparer<ServerSession>.Default.Equals(egn, other.egn);
+            return EqualityComparer<ulong>.Default.Equals(NetworkId, other.NetworkId)
+                && EqualityComparer<int>.Default.Equals(PrefabId, other.PrefabId)
+                && EqualityComparer<System.Numerics.Vector3>.Default.Equals(Position, other.Position)
+                && EqualityComparer<System.Numerics.Quaternion>.Default.Equals(Rotation, other.Rotation)
+                && EqualityComparer<bool>.Default.Equals(IsServerOwned, other.IsServerOwned)
+                && EqualityComparer<uint?>.Default.Equals(SourceConnectionId, other.SourceConnectionId)
+                && EqualityComparer<uint?>.Default.Equals(ControllerConnectionId, other.ControllerConnectionId)
+                && EqualityComparer<ServerSession>.Default.Equals(SourceSession, other.SourceSession)
+                && EqualityComparer<ServerSession>.Default.Equals(ControllerSession, other.ControllerSession);
         }
 
         public void Deconstruct(

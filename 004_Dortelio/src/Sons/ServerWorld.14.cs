@@ -937,7 +937,7 @@ public static partial class ServerWorld
 		}
 	}
 
-	private readonly partial struct PlacementTransformFrame : IEquatable<PlacementTransformFrame>
+	private readonly partial record struct PlacementTransformFrame : IEquatable<PlacementTransformFrame>
 	{
 		private readonly nint _firstPointer;
 

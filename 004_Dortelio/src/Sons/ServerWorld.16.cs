@@ -2,7 +2,7 @@ namespace Dortelio.Sons;
 
 public static partial class ServerWorld
 {
-    private readonly partial struct BlueprintProgressBinding : System.IEquatable<BlueprintProgressBinding>
+    private readonly partial record struct BlueprintProgressBinding : System.IEquatable<BlueprintProgressBinding>
     {
         public override int GetHashCode()
         {
@@ -24,12 +24,6 @@ public static partial class ServerWorld
                 hash = hash * -1521134295 + HasRuntimeIngredients.GetHashCode();
                 return hash;
             }
-        }
-
-        public override bool Equals(object obj)
-        {
-            // A null or an object of any other type gives false rather than throwing.
-            return obj is BlueprintProgressBinding other && Equals(other);
         }
 
         public bool Equals(BlueprintProgressBinding other)
@@ -110,7 +104,7 @@ public static partial class ServerWorld
         long NodeRemainingCount,
         bool HasNegativeCounts);
 
-    private readonly partial struct BlueprintRelocationBinding : System.IEquatable<BlueprintRelocationBinding>
+    private readonly partial record struct BlueprintRelocationBinding : System.IEquatable<BlueprintRelocationBinding>
     {
         /// <summary>
         /// Parameter names match the property names, so the this. qualifier is required to assign
@@ -191,10 +185,5 @@ public static partial class ServerWorld
             return true;
         }
 
-        public static bool operator !=(BlueprintRelocationBinding left, BlueprintRelocationBinding right)
-        {
-            // Defined as the negation of == so the two operators can never disagree.
-            return !(left == right);
-        }
     }
 }

@@ -11,7 +11,7 @@ namespace Dortelio.Sons;
 
 public static partial class ServerWorld
 {
-        private readonly partial struct LogSledBinding : IEquatable<LogSledBinding>
+        private readonly partial record struct LogSledBinding : IEquatable<LogSledBinding>
         {
             /// <summary>
             /// Equality is field by field. The pointers are compared as addresses, not by the

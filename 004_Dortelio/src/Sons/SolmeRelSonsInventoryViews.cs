@@ -16,15 +16,4 @@ namespace Dortelio.Sons
         public bool IsInventoryOpen { get; }
         public DateTimeOffset ObservedAt { get; }
     }
-
-    /// <summary>
-    /// Distinct bits so kinds combine in RegisteredKinds; a new kind needs the next power of two.
-    /// </summary>
-    public enum InventoryActivityKind
-    {
-        PickedUp = 1,
-        Crafted = 2,
-        Consumed = 4,
-        ArmorEquipped = 8
-    }
 }
