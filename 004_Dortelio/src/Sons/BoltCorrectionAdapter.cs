@@ -136,7 +136,7 @@ public sealed class BoltCorrectionServer :
             var result = Datagrams.Send(_peer, packet[..length]);
             // Dispose does not check _busy, so it can retire the server during Send.
             if (IsRetired) return false;
-            if (result is DatagramSendResult.Accepted)
+            if (result is DatagramSendResult.Queued)
             {
                 _sends++;
                 return true;
@@ -364,7 +364,7 @@ internal static class BoltCorrectionPeers
         if (peer is not null &&
             (client ? peer.ServerSession is null : peer.ServerSession is not null) &&
             ClientEnrollment.TryRead(peer, out EnrollmentSnapshot snapshot) ==
-                EnrollmentReadResult.Ready &&
+                EnrollmentReadStatus.Success &&
             ReferenceEquals(snapshot.Peer, peer) &&
             snapshot.State == EnrollmentState.Enrolled &&
             (snapshot.RequiredCapabilities & CorrectionCapability) ==

@@ -227,7 +227,7 @@ namespace Dortelio.Sons
             {
                 var peer = participant.Peer;
                 if (ClientEnrollment.TryRead(peer, out var enrollment) !=
-                        EnrollmentReadResult.Success ||
+                        EnrollmentReadStatus.Success ||
                     !ReferenceEquals(enrollment.Peer, peer) ||
                     enrollment.State != EnrollmentState.Enrolled ||
                     (enrollment.RequiredCapabilities & 32768UL) == 0UL ||

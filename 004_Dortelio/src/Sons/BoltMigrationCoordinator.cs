@@ -1030,7 +1030,7 @@ public sealed class BoltMigrationCoordinator : IDisposable
         enrollment = null;
         // Every requested bit must appear in both the required and the offered masks. One mask
         // alone does not enroll a capability.
-        return peer is not null && peer.IsCurrent && ClientEnrollment.TryRead(peer, out enrollment) == EnrollmentCompatibility.Compatible && enrollment is not null && ReferenceEquals(enrollment.Peer, peer) && enrollment.State == EnrollmentState.Enrolled && ClientEnrollment.AllowsGameTraffic(peer) && (enrollment.RequiredCapabilities & capabilities) == capabilities && (enrollment.OfferedCapabilities & capabilities) == capabilities;
+        return peer is not null && peer.IsCurrent && ClientEnrollment.TryRead(peer, out enrollment) == EnrollmentReadStatus.Success && enrollment is not null && ReferenceEquals(enrollment.Peer, peer) && enrollment.State == EnrollmentState.Enrolled && ClientEnrollment.AllowsGameTraffic(peer) && (enrollment.RequiredCapabilities & capabilities) == capabilities && (enrollment.OfferedCapabilities & capabilities) == capabilities;
     }
 
     /// <summary>

@@ -580,7 +580,7 @@ namespace Dortelio.Sons
         private static bool Enrolled(ControlPeer peer)
         {
             EnrollmentSnapshot snapshot;
-            return peer != null && ClientEnrollment.TryRead(peer, out snapshot) == EnrollmentResult.Ok
+            return peer != null && ClientEnrollment.TryRead(peer, out snapshot) == EnrollmentReadStatus.Success
                 && snapshot != null && snapshot.Peer == peer && snapshot.State == EnrollmentState.Enrolled
                 && (snapshot.RequiredCapabilities & 32768UL) != 0UL
                 && (snapshot.OfferedCapabilities & 32768UL) != 0UL;

@@ -340,7 +340,7 @@ public sealed class BoltMigrationSession {
             var mutation = _native.Retire(out detail);
             // Only a rejection that happened before anything changed is a plain Reject. Any other
             // non-applied outcome may have partly retired the entity and is Unconfirmed.
-            if (mutation is BoltMigrationMutationResult.RejectedBeforeMutation)
+            if (mutation is BoltMigrationMutationResult.Rejected)
                 return Reject(detail, out result);
             if (mutation != BoltMigrationMutationResult.Applied) return Unconfirmed(detail, out result);
             return Succeed(BoltMigrationStatus.Retired, detail,
@@ -375,7 +375,7 @@ public sealed class BoltMigrationSession {
             // Destination proof is not the old owner's gate, it is this edge's
             // authorization to create the one native replacement instance.
             mutation = _native.Recreate(Snapshot!, out created, out detail);
-            if (mutation == BoltMigrationMutationResult.RejectedBeforeMutation)
+            if (mutation == BoltMigrationMutationResult.Rejected)
                 return Reject(detail, out result);
             // Marked only after Recreate has returned something other than a pre-mutation
             // rejection.
@@ -830,7 +830,7 @@ public sealed class BoltMigrationSession {
         try {
             // The peer must be current and enrolled, and both required and offered capabilities
             // must include the same bit.
-            if (ClientEnrollment.TryRead(peer, out var enrollment) == ClientEnrollmentResult.Success
+            if (ClientEnrollment.TryRead(peer, out var enrollment) == EnrollmentReadStatus.Success
                 && enrollment != null && ReferenceEquals(enrollment.Peer, peer) && peer.IsCurrent
                 && enrollment.State == EnrollmentState.Enrolled
                 && (enrollment.RequiredCapabilities & 32768UL) != 0

@@ -1,4 +1,3 @@
-using Dortelio.Sons.Ids;
 
 namespace Dortelio.Sons {
     public sealed class EquipmentStowResult {

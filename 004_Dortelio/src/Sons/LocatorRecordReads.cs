@@ -6,7 +6,6 @@ using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Dortelio.Loader;
-using Dortelio.Sons.Entities;
 using Sons.TerrainDetail;
 
 namespace Dortelio.Sons;

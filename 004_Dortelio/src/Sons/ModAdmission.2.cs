@@ -187,7 +187,7 @@ namespace Dortelio.Sons
             try
             {
                 if (Loader.LoadedMods.TryCapture(out var nativeSnapshot) !=
-                    Loader.LoadedModSnapshotState.Available) return false;
+                    Loader.LoadedModsReadStatus.Success) return false;
                 var entries = new List<Loader.LoadedModEntry>();
                 foreach (var entry in nativeSnapshot.Entries)
                 {

@@ -30,13 +30,13 @@ public sealed class StorageSlotContentsSnapshot
     // validation failure remain available for diagnostics.
     public bool IsTruncated =>
         Status == StorageReadStatus.ScanLimitExceeded ||
-        (Status == StorageReadStatus.Available && NativeItemEntryCount.HasValue &&
+        (Status == StorageReadStatus.Success && NativeItemEntryCount.HasValue &&
          Items.Count < NativeItemEntryCount.Value);
     /// <summary>
-    /// ScanLimitExceeded is already excluded by the Available check. Any reader-failure status
+    /// ScanLimitExceeded is already excluded by the Success check. Any reader-failure status
     /// keeps its partial Items, but makes this false while IsTruncated stays false.
     /// </summary>
-    public bool IsComplete => Status == StorageReadStatus.Available && !IsTruncated;
+    public bool IsComplete => Status == StorageReadStatus.Success && !IsTruncated;
 }
 
 /// <summary>

@@ -437,7 +437,7 @@ public sealed class PlayerBridge : IDisposable
         // The peer must still be enrolled and allow game traffic. All RequiredCapabilities bits
         // must be in both its required and offered masks.
         if (!_migrationSession.PlayerBridgeLifetimeCurrent || !PlayerRoles.IsAvailable || !Peer.IsCurrent ||
-            ClientEnrollment.TryRead(Peer, out var whisper) != EnrollmentRead.Valid || whisper == null ||
+            ClientEnrollment.TryRead(Peer, out var whisper) != EnrollmentReadStatus.Success || whisper == null ||
             !ReferenceEquals(whisper.Peer, Peer) || whisper.State != EnrollmentState.Enrolled ||
             (whisper.RequiredCapabilities & RequiredCapabilities) != RequiredCapabilities ||
             (whisper.OfferedCapabilities & RequiredCapabilities) != RequiredCapabilities ||

@@ -542,7 +542,7 @@ namespace Dortelio.Sons
                 return;
             }
             DatagramSendResult result = _bridge.SendInput(_unsent);
-            if (result == DatagramSendResult.Accepted)
+            if (result == DatagramSendResult.Queued)
             {
                 _unsent = default(PlayerMotionInput);
                 return;

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Il2CppInterop.Runtime;
-using Dortelio.Protocol;
 using Sons.Inventory;
 using Sons.Items.Core;
 using Sons.Player;

@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using Bolt;
 using Bolt.Extensions;
-using Dortelio.Core;
 using UdpKit;
 using Sons;
 using Sons.Ai.Vail;

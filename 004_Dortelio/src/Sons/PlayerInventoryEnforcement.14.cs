@@ -14,7 +14,6 @@ using Sons.Items;
 using Sons.Items.Core;
 using TheForest.Utils;
 using UnityEngine;
-using static Dortelio.Core.TimberExploreTransport;
 
 namespace Dortelio.Sons;
 

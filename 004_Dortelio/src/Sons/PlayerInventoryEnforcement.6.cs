@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using BepInEx.Unity.IL2CPP.Utils;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
-using Dortelio.Common.Players;
 using Sons.Gameplay;
 using Sons.Inventory;
 using Sons.Localization;

@@ -187,7 +187,7 @@ namespace Dortelio.Sons
                     // A retained result must be a single-unit input with the same key and id. Its
                     // disposition must agree with output.Ingredient.
                     CraftVariant.Require(input != null && input.Id == output.Id && input.Quantity == 1 && input.Before == 1 &&
-                        output.Key == input.Key && input.Disposition == (output.Ingredient ? CraftVariantInputDisposition.Ingredient : CraftVariantInputDisposition.Converted), "Variant retained result is not the exact ingredient.");
+                        output.Key == input.Key && input.Disposition == (output.Ingredient ? CraftVariantDisposition.Ingredient : CraftVariantDisposition.Result), "Variant retained result is not the exact ingredient.");
                 }
                 // A retained ingredient must still be the first entry of its ingredient layout.
                 if (output.Ingredient) { var retained = _craftMat.Find(x => x.Source.Entry.Key == output.RetainedKey); var layout = FindCraftIngredientGroup(output.Id); CraftVariant.Require(retained != null && layout?._layoutItems != null && !layout._layoutItems.WasCollected && layout._layoutItems.Count > 0 && layout._layoutItems[0]?.ItemInstance?.Pointer == retained.Native.Pointer, "Retained weapon is not in its original primary ingredient layout."); }
@@ -206,7 +206,7 @@ namespace Dortelio.Sons
                 if (Stowed(item.Entry)) { stowedTotals.TryGetValue(item.Entry.ItemId, out value); stowedTotals[item.Entry.ItemId] = value + item.Quantity; }
             }
             foreach (var row in plan.Inputs)
-                if (row.Disposition == CraftVariantInputDisposition.Consumed) { worldTotals[row.Id] -= row.Quantity; stowedTotals[row.Id] -= row.Quantity; }
+                if (row.Disposition == CraftVariantDisposition.Consume) { worldTotals[row.Id] -= row.Quantity; stowedTotals[row.Id] -= row.Quantity; }
             foreach (var output in plan.Outputs)
                 if (output.RetainedKey == 0) { long value; worldTotals.TryGetValue(output.Id, out value); worldTotals[output.Id] = value + 1; stowedTotals.TryGetValue(output.Id, out value); stowedTotals[output.Id] = value + 1; }
             foreach (var pair in worldTotals)
@@ -279,7 +279,7 @@ namespace Dortelio.Sons
                 var item = _sourceItems.Find(x => x.Entry.Key == input.Key);
                 // Inputs that are not consumed keep their count. For example, Before 5 with 2
                 // consumed must now read 3.
-                int before = input.Before - (input.Disposition == CraftVariantInputDisposition.Consumed ? input.Quantity : 0);
+                int before = input.Before - (input.Disposition == CraftVariantDisposition.Consume ? input.Quantity : 0);
                 if (item == null || !Stowed(item.Entry) || item.Quantity != before) return false;
             }
             for (int i = 0; i < plan.Outputs.Length; i++)

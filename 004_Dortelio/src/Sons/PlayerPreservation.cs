@@ -589,7 +589,7 @@ public static partial class PlayerPreservation {
         // Capability 15 (bit value 0x8000) must be present in both the required and the offered
         // capability sets of the enrolled peer snapshot.
         Require(peer != null
-            && ClientEnrollment.TryRead(peer, out var snapshot) == BoltControlReport.Success
+            && ClientEnrollment.TryRead(peer, out var snapshot) == EnrollmentReadStatus.Success
             && snapshot != null
             && ReferenceEquals(snapshot.Peer, peer)
             && snapshot.State == EnrollmentState.Enrolled

@@ -6,7 +6,6 @@ using Endnight.Synchronization;
 using Endnight.Utilities;
 using HarmonyLib;
 using Dortelio.Loader;
-using Dortelio.SonsOfTheForest.SharedMod;
 using Newtonsoft.Json;
 using RedLoader;
 using Sons.Ai.Vail;

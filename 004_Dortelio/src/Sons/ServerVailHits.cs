@@ -316,11 +316,11 @@ public static class ServerVailHits
             // always has before-values.
             if (ServerWorld.NpcActorProbe.TryBind(
                     Request.RequestedTargetNetworkId,
-                    out var target) != NpcLifecycleReadStatus.Success
+                    out var target) != NpcStateReadStatus.Success
                 || target.TryRead(
                     out var health,
                     out _,
-                    out var dead) != NpcLifecycleReadStatus.Success) return;
+                    out var dead) != NpcStateReadStatus.Success) return;
             _target = target;
             _healthBefore = health;
             _deadBefore = dead;
@@ -340,7 +340,7 @@ public static class ServerVailHits
                 // vanished becomes SubjectUnavailable instead of StateUnavailable.
                 if (!_target.IsCurrent()) subjectUnavailable = true;
                 else if (_target.TryRead(out var afterHealth, out _, out var afterDead)
-                    == NpcLifecycleReadStatus.Success)
+                    == NpcStateReadStatus.Success)
                 {
                     healthAfter = afterHealth;
                     deadAfter = afterDead;

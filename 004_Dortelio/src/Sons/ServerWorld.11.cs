@@ -12,9 +12,6 @@ using Gameplay.StatusEffects;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using VirtualRadiantGames.Math;
-using Dortelio.Config;
-using Dortelio.Logging;
-using Dortelio.Wires;
 using Networking;
 using PocketStation;
 using Sons.Ai.Vail;
@@ -32,7 +29,6 @@ using Sons.Save;
 using Sons.StatSystem;
 using Sons.Weapon;
 using Cultists.CultTrainingDummy;
-using Dortelio.Events;
 using SonsSdk;
 
 namespace Dortelio.Sons;

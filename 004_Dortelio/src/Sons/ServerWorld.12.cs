@@ -12,8 +12,6 @@ using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Dortelio.Common;
-using DortelioNetworking.Common;
 using Newtonsoft.Json;
 using PathologicalGames;
 using RedLoader;

@@ -5,7 +5,6 @@ using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Dortelio.Sons.Environment;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using Sons.Item;

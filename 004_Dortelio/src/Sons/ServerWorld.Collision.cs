@@ -9,7 +9,6 @@ using TheForest.Utils;
 using Sons.Ai.Vail.Combat;
 using Sons.Input;
 using PathologicalGames;
-using Dortelio.Utilities;
 
 namespace Dortelio.Sons;
 

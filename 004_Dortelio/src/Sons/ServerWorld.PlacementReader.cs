@@ -4,7 +4,6 @@ using Construction.Multiplayer;
 using Endnight.Utilities;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
-using Dortelio.StateKinds;
 using Sons.Crafting.Structures;
 using Sons.Input;
 using Sons.Inventory;

@@ -27,8 +27,8 @@ namespace Dortelio.Sons
             var truncated = false;
             foreach (var slot in slots)
             {
-                // Any status other than Present counts as unreadable.
-                if (slot.Status != StorageSlotReadStatus.Present)
+                // Any status other than Success counts as unreadable.
+                if (slot.Status != StorageReadStatus.Success)
                     unreadable++;
                 if (slot.IsTruncated)
                     truncated = true;

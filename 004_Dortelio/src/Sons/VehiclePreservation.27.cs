@@ -6,7 +6,6 @@ using System.Numerics;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using BepInEx.Unity.IL2CPP.Utils;
-using Dortelio.Sons.Bridge;
 using SonsSdk;
 using UnityEngine;
 using RedLoader;

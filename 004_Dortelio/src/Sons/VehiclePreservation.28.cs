@@ -8,7 +8,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Bolt;
-using Dortelio.Utilities;
 using Sons.Ai.Vail;
 using Sons.Save;
 using Sons.Vehicles;

@@ -9,7 +9,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Endnight.Multiplayer;
 using HarmonyLib;
-using Dortelio.Services;
 using Newtonsoft.Json;
 using Pathfinding.RVO;
 using PathologicalGames;

@@ -8,7 +8,6 @@ using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Dortelio.Helpers;
 using Sons.Ai.Vail;
 using Sons.Animation;
 using Sons.Characters;

@@ -429,7 +429,7 @@ public sealed class StrictCombatClient
     private static bool ReadinessNegotiated(ControlPeer peer)
     {
         return peer != null && peer.ServerSession == null &&
-            ClientEnrollment.TryRead(peer, out EnrollmentSnapshot enrollment) == EnrollmentStatus.Success &&
+            ClientEnrollment.TryRead(peer, out EnrollmentSnapshot enrollment) == EnrollmentReadStatus.Success &&
             ReferenceEquals(enrollment.Peer, peer) && enrollment.State == EnrollmentState.Enrolled &&
             ReadinessNegotiated(enrollment);
     }
@@ -554,7 +554,7 @@ public sealed class StrictCombatClient
     /// </summary>
     private bool HasImpactCapability(ulong capability)
     {
-        return ClientEnrollment.TryRead(_peer, out EnrollmentSnapshot enrollment) == EnrollmentStatus.Success &&
+        return ClientEnrollment.TryRead(_peer, out EnrollmentSnapshot enrollment) == EnrollmentReadStatus.Success &&
             ReferenceEquals(enrollment.Peer, _peer) && enrollment.State == EnrollmentState.Enrolled &&
             (enrollment.RequiredCapabilities & capability) != 0UL &&
             (enrollment.OfferedCapabilities & capability) != 0UL;
@@ -1700,7 +1700,7 @@ public sealed class StrictCombatClient
         requiresArmourReceipts = requiresRebreatherReceipts = requiresRebreatherWearReceipts = requiresRebreatherProgress = requiresBreathingReceipts = false;
         if (peer == null ||
             peer.ServerSession != null ||
-            ClientEnrollment.TryRead(peer, out enrollment) != EnrollmentStatus.Success ||
+            ClientEnrollment.TryRead(peer, out enrollment) != EnrollmentReadStatus.Success ||
             !ReferenceEquals(enrollment.Peer, peer) ||
             enrollment.State != EnrollmentState.Enrolled ||
             (enrollment.RequiredCapabilities & 12UL) != 12UL ||
@@ -2144,7 +2144,7 @@ public sealed class StrictCombatClient
     private bool IsRespawnCurrent(out long now)
     {
         if (!IsCurrent(out now)) return false;
-        return ClientEnrollment.TryRead(_peer, out EnrollmentSnapshot enrollment) == EnrollmentStatus.Success &&
+        return ClientEnrollment.TryRead(_peer, out EnrollmentSnapshot enrollment) == EnrollmentReadStatus.Success &&
             ReferenceEquals(enrollment.Peer, _peer) && enrollment.State == EnrollmentState.Enrolled &&
             (enrollment.RequiredCapabilities & 28UL) == 28UL &&
             (enrollment.OfferedCapabilities & 28UL) == 28UL;
@@ -3040,7 +3040,7 @@ public sealed class StrictCombatClient
     private bool RebreatherRefillNegotiated()
     {
         return _requiresRebreatherReceipts && _peer.IsCurrent &&
-            ClientEnrollment.TryRead(_peer, out EnrollmentSnapshot enrollment) == EnrollmentStatus.Success &&
+            ClientEnrollment.TryRead(_peer, out EnrollmentSnapshot enrollment) == EnrollmentReadStatus.Success &&
             ReferenceEquals(enrollment.Peer, _peer) && enrollment.State == EnrollmentState.Enrolled &&
             HasCapabilities(enrollment, 4UL | 8UL | 256UL | 512UL);
     }
@@ -3102,7 +3102,7 @@ public sealed class StrictCombatClient
         return _requiresRebreatherWearReceipts && _peer.IsCurrent &&
             _peer.ServerSession == null &&
             ClientEnrollment.TryRead(_peer, out EnrollmentSnapshot enrollment) ==
-                EnrollmentStatus.Success &&
+                EnrollmentReadStatus.Success &&
             ReferenceEquals(enrollment.Peer, _peer) &&
             enrollment.State == EnrollmentState.Enrolled &&
             HasCapabilities(enrollment, 4UL | 8UL | 256UL | 1024UL);

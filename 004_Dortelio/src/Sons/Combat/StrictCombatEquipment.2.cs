@@ -1,4 +1,3 @@
-using Dortelio.Sons.Weapon;
 using UnityEngine;
 
 namespace Dortelio.Sons.Combat;

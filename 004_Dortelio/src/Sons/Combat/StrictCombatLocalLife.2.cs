@@ -1,4 +1,3 @@
-using Dortelio.Sons.Multiplayer;
 using UnityEngine;
 
 namespace Dortelio.Sons.Combat;

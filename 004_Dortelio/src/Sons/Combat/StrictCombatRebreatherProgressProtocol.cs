@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Numerics;
 using System.Security.Cryptography;
 using Dortelio.Sons.Combat;
-using Dortelio.Sons.Har;
 
 namespace Dortelio.Sons.Combat;
 

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Numerics;
 using System.Security.Cryptography;
 using Dortelio.Sons.Combat;
-using Dortelio.Sons.Inventory;
 
 namespace Dortelio.Sons.Combat;
 

@@ -1,4 +1,3 @@
-using Dortelio.Sons.Har;
 using UnityEngine;
 
 namespace Dortelio.Sons.Combat;

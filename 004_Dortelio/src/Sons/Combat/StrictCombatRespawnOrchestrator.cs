@@ -1,5 +1,4 @@
 using Dortelio.Sons.Combat;
-using Dortelio.Sons.Multiplayer;
 
 namespace Dortelio.Sons.Combat;
 

@@ -148,7 +148,7 @@ public static class StrictCombatServerHits
         peer?.ServerSession is { IsCurrent: true } &&
         peer.IsCurrent &&
         ClientEnrollment.TryRead(peer, out EnrollmentSnapshot snapshot) ==
-            CoreStatus.Ok &&
+            EnrollmentReadStatus.Success &&
         ReferenceEquals(snapshot.Peer, peer) &&
         snapshot.State == EnrollmentState.Enrolled &&
         (snapshot.RequiredCapabilities & (4UL | 8UL)) == (4UL | 8UL) &&
