@@ -26,11 +26,6 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable {
         internal bool Terminal => StateValue is EquipmentIntentState.Settled or EquipmentIntentState.Refused or EquipmentIntentState.Unconfirmed;
     }
 
-    private enum ConsumptionHook {
-        Entry, Stats, Complete, Edible, Clear, Routine,
-        Interrupt, FadeIn, FadeOut
-    }
-
     internal enum HeldHook {
         Lift, PutDown, Remove, DropAll, Infinite, FullLoad,
         LiftRoutine, RendererRoutine, SpawnRoutine, ForcedDrop

@@ -250,5 +250,5 @@ internal sealed class PlayerAppearanceCapture
     /// <summary>
     /// A null reference, a collected wrapper and a destroyed Unity object all count as not live.
     /// </summary>
-    private static bool Live(Object value) { return value != null && !value.WasCollected && (bool)value; }
+    private static bool Live(UnityEngine.Object value) { return value != null && !value.WasCollected && (bool)value; }
 }

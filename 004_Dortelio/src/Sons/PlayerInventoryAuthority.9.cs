@@ -60,10 +60,6 @@ public sealed partial class PlayerInventoryAuthority:IDisposable{
    return true;
   }
  }
- private sealed partial class DecayClock{
-  internal readonly ItemRecord Item;
-  internal readonly PerishableItemInstanceModule Module;
- }
  private sealed class FlashlightPower{
   internal readonly ItemRecord Item;
   internal readonly VolumeModule Module;

@@ -352,29 +352,4 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
             Controller = controller;
         }
     }
-
-    private readonly record struct DropWriterState(bool Entered, Inventory.StoredDrop Drop);
-
-    private readonly partial record struct ConsumptionHookState
-    {
-        private readonly bool _entered;
-        private readonly PlayerInventoryEnforcement _owner;
-        private readonly ConsumptionHook _kind;
-        private readonly bool _admitted;
-        private readonly bool _busy;
-
-        public ConsumptionHookState(
-            bool entered,
-            PlayerInventoryEnforcement owner,
-            ConsumptionHook kind,
-            bool admitted,
-            bool busy)
-        {
-            _entered = entered;
-            _owner = owner;
-            _kind = kind;
-            _admitted = admitted;
-            _busy = busy;
-        }
-    }
 }

@@ -13,28 +13,6 @@ namespace Dortelio.Sons;
 
 public sealed partial class PlayerInventoryEnforcement : IDisposable {
 
-    private readonly partial record struct ConsumptionHookState {
-        public bool Entered { get => dep; init => dep = value; }
-        public PlayerInventoryEnforcement Owner { get => deq; init => deq = value; }
-        public PlayerInventoryEnforcement.ConsumptionHook Kind { get => der; init => der = value; }
-        public bool Admitted { get => des; init => des = value; }
-        public bool Busy { get => det; init => det = value; }
-
-        public void Deconstruct(
-            out bool Entered,
-            out PlayerInventoryEnforcement Owner,
-            out PlayerInventoryEnforcement.ConsumptionHook Kind,
-            out bool Admitted,
-            out bool Busy
-        ) {
-            Entered = this.Entered;
-            Owner = this.Owner;
-            Kind = this.Kind;
-            Admitted = this.Admitted;
-            Busy = this.Busy;
-        }
-    }
-
     private readonly record struct ConsumptionFadeFactoryState(
         PlayerInventoryEnforcement Owner,
         bool FadeIn,

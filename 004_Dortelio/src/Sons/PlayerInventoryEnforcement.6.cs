@@ -31,7 +31,9 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
         Complete,
         Edible,
         Clear,
-        Interrupt
+        Interrupt,
+        FadeIn,
+        FadeOut
     }
 
     private struct ConsumptionHookState(bool enteredWriter, PlayerInventoryEnforcement owner, ConsumptionHook kind, bool admitted, bool busy)

@@ -6,13 +6,6 @@ using UnityEngine;
 public static partial class PlayerPreservation
 {
     /// <summary>
-    /// World and local placement are both kept, so either one can be reapplied.
-    /// </summary>
-    private sealed record PoseData(PathStep[] Path, Vector3 Position, Quaternion Rotation, Vector3 Scale,
-        Vector3 LocalPosition, Quaternion LocalRotation, PoseAnchor? Anchor, ulong EntityId, int PrefabId,
-        string Role);
-
-    /// <summary>
     /// Either pose may be null, and Schema is kept as raw bytes.
     /// </summary>
     private sealed record TransformData(PoseData? Simulate, PoseData? Render, byte[] Schema);
@@ -25,6 +18,6 @@ public static partial class PlayerPreservation
     private sealed record AnimationParameter(string Name, int Hash, AnimatorControllerParameterType Kind,
         int DefaultValue, bool Curve, int Value);
 
-    private sealed record AnimationLayer(string Name, int State, int ShortName, int Tag, bool Loop, float Time,
+    private sealed partial record AnimationLayer(string Name, int State, int ShortName, int Tag, bool Loop, float Time,
         float Weight, float Length, float Speed, float Multiplier);
 }

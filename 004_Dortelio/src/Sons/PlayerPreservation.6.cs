@@ -56,6 +56,11 @@ public static partial class PlayerPreservation {
    /// </summary>
    private static readonly Lazy<string> SchemaError = new(CheckSchema);
 
+   /// <summary>
+   /// Steps gathered from leaf to root for target; CreatePoseData reverses them.
+   /// </summary>
+   private struct PoseCapture { internal List<PathStep> path; internal Transform target; }
+
    private static PoseData CreatePoseData(PoseAnchor anchor, ulong entityId, int prefabId, string role, ref PoseCapture capture) { capture.path.Reverse(); return new(capture.path.ToArray(), capture.target.position, capture.target.rotation, capture.target.localScale, capture.target.localPosition, capture.target.localRotation, anchor, entityId, prefabId, role); }
 
    /// <summary>

@@ -270,7 +270,7 @@ public static class ServerStorage
     private sealed record StorageInspectionTarget(
         BoltEntity Entity,
         Component Component,
-        List<StructureStorage> Slots,
+        Il2CppSystem.Collections.Generic.List<StructureStorage> Slots,
         IScrewStructureWithStorageState State,
         NetworkArray_Objects<StoredItemsData> ReplicatedSlots,
         int SlotCount,
@@ -300,7 +300,7 @@ public static class ServerStorage
 
             BoltEntity entity = first.Entity;
             Component component = first.Component;
-            List<StructureStorage> slots = first.Slots;
+            Il2CppSystem.Collections.Generic.List<StructureStorage> slots = first.Slots;
             int actualSlots = first.SlotCount;
             int replicatedSlots = first.ReplicatedSlotCount;
             int requestedSlot = request.RequestedStorageSlotIndex;
@@ -741,7 +741,7 @@ public static class ServerStorage
             return StorageReadStatus.StorageUnavailable;
         Component component;
         BoltEntity storageEntity;
-        List<StructureStorage> slots;
+        Il2CppSystem.Collections.Generic.List<StructureStorage> slots;
         bool isBusy;
         StorageKind kind;
         // Stationary storage is tried before mobile. Any other storage type is unsupported.

@@ -203,7 +203,7 @@ namespace Dortelio.Sons
                         _replacement.ImportLocalState(
                             _source.State.Export() with { Kinematic = _replacement.State.Export().Kinematic });
                     }
-                    CartCustody customary = _save.Bind(binding, _wire.Save, destination);
+                    Binding customary = _save.Bind(binding, _wire.Save, destination);
                     _replacement.Rebind(customary); _occupants.RebindTarget(customary);
                     _players?.Rebind(customary); _source.ReleaseRetired(); _replacement.RequireSuspended();
                     _occupants.RequireMoved(); _occupantWriters.RequireHeld();

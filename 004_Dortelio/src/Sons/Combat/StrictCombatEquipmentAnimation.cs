@@ -27,17 +27,17 @@ namespace Dortelio.Sons.Combat
         private readonly Animator _target;
         private readonly AnimationSync _sync;
         private readonly AnimationSync _initialControllerSync;
-        private readonly List<AnimationSyncData> _data;
+        private readonly Il2CppSystem.Collections.Generic.List<AnimationSyncData> _data;
         private readonly AnimationSyncData[] _entries;
         private readonly AnimationRule[] _rules;
-        private readonly List<int> _hashes;
+        private readonly Il2CppSystem.Collections.Generic.List<int> _hashes;
         private readonly int[] _hashEntries;
         private readonly int _thread;
         private readonly bool _initialEnabled;
         private readonly int _registrationId;
         private readonly MainThreadRunner _runner;
-        private readonly List<MainThreadRunner.ActionLink> _actions;
-        private readonly List<int> _actionKeys;
+        private readonly Il2CppSystem.Collections.Generic.List<MainThreadRunner.ActionLink> _actions;
+        private readonly Il2CppSystem.Collections.Generic.List<int> _actionKeys;
         private readonly MainThreadRunner.ActionLink _actionLink;
         private readonly Il2CppSystem.Action _action;
         private AnimatorMoveProxy _proxy;
@@ -554,7 +554,7 @@ namespace Dortelio.Sons.Combat
             /// equals itself, while 0.0f and -0.0f count as a change.
             /// </summary>
             private readonly ValueTuple<int, int, int, int, int, bool, bool, ValueTuple<int, string, string>> _configuration;
-            private readonly List<string> _parameters;
+            private readonly Il2CppSystem.Collections.Generic.List<string> _parameters;
             private readonly string[] _names;
             internal AnimationRule(AnimationSyncData data)
             {

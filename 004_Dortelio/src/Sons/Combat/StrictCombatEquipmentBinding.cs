@@ -30,10 +30,10 @@ namespace Dortelio.Sons.Combat
         private readonly global::Sons.FieldOfView.FovManager _fov;
         private readonly global::Sons.Items.Core.ItemRenderable _renderer;
         private readonly WeaponMods _mods;
-        private readonly List<ItemInstanceModule> _modules;
+        private readonly Il2CppSystem.Collections.Generic.List<ItemInstanceModule> _modules;
         private readonly ItemInstanceModule[] _moduleEntries;
-        private readonly List<global::Sons.Items.Core.WeaponMod> _attachments;
-        private readonly List<WeaponMods.ModLink> _locations;
+        private readonly Il2CppSystem.Collections.Generic.List<global::Sons.Items.Core.WeaponMod> _attachments;
+        private readonly Il2CppSystem.Collections.Generic.List<WeaponMods.ModLink> _locations;
         private readonly WeaponMods.ModLink[] _links;
         private readonly global::Sons.Items.Core.WeaponMod[] _attached;
         private readonly int _cachedAmmoType;

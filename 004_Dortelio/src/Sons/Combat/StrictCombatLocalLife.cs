@@ -5,7 +5,6 @@ using TheForest.Items.Inventory;
 using TheForest.Utils;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using Il2CppSystem = global::Il2CppSystem;
 
 namespace Dortelio.Sons.Combat
 {

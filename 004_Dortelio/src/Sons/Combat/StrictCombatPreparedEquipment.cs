@@ -151,7 +151,7 @@ internal sealed class StrictCombatPreparedEquipment
                weapons != null && weapons.Length == 1 && Same(weapons[0], Weapon);
     }
 
-    private static bool Live(Object value) => value is not null && !value.WasCollected && value;
+    private static bool Live(UnityEngine.Object value) => value is not null && !value.WasCollected && value;
 
     private static bool Same(
         Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase first,
