@@ -8,7 +8,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Bolt;
-using Dortelio.Utilities;
 using Sons.Ai.Vail;
 using Sons.Save;
 using Sons.Vehicles;
@@ -204,7 +203,7 @@ namespace Dortelio.Sons
                         _replacement.ImportLocalState(
                             _source.State.Export() with { Kinematic = _replacement.State.Export().Kinematic });
                     }
-                    CartCustody customary = _save.Bind(binding, _wire.Save, destination);
+                    Binding customary = _save.Bind(binding, _wire.Save, destination);
                     _replacement.Rebind(customary); _occupants.RebindTarget(customary);
                     _players?.Rebind(customary); _source.ReleaseRetired(); _replacement.RequireSuspended();
                     _occupants.RequireMoved(); _occupantWriters.RequireHeld();

@@ -1,0 +1,11 @@
+// Stand-in for Assembly-CSharp (Sons.Weapon.HeldControllerBase): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Weapon
+{
+    public partial class HeldControllerBase : global::Sons.Weapon.RangedWeaponController
+    {
+        public HeldControllerBase(nint pointer) : base(pointer) { }
+        public HeldControllerBase() : base(global::System.IntPtr.Zero) { }
+        public static bool _forceFirstLook;
+    }
+}
