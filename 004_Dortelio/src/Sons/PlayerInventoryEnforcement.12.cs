@@ -164,6 +164,140 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
         readonly Dictionary<IntPtr,global::Sons.Inventory.ItemInstanceModule> _pausedModules=new();
         readonly HashSet<IntPtr> _unregisteredModules=new();
         readonly SwimmingStow[] _swimmingHands = new SwimmingStow[2];
+        // Endpoint, lifetime and the committed inventory view.
+        PlayerInventoryAuthority _authority;
+        PlayerBridge _bridge;
+        PlayerInventoryBaseline _baseline, _currentSnapshot;
+        PlayerInventory _inventory;
+        global::Sons.Inventory.ItemInstanceManager _manager;
+        nint _root;
+        BoltEntity _originalEntity;
+        PlayerStatProjection _statProjection;
+        PlayerHeldOnlyAuthority _heldOnlyAuthority;
+        PlayerWaterPresentation _sourceWaterTransitions;
+        InventoryLifecycleHold _inventoryLifecycleHold;
+        bool _busy, _registered;
+        ulong _floor, _lastReceived;
+        static PlayerInventoryEnforcement _guard;
+        static int _writerDepth, _hookThread;
+        static bool _hooksInstalled, _hookAttempted, _ticking;
+        // Transfer exchange: the pending frame, its reply and the native removal permit.
+        PlayerInventoryFrame _pending, _lastReply, _incomingGrant;
+        bool _hasPending, _hasIncomingGrant, _grantReplyQueued, _grantUnique, _stowCreatedBucket;
+        bool _inventoryAddPermit, _managerAddPermit;
+        PlayerInventoryModuleState _incomingGrantModuleState;
+        global::Sons.Inventory.ItemInstance _grantNative;
+        int _grantDepth;
+        long _started, _sent;
+        bool _permit;
+        int _permitId, _permitQuantity;
+        nint _permitInstance;
+        // Source stow and equip.
+        PlayerInventoryFrame _sourceStowFrame, _sourceEquipFrame, _nativeStowRequest, _nativeEquipRequest;
+        PlayerInventoryFrame _serverStowRequest, _serverEquipRequest, _lastStowRequestReply, _lastEquipRequestReply;
+        bool _sourceStowAwaitingCommit, _sourceStowExecuting, _sourceStowCommitted;
+        bool _sourceEquipAwaitingCommit, _sourceEquipExecuting, _sourceEquipCommitted;
+        bool _requestingStow, _nativeStowReserved, _receivedStowRequest;
+        bool _requestingEquip, _nativeEquipReserved, _receivedEquipRequest, _heldOnlyEquipAdmission;
+        ulong _nextStowRequest, _lastStowRequest, _nextEquipRequest, _lastEquipRequest;
+        long _stowRequestStarted, _stowRequestSent, _equipRequestStarted, _equipRequestSent;
+        EquipmentTransfer _nativeEquip;
+        EquipmentIntent _equipmentIntent;
+        InventoryProps _equipProps;
+        global::Sons.Inventory.ItemInstanceModuleUpdater _detachedUpdater;
+        nint _detachedUpdateEvent;
+        static bool _perishableUpdating, _perishableUpdateEntered, _perishableStateEntered;
+        static nint _perishableWriter;
+        static int _perishableDepth;
+        // Held-only items.
+        static HeldOnlySource _heldOnlySource;
+        static HeldCall _heldCall;
+        static HeldOnlyIntent _heldIntent;
+        static ulong _heldIntentSequence;
+        static int _heldHookThread;
+        static bool _heldHooksInstalled, _heldHooksAttempted, _heldObservationFailed;
+        // Consumption (intake) and its presentation.
+        PlayerConsumptionFrame _intakeCommand, _intakeReply, _intakeRequest, _intakeEncodedFrame;
+        PlayerConsumptionFrame _serverIntakeRequest, _serverIntakeReply, _serverIntakePrepared, _presentationFrame;
+        bool _intakePending, _requestingIntake, _receivedIntakeRequest, _intakeVolumePermit, _intakeReusable;
+        ulong _nextIntakeRequest, _lastIntakeRequest;
+        long _intakeStarted, _intakeSent;
+        int _intakeSendFragment, _intakeCount, _intakeUses;
+        global::Sons.Inventory.ItemInstance _intakeItem;
+        global::Sons.Inventory.InventoryEdibleItem _intakeEdible;
+        PlayerStats _intakeStats;
+        Vitals _intakeVitals;
+        global::Sons.StatSystem.Stat _intakeHydration, _intakeFullness, _intakeRest, _intakeHealth, _intakeSickness, _intakeStamina, _intakeVitality;
+        global::Sons.Player.PlayerState _intakeCounters;
+        nint _intakeModule, _intakeData, _intakeModuleList;
+        string _intakeModules;
+        PlayerInventoryModuleState _intakeModuleState;
+        InventoryConsumption.Presentation _consumptionPresentation;
+        TheForest.Player.Actions.PlayerConsumeItemAction._ConsumeItemRoutine_d__16 _presentationRoutine;
+        Il2CppSystem.Object _presentationFadeIn, _presentationFadeOut;
+        bool _presentationStarted, _presentationEntryPermit, _presentationEntryActive, _presentationCleared, _presentationClearActive;
+        bool _presentationRoutineActive, _presentationRoutineDone, _presentationStatsSeen, _presentationEmptySeen, _presentationExpectsEmpty;
+        bool _presentationEdibleActive, _presentationEdibleDone, _presentationCompleteActive, _presentationCompleteDone;
+        bool _presentationInterruptActive, _presentationInterrupted;
+        bool _presentationFadeInStarted, _presentationFadeOutStarted, _presentationFadeInDone, _presentationFadeOutDone;
+        int _presentationRoutinePhase, _presentationMidActionPhases, _presentationEdibleDepth, _presentationCompleteDepth;
+        static bool _consumptionPresentationHooksInstalled;
+        // Crafting: the source's UI route, the server's request and the shared effects.
+        global::Sons.Crafting.CraftingSystem _craftSource;
+        InventoryCraftRecipe _craftSourceRecipe;
+        CraftIngredient[] _craftSourceRows, _craftServerRows;
+        int[] _craftSourceBefore;
+        CraftEffectsSnapshot _craftSourceEffects;
+        PlayerCraftFrame _craftSourceRequest, _craftSourceReply, _craftServerRequest, _craftServerReply;
+        NativeCraftRequestReceipt _craftSourceReceipt, _craftRequestReceipt;
+        CraftEffectTransfer _craftEffectsIncoming;
+        nint _craftSourceCounter, _craftSourceCounterData;
+        bool[] _craftServerReceived;
+        ulong _craftUiRequest, _craftSourceFloor, _craftProgress, _nextCraftRequest, _lastCraftRequest;
+        long _craftStarted, _craftSent, _craftEffectsSent;
+        int _craftSendOffset, _craftEffectsSendOffset, _craftReceivedRows, _craftDebitIndex;
+        int _craftProxyEntries, _craftNativeEntries, _craftMatRemoveId, _craftMatRemoveCount;
+        bool _craftUiPending, _craftSourcePending, _craftServerPending, _craftServerReserved, _craftServerApplied, _craftServerReady;
+        bool _craftEffectsReplyPending, _craftEffectsTransportBound, _craftMatBindings;
+        bool _craftAnimationStarted, _craftPresentationAttempted, _craftStartingNative, _craftBeginPermit;
+        bool _craftCompleting, _craftResultsPlaced, _craftIngredientsCleared, _craftRevealed;
+        static bool _craftHooksInstalled;
+        // Crafting variants.
+        CraftVariantExchange _craftVariant;
+        VariantAssembly _variantAssembly;
+        CraftMatItem _variantReuse;
+        Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.CraftingRecipe.ResultingItem> _variantNativeResults;
+        byte[] _variantSend, _variantSendHash;
+        byte _variantSendPhase;
+        int _variantSendOffset, _abandonedVariants;
+        long _variantSent;
+        ulong _variantRequest, _lastVariantRequest;
+        bool _variantSending, _variantReuseReturned;
+        // World storage intents.
+        InventoryStorage.RequestRouter _worldRouter;
+        InventoryStorage _worldIntentTransfer;
+        PlayerWorldFrame _worldSourceRequest, _worldSourceReply, _worldServerRequest, _worldServerReply;
+        NativeWorldIntentReceipt _worldIntentReceipt;
+        ulong _worldNextRequest, _worldLastRequest, _worldProgress;
+        long _worldStarted, _worldSent;
+        bool _worldSourcePending, _worldServerPending, _worldReserving, _worldRetired;
+        // Flashlight power.
+        PowerFrame _powerReply;
+        ulong _sentPowerTransaction;
+        long _powerStarted, _powerSent;
+        static bool _nativePowerHooksInstalled, _nativePowerHooksAttempted;
+        // Armour source and swimming entry.
+        PlayerArmourSource _armourSource;
+        PlayerArmourRoute.Command _armourSourcePending;
+        SourceItem[] _armourSourceRecords, _armourSourceAfter;
+        int[] _armourSourceIndices;
+        Il2CppObjectBase[] _armourInventoryIdentities;
+        bool _armourSourceApplied;
+        PlayerWaterTransitionKey _swimmingEntryKey;
+        PlayerLifeRoute _swimmingEntryRoute;
+        PlayerAnimatorControl _swimmingEntryAnimation;
+        bool _swimmingEntryOpen, _swimmingEntryComplete, _swimmingEntryReturned;
+        bool _swimmingStashActive, _swimmingStashSeen, _swimmingStashReturned;
 
         /// <summary>
         /// Source input is held only on a client endpoint; a server endpoint never holds it.
