@@ -103,6 +103,8 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
     internal PlayerHeldOnlyAuthority HeldOnlyAuthority => _heldOnlyAuthority;
     /// <summary>The retained authority's captured native custody source, when present.</summary>
     internal HeldOnlySource RetainedHeldOnlySource => _retainedHeldOnlySource;
+    /// <summary>The held-only route bound to this endpoint; the route sets it once.</summary>
+    internal PlayerHeldOnlyRoute HeldOnlyRoute { get; set; }
 
     /// <summary>Compatibility checkpoint for a transferred authority object.</summary>
     internal bool TryBindHeldOnlyAuthority(PlayerBridge bridge, PlayerHeldOnlyAuthority authority, out string detail)

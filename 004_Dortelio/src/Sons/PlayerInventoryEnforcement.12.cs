@@ -537,6 +537,23 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
 
         PlayerInventoryFrame Handshake(PlayerInventoryMessage kind)
             => new(_baseline.Plan.Id,_baseline.Plan.Generation,_bridge.NetworkId,_baseline.Fingerprint,_floor,0,0,0,0,kind,null,null,0,0,false,0);
+        /// <summary>
+        /// Grant frames carry the authority's exact supplemental module state; one that no longer
+        /// reads back faults rather than going out without it. A repeat stamps _sent, the clock the
+        /// pump spaces resends by. A full window is only back-pressure, since every frame here is
+        /// resent or answered again from the cache.
+        /// </summary>
+        void Send(in PlayerInventoryFrame frame,bool repeat=false,bool highPriority=false)
+        {
+            if(_bridge?.IsGameplayActive!=true)return;
+            PlayerInventoryModuleState? grantState=null;
+            if(frame.Kind is PlayerInventoryMessage.GrantPrepare or PlayerInventoryMessage.GrantPoll&&(_authority==null||!_authority.TryReadEnforcedGrantModuleState(in frame,out grantState)))
+            {Fail("Grant frame lost its exact supplemental module state.");return;}
+            Span<byte> payload=stackalloc byte[PlayerInventoryWire.Length];PlayerInventoryWire.Write(in frame,payload,grantState);
+            var result=Datagrams.Send(_bridge.Peer,payload);
+            if(result!=DatagramSendResult.Queued&&result!=DatagramSendResult.WindowFull){Fail("Inventory transport unavailable ("+result+").");return;}
+            if(repeat)_sent=Stopwatch.GetTimestamp();
+        }
 
         void Receive(Datagram message)
         {

@@ -157,6 +157,39 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
         (typeof(void), 52231408, 576, "8DE6277E6D97A262FD6C8009EC1EEA42851A4EF22BFAD1A063306A3A50319977"),
     ];
 
+    private static void QualifyBoundary(System.Reflection.MethodInfo method, int index)
+        => QualifyBoundary(method, NativeBoundaries[index], false);
+
+    /// <summary>
+    /// Requires the managed return type, the generated method-info's entry at GameAssembly.dll's
+    /// base plus rva, and the SHA-256 of length native bytes from that entry. Any mismatch throws
+    /// before a patch exists. A factory boundary (an iterator's creating method) is qualified the
+    /// same way.
+    /// </summary>
+    private static void QualifyBoundary(System.Reflection.MethodInfo method, (Type Result, int Rva, int Length, string Hash) boundary, bool factory = false)
+    {
+        if (method == null || method.ReturnType != boundary.Result)
+            throw new MissingMethodException("Inventory native boundary is absent or its signature differs.");
+        object info = Il2CppInterop.Common.Il2CppInteropUtils.GetIl2CppMethodInfoPointerFieldForGeneratedMethod(method)?.GetValue(null);
+        if (info is not nint methodInfo || methodInfo == 0)
+            throw new InvalidOperationException("Native method information missing: " + method.Name);
+        nint entry = Marshal.ReadIntPtr(methodInfo);
+        nint game = GetModuleHandle("GameAssembly.dll");
+        if (game == 0 || entry != game + boundary.Rva ||
+            Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(ReadNativeMemory(entry, boundary.Length))) != boundary.Hash)
+            throw new InvalidOperationException("Native inventory boundary differs or is already patched: " + method.Name);
+    }
+
+    private static byte[] ReadNativeMemory(nint address, int length)
+    {
+        var bytes = new byte[length];
+        Marshal.Copy(address, bytes, 0, length);
+        return bytes;
+    }
+
+    [DllImport("kernel32.dll", EntryPoint = "GetModuleHandleW", CharSet = CharSet.Unicode)]
+    private static extern nint GetModuleHandle(string name);
+
     private static void AddBoundaryTarget(
         Type owner,
         string name,

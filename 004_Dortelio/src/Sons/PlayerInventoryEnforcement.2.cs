@@ -6,6 +6,7 @@ using TheForest.Items.Inventory;
 using TheForest.Utils;
 namespace Dortelio.Sons;
 public sealed partial class PlayerInventoryEnforcement : IDisposable {
+    private bool HasNativeCraftMatCustody => _craftMat.Count != 0 || _craftResults.Count != 0;
     /// <summary>
     /// Covers native re-entry counters and queued continuations as well as the states listed in
     /// HasPendingNativeCraftPresentation.

@@ -41,6 +41,8 @@ namespace Dortelio.Sons;
 
 public sealed partial class PlayerInventoryEnforcement : IDisposable
 {
+    /// <summary>The fixed header ends with the 32-byte phase digest at bytes 88..120.</summary>
+    private const int VariantHeader = 120;
     private sealed record VariantMessage(int RecipeIndex = 0, string RecipeFingerprint = null,
         CraftIngredient[] Selections = null,
         CraftVariantPlan Plan = null, string Digest = null);

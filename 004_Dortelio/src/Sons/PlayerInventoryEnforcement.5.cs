@@ -693,6 +693,9 @@ namespace Dortelio.Sons
             }
         }
 
+        /// <summary>Two fragments fill _intakeSendBytes exactly.</summary>
+        private const int IntakeFragmentLength = 240;
+
         private void SendIntakeFragments(in PlayerConsumptionFrame frame)
         {
             // Fragments are rebuilt only when the frame changes. Rebuilding restarts at fragment

@@ -14,6 +14,13 @@ using TheForest.Utils;
 namespace Dortelio.Sons;
 public sealed partial class PlayerInventoryEnforcement:IDisposable
 {
+/// <summary>
+/// The guard whose bound craft source is this exact native crafting system, or null.
+/// </summary>
+static PlayerInventoryEnforcement CraftOwner(CraftingSystem crafting)=>crafting!=null&&_guard is {IsDisposed:false} guard&&guard._craftSource?.Pointer==crafting.Pointer?guard:null;
+static bool EnterCraft(CraftingSystem crafting,bool runOriginal,out PlayerInventoryEnforcement owner,out bool owned){owner=CraftOwner(crafting);owned=owner!=null;return runOriginal;}
+bool CraftMatCurrent()=>_craftMat.TrueForAll(item=>item.Current())&&_craftResults.TrueForAll(item=>item.Current());
+int MatCount(ulong key)=>_craftMat.FindAll(item=>item.Source.Entry.Key==key).Count;
 internal bool TryApplyCraftMatPerishable(in PlayerInventoryFrame frame,out bool applied)
 {applied=false;ulong key=frame.Key;var source=_craftMat.Find(item=>item.Source.Entry.Key==key)??_craftResults.Find(item=>item.Source.Entry.Key==key);if(source==null)return false;
 // Returns true whenever the key names a staged mat or result, even when nothing is applied. Only
