@@ -308,6 +308,14 @@ public static partial class ServerWorld
 		}
 	}
 
+	/// <summary>
+	/// The expected identity is the session's; the player's network id is known only once a range
+	/// check has run on an unchanged binding.
+	/// </summary>
+	private static NativeRangeResult RangeResult(NativeRangeStatus status, ServerSession session,
+		ulong? playerNetworkId = null) =>
+		new(status, session, session?.SteamId ?? 0, playerNetworkId, null);
+
 	public static NativeRangeResult ValidatePositionRange(ServerSession session, ulong expectedSteamId,
 		System.Numerics.Vector3 worldPosition, int maxDistance)
 	{

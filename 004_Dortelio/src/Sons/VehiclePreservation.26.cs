@@ -50,9 +50,6 @@ public static partial class VehiclePreservation
 {
     private sealed partial record CartSaveTransfer
     {
-        public bool IgnoreRotation { get => dvv; init => dvv = value; }
-        public Vector3 Position { get => dvw; init => dvw = value; }
-        public Vector3 Rotation { get => dvx; init => dvx = value; }
     }
 
     /// <summary>
