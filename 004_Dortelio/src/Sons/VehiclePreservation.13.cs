@@ -254,6 +254,9 @@ public static partial class VehiclePreservation
                 try
                 {
                     harmony = new HookBinding("com.solmerel.sotf.endnightloader.sons-cart-passenger-exit");
+                    void Patch(MethodInfo method, string prefix, string finalizer) =>
+                        harmony.Patch(method, prefix: new HarmonyLib.HarmonyMethod(typeof(CartPassengerExitHooks), prefix),
+                            finalizer: new HarmonyLib.HarmonyMethod(typeof(CartPassengerExitHooks), finalizer));
                     // Each index here follows the order of _methods.
                     Patch(_methods[0], "BeforeSlot", "AfterSlot"); Patch(_methods[1], "BeforeLocal", "AfterLocal");
                     Patch(_methods[2], "BeforeAction", "AfterLocal"); Patch(_methods[3], "BeforeAction", "AfterLocal");

@@ -92,6 +92,17 @@ public static partial class VehiclePreservation
         /// snapshot, so detours on any thread see either the old set or the new one.
         /// </summary>
         private static HeldWriter[] _heldWriters = Array.Empty<HeldWriter>();
+        /// <summary>The hold and method a lifecycle callback may write through, one at a time.</summary>
+        private static CartWriterHold? _allowedHold;
+        private static string? _allowedMethod, _writerFailure;
+        /// <summary>Nonzero once any writer call went unobserved; set with Interlocked.</summary>
+        private static int _historyIncomplete;
+        private static int _callbackDepth, _activationFrame;
+        private static bool _writersInstalled, _candidatesChanged;
+        internal static bool Installed { get; private set; }
+
+        [DllImport("kernel32.dll", EntryPoint = "GetModuleHandleW", CharSet = CharSet.Unicode)]
+        internal static extern nint GetModuleHandle(string name);
 
         private sealed class SharedFloatSetter
         {
