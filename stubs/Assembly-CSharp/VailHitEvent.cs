@@ -1,6 +1,6 @@
 // Stand-in for Assembly-CSharp (VailHitEvent): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class VailHitEvent : global::Il2CppSystem.Object
+public partial class VailHitEvent : global::Bolt.Event
 {
     public VailHitEvent(nint pointer) : base(pointer) { }
     public VailHitEvent() : base(global::System.IntPtr.Zero) { }
@@ -21,5 +21,4 @@ public partial class VailHitEvent : global::Il2CppSystem.Object
     public float StatusDuration { get; set; }
     public bool Blocked { get; set; }
     public bool BlockedByArmor { get; set; }
-    public object RaisedBy { get; set; }
 }
