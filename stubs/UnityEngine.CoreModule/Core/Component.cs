@@ -40,6 +40,14 @@ public partial class Component : Object
 
     public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
 
+    public void GetComponentsInChildren<T>(bool includeInactive, Il2CppSystem.Collections.Generic.List<T> result) =>
+        gameObject.GetComponentsInChildren(includeInactive, result);
+
+    public void GetComponentsInChildren<T>(Il2CppSystem.Collections.Generic.List<T> results) => gameObject.GetComponentsInChildren(results);
+
+    public void GetComponentsInParent<T>(bool includeInactive, Il2CppSystem.Collections.Generic.List<T> results) =>
+        gameObject.GetComponentsInParent(includeInactive, results);
+
     public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
 
     public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);

@@ -163,6 +163,21 @@ public sealed partial class GameObject : Object
     public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) =>
         new EngineArray<T>(SelfAndDescendants(includeInactive).SelectMany(g => g.ComponentList.OfType<T>()));
 
+    /// <summary>Fills a list with the components of a type on this object and its children (the list is cleared first).</summary>
+    public void GetComponentsInChildren<T>(bool includeInactive, Il2CppSystem.Collections.Generic.List<T> result)
+    {
+        result.Clear();
+        foreach (var component in GetComponentsInChildren<T>(includeInactive)) result.Add(component);
+    }
+
+    public void GetComponentsInChildren<T>(Il2CppSystem.Collections.Generic.List<T> results) => GetComponentsInChildren(false, results);
+
+    public void GetComponentsInParent<T>(bool includeInactive, Il2CppSystem.Collections.Generic.List<T> results)
+    {
+        results.Clear();
+        foreach (var component in GetComponentsInParent<T>(includeInactive)) results.Add(component);
+    }
+
     public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
     public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault()!;
