@@ -25,7 +25,7 @@ public static partial class Addressables
 
     public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(Il2CppSystem.Object key)
     {
-        var name = key.ToString();
+        var name = key.ToString() ?? string.Empty;
         Object? asset;
         lock (Assets) Assets.TryGetValue(name, out asset);
         return asset is TObject typed && asset

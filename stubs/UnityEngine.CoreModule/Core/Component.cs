@@ -73,7 +73,7 @@ public partial class Component : Object
 
     internal override void DestroyNow()
     {
-        if (IsDestroyed || (this is Transform && Owner != null && !Owner.IsDestroyed)) return;
+        if (Destroyed || (this is Transform && Owner != null && !Owner.Destroyed)) return;
         if (this is MonoBehaviour behaviour) behaviour.RunDestroy();
         Owner?.ComponentList.Remove(this);
         base.DestroyNow();

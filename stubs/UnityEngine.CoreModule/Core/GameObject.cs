@@ -264,7 +264,7 @@ public sealed partial class GameObject : Object
 
     internal override void DestroyNow()
     {
-        if (IsDestroyed) return;
+        if (Destroyed) return;
         var own = transform;
         foreach (var child in own.Children.ToList()) child.gameObject.DestroyNow();
         foreach (var component in ComponentList.OfType<MonoBehaviour>().ToList()) component.DestroyNow();

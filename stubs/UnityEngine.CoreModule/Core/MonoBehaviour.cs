@@ -100,10 +100,10 @@ public partial class MonoBehaviour : Behaviour
     /// <summary>Awake then OnEnable, once the GameObject is active (as the engine does on AddComponent).</summary>
     internal void RunAwake()
     {
-        if (_awoken || IsDestroyed || Owner == null || !Owner.activeInHierarchy) return;
+        if (_awoken || Destroyed || Owner == null || !Owner.activeInHierarchy) return;
         _awoken = true;
         SendLifecycle("Awake");
-        if (enabled && !IsDestroyed) SendLifecycle("OnEnable");
+        if (enabled && !Destroyed) SendLifecycle("OnEnable");
     }
 
     /// <summary>Start, once, before the first Update it gets.</summary>

@@ -31,7 +31,7 @@ public partial class Object : Il2CppSystem.Object
     public HideFlags hideFlags { get; set; }
 
     /// <summary>True once Destroy ran on it; the engine then compares it equal to null.</summary>
-    public bool IsDestroyed => _destroyed;
+    internal bool Destroyed => _destroyed;
 
     public int GetInstanceID() => _instanceId;
 

@@ -207,7 +207,7 @@ public partial class SceneManager
         lock (Gate)
         {
             foreach (var data in Scenes.Values) data.RootObjects.Remove(go);
-            if (!go.IsDestroyed && go.transform.parent == null && Scenes.TryGetValue(go.SceneHandle, out var scene)) scene.RootObjects.Add(go);
+            if (!go.Destroyed && go.transform.parent == null && Scenes.TryGetValue(go.SceneHandle, out var scene)) scene.RootObjects.Add(go);
         }
 
         if (go.transform.parent != null) SetSceneRecursive(go.transform, go.transform.parent.gameObject.SceneHandle);
