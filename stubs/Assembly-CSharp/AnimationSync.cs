@@ -8,6 +8,7 @@ public partial class AnimationSync : global::UnityEngine.MonoBehaviour
     public int _cachedThreadRunnerInstanceId;
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _driver;
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _driverMoveProxyInstance;
+    public global::UnityEngine.Animator _target;
     public object _data;
     public object _syncParameterHashes;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RevalidateSyncData() {  }

@@ -4,10 +4,12 @@ public partial class CoopMecanimReplicator : global::UnityEngine.MonoBehaviour
 {
     public CoopMecanimReplicator(nint pointer) : base(pointer) { }
     public CoopMecanimReplicator() : base(global::System.IntPtr.Zero) { }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Bolt.MecanimLayerConfig> GetLayersToSync() {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SendTransitionEvent(int arg0, int arg1, float arg2, global::BoltEntity arg3, bool arg4) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ApplyHashToRemote(int arg0, int arg1, bool arg2, float arg3, bool arg4) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateMecanimPropertiesFromState() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LateUpdate() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Animator GetTargetAnimator() {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetNextOrCurrentAnimatorState(int arg0) {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
     public bool enabled;

@@ -17,7 +17,7 @@ public partial class GolfCartState : global::Il2CppSystem.Object
     public object Meta { get; set; }
     public object RootObjects { get; set; }
     public global::Il2CppSystem.Object RootState { get; set; }
-    public object OffsetProperties { get; set; }
+    public int OffsetProperties { get; set; }
     public object AudioParams { get; set; }
     public global::UnityEngine.Vector3 Velocity { get; set; }
     public float SteeringWheelRotation { get; set; }

@@ -16,7 +16,7 @@ public partial class HangGliderSettings : global::UnityEngine.MonoBehaviour
     public float UpPitchDownForce { get; set; }
     public global::UnityEngine.Vector3 ConstantForwardForce { get; set; }
     public float HeightFromGroundDisconnect { get; set; }
-    public object ObstacleLayers { get; set; }
+    public int ObstacleLayers { get; set; }
     public float TiltRotationScale { get; set; }
     public int VelocityFade { get; set; }
     public float HeadingFade { get; set; }

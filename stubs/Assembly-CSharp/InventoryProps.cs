@@ -5,6 +5,7 @@ public partial class InventoryProps : global::UnityEngine.MonoBehaviour
     public InventoryProps(nint pointer) : base(pointer) { }
     public InventoryProps() : base(global::System.IntPtr.Zero) { }
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _playerInventory;
+    public global::UnityEngine.Animator _playerAnimator;
     public object _gameObjectInstances;
     public object _leftHandWideBlendCoroutine;
     public global::PlayerAnimatorControl _playerAnimatorControl;

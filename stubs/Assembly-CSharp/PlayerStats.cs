@@ -5,6 +5,7 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
     public PlayerStats(nint pointer) : base(pointer) { }
     public PlayerStats() : base(global::System.IntPtr.Zero) { }
     public global::UnityEngine.Object _inventory;
+    public global::UnityEngine.Animator _animator;
     public global::PlayerStats.DyingState _dyingState;
     public bool _playerIsDowned;
     public bool _respawning;
@@ -17,6 +18,7 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
     public global::IPlayerState _playerStateCache;
     public int _playerDeathCount;
     public global::Il2CppSystem.Action _onDeathCallback;
+    public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Animation.ILayerBehaviourActivator> _getupLayerBehaviourActivators;
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _cameraFollow;
     public global::Sons.Multiplayer.MultiplayerRespawnTimer _mpRespawnTimerGui;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object StopDyingMpAudio() {  return default!; }

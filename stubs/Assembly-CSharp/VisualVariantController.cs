@@ -1,7 +1,8 @@
 // Stand-in for Assembly-CSharp (VisualVariantController): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class VisualVariantController : global::Il2CppSystem.Object
+public partial class VisualVariantController : global::UnityEngine.MonoBehaviour
 {
     public VisualVariantController(nint pointer) : base(pointer) { }
     public VisualVariantController() : base(global::System.IntPtr.Zero) { }
+    public object _visuals;
 }

@@ -5,6 +5,7 @@ public partial class BoltConnection : global::Il2CppSystem.Object
     public BoltConnection(nint pointer) : base(pointer) { }
     public BoltConnection() : base(global::System.IntPtr.Zero) { }
     public uint ConnectionId { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StreamBytes(global::UdpKit.UdpChannelName arg0, global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> arg1) {  }
     public global::UdpKit.UdpConnection _udp;
     public global::Il2CppSystem.Object UserData { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Disconnect() {  }
@@ -20,6 +21,7 @@ public partial class BoltConnection : global::Il2CppSystem.Object
     public global::Bolt.EntityChannel _entityChannel;
     public object _channels;
     public int? RemoteFrame { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PacketReceived(global::UdpKit.UdpPacket arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PacketReceived(global::UdpKit.UdpPacket udpPacket) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PacketDelivered(global::Bolt.Packet packet) {  }
 }

@@ -6,4 +6,5 @@ public partial class UdpChannelStreamer : global::Il2CppSystem.Object
     public UdpChannelStreamer() : base(global::System.IntPtr.Zero) { }
     public object Channel { get; set; }
     public object Connection { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnBlockReceived(global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> arg0, int arg1, int arg2) {  }
 }

@@ -6,6 +6,7 @@ namespace Ballistics
     {
         public BallisticSettings(nint pointer) : base(pointer) { }
         public BallisticSettings() : base(global::System.IntPtr.Zero) { }
+        public global::UnityEngine.QueryTriggerInteraction TriggerInteraction { get; set; }
         public bool BallisticMaterials { get; set; }
         public global::Ballistics.BallisticMaterial DefaultBallisticMaterial { get; set; }
         public float MaximumDeltaTime { get; set; }

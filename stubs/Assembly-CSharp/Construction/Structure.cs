@@ -10,6 +10,8 @@ namespace Construction
         public uint? InstanceID { get; set; }
         public global::UnityEngine.Transform ElementRoot { get; set; }
         public object _structures;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::Directions> Supporting { get; set; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::Directions> SupportedBy { get; set; }
         public bool enabled;
         public global::UnityEngine.GameObject gameObject;
         public object SuperStructure { get; set; }

@@ -21,6 +21,6 @@ namespace Bolt
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetPosition(global::UnityEngine.Transform arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Vector3 CalculateVelocity(global::Bolt.NetworkTransform arg0, object arg1) {  return default!; }
         public string PropertyName { get; set; }
-        public object OffsetProperties { get; set; }
+        public int OffsetProperties { get; set; }
     }
 }

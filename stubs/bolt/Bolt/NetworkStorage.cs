@@ -8,6 +8,7 @@ namespace Bolt
         public NetworkStorage() : base(global::System.IntPtr.Zero) { }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _IBoltListNode_list_k__BackingField;
         public int Frame { get; set; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Bolt.NetworkValue> Values { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PropertyChanged(int arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsSet(int arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Clear(int arg0) {  }

@@ -8,9 +8,11 @@ namespace UdpKit
         public UdpPacket() : base(global::System.IntPtr.Zero) { }
         public int Position { get; set; }
         public int Size { get; set; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> Data { get; set; }
         public bool IsPooled { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Dispose() {  }
         public int Ptr { get; set; }
+        public UdpPacket(global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> arg0) : base(global::System.IntPtr.Zero) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void WriteUShort(ushort arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void WriteByte(byte arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void WriteUInt(object arg0) {  }

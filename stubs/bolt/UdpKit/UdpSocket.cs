@@ -9,6 +9,7 @@ namespace UdpKit
         public object State { get; set; }
         public object streamChannels;
         public global::UdpKit.UdpPipeConfig StreamPipeConfig { get; set; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> sendBuffer;
         public object Mode { get; set; }
         public global::UdpKit.UdpConfig Config { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetCurrentTime() {  return default!; }

@@ -6,6 +6,7 @@ namespace UdpKit
     {
         public UdpStreamData(nint pointer) : base(pointer) { }
         public UdpStreamData() : base(global::System.IntPtr.Zero) { }
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> Data { get; set; }
         public global::UdpKit.UdpChannelName Channel { get; set; }
     }
 }

@@ -12,5 +12,6 @@ namespace Steamworks
         public object Force { get; set; }
         public object ForcePosition { get; set; }
         public float UniformScale { get; set; }
+        public global::Il2CppSystem.Guid Guid { get; set; }
     }
 }

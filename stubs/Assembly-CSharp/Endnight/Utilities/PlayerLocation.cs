@@ -7,5 +7,6 @@ namespace Endnight.Utilities
         public PlayerLocation(nint pointer) : base(pointer) { }
         public PlayerLocation() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static int GetLocalPlayerAreaMask() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::Il2CppSystem.Collections.Generic.IEnumerable<global::Endnight.Utilities.PlayerLocation> GetPlayers() {  return default!; }
     }
 }

@@ -6,18 +6,18 @@ namespace Sons.Animation
     {
         public AnimationHashes(nint pointer) : base(pointer) { }
         public AnimationHashes() : base(global::System.IntPtr.Zero) { }
-        public static object deathBoolHash;
-        public static object knockBackTriggerHash;
+        public static string deathBoolHash;
+        public static string knockBackTriggerHash;
         public static int getupHash;
-        public static object jumpTypeHash;
-        public static object stickBlockHash;
-        public static object TwoArmBlockHash { get; set; }
-        public static object singleArmBlockHash;
-        public static object injuredBoolHash;
-        public static object firstDeathHash;
-        public static object EmptyWeaponHash { get; set; }
-        public static object attackHash;
-        public static object drawBowBoolHash;
+        public static string jumpTypeHash;
+        public static string stickBlockHash;
+        public static string TwoArmBlockHash { get; set; }
+        public static string singleArmBlockHash;
+        public static string injuredBoolHash;
+        public static string firstDeathHash;
+        public static string EmptyWeaponHash { get; set; }
+        public static string attackHash;
+        public static string drawBowBoolHash;
         public static int LeftHandWidePoseBlendHash { get; set; }
         public static int RightHandHeldItemIdHash { get; set; }
         public static int RightHandHeldItemIdFloatHash { get; set; }

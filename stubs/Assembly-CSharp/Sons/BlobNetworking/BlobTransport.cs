@@ -7,5 +7,6 @@ namespace Sons.BlobNetworking
         public BlobTransport(nint pointer) : base(pointer) { }
         public BlobTransport() : base(global::System.IntPtr.Zero) { }
         public object _connectEp;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ProcessBlock(global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> arg0, global::Sons.BlobNetworking.BlobTransportEndpoint arg1) {  }
     }
 }

@@ -7,8 +7,8 @@ namespace Sons.Crafting
         public CraftingSystem(nint pointer) : base(pointer) { }
         public CraftingSystem() : base(global::System.IntPtr.Zero) { }
         public static global::Sons.Crafting.CraftingSystem _Instance_k__BackingField;
-        public object _OnCraftBegin_k__BackingField;
-        public object _OnCraftComplete_k__BackingField;
+        public global::UnityEngine.Events.UnityEvent<global::Sons.Crafting.CraftingRecipe> _OnCraftBegin_k__BackingField;
+        public global::UnityEngine.Events.UnityEvent<global::Sons.Crafting.CraftingRecipe> _OnCraftComplete_k__BackingField;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryCombineIngredients() {  return default!; }
         public global::CraftingAnimationEventsProxy _craftingAnimationEventsProxy;
         public global::Il2CppSystem.Object _lastCraftedRecipe;

@@ -28,6 +28,8 @@ namespace Sons.Gameplay
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _externalEntityTransforms;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _externalPlayerAnimators;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _externalVailActors;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<bool> _isLocalConnectedSlots;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Gameplay.IGolfCartAction> _localConnectedActions;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _localConnectedActors;
         public bool _isInDeepWater;
         public object _lightSetCoroutine;
@@ -68,6 +70,7 @@ namespace Sons.Gameplay
         public bool _externalDriverPlayerInitialized;
         public global::IPlayerState _externalDriverPlayerState;
         public global::BoltEntityDynamicSmooth _externalDriverPlayerSmoothScript;
+        public global::Il2CppSystem.Nullable<bool> _currentRootTransformSyncedValue;
         public global::UnityEngine.Rigidbody _rigidbody;
         public static object _DelayedFixPlayerProxyRotation_d__270;
         public static object DelayedFixPlayerProxyRotation { get; set; }
@@ -128,6 +131,7 @@ namespace Sons.Gameplay
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool HasSlotConnection(object arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnDriverInteraction() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnPlayerPassengerInteraction(object arg0) {  }
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::UnityEngine.Transform> _playerLocatorEnds;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase GetConnectedSlot(object arg0) {  return default!; }
         public int Length { get; set; }
         public global::Sons.Gameplay.GolfCartController this[int index] { get => default!; set { } }

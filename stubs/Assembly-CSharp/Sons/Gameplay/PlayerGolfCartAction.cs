@@ -12,6 +12,7 @@ namespace Sons.Gameplay
         public bool enabled;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Animation.ILayerBehaviourActivator> _cachedFullBodyActivators;
         public global::UnityEngine.GameObject _inputStateHolder;
         public global::UnityEngine.Transform _networkProxyConnectedTransform;
     }

@@ -6,7 +6,6 @@ namespace Sons.Gui
     {
         public PauseMenu(nint pointer) : base(pointer) { }
         public PauseMenu() : base(global::System.IntPtr.Zero) { }
-        public static object Close { get; set; }
         public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _activateForMenu;
         public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _deactivateForOptions;
         public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _deactivateForPlayers;
@@ -23,5 +22,6 @@ namespace Sons.Gui
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Start() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Open() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetActiveInternal() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Close() {  }
     }
 }

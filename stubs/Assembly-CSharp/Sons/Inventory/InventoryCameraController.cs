@@ -7,5 +7,6 @@ namespace Sons.Inventory
         public InventoryCameraController(nint pointer) : base(pointer) { }
         public InventoryCameraController() : base(global::System.IntPtr.Zero) { }
         public bool _followingPlayerCamera;
+        public global::UnityEngine.Camera Camera { get; set; }
     }
 }

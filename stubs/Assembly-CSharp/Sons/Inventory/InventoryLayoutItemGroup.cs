@@ -22,9 +22,11 @@ namespace Sons.Inventory
         public bool _alwaysShowIfOwned;
         public bool _startDisabled;
         public object _onInteractAudioEvent;
+        public global::UnityEngine.AnimationClip _animationClip;
         public float _animationSpeedMultiplier;
         public float _delayTime;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RefreshItems() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnInteractWithItem() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnInteractWithItem(global::UnityEngine.InputSystem.InputAction.CallbackContext arg0) {  }
     }
 }

@@ -10,7 +10,7 @@ namespace Sons.Inventory
         public float _CurrentVolume_k__BackingField;
         public bool _isInstantiated;
         public global::Sons.Items.Core.VolumeContainerItemData _data;
-        public global::Il2CppSystem.Object OnVolumeChanged { get; set; }
+        public global::UnityEngine.Events.UnityEvent<float> OnVolumeChanged { get; set; }
         public global::Sons.Items.Core.StatRecipe _statRecipe;
         public float CurrentVolume { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Empty(float arg0) {  }

@@ -6,6 +6,7 @@ namespace Sons.Inventory
     {
         public WorldItemState(nint pointer) : base(pointer) { }
         public WorldItemState() : base(global::System.IntPtr.Zero) { }
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::WorldItemStateData> ItemStateData { get; set; }
         public string ObjectNameId { get; set; }
         public int State { get; set; }
         public global::FMOD.VECTOR Position { get; set; }

@@ -113,6 +113,7 @@ namespace Sons.Player
         public global::Bolt.NetworkTransform RightHandVR { get; set; }
         public global::Bolt.NetworkTransform LeftHandVR { get; set; }
         public global::Bolt.NetworkTransform ConnectedTransform { get; set; }
+        public global::UnityEngine.Animator Animator { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetDynamicInternal(string arg0, out int arg1) { arg1 = default!; }
         public object Meta { get; set; }
         public global::Il2CppSystem.Collections.Generic.List<global::Bolt.NetworkObj> RootObjects { get; set; }

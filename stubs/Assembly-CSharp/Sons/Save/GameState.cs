@@ -6,8 +6,8 @@ namespace Sons.Save
     {
         public GameState(nint pointer) : base(pointer) { }
         public GameState() : base(global::System.IntPtr.Zero) { }
-        public static object RunQuittingGameCallbacks { get; set; }
         public static bool IsQuitting { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool IsNetworked(global::NamedIntData arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RunQuittingGameCallbacks() {  }
     }
 }

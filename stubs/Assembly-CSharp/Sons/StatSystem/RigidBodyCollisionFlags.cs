@@ -27,6 +27,9 @@ namespace Sons.StatSystem
         public int _collisionCount;
         public int _lowStuckPointCount;
         public int _stuckPointCount;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnCollisionEnterProxied(global::UnityEngine.Collision arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnCollisionStayProxied(global::UnityEngine.Collision arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnCollisionExitProxied(global::UnityEngine.Collision arg0) {  }
         public int Length { get; set; }
         public object this[int index] { get => default!; set { } }
         public partial class ColliderType : global::Il2CppSystem.Object

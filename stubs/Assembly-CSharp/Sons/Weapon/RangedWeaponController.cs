@@ -27,6 +27,7 @@ namespace Sons.Weapon
         public bool _stashedLeftHandToFire;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsLocalPlayer() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsItemIdle() {  return default!; }
+        public global::UnityEngine.Animator _playerAnimator;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _muzzleFlashPrefab;
         public object _muzzleFlashInstance;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _ammoSpawn;
@@ -65,6 +66,7 @@ namespace Sons.Weapon
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase gameObject;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _renderableTransform;
         public bool enabled;
+        public global::UnityEngine.Animator _weaponAnimator;
         public float _fireDelay;
         public bool _isChargedWeapon;
         public bool _requiresTwoHandsToFire;

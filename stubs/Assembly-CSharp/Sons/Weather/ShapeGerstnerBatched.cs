@@ -11,5 +11,9 @@ namespace Sons.Weather
         public bool isActiveAndEnabled;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
         public global::UnityEngine.Object _spectrum;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<float> _wavelengths;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<float> _amplitudes;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<float> _angleDegs;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<float> _phases;
     }
 }

@@ -10,6 +10,8 @@ namespace TheForest.Utils
         {
             public ItemAnimatorHashHelper(nint pointer) : base(pointer) { }
             public ItemAnimatorHashHelper() : base(global::System.IntPtr.Zero) { }
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object ApplyAnimVars(global::Sons.Items.Core.ItemData arg0, bool arg1, global::UnityEngine.Animator arg2, object arg3) {  return default!; }
+            public static global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<int> _hashes;
         }
     }
 }

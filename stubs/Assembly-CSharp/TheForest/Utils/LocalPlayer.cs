@@ -11,11 +11,13 @@ namespace TheForest.Utils
         public static global::TheForest.Items.Inventory.PlayerInventory _Inventory_k__BackingField;
         public static bool ConstructionBlockingPrimaryInteraction { get; set; }
         public static bool IsInMidAction { get; set; }
+        public static global::UnityEngine.Animator _Animator_k__BackingField;
         public static global::BoltEntity Entity { get; set; }
         public static global::UnityEngine.GameObject PlayerBase { get; set; }
         public static global::UnityEngine.Transform Transform { get; set; }
         public static global::FirstPersonCharacter FpCharacter { get; set; }
         public static global::UnityEngine.Rigidbody Rigidbody { get; set; }
+        public static global::UnityEngine.Animator Animator { get; set; }
         public static global::PlayerAnimatorControl AnimControl { get; set; }
         public static global::SimpleMouseRotator MainRotator { get; set; }
         public static global::SimpleMouseRotator CamRotator { get; set; }
@@ -40,6 +42,7 @@ namespace TheForest.Utils
         public static bool IsInWorld { get; set; }
         public static global::Vitals Vitals { get; set; }
         public static global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _Stats_k__BackingField;
+        public static global::UnityEngine.Camera MainCam { get; set; }
         public static bool SpecialActions { get; set; }
         public static global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase State { get; set; }
         public static global::Sons.Wearable.Race.PlayerRaceSystem RaceSystem { get; set; }

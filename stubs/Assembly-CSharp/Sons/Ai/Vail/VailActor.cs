@@ -24,6 +24,7 @@ namespace Sons.Ai.Vail
         public global::UnityEngine.GameObject gameObject;
         public global::Sons.Ai.Vail.Thought _activeThought;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentInChildren<TM0>(bool arg0) {  return default!; }
+        public global::UnityEngine.Animator _animator;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
         public global::Sons.Ai.Vail.StimuliTypes.GolfCartStimuli _golfCartStimuli;
         public global::Sons.Ai.Vail.MonoBehaviourStimuli _capturedStimuli;

@@ -6,5 +6,6 @@ namespace Sons.Ai.Vail
     {
         public VailTypes(nint pointer) : base(pointer) { }
         public VailTypes() : base(global::System.IntPtr.Zero) { }
+        public static global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::Sons.Ai.Vail.VailActorClassId> _typeToClass;
     }
 }

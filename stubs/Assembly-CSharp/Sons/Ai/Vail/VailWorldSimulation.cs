@@ -8,7 +8,7 @@ namespace Sons.Ai.Vail
         public VailWorldSimulation() : base(global::System.IntPtr.Zero) { }
         public static global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _instance;
         public object TimeInHours { get; set; }
-        public static object AddActor { get; set; }
-        public static object RemoveActor { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void AddActor() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoveActor() {  }
     }
 }

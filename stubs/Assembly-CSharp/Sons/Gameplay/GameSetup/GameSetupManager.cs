@@ -8,7 +8,6 @@ namespace Sons.Gameplay.GameSetup
         public GameSetupManager() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object GetConsumableEffectsSetting() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static uint? GetSelectedSaveId() {  return default!; }
-        public static object GetMultiplayerCheatsSetting { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GameLoadedFromSave() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object GetSaveGameType() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::Sons.Gameplay.GameSetup.SurvivalSetting GetColdPenaltiesSetting() {  return default!; }
@@ -22,5 +21,6 @@ namespace Sons.Gameplay.GameSetup
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::Sons.Gameplay.GameSetup.LowNormalHighSetting GetVailEnemyDamageSetting() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::Sons.Gameplay.GameSetup.LowNormalHighSetting GetVailEnemyHealthSetting() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetPlayersTriggerTrapsSetting() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetMultiplayerCheatsSetting() {  }
     }
 }

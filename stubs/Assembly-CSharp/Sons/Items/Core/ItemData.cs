@@ -9,12 +9,14 @@ namespace Sons.Items.Core
         public int _id;
         public global::UnityEngine.Transform PickupPrefab { get; set; }
         public global::UnityEngine.Transform _heldPrefab;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Items.Core.StatEffect> _ownedStatEffect;
         public global::Sons.Items.Core.EquipmentSlot _equipmentSlot;
         public bool _eachInstanceIsUnique;
         public bool _alwaysDropOnUnequip;
         public bool _canNotBeStored;
         public int _maxAmount;
         public global::AmmoProperties _ammoProperties;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Items.Core.StatEffect> _equippedStatEffect;
         public int Id { get; set; }
         public bool DropsOnDeath { get; set; }
         public bool _hasVisualVariant;
@@ -23,6 +25,7 @@ namespace Sons.Items.Core
         public string _name;
         public bool _hasFirstLook;
         public bool _playFirstLookAtBeforeEveryEquip;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::Sons.Items.Core.AnimatorVariables> _equippedAnimVars;
         public static global::Sons.Items.Core.StatEffect.Types Types { get; set; }
         public global::Sons.Items.Core.ArrowUpgradeItemData.Type _type;
         public object _volumeContainerData;

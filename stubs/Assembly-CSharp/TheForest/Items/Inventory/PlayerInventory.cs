@@ -7,6 +7,8 @@ namespace TheForest.Items.Inventory
         public PlayerInventory(nint pointer) : base(pointer) { }
         public PlayerInventory() : base(global::System.IntPtr.Zero) { }
         public global::InventoryProps _InventoryProps_k__BackingField;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Inventory.ItemInstance> _equipmentSlots;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Inventory.ItemInstance> _equipmentSlotsNext;
         public global::Sons.Inventory.ItemInstance RightHandItem { get; set; }
         public bool _blockRangedAttack_k__BackingField;
         public global::TheForest.Items.Inventory.PlayerInventory.PlayerViews _currentView;
@@ -17,9 +19,10 @@ namespace TheForest.Items.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetEquipped(int arg0, out object arg1) { arg1 = default!; return default!; }
         public bool isActiveAndEnabled;
         public global::Sons.Inventory.ItemInstanceManager _itemInstanceManager;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase OnItemRemovedEvent { get; set; }
+        public global::UnityEngine.Events.UnityEvent<global::Sons.Inventory.ItemInstance, int> OnItemRemovedEvent { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool AddItem(int arg0, int arg1, bool arg2, bool arg3, global::Sons.Inventory.ItemInstance arg4) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool Owns(int arg0, object arg1) {  return default!; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Inventory.ItemInstance> _equipmentSlotsPrevious;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool Owns(object arg0) {  return default!; }
         public global::Sons.Inventory.ItemInstance LeftHandItem { get; set; }
         public bool enabled;
@@ -48,6 +51,7 @@ namespace TheForest.Items.Inventory
         public global::Sons.Cutscenes.InventoryCutscene _inventoryCutscene;
         public global::InventoryProps InventoryProps { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int AmountOf(int arg0, bool arg1, bool arg2) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetPropDefinitionForItem(int arg0, global::Il2CppSystem.Nullable<global::Sons.Items.Core.EquipmentSlot> arg1) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool RemoveItem(int arg0, int arg1, bool arg2, bool arg3, bool arg4, global::Sons.Inventory.ItemInstance arg5, bool arg6) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void DropItemInternal(int arg0, global::Sons.Inventory.ItemInstance arg1, bool arg2, ref global::UnityEngine.GameObject arg3, int arg4) {  }
         public object _equipmentSlotsIds;
