@@ -9,7 +9,7 @@ namespace Sons.Inventory
         public global::UnityEngine.Object gameObject;
         public global::UnityEngine.Transform transform;
         public int _itemId;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppSystem.Object GetComponent<TM0>() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponent<TM0>() {  return default!; }
         public bool isActiveAndEnabled;
         public global::TheForest.Items.Inventory.PlayerInventory _inventory;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetItemData() {  return default!; }
@@ -22,9 +22,11 @@ namespace Sons.Inventory
         public bool _alwaysShowIfOwned;
         public bool _startDisabled;
         public object _onInteractAudioEvent;
+        public global::UnityEngine.AnimationClip _animationClip;
         public float _animationSpeedMultiplier;
         public float _delayTime;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RefreshItems() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnInteractWithItem() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnInteractWithItem(global::UnityEngine.InputSystem.InputAction.CallbackContext arg0) {  }
     }
 }
