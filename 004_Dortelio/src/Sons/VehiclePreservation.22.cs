@@ -103,6 +103,88 @@ public static partial class VehiclePreservation
 
         [DllImport("kernel32.dll", EntryPoint = "GetModuleHandleW", CharSet = CharSet.Unicode)]
         internal static extern nint GetModuleHandle(string name);
+        /// <summary>The thread that installed the hooks; every held-writer decision is made on it.</summary>
+        private static int _ownerThread;
+        private static bool OnOwnerThread => Installed && Environment.CurrentManagedThreadId == _ownerThread;
+
+        /// <summary>
+        /// Requires the managed return type, the generated method-info's entry at GameAssembly.dll's
+        /// base plus rva, and the SHA-256 of length native bytes from that entry. Any mismatch
+        /// throws, so no hook is attached to a different native body.
+        /// </summary>
+        internal static MethodInfo Qualify(System.Type type, string name, System.Type result, int rva, int length, string hash,
+            params System.Type[] args)
+        {
+            var method = HarmonyLib.AccessTools.DeclaredMethod(type, name, args);
+            Require(method != null && method.ReturnType == result, "Native cart method is absent or its signature differs: " + name);
+            var info = Il2CppInterop.Common.Il2CppInteropUtils.GetIl2CppMethodInfoPointerFieldForGeneratedMethod(method)?.GetValue(null);
+            Require(info is nint methodInfo && methodInfo != 0, "Native method information missing: " + name);
+            var entry = Marshal.ReadIntPtr((nint)info!);
+            var game = GetModuleHandle("GameAssembly.dll");
+            var body = new byte[length];
+            if (game != 0 && entry == game + rva) Marshal.Copy(entry, body, 0, length);
+            Require(game != 0 && entry == game + rva &&
+                Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(body)) == hash,
+                "Native cart method differs or is already patched: " + name);
+            return method!;
+        }
+
+        /// <summary>
+        /// Enters a native vehicle callback on the owner thread. An off-thread callback cannot be
+        /// ordered against a handoff, so it poisons writer history instead of entering.
+        /// </summary>
+        private static void EnterCallback(out bool entered)
+        {
+            entered = false;
+            if (!OnOwnerThread)
+            {
+                Interlocked.Exchange(ref _historyIncomplete, 1);
+                return;
+            }
+            _callbackDepth++;
+            entered = true;
+        }
+
+        /// <summary>
+        /// The shared lifecycle prefix: a held component runs only what AllowWriter lets through,
+        /// and a callback that runs is counted until its finalizer.
+        /// </summary>
+        private static bool Before(Component __instance, MethodBase __originalMethod, bool __runOriginal, out bool __state)
+        {
+            __state = false;
+            if (!__runOriginal) return false;
+            if (!Installed) return true;
+            if (!AllowWriter(Volatile.Read(ref _heldWriters), __instance.Pointer, __originalMethod.Name)) return false;
+            EnterCallback(out __state);
+            return true;
+        }
+
+        private static void ObserveCandidate(GolfCartController cart)
+        {
+            if (Live(cart) && Candidates.TryAdd(cart.Pointer, cart)) _candidatesChanged = true;
+        }
+
+        private static void FailCandidates(Exception error)
+        {
+            Candidates.Clear();
+            _candidatesChanged = true;
+        }
+
+        /// <summary>
+        /// The snapshot is rebuilt only after a change, and handed out read-only.
+        /// </summary>
+        internal static bool TryGetCandidates(out IReadOnlyList<Behaviour> carts)
+        {
+            carts = Array.Empty<Behaviour>();
+            if (!OnOwnerThread) return false;
+            if (_candidatesChanged)
+            {
+                _candidates = new List<Behaviour>(Candidates.Values).AsReadOnly();
+                _candidatesChanged = false;
+            }
+            carts = _candidates;
+            return true;
+        }
 
         private sealed class SharedFloatSetter
         {
