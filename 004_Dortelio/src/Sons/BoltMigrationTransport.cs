@@ -260,6 +260,56 @@ public static partial class BoltMigrationTransport
         }
     }
 
+    /// <summary>
+    /// Handles one policy-accepted stream. Streams on other channels are left alone; on this
+    /// channel only the owner thread's current run, a resolvable source peer and an exactly parsed
+    /// message reach the subscribers, and anything else is rejected.
+    /// </summary>
+    private static void Receive(BoltStreamRequest request)
+    {
+        BoltStreamContext context = request?.Context;
+        if (context is null || context.ChannelId != ChannelId ||
+            !string.Equals(context.ChannelName, ChannelName, StringComparison.Ordinal))
+            return;
+        Run run = _run;
+        if (!OnOwnerThread || _receiving || run is null || context.PayloadByteCount <= 0 ||
+            context.PayloadByteCount > MaxPacketBytes ||
+            !request.TryGetSourcePeer(out ControlPeer peer) || peer is null)
+        {
+            request.Reject();
+            return;
+        }
+
+        _receiving = true;
+        try
+        {
+            byte[] bytes = new byte[context.PayloadByteCount];
+            if (!request.TryCopyBytes(0, bytes))
+                request.Reject();
+            else if (BoltMigrationProtocol.TryReadSnapshot(bytes, out BoltMigrationSnapshot snapshot) &&
+                snapshot is not null && TryResolve(run, peer, out _))
+                Publish(request, run, peer, snapshot, SnapshotReceived);
+            else if (BoltMigrationProtocol.TryReadReceipt(bytes, out BoltMigrationReceipt receipt) &&
+                receipt is not null && TryResolve(run, peer, out _))
+                Publish(request, run, peer, receipt, ReceiptReceived);
+            // A prepare request is resolved against its own capability mask, as it is sent.
+            else if (BoltMigrationProtocol.TryReadPrepareSource(bytes, out BoltMigrationPrepareSource prepare) &&
+                prepare.IsValid && TryResolve(run, peer, out _, (ulong)prepare.RequiredCapabilities))
+                Publish(request, run, peer, prepare, PrepareSourceReceived, (ulong)prepare.RequiredCapabilities);
+            else
+                request.Reject();
+        }
+        catch (Exception error)
+        {
+            request.Reject();
+            ReportFailure("receive", error);
+        }
+        finally
+        {
+            _receiving = false;
+        }
+    }
+
     private static bool OnOwnerThread =>
         _ownerThread != 0 && Environment.CurrentManagedThreadId == _ownerThread;
 

@@ -95,6 +95,40 @@ public static partial class ControlTransport
         SendCore(peer, payload, admission: false);
 
     /// <summary>
+    /// Streams one payload to a current peer on the negotiation channel. Each record has a send
+    /// budget; as on the receive side, an admission frame draws on the larger admission budget only
+    /// once EnableModAdmissionBudget has run for the peer.
+    /// </summary>
+    private static ControlResult SendCore(ControlPeer? peer, ReadOnlySpan<byte> payload, bool admission)
+    {
+        if (_ownerThreadId == 0) return ControlResult.Unavailable;
+        if (!OnOwnerThread) return ControlResult.WrongThread;
+        if (payload.Length < 1 || payload.Length > MaxPayloadBytes) return ControlResult.InvalidPayload;
+        try
+        {
+            // Resolve reads engine objects and takes Gate itself, so it runs before the lock and the
+            // record is checked again under it.
+            var connection = Resolve(peer);
+            if (connection == null) return ControlResult.PeerUnavailable;
+            UdpChannelName channel;
+            lock (Gate)
+            {
+                var record = Find(peer);
+                if (record == null || !record.Open) return ControlResult.PeerUnavailable;
+                bool admissionBudget = admission && record.ModAdmissionBudget;
+                if (admissionBudget ? record.ModAdmissionSends >= MaxModAdmissionFramesPerPeer
+                    : record.Sends >= MaxSendsPerPeer) return ControlResult.SendLimitReached;
+                if (admissionBudget) record.ModAdmissionSends++;
+                else record.Sends++;
+                channel = _run!.Channel;
+            }
+            connection.StreamBytes(channel, new Il2CppStructArray<byte>(payload.ToArray()));
+            return ControlResult.Success;
+        }
+        catch (Exception error) { ReportFailure(error); return ControlResult.Failed; }
+    }
+
+    /// <summary>
     /// Admission sends must start with the admission magic, or they are rejected before any budget
     /// is charged.
     /// </summary>

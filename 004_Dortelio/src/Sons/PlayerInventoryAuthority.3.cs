@@ -537,6 +537,23 @@ public sealed partial class PlayerInventoryAuthority : IDisposable
     private static void RequirePowerRevision(FlashlightPower power)
     { if (power.Revision == ulong.MaxValue) throw new InvalidOperationException("Power revision exhausted."); }
 
+    /// <summary>
+    /// Writes the charge into the module's backing field, so no native volume callback runs, and
+    /// reads it back. A changed charge is a new revision.
+    /// </summary>
+    private static void WriteFlashlightCharge(FlashlightPower power, float charge)
+    {
+        if (!float.IsFinite(charge) || charge < 0f || charge > power.Capture.Capacity)
+            throw new InvalidOperationException("Flashlight charge is outside its capacity.");
+        bool changed = charge != power.Charge;
+        if (changed) RequirePowerRevision(power);
+        power.Module._CurrentVolume_k__BackingField = charge;
+        if (!InventoryPower.Same(power.Module._CurrentVolume_k__BackingField, charge))
+            throw new InvalidOperationException("Native flashlight charge readback differs.");
+        power.Charge = charge;
+        if (changed) power.Revision++;
+    }
+
     private static FlashlightPowerState PowerState(FlashlightPower power) => new(
         power.Item.Key, power.Revision, power.Item.Id, power.Capture.Capacity, power.Charge, power.Active,
         power.Active && power.Charge / power.Capture.Capacity <= power.Capture.AutoRefillThreshold);

@@ -508,7 +508,7 @@ public static partial class VehiclePreservation
         var seenGhosts = new System.Collections.Generic.HashSet<ulong>();
         BoltEntity capture(ulong networkId)
         {
-            var entity = Entity(networkId);
+            var entity = RequireCartEndpoint(networkId);
             // At most five identities are taken: up to four seat occupants plus the ghost named in
             // the driver's own slot 0. For example, a driver with three passengers gives 4 + 1 =
             // 5.
