@@ -369,6 +369,58 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
     /// repeated Applied resends Committed. Settled finishes only after Committed. Frames that
     /// differ from the pending one are ignored.
     /// </summary>
+    /// <summary>
+    /// Handles the source's grant replies on the server. The first Ready delivers the reserved
+    /// native instance once and moves the pending frame on to GrantPoll; Applied or Rejected
+    /// completes the grant, and Unconfirmed faults. It returns false only for kinds that belong
+    /// elsewhere.
+    /// </summary>
+    private bool ReceiveServerGrant(in PlayerInventoryFrame frame)
+    {
+        if (frame.Kind is not PlayerInventoryMessage.GrantReady
+            and not PlayerInventoryMessage.GrantApplied
+            and not PlayerInventoryMessage.GrantRejected
+            and not PlayerInventoryMessage.GrantUnconfirmed)
+            return false;
+        if (IsFaulted || !IsArmed || !_hasPending ||
+            _pending.Kind is not PlayerInventoryMessage.GrantPrepare
+                          and not PlayerInventoryMessage.GrantPoll ||
+            frame != _pending with { Kind = frame.Kind }) return true;
+
+        if (frame.Kind == PlayerInventoryMessage.GrantUnconfirmed)
+        {
+            Fail("Native grant is unconfirmed; no retry or credit is authorized.");
+            return true;
+        }
+        if (frame.Kind == PlayerInventoryMessage.GrantReady)
+        {
+            // A repeated Ready only polls again; the native instance goes out once.
+            if (_pending.Kind == PlayerInventoryMessage.GrantPrepare)
+            {
+                if (!_authority.DeliverEnforcedGrant(out string delivered))
+                {
+                    Fail(delivered);
+                    return true;
+                }
+                _pending = frame with { Kind = PlayerInventoryMessage.GrantPoll };
+                Detail = delivered;
+            }
+            Send(in _pending, true);
+            return true;
+        }
+        if (!_authority.CompleteEnforcedGrant(in frame, out string detail))
+        {
+            Fail(detail);
+            return true;
+        }
+        LastCompletedTransaction = frame.Transaction;
+        LastReceipt = new(frame.Transaction, frame.Key, frame.ItemId,
+            frame.Quantity, true, frame.Kind == PlayerInventoryMessage.GrantApplied);
+        _hasPending = false;
+        Detail = detail;
+        return true;
+    }
+
     private bool ReceiveServerStow(in PlayerInventoryFrame frame)
     {
         if (frame.Kind is not PlayerInventoryMessage.StowApplied

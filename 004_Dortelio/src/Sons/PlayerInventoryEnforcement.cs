@@ -81,6 +81,11 @@ state._busy=true;try{state.ReturnCraftMatItem(result,true);if(!state.Unchanged()
 /// </summary>
 CraftingResultLayoutItemGroup FindCraftResultGroup(int id)
 {CraftingResultLayoutItemGroup found=null;var groups=_craftSource._craftingResultLayoutItemGroups;if(groups==null)return null;foreach(var group in groups)if(group!=null&&!group.WasCollected&&group&&group._itemId==id){if(found!=null)return null;found=group;}return found;}
+/// <summary>
+/// The ingredient counterpart of FindCraftResultGroup: an ambiguous id counts as absent.
+/// </summary>
+IngredientLayoutItemGroup FindCraftIngredientGroup(int id)
+{IngredientLayoutItemGroup found=null;var groups=_craftSource._ingredientLayoutItemGroups;if(groups==null)return null;foreach(var group in groups)if(group!=null&&!group.WasCollected&&group&&group._itemId==id){if(found!=null)return null;found=group;}return found;}
 bool CanPresentCraft(InventoryCraftRecipe recipe)
 {
 if(_craftResults.Count!=0||!CraftMatCurrent())return false;var groups=_craftSource._craftingResultLayoutItemGroups;if(groups==null||groups.WasCollected)return false;
