@@ -161,23 +161,43 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
         => QualifyBoundary(method, NativeBoundaries[index], false);
 
     /// <summary>
-    /// Requires the managed return type, the generated method-info's entry at GameAssembly.dll's
-    /// base plus rva, and the SHA-256 of length native bytes from that entry. Any mismatch throws
-    /// before a patch exists. A factory boundary (an iterator's creating method) is qualified the
-    /// same way.
+    /// Requires the managed return type and then the native entry and body identity. Any mismatch
+    /// throws before a patch exists. A factory boundary (an iterator's creating method) is
+    /// qualified the same way.
     /// </summary>
     private static void QualifyBoundary(System.Reflection.MethodInfo method, (Type Result, int Rva, int Length, string Hash) boundary, bool factory = false)
     {
         if (method == null || method.ReturnType != boundary.Result)
             throw new MissingMethodException("Inventory native boundary is absent or its signature differs.");
-        object info = Il2CppInterop.Common.Il2CppInteropUtils.GetIl2CppMethodInfoPointerFieldForGeneratedMethod(method)?.GetValue(null);
-        if (info is not nint methodInfo || methodInfo == 0)
-            throw new InvalidOperationException("Native method information missing: " + method.Name);
-        nint entry = Marshal.ReadIntPtr(methodInfo);
-        nint game = GetModuleHandle("GameAssembly.dll");
-        if (game == 0 || entry != game + boundary.Rva ||
-            Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(ReadNativeMemory(entry, boundary.Length))) != boundary.Hash)
-            throw new InvalidOperationException("Native inventory boundary differs or is already patched: " + method.Name);
+        NativeBodyIdentity.AssertEntry(method, new NativeBodyIdentity.Expected((uint)boundary.Rva, boundary.Length, boundary.Hash));
+    }
+
+    /// <summary>
+    /// A generated method's native identity: its method-info entry must sit at GameAssembly.dll's
+    /// base plus the expected rva, and the SHA-256 of the expected number of body bytes from that
+    /// entry must equal the fingerprint. A detoured or moved body fails.
+    /// </summary>
+    private static class NativeBodyIdentity
+    {
+        internal readonly record struct Expected(uint Rva, int Length, string Fingerprint);
+
+        internal static void AssertEntry(System.Reflection.MethodInfo method, Expected expected)
+        {
+            object info = Il2CppInterop.Common.Il2CppInteropUtils.GetIl2CppMethodInfoPointerFieldForGeneratedMethod(method)?.GetValue(null);
+            if (info is not nint methodInfo || methodInfo == 0)
+                throw new InvalidOperationException("Native method information missing: " + method.Name);
+            nint entry = Marshal.ReadIntPtr(methodInfo);
+            nint game = GetModuleHandle("GameAssembly.dll");
+            if (game == 0 || entry != game + (nint)expected.Rva ||
+                Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(ReadNativeMemory(entry, expected.Length))) != expected.Fingerprint)
+                throw new InvalidOperationException("Native inventory boundary differs or is already patched: " + method.Name);
+        }
+    }
+
+    /// <summary>The hook plan AddBoundaryTarget fills: each qualified method with its prefix and finalizer.</summary>
+    private struct et
+    {
+        internal List<(System.Reflection.MethodInfo Method, string Prefix, string Finalizer)> targets;
     }
 
     private static byte[] ReadNativeMemory(nint address, int length)

@@ -1274,8 +1274,8 @@ namespace Dortelio.Sons
                 searchRadius,
                 waterLayerMask,
                 blockerLayerMask,
-                requireVolumeBounds: false,
-                requiredVolumeTag: null,
+                requireVolume: false,
+                requiredTag: null,
                 out snapshot,
                 out status);
         }
@@ -1295,8 +1295,8 @@ namespace Dortelio.Sons
                 WaterVolumeProbeRadius,
                 waterLayerMask,
                 blockerLayerMask,
-                requireVolumeBounds: true,
-                requiredVolumeTag: requiredTag,
+                requireVolume: true,
+                requiredTag: requiredTag,
                 out snapshot,
                 out status);
         }
