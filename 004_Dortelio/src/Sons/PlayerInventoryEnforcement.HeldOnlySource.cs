@@ -20,6 +20,17 @@ public sealed partial class PlayerInventoryEnforcement
     public sealed partial class HeldOnlySource : IDisposable
     {
         /// <summary>
+        /// As in TryPrepareForcedRestore: the previous right hand is slot 0 and the left hand slot
+        /// 1, and owning item 402 (the lantern) stands in for an empty previous right hand.
+        /// </summary>
+        private static class SlotIndex
+        {
+            internal const int RightHand = 0;
+            internal const int LeftHand = 1;
+            internal const int Lantern = 402;
+        }
+
+        /// <summary>
         /// Holds only while the previous-slot array is still the native array captured earlier.
         /// Each forced slot must still remember the expected item, or nothing if it was cleared. A
         /// left-hand entry skips that per-slot test when an unchanged left item is tracked, since
