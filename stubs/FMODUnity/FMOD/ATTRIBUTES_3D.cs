@@ -2,9 +2,7 @@
 #nullable disable
 namespace FMOD
 {
-    public partial class ATTRIBUTES_3D : global::Il2CppSystem.Object
+    public partial struct ATTRIBUTES_3D
     {
-        public ATTRIBUTES_3D(nint pointer) : base(pointer) { }
-        public ATTRIBUTES_3D() : base(global::System.IntPtr.Zero) { }
     }
 }

@@ -2,10 +2,9 @@
 #nullable disable
 namespace FMOD
 {
-    public partial class Sound : global::Il2CppSystem.Object
+    public partial struct Sound
     {
-        public Sound(nint pointer) : base(pointer) { }
-        public Sound() : base(global::System.IntPtr.Zero) { }
+        public nint handle;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool hasHandle() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::FMOD.RESULT getDefaults(out float arg0, out object arg1) { arg0 = default!; arg1 = default!; return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::FMOD.RESULT getLength(out uint arg0, object arg1) { arg0 = default!; return default!; }

@@ -2,10 +2,9 @@
 #nullable disable
 namespace FMOD
 {
-    public partial class System : global::Il2CppSystem.Object
+    public partial struct System
     {
-        public System(nint pointer) : base(pointer) { }
-        public System() : base(global::System.IntPtr.Zero) { }
+        public nint handle;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::FMOD.RESULT createSound(string arg0, object arg1, out global::FMOD.Sound arg2) { arg2 = default!; return default!; }
     }
 }

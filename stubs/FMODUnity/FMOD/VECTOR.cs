@@ -2,10 +2,8 @@
 #nullable disable
 namespace FMOD
 {
-    public partial class VECTOR : global::Il2CppSystem.Object
+    public partial struct VECTOR
     {
-        public VECTOR(nint pointer) : base(pointer) { }
-        public VECTOR() : base(global::System.IntPtr.Zero) { }
         public float x;
         public float y;
         public float z;

@@ -9,6 +9,7 @@ namespace Bolt
         public static global::UdpKit.UdpSocket _udpSocket;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::Bolt.Entity FindEntity(global::Bolt.NetworkId arg0) {  return default!; }
         public static object _connections;
+        public static global::IPrefabPool PrefabPool { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void Detach(global::BoltEntity arg0, object arg1) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void Destroy(global::BoltEntity arg0, object arg1) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void BeginStart(global::Bolt.ControlCommandStart arg0) {  }

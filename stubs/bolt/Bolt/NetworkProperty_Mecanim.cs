@@ -11,5 +11,7 @@ namespace Bolt
         public long OffsetProperties { get; set; }
         public global::Bolt.MecanimMode MecanimMode { get; set; }
         public global::Bolt.MecanimDirection MecanimDirection { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool ShouldPullDataFromMecanim(global::Bolt.NetworkState arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnSimulateAfter(global::Bolt.NetworkState arg0) {  }
     }
 }

@@ -17,6 +17,7 @@ namespace Bolt
         public bool RotationEnabled { get; set; }
         public object Space { get; set; }
         public object Interpolation { get; set; }
+        public global::PropertyVectorCompressionSettings PositionCompression { get; set; }
         public object RotationCompression { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetPosition(global::UnityEngine.Transform arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Vector3 CalculateVelocity(global::Bolt.NetworkTransform arg0, object arg1) {  return default!; }

@@ -2,10 +2,10 @@
 #nullable disable
 namespace FMOD.Studio
 {
-    public partial class Bank : global::Il2CppSystem.Object
+    public partial struct Bank
     {
-        public Bank(nint pointer) : base(pointer) { }
-        public Bank() : base(global::System.IntPtr.Zero) { }
+        public nint handle;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::FMOD.RESULT getEventList(out global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::FMOD.Studio.EventDescription> arg0) { arg0 = default!; return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::FMOD.RESULT loadSampleData() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::FMOD.RESULT getSampleLoadingState(ref global::FMOD.Studio.LOADING_STATE arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool isValid() {  return default!; }

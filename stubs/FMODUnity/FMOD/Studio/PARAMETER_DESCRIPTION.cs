@@ -2,14 +2,13 @@
 #nullable disable
 namespace FMOD.Studio
 {
-    public partial class PARAMETER_DESCRIPTION : global::UnityEngine.MonoBehaviour
+    public partial struct PARAMETER_DESCRIPTION
     {
-        public PARAMETER_DESCRIPTION(nint pointer) : base(pointer) { }
-        public PARAMETER_DESCRIPTION() : base(global::System.IntPtr.Zero) { }
         public object id;
         public float minimum;
         public float maximum;
         public float defaultvalue;
         public object flags;
+        public string name;
     }
 }

@@ -2,10 +2,8 @@
 #nullable disable
 namespace FMOD.Studio
 {
-    public partial class System : global::Il2CppSystem.Object
+    public partial struct System
     {
-        public System(nint pointer) : base(pointer) { }
-        public System() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool isValid() {  return default!; }
         public nint handle;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::FMOD.RESULT loadBankFile(string arg0, object arg1, out global::FMOD.Studio.Bank arg2) { arg2 = default!; return default!; }

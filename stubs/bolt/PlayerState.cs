@@ -1,6 +1,6 @@
-// Stand-in for Assembly-CSharp (PlayerState): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for bolt (PlayerState): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class PlayerState : global::UnityEngine.MonoBehaviour
+public partial class PlayerState : global::Bolt.NetworkState
 {
     public PlayerState(nint pointer) : base(pointer) { }
     public PlayerState() : base(global::System.IntPtr.Zero) { }

@@ -1,4 +1,4 @@
-// Stand-in for Assembly-CSharp (IPrefabPool): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for bolt (IPrefabPool): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
 public partial class IPrefabPool : global::Il2CppSystem.Object
 {

@@ -1,4 +1,4 @@
-// Stand-in for Assembly-CSharp (PropertyVectorCompressionSettings): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for bolt (PropertyVectorCompressionSettings): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
 public partial class PropertyVectorCompressionSettings : global::Il2CppSystem.Object
 {

@@ -1,4 +1,4 @@
-// Stand-in for Assembly-CSharp (PropertyFloatCompressionSettings): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for bolt (PropertyFloatCompressionSettings): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
 public partial class PropertyFloatCompressionSettings : global::Il2CppSystem.Object
 {

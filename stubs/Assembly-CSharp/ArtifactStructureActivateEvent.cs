@@ -1,0 +1,10 @@
+// Stand-in for Assembly-CSharp (ArtifactStructureActivateEvent): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class ArtifactStructureActivateEvent : global::Il2CppSystem.Object
+{
+    public ArtifactStructureActivateEvent(nint pointer) : base(pointer) { }
+    public ArtifactStructureActivateEvent() : base(global::System.IntPtr.Zero) { }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
+    public object Target { get; set; }
+    public bool? Activate { get; set; }
+}

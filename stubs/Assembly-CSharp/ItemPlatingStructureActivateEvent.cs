@@ -1,0 +1,9 @@
+// Stand-in for Assembly-CSharp (ItemPlatingStructureActivateEvent): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+public partial class ItemPlatingStructureActivateEvent : global::Il2CppSystem.Object
+{
+    public ItemPlatingStructureActivateEvent(nint pointer) : base(pointer) { }
+    public ItemPlatingStructureActivateEvent() : base(global::System.IntPtr.Zero) { }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
+    public object Target { get; set; }
+}

@@ -1,6 +1,0 @@
-// Stand-in for Assembly-CSharp (TypeId): only the members Dortelio calls; plain fields, no game logic.
-#nullable disable
-public enum TypeId
-{
-    Value,
-}
