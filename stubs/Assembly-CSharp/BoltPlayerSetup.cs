@@ -35,4 +35,9 @@ public partial class BoltPlayerSetup : global::UnityEngine.MonoBehaviour
     public bool isKinematic;
     public int Length { get; set; }
     public global::BoltPlayerSetup this[int index] { get => default!; set { } }
+    public partial class _WaitForInv_d__28 : global::Il2CppSystem.Object
+    {
+        public _WaitForInv_d__28(nint pointer) : base(pointer) { }
+        public _WaitForInv_d__28() : base(global::System.IntPtr.Zero) { }
+    }
 }

@@ -4,4 +4,9 @@ public partial class ContainerItemSpawnerData : global::Il2CppSystem.Object
 {
     public ContainerItemSpawnerData(nint pointer) : base(pointer) { }
     public ContainerItemSpawnerData() : base(global::System.IntPtr.Zero) { }
+    public partial class PickupItemAndSpawnWeight : global::Il2CppSystem.Object
+    {
+        public PickupItemAndSpawnWeight(nint pointer) : base(pointer) { }
+        public PickupItemAndSpawnWeight() : base(global::System.IntPtr.Zero) { }
+    }
 }

@@ -27,4 +27,17 @@ public partial class CoopMecanimReplicator : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Detached() {  }
     public int Length { get; set; }
     public global::CoopMecanimReplicator this[int index] { get => default!; set { } }
+    public partial class _SendTransitionEventDelayed_d__38 : global::Il2CppSystem.Object
+    {
+        public _SendTransitionEventDelayed_d__38(nint pointer) : base(pointer) { }
+        public _SendTransitionEventDelayed_d__38() : base(global::System.IntPtr.Zero) { }
+        public int __1__state;
+        public global::Il2CppSystem.Object __4__this;
+        public global::BoltEntity boltEntity;
+        public int stateHash;
+        public int layerArrayIdx;
+        public float normalizedTime;
+        public bool anyState;
+        public int delay;
+    }
 }

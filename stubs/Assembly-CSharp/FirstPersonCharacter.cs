@@ -104,4 +104,39 @@ public partial class FirstPersonCharacter : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void HandleSwimmingJumpInput(bool arg0) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateRun() {  }
     public int Length { get; set; }
+    public partial class _clampInput_d__372 : global::Il2CppSystem.Object
+    {
+        public _clampInput_d__372(nint pointer) : base(pointer) { }
+        public _clampInput_d__372() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _DisableCrouch_d__350 : global::Il2CppSystem.Object
+    {
+        public _DisableCrouch_d__350(nint pointer) : base(pointer) { }
+        public _DisableCrouch_d__350() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _DisconnectedSledRoutine_d__369 : global::Il2CppSystem.Object
+    {
+        public _DisconnectedSledRoutine_d__369(nint pointer) : base(pointer) { }
+        public _DisconnectedSledRoutine_d__369() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _DoForceStopRun_d__368 : global::Il2CppSystem.Object
+    {
+        public _DoForceStopRun_d__368(nint pointer) : base(pointer) { }
+        public _DoForceStopRun_d__368() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _EnableCrouch_d__349 : global::Il2CppSystem.Object
+    {
+        public _EnableCrouch_d__349(nint pointer) : base(pointer) { }
+        public _EnableCrouch_d__349() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _smoothEnableSpine_d__365 : global::Il2CppSystem.Object
+    {
+        public _smoothEnableSpine_d__365(nint pointer) : base(pointer) { }
+        public _smoothEnableSpine_d__365() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _startJumpTimer_d__371 : global::Il2CppSystem.Object
+    {
+        public _startJumpTimer_d__371(nint pointer) : base(pointer) { }
+        public _startJumpTimer_d__371() : base(global::System.IntPtr.Zero) { }
+    }
 }

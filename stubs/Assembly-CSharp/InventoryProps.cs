@@ -13,4 +13,11 @@ public partial class InventoryProps : global::UnityEngine.MonoBehaviour
     public global::UnityEngine.Transform _rightHeldParent;
     public global::UnityEngine.Transform _playerTransform;
     public global::UnityEngine.GameObject _playerBase;
+    public partial class PropDefinition : global::Il2CppSystem.Object
+    {
+        public PropDefinition(nint pointer) : base(pointer) { }
+        public PropDefinition() : base(global::System.IntPtr.Zero) { }
+        public int _itemId;
+        public global::UnityEngine.Transform _heldLocator;
+    }
 }

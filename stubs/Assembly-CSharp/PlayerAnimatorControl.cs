@@ -51,7 +51,6 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SetPlayerLocked(bool arg0) {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentInParent<TM0>(bool arg0) {  return default!; }
     public static object smoothEnableLayerNew;
-    public static object _smoothEnableLayerNew_d__286;
     public bool IsUnderwater { get; set; }
     public global::UnityEngine.Coroutine _smoothResetCameraYPositionRoutine;
     public global::UnityEngine.Vector2 _lastInputMovement;
@@ -100,4 +99,62 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnAnimatorMove() {  }
     public int Length { get; set; }
     public global::PlayerAnimatorControl this[int index] { get => default!; set { } }
+    public partial class _FinalizeSledding_d__393 : global::Il2CppSystem.Object
+    {
+        public _FinalizeSledding_d__393(nint pointer) : base(pointer) { }
+        public _FinalizeSledding_d__393() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _fixExitClimbPosition_d__262 : global::Il2CppSystem.Object
+    {
+        public _fixExitClimbPosition_d__262(nint pointer) : base(pointer) { }
+        public _fixExitClimbPosition_d__262() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _ScaleCapsuleForSledding_d__399 : global::Il2CppSystem.Object
+    {
+        public _ScaleCapsuleForSledding_d__399(nint pointer) : base(pointer) { }
+        public _ScaleCapsuleForSledding_d__399() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _smoothDisableLayer_d__285 : global::Il2CppSystem.Object
+    {
+        public _smoothDisableLayer_d__285(nint pointer) : base(pointer) { }
+        public _smoothDisableLayer_d__285() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _smoothDisableLayerNew_d__297 : global::Il2CppSystem.Object
+    {
+        public _smoothDisableLayerNew_d__297(nint pointer) : base(pointer) { }
+        public _smoothDisableLayerNew_d__297() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _smoothDisableLayerNew_d__298 : global::Il2CppSystem.Object
+    {
+        public _smoothDisableLayerNew_d__298(nint pointer) : base(pointer) { }
+        public _smoothDisableLayerNew_d__298() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _smoothEnableLayer_d__284 : global::Il2CppSystem.Object
+    {
+        public _smoothEnableLayer_d__284(nint pointer) : base(pointer) { }
+        public _smoothEnableLayer_d__284() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _smoothEnableLayerNew_d__286 : global::Il2CppSystem.Object
+    {
+        public _smoothEnableLayerNew_d__286(nint pointer) : base(pointer) { }
+        public _smoothEnableLayerNew_d__286() : base(global::System.IntPtr.Zero) { }
+        public int __1__state;
+        public int l;
+        public global::UnityEngine.Object __4__this;
+    }
+    public partial class _smoothEnableLayerNew_d__287 : global::Il2CppSystem.Object
+    {
+        public _smoothEnableLayerNew_d__287(nint pointer) : base(pointer) { }
+        public _smoothEnableLayerNew_d__287() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _SmoothResetCameraYPositionRoutine_d__222 : global::Il2CppSystem.Object
+    {
+        public _SmoothResetCameraYPositionRoutine_d__222(nint pointer) : base(pointer) { }
+        public _SmoothResetCameraYPositionRoutine_d__222() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _StandUpFromCrashRoutine_d__329 : global::Il2CppSystem.Object
+    {
+        public _StandUpFromCrashRoutine_d__329(nint pointer) : base(pointer) { }
+        public _StandUpFromCrashRoutine_d__329() : base(global::System.IntPtr.Zero) { }
+    }
 }

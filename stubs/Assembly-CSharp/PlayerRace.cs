@@ -4,4 +4,7 @@ public partial class PlayerRace : global::Il2CppSystem.Object
 {
     public PlayerRace(nint pointer) : base(pointer) { }
     public PlayerRace() : base(global::System.IntPtr.Zero) { }
+    public enum Race
+    {
+    }
 }

@@ -29,9 +29,6 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StopCoroutine(string arg0) {  }
     public static object TryGetPlayerState { get; set; }
     public static object ResetPlayerFromHeal { get; set; }
-    public static object _ResetPlayerFromHeal_d__264;
-    public static object _DyingMpAudio_d__248;
-    public static object _MultiplayerRespawnWorker_d__260;
     public static object StartDeathRoutine { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object CheckDeath(global::Sons.Player.Stats.DeathType arg0) {  return default!; }
     public static object DoBasicDeath { get; set; }
@@ -130,6 +127,26 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
     public global::UnityEngine.Object _damageController;
     public bool _doGotCleanCheck;
     public int Length { get; set; }
+    public partial class _DyingMpAudio_d__248 : global::Il2CppSystem.Object
+    {
+        public _DyingMpAudio_d__248(nint pointer) : base(pointer) { }
+        public _DyingMpAudio_d__248() : base(global::System.IntPtr.Zero) { }
+        public int __1__state;
+        public global::PlayerStats __4__this;
+    }
+    public partial class _MultiplayerRespawnWorker_d__260 : global::Il2CppSystem.Object
+    {
+        public _MultiplayerRespawnWorker_d__260(nint pointer) : base(pointer) { }
+        public _MultiplayerRespawnWorker_d__260() : base(global::System.IntPtr.Zero) { }
+        public global::PlayerStats __4__this;
+    }
+    public partial class _ResetPlayerFromHeal_d__264 : global::Il2CppSystem.Object
+    {
+        public _ResetPlayerFromHeal_d__264(nint pointer) : base(pointer) { }
+        public _ResetPlayerFromHeal_d__264() : base(global::System.IntPtr.Zero) { }
+        public int __1__state;
+        public global::PlayerStats __4__this;
+    }
     public enum DyingState
     {
         Alive,

@@ -11,4 +11,32 @@ public partial class PlayerStructurePlaceAction : global::UnityEngine.MonoBehavi
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnPlaceStructureNode() {  }
     public object _inventory;
     public global::StructureCraftingSystem _structureCraftingSystem;
+    public partial class IPlaceOperation : global::Il2CppSystem.Object
+    {
+        public IPlaceOperation(nint pointer) : base(pointer) { }
+        public IPlaceOperation() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class MultiplePlaceOperation : global::Il2CppSystem.Object
+    {
+        public MultiplePlaceOperation(nint pointer) : base(pointer) { }
+        public MultiplePlaceOperation() : base(global::System.IntPtr.Zero) { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool CanLockPoint() {  return default!; }
+        public global::Il2CppSystem.Object Recipe { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LockPoint(global::UnityEngine.InputSystem.InputAction.CallbackContext arg0) {  }
+        public object _points;
+    }
+    public partial class SinglePlaceOperation : global::Il2CppSystem.Object
+    {
+        public SinglePlaceOperation(nint pointer) : base(pointer) { }
+        public SinglePlaceOperation() : base(global::System.IntPtr.Zero) { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CheckIfPlacementSpaceIsValid(global::Sons.Crafting.Structures.StructureCraftingNode arg0, float arg1) {  }
+        public object _dynamicOverrideRecipe;
+        public object _screwOverrideRecipe;
+        public object _freeformOverrideRecipe;
+        public object _recipe;
+        public float _placementBoundsThreshold;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetOverlapsLayerMask() {  return default!; }
+        public object _overlapCastResults;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool Method_Private_Boolean_Collider_Boolean_IReadOnlyList_1_Int32_0(object arg0, bool arg1, global::Il2CppSystem.Collections.Generic.IReadOnlyList<int> arg2) {  return default!; }
+    }
 }

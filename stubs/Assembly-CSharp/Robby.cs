@@ -7,4 +7,9 @@ public partial class Robby : global::Il2CppSystem.Object
     public static object FindChopTreeStimuli { get; set; }
     public static object FindClearStumpStimuli { get; set; }
     public object _orderData;
+    public partial class RunningRobbyOrder : global::Il2CppSystem.Object
+    {
+        public RunningRobbyOrder(nint pointer) : base(pointer) { }
+        public RunningRobbyOrder() : base(global::System.IntPtr.Zero) { }
+    }
 }

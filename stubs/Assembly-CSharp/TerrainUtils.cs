@@ -4,4 +4,7 @@ public partial class TerrainUtils : global::Il2CppSystem.Object
 {
     public TerrainUtils(nint pointer) : base(pointer) { }
     public TerrainUtils() : base(global::System.IntPtr.Zero) { }
+    public enum AudioTextureType
+    {
+    }
 }

@@ -8,4 +8,10 @@ public partial class WeaponMods : global::UnityEngine.MonoBehaviour
     public int Count { get; set; }
     public int Length { get; set; }
     public global::WeaponMods this[int index] { get => default!; set { } }
+    public partial class ModLink : global::Il2CppSystem.Object
+    {
+        public ModLink(nint pointer) : base(pointer) { }
+        public ModLink() : base(global::System.IntPtr.Zero) { }
+        public global::Sons.Items.Core.WeaponMod AttachedMod { get; set; }
+    }
 }

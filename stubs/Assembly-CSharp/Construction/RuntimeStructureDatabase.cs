@@ -24,5 +24,10 @@ namespace Construction
             public static object Execute { get; set; }
             public global::Construction.Structure Structure { get; set; }
         }
+        public partial class StructureData : global::Il2CppSystem.Object
+        {
+            public StructureData(nint pointer) : base(pointer) { }
+            public StructureData() : base(global::System.IntPtr.Zero) { }
+        }
     }
 }

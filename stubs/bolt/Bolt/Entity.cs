@@ -22,7 +22,6 @@ namespace Bolt
         public static object Detach { get; set; }
         public static object TakeControlInternal { get; set; }
         public static object ReleaseControlInternal { get; set; }
-        public object Flags { get; set; }
         public bool IsSceneObject { get; set; }
         public bool IsFrozen { get; set; }
         public object LastFrameReceived { get; set; }

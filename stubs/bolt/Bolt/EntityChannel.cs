@@ -9,5 +9,11 @@ namespace Bolt
         public global::Il2CppSystem.Object _incommingDict;
         public object _cn;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ReadUpdate(global::Bolt.Packet arg0) {  }
+        public partial class CommandChannel : global::Il2CppSystem.Object
+        {
+            public CommandChannel(nint pointer) : base(pointer) { }
+            public CommandChannel() : base(global::System.IntPtr.Zero) { }
+            public global::BoltConnection _cn;
+        }
     }
 }

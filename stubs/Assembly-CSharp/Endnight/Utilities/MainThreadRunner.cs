@@ -11,6 +11,14 @@ namespace Endnight.Utilities
         public static global::Endnight.Utilities.MainThreadRunner _instance;
         public object _fixedUpdateActions;
         public object _fixedUpdateActionKeys;
+        public partial class ActionLink : global::Il2CppSystem.Object
+        {
+            public ActionLink(nint pointer) : base(pointer) { }
+            public ActionLink() : base(global::System.IntPtr.Zero) { }
+            public global::Il2CppSystem.Action TargetAction { get; set; }
+            public object _actionLinkType;
+            public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase ComponentReference { get; set; }
+        }
         public partial class ActionLinkType : global::Il2CppSystem.Object
         {
             public ActionLinkType(nint pointer) : base(pointer) { }

@@ -15,5 +15,18 @@ namespace Sons.Animation
             public LayerBehaviours() : base(global::System.IntPtr.Zero) { }
             public static object Enable { get; set; }
         }
+        public partial class LayerData : global::Il2CppSystem.Object
+        {
+            public LayerData(nint pointer) : base(pointer) { }
+            public LayerData() : base(global::System.IntPtr.Zero) { }
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RefreshState(global::UnityEngine.Animator arg0) {  }
+            public float WeightAlpha { get; set; }
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateCurrentWeight() {  }
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ApplyTo(global::UnityEngine.Animator arg0) {  }
+            public int Layer { get; set; }
+            public object Behaviour { get; set; }
+            public object Disablers { get; set; }
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoveDisabler(global::Sons.Animation.ILayerBehaviourActivator arg0) {  }
+        }
     }
 }

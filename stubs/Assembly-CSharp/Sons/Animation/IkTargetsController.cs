@@ -11,5 +11,11 @@ namespace Sons.Animation
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsSmoothTransitioning() {  return default!; }
         public bool enabled;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _activeOperations;
+        public partial class IkOperation : global::Il2CppSystem.Object
+        {
+            public IkOperation(nint pointer) : base(pointer) { }
+            public IkOperation() : base(global::System.IntPtr.Zero) { }
+            public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _ikTarget;
+        }
     }
 }

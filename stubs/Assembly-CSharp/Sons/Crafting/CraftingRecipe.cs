@@ -9,8 +9,7 @@ namespace Sons.Crafting
         public global::Il2CppSystem.Object _ingredients;
         public global::Il2CppSystem.Object _resultingItems;
         public bool _forceNewItemInstance;
-        public object _recipeType;
-        public static global::Sons.Items.Core.ArrowUpgradeItemData.Type Type { get; set; }
+        public global::Sons.Crafting.CraftingRecipe.Type _recipeType;
         public bool _useContainerDataForResultingItems;
         public global::ContainerItemSpawnerData _containerItemData;
         public global::Sons.Items.Core.WeaponMod _weaponMod;
@@ -27,5 +26,14 @@ namespace Sons.Crafting
         public bool HasCustomName { get; set; }
         public string LocalizationId { get; set; }
         public bool ForceNewItemInstance { get; set; }
+        public partial class ResultingItem : global::Il2CppSystem.Object
+        {
+            public ResultingItem(nint pointer) : base(pointer) { }
+            public ResultingItem() : base(global::System.IntPtr.Zero) { }
+            public int Id { get; set; }
+        }
+        public enum Type
+        {
+        }
     }
 }

@@ -72,7 +72,6 @@ namespace Sons.Gameplay
         public global::BoltEntityDynamicSmooth _externalDriverPlayerSmoothScript;
         public global::Il2CppSystem.Nullable<bool> _currentRootTransformSyncedValue;
         public global::UnityEngine.Rigidbody _rigidbody;
-        public static object _DelayedFixPlayerProxyRotation_d__270;
         public static object DelayedFixPlayerProxyRotation { get; set; }
         public static bool HasNetworkConnected { get; set; }
         public static bool ShouldProxyTransforms { get; set; }
@@ -135,5 +134,12 @@ namespace Sons.Gameplay
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase GetConnectedSlot(object arg0) {  return default!; }
         public int Length { get; set; }
         public global::Sons.Gameplay.GolfCartController this[int index] { get => default!; set { } }
+        public partial class _DelayedFixPlayerProxyRotation_d__270 : global::Il2CppSystem.Object
+        {
+            public _DelayedFixPlayerProxyRotation_d__270(nint pointer) : base(pointer) { }
+            public _DelayedFixPlayerProxyRotation_d__270() : base(global::System.IntPtr.Zero) { }
+            public global::UnityEngine.Component __4__this;
+            public global::Il2CppSystem.Object targetTransform;
+        }
     }
 }

@@ -29,6 +29,11 @@ namespace Sons.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetOrAddModule(out global::Sons.Inventory.VolumeContainerItemInstanceModule arg0) { arg0 = default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetOrAddModule(out global::Sons.Inventory.ItemPlatingItemInstanceModule arg0) { arg0 = default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetOrAddModule(out global::Sons.Inventory.ArrowUpgradeItemInstanceModule arg0) { arg0 = default!; }
+        public partial class ItemInstanceAndCount : global::Il2CppSystem.Object
+        {
+            public ItemInstanceAndCount(nint pointer) : base(pointer) { }
+            public ItemInstanceAndCount() : base(global::System.IntPtr.Zero) { }
+        }
         public enum ItemInstanceModuleType
         {
             BloodReveal,

@@ -7,5 +7,10 @@ namespace Sons.Inventory
         public ItemInstanceModuleUpdater(nint pointer) : base(pointer) { }
         public ItemInstanceModuleUpdater() : base(global::System.IntPtr.Zero) { }
         public static bool HasInstance { get; set; }
+        public partial class _instance : global::Il2CppSystem.Object
+        {
+            public _instance(nint pointer) : base(pointer) { }
+            public _instance() : base(global::System.IntPtr.Zero) { }
+        }
     }
 }

@@ -21,5 +21,12 @@ namespace Sons.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Decay() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LoadFromSave(global::Sons.Inventory.ItemInstanceModule.SaveData arg0) {  }
+        public partial class PerishableSaveData : global::Il2CppSystem.Object
+        {
+            public PerishableSaveData(nint pointer) : base(pointer) { }
+            public PerishableSaveData() : base(global::System.IntPtr.Zero) { }
+            public float TimeRemainingInState { get; set; }
+            public bool PauseDecay { get; set; }
+        }
     }
 }

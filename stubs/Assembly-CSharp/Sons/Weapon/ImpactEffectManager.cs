@@ -8,6 +8,13 @@ namespace Sons.Weapon
         public ImpactEffectManager() : base(global::System.IntPtr.Zero) { }
         public static global::Sons.Weapon.ImpactEffectManager _instance;
         public float _maxActiveDistance;
-        public object _particleTypeDefinitions;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Weapon.ImpactEffectManager.ParticleTypeDefinition> _particleTypeDefinitions;
+        public partial class ParticleTypeDefinition : global::Il2CppSystem.Object
+        {
+            public ParticleTypeDefinition(nint pointer) : base(pointer) { }
+            public ParticleTypeDefinition() : base(global::System.IntPtr.Zero) { }
+            public object _type;
+            public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::UnityEngine.GameObject> _prefabs;
+        }
     }
 }

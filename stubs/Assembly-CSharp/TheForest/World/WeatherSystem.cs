@@ -28,5 +28,10 @@ namespace TheForest.World
         public object _rainStartTime;
         public float _activeRainDurationSeconds;
         public float _baseTimeToWaitBeforeCheckingForRain;
+        public partial class RainType : global::Il2CppSystem.Object
+        {
+            public RainType(nint pointer) : base(pointer) { }
+            public RainType() : base(global::System.IntPtr.Zero) { }
+        }
     }
 }

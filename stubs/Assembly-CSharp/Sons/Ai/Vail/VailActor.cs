@@ -15,7 +15,7 @@ namespace Sons.Ai.Vail
         public global::Sons.Ai.Vail.State _currentState;
         public global::Sons.Animation.Mae.MaeSequence _activeActionAsset;
         public global::Sons.Animation.Mae.MaeSequence _activeActionInstance;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _activeStimuli;
+        public global::Sons.Ai.Vail.VailActor.ActiveStimuliInfo _activeStimuli;
         public global::Sons.Weapon.DamageController _damageController;
         public global::UnityEngine.Transform transform;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
@@ -47,5 +47,18 @@ namespace Sons.Ai.Vail
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsDead() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsDying() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsRobbyInjured() {  return default!; }
+        public partial class ActiveStimuliInfo : global::Il2CppSystem.Object
+        {
+            public ActiveStimuliInfo(nint pointer) : base(pointer) { }
+            public ActiveStimuliInfo() : base(global::System.IntPtr.Zero) { }
+            public bool _active;
+            public bool _hasPosition;
+            public global::UnityEngine.Vector3 _position;
+            public global::UnityEngine.Transform _transform;
+            public object Stimuli { get; set; }
+            public global::Sons.Ai.Vail.IStimuli _stimuli;
+            public global::Sons.Ai.Vail.MonoBehaviourStimuli _stimuliSource;
+            public global::UnityEngine.Transform _lastKnownLocation;
+        }
     }
 }

@@ -8,7 +8,7 @@ namespace Sons.Crafting.Structures
         public StructureCraftingNode() : base(global::System.IntPtr.Zero) { }
         public global::Sons.Crafting.Structures.StructureRecipe _recipe;
         public object OnStructureComplete { get; set; }
-        public object _craftingIngredientLinks;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.Structures.StructureCraftingNode.CraftingIngredientLink> _craftingIngredientLinks;
         public bool _pendingDestroy;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsStructureComplete() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetColliders() {  return default!; }
@@ -20,5 +20,15 @@ namespace Sons.Crafting.Structures
         public global::StructureCraftingSystem _structureCraftingSystem;
         public static object StructureCompleted { get; set; }
         public global::Sons.Crafting.Structures.StructureRecipe Recipe { get; set; }
+        public partial class CraftingIngredientLink : global::Il2CppSystem.Object
+        {
+            public CraftingIngredientLink(nint pointer) : base(pointer) { }
+            public CraftingIngredientLink() : base(global::System.IntPtr.Zero) { }
+            public global::StructureCraftingRecipeIngredient Ingredient { get; set; }
+            public int AppliedCount { get; set; }
+            public int TotalCount { get; set; }
+            public int RemainingCount { get; set; }
+            public object Ingredients { get; set; }
+        }
     }
 }

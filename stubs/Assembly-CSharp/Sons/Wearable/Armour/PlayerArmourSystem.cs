@@ -37,5 +37,10 @@ namespace Sons.Wearable.Armour
             public global::UnityEngine.Component ArmourInstance { get; set; }
             public int Count { get; set; }
         }
+        public partial class PlayerArmourSaveData : global::Il2CppSystem.Object
+        {
+            public PlayerArmourSaveData(nint pointer) : base(pointer) { }
+            public PlayerArmourSaveData() : base(global::System.IntPtr.Zero) { }
+        }
     }
 }

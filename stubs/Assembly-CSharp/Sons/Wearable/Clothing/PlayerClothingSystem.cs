@@ -11,10 +11,23 @@ namespace Sons.Wearable.Clothing
         public static object ApplyBlendShapeWeight { get; set; }
         public object _clothingIdsCurrentlyLoading;
         public object _delayedBlendShapeDataToApply;
-        public global::Il2CppSystem.Object _clothingHookupData;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Wearable.Clothing.PlayerClothingSystem.ClothingHookupData> _clothingHookupData;
         public object OnClothingEquipped { get; set; }
         public object _itemIdsToAddBackToInventory;
         public object _itemInstancesToAddBackToInventory;
         public object _cachedClothingPriorToGoldenArmour;
+        public partial class ClothingHookupData : global::Il2CppSystem.Object
+        {
+            public ClothingHookupData(nint pointer) : base(pointer) { }
+            public ClothingHookupData() : base(global::System.IntPtr.Zero) { }
+            public object Slot { get; set; }
+            public global::UnityEngine.Object ClothingPiece { get; set; }
+            public global::Sons.Inventory.ItemInstance ItemInstance { get; set; }
+            public partial class Instance : global::Il2CppSystem.Object
+            {
+                public Instance(nint pointer) : base(pointer) { }
+                public Instance() : base(global::System.IntPtr.Zero) { }
+            }
+        }
     }
 }

@@ -6,5 +6,10 @@ namespace TheForest.Buildings.Interfaces
     {
         public ArrowUpgradeItemData(nint pointer) : base(pointer) { }
         public ArrowUpgradeItemData() : base(global::System.IntPtr.Zero) { }
+        public partial class Type : global::Il2CppSystem.Object
+        {
+            public Type(nint pointer) : base(pointer) { }
+            public Type() : base(global::System.IntPtr.Zero) { }
+        }
     }
 }

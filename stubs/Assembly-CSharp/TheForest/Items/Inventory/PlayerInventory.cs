@@ -51,7 +51,7 @@ namespace TheForest.Items.Inventory
         public global::Sons.Cutscenes.InventoryCutscene _inventoryCutscene;
         public global::InventoryProps InventoryProps { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int AmountOf(int arg0, bool arg1, bool arg2) {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetPropDefinitionForItem(int arg0, global::Il2CppSystem.Nullable<global::Sons.Items.Core.EquipmentSlot> arg1) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::InventoryProps.PropDefinition GetPropDefinitionForItem(int arg0, global::Il2CppSystem.Nullable<global::Sons.Items.Core.EquipmentSlot> arg1) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool RemoveItem(int arg0, int arg1, bool arg2, bool arg3, bool arg4, global::Sons.Inventory.ItemInstance arg5, bool arg6) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void DropItemInternal(int arg0, global::Sons.Inventory.ItemInstance arg1, bool arg2, ref global::UnityEngine.GameObject arg3, int arg4) {  }
         public object _equipmentSlotsIds;

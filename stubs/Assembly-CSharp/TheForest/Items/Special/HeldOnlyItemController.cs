@@ -6,7 +6,7 @@ namespace TheForest.Items.Special
     {
         public HeldOnlyItemController(nint pointer) : base(pointer) { }
         public HeldOnlyItemController() : base(global::System.IntPtr.Zero) { }
-        public global::Il2CppSystem.Object _heldOnlyItems;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::TheForest.Items.Special.HeldOnlyItemController.ControllerItemData> _heldOnlyItems;
         public int _heldCount;
         public global::Sons.Inventory.ItemInstance _heldItemInstance;
         public global::Il2CppSystem.Object _ItemAddedEvent_k__BackingField;
@@ -66,6 +66,14 @@ namespace TheForest.Items.Special
             public object __4__this;
             public object _heldItemInstance_5__2;
             public static object MoveNext { get; set; }
+        }
+        public partial class ControllerItemData : global::Il2CppSystem.Object
+        {
+            public ControllerItemData(nint pointer) : base(pointer) { }
+            public ControllerItemData() : base(global::System.IntPtr.Zero) { }
+            public int _itemId;
+            public global::Il2CppSystem.Object _held;
+            public global::Il2CppSystem.Object _itemCache;
         }
         public partial class HeldOnlyItemSaveData : global::Il2CppSystem.Object
         {

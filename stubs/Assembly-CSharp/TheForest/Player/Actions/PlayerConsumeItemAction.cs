@@ -23,6 +23,30 @@ namespace TheForest.Player.Actions
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ConsumeComplete() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FadeInLayer(float arg0, int arg1) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FadeOutLayer(float arg0, int arg1) {  }
+        public partial class _ConsumeItemRoutine_d__16 : global::Il2CppSystem.Object
+        {
+            public _ConsumeItemRoutine_d__16(nint pointer) : base(pointer) { }
+            public _ConsumeItemRoutine_d__16() : base(global::System.IntPtr.Zero) { }
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext() {  return default!; }
+        }
+        public partial class _FadeInLayer_d__22 : global::Il2CppSystem.Object
+        {
+            public _FadeInLayer_d__22(nint pointer) : base(pointer) { }
+            public _FadeInLayer_d__22() : base(global::System.IntPtr.Zero) { }
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext() {  return default!; }
+            public int __1__state;
+            public int targetLayer;
+            public float blendTime;
+        }
+        public partial class _FadeOutLayer_d__21 : global::Il2CppSystem.Object
+        {
+            public _FadeOutLayer_d__21(nint pointer) : base(pointer) { }
+            public _FadeOutLayer_d__21() : base(global::System.IntPtr.Zero) { }
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext() {  return default!; }
+            public int __1__state;
+            public int targetLayer;
+            public float blendTime;
+        }
         public partial class OnConsumeComplete : global::Il2CppSystem.Object
         {
             public OnConsumeComplete(nint pointer) : base(pointer) { }

@@ -12,6 +12,10 @@ namespace Sons.Ai.Vail.StimuliTypes
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object DisableAimStimuli() {  return default!; }
         public bool _localPlayer;
         public global::UnityEngine.Transform transform;
-        public object _stimuliFlags;
+        public global::Sons.Ai.Vail.StimuliTypes.PlayerStimuli.Flags _stimuliFlags;
+        public enum Flags
+        {
+            bits,
+        }
     }
 }
