@@ -68,7 +68,7 @@ public partial class SceneManager
         if (!scene.IsValid() || !scene.isLoaded) return false;
         var previous = GetActiveScene();
         _active = scene.handle;
-        if (previous != scene) activeSceneChanged?.Invoke(previous, scene);
+        if (previous != scene) Internal_ActiveSceneChanged(previous, scene);
         return true;
     }
 
@@ -129,14 +129,14 @@ public partial class SceneManager
             var scene = new Scene(handle);
             _active = handle;
             foreach (var h in old) Unload(h);
-            sceneLoaded?.Invoke(scene, mode);
-            if (previous != scene) activeSceneChanged?.Invoke(previous, scene);
+            Internal_SceneLoaded(scene, mode);
+            if (previous != scene) Internal_ActiveSceneChanged(previous, scene);
             return scene;
         }
         else
         {
             var scene = new Scene(Create(sceneName, BuildIndexOf(sceneName)));
-            sceneLoaded?.Invoke(scene, mode);
+            Internal_SceneLoaded(scene, mode);
             return scene;
         }
     }
@@ -264,6 +264,16 @@ public partial class SceneManager
 
         foreach (var go in data.RootObjects.ToList()) Object.DestroyImmediate(go);
         data.RootObjects.Clear();
-        sceneUnloaded?.Invoke(new Scene(handle));
+        Internal_SceneUnloaded(new Scene(handle));
     }
+
+    /// <summary>The engine's call when a scene finished loading: raises sceneLoaded.</summary>
+    public static void Internal_SceneLoaded(Scene scene, LoadSceneMode mode) => sceneLoaded?.Invoke(scene, mode);
+
+    /// <summary>The engine's call when a scene was unloaded: raises sceneUnloaded.</summary>
+    public static void Internal_SceneUnloaded(Scene scene) => sceneUnloaded?.Invoke(scene);
+
+    /// <summary>The engine's call when the active scene changed: raises activeSceneChanged.</summary>
+    public static void Internal_ActiveSceneChanged(Scene previousActiveScene, Scene newActiveScene) =>
+        activeSceneChanged?.Invoke(previousActiveScene, newActiveScene);
 }
