@@ -172,6 +172,12 @@ public static partial class PlayerLoopHost
             }
 
             var current = top.Current;
+            if (current == null && top.CurrentManaged is System.Collections.IEnumerator managed and not Il2CppSystem.Object)
+            {
+                routine.Stack.Push(new Il2CppSystem.Collections.IEnumerator(managed));
+                continue;
+            }
+
             switch (current)
             {
                 case null:
