@@ -25,5 +25,5 @@ public partial class Behaviour : Component
         }
     }
 
-    public bool isActiveAndEnabled => _enabled && Owner != null && Owner.activeInHierarchy;
+    public bool isActiveAndEnabled => _enabled && !Destroyed && Owner != null && !Owner.Destroyed && Owner.activeInHierarchy;
 }

@@ -68,6 +68,15 @@ public partial class Component : Object
 
     public void SendMessage(string methodName, Il2CppSystem.Object? value) => gameObject.SendMessage(methodName, value);
 
+    /// <summary>A component is named after its GameObject.</summary>
+    internal override string GetName() => Owner?.name ?? base.GetName();
+
+    internal override void SetName(string value)
+    {
+        if (Owner != null) Owner.name = value;
+        else base.SetName(value);
+    }
+
     /// <summary>A GameObject's own Transform goes with it, never on its own.</summary>
     internal void MarkDestroyed() => base.DestroyNow();
 

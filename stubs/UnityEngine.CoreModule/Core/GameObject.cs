@@ -89,7 +89,6 @@ public sealed partial class GameObject : Object
     {
         component.Owner = this;
         ComponentList.Add(component);
-        component.name = name;
     }
 
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -117,7 +116,6 @@ public sealed partial class GameObject : Object
         var old = transform;
         var replacement = (Transform)CreateInstance(transformType);
         replacement.Owner = this;
-        replacement.name = name;
         replacement.TakeOver(old);
         ComponentList[0] = replacement;
         return replacement;

@@ -26,7 +26,17 @@ public partial class Object : Il2CppSystem.Object
         Track(this);
     }
 
-    public string name { get; set; } = string.Empty;
+    private string _name = string.Empty;
+
+    public string name
+    {
+        get => GetName();
+        set => SetName(value ?? string.Empty);
+    }
+
+    internal virtual string GetName() => _name;
+
+    internal virtual void SetName(string value) => _name = value;
 
     public HideFlags hideFlags { get; set; }
 
@@ -186,11 +196,13 @@ public partial class Object : Il2CppSystem.Object
         throw new MissingMethodException($"{type.FullName} has no constructor the engine can call.");
     }
 
-    /// <summary>Copies the engine-visible state (fields below the interop base) from one object to another.</summary>
+    /// <summary>Copies the serialized state (the fields of the object's own types, not the engine's bookkeeping in
+    /// Object, Component and MonoBehaviour) from one object to another.</summary>
     internal static void CopyFields(object from, object to)
     {
         for (var type = from.GetType(); type != null && type != typeof(Il2CppSystem.Object); type = type.BaseType)
         {
+            if (type == typeof(Object) || type == typeof(Component) || type == typeof(MonoBehaviour)) continue;
             foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
             {
                 if (field.IsInitOnly || field.Name is nameof(_instanceId) or nameof(_destroyed)) continue;
