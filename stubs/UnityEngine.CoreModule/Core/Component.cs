@@ -16,9 +16,31 @@ public partial class Component : Object
     /// <summary>The GameObject this is attached to (set by the GameObject when it adds the component).</summary>
     internal GameObject? Owner { get; set; }
 
-    public GameObject gameObject => Owner!;
+    public GameObject gameObject => Owner ?? Adopt();
 
-    public Transform transform => Owner!.transform;
+    public Transform transform => gameObject.transform;
+
+    /// <summary>A component made on its own (not through AddComponent) gets a GameObject of its own, as every
+    /// engine component has one.</summary>
+    private GameObject Adopt()
+    {
+        var go = new GameObject(GetType().Name);
+        if (this is Transform own)
+        {
+            var made = go.transform;
+            own.Owner = go;
+            go.ComponentList[0] = own;
+            made.Owner = null;
+            made.MarkDestroyed();
+        }
+        else
+        {
+            Owner = go;
+            go.ComponentList.Add(this);
+        }
+
+        return go;
+    }
 
     public string tag
     {
