@@ -209,6 +209,59 @@ public sealed partial class PlayerInventoryEnforcement
             catch (Exception exception) { Fault(exception.Message); detail = FailureReason; return false; }
         }
 
+        /// <summary>
+        /// The forced-drop counterpart of TryPumpCompoundRestore. Hands are restored in position
+        /// order with one equip intent at a time, so the right hand (position 1) is requested only
+        /// after the left (position 0) has settled. A settled hand's previous-slot memory is cleared
+        /// and read back. Transactions holds each position's settled transaction, or 0 for a hand
+        /// that needed no equip.
+        /// </summary>
+        internal bool TryPumpForcedRestore(out ulong[] transactions, out string detail)
+        {
+            transactions = null; detail = FailureReason ?? "Forced equipment awaits its exact server/native receipts.";
+            if (!_compoundPrepared || _forcedHands is null || !TryCaptureReceipt(out _, out detail) || Command is null) return false;
+            try
+            {
+                if (!ForcedHandIdentitiesCurrent()) throw new InvalidOperationException("Previous-hand custody changed during its forced drop.");
+                if (Command.After.State.Count != 0) throw new InvalidOperationException("Held load is not empty after the forced drop.");
+                var owner = InventoryOwner;
+                foreach (var hand in _forcedHands)
+                {
+                    // An empty request, or a left hand that kept its item, needs no equip.
+                    if (hand.Item is null || hand.Request.Slot == SlotIndex.LeftHand && _forcedUnchangedLeft is not null) continue;
+                    if (hand.Equip is null)
+                    {
+                        if (!owner._busy || !owner.Unchanged() || _writerDepth != 0 || owner.SourceEquipPending || owner.SourceStowPending || owner._requestingEquip || owner._nativeEquipReserved || owner._hasIncomingGrant || owner._intakePending || owner._nextEquipRequest == ulong.MaxValue || !owner.TryReadNativeEquipSlot(hand.Item, hand.Request.Slot, out var slot)) return false;
+                        var item = owner._sourceItems.Find(item => item.Entry.Key == hand.Request.Key);
+                        if (item is null || !Stowed(item.Entry) || item.Quantity != 1 || item.Instance?.Pointer != hand.Item.Pointer || !PlayerInventoryBaseline.MatchesInstance(item.Entry, hand.Item)) return false;
+                        // BeforeQuantity carries the hand slot, as the server's forced matcher expects.
+                        owner._nativeEquipRequest = new(owner._baseline.Plan.Id, owner._baseline.Plan.Generation, Bridge.NetworkId, owner._baseline.Fingerprint, ++owner._nextEquipRequest, hand.Request.Key, item.Entry.ItemId, 1, slot, PlayerInventoryMessage.EquipRequest, hand.Request.Modules);
+                        owner._requestingEquip = true; owner._equipRequestStarted = System.Diagnostics.Stopwatch.GetTimestamp(); owner._equipRequestSent = 0;
+                        hand.Equip = new(owner, hand.Item, owner._nativeEquipRequest, owner._lastReceived);
+                        owner._equipmentIntent = hand.Equip;
+                    }
+                    owner.PumpNativeEquipRequest();
+                    owner.PumpEquip();
+                    if (owner.SourceEquipPending && System.Diagnostics.Stopwatch.GetTimestamp() - owner._sent >= RetryTicks)
+                        owner.Send(owner._lastReply, true);
+                    var state = hand.Equip.ReadState();
+                    if (state is EquipmentIntentState.Refused or EquipmentIntentState.Unconfirmed) throw new InvalidOperationException(hand.Equip.Detail);
+                    if (state != EquipmentIntentState.Settled) return false;
+                    if (hand.Equip.Receipt is not { Applied: true, IsEquipmentEquip: true } || Inventory._equipmentSlots[hand.Request.Slot]?.Pointer != hand.Item.Pointer) return false;
+                    if (!hand.PreviousCleared)
+                    {
+                        Inventory._equipmentSlotsPrevious[hand.Request.Slot] = null;
+                        hand.PreviousCleared = true;
+                        if (Inventory._equipmentSlotsPrevious[hand.Request.Slot] is not null) throw new InvalidOperationException("Previous-hand memory did not clear after equipment settlement.");
+                    }
+                }
+                if (!ForcedEquipmentSettled) return false;
+                transactions = Array.ConvertAll(_forcedHands, hand => hand.Equip?.Receipt?.Transaction ?? 0UL);
+                return true;
+            }
+            catch (Exception exception) { Fault(exception.Message); detail = FailureReason; return false; }
+        }
+
         internal bool CompoundFrameMatches(in PlayerInventoryFrame frame)
         {
             // Forced-drop commands use the per-hand matcher instead of the single compound
