@@ -541,11 +541,12 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
         /// Grant frames carry the authority's exact supplemental module state; one that no longer
         /// reads back faults rather than going out without it. A repeat stamps _sent, the clock the
         /// pump spaces resends by. A full window is only back-pressure, since every frame here is
-        /// resent or answered again from the cache.
+        /// resent or answered again from the cache. The handshake goes out before gameplay is
+        /// active, so only a bound bridge is required.
         /// </summary>
         void Send(in PlayerInventoryFrame frame,bool repeat=false,bool highPriority=false)
         {
-            if(_bridge?.IsGameplayActive!=true)return;
+            if(_bridge==null)return;
             PlayerInventoryModuleState? grantState=null;
             if(frame.Kind is PlayerInventoryMessage.GrantPrepare or PlayerInventoryMessage.GrantPoll&&(_authority==null||!_authority.TryReadEnforcedGrantModuleState(in frame,out grantState)))
             {Fail("Grant frame lost its exact supplemental module state.");return;}
