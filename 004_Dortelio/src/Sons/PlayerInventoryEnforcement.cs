@@ -18,7 +18,11 @@ public sealed partial class PlayerInventoryEnforcement:IDisposable
 /// The guard whose bound craft source is this exact native crafting system, or null.
 /// </summary>
 static PlayerInventoryEnforcement CraftOwner(CraftingSystem crafting)=>crafting!=null&&_guard is {IsDisposed:false} guard&&guard._craftSource?.Pointer==crafting.Pointer?guard:null;
-static bool EnterCraft(CraftingSystem crafting,bool runOriginal,out PlayerInventoryEnforcement owner,out bool owned){owner=CraftOwner(crafting);owned=owner!=null;return runOriginal;}
+/// <summary>
+/// Counts an owned native craft entry in _craftNativeEntries; the owner's finalizer takes it back
+/// on every path, as AfterAuthoritativeCraftComplete does.
+/// </summary>
+static bool EnterCraft(CraftingSystem crafting,bool runOriginal,out PlayerInventoryEnforcement owner,out bool owned){owner=CraftOwner(crafting);owned=owner!=null;if(owned)owner._craftNativeEntries++;return runOriginal;}
 bool CraftMatCurrent()=>_craftMat.TrueForAll(item=>item.Current())&&_craftResults.TrueForAll(item=>item.Current());
 int MatCount(ulong key)=>_craftMat.FindAll(item=>item.Source.Entry.Key==key).Count;
 internal bool TryApplyCraftMatPerishable(in PlayerInventoryFrame frame,out bool applied)
