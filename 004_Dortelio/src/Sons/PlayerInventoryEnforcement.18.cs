@@ -157,6 +157,59 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
         (typeof(void), 52231408, 576, "8DE6277E6D97A262FD6C8009EC1EEA42851A4EF22BFAD1A063306A3A50319977"),
     ];
 
+    private static void QualifyBoundary(System.Reflection.MethodInfo method, int index)
+        => QualifyBoundary(method, NativeBoundaries[index], false);
+
+    /// <summary>
+    /// Requires the managed return type and then the native entry and body identity. Any mismatch
+    /// throws before a patch exists. A factory boundary (an iterator's creating method) is
+    /// qualified the same way.
+    /// </summary>
+    private static void QualifyBoundary(System.Reflection.MethodInfo method, (Type Result, int Rva, int Length, string Hash) boundary, bool factory = false)
+    {
+        if (method == null || method.ReturnType != boundary.Result)
+            throw new MissingMethodException("Inventory native boundary is absent or its signature differs.");
+        NativeBodyIdentity.AssertEntry(method, new NativeBodyIdentity.Expected((uint)boundary.Rva, boundary.Length, boundary.Hash));
+    }
+
+    /// <summary>
+    /// A generated method's native identity: its method-info entry must sit at GameAssembly.dll's
+    /// base plus the expected rva, and the SHA-256 of the expected number of body bytes from that
+    /// entry must equal the fingerprint. A detoured or moved body fails.
+    /// </summary>
+    private static class NativeBodyIdentity
+    {
+        internal readonly record struct Expected(uint Rva, int Length, string Fingerprint);
+
+        internal static void AssertEntry(System.Reflection.MethodInfo method, Expected expected)
+        {
+            object info = Il2CppInterop.Common.Il2CppInteropUtils.GetIl2CppMethodInfoPointerFieldForGeneratedMethod(method)?.GetValue(null);
+            if (info is not nint methodInfo || methodInfo == 0)
+                throw new InvalidOperationException("Native method information missing: " + method.Name);
+            nint entry = Marshal.ReadIntPtr(methodInfo);
+            nint game = GetModuleHandle("GameAssembly.dll");
+            if (game == 0 || entry != game + (nint)expected.Rva ||
+                Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(ReadNativeMemory(entry, expected.Length))) != expected.Fingerprint)
+                throw new InvalidOperationException("Native inventory boundary differs or is already patched: " + method.Name);
+        }
+    }
+
+    /// <summary>The hook plan AddBoundaryTarget fills: each qualified method with its prefix and finalizer.</summary>
+    private struct et
+    {
+        internal List<(System.Reflection.MethodInfo Method, string Prefix, string Finalizer)> targets;
+    }
+
+    private static byte[] ReadNativeMemory(nint address, int length)
+    {
+        var bytes = new byte[length];
+        Marshal.Copy(address, bytes, 0, length);
+        return bytes;
+    }
+
+    [DllImport("kernel32.dll", EntryPoint = "GetModuleHandleW", CharSet = CharSet.Unicode)]
+    private static extern nint GetModuleHandle(string name);
+
     private static void AddBoundaryTarget(
         Type owner,
         string name,
@@ -350,31 +403,6 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
             // The charge starts from the capture but stays writable afterwards.
             Charge = capture.Charge;
             Controller = controller;
-        }
-    }
-
-    private readonly record struct DropWriterState(bool Entered, Inventory.StoredDrop Drop);
-
-    private readonly partial struct ConsumptionHookState
-    {
-        private readonly bool _entered;
-        private readonly PlayerInventoryEnforcement _owner;
-        private readonly ConsumptionHook _kind;
-        private readonly bool _admitted;
-        private readonly bool _busy;
-
-        public ConsumptionHookState(
-            bool entered,
-            PlayerInventoryEnforcement owner,
-            ConsumptionHook kind,
-            bool admitted,
-            bool busy)
-        {
-            _entered = entered;
-            _owner = owner;
-            _kind = kind;
-            _admitted = admitted;
-            _busy = busy;
         }
     }
 }

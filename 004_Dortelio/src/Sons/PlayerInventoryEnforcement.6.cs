@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using BepInEx.Unity.IL2CPP.Utils;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
-using Dortelio.Common.Players;
 using Sons.Gameplay;
 using Sons.Inventory;
 using Sons.Localization;
@@ -32,7 +31,9 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
         Complete,
         Edible,
         Clear,
-        Interrupt
+        Interrupt,
+        FadeIn,
+        FadeOut
     }
 
     private struct ConsumptionHookState(bool enteredWriter, PlayerInventoryEnforcement owner, ConsumptionHook kind, bool admitted, bool busy)

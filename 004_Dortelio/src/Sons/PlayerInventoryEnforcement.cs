@@ -14,6 +14,17 @@ using TheForest.Utils;
 namespace Dortelio.Sons;
 public sealed partial class PlayerInventoryEnforcement:IDisposable
 {
+/// <summary>
+/// The guard whose bound craft source is this exact native crafting system, or null.
+/// </summary>
+static PlayerInventoryEnforcement CraftOwner(CraftingSystem crafting)=>crafting!=null&&_guard is {IsDisposed:false} guard&&guard._craftSource?.Pointer==crafting.Pointer?guard:null;
+/// <summary>
+/// Counts an owned native craft entry in _craftNativeEntries; the owner's finalizer takes it back
+/// on every path, as AfterAuthoritativeCraftComplete does.
+/// </summary>
+static bool EnterCraft(CraftingSystem crafting,bool runOriginal,out PlayerInventoryEnforcement owner,out bool owned){owner=CraftOwner(crafting);owned=owner!=null;if(owned)owner._craftNativeEntries++;return runOriginal;}
+bool CraftMatCurrent()=>_craftMat.TrueForAll(item=>item.Current())&&_craftResults.TrueForAll(item=>item.Current());
+int MatCount(ulong key)=>_craftMat.FindAll(item=>item.Source.Entry.Key==key).Count;
 internal bool TryApplyCraftMatPerishable(in PlayerInventoryFrame frame,out bool applied)
 {applied=false;ulong key=frame.Key;var source=_craftMat.Find(item=>item.Source.Entry.Key==key)??_craftResults.Find(item=>item.Source.Entry.Key==key);if(source==null)return false;
 // Returns true whenever the key names a staged mat or result, even when nothing is applied. Only
@@ -74,6 +85,11 @@ state._busy=true;try{state.ReturnCraftMatItem(result,true);if(!state.Unchanged()
 /// </summary>
 CraftingResultLayoutItemGroup FindCraftResultGroup(int id)
 {CraftingResultLayoutItemGroup found=null;var groups=_craftSource._craftingResultLayoutItemGroups;if(groups==null)return null;foreach(var group in groups)if(group!=null&&!group.WasCollected&&group&&group._itemId==id){if(found!=null)return null;found=group;}return found;}
+/// <summary>
+/// The ingredient counterpart of FindCraftResultGroup: an ambiguous id counts as absent.
+/// </summary>
+IngredientLayoutItemGroup FindCraftIngredientGroup(int id)
+{IngredientLayoutItemGroup found=null;var groups=_craftSource._ingredientLayoutItemGroups;if(groups==null)return null;foreach(var group in groups)if(group!=null&&!group.WasCollected&&group&&group._itemId==id){if(found!=null)return null;found=group;}return found;}
 bool CanPresentCraft(InventoryCraftRecipe recipe)
 {
 if(_craftResults.Count!=0||!CraftMatCurrent())return false;var groups=_craftSource._craftingResultLayoutItemGroups;if(groups==null||groups.WasCollected)return false;
