@@ -225,7 +225,7 @@ internal sealed class CompatibilityChainloader : ICompatibilityChainloader
 
                     _services.PreloadInteropAssemblies();
 
-                    Logger.Sources.Add(new IL2CPPLogSource());
+                    IL2CPPLogSource.Instance.Attach();
 
                     if (ConfigUnityLogging.Value)
                         Logger.Sources.Add(new IL2CPPUnityLogSource());
@@ -341,7 +341,7 @@ internal static class CompatibilityChainloaderLifecycle
 
         if (diskLogging.Value)
         {
-            Logger.Listeners.Add(new DiskLogListener(
+            Logger.Listeners.Add(new BepInEx.Logging.DiskLogListener(
                 "LogOutput.log",
                 diskLevels.Value,
                 diskAppend.Value,

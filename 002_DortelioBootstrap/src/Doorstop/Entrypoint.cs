@@ -364,7 +364,7 @@ namespace Doorstop
             yield return _bepInExCoreDirectory!;
             yield return Path.Combine(_gameRoot!, "BepInEx", "patchers");
             yield return Path.Combine(_gameRoot!, "BepInEx", "plugins");
-            yield return Path.Combine(_gameRoot!, "BepInEx", "plugins", "SolmeRelLoader");
+            yield return Path.Combine(_gameRoot!, "BepInEx", "plugins", "OpenACAILoader");
         }
 
         static private void AddSearchDirectoriesToDoorstopEnvironment(string bridgeDirectory)
