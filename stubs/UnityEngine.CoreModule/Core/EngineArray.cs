@@ -4,7 +4,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 namespace UnityEngine;
 
 /// <summary>The array the engine hands back from GetComponents, FindObjectsOfType and the like.</summary>
-internal sealed class EngineArray<T> : Il2CppArrayBase<T>
+internal sealed partial class EngineArray<T> : Il2CppArrayBase<T>
 {
     public EngineArray(IEnumerable<T> items) : base(items.ToArray())
     {

@@ -4,7 +4,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 namespace Il2CppSystem.Collections.Generic;
 
 /// <summary>A snapshot of a collection's backing store, as its private array fields read.</summary>
-internal sealed class ManagedArray<T> : Il2CppArrayBase<T>
+internal sealed partial class ManagedArray<T> : Il2CppArrayBase<T>
 {
     public ManagedArray(T[] items) : base(items)
     {
