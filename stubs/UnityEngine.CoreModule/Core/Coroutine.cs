@@ -27,6 +27,9 @@ public sealed partial class Coroutine : YieldInstruction
 
     internal int WaitFrame { get; set; }
 
+    /// <summary>The method a coroutine started by name runs (StopCoroutine(name) finds it by this).</summary>
+    internal string? MethodName { get; set; }
+
     /// <summary>True once the routine ran to its end or was stopped.</summary>
     public bool Finished { get; internal set; }
 }

@@ -22,32 +22,42 @@ public partial class MonoBehaviour : Behaviour
 
     public bool useGUILayout { get; set; } = true;
 
-    public Coroutine StartCoroutine(Il2CppSystem.Collections.IEnumerator routine) => PlayerLoopHost.Start(this, routine);
+    public Coroutine StartCoroutine(Il2CppSystem.Collections.IEnumerator routine) => StartCoroutineManaged2(routine);
 
     public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
 
-    public Coroutine StartCoroutine(string methodName, Il2CppSystem.Object? value)
+    public Coroutine StartCoroutine(string methodName, Il2CppSystem.Object? value) => StartCoroutineManaged(methodName, value);
+
+    /// <summary>The engine call behind StartCoroutine(name, value): runs the named enumerator method.</summary>
+    public Coroutine StartCoroutineManaged(string methodName, Il2CppSystem.Object? value)
     {
         var method = FindMessage(GetType(), methodName, value == null ? 0 : 1)
             ?? throw new MissingMethodException(GetType().FullName, methodName);
         var result = method.Invoke(this, value == null ? null : new object[] { value });
-        return result switch
+        var coroutine = result switch
         {
-            Il2CppSystem.Collections.IEnumerator wrapped => StartCoroutine(wrapped),
-            System.Collections.IEnumerator managed => StartCoroutine(new Il2CppSystem.Collections.IEnumerator(managed)),
+            Il2CppSystem.Collections.IEnumerator wrapped => StartCoroutineManaged2(wrapped),
+            System.Collections.IEnumerator managed => StartCoroutineManaged2(new Il2CppSystem.Collections.IEnumerator(managed)),
             _ => throw new ArgumentException($"{methodName} does not return an enumerator."),
         };
+        coroutine.MethodName = methodName;
+        return coroutine;
     }
 
-    public Coroutine StartCoroutineManaged(string methodName, Il2CppSystem.Object? value) => StartCoroutine(methodName, value);
+    /// <summary>The engine call behind StartCoroutine(enumerator).</summary>
+    public Coroutine StartCoroutineManaged2(Il2CppSystem.Collections.IEnumerator enumerator) => PlayerLoopHost.Start(this, enumerator);
 
-    public Coroutine StartCoroutineManaged2(Il2CppSystem.Collections.IEnumerator enumerator) => StartCoroutine(enumerator);
+    public void StopCoroutine(Coroutine? routine) => StopCoroutineManaged(routine);
 
-    public void StopCoroutine(Coroutine? routine) => PlayerLoopHost.Stop(routine);
+    public void StopCoroutine(Il2CppSystem.Collections.IEnumerator? routine) => StopCoroutineFromEnumeratorManaged(routine);
 
-    public void StopCoroutine(Il2CppSystem.Collections.IEnumerator? routine) => PlayerLoopHost.Stop(this, routine);
+    /// <summary>The engine call behind StopCoroutine(coroutine).</summary>
+    public void StopCoroutineManaged(Coroutine? routine) => PlayerLoopHost.Stop(routine);
 
-    public void StopCoroutine(string methodName) => PlayerLoopHost.StopAll(this);
+    /// <summary>The engine call behind StopCoroutine(enumerator).</summary>
+    public void StopCoroutineFromEnumeratorManaged(Il2CppSystem.Collections.IEnumerator? routine) => PlayerLoopHost.Stop(this, routine);
+
+    public void StopCoroutine(string methodName) => PlayerLoopHost.StopNamed(this, methodName);
 
     public void StopAllCoroutines() => PlayerLoopHost.StopAll(this);
 

@@ -90,6 +90,13 @@ public static partial class PlayerLoopHost
         foreach (var match in matches) Stop(match);
     }
 
+    internal static void StopNamed(MonoBehaviour owner, string methodName)
+    {
+        List<Coroutine> matches;
+        lock (Gate) matches = Routines.Where(r => ReferenceEquals(r.Owner, owner) && r.MethodName == methodName).ToList();
+        foreach (var match in matches) Stop(match);
+    }
+
     internal static void StopAll(MonoBehaviour owner)
     {
         List<Coroutine> matches;
