@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.CoreModule (UnityEngine.GameObject): a named object holding components, with a Transform hierarchy.
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine;
@@ -55,6 +56,7 @@ public sealed partial class GameObject : Object
     public string tag
     {
         get => _tag;
+        [MethodImpl(MethodImplOptions.NoInlining)]
         set => _tag = value ?? "Untagged";
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.CoreModule (UnityEngine.MonoBehaviour): script components; lifecycle messages and coroutines run from PlayerLoopHost.
 using System.Collections.Concurrent;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine;
 
@@ -22,6 +23,7 @@ public partial class MonoBehaviour : Behaviour
 
     public bool useGUILayout { get; set; } = true;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Coroutine StartCoroutine(Il2CppSystem.Collections.IEnumerator routine) => StartCoroutineManaged2(routine);
 
     public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
@@ -29,6 +31,7 @@ public partial class MonoBehaviour : Behaviour
     public Coroutine StartCoroutine(string methodName, Il2CppSystem.Object? value) => StartCoroutineManaged(methodName, value);
 
     /// <summary>The engine call behind StartCoroutine(name, value): runs the named enumerator method.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Coroutine StartCoroutineManaged(string methodName, Il2CppSystem.Object? value)
     {
         var method = FindMessage(GetType(), methodName, value == null ? 0 : 1)
@@ -45,18 +48,24 @@ public partial class MonoBehaviour : Behaviour
     }
 
     /// <summary>The engine call behind StartCoroutine(enumerator).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Coroutine StartCoroutineManaged2(Il2CppSystem.Collections.IEnumerator enumerator) => PlayerLoopHost.Start(this, enumerator);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StopCoroutine(Coroutine? routine) => StopCoroutineManaged(routine);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StopCoroutine(Il2CppSystem.Collections.IEnumerator? routine) => StopCoroutineFromEnumeratorManaged(routine);
 
     /// <summary>The engine call behind StopCoroutine(coroutine).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StopCoroutineManaged(Coroutine? routine) => PlayerLoopHost.Stop(routine);
 
     /// <summary>The engine call behind StopCoroutine(enumerator).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StopCoroutineFromEnumeratorManaged(Il2CppSystem.Collections.IEnumerator? routine) => PlayerLoopHost.Stop(this, routine);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StopCoroutine(string methodName) => PlayerLoopHost.StopNamed(this, methodName);
 
     public void StopAllCoroutines() => PlayerLoopHost.StopAll(this);
@@ -66,6 +75,7 @@ public partial class MonoBehaviour : Behaviour
     public void InvokeRepeating(string methodName, float time, float repeatRate) => InvokeDelayed(this, methodName, time, repeatRate);
 
     /// <summary>The engine call behind Invoke and InvokeRepeating (a negative repeat rate runs once).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void InvokeDelayed(MonoBehaviour self, string methodName, float time, float repeatRate) =>
         PlayerLoopHost.Schedule(self, methodName, time, repeatRate);
 
