@@ -7,8 +7,8 @@ namespace Sons.Gameplay
         public PickUp(nint pointer) : base(pointer) { }
         public PickUp() : base(global::System.IntPtr.Zero) { }
         public int _itemId;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _ItemInstance_k__BackingField;
-        public object _amount;
+        public global::Sons.Inventory.ItemInstance _ItemInstance_k__BackingField;
+        public global::Il2CppSystem.Object _amount;
         public int _amountToAdd;
         public bool _infinite;
         public object _additionalItems;
@@ -25,7 +25,7 @@ namespace Sons.Gameplay
         public global::UnityEngine.GameObject gameObject;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetDynamic(bool arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetItemInstance(global::Sons.Inventory.ItemInstance arg0, bool arg1) {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
         public bool _forceDisabled;
         public bool _disableInsteadOfDestroy;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _cachedBoltEntity;
@@ -35,5 +35,13 @@ namespace Sons.Gameplay
         public bool _needsFullBodyInteraction;
         public bool _poolManagerDespawnCreature;
         public object _spawnAfterPickupTr;
+        public bool isKinematic;
+        public global::UnityEngine.Vector3 position;
+        public global::UnityEngine.Quaternion rotation;
+        public global::UnityEngine.Object entity;
+        public global::UnityEngine.Object _armourSystem;
+        public global::UnityEngine.Object _clothingSystem;
+        public global::UnityEngine.Object _raceSystem;
+        public global::UnityEngine.Object _inventoryProps;
     }
 }
