@@ -1,0 +1,11 @@
+// Stand-in for SonsSdk (SonsSdk.ISdkGameManagerDriver): the members its Dortelio implementers provide.
+using UnityEngine;
+
+namespace SonsSdk;
+
+public partial interface ISdkGameManagerDriver
+{
+    void Initialize();
+
+    T? GetManager<T>(string managerName) where T : Component;
+}
