@@ -7,5 +7,7 @@ public partial interface ISdkGameManagerDriver
 {
     void Initialize();
 
+    void Create();
+
     T? GetManager<T>(string managerName) where T : Component;
 }
