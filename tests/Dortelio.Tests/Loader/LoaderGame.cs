@@ -24,6 +24,10 @@ internal static class LoaderGame
     {
         string root = Path.Combine(Path.GetTempPath(), "dortelio-loader-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        };
         // A dedicated server's executable, so the host (and its TCP channel) is on.
         string executable = Path.Combine(root, "SonsOfTheForestDS.exe");
         File.WriteAllBytes(executable, []);
