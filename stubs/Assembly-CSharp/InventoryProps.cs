@@ -5,6 +5,7 @@ public partial class InventoryProps : global::UnityEngine.MonoBehaviour
     public InventoryProps(nint pointer) : base(pointer) { }
     public InventoryProps() : base(global::System.IntPtr.Zero) { }
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _playerInventory;
+    public global::UnityEngine.Animator _playerAnimator;
     public object _gameObjectInstances;
     public object _leftHandWideBlendCoroutine;
     public global::PlayerAnimatorControl _playerAnimatorControl;
@@ -12,4 +13,11 @@ public partial class InventoryProps : global::UnityEngine.MonoBehaviour
     public global::UnityEngine.Transform _rightHeldParent;
     public global::UnityEngine.Transform _playerTransform;
     public global::UnityEngine.GameObject _playerBase;
+    public partial class PropDefinition : global::Il2CppSystem.Object
+    {
+        public PropDefinition(nint pointer) : base(pointer) { }
+        public PropDefinition() : base(global::System.IntPtr.Zero) { }
+        public int _itemId;
+        public global::UnityEngine.Transform _heldLocator;
+    }
 }

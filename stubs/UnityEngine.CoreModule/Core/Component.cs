@@ -40,6 +40,14 @@ public partial class Component : Object
 
     public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
 
+    public void GetComponentsInChildren<T>(bool includeInactive, Il2CppSystem.Collections.Generic.List<T> result) =>
+        gameObject.GetComponentsInChildren(includeInactive, result);
+
+    public void GetComponentsInChildren<T>(Il2CppSystem.Collections.Generic.List<T> results) => gameObject.GetComponentsInChildren(results);
+
+    public void GetComponentsInParent<T>(bool includeInactive, Il2CppSystem.Collections.Generic.List<T> results) =>
+        gameObject.GetComponentsInParent(includeInactive, results);
+
     public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
 
     public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
@@ -65,7 +73,7 @@ public partial class Component : Object
 
     internal override void DestroyNow()
     {
-        if (IsDestroyed || (this is Transform && Owner != null && !Owner.IsDestroyed)) return;
+        if (Destroyed || (this is Transform && Owner != null && !Owner.Destroyed)) return;
         if (this is MonoBehaviour behaviour) behaviour.RunDestroy();
         Owner?.ComponentList.Remove(this);
         base.DestroyNow();
