@@ -1,6 +1,6 @@
 // Stand-in for Assembly-CSharp (FreeFormSystemNetworkProxyBase): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class FreeFormSystemNetworkProxyBase : global::Il2CppSystem.Object
+public partial class FreeFormSystemNetworkProxyBase : global::UnityEngine.MonoBehaviour
 {
     public FreeFormSystemNetworkProxyBase(nint pointer) : base(pointer) { }
     public FreeFormSystemNetworkProxyBase() : base(global::System.IntPtr.Zero) { }

@@ -141,6 +141,7 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
         public int __1__state;
         public int l;
         public global::UnityEngine.Object __4__this;
+        public static object MoveNext { get; set; }
     }
     public partial class _smoothEnableLayerNew_d__287 : global::Il2CppSystem.Object
     {

@@ -133,12 +133,14 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
         public _DyingMpAudio_d__248() : base(global::System.IntPtr.Zero) { }
         public int __1__state;
         public global::PlayerStats __4__this;
+        public static object MoveNext { get; set; }
     }
     public partial class _MultiplayerRespawnWorker_d__260 : global::Il2CppSystem.Object
     {
         public _MultiplayerRespawnWorker_d__260(nint pointer) : base(pointer) { }
         public _MultiplayerRespawnWorker_d__260() : base(global::System.IntPtr.Zero) { }
         public global::PlayerStats __4__this;
+        public static object MoveNext { get; set; }
     }
     public partial class _ResetPlayerFromHeal_d__264 : global::Il2CppSystem.Object
     {
@@ -146,6 +148,7 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
         public _ResetPlayerFromHeal_d__264() : base(global::System.IntPtr.Zero) { }
         public int __1__state;
         public global::PlayerStats __4__this;
+        public static object MoveNext { get; set; }
     }
     public enum DyingState
     {

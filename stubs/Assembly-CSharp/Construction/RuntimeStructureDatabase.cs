@@ -2,7 +2,7 @@
 #nullable disable
 namespace Construction
 {
-    public partial class RuntimeStructureDatabase : global::Il2CppSystem.Object
+    public partial class RuntimeStructureDatabase : global::MultiplayerPlayerRoles
     {
         public RuntimeStructureDatabase(nint pointer) : base(pointer) { }
         public RuntimeStructureDatabase() : base(global::System.IntPtr.Zero) { }
@@ -17,6 +17,10 @@ namespace Construction
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetStructureDirty(global::Construction.IStructure arg0, bool arg1) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ClearDirtiedStructuresCache() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Endnight_Animation_ILastUpdateProxyReceiver_LastUpdate() {  }
+        public global::Sons.Crafting.CraftingRecipeDatabase _database;
+        public object _structures;
+        public object _playerRoleData;
+        public object GameStartingDialog { get; set; }
         public partial class RegisterStructureAction : global::Il2CppSystem.Object
         {
             public RegisterStructureAction(nint pointer) : base(pointer) { }

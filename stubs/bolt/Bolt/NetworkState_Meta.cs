@@ -2,7 +2,7 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class NetworkState_Meta : global::Il2CppSystem.Object
+    public partial class NetworkState_Meta : global::Bolt.NetworkObj_Meta
     {
         public NetworkState_Meta(nint pointer) : base(pointer) { }
         public NetworkState_Meta() : base(global::System.IntPtr.Zero) { }

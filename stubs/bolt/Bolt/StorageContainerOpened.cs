@@ -2,7 +2,7 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class StorageContainerOpened : global::Il2CppSystem.Object
+    public partial class StorageContainerOpened : global::Bolt.Event
     {
         public StorageContainerOpened(nint pointer) : base(pointer) { }
         public StorageContainerOpened() : base(global::System.IntPtr.Zero) { }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Construction.Templates
 {
-    public partial class ElementProfile : global::Il2CppSystem.Object
+    public partial class ElementProfile : global::UnityEngine.MonoBehaviour
     {
         public ElementProfile(nint pointer) : base(pointer) { }
         public ElementProfile() : base(global::System.IntPtr.Zero) { }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Endnight.Utilities
 {
-    public partial class PlayerLocation : global::Il2CppSystem.Object
+    public partial class PlayerLocation : global::UnityEngine.MonoBehaviour
     {
         public PlayerLocation(nint pointer) : base(pointer) { }
         public PlayerLocation() : base(global::System.IntPtr.Zero) { }

@@ -34,6 +34,16 @@ namespace Sons.Crafting
         }
         public enum Type
         {
+            ModifyWeapon,
+            RemoveWeaponMods,
+            UpgradeArrows,
+            CompleteFromIngredients,
+            CraftSingleItem,
+            UpdateArrow,
+            Modify,
+            Dismantle,
+            Tool,
+            Upgrade,
         }
     }
 }

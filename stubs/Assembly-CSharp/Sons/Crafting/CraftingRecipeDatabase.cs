@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Crafting
 {
-    public partial class CraftingRecipeDatabase : global::Il2CppSystem.Object
+    public partial class CraftingRecipeDatabase : global::UnityEngine.MonoBehaviour
     {
         public CraftingRecipeDatabase(nint pointer) : base(pointer) { }
         public CraftingRecipeDatabase() : base(global::System.IntPtr.Zero) { }

@@ -140,6 +140,7 @@ namespace Sons.Gameplay
             public _DelayedFixPlayerProxyRotation_d__270() : base(global::System.IntPtr.Zero) { }
             public global::UnityEngine.Component __4__this;
             public global::Il2CppSystem.Object targetTransform;
+            public static object MoveNext { get; set; }
         }
     }
 }

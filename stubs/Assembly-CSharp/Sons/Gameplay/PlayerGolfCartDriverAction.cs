@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Gameplay
 {
-    public partial class PlayerGolfCartDriverAction : global::UnityEngine.MonoBehaviour
+    public partial class PlayerGolfCartDriverAction : global::Sons.Gameplay.PlayerGolfCartAction
     {
         public PlayerGolfCartDriverAction(nint pointer) : base(pointer) { }
         public PlayerGolfCartDriverAction() : base(global::System.IntPtr.Zero) { }

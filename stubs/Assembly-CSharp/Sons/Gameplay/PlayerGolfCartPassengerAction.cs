@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Gameplay
 {
-    public partial class PlayerGolfCartPassengerAction : global::Il2CppSystem.Object
+    public partial class PlayerGolfCartPassengerAction : global::Sons.Gameplay.PlayerGolfCartAction
     {
         public PlayerGolfCartPassengerAction(nint pointer) : base(pointer) { }
         public PlayerGolfCartPassengerAction() : base(global::System.IntPtr.Zero) { }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class ArrowUpgradeItemInstanceModule : global::Il2CppSystem.Object
+    public partial class ArrowUpgradeItemInstanceModule : global::Sons.Inventory.ItemInstanceModule
     {
         public ArrowUpgradeItemInstanceModule(nint pointer) : base(pointer) { }
         public ArrowUpgradeItemInstanceModule() : base(global::System.IntPtr.Zero) { }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class BloodRevealItemInstanceModule : global::Il2CppSystem.Object
+    public partial class BloodRevealItemInstanceModule : global::Sons.Inventory.ItemInstanceModule
     {
         public BloodRevealItemInstanceModule(nint pointer) : base(pointer) { }
         public BloodRevealItemInstanceModule() : base(global::System.IntPtr.Zero) { }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class DismemberedLimbItemInstanceModule : global::Il2CppSystem.Object
+    public partial class DismemberedLimbItemInstanceModule : global::Sons.Inventory.ItemInstanceModule
     {
         public DismemberedLimbItemInstanceModule(nint pointer) : base(pointer) { }
         public DismemberedLimbItemInstanceModule() : base(global::System.IntPtr.Zero) { }

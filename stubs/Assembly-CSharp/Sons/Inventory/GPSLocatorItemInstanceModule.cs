@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class GPSLocatorItemInstanceModule : global::Il2CppSystem.Object
+    public partial class GPSLocatorItemInstanceModule : global::Sons.Inventory.ItemInstanceModule
     {
         public GPSLocatorItemInstanceModule(nint pointer) : base(pointer) { }
         public GPSLocatorItemInstanceModule() : base(global::System.IntPtr.Zero) { }

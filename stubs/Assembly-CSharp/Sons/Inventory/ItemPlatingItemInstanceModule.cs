@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class ItemPlatingItemInstanceModule : global::Il2CppSystem.Object
+    public partial class ItemPlatingItemInstanceModule : global::Sons.Inventory.ItemInstanceModule
     {
         public ItemPlatingItemInstanceModule(nint pointer) : base(pointer) { }
         public ItemPlatingItemInstanceModule() : base(global::System.IntPtr.Zero) { }

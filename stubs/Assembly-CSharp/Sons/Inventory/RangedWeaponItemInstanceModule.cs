@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class RangedWeaponItemInstanceModule : global::Il2CppSystem.Object
+    public partial class RangedWeaponItemInstanceModule : global::Sons.Inventory.ItemInstanceModule
     {
         public RangedWeaponItemInstanceModule(nint pointer) : base(pointer) { }
         public RangedWeaponItemInstanceModule() : base(global::System.IntPtr.Zero) { }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class StructureElementItemInstanceModule : global::Il2CppSystem.Object
+    public partial class StructureElementItemInstanceModule : global::Sons.Inventory.ItemInstanceModule
     {
         public StructureElementItemInstanceModule(nint pointer) : base(pointer) { }
         public StructureElementItemInstanceModule() : base(global::System.IntPtr.Zero) { }

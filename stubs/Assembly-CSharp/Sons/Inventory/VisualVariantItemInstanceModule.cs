@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class VisualVariantItemInstanceModule : global::Il2CppSystem.Object
+    public partial class VisualVariantItemInstanceModule : global::Sons.Inventory.ItemInstanceModule
     {
         public VisualVariantItemInstanceModule(nint pointer) : base(pointer) { }
         public VisualVariantItemInstanceModule() : base(global::System.IntPtr.Zero) { }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class VolumeContainerItemInstanceModule : global::Il2CppSystem.Object
+    public partial class VolumeContainerItemInstanceModule : global::Sons.Inventory.ItemInstanceModule
     {
         public VolumeContainerItemInstanceModule(nint pointer) : base(pointer) { }
         public VolumeContainerItemInstanceModule() : base(global::System.IntPtr.Zero) { }

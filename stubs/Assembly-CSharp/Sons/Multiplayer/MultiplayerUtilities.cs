@@ -8,7 +8,7 @@ namespace Sons.Multiplayer
         public MultiplayerUtilities() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::BoltEntity GetEntityFromBoltConnectionForServer(global::BoltConnection arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static ulong GetSteamId(object arg0) {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool TryGetComponentInEntityChildren(global::BoltEntity arg0, out object arg1, bool arg2) { arg1 = default!; return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool TryGetComponentInEntityChildren(object arg0, out global::Robby arg1) { arg1 = default!; return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool TryGetComponentInEntityChildren(global::BoltEntity arg0, out global::Sons.Gameplay.Robby arg1, bool arg2) { arg1 = default!; return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool TryGetComponentInEntityChildren(object arg0, out global::Sons.Gameplay.Robby arg1) { arg1 = default!; return default!; }
     }
 }

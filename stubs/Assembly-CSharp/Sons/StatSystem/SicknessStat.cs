@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.StatSystem
 {
-    public partial class SicknessStat : global::Il2CppSystem.Object
+    public partial class SicknessStat : global::Sons.StatSystem.Stat
     {
         public SicknessStat(nint pointer) : base(pointer) { }
         public SicknessStat() : base(global::System.IntPtr.Zero) { }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.StatSystem
 {
-    public partial class Stat : global::Il2CppSystem.Object
+    public partial class Stat : global::Sons.StatSystem.HealthStat
     {
         public Stat(nint pointer) : base(pointer) { }
         public Stat() : base(global::System.IntPtr.Zero) { }

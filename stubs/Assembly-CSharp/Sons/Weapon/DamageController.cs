@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Weapon
 {
-    public partial class DamageController : global::UnityEngine.MonoBehaviour
+    public partial class DamageController : global::Sons.Weapon.DamageCallbackMono
     {
         public DamageController(nint pointer) : base(pointer) { }
         public DamageController() : base(global::System.IntPtr.Zero) { }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Weapon
 {
-    public partial class DamageNode : global::UnityEngine.MonoBehaviour
+    public partial class DamageNode : global::Sons.Weapon.DamageCallbackMono
     {
         public DamageNode(nint pointer) : base(pointer) { }
         public DamageNode() : base(global::System.IntPtr.Zero) { }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Ai.Vail
 {
-    public partial class Group : global::Il2CppSystem.Object
+    public partial class Group : global::UnityEngine.MonoBehaviour
     {
         public Group(nint pointer) : base(pointer) { }
         public Group() : base(global::System.IntPtr.Zero) { }

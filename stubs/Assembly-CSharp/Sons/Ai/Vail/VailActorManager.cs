@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Ai.Vail
 {
-    public partial class VailActorManager : global::Il2CppSystem.Object
+    public partial class VailActorManager : global::UnityEngine.MonoBehaviour
     {
         public VailActorManager(nint pointer) : base(pointer) { }
         public VailActorManager() : base(global::System.IntPtr.Zero) { }

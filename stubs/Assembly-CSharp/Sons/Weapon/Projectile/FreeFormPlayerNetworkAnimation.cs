@@ -2,9 +2,10 @@
 #nullable disable
 namespace Sons.Weapon.Projectile
 {
-    public partial class FreeFormPlayerNetworkAnimation : global::Il2CppSystem.Object
+    public partial class FreeFormPlayerNetworkAnimation : global::UnityEngine.MonoBehaviour
     {
         public FreeFormPlayerNetworkAnimation(nint pointer) : base(pointer) { }
         public FreeFormPlayerNetworkAnimation() : base(global::System.IntPtr.Zero) { }
+        public global::RemotelyAnticipatedStructures RemotelyAnticipatedStructures { get; set; }
     }
 }

@@ -27,6 +27,7 @@ namespace Sons.Wearable.Clothing
             {
                 public Instance(nint pointer) : base(pointer) { }
                 public Instance() : base(global::System.IntPtr.Zero) { }
+                public static global::UnityEngine.GameObject gameObject;
             }
         }
     }

@@ -6,7 +6,7 @@ namespace TheForest.Items.Inventory
     {
         public PlayerInventory(nint pointer) : base(pointer) { }
         public PlayerInventory() : base(global::System.IntPtr.Zero) { }
-        public global::InventoryProps _InventoryProps_k__BackingField;
+        public global::Sons.Player.InventoryProps _InventoryProps_k__BackingField;
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Inventory.ItemInstance> _equipmentSlots;
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Inventory.ItemInstance> _equipmentSlotsNext;
         public global::Sons.Inventory.ItemInstance RightHandItem { get; set; }
@@ -49,9 +49,9 @@ namespace TheForest.Items.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool? IsSlotLocked(global::Sons.Items.Core.EquipmentSlot arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
         public global::Sons.Cutscenes.InventoryCutscene _inventoryCutscene;
-        public global::InventoryProps InventoryProps { get; set; }
+        public global::Sons.Player.InventoryProps InventoryProps { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int AmountOf(int arg0, bool arg1, bool arg2) {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::InventoryProps.PropDefinition GetPropDefinitionForItem(int arg0, global::Il2CppSystem.Nullable<global::Sons.Items.Core.EquipmentSlot> arg1) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Player.InventoryProps.PropDefinition GetPropDefinitionForItem(int arg0, global::Il2CppSystem.Nullable<global::Sons.Items.Core.EquipmentSlot> arg1) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool RemoveItem(int arg0, int arg1, bool arg2, bool arg3, bool arg4, global::Sons.Inventory.ItemInstance arg5, bool arg6) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void DropItemInternal(int arg0, global::Sons.Inventory.ItemInstance arg1, bool arg2, ref global::UnityEngine.GameObject arg3, int arg4) {  }
         public object _equipmentSlotsIds;

@@ -1,0 +1,107 @@
+// Stand-in for Assembly-CSharp (Sons.Gameplay.Robby): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Sons.Gameplay
+{
+    public partial class Robby : global::UnityEngine.MonoBehaviour
+    {
+        public Robby(nint pointer) : base(pointer) { }
+        public Robby() : base(global::System.IntPtr.Zero) { }
+        public static object FindChopTreeStimuli { get; set; }
+        public static object FindClearStumpStimuli { get; set; }
+        public object _orderData;
+        public object _activeOrder;
+        public object _activeOverride;
+        public object _currentOrderOverride;
+        public bool _waitingForOrders;
+        public object _interactingPlayer;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ServerGiveOrders(global::Sons.Gameplay.Robby.OrderType arg0, int arg1, int arg2, global::UnityEngine.Transform arg3) {  }
+        public object _orderCompleteStimuliInstance;
+        public global::UnityEngine.Component _followTransform;
+        public global::Sons.Ai.Vail.StimuliTypes.RobbyDropStimuli _dropStimuliInstance;
+        public global::Sons.Ai.Vail.VailActor _actor;
+        public global::Sons.Gameplay.Robby.InjuredState _injuredState;
+        public enum InjuredState
+        {
+            None,
+        }
+        public partial class OnGiveOrderServer : global::Il2CppSystem.Object
+        {
+            public OnGiveOrderServer(nint pointer) : base(pointer) { }
+            public OnGiveOrderServer() : base(global::System.IntPtr.Zero) { }
+        }
+        public enum OrderType
+        {
+            Get,
+            None,
+            Follow,
+            Attack,
+            Build,
+            Stay,
+            ClearArea,
+            MaintainBase,
+        }
+        public partial class RobbyBuildOrder : global::Il2CppSystem.Object
+        {
+            public RobbyBuildOrder(nint pointer) : base(pointer) { }
+            public RobbyBuildOrder() : base(global::System.IntPtr.Zero) { }
+        }
+        public partial class RobbyClearOrder : global::Il2CppSystem.Object
+        {
+            public RobbyClearOrder(nint pointer) : base(pointer) { }
+            public RobbyClearOrder() : base(global::System.IntPtr.Zero) { }
+        }
+        public partial class RobbyGetOrder : global::Il2CppSystem.Object
+        {
+            public RobbyGetOrder(nint pointer) : base(pointer) { }
+            public RobbyGetOrder() : base(global::System.IntPtr.Zero) { }
+            public string _itemName;
+            public bool _restartAfterExpire;
+            public global::Sons.Ai.Vail.VailControllerOverride _controllerOverride;
+        }
+        public partial class RobbyMaintainOrder : global::Il2CppSystem.Object
+        {
+            public RobbyMaintainOrder(nint pointer) : base(pointer) { }
+            public RobbyMaintainOrder() : base(global::System.IntPtr.Zero) { }
+        }
+        public partial class RobbyOrder : global::Il2CppSystem.Object
+        {
+            public RobbyOrder(nint pointer) : base(pointer) { }
+            public RobbyOrder() : base(global::System.IntPtr.Zero) { }
+            public string _itemName;
+            public bool _enabled;
+        }
+        public partial class RobbyStayOrder : global::Il2CppSystem.Object
+        {
+            public RobbyStayOrder(nint pointer) : base(pointer) { }
+            public RobbyStayOrder() : base(global::System.IntPtr.Zero) { }
+        }
+        public partial class RunningRobbyOrder : global::Il2CppSystem.Object
+        {
+            public RunningRobbyOrder(nint pointer) : base(pointer) { }
+            public RunningRobbyOrder() : base(global::System.IntPtr.Zero) { }
+            public float _startTime;
+            public bool _receivedCompleted;
+            public object _dropLocationType;
+        }
+        public partial class RunOrder : global::Il2CppSystem.Object
+        {
+            public RunOrder(nint pointer) : base(pointer) { }
+            public RunOrder() : base(global::System.IntPtr.Zero) { }
+        }
+        public partial class ServerStartTakingOrders : global::Il2CppSystem.Object
+        {
+            public ServerStartTakingOrders(nint pointer) : base(pointer) { }
+            public ServerStartTakingOrders() : base(global::System.IntPtr.Zero) { }
+        }
+        public partial class SetInjuredState : global::Il2CppSystem.Object
+        {
+            public SetInjuredState(nint pointer) : base(pointer) { }
+            public SetInjuredState() : base(global::System.IntPtr.Zero) { }
+        }
+        public partial class StartFollowOrder : global::Il2CppSystem.Object
+        {
+            public StartFollowOrder(nint pointer) : base(pointer) { }
+            public StartFollowOrder() : base(global::System.IntPtr.Zero) { }
+        }
+    }
+}
