@@ -1,6 +1,6 @@
 // Stand-in for bolt (TypeId): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public enum TypeId
+public partial struct TypeId
 {
-    Value,
+    public int Value;
 }

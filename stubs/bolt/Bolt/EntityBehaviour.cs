@@ -2,7 +2,7 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class EntityBehaviour<T0> : global::UnityEngine.MonoBehaviour
+    public partial class EntityBehaviour : global::UnityEngine.MonoBehaviour
     {
         public EntityBehaviour(nint pointer) : base(pointer) { }
         public EntityBehaviour() : base(global::System.IntPtr.Zero) { }

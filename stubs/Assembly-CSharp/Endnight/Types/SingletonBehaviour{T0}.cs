@@ -1,0 +1,13 @@
+// Stand-in for Assembly-CSharp (Endnight.Types.SingletonBehaviour): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Endnight.Types
+{
+    public partial class SingletonBehaviour<T0> : global::UnityEngine.MonoBehaviour
+    {
+        public SingletonBehaviour(nint pointer) : base(pointer) { }
+        public SingletonBehaviour() : base(global::System.IntPtr.Zero) { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool TryGetInstance(out T0 arg0) { arg0 = default!; return default!; }
+        public static T0 _instance;
+        public static bool HasInstance { get; set; }
+    }
+}
