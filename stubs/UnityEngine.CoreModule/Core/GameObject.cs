@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.CoreModule (UnityEngine.GameObject): a named object holding components, with a Transform hierarchy.
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine;
@@ -55,6 +56,7 @@ public sealed partial class GameObject : Object
     public string tag
     {
         get => _tag;
+        [MethodImpl(MethodImplOptions.NoInlining)]
         set => _tag = value ?? "Untagged";
     }
 
@@ -89,7 +91,6 @@ public sealed partial class GameObject : Object
     {
         component.Owner = this;
         ComponentList.Add(component);
-        component.name = name;
     }
 
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -117,7 +118,6 @@ public sealed partial class GameObject : Object
         var old = transform;
         var replacement = (Transform)CreateInstance(transformType);
         replacement.Owner = this;
-        replacement.name = name;
         replacement.TakeOver(old);
         ComponentList[0] = replacement;
         return replacement;
