@@ -58,7 +58,7 @@ public static class InteropAnimationHandleBoundary
             return false;
         }
 
-        var contract = original.DeclaringType!.FullName + "::" + original.Name!;
+        var contract = original.DeclaringType!.FullName + "::" + (string)original.Name!;
         return contract switch
         {
             ScenePrefix + "ReadSceneIntsInternal" or ScenePrefix + "ReadSceneFloatsInternal"

@@ -205,7 +205,7 @@ internal static class InteropNativeCallStubs
             enclosingType,
             imports,
             pins,
-            directAbi: true);
+            directCall: true);
         // The delegate is pushed first as the receiver, then the non-null this pointer, then the
         // arguments in Invoke's order.
         instructions.Add(CilOpCodes.Ldsfld, delegateField);

@@ -58,7 +58,7 @@ public static class InteropNativeReferenceAtomic
         using var scope = new InteropNativeReferenceScope(compareExchange ? 3 : 2);
         try
         {
-            IntPtr slot = scope.ReferenceAddress(location, slotClass, allowNull: true);
+            IntPtr slot = scope.ReferenceAddress(location, slotClass, writable: true);
             // The slot is passed as its own address, matching the by-ref first parameter that
             // ValidateMethod requires. Exchange leaves the third entry null.
             void** arguments = stackalloc void*[3];

@@ -4,7 +4,6 @@ using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppInterop.Runtime.Runtime;
-using Il2CppInterop.Runtime.Runtime.VersionSpecific.MethodInfo;
 
 namespace Dortelio.Preloader;
 
@@ -162,7 +161,7 @@ public static class InteropNativeReferenceReturn
 			// the method returns.
 			InteropReferenceLocation scopedReceiver =
 				InteropNativeReferenceStorage.Field<TReceiver, THolder>(
-					receiver, ownerFieldPointerName, writable: true);
+					receiver, ownerFieldPointerName, isReadOnly: false);
 			nint exception = nint.Zero;
 			// The byref result of the invoke is discarded. A native exception is rethrown as a
 			// managed one.

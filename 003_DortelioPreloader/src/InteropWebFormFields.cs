@@ -58,7 +58,7 @@ internal static class InteropWebFormFields
 		    owner.NewType.IsInterface || owner.NewType.GenericParameters.Count != 0 ||
 		    owner.NewType.BaseType?.FullName != "Il2CppSystem.Object" ||
 		    (object)owner.NewType.DeclaringModule != (object)imports.Module ||
-		    (object)resolver.ResolveRaw(source.ToTypeSignature(), requireResolveNow: true)?.Resolve() != (object)owner.NewType ||
+		    (object)resolver.ResolveRaw(source.ToTypeSignature(), true)?.Resolve() != (object)owner.NewType ||
 		    original.Fields.Count != StaticFields.Length || original.Fields.Any(field =>
 			    !field.IsStatic || !IsByteArray(field.Signature?.FieldType)) ||
 		    !original.Fields.Select(field => (string)field.Name).OrderBy(name => name)

@@ -198,7 +198,7 @@ internal static class InteropWwwAssembly
             }
             // Only WrapNonExceptionThrows = true is accepted, and it is re-emitted with the target
             // module's corlib Boolean.
-            if (original.Signature.NamedArguments[0] is not { MemberType: CustomAttributeArgumentMemberType.Property, MemberName: "WrapNonExceptionThrows", ArgumentType.FullName: "System.Boolean", Argument.ArgumentType.FullName: "System.Boolean", Argument.Element: true })
+            if (original.Signature.NamedArguments[0] is not { MemberType: CustomAttributeArgumentMemberType.Property, MemberName.Value: "WrapNonExceptionThrows", ArgumentType.FullName: "System.Boolean", Argument.ArgumentType.FullName: "System.Boolean", Argument.Element: true })
             {
                 throw Invalid("the runtime compatibility property differs from its inspected contract");
             }
