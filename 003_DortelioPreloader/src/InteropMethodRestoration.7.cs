@@ -11,7 +11,6 @@ using AsmResolver.PE.DotNet.Metadata.Tables;
 
 
 using Il2CppInterop.Common.XrefScans;
-using Il2CppInterop.Runtime.XrefScans;
 
 using Microsoft.Extensions.Logging;
 

@@ -15,7 +15,7 @@ internal sealed class RedNativeDetourCompatibility :
         _native = native;
     }
 
-    internal static RedLoader.Unity.IL2CPP.Hook.INativeDetour Create(
+    internal static RedNativeDetourCompatibility Create(
         IntPtr original,
         Delegate target)
     {

@@ -32,18 +32,23 @@ internal static class TestAssemblies
     /// A patcher plugin whose one assembly patch adds a public class named marker to its target,
     /// or throws when failing is set.
     /// </summary>
-    internal static string Patcher(string directory, string name, string guid, string target, string marker, bool failing = false)
+    internal static string Patcher(string directory, string name, string guid, string target, string marker, bool failing = false) =>
+        Patcher(directory, name, guid, target, marker, typeof(BasePatcher), typeof(PatcherPluginInfoAttribute), typeof(TargetAssemblyAttribute), failing);
+
+    /// <summary>The same patcher written against another loader's patcher contract.</summary>
+    internal static string Patcher(string directory, string name, string guid, string target, string marker,
+        Type basePatcher, Type infoAttribute, Type targetAttribute, bool failing = false)
     {
         using var assembly = NewAssembly(name);
         var module = assembly.MainModule;
         var patcher = new TypeDefinition("TestPatchers", name, TypeAttributes.Public | TypeAttributes.Class,
-            module.ImportReference(typeof(BasePatcher)));
-        patcher.CustomAttributes.Add(Attribute(module, typeof(PatcherPluginInfoAttribute), guid, name, "1.0.0"));
-        patcher.Methods.Add(Constructor(module, typeof(BasePatcher)));
+            module.ImportReference(basePatcher));
+        patcher.CustomAttributes.Add(Attribute(module, infoAttribute, guid, name, "1.0.0"));
+        patcher.Methods.Add(Constructor(module, basePatcher));
 
         var patch = new MethodDefinition("Patch", MethodAttributes.Public, module.TypeSystem.Void);
         patch.Parameters.Add(new ParameterDefinition("assembly", ParameterAttributes.None, module.ImportReference(typeof(AssemblyDefinition))));
-        patch.CustomAttributes.Add(Attribute(module, typeof(TargetAssemblyAttribute), target));
+        patch.CustomAttributes.Add(Attribute(module, targetAttribute, target));
         var il = patch.Body.GetILProcessor();
         if (failing)
         {
