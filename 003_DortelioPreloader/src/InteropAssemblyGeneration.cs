@@ -27,6 +27,16 @@ internal static class InteropAssemblyGeneration
             ? Enumerable.Empty<string>()
             : Directory.EnumerateFiles(options.UnityBaseLibsDir, "*.dll").Order(StringComparer.Ordinal));
         using var game = new InteropAssemblyMetadata(options.Source);
+        // The native type preparations adjust the pinned game and Unity builds before anything is
+        // declared; for any other build each of them leaves both sets as they are.
+        InteropWwwAssembly.Prepare(options, game, unity);
+        InteropNativeWwwType.Prepare(options, game, unity);
+        InteropNativeAudioType.Prepare(options, game, unity);
+        InteropNativeMovieTextureType.Prepare(options, game, unity);
+        InteropNativeVideoTypes.Prepare(options, game, unity);
+        InteropNativeNavMeshTypes.Prepare(options, game, unity);
+        InteropNativeEventDebuggerTypes.Prepare(options, game, unity);
+        InteropNativeStyleEnumType.Prepare(options, game, unity);
         var context = new InteropRewriteContext(options, unity);
         var report = new InteropRestorationReport();
 
@@ -38,6 +48,12 @@ internal static class InteropAssemblyGeneration
         foreach (var assembly in context.Assemblies)
             foreach (var type in assembly.Types.ToArray())
                 DeclareMembers(type);
+        // Restored Unity types and fields need every wrapper declared; the native bodies come
+        // last, over the declared wrappers.
+        InteropTypeRestoration.Restore(context);
+        InteropFieldRestoration.Restore(context);
+        InteropAwaiterGeneration.Generate(context);
+        InteropWwwAssembly.RestoreAttributes(context);
         InteropMethodBodies.Generate(context);
 
         Directory.CreateDirectory(options.OutputDir);
@@ -214,6 +230,23 @@ internal static class InteropAssemblyGeneration
                 Rva = InteropAttributeValues.ExtractRva(method),
                 FileOffset = InteropAttributeValues.ExtractOffset(method),
             });
+        }
+
+        // A delegate wrapper converts from the CLR Action/Func of its Invoke signature.
+        if (original.BaseType?.FullName == "System.MulticastDelegate"
+            && type.Methods.FirstOrDefault(method => method.NewMethod.Name == "Invoke") is { } invoke
+            && InteropDelegateContracts.TryGetManagedDelegate(imports.Module, invoke.NewMethod.Signature!, out var managed))
+        {
+            var self = ((ITypeDescriptor)type.SelfSubstitutedRef).ToTypeSignature();
+            var conversion = new MethodDefinition("op_Implicit",
+                MethodAttributes.Public | MethodAttributes.Static | MethodAttributes.SpecialName | MethodAttributes.HideBySig,
+                MethodSignature.CreateStatic(self));
+            InteropMethodDeclarations.AddParameter(conversion, managed, "callback");
+            conversion.CilMethodBody = new CilMethodBody();
+            conversion.CilMethodBody.Instructions.Add(CilOpCodes.Ldarg_0);
+            conversion.CilMethodBody.Instructions.Add(CilOpCodes.Call, InteropDelegateContracts.Conversion(imports.Module, self));
+            conversion.CilMethodBody.Instructions.Add(CilOpCodes.Ret);
+            target.Methods.Add(conversion);
         }
     }
 

@@ -50,6 +50,11 @@ public sealed class InteropGenerationTests : IDisposable
         Assert.True(File.Exists(Path.Combine(Interop, "solmerel-interop-cache.json")));
         Assert.True(File.Exists(Interop + ".restoration.json"));
         Assert.Equal("completed", Services.GetProperty("assemblyPatching").GetProperty("status").GetString());
+        using var unity = Mono.Cecil.AssemblyDefinition.ReadAssembly(Path.Combine(Interop, "UnityEngine.CoreModule.dll"));
+        var wrapper = unity.MainModule.GetType("UnityEngine.Object");
+        Assert.Equal("Il2CppSystem.Object", wrapper.BaseType.FullName);
+        Assert.Contains(wrapper.Methods, method => method.Name == "Touch" && method.HasBody);
+        Assert.Contains(wrapper.Fields, field => field.Name.StartsWith("NativeMethodInfoPtr_Touch"));
     }
 
     [Fact]

@@ -143,7 +143,7 @@ internal static class TestAssemblies
 
     /// <summary>
     /// The managed assemblies a stand-in game keeps in place of GameAssembly and its metadata: a
-    /// small mscorlib (Object, ValueType, Void) and UnityEngine.CoreModule with one class and one
+    /// small mscorlib (Object, ValueType, Void, delegates with Action) and UnityEngine.CoreModule with one class and one
     /// struct, each class with a constructor and a method.
     /// </summary>
     internal static void GameAssemblies(string directory)
@@ -157,6 +157,17 @@ internal static class TestAssemblies
             var voidType = new TypeDefinition("System", "Void", TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.SequentialLayout, module.Types[^1]);
             module.Types.Add(voidType);
             objectType.Methods.Add(Constructor(module, voidType, null));
+            // Delegates, with System.Action for the awaiter contract.
+            var delegateType = new TypeDefinition("System", "Delegate", TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Class, objectType);
+            var multicast = new TypeDefinition("System", "MulticastDelegate", TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Class, delegateType);
+            var action = new TypeDefinition("System", "Action", TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.Class, multicast);
+            action.Methods.Add(new MethodDefinition("Invoke", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig, voidType)
+            {
+                ImplAttributes = MethodImplAttributes.Runtime | MethodImplAttributes.Managed,
+            });
+            module.Types.Add(delegateType);
+            module.Types.Add(multicast);
+            module.Types.Add(action);
             Write(corlib, directory);
         }
         using var unity = NewAssembly("UnityEngine.CoreModule");
