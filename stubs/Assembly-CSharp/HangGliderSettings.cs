@@ -10,13 +10,13 @@ public partial class HangGliderSettings : global::UnityEngine.MonoBehaviour
     public float HeadingInputRate { get; set; }
     public float PitchInputRate { get; set; }
     public float TiltInputRate { get; set; }
-    public object ShapedPitchFactorCurve { get; set; }
+    public global::Il2CppSystem.Object ShapedPitchFactorCurve { get; set; }
     public float BaseDownPitchForce { get; set; }
     public float ConstantDownForce { get; set; }
     public float UpPitchDownForce { get; set; }
     public global::UnityEngine.Vector3 ConstantForwardForce { get; set; }
     public float HeightFromGroundDisconnect { get; set; }
-    public object ObstacleLayers { get; set; }
+    public int ObstacleLayers { get; set; }
     public float TiltRotationScale { get; set; }
     public int VelocityFade { get; set; }
     public float HeadingFade { get; set; }

@@ -18,9 +18,9 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     public bool onRope;
     public float _disableSwimmingTimer;
     public float _forceDisableSwimmingAfter;
-    public object _rootPosition;
+    public global::FMOD.VECTOR _rootPosition;
     public bool onRopeWithGroundBelow;
-    public object _waterMinHeightRange;
+    public global::FMOD.VECTOR _waterMinHeightRange;
     public bool _swimLayerChange;
     public bool waterBlock;
     public float _underWaterOffset;
@@ -37,25 +37,26 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetIsSwimming(bool arg0) {  }
     public bool enabled;
     public float _knockdownTime;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _forceLocalPosZero;
+    public global::ForceLocalPosZero _forceLocalPosZero;
     public global::Il2CppSystem.Collections.Generic.List<global::IKnockDownReceiver> _knockDownReceivers;
     public global::Il2CppSystem.Collections.Generic.List<global::ICutsceneDisconnectReceiver> _cutsceneDisconnectReceivers;
     public global::UnityEngine.Rigidbody controller;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
     public bool doingFullBodyAction;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object StopCoroutine(string arg0) {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object UnregisterLayerBehaviourActivators(global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Animation.ILayerBehaviourActivator> arg0) {  return default!; }
     public object OnActionInterrupted { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object RegisterLayerBehaviourActivators(global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Animation.ILayerBehaviourActivator> arg0) {  return default!; }
     public bool _spineBendEnabled;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SetPlayerLocked(bool arg0) {  return default!; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Object GetComponentInParent<TM0>(bool arg0) {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentInParent<TM0>(bool arg0) {  return default!; }
     public static object smoothEnableLayerNew;
-    public static object _smoothEnableLayerNew_d__286;
     public bool IsUnderwater { get; set; }
     public global::UnityEngine.Coroutine _smoothResetCameraYPositionRoutine;
     public global::UnityEngine.Vector2 _lastInputMovement;
     public bool _isNetworkPlayer;
     public bool cliffClimb;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase GetComponent<TM0>() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponent<TM0>() {  return default!; }
     public bool _isSwimming;
     public bool useRootMotion;
     public bool lockGravity;
@@ -96,4 +97,65 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsMidHitReact() {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsMidSlideDown() {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnAnimatorMove() {  }
+    public int Length { get; set; }
+    public global::PlayerAnimatorControl this[int index] { get => default!; set { } }
+    public partial class _FinalizeSledding_d__393 : global::Il2CppSystem.Object
+    {
+        public _FinalizeSledding_d__393(nint pointer) : base(pointer) { }
+        public _FinalizeSledding_d__393() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _fixExitClimbPosition_d__262 : global::Il2CppSystem.Object
+    {
+        public _fixExitClimbPosition_d__262(nint pointer) : base(pointer) { }
+        public _fixExitClimbPosition_d__262() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _ScaleCapsuleForSledding_d__399 : global::Il2CppSystem.Object
+    {
+        public _ScaleCapsuleForSledding_d__399(nint pointer) : base(pointer) { }
+        public _ScaleCapsuleForSledding_d__399() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _smoothDisableLayer_d__285 : global::Il2CppSystem.Object
+    {
+        public _smoothDisableLayer_d__285(nint pointer) : base(pointer) { }
+        public _smoothDisableLayer_d__285() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _smoothDisableLayerNew_d__297 : global::Il2CppSystem.Object
+    {
+        public _smoothDisableLayerNew_d__297(nint pointer) : base(pointer) { }
+        public _smoothDisableLayerNew_d__297() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _smoothDisableLayerNew_d__298 : global::Il2CppSystem.Object
+    {
+        public _smoothDisableLayerNew_d__298(nint pointer) : base(pointer) { }
+        public _smoothDisableLayerNew_d__298() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _smoothEnableLayer_d__284 : global::Il2CppSystem.Object
+    {
+        public _smoothEnableLayer_d__284(nint pointer) : base(pointer) { }
+        public _smoothEnableLayer_d__284() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _smoothEnableLayerNew_d__286 : global::Il2CppSystem.Object
+    {
+        public _smoothEnableLayerNew_d__286(nint pointer) : base(pointer) { }
+        public _smoothEnableLayerNew_d__286() : base(global::System.IntPtr.Zero) { }
+        public int __1__state;
+        public int l;
+        public global::UnityEngine.Object __4__this;
+        public static object MoveNext { get; set; }
+    }
+    public partial class _smoothEnableLayerNew_d__287 : global::Il2CppSystem.Object
+    {
+        public _smoothEnableLayerNew_d__287(nint pointer) : base(pointer) { }
+        public _smoothEnableLayerNew_d__287() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _SmoothResetCameraYPositionRoutine_d__222 : global::Il2CppSystem.Object
+    {
+        public _SmoothResetCameraYPositionRoutine_d__222(nint pointer) : base(pointer) { }
+        public _SmoothResetCameraYPositionRoutine_d__222() : base(global::System.IntPtr.Zero) { }
+    }
+    public partial class _StandUpFromCrashRoutine_d__329 : global::Il2CppSystem.Object
+    {
+        public _StandUpFromCrashRoutine_d__329(nint pointer) : base(pointer) { }
+        public _StandUpFromCrashRoutine_d__329() : base(global::System.IntPtr.Zero) { }
+    }
 }

@@ -6,12 +6,13 @@ namespace Ballistics
     {
         public BallisticSettings(nint pointer) : base(pointer) { }
         public BallisticSettings() : base(global::System.IntPtr.Zero) { }
+        public global::UnityEngine.QueryTriggerInteraction TriggerInteraction { get; set; }
         public bool BallisticMaterials { get; set; }
         public global::Ballistics.BallisticMaterial DefaultBallisticMaterial { get; set; }
         public float MaximumDeltaTime { get; set; }
         public bool BulletDrop { get; set; }
         public bool BulletDrag { get; set; }
-        public object WindVelocity { get; set; }
+        public global::FMOD.VECTOR WindVelocity { get; set; }
         public float AirDensity { get; set; }
     }
 }

@@ -6,10 +6,12 @@ namespace Construction
     {
         public Structure(nint pointer) : base(pointer) { }
         public Structure() : base(global::System.IntPtr.Zero) { }
-        public int TypeID { get; set; }
+        public ushort TypeID { get; set; }
         public uint? InstanceID { get; set; }
         public global::UnityEngine.Transform ElementRoot { get; set; }
         public object _structures;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::Directions> Supporting { get; set; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::Directions> SupportedBy { get; set; }
         public bool enabled;
         public global::UnityEngine.GameObject gameObject;
         public object SuperStructure { get; set; }

@@ -2,12 +2,10 @@
 #nullable disable
 namespace FMOD
 {
-    public partial class VECTOR : global::Il2CppSystem.Object
+    public partial struct VECTOR
     {
-        public VECTOR(nint pointer) : base(pointer) { }
-        public VECTOR() : base(global::System.IntPtr.Zero) { }
-        public object x;
-        public object y;
-        public object z;
+        public float x;
+        public float y;
+        public float z;
     }
 }

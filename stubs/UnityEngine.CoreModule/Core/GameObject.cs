@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.CoreModule (UnityEngine.GameObject): a named object holding components, with a Transform hierarchy.
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine;
@@ -55,6 +56,7 @@ public sealed partial class GameObject : Object
     public string tag
     {
         get => _tag;
+        [MethodImpl(MethodImplOptions.NoInlining)]
         set => _tag = value ?? "Untagged";
     }
 
@@ -89,7 +91,6 @@ public sealed partial class GameObject : Object
     {
         component.Owner = this;
         ComponentList.Add(component);
-        component.name = name;
     }
 
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -117,7 +118,6 @@ public sealed partial class GameObject : Object
         var old = transform;
         var replacement = (Transform)CreateInstance(transformType);
         replacement.Owner = this;
-        replacement.name = name;
         replacement.TakeOver(old);
         ComponentList[0] = replacement;
         return replacement;
@@ -140,6 +140,13 @@ public sealed partial class GameObject : Object
 
     public Il2CppArrayBase<T> GetComponents<T>() => new EngineArray<T>(ComponentList.OfType<T>());
 
+    /// <summary>Fills a list with the components of a type (the list is cleared first).</summary>
+    public void GetComponents<T>(Il2CppSystem.Collections.Generic.List<T> results)
+    {
+        results.Clear();
+        foreach (var component in ComponentList.OfType<T>()) results.Add(component);
+    }
+
     public Il2CppReferenceArray<Component> GetComponents(Il2CppSystem.Type type) =>
         new(type.ManagedType == null ? System.Array.Empty<Component>() : ComponentList.Where(type.ManagedType.IsInstanceOfType).ToArray());
 
@@ -155,6 +162,21 @@ public sealed partial class GameObject : Object
 
     public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) =>
         new EngineArray<T>(SelfAndDescendants(includeInactive).SelectMany(g => g.ComponentList.OfType<T>()));
+
+    /// <summary>Fills a list with the components of a type on this object and its children (the list is cleared first).</summary>
+    public void GetComponentsInChildren<T>(bool includeInactive, Il2CppSystem.Collections.Generic.List<T> result)
+    {
+        result.Clear();
+        foreach (var component in GetComponentsInChildren<T>(includeInactive)) result.Add(component);
+    }
+
+    public void GetComponentsInChildren<T>(Il2CppSystem.Collections.Generic.List<T> results) => GetComponentsInChildren(false, results);
+
+    public void GetComponentsInParent<T>(bool includeInactive, Il2CppSystem.Collections.Generic.List<T> results)
+    {
+        results.Clear();
+        foreach (var component in GetComponentsInParent<T>(includeInactive)) results.Add(component);
+    }
 
     public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
@@ -242,7 +264,7 @@ public sealed partial class GameObject : Object
 
     internal override void DestroyNow()
     {
-        if (IsDestroyed) return;
+        if (Destroyed) return;
         var own = transform;
         foreach (var child in own.Children.ToList()) child.gameObject.DestroyNow();
         foreach (var component in ComponentList.OfType<MonoBehaviour>().ToList()) component.DestroyNow();

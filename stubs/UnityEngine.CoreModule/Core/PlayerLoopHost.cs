@@ -90,6 +90,13 @@ public static partial class PlayerLoopHost
         foreach (var match in matches) Stop(match);
     }
 
+    internal static void StopNamed(MonoBehaviour owner, string methodName)
+    {
+        List<Coroutine> matches;
+        lock (Gate) matches = Routines.Where(r => ReferenceEquals(r.Owner, owner) && r.MethodName == methodName).ToList();
+        foreach (var match in matches) Stop(match);
+    }
+
     internal static void StopAll(MonoBehaviour owner)
     {
         List<Coroutine> matches;
@@ -172,6 +179,12 @@ public static partial class PlayerLoopHost
             }
 
             var current = top.Current;
+            if (current == null && top.CurrentManaged is System.Collections.IEnumerator managed and not Il2CppSystem.Object)
+            {
+                routine.Stack.Push(new Il2CppSystem.Collections.IEnumerator(managed));
+                continue;
+            }
+
             switch (current)
             {
                 case null:

@@ -2,9 +2,11 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class NetworkState_Meta : global::Il2CppSystem.Object
+    public partial class NetworkState_Meta : global::Bolt.NetworkObj_Meta
     {
         public NetworkState_Meta(nint pointer) : base(pointer) { }
         public NetworkState_Meta() : base(global::System.IntPtr.Zero) { }
+        public global::TypeId TypeId { get; set; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Bolt.NetworkPropertyInfo> Properties { get; set; }
     }
 }

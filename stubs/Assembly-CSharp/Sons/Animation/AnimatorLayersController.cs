@@ -9,6 +9,24 @@ namespace Sons.Animation
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RegisterLayerBehaviourDisabler(global::Sons.Animation.ILayerBehaviourActivator arg0) {  }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _animator;
         public object _layersData;
-        public static object LayerBehaviours { get; set; }
+        public partial class LayerBehaviours : global::Il2CppSystem.Object
+        {
+            public LayerBehaviours(nint pointer) : base(pointer) { }
+            public LayerBehaviours() : base(global::System.IntPtr.Zero) { }
+            public static object Enable { get; set; }
+        }
+        public partial class LayerData : global::Il2CppSystem.Object
+        {
+            public LayerData(nint pointer) : base(pointer) { }
+            public LayerData() : base(global::System.IntPtr.Zero) { }
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RefreshState(global::UnityEngine.Animator arg0) {  }
+            public float WeightAlpha { get; set; }
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateCurrentWeight() {  }
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ApplyTo(global::UnityEngine.Animator arg0) {  }
+            public int Layer { get; set; }
+            public object Behaviour { get; set; }
+            public object Disablers { get; set; }
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoveDisabler(global::Sons.Animation.ILayerBehaviourActivator arg0) {  }
+        }
     }
 }

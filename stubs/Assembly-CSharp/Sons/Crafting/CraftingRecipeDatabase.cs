@@ -2,10 +2,11 @@
 #nullable disable
 namespace Sons.Crafting
 {
-    public partial class CraftingRecipeDatabase : global::Il2CppSystem.Object
+    public partial class CraftingRecipeDatabase : global::UnityEngine.MonoBehaviour
     {
         public CraftingRecipeDatabase(nint pointer) : base(pointer) { }
         public CraftingRecipeDatabase() : base(global::System.IntPtr.Zero) { }
-        public object _recipes;
+        public global::Il2CppSystem.Object _recipes;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetRecipeById(int arg0, out global::Sons.Crafting.Structures.StructureRecipe arg1) { arg1 = default!; return default!; }
     }
 }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class VolumeContainerItemInstanceModule : global::Il2CppSystem.Object
+    public partial class VolumeContainerItemInstanceModule : global::Sons.Inventory.ItemInstanceModule
     {
         public VolumeContainerItemInstanceModule(nint pointer) : base(pointer) { }
         public VolumeContainerItemInstanceModule() : base(global::System.IntPtr.Zero) { }
@@ -10,7 +10,7 @@ namespace Sons.Inventory
         public float _CurrentVolume_k__BackingField;
         public bool _isInstantiated;
         public global::Sons.Items.Core.VolumeContainerItemData _data;
-        public object OnVolumeChanged { get; set; }
+        public global::UnityEngine.Events.UnityEvent<float> OnVolumeChanged { get; set; }
         public global::Sons.Items.Core.StatRecipe _statRecipe;
         public float CurrentVolume { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Empty(float arg0) {  }

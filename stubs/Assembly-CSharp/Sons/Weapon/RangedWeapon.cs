@@ -6,11 +6,11 @@ namespace Sons.Weapon
     {
         public RangedWeapon(nint pointer) : base(pointer) { }
         public RangedWeapon() : base(global::System.IntPtr.Zero) { }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _ammo;
+        public global::Sons.Weapon.RangedWeapon.Ammo _ammo;
         public int _weaponItemId;
         public bool _isLocalPlayer;
         public bool _controlledByAI;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
         public global::UnityEngine.Object _weaponMods;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _itemData;
         public global::UnityEngine.Transform transform;
