@@ -40,6 +40,21 @@ public sealed class PreloaderStartTests : IDisposable
     }
 
     [Fact]
+    public void ChainloaderHookStateReportsTheUnloadableGameAssembly()
+    {
+        TestAssemblies.InteropOutput(Path.Combine(BepInExRoot, "interop"));
+        Configure("UpdateInteropAssemblies = false");
+
+        _run.Start();
+
+        var hook = JsonDocument.Parse(File.ReadAllText(
+            Path.Combine(BepInExRoot, "plugins", "SolmeRelLoader", "solmerel-il2cpp-hook-state.json"))).RootElement;
+        Assert.Equal("game-assembly-missing", hook.GetProperty("status").GetString());
+        Assert.False(hook.GetProperty("runtimeInvokePatched").GetBoolean());
+        Assert.False(hook.GetProperty("chainloaderExecutionStarted").GetBoolean());
+    }
+
+    [Fact]
     public void InvalidExistingOutputWithUpdatesOffStopsTheStart()
     {
         TestAssemblies.InteropOutput(Path.Combine(BepInExRoot, "interop"));
