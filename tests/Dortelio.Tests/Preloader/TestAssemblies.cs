@@ -32,18 +32,23 @@ internal static class TestAssemblies
     /// A patcher plugin whose one assembly patch adds a public class named marker to its target,
     /// or throws when failing is set.
     /// </summary>
-    internal static string Patcher(string directory, string name, string guid, string target, string marker, bool failing = false)
+    internal static string Patcher(string directory, string name, string guid, string target, string marker, bool failing = false) =>
+        Patcher(directory, name, guid, target, marker, typeof(BasePatcher), typeof(PatcherPluginInfoAttribute), typeof(TargetAssemblyAttribute), failing);
+
+    /// <summary>The same patcher written against another loader's patcher contract.</summary>
+    internal static string Patcher(string directory, string name, string guid, string target, string marker,
+        Type basePatcher, Type infoAttribute, Type targetAttribute, bool failing = false)
     {
         using var assembly = NewAssembly(name);
         var module = assembly.MainModule;
         var patcher = new TypeDefinition("TestPatchers", name, TypeAttributes.Public | TypeAttributes.Class,
-            module.ImportReference(typeof(BasePatcher)));
-        patcher.CustomAttributes.Add(Attribute(module, typeof(PatcherPluginInfoAttribute), guid, name, "1.0.0"));
-        patcher.Methods.Add(Constructor(module, typeof(BasePatcher)));
+            module.ImportReference(basePatcher));
+        patcher.CustomAttributes.Add(Attribute(module, infoAttribute, guid, name, "1.0.0"));
+        patcher.Methods.Add(Constructor(module, basePatcher));
 
         var patch = new MethodDefinition("Patch", MethodAttributes.Public, module.TypeSystem.Void);
         patch.Parameters.Add(new ParameterDefinition("assembly", ParameterAttributes.None, module.ImportReference(typeof(AssemblyDefinition))));
-        patch.CustomAttributes.Add(Attribute(module, typeof(TargetAssemblyAttribute), target));
+        patch.CustomAttributes.Add(Attribute(module, targetAttribute, target));
         var il = patch.Body.GetILProcessor();
         if (failing)
         {
@@ -138,7 +143,7 @@ internal static class TestAssemblies
 
     /// <summary>
     /// The managed assemblies a stand-in game keeps in place of GameAssembly and its metadata: a
-    /// small mscorlib (Object, ValueType, Void) and UnityEngine.CoreModule with one class and one
+    /// small mscorlib (Object, ValueType, Void, delegates with Action) and UnityEngine.CoreModule with one class and one
     /// struct, each class with a constructor and a method.
     /// </summary>
     internal static void GameAssemblies(string directory)
@@ -152,6 +157,17 @@ internal static class TestAssemblies
             var voidType = new TypeDefinition("System", "Void", TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.SequentialLayout, module.Types[^1]);
             module.Types.Add(voidType);
             objectType.Methods.Add(Constructor(module, voidType, null));
+            // Delegates, with System.Action for the awaiter contract.
+            var delegateType = new TypeDefinition("System", "Delegate", TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Class, objectType);
+            var multicast = new TypeDefinition("System", "MulticastDelegate", TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Class, delegateType);
+            var action = new TypeDefinition("System", "Action", TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.Class, multicast);
+            action.Methods.Add(new MethodDefinition("Invoke", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig, voidType)
+            {
+                ImplAttributes = MethodImplAttributes.Runtime | MethodImplAttributes.Managed,
+            });
+            module.Types.Add(delegateType);
+            module.Types.Add(multicast);
+            module.Types.Add(action);
             Write(corlib, directory);
         }
         using var unity = NewAssembly("UnityEngine.CoreModule");
