@@ -4,7 +4,6 @@ public partial class AnimationSync : global::UnityEngine.MonoBehaviour
 {
     public AnimationSync(nint pointer) : base(pointer) { }
     public AnimationSync() : base(global::System.IntPtr.Zero) { }
-    public bool enabled;
     public int _cachedThreadRunnerInstanceId;
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _driver;
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _driverMoveProxyInstance;
@@ -12,8 +11,6 @@ public partial class AnimationSync : global::UnityEngine.MonoBehaviour
     public object _data;
     public object _syncParameterHashes;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RevalidateSyncData() {  }
-    public bool isActiveAndEnabled;
-    public global::UnityEngine.Transform transform;
     public int Length { get; set; }
     public global::AnimationSync this[int index] { get => default!; set { } }
 }

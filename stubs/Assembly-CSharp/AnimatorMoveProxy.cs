@@ -4,7 +4,5 @@ public partial class AnimatorMoveProxy : global::UnityEngine.MonoBehaviour
 {
     public AnimatorMoveProxy(nint pointer) : base(pointer) { }
     public AnimatorMoveProxy() : base(global::System.IntPtr.Zero) { }
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase gameObject;
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _receiver;
-    public bool enabled;
 }

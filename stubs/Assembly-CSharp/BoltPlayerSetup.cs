@@ -4,8 +4,6 @@ public partial class BoltPlayerSetup : global::UnityEngine.MonoBehaviour
 {
     public BoltPlayerSetup(nint pointer) : base(pointer) { }
     public BoltPlayerSetup() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
-    public bool enabled;
     public global::BoltEntity entity;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoteAttached() {  }
     public static object Update { get; set; }
@@ -20,7 +18,6 @@ public partial class BoltPlayerSetup : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnClothingUnequipped(int arg0, object arg1) {  }
     public global::Sons.Weapon.DamageController _damageController;
     public global::BoltEntity _entity;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase gameObject;
     public static object SendPlayerHit { get; set; }
     public global::UnityEngine.Object _inventory;
     public global::UnityEngine.Object _inventoryProps;

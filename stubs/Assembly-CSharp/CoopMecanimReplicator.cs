@@ -11,8 +11,6 @@ public partial class CoopMecanimReplicator : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LateUpdate() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Animator GetTargetAnimator() {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetNextOrCurrentAnimatorState(int arg0) {  return default!; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
-    public bool enabled;
     public global::BoltEntity entity;
     public static object UpdateOwner { get; set; }
     public static object UpdateOwnerEventSync { get; set; }
@@ -21,7 +19,6 @@ public partial class CoopMecanimReplicator : global::UnityEngine.MonoBehaviour
     public static object DoCrossFade { get; set; }
     public static object SendStateEventsForCurrentState { get; set; }
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _entity;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentInParent<TM0>(bool arg0) {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
     public bool _hasSetLayerIndices;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Detached() {  }

@@ -4,8 +4,6 @@ public partial class CraftingResultLayoutItem : global::UnityEngine.MonoBehaviou
 {
     public CraftingResultLayoutItem(nint pointer) : base(pointer) { }
     public CraftingResultLayoutItem() : base(global::System.IntPtr.Zero) { }
-    public bool isActiveAndEnabled;
     public global::Sons.Inventory.ItemInstance ItemInstance { get; set; }
-    public global::UnityEngine.GameObject gameObject;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StashToInventory() {  }
 }

@@ -8,6 +8,5 @@ public partial class CraftingResultLayoutItemGroup : global::UnityEngine.MonoBeh
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryAddItem(global::Sons.Inventory.ItemInstance arg0, int arg1, int arg2) {  return default!; }
     public bool _isOneToOneCollection;
     public global::UnityEngine.Object _itemData;
-    public bool isActiveAndEnabled;
     public int _itemId;
 }

@@ -6,22 +6,18 @@ public partial class FirstPersonCharacter : global::UnityEngine.MonoBehaviour
     public FirstPersonCharacter() : base(global::System.IntPtr.Zero) { }
     public bool _isGrounded;
     public bool _canJump;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
     public bool _isAnimControllerSwimming;
     public bool _activeHandlingLanded;
-    public bool enabled;
     public bool _isInMidAction;
     public global::UnityEngine.Rigidbody _rigidbody;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SetIsInMidAction(bool arg0) {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SetAnimatorJumpBool(bool arg0) {  return default!; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object StopCoroutine(string arg0) {  return default!; }
     public bool _jumpTimerIsRunning;
     public bool _isJumping;
     public bool fallShakeBlock;
     public bool _stepHelperEnabled;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object UpdateStepHelperEnabled() {  return default!; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object CancelInvoke(string arg0) {  return default!; }
     public bool jumpCoolDown;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object ClearFallDamageFlag() {  return default!; }
     public float _landingVelocityY;
@@ -29,8 +25,6 @@ public partial class FirstPersonCharacter : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object DisableMovementSlow() {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object UnLockView() {  return default!; }
     public bool _movementLocked;
-    public global::UnityEngine.Transform transform;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentInParent<TM0>(bool arg0) {  return default!; }
     public float _fallDamageVelocity;
     public bool _allowFallDamage;
     public global::UnityEngine.Collider _primaryCollider;

@@ -4,6 +4,5 @@ public partial class IngredientLayoutItem : global::UnityEngine.MonoBehaviour
 {
     public IngredientLayoutItem(nint pointer) : base(pointer) { }
     public IngredientLayoutItem() : base(global::System.IntPtr.Zero) { }
-    public bool isActiveAndEnabled;
     public bool IsHighlighted { get; set; }
 }

@@ -9,5 +9,4 @@ public partial class IngredientLayoutItemGroup : global::UnityEngine.MonoBehavio
     public bool _isOneToOneCollection;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnRemoveItemFromMat(object arg0) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetItemData() {  return default!; }
-    public bool isActiveAndEnabled;
 }

@@ -7,6 +7,4 @@ public partial class LocalPlayerAreaMaskTrigger : global::UnityEngine.MonoBehavi
     public global::Sons.Areas.AreaMask _areaMask;
     public int _appliedCount;
     public object _previousMask;
-    public bool isActiveAndEnabled;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponents<TM0>() {  return default!; }
 }

@@ -16,7 +16,6 @@ public partial class ObjectPhysicsInteractionSfx : global::UnityEngine.MonoBehav
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetItemData() {  return default!; }
     public static string MouseoverEventPath { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PlayEvent(string arg0, global::UnityEngine.Vector3 arg1) {  }
-    public global::UnityEngine.Transform transform;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnCollisionEnter(global::UnityEngine.Collision arg0) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void TryTriggerHardSurfaceImpact(global::UnityEngine.Collider arg0) {  }
 }

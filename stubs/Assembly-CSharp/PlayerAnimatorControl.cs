@@ -4,7 +4,6 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
 {
     public PlayerAnimatorControl(nint pointer) : base(pointer) { }
     public PlayerAnimatorControl() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
     public bool IsSwimming { get; set; }
     public global::UnityEngine.Object rootTr;
     public global::UnityEngine.Object rb;
@@ -35,7 +34,6 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     public bool _swimmingStashedRight;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SwimmingStashItems() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetIsSwimming(bool arg0) {  }
-    public bool enabled;
     public float _knockdownTime;
     public global::ForceLocalPosZero _forceLocalPosZero;
     public global::Il2CppSystem.Collections.Generic.List<global::IKnockDownReceiver> _knockDownReceivers;
@@ -43,25 +41,21 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     public global::UnityEngine.Rigidbody controller;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
     public bool doingFullBodyAction;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object StopCoroutine(string arg0) {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object UnregisterLayerBehaviourActivators(global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Animation.ILayerBehaviourActivator> arg0) {  return default!; }
     public object OnActionInterrupted { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object RegisterLayerBehaviourActivators(global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Animation.ILayerBehaviourActivator> arg0) {  return default!; }
     public bool _spineBendEnabled;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SetPlayerLocked(bool arg0) {  return default!; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentInParent<TM0>(bool arg0) {  return default!; }
     public static object smoothEnableLayerNew;
     public bool IsUnderwater { get; set; }
     public global::UnityEngine.Coroutine _smoothResetCameraYPositionRoutine;
     public global::UnityEngine.Vector2 _lastInputMovement;
     public bool _isNetworkPlayer;
     public bool cliffClimb;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponent<TM0>() {  return default!; }
     public bool _isSwimming;
     public bool useRootMotion;
     public bool lockGravity;
     public global::UnityEngine.Object player;
-    public global::UnityEngine.Transform transform;
     public float _maxInputSpeed;
     public float _walkBlendSpeed;
     public float _overallBlendSpeed;

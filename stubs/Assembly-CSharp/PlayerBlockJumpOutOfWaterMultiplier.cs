@@ -4,5 +4,4 @@ public partial class PlayerBlockJumpOutOfWaterMultiplier : global::UnityEngine.M
 {
     public PlayerBlockJumpOutOfWaterMultiplier(nint pointer) : base(pointer) { }
     public PlayerBlockJumpOutOfWaterMultiplier() : base(global::System.IntPtr.Zero) { }
-    public bool isActiveAndEnabled;
 }

@@ -4,7 +4,6 @@ public partial class PlayerJumpOutOfWaterDetection : global::UnityEngine.MonoBeh
 {
     public PlayerJumpOutOfWaterDetection(nint pointer) : base(pointer) { }
     public PlayerJumpOutOfWaterDetection() : base(global::System.IntPtr.Zero) { }
-    public bool isActiveAndEnabled;
     public global::UnityEngine.Object _collider;
     public float _angleThreshold;
 }

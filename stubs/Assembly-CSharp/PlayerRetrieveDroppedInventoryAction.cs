@@ -4,7 +4,6 @@ public partial class PlayerRetrieveDroppedInventoryAction : global::UnityEngine.
 {
     public PlayerRetrieveDroppedInventoryAction(nint pointer) : base(pointer) { }
     public PlayerRetrieveDroppedInventoryAction() : base(global::System.IntPtr.Zero) { }
-    public global::UnityEngine.Object transform;
     public bool _loadInventoryFromSave;
     public object _onRetrievalComplete;
     public object _targetTransform;

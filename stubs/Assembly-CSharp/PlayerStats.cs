@@ -24,9 +24,6 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object StopDyingMpAudio() {  return default!; }
     public global::Il2CppSystem.Collections.Generic.List<global::IHitReactReceiver> _hitReactReceivers;
     public bool _doFinalDeath;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CancelInvoke(string arg0) {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StopCoroutine(string arg0) {  }
     public static object TryGetPlayerState { get; set; }
     public static object ResetPlayerFromHeal { get; set; }
     public static object StartDeathRoutine { get; set; }
@@ -43,7 +40,6 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
     public static object StartResetFromHeal { get; set; }
     public static object FinalizeResetFromHeal { get; set; }
     public static object HitPoison { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking(string arg0) {  return default!; }
     public static object HitFire { get; set; }
     public global::Sons.Gameplay.PlayerEffects _playerEffects;
     public bool _debugInstantRespawn;
@@ -62,9 +58,6 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
     public float _hardSurvivalConsumableNegativeMultiplier;
     public float _hardSurvivalConsumablePositiveMultiplier;
     public float _externalWetnessLevel;
-    public global::UnityEngine.Object gameObject;
-    public bool enabled;
-    public global::UnityEngine.Transform transform;
     public float _staminaRegenColdModifierSurvivalNormal;
     public float _staminaRegenColdModifierSurvivalHard;
     public float _staminaRegenStatModifierSurvivalNormal;

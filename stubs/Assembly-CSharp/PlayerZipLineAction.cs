@@ -7,14 +7,12 @@ public partial class PlayerZipLineAction : global::UnityEngine.Behaviour
     public bool IsOnZipLine { get; set; }
     public float _connectedHeightOffset;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EnterZipLineMode(global::UnityEngine.Transform arg0, global::Sons.Gameplay.ZipLines.ZipLineController arg1) {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _zipLineController;
     public partial class _PreserveExitVelocity_d__17 : global::Sons.Gameplay.ZipLines.PlayerZipLineAction._PreserveExitVelocity_d__17
     {
         public _PreserveExitVelocity_d__17(nint pointer) : base(pointer) { }
         public _PreserveExitVelocity_d__17() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext() {  return default!; }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase __4__this;
         public global::UnityEngine.Vector3 exitVelocity;
         public int __1__state;
         public float _t_5__2;

@@ -5,6 +5,5 @@ public partial class PresetElementsTemplate : global::UnityEngine.MonoBehaviour
     public PresetElementsTemplate(nint pointer) : base(pointer) { }
     public PresetElementsTemplate() : base(global::System.IntPtr.Zero) { }
     public object _elementsTr;
-    public global::UnityEngine.GameObject gameObject;
     public object _elementsOverride;
 }

@@ -4,8 +4,6 @@ public partial class SimpleMouseRotator : global::UnityEngine.MonoBehaviour
 {
     public SimpleMouseRotator(nint pointer) : base(pointer) { }
     public SimpleMouseRotator() : base(global::System.IntPtr.Zero) { }
-    public bool enabled;
     public global::UnityEngine.Quaternion _originalRotation;
     public global::UnityEngine.Vector3 _targetAngles;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
 }

@@ -4,7 +4,4 @@ public partial class StaminaStat : global::Sons.StatSystem.Stat
 {
     public StaminaStat(nint pointer) : base(pointer) { }
     public StaminaStat() : base(global::System.IntPtr.Zero) { }
-    public int _currentValue;
-    public float _min;
-    public float _max;
 }

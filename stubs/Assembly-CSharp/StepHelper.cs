@@ -4,15 +4,11 @@ public partial class StepHelper : global::UnityEngine.MonoBehaviour
 {
     public StepHelper(nint pointer) : base(pointer) { }
     public StepHelper() : base(global::System.IntPtr.Zero) { }
-    public bool enabled;
     public global::UnityEngine.Object _targetCollider;
-    public global::UnityEngine.Transform transform;
-    public global::UnityEngine.GameObject gameObject;
     public global::UnityEngine.Vector3 _movementOffset;
     public global::UnityEngine.Vector3 _rotationOffset;
     public float _maxMagnitude;
     public global::UnityEngine.Vector2 _inputMovement;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateInputMovement(global::UnityEngine.Vector2 arg0) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetColliderEnabled(bool arg0) {  }
 }

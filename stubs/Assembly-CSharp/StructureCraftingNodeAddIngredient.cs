@@ -7,7 +7,4 @@ public partial class StructureCraftingNodeAddIngredient : global::Bolt.Event
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
     public int IngredientId { get; set; }
     public int Amount { get; set; }
-    public int Targets { get; set; }
-    public object TargetEntity { get; set; }
-    public object TargetConnection { get; set; }
 }

@@ -5,7 +5,4 @@ public partial class StructureCraftingNodeComplete : global::Bolt.Event
     public StructureCraftingNodeComplete(nint pointer) : base(pointer) { }
     public StructureCraftingNodeComplete() : base(global::System.IntPtr.Zero) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
-    public int Targets { get; set; }
-    public object TargetEntity { get; set; }
-    public object TargetConnection { get; set; }
 }

@@ -5,7 +5,5 @@ public partial class TemperatureStat : global::Sons.StatSystem.Stat
     public TemperatureStat(nint pointer) : base(pointer) { }
     public TemperatureStat() : base(global::System.IntPtr.Zero) { }
     public bool _interiorSpaceWarmth;
-    public float _currentValue;
-    public float _baseValue;
     public float _freezingTemperature;
 }

@@ -4,7 +4,4 @@ public partial class VitalityStat : global::Sons.StatSystem.Stat
 {
     public VitalityStat(nint pointer) : base(pointer) { }
     public VitalityStat() : base(global::System.IntPtr.Zero) { }
-    public float _currentValue;
-    public float _min;
-    public float _max;
 }

@@ -4,7 +4,6 @@ public partial class Vitals : global::UnityEngine.MonoBehaviour
 {
     public Vitals(nint pointer) : base(pointer) { }
     public Vitals() : base(global::System.IntPtr.Zero) { }
-    public nint Pointer { get; set; }
     public bool _hasDied;
     public global::BreathingData LungBreathing { get; set; }
     public global::Sons.StatSystem.Stat _health;
@@ -33,14 +32,10 @@ public partial class Vitals : global::UnityEngine.MonoBehaviour
     public float _remainingCookingBuffTime;
     public float _strengthBoostModifier;
     public global::TemperatureStat _temperature;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
     public bool _isCold;
-    public bool enabled;
-    public global::UnityEngine.Transform transform;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void AdjustStamina(float arg0) {  }
     public int _currentStrengthLevel;
     public int _maxStrengthLevel;
-    public global::UnityEngine.Object gameObject;
     public float _healthRegenColdModifierSurvivalNormal;
     public float _healthRegenColdModifierSurvivalHard;
     public float _healthRegenStatModifierSurvivalNormal;

@@ -7,6 +7,5 @@ public partial class WorldObjectLocatorData : global::UnityEngine.MonoBehaviour
     public object _lod0Prefab;
     public object _lod1Prefab;
     public object _lod2Prefab;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int? GetInstanceID() {  return default!; }
     public global::Sons.Items.Core.ArrowUpgradeItemData.Type _type;
 }

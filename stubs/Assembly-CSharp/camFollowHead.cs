@@ -6,6 +6,5 @@ public partial class camFollowHead : global::UnityEngine.MonoBehaviour
     public camFollowHead() : base(global::System.IntPtr.Zero) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SetFollowAnim(bool arg0) {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object InstantUnlockInPlace(bool arg0) {  return default!; }
-    public global::UnityEngine.Transform transform;
     public global::UnityEngine.Transform headJnt;
 }

@@ -4,23 +4,16 @@ public partial class BoltEntity : global::UnityEngine.MonoBehaviour
 {
     public BoltEntity(nint pointer) : base(pointer) { }
     public BoltEntity() : base(global::System.IntPtr.Zero) { }
-    public global::UnityEngine.Transform transform;
     public global::Bolt.NetworkId networkId;
     public bool isAttached;
     public global::Bolt.Entity _entity;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
     public bool isOwner;
     public global::Bolt.PrefabId prefabId;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetState<TM0>() {  return default!; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponent<TM0>() {  return default!; }
     public global::BoltConnection source;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentInChildren<TM0>() {  return default!; }
-    public global::UnityEngine.GameObject gameObject;
     public bool isFrozen;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Freeze(bool arg0) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryFindState<TM0>(out TM0 arg0) { arg0 = default!; return default!; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentInChildren<TM0>(bool arg0) {  return default!; }
     public global::BoltConnection controller;
     public string _serializerGuid;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetComponentsInChildren(bool arg0, global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Rigidbody> arg1) {  }
@@ -29,7 +22,6 @@ public partial class BoltEntity : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool StateIs<TM0>() {  return default!; }
     public global::Bolt.UniqueId sceneGuid;
     public int _prefabId;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponents<TM0>() {  return default!; }
     public bool hasControl;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentsInChildren<TM0>(bool arg0, TM0 arg1) {  return default!; }
     public object Serializer { get; set; }

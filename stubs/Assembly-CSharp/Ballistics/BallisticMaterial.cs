@@ -6,7 +6,6 @@ namespace Ballistics
     {
         public BallisticMaterial(nint pointer) : base(pointer) { }
         public BallisticMaterial() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
         public bool doNotTriggerSpawningOfProjectileImpactObjects;
         public object impactObject;
         public float energyLossPerUnit;

@@ -7,6 +7,5 @@ namespace Ballistics
         public BallisticObject(nint pointer) : base(pointer) { }
         public BallisticObject() : base(global::System.IntPtr.Zero) { }
         public global::Ballistics.BallisticMaterial ballisticMaterial;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
     }
 }

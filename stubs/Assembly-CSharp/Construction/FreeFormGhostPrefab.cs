@@ -6,11 +6,9 @@ namespace Construction
     {
         public FreeFormGhostPrefab(nint pointer) : base(pointer) { }
         public FreeFormGhostPrefab() : base(global::System.IntPtr.Zero) { }
-        public bool enabled;
         public bool _preserveBakedRandomRotation;
         public static object _delayedCommandBatchProcessor;
         public static bool _environmentCleanupManager;
         public static object DeployFreeForm { get; set; }
-        public global::UnityEngine.Transform transform;
     }
 }

@@ -19,7 +19,6 @@ namespace Construction
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Endnight_Animation_ILastUpdateProxyReceiver_LastUpdate() {  }
         public global::Sons.Crafting.CraftingRecipeDatabase _database;
         public object _structures;
-        public object _playerRoleData;
         public object GameStartingDialog { get; set; }
         public partial class RegisterStructureAction : global::Il2CppSystem.Object
         {

@@ -12,10 +12,7 @@ namespace Construction
         public object _structures;
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::Directions> Supporting { get; set; }
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::Directions> SupportedBy { get; set; }
-        public bool enabled;
-        public global::UnityEngine.GameObject gameObject;
         public object SuperStructure { get; set; }
-        public global::UnityEngine.Transform transform;
         public int LinkedStructureCount { get; set; }
     }
 }

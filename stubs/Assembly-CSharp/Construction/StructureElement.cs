@@ -8,6 +8,5 @@ namespace Construction
         public StructureElement() : base(global::System.IntPtr.Zero) { }
         public bool _profile;
         public global::UnityEngine.Vector3 _size;
-        public global::UnityEngine.Transform transform;
     }
 }

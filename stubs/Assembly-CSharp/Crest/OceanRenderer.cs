@@ -7,8 +7,6 @@ namespace Crest
         public OceanRenderer(nint pointer) : base(pointer) { }
         public OceanRenderer() : base(global::System.IntPtr.Zero) { }
         public static global::UnityEngine.Object _Instance_k__BackingField;
-        public bool isActiveAndEnabled;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
         public global::UnityEngine.Object Root { get; set; }
         public object _CollisionProvider_k__BackingField;
         public float CurrentTime { get; set; }

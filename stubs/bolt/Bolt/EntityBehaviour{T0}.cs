@@ -6,6 +6,5 @@ namespace Bolt
     {
         public EntityBehaviour(nint pointer) : base(pointer) { }
         public EntityBehaviour() : base(global::System.IntPtr.Zero) { }
-        public object state;
     }
 }

@@ -12,8 +12,6 @@ namespace Bolt
         public bool IsPaused { get; set; }
         public float PrintJobPercentComplete { get; set; }
         public bool HasCompletedPrintsOnTheBed { get; set; }
-        public bool isActiveAndEnabled;
-        public global::UnityEngine.GameObject gameObject;
         public global::UnityEngine.Object _connectedLaptop;
         public global::BoltEntity entity;
     }

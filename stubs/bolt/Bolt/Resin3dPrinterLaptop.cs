@@ -13,8 +13,6 @@ namespace Bolt
         public object _printerState;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetCurrentBlueprintIdRemotely(int arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StartPrint(bool arg0) {  }
-        public bool isActiveAndEnabled;
-        public global::UnityEngine.GameObject gameObject;
         public global::UnityEngine.Object _connectedPrinter;
         public global::BoltEntity entity;
         public static object OnCycle3dPrints { get; set; }

@@ -6,7 +6,6 @@ namespace Bolt
     {
         public activateClimb(nint pointer) : base(pointer) { }
         public activateClimb() : base(global::System.IntPtr.Zero) { }
-        public bool isActiveAndEnabled;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool PlayerIsBusy() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsRopeLongEnough() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool PlayerIsAligned() {  return default!; }

@@ -6,7 +6,6 @@ namespace Bolt
     {
         public activateClimbTop(nint pointer) : base(pointer) { }
         public activateClimbTop() : base(global::System.IntPtr.Zero) { }
-        public bool isActiveAndEnabled;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool PlayerIsBusy() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsRopeLongEnough() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool PlayerCanReachRope() {  return default!; }

@@ -6,10 +6,5 @@ namespace Endnight.Extensions
     {
         public Grabber(nint pointer) : base(pointer) { }
         public Grabber() : base(global::System.IntPtr.Zero) { }
-        public global::UnityEngine.Transform transform;
-        public global::UnityEngine.Object gameObject;
-        public bool enabled;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponents<TM0>() {  return default!; }
     }
 }

@@ -6,10 +6,8 @@ namespace Sons.Animation
     {
         public IkTargetsController(nint pointer) : base(pointer) { }
         public IkTargetsController() : base(global::System.IntPtr.Zero) { }
-        public global::UnityEngine.Transform transform;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsSmoothTransitioning() {  return default!; }
-        public bool enabled;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _activeOperations;
         public partial class IkOperation : global::Il2CppSystem.Object
         {

@@ -8,7 +8,6 @@ namespace Sons.Characters
         public VailActorGolfCartAction() : base(global::System.IntPtr.Zero) { }
         public global::Sons.Gameplay.GolfCartController _golfCartController;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
-        public bool enabled;
         public int _slotIndex;
     }
 }

@@ -19,7 +19,6 @@ namespace Sons.Crafting
         public object _arrowUpgradeType;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GenerateResultingItemList() {  }
         public object _generatedResultingItems;
-        public string name;
         public object Ingredients { get; set; }
         public string Name { get; set; }
         public object RecipeType { get; set; }

@@ -20,7 +20,6 @@ namespace Sons.Crafting
         public global::UnityEngine.Transform _ingredientLayoutGroups;
         public global::UnityEngine.Transform _craftingResultLayoutGroups;
         public static object Instance { get; set; }
-        public bool isActiveAndEnabled;
         public bool _inCreativeMode;
         public object _CurrentIngredients_k__BackingField;
         public object _recipeDatabase;

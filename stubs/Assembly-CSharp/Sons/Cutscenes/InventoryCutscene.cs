@@ -7,7 +7,6 @@ namespace Sons.Cutscenes
         public InventoryCutscene(nint pointer) : base(pointer) { }
         public InventoryCutscene() : base(global::System.IntPtr.Zero) { }
         public global::Sons.Inventory.InventoryCameraController _inventoryCameraController;
-        public bool isActiveAndEnabled;
         public bool _initialized;
         public bool _isPlayingLocally;
         public bool _isShuttingDown;

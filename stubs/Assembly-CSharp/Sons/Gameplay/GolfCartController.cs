@@ -51,7 +51,6 @@ namespace Sons.Gameplay
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetRootTransformSynced(bool arg0) {  }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _previousProcessedConnectedSlots;
         public global::BoltEntity entity;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
         public object BoltEntityState { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetPlayerSeatPositionAndRotation(float arg0, ref global::UnityEngine.Vector3 arg1, ref global::UnityEngine.Quaternion arg2, int arg3) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectLocalDriver(bool arg0, bool arg1) {  }
@@ -79,7 +78,6 @@ namespace Sons.Gameplay
         public static object UpdateOwnedGolfCartGhost { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object RegisterThreads(bool arg0) {  return default!; }
         public bool IsNetworkProxy { get; set; }
-        public bool enabled;
         public int _managedFixedUpdateThread;
         public int _managedLateUpdateThread;
         public global::UnityEngine.Component _vacantWaterLevelSensor;
@@ -125,7 +123,6 @@ namespace Sons.Gameplay
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateAccelerationFactor() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateSteeringFactor() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetDriverSlotIndex() {  return default!; }
-        public global::UnityEngine.Transform transform;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetMaxPlayerSlotCount() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool HasSlotConnection(object arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnDriverInteraction() {  }

@@ -7,9 +7,6 @@ namespace Sons.Gameplay
         public MeleeWeapon(nint pointer) : base(pointer) { }
         public MeleeWeapon() : base(global::System.IntPtr.Zero) { }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _cachedImpactData;
-        public global::UnityEngine.GameObject gameObject;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
-        public bool isActiveAndEnabled;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _ownerActor;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnTriggerEnter(global::UnityEngine.Collider arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEnable() {  }

@@ -22,10 +22,8 @@ namespace Sons.Gameplay
         public bool _isCollected;
         public bool _Used_k__BackingField;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _destroyTarget;
-        public global::UnityEngine.GameObject gameObject;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetDynamic(bool arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetItemInstance(global::Sons.Inventory.ItemInstance arg0, bool arg1) {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
         public bool _forceDisabled;
         public bool _disableInsteadOfDestroy;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _cachedBoltEntity;

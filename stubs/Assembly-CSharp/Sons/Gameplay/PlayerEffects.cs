@@ -9,7 +9,5 @@ namespace Sons.Gameplay
         public static object ToggleBurningFx { get; set; }
         public static object DisableFireObject { get; set; }
         public global::UnityEngine.GameObject _onFireEffect;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking(string arg0) {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CancelInvoke(string arg0) {  }
     }
 }

@@ -6,12 +6,9 @@ namespace Sons.Gameplay
     {
         public PlayerGolfCartAction(nint pointer) : base(pointer) { }
         public PlayerGolfCartAction() : base(global::System.IntPtr.Zero) { }
-        public global::UnityEngine.Transform transform;
         public global::Sons.Gameplay.GolfCartPlayerState _state;
         public bool _hasSetupInputs;
-        public bool enabled;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Animation.ILayerBehaviourActivator> _cachedFullBodyActivators;
         public global::UnityEngine.GameObject _inputStateHolder;
         public global::UnityEngine.Transform _networkProxyConnectedTransform;

@@ -7,7 +7,6 @@ namespace Sons.Gameplay
         public PlayerHangGliderAction(nint pointer) : base(pointer) { }
         public PlayerHangGliderAction() : base(global::System.IntPtr.Zero) { }
         public bool _isGliding;
-        public bool enabled;
         public global::UnityEngine.Transform _hangGliderTransform;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void BeginGliding() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StopGliding() {  }
@@ -16,8 +15,6 @@ namespace Sons.Gameplay
         public global::UnityEngine.Collider _obstacleCollider;
         public global::UnityEngine.Behaviour _obstacleTriggerProxy;
         public bool _hasHitObstacle;
-        public global::UnityEngine.Transform transform;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
         public float _heading;
         public float _forwardMomentum;
         public float _pitch;

@@ -18,7 +18,6 @@ namespace Sons.Gui
         public bool _loadMenuActive;
         public static global::Sons.Gui.PauseMenu _instance;
         public static bool IsActive { get; set; }
-        public global::UnityEngine.GameObject gameObject;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Start() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Open() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetActiveInternal() {  }

@@ -11,14 +11,12 @@ namespace Sons.Input
         public static global::Sons.Input.SonsInputMapping _sonsInputMapping;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object SetRangedWeaponAimingState(bool arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object GetAxis(object arg0) {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void GetButtonDown(object arg0) {  }
         public partial class Action : global::UnityEngine.MonoBehaviour
         {
             public Action(nint pointer) : base(pointer) { }
             public Action() : base(global::System.IntPtr.Zero) { }
             public bool triggered;
             [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool WasReleasedThisFrame() {  return default!; }
-            public bool enabled;
         }
         public partial class Actions : global::Il2CppSystem.Object
         {

@@ -8,8 +8,6 @@ namespace Sons.Inventory
         public InWorldLayoutItemGroup() : base(global::System.IntPtr.Zero) { }
         public global::Sons.Inventory.StructureStorage _storage;
         public int _itemId;
-        public bool isActiveAndEnabled;
-        public global::UnityEngine.GameObject gameObject;
         public bool _validateArrowType;
         public bool _mustBeFacingInteraction;
         public object _facingThreshold;

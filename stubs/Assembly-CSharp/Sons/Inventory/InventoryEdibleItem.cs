@@ -8,7 +8,6 @@ namespace Sons.Inventory
         public InventoryEdibleItem() : base(global::System.IntPtr.Zero) { }
         public int _numberOfUses;
         public bool _isReusable;
-        public global::UnityEngine.GameObject gameObject;
         public global::UnityEngine.GameObject _objectToHideDuringConsumeAnimation;
         public bool _shouldAnimate;
         public global::Il2CppSystem.Object _volumeModule;

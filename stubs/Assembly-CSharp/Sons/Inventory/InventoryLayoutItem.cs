@@ -8,14 +8,12 @@ namespace Sons.Inventory
         public InventoryLayoutItem() : base(global::System.IntPtr.Zero) { }
         public bool _isInitialized;
         public global::Sons.Inventory.ItemInstance ItemInstance { get; set; }
-        public bool isActiveAndEnabled;
         public bool _isValidCraftingIngredient;
         public bool _interactionBlocked;
         public bool _doNotSnap;
         public bool _setToInventoryLayer;
         public object _uiTriggerDelay;
         public object _colliderActivationRange;
-        public global::UnityEngine.Transform transform;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ApplyOriginalMaterials() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnDisable() {  }
     }

@@ -6,18 +6,13 @@ namespace Sons.Inventory
     {
         public InventoryLayoutItemGroup(nint pointer) : base(pointer) { }
         public InventoryLayoutItemGroup() : base(global::System.IntPtr.Zero) { }
-        public global::UnityEngine.Object gameObject;
-        public global::UnityEngine.Transform transform;
         public int _itemId;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponent<TM0>() {  return default!; }
-        public bool isActiveAndEnabled;
         public global::TheForest.Items.Inventory.PlayerInventory _inventory;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetItemData() {  return default!; }
         public bool _isOneToOneCollection;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Inventory.InventoryLayoutItem> _layoutItems;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnAddItemToMat(object arg0) {  }
         public global::Sons.Items.Core.ItemData _itemData;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
         public bool _isInfiniteGroupCount;
         public bool _alwaysShowIfOwned;
         public bool _startDisabled;

@@ -6,8 +6,6 @@ namespace Sons.Inventory
     {
         public ItemInstanceModule(nint pointer) : base(pointer) { }
         public ItemInstanceModule() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LoadFromSave(global::Sons.Inventory.ItemInstanceModule.SaveData arg0) {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Instantiate() {  }
         public partial class SaveData : global::Il2CppSystem.Object
         {

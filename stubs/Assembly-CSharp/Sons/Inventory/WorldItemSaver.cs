@@ -13,7 +13,6 @@ namespace Sons.Inventory
         public bool _ignoreRotation;
         public global::Sons.Inventory.WorldItemState _itemState;
         public bool _saveActive;
-        public global::UnityEngine.Transform transform;
         public bool _selfDestructFromState;
         public int Length { get; set; }
         public global::Sons.Inventory.WorldItemSaver this[int index] { get => default!; set { } }

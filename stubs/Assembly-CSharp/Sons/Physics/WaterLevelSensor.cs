@@ -25,8 +25,6 @@ namespace Sons.Physics
         public int _lastInCaveCheckFrame;
         public float _triggerStayCheckIntervalOffset;
         public int _cachedThreadRunnerInstanceId;
-        public bool enabled;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentInParent<TM0>(bool arg0) {  return default!; }
         public object _tagFilter;
         public object _waterLayerMask;
         public object _blockerLayerMask;

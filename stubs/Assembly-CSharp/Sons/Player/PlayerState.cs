@@ -8,8 +8,6 @@ namespace Sons.Player
         public PlayerState() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool TryGetInstance(ref global::Sons.Player.PlayerState arg0) {  return default!; }
         public global::Sons.Player.PlayerStateData _data;
-        public global::UnityEngine.GameObject gameObject;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase transform;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetConsumed(int arg0) {  return default!; }
         public float CharacterScale { get; set; }
         public float MecanimSpeed { get; set; }
@@ -134,7 +132,6 @@ namespace Sons.Player
         public object HeldItemEquipSlotTransfer { get; set; }
         public global::BoltEntity RaftEntity { get; set; }
         public object OnknockBackTrigger { get; set; }
-        public string name;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetRaftEntityNetworkIdValue() {  return default!; }
         public object Frames { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetCrafted(int arg0) {  return default!; }

@@ -6,7 +6,6 @@ namespace Sons.StatSystem
     {
         public RigidBodyCollisionFlags(nint pointer) : base(pointer) { }
         public RigidBodyCollisionFlags() : base(global::System.IntPtr.Zero) { }
-        public bool enabled;
         public float GroundAngleVal { get; set; }
         public global::UnityEngine.CapsuleCollider _targetCollider;
         public global::UnityEngine.CapsuleCollider _capsuleCollider;
@@ -18,7 +17,6 @@ namespace Sons.StatSystem
         public object _collFlags;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FixedUpdate() {  }
         public bool AnyPointBelow { get; set; }
-        public global::UnityEngine.GameObject gameObject;
         public global::Bolt.NetworkStorage _collCheck;
         public global::Bolt.NetworkStorage _contacts;
         public bool _anyPointBelow;

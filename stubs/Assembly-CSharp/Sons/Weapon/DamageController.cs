@@ -7,6 +7,5 @@ namespace Sons.Weapon
         public DamageController(nint pointer) : base(pointer) { }
         public DamageController() : base(global::System.IntPtr.Zero) { }
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Weapon.DamageNode> _damageNodes;
-        public global::Il2CppSystem.Delegate _impactReceivers;
     }
 }

@@ -6,8 +6,6 @@ namespace Sons.Weapon
     {
         public DamageNode(nint pointer) : base(pointer) { }
         public DamageNode() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
-        public global::UnityEngine.Object gameObject;
         public object _nodeMap;
         public string _name;
         public global::UnityEngine.Object _collider;

@@ -10,14 +10,11 @@ namespace Sons.Weapon
         public int _weaponItemId;
         public bool _isLocalPlayer;
         public bool _controlledByAI;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
         public global::UnityEngine.Object _weaponMods;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _itemData;
-        public global::UnityEngine.Transform transform;
         public bool _renderableIsLoaded;
         public float lifetime;
         public float _initialRayCheckDistance;
-        public global::UnityEngine.GameObject gameObject;
         public bool _useVisualTransformForSpawn;
         public float _traceForwardOffset;
         public global::UnityEngine.Transform physicalSpawnPoint;

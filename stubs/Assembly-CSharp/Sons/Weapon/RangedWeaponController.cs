@@ -32,14 +32,12 @@ namespace Sons.Weapon
         public object _muzzleFlashInstance;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _ammoSpawn;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _ammoEmpty;
-        public global::UnityEngine.Transform transform;
         public string _gunShotAudioEvent;
         public global::UnityEngine.Vector3 _casingVelocity;
         public global::UnityEngine.Vector3 _casingAngularVelocity;
         public object _playFireAudio;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnMuzzleFlash() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SpawnCasing() {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponent<TM0>() {  return default!; }
         public global::PlayerAnimatorControl _playerAnimatorControl;
         public global::Sons.Animation.AnimationEventReceiver _receiver;
         public global::UnityEngine.Transform _playerRootTransform;
@@ -58,14 +56,10 @@ namespace Sons.Weapon
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SetIsReloading(bool arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SetClampedSpine(bool arg0) {  return default!; }
         public bool _shouldSuppressLeftHandFirstLook;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object StopAllCoroutines() {  return default!; }
         public bool _isInstantDestroy;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object UnequipStartedHook() {  return default!; }
         public global::AnimationSync _animationSync;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase gameObject;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _renderableTransform;
-        public bool enabled;
         public global::UnityEngine.Animator _weaponAnimator;
         public float _fireDelay;
         public bool _isChargedWeapon;

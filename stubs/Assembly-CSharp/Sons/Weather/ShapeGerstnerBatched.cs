@@ -8,8 +8,6 @@ namespace Sons.Weather
         public ShapeGerstnerBatched() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SampleHeight(ref global::UnityEngine.Vector3 arg0, float arg1, ref float arg2) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetSurfaceVelocity(ref global::UnityEngine.Vector3 arg0, float arg1, ref global::UnityEngine.Vector3 arg2) {  return default!; }
-        public bool isActiveAndEnabled;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
         public global::UnityEngine.Object _spectrum;
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<float> _wavelengths;
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<float> _amplitudes;

@@ -15,8 +15,6 @@ namespace TheForest.World
         public bool _isSnowing;
         public object _rainIntensities;
         public object _currentRainType;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
-        public bool isActiveAndEnabled;
         public static global::UnityEngine.Object _rainTypesCache;
         public float _triggerSnowAtDepth;
         public object CloudStateValue { get; set; }

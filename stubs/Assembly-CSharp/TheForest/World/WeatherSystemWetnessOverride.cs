@@ -6,10 +6,7 @@ namespace TheForest.World
     {
         public WeatherSystemWetnessOverride(nint pointer) : base(pointer) { }
         public WeatherSystemWetnessOverride() : base(global::System.IntPtr.Zero) { }
-        public bool enabled;
         public bool _wetnessOverride;
         public bool _rainOverride;
-        public global::UnityEngine.Transform transform;
-        public global::UnityEngine.GameObject gameObject;
     }
 }

@@ -7,25 +7,18 @@ namespace Sons.Ai.Vail
         public VailActor(nint pointer) : base(pointer) { }
         public VailActor() : base(global::System.IntPtr.Zero) { }
         public global::Sons.Ai.Vail.VailActorNetworked _actorNetworked;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
         public object _id;
         public int _worldSimUniqueId;
-        public bool isActiveAndEnabled;
         public bool _isDead;
         public global::Sons.Ai.Vail.State _currentState;
         public global::Sons.Animation.Mae.MaeSequence _activeActionAsset;
         public global::Sons.Animation.Mae.MaeSequence _activeActionInstance;
         public global::Sons.Ai.Vail.VailActor.ActiveStimuliInfo _activeStimuli;
         public global::Sons.Weapon.DamageController _damageController;
-        public global::UnityEngine.Transform transform;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
         public int UniqueId { get; set; }
-        public bool enabled;
-        public global::UnityEngine.GameObject gameObject;
         public global::Sons.Ai.Vail.Thought _activeThought;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentInChildren<TM0>(bool arg0) {  return default!; }
         public global::UnityEngine.Animator _animator;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
         public global::Sons.Ai.Vail.StimuliTypes.GolfCartStimuli _golfCartStimuli;
         public global::Sons.Ai.Vail.MonoBehaviourStimuli _capturedStimuli;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Ai.Vail.MonoBehaviourStimuli> _recentlySeenStimuli;

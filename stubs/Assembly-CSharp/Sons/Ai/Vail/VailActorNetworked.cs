@@ -7,9 +7,7 @@ namespace Sons.Ai.Vail
         public VailActorNetworked(nint pointer) : base(pointer) { }
         public VailActorNetworked() : base(global::System.IntPtr.Zero) { }
         public global::BoltEntity entity;
-        public bool enabled;
         public global::BoltEntity _entity;
         public global::Sons.Ai.Vail.VailActor _vailActor;
-        public global::UnityEngine.Transform transform;
     }
 }

@@ -11,8 +11,6 @@ namespace Sons.Animation.Mae
         public bool _ended;
         public bool _interrupted;
         public bool _failed;
-        public string name;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int? GetInstanceID() {  return default!; }
         public int? _current;
     }
 }

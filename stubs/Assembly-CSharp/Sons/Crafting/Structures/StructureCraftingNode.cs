@@ -12,10 +12,8 @@ namespace Sons.Crafting.Structures
         public bool _pendingDestroy;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsStructureComplete() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetColliders() {  return default!; }
-        public global::UnityEngine.Transform transform;
         public bool _isActive;
         public bool _hasRuntimeIngredients;
-        public bool isActiveAndEnabled;
         public bool entity;
         public global::StructureCraftingSystem _structureCraftingSystem;
         public static object StructureCompleted { get; set; }

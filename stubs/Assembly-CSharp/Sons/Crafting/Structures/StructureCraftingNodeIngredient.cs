@@ -7,7 +7,6 @@ namespace Sons.Crafting.Structures
         public StructureCraftingNodeIngredient(nint pointer) : base(pointer) { }
         public StructureCraftingNodeIngredient() : base(global::System.IntPtr.Zero) { }
         public int ItemId { get; set; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool GetComponentInChildren<TM0>(bool arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnValidate() {  }
     }
 }

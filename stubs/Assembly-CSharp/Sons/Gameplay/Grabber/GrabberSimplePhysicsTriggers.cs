@@ -6,8 +6,6 @@ namespace Sons.Gameplay.Grabber
     {
         public GrabberSimplePhysicsTriggers(nint pointer) : base(pointer) { }
         public GrabberSimplePhysicsTriggers() : base(global::System.IntPtr.Zero) { }
-        public global::UnityEngine.Object gameObject;
-        public bool enabled;
         public global::UnityEngine.Collider _collider;
         public global::UnityEngine.Transform _distanceCheckTransform;
         public int _pickupLayer;

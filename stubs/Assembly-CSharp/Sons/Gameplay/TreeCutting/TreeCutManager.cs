@@ -7,6 +7,5 @@ namespace Sons.Gameplay.TreeCutting
         public TreeCutManager(nint pointer) : base(pointer) { }
         public TreeCutManager() : base(global::System.IntPtr.Zero) { }
         public global::UnityEngine.GameObject _trunkFractured;
-        public global::UnityEngine.Transform transform;
     }
 }

@@ -6,7 +6,5 @@ namespace Sons.Gameplay.ZipLines
     {
         public ZipLineAnchor(nint pointer) : base(pointer) { }
         public ZipLineAnchor() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
-        public global::UnityEngine.Transform transform;
     }
 }

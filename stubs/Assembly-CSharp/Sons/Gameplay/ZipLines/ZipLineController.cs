@@ -15,9 +15,7 @@ namespace Sons.Gameplay.ZipLines
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DetachRiderFromHook(global::UnityEngine.Transform arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Gameplay.ZipLines.ZipLineAnchor GetDestinationAnchor(global::UnityEngine.Vector3 arg0, global::UnityEngine.Vector3 arg1) {  return default!; }
         public global::BoltEntity entity;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
         public object _hooks;
-        public global::UnityEngine.GameObject gameObject;
         public bool _shouldDaisiyChainZipline;
         public bool _connectingToAnotherZipline;
         public global::UnityEngine.Object _ziplineConnectionForAnchorA;

@@ -9,15 +9,12 @@ namespace Sons.Gameplay.ZipLines
         public global::UnityEngine.Rigidbody _rigidbody;
         public global::BoltEntity entity;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase OnDetached { get; set; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
-        public bool enabled;
         public global::Il2CppSystem.Object OnDetachRequested { get; set; }
         public float _delayImpactCheckTime;
         public global::UnityEngine.RigidbodyInterpolation _originalInterpolation;
         public bool HasReachedDestination { get; set; }
         public global::Sons.Gameplay.ZipLines.ZipLineAnchor DestinationAnchor { get; set; }
         public global::UnityEngine.Object RiderTransform { get; set; }
-        public global::UnityEngine.Transform transform;
         public global::Il2CppSystem.Object _riderColliders;
         public global::Il2CppSystem.Object _raycastHits;
         public float _accelerationForce;
@@ -30,7 +27,6 @@ namespace Sons.Gameplay.ZipLines
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool ShouldDetachToAvoidImpact(global::UnityEngine.Vector3 arg0, object arg1, object arg2, object arg3, object arg4, object arg5) {  return default!; }
         public float _playerEvacuationDistanceToDestination;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Vector3 GetVelocity() {  return default!; }
-        public global::UnityEngine.GameObject gameObject;
         public bool _riderIsAPlayer;
     }
 }

@@ -7,10 +7,7 @@ namespace Sons.Items.Core
         public ItemRenderable(nint pointer) : base(pointer) { }
         public ItemRenderable() : base(global::System.IntPtr.Zero) { }
         public global::UnityEngine.GameObject _cachedLoadedObject;
-        public global::UnityEngine.Object gameObject;
-        public bool enabled;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnDestroy() {  }
-        public global::UnityEngine.Transform transform;
         public int Length { get; set; }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase this[int index] { get => default!; set { } }
     }

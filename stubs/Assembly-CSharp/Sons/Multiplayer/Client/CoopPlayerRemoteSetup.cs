@@ -7,9 +7,7 @@ namespace Sons.Multiplayer.Client
         public CoopPlayerRemoteSetup(nint pointer) : base(pointer) { }
         public CoopPlayerRemoteSetup() : base(global::System.IntPtr.Zero) { }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _playerAnimator;
-        public bool enabled;
         public global::BoltEntity entity;
-        public global::UnityEngine.Transform transform;
         public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _visibilityLinkedGameObjects;
         public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _activeLinkedObjects;
         public object _bodyDamageCollider;

@@ -11,12 +11,9 @@ namespace Sons.Wearable.Armour
         public object _goldenArmourGeneralDamageMultiplier;
         public object _goldenArmourDemonicDamageMultiplier;
         public int _nextAvailableArmourSlotIndex;
-        public bool enabled;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryUnequipSlot(global::WearableSlots arg0, bool destroy) {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
         public global::Sons.Wearable.Clothing.PlayerClothingSystem _clothingSystem;
         public global::Il2CppSystem.Action OnArmourBroken { get; set; }
-        public global::UnityEngine.Transform transform;
         public static object EquipToNextAvailableSlot { get; set; }
         public static object EquipToSlot { get; set; }
         public static object CalculateRemainingDamageAfterArmourHit { get; set; }

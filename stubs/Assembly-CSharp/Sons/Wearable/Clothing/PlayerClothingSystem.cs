@@ -6,7 +6,6 @@ namespace Sons.Wearable.Clothing
     {
         public PlayerClothingSystem(nint pointer) : base(pointer) { }
         public PlayerClothingSystem() : base(global::System.IntPtr.Zero) { }
-        public global::UnityEngine.Transform transform;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsWearingItem(int arg0) {  return default!; }
         public static object ApplyBlendShapeWeight { get; set; }
         public object _clothingIdsCurrentlyLoading;

@@ -23,7 +23,6 @@ namespace TheForest.Items.Special
         public global::TheForest.Items.Inventory.PlayerInventory _player;
         public float _logDropForce;
         public float _logDropUpForce;
-        public global::UnityEngine.Transform transform;
         public int _heldItemId;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetControlledItem(int arg0) {  return default!; }
         public global::UnityEngine.Vector3 _dropSpawnOffset;

@@ -10,7 +10,6 @@ namespace TheForest.Player.Actions
         public global::UnityEngine.Object _currentRopeRoot;
         public object _bottomTriggerTr;
         public global::UnityEngine.Object _player;
-        public bool isActiveAndEnabled;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool CheckForCeiling(bool arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EnterClimbRopeFromBottom(global::Bolt.activateClimb arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EnterClimbRopeFromTop(global::Bolt.activateClimbTop arg0) {  }

@@ -8,7 +8,6 @@ namespace TheForest.Player.Actions
         public PlayerClimbWallAction() : base(global::System.IntPtr.Zero) { }
         public bool doingClimb;
         public global::UnityEngine.Object _player;
-        public bool isActiveAndEnabled;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void enterClimbWall(global::UnityEngine.Transform arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void enterClimbWallTop(global::UnityEngine.Transform arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void exitClimbWallGround() {  }

@@ -7,7 +7,6 @@ namespace TheForest.Player.Actions
         public PlayerConsumeItemAction(nint pointer) : base(pointer) { }
         public PlayerConsumeItemAction() : base(global::System.IntPtr.Zero) { }
         public global::UnityEngine.GameObject _cursorState;
-        public bool isActiveAndEnabled;
         public float _inventoryUpperBodyBlendTime;
         public bool _isConsuming;
         public bool _updateHeldAnimator;
@@ -15,7 +14,6 @@ namespace TheForest.Player.Actions
         public global::UnityEngine.Object _heldAnimator;
         public global::Sons.Inventory.ItemInstance _itemInstance;
         public global::TheForest.Player.Actions.PlayerConsumeItemAction.OnConsumeComplete _onConsumeComplete;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StopAllCoroutines() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ClearPlayerState() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnInterrupted() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ConsumeItem(global::Sons.Inventory.ItemInstance arg0, bool arg1, global::TheForest.Player.Actions.PlayerConsumeItemAction.OnConsumeComplete arg2) {  }

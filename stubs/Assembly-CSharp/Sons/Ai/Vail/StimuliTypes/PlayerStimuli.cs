@@ -11,7 +11,6 @@ namespace Sons.Ai.Vail.StimuliTypes
         public global::UnityEngine.GameObject _playerAimStimuli;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object DisableAimStimuli() {  return default!; }
         public bool _localPlayer;
-        public global::UnityEngine.Transform transform;
         public global::Sons.Ai.Vail.StimuliTypes.PlayerStimuli.Flags _stimuliFlags;
         public enum Flags
         {
