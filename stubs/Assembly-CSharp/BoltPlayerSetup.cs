@@ -32,6 +32,7 @@ public partial class BoltPlayerSetup : global::UnityEngine.MonoBehaviour
     public bool isKinematic;
     public int Length { get; set; }
     public global::BoltPlayerSetup this[int index] { get => default!; set { } }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Detached() {  }
     public partial class _WaitForInv_d__28 : global::Il2CppSystem.Object
     {
         public _WaitForInv_d__28(nint pointer) : base(pointer) { }

@@ -24,6 +24,8 @@ public partial class CoopMecanimReplicator : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Detached() {  }
     public int Length { get; set; }
     public global::CoopMecanimReplicator this[int index] { get => default!; set { } }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Awake() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CrossFade(string arg0, float arg1, int arg2) {  }
     public partial class _SendTransitionEventDelayed_d__38 : global::Il2CppSystem.Object
     {
         public _SendTransitionEventDelayed_d__38(nint pointer) : base(pointer) { }

@@ -16,4 +16,5 @@ public partial class DirectionalTrigger : global::UnityEngine.MonoBehaviour
     public object _inTransitions;
     public global::Il2CppSystem.Action _onExitedAEvent;
     public global::Il2CppSystem.Action _onExitedBEvent;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LateUpdateManaged() {  }
 }

@@ -120,6 +120,15 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
     public global::UnityEngine.Object _damageController;
     public bool _doGotCleanCheck;
     public int Length { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnNetworkHit(int arg0, global::ImpactType arg1, float arg2, global::UnityEngine.Vector3 arg3, float arg4) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Hit(float arg0, bool arg1, global::ImpactType arg2, float arg3, bool arg4, global::UnityEngine.Vector3 arg5, bool arg6, bool arg7) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Awake() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEnable() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnDisable() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnDestroy() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Start() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateWetness(float arg0) {  }
     public partial class _DyingMpAudio_d__248 : global::Il2CppSystem.Object
     {
         public _DyingMpAudio_d__248(nint pointer) : base(pointer) { }

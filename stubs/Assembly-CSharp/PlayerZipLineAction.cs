@@ -8,6 +8,9 @@ public partial class PlayerZipLineAction : global::UnityEngine.Behaviour
     public float _connectedHeightOffset;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EnterZipLineMode(global::UnityEngine.Transform arg0, global::Sons.Gameplay.ZipLines.ZipLineController arg1) {  }
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _zipLineController;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EnterZipLineMode() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DetachFromZipLine() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ExitZipLineMode() {  }
     public partial class _PreserveExitVelocity_d__17 : global::Sons.Gameplay.ZipLines.PlayerZipLineAction._PreserveExitVelocity_d__17
     {
         public _PreserveExitVelocity_d__17(nint pointer) : base(pointer) { }

@@ -6,4 +6,5 @@ public partial class SimpleMouseRotator : global::UnityEngine.MonoBehaviour
     public SimpleMouseRotator() : base(global::System.IntPtr.Zero) { }
     public global::UnityEngine.Quaternion _originalRotation;
     public global::UnityEngine.Vector3 _targetAngles;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
 }

@@ -11,4 +11,6 @@ public partial class StructureCraftingSystem : global::UnityEngine.MonoBehaviour
     public bool InstantBuild { get; set; }
     public bool _ghostsAreActive;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ActivateAllGhosts(bool arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetActiveStructureNode() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PlaceStructureNode() {  }
 }

@@ -68,4 +68,7 @@ public partial class Vitals : global::UnityEngine.MonoBehaviour
     public float _strengthGainedForLiftingLogs;
     public float _strengthGainedForLiftingStones;
     public int Length { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Awake() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Start() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
 }

@@ -5,6 +5,7 @@ public partial class playerHitReactions : global::UnityEngine.MonoBehaviour
     public playerHitReactions(nint pointer) : base(pointer) { }
     public playerHitReactions() : base(global::System.IntPtr.Zero) { }
     public bool doingExplodeShake;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Awake() {  }
     public partial class _doHardfallRoutine_d__19 : global::Il2CppSystem.Object
     {
         public _doHardfallRoutine_d__19(nint pointer) : base(pointer) { }

@@ -16,4 +16,5 @@ public partial class BoltNetwork : global::Il2CppSystem.Object
     public static object serverFrame;
     public static bool isConnected;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void Destroy(global::UnityEngine.GameObject arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Instantiate() {  }
 }

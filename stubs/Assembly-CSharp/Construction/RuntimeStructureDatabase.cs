@@ -20,6 +20,7 @@ namespace Construction
         public global::Sons.Crafting.CraftingRecipeDatabase _database;
         public object _structures;
         public object GameStartingDialog { get; set; }
+        public bool IsLocked { get; set; }
         public partial class RegisterStructureAction : global::Il2CppSystem.Object
         {
             public RegisterStructureAction(nint pointer) : base(pointer) { }

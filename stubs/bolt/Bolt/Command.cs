@@ -10,5 +10,7 @@ namespace Bolt
         public global::Bolt.NetworkObj_Meta Meta { get; set; }
         public ushort Sequence { get; set; }
         public int _ServerFrame_k__BackingField;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ReadInput() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ReadResult() {  }
     }
 }

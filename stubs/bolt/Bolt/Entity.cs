@@ -2,12 +2,11 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class Entity : global::UnityEngine.MonoBehaviour
+    public partial class Entity : global::BoltEntity
     {
         public Entity(nint pointer) : base(pointer) { }
         public Entity() : base(global::System.IntPtr.Zero) { }
         public bool IsOwner { get; set; }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase Serializer { get; set; }
         public global::UnityEngine.Object UnityObject { get; set; }
         public global::Bolt.NetworkId NetworkId { get; set; }
         public bool IsAttached { get; set; }
@@ -26,9 +25,8 @@ namespace Bolt
         public bool IsFrozen { get; set; }
         public object LastFrameReceived { get; set; }
         public object UpdateRate { get; set; }
-        public bool isAttached;
-        public bool isOwner;
-        public object source;
-        public object networkId;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Render() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Simulate() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ExecuteCommand() {  }
     }
 }

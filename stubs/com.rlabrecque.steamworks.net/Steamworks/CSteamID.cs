@@ -2,10 +2,8 @@
 #nullable disable
 namespace Steamworks
 {
-    public partial class CSteamID : global::Il2CppSystem.Object
+    public partial struct CSteamID
     {
-        public CSteamID(nint pointer) : base(pointer) { }
-        public CSteamID() : base(global::System.IntPtr.Zero) { }
         public ulong m_SteamID;
     }
 }

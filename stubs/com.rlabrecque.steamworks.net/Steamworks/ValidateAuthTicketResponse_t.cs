@@ -2,12 +2,10 @@
 #nullable disable
 namespace Steamworks
 {
-    public partial class ValidateAuthTicketResponse_t : global::Il2CppSystem.Object
+    public partial struct ValidateAuthTicketResponse_t
     {
-        public ValidateAuthTicketResponse_t(nint pointer) : base(pointer) { }
-        public ValidateAuthTicketResponse_t() : base(global::System.IntPtr.Zero) { }
-        public object m_SteamID;
-        public object m_OwnerSteamID;
-        public object m_eAuthSessionResponse;
+        public global::Steamworks.CSteamID m_SteamID;
+        public global::Steamworks.EAuthSessionResponse m_eAuthSessionResponse;
+        public global::Steamworks.CSteamID m_OwnerSteamID;
     }
 }

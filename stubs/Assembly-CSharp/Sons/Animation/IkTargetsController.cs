@@ -9,6 +9,8 @@ namespace Sons.Animation
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsSmoothTransitioning() {  return default!; }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _activeOperations;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LateUpdate() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ForceUpdate() {  }
         public partial class IkOperation : global::Il2CppSystem.Object
         {
             public IkOperation(nint pointer) : base(pointer) { }

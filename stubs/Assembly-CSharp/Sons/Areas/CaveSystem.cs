@@ -20,5 +20,6 @@ namespace Sons.Areas
         public static int EnterCallbackIndex { get; set; }
         public static int ExitCallbackIndex { get; set; }
         public static int StayCallbackIndex { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LateUpdateManaged() {  }
     }
 }

@@ -8,5 +8,8 @@ namespace Sons.Gameplay
         public GenericInteraction() : base(global::System.IntPtr.Zero) { }
         public global::UnityEngine.Object _proxyTriggerSource;
         public bool _playerNetworkInteractionWaiting;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void InputActionTriggered(bool arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CheckInputAction() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool InputActionTriggered() {  return default!; }
     }
 }

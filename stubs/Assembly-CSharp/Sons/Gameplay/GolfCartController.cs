@@ -24,7 +24,7 @@ namespace Sons.Gameplay
         public object _headlightOnMaterials;
         public object _headlightOffMaterials;
         public global::Il2CppSystem.Object _saver;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectSlot(object arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectSlot(global::GolfCartConnectSlotEvent arg0) {  }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _externalEntityTransforms;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _externalPlayerAnimators;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _externalVailActors;
@@ -54,7 +54,7 @@ namespace Sons.Gameplay
         public object BoltEntityState { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetPlayerSeatPositionAndRotation(float arg0, ref global::UnityEngine.Vector3 arg1, ref global::UnityEngine.Quaternion arg2, int arg3) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectLocalDriver(bool arg0, bool arg1) {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectPassenger(object arg0, bool arg1, bool arg2) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectPassenger(int arg0, bool arg1, bool arg2) {  }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _pendingDriverIkTargetsController;
         public global::Sons.Animation.IkTargetsController _currentDriverIkTargetsController;
         public global::Sons.Animation.IkTargetsController _externalDriverIkTargetsController;
@@ -131,6 +131,8 @@ namespace Sons.Gameplay
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase GetConnectedSlot(object arg0) {  return default!; }
         public int Length { get; set; }
         public global::Sons.Gameplay.GolfCartController this[int index] { get => default!; set { } }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnPassengerSlotChanged(global::BoltEntity arg0, int arg1) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetPlayerSeatPositionAndRotation(float arg0, int arg1) {  }
         public partial class _DelayedFixPlayerProxyRotation_d__270 : global::Il2CppSystem.Object
         {
             public _DelayedFixPlayerProxyRotation_d__270(nint pointer) : base(pointer) { }

@@ -12,5 +12,6 @@ namespace Sons.Gameplay
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Animation.ILayerBehaviourActivator> _cachedFullBodyActivators;
         public global::UnityEngine.GameObject _inputStateHolder;
         public global::UnityEngine.Transform _networkProxyConnectedTransform;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Disconnect(global::Sons.Gameplay.GolfCartController arg0, bool arg1) {  }
     }
 }

@@ -9,5 +9,8 @@ namespace Sons.Gameplay
         public object _zoomMapAction;
         public object _driverConnectIkCoroutine;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LateUpdate() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectPlayerHook(global::Sons.Gameplay.GolfCartController arg0, bool arg1) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ClearInputs() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectIk(global::Sons.Gameplay.GolfCartController arg0) {  }
     }
 }

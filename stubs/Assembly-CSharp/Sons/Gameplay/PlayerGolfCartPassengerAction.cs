@@ -8,5 +8,7 @@ namespace Sons.Gameplay
         public PlayerGolfCartPassengerAction() : base(global::System.IntPtr.Zero) { }
         public object _zoomMapAction;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LastUpdate() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectPlayerHook(global::Sons.Gameplay.GolfCartController arg0, bool arg1) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ClearInputs() {  }
     }
 }

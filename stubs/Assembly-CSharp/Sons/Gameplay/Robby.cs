@@ -20,6 +20,7 @@ namespace Sons.Gameplay
         public global::Sons.Ai.Vail.StimuliTypes.RobbyDropStimuli _dropStimuliInstance;
         public global::Sons.Ai.Vail.VailActor _actor;
         public global::Sons.Gameplay.Robby.InjuredState _injuredState;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnDestroy() {  }
         public enum InjuredState
         {
             None,

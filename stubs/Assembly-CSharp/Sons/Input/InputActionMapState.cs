@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Input
 {
-    public partial class InputActionMapState : global::Il2CppSystem.Object
+    public partial class InputActionMapState : global::UnityEngine.MonoBehaviour
     {
         public InputActionMapState(nint pointer) : base(pointer) { }
         public InputActionMapState() : base(global::System.IntPtr.Zero) { }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Input
 {
-    public partial class InputCursorState : global::Il2CppSystem.Object
+    public partial class InputCursorState : global::UnityEngine.MonoBehaviour
     {
         public InputCursorState(nint pointer) : base(pointer) { }
         public InputCursorState() : base(global::System.IntPtr.Zero) { }

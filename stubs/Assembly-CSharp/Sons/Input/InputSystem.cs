@@ -10,7 +10,21 @@ namespace Sons.Input
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetState(object arg0) {  return default!; }
         public static global::Sons.Input.SonsInputMapping _sonsInputMapping;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object SetRangedWeaponAimingState(bool arg0) {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object GetAxis(object arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static float GetAxis(global::Sons.Input.InputSystem.Action arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void IsPressed(bool arg0, global::Sons.Input.InputSystem.Action arg1) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetButtonDown(bool arg0, global::Sons.Input.InputSystem.Action arg1) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetButtonPress(bool arg0, global::Sons.Input.InputSystem.Action arg1) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void IsPastButtonPress(bool arg0, global::Sons.Input.InputSystem.Action arg1) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetButton(bool arg0, global::Sons.Input.InputSystem.Action arg1) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetNewInputAction(bool arg0, global::Sons.Input.InputSystem.Action arg1) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetNewInputAction(bool arg0, global::TheForest.Utils.InputState arg1, global::Sons.Input.InputSystem.Action arg2) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetAxis(float arg0, global::Sons.Input.InputSystem.Action arg1) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool IsPressed(global::Sons.Input.InputSystem.Action arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetButtonPress(global::Sons.Input.InputSystem.Action arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool IsPastButtonPress(global::Sons.Input.InputSystem.Action arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetButton(global::Sons.Input.InputSystem.Action arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetNewInputAction(global::Sons.Input.InputSystem.Action arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetNewInputAction(global::TheForest.Utils.InputState arg0, global::Sons.Input.InputSystem.Action arg1) {  return default!; }
         public partial class Action : global::UnityEngine.MonoBehaviour
         {
             public Action(nint pointer) : base(pointer) { }

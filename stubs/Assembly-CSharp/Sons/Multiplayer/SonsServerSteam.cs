@@ -6,6 +6,6 @@ namespace Sons.Multiplayer
     {
         public SonsServerSteam(nint pointer) : base(pointer) { }
         public SonsServerSteam() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ValidateAuthTicketResponse(global::Steamworks.ValidateAuthTicketResponse_t arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void ValidateAuthTicketResponse(global::Steamworks.ValidateAuthTicketResponse_t pCallback) {  }
     }
 }

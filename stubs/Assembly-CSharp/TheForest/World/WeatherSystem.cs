@@ -21,11 +21,18 @@ namespace TheForest.World
         public bool _rainBlocked;
         public object _cloudManager;
         public object CurrentRainType { get; set; }
-        public bool IsSnowing { get; set; }
         public int RainDiceRoll { get; set; }
         public object _rainStartTime;
         public float _activeRainDurationSeconds;
         public float _baseTimeToWaitBeforeCheckingForRain;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ShouldSnow(bool arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateEnvironmentWetness() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void AddWetnessOverride(global::TheForest.World.WeatherSystemWetnessOverride arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoveWetnessOverride(global::TheForest.World.WeatherSystemWetnessOverride arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StartRaining(global::TheForest.World.WeatherSystem.RainType arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StopRaining() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CheckForRainToSnow() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void set_IsSnowing(bool arg0) {  }
         public partial class RainType : global::Il2CppSystem.Object
         {
             public RainType(nint pointer) : base(pointer) { }

@@ -8,5 +8,6 @@ namespace TheForest.World
         public WeatherSystemWetnessOverride() : base(global::System.IntPtr.Zero) { }
         public bool _wetnessOverride;
         public bool _rainOverride;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnDisable() {  }
     }
 }

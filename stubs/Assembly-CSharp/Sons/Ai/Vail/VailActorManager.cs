@@ -8,5 +8,8 @@ namespace Sons.Ai.Vail
         public VailActorManager() : base(global::System.IntPtr.Zero) { }
         public static global::Sons.Ai.Vail.VailActorManager _instance;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Ai.Vail.VailActor> _activeActors;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoveActorInternal(global::Sons.Ai.Vail.VailActor arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DestroyActor(global::Sons.Ai.Vail.VailActor arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ClearActorManagedStimuli(global::Sons.Ai.Vail.VailActor arg0) {  }
     }
 }

@@ -18,6 +18,7 @@ namespace Sons.Crafting.Structures
         public global::StructureCraftingSystem _structureCraftingSystem;
         public static object StructureCompleted { get; set; }
         public global::Sons.Crafting.Structures.StructureRecipe Recipe { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ShowGhost() {  }
         public partial class CraftingIngredientLink : global::Il2CppSystem.Object
         {
             public CraftingIngredientLink(nint pointer) : base(pointer) { }

@@ -28,5 +28,7 @@ namespace Sons.Gameplay.ZipLines
         public float _playerGroundClearance;
         public object _collideMask;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool CanClearGround(global::UnityEngine.Vector3 arg0, object arg1, object arg2, object arg3) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnActivateZipLine() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DetachRiderFromHook() {  }
     }
 }

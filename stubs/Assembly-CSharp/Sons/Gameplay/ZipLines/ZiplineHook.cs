@@ -28,5 +28,6 @@ namespace Sons.Gameplay.ZipLines
         public float _playerEvacuationDistanceToDestination;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Vector3 GetVelocity() {  return default!; }
         public bool _riderIsAPlayer;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LateUpdate() {  }
     }
 }

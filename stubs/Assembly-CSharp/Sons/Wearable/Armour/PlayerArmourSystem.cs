@@ -24,6 +24,7 @@ namespace Sons.Wearable.Armour
         public bool _techArmourComplete;
         public global::Il2CppSystem.Delegate OnArmourEquipped { get; set; }
         public global::Il2CppSystem.Delegate OnArmourUnequipped { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Start() {  }
         public partial class ArmourSlotData : global::Il2CppSystem.Object
         {
             public ArmourSlotData(nint pointer) : base(pointer) { }
