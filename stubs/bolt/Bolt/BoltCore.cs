@@ -7,7 +7,6 @@ namespace Bolt
         public BoltCore(nint pointer) : base(pointer) { }
         public BoltCore() : base(global::System.IntPtr.Zero) { }
         public static global::UdpKit.UdpSocket _udpSocket;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::Bolt.Entity FindEntity(global::Bolt.Entity arg0) {  return default!; }
         public static object _connections;
         public static global::IPrefabPool PrefabPool { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void Detach(global::BoltEntity arg0, object arg1) {  }
@@ -19,7 +18,7 @@ namespace Bolt
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Udp_PacketLost(global::UdpEvent arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void BeginStart() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void BeginShutdown() {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::Bolt.Entity FindEntity() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void Poll() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::Bolt.Entity FindEntity(global::Bolt.NetworkId id) {  return default!; }
     }
 }
