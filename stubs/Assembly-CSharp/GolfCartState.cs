@@ -18,7 +18,7 @@ public partial class GolfCartState : global::Il2CppSystem.Object
     public object RootObjects { get; set; }
     public global::Il2CppSystem.Object RootState { get; set; }
     public int OffsetProperties { get; set; }
-    public object AudioParams { get; set; }
+    public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<float> AudioParams { get; set; }
     public global::UnityEngine.Vector3 Velocity { get; set; }
     public float SteeringWheelRotation { get; set; }
     public float Power { get; set; }

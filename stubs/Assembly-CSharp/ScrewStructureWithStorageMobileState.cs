@@ -7,9 +7,9 @@ public partial class ScrewStructureWithStorageMobileState : global::Il2CppSystem
     public global::NetworkArray_Entity SupportingScrewStructures { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTranslationControllerNetworkIdValue() {  return default!; }
     public global::Bolt.NetworkTransform Transform { get; set; }
-    public object VectorBuffer { get; set; }
-    public object StorageSlots { get; set; }
-    public object SlotAvailability { get; set; }
+    public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::UnityEngine.Vector3> VectorBuffer { get; set; }
+    public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::Bolt.StoredItemsData> StorageSlots { get; set; }
+    public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<int> SlotAvailability { get; set; }
     public bool GoldPlated { get; set; }
     public int ElectricityConnectorNum { get; set; }
     public bool IsActiveState { get; set; }

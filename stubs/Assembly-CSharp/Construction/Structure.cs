@@ -9,7 +9,7 @@ namespace Construction
         public ushort TypeID { get; set; }
         public uint? InstanceID { get; set; }
         public global::UnityEngine.Transform ElementRoot { get; set; }
-        public object _structures;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::Construction.Structure> _structures;
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::Directions> Supporting { get; set; }
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::Directions> SupportedBy { get; set; }
         public object SuperStructure { get; set; }

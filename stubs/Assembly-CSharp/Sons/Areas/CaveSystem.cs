@@ -8,8 +8,8 @@ namespace Sons.Areas
         public CaveSystem() : base(global::System.IntPtr.Zero) { }
         public object _areaId;
         public int _requestedCheckLeftExtentsFrame;
-        public object _extents;
-        public object _activeExtents;
+        public global::Il2CppSystem.Collections.Generic.List<global::TriggerProxy> _extents;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::TriggerProxy> _activeExtents;
         public object _extentsCallbacks;
         public static bool _requestCheckLeftExtentsDelayFrames;
         public global::Il2CppSystem.Delegate _onCaveEnteredEvent;

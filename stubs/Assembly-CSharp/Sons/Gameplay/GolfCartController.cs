@@ -25,12 +25,12 @@ namespace Sons.Gameplay
         public object _headlightOffMaterials;
         public global::Il2CppSystem.Object _saver;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectSlot(global::GolfCartConnectSlotEvent arg0) {  }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _externalEntityTransforms;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _externalPlayerAnimators;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _externalVailActors;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::UnityEngine.Transform> _externalEntityTransforms;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::UnityEngine.Animator> _externalPlayerAnimators;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::Sons.Ai.Vail.VailActor> _externalVailActors;
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<bool> _isLocalConnectedSlots;
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Gameplay.IGolfCartAction> _localConnectedActions;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _localConnectedActors;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::Sons.Ai.Vail.VailActor> _localConnectedActors;
         public bool _isInDeepWater;
         public object _lightSetCoroutine;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _driverConnectIkCoroutine;
@@ -49,7 +49,7 @@ namespace Sons.Gameplay
         public global::BoltEntity _externalGolfCartGhostEntity;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetToKinematic(bool arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetRootTransformSynced(bool arg0) {  }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _previousProcessedConnectedSlots;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::BoltEntity> _previousProcessedConnectedSlots;
         public global::BoltEntity entity;
         public object BoltEntityState { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetPlayerSeatPositionAndRotation(float arg0, ref global::UnityEngine.Vector3 arg1, ref global::UnityEngine.Quaternion arg2, int arg3) {  }

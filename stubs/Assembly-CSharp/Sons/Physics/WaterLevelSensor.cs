@@ -13,7 +13,7 @@ namespace Sons.Physics
         public object _overrideCheckInCaveAction;
         public object _trackedColliders;
         public object _trackedOceanColliders;
-        public object _insideColliderResult;
+        public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Collider> _insideColliderResult;
         public float _cachedWaterHeight;
         public float _cachedWaterDepth;
         public float _waterVolumeLevelCache;

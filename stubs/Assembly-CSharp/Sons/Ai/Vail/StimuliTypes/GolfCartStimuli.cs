@@ -7,7 +7,7 @@ namespace Sons.Ai.Vail.StimuliTypes
         public GolfCartStimuli(nint pointer) : base(pointer) { }
         public GolfCartStimuli() : base(global::System.IntPtr.Zero) { }
         public global::Il2CppSystem.Object _golfCart;
-        public object _seats;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::Sons.Ai.Vail.StimuliTypes.GolfCartStimuli.SeatInfo> _seats;
         public partial class SeatInfo : global::Il2CppSystem.Object
         {
             public SeatInfo(nint pointer) : base(pointer) { }
