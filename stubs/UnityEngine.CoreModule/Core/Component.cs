@@ -16,9 +16,31 @@ public partial class Component : Object
     /// <summary>The GameObject this is attached to (set by the GameObject when it adds the component).</summary>
     internal GameObject? Owner { get; set; }
 
-    public GameObject gameObject => Owner!;
+    public GameObject gameObject => Owner ?? Adopt();
 
-    public Transform transform => Owner!.transform;
+    public Transform transform => gameObject.transform;
+
+    /// <summary>A component made on its own (not through AddComponent) gets a GameObject of its own, as every
+    /// engine component has one.</summary>
+    private GameObject Adopt()
+    {
+        var go = new GameObject(GetType().Name);
+        if (this is Transform own)
+        {
+            var made = go.transform;
+            own.Owner = go;
+            go.ComponentList[0] = own;
+            made.Owner = null;
+            made.MarkDestroyed();
+        }
+        else
+        {
+            Owner = go;
+            go.ComponentList.Add(this);
+        }
+
+        return go;
+    }
 
     public string tag
     {
@@ -40,11 +62,21 @@ public partial class Component : Object
 
     public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
 
+    public void GetComponentsInChildren<T>(bool includeInactive, Il2CppSystem.Collections.Generic.List<T> result) =>
+        gameObject.GetComponentsInChildren(includeInactive, result);
+
+    public void GetComponentsInChildren<T>(Il2CppSystem.Collections.Generic.List<T> results) => gameObject.GetComponentsInChildren(results);
+
+    public void GetComponentsInParent<T>(bool includeInactive, Il2CppSystem.Collections.Generic.List<T> results) =>
+        gameObject.GetComponentsInParent(includeInactive, results);
+
     public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
 
     public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
 
     public Il2CppArrayBase<T> GetComponents<T>() => gameObject.GetComponents<T>();
+
+    public void GetComponents<T>(Il2CppSystem.Collections.Generic.List<T> results) => gameObject.GetComponents(results);
 
     public Il2CppArrayBase<T> GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
 
@@ -58,12 +90,21 @@ public partial class Component : Object
 
     public void SendMessage(string methodName, Il2CppSystem.Object? value) => gameObject.SendMessage(methodName, value);
 
+    /// <summary>A component is named after its GameObject.</summary>
+    internal override string GetName() => Owner?.name ?? base.GetName();
+
+    internal override void SetName(string value)
+    {
+        if (Owner != null) Owner.name = value;
+        else base.SetName(value);
+    }
+
     /// <summary>A GameObject's own Transform goes with it, never on its own.</summary>
     internal void MarkDestroyed() => base.DestroyNow();
 
     internal override void DestroyNow()
     {
-        if (IsDestroyed || (this is Transform && Owner != null && !Owner.IsDestroyed)) return;
+        if (Destroyed || (this is Transform && Owner != null && !Owner.Destroyed)) return;
         if (this is MonoBehaviour behaviour) behaviour.RunDestroy();
         Owner?.ComponentList.Remove(this);
         base.DestroyNow();

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.CoreModule (UnityEngine.MonoBehaviour): script components; lifecycle messages and coroutines run from PlayerLoopHost.
 using System.Collections.Concurrent;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine;
 
@@ -22,39 +23,61 @@ public partial class MonoBehaviour : Behaviour
 
     public bool useGUILayout { get; set; } = true;
 
-    public Coroutine StartCoroutine(Il2CppSystem.Collections.IEnumerator routine) => PlayerLoopHost.Start(this, routine);
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public Coroutine StartCoroutine(Il2CppSystem.Collections.IEnumerator routine) => StartCoroutineManaged2(routine);
 
     public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
 
-    public Coroutine StartCoroutine(string methodName, Il2CppSystem.Object? value)
+    public Coroutine StartCoroutine(string methodName, Il2CppSystem.Object? value) => StartCoroutineManaged(methodName, value);
+
+    /// <summary>The engine call behind StartCoroutine(name, value): runs the named enumerator method.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public Coroutine StartCoroutineManaged(string methodName, Il2CppSystem.Object? value)
     {
         var method = FindMessage(GetType(), methodName, value == null ? 0 : 1)
             ?? throw new MissingMethodException(GetType().FullName, methodName);
         var result = method.Invoke(this, value == null ? null : new object[] { value });
-        return result switch
+        var coroutine = result switch
         {
-            Il2CppSystem.Collections.IEnumerator wrapped => StartCoroutine(wrapped),
-            System.Collections.IEnumerator managed => StartCoroutine(new Il2CppSystem.Collections.IEnumerator(managed)),
+            Il2CppSystem.Collections.IEnumerator wrapped => StartCoroutineManaged2(wrapped),
+            System.Collections.IEnumerator managed => StartCoroutineManaged2(new Il2CppSystem.Collections.IEnumerator(managed)),
             _ => throw new ArgumentException($"{methodName} does not return an enumerator."),
         };
+        coroutine.MethodName = methodName;
+        return coroutine;
     }
 
-    public Coroutine StartCoroutineManaged(string methodName, Il2CppSystem.Object? value) => StartCoroutine(methodName, value);
+    /// <summary>The engine call behind StartCoroutine(enumerator).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public Coroutine StartCoroutineManaged2(Il2CppSystem.Collections.IEnumerator enumerator) => PlayerLoopHost.Start(this, enumerator);
 
-    public Coroutine StartCoroutineManaged2(Il2CppSystem.Collections.IEnumerator enumerator) => StartCoroutine(enumerator);
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StopCoroutine(Coroutine? routine) => StopCoroutineManaged(routine);
 
-    public void StopCoroutine(Coroutine? routine) => PlayerLoopHost.Stop(routine);
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StopCoroutine(Il2CppSystem.Collections.IEnumerator? routine) => StopCoroutineFromEnumeratorManaged(routine);
 
-    public void StopCoroutine(Il2CppSystem.Collections.IEnumerator? routine) => PlayerLoopHost.Stop(this, routine);
+    /// <summary>The engine call behind StopCoroutine(coroutine).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StopCoroutineManaged(Coroutine? routine) => PlayerLoopHost.Stop(routine);
 
-    public void StopCoroutine(string methodName) => PlayerLoopHost.StopAll(this);
+    /// <summary>The engine call behind StopCoroutine(enumerator).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StopCoroutineFromEnumeratorManaged(Il2CppSystem.Collections.IEnumerator? routine) => PlayerLoopHost.Stop(this, routine);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StopCoroutine(string methodName) => PlayerLoopHost.StopNamed(this, methodName);
 
     public void StopAllCoroutines() => PlayerLoopHost.StopAll(this);
 
-    public void Invoke(string methodName, float time) => PlayerLoopHost.Schedule(this, methodName, time, -1f);
+    public void Invoke(string methodName, float time) => InvokeDelayed(this, methodName, time, -1f);
 
-    public void InvokeRepeating(string methodName, float time, float repeatRate) =>
-        PlayerLoopHost.Schedule(this, methodName, time, repeatRate);
+    public void InvokeRepeating(string methodName, float time, float repeatRate) => InvokeDelayed(this, methodName, time, repeatRate);
+
+    /// <summary>The engine call behind Invoke and InvokeRepeating (a negative repeat rate runs once).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void InvokeDelayed(MonoBehaviour self, string methodName, float time, float repeatRate) =>
+        PlayerLoopHost.Schedule(self, methodName, time, repeatRate);
 
     public void CancelInvoke() => PlayerLoopHost.CancelInvokes(this, null);
 
@@ -97,10 +120,10 @@ public partial class MonoBehaviour : Behaviour
     /// <summary>Awake then OnEnable, once the GameObject is active (as the engine does on AddComponent).</summary>
     internal void RunAwake()
     {
-        if (_awoken || IsDestroyed || Owner == null || !Owner.activeInHierarchy) return;
+        if (_awoken || Destroyed || Owner == null || !Owner.activeInHierarchy) return;
         _awoken = true;
         SendLifecycle("Awake");
-        if (enabled && !IsDestroyed) SendLifecycle("OnEnable");
+        if (enabled && !Destroyed) SendLifecycle("OnEnable");
     }
 
     /// <summary>Start, once, before the first Update it gets.</summary>
