@@ -24,13 +24,13 @@ namespace Sons.Gameplay
         public object _headlightOnMaterials;
         public object _headlightOffMaterials;
         public global::Il2CppSystem.Object _saver;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectSlot(object arg0) {  }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _externalEntityTransforms;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _externalPlayerAnimators;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _externalVailActors;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectSlot(global::GolfCartConnectSlotEvent arg0) {  }
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::UnityEngine.Transform> _externalEntityTransforms;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::UnityEngine.Animator> _externalPlayerAnimators;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::Sons.Ai.Vail.VailActor> _externalVailActors;
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<bool> _isLocalConnectedSlots;
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Gameplay.IGolfCartAction> _localConnectedActions;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _localConnectedActors;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::Sons.Ai.Vail.VailActor> _localConnectedActors;
         public bool _isInDeepWater;
         public object _lightSetCoroutine;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _driverConnectIkCoroutine;
@@ -49,13 +49,12 @@ namespace Sons.Gameplay
         public global::BoltEntity _externalGolfCartGhostEntity;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetToKinematic(bool arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetRootTransformSynced(bool arg0) {  }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _previousProcessedConnectedSlots;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::BoltEntity> _previousProcessedConnectedSlots;
         public global::BoltEntity entity;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentsInChildren<TM0>(bool arg0) {  return default!; }
         public object BoltEntityState { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetPlayerSeatPositionAndRotation(float arg0, ref global::UnityEngine.Vector3 arg1, ref global::UnityEngine.Quaternion arg2, int arg3) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectLocalDriver(bool arg0, bool arg1) {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectPassenger(object arg0, bool arg1, bool arg2) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectPassenger(int arg0, bool arg1, bool arg2) {  }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _pendingDriverIkTargetsController;
         public global::Sons.Animation.IkTargetsController _currentDriverIkTargetsController;
         public global::Sons.Animation.IkTargetsController _externalDriverIkTargetsController;
@@ -79,7 +78,6 @@ namespace Sons.Gameplay
         public static object UpdateOwnedGolfCartGhost { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object RegisterThreads(bool arg0) {  return default!; }
         public bool IsNetworkProxy { get; set; }
-        public bool enabled;
         public int _managedFixedUpdateThread;
         public int _managedLateUpdateThread;
         public global::UnityEngine.Component _vacantWaterLevelSensor;
@@ -125,7 +123,6 @@ namespace Sons.Gameplay
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateAccelerationFactor() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateSteeringFactor() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetDriverSlotIndex() {  return default!; }
-        public global::UnityEngine.Transform transform;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetMaxPlayerSlotCount() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool HasSlotConnection(object arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnDriverInteraction() {  }
@@ -134,6 +131,8 @@ namespace Sons.Gameplay
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase GetConnectedSlot(object arg0) {  return default!; }
         public int Length { get; set; }
         public global::Sons.Gameplay.GolfCartController this[int index] { get => default!; set { } }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnPassengerSlotChanged(global::BoltEntity arg0, int arg1) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetPlayerSeatPositionAndRotation(float arg0, int arg1) {  }
         public partial class _DelayedFixPlayerProxyRotation_d__270 : global::Il2CppSystem.Object
         {
             public _DelayedFixPlayerProxyRotation_d__270(nint pointer) : base(pointer) { }
