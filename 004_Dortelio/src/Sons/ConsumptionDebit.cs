@@ -2,7 +2,7 @@ namespace Dortelio.Sons;
 
 using System;
 using System.Buffers.Binary;
-using Sons.Items.Core;
+using global::Sons.Items.Core;
 using UnityEngine;
 
 internal readonly record struct ConsumptionDebit(

@@ -208,7 +208,7 @@ internal static class PlayerEventRouting
             _decode.RawId = __0.PackedValue;
     }
     private static void FinishReadEntity(bool __state) { if (__state) _decode.InEnvelope = false; }
-    private static void AfterRead(Event __result, DecodeState __state)
+    private static void AfterRead(Bolt.Event __result, DecodeState __state)
     {
         if (!__state.Active || __result == null) return;
         try
@@ -233,7 +233,7 @@ internal static class PlayerEventRouting
         if (__state.Active) _decode = __state.Parent;
     }
 
-    private static bool BeforeDispatch(Event __0, bool __runOriginal, out DispatchState __state)
+    private static bool BeforeDispatch(Bolt.Event __0, bool __runOriginal, out DispatchState __state)
     {
         __state = default;
         // The protection hook runs before any early return. That way every dispatch opens a scope
@@ -262,7 +262,7 @@ internal static class PlayerEventRouting
         }
         catch (Exception error) { __state.ReleaseStorage = true; Report(error); return false; }
     }
-    private static void FinishDispatch(Event __0, DispatchState __state,
+    private static void FinishDispatch(Bolt.Event __0, DispatchState __state,
         bool __runOriginal, Exception __exception)
     {
         try
@@ -283,9 +283,9 @@ internal static class PlayerEventRouting
             "); no mixed-identity dispatch was accepted. Further failures are suppressed."); }
         catch (Exception) { }
     }
-    private static bool Supported(Event value) => TryReadReferenceSchema(value, out _);
+    private static bool Supported(Bolt.Event value) => TryReadReferenceSchema(value, out _);
     private static bool EntityRoute(int targets) => targets is 1 or 3 or 5 or 7 or 9 or 11 or 13;
-    private static bool TryResolve(ulong oldId, Event value, out BoltEntity target)
+    private static bool TryResolve(ulong oldId, Bolt.Event value, out BoltEntity target)
     {
         target = null;
         if (oldId == 0 || !Routes.TryGetValue(oldId, out var route) || route.Disposed
@@ -353,7 +353,7 @@ internal static class PlayerEventRouting
         _referenceSchemasPrepared = true;
     }
 
-    private static bool TryReadReferenceSchema(Event value, out EventReferences schema)
+    private static bool TryReadReferenceSchema(Bolt.Event value, out EventReferences schema)
     {
         schema = null;
         // Lookup uses the native runtime class, not the managed wrapper type, so a base-typed
@@ -363,7 +363,7 @@ internal static class PlayerEventRouting
                 out schema);
     }
 
-    private static void RewriteEntityReferences(Event value)
+    private static void RewriteEntityReferences(Bolt.Event value)
     {
         if (!TryReadReferenceSchema(value, out var schema) || schema.Fields.Length == 0) return;
         // Guarded by native pointer. While this event is being rewritten, BeforeDispatch returns
@@ -539,7 +539,7 @@ internal static class PlayerEventRouting
         private nint _root;
         internal bool Dispatching;
 
-        internal ProtectionEvent(Event value, int ordinal)
+        internal ProtectionEvent(Bolt.Event value, int ordinal)
         {
             // At most 64 entity fields are snapshotted per queued event.
             if (!TryReadReferenceSchema(value, out var schema) || schema.Fields.Length > 64)
@@ -570,7 +570,7 @@ internal static class PlayerEventRouting
             _root = Il2CppInterop.Runtime.IL2CPP.il2cpp_gchandle_new(Pointer, false);
             if (_root == 0) throw new InvalidOperationException("Native queued event could not be rooted.");
         }
-        internal bool Matches(Event value)
+        internal bool Matches(Bolt.Event value)
         {
             if (value == null || value.WasCollected || value.Pointer != Pointer ||
                 _root == 0 || Il2CppInterop.Runtime.IL2CPP.il2cpp_gchandle_get_target(_root) != Pointer ||
@@ -738,7 +738,7 @@ internal static class PlayerEventRouting
             throw new InvalidOperationException("Native dispatch reentered cutoff capture.");
     }
 
-    internal static void BeforeProtectionDispatch(Event value, bool runOriginal,
+    internal static void BeforeProtectionDispatch(Bolt.Event value, bool runOriginal,
         out ProtectionDispatchState state)
     {
         state = default;

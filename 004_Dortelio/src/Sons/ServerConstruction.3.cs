@@ -16,7 +16,7 @@ public static partial class ServerConstruction
     public static event Action<BlueprintCompletionRequest>? CompletionRequested;
     public static event Action<BlueprintCompletionObservation>? CompletionObserved;
 
-    internal static DispatchVerdict RouteCompletionDispatch(Event source)
+    internal static DispatchVerdict RouteCompletionDispatch(Bolt.Event source)
     {
         var handlers = CompletionRequested;
         if (handlers is null)
@@ -90,7 +90,7 @@ public static partial class ServerConstruction
         BeginCompletionRequest(__0, true, out __state);
 
     private static void BeginCompletionRequest(
-        Event source, bool completionCommand, out CompletionRequestScope? scope)
+        Bolt.Event source, bool completionCommand, out CompletionRequestScope? scope)
     {
         scope = null;
         // Inside an outer command a scope is always pushed, even an empty one, so a nested command

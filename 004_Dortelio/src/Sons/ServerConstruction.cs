@@ -189,9 +189,9 @@ public static partial class ServerConstruction
     }
 
     private static bool Dispatch<TRequest>(
-        Event source,
+        Bolt.Event source,
         Action<TRequest>? handlers,
-        Func<Event, TRequest> readRequest)
+        Func<Bolt.Event, TRequest> readRequest)
         where TRequest : ConstructionRequest
     {
         // With no handlers the request goes through, and the thread check is skipped.

@@ -264,7 +264,7 @@ public static class ServerFreeForm
     /// Decides whether a replication event may be dispatched. Only the classes registered above are
     /// judged, and every other event is forwarded.
     /// </summary>
-    internal static DispatchVerdict RouteAuthorityDispatch(Event message)
+    internal static DispatchVerdict RouteAuthorityDispatch(Bolt.Event message)
     {
         nint nativeClass = IL2CPP.il2cpp_object_get_class(message.Pointer);
         if (!IsServerMessageClass(nativeClass))

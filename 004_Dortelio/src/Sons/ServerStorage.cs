@@ -156,7 +156,7 @@ public static class ServerStorage
         bool __runOriginal)
         => __runOriginal && BeforeRequest(__0);
 
-    private static bool BeforeRequest(Event source)
+    private static bool BeforeRequest(Bolt.Event source)
     {
         // The delegate is copied once, so handlers added or removed during dispatch do not affect
         // this request. With no subscribers, every request passes without the thread check.
@@ -225,7 +225,7 @@ public static class ServerStorage
     }
 
     private static StorageRequest ReadRequest(
-        Event source,
+        Bolt.Event source,
         uint? connectionId,
         ulong? registeredSteamId,
         ServerSession? sourceSession)
