@@ -19,11 +19,11 @@ public static partial class ServerWorld
             /// </summary>
             public bool Equals(LogSledBinding other)
             {
-                return EqualityComparer<VehicleEntityBinding>.Default.Equals(eks, other.eks) &&
-                    EqualityComparer<IntPtr>.Default.Equals(ekt, other.ekt) &&
-                    EqualityComparer<IntPtr>.Default.Equals(eku, other.eku) &&
-                    EqualityComparer<IntPtr>.Default.Equals(ekv, other.ekv) &&
-                    EqualityComparer<ulong>.Default.Equals(ekw, other.ekw);
+                return EqualityComparer<VehicleEntityBinding>.Default.Equals(Entity, other.Entity) &&
+                    EqualityComparer<IntPtr>.Default.Equals(ControllerPointer, other.ControllerPointer) &&
+                    EqualityComparer<IntPtr>.Default.Equals(MobilePointer, other.MobilePointer) &&
+                    EqualityComparer<IntPtr>.Default.Equals(StatePointer, other.StatePointer) &&
+                    EqualityComparer<ulong>.Default.Equals(TranslationControllerNetworkId, other.TranslationControllerNetworkId);
             }
 
             public void Deconstruct(

@@ -8,13 +8,10 @@ public static partial class ServerWorld
 {
     private readonly partial struct GolfCartOccupantSlotValues : IEquatable<GolfCartOccupantSlotValues>
     {
-        public VehicleEntityBinding ReferenceBinding
-        {
-            // ReferenceBinding reads and writes elt directly, so Equals, GetHashCode and
-            // Deconstruct all see the value set through this property.
-            get => elt;
-            init => elt = value;
-        }
+        /// <summary>
+        /// Equals, GetHashCode and Deconstruct all read the value set through this property.
+        /// </summary>
+        public VehicleEntityBinding ReferenceBinding { get; init; }
 
         /// <summary>
         /// Output has the form "GolfCartOccupantSlotValues { LocalConnected = ..., ReferenceBinding
@@ -65,12 +62,12 @@ public static partial class ServerWorld
             // The multiply-and-add overflows for most inputs and relies on unchecked arithmetic. A
             // checked context would throw here.
             const int factor = -1521134295;
-            var hash = EqualityComparer<bool?>.Default.GetHashCode(elo);
-            hash = hash * factor + EqualityComparer<bool?>.Default.GetHashCode(elp);
-            hash = hash * factor + EqualityComparer<nint>.Default.GetHashCode(elq);
-            hash = hash * factor + EqualityComparer<ulong?>.Default.GetHashCode(elr);
-            hash = hash * factor + EqualityComparer<GolfCartSlotReferenceStatus>.Default.GetHashCode(els);
-            hash = hash * factor + EqualityComparer<VehicleEntityBinding>.Default.GetHashCode(elt);
+            var hash = EqualityComparer<bool?>.Default.GetHashCode(LocalConnected);
+            hash = hash * factor + EqualityComparer<bool?>.Default.GetHashCode(HasLocalActor);
+            hash = hash * factor + EqualityComparer<nint>.Default.GetHashCode(ActorPointer);
+            hash = hash * factor + EqualityComparer<ulong?>.Default.GetHashCode(NetworkId);
+            hash = hash * factor + EqualityComparer<GolfCartSlotReferenceStatus>.Default.GetHashCode(ReferenceStatus);
+            hash = hash * factor + EqualityComparer<VehicleEntityBinding>.Default.GetHashCode(ReferenceBinding);
             return hash;
         }
 
@@ -81,12 +78,12 @@ public static partial class ServerWorld
         /// </summary>
         public bool Equals(GolfCartOccupantSlotValues other)
         {
-            return EqualityComparer<bool?>.Default.Equals(elo, other.elo)
-                   && EqualityComparer<bool?>.Default.Equals(elp, other.elp)
-                   && EqualityComparer<nint>.Default.Equals(elq, other.elq)
-                   && EqualityComparer<ulong?>.Default.Equals(elr, other.elr)
-                   && EqualityComparer<GolfCartSlotReferenceStatus>.Default.Equals(els, other.els)
-                   && EqualityComparer<VehicleEntityBinding>.Default.Equals(elt, other.elt);
+            return EqualityComparer<bool?>.Default.Equals(LocalConnected, other.LocalConnected)
+                   && EqualityComparer<bool?>.Default.Equals(HasLocalActor, other.HasLocalActor)
+                   && EqualityComparer<nint>.Default.Equals(ActorPointer, other.ActorPointer)
+                   && EqualityComparer<ulong?>.Default.Equals(NetworkId, other.NetworkId)
+                   && EqualityComparer<GolfCartSlotReferenceStatus>.Default.Equals(ReferenceStatus, other.ReferenceStatus)
+                   && EqualityComparer<VehicleEntityBinding>.Default.Equals(ReferenceBinding, other.ReferenceBinding);
         }
 
         /// <summary>

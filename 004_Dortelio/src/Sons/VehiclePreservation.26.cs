@@ -48,13 +48,6 @@ namespace Dortelio.Sons;
 
 public static partial class VehiclePreservation
 {
-    private sealed partial record CartSaveTransfer
-    {
-        public bool IgnoreRotation { get => dvv; init => dvv = value; }
-        public Vector3 Position { get => dvw; init => dvw = value; }
-        public Vector3 Rotation { get => dvx; init => dvx = value; }
-    }
-
     /// <summary>
     /// Single-use save custody for one cart moving to a replacement entity. The flow is construct,
     /// Reserve, Bind, then ResumeSaving. Cancel applies only before Bind. Any of ResumeSaving,

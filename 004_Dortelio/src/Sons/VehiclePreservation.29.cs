@@ -19,14 +19,14 @@ public static partial class VehiclePreservation
         /// </summary>
         public override int GetHashCode()
         {
-            return (((((EqualityComparer<System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(dxb)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(dxc)) * -1521134295 + EqualityComparer<System.Numerics.Vector3>.Default.GetHashCode(dxd)) * -1521134295 + EqualityComparer<System.Numerics.Vector3>.Default.GetHashCode(dxe)) * -1521134295 + EqualityComparer<System.Numerics.Quaternion>.Default.GetHashCode(dxf)) * -1521134295 + EqualityComparer<System.Numerics.Quaternion>.Default.GetHashCode(dxg);
+            return (((((EqualityComparer<System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(Simulate)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(Render)) * -1521134295 + EqualityComparer<System.Numerics.Vector3>.Default.GetHashCode(PreviousPosition)) * -1521134295 + EqualityComparer<System.Numerics.Vector3>.Default.GetHashCode(CurrentPosition)) * -1521134295 + EqualityComparer<System.Numerics.Quaternion>.Default.GetHashCode(PreviousRotation)) * -1521134295 + EqualityComparer<System.Numerics.Quaternion>.Default.GetHashCode(CurrentRotation);
         }
 
         public bool Equals(VehiclePreservation.CartTransformValues other)
         {
             // Positions and rotations compare component by component with no tolerance, so any
             // change in a render buffer makes two captures unequal.
-            return (object)this == other || (object)other != null && EqualityContract == other.EqualityContract && EqualityComparer<int>.Default.Equals(dxb, other.dxb) && EqualityComparer<int>.Default.Equals(dxc, other.dxc) && EqualityComparer<System.Numerics.Vector3>.Default.Equals(dxd, other.dxd) && EqualityComparer<System.Numerics.Vector3>.Default.Equals(dxe, other.dxe) && EqualityComparer<System.Numerics.Quaternion>.Default.Equals(dxf, other.dxf) && EqualityComparer<System.Numerics.Quaternion>.Default.Equals(dxg, other.dxg);
+            return (object)this == other || (object)other != null && EqualityContract == other.EqualityContract && EqualityComparer<int>.Default.Equals(Simulate, other.Simulate) && EqualityComparer<int>.Default.Equals(Render, other.Render) && EqualityComparer<System.Numerics.Vector3>.Default.Equals(PreviousPosition, other.PreviousPosition) && EqualityComparer<System.Numerics.Vector3>.Default.Equals(CurrentPosition, other.CurrentPosition) && EqualityComparer<System.Numerics.Quaternion>.Default.Equals(PreviousRotation, other.PreviousRotation) && EqualityComparer<System.Numerics.Quaternion>.Default.Equals(CurrentRotation, other.CurrentRotation);
         }
 
         /// <summary>
@@ -35,12 +35,12 @@ public static partial class VehiclePreservation
         /// </summary>
         private CartTransformValues(VehiclePreservation.CartTransformValues original)
         {
-            dxb = original.dxb;
-            dxc = original.dxc;
-            dxd = original.dxd;
-            dxe = original.dxe;
-            dxf = original.dxf;
-            dxg = original.dxg;
+            Simulate = original.Simulate;
+            Render = original.Render;
+            PreviousPosition = original.PreviousPosition;
+            CurrentPosition = original.CurrentPosition;
+            PreviousRotation = original.PreviousRotation;
+            CurrentRotation = original.CurrentRotation;
         }
 
         public void Deconstruct(out int Simulate, out int Render, out System.Numerics.Vector3 PreviousPosition, out System.Numerics.Vector3 CurrentPosition, out System.Numerics.Quaternion PreviousRotation, out System.Numerics.Quaternion CurrentRotation)

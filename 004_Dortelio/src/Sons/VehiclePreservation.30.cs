@@ -34,20 +34,20 @@ public static partial class VehiclePreservation
     {
         public Vector3 Position
         {
-            get => dyc;
-            init => dyc = value;
+            get => _position;
+            init => _position = value;
         }
 
         public Quaternion Rotation
         {
-            get => dyd;
-            init => dyd = value;
+            get => _rotation;
+            init => _rotation = value;
         }
 
         public Vector3 Scale
         {
-            get => dye;
-            init => dye = value;
+            get => _scale;
+            init => _scale = value;
         }
     }
 
