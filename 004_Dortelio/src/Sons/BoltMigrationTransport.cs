@@ -81,7 +81,7 @@ public static partial class BoltMigrationTransport
     {
         ControlResult status =
             ModAdmission.TryReadSelection(out ModAdmissionSelectionSnapshot selection);
-        if (status != ControlResult.Accepted || selection is null)
+        if (status != ControlResult.Success || selection is null)
         {
             detail = "Migration transport selection requires the initialized owner thread (" +
                 status + ").";
@@ -260,6 +260,50 @@ public static partial class BoltMigrationTransport
         }
     }
 
+    /// <summary>
+    /// Reads one policy-accepted block on this run's channel. A receipt and a prepare request have
+    /// fixed lengths below the snapshot header, so the length picks the reader; a block that no
+    /// reader accepts is dropped. Blocks on other channels are left to their own listeners.
+    /// </summary>
+    private static void Receive(BoltStreamRequest request)
+    {
+        Run run = _run;
+        if (request is null || run is null || !OnOwnerThread || _receiving) return;
+        BoltStreamContext context = request.Context;
+        if (context is null || !MatchesChannel(run.Channel) || context.ChannelId != run.Channel.Id ||
+            !string.Equals(context.ChannelName, ChannelName, StringComparison.Ordinal))
+            return;
+        _receiving = true;
+        try
+        {
+            int length = context.PayloadByteCount;
+            if (length <= 0 || length > MaxPacketBytes ||
+                !request.TryGetSourcePeer(out ControlPeer peer) || peer is null ||
+                !TryResolve(run, peer, out _))
+                return;
+            byte[] bytes = new byte[length];
+            if (!request.TryCopyBytes(0, bytes)) return;
+            if (length == ReceiptBytes)
+            {
+                if (BoltMigrationProtocol.TryReadReceipt(bytes, out BoltMigrationReceipt receipt))
+                    Publish(request, run, peer, receipt, ReceiptReceived);
+            }
+            else if (length == PrepareSourceBytes)
+            {
+                // A prepare request is published under the capability mask it carries, as it is
+                // sent under it.
+                if (BoltMigrationProtocol.TryReadPrepareSource(bytes, out BoltMigrationPrepareSource prepare))
+                    Publish(request, run, peer, prepare, PrepareSourceReceived, prepare.RequiredCapabilities);
+            }
+            else if (BoltMigrationProtocol.TryReadSnapshot(bytes, out BoltMigrationSnapshot snapshot))
+            {
+                Publish(request, run, peer, snapshot, SnapshotReceived);
+            }
+        }
+        catch (Exception error) { ReportFailure("receive", error); }
+        finally { _receiving = false; }
+    }
+
     private static bool OnOwnerThread =>
         _ownerThread != 0 && Environment.CurrentManagedThreadId == _ownerThread;
 
@@ -276,7 +320,7 @@ public static partial class BoltMigrationTransport
         if (!OnOwnerThread || run is null || run.Thread != Environment.CurrentManagedThreadId ||
             !ReferenceEquals(run, _run) || !IsAvailable || peer is null ||
             peer.SocketPointer != run.Socket ||
-            ClientEnrollment.TryRead(peer, out EnrollmentSnapshot enrollment) != ControlResult.Accepted ||
+            ClientEnrollment.TryRead(peer, out EnrollmentSnapshot enrollment) != EnrollmentReadStatus.Success ||
             enrollment is null ||
             !ReferenceEquals(enrollment.Peer, peer) ||
             enrollment.State != EnrollmentState.Enrolled ||

@@ -537,6 +537,18 @@ public sealed partial class PlayerInventoryAuthority : IDisposable
     private static void RequirePowerRevision(FlashlightPower power)
     { if (power.Revision == ulong.MaxValue) throw new InvalidOperationException("Power revision exhausted."); }
 
+    /// <summary>
+    /// The native module and the tracked charge take the same value, which FlashlightCurrent then
+    /// requires of both. The backing field is written directly, so no native volume event runs.
+    /// </summary>
+    private static void WriteFlashlightCharge(FlashlightPower power, float charge)
+    {
+        if (!float.IsFinite(charge) || charge < 0f || charge > power.Capture.Capacity)
+            throw new InvalidOperationException("Flashlight charge is outside its capacity.");
+        power.Module._CurrentVolume_k__BackingField = charge;
+        power.Charge = charge;
+    }
+
     private static FlashlightPowerState PowerState(FlashlightPower power) => new(
         power.Item.Key, power.Revision, power.Item.Id, power.Capture.Capacity, power.Charge, power.Active,
         power.Active && power.Charge / power.Capture.Capacity <= power.Capture.AutoRefillThreshold);

@@ -337,6 +337,10 @@ public static partial class ServerWorld
 			ReportFailure(exception);
 			return RangeResult(NativeRangeStatus.Failed, session);
 		}
+
+		// The position check has no target; the expected Steam id is the caller's.
+		NativeRangeResult RangeResult(NativeRangeStatus status, ServerSession? source, ulong? playerNetworkId = null) =>
+			new(status, source, expectedSteamId, playerNetworkId, null);
 	}
 
 	public static NativeRangeResult ValidateStructureHitRange(ServerSession session, ulong expectedSteamId,
@@ -378,6 +382,9 @@ public static partial class ServerWorld
 			ReportFailure(exception);
 			return RangeResult(NativeRangeStatus.Failed, session);
 		}
+
+		NativeRangeResult RangeResult(NativeRangeStatus status, ServerSession? source, ulong? playerNetworkId = null) =>
+			new(status, source, expectedSteamId, playerNetworkId, targetNetworkId);
 	}
 
 	private static NativeRangeStatus? CaptureRangeSource(ServerSession session, ulong expectedSteamId,
