@@ -10,13 +10,12 @@ using AsmResolver.DotNet.Serialized;
 using AsmResolver.DotNet.Signatures;
 using AsmResolver.PE.DotNet.Cil;
 using AsmResolver.PE.DotNet.Metadata.Tables;
-using AsmResolver.PE.File.Headers;
 
 namespace Dortelio.Preloader;
 
 internal sealed partial class InteropMethodRestoration
 {
-    private sealed partial record ReplayBinding;
+    private sealed record ReplayBinding(InteropTypeContext Owner, InteropRestorationEntry ConstructorEntry, (MethodDefinition Target, InteropRestorationEntry Entry)[] Methods);
 
     /// <summary>
     /// Record equality compares the Methods array by reference, so bindings with equal entries

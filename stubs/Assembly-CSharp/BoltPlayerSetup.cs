@@ -33,4 +33,11 @@ public partial class BoltPlayerSetup : global::UnityEngine.MonoBehaviour
     public int _itemId;
     public global::Sons.Inventory.StructureStorage _storage;
     public bool isKinematic;
+    public int Length { get; set; }
+    public global::BoltPlayerSetup this[int index] { get => default!; set { } }
+    public partial class _WaitForInv_d__28 : global::Il2CppSystem.Object
+    {
+        public _WaitForInv_d__28(nint pointer) : base(pointer) { }
+        public _WaitForInv_d__28() : base(global::System.IntPtr.Zero) { }
+    }
 }

@@ -6,4 +6,12 @@ public partial class WeaponMods : global::UnityEngine.MonoBehaviour
     public WeaponMods() : base(global::System.IntPtr.Zero) { }
     public object _modLocations;
     public int Count { get; set; }
+    public int Length { get; set; }
+    public global::WeaponMods this[int index] { get => default!; set { } }
+    public partial class ModLink : global::Il2CppSystem.Object
+    {
+        public ModLink(nint pointer) : base(pointer) { }
+        public ModLink() : base(global::System.IntPtr.Zero) { }
+        public global::Sons.Items.Core.WeaponMod AttachedMod { get; set; }
+    }
 }

@@ -2,12 +2,12 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class ArrowUpgradeItemInstanceModule : global::Il2CppSystem.Object
+    public partial class ArrowUpgradeItemInstanceModule : global::Sons.Inventory.ItemInstanceModule
     {
         public ArrowUpgradeItemInstanceModule(nint pointer) : base(pointer) { }
         public ArrowUpgradeItemInstanceModule() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetType(object arg0) {  }
         public object _upgradeType;
-        public object _data;
+        public global::Il2CppSystem.Object _data;
     }
 }

@@ -2,12 +2,14 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class DismemberedLimbItemInstanceModule : global::Il2CppSystem.Object
+    public partial class DismemberedLimbItemInstanceModule : global::Sons.Inventory.ItemInstanceModule
     {
         public DismemberedLimbItemInstanceModule(nint pointer) : base(pointer) { }
         public DismemberedLimbItemInstanceModule() : base(global::System.IntPtr.Zero) { }
         public object ActorType { get; set; }
         public int ActorSeed { get; set; }
         public bool IsBloody { get; set; }
+        public bool _isFresh;
+        public object _bloodReveal;
     }
 }
