@@ -17,7 +17,7 @@ public static partial class Program
         if (given < 0 && Directory.Exists(root)) Directory.Delete(root, true);
 
         GameFolder game = new GameFolder(root);
-        if (!File.Exists(game.ExecutablePath)) game.LayOut(GameFolder.DefaultPayload);
+        if (!File.Exists(game.ExecutablePath)) game.LayOut(GameFolder.DefaultPayload).LayOutInterop(GameFolder.DefaultPayload);
         Console.WriteLine("GameHost: game folder " + game.Root);
         DoorstopHost.SetEnvironment(game);
         int exitCode = 0;
