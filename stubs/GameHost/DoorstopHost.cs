@@ -25,7 +25,7 @@ public static partial class DoorstopHost
 
     /// <summary>
     /// Loads the assembly named by DOORSTOP_INVOKE_DLL_PATH and runs its entry point. An exception
-    /// from Start comes out as itself.
+    /// from Start (or from any static method run through Invoke) comes out as itself.
     /// </summary>
     public static void Start()
     {
@@ -46,15 +46,16 @@ public static partial class DoorstopHost
             ?? AssemblyLoadContext.Default.LoadFromAssemblyPath(path);
     }
 
-    public static void Invoke(MethodInfo method)
+    public static object? Invoke(MethodInfo method, params object?[]? arguments)
     {
         try
         {
-            method.Invoke(null, null);
+            return method.Invoke(null, arguments);
         }
         catch (TargetInvocationException ex) when (ex.InnerException is not null)
         {
             ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+            throw;
         }
     }
 }

@@ -8,7 +8,8 @@ public static partial class Program
     /// <summary>
     /// GameHost [--game DIR]. Without --game a fresh folder "Game" beside GameHost.dll is laid
     /// out; a given folder that already holds the game executable is used as it is, any other is
-    /// laid out. Exit code 0 when Doorstop.Entrypoint.Start returned, 1 when it threw.
+    /// laid out. Exit code 0 when Doorstop.Entrypoint.Start returned and the game's part ran, 1 when
+    /// either threw.
     /// </summary>
     public static int Main(string[] args)
     {
@@ -32,8 +33,19 @@ public static partial class Program
             exitCode = 1;
         }
 
-        // The game's own part (first scene change, frames, quit) joins here once the chainloader's
-        // runtime-invoke trigger and the loader are built.
+        // The game's own part: the first scene change, frames, a console and a chat line, the quit.
+        if (exitCode == 0)
+        {
+            try
+            {
+                GamePlay.Run();
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("GameHost: the game failed: " + ex.GetType().FullName + ": " + ex.Message);
+                exitCode = 1;
+            }
+        }
         Report(game);
         return exitCode;
     }
@@ -54,6 +66,30 @@ public static partial class Program
                 Console.WriteLine("GameHost:   " + Text(phase, "name") + ": " + Text(phase, "status") +
                     (Text(phase, "status") == "FAILED" ? Suffix(Text(phase, "exceptionType") + ": " + Text(phase, "detail")) : ""));
         }
+        ReportPluginStart(game);
+    }
+
+    /// <summary>
+    /// Prints how far the plugin start got: the IL2CPP hook state the preloader writes, the plugins
+    /// the BepInEx IL2CPP chainloader holds, and whether the Dortelio loader is in the process.
+    /// </summary>
+    private static void ReportPluginStart(GameFolder game)
+    {
+        string hookState = Path.Combine(game.Root, "BepInEx", "plugins", "SolmeRelLoader", "solmerel-il2cpp-hook-state.json");
+        if (File.Exists(hookState))
+        {
+            using JsonDocument state = JsonDocument.Parse(File.ReadAllText(hookState));
+            Console.WriteLine("GameHost: " + Path.GetFileName(hookState) + ": " + Text(state.RootElement, "status") +
+                Suffix(Text(state.RootElement, "detail")) + ", chainloader executed: " + Text(state.RootElement, "chainloaderExecuted"));
+        }
+        Type? chainloader = AppDomain.CurrentDomain.GetAssemblies()
+            .FirstOrDefault(assembly => assembly.GetName().Name == "BepInEx.Unity.IL2CPP")?.GetType("BepInEx.Unity.IL2CPP.IL2CPPChainloader");
+        object? instance = chainloader?.GetProperty("Instance")?.GetValue(null);
+        var plugins = instance?.GetType().GetProperty("Plugins")?.GetValue(instance) as System.Collections.IDictionary;
+        Console.WriteLine("GameHost: IL2CPP chainloader: " + (instance == null ? "none" : "plugins loaded: " + (plugins?.Count ?? 0) +
+            (plugins is { Count: > 0 } ? Suffix(string.Join(", ", plugins.Keys.Cast<object>())) : "")));
+        bool loader = AppDomain.CurrentDomain.GetAssemblies().Any(assembly => assembly.GetName().Name == "Dortelio.Loader");
+        Console.WriteLine("GameHost: Dortelio.Loader " + (loader ? "loaded" : "not loaded"));
     }
 
     private static string Text(JsonElement element, string name) =>

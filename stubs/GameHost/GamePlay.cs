@@ -1,0 +1,89 @@
+// Stand-in for the game's own part of the process: the engine's first scene change, frames, console and chat lines, and the quit, played through the engine stand-in by name.
+using System.Reflection;
+
+namespace GameHost;
+
+/// <summary>
+/// What the game does once the native host returns from Doorstop.Entrypoint.Start: the engine
+/// loads its first scene (the active scene changes), runs frames, takes a console line and a chat
+/// line, and quits. The engine and game stand-ins are reached by name, so the copies the bootstrap
+/// loaded from the game folder are the ones that run, as in the game.
+/// </summary>
+public static partial class GamePlay
+{
+    public static readonly string[] Scenes = { "SonsTitleScene", "SonsMain" };
+    public const int Frames = 120;
+    public const float FrameTime = 1f / 60f;
+
+    public static void Run()
+    {
+        Type sceneManager = EngineType("UnityEngine.CoreModule", "UnityEngine.SceneManagement.SceneManager");
+        Type loop = EngineType("UnityEngine.CoreModule", "UnityEngine.PlayerLoopHost");
+        Type debug = EngineType("UnityEngine.CoreModule", "UnityEngine.Debug");
+
+        Call(sceneManager, "SetBuildScenes", new object[] { Scenes });
+        Call(sceneManager, "LoadScene", Scenes[0]);
+        object active = Call(sceneManager, "GetActiveScene")!;
+        Console.WriteLine("GameHost: first scene change: active scene " + active.GetType().GetProperty("name")!.GetValue(active));
+
+        for (int frame = 0; frame < Frames; frame++)
+        {
+            Call(loop, "FixedStep");
+            Call(loop, "Frame", FrameTime);
+            Call(loop, "Gui");
+        }
+        Console.WriteLine("GameHost: ran " + Frames + " frames");
+
+        Call(debug, "Log", (object)"GameHost: the game writes a log line.");
+        ConsoleLine("status");
+        ChatLine("hello from the host");
+
+        Call(loop, "Quit");
+        Console.WriteLine("GameHost: quit");
+    }
+
+    /// <summary>
+    /// A command typed into the Dortelio console: it goes into the console hub's queue, where the
+    /// loader's console takes it once the loader runs.
+    /// </summary>
+    private static void ConsoleLine(string line)
+    {
+        Type? hub = Loaded("Dortelio.Diagnostics")?.GetType("Dortelio.Diagnostics.ConsoleHub");
+        if (hub == null)
+        {
+            Console.WriteLine("GameHost: console line \"" + line + "\" not sent: the console hub is not loaded");
+            return;
+        }
+        object?[] arguments = { line, false, null };
+        bool queued = (bool)hub.GetMethod("TrySubmit", new[] { typeof(string), typeof(bool), typeof(string).MakeByRefType() })!
+            .Invoke(null, arguments)!;
+        Console.WriteLine("GameHost: console line \"" + line + "\": " + (queued ? "queued" : "refused") + Detail(arguments[2] as string));
+    }
+
+    /// <summary>A chat line the local player sends through the game's chat box.</summary>
+    private static void ChatLine(string line)
+    {
+        Type chatBox = EngineType("Assembly-CSharp", "TheForest.UI.Multiplayer.ChatBox");
+        object chat = Activator.CreateInstance(chatBox)!;
+        chatBox.GetMethod("SendLine", new[] { typeof(string) })!.Invoke(chat, new object[] { line });
+        Console.WriteLine("GameHost: chat line \"" + line + "\" sent");
+    }
+
+    private static Assembly? Loaded(string name) =>
+        AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(assembly => assembly.GetName().Name == name);
+
+    /// <summary>The loaded assembly, or the one the process's resolvers find (the game folder's).</summary>
+    private static Type EngineType(string assembly, string type) =>
+        (Loaded(assembly) ?? Assembly.Load(new AssemblyName(assembly))).GetType(type, throwOnError: true)!;
+
+    private static object? Call(Type type, string name, params object[] arguments)
+    {
+        MethodInfo method = type.GetMethod(name, BindingFlags.Public | BindingFlags.Static, arguments.Select(argument => argument.GetType()).ToArray())
+            ?? type.GetMethods(BindingFlags.Public | BindingFlags.Static).First(candidate => candidate.Name == name
+                && candidate.GetParameters().Length == arguments.Length
+                && candidate.GetParameters().Zip(arguments).All(pair => pair.First.ParameterType.IsInstanceOfType(pair.Second)));
+        return DoorstopHost.Invoke(method, arguments);
+    }
+
+    private static string Detail(string? text) => string.IsNullOrEmpty(text) ? "" : " (" + text + ")";
+}
