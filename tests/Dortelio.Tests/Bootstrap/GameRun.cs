@@ -17,10 +17,12 @@ internal sealed class GameRun : IDisposable
         "DOORSTOP_DLL_SEARCH_DIRS", "DOORSTOP_INVOKE_DLL_PATH"
     };
 
-    internal GameRun()
+    /// <summary>With interop, the folder also holds what interop generation reads, as GameHost lays out a fresh game.</summary>
+    internal GameRun(bool interop = false)
     {
         Game = new GameFolder(Path.Combine(Path.GetTempPath(), "dortelio-game-" + Guid.NewGuid().ToString("N")))
             .LayOut(GameFolder.DefaultPayload);
+        if (interop) Game.LayOutInterop(GameFolder.DefaultPayload);
     }
 
     internal GameFolder Game { get; }
