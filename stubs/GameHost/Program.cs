@@ -75,12 +75,18 @@ public static partial class Program
     /// </summary>
     private static void ReportPluginStart(GameFolder game)
     {
-        string hookState = Path.Combine(game.Root, "BepInEx", "plugins", "SolmeRelLoader", "solmerel-il2cpp-hook-state.json");
-        if (File.Exists(hookState))
+        string adapterState = Path.Combine(game.RuntimePath, "openacai-il2cpp-chainloader-state.json");
+        if (!File.Exists(adapterState)) return;
+        using (JsonDocument adapter = JsonDocument.Parse(File.ReadAllText(adapterState)))
         {
-            using JsonDocument state = JsonDocument.Parse(File.ReadAllText(hookState));
-            Console.WriteLine("GameHost: " + Path.GetFileName(hookState) + ": " + Text(state.RootElement, "status") +
-                Suffix(Text(state.RootElement, "detail")) + ", chainloader executed: " + Text(state.RootElement, "chainloaderExecuted"));
+            JsonElement document = adapter.RootElement;
+            Console.WriteLine("GameHost: chainloader adapter: " + (Text(document, "openAcaiDirectCoreInvocationArmed") == "True"
+                ? "direct core armed" : "BepInEx IL2CPP chainloader fallback" + Suffix(Text(document, "chainloaderPortPlanDetail"))));
+            // The hook state file where the adapter names it, else where the preloader wrote it.
+            string named = Text(document, "runtimeInvokeHookStateFile");
+            string? hookState = File.Exists(named) ? named : Directory.EnumerateFiles(Path.Combine(game.Root, "BepInEx", "plugins"),
+                "*il2cpp-hook-state.json", SearchOption.AllDirectories).FirstOrDefault();
+            if (hookState != null) ReportHookState(hookState, named);
         }
         Type? chainloader = AppDomain.CurrentDomain.GetAssemblies()
             .FirstOrDefault(assembly => assembly.GetName().Name == "BepInEx.Unity.IL2CPP")?.GetType("BepInEx.Unity.IL2CPP.IL2CPPChainloader");
@@ -90,6 +96,15 @@ public static partial class Program
             (plugins is { Count: > 0 } ? Suffix(string.Join(", ", plugins.Keys.Cast<object>())) : "")));
         bool loader = AppDomain.CurrentDomain.GetAssemblies().Any(assembly => assembly.GetName().Name == "Dortelio.Loader");
         Console.WriteLine("GameHost: Dortelio.Loader " + (loader ? "loaded" : "not loaded"));
+    }
+
+    private static void ReportHookState(string hookState, string named)
+    {
+        using JsonDocument state = JsonDocument.Parse(File.ReadAllText(hookState));
+        Console.WriteLine("GameHost: " + Path.GetRelativePath(Path.GetDirectoryName(Path.GetDirectoryName(hookState))!, hookState) + ": " +
+            Text(state.RootElement, "status") + Suffix(Text(state.RootElement, "detail")) +
+            ", chainloader executed: " + Text(state.RootElement, "chainloaderExecuted") +
+            (hookState == named ? "" : " (the adapter names " + named + ")"));
     }
 
     private static string Text(JsonElement element, string name) =>

@@ -36,8 +36,9 @@ public class GameStartTests
             adapter.GetProperty("chainloaderPortPlanDetail").GetString());
         Assert.False(adapter.GetProperty("openAcaiDirectCoreInvocationArmed").GetBoolean());
         Assert.True(adapter.GetProperty("bepInExIl2CppChainloaderInstanceUsed").GetBoolean());
-        JsonElement hook = JsonDocument.Parse(File.ReadAllText(Path.Combine(run.Game.Root, "BepInEx", "plugins", "SolmeRelLoader",
-            "solmerel-il2cpp-hook-state.json"))).RootElement;
+        string hookState = Directory.EnumerateFiles(Path.Combine(run.Game.Root, "BepInEx", "plugins"), "*il2cpp-hook-state.json",
+            SearchOption.AllDirectories).Single();
+        JsonElement hook = JsonDocument.Parse(File.ReadAllText(hookState)).RootElement;
         Assert.Equal("game-assembly-missing", hook.GetProperty("status").GetString());
         Assert.False(hook.GetProperty("chainloaderExecuted").GetBoolean());
         // The scene change reaches no hook, so the loader never starts and its console stays closed.
