@@ -24,9 +24,6 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object StopDyingMpAudio() {  return default!; }
     public global::Il2CppSystem.Collections.Generic.List<global::IHitReactReceiver> _hitReactReceivers;
     public bool _doFinalDeath;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetInstanceID() {  return default!; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CancelInvoke(string arg0) {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StopCoroutine(string arg0) {  }
     public static object TryGetPlayerState { get; set; }
     public static object ResetPlayerFromHeal { get; set; }
     public static object StartDeathRoutine { get; set; }
@@ -43,7 +40,6 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
     public static object StartResetFromHeal { get; set; }
     public static object FinalizeResetFromHeal { get; set; }
     public static object HitPoison { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking(string arg0) {  return default!; }
     public static object HitFire { get; set; }
     public global::Sons.Gameplay.PlayerEffects _playerEffects;
     public bool _debugInstantRespawn;
@@ -62,9 +58,6 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
     public float _hardSurvivalConsumableNegativeMultiplier;
     public float _hardSurvivalConsumablePositiveMultiplier;
     public float _externalWetnessLevel;
-    public global::UnityEngine.Object gameObject;
-    public bool enabled;
-    public global::UnityEngine.Transform transform;
     public float _staminaRegenColdModifierSurvivalNormal;
     public float _staminaRegenColdModifierSurvivalHard;
     public float _staminaRegenStatModifierSurvivalNormal;
@@ -127,6 +120,15 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
     public global::UnityEngine.Object _damageController;
     public bool _doGotCleanCheck;
     public int Length { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnNetworkHit(int arg0, global::ImpactType arg1, float arg2, global::UnityEngine.Vector3 arg3, float arg4) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Hit(float arg0, bool arg1, global::ImpactType arg2, float arg3, bool arg4, global::UnityEngine.Vector3 arg5, bool arg6, bool arg7) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Awake() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEnable() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnDisable() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnDestroy() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Start() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateWetness(float arg0) {  }
     public partial class _DyingMpAudio_d__248 : global::Il2CppSystem.Object
     {
         public _DyingMpAudio_d__248(nint pointer) : base(pointer) { }

@@ -538,20 +538,15 @@ public sealed partial class PlayerInventoryAuthority : IDisposable
     { if (power.Revision == ulong.MaxValue) throw new InvalidOperationException("Power revision exhausted."); }
 
     /// <summary>
-    /// Writes the charge into the module's backing field, so no native volume callback runs, and
-    /// reads it back. A changed charge is a new revision.
+    /// The native module and the tracked charge take the same value, which FlashlightCurrent then
+    /// requires of both. The backing field is written directly, so no native volume event runs.
     /// </summary>
     private static void WriteFlashlightCharge(FlashlightPower power, float charge)
     {
         if (!float.IsFinite(charge) || charge < 0f || charge > power.Capture.Capacity)
             throw new InvalidOperationException("Flashlight charge is outside its capacity.");
-        bool changed = charge != power.Charge;
-        if (changed) RequirePowerRevision(power);
         power.Module._CurrentVolume_k__BackingField = charge;
-        if (!InventoryPower.Same(power.Module._CurrentVolume_k__BackingField, charge))
-            throw new InvalidOperationException("Native flashlight charge readback differs.");
         power.Charge = charge;
-        if (changed) power.Revision++;
     }
 
     private static FlashlightPowerState PowerState(FlashlightPower power) => new(

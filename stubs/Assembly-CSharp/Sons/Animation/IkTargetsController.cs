@@ -6,11 +6,11 @@ namespace Sons.Animation
     {
         public IkTargetsController(nint pointer) : base(pointer) { }
         public IkTargetsController() : base(global::System.IntPtr.Zero) { }
-        public global::UnityEngine.Transform transform;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsSmoothTransitioning() {  return default!; }
-        public bool enabled;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _activeOperations;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LateUpdate() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ForceUpdate() {  }
         public partial class IkOperation : global::Il2CppSystem.Object
         {
             public IkOperation(nint pointer) : base(pointer) { }

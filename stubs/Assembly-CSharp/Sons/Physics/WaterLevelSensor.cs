@@ -13,7 +13,7 @@ namespace Sons.Physics
         public object _overrideCheckInCaveAction;
         public object _trackedColliders;
         public object _trackedOceanColliders;
-        public object _insideColliderResult;
+        public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Collider> _insideColliderResult;
         public float _cachedWaterHeight;
         public float _cachedWaterDepth;
         public float _waterVolumeLevelCache;
@@ -25,8 +25,6 @@ namespace Sons.Physics
         public int _lastInCaveCheckFrame;
         public float _triggerStayCheckIntervalOffset;
         public int _cachedThreadRunnerInstanceId;
-        public bool enabled;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentInParent<TM0>(bool arg0) {  return default!; }
         public object _tagFilter;
         public object _waterLayerMask;
         public object _blockerLayerMask;
