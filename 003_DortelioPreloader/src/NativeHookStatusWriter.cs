@@ -114,7 +114,7 @@ internal static class NativeHookStatusWriter
 		    !string.IsNullOrWhiteSpace(Paths.GameRootPath))
 			pluginPath = Path.Combine(Paths.GameRootPath, "BepInEx", "plugins");
 		if (!string.IsNullOrWhiteSpace(pluginPath))
-			return Path.Combine(pluginPath, "SolmeRelLoader", "solmerel-il2cpp-hook-state.json");
+			return Path.Combine(pluginPath, "OpenACAILoader", "openacai-il2cpp-hook-state.json");
 		return null;
 	}
 

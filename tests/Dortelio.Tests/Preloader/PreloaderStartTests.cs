@@ -48,7 +48,7 @@ public sealed class PreloaderStartTests : IDisposable
         _run.Start();
 
         var hook = JsonDocument.Parse(File.ReadAllText(
-            Path.Combine(BepInExRoot, "plugins", "SolmeRelLoader", "solmerel-il2cpp-hook-state.json"))).RootElement;
+            Path.Combine(BepInExRoot, "plugins", "OpenACAILoader", "openacai-il2cpp-hook-state.json"))).RootElement;
         Assert.Equal("game-assembly-missing", hook.GetProperty("status").GetString());
         Assert.False(hook.GetProperty("runtimeInvokePatched").GetBoolean());
         Assert.False(hook.GetProperty("chainloaderExecutionStarted").GetBoolean());
