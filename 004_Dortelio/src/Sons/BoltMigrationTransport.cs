@@ -245,14 +245,14 @@ public static partial class BoltMigrationTransport
             // Once StreamBytes has run, a peer that no longer resolves gives Retryable, not
             // Rejected.
             return TryResolve(run, peer, out _, requiredCapabilities)
-                ? BoltMigrationSendResult.Accepted
-                : BoltMigrationSendResult.Retryable;
+                ? BoltMigrationSendResult.Queued
+                : BoltMigrationSendResult.Unconfirmed;
         }
         catch (Exception)
         {
             // An exception after StreamBytes was reached may follow a partial send, so it is
             // Retryable; before that nothing was sent.
-            return attempted ? BoltMigrationSendResult.Retryable : BoltMigrationSendResult.Rejected;
+            return attempted ? BoltMigrationSendResult.Unconfirmed : BoltMigrationSendResult.Rejected;
         }
         finally
         {

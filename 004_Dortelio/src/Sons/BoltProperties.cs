@@ -454,7 +454,7 @@ namespace Dortelio.Sons
                 if (scope.Aborted)
                     selected = __state.Previous;
                 // With no decision and no abort, the value Bolt just read is left as it is.
-                if (request.Decision != BoltPropertyDecision.None || scope.Aborted)
+                if (request.Decision != BoltPropertyDecision.Accept || scope.Aborted)
                 {
                     __state.WriteValue(selected);
                     // Restoring the old bits on a property that was clean before the read queues a

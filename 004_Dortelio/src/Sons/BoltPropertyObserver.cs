@@ -23,7 +23,7 @@ public readonly struct BoltPropertySelector
 
     public BoltScalarKind Kind { get; }
 
-    public bool IsValid => Kind != BoltScalarKind.None;
+    public bool IsValid => Kind != BoltScalarKind.Unsupported;
 }
 
 public readonly struct BoltScalar
@@ -76,7 +76,7 @@ public readonly struct BoltScalar
     /// None is never valid, and a Single must be finite.
     /// </summary>
     internal bool IsValidServerValue =>
-        Kind != BoltScalarKind.None &&
+        Kind != BoltScalarKind.Unsupported &&
         (Kind != BoltScalarKind.Single ||
             float.IsFinite(BitConverter.UInt32BitsToSingle(Bits)));
 }

@@ -370,7 +370,7 @@ public static class ClientEnrollment
             Retire(
                 entry,
                 MatchesChallenge(entry, frame)
-                    ? EnrollmentEndReason.HostRejected
+                    ? EnrollmentEndReason.RemoteRejected
                     : EnrollmentEndReason.InvalidMessage);
             return;
         }

@@ -65,7 +65,7 @@ public static partial class ControlTransport
             lock (Gate)
             {
                 _selected = selected;
-                _state = selected ? ControlState.Pending : ControlState.Disabled;
+                _state = selected ? ControlState.Selected : ControlState.Disabled;
             }
             return ControlResult.Success;
         }
@@ -479,7 +479,7 @@ public static partial class ControlTransport
             if (_run != null) foreach (var record in _run.Peers.Values) Retire(_run, record);
             _run = null;
             Incoming.Clear();
-            _state = _selected ? ControlState.Pending : ControlState.Disabled;
+            _state = _selected ? ControlState.Selected : ControlState.Disabled;
         }
         // Each reset runs on its own, so one that throws does not skip the rest.
         ResetForStart(ClientEnrollment.ResetForStart);

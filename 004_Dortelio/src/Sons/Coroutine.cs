@@ -13,13 +13,13 @@ public sealed class CoroutineCompletion {
 
   /// <summary>
   /// An error always gives Faulted, even if the routine ran to its end. With no error, the flag
-  /// chooses CompletedNaturally or Stopped.
+  /// chooses Completed or Interrupted.
   /// </summary>
   internal CoroutineCompletion(bool completedNaturally, Exception error) {
     Outcome = error == null
         ? completedNaturally
-            ? CoroutineOutcome.CompletedNaturally
-            : CoroutineOutcome.Stopped
+            ? CoroutineOutcome.Completed
+            : CoroutineOutcome.Interrupted
         : CoroutineOutcome.Faulted;
     Error = error;
   }

@@ -175,7 +175,7 @@ namespace Dortelio.Sons
         }
 
         private static bool IsStream(byte selector) =>
-            selector is (byte)ModAdmissionStream.Requirements or (byte)ModAdmissionStream.NativeMods;
+            selector is (byte)ModAdmissionStream.Requirements or (byte)ModAdmissionStream.Report;
     }
 
     internal static class NativeModReport

@@ -367,7 +367,7 @@ public static class ServerChat
             if (!BoltNetwork.isRunning || !BoltNetwork.isServer) return ChatSendResult.NotServer;
             var connection = ServerSessions.ResolveCurrent(recipient);
             if (connection is null)
-                return ServerSessions.HooksInstalled ? ChatSendResult.RecipientNotConnected : ChatSendResult.Unavailable;
+                return ServerSessions.HooksInstalled ? ChatSendResult.SessionUnavailable : ChatSendResult.Unavailable;
             // The created event is freed in the finally block unless Send was reached.
             chat = ChatEvent.Create(connection, ReliabilityModes.ReliableOrdered);
             chat.Sender = new NetworkId(0);
@@ -377,7 +377,7 @@ public static class ServerChat
             var current = ServerSessions.ResolveCurrent(recipient);
             if (current is null || current.Pointer != connection.Pointer
                 || current.ConnectionId != connection.ConnectionId)
-                return ServerSessions.HooksInstalled ? ChatSendResult.RecipientNotConnected : ChatSendResult.Unavailable;
+                return ServerSessions.HooksInstalled ? ChatSendResult.SessionUnavailable : ChatSendResult.Unavailable;
             // This is set before Send. An exception thrown inside Send then reports SendUncertain
             // and leaves the storage unfreed.
             sent = true;
@@ -387,7 +387,7 @@ public static class ServerChat
         catch (Exception error)
         {
             ReportSendFailure(error);
-            return sent ? ChatSendResult.SendUncertain : ChatSendResult.Failed;
+            return sent ? ChatSendResult.DeliveryUncertain : ChatSendResult.Failed;
         }
         finally
         {

@@ -174,7 +174,7 @@ internal static class ServerDispatchGate
     private static bool Accept(Bolt.Event source, DispatchVerdict verdict, DispatchRoute route)
     {
         // Any verdict other than Accept blocks the original, but only Reject frees the storage.
-        if (verdict == DispatchVerdict.Accept) return true;
+        if (verdict == DispatchVerdict.Forward) return true;
         if (verdict == DispatchVerdict.Reject)
         {
             try

@@ -387,8 +387,8 @@ public sealed class BoltEventRequest
         SourceConnectionId = sender?.ConnectionId;
         // No raising connection means the server raised the event.
         Origin = sender is null
-            ? BoltEventOrigin.ServerRaised
-            : BoltEventOrigin.ClientRaised;
+            ? BoltEventOrigin.ServerLocal
+            : BoltEventOrigin.RemoteConnection;
 
         SourceSession = ServerSessions.ResolveSource(sender);
 

@@ -388,8 +388,8 @@ public static class ServerItemDrops
             // of this outcome.
             __state.Collecting = false;
             __state.Outcome = __runOriginal
-                ? ItemDropCallOutcome.Continued
-                : ItemDropCallOutcome.Suppressed;
+                ? ItemDropCallOutcome.Returned
+                : ItemDropCallOutcome.Skipped;
         }
     }
 

@@ -193,7 +193,7 @@ public static class ServerNamedStates
                 return false;
             var request = new NamedStateRequest(
                 index, typed.StateValue, name,
-                sender is null ? NamedStateOrigin.Local : NamedStateOrigin.Remote,
+                sender is null ? NamedStateOrigin.ServerLocalDispatch : NamedStateOrigin.RemoteDispatch,
                 session, __0.Targets, DateTimeOffset.UtcNow);
             if (!Publish(request, handlers))
                 return false;
@@ -417,7 +417,7 @@ public sealed class NamedStateRequest
     /// <summary>The server registry name exactly matching the global index.</summary>
     public string RegisteredName { get; }
     public NamedStateOrigin Origin { get; }
-    /// <summary>Nonnull only for <see cref="NamedStateOrigin.Remote"/>.</summary>
+    /// <summary>Nonnull only for <see cref="NamedStateOrigin.RemoteDispatch"/>.</summary>
     public ServerSession? SourceSession { get; }
     public int RoutingTargets { get; }
     public DateTimeOffset ReceivedAt { get; }

@@ -127,7 +127,7 @@ namespace Dortelio.Sons
             catch (Exception error)
             {
                 ReportSendFailure(error);
-                return sent ? PlayerReviveStatus.OutcomeUncertain : PlayerReviveStatus.Failed;
+                return sent ? PlayerReviveStatus.SendUncertain : PlayerReviveStatus.Failed;
             }
             finally
             {

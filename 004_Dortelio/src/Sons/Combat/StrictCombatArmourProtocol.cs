@@ -221,7 +221,7 @@ namespace Dortelio.Sons.Combat
             }
 
             return receipt.State.LifeGeneration != 0ul
-                && receipt.State.LifeStage != StrictCombatLifeStage.None
+                && receipt.State.LifeStage != StrictCombatLifeStage.Uninitialized
                 && StrictCombatOwnedArmourState.IsValidMultiplier(generalMultiplier)
                 && StrictCombatOwnedArmourState.IsValidMultiplier(demonicMultiplier);
         }

@@ -3301,7 +3301,7 @@ public sealed class StrictCombatClient
         if (pending == null || !pending.Matches(in receipt)) return;
         if (receipt.Result == StrictCombatResult.ShotPending) return;
         _pendingWeaponShot = null;
-        if (receipt.Result != StrictCombatResult.Success || _state.IsRetired) return;
+        if (receipt.Result != StrictCombatResult.Accepted || _state.IsRetired) return;
         _readyWeaponShot = pending;
     }
     /// <summary>

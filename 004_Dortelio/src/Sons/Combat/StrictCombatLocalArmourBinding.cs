@@ -374,7 +374,7 @@ namespace Dortelio.Sons.Combat
 
             status = StrictCombatArmourBindingStatus.LifeChanged;
             if (native.ServerState.LifeGeneration == 0ul
-                || native.ServerState.LifeStage == StrictCombatLifeStage.None)
+                || native.ServerState.LifeStage == StrictCombatLifeStage.Uninitialized)
             {
                 return false;
             }

@@ -537,7 +537,7 @@ public static class StrictCombatProtocol
         {
             return false;
         }
-        if (value.Result == StrictCombatResult.Success &&
+        if (value.Result == StrictCombatResult.Accepted &&
             value.Action != StrictCombatAction.ReadState &&
             value.RequestLifeGeneration != state.LifeGeneration)
         {

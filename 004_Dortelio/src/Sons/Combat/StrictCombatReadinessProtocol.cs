@@ -57,7 +57,7 @@ public readonly struct StrictCombatReadinessResponse
     public bool IsValid =>
         Request.IsValid && Result <= StrictCombatReadinessResult.GenerationOverflow &&
         CurrentRevision != 0 &&
-        (Result != StrictCombatReadinessResult.Ready ||
+        (Result != StrictCombatReadinessResult.Accepted ||
             CurrentRevision >= Request.ObservedRevision);
 
     /// <summary>
