@@ -4,11 +4,12 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Runtime;
-using Il2CppInterop.Runtime.Runtime.VersionSpecific.Image;
 using UnityEngine;
 using UnityEngine.ParticleSystemJobs;
 
 namespace Dortelio.Jobs;
+
+using NativeListData = UnityEngine.ParticleSystemJobs.NativeListData;
 
 /// <summary>
 /// A non-owning view over Unity's unmanaged particle-additional data.
@@ -47,6 +48,18 @@ public readonly ref struct ParticleJobData
     public ParticleVector4Data CustomData1 => new(in _data.customData1, Count);
     public ParticleVector4Data CustomData2 => new(in _data.customData2, Count);
     public Span<int> MeshIndices => Borrow<int>(_data.meshIndices, Count);
+
+    /// <summary>
+    /// Views the record Unity hands a particle job as its additional data, once the layout check has
+    /// passed.
+    /// </summary>
+    internal static unsafe ParticleJobData Read(nint additionalData)
+    {
+        RequireLayout();
+        if (additionalData == nint.Zero)
+            throw new InvalidOperationException("Unity supplied no particle job data.");
+        return new ParticleJobData(in *(NativeParticleData*)additionalData);
+    }
 
     private static unsafe Span<T> Borrow<T>(nint pointer, int length)
         where T : unmanaged

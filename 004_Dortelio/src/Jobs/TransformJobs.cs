@@ -5,7 +5,6 @@ using System.Threading;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.Runtime;
-using Il2CppInterop.Runtime.Runtime.VersionSpecific.Image;
 using UnityEngine.Jobs;
 using Unity.Jobs;
 using Unity.Jobs.LowLevel.Unsafe;
