@@ -330,6 +330,29 @@ internal sealed partial class InteropMethodTranslator
         // The plan is published last. Any earlier rejection leaves nativeSpanBorrows untouched.
         nativeSpanBorrows = borrows;
         return true;
+
+        // The scanner shares this method's cursor over the nop-free source.
+        bool Operand(CilCode code, object? operand = null)
+        {
+            LinearScanner e = new() { source = source, cursor = cursor };
+            bool matched = Old(code, operand, ref e);
+            cursor = e.cursor;
+            return matched;
+        }
+
+        bool PointerArgument(NativeSpanBorrow borrow)
+        {
+            LinearScanner e = new() { source = source, cursor = cursor };
+            bool matched = Old(borrow, ref e);
+            cursor = e.cursor;
+            return matched;
+        }
+
+        bool Pass()
+        {
+            LinearScanner e = default;
+            return Old(ref e);
+        }
     }
 
     private bool HasNativeSpanElement(TypeSignature source, bool resources, bool readOnly)

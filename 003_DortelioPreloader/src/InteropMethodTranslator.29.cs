@@ -128,5 +128,40 @@ internal sealed partial class InteropMethodTranslator
             HandlerType = CilExceptionHandlerType.Finally, TryStart = start, TryEnd = cleanup, HandlerStart = cleanup, HandlerEnd = normal
         });
         return true;
+
+        // Local index has the exact type.
+        bool Operand(int local, TypeSignature type) =>
+            SignatureComparer.Default.Equals(original.LocalVariables[local].VariableType, type);
+
+        // Every listed position uses the same local.
+        bool Same(int local, params int[] positions) =>
+            positions.All(position => ReferenceEquals(source[position].Operand, original.LocalVariables[local]));
+
+        bool Type(int position, TypeSignature type) =>
+            source[position].Operand is ITypeDefOrRef operand && SignatureComparer.Default.Equals(operand.ToTypeSignature(), type);
+
+        // The jump lands on the filtered position, after any nops the filter dropped.
+        bool Branch(int position, int destination)
+        {
+            if (source[position].Operand is not CilInstructionLabel { Instruction: { } landing })
+                return false;
+            int index = original.Instructions.IndexOf(landing);
+            while (index >= 0 && index < original.Instructions.Count && original.Instructions[index].OpCode.Code == CilCode.Nop)
+                index++;
+            return index >= 0 && index < original.Instructions.Count && ReferenceEquals(original.Instructions[index], source[destination]);
+        }
+
+        // The callee is the declaring type's own method; the new body calls its generated counterpart.
+        bool Method(int position, string name, MethodSignature signature, out IMethodDescriptor method)
+        {
+            method = null!;
+            if (source[position].Operand is not IMethodDescriptor callee || callee.Name != name
+                    || callee.DeclaringType?.FullName != sourceMethod.DeclaringType!.FullName
+                    || !SignatureComparer.Default.Equals(callee.Signature, signature)
+                    || callee.Resolve() is not { } definition || ownerType.TryGetMethodByOldMethod(definition) is not { } generated)
+                return false;
+            method = generated.NewMethod;
+            return true;
+        }
     }
 }

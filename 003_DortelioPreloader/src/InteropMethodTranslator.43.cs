@@ -220,6 +220,51 @@ internal sealed partial class InteropMethodTranslator {
         internal bool ReadOnly;
     }
 
+    // State of the lifted local functions above, one struct per enclosing method.
+    private struct CloneBoundary {
+        internal Dictionary<CilInstruction, CilInstruction> mapped;
+        internal ICilLabel originalEnd;
+        internal ICilLabel? copiedEnd;
+    }
+
+    private struct ReferenceFlowAnalyzer {
+        internal IList<CilInstruction> code;
+        internal HashSet<CilInstruction> boundaries;
+    }
+
+    private struct Located {
+        internal int cursor;
+    }
+
+    private struct CopyOrderer {
+        internal CilInstructionCollection code;
+        internal Dictionary<CilInstruction, int> positions;
+    }
+
+    private struct TryGraph {
+        internal List<CilInstruction> source;
+        internal HashSet<CilInstruction> entries;
+        internal List<(int From, int To)> edges;
+    }
+
+    private struct LinearScanner {
+        internal CilInstruction[] source;
+        internal int cursor;
+    }
+
+    private struct ComparerCallContext {
+        internal CorLibTypeFactory corlib;
+        internal CilLocalVariable comparer;
+        internal TypeSignature comparerType;
+        internal InteropTypeContext nativeComparer;
+    }
+
+    private struct ScopedTypeInterpreter {
+        internal MethodSpecification? specification;
+    }
+
+    private struct ReferenceFailureState {
+    }
 
     private bool TryResolveScopedAddressableType(TypeSignature? source, out TypeSignature? element, ref ScopedTypeInterpreter e) {
         element = null;
