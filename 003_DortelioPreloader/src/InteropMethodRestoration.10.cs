@@ -228,6 +228,47 @@ namespace Dortelio.Preloader
         }
 
         /// <summary>
+        /// Gives WWWForm a fresh native object through its pointer constructor, then runs the
+        /// source body in a private initializer that is restored later through pendingBodies.
+        /// </summary>
+        private bool TryRestoreWebFormConstructor(MethodDefinition source, MethodDefinition constructor, InteropTypeContext owner, InteropRuntimeReferences imports, InteropUnstripTypeResolver resolver, InteropRestorationEntry entry)
+        {
+            entry.Set("signature-rejected", "web-form-constructor-contract", "WWWForm requires its original constructor, native fields and a native pointer constructor.");
+            var pointerSignature = MethodSignature.CreateInstance(imports.Module.CorLibTypeFactory.Void, imports.Module.CorLibTypeFactory.IntPtr);
+            if (!InteropWebFormFields.HasOwner(source.DeclaringType!, owner, imports, resolver) ||
+                !IsReferenceConstructorDeclaration(constructor) || owner.ClassPointerFieldRef == null ||
+                constructor.CilMethodBody is not { Instructions.Count: 0, LocalVariables.Count: 0 } ||
+                constructor.CilMethodBody.ExceptionHandlers.Count != 0 ||
+                owner.NewType.Methods.Where(method => method.Name == ".ctor" && SignatureComparer.Default.Equals(method.Signature, pointerSignature))
+                    .ToArray() is not [{ IsPublic: true } pointerConstructor])
+                return false;
+            string name = "__InitializeWebForm_" + source.MetadataToken.ToInt32().ToString("X8");
+            if (owner.NewType.Methods.Any(method => method.Name == name) ||
+                owner.TryGetRestoredBody(source) != null || owner.TryGetRestoredReferenceConstructor(source) != null)
+                return false;
+            var initializer = new MethodDefinition(name, MethodAttributes.Private | MethodAttributes.HideBySig, MethodSignature.CreateInstance(imports.Module.CorLibTypeFactory.Void)) { CilMethodBody = new CilMethodBody() };
+            foreach (var sourceParameter in constructor.Parameters)
+                InteropMethodDeclarations.AddParameter(initializer, sourceParameter.ParameterType, sourceParameter.Name, sourceParameter.Definition?.Attributes ?? default(ParameterAttributes));
+            owner.NewType.Methods.Add(constructor);
+            owner.NewType.Methods.Add(initializer);
+            owner.AddRestoredReferenceConstructor(source, constructor, initializer);
+            owner.AddRestoredBody(source, constructor);
+            referenceConstructorBodies.Add(constructor, initializer);
+            pendingBodies.Add((source, initializer, owner, imports, entry));
+            entry.Set("body-pending", null, null);
+            var instructions = constructor.CilMethodBody.Instructions;
+            instructions.Add(CilOpCodes.Ldarg_0);
+            instructions.Add(CilOpCodes.Ldsfld, owner.ClassPointerFieldRef);
+            instructions.Add(CilOpCodes.Call, imports.IL2CPP_il2cpp_object_new.Value);
+            instructions.Add(CilOpCodes.Call, pointerConstructor);
+            instructions.Add(CilOpCodes.Ldarg_0);
+            foreach (var sourceParameter in constructor.Parameters) instructions.Add(CilOpCodes.Ldarg, sourceParameter);
+            instructions.Add(CilOpCodes.Call, initializer);
+            instructions.Add(CilOpCodes.Ret);
+            return true;
+        }
+
+        /// <summary>
         /// Accepts only an instance, non-virtual, non-generic .ctor with a void return and the
         /// standard convention. Its implementation flags must be IL, managed, not synchronized and
         /// not internal-call.

@@ -208,6 +208,12 @@ internal sealed partial class InteropMethodRestoration
         entry.Set("native-screen-layout-adapter", null, "CLR List<DisplayInfo> with field-wise native snapshots and preserved " +
             "public null-check and Device forwarding.");
         return true;
+
+        // The List<DisplayInfo> slot of a name is filled when the generated type holds a method of
+        // that shape that this restoration did not add.
+        bool Fill(InteropTypeContext type, MethodDefinition method) => type.NewType.Methods.Any(candidate =>
+            candidate.Name == method.Name && SignatureComparer.Default.Equals(candidate.Signature, signature)
+            && !ReferenceEquals(type.TryGetRestoredManagedMethod(method), candidate));
     }
 
     /// <summary>

@@ -128,9 +128,9 @@ internal sealed partial class InteropMethodRestoration
             .Select(token =>
             {
                 var source = pendingBodies.SingleOrDefault(item =>
-                    ReferenceEquals(item.Owner, owner)
-                    && item.Source.MetadataToken.ToInt32() == token);
-                return (source.Method, source.Entry);
+                    ReferenceEquals(item.Type, owner)
+                    && item.Original.MetadataToken.ToInt32() == token);
+                return (Method: source.Target, source.Entry);
             })
             .ToArray();
         // The binding is added even without a constructor, so ConstructorEntry may be null.

@@ -276,11 +276,11 @@ internal sealed partial class InteropMethodRestoration
 
     void PrepareTransitionAnimations(ref int restored, ref int ignored)
     {
-        foreach (var group in pendingTransitionAnimations.GroupBy(method => method.Owner))
+        foreach (var group in pendingTransitionAnimations.GroupBy(method => method.Type))
         {
             // Implementations are looked up once per owner. A null result counts every method in
             // the group as ignored.
-            var implementations = GetTransitionImplementations(group.First().Source.DeclaringType);
+            var implementations = GetTransitionImplementations(group.First().Original.DeclaringType);
             foreach (var (source, owner, imports, resolver, entry) in group)
             {
                 // This rejection is the default outcome for any path that ends without a

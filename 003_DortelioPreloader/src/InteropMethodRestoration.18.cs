@@ -268,14 +268,32 @@ internal sealed partial class InteropMethodRestoration
             // with null Destination and Entry. Two pending bodies for the same row make
             // SingleOrDefault throw.
             var e = pendingBodies.SingleOrDefault(
-                item => ReferenceEquals(item.Owner, owner) && item.Source.MetadataToken.ToInt32() == 0x0600_0001 + index);
-            return (e.Destination, e.Entry);
+                item => ReferenceEquals(item.Type, owner) && item.Original.MetadataToken.ToInt32() == 0x0600_0001 + index);
+            return (Destination: e.Target, e.Entry);
         }).ToArray();
         wwwBindings.Add(new(owner, sourceWwwType, methods));
         var methodDefinitions = methods.Where(method => method.Destination != null).Select(method => method.Destination).ToArray();
         // Every restored WWW method maps to the full set, itself included, so each depends on all
         // the others that were restored.
         foreach (var method in methodDefinitions) wwwDependencies.Add(method, methodDefinitions);
+    }
+
+    /// <summary>
+    /// A WWW body whose calls could not all be resolved makes its own entry partial: the set binds
+    /// as a whole, so the propagation over <paramref name="callers"/> that follows blocks the rest.
+    /// </summary>
+    private int MarkUnresolvedWwwDependencies(HashSet<MethodDefinition> unresolved, Dictionary<MethodDefinition, List<MethodDefinition>> callers,
+        Dictionary<MethodDefinition, InteropRestorationEntry> entries, HashSet<MethodDefinition> callable, Queue<MethodDefinition> unavailable)
+    {
+        int blocked = 0;
+        foreach (var method in unresolved)
+        {
+            if (!wwwDependencies.ContainsKey(method) || !callable.Remove(method)) continue;
+            entries[method].Set("managed-body-partial", "native-www-dependency-unresolved", method.FullName);
+            blocked++;
+            unavailable.Enqueue(method);
+        }
+        return blocked;
     }
 
     private void MarkUnavailableWwwContracts()

@@ -15,7 +15,7 @@ namespace Dortelio.Preloader;
 
 internal sealed partial class InteropMethodRestoration
 {
-    private sealed record ReplayBinding(InteropTypeContext Owner, InteropRestorationEntry ConstructorEntry, (MethodDefinition Target, InteropRestorationEntry Entry)[] Methods);
+    private sealed record ReplayBinding(InteropTypeContext Owner, InteropRestorationEntry ConstructorEntry, (MethodDefinition InteropMethod, InteropRestorationEntry Entry)[] Methods);
 
     /// <summary>
     /// Record equality compares the Methods array by reference, so bindings with equal entries
@@ -34,12 +34,12 @@ internal sealed partial class InteropMethodRestoration
     private sealed record StyleEnumBinding(
         InteropTypeContext Owner,
         InteropRestorationEntry ConstructorEntry,
-        (MethodDefinition Target, InteropRestorationEntry Entry)[] Methods
+        (MethodDefinition Method, InteropRestorationEntry Entry)[] Methods
     );
 
     private sealed record WwwBinding(
         InteropTypeContext Owner,
         TypeDefinition Source,
-        (MethodDefinition Target, InteropRestorationEntry Entry)[] Methods
+        (MethodDefinition Destination, InteropRestorationEntry Entry)[] Methods
     );
 }

@@ -19,14 +19,14 @@ internal sealed partial class InteropMethodRestoration
         Queue<MethodDefinition> unavailable = new();
         // Scoped-reference methods of every type that owns a pending body. Their resolved calls
         // are cached and reused across candidates.
-        HashSet<MethodDefinition> referenceAdapters = pendingBodies.Select(method => method.Owner)
+        HashSet<MethodDefinition> referenceAdapters = pendingBodies.Select(method => method.Type)
             .Distinct().Where(type => type.ScopedReferenceMethods != null)
             .SelectMany(type => type.ScopedReferenceMethods.Values).Where(method => method != null).ToHashSet();
         // Filled only for adapters whose calls all resolved, so a partial call list is never
         // reused.
         Dictionary<MethodDefinition, MethodDefinition[]> describedScopedReferences = new(ReferenceEqualityComparer.Instance);
         (MethodDefinition Method, InteropRestorationEntry Entry)[] candidates = pendingBodies
-            .Select(method => (method.Restored, method.Entry))
+            .Select(method => (method.Target, method.Entry))
             .Concat(completedBodies).ToArray();
         HashSet<MethodDefinition> callable = new(ReferenceEqualityComparer.Instance);
         HashSet<MethodDefinition> unresolved = new(ReferenceEqualityComparer.Instance);
@@ -89,6 +89,21 @@ internal sealed partial class InteropMethodRestoration
                 }
                 if (scopedCalls != null && described)
                     describedScopedReferences.Add(body, [.. scopedCalls]);
+            }
+
+            // A candidate dependency records this method as its caller once. A scoped-reference
+            // adapter is not a candidate: its body is inspected in its place, once per method.
+            void CollectBodyDependency(MethodDefinition dependency, HashSet<MethodDefinition> uniqueDependencies, HashSet<MethodDefinition> inspectedAdapters, Queue<MethodDefinition> bodies)
+            {
+                if (entries.ContainsKey(dependency))
+                {
+                    if (ReferenceEquals(dependency, method) || !uniqueDependencies.Add(dependency)) return;
+                    if (!callers.TryGetValue(dependency, out List<MethodDefinition>? list))
+                        callers.Add(dependency, list = []);
+                    list.Add(method);
+                }
+                else if (referenceAdapters.Contains(dependency) && dependency.CilMethodBody != null && inspectedAdapters.Add(dependency))
+                    bodies.Enqueue(dependency);
             }
         }
 

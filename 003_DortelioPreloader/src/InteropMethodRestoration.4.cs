@@ -21,17 +21,17 @@ internal sealed partial class InteropMethodRestoration {
 				continue;
 
 			var constructorToken = InteropNativeEventDebuggerTypes.ReplayConstructorToken(type);
-			var constructor = pendingBodies.SingleOrDefault(item => item.Owner == owner && item.OriginalMethod.MetadataToken.ToInt32() == constructorToken);
+			var constructor = pendingBodies.SingleOrDefault(item => item.Type == owner && item.Original.MetadataToken.ToInt32() == constructorToken);
 			// The offset order must match binder parameters 1 to 5 and the returns array in
 			// BindEventReplayBodies: a bool body, two Il2CppSystem.Object bodies, then two void
 			// bodies.
 			var methods = new[] { 2, 3, 5, 4, 1 }
-				.Select(offset => pendingBodies.SingleOrDefault(item => item.Owner == owner && item.OriginalMethod.MetadataToken.ToInt32() == constructorToken + offset))
-				.Select(item => (item.InteropMethod, item.Entry))
+				.Select(offset => pendingBodies.SingleOrDefault(item => item.Type == owner && item.Original.MetadataToken.ToInt32() == constructorToken + offset))
+				.Select(item => (InteropMethod: item.Target, item.Entry))
 				.ToArray();
 			replayBindings.Add(new ReplayBinding(owner, constructor.Entry, methods));
-			if (constructor.InteropMethod != null)
-				replayDependencies.Add(constructor.InteropMethod, methods.Where(method => method.InteropMethod != null).Select(method => method.InteropMethod!).ToArray());
+			if (constructor.Target != null)
+				replayDependencies.Add(constructor.Target, methods.Where(method => method.InteropMethod != null).Select(method => method.InteropMethod!).ToArray());
 		}
 	}
 

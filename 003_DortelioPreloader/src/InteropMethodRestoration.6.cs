@@ -24,8 +24,8 @@ internal sealed partial class InteropMethodRestoration
         // SingleOrDefault throws if two pending bodies share a token.
         var bodies = Enumerable.Range(0, 11).Select(index =>
         {
-            var current = pendingBodies.SingleOrDefault(item => item.Owner == owner &&
-                item.Source.MetadataToken.ToInt32() == unchecked((int)(0x06000146u + index)));
+            var current = pendingBodies.SingleOrDefault(item => item.Type == owner &&
+                item.Original.MetadataToken.ToInt32() == unchecked((int)(0x06000146u + index)));
             return (current.Target, current.Entry);
         }).ToArray();
         movieTextureBindings.Add(new MovieTextureBinding(owner, original, bodies));

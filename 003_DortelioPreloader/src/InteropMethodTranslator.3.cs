@@ -91,6 +91,21 @@ internal sealed partial class InteropMethodTranslator
 		return true;
 	}
 
+	/// <summary>
+	/// Maps one label into the copy: an operand label of <paramref name="instruction"/> as a branch,
+	/// or, without an instruction, a clause boundary that may take the copied end when allowed.
+	/// </summary>
+	private bool TryMapLabel(CilInstruction? instruction, ICilLabel? label, out ICilLabel? cloned, Dictionary<CilInstruction, CilInstruction> mapped, ICilLabel originalEnd, ICilLabel copiedEnd, bool allowEnd = false)
+	{
+		CloneBoundary e = new CloneBoundary { mapped = mapped, originalEnd = originalEnd, copiedEnd = copiedEnd };
+		if (instruction != null)
+		{
+			cloned = null;
+			return label != null && TryCloneBranchLabel(instruction, label, out cloned, ref e);
+		}
+		return TryCloneLabel(label, allowEnd, out cloned, ref e);
+	}
+
 	private bool ValidateHandlerCopyRegion(CilMethodBody method, List<CilExceptionHandler> family, ICilLabel start, ICilLabel end, ICilLabel payloadStart, Dictionary<CilExceptionHandler, CilExceptionHandler>? aliases, bool source, out List<CilExceptionHandler> children)
 	{
 		children = new List<CilExceptionHandler>();
@@ -120,7 +135,8 @@ internal sealed partial class InteropMethodTranslator
 			{
 				continue;
 			}
-			if (!TryGetCopyRange(handler.TryStart, handler.TryEnd, positions, code.EndLabel, out var protectedClause) || !TryGetCopyRange(handler.HandlerStart, handler.HandlerEnd, positions, code.EndLabel, out var catchHandler))
+			CopyOrderer order = new CopyOrderer { code = code, positions = positions };
+			if (!TryGetCopyRange(handler.TryStart, handler.TryEnd, out var protectedClause, ref order) || !TryGetCopyRange(handler.HandlerStart, handler.HandlerEnd, out var catchHandler, ref order))
 			{
 				return Fail("unsupported-shared-native-handler-range", "An exception clause has unresolved or empty boundaries.");
 			}
@@ -129,7 +145,7 @@ internal sealed partial class InteropMethodTranslator
 			{
 				// A filter runs from FilterStart up to HandlerStart, and its last instruction must
 				// be endfilter.
-				if (!TryGetCopyRange(handler.FilterStart, handler.HandlerStart, positions, code.EndLabel, out var filter) || code[filter.End - 1].OpCode.Code != CilCode.Endfilter)
+				if (!TryGetCopyRange(handler.FilterStart!, handler.HandlerStart, out var filter, ref order) || code[filter.End - 1].OpCode.Code != CilCode.Endfilter)
 				{
 					return Fail("unsupported-shared-native-handler-filter", "A filter requires a complete range ending in endfilter.");
 				}
