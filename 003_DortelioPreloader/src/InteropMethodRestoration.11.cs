@@ -14,7 +14,7 @@ internal sealed partial class InteropMethodRestoration
     {
         if (source.DeclaringModule!.Assembly!.Name != "UnityEngine.CoreModule"
             || source.DeclaringType!.FullName != "UnityEngine.Screen"
-            || source.Name is not ("GetMainWindowDisplayInfo_Injected" or "MoveMainWindowImpl_Injected"))
+            || (string?)source.Name is not ("GetMainWindowDisplayInfo_Injected" or "MoveMainWindowImpl_Injected"))
         {
             // False means this handler does not apply, so other handlers may try the method; every
             // return of true below means it was handled, whether adapted or rejected.
@@ -142,7 +142,7 @@ internal sealed partial class InteropMethodRestoration
                 [displayFields[4], workFields[2]], [displayFields[4], workFields[3]], [displayFields[5]]];
         string[] nativeNames = ["Handle", "Width", "Height", "RefreshNumerator", "RefreshDenominator", "WorkX", "WorkY", "WorkWidth", "WorkHeight", "Name"];
         ReferenceImporter importer = imports.Module.DefaultImporter!;
-        MemberReference[] nativeMembers = [.. nativeNames.Select(name => importer.ImportField(typeof(Il2CppInterop.Runtime.Injection.NativeScreenInfo).GetField(name)!))];
+        MemberReference[] nativeMembers = [.. nativeNames.Select(name => (MemberReference)importer.ImportField(typeof(Il2CppInterop.Runtime.Injection.NativeScreenInfo).GetField(name)!))];
         // No conversion is emitted, so each leaf type must equal its helper field type exactly, or
         // the adapter is rejected.
         for (int pair = 0; pair < pairs.Length; pair++)

@@ -92,11 +92,11 @@ namespace Dortelio.Preloader
                 for (int parameter = 0; parameter < expected.Length; parameter++)
                     if (!SignatureComparer.Default.Equals(resolver.Resolve(method.Signature!.ParameterTypes[parameter]), expected[parameter])) return true;
                 MethodSignature signature = MethodSignature.CreateStatic(imports.Module.CorLibTypeFactory.Void, expected);
-                InteropMethodDefinition? restored = owner.TryGetRestoredManagedMethod(method);
+                MethodDefinition? restored = owner.TryGetRestoredManagedMethod(method);
                 // Refuse to add a duplicate. This covers the source method itself, a wrapper
                 // restored earlier for it, or a method that already has the same name, signature
                 // and attribute flags.
-                if (owner.NewType.Methods.Any(candidate => candidate == method || restored is not null && candidate == restored.WrapperMethod || candidate.Name == names[index] && SignatureComparer.Default.Equals(candidate.Signature, signature) && candidate.Attributes == method.Attributes && candidate.ImplAttributes == method.ImplAttributes))
+                if (owner.NewType.Methods.Any(candidate => candidate == method || restored is not null && candidate == restored || candidate.Name == names[index] && SignatureComparer.Default.Equals(candidate.Signature, signature) && candidate.Attributes == method.Attributes && candidate.ImplAttributes == method.ImplAttributes))
                     return true;
                 sources[index] = method;
                 signatures[index] = signature;

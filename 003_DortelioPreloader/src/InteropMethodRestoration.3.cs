@@ -200,7 +200,7 @@ internal sealed partial class InteropMethodRestoration
             || source.DeclaringType!.FullName != "UnityEngine.UIElements.EventDebugger")
             return false;
 
-        (int MethodToken, int FieldToken, string Property, string Accessor) contract = source.Name switch
+        (int MethodToken, int FieldToken, string Property, string Accessor) contract = (string?)source.Name switch
         {
             "get_panel" => (0x06000CC2, 0x04000610, "panel", "GetPanel"),
             "set_panel" => (0x06000CC3, 0x04000610, "panel", "SetPanel"),
@@ -281,7 +281,7 @@ internal sealed partial class InteropMethodRestoration
         // The panel interface must also resolve across modules and exist in the global context
         // with a class pointer, or the owned cast below has nothing to target.
         if (contract.Property == "panel" && (
-                resolver.ResolveRaw(declaredField.Signature.FieldType, crossModule: true) == null
+                resolver.ResolveRaw(declaredField.Signature.FieldType, true) == null
                 || owner.AssemblyContext.GlobalContext.TryGetTypeByName(
                     "UnityEngine.UIElementsModule", contractValueType)
                         is not { OriginalType.IsInterface: true, ClassPointerFieldRef: not null }))

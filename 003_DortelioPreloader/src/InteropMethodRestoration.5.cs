@@ -59,7 +59,7 @@ internal sealed partial class InteropMethodRestoration
             owner.NewType.GenericParameters.Count != 0 ||
             resolver.ResolveRaw(
                 source.DeclaringType.ToTypeSignature(),
-                keepPointer: true)?.Resolve() != owner.NewType ||
+                true)?.Resolve() != owner.NewType ||
             owner.OriginalType.Fields.Any(
                 field => field.Name == "m_MaxMultiEditCount") ||
             owner.NewType.Fields.Any(

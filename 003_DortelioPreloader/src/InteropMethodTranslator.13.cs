@@ -214,7 +214,7 @@ internal sealed partial class InteropMethodTranslator
         // ldarga that loads the span. If no call is found, the index is -2 and the method is
         // rejected.
         int lowered = Array.FindIndex(source, instruction => instruction.OpCode.Code == CilCode.Call
-            && instruction.Operand is IMethodDescriptor { Name.Value: "GetPinnableReference" }) - 1;
+            && instruction.Operand is IMethodDescriptor { Name: "GetPinnableReference" }) - 1;
         // The stack must be empty at the pin, so nothing earlier carries a value across it.
         if (lowered < 0 || !inputStacks.TryGetValue(source[lowered], out List<StackValue>? loweredStack)
                 || loweredStack?.Count != 0)

@@ -371,7 +371,7 @@ internal sealed partial class InteropMethodTranslator
             : runtimeType.GetMethods(
                     BindingFlags.Static | BindingFlags.Instance |
                     BindingFlags.Public | BindingFlags.DeclaredOnly)
-                .Where(candidate => candidate.Name == method.Name.Value)
+                .Where(candidate => candidate.Name == method.Name)
                 .Cast<MethodBase>();
         IMethodDescriptor? accessor = null;
         foreach (var candidate in candidates)
@@ -452,7 +452,7 @@ internal sealed partial class InteropMethodTranslator
         }
 
         var parameters = signature.ParameterTypes.Count;
-        var name = method.Name?.Value;
+        var name = method.Name;
         if (runtimeType == typeof(Span<>.Enumerator) ||
             runtimeType == typeof(ReadOnlySpan<>.Enumerator))
         {

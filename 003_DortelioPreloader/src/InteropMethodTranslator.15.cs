@@ -418,5 +418,12 @@ internal sealed partial class InteropMethodTranslator
             return Fail("delegate-open-generic-method", "The callback requires an explicit method instantiation.");
         if (!ValidateManagedMethodUse(definition, descriptor)) return null;
         return descriptor;
+
+        // Records the failure; the callback resolves to nothing.
+        IMethodDescriptor? Fail(string reason, string detail)
+        {
+            this.Fail(reason, detail);
+            return null;
+        }
     }
 }

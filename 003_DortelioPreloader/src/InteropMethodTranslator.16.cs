@@ -120,7 +120,7 @@ internal sealed partial class InteropMethodTranslator
                 continue;
             }
             TypeSignature? sourceDelegateType =
-                resolver.ResolveRaw(sourceType.ToTypeSignature(), allowLookup: true);
+                resolver.ResolveRaw(sourceType.ToTypeSignature(), true);
             TypeDefinition? delegateDefinition = sourceDelegateType?.Resolve();
             if (delegateDefinition is null ||
                 !InteropRestoredUnmanagedDelegateSupport.IsRestored(
@@ -230,7 +230,7 @@ internal sealed partial class InteropMethodTranslator
         {
             return false;
         }
-        TypeSignature? resolved = resolver.ResolveRaw(delegateType, allowLookup: true);
+        TypeSignature? resolved = resolver.ResolveRaw(delegateType, true);
         TypeDefinition? definition = resolved?.Resolve();
         if (definition is null || !InteropRestoredUnmanagedDelegateSupport.IsRestored(
                 context.GetContextForNewType(definition)))

@@ -357,8 +357,8 @@ internal sealed partial class InteropMethodTranslator
             return false;
         }
 
-        var originalImplementingType = resolver.ResolveRaw(receiver, emitMetadata: true)?.Resolve();
-        var originalSlotType = resolver.ResolveRaw(slot.DeclaringType!.ToTypeSignature(), emitMetadata: true)?.Resolve();
+        var originalImplementingType = resolver.ResolveRaw(receiver, true)?.Resolve();
+        var originalSlotType = resolver.ResolveRaw(slot.DeclaringType!.ToTypeSignature(), true)?.Resolve();
         if (originalImplementingType is null || originalSlotType is null)
         {
             return false;

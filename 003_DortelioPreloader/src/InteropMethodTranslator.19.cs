@@ -148,7 +148,7 @@ internal sealed partial class InteropMethodTranslator
 
         // Job data accessors are translated as a whole before any locals are copied.
         if (IsAnimationScriptPlayableMethod(sourceMethod) &&
-            sourceMethod.Name is "GetJobData" or "SetJobData")
+            (string?)sourceMethod.Name is "GetJobData" or "SetJobData")
             return TranslateAnimationJobData();
 
         foreach (var local in original.LocalVariables)

@@ -113,7 +113,7 @@ internal sealed partial class InteropMethodTranslator
     {
         argument = null;
         if (method is not MethodSpecification {
-            Name.Value: "AddressOf",
+            Name: "AddressOf",
             DeclaringType: { FullName: "Unity.Collections.LowLevel.Unsafe.UnsafeUtility" }
                 declaringType,
             Signature.TypeArguments.Count: 1
@@ -314,7 +314,7 @@ internal sealed partial class InteropMethodTranslator
     {
         translated = null;
         if (code.Code != CilCode.Call || method is not {
-            Name.Value: ".ctor"
+            Name: ".ctor"
         } || !InteropTilemapConstruction.IsOwner(sourceMethod.DeclaringType) ||
             ownerType.TryGetRestoredReferenceInitializer(sourceMethod) != target)
         {
@@ -444,7 +444,7 @@ internal sealed partial class InteropMethodTranslator
     {
         translated = null;
         if (code.Code != CilCode.Call || method is not {
-            Name.Value: ".ctor"
+            Name: ".ctor"
         } || !InteropWebFormFields.IsOwner(sourceMethod.DeclaringType) ||
             ownerType.TryGetRestoredReferenceInitializer(sourceMethod) != target)
         {
@@ -489,7 +489,7 @@ internal sealed partial class InteropMethodTranslator
     {
         translated = null;
         if (code.Code != CilCode.Call || method is not {
-            Name.Value: ".ctor"
+            Name: ".ctor"
         } || !InteropNativeWwwType.IsPrepared(ownerType.OriginalType) ||
             ownerType.TryGetRestoredReferenceInitializer(sourceMethod) != target)
         {

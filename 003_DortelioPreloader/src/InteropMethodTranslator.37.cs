@@ -30,7 +30,7 @@ internal sealed partial class InteropMethodTranslator
 		// When the return goes through a method pointer, the root must also resolve to a writable
 		// call location; otherwise the plan is dropped.
 		if (returned.ReturnedMethodPointerName is not null && !TryGetWritableCallLocation(consumed[0], initial.SourceElement,
-			    out _, rootByRef: true, exactRoot: false, canMaterialize: true))
+			    out _, true, false, true))
 		{
 			return false;
 		}

@@ -120,7 +120,7 @@ internal sealed partial class InteropMethodTranslator {
         wrapper = null!;
         if ((source is not TypeDefOrRefSignature && source is not GenericInstanceTypeSignature) ||
             source.FullName == "System.Enum") return false;
-        var restored = resolver.ResolveRaw(source, allowUnrestored: true);
+        var restored = resolver.ResolveRaw(source, true);
         var restoredType = restored?.Resolve();
         if (restored is null || restored.IsValueType || restoredType is null ||
             restoredType.GenericParameters.Count != ((source as GenericInstanceTypeSignature)?.TypeArguments.Count ?? 0)) return false;

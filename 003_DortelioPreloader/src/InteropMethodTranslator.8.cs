@@ -7,6 +7,7 @@ using AsmResolver.DotNet.Signatures;
 using System.Linq;
 using System.Collections.Generic;
 using System.Reflection;
+using ElementType = AsmResolver.PE.DotNet.Metadata.Tables.ElementType;
 
 internal sealed partial class InteropMethodTranslator
 {
@@ -24,8 +25,8 @@ internal sealed partial class InteropMethodTranslator
                 TypeSignature? boxedValue = resolver.Resolve(reference.ToTypeSignature())!;
                 // The value on the stack must be exactly the boxed type, and the resolved type
                 // must stay a value type. Otherwise the box would wrap a different layout.
-                if (boxedValue?.IsValueType != true || !TryGetStackValue(instruction, 0, out StackValue? boxedOperand) ||
-                    !SignatureComparer.Default.Equals(boxedOperand!.Type, reference.ToTypeSignature()))
+                if (boxedValue?.IsValueType != true || !TryGetStackValue(instruction, 0, out StackValue boxedOperand) ||
+                    !SignatureComparer.Default.Equals(boxedOperand.Type, reference.ToTypeSignature()))
                     return Fail(out translated);
                 translated = body.Add(CilOpCodes.Box, boxedValue.ToTypeDefOrRef());
                 return true;
@@ -34,8 +35,8 @@ internal sealed partial class InteropMethodTranslator
                 TypeSignature? reachableType = resolver.Resolve(typeReference.ToTypeSignature());
                 // Casts are kept only when the operand is null or a managed collection reference.
                 // The target type is then replaced by its resolved form.
-                if (reachableType is null || !TryGetStackValue(instruction, 0, out StackValue? value) ||
-                    !IsManagedCollectionReference(value!))
+                if (reachableType is null || !TryGetStackValue(instruction, 0, out StackValue value) ||
+                    !IsManagedCollectionReference(value))
                     return Fail(out translated);
                 translated = body.Add(instruction.OpCode, reachableType.ToTypeDefOrRef());
                 return true;
@@ -43,14 +44,14 @@ internal sealed partial class InteropMethodTranslator
                 // Depth 1 is the left operand and depth 0 is the top. When neither side is a
                 // managed collection this returns false, not a failure, so ordinary comparisons
                 // pass through untouched.
-                if (!TryGetStackValue(instruction, 1, out StackValue? first) ||
-                    !TryGetStackValue(instruction, 0, out StackValue? second) ||
-                    (!IsManagedCollectionStackValue(first!) && !IsManagedCollectionStackValue(second!)))
+                if (!TryGetStackValue(instruction, 1, out StackValue first) ||
+                    !TryGetStackValue(instruction, 0, out StackValue second) ||
+                    (!IsManagedCollectionStackValue(first) && !IsManagedCollectionStackValue(second)))
                     return false;
                 // Only reference identity is allowed. cgt.un is accepted only when its top operand
                 // is null, which is the `x != null` idiom (ldnull; cgt.un).
-                if (!IsManagedCollectionReference(first!) || !IsManagedCollectionReference(second!) ||
-                    instruction.OpCode.Code == CilCode.Cgt_Un && !second!.IsNull)
+                if (!IsManagedCollectionReference(first) || !IsManagedCollectionReference(second) ||
+                    instruction.OpCode.Code == CilCode.Cgt_Un && !second.IsNull)
                     return Fail(out translated);
                 if (instruction.OpCode.Code == CilCode.Beq || instruction.OpCode.Code == CilCode.Bne_Un)
                 {
@@ -61,6 +62,13 @@ internal sealed partial class InteropMethodTranslator
                 else translated = body.Add(instruction.OpCode);
                 return true;
             default: return false;
+        }
+
+        // An unproven use becomes a failure instruction; the path still owns the instruction.
+        bool Fail(out CilInstruction? translated)
+        {
+            translated = FailInstruction("managed-collection-instruction", "A managed collection value is used outside its proven CLR reference contract.");
+            return true;
         }
     }
 
@@ -92,11 +100,11 @@ internal sealed partial class InteropMethodTranslator
         // needs an address of exactly the declaring type. Reference storage allows null or exactly
         // that type.
         if (method.Signature is not { HasThis: true } nativeSignature ||
-            !TryGetStackValue(currentInstruction, nativeSignature.ParameterTypes.Count, out StackValue? receiver) ||
+            !TryGetStackValue(currentInstruction, nativeSignature.ParameterTypes.Count, out StackValue receiver) ||
             (nativeType.IsValueType
-                ? receiver!.Type is not ByReferenceTypeSignature { BaseType: var address } ||
+                ? receiver.Type is not ByReferenceTypeSignature { BaseType: var address } ||
                     !SignatureComparer.Default.Equals(address, declaringType)
-                : (!receiver!.IsNull && !SignatureComparer.Default.Equals(receiver.Type, declaringType))))
+                : (!receiver.IsNull && !SignatureComparer.Default.Equals(receiver.Type, declaringType))))
         { translated = FailInstruction("managed-dictionary-receiver",
             "Dictionary dispatch requires its exact CLR storage contract."); return true; }
         int arity = method.Signature?.ParameterTypes.Count ?? -1;
@@ -148,12 +156,12 @@ internal sealed partial class InteropMethodTranslator
                     .InstantiateGenericTypes(declaringContext), key) &&
                 SignatureComparer.Default.Equals(nativeSignature.ParameterTypes[1]
                     .InstantiateGenericTypes(declaringContext), value)) ||
-            code.Code == CilCode.Call && (!TryGetStackValue(currentInstruction, 2, out StackValue? pairAddress) ||
-                pairAddress!.Type is not ByReferenceTypeSignature pairReference ||
+            code.Code == CilCode.Call && (!TryGetStackValue(currentInstruction, 2, out StackValue pairAddress) ||
+                pairAddress.Type is not ByReferenceTypeSignature pairReference ||
                 !SignatureComparer.Default.Equals(pairReference.BaseType, method.DeclaringType!.ToTypeSignature())))
             return FailInstruction("managed-dictionary-pair-constructor", "A pair requires its exact key/value construction contract.");
         TypeSignature? nativeKey = resolver.Resolve(key);
-        TypeSignature? nativeValue = resolver.Resolve(value!);
+        TypeSignature? nativeValue = resolver.Resolve(value);
         if (nativeKey is null || nativeValue is null)
             return FailInstruction("managed-dictionary-pair-storage", "The pair storage is unavailable.");
         // String keys pass through directly without an ownership copy.
@@ -196,11 +204,11 @@ internal sealed partial class InteropMethodTranslator
                 typeof(InteropNativeKeyDictionary<,>).GetConstructor(new[] { typeof(int) })!);
             var member = new MemberReference(nativeType.ToTypeDefOrRef(), stringConstructor.Name!, stringConstructor.Signature!);
             // Without a capacity argument, 0 is pushed, so both forms use the int constructor.
-            CilInstruction? zero = method.Signature.ParameterTypes.Count == 0
+            CilInstruction? pushed = method.Signature.ParameterTypes.Count == 0
                 ? body.Add(CilOpCodes.Ldc_I4_0) : null;
             CilInstruction first = body.Add(CilOpCodes.Newobj,
                 imports.Module.DefaultImporter.ImportMethod(member));
-            return zero ?? first;
+            return pushed ?? first;
         }
         // Non-string keys need mscorlib's EqualityComparer`1 as a reference type with one generic
         // parameter, and a native array key.
@@ -244,6 +252,25 @@ internal sealed partial class InteropMethodTranslator
         body.Add(CilOpCodes.Newobj, imports.Module.DefaultImporter.ImportMethod(constructor));
         // Returns either the pushed 0 or the dup, whichever begins the sequence.
         return zero;
+
+        // The comparer lookups and delegates work on the generated EqualityComparer<nativeKey>.
+        CilInstruction? FailManaged()
+        {
+            ComparerCallContext e = default;
+            return UnsupportedNativeComparer(ref e);
+        }
+
+        IMethodDescriptor? ResolveManagedMethod(string name, bool instance, TypeSignature result, params TypeSignature[] parameters)
+        {
+            ComparerCallContext e = new() { corlib = corlib!, comparerType = comparerType, nativeComparer = nativeComparer! };
+            return SingleGeneratedMethod(name, instance, result, parameters, ref e);
+        }
+
+        void LoadDelegate(TypeSignature delegateType, IMethodDescriptor target)
+        {
+            ComparerCallContext e = new() { corlib = corlib!, comparer = comparer, comparerType = comparerType, nativeComparer = nativeComparer! };
+            EmitDelegateFactory(delegateType, target, ref e);
+        }
     }
 
     /// <summary>
@@ -258,8 +285,8 @@ internal sealed partial class InteropMethodTranslator
         if (receiverType is not GenericParameterSignature || method is MethodSpecification ||
                 !InteropDelegateContracts.HasStandardConvention(method.Signature) ||
                 method.Signature is not { HasThis: true } || method.Signature.GenericParameterCount != 0 ||
-                !TryGetStackValue(prefix, method.Signature.ParameterTypes.Count, out StackValue? value) ||
-                value!.Type is not ByReferenceTypeSignature reference ||
+                !TryGetStackValue(prefix, method.Signature.ParameterTypes.Count, out StackValue value) ||
+                value.Type is not ByReferenceTypeSignature reference ||
                 !SignatureComparer.Default.Equals(reference.BaseType, receiverType))
             return false;
         TypeSignature interfaceReceiver = method.DeclaringType?.ToTypeSignature()!;

@@ -85,7 +85,7 @@ internal sealed partial class InteropMethodTranslator
         bool MatchesLocation(ReferenceOrigins origins, TypeSignature element)
         {
             return element is not GenericParameterSignature
-                ? TryGetWritableCallLocation(origins, element, out _, allowAddress: true, allowState: true, allowReceiver: true)
+                ? TryGetWritableCallLocation(origins, element, out _, true, true, true)
                 : TryGetReferenceLocation(origins, out var operation, out var abi) && !abi
                     && SignatureComparer.Default.Equals(operation.SourceElement, element)
                     && SignatureComparer.Default.Equals(operation.Element, resolver.Resolve(element))
@@ -218,7 +218,7 @@ internal sealed partial class InteropMethodTranslator
             if (transfer is not null)
             {
                 if (original2 is not ByReferenceTypeSignature { BaseType: var referencedSource }
-                    || !TryGetWritableCallLocation(transfer, referencedSource, out _, allowAddress: true, allowState: true, allowReceiver: true))
+                    || !TryGetWritableCallLocation(transfer, referencedSource, out _, true, true, true))
                     return false;
                 call.NativeReferences[index] = true;
                 hasNativeReference = true;

@@ -37,6 +37,12 @@ internal static class InteropRestoredTypeSupport {
         var name => name,
     };
 
+    /// <summary>
+    /// Every type argument of the instance is a built-in corlib type (primitive, string, object).
+    /// </summary>
+    internal static bool IsBuiltInGenericTypeArgument(GenericInstanceTypeSignature type) =>
+        type.TypeArguments.All(argument => argument is CorLibTypeSignature);
+
     internal static Type? GetModifierType(ITypeDefOrRef type) {
         // The same name from any other assembly gives null.
         if (GetAssemblyName(type?.ToTypeSignature()) is not ("mscorlib" or "netstandard" or "System.Runtime" or "System.Private.CoreLib" or "System.Runtime.InteropServices"))

@@ -56,6 +56,9 @@ internal sealed class InteropRewriteContext
     internal InteropTypeContext GetNewTypeForOriginal(TypeDefinition original) =>
         GetNewAssemblyForOriginal(original.DeclaringModule!.Assembly!).GetContextForOriginalType(original);
 
+    internal InteropTypeContext GetContextForNewType(TypeDefinition type) =>
+        GetContextForNewAssembly(type.DeclaringModule!.Assembly!).GetContextForNewType(type);
+
     internal InteropTypeContext? TryGetTypeByName(string assembly, string type) =>
         TryGetAssemblyByName(assembly)?.TryGetTypeByName(type);
 }
