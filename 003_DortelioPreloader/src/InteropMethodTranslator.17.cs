@@ -316,7 +316,7 @@ internal sealed partial class InteropMethodTranslator
             typeArguments.Add(resultSignature);
         }
 
-        var name = (returnsVoid ? nameof(InteropGenericValueSupport.ConstrainedInterfaceVoid) : nameof(InteropGenericValueSupport.ConstrainedInterfaceResult)) + parameterCount;
+        var name = (returnsVoid ? "ConstrainedInterfaceVoid" : "ConstrainedInterfaceResult") + parameterCount;
         var abi = (IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(typeof(InteropGenericValueSupport).GetMethod(name)!);
         copy = body.Add(CilOpCodes.Ldstr, nativeSlot.NonGenericMethodInfoPointerField!.Name!);
         body.Add(CilOpCodes.Call, abi.MakeGenericInstanceMethod(typeArguments.ToArray()));

@@ -403,46 +403,6 @@ namespace Dortelio.Preloader
 				// since both take two arguments.
 				return !method.Signature.HasThis ? method.Signature.ParameterTypes[index] : index == 0 ? AsmResolver.DotNet.TypeDescriptorExtensions.MakeByReferenceType((AsmResolver.DotNet.ITypeDescriptor)method.DeclaringType.ToTypeSignature()) : method.Signature.ParameterTypes[index - 1];
 			}
-			static int ForwardedArgumentIndex(AsmResolver.PE.DotNet.Cil.CilInstruction instruction, AsmResolver.DotNet.MethodDefinition method)
-			{
-				return instruction.OpCode.Code switch
-				{
-					AsmResolver.PE.DotNet.Cil.CilCode.Ldarg_0 => 0,
-					AsmResolver.PE.DotNet.Cil.CilCode.Ldarg_1 => 1,
-					AsmResolver.PE.DotNet.Cil.CilCode.Ldarg_2 => 2,
-					AsmResolver.PE.DotNet.Cil.CilCode.Ldarg_3 => 3,
-					AsmResolver.PE.DotNet.Cil.CilCode.Ldarg or AsmResolver.PE.DotNet.Cil.CilCode.Ldarg_S when instruction.Operand is AsmResolver.DotNet.Collections.Parameter parameter => parameter.MethodSignatureIndex,
-					_ => -1
-				};
-			}
-			// Two return shapes are accepted after the call. One is a bare ret. The other needs
-			// exactly one local of the return type and runs stloc, an optional br to the very next
-			// instruction, ldloc, ret. For two arguments that shape spans indices 0 to 6, so the
-			// length must be 7.
-			bool HasForwardedReturn(AsmResolver.DotNet.MethodDefinition forwarder, AsmResolver.PE.DotNet.Cil.CilInstruction[] instructions, int returnStart)
-			{
-				AsmResolver.DotNet.Code.Cil.CilLocalVariableCollection locals = forwarder.CilMethodBody.LocalVariables;
-				if (locals.Count == 0)
-				{
-					return instructions.Length == returnStart + 1 && instructions[returnStart].OpCode.Code == AsmResolver.PE.DotNet.Cil.CilCode.Ret;
-				}
-				if (locals.Count != 1 || forwarder.Signature.ReturnType.ElementType == AsmResolver.PE.DotNet.Metadata.Tables.ElementType.Void || !AsmResolver.DotNet.Signatures.SignatureComparer.Default.Equals(locals[0].VariableType, forwarder.Signature.ReturnType) || instructions.Length < returnStart + 3 || !IsForwardedReturnLocal(instructions[returnStart], locals[0], store: true))
-				{
-					return false;
-				}
-				int FinalLoadIndex = returnStart + 1;
-				if (instructions[FinalLoadIndex].OpCode.Code == AsmResolver.PE.DotNet.Cil.CilCode.Br || instructions[FinalLoadIndex].OpCode.Code == AsmResolver.PE.DotNet.Cil.CilCode.Br_S)
-				{
-					// Labels are compared against the nop-free list, so a branch whose target is a
-					// nop does not match.
-					if (instructions[FinalLoadIndex].Operand is not AsmResolver.PE.DotNet.Cil.CilInstructionLabel label || label.Instruction != instructions[FinalLoadIndex + 1])
-					{
-						return false;
-					}
-					FinalLoadIndex++;
-				}
-				return instructions.Length == FinalLoadIndex + 2 && IsForwardedReturnLocal(instructions[FinalLoadIndex], locals[0], store: false) && instructions[FinalLoadIndex + 1].OpCode.Code == AsmResolver.PE.DotNet.Cil.CilCode.Ret;
-			}
 			for (int index = 0; index < start; index++)
 			{
 				if (ForwardedArgumentIndex(code[index], source) != index || !AsmResolver.DotNet.Signatures.SignatureComparer.Default.Equals(ForwardedArgumentType(source, index), ForwardedArgumentType(descriptor, index)))
@@ -456,6 +416,48 @@ namespace Dortelio.Preloader
 			}
 			target = descriptor;
 			return true;
+		}
+
+		private static int ForwardedArgumentIndex(AsmResolver.PE.DotNet.Cil.CilInstruction instruction, AsmResolver.DotNet.MethodDefinition method)
+		{
+			return instruction.OpCode.Code switch
+			{
+				AsmResolver.PE.DotNet.Cil.CilCode.Ldarg_0 => 0,
+				AsmResolver.PE.DotNet.Cil.CilCode.Ldarg_1 => 1,
+				AsmResolver.PE.DotNet.Cil.CilCode.Ldarg_2 => 2,
+				AsmResolver.PE.DotNet.Cil.CilCode.Ldarg_3 => 3,
+				AsmResolver.PE.DotNet.Cil.CilCode.Ldarg or AsmResolver.PE.DotNet.Cil.CilCode.Ldarg_S when instruction.Operand is AsmResolver.DotNet.Collections.Parameter parameter => parameter.MethodSignatureIndex,
+				_ => -1
+			};
+		}
+
+		// Two return shapes are accepted after the call. One is a bare ret. The other needs
+		// exactly one local of the return type and runs stloc, an optional br to the very next
+		// instruction, ldloc, ret. For two arguments that shape spans indices 0 to 6, so the
+		// length must be 7.
+		private static bool HasForwardedReturn(AsmResolver.DotNet.MethodDefinition forwarder, AsmResolver.PE.DotNet.Cil.CilInstruction[] instructions, int returnStart)
+		{
+			AsmResolver.DotNet.Code.Cil.CilLocalVariableCollection locals = forwarder.CilMethodBody.LocalVariables;
+			if (locals.Count == 0)
+			{
+				return instructions.Length == returnStart + 1 && instructions[returnStart].OpCode.Code == AsmResolver.PE.DotNet.Cil.CilCode.Ret;
+			}
+			if (locals.Count != 1 || forwarder.Signature.ReturnType.ElementType == AsmResolver.PE.DotNet.Metadata.Tables.ElementType.Void || !AsmResolver.DotNet.Signatures.SignatureComparer.Default.Equals(locals[0].VariableType, forwarder.Signature.ReturnType) || instructions.Length < returnStart + 3 || !IsForwardedReturnLocal(instructions[returnStart], locals[0], store: true))
+			{
+				return false;
+			}
+			int FinalLoadIndex = returnStart + 1;
+			if (instructions[FinalLoadIndex].OpCode.Code == AsmResolver.PE.DotNet.Cil.CilCode.Br || instructions[FinalLoadIndex].OpCode.Code == AsmResolver.PE.DotNet.Cil.CilCode.Br_S)
+			{
+				// Labels are compared against the nop-free list, so a branch whose target is a
+				// nop does not match.
+				if (instructions[FinalLoadIndex].Operand is not AsmResolver.PE.DotNet.Cil.CilInstructionLabel label || label.Instruction != instructions[FinalLoadIndex + 1])
+				{
+					return false;
+				}
+				FinalLoadIndex++;
+			}
+			return instructions.Length == FinalLoadIndex + 2 && IsForwardedReturnLocal(instructions[FinalLoadIndex], locals[0], store: false) && instructions[FinalLoadIndex + 1].OpCode.Code == AsmResolver.PE.DotNet.Cil.CilCode.Ret;
 		}
 
 		private static bool IsForwardedReturnLocal(AsmResolver.PE.DotNet.Cil.CilInstruction instruction, AsmResolver.DotNet.Code.Cil.CilLocalVariable local, bool store)

@@ -377,4 +377,29 @@ internal sealed partial class InteropMethodTranslator
         operation = returned;
         return true;
     }
+
+    /// <summary>
+    /// The writable ref form makes its cache unique before handing out the reference: ldarg.0,
+    /// call a parameterless void instance method of the same type, then the read-only shape
+    /// ldarg.0, ldfld cache, ldflda field, ret.
+    /// </summary>
+    private static bool TryGetCopyOnWriteFields(MethodDefinition accessor, CilInstruction[] forwarding,
+        out IFieldDescriptor cacheField, out IFieldDescriptor pointerField)
+    {
+        cacheField = null!;
+        pointerField = null!;
+        if (forwarding.Length != 6 || ForwardedArgumentIndex(forwarding[0], accessor) != 0 ||
+            forwarding[1].OpCode.Code != CilCode.Call || forwarding[1].Operand is not IMethodDescriptor copy ||
+            copy.DeclaringType?.Resolve() != accessor.DeclaringType || copy.Signature is not { HasThis: true } copySignature ||
+            copySignature.ParameterTypes.Count != 0 || copySignature.ReturnType.ElementType != AsmResolver.PE.DotNet.Metadata.Tables.ElementType.Void ||
+            ForwardedArgumentIndex(forwarding[2], accessor) != 0 ||
+            forwarding[3].OpCode.Code != CilCode.Ldfld || forwarding[3].Operand is not IFieldDescriptor cache ||
+            cache.DeclaringType!.Resolve() != accessor.DeclaringType ||
+            forwarding[4].OpCode.Code != CilCode.Ldflda || forwarding[4].Operand is not IFieldDescriptor field ||
+            forwarding[5].OpCode.Code != CilCode.Ret)
+            return false;
+        cacheField = cache;
+        pointerField = field;
+        return true;
+    }
 }

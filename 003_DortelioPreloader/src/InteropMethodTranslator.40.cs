@@ -353,6 +353,13 @@ internal sealed partial class InteropMethodTranslator
         return inherited.Length == 1 ? inherited[0] : null;
     }
 
+    /// <summary>
+    /// An instance method whose instantiated signature is the slot's.
+    /// </summary>
+    private static bool IsInstanceValue(MethodDefinition method, MethodSignature signature) =>
+        !method.IsStatic && method.Signature is not null
+        && SignatureComparer.Default.Equals(method.Signature.InstantiateGenericTypes(GenericContext.FromMethod(method)), signature);
+
     private CilInstruction EmitScopedNativeCall(ReferenceCall call)
     {
         TypeSignature nativeLocation = imports.Module.DefaultImporter.ImportTypeSignature(typeof(InteropReferenceLocation));
@@ -385,10 +392,10 @@ internal sealed partial class InteropMethodTranslator
                 body.Add(CilOpCodes.Ldnull);
                 body.Add(CilOpCodes.Stloc, receiver);
                 body.Add(CilOpCodes.Ldloca, receiver);
-                EmitValueStorageCall(nameof(InteropValueLocation.Receiver), call.Owner);
+                EmitValueStorageCall(nameof(InteropNativeValueStorage.Receiver), call.Owner);
             }
             else if (!call.ReferenceReceiver && call.MappedMethod is null)
-                EmitValueStorageCall(nameof(InteropValueLocation.Receiver), call.Owner);
+                EmitValueStorageCall(nameof(InteropNativeValueStorage.Receiver), call.Owner);
             body.Add(CilOpCodes.Stloc, receiver);
             body.Add(CilOpCodes.Ldloc, receiver);
         }

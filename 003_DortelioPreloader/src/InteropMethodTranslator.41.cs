@@ -248,7 +248,7 @@ internal sealed partial class InteropMethodTranslator
             if (instruction.Operand is CilLocalVariable loc) body.Add(CilOpCodes.Ldloca, locals[loc]);
             else body.Add(CilOpCodes.Ldarga, TargetParameter((Parameter)instruction.Operand));
             body.Add(CilOpCodes.Ldloc, payload);
-            EmitValueStorageCall(nameof(InteropGenericValueSupport.Store), wrapper);
+            EmitValueStorageCall(nameof(InteropNativeValueStorage.Store), wrapper);
             return true;
         }
         if (instruction.OpCode.Code is not CilCode.Cpobj and not CilCode.Stobj and not CilCode.Initobj ||
@@ -261,9 +261,9 @@ internal sealed partial class InteropMethodTranslator
             !ValidateNativeValueStack(instruction, pointerType) ||
             instruction.OpCode.Code == CilCode.Cpobj &&
             !ValidateNativeValueLocation(instruction, 0, pointerType)) return true;
-        copy = EmitValueStorageCall(instruction.OpCode.Code == CilCode.Cpobj ? nameof(InteropGenericValueSupport.CopyLocation) :
-            instruction.OpCode.Code == CilCode.Initobj ? nameof(InteropGenericValueSupport.Initialize)
-                : nameof(InteropGenericValueSupport.Store), valueWrapper);
+        copy = EmitValueStorageCall(instruction.OpCode.Code == CilCode.Cpobj ? nameof(InteropNativeValueStorage.CopyLocation) :
+            instruction.OpCode.Code == CilCode.Initobj ? nameof(InteropNativeValueStorage.Initialize)
+                : nameof(InteropNativeValueStorage.Store), valueWrapper);
         return true;
     }
 
@@ -305,7 +305,7 @@ internal sealed partial class InteropMethodTranslator
         access.Operand = payload;
         body.Add(addressOp, field);
         body.Add(CilOpCodes.Ldloc, payload);
-        EmitValueStorageCall(nameof(InteropGenericValueSupport.Store), wrapper);
+        EmitValueStorageCall(nameof(InteropNativeValueStorage.Store), wrapper);
     }
 
     private bool TryGetNativeValueConstructor(IMethodDescriptor method, out TypeSignature owner,

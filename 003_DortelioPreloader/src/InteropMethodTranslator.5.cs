@@ -273,6 +273,28 @@ internal sealed partial class InteropMethodTranslator
             "managed-array-segment-method-unavailable", out translated);
     }
 
+    /// <summary>
+    /// The general constrained path for CLR-contract storage. The receiver address must be exactly
+    /// the receiver type; the prefix is then kept on the resolved storage type so the call binds
+    /// to its public CLR member. Anything else fails under the given reason.
+    /// </summary>
+    private bool TranslatePublicClrContractConstrainedCall(CilInstruction prefix, TypeSignature receiver,
+        IMethodDescriptor method, CilInstruction call, string reason, out CilInstruction translated)
+    {
+        TypeSignature resolvedReceiver = resolver.Resolve(receiver);
+        if (resolvedReceiver is null || method is MethodSpecification
+            || !InteropDelegateContracts.HasStandardConvention(method.Signature) || method.Signature is not { HasThis: true } signature
+            || !TryGetStackValue(prefix, signature.ParameterTypes.Count, out StackValue self)
+            || self.Type is not ByReferenceTypeSignature selfReference
+            || !SignatureComparer.Default.Equals(selfReference.BaseType, receiver))
+        {
+            translated = FailInstruction(reason, "The constrained receiver does not prove its public CLR contract.");
+            return true;
+        }
+        translated = body.Add(CilOpCodes.Constrained, resolvedReceiver.ToTypeDefOrRef());
+        return true;
+    }
+
     private void FindFixedArrayBuffer(CilMethodBody original)
     {
         // Methods with handlers, constructors, and methods returning references or pointers are

@@ -149,6 +149,14 @@ internal sealed partial class InteropMethodTranslator
             return true;
         }
         return false;
+
+        // A receiver outside the proven CLR contract fails the call.
+        bool RejectManagedCollectionCall(out CilInstruction translated)
+        {
+            TryPrepareCollectionReference(out CilInstruction? failure);
+            translated = failure!;
+            return true;
+        }
     }
     private static bool IsManagedCollectionMember(Type contract,IMethodDescriptor method)
     {

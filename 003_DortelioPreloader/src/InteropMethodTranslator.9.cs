@@ -478,6 +478,31 @@ internal sealed partial class InteropMethodTranslator
         return true;
     }
 
+    /// <summary>
+    /// The call belongs to native array storage but breaks its contract, so it fails instead of
+    /// falling through.
+    /// </summary>
+    private bool RejectConstrainedCall(out CilInstruction? translated)
+    {
+        translated = this.FailInstruction(
+            "native-array-constrained-call",
+            "A constrained call on native array storage requires Object.GetHashCode or IDisposable.Dispose with one exact implementation.");
+        return true;
+    }
+
+    /// <summary>
+    /// Object.GetHashCode of the module's core library: an instance Int32 method with no
+    /// parameters.
+    /// </summary>
+    private static bool IsInheritedObjectGetHashCode(ModuleDefinition module, IMethodDescriptor declaration)
+    {
+        return declaration.Name == "GetHashCode"
+            && SignatureComparer.Default.Equals(declaration.DeclaringType, module.CorLibTypeFactory.Object.Type)
+            && declaration.Signature is { HasThis: true, GenericParameterCount: 0 } signature
+            && signature.ParameterTypes.Count == 0
+            && SignatureComparer.Default.Equals(signature.ReturnType, module.CorLibTypeFactory.Int32);
+    }
+
     private bool TryTranslateNativeArrayStorageMethod(
         CilOpCode code,
         IMethodDescriptor method,

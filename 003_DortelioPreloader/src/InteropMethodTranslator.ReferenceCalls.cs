@@ -182,6 +182,13 @@ internal sealed partial class InteropMethodTranslator
         var originalContext = GenericContext.FromMethod(method);
         var nativeContext = GenericContext.FromMethod(native2);
 
+        // A source type is resolved into the generated module; a generated one is kept as it is.
+        bool TryConvert(TypeSignature type, out TypeSignature? converted, bool source)
+        {
+            converted = source ? resolver.Resolve(type) : type;
+            return converted is not null;
+        }
+
         // A void result leaves call.Result null, and the return comparison below then uses void.
         var result = original.ReturnType.InstantiateGenericTypes(originalContext);
         if (result.ElementType != AsmResolver.PE.DotNet.Metadata.Tables.ElementType.Void
