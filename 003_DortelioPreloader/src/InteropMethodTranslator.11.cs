@@ -436,7 +436,7 @@ internal sealed partial class InteropMethodTranslator
                 return true;
             }
             translated = body.Add(CilOpCodes.Callvirt, imports.Module.DefaultImporter.ImportMethod(
-                InteropRectangularArraySupport.NativeMethod(context, "get_Length")));
+                InteropRectangularArraySupport.NativeMethod(context, "get_Length", false)));
             body.Add(CilOpCodes.Conv_U);
             return true;
         }

@@ -135,7 +135,7 @@ internal sealed partial class InteropMethodTranslator
     private bool ValidateManagedGenericUse(TypeSignature source)
     {
         // Byref, pointer, array and modifier wrappers are checked through their element type.
-        if (source is TypeSpecificationSignature spec and not GenericInstanceTypeSignature)
+        if (source is TypeSpecificationSignature spec)
             return ValidateManagedGenericUse(spec.BaseType);
         if (source is not GenericInstanceTypeSignature value) return true;
         foreach (var argument in value.TypeArguments)

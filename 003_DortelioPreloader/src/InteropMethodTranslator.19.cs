@@ -411,9 +411,9 @@ internal sealed partial class InteropMethodTranslator
             // stelem forms are contiguous. The generic ldelem and stelem with a type token are
             // InlineType and are not handled here.
             case >= CilCode.Ldelem_I1 and <= CilCode.Ldelem_Ref:
-                return TranslateArrayAccess(isStore: false, operand: null);
+                return TranslateArrayAccess(false, null);
             case >= CilCode.Stelem_I and <= CilCode.Stelem_Ref:
-                return TranslateArrayAccess(isStore: true, operand: null);
+                return TranslateArrayAccess(true, null);
             default:
                 return body.Add(code);
         }

@@ -325,7 +325,7 @@ internal sealed partial class InteropMethodTranslator {
 		// form.
 		if (scheduleForFor) body.Add(CilOpCodes.Ldarg, target.Parameters[1]);
 		IMethodDefOrRef nativeRun =
-			targetImporter.ImportMethod(
+			(IMethodDefOrRef)targetImporter.ImportMethod(
 				typeof(InteropNativeJobSupport).GetMethod(
 					scheduleForFor ? "RunParallelFor" : "Run"
 				)!

@@ -597,7 +597,7 @@ internal sealed partial class InteropMethodTranslator
 				body.Add(CilOpCodes.Ldc_I4, constant);
 			}
 			EmitArrayStoreConversion(initializer.Storage);
-			EmitArrayAccessor(set: true, initializer.Element);
+			EmitArrayAccessor(true, initializer.Element);
 		}
 		// Drops the array copy that the original dup made for the call, so the stack ends with one
 		// array, as it would after InitializeArray.

@@ -399,7 +399,7 @@ internal sealed partial class InteropMethodTranslator
         // direction. Array operations need none.
         if (!operation.IsArray)
         {
-            MethodDefinition? accessor = operation.IsWrite ? operation.Setter : operation.Getter;
+            IMethodDescriptor? accessor = operation.IsWrite ? operation.Setter : operation.Getter;
             if (accessor is null)
                 return false;
         }

@@ -439,7 +439,7 @@ internal sealed partial class InteropMethodTranslator
         // The reference location is taken from the top of the stack first. The value is then
         // copied into a local, because int.ToString needs the address of an Int32.
         CilInstruction first = body.Add(CilOpCodes.Stloc, referenceLocal);
-        EmitReferenceAccess(location, referenceLocal);
+        EmitReferenceAccess(location, referenceLocal, null);
         body.Add(CilOpCodes.Stloc, valueLocal);
         body.Add(CilOpCodes.Ldloca, valueLocal);
         body.Add(CilOpCodes.Call, importer.ImportMethod(typeof(int).GetMethod("ToString", Type.EmptyTypes)));

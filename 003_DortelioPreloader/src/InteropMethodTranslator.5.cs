@@ -171,7 +171,7 @@ internal sealed partial class InteropMethodTranslator
     {
         // Casts the value on the stack to the rewritten wrapper type before it is stored into the
         // local.
-        IMethodDefOrRef method = imports.Module.DefaultImporter.ImportMethod(
+        IMethodDefOrRef method = (IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(
             typeof(InteropGenericValueSupport).GetMethod(nameof(InteropGenericValueSupport.CastReference)));
         CilInstruction value = body.Add(CilOpCodes.Call, method.MakeGenericInstanceMethod(rewritten));
         body.Add(CilOpCodes.Stloc, local);
@@ -427,12 +427,14 @@ internal sealed partial class InteropMethodTranslator
 
         void AddEdge(int from, ICilLabel label)
         {
-            int to = source.IndexOf(label.Instruction);
+            if (label is not CilInstructionLabel { Instruction: { } instruction })
+                return;
+            int to = source.IndexOf(instruction);
             // A jump to the next instruction is plain fall-through and is not recorded as an edge.
             // Its target still counts as an entry.
             if (to >= 0 && to != from + 1)
                 edges.Add((from, to));
-            entries.Add(label.Instruction);
+            entries.Add(instruction);
         }
     }
 }

@@ -319,7 +319,7 @@ internal sealed partial class InteropMethodTranslator
         // creations are rewritten elsewhere and skip these checks.
         if (nativeJobInstructions.ContainsKey(instruction) ||
             sharedStaticFactories.ContainsKey(instruction) ||
-            unmanagedDelegateCalls.TryGetValue(instruction, out var unmanagedDelegate) && unmanagedDelegate.Create is not null)
+            unmanagedDelegateCalls.TryGetValue(instruction, out var unmanagedDelegate) && unmanagedDelegate.Signature is not null)
         {
             return true;
         }

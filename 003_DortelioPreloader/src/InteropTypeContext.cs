@@ -15,7 +15,7 @@ internal sealed class InteropTypeContext
     private readonly Dictionary<MethodDefinition, MethodDefinition> restoredBodies = new();
     private readonly Dictionary<MethodDefinition, (MethodDefinition Constructor, MethodDefinition? Initializer)> restoredReferenceConstructors = new();
     private readonly Dictionary<MethodDefinition, MethodDefinition> restoredValueConstructors = new();
-    private readonly Dictionary<MethodDefinition, InteropRestoredInternalCall> restoredInternalCalls = new();
+    private readonly Dictionary<MethodDefinition, InteropInternalCallContext> restoredInternalCalls = new();
 
     internal InteropTypeContext(InteropAssemblyContext assemblyContext, TypeDefinition? originalType, TypeDefinition newType)
     {
@@ -110,22 +110,8 @@ internal sealed class InteropTypeContext
 
     internal void AddRestoredInternalCall(MethodDefinition original, MethodDefinition target, FieldDefinition delegateField,
         TypeDefinition delegateType, HashSet<int>? nativeValueReferences) =>
-        restoredInternalCalls[original] = new(original, target, delegateField, delegateType, nativeValueReferences);
+        restoredInternalCalls[original] = new(original, target, delegateField, delegateType, this, nativeValueReferences);
 
-    internal InteropRestoredInternalCall? TryGetRestoredInternalCall(MethodDefinition original) =>
+    internal InteropInternalCallContext? TryGetRestoredInternalCall(MethodDefinition original) =>
         restoredInternalCalls.GetValueOrDefault(original);
-}
-
-/// <summary>
-/// An internal call restored as a delegate bridge; the set holds the parameter indexes whose
-/// native value is written back in place.
-/// </summary>
-internal sealed record InteropRestoredInternalCall(
-    MethodDefinition Original,
-    MethodDefinition Target,
-    FieldDefinition DelegateField,
-    TypeDefinition DelegateType,
-    HashSet<int>? NativeValueReferences)
-{
-    internal bool PreservesNativeValueReference(int index) => NativeValueReferences?.Contains(index) == true;
 }

@@ -433,7 +433,7 @@ internal static class InteropEventDebuggerFields
     }
     internal static bool TryDescribe(
         FieldDefinition? field,
-        out (string Property, string Kind, int Event) access)
+        out (string Read, string Write, int Offset) access)
     {
         access = default;
         if (field is null || !IsOwner(field.DeclaringType)
