@@ -311,4 +311,80 @@ internal sealed partial class InteropMethodRestoration
                         "Native WWW requires all 47 original method bodies before callback binding.");
         }
     }
+
+    /// <summary>
+    /// Binds the 47 restored WWW bodies to the runtime's native WWW registration from the class
+    /// initializer: one static dispatcher and delegate per body, in source order. A missing or
+    /// untranslated body makes the class initializer throw instead.
+    /// </summary>
+    private void BindWwwBodies()
+    {
+        if (wwwBindings.Count == 0)
+            return;
+        var bindBodies = InteropNativeWwwType.RequireRuntimeMethod("BindBodies");
+        foreach (var binding in wwwBindings)
+        {
+            var owner = binding.Owner;
+            var imports = owner.AssemblyContext.Imports;
+            var importer = imports.Module.DefaultImporter;
+            var initializer = owner.NewType.GetOrCreateStaticConstructor().CilMethodBody?.Instructions;
+            if (initializer is null || initializer.Count == 0 || initializer[^1].OpCode.Code != CilCode.Ret)
+                throw new InvalidOperationException("The WWW wrapper has no completed class initializer.");
+            owner.NewType.IsBeforeFieldInit = false;
+            initializer.RemoveAt(initializer.Count - 1);
+            if (binding.Methods.Any(method => method.Destination is null || method.Entry?.Outcome != "managed-body-translated"))
+            {
+                initializer.Add(CilOpCodes.Ldstr, "Native WWW is unavailable because its original bodies or dependencies could not be restored.");
+                initializer.Add(CilOpCodes.Newobj, importer.ImportMethod(typeof(NotSupportedException).GetConstructor([typeof(string)])!));
+                initializer.Add(CilOpCodes.Throw);
+                continue;
+            }
+            TypeSignature wrapperType = owner.NewType.ToTypeSignature();
+            var corlib = imports.Module.CorLibTypeFactory;
+            initializer.Add(CilOpCodes.Ldsfld, owner.ClassPointerFieldRef!);
+            initializer.Add(CilOpCodes.Ldc_I4, binding.Methods.Length);
+            initializer.Add(CilOpCodes.Newarr, importer.ImportType(typeof(Delegate)));
+            for (int index = 0; index < binding.Methods.Length; index++)
+            {
+                var target = binding.Methods[index].Destination;
+                string bridgeName = "__WwwDispatch" + index;
+                if (owner.NewType.Methods.Any(method => method.Name == bridgeName))
+                    throw new InvalidOperationException("The WWW dispatcher already exists: " + bridgeName);
+                // Instance bodies receive the wrapper as an explicit first argument.
+                TypeSignature returnType = target.Signature!.ReturnType;
+                TypeSignature[] bridgeParameters = target.IsStatic ? [.. target.Signature.ParameterTypes] : [wrapperType, .. target.Signature.ParameterTypes];
+                var bridge = new MethodDefinition(bridgeName, MethodAttributes.Private | MethodAttributes.Static | MethodAttributes.HideBySig,
+                    MethodSignature.CreateStatic(returnType, bridgeParameters))
+                {
+                    CilMethodBody = new CilMethodBody()
+                };
+                for (int parameter = 0; parameter < bridgeParameters.Length; parameter++)
+                    bridge.CilMethodBody.Instructions.Add(CilOpCodes.Ldarg, bridge.Parameters[parameter]);
+                bridge.CilMethodBody.Instructions.Add(CilOpCodes.Call, target);
+                bridge.CilMethodBody.Instructions.Add(CilOpCodes.Ret);
+                owner.NewType.Methods.Add(bridge);
+                bool isVoid = returnType.ElementType == ElementType.Void;
+                TypeSignature[] arguments = isVoid ? bridgeParameters : [.. bridgeParameters, returnType];
+                TypeSignature callbackType = arguments.Length == 0
+                    ? importer.ImportTypeSignature(typeof(Action))
+                    : new GenericInstanceTypeSignature(importer.ImportType(typeof(Action).Assembly.GetType(
+                        (isVoid ? "System.Action`" : "System.Func`") + arguments.Length)!), false, arguments);
+                initializer.Add(CilOpCodes.Dup);
+                initializer.Add(CilOpCodes.Ldc_I4, index);
+                initializer.Add(CilOpCodes.Ldnull);
+                initializer.Add(CilOpCodes.Ldftn, bridge);
+                initializer.Add(CilOpCodes.Newobj, new MemberReference(callbackType.ToTypeDefOrRef(), ".ctor",
+                    MethodSignature.CreateInstance(corlib.Void, [corlib.Object, corlib.IntPtr])));
+                initializer.Add(CilOpCodes.Stelem_Ref);
+            }
+            // The wrapper and its native base type close the registration.
+            var getType = importer.ImportMethod(typeof(Type).GetMethod(nameof(Type.GetTypeFromHandle))!);
+            initializer.Add(CilOpCodes.Ldtoken, owner.NewType);
+            initializer.Add(CilOpCodes.Call, getType);
+            initializer.Add(CilOpCodes.Ldtoken, owner.NewType.BaseType!);
+            initializer.Add(CilOpCodes.Call, getType);
+            initializer.Add(CilOpCodes.Call, importer.ImportMethod(bindBodies).MakeGenericInstanceMethod(wrapperType));
+            initializer.Add(CilOpCodes.Ret);
+        }
+    }
 }
