@@ -54,6 +54,11 @@ internal static class InteropAssemblyGeneration
         InteropFieldRestoration.Restore(context);
         InteropAwaiterGeneration.Generate(context);
         InteropWwwAssembly.RestoreAttributes(context);
+        // The Unity methods the game stripped are declared and their bodies translated from the
+        // Unity base libraries; the report records every method's outcome.
+        var restoration = new InteropMethodRestoration(report);
+        restoration.Restore(context);
+        restoration.FillBodies();
         InteropMethodBodies.Generate(context);
 
         Directory.CreateDirectory(options.OutputDir);
@@ -61,7 +66,6 @@ internal static class InteropAssemblyGeneration
             assembly.NewAssembly.Write(Path.Combine(options.OutputDir, assembly.NewAssembly.Name + ".dll"));
         WriteAddressMap(context, options.OutputDir);
         WriteXrefCache(options.OutputDir);
-        report.Started = report.Completed = true;
         if (options.RestorationReportPath is not null)
             report.Write(options.RestorationReportPath);
     }

@@ -32,7 +32,7 @@ public sealed class InteropGenerationTests : IDisposable
         Directory.CreateDirectory(metadata);
         File.WriteAllBytes(Path.Combine(metadata, "global-metadata.dat"), [0xAF, 0x1B, 0xB1, 0xFA]);
         var libraries = Path.Combine(_run.Game.Root, "unity-libs-source");
-        TestAssemblies.Library(libraries, "UnityEngine.CoreModule", "Unstripped");
+        TestAssemblies.UnityLibrary(libraries);
         Directory.CreateDirectory(Path.Combine(BepInExRoot, "unity-libs"));
         var version = GameFolder.UnityVersion[..GameFolder.UnityVersion.IndexOf('f')];
         ZipFile.CreateFromDirectory(libraries, Path.Combine(BepInExRoot, "unity-libs", version + ".zip"));
@@ -55,6 +55,32 @@ public sealed class InteropGenerationTests : IDisposable
         Assert.Equal("Il2CppSystem.Object", wrapper.BaseType.FullName);
         Assert.Contains(wrapper.Methods, method => method.Name == "Touch" && method.HasBody);
         Assert.Contains(wrapper.Fields, field => field.Name.StartsWith("NativeMethodInfoPtr_Touch"));
+    }
+
+    [Fact]
+    public void AStrippedUnityMethodIsRestoredWithItsTranslatedBody()
+    {
+        _run.Start();
+
+        Assert.Equal("managed-body-translated", RestorationEntry("Unstripped::Touch").GetProperty("outcome").GetString());
+        using var unity = Mono.Cecil.AssemblyDefinition.ReadAssembly(Path.Combine(Interop, "UnityEngine.CoreModule.dll"));
+        var touch = unity.MainModule.GetType("Unstripped").Methods.Single(method => method.Name == "Touch");
+        Assert.Equal([Mono.Cecil.Cil.Code.Ret], touch.Body.Instructions.Select(instruction => instruction.OpCode.Code));
+    }
+
+    [Fact]
+    public void AnUntranslatableBodyIsReportedAndThrowsWhenCalled()
+    {
+        _run.Start();
+
+        var entry = RestorationEntry("Broken::Touch");
+        Assert.Equal("body-rejected", entry.GetProperty("outcome").GetString());
+        Assert.Equal("unresolved-method-declaring-type", entry.GetProperty("reason").GetString());
+        Assert.Equal("generated", GenerationStatus);
+        using var unity = Mono.Cecil.AssemblyDefinition.ReadAssembly(Path.Combine(Interop, "UnityEngine.CoreModule.dll"));
+        var touch = unity.MainModule.GetType("Broken").Methods.Single(method => method.Name == "Touch");
+        Assert.Contains(touch.Body.Instructions, instruction => instruction.OpCode.Code == Mono.Cecil.Cil.Code.Throw);
+        Assert.DoesNotContain(touch.Body.Instructions, instruction => instruction.OpCode.Code == Mono.Cecil.Cil.Code.Call);
     }
 
     [Fact]
@@ -108,6 +134,15 @@ public sealed class InteropGenerationTests : IDisposable
         Assert.Equal("failed", GenerationStatus);
         Assert.Equal("failed", Services.GetProperty("initialization").GetString());
         Assert.False(Directory.Exists(Interop));
+    }
+
+    /// <summary>The restoration report's entry of the method whose name ends in the given text.</summary>
+    private JsonElement RestorationEntry(string method)
+    {
+        using var report = JsonDocument.Parse(File.ReadAllText(Interop + ".restoration.json"));
+        Assert.True(report.RootElement.GetProperty("completed").GetBoolean());
+        return report.RootElement.GetProperty("methods").EnumerateArray()
+            .Single(entry => entry.GetProperty("method").GetString()!.EndsWith(method + "()", StringComparison.Ordinal)).Clone();
     }
 
     public void Dispose() => _run.Dispose();

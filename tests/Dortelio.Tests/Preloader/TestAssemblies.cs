@@ -29,6 +29,29 @@ internal static class TestAssemblies
     }
 
     /// <summary>
+    /// The Unity base library: the class Unstripped, whose Touch returns at once, and the class
+    /// Broken, whose Touch calls UnityEngine.Missing.Gone(), a method no assembly holds.
+    /// </summary>
+    internal static string UnityLibrary(string directory)
+    {
+        using var assembly = NewAssembly("UnityEngine.CoreModule");
+        var module = assembly.MainModule;
+        foreach (var typeName in new[] { "Unstripped", "Broken" })
+        {
+            var type = new TypeDefinition("", typeName, TypeAttributes.Public | TypeAttributes.Class, module.TypeSystem.Object);
+            var method = new MethodDefinition("Touch", MethodAttributes.Public | MethodAttributes.Static, module.TypeSystem.Void);
+            var il = method.Body.GetILProcessor();
+            if (typeName == "Broken")
+                il.Emit(OpCodes.Call, new MethodReference("Gone", module.TypeSystem.Void,
+                    new TypeReference("UnityEngine", "Missing", module, module)));
+            il.Emit(OpCodes.Ret);
+            type.Methods.Add(method);
+            module.Types.Add(type);
+        }
+        return Write(assembly, directory);
+    }
+
+    /// <summary>
     /// A patcher plugin whose one assembly patch adds a public class named marker to its target,
     /// or throws when failing is set.
     /// </summary>
