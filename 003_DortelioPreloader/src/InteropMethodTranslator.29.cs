@@ -158,7 +158,7 @@ internal sealed partial class InteropMethodTranslator
             if (source[position].Operand is not IMethodDescriptor callee || callee.Name != name
                     || callee.DeclaringType?.FullName != sourceMethod.DeclaringType!.FullName
                     || !SignatureComparer.Default.Equals(callee.Signature, signature)
-                    || callee.Resolve() is not { } definition || ownerType.TryGetMethodByOldMethod(definition) is not { } generated)
+                    || callee.Resolve() is not { } definition || ownerType.TryGetMethodByUnityAssemblyMethod(definition) is not { } generated)
                 return false;
             method = generated.NewMethod;
             return true;
