@@ -19,14 +19,14 @@ internal sealed partial class InteropMethodRestoration
         Queue<MethodDefinition> unavailable = new();
         // Scoped-reference methods of every type that owns a pending body. Their resolved calls
         // are cached and reused across candidates.
-        HashSet<MethodDefinition> referenceAdapters = pendingBodies.Select(method => method.Owner)
+        HashSet<MethodDefinition> referenceAdapters = pendingBodies.Select(method => method.Type)
             .Distinct().Where(type => type.ScopedReferenceMethods != null)
             .SelectMany(type => type.ScopedReferenceMethods.Values).Where(method => method != null).ToHashSet();
         // Filled only for adapters whose calls all resolved, so a partial call list is never
         // reused.
         Dictionary<MethodDefinition, MethodDefinition[]> describedScopedReferences = new(ReferenceEqualityComparer.Instance);
         (MethodDefinition Method, InteropRestorationEntry Entry)[] candidates = pendingBodies
-            .Select(method => (method.Restored, method.Entry))
+            .Select(method => (method.Target, method.Entry))
             .Concat(completedBodies).ToArray();
         HashSet<MethodDefinition> callable = new(ReferenceEqualityComparer.Instance);
         HashSet<MethodDefinition> unresolved = new(ReferenceEqualityComparer.Instance);
@@ -89,6 +89,21 @@ internal sealed partial class InteropMethodRestoration
                 }
                 if (scopedCalls != null && described)
                     describedScopedReferences.Add(body, [.. scopedCalls]);
+            }
+
+            // A candidate dependency records this method as its caller once. A scoped-reference
+            // adapter is not a candidate: its body is inspected in its place, once per method.
+            void CollectBodyDependency(MethodDefinition dependency, HashSet<MethodDefinition> uniqueDependencies, HashSet<MethodDefinition> inspectedAdapters, Queue<MethodDefinition> bodies)
+            {
+                if (entries.ContainsKey(dependency))
+                {
+                    if (ReferenceEquals(dependency, method) || !uniqueDependencies.Add(dependency)) return;
+                    if (!callers.TryGetValue(dependency, out List<MethodDefinition>? list))
+                        callers.Add(dependency, list = []);
+                    list.Add(method);
+                }
+                else if (referenceAdapters.Contains(dependency) && dependency.CilMethodBody != null && inspectedAdapters.Add(dependency))
+                    bodies.Enqueue(dependency);
             }
         }
 
@@ -185,7 +200,7 @@ internal sealed partial class InteropMethodRestoration
             || source.DeclaringType!.FullName != "UnityEngine.UIElements.EventDebugger")
             return false;
 
-        (int MethodToken, int FieldToken, string Property, string Accessor) contract = source.Name switch
+        (int MethodToken, int FieldToken, string Property, string Accessor) contract = (string?)source.Name switch
         {
             "get_panel" => (0x06000CC2, 0x04000610, "panel", "GetPanel"),
             "set_panel" => (0x06000CC3, 0x04000610, "panel", "SetPanel"),
@@ -266,7 +281,7 @@ internal sealed partial class InteropMethodRestoration
         // The panel interface must also resolve across modules and exist in the global context
         // with a class pointer, or the owned cast below has nothing to target.
         if (contract.Property == "panel" && (
-                resolver.ResolveRaw(declaredField.Signature.FieldType, crossModule: true) == null
+                resolver.ResolveRaw(declaredField.Signature.FieldType, true) == null
                 || owner.AssemblyContext.GlobalContext.TryGetTypeByName(
                     "UnityEngine.UIElementsModule", contractValueType)
                         is not { OriginalType.IsInterface: true, ClassPointerFieldRef: not null }))

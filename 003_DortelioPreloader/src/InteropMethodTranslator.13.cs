@@ -214,7 +214,7 @@ internal sealed partial class InteropMethodTranslator
         // ldarga that loads the span. If no call is found, the index is -2 and the method is
         // rejected.
         int lowered = Array.FindIndex(source, instruction => instruction.OpCode.Code == CilCode.Call
-            && instruction.Operand is IMethodDescriptor { Name.Value: "GetPinnableReference" }) - 1;
+            && instruction.Operand is IMethodDescriptor { Name: "GetPinnableReference" }) - 1;
         // The stack must be empty at the pin, so nothing earlier carries a value across it.
         if (lowered < 0 || !inputStacks.TryGetValue(source[lowered], out List<StackValue>? loweredStack)
                 || loweredStack?.Count != 0)
@@ -330,6 +330,29 @@ internal sealed partial class InteropMethodTranslator
         // The plan is published last. Any earlier rejection leaves nativeSpanBorrows untouched.
         nativeSpanBorrows = borrows;
         return true;
+
+        // The scanner shares this method's cursor over the nop-free source.
+        bool Operand(CilCode code, object? operand = null)
+        {
+            LinearScanner e = new() { source = source, cursor = cursor };
+            bool matched = Old(code, operand, ref e);
+            cursor = e.cursor;
+            return matched;
+        }
+
+        bool PointerArgument(NativeSpanBorrow borrow)
+        {
+            LinearScanner e = new() { source = source, cursor = cursor };
+            bool matched = Old(borrow, ref e);
+            cursor = e.cursor;
+            return matched;
+        }
+
+        bool Pass()
+        {
+            LinearScanner e = default;
+            return Old(ref e);
+        }
     }
 
     private bool HasNativeSpanElement(TypeSignature source, bool resources, bool readOnly)
