@@ -41,7 +41,7 @@ public sealed partial class GameFolder
     }
 
     /// <summary>
-    /// mscorlib (Object, ValueType, Void, the delegate bases and Action) and UnityEngine.CoreModule
+    /// mscorlib (Object, ValueType, Void, RuntimeTypeHandle, the delegate bases and Action) and UnityEngine.CoreModule
     /// with UnityEngine.Object and the scene manager whose Internal_ActiveSceneChanged the
     /// chainloader waits for.
     /// </summary>
@@ -54,6 +54,7 @@ public sealed partial class GameFolder
             TypeDefinition objectType = AddType(module, "System", "Object", null);
             TypeDefinition valueType = AddType(module, "System", "ValueType", objectType, TypeAttributes.Abstract);
             TypeDefinition voidType = AddType(module, "System", "Void", valueType, TypeAttributes.Sealed | TypeAttributes.SequentialLayout);
+            AddType(module, "System", "RuntimeTypeHandle", valueType, TypeAttributes.Sealed | TypeAttributes.SequentialLayout);
             objectType.Methods.Add(Method(".ctor", voidType, MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, null));
             TypeDefinition delegateType = AddType(module, "System", "Delegate", objectType, TypeAttributes.Abstract);
             TypeDefinition multicast = AddType(module, "System", "MulticastDelegate", delegateType, TypeAttributes.Abstract);
