@@ -1,6 +1,6 @@
 // Stand-in for Assembly-CSharp (PlayerZipLineAction): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class PlayerZipLineAction : global::UnityEngine.Behaviour
+public partial class PlayerZipLineAction : global::UnityEngine.MonoBehaviour
 {
     public PlayerZipLineAction(nint pointer) : base(pointer) { }
     public PlayerZipLineAction() : base(global::System.IntPtr.Zero) { }

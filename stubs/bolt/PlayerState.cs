@@ -107,9 +107,6 @@ public partial class PlayerState : global::Bolt.NetworkState
     public global::Bolt.NetworkTransform LeftHandVR { get; set; }
     public global::Bolt.NetworkTransform ConnectedTransform { get; set; }
     public global::UnityEngine.Animator Animator { get; set; }
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase RootState { get; set; }
-    public int OffsetProperties { get; set; }
-    public int OffsetStorage { get; set; }
     public global::UnityEngine.Color PlayerColor { get; set; }
     public global::UnityEngine.Vector3 LoopingEventPosition { get; set; }
     public object SharableStorage { get; set; }

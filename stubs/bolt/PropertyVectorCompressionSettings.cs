@@ -1,6 +1,6 @@
 // Stand-in for bolt (PropertyVectorCompressionSettings): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class PropertyVectorCompressionSettings : global::PropertyFloatCompressionSettings
+public partial class PropertyVectorCompressionSettings : global::Il2CppSystem.Object
 {
     public PropertyVectorCompressionSettings(nint pointer) : base(pointer) { }
     public PropertyVectorCompressionSettings() : base(global::System.IntPtr.Zero) { }

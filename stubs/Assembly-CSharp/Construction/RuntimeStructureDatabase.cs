@@ -2,7 +2,7 @@
 #nullable disable
 namespace Construction
 {
-    public partial class RuntimeStructureDatabase : global::MultiplayerPlayerRoles
+    public partial class RuntimeStructureDatabase : global::UnityEngine.MonoBehaviour
     {
         public RuntimeStructureDatabase(nint pointer) : base(pointer) { }
         public RuntimeStructureDatabase() : base(global::System.IntPtr.Zero) { }
@@ -19,6 +19,7 @@ namespace Construction
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Endnight_Animation_ILastUpdateProxyReceiver_LastUpdate() {  }
         public global::Sons.Crafting.CraftingRecipeDatabase _database;
         public object _structures;
+        public object _playerRoleData;
         public object GameStartingDialog { get; set; }
         public bool IsLocked { get; set; }
         public partial class RegisterStructureAction : global::Il2CppSystem.Object

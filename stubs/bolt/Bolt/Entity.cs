@@ -2,11 +2,12 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class Entity : global::BoltEntity
+    public partial class Entity : global::Il2CppSystem.Object
     {
         public Entity(nint pointer) : base(pointer) { }
         public Entity() : base(global::System.IntPtr.Zero) { }
         public bool IsOwner { get; set; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase Serializer { get; set; }
         public global::UnityEngine.Object UnityObject { get; set; }
         public global::Bolt.NetworkId NetworkId { get; set; }
         public bool IsAttached { get; set; }
@@ -25,6 +26,10 @@ namespace Bolt
         public bool IsFrozen { get; set; }
         public object LastFrameReceived { get; set; }
         public object UpdateRate { get; set; }
+        public bool isAttached;
+        public bool isOwner;
+        public object source;
+        public global::Bolt.NetworkId networkId;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Render() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Simulate() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ExecuteCommand() {  }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class Event_Meta : global::Il2CppSystem.Object
+    public partial class Event_Meta : global::Bolt.NetworkObj_Meta
     {
         public Event_Meta(nint pointer) : base(pointer) { }
         public Event_Meta() : base(global::System.IntPtr.Zero) { }

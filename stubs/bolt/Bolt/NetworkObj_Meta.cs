@@ -2,7 +2,7 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class NetworkObj_Meta : global::Bolt.Event_Meta
+    public partial class NetworkObj_Meta : global::Il2CppSystem.Object
     {
         public NetworkObj_Meta(nint pointer) : base(pointer) { }
         public NetworkObj_Meta() : base(global::System.IntPtr.Zero) { }

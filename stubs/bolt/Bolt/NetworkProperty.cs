@@ -2,11 +2,14 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class NetworkProperty : global::Bolt.NetworkProperty_Mecanim
+    public partial class NetworkProperty : global::Il2CppSystem.Object
     {
         public NetworkProperty(nint pointer) : base(pointer) { }
         public NetworkProperty() : base(global::System.IntPtr.Zero) { }
+        public string PropertyName { get; set; }
         public global::Bolt.NetworkObj_Meta PropertyMeta { get; set; }
+        public int OffsetStorage { get; set; }
+        public int OffsetProperties { get; set; }
         public object Interpolation { get; set; }
         public static object Read { get; set; }
     }

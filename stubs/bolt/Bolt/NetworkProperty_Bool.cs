@@ -2,7 +2,7 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class NetworkProperty_Bool : global::Il2CppSystem.Object
+    public partial class NetworkProperty_Bool : global::Bolt.NetworkProperty
     {
         public NetworkProperty_Bool(nint pointer) : base(pointer) { }
         public NetworkProperty_Bool() : base(global::System.IntPtr.Zero) { }

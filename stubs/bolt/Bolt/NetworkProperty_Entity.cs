@@ -2,7 +2,7 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class NetworkProperty_Entity : global::Il2CppSystem.Object
+    public partial class NetworkProperty_Entity : global::Bolt.NetworkProperty
     {
         public NetworkProperty_Entity(nint pointer) : base(pointer) { }
         public NetworkProperty_Entity() : base(global::System.IntPtr.Zero) { }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class NetworkProperty_Float : global::Il2CppSystem.Object
+    public partial class NetworkProperty_Float : global::Bolt.NetworkProperty
     {
         public NetworkProperty_Float(nint pointer) : base(pointer) { }
         public NetworkProperty_Float() : base(global::System.IntPtr.Zero) { }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class NetworkProperty_Integer : global::Il2CppSystem.Object
+    public partial class NetworkProperty_Integer : global::Bolt.NetworkProperty
     {
         public NetworkProperty_Integer(nint pointer) : base(pointer) { }
         public NetworkProperty_Integer() : base(global::System.IntPtr.Zero) { }

@@ -2,13 +2,10 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class NetworkProperty_Mecanim : global::Il2CppSystem.Object
+    public partial class NetworkProperty_Mecanim : global::Bolt.NetworkProperty
     {
         public NetworkProperty_Mecanim(nint pointer) : base(pointer) { }
         public NetworkProperty_Mecanim() : base(global::System.IntPtr.Zero) { }
-        public int OffsetStorage { get; set; }
-        public string PropertyName { get; set; }
-        public long OffsetProperties { get; set; }
         public global::Bolt.MecanimMode MecanimMode { get; set; }
         public global::Bolt.MecanimDirection MecanimDirection { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool ShouldPullDataFromMecanim(global::Bolt.NetworkState arg0) {  return default!; }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class NetworkProperty_NetworkId : global::Il2CppSystem.Object
+    public partial class NetworkProperty_NetworkId : global::Bolt.NetworkProperty
     {
         public NetworkProperty_NetworkId(nint pointer) : base(pointer) { }
         public NetworkProperty_NetworkId() : base(global::System.IntPtr.Zero) { }

@@ -2,26 +2,22 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class NetworkProperty_Transform : global::Il2CppSystem.Object
+    public partial class NetworkProperty_Transform : global::Bolt.NetworkProperty
     {
         public NetworkProperty_Transform(nint pointer) : base(pointer) { }
         public NetworkProperty_Transform() : base(global::System.IntPtr.Zero) { }
         public static int POSITION { get; set; }
         public static int ROTATION { get; set; }
         public static int VELOCITY { get; set; }
-        public long OffsetStorage { get; set; }
         public object Extrapolation { get; set; }
         public bool PositionMask { get; set; }
         public bool RotationMask { get; set; }
         public bool PositionEnabled { get; set; }
         public bool RotationEnabled { get; set; }
         public object Space { get; set; }
-        public object Interpolation { get; set; }
         public global::PropertyVectorCompressionSettings PositionCompression { get; set; }
         public object RotationCompression { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetPosition(global::UnityEngine.Transform arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Vector3 CalculateVelocity(global::Bolt.NetworkTransform arg0, object arg1) {  return default!; }
-        public string PropertyName { get; set; }
-        public int OffsetProperties { get; set; }
     }
 }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class PlayerRequestActorItem : global::Il2CppSystem.Object
+    public partial class PlayerRequestActorItem : global::Bolt.Event
     {
         public PlayerRequestActorItem(nint pointer) : base(pointer) { }
         public PlayerRequestActorItem() : base(global::System.IntPtr.Zero) { }

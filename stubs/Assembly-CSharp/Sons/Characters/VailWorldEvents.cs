@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Characters
 {
-    public partial class VailWorldEvents : global::UnityEngine.Behaviour
+    public partial class VailWorldEvents : global::UnityEngine.MonoBehaviour
     {
         public VailWorldEvents(nint pointer) : base(pointer) { }
         public VailWorldEvents() : base(global::System.IntPtr.Zero) { }

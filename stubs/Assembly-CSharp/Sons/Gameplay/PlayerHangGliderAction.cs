@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Gameplay
 {
-    public partial class PlayerHangGliderAction : global::UnityEngine.Behaviour
+    public partial class PlayerHangGliderAction : global::UnityEngine.MonoBehaviour
     {
         public PlayerHangGliderAction(nint pointer) : base(pointer) { }
         public PlayerHangGliderAction() : base(global::System.IntPtr.Zero) { }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Gui
 {
-    public partial class SetSelectable : global::UnityEngine.Behaviour
+    public partial class SetSelectable : global::UnityEngine.MonoBehaviour
     {
         public SetSelectable(nint pointer) : base(pointer) { }
         public SetSelectable() : base(global::System.IntPtr.Zero) { }

@@ -8,5 +8,6 @@ namespace Sons.Inventory
         public ArrowUpgradeItemInstanceModule() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetType(object arg0) {  }
         public object _upgradeType;
+        public global::Il2CppSystem.Object _data;
     }
 }

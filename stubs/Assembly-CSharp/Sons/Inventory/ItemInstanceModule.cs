@@ -2,10 +2,12 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class ItemInstanceModule : global::Sons.Inventory.PerishableItemInstanceModule
+    public partial class ItemInstanceModule : global::Il2CppSystem.Object
     {
         public ItemInstanceModule(nint pointer) : base(pointer) { }
         public ItemInstanceModule() : base(global::System.IntPtr.Zero) { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LoadFromSave(global::Sons.Inventory.ItemInstanceModule.SaveData arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Instantiate() {  }
         public partial class SaveData : global::Il2CppSystem.Object
         {

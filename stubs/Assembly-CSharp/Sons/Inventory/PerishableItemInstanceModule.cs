@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class PerishableItemInstanceModule : global::Il2CppSystem.Object
+    public partial class PerishableItemInstanceModule : global::Sons.Inventory.ItemInstanceModule
     {
         public PerishableItemInstanceModule(nint pointer) : base(pointer) { }
         public PerishableItemInstanceModule() : base(global::System.IntPtr.Zero) { }
@@ -18,9 +18,7 @@ namespace Sons.Inventory
         public global::Il2CppSystem.Object _data;
         public global::Il2CppSystem.Object CurrentStateData { get; set; }
         public float TimeRemainingInState { get; set; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Decay() {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LoadFromSave(global::Sons.Inventory.ItemInstanceModule.SaveData arg0) {  }
         public partial class PerishableSaveData : global::Il2CppSystem.Object
         {
             public PerishableSaveData(nint pointer) : base(pointer) { }

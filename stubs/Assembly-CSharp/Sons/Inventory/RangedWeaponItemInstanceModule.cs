@@ -17,8 +17,11 @@ namespace Sons.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsWeaponModCompatible(object arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void AddWeaponMod(global::Sons.Items.Core.WeaponMod arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoveAllMods() {  }
+        public object _remainingSecondsUntilDecay;
+        public object _PauseDecay_k__BackingField;
         public float _CurrentVolume_k__BackingField;
         public bool _isFresh;
         public global::UnityEngine.Color32 _bloodReveal;
+        public object _data;
     }
 }

@@ -2,12 +2,9 @@
 #nullable disable
 namespace Sons.StatSystem
 {
-    public partial class HealthStat : global::Il2CppSystem.Object
+    public partial class HealthStat : global::Sons.StatSystem.Stat
     {
         public HealthStat(nint pointer) : base(pointer) { }
         public HealthStat() : base(global::System.IntPtr.Zero) { }
-        public int _currentValue;
-        public float _max;
-        public float _min;
     }
 }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Weapon
 {
-    public partial class HeldControllerBase : global::Sons.Weapon.RangedWeaponController
+    public partial class HeldControllerBase : global::UnityEngine.MonoBehaviour
     {
         public HeldControllerBase(nint pointer) : base(pointer) { }
         public HeldControllerBase() : base(global::System.IntPtr.Zero) { }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Weapon
 {
-    public partial class RangedWeaponController : global::UnityEngine.MonoBehaviour
+    public partial class RangedWeaponController : global::Sons.Weapon.HeldControllerBase
     {
         public RangedWeaponController(nint pointer) : base(pointer) { }
         public RangedWeaponController() : base(global::System.IntPtr.Zero) { }

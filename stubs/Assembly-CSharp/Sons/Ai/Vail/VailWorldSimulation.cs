@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Ai.Vail
 {
-    public partial class VailWorldSimulation : global::UnityEngine.Behaviour
+    public partial class VailWorldSimulation : global::UnityEngine.MonoBehaviour
     {
         public VailWorldSimulation(nint pointer) : base(pointer) { }
         public VailWorldSimulation() : base(global::System.IntPtr.Zero) { }
