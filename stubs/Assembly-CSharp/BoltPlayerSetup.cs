@@ -6,9 +6,6 @@ public partial class BoltPlayerSetup : global::UnityEngine.MonoBehaviour
     public BoltPlayerSetup() : base(global::System.IntPtr.Zero) { }
     public global::BoltEntity entity;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoteAttached() {  }
-    public static object Update { get; set; }
-    public static object UpdateState { get; set; }
-    public static object Attached { get; set; }
     public global::PlayerStats _playerStats;
     public global::Sons.Wearable.Armour.PlayerArmourSystem _armourSystem;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void AddHeldItem(global::Sons.Inventory.ItemInstance arg0) {  }
@@ -33,6 +30,9 @@ public partial class BoltPlayerSetup : global::UnityEngine.MonoBehaviour
     public int Length { get; set; }
     public global::BoltPlayerSetup this[int index] { get => default!; set { } }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Detached() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateState() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Attached() {  }
     public partial class _WaitForInv_d__28 : global::Il2CppSystem.Object
     {
         public _WaitForInv_d__28(nint pointer) : base(pointer) { }

@@ -6,4 +6,5 @@ public partial class ChatEvent : global::Bolt.Event
     public ChatEvent() : base(global::System.IntPtr.Zero) { }
     public string Message { get; set; }
     public global::Bolt.NetworkId Sender { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public new void Send() {  }
 }

@@ -12,12 +12,6 @@ public partial class CoopMecanimReplicator : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Animator GetTargetAnimator() {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetNextOrCurrentAnimatorState(int arg0) {  return default!; }
     public global::BoltEntity entity;
-    public static object UpdateOwner { get; set; }
-    public static object UpdateOwnerEventSync { get; set; }
-    public static object UpdateRemote { get; set; }
-    public static object ApplyTransitionRemote { get; set; }
-    public static object DoCrossFade { get; set; }
-    public static object SendStateEventsForCurrentState { get; set; }
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _entity;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
     public bool _hasSetLayerIndices;
@@ -26,6 +20,12 @@ public partial class CoopMecanimReplicator : global::UnityEngine.MonoBehaviour
     public global::CoopMecanimReplicator this[int index] { get => default!; set { } }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Awake() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CrossFade(string arg0, float arg1, int arg2) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateOwner() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateOwnerEventSync() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateRemote(bool arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ApplyTransitionRemote(int arg0, int arg1, bool arg2, float arg3, bool arg4, float arg5) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DoCrossFade(int arg0, int arg1, float arg2, float arg3, bool arg4) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SendStateEventsForCurrentState(int arg0) {  }
     public partial class _SendTransitionEventDelayed_d__38 : global::Il2CppSystem.Object
     {
         public _SendTransitionEventDelayed_d__38(nint pointer) : base(pointer) { }

@@ -5,5 +5,5 @@ public partial class GolfCartWorldItemStateData : global::WorldItemStateData
     public GolfCartWorldItemStateData(nint pointer) : base(pointer) { }
     public GolfCartWorldItemStateData() : base(global::System.IntPtr.Zero) { }
     public float Power { get; set; }
-    public int StateDataTypeId { get; set; }
+    public new int StateDataTypeId { get; set; }
 }

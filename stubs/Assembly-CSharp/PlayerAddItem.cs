@@ -8,5 +8,6 @@ public partial class PlayerAddItem : global::Bolt.Event
     public int ItemId { get; set; }
     public int Amount { get; set; }
     public global::Bolt.IProtocolToken ItemInstance { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public new void Send() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetPlayerNetworkIdValue() {  return default!; }
 }

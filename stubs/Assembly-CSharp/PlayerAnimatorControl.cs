@@ -103,6 +103,7 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void InterruptAction() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetSpineEnabledSmoothCoroutines(bool arg0) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void cancelAnimatorActions() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetWaterLevel(ref float arg0, ref global::UnityEngine.Vector3 arg1, ref global::UnityEngine.Vector3 arg2) {  }
     public partial class _FinalizeSledding_d__393 : global::Il2CppSystem.Object
     {
         public _FinalizeSledding_d__393(nint pointer) : base(pointer) { }

@@ -11,11 +11,14 @@ public partial class PlayerZipLineAction : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EnterZipLineMode() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DetachFromZipLine() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ExitZipLineMode() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DetachFromZipLine(global::UnityEngine.InputSystem.InputAction.CallbackContext arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ExitZipLineMode(global::Sons.Gameplay.ZipLines.ZiplineHook arg0) {  }
     public partial class _PreserveExitVelocity_d__17 : global::Sons.Gameplay.ZipLines.PlayerZipLineAction._PreserveExitVelocity_d__17
     {
         public _PreserveExitVelocity_d__17(nint pointer) : base(pointer) { }
         public _PreserveExitVelocity_d__17() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext() {  return default!; }
+        public new global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase __4__this;
         public global::UnityEngine.Vector3 exitVelocity;
         public int __1__state;
         public float _t_5__2;

@@ -7,4 +7,7 @@ public partial class StructureCraftingNodeAddIngredient : global::Bolt.Event
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
     public int IngredientId { get; set; }
     public int Amount { get; set; }
+    public new int Targets { get; set; }
+    public new object TargetEntity { get; set; }
+    public new object TargetConnection { get; set; }
 }

@@ -13,4 +13,6 @@ public partial class StructureCraftingSystem : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ActivateAllGhosts(bool arg0) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetActiveStructureNode() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PlaceStructureNode() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetActiveStructureNode(global::Sons.Crafting.Structures.StructureCraftingNode arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PlaceStructureNode(global::Sons.Crafting.Structures.StructureRecipe arg0, global::UnityEngine.Vector3 arg1, global::UnityEngine.Quaternion arg2, bool arg3, global::Sons.TerrainDetail.WorldLocatorId arg4, bool arg5, bool arg6, global::BoltEntity arg7) {  }
 }

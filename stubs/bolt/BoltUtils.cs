@@ -6,4 +6,5 @@ public partial class BoltUtils : global::Il2CppSystem.Object
     public BoltUtils() : base(global::System.IntPtr.Zero) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ReadEntity(global::Bolt.Entity arg0) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::Bolt.Entity ReadEntity() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::Bolt.Entity ReadEntity(global::UdpKit.UdpPacket arg0) {  return default!; }
 }

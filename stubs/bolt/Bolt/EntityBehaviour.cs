@@ -8,6 +8,6 @@ namespace Bolt
         public EntityBehaviour() : base(global::System.IntPtr.Zero) { }
         public global::Bolt.Entity entity;
         public object state;
-        public global::Bolt.Entity _entity;
+        public global::BoltEntity _entity;
     }
 }

@@ -6,5 +6,6 @@ namespace Bolt
     {
         public EntityBehaviour(nint pointer) : base(pointer) { }
         public EntityBehaviour() : base(global::System.IntPtr.Zero) { }
+        public new object state;
     }
 }

@@ -15,7 +15,7 @@ namespace Bolt
         public uint Sequence { get; set; }
         public object Reliability { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FreeStorage() {  }
-        public static object Send { get; set; }
         public object SourceConnection { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send() {  }
     }
 }

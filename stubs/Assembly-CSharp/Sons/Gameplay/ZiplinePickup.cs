@@ -6,5 +6,6 @@ namespace Sons.Gameplay
     {
         public ZiplinePickup(nint pointer) : base(pointer) { }
         public ZiplinePickup() : base(global::System.IntPtr.Zero) { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public new void Collect() {  }
     }
 }

@@ -9,6 +9,8 @@ namespace Sons.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LoadFromSave(global::Sons.Inventory.ItemInstanceModule.SaveData arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Instantiate() {  }
+        public int ItemId { get; set; }
+        public bool _isInstantiated;
         public partial class SaveData : global::Il2CppSystem.Object
         {
             public SaveData(nint pointer) : base(pointer) { }

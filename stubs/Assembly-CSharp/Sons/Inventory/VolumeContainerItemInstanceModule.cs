@@ -8,7 +8,7 @@ namespace Sons.Inventory
         public VolumeContainerItemInstanceModule() : base(global::System.IntPtr.Zero) { }
         public float _MaxVolume_k__BackingField;
         public float _CurrentVolume_k__BackingField;
-        public bool _isInstantiated;
+        public new bool _isInstantiated;
         public global::Sons.Items.Core.VolumeContainerItemData _data;
         public global::UnityEngine.Events.UnityEvent<float> OnVolumeChanged { get; set; }
         public global::Sons.Items.Core.StatRecipe _statRecipe;

@@ -7,5 +7,6 @@ namespace Sons.Weapon
         public DamageController(nint pointer) : base(pointer) { }
         public DamageController() : base(global::System.IntPtr.Zero) { }
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Weapon.DamageNode> _damageNodes;
+        public new global::Il2CppSystem.Delegate _impactReceivers;
     }
 }

@@ -7,5 +7,6 @@ namespace Sons.Weapon
         public HeldControllerBase(nint pointer) : base(pointer) { }
         public HeldControllerBase() : base(global::System.IntPtr.Zero) { }
         public static bool _forceFirstLook;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _itemInstance;
     }
 }

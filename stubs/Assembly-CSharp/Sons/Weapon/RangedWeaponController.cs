@@ -7,7 +7,7 @@ namespace Sons.Weapon
         public RangedWeaponController(nint pointer) : base(pointer) { }
         public RangedWeaponController() : base(global::System.IntPtr.Zero) { }
         public global::Sons.Weapon.RangedWeapon _rangedWeapon;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _itemInstance;
+        public new global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _itemInstance;
         public bool _blockFiring;
         public bool _mustAimToFire;
         public bool IsAiming { get; set; }

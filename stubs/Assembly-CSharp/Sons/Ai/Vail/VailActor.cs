@@ -29,7 +29,6 @@ namespace Sons.Ai.Vail
         public bool _isFollowingSequence;
         public object _nextInSequence;
         public static object Tick { get; set; }
-        public static object UpdateActiveAction { get; set; }
         public static object PerformAction { get; set; }
         public static object ChooseNextAction { get; set; }
         public static object Deactivate { get; set; }
@@ -40,6 +39,7 @@ namespace Sons.Ai.Vail
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsDead() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsDying() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsRobbyInjured() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateActiveAction(bool arg0) {  }
         public partial class ActiveStimuliInfo : global::Il2CppSystem.Object
         {
             public ActiveStimuliInfo(nint pointer) : base(pointer) { }

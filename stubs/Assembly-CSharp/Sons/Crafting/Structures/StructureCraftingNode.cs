@@ -19,6 +19,7 @@ namespace Sons.Crafting.Structures
         public static object StructureCompleted { get; set; }
         public global::Sons.Crafting.Structures.StructureRecipe Recipe { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ShowGhost() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ShowGhost(bool arg0) {  }
         public partial class CraftingIngredientLink : global::Il2CppSystem.Object
         {
             public CraftingIngredientLink(nint pointer) : base(pointer) { }
