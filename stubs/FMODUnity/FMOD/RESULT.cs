@@ -2,15 +2,13 @@
 #nullable disable
 namespace FMOD
 {
-    public partial class RESULT : global::Il2CppSystem.Object
+    public enum RESULT
     {
-        public RESULT(nint pointer) : base(pointer) { }
-        public RESULT() : base(global::System.IntPtr.Zero) { }
-        public static object OK { get; set; }
-        public static object ERR_EVENT_NOTFOUND { get; set; }
-        public static global::FMOD.RESULT ERR_INVALID_HANDLE { get; set; }
-        public static global::FMOD.RESULT ERR_UNINITIALIZED { get; set; }
-        public static global::FMOD.RESULT ERR_STUDIO_UNINITIALIZED { get; set; }
-        public static global::FMOD.RESULT ERR_NOTREADY { get; set; }
+        OK,
+        ERR_EVENT_NOTFOUND,
+        ERR_INVALID_HANDLE,
+        ERR_UNINITIALIZED,
+        ERR_STUDIO_UNINITIALIZED,
+        ERR_NOTREADY,
     }
 }

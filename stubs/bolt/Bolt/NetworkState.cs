@@ -9,7 +9,7 @@ namespace Bolt
         public new global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase Meta { get; set; }
         public global::Bolt.Entity Entity { get; set; }
         public global::Il2CppSystem.Collections.Generic.List<global::Bolt.NetworkObj> RootObjects { get; set; }
-        public global::Il2CppSystem.Object Frames { get; set; }
+        public global::BoltDoubleList<global::Bolt.NetworkStorage> Frames { get; set; }
         public new global::Bolt.NetworkStorage Storage { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetDynamicInternal(string arg0, out int arg1) { arg1 = default!; return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsNetworkValueDefault(int arg0) {  return default!; }

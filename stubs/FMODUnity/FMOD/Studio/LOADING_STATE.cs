@@ -2,10 +2,8 @@
 #nullable disable
 namespace FMOD.Studio
 {
-    public partial class LOADING_STATE : global::Il2CppSystem.Object
+    public enum LOADING_STATE
     {
-        public LOADING_STATE(nint pointer) : base(pointer) { }
-        public LOADING_STATE() : base(global::System.IntPtr.Zero) { }
-        public static global::FMOD.Studio.LOADING_STATE LOADED { get; set; }
+        LOADED,
     }
 }

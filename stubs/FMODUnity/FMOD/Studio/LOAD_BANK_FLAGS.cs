@@ -2,10 +2,8 @@
 #nullable disable
 namespace FMOD.Studio
 {
-    public partial class LOAD_BANK_FLAGS : global::Il2CppSystem.Object
+    public enum LOAD_BANK_FLAGS
     {
-        public LOAD_BANK_FLAGS(nint pointer) : base(pointer) { }
-        public LOAD_BANK_FLAGS() : base(global::System.IntPtr.Zero) { }
-        public static object NORMAL { get; set; }
+        NORMAL,
     }
 }

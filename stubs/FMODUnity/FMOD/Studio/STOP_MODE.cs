@@ -2,11 +2,9 @@
 #nullable disable
 namespace FMOD.Studio
 {
-    public partial class STOP_MODE : global::Il2CppSystem.Object
+    public enum STOP_MODE
     {
-        public STOP_MODE(nint pointer) : base(pointer) { }
-        public STOP_MODE() : base(global::System.IntPtr.Zero) { }
-        public static object ALLOWFADEOUT { get; set; }
-        public static object IMMEDIATE { get; set; }
+        ALLOWFADEOUT,
+        IMMEDIATE,
     }
 }
