@@ -4,4 +4,5 @@ public partial class CoopKickToken : global::Il2CppSystem.Object
 {
     public CoopKickToken(nint pointer) : base(pointer) { }
     public CoopKickToken() : base(global::System.IntPtr.Zero) { }
+    public bool Banned { get; set; }
 }

@@ -12,7 +12,6 @@ public partial class GolfCartState : global::Il2CppSystem.Object
     public global::Bolt.NetworkTransform FrontRightWheel { get; set; }
     public global::Bolt.NetworkTransform BackLeftWheel { get; set; }
     public global::Bolt.NetworkTransform BackRightWheel { get; set; }
-    public object Frames { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetDynamicInternal(string arg0, out int arg1) { arg1 = default!; }
     public object Meta { get; set; }
     public object RootObjects { get; set; }

@@ -10,7 +10,7 @@ public partial class BoltConnection : global::Il2CppSystem.Object
     public global::Il2CppSystem.Object UserData { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Disconnect() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Disconnect(global::Bolt.IProtocolToken arg0) {  }
-    public object DisconnectToken { get; set; }
+    public global::Il2CppSystem.Object DisconnectToken { get; set; }
     public object ConnectToken { get; set; }
     public object BitsPerSecondIn { get; set; }
     public object BitsPerSecondOut { get; set; }

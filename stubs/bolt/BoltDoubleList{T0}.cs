@@ -5,4 +5,5 @@ public partial class BoltDoubleList<T0> : global::Il2CppSystem.Object
     public BoltDoubleList(nint pointer) : base(pointer) { }
     public BoltDoubleList() : base(global::System.IntPtr.Zero) { }
     public T0 first;
+    public int _count;
 }

@@ -24,7 +24,7 @@ public partial class BoltEntity : global::UnityEngine.MonoBehaviour
     public int _prefabId;
     public bool hasControl;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public TM0 GetComponentsInChildren<TM0>(bool arg0, TM0 arg1) {  return default!; }
-    public object Serializer { get; set; }
+    public global::Il2CppSystem.Object Serializer { get; set; }
     public bool _allowInstantiateOnClient;
     public int Length { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void entity() {  }

@@ -4,6 +4,6 @@ public partial class UdpEvent : global::Il2CppSystem.Object
 {
     public UdpEvent(nint pointer) : base(pointer) { }
     public UdpEvent() : base(global::System.IntPtr.Zero) { }
-    public object Object1 { get; set; }
-    public object Object0 { get; set; }
+    public global::Il2CppSystem.Object Object1 { get; set; }
+    public global::Il2CppSystem.Object Object0 { get; set; }
 }

@@ -8,7 +8,7 @@ namespace FMOD.Studio
         public float minimum;
         public float maximum;
         public float defaultvalue;
-        public object flags;
+        public global::FMOD.Studio.PARAMETER_FLAGS flags;
         public string name;
     }
 }

@@ -48,7 +48,7 @@ namespace Sons.Ai.Vail
             public bool _hasPosition;
             public global::UnityEngine.Vector3 _position;
             public global::UnityEngine.Transform _transform;
-            public object Stimuli { get; set; }
+            public global::Il2CppSystem.Object Stimuli { get; set; }
             public global::Sons.Ai.Vail.IStimuli _stimuli;
             public global::Sons.Ai.Vail.MonoBehaviourStimuli _stimuliSource;
             public global::UnityEngine.Transform _lastKnownLocation;

@@ -10,7 +10,7 @@ namespace Sons.Multiplayer.Client
         public global::BoltEntity entity;
         public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _visibilityLinkedGameObjects;
         public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _activeLinkedObjects;
-        public object _bodyDamageCollider;
+        public global::Il2CppSystem.Object _bodyDamageCollider;
         public global::BoltEntity _entity;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Inventory.ItemInstance> _equippedItemInstances;
         public int Length { get; set; }
