@@ -15,7 +15,6 @@ public partial class BoltPlayerSetup : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnClothingUnequipped(int arg0, object arg1) {  }
     public global::Sons.Weapon.DamageController _damageController;
     public global::BoltEntity _entity;
-    public static object SendPlayerHit { get; set; }
     public global::UnityEngine.Object _inventory;
     public global::UnityEngine.Object _inventoryProps;
     public global::UnityEngine.Object _clothingSystem;
@@ -33,6 +32,7 @@ public partial class BoltPlayerSetup : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateState() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Attached() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SendPlayerHit(global::IImpactSender arg0, global::IImpactData arg1) {  }
     public partial class _WaitForInv_d__28 : global::Il2CppSystem.Object
     {
         public _WaitForInv_d__28(nint pointer) : base(pointer) { }

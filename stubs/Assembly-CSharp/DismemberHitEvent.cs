@@ -7,10 +7,10 @@ public partial class DismemberHitEvent : global::Bolt.Event
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
     public float Damage { get; set; }
     public int PartId { get; set; }
+    public global::ImpactType ImpactType { get; set; }
     public object PartPosition { get; set; }
     public object PartRotation { get; set; }
     public object Direction { get; set; }
-    public global::ImpactType ImpactType { get; set; }
     public object SubImpactType { get; set; }
     public object ImpactPos { get; set; }
     public object ImpactDir { get; set; }

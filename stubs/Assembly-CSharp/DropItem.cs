@@ -8,12 +8,12 @@ public partial class DropItem : global::Bolt.Event
     public global::Bolt.PrefabId PrefabId { get; set; }
     public global::UnityEngine.Vector3 Position { get; set; }
     public global::UnityEngine.Vector3 Rotation { get; set; }
-    public object Velocity { get; set; }
-    public object Torque { get; set; }
-    public object PreSpawned { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetPreSpawnedNetworkIdValue() {  return default!; }
     public bool AvoidImpacts { get; set; }
     public bool ShouldDespawn { get; set; }
     public bool IsKinematic { get; set; }
     public global::Il2CppSystem.Object ItemInstance { get; set; }
+    public object Velocity { get; set; }
+    public object Torque { get; set; }
+    public object PreSpawned { get; set; }
 }

@@ -37,8 +37,8 @@ public partial class FreeFormPlaceElement : global::Bolt.Event
     public bool IsPlacing { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetSendingPlayerEntityNetworkIdValue() {  return default!; }
     public int AnticipatedStructuresFlags { get; set; }
-    public object TreeID { get; set; }
     public int HeldOnlyItemCount { get; set; }
     public object PickupEntity { get; set; }
     public object SendingPlayerEntity { get; set; }
+    public object TreeID { get; set; }
 }

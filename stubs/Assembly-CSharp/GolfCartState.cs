@@ -13,8 +13,6 @@ public partial class GolfCartState : global::Il2CppSystem.Object
     public global::Bolt.NetworkTransform BackLeftWheel { get; set; }
     public global::Bolt.NetworkTransform BackRightWheel { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetDynamicInternal(string arg0, out int arg1) { arg1 = default!; }
-    public object Meta { get; set; }
-    public object RootObjects { get; set; }
     public global::Il2CppSystem.Object RootState { get; set; }
     public int OffsetProperties { get; set; }
     public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<float> AudioParams { get; set; }
@@ -25,4 +23,6 @@ public partial class GolfCartState : global::Il2CppSystem.Object
     public float FrontRightWheelRpm { get; set; }
     public float BackLeftWheelRpm { get; set; }
     public float BackRightRpm { get; set; }
+    public object Meta { get; set; }
+    public object RootObjects { get; set; }
 }

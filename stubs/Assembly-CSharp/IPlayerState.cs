@@ -21,17 +21,11 @@ public partial class IPlayerState : global::Il2CppSystem.Object
     public int PlayerRace { get; set; }
     public int CurrentView { get; set; }
     public int TiedUpState { get; set; }
-    public object RaftTransform { get; set; }
-    public object HeadVR { get; set; }
-    public object RightHandVR { get; set; }
-    public object LeftHandVR { get; set; }
-    public object ConnectedTransform { get; set; }
     public int HeldOnlyItemId { get; set; }
     public int HeldOnlyItemCount { get; set; }
     public global::Bolt.NetworkArray_Objects<global::HeldItemWeaponMods> HeldItemsWeaponMods { get; set; }
     public global::PerishableItemInstanceModuleBoltData HeldRightHandItemPerishableState { get; set; }
     public global::DismemberItemInstanceModuleBoltData HeldRightHandItemDismemberState { get; set; }
-    public object OnknockBackTrigger { get; set; }
     public bool IsWaitingToSleep { get; set; }
     public bool InMenus { get; set; }
     public bool DisableBodyColliders { get; set; }
@@ -45,10 +39,7 @@ public partial class IPlayerState : global::Il2CppSystem.Object
     public object tiredFloat;
     public object coldFloat;
     public object treeHeightBlend;
-    public object Expression { get; set; }
-    public object RightHandHeldItemIdFloat { get; set; }
     public object rightHandActive;
-    public object LeftHandItemIsInactive { get; set; }
     public bool HasBackpack { get; set; }
     public bool IsGoldArmorPlated { get; set; }
     public int RightHandHeldItemId { get; set; }
@@ -60,4 +51,13 @@ public partial class IPlayerState : global::Il2CppSystem.Object
     public float inWaterBlend;
     public bool inWater;
     public int caveMask;
+    public object Expression { get; set; }
+    public object RightHandHeldItemIdFloat { get; set; }
+    public object LeftHandItemIsInactive { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RaftTransform() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void HeadVR() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RightHandVR() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LeftHandVR() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ConnectedTransform() {  }
+    public object OnknockBackTrigger { get; set; }
 }

@@ -4,8 +4,8 @@ public partial class NetEvent : global::Il2CppSystem.Object
 {
     public NetEvent(nint pointer) : base(pointer) { }
     public NetEvent() : base(global::System.IntPtr.Zero) { }
-    public object Id { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetIdHash() {  return default!; }
+    public object Id { get; set; }
     public object Read { get; set; }
     public object AllowClientRelay { get; set; }
 }

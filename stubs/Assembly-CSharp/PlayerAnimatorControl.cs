@@ -42,11 +42,9 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
     public bool doingFullBodyAction;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object UnregisterLayerBehaviourActivators(global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Animation.ILayerBehaviourActivator> arg0) {  return default!; }
-    public object OnActionInterrupted { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object RegisterLayerBehaviourActivators(global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Animation.ILayerBehaviourActivator> arg0) {  return default!; }
     public bool _spineBendEnabled;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SetPlayerLocked(bool arg0) {  return default!; }
-    public static object smoothEnableLayerNew;
     public bool IsUnderwater { get; set; }
     public global::UnityEngine.Coroutine _smoothResetCameraYPositionRoutine;
     public global::UnityEngine.Vector2 _lastInputMovement;
@@ -104,6 +102,9 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetSpineEnabledSmoothCoroutines(bool arg0) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void cancelAnimatorActions() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetWaterLevel(ref float arg0, ref global::UnityEngine.Vector3 arg1, ref global::UnityEngine.Vector3 arg2) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int smoothEnableLayerNew(global::Il2CppSystem.Collections.IEnumerator arg0) {  return default!; }
+    public object OnActionInterrupted { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppSystem.Collections.IEnumerator smoothEnableLayerNew(int arg0) {  return default!; }
     public partial class _FinalizeSledding_d__393 : global::Il2CppSystem.Object
     {
         public _FinalizeSledding_d__393(nint pointer) : base(pointer) { }
@@ -146,7 +147,7 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
         public int __1__state;
         public int l;
         public global::UnityEngine.Object __4__this;
-        public static object MoveNext { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext(bool arg0) {  return default!; }
     }
     public partial class _smoothEnableLayerNew_d__287 : global::Il2CppSystem.Object
     {

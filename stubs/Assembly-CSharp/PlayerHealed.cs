@@ -5,12 +5,12 @@ public partial class PlayerHealed : global::Il2CppSystem.Object
     public PlayerHealed(nint pointer) : base(pointer) { }
     public PlayerHealed() : base(global::System.IntPtr.Zero) { }
     public int Targets { get; set; }
-    public object TargetEntity { get; set; }
-    public object TargetConnection { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetHealTargetNetworkIdValue() {  return default!; }
     public int HealingItemId { get; set; }
-    public object HealTarget { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FreeStorage() {  }
+    public object TargetEntity { get; set; }
+    public object TargetConnection { get; set; }
+    public global::BoltEntity HealTarget { get; set; }
     public object RaisedBy { get; set; }
 }

@@ -4,6 +4,6 @@ public partial class PlayerRoles : global::Il2CppSystem.Object
 {
     public PlayerRoles(nint pointer) : base(pointer) { }
     public PlayerRoles() : base(global::System.IntPtr.Zero) { }
-    public static object Muted { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void Install(object arg0, object arg1) {  }
+    public static object Muted { get; set; }
 }

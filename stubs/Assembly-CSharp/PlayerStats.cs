@@ -24,23 +24,8 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object StopDyingMpAudio() {  return default!; }
     public global::Il2CppSystem.Collections.Generic.List<global::IHitReactReceiver> _hitReactReceivers;
     public bool _doFinalDeath;
-    public static object TryGetPlayerState { get; set; }
-    public static object ResetPlayerFromHeal { get; set; }
-    public static object StartDeathRoutine { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object CheckDeath(global::Sons.Player.Stats.DeathType arg0) {  return default!; }
-    public static object DoBasicDeath { get; set; }
-    public static object CheckFirstDeathOption { get; set; }
-    public static object CheckFirstDeathRoutine { get; set; }
-    public static object KillPlayerWithRespawnPrompt { get; set; }
-    public static object KillPlayer { get; set; }
-    public static object SetDyingState { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object HealedMp(bool arg0) {  return default!; }
-    public global::System.Action StopBurning { get; set; }
-    public static object SetOnFireState { get; set; }
-    public static object StartResetFromHeal { get; set; }
-    public static object FinalizeResetFromHeal { get; set; }
-    public static object HitPoison { get; set; }
-    public static object HitFire { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CheckDeath(global::Sons.Player.Stats.DeathType arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void HealedMp(bool arg0) {  }
     public global::Sons.Gameplay.PlayerEffects _playerEffects;
     public bool _debugInstantRespawn;
     public static bool _blockFinalDeath;
@@ -129,20 +114,50 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnDestroy() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Start() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateWetness(float arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::IPlayerState TryGetPlayerState(bool arg0) {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ResetPlayerFromHeal(global::Il2CppSystem.Collections.IEnumerator arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetPlayerState(ref global::IPlayerState arg0) {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StartDeathRoutine(global::Sons.Player.Stats.DeathType arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DoBasicDeath(bool arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CheckFirstDeathOption(bool arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CheckFirstDeathRoutine() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void KillPlayerWithRespawnPrompt(bool arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void KillPlayer() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetDyingState(global::PlayerStats.DyingState arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetOnFireState(bool arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StartResetFromHeal() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FinalizeResetFromHeal() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void HitPoison() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void HitFire() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void resetInjuredBool() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void disablePlayerControl() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ResetHit() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StopBurning() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void MultiplayerRespawn() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FirstDeathRoutine() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnDeathMarkerRequestResponse(global::DeathMarkerRequest arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StartDrownWakeup() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void InstantRespawnRoutine() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FinalizeKillPlayer() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EndDeathRoutine() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EndSwimmingDeathRoutine() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CheckFirstDeathRoutineNoPrompt() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void QuickKillPlayer() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetFinalDeath() {  }
     public partial class _DyingMpAudio_d__248 : global::Il2CppSystem.Object
     {
         public _DyingMpAudio_d__248(nint pointer) : base(pointer) { }
         public _DyingMpAudio_d__248() : base(global::System.IntPtr.Zero) { }
         public int __1__state;
         public global::PlayerStats __4__this;
-        public static object MoveNext { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext(bool arg0) {  return default!; }
     }
     public partial class _MultiplayerRespawnWorker_d__260 : global::Il2CppSystem.Object
     {
         public _MultiplayerRespawnWorker_d__260(nint pointer) : base(pointer) { }
         public _MultiplayerRespawnWorker_d__260() : base(global::System.IntPtr.Zero) { }
         public global::PlayerStats __4__this;
-        public static object MoveNext { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext(bool arg0) {  return default!; }
     }
     public partial class _ResetPlayerFromHeal_d__264 : global::Il2CppSystem.Object
     {
@@ -150,7 +165,7 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
         public _ResetPlayerFromHeal_d__264() : base(global::System.IntPtr.Zero) { }
         public int __1__state;
         public global::PlayerStats __4__this;
-        public static object MoveNext { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext(bool arg0) {  return default!; }
     }
     public enum DyingState
     {

@@ -7,6 +7,6 @@ public partial class PlayerSurvivalInterior : global::Il2CppSystem.Object
     public PlayerSurvivalInterior(int arg0, int arg1, global::UnityEngine.Vector3 arg2, bool arg3, bool arg4) : base(global::System.IntPtr.Zero) {  }
     public int Frame { get; set; }
     public int Scene { get; set; }
-    public object Position { get; set; }
     public bool InteriorSpaceWarmth { get; set; }
+    public object Position { get; set; }
 }

@@ -4,6 +4,6 @@ public partial class SonsLaunch : global::Il2CppSystem.Object
 {
     public SonsLaunch(nint pointer) : base(pointer) { }
     public SonsLaunch() : base(global::System.IntPtr.Zero) { }
-    public static object Start { get; set; }
     public global::TheForest.Utils.DisableAfterDelay _titleSceneLoader;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Start() {  }
 }

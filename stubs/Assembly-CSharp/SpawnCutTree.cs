@@ -5,10 +5,10 @@ public partial class SpawnCutTree : global::Bolt.Event
     public SpawnCutTree(nint pointer) : base(pointer) { }
     public SpawnCutTree() : base(global::System.IntPtr.Zero) { }
     public int CutPrefabId { get; set; }
+    public float UniformScale { get; set; }
+    public global::Il2CppSystem.Guid Guid { get; set; }
     public object Position { get; set; }
     public object Rotation { get; set; }
     public object Force { get; set; }
     public object ForcePosition { get; set; }
-    public float UniformScale { get; set; }
-    public global::Il2CppSystem.Guid Guid { get; set; }
 }

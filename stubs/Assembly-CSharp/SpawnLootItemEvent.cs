@@ -5,7 +5,7 @@ public partial class SpawnLootItemEvent : global::Il2CppSystem.Object
     public SpawnLootItemEvent(nint pointer) : base(pointer) { }
     public SpawnLootItemEvent() : base(global::System.IntPtr.Zero) { }
     public int ItemId { get; set; }
+    public bool Dynamic { get; set; }
     public object Position { get; set; }
     public object Rotation { get; set; }
-    public bool Dynamic { get; set; }
 }

@@ -8,6 +8,4 @@ public partial class StructureCraftingNodeAddIngredient : global::Bolt.Event
     public int IngredientId { get; set; }
     public int Amount { get; set; }
     public new int Targets { get; set; }
-    public new object TargetEntity { get; set; }
-    public new object TargetConnection { get; set; }
 }

@@ -6,6 +6,4 @@ public partial class StructureCraftingNodeComplete : global::Bolt.Event
     public StructureCraftingNodeComplete() : base(global::System.IntPtr.Zero) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
     public new int Targets { get; set; }
-    public new object TargetEntity { get; set; }
-    public new object TargetConnection { get; set; }
 }

@@ -5,9 +5,9 @@ public partial class StructureCraftingNodeCreate : global::Il2CppSystem.Object
     public StructureCraftingNodeCreate(nint pointer) : base(pointer) { }
     public StructureCraftingNodeCreate() : base(global::System.IntPtr.Zero) { }
     public global::Bolt.PrefabId PrefabId { get; set; }
+    public bool PlaceBuilt { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetParentNetworkIdValue() {  return default!; }
     public object Position { get; set; }
     public object Rotation { get; set; }
     public object TreeId { get; set; }
-    public bool PlaceBuilt { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetParentNetworkIdValue() {  return default!; }
 }

@@ -4,5 +4,5 @@ public partial class TechArmourLightController : global::Il2CppSystem.Object
 {
     public TechArmourLightController(nint pointer) : base(pointer) { }
     public TechArmourLightController() : base(global::System.IntPtr.Zero) { }
-    public static object EnableLights { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EnableLights(bool arg0) {  }
 }

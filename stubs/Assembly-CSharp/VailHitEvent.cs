@@ -8,11 +8,7 @@ public partial class VailHitEvent : global::Bolt.Event
     public float Damage { get; set; }
     public int DamageNodeId { get; set; }
     public float Weight { get; set; }
-    public object Direction { get; set; }
     public global::ImpactType ImpactType { get; set; }
-    public object SubImpactType { get; set; }
-    public object Velocity { get; set; }
-    public object SenderDir { get; set; }
     public bool HitBehind { get; set; }
     public bool ComboEnder { get; set; }
     public bool Knockdown { get; set; }
@@ -21,4 +17,8 @@ public partial class VailHitEvent : global::Bolt.Event
     public float StatusDuration { get; set; }
     public bool Blocked { get; set; }
     public bool BlockedByArmor { get; set; }
+    public object Direction { get; set; }
+    public object SubImpactType { get; set; }
+    public object Velocity { get; set; }
+    public object SenderDir { get; set; }
 }

@@ -9,7 +9,6 @@ public partial class Vitals : global::UnityEngine.MonoBehaviour
     public global::Sons.StatSystem.Stat _health;
     public int _lowHealthThreshold;
     public global::Sons.StatSystem.Stat _sickness;
-    public static object SetHealth { get; set; }
     public float _targetHealth;
     public global::Sons.StatSystem.StatsManager _statsManager;
     public global::Sons.StatSystem.Stat _strength;
@@ -45,17 +44,7 @@ public partial class Vitals : global::UnityEngine.MonoBehaviour
     public float _maxVitalityLostWhenFreezing;
     public global::Sons.StatSystem.StatOverrideSet _playerAwakeStatOverrides;
     public global::Sons.StatSystem.StatOverrideSet _playerAsleepStatOverrides;
-    public object ThirstSettings { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ValidateStats() {  }
-    public object Health { get; set; }
-    public object Sickness { get; set; }
-    public object Stamina { get; set; }
-    public object Vitality { get; set; }
-    public object Hydration { get; set; }
-    public object Fullness { get; set; }
-    public object Rested { get; set; }
-    public object Strength { get; set; }
-    public object Temperature { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void InitializeStats() {  }
     public float _startingHealth;
     public float _maxHealth;
@@ -71,4 +60,15 @@ public partial class Vitals : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Awake() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Start() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public float SetHealth() {  return default!; }
+    public object ThirstSettings { get; set; }
+    public object Health { get; set; }
+    public object Sickness { get; set; }
+    public object Stamina { get; set; }
+    public object Vitality { get; set; }
+    public object Hydration { get; set; }
+    public object Fullness { get; set; }
+    public object Rested { get; set; }
+    public object Strength { get; set; }
+    public object Temperature { get; set; }
 }

@@ -6,6 +6,6 @@ public partial class WorldObjectLocatorState : global::Il2CppSystem.Object
     public WorldObjectLocatorState() : base(global::System.IntPtr.Zero) { }
     public global::Il2CppSystem.Guid Guid { get; set; }
     public int State { get; set; }
-    public object Targets { get; set; }
     public object RaisedBy { get; set; }
+    public object Targets { get; set; }
 }

@@ -11,9 +11,6 @@ public partial class BoltConnection : global::Il2CppSystem.Object
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Disconnect() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Disconnect(global::Bolt.IProtocolToken arg0) {  }
     public global::Il2CppSystem.Object DisconnectToken { get; set; }
-    public object ConnectToken { get; set; }
-    public object BitsPerSecondIn { get; set; }
-    public object BitsPerSecondOut { get; set; }
     public object _remoteFrameActual;
     public object _remoteFrameEstimated;
     public object _remoteFrameDiff;
@@ -24,4 +21,7 @@ public partial class BoltConnection : global::Il2CppSystem.Object
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PacketReceived(global::UdpKit.UdpPacket udpPacket) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PacketDelivered(global::Bolt.Packet packet) {  }
+    public object ConnectToken { get; set; }
+    public object BitsPerSecondIn { get; set; }
+    public object BitsPerSecondOut { get; set; }
 }

@@ -6,4 +6,5 @@ public partial class BoltDoubleList<T0> : global::Il2CppSystem.Object
     public BoltDoubleList() : base(global::System.IntPtr.Zero) { }
     public T0 first;
     public int _count;
+    public int count;
 }

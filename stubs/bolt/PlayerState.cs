@@ -108,7 +108,6 @@ public partial class PlayerState : global::Bolt.NetworkState
     public global::Bolt.NetworkTransform ConnectedTransform { get; set; }
     public global::UnityEngine.Animator Animator { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public new void GetDynamicInternal(string arg0, out int arg1) { arg1 = default!; }
-    public new object Meta { get; set; }
     public new global::Il2CppSystem.Collections.Generic.List<global::Bolt.NetworkObj> RootObjects { get; set; }
     public new global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase RootState { get; set; }
     public new int OffsetProperties { get; set; }
@@ -116,22 +115,21 @@ public partial class PlayerState : global::Bolt.NetworkState
     public new global::Bolt.NetworkStorage Storage { get; set; }
     public global::UnityEngine.Color PlayerColor { get; set; }
     public global::UnityEngine.Vector3 LoopingEventPosition { get; set; }
+    public global::Bolt.IProtocolToken LoadedAmmoVisualInstance { get; set; }
+    public global::BoltEntity RaftEntity { get; set; }
+    public new global::Bolt.Entity Entity { get; set; }
+    public string name;
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetRaftEntityNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetCrafted(int arg0) {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool Get(string arg0, bool arg1) {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void IncCrafted(int arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Set(string arg0, bool arg1) {  }
     public object SharableStorage { get; set; }
     public object HeldItemsWeaponMods { get; set; }
     public object HeldRightHandItemPerishableState { get; set; }
     public object HeldRightHandItemDismemberState { get; set; }
     public object StoringItems { get; set; }
-    public global::Bolt.IProtocolToken LoadedAmmoVisualInstance { get; set; }
     public object HeldItemEquipSlotTransfer { get; set; }
-    public global::BoltEntity RaftEntity { get; set; }
-    public new global::Bolt.Entity Entity { get; set; }
     public object OnknockBackTrigger { get; set; }
-    public string name;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetRaftEntityNetworkIdValue() {  return default!; }
-    public new object Frames { get; set; }
     public object Animators { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetCrafted(int arg0) {  return default!; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool Get(string arg0, bool arg1) {  return default!; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void IncCrafted(int arg0) {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Set(string arg0, bool arg1) {  }
 }

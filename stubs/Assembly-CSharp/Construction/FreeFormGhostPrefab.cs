@@ -9,6 +9,6 @@ namespace Construction
         public bool _preserveBakedRandomRotation;
         public static object _delayedCommandBatchProcessor;
         public static bool _environmentCleanupManager;
-        public static object DeployFreeForm { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DeployFreeForm() {  }
     }
 }

@@ -12,7 +12,7 @@ namespace Construction
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::Construction.Structure> _structures;
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::Directions> Supporting { get; set; }
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::Directions> SupportedBy { get; set; }
-        public object SuperStructure { get; set; }
         public int LinkedStructureCount { get; set; }
+        public object SuperStructure { get; set; }
     }
 }

@@ -17,15 +17,8 @@ namespace Bolt
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RevokeControl(object arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void AssignControl(global::BoltConnection arg0, object arg1) {  }
         public bool HasControl { get; set; }
-        public static object TakeControl { get; set; }
-        public static object ReleaseControl { get; set; }
-        public static object Detach { get; set; }
-        public static object TakeControlInternal { get; set; }
-        public static object ReleaseControlInternal { get; set; }
         public bool IsSceneObject { get; set; }
         public bool IsFrozen { get; set; }
-        public object LastFrameReceived { get; set; }
-        public object UpdateRate { get; set; }
         public bool isAttached;
         public bool isOwner;
         public object source;
@@ -34,5 +27,12 @@ namespace Bolt
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Simulate() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ExecuteCommand() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ExecuteCommand(global::Bolt.Command arg0, bool arg1) {  }
+        public object LastFrameReceived { get; set; }
+        public object UpdateRate { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void TakeControl() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ReleaseControl() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Detach() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void TakeControlInternal() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ReleaseControlInternal() {  }
     }
 }

@@ -13,9 +13,9 @@ namespace Bolt
         public global::Il2CppSystem.Object storage;
         public global::Bolt.Event_Meta Meta { get; set; }
         public uint Sequence { get; set; }
-        public object Reliability { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FreeStorage() {  }
-        public object SourceConnection { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send() {  }
+        public object Reliability { get; set; }
+        public object SourceConnection { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace Bolt
     {
         public MecanimDirection(nint pointer) : base(pointer) { }
         public MecanimDirection() : base(global::System.IntPtr.Zero) { }
-        public static object UsingAnimatorMethods { get; set; }
-        public static object UsingBoltProperties { get; set; }
+        public static global::Bolt.MecanimDirection UsingAnimatorMethods { get; set; }
+        public static global::Bolt.MecanimDirection UsingBoltProperties { get; set; }
     }
 }

@@ -6,6 +6,6 @@ namespace Bolt
     {
         public MecanimMode(nint pointer) : base(pointer) { }
         public MecanimMode() : base(global::System.IntPtr.Zero) { }
-        public static object Parameter { get; set; }
+        public static global::Bolt.MecanimMode Parameter { get; set; }
     }
 }

@@ -11,6 +11,6 @@ namespace Bolt
         public int OffsetStorage { get; set; }
         public int OffsetProperties { get; set; }
         public object Interpolation { get; set; }
-        public static object Read { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Read() {  }
     }
 }

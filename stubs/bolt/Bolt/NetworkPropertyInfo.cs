@@ -6,7 +6,7 @@ namespace Bolt
     {
         public NetworkPropertyInfo(nint pointer) : base(pointer) { }
         public NetworkPropertyInfo() : base(global::System.IntPtr.Zero) { }
-        public static object OffsetObjects { get; set; }
-        public static object Property { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OffsetObjects() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Property() {  }
     }
 }

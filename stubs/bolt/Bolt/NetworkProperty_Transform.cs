@@ -10,18 +10,18 @@ namespace Bolt
         public static int ROTATION { get; set; }
         public static int VELOCITY { get; set; }
         public new long OffsetStorage { get; set; }
-        public object Extrapolation { get; set; }
         public bool PositionMask { get; set; }
         public bool RotationMask { get; set; }
         public bool PositionEnabled { get; set; }
         public bool RotationEnabled { get; set; }
-        public object Space { get; set; }
-        public new object Interpolation { get; set; }
         public global::PropertyVectorCompressionSettings PositionCompression { get; set; }
-        public object RotationCompression { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetPosition(global::UnityEngine.Transform arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Vector3 CalculateVelocity(global::Bolt.NetworkTransform arg0, object arg1) {  return default!; }
         public new string PropertyName { get; set; }
         public new int OffsetProperties { get; set; }
+        public object Space { get; set; }
+        public object Extrapolation { get; set; }
+        public new object Interpolation { get; set; }
+        public object RotationCompression { get; set; }
     }
 }

@@ -14,7 +14,6 @@ namespace Bolt
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Clear(int arg0) {  }
         public global::Il2CppSystem.Object Root { get; set; }
         public int Count { get; set; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Clear() {  }
         public object this[int index] { get => default!; set { } }
     }
 }

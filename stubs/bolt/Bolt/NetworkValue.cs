@@ -6,9 +6,9 @@ namespace Bolt
     {
         public NetworkValue(nint pointer) : base(pointer) { }
         public NetworkValue() : base(global::System.IntPtr.Zero) { }
-        public static object Int0 { get; set; }
-        public static object Bool { get; set; }
-        public static object Float0 { get; set; }
-        public static object Float1 { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Int0() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Bool() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Float0() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Float1() {  }
     }
 }

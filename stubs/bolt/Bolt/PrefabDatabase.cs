@@ -7,7 +7,6 @@ namespace Bolt
         public PrefabDatabase(nint pointer) : base(pointer) { }
         public PrefabDatabase() : base(global::System.IntPtr.Zero) { }
         public static object _lookup;
-        public static object Instance { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::UnityEngine.GameObject Find(global::Bolt.PrefabId arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateLookup() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Add(global::BoltEntity arg0) {  }

@@ -6,13 +6,13 @@ namespace Bolt
     {
         public Resin3dPrinter(nint pointer) : base(pointer) { }
         public Resin3dPrinter() : base(global::System.IntPtr.Zero) { }
-        public object CurrentResinVolume { get; set; }
-        public object MaxResinVolume { get; set; }
         public bool IsPrinting { get; set; }
         public bool IsPaused { get; set; }
         public float PrintJobPercentComplete { get; set; }
         public bool HasCompletedPrintsOnTheBed { get; set; }
         public global::UnityEngine.Object _connectedLaptop;
         public global::BoltEntity entity;
+        public object CurrentResinVolume { get; set; }
+        public object MaxResinVolume { get; set; }
     }
 }

@@ -15,6 +15,6 @@ namespace Bolt
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StartPrint(bool arg0) {  }
         public global::UnityEngine.Object _connectedPrinter;
         public global::BoltEntity entity;
-        public static object OnCycle3dPrints { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnCycle3dPrints(global::UnityEngine.InputSystem.InputAction.CallbackContext arg0) {  }
     }
 }

@@ -6,9 +6,9 @@ namespace Bolt
     {
         public StoredItemsData(nint pointer) : base(pointer) { }
         public StoredItemsData() : base(global::System.IntPtr.Zero) { }
-        public object ItemInstances { get; set; }
         public bool AreUnique { get; set; }
         public int ItemId { get; set; }
         public int Count { get; set; }
+        public object ItemInstances { get; set; }
     }
 }

@@ -9,7 +9,7 @@ namespace Bolt
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
         public float Damage { get; set; }
         public int ImpactType { get; set; }
-        public object Center { get; set; }
         public float Radius { get; set; }
+        public object Center { get; set; }
     }
 }

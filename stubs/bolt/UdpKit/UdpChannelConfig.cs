@@ -6,8 +6,8 @@ namespace UdpKit
     {
         public UdpChannelConfig(nint pointer) : base(pointer) { }
         public UdpChannelConfig() : base(global::System.IntPtr.Zero) { }
-        public object Mode { get; set; }
         public int Priority { get; set; }
         public global::UdpKit.UdpChannelName ChannelName { get; set; }
+        public object Mode { get; set; }
     }
 }

@@ -9,11 +9,11 @@ namespace UdpKit
         public global::UdpKit.UdpSocket Socket { get; set; }
         public global::UdpKit.UdpPipe StreamPipe { get; set; }
         public uint ConnectionId { get; set; }
-        public object State { get; set; }
         public global::Il2CppSystem.Object UserToken { get; set; }
         public global::UdpKit.UdpPipe PacketPipe { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send(global::UdpKit.UdpPacket arg0) {  }
         public bool IsConnected { get; set; }
+        public object State { get; set; }
         public object RecvTime { get; set; }
         public object NetworkPing { get; set; }
         public object AliasedPing { get; set; }

@@ -6,13 +6,13 @@ namespace UdpKit
     {
         public UdpSocket(nint pointer) : base(pointer) { }
         public UdpSocket() : base(global::System.IntPtr.Zero) { }
-        public object State { get; set; }
         public object streamChannels;
         public global::UdpKit.UdpPipeConfig StreamPipeConfig { get; set; }
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> sendBuffer;
-        public object Mode { get; set; }
         public global::UdpKit.UdpConfig Config { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetCurrentTime() {  return default!; }
+        public object State { get; set; }
+        public object Mode { get; set; }
         public object PlatformSocket { get; set; }
     }
 }

@@ -6,9 +6,9 @@ namespace UdpKit
     {
         public UdpSocketState(nint pointer) : base(pointer) { }
         public UdpSocketState() : base(global::System.IntPtr.Zero) { }
-        public static object Shutdown { get; set; }
         public static object DISCONNECTED { get; set; }
         public static object CONNECTED { get; set; }
+        public static object Shutdown { get; set; }
         public static object Created { get; set; }
     }
 }

@@ -6,8 +6,8 @@ namespace Construction.Multiplayer
     {
         public FreeFormSystemNetworkProxyClient(nint pointer) : base(pointer) { }
         public FreeFormSystemNetworkProxyClient() : base(global::System.IntPtr.Zero) { }
-        public static object LocallyAnticipatedStructures { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void RequestAllStructuresData() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LateUpdate() {  }
+        public static object LocallyAnticipatedStructures { get; set; }
     }
 }

@@ -8,8 +8,8 @@ namespace Construction.Templates
         public ElementProfile() : base(global::System.IntPtr.Zero) { }
         public object _id;
         public bool _middleHoleProfile;
-        public object Prefab { get; set; }
         public float _extremityToSnapPositionOffset;
         public bool _ignoreInElementsCount;
+        public object Prefab { get; set; }
     }
 }

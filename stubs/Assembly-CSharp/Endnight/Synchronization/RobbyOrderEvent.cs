@@ -6,7 +6,6 @@ namespace Endnight.Synchronization
     {
         public RobbyOrderEvent(nint pointer) : base(pointer) { }
         public RobbyOrderEvent() : base(global::System.IntPtr.Zero) { }
-        public object RaisedBy { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FreeStorage() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GettargetNetworkIdValue() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetplayerEntityNetworkIdValue() {  return default!; }
@@ -17,5 +16,6 @@ namespace Endnight.Synchronization
         public int Targets { get; set; }
         public object playerEntity;
         public object target;
+        public object RaisedBy { get; set; }
     }
 }

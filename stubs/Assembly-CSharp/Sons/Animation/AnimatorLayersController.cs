@@ -24,9 +24,9 @@ namespace Sons.Animation
             [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateCurrentWeight() {  }
             [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ApplyTo(global::UnityEngine.Animator arg0) {  }
             public int Layer { get; set; }
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoveDisabler(global::Sons.Animation.ILayerBehaviourActivator arg0) {  }
             public object Behaviour { get; set; }
             public object Disablers { get; set; }
-            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoveDisabler(global::Sons.Animation.ILayerBehaviourActivator arg0) {  }
         }
     }
 }

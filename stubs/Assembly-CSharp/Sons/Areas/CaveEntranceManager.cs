@@ -6,11 +6,11 @@ namespace Sons.Areas
     {
         public CaveEntranceManager(nint pointer) : base(pointer) { }
         public CaveEntranceManager() : base(global::System.IntPtr.Zero) { }
-        public static object CurrentAreaMask { get; set; }
         public static bool IsInCaves { get; set; }
         public static bool IsInDeepCaves { get; set; }
         public static global::Il2CppSystem.Delegate _onAreaMaskChanged;
         public static global::Il2CppSystem.Delegate _onAreaMaskChangedPersistent;
         public static global::Il2CppSystem.Delegate _onDeepCavesChanged;
+        public static object CurrentAreaMask { get; set; }
     }
 }

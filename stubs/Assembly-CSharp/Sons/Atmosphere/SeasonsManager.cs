@@ -6,7 +6,6 @@ namespace Sons.Atmosphere
     {
         public SeasonsManager(nint pointer) : base(pointer) { }
         public SeasonsManager() : base(global::System.IntPtr.Zero) { }
-        public static object Instance { get; set; }
         public static global::UnityEngine.Behaviour _Instance_k__BackingField;
         public object _activeSeason;
         public global::SeasonProperties _springProperties;
@@ -14,5 +13,6 @@ namespace Sons.Atmosphere
         public object _fallProperties;
         public object _winterProperties;
         public static bool _seasonSwitchInstant;
+        public static global::Sons.Wearable.Clothing.PlayerClothingSystem.ClothingHookupData.Instance Instance { get; set; }
     }
 }

@@ -19,12 +19,12 @@ namespace Sons.Crafting
         public object _arrowUpgradeType;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GenerateResultingItemList() {  }
         public object _generatedResultingItems;
-        public object Ingredients { get; set; }
         public string Name { get; set; }
-        public object RecipeType { get; set; }
         public bool HasCustomName { get; set; }
         public string LocalizationId { get; set; }
         public bool ForceNewItemInstance { get; set; }
+        public object Ingredients { get; set; }
+        public object RecipeType { get; set; }
         public partial class ResultingItem : global::Il2CppSystem.Object
         {
             public ResultingItem(nint pointer) : base(pointer) { }

@@ -19,11 +19,11 @@ namespace Sons.Crafting
         public global::Il2CppSystem.Collections.Generic.List<global::CraftingResultLayoutItemGroup> _craftingResultLayoutItemGroups;
         public global::UnityEngine.Transform _ingredientLayoutGroups;
         public global::UnityEngine.Transform _craftingResultLayoutGroups;
-        public static object Instance { get; set; }
         public bool _inCreativeMode;
         public object _CurrentIngredients_k__BackingField;
         public object _recipeDatabase;
         public object _waitForCogTutorialCompletion;
         public bool _playerState;
+        public static global::Sons.Wearable.Clothing.PlayerClothingSystem.ClothingHookupData.Instance Instance { get; set; }
     }
 }

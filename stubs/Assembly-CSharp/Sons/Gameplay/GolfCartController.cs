@@ -51,7 +51,6 @@ namespace Sons.Gameplay
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetRootTransformSynced(bool arg0) {  }
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::BoltEntity> _previousProcessedConnectedSlots;
         public global::BoltEntity entity;
-        public object BoltEntityState { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetPlayerSeatPositionAndRotation(float arg0, ref global::UnityEngine.Vector3 arg1, ref global::UnityEngine.Quaternion arg2, int arg3) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectLocalDriver(bool arg0, bool arg1) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectPassenger(int arg0, bool arg1, bool arg2) {  }
@@ -71,11 +70,8 @@ namespace Sons.Gameplay
         public global::BoltEntityDynamicSmooth _externalDriverPlayerSmoothScript;
         public global::Il2CppSystem.Nullable<bool> _currentRootTransformSyncedValue;
         public global::UnityEngine.Rigidbody _rigidbody;
-        public static object DelayedFixPlayerProxyRotation { get; set; }
         public static bool HasNetworkConnected { get; set; }
         public static bool ShouldProxyTransforms { get; set; }
-        public static object UpdateExternalGhostConstraint { get; set; }
-        public static object UpdateOwnedGolfCartGhost { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object RegisterThreads(bool arg0) {  return default!; }
         public bool IsNetworkProxy { get; set; }
         public int _managedFixedUpdateThread;
@@ -133,13 +129,17 @@ namespace Sons.Gameplay
         public global::Sons.Gameplay.GolfCartController this[int index] { get => default!; set { } }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnPassengerSlotChanged(global::BoltEntity arg0, int arg1) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetPlayerSeatPositionAndRotation(float arg0, int arg1) {  }
+        public object BoltEntityState { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DelayedFixPlayerProxyRotation() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateExternalGhostConstraint() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateOwnedGolfCartGhost() {  }
         public partial class _DelayedFixPlayerProxyRotation_d__270 : global::Il2CppSystem.Object
         {
             public _DelayedFixPlayerProxyRotation_d__270(nint pointer) : base(pointer) { }
             public _DelayedFixPlayerProxyRotation_d__270() : base(global::System.IntPtr.Zero) { }
             public global::UnityEngine.Component __4__this;
             public global::Il2CppSystem.Object targetTransform;
-            public static object MoveNext { get; set; }
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext(bool arg0) {  return default!; }
         }
     }
 }

@@ -6,8 +6,8 @@ namespace Sons.Gameplay
     {
         public PlayerEffects(nint pointer) : base(pointer) { }
         public PlayerEffects() : base(global::System.IntPtr.Zero) { }
-        public static object ToggleBurningFx { get; set; }
-        public static object DisableFireObject { get; set; }
         public global::UnityEngine.GameObject _onFireEffect;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisableFireObject() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool ToggleBurningFx() {  return default!; }
     }
 }

@@ -6,8 +6,6 @@ namespace Sons.Gameplay
     {
         public Robby(nint pointer) : base(pointer) { }
         public Robby() : base(global::System.IntPtr.Zero) { }
-        public static object FindChopTreeStimuli { get; set; }
-        public static object FindClearStumpStimuli { get; set; }
         public object _orderData;
         public object _activeOrder;
         public object _activeOverride;
@@ -21,6 +19,8 @@ namespace Sons.Gameplay
         public global::Sons.Ai.Vail.VailActor _actor;
         public global::Sons.Gameplay.Robby.InjuredState _injuredState;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnDestroy() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FindChopTreeStimuli(global::UnityEngine.Vector3 arg0, float arg1, bool arg2) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FindClearStumpStimuli(global::UnityEngine.Vector3 arg0, float arg1, bool arg2) {  }
         public enum InjuredState
         {
             None,

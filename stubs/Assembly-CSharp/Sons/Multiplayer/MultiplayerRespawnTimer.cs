@@ -6,6 +6,6 @@ namespace Sons.Multiplayer
     {
         public MultiplayerRespawnTimer(nint pointer) : base(pointer) { }
         public MultiplayerRespawnTimer() : base(global::System.IntPtr.Zero) { }
-        public static object DoRespawn { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DoRespawn() {  }
     }
 }

@@ -113,27 +113,16 @@ namespace Sons.Player
         public global::Bolt.NetworkTransform ConnectedTransform { get; set; }
         public global::UnityEngine.Animator Animator { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetDynamicInternal(string arg0, out int arg1) { arg1 = default!; }
-        public object Meta { get; set; }
         public global::Il2CppSystem.Collections.Generic.List<global::Bolt.NetworkObj> RootObjects { get; set; }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase RootState { get; set; }
         public int OffsetProperties { get; set; }
         public int OffsetStorage { get; set; }
-        public object Storage { get; set; }
         public global::Bolt.Entity Entity { get; set; }
-        public object Animators { get; set; }
         public global::UnityEngine.Color PlayerColor { get; set; }
         public global::UnityEngine.Vector3 LoopingEventPosition { get; set; }
-        public object SharableStorage { get; set; }
-        public object HeldItemsWeaponMods { get; set; }
-        public object HeldRightHandItemPerishableState { get; set; }
-        public object HeldRightHandItemDismemberState { get; set; }
-        public object StoringItems { get; set; }
         public global::Bolt.IProtocolToken LoadedAmmoVisualInstance { get; set; }
-        public object HeldItemEquipSlotTransfer { get; set; }
         public global::BoltEntity RaftEntity { get; set; }
-        public object OnknockBackTrigger { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetRaftEntityNetworkIdValue() {  return default!; }
-        public object Frames { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetCrafted(int arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool Get(string arg0, bool arg1) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void IncCrafted(int arg0) {  }

@@ -7,7 +7,7 @@ namespace Sons.Settings
         public PersistentValue(nint pointer) : base(pointer) { }
         public PersistentValue() : base(global::System.IntPtr.Zero) { }
         public string Name { get; set; }
-        public object SettingType { get; set; }
         public bool BoolValue { get; set; }
+        public object SettingType { get; set; }
     }
 }

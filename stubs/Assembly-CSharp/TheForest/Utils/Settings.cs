@@ -10,8 +10,8 @@ namespace TheForest.Utils
         {
             public GameSettings(nint pointer) : base(pointer) { }
             public GameSettings() : base(global::System.IntPtr.Zero) { }
-            public static object Survival { get; set; }
             public static bool InitDone { get; set; }
+            public static object Survival { get; set; }
         }
     }
 }

@@ -17,10 +17,8 @@ namespace TheForest.World
         public object _currentRainType;
         public static global::UnityEngine.Object _rainTypesCache;
         public float _triggerSnowAtDepth;
-        public object CloudStateValue { get; set; }
         public bool _rainBlocked;
         public object _cloudManager;
-        public object CurrentRainType { get; set; }
         public int RainDiceRoll { get; set; }
         public object _rainStartTime;
         public float _activeRainDurationSeconds;
@@ -33,6 +31,8 @@ namespace TheForest.World
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StopRaining() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CheckForRainToSnow() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void set_IsSnowing(bool arg0) {  }
+        public object CurrentRainType { get; set; }
+        public object CloudStateValue { get; set; }
         public partial class RainType : global::Il2CppSystem.Object
         {
             public RainType(nint pointer) : base(pointer) { }

@@ -6,10 +6,10 @@ namespace Endnight.Utilities.Timer
     {
         public AutoTimer(nint pointer) : base(pointer) { }
         public AutoTimer() : base(global::System.IntPtr.Zero) { }
-        public object OnFinished { get; set; }
         public float _interval;
         public bool _stopped;
         public float _start;
         public bool _runFinishedEvent;
+        public object OnFinished { get; set; }
     }
 }

@@ -6,8 +6,8 @@ namespace Sons.Ai.Vail
     {
         public State(nint pointer) : base(pointer) { }
         public State() : base(global::System.IntPtr.Zero) { }
-        public static object World { get; set; }
         public int _id;
         public string _name;
+        public static object World { get; set; }
     }
 }

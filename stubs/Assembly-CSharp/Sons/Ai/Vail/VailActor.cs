@@ -24,14 +24,9 @@ namespace Sons.Ai.Vail
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Ai.Vail.MonoBehaviourStimuli> _recentlySeenStimuli;
         public global::VailStatsManager _statsManager;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetState() {  return default!; }
-        public object CurrentThoughtPriority { get; set; }
         public object _activeGroup;
         public bool _isFollowingSequence;
         public object _nextInSequence;
-        public static object Tick { get; set; }
-        public static object PerformAction { get; set; }
-        public static object ChooseNextAction { get; set; }
-        public static object Deactivate { get; set; }
         public global::TypeId TypeId { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Ai.Vail.Group GetActiveGroup() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Ai.Vail.Thought GetActiveThought() {  return default!; }
@@ -40,6 +35,12 @@ namespace Sons.Ai.Vail
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsDying() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsRobbyInjured() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateActiveAction(bool arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Tick(float arg0, float arg1, bool arg2, int arg3) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateActiveAction() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PerformAction(global::Sons.Ai.Vail.Group arg0, global::Sons.Ai.Vail.IStimuli arg1, global::Sons.Ai.Vail.Thought arg2, bool arg3) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ChooseNextAction(global::Sons.Ai.Vail.Priority arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Deactivate(bool arg0) {  }
+        public object CurrentThoughtPriority { get; set; }
         public partial class ActiveStimuliInfo : global::Il2CppSystem.Object
         {
             public ActiveStimuliInfo(nint pointer) : base(pointer) { }

@@ -7,7 +7,6 @@ namespace Sons.Crafting.Structures
         public StructureCraftingNode(nint pointer) : base(pointer) { }
         public StructureCraftingNode() : base(global::System.IntPtr.Zero) { }
         public global::Sons.Crafting.Structures.StructureRecipe _recipe;
-        public object OnStructureComplete { get; set; }
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.Structures.StructureCraftingNode.CraftingIngredientLink> _craftingIngredientLinks;
         public bool _pendingDestroy;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsStructureComplete() {  return default!; }
@@ -16,10 +15,11 @@ namespace Sons.Crafting.Structures
         public bool _hasRuntimeIngredients;
         public bool entity;
         public global::StructureCraftingSystem _structureCraftingSystem;
-        public static object StructureCompleted { get; set; }
         public global::Sons.Crafting.Structures.StructureRecipe Recipe { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ShowGhost() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ShowGhost(bool arg0) {  }
+        public object OnStructureComplete { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StructureCompleted() {  }
         public partial class CraftingIngredientLink : global::Il2CppSystem.Object
         {
             public CraftingIngredientLink(nint pointer) : base(pointer) { }

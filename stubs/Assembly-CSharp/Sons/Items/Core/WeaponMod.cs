@@ -7,8 +7,8 @@ namespace Sons.Items.Core
         public WeaponMod(nint pointer) : base(pointer) { }
         public WeaponMod() : base(global::System.IntPtr.Zero) { }
         public int ModItemId { get; set; }
+        public int Id { get; set; }
         public object AttachesToSlot { get; set; }
         public object RequiredSlot { get; set; }
-        public int Id { get; set; }
     }
 }

@@ -2,12 +2,11 @@
 #nullable disable
 namespace Sons.Multiplayer.Client
 {
-    public partial class updateMecanimRemoteState : global::Il2CppSystem.Object
+    public partial class updateMecanimRemoteState : global::Bolt.Event
     {
         public updateMecanimRemoteState(nint pointer) : base(pointer) { }
         public updateMecanimRemoteState() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
-        public object RaisedBy { get; set; }
         public global::BoltEntity Target { get; set; }
         public int layer;
         public int hash;

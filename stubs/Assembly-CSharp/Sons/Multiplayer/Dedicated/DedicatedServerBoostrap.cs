@@ -6,6 +6,6 @@ namespace Sons.Multiplayer.Dedicated
     {
         public DedicatedServerBoostrap(nint pointer) : base(pointer) { }
         public DedicatedServerBoostrap() : base(global::System.IntPtr.Zero) { }
-        public static object CreateDedicated { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CreateDedicated() {  }
     }
 }

@@ -14,26 +14,26 @@ namespace Sons.Wearable.Armour
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryUnequipSlot(global::WearableSlots arg0, bool destroy) {  return default!; }
         public global::Sons.Wearable.Clothing.PlayerClothingSystem _clothingSystem;
         public global::Il2CppSystem.Action OnArmourBroken { get; set; }
-        public static object EquipToNextAvailableSlot { get; set; }
-        public static object EquipToSlot { get; set; }
-        public static object CalculateRemainingDamageAfterArmourHit { get; set; }
-        public static object WearArmourList { get; set; }
-        public static object OnClothingEquippedEvent { get; set; }
-        public static object OnValidate { get; set; }
-        public static object CheckForTechArmour { get; set; }
         public bool _techArmourComplete;
         public global::Il2CppSystem.Delegate OnArmourEquipped { get; set; }
         public global::Il2CppSystem.Delegate OnArmourUnequipped { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Start() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EquipToNextAvailableSlot() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EquipToSlot() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CalculateRemainingDamageAfterArmourHit() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void WearArmourList() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnClothingEquippedEvent() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnValidate() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CheckForTechArmour() {  }
         public partial class ArmourSlotData : global::Il2CppSystem.Object
         {
             public ArmourSlotData(nint pointer) : base(pointer) { }
             public ArmourSlotData() : base(global::System.IntPtr.Zero) { }
             public float RemainingArmourpoints { get; set; }
-            public object Slot { get; set; }
             public global::ArmourPiece ArmourPiece { get; set; }
             public global::UnityEngine.Component ArmourInstance { get; set; }
             public int Count { get; set; }
+            public object Slot { get; set; }
         }
         public partial class PlayerArmourSaveData : global::Il2CppSystem.Object
         {

@@ -7,26 +7,28 @@ namespace Sons.Wearable.Clothing
         public PlayerClothingSystem(nint pointer) : base(pointer) { }
         public PlayerClothingSystem() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsWearingItem(int arg0) {  return default!; }
-        public static object ApplyBlendShapeWeight { get; set; }
         public object _clothingIdsCurrentlyLoading;
         public object _delayedBlendShapeDataToApply;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Wearable.Clothing.PlayerClothingSystem.ClothingHookupData> _clothingHookupData;
-        public object OnClothingEquipped { get; set; }
         public object _itemIdsToAddBackToInventory;
         public object _itemInstancesToAddBackToInventory;
         public object _cachedClothingPriorToGoldenArmour;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ApplyBlendShapeWeight(int arg0, int arg1, int arg2, int arg3) {  }
+        public object OnClothingEquipped { get; set; }
         public partial class ClothingHookupData : global::Il2CppSystem.Object
         {
             public ClothingHookupData(nint pointer) : base(pointer) { }
             public ClothingHookupData() : base(global::System.IntPtr.Zero) { }
-            public object Slot { get; set; }
             public global::UnityEngine.Object ClothingPiece { get; set; }
             public global::Sons.Inventory.ItemInstance ItemInstance { get; set; }
-            public partial class Instance : global::Il2CppSystem.Object
+            public object Slot { get; set; }
+            public partial class Instance : global::UnityEngine.MonoBehaviour
             {
                 public Instance(nint pointer) : base(pointer) { }
                 public Instance() : base(global::System.IntPtr.Zero) { }
-                public static global::UnityEngine.GameObject gameObject;
+                [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetRoleValue(ulong arg0) {  return default!; }
+                public object Prefabs { get; set; }
+                public object _recipeDatabase;
             }
         }
     }

@@ -28,13 +28,10 @@ namespace TheForest.Items.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SetCurrentView(object arg0) {  return default!; }
         public bool _suppressLeftHandFirstLookAts;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsSlotNextEmpty(object arg0) {  return default!; }
-        public object OnStashHeldItems { get; set; }
-        public object OnRightHandItemLit { get; set; }
         public global::TheForest.Items.Special.HeldOnlyItemController HeldOnlyItemController { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void MemorizeEquippedSlot(global::Sons.Items.Core.EquipmentSlot arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UnequipItemAtSlot(global::Sons.Items.Core.EquipmentSlot arg0, bool arg1, bool arg2, bool arg3, bool arg4, bool arg5, bool arg6) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StashRightHandItem(bool arg0, bool arg1, bool arg2) {  }
-        public static object StashHeldItems { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EquipPreviousLeftHandItem(bool arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EquipPreviousRightHandItem(bool arg0) {  }
         public bool _suppressRightHandFirstLookAts;
@@ -60,6 +57,14 @@ namespace TheForest.Items.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool HasInSlotOrNextSlot(global::Sons.Items.Core.EquipmentSlot arg0, int arg1) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool HasInSlot(global::Sons.Items.Core.EquipmentSlot arg0, int arg1) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsRightHandEmpty() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Items.Core.EquipmentSlot MemorizeEquippedSlot() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Items.Core.EquipmentSlot UnequipItemAtSlot(bool arg0, bool arg1, bool arg2, bool arg3, bool arg4, bool arg5) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool StashRightHandItem(bool arg0, bool arg1) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool StashHeldItems(bool arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool EquipPreviousLeftHandItem() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool EquipPreviousRightHandItem() {  return default!; }
+        public object OnStashHeldItems { get; set; }
+        public object OnRightHandItemLit { get; set; }
         public partial class _EquipSequence_d__190 : global::Il2CppSystem.Object
         {
             public _EquipSequence_d__190(nint pointer) : base(pointer) { }
@@ -79,11 +84,11 @@ namespace TheForest.Items.Inventory
             public HandEquipState(nint pointer) : base(pointer) { }
             public HandEquipState() : base(global::System.IntPtr.Zero) { }
             public static object EquippingComplete { get; set; }
-            public static object Idle { get; set; }
             public static object EquipStateComplete { get; set; }
             public static object Equipped { get; set; }
             public static object EquippedObject { get; set; }
             public static object Unequipped { get; set; }
+            public static object Idle { get; set; }
         }
         public partial class PlayerInventorySaveData : global::Il2CppSystem.Object
         {

@@ -30,17 +30,17 @@ namespace TheForest.Items.Special
         public global::UnityEngine.Vector3 _dropSpawnRotationOffsetMax;
         public global::UnityEngine.Vector3 _logDropTorqueMin;
         public global::UnityEngine.Vector3 _logDropTorqueMax;
-        public static object UpdateBoltEntity { get; set; }
-        public static object InitSettings { get; set; }
-        public static object Sons_Save_ISaveGameSerializer_TheForest_Items_Special_HeldOnlyItemController_HeldOnlyItemSaveData__OnDeserialize { get; set; }
-        public static object DelaySetActive { get; set; }
-        public static object SpawnDropItemDelayed { get; set; }
-        public static object SpawnHeldItemDrop { get; set; }
         public int Amount { get; set; }
         public bool InfiniteHack { get; set; }
         public bool PlaceFullLoadHack { get; set; }
         public bool HasItem { get; set; }
         public global::Il2CppSystem.Object HeldItem { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateBoltEntity() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void InitSettings() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Sons_Save_ISaveGameSerializer_TheForest_Items_Special_HeldOnlyItemController_HeldOnlyItemSaveData__OnDeserialize() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DelaySetActive() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SpawnDropItemDelayed() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SpawnHeldItemDrop() {  }
         public partial class __c__DisplayClass32_0 : global::Il2CppSystem.Object
         {
             public __c__DisplayClass32_0(nint pointer) : base(pointer) { }
@@ -49,14 +49,14 @@ namespace TheForest.Items.Special
             {
                 public ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObGacuObObUnique(nint pointer) : base(pointer) { }
                 public ObjectCompilerGeneratedNPrivateSealedIEnumerator1ObjectIEnumeratorIDisposableInObGacuObObUnique() : base(global::System.IntPtr.Zero) { }
-                public static object MoveNext { get; set; }
+                [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext(bool arg0) {  return default!; }
             }
         }
         public partial class _DelaySetActive_d__36 : global::Il2CppSystem.Object
         {
             public _DelaySetActive_d__36(nint pointer) : base(pointer) { }
             public _DelaySetActive_d__36() : base(global::System.IntPtr.Zero) { }
-            public static object MoveNext { get; set; }
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext(bool arg0) {  return default!; }
         }
         public partial class _SpawnDropItemDelayed_d__39 : global::Il2CppSystem.Object
         {
@@ -64,7 +64,7 @@ namespace TheForest.Items.Special
             public _SpawnDropItemDelayed_d__39() : base(global::System.IntPtr.Zero) { }
             public object __4__this;
             public object _heldItemInstance_5__2;
-            public static object MoveNext { get; set; }
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext(bool arg0) {  return default!; }
         }
         public partial class ControllerItemData : global::Il2CppSystem.Object
         {
