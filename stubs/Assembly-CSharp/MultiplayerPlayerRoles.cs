@@ -7,5 +7,4 @@ public partial class MultiplayerPlayerRoles : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetRoleValue(ulong arg0, int arg1) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ClearPlayer(ulong arg0) {  }
     public global::MultiplayerPlayerRoleData _playerRoleData;
-    public static global::Sons.Wearable.Clothing.PlayerClothingSystem.ClothingHookupData.Instance Instance { get; set; }
 }

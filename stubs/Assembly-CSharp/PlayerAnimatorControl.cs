@@ -148,6 +148,7 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
         public int l;
         public global::UnityEngine.Object __4__this;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext(bool arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext() {  return default!; }
     }
     public partial class _smoothEnableLayerNew_d__287 : global::Il2CppSystem.Object
     {

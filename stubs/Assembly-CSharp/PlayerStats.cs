@@ -144,6 +144,7 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CheckFirstDeathRoutineNoPrompt() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void QuickKillPlayer() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetFinalDeath() {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppSystem.Collections.IEnumerator ResetPlayerFromHeal() {  return default!; }
     public partial class _DyingMpAudio_d__248 : global::Il2CppSystem.Object
     {
         public _DyingMpAudio_d__248(nint pointer) : base(pointer) { }
@@ -151,6 +152,7 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
         public int __1__state;
         public global::PlayerStats __4__this;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext(bool arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext() {  return default!; }
     }
     public partial class _MultiplayerRespawnWorker_d__260 : global::Il2CppSystem.Object
     {
@@ -158,6 +160,7 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
         public _MultiplayerRespawnWorker_d__260() : base(global::System.IntPtr.Zero) { }
         public global::PlayerStats __4__this;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext(bool arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext() {  return default!; }
     }
     public partial class _ResetPlayerFromHeal_d__264 : global::Il2CppSystem.Object
     {
@@ -166,6 +169,7 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
         public int __1__state;
         public global::PlayerStats __4__this;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext(bool arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext() {  return default!; }
     }
     public enum DyingState
     {

@@ -2,7 +2,7 @@
 #nullable disable
 namespace PathologicalGames
 {
-    public partial class SpawnPool : global::Il2CppSystem.Object
+    public partial class SpawnPool : global::UnityEngine.MonoBehaviour
     {
         public SpawnPool(nint pointer) : base(pointer) { }
         public SpawnPool() : base(global::System.IntPtr.Zero) { }

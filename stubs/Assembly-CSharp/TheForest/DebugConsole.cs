@@ -7,6 +7,5 @@ namespace TheForest
         public DebugConsole(nint pointer) : base(pointer) { }
         public DebugConsole() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void RegisterCommand(string arg0, global::Il2CppSystem.Func<string, bool> arg1, object arg2) {  }
-        public static global::Sons.Wearable.Clothing.PlayerClothingSystem.ClothingHookupData.Instance Instance { get; set; }
     }
 }

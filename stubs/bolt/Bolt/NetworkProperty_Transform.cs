@@ -19,7 +19,7 @@ namespace Bolt
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Vector3 CalculateVelocity(global::Bolt.NetworkTransform arg0, object arg1) {  return default!; }
         public new string PropertyName { get; set; }
         public new int OffsetProperties { get; set; }
-        public object Space { get; set; }
+        public global::Bolt.TransformSpaces Space { get; set; }
         public object Extrapolation { get; set; }
         public new object Interpolation { get; set; }
         public object RotationCompression { get; set; }

@@ -6,9 +6,9 @@ namespace Bolt
     {
         public PrefabDatabase(nint pointer) : base(pointer) { }
         public PrefabDatabase() : base(global::System.IntPtr.Zero) { }
-        public static object _lookup;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::UnityEngine.GameObject Find(global::Bolt.PrefabId arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateLookup() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Add(global::BoltEntity arg0) {  }
+        public static object _lookup;
     }
 }

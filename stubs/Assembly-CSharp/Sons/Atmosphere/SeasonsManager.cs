@@ -13,6 +13,5 @@ namespace Sons.Atmosphere
         public object _fallProperties;
         public object _winterProperties;
         public static bool _seasonSwitchInstant;
-        public static global::Sons.Wearable.Clothing.PlayerClothingSystem.ClothingHookupData.Instance Instance { get; set; }
     }
 }

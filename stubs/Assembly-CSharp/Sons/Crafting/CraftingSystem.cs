@@ -24,6 +24,6 @@ namespace Sons.Crafting
         public object _recipeDatabase;
         public object _waitForCogTutorialCompletion;
         public bool _playerState;
-        public static global::Sons.Wearable.Clothing.PlayerClothingSystem.ClothingHookupData.Instance Instance { get; set; }
+        public static object Instance { get; set; }
     }
 }

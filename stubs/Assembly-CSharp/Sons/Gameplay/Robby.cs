@@ -21,14 +21,14 @@ namespace Sons.Gameplay
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnDestroy() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FindChopTreeStimuli(global::UnityEngine.Vector3 arg0, float arg1, bool arg2) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FindClearStumpStimuli(global::UnityEngine.Vector3 arg0, float arg1, bool arg2) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetInjuredState(global::Sons.Gameplay.Robby.InjuredState arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ServerStartTakingOrders(global::Sons.Ai.Vail.StimuliTypes.PlayerStimuli arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnGiveOrderServer(global::Sons.Gameplay.Robby.OrderType arg0, int arg1, int arg2, global::UnityEngine.Transform arg3) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RunOrder(global::Sons.Gameplay.Robby.RobbyOrder arg0, global::UnityEngine.Transform arg1, int arg2) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StartFollowOrder(global::UnityEngine.Transform arg0) {  }
         public enum InjuredState
         {
             None,
-        }
-        public partial class OnGiveOrderServer : global::Il2CppSystem.Object
-        {
-            public OnGiveOrderServer(nint pointer) : base(pointer) { }
-            public OnGiveOrderServer() : base(global::System.IntPtr.Zero) { }
         }
         public enum OrderType
         {
@@ -83,26 +83,6 @@ namespace Sons.Gameplay
             public float _startTime;
             public bool _receivedCompleted;
             public object _dropLocationType;
-        }
-        public partial class RunOrder : global::Il2CppSystem.Object
-        {
-            public RunOrder(nint pointer) : base(pointer) { }
-            public RunOrder() : base(global::System.IntPtr.Zero) { }
-        }
-        public partial class ServerStartTakingOrders : global::Il2CppSystem.Object
-        {
-            public ServerStartTakingOrders(nint pointer) : base(pointer) { }
-            public ServerStartTakingOrders() : base(global::System.IntPtr.Zero) { }
-        }
-        public partial class SetInjuredState : global::Il2CppSystem.Object
-        {
-            public SetInjuredState(nint pointer) : base(pointer) { }
-            public SetInjuredState() : base(global::System.IntPtr.Zero) { }
-        }
-        public partial class StartFollowOrder : global::Il2CppSystem.Object
-        {
-            public StartFollowOrder(nint pointer) : base(pointer) { }
-            public StartFollowOrder() : base(global::System.IntPtr.Zero) { }
         }
     }
 }

@@ -41,11 +41,6 @@ namespace Sons.Input
             public static object PrimaryAction { get; set; }
             public static object Reload { get; set; }
         }
-        public partial class global : global::Il2CppSystem.Object
-        {
-            public global(nint pointer) : base(pointer) { }
-            public global() : base(global::System.IntPtr.Zero) { }
-        }
         public partial class InputMapping : global::Il2CppSystem.Object
         {
             public InputMapping(nint pointer) : base(pointer) { }

@@ -7,10 +7,5 @@ namespace Sons.Inventory
         public ItemInstanceModuleUpdater(nint pointer) : base(pointer) { }
         public ItemInstanceModuleUpdater() : base(global::System.IntPtr.Zero) { }
         public static bool HasInstance { get; set; }
-        public partial class _instance : global::Il2CppSystem.Object
-        {
-            public _instance(nint pointer) : base(pointer) { }
-            public _instance() : base(global::System.IntPtr.Zero) { }
-        }
     }
 }

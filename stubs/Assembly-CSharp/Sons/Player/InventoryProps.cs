@@ -22,11 +22,6 @@ namespace Sons.Player
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Player.InventoryProps.PropDefinition> _propDefinitions;
         public global::Il2CppSystem.Action<global::UnityEngine.GameObject, global::Sons.Player.InventoryProps.PropDefinition, global::Sons.Inventory.ItemInstance> OnHeldItemInitialized { get; set; }
         public float _leftHandWidePoseBlendSpeedMultiplier;
-        public partial class global : global::Il2CppSystem.Object
-        {
-            public global(nint pointer) : base(pointer) { }
-            public global() : base(global::System.IntPtr.Zero) { }
-        }
         public partial class PropDefinition : global::Il2CppSystem.Object
         {
             public PropDefinition(nint pointer) : base(pointer) { }

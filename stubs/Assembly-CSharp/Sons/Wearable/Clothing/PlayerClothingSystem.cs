@@ -22,14 +22,6 @@ namespace Sons.Wearable.Clothing
             public global::UnityEngine.Object ClothingPiece { get; set; }
             public global::Sons.Inventory.ItemInstance ItemInstance { get; set; }
             public object Slot { get; set; }
-            public partial class Instance : global::UnityEngine.MonoBehaviour
-            {
-                public Instance(nint pointer) : base(pointer) { }
-                public Instance() : base(global::System.IntPtr.Zero) { }
-                [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetRoleValue(ulong arg0) {  return default!; }
-                public object Prefabs { get; set; }
-                public object _recipeDatabase;
-            }
         }
     }
 }
