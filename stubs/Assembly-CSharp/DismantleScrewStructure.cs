@@ -1,6 +1,6 @@
 // Stand-in for Assembly-CSharp (DismantleScrewStructure): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class DismantleScrewStructure : global::Il2CppSystem.Object
+public partial class DismantleScrewStructure : global::Bolt.Event
 {
     public DismantleScrewStructure(nint pointer) : base(pointer) { }
     public DismantleScrewStructure() : base(global::System.IntPtr.Zero) { }

@@ -8,4 +8,5 @@ public partial class GolfCartConnectSlotEvent : global::Bolt.Event
     public int SlotIndex { get; set; }
     public global::BoltEntity OccupiedEntity { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetOccupiedEntityNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::GolfCartConnectSlotEvent Create(global::BoltEntity entity) {  return new GolfCartConnectSlotEvent(); }
 }

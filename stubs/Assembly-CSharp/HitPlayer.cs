@@ -14,7 +14,7 @@ public partial class HitPlayer : global::Il2CppSystem.Object
     public global::UnityEngine.Vector3 AttackerPos { get; set; }
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase storage;
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase Meta { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::HitPlayer Create(global::BoltEntity arg0, global::EntityTargets arg1) {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::HitPlayer Create(global::BoltEntity arg0, global::EntityTargets arg1) {  return new HitPlayer(); }
     public object TargetConnection { get; set; }
     public object SourceConnection { get; set; }
     public object Reliability { get; set; }

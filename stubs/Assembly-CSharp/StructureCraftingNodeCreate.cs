@@ -1,6 +1,6 @@
 // Stand-in for Assembly-CSharp (StructureCraftingNodeCreate): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class StructureCraftingNodeCreate : global::Il2CppSystem.Object
+public partial class StructureCraftingNodeCreate : global::Bolt.Event
 {
     public StructureCraftingNodeCreate(nint pointer) : base(pointer) { }
     public StructureCraftingNodeCreate() : base(global::System.IntPtr.Zero) { }

@@ -15,5 +15,6 @@ namespace Bolt
         public global::Il2CppSystem.Object Root { get; set; }
         public int Count { get; set; }
         public object this[int index] { get => default!; set { } }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Clear() {  }
     }
 }

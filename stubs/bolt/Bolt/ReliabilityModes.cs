@@ -2,11 +2,9 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class ReliabilityModes : global::Il2CppSystem.Object
+    public enum ReliabilityModes
     {
-        public ReliabilityModes(nint pointer) : base(pointer) { }
-        public ReliabilityModes() : base(global::System.IntPtr.Zero) { }
-        public static object ReliableOrdered { get; set; }
-        public static object Unreliable { get; set; }
+        ReliableOrdered,
+        Unreliable,
     }
 }

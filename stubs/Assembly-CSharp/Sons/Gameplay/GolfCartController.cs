@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Gameplay
 {
-    public partial class GolfCartController : global::UnityEngine.MonoBehaviour
+    public partial class GolfCartController : global::Bolt.EntityBehaviour<global::IGolfCartState>
     {
         public GolfCartController(nint pointer) : base(pointer) { }
         public GolfCartController() : base(global::System.IntPtr.Zero) { }
@@ -50,7 +50,7 @@ namespace Sons.Gameplay
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetToKinematic(bool arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetRootTransformSynced(bool arg0) {  }
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::BoltEntity> _previousProcessedConnectedSlots;
-        public global::BoltEntity entity;
+        public new global::BoltEntity entity;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetPlayerSeatPositionAndRotation(float arg0, ref global::UnityEngine.Vector3 arg1, ref global::UnityEngine.Quaternion arg2, int arg3) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectLocalDriver(bool arg0, bool arg1) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectPassenger(int arg0, bool arg1, bool arg2) {  }
