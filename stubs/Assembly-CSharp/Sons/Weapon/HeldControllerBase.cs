@@ -2,10 +2,11 @@
 #nullable disable
 namespace Sons.Weapon
 {
-    public partial class HeldControllerBase : global::Sons.Weapon.RangedWeaponController
+    public partial class HeldControllerBase : global::UnityEngine.MonoBehaviour
     {
         public HeldControllerBase(nint pointer) : base(pointer) { }
         public HeldControllerBase() : base(global::System.IntPtr.Zero) { }
         public static bool _forceFirstLook;
+        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _itemInstance;
     }
 }
