@@ -25,7 +25,7 @@ namespace Dortelio.Loader
     /// events. _status moves through not-attached, disabled, owned, compatibility, stopped,
     /// detached, detach-failed and failed.
     /// </summary>
-    internal sealed class UnityLogSource : ILogSource, IDisposable
+    internal sealed class UnityLogSource : BepInEx.Logging.ILogSource, IDisposable
     {
         private static readonly UnityLogSource Instance = new UnityLogSource();
         /// <summary>
