@@ -122,6 +122,7 @@ internal static class LegacyRedLoaderCompatibility
 		if (!IsTruthy(Environment.GetEnvironmentVariable("SOLMEREL_USE_UPSTREAM_REDLOADER_BOOTSTRAP")))
 		{
 			ManagedEnumerator.InstallRedLoader();
+			ModBase.SetRegistrationDriver(RedLoaderRegistration.Create);
 			CoroutineHost.Install();
 			Coroutines.Install();
 			MenuRegistrationPolicy.Install();
