@@ -18,7 +18,7 @@ public partial class ManifestData
 
     public string Version { get; set; } = string.Empty;
 
-    public SemanticVersioning.Version? VersionObject { get; set; }
+    public Version? VersionObject { get; set; }
 
     public string Description { get; set; } = string.Empty;
 

@@ -45,6 +45,15 @@ public abstract partial class ModBase : IModRegistrationCallbacks
 
     public Color ConsoleColor { get; set; } = RLog.DefaultMelonColor;
 
+    public Color AuthorConsoleColor { get; set; } = RLog.DefaultTextColor;
+
+    /// <summary>Lower runs first.</summary>
+    public int Priority { get; set; }
+
+    public string SupportedGameVersion { get; set; } = string.Empty;
+
+    public string[] OptionalDependencies { get; set; } = Array.Empty<string>();
+
     public virtual string MelonTypeName => "Mod";
 
     /// <summary>This mod's own registration event.</summary>

@@ -21,6 +21,10 @@ public static partial class RLog
 
     public static void Msg(object? message) => SendMsg(DefaultTextColor, DefaultMelonColor, "", message?.ToString() ?? "");
 
+    public static void Msg(Color color, object? message) => SendMsg(color, DefaultMelonColor, "", message?.ToString() ?? "");
+
+    public static void Msg(ConsoleColor color, object? message) => Msg(Color.FromName(color.ToString()), message);
+
     public static void MsgDirect(string message) => Msg(message);
 
     public static void Warning(object? message) => SendWarning("", message?.ToString() ?? "");

@@ -12,6 +12,26 @@ public abstract partial class SonsMod : ModBase
     /// <summary>The manifest the host read for this mod.</summary>
     public ManifestData? Manifest { get; set; }
 
+    private static readonly Dictionary<string, string> _reports = new(StringComparer.Ordinal);
+
+    /// <summary>The last problem reported for each mod id, as the mod manager lists it.</summary>
+    public static IReadOnlyDictionary<string, string> ModReports
+    {
+        get { lock (_reports) return new Dictionary<string, string>(_reports); }
+    }
+
+    /// <summary>Records a problem (or a note) for a mod id; a later report replaces it.</summary>
+    public static void ReportMod(string id, string reason)
+    {
+        lock (_reports) _reports[id ?? string.Empty] = reason ?? string.Empty;
+    }
+
+    /// <summary>Loads the mod's addressables catalogs, as a coroutine; the host sets it.</summary>
+    public Func<SonsMod, System.Collections.IEnumerator>? CatalogLoader { get; set; }
+
+    /// <summary>The mod's [AssetBundle] classes, linked to their references by the host.</summary>
+    public List<AssetBundleAttribute> AssetBundleAttrs { get; set; } = new();
+
     public static IReadOnlyList<SonsMod> RegisteredMods => RegisteredMelons.OfType<SonsMod>().ToList();
 
     /// <summary>
