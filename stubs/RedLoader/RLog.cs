@@ -5,7 +5,8 @@ namespace RedLoader;
 
 /// <summary>
 /// RedLoader's log: each line goes to the callback handlers the loader attaches (the loader's log
-/// bridge), and to standard output when none is attached.
+/// bridge), and to standard output when none is attached. The string and error overloads are in
+/// RLog.Preloader.cs.
 /// </summary>
 public static partial class RLog
 {
@@ -29,7 +30,6 @@ public static partial class RLog
 
     public static void Warning(object? message) => SendWarning("", message?.ToString() ?? "");
 
-    public static void Error(object? message) => SendError("", message?.ToString() ?? "");
 
     private static void SendMsg(Color text, Color name, string source, string message)
     {
