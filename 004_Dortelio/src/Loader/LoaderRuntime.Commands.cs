@@ -95,7 +95,7 @@ internal static class RuntimeCommands
             string detail;
             if (refreshInventory)
             {
-                ModInventoryState inventory = RuntimeEntryPoint.RefreshModInventory();
+                ModInventoryState inventory = LoaderState.RefreshModInventory();
                 // A null inventory or summary counts as 0, giving "Inventory refreshed: 0 entries,
                 // 0 libs, 0 hosted."
                 detail = "Inventory refreshed: " +
