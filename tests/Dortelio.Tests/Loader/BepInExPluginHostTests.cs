@@ -1,3 +1,4 @@
+using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using Dortelio.Loader;
 
@@ -28,5 +29,18 @@ public sealed class BepInExPluginHostTests
         {
             IL2CPPChainloader.Instance = null;
         }
+    }
+
+    [Fact]
+    public void CoreRegistersItselfFirstAndASecondCoreIsRefused()
+    {
+        var registry = new BepInExRegistry(null);
+
+        PluginInfo core = registry.BeginCorePlugin();
+
+        Assert.Equal("com.solmerel.sotf.endnightloader", core.Metadata.GUID);
+        Assert.Same(core, Assert.Single(registry.Plugins).Value);
+        Assert.Equal(typeof(Plugin).FullName, core.TypeName);
+        Assert.Throws<ArgumentException>(() => registry.BeginCorePlugin());
     }
 }
