@@ -73,7 +73,7 @@ internal sealed class UiViewport : SUI.ISdkUiViewportDriver
             var createdObject = createdObjects[i];
             try { createdObject.SetActive(false); }
             catch (System.Exception exception) { ReportCleanupFailure(exception); }
-            try { Object.Destroy(createdObject); }
+            try { UnityEngine.Object.Destroy(createdObject); }
             catch (System.Exception exception) { ReportCleanupFailure(exception); }
         }
     }
