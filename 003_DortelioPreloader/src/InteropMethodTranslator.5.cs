@@ -171,7 +171,7 @@ internal sealed partial class InteropMethodTranslator
     {
         // Casts the value on the stack to the rewritten wrapper type before it is stored into the
         // local.
-        IMethodDefOrRef method = imports.Module.DefaultImporter.ImportMethod(
+        IMethodDefOrRef method = (IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(
             typeof(InteropGenericValueSupport).GetMethod(nameof(InteropGenericValueSupport.CastReference)));
         CilInstruction value = body.Add(CilOpCodes.Call, method.MakeGenericInstanceMethod(rewritten));
         body.Add(CilOpCodes.Stloc, local);
@@ -271,6 +271,28 @@ internal sealed partial class InteropMethodTranslator
         }
         return TranslatePublicClrContractConstrainedCall(prefix, receiver, method, call,
             "managed-array-segment-method-unavailable", out translated);
+    }
+
+    /// <summary>
+    /// The general constrained path for CLR-contract storage. The receiver address must be exactly
+    /// the receiver type; the prefix is then kept on the resolved storage type so the call binds
+    /// to its public CLR member. Anything else fails under the given reason.
+    /// </summary>
+    private bool TranslatePublicClrContractConstrainedCall(CilInstruction prefix, TypeSignature receiver,
+        IMethodDescriptor method, CilInstruction call, string reason, out CilInstruction translated)
+    {
+        TypeSignature resolvedReceiver = resolver.Resolve(receiver);
+        if (resolvedReceiver is null || method is MethodSpecification
+            || !InteropDelegateContracts.HasStandardConvention(method.Signature) || method.Signature is not { HasThis: true } signature
+            || !TryGetStackValue(prefix, signature.ParameterTypes.Count, out StackValue self)
+            || self.Type is not ByReferenceTypeSignature selfReference
+            || !SignatureComparer.Default.Equals(selfReference.BaseType, receiver))
+        {
+            translated = FailInstruction(reason, "The constrained receiver does not prove its public CLR contract.");
+            return true;
+        }
+        translated = body.Add(CilOpCodes.Constrained, resolvedReceiver.ToTypeDefOrRef());
+        return true;
     }
 
     private void FindFixedArrayBuffer(CilMethodBody original)
@@ -405,12 +427,14 @@ internal sealed partial class InteropMethodTranslator
 
         void AddEdge(int from, ICilLabel label)
         {
-            int to = source.IndexOf(label.Instruction);
+            if (label is not CilInstructionLabel { Instruction: { } instruction })
+                return;
+            int to = source.IndexOf(instruction);
             // A jump to the next instruction is plain fall-through and is not recorded as an edge.
             // Its target still counts as an entry.
             if (to >= 0 && to != from + 1)
                 edges.Add((from, to));
-            entries.Add(label.Instruction);
+            entries.Add(instruction);
         }
     }
 }

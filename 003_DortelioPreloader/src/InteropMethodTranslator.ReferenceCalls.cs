@@ -85,7 +85,7 @@ internal sealed partial class InteropMethodTranslator
         bool MatchesLocation(ReferenceOrigins origins, TypeSignature element)
         {
             return element is not GenericParameterSignature
-                ? TryGetWritableCallLocation(origins, element, out _, allowAddress: true, allowState: true, allowReceiver: true)
+                ? TryGetWritableCallLocation(origins, element, out _, true, true, true)
                 : TryGetReferenceLocation(origins, out var operation, out var abi) && !abi
                     && SignatureComparer.Default.Equals(operation.SourceElement, element)
                     && SignatureComparer.Default.Equals(operation.Element, resolver.Resolve(element))
@@ -182,6 +182,13 @@ internal sealed partial class InteropMethodTranslator
         var originalContext = GenericContext.FromMethod(method);
         var nativeContext = GenericContext.FromMethod(native2);
 
+        // A source type is resolved into the generated module; a generated one is kept as it is.
+        bool TryConvert(TypeSignature type, out TypeSignature? converted, bool source)
+        {
+            converted = source ? resolver.Resolve(type) : type;
+            return converted is not null;
+        }
+
         // A void result leaves call.Result null, and the return comparison below then uses void.
         var result = original.ReturnType.InstantiateGenericTypes(originalContext);
         if (result.ElementType != AsmResolver.PE.DotNet.Metadata.Tables.ElementType.Void
@@ -218,7 +225,7 @@ internal sealed partial class InteropMethodTranslator
             if (transfer is not null)
             {
                 if (original2 is not ByReferenceTypeSignature { BaseType: var referencedSource }
-                    || !TryGetWritableCallLocation(transfer, referencedSource, out _, allowAddress: true, allowState: true, allowReceiver: true))
+                    || !TryGetWritableCallLocation(transfer, referencedSource, out _, true, true, true))
                     return false;
                 call.NativeReferences[index] = true;
                 hasNativeReference = true;
