@@ -45,10 +45,24 @@ public sealed class HostTcpTests
             HostCommands.Respond(submission, true, "2 mods", new { count = 2 });
             JsonNode reply = client.Read();
             Assert.Equal(("r1", "mods", true, 2), ((string?)reply["id"], (string?)reply["command"], (bool?)reply["ok"], (int?)reply["data"]?["count"]));
+
+            // With the console running, a remote command is routed by the host command table and
+            // its answer comes back on the asking channel.
+            RuntimeConsole.Initialize();
+            client.Send("#r2 requirements bogus");
+            Assert.True(SpinWait.SpinUntil(() => { RuntimeConsole.Update(); return client.Available; }, 5000));
+            JsonNode usage = client.Read();
+            Assert.Equal(("r2", "requirements", false, "invalid-arguments"),
+                ((string?)usage["id"], (string?)usage["command"], (bool?)usage["ok"], (string?)usage["code"]));
+            client.Send("#r3 teleport home");
+            Assert.True(SpinWait.SpinUntil(() => { RuntimeConsole.Update(); return client.Available; }, 5000));
+            JsonNode unknown = client.Read();
+            Assert.Equal(("r3", "unknown-command"), ((string?)unknown["id"], (string?)unknown["code"]));
         }
         finally
         {
             HostTcp.Stop();
+            RuntimeConsole.Shutdown();
             ConsoleHub.StopCommands("Stopped", "Test");
             Environment.SetEnvironmentVariable("DORTELIO_HOST_PORT", null);
             Environment.SetEnvironmentVariable("DORTELIO_HOST_TOKEN", null);
@@ -82,6 +96,8 @@ public sealed class HostTcpTests
         internal void Send(string line) => _writer.WriteLine(line);
 
         internal string? ReadLine() => _reader.ReadLine();
+
+        internal bool Available => _socket.Available > 0;
 
         internal JsonNode Read() => JsonNode.Parse(ReadLine() ?? throw new EndOfStreamException())!;
 
