@@ -6,7 +6,6 @@ namespace Sons.Atmosphere
     {
         public SeasonsManager(nint pointer) : base(pointer) { }
         public SeasonsManager() : base(global::System.IntPtr.Zero) { }
-        public static object Instance { get; set; }
         public static global::UnityEngine.Behaviour _Instance_k__BackingField;
         public object _activeSeason;
         public global::SeasonProperties _springProperties;

@@ -36,15 +36,10 @@ namespace Sons.Input
         {
             public Actions(nint pointer) : base(pointer) { }
             public Actions() : base(global::System.IntPtr.Zero) { }
-            public static object Vertical { get; set; }
             public static global::Sons.Input.InputSystem.Action Run { get; set; }
+            public static object Vertical { get; set; }
             public static object PrimaryAction { get; set; }
             public static object Reload { get; set; }
-        }
-        public partial class global : global::Il2CppSystem.Object
-        {
-            public global(nint pointer) : base(pointer) { }
-            public global() : base(global::System.IntPtr.Zero) { }
         }
         public partial class InputMapping : global::Il2CppSystem.Object
         {
