@@ -2,12 +2,12 @@
 #nullable disable
 namespace Sons.Weapon
 {
-    public partial class RangedWeaponController : global::UnityEngine.MonoBehaviour
+    public partial class RangedWeaponController : global::Sons.Weapon.HeldControllerBase
     {
         public RangedWeaponController(nint pointer) : base(pointer) { }
         public RangedWeaponController() : base(global::System.IntPtr.Zero) { }
         public global::Sons.Weapon.RangedWeapon _rangedWeapon;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _itemInstance;
+        public new global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _itemInstance;
         public bool _blockFiring;
         public bool _mustAimToFire;
         public bool IsAiming { get; set; }
