@@ -1,6 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Text;
-using SonsSdk.Networking.Packets;
+using static SonsSdk.Networking.Packets;
 
 namespace Dortelio.Sons;
 

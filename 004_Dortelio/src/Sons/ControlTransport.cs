@@ -137,39 +137,6 @@ public static partial class ControlTransport
         ModAdmissionWire.MatchesMagic(payload)
             ? SendCore(peer, payload, admission: true) : ControlResult.InvalidPayload;
 
-    /// <summary>
-    /// A send is charged to the peer's budget before the bytes are streamed, the same way a block
-    /// is charged on receipt; the admission budget applies only once EnableModAdmissionBudget ran.
-    /// The channel streamer frames the payload, and TryReadBlock reads that frame on the other side.
-    /// </summary>
-    private static ControlResult SendCore(ControlPeer? peer, ReadOnlySpan<byte> payload, bool admission)
-    {
-        if (_ownerThreadId == 0) return ControlResult.Unavailable;
-        if (!OnOwnerThread) return ControlResult.WrongThread;
-        // The receive side refuses an empty block, so an empty payload is never sent.
-        if (payload.Length < 1 || payload.Length > MaxPayloadBytes) return ControlResult.InvalidPayload;
-        try
-        {
-            var connection = Resolve(peer);
-            if (connection == null) return ControlResult.PeerUnavailable;
-            UdpChannelName channel;
-            lock (Gate)
-            {
-                var record = Find(peer);
-                if (record == null || !record.Open) return ControlResult.PeerUnavailable;
-                bool charged = admission && record.ModAdmissionBudget;
-                if (charged ? record.ModAdmissionSends >= MaxModAdmissionFramesPerPeer
-                    : record.Sends >= MaxSendsPerPeer) return ControlResult.SendLimitReached;
-                if (charged) record.ModAdmissionSends++;
-                else record.Sends++;
-                channel = _run!.Channel;
-            }
-            connection.StreamBytes(channel, new Il2CppStructArray<byte>(payload.ToArray()));
-            return ControlResult.Success;
-        }
-        catch (Exception error) { ReportFailure(error); return ControlResult.Failed; }
-    }
-
     internal static bool EnableModAdmissionBudget(ControlPeer? peer)
     {
         // Resolve takes Gate and calls into the engine, so it runs before the lock and the record

@@ -104,8 +104,8 @@ public static class RoutineInspection {
               .GetIl2CppMethodInfoPointerFieldForGeneratedMethod(match);
           mappingField = mapping?.Name;
           bodyKind = mapping == null
-              ? RoutineBodyKind.MappingMissing
-              : RoutineBodyKind.NativeBacked;
+              ? RoutineBodyKind.OtherManagedBody
+              : RoutineBodyKind.GeneratedMethodMapping;
         }
       }
       declaration = new RoutineDeclaration(match, bodyKind, mappingField);

@@ -402,7 +402,7 @@ public static class ServerFreeForm
         {
             request.SetNativeFeedbackStatus(
                 sending
-                    ? FreeFormFeedbackStatus.Indeterminate
+                    ? FreeFormFeedbackStatus.SendUncertain
                     : FreeFormFeedbackStatus.Failed);
             // Only the first feedback failure in the process is logged.
             if (Interlocked.Exchange(ref _reportedFeedbackFailure, 1) != 0)

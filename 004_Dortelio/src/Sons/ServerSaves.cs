@@ -78,7 +78,7 @@ public static class ServerSaves
         try
         {
             // True only for refusals that may clear later. An exception counts as false.
-            return Refusal(out _) is ServerSaveRequestStatus.NotReady or ServerSaveRequestStatus.AlreadySaving;
+            return Refusal(out _) is ServerSaveRequestStatus.NotReady or ServerSaveRequestStatus.AlreadyQueued;
         }
         catch (Exception)
         {

@@ -29,4 +29,5 @@ public enum StrictCombatReadinessResult : byte
     FutureRevision,
     Incapacitated,
     Conflict,
+    GenerationOverflow,
 }

@@ -25,4 +25,5 @@ public enum StrictCombatResult : byte
     Incapacitated = 16,
     StaleLife = 17,
     NotReady = 18,
+    GenerationOverflow = 19,
 }
