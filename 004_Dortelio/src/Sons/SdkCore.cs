@@ -1,6 +1,5 @@
 using HarmonyLib;
 using Dortelio.Loader;
-using Newtonsoft.Json.Linq;
 using RedLoader;
 using Sons.Gui;
 using System;

@@ -638,8 +638,8 @@ public static class WorldRecords
         if (data is null) throw new InvalidOperationException("World records cannot be serialized.");
         ModSaveData save = new(data);
         LastSaveStatus = _faulted
-            ? WorldRecordSaveStatus.PreservedUnreadable
-            : WorldRecordSaveStatus.Refreshed;
+            ? WorldRecordSaveStatus.Preserved
+            : WorldRecordSaveStatus.Serialized;
         return save;
     }
 
