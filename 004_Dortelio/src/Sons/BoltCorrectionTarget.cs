@@ -155,10 +155,10 @@ internal sealed class BoltCorrectionTarget
             // storage 10 plus property storage 2 gives slot 12, which is pointer + 32 + 288 =
             // pointer + 320.
             byte* address = (byte*)((IntPtr)((byte*)values!.Pointer + 32) + (IntPtr)(24L * _slot));
-            // A value that already matches is reported as AlreadyApplied only if the storage still
+            // A value that already matches is reported as Unchanged only if the storage still
             // matches afterward.
             if (EqualsValue(address, value)) return MatchesStorage(frames!, storage, values!, frame) && !_reentered ?
-                BoltCorrectionApplyResult.AlreadyApplied : BoltCorrectionApplyResult.Rejected;
+                BoltCorrectionApplyResult.Unchanged : BoltCorrectionApplyResult.Rejected;
             // This is set before the write so that any exception from here on reports Unconfirmed
             // rather than Rejected.
             mutated = true;

@@ -583,7 +583,7 @@ public static class ServerPlayerSpawns
                 return PlayerSpawnStatus.PlayerUnavailable;
 
             // This is set before Send so that an exception from Send reports
-            // SendFailedAfterAcceptance, and the finally block leaves the sent message's storage
+            // SendUncertain, and the finally block leaves the sent message's storage
             // alone.
             queued = true;
             message.Send();
@@ -592,7 +592,7 @@ public static class ServerPlayerSpawns
         catch (Exception exception)
         {
             ReportSendFailure(exception);
-            return queued ? PlayerSpawnStatus.SendFailedAfterAcceptance : PlayerSpawnStatus.SendFailed;
+            return queued ? PlayerSpawnStatus.SendUncertain : PlayerSpawnStatus.Failed;
         }
         finally
         {

@@ -422,7 +422,7 @@ public static class ModAdmission
             entry.Results = Compare(entry.Requirements!, report!);
             // Every required package must be satisfied. Admitted is set only after the Accepted
             // frame was handed to the transport; a failed send has already rejected the entry.
-            if (entry.Results.Any(result => result.Status != NativeRequirementStatus.Satisfied))
+            if (entry.Results.Any(result => result.Status != NativeRequirementStatus.Matched))
             {
                 Reject(entry, ModAdmissionRejection.IncompatibleRequirements, true);
             }
@@ -464,7 +464,7 @@ public static class ModAdmission
         // changes nothing.
         if (entry.Peer.ServerSession is not null || entry.Outgoing?.Stream != ModAdmissionStream.Report ||
             entry.Outgoing.SentThrough != entry.Outgoing.Bytes.Length || entry.Results.Count == 0 ||
-            entry.Results.Any(result => result.Status != NativeRequirementStatus.Satisfied))
+            entry.Results.Any(result => result.Status != NativeRequirementStatus.Matched))
         {
             Reject(entry, ModAdmissionRejection.InvalidMessage, true);
         }

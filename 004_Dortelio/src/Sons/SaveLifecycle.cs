@@ -69,8 +69,8 @@ public static class SaveLifecycle
     }
 
     /// <summary>
-    /// The fallback relay is enabled per operation only while the SDK's own hook for it is Idle.
-    /// Attempted, Succeeded, Failed and unknown states all keep it off. The snapshot is replaced
+    /// The fallback relay is enabled per operation only while the SDK's own hook for it is NotPatched.
+    /// Applying, Patched, Indeterminate and unknown states all keep it off. The snapshot is replaced
     /// and republished only when the combined flag or the reason text changes, so repeated reads
     /// from Publish cause no churn.
     /// </summary>
@@ -78,8 +78,8 @@ public static class SaveLifecycle
     {
         SaveHookPatchState loadHookState = SdkEvents.SavingCallbackPatches.LoadPatchState;
         SaveHookPatchState saveHookState = SdkEvents.SavingCallbackPatches.SavePatchState;
-        bool loadFallbackEnabled = loadHookState == SaveHookPatchState.Idle;
-        bool saveFallbackEnabled = saveHookState == SaveHookPatchState.Idle;
+        bool loadFallbackEnabled = loadHookState == SaveHookPatchState.NotPatched;
+        bool saveFallbackEnabled = saveHookState == SaveHookPatchState.NotPatched;
         bool enabled = loadFallbackEnabled || saveFallbackEnabled;
         string reason = "SDK load hooks: " + DescribeSdkHookState(loadHookState)
             + "; save hooks: " + DescribeSdkHookState(saveHookState) + ".";
@@ -101,13 +101,13 @@ public static class SaveLifecycle
     {
         switch (state)
         {
-            case SaveHookPatchState.Idle:
+            case SaveHookPatchState.NotPatched:
                 return "not attempted (fallback enabled)";
-            case SaveHookPatchState.Attempted:
+            case SaveHookPatchState.Applying:
                 return "applying (fallback suppressed)";
-            case SaveHookPatchState.Succeeded:
+            case SaveHookPatchState.Patched:
                 return "registration returned successfully (fallback disabled)";
-            case SaveHookPatchState.Failed:
+            case SaveHookPatchState.Indeterminate:
                 return "installation failed, native state uncertain (fallback suppressed)";
             default:
                 return "unknown state (fallback suppressed)";

@@ -127,10 +127,10 @@ public static class ServerInventory
 
             BoltConnection connection = ServerSessions.ResolveCurrent(recipient);
             // A null connection means HooksInstalled has turned false (Unavailable) or the session
-            // no longer resolves (DispatchFailed).
+            // no longer resolves (SessionUnavailable).
             if (connection == null)
                 return ServerSessions.HooksInstalled
-                    ? ItemRemovalStatus.DispatchFailed
+                    ? ItemRemovalStatus.SessionUnavailable
                     : ItemRemovalStatus.Unavailable;
             BoltEntity player = MultiplayerUtilities
                 .GetEntityFromBoltConnectionForServer(connection);
@@ -164,7 +164,7 @@ public static class ServerInventory
                 currentConnection.Pointer != connection.Pointer ||
                 currentConnection.ConnectionId != connection.ConnectionId)
                 return ServerSessions.HooksInstalled
-                    ? ItemRemovalStatus.DispatchFailed
+                    ? ItemRemovalStatus.SessionUnavailable
                     : ItemRemovalStatus.Unavailable;
             BoltEntity currentPlayer = MultiplayerUtilities
                 .GetEntityFromBoltConnectionForServer(currentConnection);
@@ -227,7 +227,7 @@ public static class ServerInventory
             BoltConnection connection = ServerSessions.ResolveCurrent(recipient);
             if (connection == null)
                 return ServerSessions.HooksInstalled
-                    ? ItemGrantStatus.DispatchFailed
+                    ? ItemGrantStatus.SessionUnavailable
                     : ItemGrantStatus.Unavailable;
             BoltEntity player = MultiplayerUtilities
                 .GetEntityFromBoltConnectionForServer(connection);

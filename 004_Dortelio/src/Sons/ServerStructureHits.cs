@@ -139,7 +139,7 @@ public static class ServerStructureHits
                 registeredSteamId,
                 ServerSessions.ResolveSource(connection));
 
-            foreach (var handler in handlers.EnumerateInvocationList())
+            foreach (var handler in Delegate.EnumerateInvocationList(handlers))
             {
                 handler(request);
                 if (request.IsRejected)

@@ -217,7 +217,7 @@ public static class ServerWorldLocators
                 connectionId,
                 registeredSteamId,
                 ServerSessions.ResolveSource(connection));
-            foreach (var handler in handlers.EnumerateInvocationList())
+            foreach (var handler in Delegate.EnumerateInvocationList(handlers))
             {
                 handler(request);
                 if (request.IsRejected)
@@ -342,8 +342,8 @@ public static class ServerWorldLocators
         {
             ReportRequestFailure(error);
             return mayHaveQueued
-                ? WorldLocatorChangeStatus.UnknownAfterException
-                : WorldLocatorChangeStatus.NoMessageQueued;
+                ? WorldLocatorChangeStatus.SendUncertain
+                : WorldLocatorChangeStatus.Failed;
         }
     }
 

@@ -245,7 +245,7 @@ public static class ServerWorldObjects
             request = ReadRequest(source, connectionId, registeredSteamId,
                 ServerSessions.ResolveSource(connection));
 
-            foreach (var handler in handlers.EnumerateInvocationList())
+            foreach (var handler in Delegate.EnumerateInvocationList(handlers))
             {
                 handler(request);
                 if (request.IsRejected)
