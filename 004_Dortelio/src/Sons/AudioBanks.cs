@@ -1347,11 +1347,11 @@ public static class AudioBanks
             // These branches mirror the order of the checks in TryBegin, so readStatus names the
             // same condition that produced the message.
             readStatus = _ownerThreadId == 0
-                ? AudioPlaybackReadStatus.Unavailable
+                ? AudioPlaybackReadStatus.NotReady
                 : Environment.CurrentManagedThreadId != _ownerThreadId
                     ? AudioPlaybackReadStatus.WrongThread
                     : _stopping
-                        ? AudioPlaybackReadStatus.Unavailable
+                        ? AudioPlaybackReadStatus.NotReady
                         : AudioPlaybackReadStatus.Busy;
             return false;
         }
@@ -1437,11 +1437,11 @@ public static class AudioBanks
             status = "Event playback state retrieved.";
             if (!recognized) status += " Playback state is unrecognized; inspect RawPlaybackState.";
             if (nullablePosition is null) status += " Timeline position unavailable: " + timelineStatus + ".";
-            // Degraded means the call succeeded but the state was unrecognized or the position is
-            // missing. Retrieved requires both to be present.
+            // Partial means the call succeeded but the state was unrecognized or the position is
+            // missing. Success requires both to be present.
             readStatus = recognized && nullablePosition is not null
-                ? AudioPlaybackReadStatus.Retrieved
-                : AudioPlaybackReadStatus.Degraded;
+                ? AudioPlaybackReadStatus.Success
+                : AudioPlaybackReadStatus.Partial;
             snapshot = result;
             return true;
         }
