@@ -101,10 +101,10 @@ namespace Dortelio.Sons {
                 // of them skipped the original. The finalizer runs even when the original throws,
                 // which keeps _depth and _scope balanced.
                 harmony.Patch(tryRunThought,
-                    prefix: new HarmonyMethod(typeof(ServerNpcSearch), nameof(BeforeThought)) { priority = Priority.Last },
+                    prefix: new HarmonyMethod(typeof(ServerNpcSearch), nameof(BeforeThought)) { priority = HarmonyLib.Priority.Last },
                     finalizer: new HarmonyMethod(typeof(ServerNpcSearch), nameof(FinishThought)));
                 harmony.Patch(canRun,
-                    postfix: new HarmonyMethod(typeof(ServerNpcSearch), nameof(AfterCanRun)) { priority = Priority.Last });
+                    postfix: new HarmonyMethod(typeof(ServerNpcSearch), nameof(AfterCanRun)) { priority = HarmonyLib.Priority.Last });
             } catch (Exception error) {
                 // If the first patch was applied but the second failed, the hooks stay attached;
                 // each one does nothing because it requires status Installed.

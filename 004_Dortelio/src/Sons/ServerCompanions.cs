@@ -72,8 +72,8 @@ public static class ServerCompanions
         // decision. The postfix is First, so it observes before other postfixes.
         harmony.Patch(
             method,
-            prefix: new HarmonyMethod(typeof(ServerCompanions), nameof(BeforeTransition)) { priority = Priority.Last },
-            postfix: new HarmonyMethod(typeof(ServerCompanions), postfix) { priority = Priority.First });
+            prefix: new HarmonyMethod(typeof(ServerCompanions), nameof(BeforeTransition)) { priority = HarmonyLib.Priority.Last },
+            postfix: new HarmonyMethod(typeof(ServerCompanions), postfix) { priority = HarmonyLib.Priority.First });
     }
 
     /// <summary>Remote companion requests on the server before Bolt handles them. Delegates run on Bolt engine input and may reject a request.</summary>
@@ -129,7 +129,7 @@ public static class ServerCompanions
                     typeof(ServerCompanions),
                     nameof(BeforeDispatch))
                 {
-                    priority = Priority.Last
+                    priority = HarmonyLib.Priority.Last
                 });
         }
         catch (Exception error)
