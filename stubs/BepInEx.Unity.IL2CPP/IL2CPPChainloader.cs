@@ -1,36 +1,80 @@
 // Stand-in for BepInEx.Unity.IL2CPP (BepInEx.Unity.IL2CPP.IL2CPPChainloader): only the members Dortelio calls.
 using System.Reflection;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using BepInEx.Logging;
 
 namespace BepInEx.Unity.IL2CPP;
 
 /// <summary>
 /// The IL2CPP chainloader. Initialize hands the hook to the host's <see cref="ICompatibilityChainloader"/>
-/// (Dortelio.Preloader's CompatibilityChainloader), which calls <see cref="BaseChainloader{TPlugin}.Execute"/>
-/// on the game's first scene change.
+/// (Dortelio.Preloader's CompatibilityChainloader), which calls <see cref="Execute"/> on the game's first scene
+/// change; Initialize, the loggers and Execute run through the host's CompatibilityChainloaderLifecycle.
 /// </summary>
 public partial class IL2CPPChainloader : BaseChainloader<BasePlugin>
 {
     private const string CompatibilityAssembly = "Dortelio.Preloader";
     private const string CompatibilityType = "Dortelio.Preloader.CompatibilityChainloader";
+    private const string LifecycleType = "Dortelio.Preloader.CompatibilityChainloaderLifecycle";
 
     public static IL2CPPChainloader? Instance { get; set; }
 
     public event Action<PluginInfo, Assembly, BasePlugin>? PluginLoad;
 
+    private ICompatibilityChainloader? _compatibility;
+
     public override void Initialize(string? gameExePath = null)
     {
         Instance = this;
-        base.Initialize(gameExePath);
-        var compatibility = CreateCompatibilityChainloader();
-        if (compatibility == null)
+        _compatibility = CreateCompatibilityChainloader();
+        if (_compatibility == null)
         {
+            base.Initialize(gameExePath);
             Logger.Log(LogLevel.Warning, "No host chainloader is loaded; plugins are not started for this run.");
             return;
         }
-        compatibility.InitializeLoggers();
-        compatibility.Arm();
+        // The host's lifecycle sets the paths, opens the console and LogOutput.log listeners (InitializeLoggers
+        // below) and makes the plugin folders; the host chainloader then hooks the first scene change.
+        InvokeLifecycle("Initialize", gameExePath, (Action)InitializeLoggers, (Action)(() => { }));
+        _compatibility.Arm();
+    }
+
+    public override void Execute()
+    {
+        if (_compatibility == null)
+        {
+            base.Execute();
+            return;
+        }
+        InvokeLifecycle("Execute", (Func<IList<PluginInfo>>)(() => DiscoverPlugins(Paths.PluginPath)),
+            (Action<IList<PluginInfo>>)(plugins => LoadPlugins(plugins)), (Action)OnFinished);
+    }
+
+    /// <summary>The BepInEx loggers (console, LogOutput.log, Trace and HarmonyX sources), then the IL2CPP ones.</summary>
+    private void InitializeLoggers()
+    {
+        const LogLevel levels = LogLevel.Error | LogLevel.Warning | LogLevel.Info | LogLevel.Message | LogLevel.Fatal;
+        var config = ConfigFile.CoreConfig;
+        InvokeLifecycle("InitializeLoggers", (Func<string>)(() => "BepInEx - " + Paths.ProcessName),
+            config.Bind("Logging.Disk", "Enabled", true, "Enables writing log messages to disk."),
+            config.Bind("Logging.Disk", "LogLevels", levels, "Only displays the specified log levels in the disk log output."),
+            config.Bind("Logging.Disk", "AppendLog", false, "Appends to the log file instead of overwriting, on game startup."),
+            config.Bind("Logging.Disk", "InstantFlushing", false, "Flush each received log entry immediately. This costs performance but helps diagnose crashes."),
+            config.Bind("Logging.Disk", "ConcurrentFileLimit", 5, "Maximum number of concurrently open game log files."));
+        _compatibility!.InitializeLoggers();
+    }
+
+    private void InvokeLifecycle(string name, params object?[] arguments)
+    {
+        var lifecycle = _compatibility!.GetType().Assembly.GetType(LifecycleType, true)!;
+        try
+        {
+            lifecycle.GetMethod(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)!.Invoke(null, arguments);
+        }
+        catch (TargetInvocationException error) when (error.InnerException != null)
+        {
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error.InnerException).Throw();
+        }
     }
 
     public override BasePlugin LoadPlugin(PluginInfo pluginInfo, Assembly pluginAssembly)

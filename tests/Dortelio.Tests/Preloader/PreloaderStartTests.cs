@@ -55,6 +55,33 @@ public sealed class PreloaderStartTests : IDisposable
     }
 
     [Fact]
+    public void TheCompatibilityChainloaderOpensTheBepInExLogOutput()
+    {
+        TestAssemblies.InteropOutput(Path.Combine(BepInExRoot, "interop"));
+        Configure("UpdateInteropAssemblies = false");
+
+        _run.Start();
+
+        // The preloader's buffered entries are rewritten into the BepInEx log, then the chainloader's own.
+        var log = File.ReadAllText(Path.Combine(BepInExRoot, "LogOutput.log"));
+        Assert.Contains("[Message: Preloader] Dortelio Loader", log);
+        Assert.Contains("[Message:   BepInEx] Chainloader initialized", log);
+        Assert.Contains("Could not load the configured Il2Cpp game assembly.", log);
+    }
+
+    [Fact]
+    public void DiskLoggingOffLeavesNoBepInExLogOutput()
+    {
+        TestAssemblies.InteropOutput(Path.Combine(BepInExRoot, "interop"));
+        Configure("UpdateInteropAssemblies = false\n[Logging.Disk]\nEnabled = false");
+
+        _run.Start();
+
+        Assert.Equal("READY", _run.PhaseStatus("compatibility.il2cpp-chainloader-initialize"));
+        Assert.False(File.Exists(Path.Combine(BepInExRoot, "LogOutput.log")));
+    }
+
+    [Fact]
     public void InvalidExistingOutputWithUpdatesOffStopsTheStart()
     {
         TestAssemblies.InteropOutput(Path.Combine(BepInExRoot, "interop"));
