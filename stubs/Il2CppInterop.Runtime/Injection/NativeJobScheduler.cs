@@ -11,6 +11,8 @@ namespace Il2CppInterop.Runtime.Injection;
 /// thread once its dependency is complete, as one job over the whole range, and the handle given back is
 /// a completed one. A callback takes (ref payload, additional data, patch data, ref ranges, job index);
 /// the ranges record gets BatchSize, NumJobs, TotalIterationCount and StartEndIndex (one begin/end pair).
+/// Transform and particle jobs get the engine's record as additional data (see ExecuteTransforms and
+/// ExecuteParticles); the others get none.
 /// </summary>
 public static unsafe partial class NativeJobScheduler
 {
@@ -22,7 +24,7 @@ public static unsafe partial class NativeJobScheduler
 
     public static void RunParallelForTransformReadOnly<T, TTransforms>(NativeJobRegistration registration, in T payload,
         in TTransforms transforms) where T : struct where TTransforms : struct =>
-        Execute(registration, in payload, LengthOf(transforms), Math.Max(LengthOf(transforms), 1), IntPtr.Zero);
+        ExecuteTransforms(registration, in payload, in transforms, Math.Max(LengthOf(transforms), 1), true);
 
     public static THandle ScheduleWithHandle<T, THandle>(NativeJobRegistration registration, in T payload, THandle dependency)
         where T : struct where THandle : struct
@@ -53,7 +55,7 @@ public static unsafe partial class NativeJobScheduler
         where T : struct where TTransforms : struct where THandle : struct
     {
         Complete(dependency);
-        Execute(registration, in payload, LengthOf(transforms), Math.Max(LengthOf(transforms), 1), IntPtr.Zero);
+        ExecuteTransforms(registration, in payload, in transforms, Math.Max(LengthOf(transforms), 1), false);
         return default;
     }
 
@@ -62,7 +64,7 @@ public static unsafe partial class NativeJobScheduler
         where T : struct where TTransforms : struct where THandle : struct
     {
         Complete(dependency);
-        Execute(registration, in payload, LengthOf(transforms), batchSize, IntPtr.Zero);
+        ExecuteTransforms(registration, in payload, in transforms, batchSize, true);
         return default;
     }
 
@@ -70,7 +72,7 @@ public static unsafe partial class NativeJobScheduler
         in TTransforms transforms, NativeJob? dependency = null) where T : struct where TTransforms : struct
     {
         dependency?.Complete();
-        Execute(registration, in payload, LengthOf(transforms), Math.Max(LengthOf(transforms), 1), IntPtr.Zero);
+        ExecuteTransforms(registration, in payload, in transforms, Math.Max(LengthOf(transforms), 1), false);
         return new NativeJob(dependency);
     }
 
@@ -78,7 +80,7 @@ public static unsafe partial class NativeJobScheduler
         in TTransforms transforms, int batchSize, NativeJob? dependency = null) where T : struct where TTransforms : struct
     {
         dependency?.Complete();
-        Execute(registration, in payload, LengthOf(transforms), batchSize, IntPtr.Zero);
+        ExecuteTransforms(registration, in payload, in transforms, batchSize, true);
         return new NativeJob(dependency);
     }
 
@@ -86,7 +88,7 @@ public static unsafe partial class NativeJobScheduler
         NativeJob? dependency = null) where T : struct
     {
         dependency?.Complete();
-        Execute(registration, in payload, 1, 1, Il2CppObjectBaseToPtr(system));
+        ExecuteParticles(registration, in payload, system, 1, 1);
         return new NativeJob(dependency);
     }
 
@@ -94,7 +96,7 @@ public static unsafe partial class NativeJobScheduler
         Il2CppObjectBase system, int batchSize, NativeJob? dependency = null) where T : struct
     {
         dependency?.Complete();
-        Execute(registration, in payload, ParticleCount(system), batchSize, Il2CppObjectBaseToPtr(system));
+        ExecuteParticles(registration, in payload, system, ParticleCount(system), batchSize);
         return new NativeJob(dependency);
     }
 
@@ -102,7 +104,7 @@ public static unsafe partial class NativeJobScheduler
         Il2CppObjectBase system, THandle dependency) where T : struct where THandle : struct
     {
         Complete(dependency);
-        Execute(registration, in payload, 1, 1, Il2CppObjectBaseToPtr(system));
+        ExecuteParticles(registration, in payload, system, 1, 1);
         return default;
     }
 
@@ -110,12 +112,54 @@ public static unsafe partial class NativeJobScheduler
         Il2CppObjectBase system, int batchSize, THandle dependency) where T : struct where THandle : struct
     {
         Complete(dependency);
-        Execute(registration, in payload, ParticleCount(system), batchSize, Il2CppObjectBaseToPtr(system));
+        ExecuteParticles(registration, in payload, system, ParticleCount(system), batchSize);
         return default;
     }
 
-    private static IntPtr Il2CppObjectBaseToPtr(Il2CppObjectBase system) =>
-        (system ?? throw new ArgumentNullException(nameof(system))).Pointer;
+    /// <summary>
+    /// Hands a transform job the record its producer reads: the TransformAccessArray's native pointer and
+    /// an int read-only flag (1 for the read-only variants, else 0), 16 bytes with padding.
+    /// </summary>
+    private static void ExecuteTransforms<T, TTransforms>(NativeJobRegistration registration, in T payload,
+        in TTransforms transforms, int batchSize, bool readOnly) where T : struct where TTransforms : struct
+    {
+        var record = (byte*)NativeMemory.AllocZeroed(16);
+        try
+        {
+            *(IntPtr*)record = typeof(TTransforms).GetProperty("Pointer")?.GetValue(transforms) is IntPtr pointer ? pointer : IntPtr.Zero;
+            *(int*)(record + 8) = readOnly ? 1 : 0;
+            Execute(registration, in payload, LengthOf(transforms), batchSize, (IntPtr)record);
+        }
+        finally
+        {
+            NativeMemory.Free(record);
+        }
+    }
+
+    /// <summary>
+    /// Hands a particle job a pointer to a NativeParticleData record (256 bytes: the particle count, then
+    /// 31 column pointers from offset 8), each column holding particleCount zeroed 4-byte elements.
+    /// </summary>
+    private static void ExecuteParticles<T>(NativeJobRegistration registration, in T payload, Il2CppObjectBase system,
+        int length, int batchSize) where T : struct
+    {
+        ArgumentNullException.ThrowIfNull(system);
+        var count = ParticleCount(system);
+        var record = (byte*)NativeMemory.AllocZeroed(256);
+        try
+        {
+            *(int*)record = count;
+            for (var offset = 8; offset < 256; offset += 8)
+                *(IntPtr*)(record + offset) = (IntPtr)NativeMemory.AllocZeroed((nuint)Math.Max(count, 1), 4);
+            Execute(registration, in payload, length, batchSize, (IntPtr)record);
+        }
+        finally
+        {
+            for (var offset = 8; offset < 256; offset += 8)
+                NativeMemory.Free(*(void**)(record + offset));
+            NativeMemory.Free(record);
+        }
+    }
 
     /// <summary>Runs the callback once over [0, length) on this thread; a failing callback fails the schedule.</summary>
     private static void Execute<T>(NativeJobRegistration registration, in T payload, int length, int batchSize, IntPtr additionalData)
