@@ -3,6 +3,7 @@ using System.Reflection;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
+using Mono.Cecil;
 
 namespace BepInEx.Unity.IL2CPP;
 
@@ -15,7 +16,8 @@ public partial class IL2CPPChainloader : BaseChainloader<BasePlugin>
 {
     private const string CompatibilityAssembly = "Dortelio.Preloader";
     private const string CompatibilityType = "Dortelio.Preloader.CompatibilityChainloader";
-    private const string LifecycleType = "Dortelio.Preloader.CompatibilityChainloaderLifecycle";
+    private const string HostNamespace = "Dortelio.Preloader.";
+    private const string LifecycleType = "CompatibilityChainloaderLifecycle";
 
     public static IL2CPPChainloader? Instance { get; set; }
 
@@ -46,8 +48,30 @@ public partial class IL2CPPChainloader : BaseChainloader<BasePlugin>
             base.Execute();
             return;
         }
-        InvokeLifecycle("Execute", (Func<IList<PluginInfo>>)(() => DiscoverPlugins(Paths.PluginPath)),
-            (Action<IList<PluginInfo>>)(plugins => LoadPlugins(plugins)), (Action)OnFinished);
+        InvokeLifecycle("Execute", (Func<IList<PluginInfo>>)DiscoverHostPlugins,
+            (Action<IList<PluginInfo>>)(plugins => InvokeHost("CompatibilityPluginBatch", "Load", plugins, Plugins, DependencyErrors,
+                (Func<PluginInfo, Assembly, object>)LoadPlugin, (Action<PluginInfo>)OnPluginLoaded)), (Action)OnFinished);
+    }
+
+    /// <summary>
+    /// The host's plugin discovery: a Cecil scan of BepInEx/plugins with the "chainloader" type cache, then
+    /// the plugins in load order.
+    /// </summary>
+    private IList<PluginInfo> DiscoverHostPlugins()
+    {
+        using var resolver = new DefaultAssemblyResolver();
+        resolver.AddSearchDirectory(Paths.PluginPath);
+        resolver.AddSearchDirectory(Paths.BepInExAssemblyDirectory);
+        resolver.AddSearchDirectory(Path.GetDirectoryName(typeof(BasePlugin).Assembly.Location)!);
+        var find = _compatibility!.GetType().Assembly.GetType(HostNamespace + "CompatibilityTypeDiscovery", true)!
+            .GetMethod("Find", BindingFlags.Static | BindingFlags.NonPublic)!.MakeGenericMethod(typeof(PluginInfo));
+        var found = (Dictionary<string, List<PluginInfo>>)Invoke(find, Paths.PluginPath,
+            (Func<TypeDefinition, string, PluginInfo>)((type, path) =>
+                (PluginInfo)InvokeHost("CompatibilityPluginCatalog", "Read", type, path, typeof(BasePlugin))!),
+            (Func<AssemblyDefinition, bool>)(assembly => (bool)InvokeHost("CompatibilityPluginCatalog", "HasPlugins", assembly, "BepInEx.Core")!),
+            "chainloader", new ReaderParameters { AssemblyResolver = resolver }, (Func<bool>)(static () => true))!;
+        return (IList<PluginInfo>)InvokeHost("CompatibilityPluginCatalog", "Order", found.Values.SelectMany(plugins => plugins).ToList(),
+            Plugins, DependencyErrors, typeof(Paths).Assembly.GetName().Version!)!;
     }
 
     /// <summary>The BepInEx loggers (console, LogOutput.log, Trace and HarmonyX sources), then the IL2CPP ones.</summary>
@@ -64,16 +88,23 @@ public partial class IL2CPPChainloader : BaseChainloader<BasePlugin>
         _compatibility!.InitializeLoggers();
     }
 
-    private void InvokeLifecycle(string name, params object?[] arguments)
+    private void InvokeLifecycle(string name, params object?[] arguments) => InvokeHost(LifecycleType, name, arguments);
+
+    /// <summary>Calls a static member of the host's type (by its short name in the host's namespace).</summary>
+    private object? InvokeHost(string type, string name, params object?[] arguments) =>
+        Invoke(_compatibility!.GetType().Assembly.GetType(HostNamespace + type, true)!
+            .GetMethod(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)!, arguments);
+
+    private static object? Invoke(MethodInfo method, params object?[] arguments)
     {
-        var lifecycle = _compatibility!.GetType().Assembly.GetType(LifecycleType, true)!;
         try
         {
-            lifecycle.GetMethod(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)!.Invoke(null, arguments);
+            return method.Invoke(null, arguments);
         }
         catch (TargetInvocationException error) when (error.InnerException != null)
         {
             System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error.InnerException).Throw();
+            throw;
         }
     }
 

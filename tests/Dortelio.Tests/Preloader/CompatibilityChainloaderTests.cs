@@ -48,17 +48,20 @@ public sealed class CompatibilityChainloaderTests : IDisposable, ILogListener
     }
 
     [Fact]
-    public void APluginThatCannotLoadIsLeftOutAndTheRunCompletes()
+    public void APluginThatCannotLoadIsLeftOutWithItsDependentsAndTheRunCompletes()
     {
-        // The plugin type lacks BasePlugin.Load, so creating it fails.
+        // The plugin types lack BasePlugin.Load, so creating the first one fails; the second depends on it.
+        TestAssemblies.Plugin(Paths.PluginPath, PreloaderGame.UniqueName("After"), typeof(BasePlugin), "test.after", "1.0.0", "test.broken");
         TestAssemblies.Plugin(Paths.PluginPath, PreloaderGame.UniqueName("Broken"), typeof(BasePlugin), "test.broken", "1.0.0");
 
         _chainloader.Execute();
 
-        Assert.Contains("1 plugin to load", _messages);
-        Assert.Contains(_messages, message => message.StartsWith("Error loading [", StringComparison.Ordinal));
+        Assert.Contains("2 plugins to load", _messages);
+        Assert.Contains(_messages, message => message.StartsWith("Error loading [Broken", StringComparison.Ordinal));
+        Assert.Contains(_chainloader.DependencyErrors, error => error.StartsWith("Skipping [After", StringComparison.Ordinal));
         Assert.Empty(_chainloader.Plugins);
         Assert.Contains("Chainloader startup complete", _messages);
+        Assert.True(File.Exists(Path.Combine(Paths.CachePath, "chainloader_typeloader.dat")));
     }
 
     public void Dispose()
