@@ -46,14 +46,9 @@ public abstract partial class BaseChainloader<TPlugin> where TPlugin : class
     }
 
     /// <summary>Discovers, orders and loads the plugins of the folders; returns the ones loaded now.</summary>
-    public virtual IList<PluginInfo> LoadPlugins(params string[] pluginsPaths) => LoadPlugins(DiscoverPlugins(pluginsPaths));
-
-    /// <summary>The plugins of the folders, in load order (each after the plugins it depends on).</summary>
-    protected IList<PluginInfo> DiscoverPlugins(params string[] pluginsPaths) => Order(pluginsPaths.SelectMany(Discover).ToList());
-
-    /// <summary>Loads the ordered plugins one by one; returns the ones loaded now.</summary>
-    protected IList<PluginInfo> LoadPlugins(IList<PluginInfo> ordered)
+    public virtual IList<PluginInfo> LoadPlugins(params string[] pluginsPaths)
     {
+        var ordered = Order(pluginsPaths.SelectMany(Discover).ToList());
         var loaded = new List<PluginInfo>();
         foreach (var plugin in ordered)
         {
