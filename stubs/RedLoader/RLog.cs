@@ -5,8 +5,8 @@ namespace RedLoader;
 
 /// <summary>
 /// RedLoader's log: each line goes to the callback handlers the loader attaches (the loader's log
-/// bridge), and to standard output when none is attached. The string and error overloads are in
-/// RLog.Preloader.cs.
+/// bridge), and to standard output when none is attached. The string and error overloads in
+/// RLog.Preloader.cs go the same way.
 /// </summary>
 public static partial class RLog
 {

@@ -11,7 +11,6 @@ using BepInEx.Logging;
 using RedLoader;
 using RedLoader.Utils;
 using SonsSdk;
-using SonsSdk.Gui.MenuFramework;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -298,7 +297,7 @@ internal static class LegacyRedLoaderCompatibility
 			}
 			text = text + " Discovery was incomplete; " + hostResult.DiscoveryErrors.Count + " failure(s) are recorded in host state.";
 		}
-		LoaderRuntime.MarkShim("redloader.mods", "RedLoader mods", "RedLoader", status, hostResult.Mode, available: true, required, optional: false, text);
+		LoaderRuntime.MarkShim("redloader.mods", "RedLoader mods", "RedLoader", status, hostResult.Mode, true, required, false, text);
 	}
 
 	internal static void PublishSonsSdkShimState(RedLoaderHostResult hostResult, string initializationError, bool initializationCompleted = false)
@@ -310,7 +309,7 @@ internal static class LegacyRedLoaderCompatibility
 		// This is false only for the upstream path with zero hosted mods.
 		if (!hostResult.InitializeSonsSdk)
 		{
-			LoaderRuntime.MarkShim("sons.sdk", "SonsSdk APIs", "SonsSdk", "inventory-only", hostResult.Mode, available: true, required: false, optional: false, "SonsSdk compatibility is available for metadata and UI mapping, but no hosted RedLoader mods required post-Unity initialization.");
+			LoaderRuntime.MarkShim("sons.sdk", "SonsSdk APIs", "SonsSdk", "inventory-only", hostResult.Mode, true, false, false, "SonsSdk compatibility is available for metadata and UI mapping, but no hosted RedLoader mods required post-Unity initialization.");
 		}
 		else if (initializationError != null)
 		{
@@ -318,7 +317,7 @@ internal static class LegacyRedLoaderCompatibility
 		}
 		else
 		{
-			LoaderRuntime.MarkShim("sons.sdk", "SonsSdk APIs", "SonsSdk", initializationCompleted ? "ready" : "pending", hostResult.Mode, available: true, required: initializationCompleted, optional: false, initializationCompleted ? "Shared SonsSdk initialization completed; individual mod callback failures are reported separately." : "SonsSdk startup is pending; shared initialization has not completed.");
+			LoaderRuntime.MarkShim("sons.sdk", "SonsSdk APIs", "SonsSdk", initializationCompleted ? "ready" : "pending", hostResult.Mode, true, initializationCompleted, false, initializationCompleted ? "Shared SonsSdk initialization completed; individual mod callback failures are reported separately." : "SonsSdk startup is pending; shared initialization has not completed.");
 		}
 	}
 
@@ -414,7 +413,7 @@ internal static class LegacyRedLoaderCompatibility
 		// The trace and the refresh run outside the lock, keeping other callers from waiting on
 		// them.
 		RuntimeEntryPoint.TraceCompat("RedLoader runtime issue #" + redLoaderRuntimeErrorCount + ((untracedRuntimeIssueCount > 0) ? $" ({untracedRuntimeIssueCount} not traced since the last entry)" : "") + ": " + lastRedLoaderRuntimeError);
-		RuntimeEntryPoint.RequestLoaderStateRefresh("redloader-runtime-error", discoverMods: false);
+		RuntimeEntryPoint.RequestLoaderStateRefresh("redloader-runtime-error", false);
 	}
 
 	private static string CreateRedLoaderShimDetail(RedLoaderHostResult hostResult)

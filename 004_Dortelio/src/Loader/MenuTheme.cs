@@ -1,6 +1,7 @@
 using Sons.Gui.Options;
 using SUI;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using UnityEngine.UI;
 using TMPro;
 
