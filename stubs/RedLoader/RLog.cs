@@ -5,7 +5,7 @@ namespace RedLoader;
 
 /// <summary>
 /// RedLoader's log: each line goes to the callback handlers the loader attaches (the loader's log
-/// bridge), and to standard output when none is attached. The string and error overloads in
+/// bridge), and to the console output when none is attached. The string and error overloads in
 /// RLog.Preloader.cs go the same way.
 /// </summary>
 public static partial class RLog
@@ -48,7 +48,7 @@ public static partial class RLog
     private static void SendError(string source, string message)
     {
         var handler = ErrorCallbackHandler;
-        if (handler is null) Console.Error.WriteLine(Format(source, "[Error] " + message));
+        if (handler is null) Console.WriteLine(Format(source, "[Error] " + message));
         else handler(source, message);
     }
 

@@ -9,6 +9,7 @@ public enum AnchorType
     MiddleLeft,
     MiddleCenter,
     MiddleRight,
+    Middle,
     BottomLeft,
     BottomCenter,
     BottomRight,

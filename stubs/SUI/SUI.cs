@@ -8,7 +8,7 @@ namespace SUI;
 /// </summary>
 public static partial class SUI
 {
-    private static readonly Dictionary<string, SPanelOptions> Panels = new(StringComparer.Ordinal);
+    public static readonly Dictionary<string, SPanelOptions> _panels = new(StringComparer.Ordinal);
 
     /// <summary>True once the game's UI is up and the viewport exists.</summary>
     public static bool IsInitialized { get; set; }
@@ -28,15 +28,15 @@ public static partial class SUI
         var panel = new SPanelOptions(new GameObject(id));
         if (SUIViewport)
             panel.Root.transform.SetParent(SUIViewport!.transform, false);
-        Panels[id] = panel;
+        _panels[id] = panel;
         return panel;
     }
 
-    public static bool TryGetPanel(string id, out SPanelOptions? panel) => Panels.TryGetValue(id, out panel);
+    public static bool TryGetPanel(string id, out SPanelOptions? panel) => _panels.TryGetValue(id, out panel);
 
     public static void RemovePanel(string id)
     {
-        if (Panels.Remove(id, out var panel))
+        if (_panels.Remove(id, out var panel))
             UnityEngine.Object.Destroy(panel.Root);
     }
 }

@@ -2,6 +2,7 @@ using Sons.Input;
 using SonsSdk;
 using TheForest.Utils;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace Dortelio.Loader;
 
