@@ -9,7 +9,7 @@ public partial class BoltNetwork : global::Il2CppSystem.Object
     public static bool isClient;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::BoltEntity Instantiate(global::Bolt.PrefabId arg0, global::UnityEngine.Vector3 arg1, global::UnityEngine.Quaternion arg2) {  return default!; }
     public static bool isRunning;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::UdpKit.UdpChannelName CreateStreamChannel(string arg0, object arg1, int arg2) {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::UdpKit.UdpChannelName CreateStreamChannel(string arg0, global::UdpKit.UdpChannelMode arg1, int arg2) {  return default!; }
     public static int frame;
     public static object clients;
     public static global::BoltConnection server;

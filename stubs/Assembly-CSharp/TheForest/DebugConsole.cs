@@ -2,7 +2,7 @@
 #nullable disable
 namespace TheForest
 {
-    public partial class DebugConsole : global::Il2CppSystem.Object
+    public partial class DebugConsole : global::UnityEngine.MonoBehaviour
     {
         public DebugConsole(nint pointer) : base(pointer) { }
         public DebugConsole() : base(global::System.IntPtr.Zero) { }

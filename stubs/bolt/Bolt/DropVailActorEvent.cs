@@ -2,7 +2,7 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class DropVailActorEvent : global::Il2CppSystem.Object
+    public partial class DropVailActorEvent : global::Bolt.Event
     {
         public DropVailActorEvent(nint pointer) : base(pointer) { }
         public DropVailActorEvent() : base(global::System.IntPtr.Zero) { }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class PlaceDryingFood : global::Il2CppSystem.Object
+    public partial class PlaceDryingFood : global::Bolt.Event
     {
         public PlaceDryingFood(nint pointer) : base(pointer) { }
         public PlaceDryingFood() : base(global::System.IntPtr.Zero) { }

@@ -8,6 +8,6 @@ namespace UdpKit
         public UdpChannelConfig() : base(global::System.IntPtr.Zero) { }
         public int Priority { get; set; }
         public global::UdpKit.UdpChannelName ChannelName { get; set; }
-        public object Mode { get; set; }
+        public global::UdpKit.UdpChannelMode Mode { get; set; }
     }
 }

@@ -12,7 +12,7 @@ namespace UdpKit
         public global::UdpKit.UdpConfig Config { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetCurrentTime() {  return default!; }
         public object State { get; set; }
-        public object Mode { get; set; }
+        public global::UdpKit.UdpSocketMode Mode { get; set; }
         public object PlatformSocket { get; set; }
     }
 }

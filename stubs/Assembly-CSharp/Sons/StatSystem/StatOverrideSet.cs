@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.StatSystem
 {
-    public partial class StatOverrideSet : global::UnityEngine.MonoBehaviour
+    public partial class StatOverrideSet : global::UnityEngine.ScriptableObject
     {
         public StatOverrideSet(nint pointer) : base(pointer) { }
         public StatOverrideSet() : base(global::System.IntPtr.Zero) { }
