@@ -7,6 +7,6 @@ public partial class DedicatedServerAutosave : global::UnityEngine.MonoBehaviour
     public bool _autosaveQueued;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void QueueAutosave() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void SaveImmediate() {  }
-    public object _timer;
+    public global::Il2CppSystem.Object _timer;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsReadyToSave() {  return default!; }
 }

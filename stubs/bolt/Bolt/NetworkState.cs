@@ -6,7 +6,7 @@ namespace Bolt
     {
         public NetworkState(nint pointer) : base(pointer) { }
         public NetworkState() : base(global::System.IntPtr.Zero) { }
-        public new global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase Meta { get; set; }
+        public new global::Bolt.NetworkState_Meta Meta { get; set; }
         public global::Bolt.Entity Entity { get; set; }
         public global::Il2CppSystem.Collections.Generic.List<global::Bolt.NetworkObj> RootObjects { get; set; }
         public global::BoltDoubleList<global::Bolt.NetworkStorage> Frames { get; set; }
