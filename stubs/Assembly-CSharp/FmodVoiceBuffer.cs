@@ -4,7 +4,7 @@ public partial class FmodVoiceBuffer : global::Il2CppSystem.Object
 {
     public FmodVoiceBuffer(nint pointer) : base(pointer) { }
     public FmodVoiceBuffer() : base(global::System.IntPtr.Zero) { }
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _PlayerState_k__BackingField;
+    public global::IPlayerState _PlayerState_k__BackingField;
     public bool _disposed;
     public global::IPlayerState PlayerState { get; set; }
 }
