@@ -10,6 +10,6 @@ namespace Bolt
         public float Damage { get; set; }
         public int ImpactType { get; set; }
         public float Radius { get; set; }
-        public object Center { get; set; }
+        public global::UnityEngine.Vector3 Center { get; set; }
     }
 }

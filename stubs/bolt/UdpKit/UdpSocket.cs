@@ -6,7 +6,7 @@ namespace UdpKit
     {
         public UdpSocket(nint pointer) : base(pointer) { }
         public UdpSocket() : base(global::System.IntPtr.Zero) { }
-        public object streamChannels;
+        public global::Il2CppSystem.Collections.Generic.Dictionary<global::UdpKit.UdpChannelName, global::UdpKit.UdpStreamChannel> streamChannels;
         public global::UdpKit.UdpPipeConfig StreamPipeConfig { get; set; }
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> sendBuffer;
         public global::UdpKit.UdpConfig Config { get; set; }

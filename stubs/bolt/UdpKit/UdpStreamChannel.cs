@@ -6,5 +6,6 @@ namespace UdpKit
     {
         public UdpStreamChannel(nint pointer) : base(pointer) { }
         public UdpStreamChannel() : base(global::System.IntPtr.Zero) { }
+        public global::UdpKit.UdpChannelConfig Config;
     }
 }

@@ -27,7 +27,7 @@ namespace Sons.Ai.Vail
         public object _activeGroup;
         public bool _isFollowingSequence;
         public object _nextInSequence;
-        public global::TypeId TypeId { get; set; }
+        public global::Sons.Ai.Vail.VailActorTypeId TypeId { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Ai.Vail.Group GetActiveGroup() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Ai.Vail.Thought GetActiveThought() {  return default!; }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _meleeWeapons;

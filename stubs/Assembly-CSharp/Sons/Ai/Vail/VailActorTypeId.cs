@@ -1,10 +1,8 @@
-// Stand-in for Assembly-CSharp (Sons.Ai.Vail.VailActorTypeId): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (Sons.Ai.Vail.VailActorTypeId): the kind of an AI actor; Dortelio names no value.
 #nullable disable
 namespace Sons.Ai.Vail
 {
-    public partial class VailActorTypeId : global::Il2CppSystem.Object
+    public enum VailActorTypeId
     {
-        public VailActorTypeId(nint pointer) : base(pointer) { }
-        public VailActorTypeId() : base(global::System.IntPtr.Zero) { }
     }
 }
