@@ -9,7 +9,7 @@ public partial class IPlayerState : global::Il2CppSystem.Object
     public int Dying { get; set; }
     public bool RadioIsOn { get; set; }
     public int RadioTrackHash { get; set; }
-    public global::UnityEngine.Transform Transform { get; set; }
+    public global::Bolt.NetworkTransform Transform { get; set; }
     public global::Bolt.NetworkArray_Integer PlayerArmourIds { get; set; }
     public global::Bolt.NetworkArray_Integer HeldItems { get; set; }
     public global::Bolt.NetworkArray_Integer PlayerClothingIds { get; set; }

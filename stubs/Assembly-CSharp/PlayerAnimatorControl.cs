@@ -5,25 +5,25 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     public PlayerAnimatorControl(nint pointer) : base(pointer) { }
     public PlayerAnimatorControl() : base(global::System.IntPtr.Zero) { }
     public bool IsSwimming { get; set; }
-    public global::UnityEngine.Object rootTr;
-    public global::UnityEngine.Object rb;
-    public global::UnityEngine.Object _animator;
-    public global::UnityEngine.Object _playerScriptSetup;
-    public global::UnityEngine.Object _aboveWaterGroup;
-    public global::UnityEngine.Object _underWaterGroup;
+    public global::UnityEngine.Transform rootTr;
+    public global::UnityEngine.Rigidbody rb;
+    public global::UnityEngine.Animator _animator;
+    public global::playerScriptSetup _playerScriptSetup;
+    public global::UnityEngine.GameObject _aboveWaterGroup;
+    public global::UnityEngine.GameObject _underWaterGroup;
     public bool introCutScene;
     public bool _wasInWater;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisableSwimming() {  }
     public bool onRope;
     public float _disableSwimmingTimer;
     public float _forceDisableSwimmingAfter;
-    public global::FMOD.VECTOR _rootPosition;
+    public global::UnityEngine.Vector3 _rootPosition;
     public bool onRopeWithGroundBelow;
-    public global::FMOD.VECTOR _waterMinHeightRange;
+    public global::UnityEngine.Vector2 _waterMinHeightRange;
     public bool _swimLayerChange;
     public bool waterBlock;
     public float _underWaterOffset;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateUnderSurface(object arg0) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateUnderSurface(float arg0) {  }
     public bool _isUnderwater;
     public float _absCamX;
     public bool _isSwimmingUnderwater;
@@ -61,7 +61,7 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     public object _playerBaseState;
     public bool _isConnectedToLogSled;
     public bool fullyAttachedToSled;
-    public global::UnityEngine.Object _transform;
+    public global::UnityEngine.Transform _transform;
     public global::UnityEngine.Object playerCollider;
     public float _currentSledVelocity;
     public float _sledHorizontalVelocity;

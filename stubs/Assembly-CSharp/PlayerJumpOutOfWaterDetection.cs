@@ -4,6 +4,6 @@ public partial class PlayerJumpOutOfWaterDetection : global::UnityEngine.MonoBeh
 {
     public PlayerJumpOutOfWaterDetection(nint pointer) : base(pointer) { }
     public PlayerJumpOutOfWaterDetection() : base(global::System.IntPtr.Zero) { }
-    public global::UnityEngine.Object _collider;
+    public global::UnityEngine.Collider _collider;
     public float _angleThreshold;
 }

@@ -4,7 +4,7 @@ public partial class PlayerStats : global::UnityEngine.MonoBehaviour
 {
     public PlayerStats(nint pointer) : base(pointer) { }
     public PlayerStats() : base(global::System.IntPtr.Zero) { }
-    public global::UnityEngine.Object _inventory;
+    public global::TheForest.Items.Inventory.PlayerInventory _inventory;
     public global::UnityEngine.Animator _animator;
     public global::PlayerStats.DyingState _dyingState;
     public bool _playerIsDowned;

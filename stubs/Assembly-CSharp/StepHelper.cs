@@ -4,7 +4,7 @@ public partial class StepHelper : global::UnityEngine.MonoBehaviour
 {
     public StepHelper(nint pointer) : base(pointer) { }
     public StepHelper() : base(global::System.IntPtr.Zero) { }
-    public global::UnityEngine.Object _targetCollider;
+    public global::UnityEngine.CapsuleCollider _targetCollider;
     public global::UnityEngine.Vector3 _movementOffset;
     public global::UnityEngine.Vector3 _rotationOffset;
     public float _maxMagnitude;

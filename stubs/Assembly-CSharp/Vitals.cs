@@ -6,17 +6,17 @@ public partial class Vitals : global::UnityEngine.MonoBehaviour
     public Vitals() : base(global::System.IntPtr.Zero) { }
     public bool _hasDied;
     public global::BreathingData LungBreathing { get; set; }
-    public global::Sons.StatSystem.Stat _health;
+    public global::Sons.StatSystem.HealthStat _health;
     public int _lowHealthThreshold;
-    public global::Sons.StatSystem.Stat _sickness;
+    public global::Sons.StatSystem.SicknessStat _sickness;
     public float _targetHealth;
     public global::Sons.StatSystem.StatsManager _statsManager;
-    public global::Sons.StatSystem.Stat _strength;
-    public global::Sons.StatSystem.Stat _vitality;
-    public global::Sons.StatSystem.Stat _stamina;
-    public global::Sons.StatSystem.Stat _hydration;
-    public global::Sons.StatSystem.Stat _fullness;
-    public global::Sons.StatSystem.Stat _rested;
+    public global::StrengthStat _strength;
+    public global::VitalityStat _vitality;
+    public global::StaminaStat _stamina;
+    public global::HydrationStat _hydration;
+    public global::FullnessStat _fullness;
+    public global::RestedStat _rested;
     public global::Sons.Items.Core.StatRecipe _activeCookingBuffRecipe;
     public object _cookingRecipeDatabase;
     public float _hydrationDrainBuffModifier;

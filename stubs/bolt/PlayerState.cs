@@ -124,12 +124,12 @@ public partial class PlayerState : global::Bolt.NetworkState
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool Get(string arg0, bool arg1) {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void IncCrafted(int arg0) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Set(string arg0, bool arg1) {  }
-    public object SharableStorage { get; set; }
-    public object HeldItemsWeaponMods { get; set; }
-    public object HeldRightHandItemPerishableState { get; set; }
-    public object HeldRightHandItemDismemberState { get; set; }
-    public object StoringItems { get; set; }
-    public object HeldItemEquipSlotTransfer { get; set; }
+    public global::Bolt.NetworkArray_Objects<global::Bolt.ItemInfo> SharableStorage { get; set; }
+    public global::Bolt.NetworkArray_Objects<global::HeldItemWeaponMods> HeldItemsWeaponMods { get; set; }
+    public global::PerishableItemInstanceModuleBoltData HeldRightHandItemPerishableState { get; set; }
+    public global::DismemberItemInstanceModuleBoltData HeldRightHandItemDismemberState { get; set; }
+    public global::Bolt.StoredItemsData StoringItems { get; set; }
+    public global::HeldItemSlotTransfer HeldItemEquipSlotTransfer { get; set; }
     public object OnknockBackTrigger { get; set; }
     public object Animators { get; set; }
 }

@@ -246,7 +246,7 @@ internal sealed class PlayerArmourRoute : IDisposable
     {
         var result = Datagrams.Send(_bridge.Peer, bytes);
         if (result == DatagramSendResult.WindowFull) return false;
-        if (result != DatagramSendResult.Sent) throw new InvalidOperationException("Armour transport is uncertain: " + result);
+        if (result != DatagramSendResult.Queued) throw new InvalidOperationException("Armour transport is uncertain: " + result);
         return true;
     }
 

@@ -688,7 +688,7 @@ public sealed class PlayerBridge : IDisposable
                 return DatagramSendResult.WindowFull;
             var result = Send(packet[..written]);
             if (result != DatagramSendResult.WindowFull) _sentSequence = motion.Sequence;
-            if (result == DatagramSendResult.Sent)
+            if (result == DatagramSendResult.Queued)
             {
                 // An input is recorded only when the send reports Sent, while _sentSequence
                 // advances on any result except WindowFull. An input that failed to send can
@@ -1083,7 +1083,7 @@ public sealed class PlayerBridge : IDisposable
             // A receipt is one-shot: it is cleared once sent and re-armed only when a repeated
             // acknowledgement for the completed approval arrives.
             if (!_disposed && kind == PlayerBridgeProtocol.ModeTransitionPacketKind.Receipt &&
-                result == DatagramSendResult.Sent) _modeReceiptPending = false;
+                result == DatagramSendResult.Queued) _modeReceiptPending = false;
         }
         catch (Exception ex) { Retire(ex); }
         finally { _busy = false; }

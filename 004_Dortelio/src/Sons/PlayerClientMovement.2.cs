@@ -116,7 +116,7 @@ namespace Dortelio.Sons
             // An acknowledgement older than the history is ignored without stopping. Every other
             // non-ready status ends prediction.
             if (status == PlayerCorrectionStatus.StaleState) return;
-            if (status != PlayerCorrectionStatus.Ready)
+            if (status != PlayerCorrectionStatus.Prepared)
             { Stop("Climb acknowledgement requires resynchronization (" + status + ")."); return; }
             // Once anything has been written, a failure is reported as unconfirmed rather than as
             // a preflight failure, because the rig may already be partly corrected.

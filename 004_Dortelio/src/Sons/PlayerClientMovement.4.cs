@@ -108,7 +108,7 @@ namespace Dortelio.Sons
                 _active = this;
                 _presentation = new ReplicaPresentation(this, second);
                 _presentation.Start();
-                if (!Coroutines.TryStartObserved(ObservePhysics(), OnCoroutineCompleted, out var routine, out detail))
+                if (!Dortelio.Loader.Coroutines.TryStartObserved(ObservePhysics(), OnCoroutineCompleted, out var routine, out detail))
                 {
                     Stop(detail);
                     detail = StopReason;
@@ -120,7 +120,7 @@ namespace Dortelio.Sons
                 if (_disposed && routine != null)
                 {
                     _coroutine = null;
-                    Coroutines.StopOwned(routine);
+                    Dortelio.Loader.Coroutines.StopOwned(routine);
                 }
                 if (routine == null || _disposed || !Current())
                 {
@@ -353,10 +353,10 @@ namespace Dortelio.Sons
                 else if (!__instance._isJumping) movement._jumpLatched = false;
                 if (movement._jumpLatched)
                 {
-                    movement._sample.MoveButtons |= PlayerMoveButtons.Jump;
+                    movement._sample = movement._sample with { MoveButtons = movement._sample.MoveButtons | PlayerMoveButtons.Jump };
                 }
-                movement._sample.JumpSequence = movement._jumpSequence;
-                movement._sample.RunPressSequence = movement._runPressSequence;
+                movement._sample = movement._sample with { JumpSequence = movement._jumpSequence };
+                movement._sample = movement._sample with { RunPressSequence = movement._runPressSequence };
                 movement._jumpPending = false;
                 movement._insideFixed = false;
                 movement._awaitingPhysics = true;
@@ -673,7 +673,7 @@ namespace Dortelio.Sons
             // own _disposed check.
             if (routine != null && !_insideCoroutine)
             {
-                try { Coroutines.StopOwned(routine); }
+                try { Dortelio.Loader.Coroutines.StopOwned(routine); }
                 catch (Exception ex)
                 {
                     StopReason ??= "Observation cleanup unconfirmed (" + ex.GetType().Name + ").";

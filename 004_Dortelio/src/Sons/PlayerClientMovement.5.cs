@@ -587,7 +587,7 @@ public sealed partial class PlayerClientMovement : IDisposable
                 Stop("Sent native input outlived its bounded prediction history.");
                 return;
             }
-            _nativePredictions[sentSlot].Sent = true;
+            _nativePredictions[sentSlot] = _nativePredictions[sentSlot] with { Sent = true };
             _nativeUnsent = default;
         }
         else if (result != DatagramSendResult.WindowFull)
@@ -702,9 +702,9 @@ public sealed partial class PlayerClientMovement : IDisposable
         }
         var outcome = _history.TryPrepareCorrection(state.Motion, _limits.Position,
             _limits.Velocity, out var correction);
-        // Stale states are skipped silently; any other outcome except Applied stops.
+        // Stale states are skipped silently; any other outcome except Prepared stops.
         if (outcome == PlayerCorrectionStatus.StaleState) return;
-        if (outcome != PlayerCorrectionStatus.Applied)
+        if (outcome != PlayerCorrectionStatus.Prepared)
         {
             Stop("Native glider state requires resynchronization (" + outcome + ").");
             return;

@@ -150,10 +150,10 @@ public sealed partial class PlayerClientMovement : IDisposable
         }
 
         var preflight = _history.TryPrepareCorrection(state, _limits.Position, _limits.Velocity, out var request);
-        // A stale state is dropped silently; every status other than NoRecordedCorrection stops
+        // A stale state is dropped silently; every status other than Prepared stops
         // movement.
         if (preflight == PlayerCorrectionStatus.StaleState) return;
-        if (preflight != PlayerCorrectionStatus.NoRecordedCorrection) {
+        if (preflight != PlayerCorrectionStatus.Prepared) {
             Stop("Authoritative state requires resynchronization (" + preflight + ").");
             return;
         }

@@ -226,7 +226,7 @@ public sealed partial class PlayerClientMovement : IDisposable
 		internal PlayerMotionFlags ReadMotionFlags()
 		{
 			PlayerMotionFlags flags = (Character._isGrounded ? PlayerMotionFlags.Grounded : PlayerMotionFlags.None)
-				| (Character._IsCrouchActive_k__BackingField ? PlayerMotionFlags.Crouching : PlayerMotionFlags.None);
+				| (Character._IsCrouchActive_k__BackingField ? PlayerMotionFlags.Crouched : PlayerMotionFlags.None);
 			if (Character._isAnimControllerSwimming)
 			{
 				flags |= PlayerMotionFlags.Swimming;

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Bolt;
+using Event = Bolt.Event;
 using HarmonyLib;
 using Dortelio.Loader;
 using UdpKit;

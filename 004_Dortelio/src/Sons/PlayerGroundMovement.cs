@@ -115,7 +115,7 @@ public sealed class PlayerGroundMovement : IDisposable
 			// Timers start before physics is released. A failure now throws, so the catch stops
 			// the motor.
 			if (!TryStartStaminaObservation(out detail) ||
-				!Coroutines.TryStartObserved(ObserveSwimPhysics(), SwimCoroutineCompleted,
+				!Dortelio.Loader.Coroutines.TryStartObserved(ObserveSwimPhysics(), SwimCoroutineCompleted,
 					out _swimCoroutine, out detail))
 				throw new System.InvalidOperationException(detail);
 			if (!Current() || !_bridge.IsGroundMovementMode ||
@@ -1141,7 +1141,7 @@ public sealed class PlayerGroundMovement : IDisposable
 				_lastJumpSequence = input.JumpSequence;
 				_lastButtons = buttons;
 				var grounded = _controller.isGrounded ? PlayerMotionFlags.Grounded : PlayerMotionFlags.None;
-				var crouching = _crouched ? PlayerMotionFlags.Crouching : PlayerMotionFlags.None;
+				var crouching = _crouched ? PlayerMotionFlags.Crouched : PlayerMotionFlags.None;
 				var rotation = CanonicalRotation(_transform.rotation);
 				_pendingState = new PlayerMotionState(_bridge.Plan.Id,
 					_bridge.Plan.Generation, _bridge.NetworkId, ++_stateSequence,
@@ -2591,7 +2591,7 @@ public sealed class PlayerGroundMovement : IDisposable
 		_staminaExhaustedUntil = _staminaForceStop ? Time.time + _staminaProfile.ExhaustionWaitRemaining : float.NaN;
 		// Wait a real scheduler boundary before the first restoration, just as PAC's
 		// actor-local DelayedAction does after it enters gameplay.
-		if (!Coroutines.TryStartObserved(ObserveStamina(),
+		if (!Dortelio.Loader.Coroutines.TryStartObserved(ObserveStamina(),
 			StaminaCoroutineCompleted, out var coroutine, out detail)) return false;
 		_staminaCoroutine = coroutine;
 		return true;
@@ -2653,7 +2653,7 @@ public sealed class PlayerGroundMovement : IDisposable
 		// _staminaVitals is now null.
 		if (coroutine != null && !_insideStaminaCoroutine)
 		{
-			try { Coroutines.StopOwned(coroutine); }
+			try { Dortelio.Loader.Coroutines.StopOwned(coroutine); }
 			catch (Exception error) { StopReason ??= "Stamina observation cleanup unconfirmed (" +
 				error.GetType().Name + ")."; }
 		}
@@ -2725,7 +2725,7 @@ public sealed class PlayerGroundMovement : IDisposable
 			CreateMovementBody();
 			if (!modes.TryBindSwimBody(_swimBody, out detail, null)) throw new InvalidOperationException(detail);
 			_movementModes = modes;
-			if (!Current() || !Coroutines.TryStartObserved(ObserveSwimPhysics(),
+			if (!Current() || !Dortelio.Loader.Coroutines.TryStartObserved(ObserveSwimPhysics(),
 				SwimCoroutineCompleted, out _swimCoroutine, out detail))
 				throw new InvalidOperationException(detail);
 			if (!Current()) throw new InvalidOperationException("Carrier changed during swim enrollment.");
@@ -2840,7 +2840,7 @@ public sealed class PlayerGroundMovement : IDisposable
 			!_swimWaterJumpsEnabled && dynamics.SwimmingJumpTimerRunning ||
 			!SwimNativeProxiesQuiescent()) { Stop("The server swim profile or unsupported water-jump history changed."); return true; }
 		// The current speed comes from the motor's own value, not the live reading.
-		dynamics.CurrentSpeed = _swimCurrentSpeed;
+		dynamics = dynamics with { CurrentSpeed = _swimCurrentSpeed };
 		// Contact flags come from the body's contacts while it owns movement, and from the
 		// controller otherwise.
 		var collisionFlags = DynamicBodyActive ? _swimContacts._collFlags : _controller.collisionFlags;
@@ -2861,7 +2861,7 @@ public sealed class PlayerGroundMovement : IDisposable
 				collisionFlags, out reason)) { Stop(reason); return true; }
 			// The server property is running from before this step. PAC then gates jump
 			// and rewrites that property before executing its movement update.
-			dynamics.SwimmingJumpTimerRunning = WaterJumpTimerRunning(dynamics.WaterJump!.Value);
+			dynamics = dynamics with { SwimmingJumpTimerRunning = WaterJumpTimerRunning(dynamics.WaterJump!.Value) };
 		}
 		var modeInput = new PlayerMovementModeInput(hasInput ? input.Movement : Vector2.zero,
 			hasInput ? input.ViewPitch : 0f, newInput && !_swimWaterJumpsEnabled,
@@ -2869,8 +2869,8 @@ public sealed class PlayerGroundMovement : IDisposable
 		if (_staminaVitals != null)
 		{
 			var c = ReadStaminaConditions();
-			dynamics.RunningAllowed = ApplyRunningStamina(modeInput.Sprint,
-				dynamics.RunningAllowed, c.OverallSpeed, c.WalkToRunThreshold, dt);
+			dynamics = dynamics with { RunningAllowed = ApplyRunningStamina(modeInput.Sprint,
+				dynamics.RunningAllowed, c.OverallSpeed, c.WalkToRunThreshold, dt) };
 		}
 		if (!_movementModes.TryStepSwim(_swimBody, modeInput, dynamics,
 			out preview, out reason)) { Stop(reason); return true; }
@@ -3013,10 +3013,10 @@ public sealed class PlayerGroundMovement : IDisposable
 				_lastJumpSequence = input.JumpSequence;
 				_lastButtons = input.MoveButtons;
 				var rotation = CanonicalRotation(_swimBody.rotation);
-				var flags = (_swimStepState.Mode == PlayerMovementMode.Swim ? PlayerMotionFlags.SwimMode : PlayerMotionFlags.None)
+				var flags = (_swimStepState.Mode == PlayerMovementMode.Swim ? PlayerMotionFlags.Swimming : PlayerMotionFlags.None)
 					| (_swimStepState.IsUnderwater ? PlayerMotionFlags.Underwater : PlayerMotionFlags.None)
 					| (_swimGrounded ? PlayerMotionFlags.Grounded : PlayerMotionFlags.None)
-					| (_crouched ? PlayerMotionFlags.Crouching : PlayerMotionFlags.None);
+					| (_crouched ? PlayerMotionFlags.Crouched : PlayerMotionFlags.None);
 				_pendingState = new PlayerMotionState(_bridge.Plan.Id, _bridge.Plan.Generation,
 					_bridge.NetworkId, ++_stateSequence, input.Sequence, position, rotation,
 					velocity, flags) { MovementTransitionSequence = input.MovementTransitionSequence };
@@ -3035,7 +3035,7 @@ public sealed class PlayerGroundMovement : IDisposable
 		// still returns true; any other result stops the motor.
 		if (_pendingState.Sequence == 0u) return true;
 		var result = _bridge.SendState(_pendingState);
-		if (result == DatagramSendResult.Sent)
+		if (result == DatagramSendResult.Queued)
 			_pendingState = default;
 		else if (result != DatagramSendResult.WindowFull)
 		{ Stop("Authoritative movement publication failed (" + result + ")."); return false; }
@@ -3183,7 +3183,7 @@ public sealed class PlayerGroundMovement : IDisposable
 		_swimCoroutine = null;
 		if (coroutine != null && !_insideSwimCoroutine)
 		{
-			try { Coroutines.StopOwned(coroutine); }
+			try { Dortelio.Loader.Coroutines.StopOwned(coroutine); }
 			catch (Exception error) { StopReason ??= "Swim observation cleanup unconfirmed (" +
 				error.GetType().Name + ")."; }
 		}

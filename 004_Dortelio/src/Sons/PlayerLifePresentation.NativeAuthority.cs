@@ -868,11 +868,11 @@ internal sealed partial class PlayerLifePresentation {
                     throw new InvalidOperationException("Life equipment was not submitted to authority: " + detail);
                 if (stow) hand.Stow = intent; else hand.Restore = intent;
             }
-            // Pending and Unrecorded keep the pump waiting. A settled receipt must match owner,
+            // Pending and Accepted keep the pump waiting. A settled receipt must match owner,
             // direction, slot and item, and the actual hand must agree with it.
             switch (intent.ReadState()) {
                 case EquipmentIntentState.Pending:
-                case EquipmentIntentState.Unrecorded:
+                case EquipmentIntentState.Accepted:
                     detail = intent.Detail; return false;
                 case EquipmentIntentState.Settled:
                     if (intent.Owner != (object)_source || intent.IsStow != stow ||

@@ -96,7 +96,7 @@ internal sealed partial class PlayerLifePresentation {
         if (!_burnRequired || !_burnExecuted || CompletedSequence != _ticket.Sequence)
             return false;
         var value = _burnReceipt;
-        value.Kind = PlayerLifeBurnMessage.Acknowledgement;
+        value = value with { Kind = PlayerLifeBurnMessage.Acknowledgement };
         receipt = value;
         return true;
     }

@@ -226,7 +226,7 @@ namespace Dortelio.Sons
                             if (receiptSentAt == 0) return true;
                         }
                         var acknowledgement = _completed;
-                        acknowledgement.Kind = PlayerLifeMessage.Acknowledgement;
+                        acknowledgement = acknowledgement with { Kind = PlayerLifeMessage.Acknowledgement };
                         Send(in acknowledgement, out long sentAt);
                         if (sentAt != 0) _ackDue = false;
                     }
@@ -270,7 +270,7 @@ namespace Dortelio.Sons
             // A full send window is not an error: 0 leaves the frame unsent so callers retry on a
             // later pump. Any other result fails the route.
             if (result == DatagramSendResult.WindowFull) return 0;
-            if (result != DatagramSendResult.Sent) throw new InvalidOperationException(failureMessage + result);
+            if (result != DatagramSendResult.Queued) throw new InvalidOperationException(failureMessage + result);
             return Stopwatch.GetTimestamp();
         }
 
@@ -503,9 +503,9 @@ namespace Dortelio.Sons
         {
             // The stored frame stays a Prepare; each send copies it with the kind of the current
             // reply.
-            _drop = request; _drop.Kind = PlayerLifeDropMessage.Prepare;
+            _drop = request; _drop = _drop with { Kind = PlayerLifeDropMessage.Prepare };
             _dropPending = true;
-            _dropReceived = _dropReply = PlayerLifeDropMessage.None;
+            _dropReceived = _dropReply = default(PlayerLifeDropMessage);
             _dropLocalSettled = _dropReleased = _dropReleaseRequested = false;
             _dropSentAt = 0;
             // The presentation stays marked busy until CompleteForcedDrop clears it.
@@ -529,7 +529,7 @@ namespace Dortelio.Sons
             if (_completedDropReply)
             {
                 var reply = _completedDrop;
-                reply.Kind = PlayerLifeDropMessage.Released;
+                reply = reply with { Kind = PlayerLifeDropMessage.Released };
                 SendForcedDrop(in reply, out long releaseSentAt);
                 if (releaseSentAt != 0) _completedDropReply = false;
             }
@@ -564,7 +564,7 @@ namespace Dortelio.Sons
                     // once Released actually went out; later retries are answered from the
                     // completed copy.
                     if (_dropReceived != PlayerLifeDropMessage.Release) return;
-                    var done = _drop; done.Kind = PlayerLifeDropMessage.Released;
+                    var done = _drop; done = done with { Kind = PlayerLifeDropMessage.Released };
                     SendForcedDrop(in done, out long sentAt);
                     if (sentAt != 0) CompleteForcedDrop();
                     return;
@@ -589,9 +589,9 @@ namespace Dortelio.Sons
             }
             // Replies are limited to one per RetryTicks, except right after a stage change clears
             // _dropSentAt.
-            if (_dropReply == PlayerLifeDropMessage.None || (_dropSentAt != 0 &&
+            if (_dropReply == default(PlayerLifeDropMessage) || (_dropSentAt != 0 &&
                 Stopwatch.GetTimestamp() - _dropSentAt < RetryTicks)) return;
-            var frame = _drop; frame.Kind = _dropReply;
+            var frame = _drop; frame = frame with { Kind = _dropReply };
             SendForcedDrop(in frame, out _dropSentAt);
         }
 

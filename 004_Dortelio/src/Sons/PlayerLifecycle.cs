@@ -118,7 +118,7 @@ public sealed class PlayerLifecycle
         return result.Status switch
         {
             BoltMigrationStatus.Retired=>result.Receipt.Kind==BoltMigrationReceiptKind.Retired&&result.Receipt.NewNetworkId==0,
-            BoltMigrationStatus.Repaired or BoltMigrationStatus.Completed=>result.Receipt.Kind==BoltMigrationReceiptKind.Repaired&&session.NewNetworkId!=0
+            BoltMigrationStatus.ReferencesRepaired or BoltMigrationStatus.Completed=>result.Receipt.Kind==BoltMigrationReceiptKind.Repaired&&session.NewNetworkId!=0
                 &&result.Receipt.NewNetworkId==session.NewNetworkId,
             _=>false
         };}

@@ -4484,8 +4484,8 @@ public sealed class PlayerMigrationAdapter : IBoltPlayerMigrationAdapter
                     _peer,
                     _replacement!,
                     Role == BoltMigrationRole.Observer
-                        ? PlayerPreservation.AnimationRuntimeRole.Observer
-                        : PlayerPreservation.AnimationRuntimeRole.Source,
+                        ? PlayerPreservation.AnimationRuntimeRole.ObserverReplica
+                        : PlayerPreservation.AnimationRuntimeRole.SourceReplica,
                     AnimationLifetimeCurrent,
                     AnimationGameplayActive,
                     AnimationWritersHeld,

@@ -280,7 +280,7 @@ public sealed class PlayerMovementModes : IDisposable
     /// </summary>
     private static bool Valid(PlayerMovementModeSettings s) =>
         s.WaterLayerMask != 0 && s.RequiredWaterTag is not { Length: 0 } &&
-        s.OceanMode is OceanWaterMode.IncludeAll or OceanWaterMode.Ignore or
+        s.OceanMode is OceanWaterMode.Include or OceanWaterMode.Ignore or
             OceanWaterMode.IgnoreBelowTerrain &&
         float.IsFinite(s.MinimumOceanSpatialLength) && s.MinimumOceanSpatialLength >= 0 &&
         float.IsFinite(s.WaterlineOffset) && MathF.Abs(s.WaterlineOffset) <= 10f &&

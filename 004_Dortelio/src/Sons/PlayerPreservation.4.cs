@@ -45,7 +45,7 @@ namespace Dortelio.Sons
                 RequireCurrent(replacement, state, replacementId);
 
                 // From here on, writes may be partial. Any later exception reports
-                // CandidateApplied so the caller does not treat the replacement as untouched.
+                // Unconfirmed so the caller does not treat the replacement as untouched.
                 candidateApplied = true;
                 RestoreTransforms(state, data, bindings, referenceRemaps, retainedRigRoots);
                 RequireCurrent(replacement, state, replacementId);
@@ -63,9 +63,9 @@ namespace Dortelio.Sons
             catch (Exception exception)
             {
                 detail = Describe(exception);
-                // Rejected means nothing was written. CandidateApplied means the replacement may
+                // Rejected means nothing was written. Unconfirmed means the replacement may
                 // hold a mix of old and restored values.
-                return candidateApplied ? BoltMigrationMutationResult.CandidateApplied : BoltMigrationMutationResult.Rejected;
+                return candidateApplied ? BoltMigrationMutationResult.Unconfirmed : BoltMigrationMutationResult.Rejected;
             }
             finally { _busy = false; }
         }

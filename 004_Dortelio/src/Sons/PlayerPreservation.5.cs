@@ -153,7 +153,7 @@ public static partial class PlayerPreservation
         catch (Exception ex)
         {
             detail = Describe(ex);
-            return sourceControl ? BoltMigrationMutationResult.Mutated : BoltMigrationMutationResult.Rejected;
+            return sourceControl ? BoltMigrationMutationResult.Unconfirmed : BoltMigrationMutationResult.Rejected;
         }
         finally { _busy = false; }
     }

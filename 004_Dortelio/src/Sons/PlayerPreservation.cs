@@ -397,7 +397,7 @@ public static partial class PlayerPreservation {
         if (!Enter()) return BoltMigrationMutationResult.Rejected;
         // Stays false until just before the first write. Any earlier failure returns `Rejected`,
         // meaning the replacement was not modified. After it is set, a failure returns
-        // `MutationUnknown`, because some fields may already hold restored values.
+        // `Unconfirmed`, because some fields may already hold restored values.
         var mayFail = false;
         try {
             RequireContext(peer);
@@ -553,7 +553,7 @@ public static partial class PlayerPreservation {
                 replacement,
                 state,
                 retainedRigRoots));
-            // A mismatch leaves the state partially written. The result is then `MutationUnknown`,
+            // A mismatch leaves the state partially written. The result is then `Unconfirmed`,
             // and the message says not to retry the partial writes.
             Require(
                 readBack.AsSpan().SequenceEqual(Encode(data)),
@@ -564,7 +564,7 @@ public static partial class PlayerPreservation {
         } catch (Exception error) {
             detail = Describe(error);
             return mayFail
-                ? BoltMigrationMutationResult.MutationUnknown
+                ? BoltMigrationMutationResult.Unconfirmed
                 : BoltMigrationMutationResult.Rejected;
         } finally {
             _busy = false;

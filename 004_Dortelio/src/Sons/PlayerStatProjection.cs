@@ -244,7 +244,7 @@ internal sealed class PlayerStatProjection : IDisposable
             detail = "Stat transport is busy; the next attempt will carry current absolute state.";
             return true;
         }
-        if (result != DatagramSendResult.Sent)
+        if (result != DatagramSendResult.Queued)
             throw new InvalidOperationException("Stat transport unavailable: " + result);
         _sendSequence = frame.Sequence;
         _lastSent = values;
@@ -379,7 +379,7 @@ internal sealed class PlayerStatProjection : IDisposable
         var expected = observed;
         // The 0x00FF00F0 flag bits are taken from _expected, so native changes there are not
         // compared. Every other bit, including 4u, must still match.
-        expected.Flags = (observed.Flags & 0xFF00FF0Fu) | (_expected.Flags & 0x00FF00F0u);
+        expected = expected with { Flags = (observed.Flags & 0xFF00FF0Fu) | (_expected.Flags & 0x00FF00F0u) };
         return expected == _expected;
     }
 
@@ -485,7 +485,7 @@ internal sealed class PlayerStatProjection : IDisposable
         if (!LifeBurningNumbersCurrent(owner, in ticket, in receipt)) return false;
         // Bit 4u is cleared here; LifeBurningNumbersCurrent requires it set while the fire is
         // still burning.
-        _expected.Flags &= ~4u;
+        _expected = _expected with { Flags = _expected.Flags & ~4u };
         _burnLifeSequence = ticket.Sequence;
         _burnStatFloor = receipt.StatSequenceFloor;
         // Raising the receive floor makes Receive reject frames at or below the burn receipt's
@@ -505,7 +505,7 @@ internal sealed class PlayerStatProjection : IDisposable
             Environment.CurrentManagedThreadId != _thread) return false;
         RequireCurrent();
         var before = _expected;
-        before.Flags &= ~4u;
+        before = before with { Flags = before.Flags & ~4u };
         var current = PlayerStatValues.Capture(_stats);
         // The commit is accepted only when the expected flags still carry 4u and the native fire
         // has fully ended (not on fire, burn time 0).
@@ -514,7 +514,7 @@ internal sealed class PlayerStatProjection : IDisposable
             var expected = current;
             // The captured life bits are replaced with the pre-burn life, so only the life field
             // may differ from before.
-            expected.Flags = (current.Flags & 0xFF00FF0Fu) | before.Life;
+            expected = expected with { Flags = (current.Flags & 0xFF00FF0Fu) | before.Life };
             return expected == before;
         }
         return false;
@@ -572,7 +572,7 @@ internal sealed class PlayerStatProjection : IDisposable
             _expected = values.Values;
             // The old life value is kept until the native action finishes; TryCompleteLife then
             // takes the captured life.
-            _expected.Flags = (values.Values.Flags & 0xFF00FF0Fu) | before;
+            _expected = _expected with { Flags = (values.Values.Flags & 0xFF00FF0Fu) | before };
             if (!SourceNumbersCurrent()) throw new InvalidOperationException(
                     "Life numeric readback failed.");
             detail = "Exact life numbers projected; native action completion is still required.";
@@ -611,8 +611,8 @@ internal sealed class PlayerStatProjection : IDisposable
             // transition.
             if (complete && (_stats._respawning || _stats._doFinalDeath)) complete = false;
             if (!complete) return false;
-            _expected.Flags = (_expected.Flags & 0xFF00FF0Fu) |
-                PlayerStatValues.Capture(_stats).Life;
+            _expected = _expected with { Flags = (_expected.Flags & 0xFF00FF0Fu) |
+                PlayerStatValues.Capture(_stats).Life };
             CompletedLifeSequence = checked((uint)ticket.Sequence);
             _lifePending = false;
             AwaitingLifePresentation = false;

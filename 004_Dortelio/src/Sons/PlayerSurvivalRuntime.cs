@@ -893,7 +893,7 @@ public sealed class PlayerSurvivalRuntime : IDisposable {
             return Fault("Health changed before its retained stat-damage tick settled.", out detail);
         }
         // Without hit detection, health stays as captured and the receipt reports
-        // UnstartedAlreadyDead.
+        // HitDetectionImmune.
         bool apply = owner.HitDetection;
         float health = apply ? Clamp(_vitals._health,
             _damageBefore - before.StatDamageDue) : _damageBefore;
@@ -915,7 +915,7 @@ public sealed class PlayerSurvivalRuntime : IDisposable {
             return Fault("The committed stat-damage readback was not acknowledged; do not replay it.", out detail);
         receipt = new PlayerStatDamageReceipt(owner.LifeGeneration, before.Revision,
             before.StatDamageDue, _damageBefore, health,
-            apply ? PlayerStatDamageResult.Applied : PlayerStatDamageResult.UnstartedAlreadyDead);
+            apply ? PlayerStatDamageResult.Applied : PlayerStatDamageResult.HitDetectionImmune);
         return true;
     }
 

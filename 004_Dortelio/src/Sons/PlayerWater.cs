@@ -73,8 +73,8 @@ internal readonly record struct PlayerWaterTransitionFrame(
         || BinaryPrimitives.ReadUInt64LittleEndian(bytes.Slice(56)) != 0) return false;
         byte wire = bytes[5];
         // Unknown kind bytes are refused before the enum cast.
-        if (wire != (byte)PlayerWaterTransitionMessage.Enter
-        && wire != (byte)PlayerWaterTransitionMessage.Exit) return false;
+        if (wire != (byte)PlayerWaterTransitionMessage.Committed
+        && wire != (byte)PlayerWaterTransitionMessage.Applied) return false;
         frame = new PlayerWaterTransitionFrame(
         (PlayerWaterTransitionMessage)wire,
         new PlayerWaterTransitionKey(

@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using Il2CppInterop.Runtime;
 using Dortelio.Loader;
 using Sons.Physics;
@@ -138,7 +139,7 @@ public sealed class PlayerWaterConfiguration {
         // SwimExitOffset.
         var value=new PlayerWaterConfiguration(sensor._waterLayerMask.value,
             sensor._blockerLayerMask.value,sensor._waterAndBlockerMask.value,tag,
-            sensor._oceanInteraction,sensor._objectWidth,controller._underWaterOffset,
+            (PlayerNativeOceanMode)sensor._oceanInteraction,sensor._objectWidth,controller._underWaterOffset,
             range.y,range.x,controller._forceDisableSwimmingAfter);
         if (!value.IsValid) return false;
         configuration=value; return true;
@@ -147,7 +148,7 @@ public sealed class PlayerWaterConfiguration {
     internal bool IsValid {
         get {
             // A cast from decoded bytes can produce any int, so only the three named modes pass.
-            if (NativeOceanMode is not PlayerNativeOceanMode.Included
+            if (NativeOceanMode is not PlayerNativeOceanMode.Float
                 and not PlayerNativeOceanMode.Ignore and not PlayerNativeOceanMode.IgnoreInCave
                 || !float.IsFinite(ObjectWidth) || !float.IsFinite(WaterlineOffset)
                 || !float.IsFinite(SwimEnterOffset) || !float.IsFinite(SwimExitOffset)
@@ -199,11 +200,11 @@ public sealed class PlayerWaterConfiguration {
             detail="Native IgnoreInCave depends on cached cave state/overrides; SDK IgnoreBelowTerrain is not equivalent.";
             return false;
         }
-        // Included maps to IncludeAndRespectRenderQueue. Only Ignore can reach the other branch,
+        // Float maps to Include. Only Ignore can reach the other branch,
         // because IgnoreInCave was rejected above.
         settings=new PlayerMovementModeSettings(WaterLayerMask,BlockerLayerMask,RequiredWaterTag,
-            NativeOceanMode==PlayerNativeOceanMode.Included
-                ? OceanWaterMode.IncludeAndRespectRenderQueue : OceanWaterMode.IgnoreBelowTerrain,
+            NativeOceanMode==PlayerNativeOceanMode.Float
+                ? OceanWaterMode.Include : OceanWaterMode.IgnoreBelowTerrain,
             ObjectWidth,WaterlineOffset,SwimEnterOffset,SwimExitOffset,ForceDisableSwimmingAfter);
         detail="Captured water settings are representable; explicit server qualification is still required.";
         return true;

@@ -1,4 +1,5 @@
 using System;
+using HarmonyLib;
 using System.Diagnostics;
 using Endnight.Utilities;
 using UnityEngine;
@@ -154,6 +155,36 @@ internal sealed partial class PlayerWaterPresentation : IDisposable
         }
         catch (Exception exception) { Fail(exception.Message); detail = FailureReason!; return false; }
         finally { _pumping = false; }
+    }
+
+    /// <summary>
+    /// Server side: sends the carrier's current water sample at most every 20 ms, and an unchanged
+    /// one again every 100 ms. A changed contact identity starts a new contact generation.
+    /// </summary>
+    bool Publish(out string detail)
+    {
+        if (!_server!.TryRead(out var sample, out detail)) throw new InvalidOperationException(detail);
+        var contact = new byte[PlayerWaterPresentationFrame.ContactLength];
+        _server.WritePresentationContact(contact);
+        if (_sendContact == null || !_sendContact.AsSpan().SequenceEqual(contact))
+        { _sendContact = contact; _contactGeneration++; }
+        var now = Stopwatch.GetTimestamp();
+        var unchanged = _lastSent is { } last && last with { Frame = sample.Frame } == sample &&
+            _sentContactGeneration == _contactGeneration;
+        if (now < _nextSend || (unchanged && now - _sentAt < HeartbeatInterval))
+        { detail = "No water sample is due."; return true; }
+        Span<byte> payload = stackalloc byte[PlayerWaterPresentationFrame.Length];
+        new PlayerWaterPresentationFrame(_bridge.Plan.Id, _bridge.Plan.Generation, _bridge.NetworkId,
+            _sendSequence + 1, _contactGeneration, sample).Write(payload, _sendContact);
+        var result = Datagrams.Send(_bridge.Peer, payload);
+        // A full window is retried on the next pump with the same sequence.
+        if (result == DatagramSendResult.WindowFull) { detail = "Water publication window full."; return true; }
+        if (result != DatagramSendResult.Queued)
+            throw new InvalidOperationException("Water publication transport unavailable: " + result);
+        _sendSequence++; _lastSent = sample; _sentContactGeneration = _contactGeneration;
+        _sentAt = now; _nextSend = now + SendInterval;
+        detail = "Current carrier water sample published.";
+        return true;
     }
 
     void Receive(Datagram datagram)
@@ -601,7 +632,7 @@ internal sealed partial class PlayerWaterPresentation : IDisposable
             {
                 var admission = inventory.TryBeginSwimmingEntry(_swimmingCommit, _swimmingRoute, out detail);
                 if (admission == BoltMigrationAdmission.Rejected) throw new InvalidOperationException(detail);
-                if (admission == BoltMigrationAdmission.Deferred) return true;
+                if (admission == BoltMigrationAdmission.Pending) return true;
                 _swimmingNativeAttempted = true;
                 SwimmingNativeCallbackActive = true;
                 var changed = false;
@@ -620,7 +651,7 @@ internal sealed partial class PlayerWaterPresentation : IDisposable
             // swimming.
             var pump = inventory.TryPumpSwimmingEntry(_swimmingCommit, out detail);
             if (pump == BoltMigrationAdmission.Rejected) throw new InvalidOperationException(detail);
-            if (pump == BoltMigrationAdmission.Deferred) return true;
+            if (pump == BoltMigrationAdmission.Pending) return true;
             RequireNativeSwimmingCurrent();
             if (!_sourceAnimation!.IsSwimming)
                 throw new InvalidOperationException("Swimming latch changed before equipment settlement.");
@@ -651,7 +682,7 @@ internal sealed partial class PlayerWaterPresentation : IDisposable
         // WindowFull is a soft refusal with a zero send time. Any other result that is not Sent is
         // fatal.
         if (result == DatagramSendResult.WindowFull) return;
-        if (result != DatagramSendResult.Sent)
+        if (result != DatagramSendResult.Queued)
             throw new InvalidOperationException("Swimming edge transport unavailable: " + result);
         sent = Stopwatch.GetTimestamp();
     }

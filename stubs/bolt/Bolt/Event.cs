@@ -15,7 +15,7 @@ namespace Bolt
         public uint Sequence { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FreeStorage() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send() {  }
-        public object Reliability { get; set; }
+        public global::Bolt.ReliabilityModes Reliability { get; set; }
         public object SourceConnection { get; set; }
     }
 }

@@ -37,7 +37,7 @@ namespace Sons.Input
             public Actions(nint pointer) : base(pointer) { }
             public Actions() : base(global::System.IntPtr.Zero) { }
             public static global::Sons.Input.InputSystem.Action Run { get; set; }
-            public static object Vertical { get; set; }
+            public static global::Sons.Input.InputSystem.Action Vertical { get; set; }
             public static object PrimaryAction { get; set; }
             public static object Reload { get; set; }
         }

@@ -6,13 +6,13 @@ namespace Sons.Physics
     {
         public WaterLevelSensor(nint pointer) : base(pointer) { }
         public WaterLevelSensor() : base(global::System.IntPtr.Zero) { }
-        public global::Il2CppSystem.Object _rigidBody;
+        public global::UnityEngine.Rigidbody _rigidBody;
         public bool _isInWater;
         public bool _isInOcean;
-        public object _lastWaterCollider;
+        public global::UnityEngine.Collider _lastWaterCollider;
         public object _overrideCheckInCaveAction;
-        public object _trackedColliders;
-        public object _trackedOceanColliders;
+        public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Collider> _trackedColliders;
+        public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Collider> _trackedOceanColliders;
         public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Collider> _insideColliderResult;
         public float _cachedWaterHeight;
         public float _cachedWaterDepth;
@@ -25,10 +25,10 @@ namespace Sons.Physics
         public int _lastInCaveCheckFrame;
         public float _triggerStayCheckIntervalOffset;
         public int _cachedThreadRunnerInstanceId;
-        public object _tagFilter;
-        public object _waterLayerMask;
-        public object _blockerLayerMask;
-        public object _waterAndBlockerMask;
+        public global::Il2CppSystem.Collections.Generic.List<string> _tagFilter;
+        public global::UnityEngine.LayerMask _waterLayerMask;
+        public global::UnityEngine.LayerMask _blockerLayerMask;
+        public global::UnityEngine.LayerMask _waterAndBlockerMask;
         public int _oceanInteraction;
         public float _objectWidth;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object RayCastWaterLevel(global::UnityEngine.Vector3 arg0, global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Collider> arg1, int arg2, int arg3, ref float arg4, ref float arg5, ref global::UnityEngine.Vector3 arg6, ref float arg7, ref global::UnityEngine.Collider arg8) {  return default!; }

@@ -13,8 +13,8 @@ namespace Sons.StatSystem
         public object _collType;
         public float _heightOffset;
         public float _groundAngleMaxConstruction;
-        public int _smoothedLayerMask;
-        public object _collFlags;
+        public global::UnityEngine.LayerMask _smoothedLayerMask;
+        public global::UnityEngine.CollisionFlags _collFlags;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FixedUpdate() {  }
         public bool AnyPointBelow { get; set; }
         public global::Bolt.NetworkStorage _collCheck;

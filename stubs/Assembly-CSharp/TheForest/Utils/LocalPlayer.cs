@@ -26,7 +26,7 @@ namespace TheForest.Utils
         public static global::playerScriptSetup ScriptSetup { get; set; }
         public static global::PlayerStats Stats { get; set; }
         public static global::TheForest.Items.Inventory.PlayerInventory Inventory { get; set; }
-        public static global::UnityEngine.Object WaterLevelSensor { get; set; }
+        public static global::Sons.Physics.WaterLevelSensor WaterLevelSensor { get; set; }
         public static bool InWater { get; set; }
         public static bool IsInCaves { get; set; }
         public static global::UnityEngine.Transform _Transform_k__BackingField;
@@ -41,7 +41,7 @@ namespace TheForest.Utils
         public static global::Sons.Wearable.Clothing.PlayerClothingSystem ClothingSystem { get; set; }
         public static bool IsInWorld { get; set; }
         public static global::Vitals Vitals { get; set; }
-        public static global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _Stats_k__BackingField;
+        public static global::PlayerStats _Stats_k__BackingField;
         public static global::UnityEngine.Camera MainCam { get; set; }
         public static bool SpecialActions { get; set; }
         public static global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase State { get; set; }
@@ -53,12 +53,12 @@ namespace TheForest.Utils
         public static global::UnityEngine.Object PlayerStimuli { get; set; }
         public static global::UnityEngine.Transform _MainCamTr_k__BackingField;
         public global::TheForest.Items.Inventory.PlayerInventory _inventory;
-        public static global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _Vitals_k__BackingField;
+        public static global::Vitals _Vitals_k__BackingField;
         public static global::Endnight.Extensions.Grabber Grabber { get; set; }
         public static global::UnityEngine.Transform HeadTr { get; set; }
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _transform;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _stats;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _vitals;
+        public global::PlayerStats _stats;
+        public global::Vitals _vitals;
         public global::UnityEngine.Object _animControl;
         public global::UnityEngine.Object _fpc;
         public global::UnityEngine.Object _waterLevelSensor;

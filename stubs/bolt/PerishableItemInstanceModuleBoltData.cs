@@ -1,4 +1,4 @@
-// Stand-in for Assembly-CSharp (PerishableItemInstanceModuleBoltData): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for bolt (PerishableItemInstanceModuleBoltData): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
 public partial class PerishableItemInstanceModuleBoltData : global::Il2CppSystem.Object
 {

@@ -1,4 +1,4 @@
-// Stand-in for Assembly-CSharp (HeldItemSlotTransfer): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for bolt (HeldItemSlotTransfer): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
 public partial class HeldItemSlotTransfer : global::Il2CppSystem.Object
 {

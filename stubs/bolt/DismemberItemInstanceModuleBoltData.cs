@@ -1,4 +1,4 @@
-// Stand-in for Assembly-CSharp (DismemberItemInstanceModuleBoltData): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for bolt (DismemberItemInstanceModuleBoltData): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
 public partial class DismemberItemInstanceModuleBoltData : global::Il2CppSystem.Object
 {

@@ -1,4 +1,4 @@
-// Stand-in for Assembly-CSharp (HeldItemWeaponMods): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for bolt (HeldItemWeaponMods): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
 public partial class HeldItemWeaponMods : global::Il2CppSystem.Object
 {
