@@ -15,10 +15,10 @@ public partial class BoltPlayerSetup : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnClothingUnequipped(int arg0, object arg1) {  }
     public global::Sons.Weapon.DamageController _damageController;
     public global::BoltEntity _entity;
-    public global::UnityEngine.Object _inventory;
-    public global::UnityEngine.Object _inventoryProps;
-    public global::UnityEngine.Object _clothingSystem;
-    public global::UnityEngine.Object _raceSystem;
+    public global::TheForest.Items.Inventory.PlayerInventory _inventory;
+    public global::Sons.Player.InventoryProps _inventoryProps;
+    public global::Sons.Wearable.Clothing.PlayerClothingSystem _clothingSystem;
+    public global::Sons.Wearable.Race.PlayerRaceSystem _raceSystem;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
     public bool isTrigger;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Object GetTargetAnimator() {  return default!; }

@@ -54,10 +54,10 @@ public partial class IPlayerState : global::Il2CppSystem.Object
     public object Expression { get; set; }
     public object RightHandHeldItemIdFloat { get; set; }
     public object LeftHandItemIsInactive { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RaftTransform() {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void HeadVR() {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RightHandVR() {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LeftHandVR() {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ConnectedTransform() {  }
+    public global::Bolt.NetworkTransform RaftTransform { get; set; }
+    public global::Bolt.NetworkTransform HeadVR { get; set; }
+    public global::Bolt.NetworkTransform RightHandVR { get; set; }
+    public global::Bolt.NetworkTransform LeftHandVR { get; set; }
+    public global::Bolt.NetworkTransform ConnectedTransform { get; set; }
     public object OnknockBackTrigger { get; set; }
 }

@@ -4,7 +4,4 @@ public partial class StaminaStat : global::Sons.StatSystem.Stat
 {
     public StaminaStat(nint pointer) : base(pointer) { }
     public StaminaStat() : base(global::System.IntPtr.Zero) { }
-    public new int _currentValue;
-    public new float _min;
-    public new float _max;
 }

@@ -5,7 +5,6 @@ public partial class TemperatureStat : global::Sons.StatSystem.Stat
     public TemperatureStat(nint pointer) : base(pointer) { }
     public TemperatureStat() : base(global::System.IntPtr.Zero) { }
     public bool _interiorSpaceWarmth;
-    public new float _currentValue;
     public new float _baseValue;
     public float _freezingTemperature;
 }

@@ -4,7 +4,4 @@ public partial class VitalityStat : global::Sons.StatSystem.Stat
 {
     public VitalityStat(nint pointer) : base(pointer) { }
     public VitalityStat() : base(global::System.IntPtr.Zero) { }
-    public new float _currentValue;
-    public new float _min;
-    public new float _max;
 }

@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Text;
+using SonsSdk.Networking;
 using static SonsSdk.Networking.Packets;
 
 namespace Dortelio.Sons;

@@ -586,7 +586,7 @@ public sealed class PlayerSurvivalSnapshot
         var list = v._statsManager._stats;
         // The manager must register exactly nine stats, no more.
         if (list == null || list.WasCollected || list.Count != 9) return false;
-        var candidates = new[] { v._health, v._sickness, v._stamina, v._vitality, v._hydration, v._fullness, v._rested, v._strength, v._temperature };
+        var candidates = new global::Sons.StatSystem.Stat[] { v._health, v._sickness, v._stamina, v._vitality, v._hydration, v._fullness, v._rested, v._strength, v._temperature };
         for (var index = 0; index < candidates.Length; ++index)
         {
             if (candidates[index] == null || candidates[index].WasCollected) return false;

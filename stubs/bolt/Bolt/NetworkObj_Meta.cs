@@ -7,6 +7,6 @@ namespace Bolt
         public NetworkObj_Meta(nint pointer) : base(pointer) { }
         public NetworkObj_Meta() : base(global::System.IntPtr.Zero) { }
         public global::TypeId TypeId { get; set; }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase Properties { get; set; }
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Bolt.NetworkPropertyInfo> Properties { get; set; }
     }
 }

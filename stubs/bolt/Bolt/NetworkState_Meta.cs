@@ -7,6 +7,5 @@ namespace Bolt
         public NetworkState_Meta(nint pointer) : base(pointer) { }
         public NetworkState_Meta() : base(global::System.IntPtr.Zero) { }
         public new global::TypeId TypeId { get; set; }
-        public new global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Bolt.NetworkPropertyInfo> Properties { get; set; }
     }
 }

@@ -7,8 +7,8 @@ namespace Sons.Animation
         public AnimatorLayersController(nint pointer) : base(pointer) { }
         public AnimatorLayersController() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RegisterLayerBehaviourDisabler(global::Sons.Animation.ILayerBehaviourActivator arg0) {  }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _animator;
-        public object _layersData;
+        public global::UnityEngine.Animator _animator;
+        public global::Il2CppSystem.Collections.Generic.Dictionary<int, global::Sons.Animation.AnimatorLayersController.LayerData> _layersData;
         public partial class LayerBehaviours : global::Il2CppSystem.Object
         {
             public LayerBehaviours(nint pointer) : base(pointer) { }
@@ -26,7 +26,7 @@ namespace Sons.Animation
             public int Layer { get; set; }
             [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoveDisabler(global::Sons.Animation.ILayerBehaviourActivator arg0) {  }
             public object Behaviour { get; set; }
-            public object Disablers { get; set; }
+            public global::Il2CppSystem.Collections.Generic.List<global::Sons.Animation.ILayerBehaviourActivator> Disablers { get; set; }
         }
     }
 }

@@ -6,8 +6,5 @@ namespace Sons.StatSystem
     {
         public HealthStat(nint pointer) : base(pointer) { }
         public HealthStat() : base(global::System.IntPtr.Zero) { }
-        public new int _currentValue;
-        public new float _max;
-        public new float _min;
     }
 }

@@ -6,15 +6,15 @@ namespace Sons.Multiplayer.Gui
     {
         public PlayerListBase(nint pointer) : base(pointer) { }
         public PlayerListBase() : base(global::System.IntPtr.Zero) { }
-        public static global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _knownPlayers;
+        public static global::Il2CppSystem.Collections.Generic.Dictionary<global::BoltConnection, global::Sons.Multiplayer.Gui.PlayerListBase.KnownPlayerData> _knownPlayers;
         public partial class KnownPlayerData : global::Il2CppSystem.Object
         {
             public KnownPlayerData(nint pointer) : base(pointer) { }
             public KnownPlayerData() : base(global::System.IntPtr.Zero) { }
             public global::BoltConnection _Connection_k__BackingField;
             public ulong _SteamId_k__BackingField;
-            public object _CSteamId_k__BackingField;
-            public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _BoltEntity_k__BackingField;
+            public global::Steamworks.CSteamID _CSteamId_k__BackingField;
+            public global::BoltEntity _BoltEntity_k__BackingField;
         }
     }
 }

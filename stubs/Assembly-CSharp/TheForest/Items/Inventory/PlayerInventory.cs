@@ -64,7 +64,7 @@ namespace TheForest.Items.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool EquipPreviousLeftHandItem() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool EquipPreviousRightHandItem() {  return default!; }
         public object OnStashHeldItems { get; set; }
-        public object OnRightHandItemLit { get; set; }
+        public global::Il2CppSystem.Action<bool> OnRightHandItemLit { get; set; }
         public partial class _EquipSequence_d__190 : global::Il2CppSystem.Object
         {
             public _EquipSequence_d__190(nint pointer) : base(pointer) { }

@@ -1,0 +1,13 @@
+// Stand-in for Assembly-CSharp (Sons.Wearable.Clothing.PlayerClothingSystem): the player helper's members; plain fields, no game logic.
+#nullable disable
+namespace Sons.Wearable.Clothing
+{
+    public partial class PlayerClothingSystem
+    {
+        public global::Il2CppSystem.Delegate OnClothingUnequipped { get; set; }
+        public partial class ClothingHookupData
+        {
+            public global::UnityEngine.GameObject Instance { get; set; }
+        }
+    }
+}
