@@ -6,6 +6,6 @@ public partial class CaveEntrance : global::UnityEngine.MonoBehaviour
     public CaveEntrance() : base(global::System.IntPtr.Zero) { }
     public object _areaId;
     public global::UnityEngine.Component _trigger;
-    public object _onCaveEnteredEvent;
-    public object _onCaveExitedEvent;
+    public global::Il2CppSystem.Delegate _onCaveEnteredEvent;
+    public global::Il2CppSystem.Delegate _onCaveExitedEvent;
 }

@@ -5,6 +5,6 @@ public partial class Cheats : global::Il2CppSystem.Object
     public Cheats(nint pointer) : base(pointer) { }
     public Cheats() : base(global::System.IntPtr.Zero) { }
     public static bool GodModeEnabled { get; set; }
-    public static object Setup { get; set; }
-    public static object Overrides { get; set; }
+    public static global::Cheats.CheatSet Setup { get; set; }
+    public static global::Cheats.CheatSet Overrides { get; set; }
 }

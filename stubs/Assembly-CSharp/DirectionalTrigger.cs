@@ -11,10 +11,10 @@ public partial class DirectionalTrigger : global::UnityEngine.MonoBehaviour
     public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _trackedB;
     public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _toRemoveA;
     public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _toRemoveB;
-    public object _trackedObjects;
-    public object _trackedDirections;
-    public object _inTransitions;
-    public global::Il2CppSystem.Action _onExitedAEvent;
-    public global::Il2CppSystem.Action _onExitedBEvent;
+    public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _trackedObjects;
+    public global::Il2CppSystem.Collections.Generic.List<int> _trackedDirections;
+    public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _inTransitions;
+    public global::Il2CppSystem.Action<global::UnityEngine.GameObject> _onExitedAEvent;
+    public global::Il2CppSystem.Action<global::UnityEngine.GameObject> _onExitedBEvent;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LateUpdateManaged() {  }
 }

@@ -7,6 +7,6 @@ public partial class FilterTriggerCollider : global::UnityEngine.MonoBehaviour
     public object _layerMask;
     public string _tagFilter;
     public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _trackedObjects;
-    public global::Il2CppSystem.Delegate _onEnter;
-    public global::Il2CppSystem.Delegate _onExit;
+    public global::Il2CppSystem.Action<global::UnityEngine.GameObject> _onEnter;
+    public global::Il2CppSystem.Action<global::UnityEngine.GameObject> _onExit;
 }

@@ -48,7 +48,7 @@ public partial class FirstPersonCharacter : global::UnityEngine.MonoBehaviour
     public global::UnityEngine.Object setup;
     public float crouchHeight;
     public float _crouchColliderCenter;
-    public global::Il2CppSystem.Object _swimmingJumpTimer;
+    public global::Endnight.Utilities.Timer.AutoTimer _swimmingJumpTimer;
     public bool _blockWaterJump;
     public float _swimSpeed;
     public float _swimSpeedMultiplier;
@@ -91,7 +91,7 @@ public partial class FirstPersonCharacter : global::UnityEngine.MonoBehaviour
     public bool _forceStopRun;
     public bool doingClampInput;
     public bool _terrainColliderContact;
-    public object _velocity;
+    public global::UnityEngine.Vector3 _velocity;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FixedUpdate() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetTargetVelocity() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnJumpInput(bool arg0) {  }

@@ -17,5 +17,5 @@ public partial class HitPlayer : global::Il2CppSystem.Object
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::HitPlayer Create(global::BoltEntity arg0, global::EntityTargets arg1) {  return new HitPlayer(); }
     public object TargetConnection { get; set; }
     public object SourceConnection { get; set; }
-    public object Reliability { get; set; }
+    public global::Bolt.ReliabilityModes Reliability { get; set; }
 }

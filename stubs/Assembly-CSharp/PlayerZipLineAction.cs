@@ -18,7 +18,7 @@ public partial class PlayerZipLineAction : global::UnityEngine.MonoBehaviour
         public _PreserveExitVelocity_d__17(nint pointer) : base(pointer) { }
         public _PreserveExitVelocity_d__17() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext() {  return default!; }
-        public new global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase __4__this;
+        public new global::PlayerZipLineAction __4__this;
         public global::UnityEngine.Vector3 exitVelocity;
         public int __1__state;
         public float _t_5__2;

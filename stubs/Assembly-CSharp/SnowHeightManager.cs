@@ -4,6 +4,6 @@ public partial class SnowHeightManager : global::UnityEngine.MonoBehaviour
 {
     public SnowHeightManager(nint pointer) : base(pointer) { }
     public SnowHeightManager() : base(global::System.IntPtr.Zero) { }
-    public static global::UnityEngine.Behaviour _Instance_k__BackingField;
+    public static global::SnowHeightManager _Instance_k__BackingField;
     public global::SnowProfile _currentProfile;
 }

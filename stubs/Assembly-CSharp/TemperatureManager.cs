@@ -9,7 +9,7 @@ public partial class TemperatureManager : global::UnityEngine.MonoBehaviour
     public float _mountainPeakTemperature;
     public float _minIndoorTemperature;
     public float _maxIndoorTemperature;
-    public static global::UnityEngine.Behaviour _Instance_k__BackingField;
+    public static global::TemperatureManager _Instance_k__BackingField;
     public bool _minMaxValuesInitialized;
     public float _currentAmbientTemperature;
 }

@@ -6,8 +6,8 @@ public partial class TriggerProxy : global::UnityEngine.MonoBehaviour
     public TriggerProxy() : base(global::System.IntPtr.Zero) { }
     public bool _block;
     public string _tagFilter;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::System.Collections.Generic.List<global::UnityEngine.Collider> GetColliders() {  return default!; }
-    public global::Il2CppSystem.Delegate TriggerEnterEvent { get; set; }
-    public global::Il2CppSystem.Delegate TriggerExitEvent { get; set; }
-    public global::Il2CppSystem.Delegate TriggerStayEvent { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Collider> GetColliders() {  return default!; }
+    public global::Il2CppSystem.Action<global::UnityEngine.Collider> TriggerEnterEvent { get; set; }
+    public global::Il2CppSystem.Action<global::UnityEngine.Collider> TriggerExitEvent { get; set; }
+    public global::Il2CppSystem.Action<global::UnityEngine.Collider> TriggerStayEvent { get; set; }
 }

@@ -5,5 +5,5 @@ public partial class playerScriptSetup : global::UnityEngine.MonoBehaviour
     public playerScriptSetup(nint pointer) : base(pointer) { }
     public playerScriptSetup() : base(global::System.IntPtr.Zero) { }
     public bool HitDetection { get; set; }
-    public object _HitDetection_k__BackingField;
+    public bool _HitDetection_k__BackingField;
 }

@@ -106,7 +106,6 @@ public partial class PlayerState : global::Bolt.NetworkState
     public global::Bolt.NetworkTransform RightHandVR { get; set; }
     public global::Bolt.NetworkTransform LeftHandVR { get; set; }
     public global::Bolt.NetworkTransform ConnectedTransform { get; set; }
-    public global::UnityEngine.Animator Animator { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public new void GetDynamicInternal(string arg0, out int arg1) { arg1 = default!; }
     public new global::Il2CppSystem.Collections.Generic.List<global::Bolt.NetworkObj> RootObjects { get; set; }
     public new global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase RootState { get; set; }

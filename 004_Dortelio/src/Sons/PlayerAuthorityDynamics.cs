@@ -100,7 +100,7 @@ public sealed class PlayerAuthorityDynamics:IDisposable
     {
         // Only a live motor yielded to a non-ground mode with a nonzero transition sequence
         // qualifies. Zero is excluded so that sequence-1 below cannot wrap.
-        if(!OwnsCarrier(carrier,bridge)||_movement?.IsActive!=true||!_movement.IsYieldedToNativeMode||_movement.YieldedNativeMode is not PlayerClientMovement.NativeModeKey key||key.Mode==PlayerMovementMode.Ground||key.TransitionSequence==0||!PlayerBridgeProtocol.IsValidMovementModeKey(key))return false;
+        if(!OwnsCarrier(carrier,bridge)||_movement?.IsActive!=true||!_movement.IsYieldedToNativeMode||_movement.YieldedNativeMode is not PlayerClientMovement.NativeModeKey key||key.Mode==PlayerClientMovement.NativeMode.Ground||key.TransitionSequence==0||!PlayerBridgeProtocol.IsValidMovementModeKey(key))return false;
         // The bridge may have committed the yielded key itself or the ground key on either side of
         // it. For sequence 5, the yielded key, Ground(4) or Ground(6) is accepted. At
         // uint.MaxValue the +1 form is skipped so it cannot overflow.

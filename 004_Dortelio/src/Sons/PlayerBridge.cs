@@ -1135,6 +1135,49 @@ public sealed class PlayerBridge : IDisposable
         CanAccessModeTransitions() && !_server && ValidateCurrent() &&
         _ziplineTerminal is PlayerZiplineRecord terminal && terminal.Identity == identity &&
         terminal.Key == _movementModeKey;
+    /// <summary>
+    /// Writes one zipline record in the fixed 172-byte layout TryReceiveZipline reads.
+    /// </summary>
+    internal DatagramSendResult SendZiplineRecord(PlayerZiplineRecord record)
+    {
+        if (Environment.CurrentManagedThreadId != _thread) return DatagramSendResult.WrongThread;
+        if (_busy || !CanAccessModeTransitions()) return DatagramSendResult.Unavailable;
+        _busy = true;
+        try
+        {
+            if (!ValidateCurrent()) return DatagramSendResult.PeerUnavailable;
+            var id = record.Identity;
+            if (!Matches(id.MigrationId, id.Generation, id.NetworkId) || !ZiplineRecordValid(record))
+                return DatagramSendResult.InvalidPayload;
+            Span<byte> bytes = stackalloc byte[ZiplineRecordLength];
+            bytes.Clear();
+            BinaryPrimitives.WriteUInt32LittleEndian(bytes, ZiplineMagic);
+            bytes[4] = 2; bytes[5] = (byte)record.Kind;
+            id.MigrationId.TryWriteBytes(bytes.Slice(8, 16));
+            BinaryPrimitives.WriteUInt64LittleEndian(bytes[24..], id.Generation);
+            BinaryPrimitives.WriteUInt64LittleEndian(bytes[32..], id.NetworkId);
+            BinaryPrimitives.WriteUInt32LittleEndian(bytes[40..], id.TransitionSequence);
+            BinaryPrimitives.WriteUInt32LittleEndian(bytes[44..], record.RequestSequence);
+            BinaryPrimitives.WriteUInt64LittleEndian(bytes[48..], id.ControllerNetworkId);
+            BinaryPrimitives.WriteUInt64LittleEndian(bytes[56..], id.HookNetworkId);
+            bytes[64] = (byte)(id.DestinationIsAnchorA ? 1 : 0);
+            bytes[65] = (byte)(record.ReachedDestination ? 1 : 0);
+            BinaryPrimitives.WriteUInt32LittleEndian(bytes[68..], record.ExitSequence);
+            WriteZiplineVector(bytes[72..], record.Position); WriteZiplineRotation(bytes[84..], record.Rotation);
+            WriteZiplineVector(bytes[100..], record.Velocity); WriteZiplineVector(bytes[112..], record.RiderLocalPosition);
+            WriteZiplineRotation(bytes[124..], record.RiderLocalRotation);
+            BinaryPrimitives.WriteSingleLittleEndian(bytes[140..], record.ConnectedHeightOffset);
+            BinaryPrimitives.WriteUInt32LittleEndian(bytes[144..], record.MotionSequence);
+            BinaryPrimitives.WriteSingleLittleEndian(bytes[148..], record.ExitElapsed);
+            BinaryPrimitives.WriteSingleLittleEndian(bytes[152..], record.ExitMultiplier);
+            WriteZiplineVector(bytes[156..], record.ExitForce);
+            bytes[168] = (byte)(record.ExitForceActive ? 1 : 0);
+            return Send(bytes);
+        }
+        catch (Exception ex) { Retire(ex); return DatagramSendResult.Failed; }
+        finally { _busy = false; }
+    }
+
     bool TryReceiveZipline(ReadOnlySpan<byte> bytes)
     {
         // Datagrams starting with the zipline word are claimed here even when dropped, so they

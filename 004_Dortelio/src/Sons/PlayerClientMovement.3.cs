@@ -6,7 +6,6 @@ using Il2CppInterop.Runtime;
 using Dortelio.Loader;
 using Sons.Animation.Mae;
 using Sons.Gameplay;
-using Sons.Gameplay.Cart;
 using Sons.Gui;
 using Sons.Gameplay.ZipLines;
 using Bolt;

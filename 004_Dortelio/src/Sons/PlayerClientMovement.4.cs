@@ -3,20 +3,16 @@ namespace Dortelio.Sons
     using System;
     using System.Collections;
     using System.Runtime.CompilerServices;
-    using Endnight.Weapons;
     using HarmonyLib;
     using Dortelio.Loader;
     using RedLoader;
-    using RedLoader.Preferences.Types;
     using RedLoader.Utils;
     using global::Sons.Ai.Vail;
     using global::Sons.Gameplay;
     using global::Sons.Gameplay.GameSetup;
     using global::Sons.Input;
-    using global::Sons.Power;
     using global::Sons.StatSystem;
     using global::Sons.Weapon;
-    using TheForest.Tools;
     using TheForest.Utils;
     using UnityEngine;
 

@@ -625,7 +625,7 @@ public sealed partial class PlayerClientMovement : IDisposable
                 || !Same(entity, LocalPlayer.Entity) || !Same(bindings.Root, LocalPlayer.GameObject)
                 || !Same(entity.gameObject, bindings.Root)) return false;
             var candidate = new RetainedRig(bindings);
-            if (!candidate.MatchesObjects(requireControls: true, requireJump: false)) return false;
+            if (!candidate.MatchesObjects(validateTopology: true, nativeMode: false)) return false;
             rig = candidate;
             detail = "Exact local controller, body, controls, cameras and collider lifetimes captured without mutation.";
             return true;

@@ -87,7 +87,7 @@ public sealed partial class PlayerClientMovement : IDisposable
         if (Environment.CurrentManagedThreadId != _thread || _disposed || CartMigrationHeld
             || !_nativeModesInstalled || resolveGliderAnchor == null || _resolveGliderAnchor != null
             || _insideFixed || _awaitingPhysics || Time.inFixedTimeStep || _nativeMode != null
-            || _transition != null || !RetainedTargetCurrent(topology: true)
+            || _transition != null || !RetainedTargetCurrent(validateTopology: true)
             || (_activated && !CheckMode()))
             return false;
         _resolveGliderAnchor = resolveGliderAnchor;

@@ -4435,7 +4435,7 @@ public sealed class PlayerMigrationAdapter : IBoltPlayerMigrationAdapter
                     transition.Hash,
                     transition.AnyState,
                     transition.NormalizedTime,
-                    severForResume: false,
+                    instantTransition: false,
                     out detail)))
                 {
                     return false;

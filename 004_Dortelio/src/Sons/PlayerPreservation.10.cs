@@ -59,7 +59,7 @@ public static partial class PlayerPreservation
                 int scalarIndex = Array.FindIndex(Scalars, @field => @field.Name == "overallSpeed");
                 Require(scalarIndex >= 0, "The overallSpeed player schema changed.");
                 _state.GetDynamicInternal("overallSpeed", out int propertyIndex);
-                NetworkProperty_Mecanim property = ReadAnimatorProperty(_state, propertyIndex, Scalars[scalarIndex], mutable: true);
+                NetworkProperty_Mecanim property = ReadAnimatorProperty(_state, propertyIndex, Scalars[scalarIndex], ownerPull: true);
                 // Only overallSpeed is bound as a scalar; hSpeed and vSpeed are written directly
                 // on the state.
                 _binding = new AnimatorBinding(animator, controller, new[] { new AnimatorScalarBinding(scalarIndex, propertyIndex, property, property.OffsetStorage) });
@@ -94,7 +94,7 @@ public static partial class PlayerPreservation
             RequireAnimatorBinding(_entity, _state, _id, _binding);
             Require(Animator.enabled && ((Component)Animator).gameObject.activeInHierarchy && !Animator.applyRootMotion, "The server animator must remain enabled without root motion.");
             AnimatorScalarBinding scalar = _binding.Scalars[0];
-            NetworkProperty_Mecanim live = ReadAnimatorProperty(_state, scalar.PropertyIndex, Scalars[scalar.ScalarIndex], mutable: true);
+            NetworkProperty_Mecanim live = ReadAnimatorProperty(_state, scalar.PropertyIndex, Scalars[scalar.ScalarIndex], ownerPull: true);
             // Comparing both the native pointer and the storage offset catches a property that was
             // replaced or relocated since construction.
             Require(((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)live).Pointer == ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)scalar.Property).Pointer && ((NetworkProperty)live).OffsetStorage == scalar.StorageOffset, "The locomotion property binding changed.");

@@ -14,7 +14,6 @@ using Il2CppInterop.Runtime.Runtime;
 using Sons.Ai.Vail;
 using Sons.Animation.Mae;
 using Sons.Multiplayer;
-using Sons.Multiplayer.Game.Coop;
 using UnityEngine;
 
 namespace Dortelio.Sons;

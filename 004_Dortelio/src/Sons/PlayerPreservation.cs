@@ -53,7 +53,7 @@ public static partial class PlayerPreservation {
             return false;
         }
         try {
-            binding.Validate(requireServer: true);
+            binding.Validate(requireActive: true);
             return replicator.GetInstanceID() == binding._replicatorInstance;
         } catch (Exception) {
             binding._failed = true;
@@ -79,11 +79,11 @@ public static partial class PlayerPreservation {
             }
             // The binding is validated while detached before gameplay is checked, and again
             // attached afterwards. All three must pass for the clock to count as ready.
-            binding.Validate(allowDetached: true);
+            binding.Validate(requireActive: false);
             Require(
                 binding.GameplayActive,
                 "Aggregate animation gameplay is not active.");
-            binding.Validate(allowDetached: false);
+            binding.Validate(requireActive: false);
             return true;
         } catch (Exception) {
             return false;

@@ -53,9 +53,9 @@ public sealed class PlayerSleepReceiver : MonoBehaviour
     /// The runtime gets this component's native pointer so it can match the callback to its own
     /// receiver.
     /// </summary>
-    public void OnWentToSleep() => _owner?.ReceiveNativeSleep(Pointer, sleeping: true);
+    public void OnWentToSleep() => _owner?.ReceiveNativeSleep(Pointer, asleep: true);
 
-    public void OnWokeUp() => _owner?.ReceiveNativeSleep(Pointer, sleeping: false);
+    public void OnWokeUp() => _owner?.ReceiveNativeSleep(Pointer, asleep: false);
 
     private void OnDestroy() => _owner?.SleepReceiverDestroyed();
 }

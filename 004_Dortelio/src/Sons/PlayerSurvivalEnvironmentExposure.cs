@@ -272,7 +272,7 @@ internal sealed class PlayerSurvivalEnvironmentExposure : IDisposable
             _weather._wetnessCurrent,
             ReadRainIntensity(_weather),
             _stats._externalWetnessLevel,
-            _weather._cloudState == CloudState.PRECIPITATION,
+            (CloudState)_weather._cloudState == CloudState.Raining,
             _weather._isSnowing,
             overrides.ToArray(),
             _graphHistory);
@@ -401,7 +401,7 @@ internal sealed class PlayerSurvivalEnvironmentExposure : IDisposable
         }
         return live == _latest.OverrideCount
             && _latest.Snowing == _weather._isSnowing
-            && _latest.Raining == (_weather._cloudState == CloudState.PRECIPITATION);
+            && _latest.Raining == ((CloudState)_weather._cloudState == CloudState.Raining);
     }
     internal static PlayerExposureOverride Describe(WeatherSystemWetnessOverride value, ulong identity)
     {
@@ -769,7 +769,7 @@ internal sealed class PlayerSurvivalEnvironmentExposure : IDisposable
             {
                 // True only while inside a rain decision on this thread, with the weather
                 // precipitating and the rain type cache alive.
-                var deciding = _rainDecisionDepth > 0 && __instance._cloudState == CloudState.PRECIPITATION
+                var deciding = _rainDecisionDepth > 0 && (CloudState)__instance._cloudState == CloudState.Raining
                     && Alive(WeatherSystem._rainTypesCache);
                 foreach (var item in PlayerSurvivalEnvironmentExposureServer.Owners)
                 {

@@ -5,11 +5,7 @@ using Sons.Weapon;
 using RedLoader;
 using Sons;
 using Sons.Gameplay;
-using Sons.Gameplay.Avatar;
-using Sons.Gameplay.Fishing;
 using Sons.Gameplay.GameSetup;
-using Sons.Gameplay.Physics;
-using Sons.Gameplay.Stealth;
 using UnityEngine;
 
 namespace Dortelio.Sons;

@@ -8,9 +8,9 @@ namespace Sons.Areas
         public CaveEntranceManager() : base(global::System.IntPtr.Zero) { }
         public static bool IsInCaves { get; set; }
         public static bool IsInDeepCaves { get; set; }
-        public static global::Il2CppSystem.Delegate _onAreaMaskChanged;
-        public static global::Il2CppSystem.Delegate _onAreaMaskChangedPersistent;
-        public static global::Il2CppSystem.Delegate _onDeepCavesChanged;
+        public static global::Il2CppSystem.Action<global::Sons.Areas.AreaMask, global::Sons.Areas.AreaMask, global::Sons.Areas.PlayerType> _onAreaMaskChanged;
+        public static global::Il2CppSystem.Action<global::Sons.Areas.AreaMask, global::Sons.Areas.AreaMask, global::Sons.Areas.PlayerType> _onAreaMaskChangedPersistent;
+        public static global::Il2CppSystem.Action<bool> _onDeepCavesChanged;
         public static object CurrentAreaMask { get; set; }
     }
 }

@@ -10,8 +10,8 @@ namespace Sons.Areas
         public int _requestedCheckLeftExtentsFrame;
         public global::Il2CppSystem.Collections.Generic.List<global::TriggerProxy> _extents;
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::TriggerProxy> _activeExtents;
-        public object _extentsCallbacks;
-        public static bool _requestCheckLeftExtentsDelayFrames;
+        public global::Il2CppSystem.Collections.Generic.Dictionary<global::TriggerProxy, global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Il2CppSystem.Delegate>> _extentsCallbacks;
+        public static int _requestCheckLeftExtentsDelayFrames;
         public global::Il2CppSystem.Delegate _onCaveEnteredEvent;
         public global::Il2CppSystem.Delegate _onCaveExitedEvent;
         public global::Il2CppSystem.Delegate _onDeepCaveEnteredEvent;

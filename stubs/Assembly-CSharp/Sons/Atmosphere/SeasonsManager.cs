@@ -6,12 +6,12 @@ namespace Sons.Atmosphere
     {
         public SeasonsManager(nint pointer) : base(pointer) { }
         public SeasonsManager() : base(global::System.IntPtr.Zero) { }
-        public static global::UnityEngine.Behaviour _Instance_k__BackingField;
+        public static global::Sons.Atmosphere.SeasonsManager _Instance_k__BackingField;
         public object _activeSeason;
         public global::SeasonProperties _springProperties;
-        public object _summerProperties;
-        public object _fallProperties;
-        public object _winterProperties;
+        public global::SeasonProperties _summerProperties;
+        public global::SeasonProperties _fallProperties;
+        public global::SeasonProperties _winterProperties;
         public static bool _seasonSwitchInstant;
     }
 }

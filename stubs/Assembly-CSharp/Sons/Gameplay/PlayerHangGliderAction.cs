@@ -20,7 +20,7 @@ namespace Sons.Gameplay
         public float _pitch;
         public float _tilt;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void TriggerHitObstacle() {  }
-        public object _currentInput;
+        public global::UnityEngine.Vector3 _currentInput;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FixedUpdate() {  }
     }
 }

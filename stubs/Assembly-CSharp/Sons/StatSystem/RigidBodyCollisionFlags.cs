@@ -18,7 +18,7 @@ namespace Sons.StatSystem
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FixedUpdate() {  }
         public bool AnyPointBelow { get; set; }
         public global::Bolt.NetworkStorage _collCheck;
-        public global::Bolt.NetworkStorage _contacts;
+        public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.ContactPoint> _contacts;
         public bool _anyPointBelow;
         public bool _testBelow;
         public bool _inContact;

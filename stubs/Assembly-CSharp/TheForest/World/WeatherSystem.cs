@@ -9,11 +9,11 @@ namespace TheForest.World
         public static global::TheForest.World.WeatherSystem Instance { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ForceRain(int arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object GetRainTypes() {  return default!; }
-        public object _wetnessOverrides;
+        public global::Il2CppSystem.Collections.Generic.List<global::TheForest.World.WeatherSystemWetnessOverride> _wetnessOverrides;
         public float _wetnessCurrent;
-        public object _cloudState;
+        public int _cloudState;
         public bool _isSnowing;
-        public object _rainIntensities;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<float> _rainIntensities;
         public object _currentRainType;
         public static global::UnityEngine.Object _rainTypesCache;
         public float _triggerSnowAtDepth;

@@ -6,8 +6,8 @@ namespace TheForest.World
     {
         public WeatherSystemWetnessOverride(nint pointer) : base(pointer) { }
         public WeatherSystemWetnessOverride() : base(global::System.IntPtr.Zero) { }
-        public bool _wetnessOverride;
-        public bool _rainOverride;
+        public float _wetnessOverride;
+        public float _rainOverride;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnDisable() {  }
     }
 }

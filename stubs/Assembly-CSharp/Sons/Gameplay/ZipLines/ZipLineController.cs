@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Gameplay.ZipLines
 {
-    public partial class ZipLineController : global::UnityEngine.MonoBehaviour
+    public partial class ZipLineController : global::Bolt.EntityBehaviour
     {
         public ZipLineController(nint pointer) : base(pointer) { }
         public ZipLineController() : base(global::System.IntPtr.Zero) { }
@@ -15,7 +15,7 @@ namespace Sons.Gameplay.ZipLines
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DetachRiderFromHook(global::UnityEngine.Transform arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Gameplay.ZipLines.ZipLineAnchor GetDestinationAnchor(global::UnityEngine.Vector3 arg0, global::UnityEngine.Vector3 arg1) {  return default!; }
         public global::BoltEntity entity;
-        public object _hooks;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Gameplay.ZipLines.ZiplineHook> _hooks;
         public bool _shouldDaisiyChainZipline;
         public bool _connectingToAnotherZipline;
         public global::UnityEngine.Object _ziplineConnectionForAnchorA;

@@ -2,13 +2,13 @@
 #nullable disable
 namespace Sons.Gameplay.ZipLines
 {
-    public partial class ZiplineHook : global::UnityEngine.MonoBehaviour
+    public partial class ZiplineHook : global::Bolt.EntityBehaviour
     {
         public ZiplineHook(nint pointer) : base(pointer) { }
         public ZiplineHook() : base(global::System.IntPtr.Zero) { }
         public global::UnityEngine.Rigidbody _rigidbody;
         public global::BoltEntity entity;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase OnDetached { get; set; }
+        public global::Il2CppSystem.Delegate OnDetached { get; set; }
         public global::Il2CppSystem.Object OnDetachRequested { get; set; }
         public float _delayImpactCheckTime;
         public global::UnityEngine.RigidbodyInterpolation _originalInterpolation;

@@ -1,0 +1,12 @@
+// Stand-in for Assembly-CSharp (Endnight.Types.SingletonBoltBehaviour): only the members Dortelio calls; plain fields, no game logic.
+#nullable disable
+namespace Endnight.Types
+{
+    public partial class SingletonBoltBehaviour<T0> : global::UnityEngine.MonoBehaviour
+    {
+        public SingletonBoltBehaviour(nint pointer) : base(pointer) { }
+        public SingletonBoltBehaviour() : base(global::System.IntPtr.Zero) { }
+        public static T0 _instance;
+        public static bool TryGetInstance(out T0 instance) { instance = _instance; return instance != null; }
+    }
+}
