@@ -52,8 +52,8 @@ public partial class FirstPersonCharacter : global::UnityEngine.MonoBehaviour
     public bool _blockWaterJump;
     public float _swimSpeed;
     public float _swimSpeedMultiplier;
-    public object maxDiveVelocity;
-    public object _edgeWaterJumpMultiplier;
+    public float maxDiveVelocity;
+    public float _edgeWaterJumpMultiplier;
     public float _walkSpeed;
     public float _runSpeed;
     public float _strafeSpeed;

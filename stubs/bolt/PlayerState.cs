@@ -130,5 +130,5 @@ public partial class PlayerState : global::Bolt.NetworkState
     public global::Bolt.StoredItemsData StoringItems { get; set; }
     public global::HeldItemSlotTransfer HeldItemEquipSlotTransfer { get; set; }
     public object OnknockBackTrigger { get; set; }
-    public object Animators { get; set; }
+    public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Animator> Animators { get; set; }
 }

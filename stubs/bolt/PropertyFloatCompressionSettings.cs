@@ -4,7 +4,7 @@ public partial class PropertyFloatCompressionSettings : global::Il2CppSystem.Obj
 {
     public PropertyFloatCompressionSettings(nint pointer) : base(pointer) { }
     public PropertyFloatCompressionSettings() : base(global::System.IntPtr.Zero) { }
-    public bool _bits;
+    public int _bits;
     public float _pack;
     public float _read;
     public float _shift;

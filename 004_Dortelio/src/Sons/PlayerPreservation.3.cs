@@ -274,7 +274,7 @@ namespace Dortelio.Sons
                 Require(
                     render == null || simulate != null,
                     $"{Transforms[index].Name} has a render binding without a simulation binding.");
-                NetworkTransform network = Transforms[index].Read(state);
+                NetworkTransform network = Transforms[index].Get(state);
                 NetworkProperty_Transform property =
                     ReadTransformProperty(
                         state,

@@ -11,7 +11,6 @@ using Il2CppInterop.Runtime.Runtime;
 using Sons.Ai.Vail;
 using Sons.Animation.Mae;
 using Sons.Gameplay.GameSetup;
-using Sons.Gameplay.StatusEffects;
 using Sons.Save;
 using Sons.Weapon;
 using SonsSdk;
@@ -237,6 +236,23 @@ namespace Dortelio.Sons
             // Each NetworkValue element is treated as 24 bytes. With OffsetStorage 10 and property
             // offset 4, the slot starts at Pointer + 32 + 336.
             return (byte*)values.Pointer + 32 + 24 * index;
+        }
+        /// <summary>
+        /// Seeds the single current storage frame with the restored simulation pose, in the
+        /// property's space, with zero velocity, and reads the slots back.
+        /// </summary>
+        private static unsafe void ReseedTransformStorage(PlayerState state, TransformBinding binding, TransformData data, string name)
+        {
+            RequireFreshTransformStorage(state);
+            Require(state.Storage.Pointer == binding.Storage, $"{name} transform storage changed before reseeding.");
+            if (data.Simulate is null) return;
+            var storage = TransformStorage(state, binding.Property);
+            var local = binding.Property.Space == TransformSpaces.Local;
+            var position = local ? data.Simulate.LocalPosition : data.Simulate.Position;
+            var rotation = local ? data.Simulate.LocalRotation : data.Simulate.Rotation;
+            // Position, rotation and velocity are consecutive 24-byte slots.
+            *(Vector3*)storage = position; *(Quaternion*)(storage + 24) = rotation; *(Vector3*)(storage + 48) = Vector3.zero;
+            Require((*(Vector3*)storage).Equals(position) && (*(Quaternion*)(storage + 24)).Equals(rotation) && (*(Vector3*)(storage + 48)).Equals(Vector3.zero), $"{name} transform storage readback differs.");
         }
         private static void RequireFreshTransformStorage(PlayerState state)
         {

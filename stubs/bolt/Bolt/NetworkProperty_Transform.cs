@@ -10,8 +10,8 @@ namespace Bolt
         public static int ROTATION { get; set; }
         public static int VELOCITY { get; set; }
         public new long OffsetStorage { get; set; }
-        public bool PositionMask { get; set; }
-        public bool RotationMask { get; set; }
+        public int PositionMask { get; set; }
+        public int RotationMask { get; set; }
         public bool PositionEnabled { get; set; }
         public bool RotationEnabled { get; set; }
         public global::PropertyVectorCompressionSettings PositionCompression { get; set; }
@@ -20,8 +20,8 @@ namespace Bolt
         public new string PropertyName { get; set; }
         public new int OffsetProperties { get; set; }
         public global::Bolt.TransformSpaces Space { get; set; }
-        public object Extrapolation { get; set; }
-        public new object Interpolation { get; set; }
-        public object RotationCompression { get; set; }
+        public global::PropertyExtrapolationSettings Extrapolation { get; set; }
+        public new global::PropertyInterpolationSettings Interpolation { get; set; }
+        public global::PropertyQuaternionCompression RotationCompression { get; set; }
     }
 }

@@ -7,7 +7,12 @@ namespace Bolt
         public NetworkTransform(nint pointer) : base(pointer) { }
         public NetworkTransform() : base(global::System.IntPtr.Zero) { }
         public global::Il2CppSystem.Object Clamper { get; set; }
-        public static object __c;
+        public partial class __c : global::Il2CppSystem.Object
+        {
+            public __c(nint pointer) : base(pointer) { }
+            public __c() : base(global::System.IntPtr.Zero) { }
+            public static global::Il2CppSystem.Delegate __9__14_0;
+        }
         public global::UnityEngine.Transform Simulate { get; set; }
         public global::UnityEngine.Transform Render { get; set; }
         public global::Bolt.DoubleBuffer<global::UnityEngine.Vector3> RenderDoubleBufferPosition { get; set; }
