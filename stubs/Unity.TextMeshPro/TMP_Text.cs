@@ -39,6 +39,8 @@ public abstract partial class TMP_Text : MaskableGraphic
     public float lineSpacing { get; set; }
     public float wordSpacing { get; set; }
     public int maxVisibleCharacters { get; set; } = 99999;
+
+    public int maxVisibleLines { get; set; } = 99999;
     public bool isRightToLeftText { get; set; }
     public bool autoSizeTextContainer { get; set; }
 

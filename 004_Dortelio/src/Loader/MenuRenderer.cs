@@ -248,7 +248,7 @@ namespace Dortelio.Loader
                 // scroll inertia is active, so rows are not rebuilt under a drag. The due time is
                 // already advanced, so the next check comes 0.5 s later.
                 if (!IsPointerBusy(now) &&
-                    MenuState.RefreshProviderSnapshotsIfChanged(refreshModels: true)) {
+                    MenuState.RefreshProviderSnapshotsIfChanged(includeInputValues: true)) {
                     // The refresh can close the provider. In that case the page it owned no longer
                     // exists, and the menu falls back to the home page.
                     if (MenuState.IsProviderOpen) {
@@ -613,7 +613,7 @@ namespace Dortelio.Loader
                     // rejected text.
                     if (IsOpenProvider(intent.ProviderId) &&
                         !MenuState.SetInput(intent.ProviderId, intent.Scope, intent.FieldId, value ?? "")) {
-                        MenuState.RefreshProviderSnapshotsIfChanged(refreshModels: true);
+                        MenuState.RefreshProviderSnapshotsIfChanged(includeInputValues: true);
                         Render(rebuildNav: false);
                         return false;
                     }
@@ -1335,7 +1335,7 @@ namespace Dortelio.Loader
             _pageScroll = MenuScroll.Create(pane, "PageScroll", 60f, primary: true);
             _pageScroll.Primary = true;
             Grow(_pageScroll.Root);
-            _page = new PageView(_pageScroll.Content, OnRowIntent, viewerSelectable: true);
+            _page = new PageView(_pageScroll.Content, OnRowIntent);
             RectTransform footer = Band(pane, "PaneFooter", 52f, backed: true);
             _paneFooter = footer;
             _paneStatus = MenuLabel.Create(footer, "Status", 15f, MenuWidgets.MutedColor);

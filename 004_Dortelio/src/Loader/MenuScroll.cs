@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
+using Object = UnityEngine.Object;
 
 namespace Dortelio.Loader;
 
@@ -73,7 +74,7 @@ internal sealed class MenuScroll
     }
 
     internal static MenuScroll Create(Transform parent, string name, float basePitch,
-        bool isolateContent = false)
+        bool isolateContent = false, bool primary = false)
     {
         GameObject rootObject = new GameObject(name);
         rootObject.transform.SetParent(parent, false);
@@ -125,6 +126,7 @@ internal sealed class MenuScroll
         scrollRect.verticalScrollbarSpacing = ScrollbarSpacing;
 
         MenuScroll region = new MenuScroll(root, scrollRect, viewport.rectTransform, content, scrollbar, basePitch);
+        region.Primary = primary;
         Regions.Add(region);
         return region;
     }

@@ -1,4 +1,4 @@
-using Dortelio.Loader.Menu;
+using Object = UnityEngine.Object;
 using SonsSdk;
 using SUI;
 using UnityEngine;
@@ -85,7 +85,7 @@ internal sealed class ModalDialogs : ISdkModalDialogDriver
         if (GenericModalDialog.Instance)
             return;
 
-        var gui = Endnight.Types.SingletonBehaviour<Sons.Gui.ModalDialogManager>
+        var gui = Endnight.Types.SingletonBehaviour<global::Sons.Gui.ModalDialogManager>
             ._instance.GameStartingDialog._gui;
         GameObject staging = null;
         GameObject dialogObject = null;
@@ -101,19 +101,19 @@ internal sealed class ModalDialogs : ISdkModalDialogDriver
             dialogObject.SetActive(false);
             dialogObject.SetParent(SUI.SUI.SUIViewport.transform, false);
 
-            gui = dialogObject.GetComponent<Sons.Gui.DynamicModalDialogGui>();
+            gui = dialogObject.GetComponent<global::Sons.Gui.DynamicModalDialogGui>();
             var dialog = dialogObject.AddComponent<GenericModalDialog>();
-            dialog._titleTextObject = gui.TitleTextString.GetComponent<Sons.Gui.LinkTextGui>();
+            dialog._titleTextObject = gui.TitleTextString.GetComponent<global::Sons.Gui.LinkTextGui>();
             Object.DestroyImmediate(gui.TitleTextString);
             dialog._contentTextObject = gui.ContentTextString.GetComponent<TMPro.TextMeshProUGUI>();
             Object.DestroyImmediate(gui.ContentTextString);
-            dialog._cancelTextObject  = gui.BackTextString.GetComponent<Sons.Gui.LinkTextGui>();
+            dialog._cancelTextObject  = gui.BackTextString.GetComponent<global::Sons.Gui.LinkTextGui>();
             Object.DestroyImmediate(gui.BackTextString);
-            dialog._option1TextObject = gui.Option1TextString.GetComponent<Sons.Gui.LinkTextGui>();
+            dialog._option1TextObject = gui.Option1TextString.GetComponent<global::Sons.Gui.LinkTextGui>();
             Object.DestroyImmediate(gui.Option1TextString);
-            dialog._option2TextObject = gui.Option2TextString.GetComponent<Sons.Gui.LinkTextGui>();
+            dialog._option2TextObject = gui.Option2TextString.GetComponent<global::Sons.Gui.LinkTextGui>();
             Object.DestroyImmediate(gui.Option2TextString);
-            dialog._option3TextObject = gui.Option3TextString.GetComponent<Sons.Gui.LinkTextGui>();
+            dialog._option3TextObject = gui.Option3TextString.GetComponent<global::Sons.Gui.LinkTextGui>();
             Object.DestroyImmediate(gui.Option3TextString);
             dialog._option1Button = gui.Option1Button;
             // A fresh event drops listeners copied from the game's dialog, so clicks reach only

@@ -307,7 +307,7 @@ internal sealed class PageView
 
     private static MenuRow CardRow(MenuPage page)
     {
-        return new MenuRow { Key = CardKey, Label = page.Title, Value = page.Meta, Detail = page.Description, Tone = page.Tone };
+        return new MenuRow { Key = CardKey, Kind = MenuRowKind.Info, Label = page.Title, Value = page.Meta, Detail = page.Description, Tone = page.Tone };
     }
 
     private static MenuRow HeaderRow(MenuSection section)
@@ -323,6 +323,7 @@ internal sealed class PageView
         return new MenuRow
         {
             Key = HeaderKey(section.Key),
+            Kind = MenuRowKind.Info,
             Label = section.Title,
             Tone = tone,
             Control = section.Collapsible ? new MenuControl { Kind = MenuControlKind.Open, Editable = true } : MenuControl.None,

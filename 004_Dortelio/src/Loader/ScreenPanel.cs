@@ -152,7 +152,7 @@ internal sealed class ScreenPanel
             Flush(sections, pending, key, sectionTitle);
         }
 
-        return new MenuPage { Key = _viewKey!, Sections = sections };
+        return new MenuPage { Key = _viewKey!, Kind = MenuPageKind.Card, Sections = sections };
     }
 
     private static void Flush(List<MenuSection> sections, List<MenuRow> rows, string key, string title)

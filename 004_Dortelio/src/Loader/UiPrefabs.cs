@@ -8,6 +8,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.Localization.Components;
 using UnityEngine.Localization.PropertyVariants;
 using UnityEngine.UI;
+using Object = UnityEngine.Object;
 
 namespace Dortelio.Loader;
 

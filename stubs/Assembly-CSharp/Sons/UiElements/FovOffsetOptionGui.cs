@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.UiElements
 {
-    public partial class FovOffsetOptionGui : global::Il2CppSystem.Object
+    public partial class FovOffsetOptionGui : global::UnityEngine.MonoBehaviour
     {
         public FovOffsetOptionGui(nint pointer) : base(pointer) { }
         public FovOffsetOptionGui() : base(global::System.IntPtr.Zero) { }

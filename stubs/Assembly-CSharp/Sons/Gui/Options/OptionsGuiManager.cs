@@ -8,6 +8,6 @@ namespace Sons.Gui.Options
         public OptionsGuiManager() : base(global::System.IntPtr.Zero) { }
         public global::UnityEngine.Color _activeColor;
         public global::UnityEngine.Color _inactiveColor;
-        public object _optionGroups;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Gui.Options.OptionsGuiGroup> _optionGroups;
     }
 }

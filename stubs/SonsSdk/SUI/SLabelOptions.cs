@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace SUI;
 
-public partial class SLabelOptions : SUiElement<SLabelOptions>
+public partial class SLabelOptions : SUiElement<SLabelOptions, string>
 {
     public SLabelOptions(GameObject root) : base(root)
     {

@@ -34,7 +34,7 @@ public partial class SPanelOptions : SUiElement<SPanelOptions>
     /// <summary>Whether the panel's visibility follows a bound value.</summary>
     public bool VisibilityBound { get; private set; }
 
-    public SPanelOptions SetParent(Transform parent)
+    public new SPanelOptions SetParent(Transform parent)
     {
         Root.transform.SetParent(parent, false);
         return this;
