@@ -34,7 +34,7 @@ public readonly record struct PlayerEquipmentChange(
     private static bool IsEquipmentSlot(int slot) => (uint)(global::Sons.Items.Core.EquipmentSlot)slot <= 5u;
 }
 
-internal readonly record struct PlayerEquipmentFrame(
+internal record struct PlayerEquipmentFrame(
     Guid MigrationId,
     ulong Generation,
     ulong NetworkId,

@@ -212,8 +212,8 @@ public sealed partial class PlayerInventoryAuthority : IDisposable
         // downgraded to Unconfirmed, and the authority faults.
         if (_craftEffectsAwaitingSource && _nativeCraftReceipt is CraftReceipt receipt)
         {
-            receipt.State = CraftState.Unconfirmed;
-            receipt.Detail = "Inventory retired before source craft effects were acknowledged; no replay or refund.";
+            receipt = receipt with { State = CraftState.Unconfirmed,
+            Detail = "Inventory retired before source craft effects were acknowledged; no replay or refund." };
             _nativeCraftReceipt = receipt;
             Fault(receipt.Detail);
         }

@@ -30,7 +30,7 @@ namespace Dortelio.Sons
         private PlayerEquipmentChange? _equipNotification;
         private PendingGrant _grant;
         private CraftingRecipeDatabase _craftRouteDatabase;
-        private PlayerState _craftCounters;
+        private global::Sons.Player.PlayerState _craftCounters;
         private IntPtr _craftCounterData;
         private CraftEffectsSnapshot _nativeCraftEffects;
         private bool _craftEffectsAwaitingSource;
@@ -58,7 +58,7 @@ namespace Dortelio.Sons
 
         public bool HasPendingNativeCraftEffects { get { return _craftEffectsAwaitingSource; } }
 
-        public bool TryBindCraftingRoute(CraftingRecipeDatabase database, PlayerState counters, out string detail)
+        public bool TryBindCraftingRoute(CraftingRecipeDatabase database, global::Sons.Player.PlayerState counters, out string detail)
         {
             detail = "Craft route needs an idle approved account, trusted recipe database and restored disabled actor counters.";
             BoltEntity target;

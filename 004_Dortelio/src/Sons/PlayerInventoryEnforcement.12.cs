@@ -203,7 +203,7 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
         long _stowRequestStarted, _stowRequestSent, _equipRequestStarted, _equipRequestSent;
         EquipmentTransfer _nativeEquip;
         EquipmentIntent _equipmentIntent;
-        InventoryProps _equipProps;
+        global::Sons.Player.InventoryProps _equipProps;
         global::Sons.Inventory.ItemInstanceModuleUpdater _detachedUpdater;
         nint _detachedUpdateEvent;
         static bool _perishableUpdating, _perishableUpdateEntered, _perishableStateEntered;

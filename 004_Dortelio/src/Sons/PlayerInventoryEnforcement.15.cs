@@ -113,8 +113,8 @@ namespace Dortelio.Sons
                     frame.Key,
                     frame.ItemId,
                     1,
-                    SourceStow: false,
-                    GrantHeld: false)
+                    IsGrant: false,
+                    Applied: false)
                 { IsEquipmentEquip = true };
                 RefreshEquipmentIntent();
             }
@@ -340,8 +340,8 @@ namespace Dortelio.Sons
                 _sourceEquipFrame.Key,
                 _sourceEquipFrame.ItemId,
                 1,
-                SourceStow: false,
-                GrantHeld: true)
+                IsGrant: false,
+                Applied: true)
             { IsEquipmentEquip = true };
             RefreshEquipmentIntent();
             Detail = "Native equip completed after exact coroutine termination, " +
@@ -357,6 +357,43 @@ namespace Dortelio.Sons
             if (!OnThread || IsDisposed || IsFaulted || !SourceEquipPending || _nativeEquip == null)
                 return;
             _nativeEquip.ObserveHeldInitialized(_equipProps, held, definition, instance);
+        }
+
+        Il2CppSystem.Action<GameObject, global::Sons.Player.InventoryProps.PropDefinition,
+            global::Sons.Inventory.ItemInstance> _equipListener;
+
+        /// <summary>
+        /// Adds ObserveEquipInitialized to the live inventory props once, keeping any other
+        /// subscriber. A props object other than the one already bound refuses.
+        /// </summary>
+        private bool RetainEquipListener()
+        {
+            var props = _inventory?._InventoryProps_k__BackingField;
+            if (props == null || props.WasCollected || !props) return false;
+            if (_equipProps != null) return _equipProps.Pointer == props.Pointer;
+            _equipListener ??= new Action<GameObject, global::Sons.Player.InventoryProps.PropDefinition,
+                global::Sons.Inventory.ItemInstance>(ObserveEquipInitialized);
+            var current = props.OnHeldItemInitialized;
+            props.OnHeldItemInitialized = current == null ? _equipListener :
+                Il2CppSystem.Delegate.Combine(current, _equipListener).Cast<Il2CppSystem.Action<GameObject,
+                    global::Sons.Player.InventoryProps.PropDefinition, global::Sons.Inventory.ItemInstance>>();
+            _equipProps = props;
+            return true;
+        }
+
+        /// <summary>
+        /// Removes the same delegate instance RetainEquipListener added; Remove yields null when
+        /// it was the last subscriber.
+        /// </summary>
+        private void ReleaseEquipListener()
+        {
+            var props = _equipProps;
+            _equipProps = null;
+            if (props == null || props.WasCollected || _equipListener == null) return;
+            var current = props.OnHeldItemInitialized;
+            props.OnHeldItemInitialized = current == null ? null : Il2CppSystem.Delegate.Remove(current, _equipListener)
+                ?.Cast<Il2CppSystem.Action<GameObject, global::Sons.Player.InventoryProps.PropDefinition,
+                    global::Sons.Inventory.ItemInstance>>();
         }
 
         private bool HoldsDetachedModules =>
@@ -804,7 +841,7 @@ namespace Dortelio.Sons
             LastCompletedTransaction = frame.Transaction;
             LastReceipt = new PlayerInventoryReceipt(
                 frame.Transaction, frame.Key, frame.ItemId, 1,
-                SourceStow: false, GrantHeld: true)
+                IsGrant: false, Applied: true)
             { IsPassiveProgression = true };
             // The pending entry is cleared only after the authority accepted the result.
             _hasPending = false;

@@ -343,7 +343,7 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
         internal bool ZeroEntered;
     }
 
-    private readonly record struct CraftCompletionState(
+    private record struct CraftCompletionState(
         PlayerInventoryEnforcement Owner,
         bool Ran,
         bool Busy);
@@ -362,8 +362,8 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
         /// </summary>
         public CraftEffectTransfer(CraftEffectFrame frame)
         {
-            frame.Offset = 0;
-            frame.Rows = null;
+            frame = frame with { Offset = 0,
+            Rows = null };
             Frame = frame;
             Rows = new CraftCounter[frame.Total];
             Received = new bool[frame.Total];

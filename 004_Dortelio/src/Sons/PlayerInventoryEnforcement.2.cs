@@ -229,13 +229,13 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable {
         if (recipe < 0) return;
         InventoryCraftRecipe captured = InventoryCraftRecipe.Capture(database, recipe, true);
         if (!CanPresentCraft(captured)) return;
-        Il2CppSystem.Collections.Generic.List<CraftingIngredient> ingredients = _craftSource._CurrentIngredients_k__BackingField;
+        Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.CraftingIngredient> ingredients = _craftSource._CurrentIngredients_k__BackingField;
         if (ingredients == null || ingredients.WasCollected || ingredients.Count != captured.Ingredients.Length) return;
         Dictionary<int, InventoryCraftRecipe.Ingredient> required = new();
         foreach (InventoryCraftRecipe.Ingredient ingredient in captured.Ingredients) required.Add(ingredient.Id, ingredient);
         // Each required id is removed once matched, so a repeated mat id or an extra ingredient
         // fails the match.
-        foreach (CraftingIngredient ingredient in ingredients)
+        foreach (global::Sons.Crafting.CraftingIngredient ingredient in ingredients)
             if (ingredient == null || ingredient.WasCollected || !required.Remove(ingredient.ItemId, out InventoryCraftRecipe.Ingredient match) ||
                 ingredient.Count != match.Quantity || ingredient.IsReusable != match.Reusable) return;
         List<CraftIngredient> authoritativeRows = new();

@@ -43,6 +43,12 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
 {
     /// <summary>The fixed header ends with the 32-byte phase digest at bytes 88..120.</summary>
     private const int VariantHeader = 120;
+    /// <summary>A fragment fills one datagram: the header plus at most 136 body bytes.</summary>
+    private const int VariantBody = Datagrams.MaxPayloadBytes - VariantHeader;
+    // Gap: no use fixes these values. The magic only has to differ from the other datagram
+    // magics; the bounds cap a source-bound and a server-bound variant message.
+    private const uint CraftVariantMagic = 0x5643504D; // "MPCV"
+    private const int VariantMaximumBytes = 1024 * 1024, VariantRequestMaximumBytes = 64 * 1024;
     private sealed record VariantMessage(int RecipeIndex = 0, string RecipeFingerprint = null,
         CraftIngredient[] Selections = null,
         CraftVariantPlan Plan = null, string Digest = null);
@@ -513,7 +519,7 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
                 return false;
             }
 
-            HeldOnlyItemController.ControllerItemData[] current = Controller._heldOnlyItems;
+            var current = Controller._heldOnlyItems;
             // The held-only catalog must be the same native array. Each entry, item id and
             // renderer array must be unchanged in identity and capacity.
             if (current == null || current.WasCollected || current.Pointer != _catalog

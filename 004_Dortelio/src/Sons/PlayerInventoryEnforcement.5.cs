@@ -695,6 +695,13 @@ namespace Dortelio.Sons
 
         /// <summary>Two fragments fill _intakeSendBytes exactly.</summary>
         private const int IntakeFragmentLength = 240;
+        /// <summary>
+        /// Two 176-byte bodies carry the 348-byte consumption encoding; the header before each
+        /// body ends at byte 64, after the kind at byte 56.
+        /// </summary>
+        private const int IntakeFragmentBody = 176, IntakeFragmentHeader = IntakeFragmentLength - IntakeFragmentBody;
+        // Gap: no use fixes this value; it only has to differ from the other datagram magics.
+        private const uint IntakeFragmentMagic = 0x4649504D; // "MPIF"
 
         private void SendIntakeFragments(in PlayerConsumptionFrame frame)
         {
@@ -756,6 +763,43 @@ namespace Dortelio.Sons
         private static bool IsIntakeFragment(ReadOnlySpan<byte> bytes) =>
             bytes.Length == IntakeFragmentLength &&
             BinaryPrimitives.ReadUInt32LittleEndian(bytes) == IntakeFragmentMagic;
+
+        int _intakeAssemblyMask;
+
+        /// <summary>
+        /// Joins the two halves SendIntakeFragments cuts. A fragment whose digest differs from the
+        /// open assembly starts a new one; a repeated half must be byte-identical. The whole frame
+        /// is read only once both halves hash to the digest and repeat its request, transaction
+        /// and kind. The last whole frame stays, so a lone resent half yields it again.
+        /// </summary>
+        private bool TryAssembleIntake(ReadOnlySpan<byte> bytes, out PlayerConsumptionFrame frame)
+        {
+            frame = default;
+            if (!IsIntakeFragment(bytes) || bytes[4] != 1 || bytes[5] > 1 || bytes[6] != 0 || bytes[7] != 0) return false;
+            int fragment = bytes[5], offset = fragment * IntakeFragmentBody;
+            for (int i = 57; i < IntakeFragmentHeader; i++) if (bytes[i] != 0) return false;
+            int length = Math.Min(IntakeFragmentBody, _intakeAssembly.Length - offset);
+            ReadOnlySpan<byte> body = bytes.Slice(IntakeFragmentHeader, length), hash = bytes.Slice(8, 32);
+            for (int i = IntakeFragmentHeader + length; i < IntakeFragmentLength; i++) if (bytes[i] != 0) return false;
+            if (hash.SequenceEqual(_intakeLastHash) && body.SequenceEqual(_intakeLastBytes.AsSpan(offset, length)))
+                return ReadIntake(bytes, _intakeLastBytes, out frame);
+            if (!hash.SequenceEqual(_intakeAssemblyHash)) { hash.CopyTo(_intakeAssemblyHash); _intakeAssemblyMask = 0; }
+            if ((_intakeAssemblyMask & (1 << fragment)) != 0)
+                return false;
+            body.CopyTo(_intakeAssembly.AsSpan(offset));
+            _intakeAssemblyMask |= 1 << fragment;
+            if (_intakeAssemblyMask != 3 || !SHA256.HashData(_intakeAssembly).AsSpan().SequenceEqual(hash)) return false;
+            _intakeAssemblyMask = 0;
+            if (!ReadIntake(bytes, _intakeAssembly, out frame)) return false;
+            _intakeAssembly.CopyTo(_intakeLastBytes); hash.CopyTo(_intakeLastHash);
+            return true;
+        }
+
+        private static bool ReadIntake(ReadOnlySpan<byte> fragment, byte[] encoded, out PlayerConsumptionFrame frame) =>
+            PlayerConsumptionWire.TryRead(encoded, out frame) &&
+            BinaryPrimitives.ReadUInt64LittleEndian(fragment.Slice(40)) == frame.Request &&
+            BinaryPrimitives.ReadUInt64LittleEndian(fragment.Slice(48)) == frame.Action.Transaction &&
+            fragment[56] == (byte)frame.Action.Kind;
 
         /// <summary>
         /// Presentation counts as pending until ConsumeApplied is the reply.

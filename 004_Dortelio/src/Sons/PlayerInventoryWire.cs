@@ -1,6 +1,6 @@
 using System; using System.Buffers.Binary; using System.Security.Cryptography; using System.Text;
 namespace Dortelio.Sons;
-internal readonly record struct PlayerInventoryFrame(Guid MigrationId,ulong Generation,ulong NetworkId,string Fingerprint,ulong Transaction,ulong Key,int ItemId,int Quantity,int BeforeQuantity,PlayerInventoryMessage Kind,string? ModuleFingerprint=null,string? BeforeModuleFingerprint=null,int PerishableState=0,float PerishableRemaining=0f,bool PauseDecay=false,byte EquipmentOptions=0);
+internal record struct PlayerInventoryFrame(Guid MigrationId,ulong Generation,ulong NetworkId,string Fingerprint,ulong Transaction,ulong Key,int ItemId,int Quantity,int BeforeQuantity,PlayerInventoryMessage Kind,string? ModuleFingerprint=null,string? BeforeModuleFingerprint=null,int PerishableState=0,float PerishableRemaining=0f,bool PauseDecay=false,byte EquipmentOptions=0);
 internal static class PlayerInventoryWire {
  internal const int Length=184,MaximumGrantModuleBytes=32*1024; const uint Magic=0x5649504D;
  /// <summary>

@@ -74,7 +74,20 @@ internal enum PlayerInventoryMessage : byte
     ConsumeApplied,
     ConsumeSettled,
     ConsumeRejected,
-    ConsumeUnconfirmed
+    ConsumeUnconfirmed,
+    // Named by the wires and routes; no use fixes their values, so they follow the members above.
+    MagazineSpawn,
+    ManualForbearance,
+    Unequip,
+    ModuleUpdate,
+    ModuleDiscard,
+    LoggingDebit,
+    HarvestOrphan,
+    HarvestPickup,
+    GrantSeal,
+    EquipCommand,
+    Stowed,
+    GrantHeld
 }
 
 internal enum PlayerWorldMessage : byte

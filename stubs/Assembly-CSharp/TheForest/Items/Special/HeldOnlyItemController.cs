@@ -19,12 +19,12 @@ namespace TheForest.Items.Special
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void IEnterSwimmingReceiver_OnEnterSwimming() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetInfiniteItemsHackSetting(bool arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetPlaceFullLoadHackSetting(bool arg0) {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetHeldItem() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::TheForest.Items.Special.HeldOnlyItemController.ControllerItemData GetHeldItem() {  return default!; }
         public global::TheForest.Items.Inventory.PlayerInventory _player;
         public float _logDropForce;
         public float _logDropUpForce;
         public int _heldItemId;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetControlledItem(int arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::TheForest.Items.Special.HeldOnlyItemController.ControllerItemData GetControlledItem(int arg0) {  return default!; }
         public global::UnityEngine.Vector3 _dropSpawnOffset;
         public global::UnityEngine.Vector3 _dropSpawnRotationOffsetMin;
         public global::UnityEngine.Vector3 _dropSpawnRotationOffsetMax;
@@ -62,8 +62,8 @@ namespace TheForest.Items.Special
         {
             public _SpawnDropItemDelayed_d__39(nint pointer) : base(pointer) { }
             public _SpawnDropItemDelayed_d__39() : base(global::System.IntPtr.Zero) { }
-            public object __4__this;
-            public object _heldItemInstance_5__2;
+            public global::TheForest.Items.Special.HeldOnlyItemController __4__this;
+            public global::Sons.Inventory.ItemInstance _heldItemInstance_5__2;
             [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool MoveNext(bool arg0) {  return default!; }
         }
         public partial class ControllerItemData : global::Il2CppSystem.Object
@@ -71,8 +71,8 @@ namespace TheForest.Items.Special
             public ControllerItemData(nint pointer) : base(pointer) { }
             public ControllerItemData() : base(global::System.IntPtr.Zero) { }
             public int _itemId;
-            public global::Il2CppSystem.Object _held;
-            public global::Il2CppSystem.Object _itemCache;
+            public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::UnityEngine.GameObject> _held;
+            public global::Sons.Items.Core.ItemData _itemCache;
         }
         public partial class HeldOnlyItemSaveData : global::Il2CppSystem.Object
         {
