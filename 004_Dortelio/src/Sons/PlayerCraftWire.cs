@@ -157,6 +157,18 @@ internal static class PlayerCraftWire
             && frame.RecipeIndex is >= 0 and < 4096;
     }
 
+    /// <summary>
+    /// SHA-256 of the ordered rows in their wire encoding, as uppercase hex so it compares with
+    /// what TryRead yields. Reordering or changing any row changes the fingerprint.
+    /// </summary>
+    internal static string HashSelections(CraftIngredient[] rows)
+    {
+        var bytes = new byte[rows.Length * 12];
+        for (var index = 0; index < rows.Length; index++)
+            WriteRow(rows[index], bytes.AsSpan(index * 12, 12));
+        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes));
+    }
+
     private static void WriteRow(CraftIngredient row, Span<byte> bytes)
     {
         BinaryPrimitives.WriteUInt64LittleEndian(bytes, row.InstanceKey);
@@ -185,6 +197,6 @@ internal readonly record struct PlayerWorldIntent(
     int Slot,
     string ModuleFingerprint)
 {
-    internal bool IsGrant => Action is InventoryStorage.TransferKind.World
+    internal bool IsGrant => Action is InventoryStorage.TransferKind.Withdrawal
         or InventoryStorage.TransferKind.Pickup;
 }

@@ -179,6 +179,46 @@ namespace Dortelio.Sons
                 return IsDetached;
             }
 
+            /// <summary>
+            /// Step g adds one retained handler to its native event, in the order the handlers are
+            /// declared; Remove(g) takes the same instance back out.
+            /// </summary>
+            private void Add(int generation)
+            {
+                switch (generation)
+                {
+                    case 0: RequireLive(_props); _props.OnHeldItemInitialized = Combine(_props.OnHeldItemInitialized, _held); break;
+                    case 1: RequireLive(_props); _props.OnHeldItemRemoved = Combine(_props.OnHeldItemRemoved, _removed); break;
+                    case 2: RequireLive(_inventory); _inventory.OnItemTransferredToSlot = Combine(_inventory.OnItemTransferredToSlot, _transferred); break;
+                    case 3: RequireLive(_inventory); _inventory.OnRightHandItemLit = Combine(_inventory.OnRightHandItemLit, _lit); break;
+                    case 4: RequireLive(_clothing); _clothing.OnClothingEquipped = Combine(_clothing.OnClothingEquipped, _clothingOn); break;
+                    case 5: RequireLive(_clothing); _clothing.OnClothingUnequipped = Combine(_clothing.OnClothingUnequipped, _clothingOff); break;
+                    case 6: RequireLive(_armour); _armour.OnArmourEquipped = Combine(_armour.OnArmourEquipped, _armourOn); break;
+                    case 7: RequireLive(_armour); _armour.OnArmourUnequipped = Combine(_armour.OnArmourUnequipped, _armourOff); break;
+                    case 8: RequireLive(_armour); _armour.OnArmourBroken = Combine(_armour.OnArmourBroken, _armourBroken); break;
+                    case 9: RequireLive(_race); _race.OnRaceChanged = Combine(_race.OnRaceChanged, _raceChanged); break;
+                    default: throw new ArgumentOutOfRangeException(nameof(generation));
+                }
+            }
+
+            private void Remove(int generation)
+            {
+                switch (generation)
+                {
+                    case 0: RequireLive(_props); _props.OnHeldItemInitialized = Subtract(_props.OnHeldItemInitialized, _held); break;
+                    case 1: RequireLive(_props); _props.OnHeldItemRemoved = Subtract(_props.OnHeldItemRemoved, _removed); break;
+                    case 2: RequireLive(_inventory); _inventory.OnItemTransferredToSlot = Subtract(_inventory.OnItemTransferredToSlot, _transferred); break;
+                    case 3: RequireLive(_inventory); _inventory.OnRightHandItemLit = Subtract(_inventory.OnRightHandItemLit, _lit); break;
+                    case 4: RequireLive(_clothing); _clothing.OnClothingEquipped = Subtract(_clothing.OnClothingEquipped, _clothingOn); break;
+                    case 5: RequireLive(_clothing); _clothing.OnClothingUnequipped = Subtract(_clothing.OnClothingUnequipped, _clothingOff); break;
+                    case 6: RequireLive(_armour); _armour.OnArmourEquipped = Subtract(_armour.OnArmourEquipped, _armourOn); break;
+                    case 7: RequireLive(_armour); _armour.OnArmourUnequipped = Subtract(_armour.OnArmourUnequipped, _armourOff); break;
+                    case 8: RequireLive(_armour); _armour.OnArmourBroken = Subtract(_armour.OnArmourBroken, _armourBroken); break;
+                    case 9: RequireLive(_race); _race.OnRaceChanged = Subtract(_race.OnRaceChanged, _raceChanged); break;
+                    default: throw new ArgumentOutOfRangeException(nameof(generation));
+                }
+            }
+
             private void Held(GameObject instance, InventoryProps.PropDefinition definition, ItemInstance item)
             {
                 // Item and definition must agree on the item id. A mismatch faults the capture

@@ -19,9 +19,9 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
     {
         detail = "Swimming entry requires its exact settled source life receipt and original inventory.";
         if (!OnThread || IsDisposed || IsFaulted || !IsArmed || _authority is not null
-            || !key.IsValid || !key.Matches(_bridge!) || _guard is not this
+            || !key.IsValid || !key.Matches(_bridge!) || !ReferenceEquals(_guard, this)
             || route?.Source?.ForcedInventory is not { } routeInventory
-            || !ReferenceEquals(routeInventory, this) || !route!.MatchesWaterOwner(_bridge!)
+            || !ReferenceEquals(routeInventory, this) || !route!.MatchesWaterOwner(_bridge!, null)
             || route.IsDisposed || route.FailureReason is not null
             || _sourceWaterTransitions?.MatchesSourceActionOwner(_bridge!) is not true
             || !_sourceWaterTransitions.HasPendingSwimmingTransition
@@ -187,7 +187,7 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
             && LocalPlayer.AnimControl?.Pointer == _swimmingEntryAnimation.Pointer
             && _swimmingEntryRoute?.Source is { } source && !_swimmingEntryRoute.IsDisposed
             && _swimmingEntryRoute.FailureReason is null
-            && _swimmingEntryRoute.MatchesWaterOwner(_bridge!)
+            && _swimmingEntryRoute.MatchesWaterOwner(_bridge!, null)
             && ReferenceEquals(source.ForcedInventory, this)
             && source.CanPrepareForcedDrop(key.LifeGeneration,
                 PlayerHeldOnlyAuthority.MutationKind.SwimmingDrop, key.Ordinal)
@@ -437,8 +437,8 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
         return !_hasPending && !_hasIncomingGrant && !SourceStowPending && !SourceEquipPending
             && !_nativeStowReserved && !_nativeEquipReserved && !_intakePending
             && !HasNativePowerCustody && !HasPendingNativeCraftPresentation
-            && (!_craftSourcePending || _craftSourceReply.Kind == PlayerCraftFrame.Reply.None)
-            && (!_worldSourcePending || _worldSourceReply.Kind == WorldEffect.None)
+            && (!_craftSourcePending || _craftSourceReply.Kind == default(PlayerCraftMessage))
+            && (!_worldSourcePending || _worldSourceReply.Kind == default(PlayerWorldMessage))
             && _retainedHeldOnlySource?.Command is null
             && _retainedHeldOnlySource?.HasUnownedForcedCallback != true
             && HeldOnlyRoute?.HoldsForcedTransition != true;

@@ -681,7 +681,7 @@ namespace Dortelio.Sons
                 PlayerWorldIntent intent = new(
                     deposit
                         ? InventoryStorage.TransferKind.Deposit
-                        : InventoryStorage.TransferKind.Withdraw,
+                        : InventoryStorage.TransferKind.Withdrawal,
                     entity.networkId.PackedValue,
                     source != null ? source.Entry.Key : 0,
                     itemId, before, storage.StorageSlotIndex, modules);

@@ -7,6 +7,6 @@ namespace Bolt
         public NetworkArray_Objects(nint pointer) : base(pointer) { }
         public NetworkArray_Objects() : base(global::System.IntPtr.Zero) { }
         public int Length { get; set; }
-        public object this[int index] { get => default!; set { } }
+        public T0 this[int index] { get => default!; set { } }
     }
 }

@@ -18,7 +18,7 @@ namespace Sons.Crafting
         public string _duringCraftJingleAudioEvent;
         public object _arrowUpgradeType;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GenerateResultingItemList() {  }
-        public object _generatedResultingItems;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.CraftingRecipe.ResultingItem> _generatedResultingItems;
         public string Name { get; set; }
         public bool HasCustomName { get; set; }
         public string LocalizationId { get; set; }

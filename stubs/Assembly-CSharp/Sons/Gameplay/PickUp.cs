@@ -8,7 +8,7 @@ namespace Sons.Gameplay
         public PickUp() : base(global::System.IntPtr.Zero) { }
         public int _itemId;
         public global::Sons.Inventory.ItemInstance _ItemInstance_k__BackingField;
-        public global::Il2CppSystem.Object _amount;
+        public global::Sons.Gameplay.PickUp.AmountRange _amount;
         public int _amountToAdd;
         public bool _infinite;
         public object _additionalItems;

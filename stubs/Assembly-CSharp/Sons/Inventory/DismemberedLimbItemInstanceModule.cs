@@ -10,6 +10,6 @@ namespace Sons.Inventory
         public int ActorSeed { get; set; }
         public bool IsBloody { get; set; }
         public bool _isFresh;
-        public object _bloodReveal;
+        public global::UnityEngine.Color32 _bloodReveal;
     }
 }

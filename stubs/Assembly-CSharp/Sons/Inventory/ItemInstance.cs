@@ -16,7 +16,7 @@ namespace Sons.Inventory
         public global::UnityEngine.GameObject ItemObject { get; set; }
         public global::Sons.Items.Core.ItemData Data { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Inventory.ItemInstanceBoltDataToken GetBoltDataToken() {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetModuleSaveData() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppSystem.Collections.Generic.List<global::Sons.Inventory.ItemInstanceModule.SaveData> GetModuleSaveData() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RefreshItemObject(bool arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetOrAddModule(out global::Sons.Inventory.BloodRevealItemInstanceModule arg0) { arg0 = default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetModule(out global::Sons.Inventory.RangedWeaponItemInstanceModule arg0) { arg0 = default!; return default!; }

@@ -2,9 +2,12 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class ItemInstanceModuleSaveDataJsonConverter : global::Il2CppSystem.Object
+    public partial class ItemInstanceModuleSaveDataJsonConverter : global::Newtonsoft.Json.JsonConverter
     {
-        public ItemInstanceModuleSaveDataJsonConverter(nint pointer) : base(pointer) { }
-        public ItemInstanceModuleSaveDataJsonConverter() : base(global::System.IntPtr.Zero) {  }
+        public ItemInstanceModuleSaveDataJsonConverter(nint pointer) { }
+        public ItemInstanceModuleSaveDataJsonConverter() {  }
+        public override bool CanConvert(global::System.Type objectType) => false;
+        public override object ReadJson(global::Newtonsoft.Json.JsonReader reader, global::System.Type objectType, object existingValue, global::Newtonsoft.Json.JsonSerializer serializer) => throw new global::System.NotSupportedException();
+        public override void WriteJson(global::Newtonsoft.Json.JsonWriter writer, object value, global::Newtonsoft.Json.JsonSerializer serializer) => throw new global::System.NotSupportedException();
     }
 }

@@ -6,17 +6,17 @@ namespace Sons.Inventory
     {
         public PerishableItemInstanceModule(nint pointer) : base(pointer) { }
         public PerishableItemInstanceModule() : base(global::System.IntPtr.Zero) { }
-        public object _currentState;
+        public global::Sons.Items.Core.PerishableItemData.State _currentState;
         public new bool _isInstantiated;
         public bool _PauseDecay_k__BackingField;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetState(global::Sons.Items.Core.PerishableItemData.State arg0, float arg1, bool arg2) {  }
         public float _remainingSecondsUntilDecay;
-        public object _CurrentStateData_k__BackingField;
+        public global::Sons.Items.Core.PerishableItemData.StateData _CurrentStateData_k__BackingField;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Inventory.ItemInstanceModule.SaveData GetSaveData() {  return default!; }
         public object _itemObject;
         public new int ItemId { get; set; }
         public global::Il2CppSystem.Object _data;
-        public global::Il2CppSystem.Object CurrentStateData { get; set; }
+        public global::Sons.Items.Core.PerishableItemData.StateData CurrentStateData { get; set; }
         public float TimeRemainingInState { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public new void Update() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Decay() {  }

@@ -13,7 +13,7 @@ namespace Sons.Inventory
         public int _ammoCount;
         public global::Sons.Items.Core.ArrowUpgradeItemData.Type _ammoUpgradeType;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _weaponModsComponent;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetActiveModItemIds(out object arg0) { arg0 = default!; return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetActiveModItemIds(out global::Il2CppSystem.Collections.Generic.List<int> arg0) { arg0 = default!; return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsWeaponModCompatible(object arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void AddWeaponMod(global::Sons.Items.Core.WeaponMod arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoveAllMods() {  }

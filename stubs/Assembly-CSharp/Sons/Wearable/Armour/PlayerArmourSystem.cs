@@ -13,10 +13,10 @@ namespace Sons.Wearable.Armour
         public int _nextAvailableArmourSlotIndex;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryUnequipSlot(global::WearableSlots arg0, bool destroy) {  return default!; }
         public global::Sons.Wearable.Clothing.PlayerClothingSystem _clothingSystem;
-        public global::Il2CppSystem.Action OnArmourBroken { get; set; }
+        public global::Il2CppSystem.Action<global::ArmourPiece, global::WearableSlots> OnArmourBroken { get; set; }
         public bool _techArmourComplete;
-        public global::Il2CppSystem.Delegate OnArmourEquipped { get; set; }
-        public global::Il2CppSystem.Delegate OnArmourUnequipped { get; set; }
+        public global::Il2CppSystem.Action<global::ArmourPiece, global::WearableSlots> OnArmourEquipped { get; set; }
+        public global::Il2CppSystem.Action<global::ArmourPiece, global::WearableSlots> OnArmourUnequipped { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Start() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EquipToNextAvailableSlot() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EquipToSlot() {  }

@@ -7,14 +7,14 @@ namespace Sons.Wearable.Clothing
         public PlayerClothingSystem(nint pointer) : base(pointer) { }
         public PlayerClothingSystem() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsWearingItem(int arg0) {  return default!; }
-        public object _clothingIdsCurrentlyLoading;
+        public global::Il2CppSystem.Collections.Generic.List<int> _clothingIdsCurrentlyLoading;
         public object _delayedBlendShapeDataToApply;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Wearable.Clothing.PlayerClothingSystem.ClothingHookupData> _clothingHookupData;
-        public object _itemIdsToAddBackToInventory;
-        public object _itemInstancesToAddBackToInventory;
-        public object _cachedClothingPriorToGoldenArmour;
+        public global::Il2CppSystem.Collections.Generic.List<int> _itemIdsToAddBackToInventory;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Inventory.ItemInstance> _itemInstancesToAddBackToInventory;
+        public global::Il2CppSystem.Collections.Generic.List<int> _cachedClothingPriorToGoldenArmour;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ApplyBlendShapeWeight(int arg0, int arg1, int arg2, int arg3) {  }
-        public object OnClothingEquipped { get; set; }
+        public global::Il2CppSystem.Action<int, global::Sons.Inventory.ItemInstance> OnClothingEquipped { get; set; }
         public partial class ClothingHookupData : global::Il2CppSystem.Object
         {
             public ClothingHookupData(nint pointer) : base(pointer) { }

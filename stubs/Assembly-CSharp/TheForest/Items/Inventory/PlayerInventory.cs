@@ -35,7 +35,7 @@ namespace TheForest.Items.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EquipPreviousLeftHandItem(bool arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EquipPreviousRightHandItem(bool arg0) {  }
         public bool _suppressRightHandFirstLookAts;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void TryEquip(global::Sons.Inventory.ItemInstance arg0, bool arg1, bool arg2, object arg3, bool arg4, bool arg5) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryEquip(global::Sons.Inventory.ItemInstance arg0, bool arg1, bool arg2, global::Il2CppSystem.Nullable<global::Sons.Items.Core.EquipmentSlot> arg3, bool arg4, bool arg5) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object Sons_Save_ISaveGameSerializer_TheForest_Items_Inventory_PlayerInventory_PlayerInventorySaveData__OnSerialize() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetItemInSlot(global::Sons.Items.Core.EquipmentSlot arg0, out global::Sons.Inventory.ItemInstance arg1) { arg1 = default!; return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetItemInNextSlot(global::Sons.Items.Core.EquipmentSlot arg0, out object arg1) { arg1 = default!; return default!; }
@@ -46,9 +46,9 @@ namespace TheForest.Items.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Player.InventoryProps.PropDefinition GetPropDefinitionForItem(int arg0, global::Il2CppSystem.Nullable<global::Sons.Items.Core.EquipmentSlot> arg1) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool RemoveItem(int arg0, int arg1, bool arg2, bool arg3, bool arg4, global::Sons.Inventory.ItemInstance arg5, bool arg6) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void DropItemInternal(int arg0, global::Sons.Inventory.ItemInstance arg1, bool arg2, ref global::UnityEngine.GameObject arg3, int arg4) {  }
-        public object _equipmentSlotsIds;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<int> _equipmentSlotsIds;
         public bool IsWeaponBurning { get; set; }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _projectileItemInstances;
+        public global::Il2CppSystem.Collections.Generic.Dictionary<int, global::Sons.Inventory.ItemInstance> _projectileItemInstances;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool HasRoomFor(int arg0, int arg1) {  return default!; }
         public global::IHeldOnlyItemController _HeldOnlyItemController_k__BackingField;
         public global::Sons.Inventory.InventoryCameraController CameraController { get; set; }
@@ -64,7 +64,7 @@ namespace TheForest.Items.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool EquipPreviousLeftHandItem() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool EquipPreviousRightHandItem() {  return default!; }
         public object OnStashHeldItems { get; set; }
-        public object OnRightHandItemLit { get; set; }
+        public global::Il2CppSystem.Action<bool> OnRightHandItemLit { get; set; }
         public partial class _EquipSequence_d__190 : global::Il2CppSystem.Object
         {
             public _EquipSequence_d__190(nint pointer) : base(pointer) { }
