@@ -27,7 +27,7 @@ public partial class FirstPersonCharacter : global::UnityEngine.MonoBehaviour
     public bool _movementLocked;
     public float _fallDamageVelocity;
     public bool _allowFallDamage;
-    public global::UnityEngine.Collider _primaryCollider;
+    public global::UnityEngine.CapsuleCollider _primaryCollider;
     public bool Locked { get; set; }
     public bool _sitting;
     public bool _disableGravity;
@@ -60,7 +60,7 @@ public partial class FirstPersonCharacter : global::UnityEngine.MonoBehaviour
     public float _crouchSpeed;
     public float _maxSwimVelocity;
     public float backwardSpeedMult;
-    public object collFlags;
+    public global::Sons.StatSystem.RigidBodyCollisionFlags collFlags;
     public float WalkSpeed { get; set; }
     public float RunSpeed { get; set; }
     public float StrafeSpeed { get; set; }

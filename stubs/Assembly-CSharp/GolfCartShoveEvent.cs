@@ -4,5 +4,5 @@ public partial class GolfCartShoveEvent : global::Bolt.Event
 {
     public GolfCartShoveEvent(nint pointer) : base(pointer) { }
     public GolfCartShoveEvent() : base(global::System.IntPtr.Zero) { }
-    public object ShoveVector { get; set; }
+    public global::UnityEngine.Vector3 ShoveVector { get; set; }
 }

@@ -1,20 +1,15 @@
 // Stand-in for Assembly-CSharp (GolfCartState): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class GolfCartState : global::Il2CppSystem.Object
+public partial class GolfCartState : global::Bolt.NetworkState
 {
     public GolfCartState(nint pointer) : base(pointer) { }
     public GolfCartState() : base(global::System.IntPtr.Zero) { }
     public global::NetworkArray_Entity ConnectedSlots { get; set; }
     public global::Bolt.NetworkTransform Transform { get; set; }
-    public global::Bolt.NetworkStorage Storage { get; set; }
-    public int OffsetStorage { get; set; }
     public global::Bolt.NetworkTransform FrontLeftWheel { get; set; }
     public global::Bolt.NetworkTransform FrontRightWheel { get; set; }
     public global::Bolt.NetworkTransform BackLeftWheel { get; set; }
     public global::Bolt.NetworkTransform BackRightWheel { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetDynamicInternal(string arg0, out int arg1) { arg1 = default!; }
-    public global::Il2CppSystem.Object RootState { get; set; }
-    public int OffsetProperties { get; set; }
     public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<float> AudioParams { get; set; }
     public global::UnityEngine.Vector3 Velocity { get; set; }
     public float SteeringWheelRotation { get; set; }
@@ -23,6 +18,4 @@ public partial class GolfCartState : global::Il2CppSystem.Object
     public float FrontRightWheelRpm { get; set; }
     public float BackLeftWheelRpm { get; set; }
     public float BackRightRpm { get; set; }
-    public object Meta { get; set; }
-    public object RootObjects { get; set; }
 }

@@ -10,15 +10,15 @@ public partial class HangGliderSettings : global::UnityEngine.MonoBehaviour
     public float HeadingInputRate { get; set; }
     public float PitchInputRate { get; set; }
     public float TiltInputRate { get; set; }
-    public global::Il2CppSystem.Object ShapedPitchFactorCurve { get; set; }
+    public global::UnityEngine.AnimationCurve ShapedPitchFactorCurve { get; set; }
     public float BaseDownPitchForce { get; set; }
     public float ConstantDownForce { get; set; }
     public float UpPitchDownForce { get; set; }
-    public global::UnityEngine.Vector3 ConstantForwardForce { get; set; }
+    public float ConstantForwardForce { get; set; }
     public float HeightFromGroundDisconnect { get; set; }
-    public int ObstacleLayers { get; set; }
+    public global::UnityEngine.LayerMask ObstacleLayers { get; set; }
     public float TiltRotationScale { get; set; }
-    public int VelocityFade { get; set; }
+    public float VelocityFade { get; set; }
     public float HeadingFade { get; set; }
     public float ForwardMomentumFade { get; set; }
     public float TiltFade { get; set; }

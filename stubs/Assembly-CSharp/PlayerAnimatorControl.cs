@@ -58,11 +58,11 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     public float _walkBlendSpeed;
     public float _overallBlendSpeed;
     public bool _IsSledding_k__BackingField;
-    public object _playerBaseState;
+    public global::UnityEngine.AnimatorStateInfo _playerBaseState;
     public bool _isConnectedToLogSled;
     public bool fullyAttachedToSled;
     public global::UnityEngine.Object _transform;
-    public global::UnityEngine.Object playerCollider;
+    public global::UnityEngine.CapsuleCollider playerCollider;
     public float _currentSledVelocity;
     public float _sledHorizontalVelocity;
     public float _sleddingBlendVal;
@@ -71,7 +71,7 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     public global::UnityEngine.Vector2 _originalCameraRotationRange;
     public bool _forceStopSledding;
     public bool _IsSleddingBelowTerrain_k__BackingField;
-    public object _layerMask;
+    public global::UnityEngine.LayerMask _layerMask;
     public bool sitting;
     public bool onRaft;
     public bool standingOnRaft;

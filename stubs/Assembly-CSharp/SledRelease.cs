@@ -6,6 +6,6 @@ public partial class SledRelease : global::Bolt.Event
     public SledRelease() : base(global::System.IntPtr.Zero) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetPlayerNetworkIdValue() {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetSledNetworkIdValue() {  return default!; }
-    public object Position { get; set; }
-    public object Rotation { get; set; }
+    public global::UnityEngine.Vector3 Position { get; set; }
+    public global::UnityEngine.Quaternion Rotation { get; set; }
 }

@@ -7,8 +7,8 @@ public partial class SpawnCutTree : global::Bolt.Event
     public int CutPrefabId { get; set; }
     public float UniformScale { get; set; }
     public global::Il2CppSystem.Guid Guid { get; set; }
-    public object Position { get; set; }
-    public object Rotation { get; set; }
-    public object Force { get; set; }
-    public object ForcePosition { get; set; }
+    public global::UnityEngine.Vector3 Position { get; set; }
+    public global::UnityEngine.Quaternion Rotation { get; set; }
+    public global::UnityEngine.Vector3 Force { get; set; }
+    public global::UnityEngine.Vector3 ForcePosition { get; set; }
 }

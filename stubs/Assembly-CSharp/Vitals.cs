@@ -62,13 +62,13 @@ public partial class Vitals : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public float SetHealth() {  return default!; }
     public object ThirstSettings { get; set; }
-    public object Health { get; set; }
-    public object Sickness { get; set; }
-    public object Stamina { get; set; }
-    public object Vitality { get; set; }
-    public object Hydration { get; set; }
-    public object Fullness { get; set; }
-    public object Rested { get; set; }
-    public object Strength { get; set; }
-    public object Temperature { get; set; }
+    public global::Sons.StatSystem.Stat Health { get; set; }
+    public global::Sons.StatSystem.Stat Sickness { get; set; }
+    public global::Sons.StatSystem.Stat Stamina { get; set; }
+    public global::Sons.StatSystem.Stat Vitality { get; set; }
+    public global::Sons.StatSystem.Stat Hydration { get; set; }
+    public global::Sons.StatSystem.Stat Fullness { get; set; }
+    public global::Sons.StatSystem.Stat Rested { get; set; }
+    public global::Sons.StatSystem.Stat Strength { get; set; }
+    public global::TemperatureStat Temperature { get; set; }
 }

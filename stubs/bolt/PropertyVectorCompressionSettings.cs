@@ -5,7 +5,7 @@ public partial class PropertyVectorCompressionSettings : global::Il2CppSystem.Ob
     public PropertyVectorCompressionSettings(nint pointer) : base(pointer) { }
     public PropertyVectorCompressionSettings() : base(global::System.IntPtr.Zero) { }
     public bool StrictComparison { get; set; }
-    public global::PropertyVectorCompressionSettings X { get; set; }
-    public global::PropertyVectorCompressionSettings Y { get; set; }
-    public global::PropertyVectorCompressionSettings Z { get; set; }
+    public global::PropertyFloatCompressionSettings X { get; set; }
+    public global::PropertyFloatCompressionSettings Y { get; set; }
+    public global::PropertyFloatCompressionSettings Z { get; set; }
 }

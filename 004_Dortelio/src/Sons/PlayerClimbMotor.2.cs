@@ -356,7 +356,7 @@ public sealed class PlayerClimbMotor : IDisposable
         // A full send window keeps the state for a retry on the next UpdateTick. Handoff and
         // release wait until the slot is empty.
         if (result == DatagramSendResult.WindowFull) return;
-        if (result != DatagramSendResult.Success) { Stop($"Climb state publication failed ({result})."); return; }
+        if (result != DatagramSendResult.Queued) { Stop($"Climb state publication failed ({result})."); return; }
         _publication = default;
     }
 

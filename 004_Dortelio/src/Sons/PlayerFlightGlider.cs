@@ -325,9 +325,9 @@ public sealed class PlayerFlightGlider : IDisposable
     {
         var result = _bridge.SendNativeState(_publication);
         // WindowFull keeps _publication for retry on a later Update. Any other result that is not
-        // Sent ends the motor.
+        // Queued ends the motor.
         if (result == DatagramSendResult.WindowFull) { detail = "Glider physics publication is waiting for transport credit."; return false; }
-        if (result != DatagramSendResult.Sent) return Stop($"Glider physics publication failed ({result}).", out detail);
+        if (result != DatagramSendResult.Queued) return Stop($"Glider physics publication failed ({result}).", out detail);
         _publication = default; detail = "Exact glider physics input committed and guide state queued."; return true;
     }
 

@@ -10,7 +10,6 @@ using Sons.Events;
 using Sons.Gameplay;
 using Sons.Input;
 using Sons.Multiplayer;
-using FMODUnity;
 using UnityEngine;
 
 namespace Dortelio.Sons;

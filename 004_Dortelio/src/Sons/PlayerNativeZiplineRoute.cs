@@ -144,11 +144,11 @@ namespace Dortelio.Sons
                 {
                     // An entry goes from no native mode to a zipline mode. An exit goes from the
                     // retained zipline key back to no mode.
-                    if (proposal.Expected.Mode == PlayerClientMovement.NativeMode.None
+                    if (proposal.Expected.Mode == PlayerClientMovement.NativeMode.Ground
                         && PlayerClientMovement.IsZiplineMode(proposal.Requested.Mode))
                         AdmitEntry(proposal);
                     else if (_motor != null && proposal.Expected == _entry.Requested
-                        && proposal.Requested.Mode == PlayerClientMovement.NativeMode.None)
+                        && proposal.Requested.Mode == PlayerClientMovement.NativeMode.Ground)
                         AdmitExit(proposal);
                 }
                 // Once a detach has been captured, ride motion is no longer published, even if the
@@ -165,8 +165,8 @@ namespace Dortelio.Sons
                 if (_motor.ExitRequired && _entryRecord.HasValue)
                 {
                     PlayerZiplineRecord terminal = _entryRecord.Value;
-                    terminal.Kind = PlayerZiplineRecordKind.Terminal;
-                    terminal.RequestSequence = 0;
+                    terminal = terminal with { Kind = PlayerZiplineRecordKind.Terminal,
+                        RequestSequence = 0 };
                     PublishRecord(terminal);
                 }
                 PublishMotion();
@@ -234,7 +234,7 @@ namespace Dortelio.Sons
                 if (!_bridge.TryReadZiplineEntryRequest(proposal, out action))
                 { Stop("The retained zipline action profile disappeared after hook creation."); return; }
                 PlayerZiplineRecord entry = _entryRecord.Value;
-                entry.ConnectedHeightOffset = action.ConnectedHeightOffset;
+                entry = entry with { ConnectedHeightOffset = action.ConnectedHeightOffset };
                 _entryRecord = entry;
             }
             PlayerModeTransitionApproval approval;
@@ -336,7 +336,7 @@ namespace Dortelio.Sons
                 heading.y = 0f;
                 if (!Finite(heading) || heading.sqrMagnitude < 1e-6f)
                 { Stop("Zipline exit has no upright ground heading."); return; }
-                completed.Rotation = Quaternion.LookRotation(heading.normalized, Vector3.up);
+                completed = completed with { Rotation = Quaternion.LookRotation(heading.normalized, Vector3.up) };
                 _exit = completed;
                 _exitRecord = new PlayerZiplineRecord(PlayerZiplineRecordKind.Exit,
                     completed.Identity, proposal.RequestSequence, completed.ExitSequence,
@@ -383,15 +383,15 @@ namespace Dortelio.Sons
             { Stop("Zipline exit pose ordinal exhausted."); return; }
             Rigidbody body = _carrier.Body;
             PlayerZiplineRecord motion = _exitRecord.Value;
-            motion.Kind = PlayerZiplineRecordKind.ExitMotion;
-            motion.MotionSequence = _exitMotionSequence + 1;
-            motion.Position = body.position;
-            motion.Rotation = Canonical(body.rotation);
-            motion.Velocity = body.velocity;
-            motion.ExitElapsed = _exitContinuation.Elapsed;
-            motion.ExitMultiplier = _exitContinuation.Multiplier;
-            motion.ExitForce = _exitContinuation.Force;
-            motion.ExitForceActive = _exitContinuation.ForceActive;
+            motion = motion with { Kind = PlayerZiplineRecordKind.ExitMotion,
+            MotionSequence = _exitMotionSequence + 1,
+            Position = body.position,
+            Rotation = Canonical(body.rotation),
+            Velocity = body.velocity,
+            ExitElapsed = _exitContinuation.Elapsed,
+            ExitMultiplier = _exitContinuation.Multiplier,
+            ExitForce = _exitContinuation.Force,
+            ExitForceActive = _exitContinuation.ForceActive };
             DatagramSendResult result = _bridge.SendZiplineRecord(motion);
             if (result == DatagramSendResult.WindowFull) return;
             if (result != DatagramSendResult.Queued)

@@ -7,10 +7,8 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Crest;
-using BepInEx.Unity.IL2CPP.Runtime;
 using BepInEx.Unity.IL2CPP.Utils;
 using SonsSdk;
-using bolt;
 using Endnight.Extensions;
 using global::Sons.Ai.Vail;
 using global::Sons.Animation.Mae;
@@ -21,26 +19,18 @@ using global::Sons.Events;
 using global::Sons.Gameplay;
 using global::Sons.Gameplay.GameSetup;
 using global::Sons.Gameplay.StatusEffects;
-using global::Sons.Gameplay.Tasks;
-using global::Sons.Gameplay.Weather;
 using global::Sons.Gui;
 using global::Sons.Input;
 using global::Sons.Interfaces;
 using global::Sons.Multiplayer;
-using global::Sons.Multiplayer.Session;
-using global::Sons.Networking;
 using global::Sons.Physics;
 using global::Sons.Save;
-using global::Sons.Save.DataProviders;
 using global::Sons.Settings;
 using global::Sons.Weapon;
 using global::Sons.Wind;
 using PathologicalGames;
 using RedLoader;
-using RedLoader.Imaging;
 using SonsSdk.Attributes;
-using SonsSdk.Patching.IL2CPP.Internal;
-using SonsSdk.Patching.RedLoader;
 using TheForest.Utils;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -261,9 +251,9 @@ _pending = new(_key, local); Publish();
 private void Publish() {
 if (_pending.Motion.Sequence == 0) return;
 var result = _bridge.SendNativeState(_pending);
-Require(result == DatagramSendResult.Ok || result == DatagramSendResult.WindowFull, "Passenger projection publication failed: " + result);
+Require(result == DatagramSendResult.Queued || result == DatagramSendResult.WindowFull, "Passenger projection publication failed: " + result);
 // WindowFull keeps _pending, and the next Begin publishes it again before new input is selected.
-if (result == DatagramSendResult.Ok) _pending = default;
+if (result == DatagramSendResult.Queued) _pending = default;
 }
 
 internal static bool Before(Component? component, string method) {

@@ -171,7 +171,7 @@ public static partial class VehiclePreservation
             var next = new CartPlayerPassengerAuthority[current.Length - 1];
             Array.Copy(current, 0, next, 0, index);
             Array.Copy(current, index + 1, next, index, next.Length - index);
-            Require(_bridge.TryApproveMovementTransition(_exitProposal, out _, out var requestFailure), requestFailure);
+            Require(_bridge.TryApproveMovementTransition(_exitProposal.Value, out _, out var requestFailure), requestFailure);
             Volatile.Write(ref _active, next);
         }
         /// <summary>

@@ -1,5 +1,4 @@
 using Endnight.Types;
-using BulletBallistics;
 using RedLoader;
 using HarmonyLib;
 using UnityEngine;

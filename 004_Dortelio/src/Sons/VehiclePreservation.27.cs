@@ -10,10 +10,8 @@ using SonsSdk;
 using UnityEngine;
 using RedLoader;
 using HarmonyLib;
-using Sons.Gameplay.GolfCart;
 using Sons.Ai.Vail;
 using Sons.Gameplay;
-using Sons.Multiplayer.MigrationPlanning;
 
 namespace Dortelio.Sons;
 

@@ -10,7 +10,6 @@ using System.Text.Json.Serialization;
 using Bolt;
 using Sons.Ai.Vail;
 using Sons.Save;
-using Sons.Vehicles;
 using UnityEngine;
 
 namespace Dortelio.Sons

@@ -13,14 +13,11 @@ using Bolt;
 using UdpKit;
 using UnityEngine;
 using Endnight.Extensions;
-using FMODUnity;
 using Sons.Gameplay;
-using Sons.Multiplayer.Bolt;
 using Sons.Physics;
 using Sons.Player;
 using Sons.Save;
 using Sons.Weapon;
-using Sons.Vehicle;
 using TheForest;
 
  namespace Dortelio.Sons;

@@ -36,6 +36,7 @@ using UnityEngine.SceneManagement;
 using UdpKit;
 
 using TheForest.Utils;
+using StimuliTypes = Sons.Ai.Vail.StimuliTypes;
 
 
 

@@ -267,7 +267,7 @@ public static partial class VehiclePreservation
             if (!authority._exitDispatchCompleted || !authority._exitComplete) return false;
             authority.RequireEmptySeat();
             authority.ApproveAndRetire();
-            ground = authority._exitProposal.Requested;
+            ground = authority._exitProposal.Value.Requested;
             detail = "Native passenger exit settled; exact ground proposal approved and passenger policy retired.";
             return true;
         }

@@ -20,8 +20,8 @@ namespace Bolt
         public new string PropertyName { get; set; }
         public new int OffsetProperties { get; set; }
         public global::Bolt.TransformSpaces Space { get; set; }
-        public object Extrapolation { get; set; }
-        public new object Interpolation { get; set; }
-        public object RotationCompression { get; set; }
+        public global::PropertyExtrapolationSettings Extrapolation { get; set; }
+        public new global::PropertyInterpolationSettings Interpolation { get; set; }
+        public global::PropertyQuaternionCompression RotationCompression { get; set; }
     }
 }

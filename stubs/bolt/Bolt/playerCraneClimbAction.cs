@@ -7,7 +7,7 @@ namespace Bolt
         public playerCraneClimbAction(nint pointer) : base(pointer) { }
         public playerCraneClimbAction() : base(global::System.IntPtr.Zero) { }
         public bool _onCrane;
-        public object _triggerTr;
+        public global::UnityEngine.Transform _triggerTr;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EnterCraneClimb(global::UnityEngine.Transform arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ExitCraneClimb() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ForceCraneReset() {  }

@@ -10,10 +10,10 @@ namespace Sons.StatSystem
         public global::UnityEngine.CapsuleCollider _targetCollider;
         public global::UnityEngine.CapsuleCollider _capsuleCollider;
         public global::UnityEngine.Transform _transform;
-        public object _collType;
+        public global::Sons.StatSystem.RigidBodyCollisionFlags.ColliderType _collType;
         public float _heightOffset;
         public float _groundAngleMaxConstruction;
-        public int _smoothedLayerMask;
+        public global::UnityEngine.LayerMask _smoothedLayerMask;
         public object _collFlags;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FixedUpdate() {  }
         public bool AnyPointBelow { get; set; }
@@ -30,12 +30,10 @@ namespace Sons.StatSystem
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnCollisionExitProxied(global::UnityEngine.Collision arg0) {  }
         public int Length { get; set; }
         public object this[int index] { get => default!; set { } }
-        public partial class ColliderType : global::Il2CppSystem.Object
+        public enum ColliderType
         {
-            public ColliderType(nint pointer) : base(pointer) { }
-            public ColliderType() : base(global::System.IntPtr.Zero) { }
-            public static object CAPSULE { get; set; }
-            public static object TriAndHeight { get; set; }
+            CAPSULE,
+            TriAndHeight,
         }
     }
 }

@@ -43,7 +43,7 @@ namespace TheForest.Utils
         public static global::Vitals Vitals { get; set; }
         public static global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _Stats_k__BackingField;
         public static global::UnityEngine.Camera MainCam { get; set; }
-        public static bool SpecialActions { get; set; }
+        public static global::UnityEngine.GameObject SpecialActions { get; set; }
         public static global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase State { get; set; }
         public static global::Sons.Wearable.Race.PlayerRaceSystem RaceSystem { get; set; }
         public static global::UnityEngine.Object InventoryCam { get; set; }

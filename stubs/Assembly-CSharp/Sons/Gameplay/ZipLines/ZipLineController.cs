@@ -15,16 +15,16 @@ namespace Sons.Gameplay.ZipLines
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DetachRiderFromHook(global::UnityEngine.Transform arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Gameplay.ZipLines.ZipLineAnchor GetDestinationAnchor(global::UnityEngine.Vector3 arg0, global::UnityEngine.Vector3 arg1) {  return default!; }
         public global::BoltEntity entity;
-        public object _hooks;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Gameplay.ZipLines.ZiplineHook> _hooks;
         public bool _shouldDaisiyChainZipline;
         public bool _connectingToAnotherZipline;
         public global::UnityEngine.Object _ziplineConnectionForAnchorA;
         public global::UnityEngine.Object _ziplineConnectionForAnchorB;
         public global::UnityEngine.Object _ziplineHookAsset;
-        public global::UnityEngine.Quaternion _ropeDirection;
+        public global::UnityEngine.Vector3 _ropeDirection;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Vector3 CalculateClosestPointOnRope(global::UnityEngine.Vector3 arg0) {  return default!; }
         public global::UnityEngine.Collider _ropeTrigger;
-        public object _raycastHits;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::UnityEngine.RaycastHit> _raycastHits;
         public float _playerGroundClearance;
         public object _collideMask;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool CanClearGround(global::UnityEngine.Vector3 arg0, object arg1, object arg2, object arg3) {  return default!; }

@@ -9,14 +9,14 @@ namespace Sons.Gameplay.ZipLines
         public global::UnityEngine.Rigidbody _rigidbody;
         public global::BoltEntity entity;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase OnDetached { get; set; }
-        public global::Il2CppSystem.Object OnDetachRequested { get; set; }
+        public global::Il2CppSystem.Action OnDetachRequested { get; set; }
         public float _delayImpactCheckTime;
         public global::UnityEngine.RigidbodyInterpolation _originalInterpolation;
         public bool HasReachedDestination { get; set; }
         public global::Sons.Gameplay.ZipLines.ZipLineAnchor DestinationAnchor { get; set; }
-        public global::UnityEngine.Object RiderTransform { get; set; }
+        public global::UnityEngine.Transform RiderTransform { get; set; }
         public global::Il2CppSystem.Object _riderColliders;
-        public global::Il2CppSystem.Object _raycastHits;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::UnityEngine.RaycastHit> _raycastHits;
         public float _accelerationForce;
         public float _maxVelocitySqr;
         public float _maxVelocity;

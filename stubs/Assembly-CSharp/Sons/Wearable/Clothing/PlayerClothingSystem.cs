@@ -14,7 +14,7 @@ namespace Sons.Wearable.Clothing
         public object _itemInstancesToAddBackToInventory;
         public object _cachedClothingPriorToGoldenArmour;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ApplyBlendShapeWeight(int arg0, int arg1, int arg2, int arg3) {  }
-        public object OnClothingEquipped { get; set; }
+        public global::Il2CppSystem.Action<int, global::Sons.Inventory.ItemInstance> OnClothingEquipped { get; set; }
         public partial class ClothingHookupData : global::Il2CppSystem.Object
         {
             public ClothingHookupData(nint pointer) : base(pointer) { }

@@ -7,8 +7,8 @@ namespace TheForest.Player.Actions
         public PlayerClimbRopeAction(nint pointer) : base(pointer) { }
         public PlayerClimbRopeAction() : base(global::System.IntPtr.Zero) { }
         public bool _isClimbing;
-        public global::UnityEngine.Object _currentRopeRoot;
-        public object _bottomTriggerTr;
+        public global::UnityEngine.Transform _currentRopeRoot;
+        public global::UnityEngine.Transform _bottomTriggerTr;
         public global::UnityEngine.Object _player;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool CheckForCeiling(bool arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EnterClimbRopeFromBottom(global::Bolt.activateClimb arg0) {  }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Ai.Vail.StimuliTypes
 {
-    public partial class GolfCartStimuli : global::UnityEngine.MonoBehaviour
+    public partial class GolfCartStimuli : global::Sons.Ai.Vail.MonoBehaviourStimuli
     {
         public GolfCartStimuli(nint pointer) : base(pointer) { }
         public GolfCartStimuli() : base(global::System.IntPtr.Zero) { }
