@@ -9,7 +9,7 @@ public partial class IPlayerState : global::Il2CppSystem.Object
     public int Dying { get; set; }
     public bool RadioIsOn { get; set; }
     public int RadioTrackHash { get; set; }
-    public global::UnityEngine.Transform Transform { get; set; }
+    public global::Bolt.NetworkTransform Transform { get; set; }
     public global::Bolt.NetworkArray_Integer PlayerArmourIds { get; set; }
     public global::Bolt.NetworkArray_Integer HeldItems { get; set; }
     public global::Bolt.NetworkArray_Integer PlayerClothingIds { get; set; }
@@ -54,10 +54,10 @@ public partial class IPlayerState : global::Il2CppSystem.Object
     public object Expression { get; set; }
     public object RightHandHeldItemIdFloat { get; set; }
     public object LeftHandItemIsInactive { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RaftTransform() {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void HeadVR() {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RightHandVR() {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LeftHandVR() {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ConnectedTransform() {  }
+    public global::Bolt.NetworkTransform RaftTransform { get; set; }
+    public global::Bolt.NetworkTransform HeadVR { get; set; }
+    public global::Bolt.NetworkTransform RightHandVR { get; set; }
+    public global::Bolt.NetworkTransform LeftHandVR { get; set; }
+    public global::Bolt.NetworkTransform ConnectedTransform { get; set; }
     public object OnknockBackTrigger { get; set; }
 }

@@ -240,7 +240,7 @@ namespace Dortelio.Sons
 				/// RequireEndpoint keeps the sequence below uint.MaxValue, so this increment cannot
 				/// wrap to zero.
 				/// </summary>
-				private PlayerClientMovement.NativeModeKey ReplacementKey(CartPlayerRuntime runtime) { var key = runtime.OriginalSeat; key.AnchorNetworkId = _replacement.Id; key.TransitionSequence = runtime.OriginalSeat.TransitionSequence + 1; return key; }
+				private PlayerClientMovement.NativeModeKey ReplacementKey(CartPlayerRuntime runtime) { var key = runtime.OriginalSeat with { AnchorNetworkId = _replacement.Id, TransitionSequence = runtime.OriginalSeat.TransitionSequence + 1 }; return key; }
 				public bool TryPrepareResume(out string detail)
 				{
 					try

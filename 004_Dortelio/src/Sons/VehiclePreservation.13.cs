@@ -4,6 +4,7 @@ using System.Threading;
 using Dortelio.Loader;
 using Sons.Gameplay;
 using UnityEngine;
+using HarmonyLib;
 using HookBinding = HarmonyLib.Harmony;
 
 namespace Dortelio.Sons;

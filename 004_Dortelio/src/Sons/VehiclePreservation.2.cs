@@ -216,7 +216,7 @@ public static partial class VehiclePreservation
     }
 
     private static bool OnSelectedThread() =>
-        ClientEnrollment.TryRead(null, out _) == EnrollmentReadStatus.PeerUnavailable;
+        ClientEnrollment.TryRead((ControlPeer)null, out _) == EnrollmentReadStatus.PeerUnavailable;
 
     private static bool ContextAvailable() =>
         OnSelectedThread() && GameBuild.IsRecognized &&

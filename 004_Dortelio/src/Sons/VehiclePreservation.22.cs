@@ -82,6 +82,8 @@ public static partial class VehiclePreservation
         private static int _historyIncomplete;
         private static int _callbackDepth, _activationFrame;
         private static bool _writersInstalled, _candidatesChanged;
+        /// <summary>The shared native float setters qualified at install; ActivateWriters detours them.</summary>
+        private static SharedFloatSetter[] _floatSetters = Array.Empty<SharedFloatSetter>();
         internal static bool Installed { get; private set; }
 
         [DllImport("kernel32.dll", EntryPoint = "GetModuleHandleW", CharSet = CharSet.Unicode)]
@@ -110,6 +112,32 @@ public static partial class VehiclePreservation
                 Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(body)) == hash,
                 "Native cart method differs or is already patched: " + name);
             return method!;
+        }
+
+        /// <summary>
+        /// Qualifies one of the buoyancy controller's float setters, whose native body the water
+        /// writers share.
+        /// </summary>
+        internal static MethodInfo Float(string name, int rva, int length, string hash, System.Type[] args) =>
+            Qualify(typeof(FloatController), name, typeof(void), rva, length, hash, args);
+
+        /// <summary>
+        /// Detours the shared float setters once, on the first preparation. The frame is kept so
+        /// that preparation on the arming frame is refused; a failure stays the reported reason.
+        /// </summary>
+        private static void ActivateWriters()
+        {
+            if (_writersInstalled || _writerFailure != null) return;
+            try
+            {
+                foreach (var setter in _floatSetters) setter.Install();
+                _writersInstalled = true;
+                _activationFrame = Time.frameCount;
+            }
+            catch (Exception failure)
+            {
+                _writerFailure = "Cart writer detours could not be armed: " + failure.Message;
+            }
         }
 
         /// <summary>

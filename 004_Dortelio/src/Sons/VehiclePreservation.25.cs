@@ -192,7 +192,7 @@ public static partial class VehiclePreservation
             // The occupants are resolved and the snapshot is captured at construction, and later
             // validation compares against these retained values.
             _occupants = OccupantsFor(binding.Cart);
-            _source = new CartWriterHold(binding, resetActiveTransient: true);
+            _source = new CartWriterHold(binding, allowReplica: true);
             _captured = CaptureCartSnapshotData(binding);
         }
         public ulong OriginalNetworkId => _occupants.Source.Id;

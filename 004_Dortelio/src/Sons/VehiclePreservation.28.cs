@@ -170,7 +170,7 @@ namespace Dortelio.Sons
                     _birth.RestorePhysicsBeforeHold();
                     Binding binding = new Binding(replacement);
                     _occupants.StageReplacement(binding);
-                    _replacement = new CartWriterHold(binding, checkpoint: true);
+                    _replacement = new CartWriterHold(binding, allowReplica: true);
                     _replacement.Suspend(); _birth.Release(); _occupants.BindAfterRetirement(binding);
                     if (destination)
                     {

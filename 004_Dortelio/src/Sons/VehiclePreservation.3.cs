@@ -169,6 +169,11 @@ public static partial class VehiclePreservation
             "Unsupported or unavailable native save/controller class.");
     }
 
+    /// <summary>The value's own static type is the exact class required.</summary>
+    private static void RequireExactSaveType<T>(T value)
+        where T : global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase =>
+        RequireExactSaveType<T>((global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)value);
+
     internal static void InstallCartLifecycleHooks(Dortelio.Loader.HarmonySupportSnapshot support, System.Action<string> warning) =>
         CartWriterHooks.Install(support, warning);
 
@@ -672,7 +677,7 @@ public static partial class VehiclePreservation
                 data.AudioParameters, data.Drive);
             Require(values.Matches() && !_reentered,
                 "Replacement changed before known-state writes.");
-            // From here on the native cart may be partly written, so any failure reports Unknown
+            // From here on the native cart may be partly written, so any failure reports Unconfirmed
             // instead of Rejected and the restore must not be replayed.
             writing = true;
             RestoreCart(values.Cart, values.CartState, writes);
@@ -700,7 +705,7 @@ public static partial class VehiclePreservation
         catch (System.Exception exception)
         {
             detail = Failure(writing ? "Cart snapshot restoration unconfirmed; do not replay" : "Cart snapshot restoration rejected", exception);
-            return writing ? BoltMigrationMutationResult.Unknown : BoltMigrationMutationResult.Rejected;
+            return writing ? BoltMigrationMutationResult.Unconfirmed : BoltMigrationMutationResult.Rejected;
         }
         finally { _busy = false; }
     }

@@ -217,6 +217,26 @@ namespace Dortelio.Sons
                     "Fresh cart render seed changed.");
             }
         }
+        private static unsafe void RestoreCartNetworkSeeds(Binding binding, CartNetworkSeed[] data, CartSeedBinding[] seeds)
+        {
+            // Seeds land only on the storage frame PrepareCartNetworkSeeds bound, while it is still
+            // the new lifetime's single unpublished frame.
+            Require(data is { Length: 5 } && seeds is { Length: 5 }, "Cart transform seeds were not prepared."); RequireFreshCartStorage(binding.CartState); var networks = CartNetworks(binding.CartState);
+            for (int index = 0; index < 5; index++)
+            {
+                CartSeedBinding seed = seeds[index];
+                Require(PtrEquals(seed.Network, networks[index]) && seed.Storage == binding.CartState.Storage.Pointer, "Fresh cart transform binding changed before seeding.");
+                ApplySeedPose(seed.Simulate, data[index].Simulate); ApplySeedPose(seed.Render, data[index].Render);
+                // With no simulator the transform stays unbound and its storage keeps its defaults.
+                if (seed.Simulate is null) continue;
+                seed.Network.SetTransforms(seed.Simulate, seed.Render);
+                // Position, rotation and velocity are written in the property's own space.
+                bool local = seed.Property.Space == TransformSpaces.Local; byte* storage = CartTransformStorage(binding.CartState, seed.Property);
+                *(Vector3*)storage = local ? seed.Simulate.localPosition : seed.Simulate.position;
+                *(Quaternion*)(storage + 24) = local ? seed.Simulate.localRotation : seed.Simulate.rotation;
+                *(Vector3*)(storage + 48) = U(data[index].Velocity);
+            }
+        }
         private static void ValidateCartNetworkSeeds(CartNetworkSeed[] data)
         {
             Require(data is { Length: 5 }, "Cart requires exactly five transform seeds.");

@@ -360,7 +360,7 @@ public static partial class VehiclePreservation
                     _custody.QuarantineSaving();
                 }
                 detail = Failure(operation + (audited ? " unconfirmed; keep writers held" : " rejected"), exception);
-                return audited ? BoltMigrationMutationResult.Uncertain : BoltMigrationMutationResult.Rejected;
+                return audited ? BoltMigrationMutationResult.Unconfirmed : BoltMigrationMutationResult.Rejected;
             }
             finally { _busy = false; }
         }

@@ -517,11 +517,12 @@ public static partial class VehiclePreservation
                 // as it can run.
                 _thread = Environment.CurrentManagedThreadId;
                 harmony = new("com.solmerel.sotf.endnightloader.sons-cart-occupant-writers");
-                Patch(indirect, "Before");
-                Patch(beforeActorFirst, "BeforeActorFirst");
-                Patch(beforeActorSecond, "BeforeActorSecond");
-                Patch(beforeActorPair, "BeforeActorPair");
-                // _frame and _installed are set only after every Patch call succeeds.
+                var context = new PatchContext { harmony = harmony };
+                PatchWriters(indirect, "Before", ref context);
+                PatchWriters(beforeActorFirst, "BeforeActorFirst", ref context);
+                PatchWriters(beforeActorSecond, "BeforeActorSecond", ref context);
+                PatchWriters(beforeActorPair, "BeforeActorPair", ref context);
+                // _frame and _installed are set only after every PatchWriters call succeeds.
                 _frame = Time.frameCount;
                 _installed = true;
             }

@@ -347,7 +347,7 @@ public static partial class VehiclePreservation {
             detail = "The native exit capsule is obstructed or its server collision observation is incomplete.";
             position = default;
             var nativeRotation = default(Quaternion);
-            _locator.GetPositionAndRotation(ref position, ref nativeRotation);
+            _locator.GetPositionAndRotation(out position, out nativeRotation);
             // Only yaw is taken from the locator. Forward must keep a squared length above 1e-6
             // once flattened, so a locator facing straight up or down is refused.
             var forward = nativeRotation * Vector3.forward;

@@ -6,7 +6,7 @@ namespace Bolt
     {
         public DoubleBuffer(nint pointer) : base(pointer) { }
         public DoubleBuffer() : base(global::System.IntPtr.Zero) { }
-        public global::UnityEngine.Vector3 Previous { get; set; }
-        public global::UnityEngine.Vector3 Current { get; set; }
+        public T0 Previous { get; set; }
+        public T0 Current { get; set; }
     }
 }

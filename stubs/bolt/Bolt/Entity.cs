@@ -7,7 +7,7 @@ namespace Bolt
         public Entity(nint pointer) : base(pointer) { }
         public Entity() : base(global::System.IntPtr.Zero) { }
         public bool IsOwner { get; set; }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase Serializer { get; set; }
+        public global::Bolt.IEntitySerializer Serializer { get; set; }
         public global::UnityEngine.Object UnityObject { get; set; }
         public global::Bolt.NetworkId NetworkId { get; set; }
         public bool IsAttached { get; set; }

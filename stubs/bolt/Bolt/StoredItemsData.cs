@@ -9,6 +9,6 @@ namespace Bolt
         public bool AreUnique { get; set; }
         public int ItemId { get; set; }
         public int Count { get; set; }
-        public object ItemInstances { get; set; }
+        public global::Bolt.NetworkArray_ProtocolToken ItemInstances { get; set; }
     }
 }

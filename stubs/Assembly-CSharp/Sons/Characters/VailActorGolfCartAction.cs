@@ -7,7 +7,6 @@ namespace Sons.Characters
         public VailActorGolfCartAction(nint pointer) : base(pointer) { }
         public VailActorGolfCartAction() : base(global::System.IntPtr.Zero) { }
         public global::Sons.Gameplay.GolfCartController _golfCartController;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
         public int _slotIndex;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Sons_Gameplay_IGolfCartAction_Initialize(global::Sons.Gameplay.GolfCartController arg0, int arg1) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Sons_Gameplay_IGolfCartAction_Disconnect(global::Sons.Gameplay.GolfCartController arg0, bool arg1) {  }

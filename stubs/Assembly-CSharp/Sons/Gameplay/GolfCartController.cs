@@ -21,8 +21,8 @@ namespace Sons.Gameplay
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisableShoveInteractions() {  }
         public bool _registeredShoveInteractions;
         public global::UnityEngine.Object _headlightRenderer;
-        public object _headlightOnMaterials;
-        public object _headlightOffMaterials;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::UnityEngine.Material> _headlightOnMaterials;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::UnityEngine.Material> _headlightOffMaterials;
         public global::Il2CppSystem.Object _saver;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectSlot(global::GolfCartConnectSlotEvent arg0) {  }
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::UnityEngine.Transform> _externalEntityTransforms;
@@ -34,7 +34,6 @@ namespace Sons.Gameplay
         public bool _isInDeepWater;
         public object _lightSetCoroutine;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _driverConnectIkCoroutine;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
         public global::Il2CppSystem.Delegate OnLocalDriverConnected { get; set; }
         public global::Il2CppSystem.Delegate OnLocalDriverDisconnected { get; set; }
         public global::Il2CppSystem.Delegate OnNetworkDriverConnected { get; set; }
@@ -42,8 +41,8 @@ namespace Sons.Gameplay
         public global::FMOD.Studio.EventInstance _engineAudioEventInstance;
         public global::FMOD.Studio.EventInstance _beepAudioEventInstance;
         public global::FMOD.Studio.EventInstance _hornEventInstance;
-        public object _wheelEventInstances;
-        public object _disconnectPlayerLocators;
+        public global::Il2CppSystem.Collections.Generic.List<global::FMOD.Studio.EventInstance> _wheelEventInstances;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::UnityEngine.Transform> _disconnectPlayerLocators;
         public global::Sons.Gameplay.IGolfCartAction _localPlayerDriverAction;
         public global::BoltEntity _ownedGolfCartGhostEntity;
         public global::BoltEntity _externalGolfCartGhostEntity;
@@ -129,7 +128,7 @@ namespace Sons.Gameplay
         public global::Sons.Gameplay.GolfCartController this[int index] { get => default!; set { } }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnPassengerSlotChanged(global::BoltEntity arg0, int arg1) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetPlayerSeatPositionAndRotation(float arg0, int arg1) {  }
-        public object BoltEntityState { get; set; }
+        public global::IGolfCartState BoltEntityState { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DelayedFixPlayerProxyRotation() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateExternalGhostConstraint() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void UpdateOwnedGolfCartGhost() {  }

@@ -7,7 +7,6 @@ namespace Sons.Gameplay
         public GolfCartGhostController(nint pointer) : base(pointer) { }
         public GolfCartGhostController() : base(global::System.IntPtr.Zero) { }
         public global::BoltEntity entity;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
         public int Length { get; set; }
     }
 }

@@ -7,7 +7,7 @@ namespace Sons.Gameplay
         public GolfCartRadio(nint pointer) : base(pointer) { }
         public GolfCartRadio() : base(global::System.IntPtr.Zero) { }
         public global::Sons.Items.RadioPlayer _radioPlayer;
-        public global::UnityEngine.Object _radioScreenVisuals;
+        public global::UnityEngine.GameObject _radioScreenVisuals;
         public bool _hasLocalDriver;
         public global::IPlayerState _driverState;
         public bool _areRadioControlsActive;

@@ -8,7 +8,6 @@ namespace Sons.Gameplay
         public PlayerGolfCartAction() : base(global::System.IntPtr.Zero) { }
         public global::Sons.Gameplay.GolfCartPlayerState _state;
         public bool _hasSetupInputs;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Animation.ILayerBehaviourActivator> _cachedFullBodyActivators;
         public global::UnityEngine.GameObject _inputStateHolder;
         public global::UnityEngine.Transform _networkProxyConnectedTransform;

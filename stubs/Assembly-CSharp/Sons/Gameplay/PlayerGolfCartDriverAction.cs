@@ -6,7 +6,7 @@ namespace Sons.Gameplay
     {
         public PlayerGolfCartDriverAction(nint pointer) : base(pointer) { }
         public PlayerGolfCartDriverAction() : base(global::System.IntPtr.Zero) { }
-        public object _zoomMapAction;
+        public global::Il2CppSystem.Action<global::UnityEngine.InputSystem.InputAction.CallbackContext> _zoomMapAction;
         public object _driverConnectIkCoroutine;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LateUpdate() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectPlayerHook(global::Sons.Gameplay.GolfCartController arg0, bool arg1) {  }

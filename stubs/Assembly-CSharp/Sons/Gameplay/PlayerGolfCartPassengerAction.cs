@@ -6,7 +6,7 @@ namespace Sons.Gameplay
     {
         public PlayerGolfCartPassengerAction(nint pointer) : base(pointer) { }
         public PlayerGolfCartPassengerAction() : base(global::System.IntPtr.Zero) { }
-        public object _zoomMapAction;
+        public global::Il2CppSystem.Action<global::UnityEngine.InputSystem.InputAction.CallbackContext> _zoomMapAction;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LastUpdate() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisconnectPlayerHook(global::Sons.Gameplay.GolfCartController arg0, bool arg1) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ClearInputs() {  }

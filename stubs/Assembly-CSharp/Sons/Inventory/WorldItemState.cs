@@ -9,8 +9,8 @@ namespace Sons.Inventory
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::WorldItemStateData> ItemStateData { get; set; }
         public string ObjectNameId { get; set; }
         public int State { get; set; }
-        public global::FMOD.VECTOR Position { get; set; }
-        public global::FMOD.VECTOR Rotation { get; set; }
+        public global::Vector3S Position { get; set; }
+        public global::Vector3S Rotation { get; set; }
         public int ItemId { get; set; }
         public bool RuntimeCreated { get; set; }
     }

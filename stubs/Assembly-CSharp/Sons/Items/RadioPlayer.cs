@@ -6,7 +6,7 @@ namespace Sons.Items
     {
         public RadioPlayer(nint pointer) : base(pointer) { }
         public RadioPlayer() : base(global::System.IntPtr.Zero) { }
-        public object _orderedEvents;
+        public global::Il2CppSystem.Collections.Generic.List<string> _orderedEvents;
         public bool _isPlayingAdvert;
         public bool IsOn { get; set; }
         public int GetCurrentTrackHash { get; set; }

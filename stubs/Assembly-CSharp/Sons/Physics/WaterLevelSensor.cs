@@ -11,8 +11,8 @@ namespace Sons.Physics
         public bool _isInOcean;
         public object _lastWaterCollider;
         public object _overrideCheckInCaveAction;
-        public object _trackedColliders;
-        public object _trackedOceanColliders;
+        public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Collider> _trackedColliders;
+        public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Collider> _trackedOceanColliders;
         public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Collider> _insideColliderResult;
         public float _cachedWaterHeight;
         public float _cachedWaterDepth;

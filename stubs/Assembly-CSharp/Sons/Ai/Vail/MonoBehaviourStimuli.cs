@@ -6,6 +6,6 @@ namespace Sons.Ai.Vail
     {
         public MonoBehaviourStimuli(nint pointer) : base(pointer) { }
         public MonoBehaviourStimuli() : base(global::System.IntPtr.Zero) { }
-        public global::UnityEngine.Transform _transform;
+        public global::UnityEngine.Collider _transform;
     }
 }

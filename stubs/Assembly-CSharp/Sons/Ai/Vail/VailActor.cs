@@ -15,7 +15,6 @@ namespace Sons.Ai.Vail
         public global::Sons.Animation.Mae.MaeSequence _activeActionInstance;
         public global::Sons.Ai.Vail.VailActor.ActiveStimuliInfo _activeStimuli;
         public global::Sons.Weapon.DamageController _damageController;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
         public int UniqueId { get; set; }
         public global::Sons.Ai.Vail.Thought _activeThought;
         public global::UnityEngine.Animator _animator;

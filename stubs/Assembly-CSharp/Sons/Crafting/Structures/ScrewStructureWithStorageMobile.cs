@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Crafting.Structures
 {
-    public partial class ScrewStructureWithStorageMobile : global::UnityEngine.MonoBehaviour
+    public partial class ScrewStructureWithStorageMobile : global::Bolt.EntityBehaviour
     {
         public ScrewStructureWithStorageMobile(nint pointer) : base(pointer) { }
         public ScrewStructureWithStorageMobile() : base(global::System.IntPtr.Zero) { }

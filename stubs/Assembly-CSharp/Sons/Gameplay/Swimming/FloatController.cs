@@ -14,8 +14,8 @@ namespace Sons.Gameplay.Swimming
         public global::UnityEngine.Rigidbody _rigidbody;
         public bool _isInWater;
         public bool _appliedRigidbodyDrag;
-        public object _waterForces;
-        public object _gizmoForces;
+        public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Vector3> _waterForces;
+        public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Vector3> _gizmoForces;
         public float _waterLevel;
         public float _waterDepth;
         public float _pressureFluctuationGoalTimer;
