@@ -1,6 +1,6 @@
 // Stand-in for Assembly-CSharp (ArtifactStructureActivateEvent): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class ArtifactStructureActivateEvent : global::Il2CppSystem.Object
+public partial class ArtifactStructureActivateEvent : global::Bolt.Event
 {
     public ArtifactStructureActivateEvent(nint pointer) : base(pointer) { }
     public ArtifactStructureActivateEvent() : base(global::System.IntPtr.Zero) { }

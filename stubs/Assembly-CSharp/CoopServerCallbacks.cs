@@ -5,7 +5,7 @@ public partial class CoopServerCallbacks : global::Il2CppSystem.Object
     public CoopServerCallbacks(nint pointer) : base(pointer) { }
     public CoopServerCallbacks() : base(global::System.IntPtr.Zero) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool ValidateEvent(global::UnityEngine.Vector3 arg0, global::BoltConnection arg1, int arg2) {  return default!; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool ValidateStructureHitEvent(global::BoltEntity arg0, global::BoltConnection arg1, float arg2, out object arg3) { arg3 = default!; return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool ValidateStructureHitEvent(global::BoltEntity arg0, global::BoltConnection arg1, float arg2, out global::BoltEntity arg3) { arg3 = default!; return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEvent(global::AdminCommand evnt) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEvent(global::ChatEvent evnt) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEvent(global::DismemberHitEvent evnt) {  }

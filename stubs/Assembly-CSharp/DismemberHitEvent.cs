@@ -8,10 +8,10 @@ public partial class DismemberHitEvent : global::Bolt.Event
     public float Damage { get; set; }
     public int PartId { get; set; }
     public global::ImpactType ImpactType { get; set; }
-    public object PartPosition { get; set; }
-    public object PartRotation { get; set; }
+    public global::UnityEngine.Vector3 PartPosition { get; set; }
+    public global::UnityEngine.Quaternion PartRotation { get; set; }
     public object Direction { get; set; }
     public object SubImpactType { get; set; }
-    public object ImpactPos { get; set; }
-    public object ImpactDir { get; set; }
+    public global::UnityEngine.Vector3 ImpactPos { get; set; }
+    public global::UnityEngine.Vector3 ImpactDir { get; set; }
 }

@@ -1,21 +1,14 @@
 // Stand-in for Assembly-CSharp (HitPlayer): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class HitPlayer : global::Il2CppSystem.Object
+public partial class HitPlayer : global::Bolt.Event
 {
     public HitPlayer(nint pointer) : base(pointer) { }
     public HitPlayer() : base(global::System.IntPtr.Zero) { }
-    public int Targets { get; set; }
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase TargetEntity { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
     public int Damage { get; set; }
     public int ImpactType { get; set; }
     public float Weight { get; set; }
     public float BurnTime { get; set; }
     public global::UnityEngine.Vector3 AttackerPos { get; set; }
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase storage;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase Meta { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::HitPlayer Create(global::BoltEntity arg0, global::EntityTargets arg1) {  return new HitPlayer(); }
-    public object TargetConnection { get; set; }
-    public object SourceConnection { get; set; }
-    public object Reliability { get; set; }
 }

@@ -34,12 +34,12 @@ public partial class IPlayerState : global::Il2CppSystem.Object
     public bool onRaft;
     public bool zipLineAttach;
     public bool HeadIsUnderwater { get; set; }
-    public object spineBlendX;
-    public object clampSpine;
-    public object tiredFloat;
-    public object coldFloat;
-    public object treeHeightBlend;
-    public object rightHandActive;
+    public float spineBlendX;
+    public bool clampSpine;
+    public float tiredFloat;
+    public float coldFloat;
+    public float treeHeightBlend;
+    public bool rightHandActive;
     public bool HasBackpack { get; set; }
     public bool IsGoldArmorPlated { get; set; }
     public int RightHandHeldItemId { get; set; }
@@ -51,9 +51,9 @@ public partial class IPlayerState : global::Il2CppSystem.Object
     public float inWaterBlend;
     public bool inWater;
     public int caveMask;
-    public object Expression { get; set; }
-    public object RightHandHeldItemIdFloat { get; set; }
-    public object LeftHandItemIsInactive { get; set; }
+    public int Expression { get; set; }
+    public float RightHandHeldItemIdFloat { get; set; }
+    public bool LeftHandItemIsInactive { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RaftTransform() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void HeadVR() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RightHandVR() {  }

@@ -1,6 +1,6 @@
 // Stand-in for Assembly-CSharp (ItemPlatingStructureActivateEvent): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class ItemPlatingStructureActivateEvent : global::Il2CppSystem.Object
+public partial class ItemPlatingStructureActivateEvent : global::Bolt.Event
 {
     public ItemPlatingStructureActivateEvent(nint pointer) : base(pointer) { }
     public ItemPlatingStructureActivateEvent() : base(global::System.IntPtr.Zero) { }

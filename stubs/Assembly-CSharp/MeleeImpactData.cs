@@ -15,5 +15,5 @@ public partial class MeleeImpactData : global::Il2CppSystem.Object
     public global::UnityEngine.Vector3 _impactEffectVelocity;
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _statusEffects;
     public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _sender;
-    public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _meleeWeaponData;
+    public global::Sons.Items.Core.MeleeWeaponData _meleeWeaponData;
 }

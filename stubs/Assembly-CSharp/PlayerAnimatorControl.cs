@@ -5,7 +5,7 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     public PlayerAnimatorControl(nint pointer) : base(pointer) { }
     public PlayerAnimatorControl() : base(global::System.IntPtr.Zero) { }
     public bool IsSwimming { get; set; }
-    public global::UnityEngine.Object rootTr;
+    public global::UnityEngine.Transform rootTr;
     public global::UnityEngine.Object rb;
     public global::UnityEngine.Object _animator;
     public global::UnityEngine.Object _playerScriptSetup;
@@ -61,7 +61,7 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     public object _playerBaseState;
     public bool _isConnectedToLogSled;
     public bool fullyAttachedToSled;
-    public global::UnityEngine.Object _transform;
+    public global::UnityEngine.Transform _transform;
     public global::UnityEngine.Object playerCollider;
     public float _currentSledVelocity;
     public float _sledHorizontalVelocity;

@@ -19,6 +19,6 @@ public partial class VailHitEvent : global::Bolt.Event
     public bool BlockedByArmor { get; set; }
     public object Direction { get; set; }
     public object SubImpactType { get; set; }
-    public object Velocity { get; set; }
-    public object SenderDir { get; set; }
+    public global::UnityEngine.Vector3 Velocity { get; set; }
+    public global::UnityEngine.Vector3 SenderDir { get; set; }
 }

@@ -1,6 +1,6 @@
 // Stand-in for Assembly-CSharp (debugCommand): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class debugCommand : global::Il2CppSystem.Object
+public partial class debugCommand : global::Bolt.Event
 {
     public debugCommand(nint pointer) : base(pointer) { }
     public debugCommand() : base(global::System.IntPtr.Zero) { }

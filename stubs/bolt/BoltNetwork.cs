@@ -13,7 +13,7 @@ public partial class BoltNetwork : global::Il2CppSystem.Object
     public static int frame;
     public static object clients;
     public static global::BoltConnection server;
-    public static object serverFrame;
+    public static int serverFrame;
     public static bool isConnected;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void Destroy(global::UnityEngine.GameObject arg0) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Instantiate() {  }

@@ -337,7 +337,7 @@ public static class ServerVailHits
                 && (faulted || RanOriginal == true))
             {
                 // IsCurrent is checked before reading and again after a failed read. A target that
-                // vanished becomes SubjectUnavailable instead of StateUnavailable.
+                // vanished becomes ActorChanged instead of ActorUnavailable.
                 if (!_target.IsCurrent()) subjectUnavailable = true;
                 else if (_target.TryRead(out var afterHealth, out _, out var afterDead)
                     == NpcStateReadStatus.Success)
@@ -348,22 +348,22 @@ public static class ServerVailHits
                 else if (!_target.IsCurrent()) subjectUnavailable = true;
             }
 
-            // Precedence is Rejected, Faulted, OriginalSkipped, SubjectUnavailable,
-            // StateUnavailable, then the health comparison. Health 100 to 75 gives HealthReduced;
-            // 100 to 100 or to 110 gives NoHealthReduction.
+            // Precedence is Rejected, NativeException, NotObserved, ActorChanged,
+            // ActorUnavailable, then the health comparison. Health 100 to 75 gives Applied;
+            // 100 to 100 or to 110 gives NoHealthChange.
             var status = Request.IsRejected
                 ? VailHitOutcomeStatus.Rejected
                 : faulted
-                    ? VailHitOutcomeStatus.Faulted
+                    ? VailHitOutcomeStatus.NativeException
                 : !faulted && RanOriginal != true
-                    ? VailHitOutcomeStatus.OriginalSkipped
+                    ? VailHitOutcomeStatus.NotObserved
                     : subjectUnavailable
-                        ? VailHitOutcomeStatus.SubjectUnavailable
+                        ? VailHitOutcomeStatus.ActorChanged
                         : !_healthBefore.HasValue || !healthAfter.HasValue
-                            ? VailHitOutcomeStatus.StateUnavailable
+                            ? VailHitOutcomeStatus.ActorUnavailable
                             : healthAfter.Value < _healthBefore.Value
-                                ? VailHitOutcomeStatus.HealthReduced
-                                : VailHitOutcomeStatus.NoHealthReduction;
+                                ? VailHitOutcomeStatus.Applied
+                                : VailHitOutcomeStatus.NoHealthChange;
             return new VailHitOutcome(
                 Request,
                 status,

@@ -415,9 +415,9 @@ public static partial class ServerWorld
             var truncated = count == 64;
             snapshot = new SphereSweep(world, worldId, origin, end, radius, layerMask, triggers, hits, truncated);
             status = truncated
-                ? CollisionReadStatus.Truncated
-                : count == 0 ? CollisionReadStatus.NoHit : CollisionReadStatus.Success;
-            // NoHit returns true: an empty sweep is a valid answer.
+                ? CollisionReadStatus.LimitReached
+                : count == 0 ? CollisionReadStatus.Miss : CollisionReadStatus.Success;
+            // Miss returns true: an empty sweep is a valid answer.
             return !truncated;
         }
         catch (Exception exception)
@@ -627,8 +627,8 @@ public static partial class ServerWorld
                 hits,
                 truncated);
             status = truncated
-                ? CollisionReadStatus.Truncated
-                : count == 0 ? CollisionReadStatus.NoHit : CollisionReadStatus.Success;
+                ? CollisionReadStatus.LimitReached
+                : count == 0 ? CollisionReadStatus.Miss : CollisionReadStatus.Success;
             return !truncated;
         }
         catch (Exception exception)
@@ -737,8 +737,8 @@ public static partial class ServerWorld
                 hits,
                 truncated);
             status = truncated
-                ? CollisionReadStatus.Truncated
-                : count == 0 ? CollisionReadStatus.NoHit : CollisionReadStatus.Success;
+                ? CollisionReadStatus.LimitReached
+                : count == 0 ? CollisionReadStatus.Miss : CollisionReadStatus.Success;
             return !truncated;
         }
         catch (Exception exception)

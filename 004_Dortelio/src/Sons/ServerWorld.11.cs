@@ -5,30 +5,18 @@ using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Bolt;
 using Construction;
-using Endnight.File;
-using Endnight.Selection;
-using Endnight.Spawning;
-using Gameplay.StatusEffects;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using VirtualRadiantGames.Math;
-using Networking;
-using PocketStation;
 using Sons.Ai.Vail;
 using Sons.Animation.Mae;
-using Sons.Attacking;
 using Sons.Gameplay;
 using Sons.Gameplay.GameSetup;
 using Sons.Gameplay.StatusEffects;
 using Sons.Item;
-using Sons.Item.Inspectable;
-using Sons.Multiplayer.Api;
-using Sons.Movement;
 using Sons.Input;
 using Sons.Save;
 using Sons.StatSystem;
 using Sons.Weapon;
-using Cultists.CultTrainingDummy;
 using SonsSdk;
 
 namespace Dortelio.Sons;
@@ -552,9 +540,9 @@ public static partial class ServerWorld
                 first.LocalConnectionCount,
                 first.LocalActorCount,
                 values);
-            // A truncated snapshot is still returned with true, but it is reported as BufferFull.
+            // A truncated snapshot is still returned with true, but it is reported as Truncated.
             status = snapshot.IsTruncated
-                ? WorldReadStatus.BufferFull
+                ? WorldReadStatus.Truncated
                 : WorldReadStatus.Success;
             return true;
         }
@@ -582,7 +570,7 @@ public static partial class ServerWorld
             out var array,
             out var cartBinding);
         if (cartStatus != WorldReadStatus.Success) return cartStatus;
-        if (cartBinding.Kind != VehicleControllerKind.GolfCart) return WorldReadStatus.VehicleUnavailable;
+        if (cartBinding.Kind != GolfCartKind.Cart) return WorldReadStatus.VehicleUnavailable;
         var cart = new GolfCartController(cartBinding.ComponentPointer);
         if (!IsLiveVehicleComponent(cart)) return WorldReadStatus.VehicleUnavailable;
         // The cart's own entity must still be the bound one, with the same pointer and network id.
@@ -650,7 +638,7 @@ public static partial class ServerWorld
                             networkArrayValue.Value,
                             out _,
                             out reference)
-                        ? GolfCartSlotReferenceStatus.Valid
+                        ? GolfCartSlotReferenceStatus.Resolved
                         : GolfCartSlotReferenceStatus.Unavailable;
                 }
             }

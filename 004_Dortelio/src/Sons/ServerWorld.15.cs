@@ -23,37 +23,37 @@ public static partial class ServerWorld
     /// Equality compares every member, raw native pointers included, so frames read from different
     /// native objects never compare equal even when their geometry matches.
     /// </summary>
-    private readonly record struct FreeFormGeometryFrame
+    private record struct FreeFormGeometryFrame
     {
-        public FreeFormCoordinateFrame Kind { get; init; }
-        public IntPtr ProxyPointer { get; init; }
-        public IntPtr AnimationPointer { get; init; }
-        public IntPtr AnticipationPointer { get; init; }
+        public FreeFormCoordinateFrame Kind { get; set; }
+        public IntPtr ProxyPointer { get; set; }
+        public IntPtr AnimationPointer { get; set; }
+        public IntPtr AnticipationPointer { get; set; }
         /// <summary>
         /// Null stays distinct from zero here, so a missing id and id 0 make unequal frames.
         /// </summary>
-        public int? StructureTypeId { get; init; }
-        public uint? StructureInstanceId { get; init; }
-        public IntPtr PickupPointer { get; init; }
-        public IntPtr PickupTransformPointer { get; init; }
-        public IntPtr ProviderPointer { get; init; }
-        public IntPtr TargetTransformPointer { get; init; }
-        public ulong? ParentNetworkId { get; init; }
-        public PlacementTransformFrame? Transform { get; init; }
+        public int? StructureTypeId { get; set; }
+        public uint? StructureInstanceId { get; set; }
+        public IntPtr PickupPointer { get; set; }
+        public IntPtr PickupTransformPointer { get; set; }
+        public IntPtr ProviderPointer { get; set; }
+        public IntPtr TargetTransformPointer { get; set; }
+        public ulong? ParentNetworkId { get; set; }
+        public PlacementTransformFrame? Transform { get; set; }
     }
 
     /// <summary>
     /// Unlike the geometry frame, the ids and transform are required here and have no absent state.
     /// </summary>
-    private readonly record struct FreeFormStructureFrame
+    private record struct FreeFormStructureFrame
     {
-        public IntPtr ProxyPointer { get; init; }
-        public IntPtr AnimationPointer { get; init; }
-        public IntPtr AnticipationPointer { get; init; }
-        public int StructureTypeId { get; init; }
-        public uint StructureInstanceId { get; init; }
-        public PlacementTransformFrame Transform { get; init; }
-        public System.Numerics.Vector3 Position { get; init; }
+        public IntPtr ProxyPointer { get; set; }
+        public IntPtr AnimationPointer { get; set; }
+        public IntPtr AnticipationPointer { get; set; }
+        public int StructureTypeId { get; set; }
+        public uint StructureInstanceId { get; set; }
+        public PlacementTransformFrame Transform { get; set; }
+        public System.Numerics.Vector3 Position { get; set; }
     }
 
     /// <summary>

@@ -92,7 +92,7 @@ public static partial class ServerWorld
     /// Sums are long so that adding many int counts cannot wrap; HasNegativeCounts is carried
     /// beside them so callers can tell a negative input apart from a true total.
     /// </summary>
-    private readonly record struct BlueprintRequirementTotals(
+    private record struct BlueprintRequirementTotals(
         int RecipeEntryCount,
         long RecipeDeclaredCount,
         long RecipeDisabledCount,

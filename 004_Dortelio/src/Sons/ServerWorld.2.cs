@@ -218,14 +218,14 @@ public static partial class ServerWorld
         _changingPlayerIdentity = true;
         try
         {
-            // && binds tighter than ||, so status passes if it is Prepared, or if it is Created
+            // && binds tighter than ||, so status passes if it is Prepared, or if it is Preparing
             // while preparing. The public entry point passes preparing as false and accepts only
             // Prepared.
             if (!_playerIdentityHooksInstalled || CheckContext() != WorldReadStatus.Success ||
                 playerSession == null || migration == null ||
                 migration.Role != BoltMigrationRole.Destination ||
                 migration.Status != BoltMigrationStatus.Prepared &&
-                    (!preparing || migration.Status != BoltMigrationStatus.Created) ||
+                    (!preparing || migration.Status != BoltMigrationStatus.Preparing) ||
                 migration.Snapshot == null ||
                 !ReferenceEquals(migration.Peer.ServerSession, playerSession) ||
                 !migration.Peer.IsCurrent)
@@ -343,7 +343,7 @@ public static partial class ServerWorld
             if (original.Player == null || original.Player.WasCollected ||
                 original.Attachment.WasCollected || original.Attachment.IsAttached ||
                 original.Player.isAttached ||
-                BoltNetwork.FindEntity(new NetworkId(original.NetworkId)) != null)
+                BoltNetwork.FindEntity(new Bolt.NetworkId(original.NetworkId)) != null)
             {
                 return BoltMigrationMutationResult.Rejected;
             }
@@ -552,8 +552,8 @@ public static partial class ServerWorld
             // BoltCore lookups. Otherwise the respawn has not really happened.
             if (replacement.Attachment == null || replacement.Attachment.WasCollected ||
                 replacement.Attachment.IsAttached ||
-                BoltNetwork.FindEntity(new NetworkId(replacement.NetworkId)) != null ||
-                BoltCore.FindEntity(new NetworkId(replacement.NetworkId)) != null)
+                BoltNetwork.FindEntity(new Bolt.NetworkId(replacement.NetworkId)) != null ||
+                BoltCore.FindEntity(new Bolt.NetworkId(replacement.NetworkId)) != null)
             {
                 return false;
             }

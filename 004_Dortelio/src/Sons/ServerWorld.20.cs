@@ -479,13 +479,13 @@ namespace Dortelio.Sons
             SurfaceHeight = ocean?.Height ?? water?.Height!;
             // The first arm matches only a non-null surface, so the null arm is reached only when
             // there is no surface at all. The test is strict: with a surface at 10, a waterline at
-            // 9.5 is Submerged, and a waterline at exactly 10 is Above.
+            // 9.5 is BelowSurface, and a waterline at exactly 10 is AtOrAboveSurface.
             Relation = SurfaceHeight switch
             {
                 float surface when waterline.Position.Y < surface =>
-                    PlayerWaterRelation.Submerged,
-                null => PlayerWaterRelation.None,
-                _ => PlayerWaterRelation.Above
+                    PlayerWaterRelation.BelowSurface,
+                null => PlayerWaterRelation.NoApplicableLoadedVolume,
+                _ => PlayerWaterRelation.AtOrAboveSurface
             };
         }
 

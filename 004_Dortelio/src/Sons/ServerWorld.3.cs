@@ -122,7 +122,7 @@ namespace Dortelio.Sons
                 // The unsigned cast also rejects negative enum values: (WeaponTransformSource)(-1)
                 // becomes 4294967295 and fails the single comparison.
                 if (binding == null || (uint)source >
-                    (uint)WeaponTransformSource.EquipmentAttachEffect)
+                    (uint)WeaponTransformSource.VisualSpawn)
                 {
                     return false;
                 }
@@ -144,7 +144,7 @@ namespace Dortelio.Sons
                 {
                     status = bindingStatus == WorldReadStatus.BindingChanged
                         ? WeaponObservationStatus.BindingChanged
-                        : WeaponObservationStatus.InvalidBinding;
+                        : WeaponObservationStatus.InvalidRequest;
                     return false;
                 }
 
@@ -960,7 +960,7 @@ namespace Dortelio.Sons
             {
                 WorldReadStatus.NotServer => CollisionReadStatus.NotServer,
                 WorldReadStatus.WrongThread => CollisionReadStatus.WrongThread,
-                _ => CollisionReadStatus.UnexpectedType,
+                _ => CollisionReadStatus.Unavailable,
             };
             if (context != WorldReadStatus.Success)
                 return false;
@@ -1257,7 +1257,7 @@ namespace Dortelio.Sons
             // matches is distinct from a malformed caller-owned query.
             status = bindingStatus == WorldReadStatus.BindingChanged
                 ? CollisionReadStatus.BindingChanged
-                : CollisionReadStatus.UnexpectedType;
+                : CollisionReadStatus.InvalidQuery;
             return false;
         }
 

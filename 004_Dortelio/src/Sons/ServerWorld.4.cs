@@ -216,7 +216,7 @@ namespace Dortelio.Sons
                     world, frame, position, searchRadius, waterLayerMask, blockerLayerMask,
                     waterHeight, surfaceDistance, hitDistance, new System.Numerics.Vector3(normal.x, normal.y, normal.z),
                     hitCollider!.GetInstanceID(),
-                    requireVolume ? WaterSelection.Volume : WaterSelection.Nearest,
+                    requireVolume ? WaterSelection.ContainingNonOceanVolume : WaterSelection.NearbyColumn,
                     requiredTag);
                 status = CollisionReadStatus.Success;
                 return true;
@@ -867,7 +867,7 @@ namespace Dortelio.Sons
             // oceanMode must be one of the three named values, and any other cast integer is
             // rejected as InvalidQuery.
             if (waterLayerMask == 0 || requiredTag is not null && requiredTag.Length == 0 ||
-                oceanMode is not OceanWaterMode.Allow and not OceanWaterMode.Ignore and
+                oceanMode is not OceanWaterMode.Include and not OceanWaterMode.Ignore and
                     not OceanWaterMode.IgnoreBelowTerrain ||
                 !float.IsFinite(minimumOceanSpatialLength) || minimumOceanSpatialLength < 0f)
             {

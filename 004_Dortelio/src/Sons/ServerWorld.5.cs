@@ -1,5 +1,4 @@
 using Bolt;
-using BulletBallistics;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Injection;

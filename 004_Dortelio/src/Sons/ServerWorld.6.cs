@@ -277,7 +277,7 @@ public static partial class ServerWorld
             WorldReadStatus.WrongThread=>BallisticReadStatus.WrongThread,
             _=>BallisticReadStatus.Success
         };
-        if(context!=WorldReadStatus.Ok)
+        if(context!=WorldReadStatus.Success)
             return false;
         if(!WorldRecords.TryGetCurrent(out world,out WorldRecordStatus recordStatus))
         {

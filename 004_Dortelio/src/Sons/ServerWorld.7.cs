@@ -195,14 +195,14 @@ public static partial class ServerWorld {
 				return false;
 			}
 
-			// Nothing in the proxy and nothing held gives Idle, and both set gives Confirm. A mix
-			// of the two, such as proxy -1 while holding a recipe, gives InvalidBinding. When both
+			// Nothing in the proxy and nothing held gives AuthoritativeIdle, and both set gives RegisteredRecipe. A mix
+			// of the two, such as proxy -1 while holding a recipe, gives Inconsistent. When both
 			// are set, the capture has already required them to be equal.
 			BlueprintRelocationState relocationState = first.ProxyRecipeId == -1 && !first.HeldRecipeId.HasValue
-				? BlueprintRelocationState.Idle
+				? BlueprintRelocationState.AuthoritativeIdle
 				: first.ProxyRecipeId >= 0 && first.HeldRecipeId.HasValue
-					? BlueprintRelocationState.Confirm
-					: BlueprintRelocationState.InvalidBinding;
+					? BlueprintRelocationState.RegisteredRecipe
+					: BlueprintRelocationState.Inconsistent;
 			snapshot = new BlueprintRelocationSnapshot(
 				relocationState,
 				source.PlayerNetworkId,
@@ -323,7 +323,7 @@ public static partial class ServerWorld {
 		int proxyRecipeId = proxyState.StructureRecipeID;
 		// A null held id makes the lifted comparison false, so only a negative held id is rejected
 		// here. With proxy -1 meaning nothing is selected, proxy 12 and held 12 pass, proxy 12 and
-		// held 9 fail, and proxy -1 with held 9 passes and becomes InvalidBinding later.
+		// held 9 fail, and proxy -1 with held 9 passes and becomes Inconsistent later.
 		if (proxyRecipeId < -1 || heldRecipeId < 0 ||
 			(proxyRecipeId >= 0 && heldRecipeId.HasValue && proxyRecipeId != heldRecipeId.Value)) {
 			return WorldReadStatus.BlueprintUnavailable;

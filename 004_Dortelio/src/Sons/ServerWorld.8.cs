@@ -17,7 +17,6 @@ using Sons.Inventory;
 using Sons.Multiplayer;
 using UnityEngine;
 using PathologicalGames;
-using Sons.Utils;
 using BoltPickup = global::Sons.Gameplay.PickUp;
 
 namespace Dortelio.Sons
@@ -393,9 +392,9 @@ namespace Dortelio.Sons
                 }
 
                 string typeName = pickup.GetIl2CppType().FullName;
-                // Only the exact type name counts as Standard. Any subclass is reported as
+                // Only the exact type name counts as Ordinary. Any subclass is reported as
                 // Derived.
-                var kind = typeName == "Sons.Gameplay.PickUp" ? PickupKind.Standard : PickupKind.Derived;
+                var kind = typeName == "Sons.Gameplay.PickUp" ? PickupKind.Ordinary : PickupKind.Derived;
                 int itemId = pickup._itemId;
                 var itemInstance = pickup._ItemInstance_k__BackingField;
                 int? instanceItemId = null;
@@ -694,10 +693,10 @@ namespace Dortelio.Sons
                 if (status != ActiveNpcReadStatus.Success) return false;
                 snapshot = new ActiveNpcSnapshot(items, count, inspect, matching, invalid);
                 // Invalid entries take precedence over truncation, so a result that is both
-                // reports PartialSuccess. Both statuses still return true with a snapshot.
+                // reports Incomplete. Both statuses still return true with a snapshot.
                 status = invalid != 0
-                    ? ActiveNpcReadStatus.PartialSuccess
-                    : snapshot.IsTruncated ? ActiveNpcReadStatus.ResultsTruncated : ActiveNpcReadStatus.Success;
+                    ? ActiveNpcReadStatus.Incomplete
+                    : snapshot.IsTruncated ? ActiveNpcReadStatus.Truncated : ActiveNpcReadStatus.Success;
                 return true;
             }
             catch (Exception ex)

@@ -6,7 +6,6 @@ using UdpKit;
 using UnityEngine;
 using Ballistics;
 using TheForest.Utils;
-using Sons.Ai.Vail.Combat;
 using Sons.Input;
 using PathologicalGames;
 
@@ -314,7 +313,7 @@ public static partial class ServerWorld
 	/// </summary>
 	private static NativeRangeResult RangeResult(NativeRangeStatus status, ServerSession session,
 		ulong? playerNetworkId = null) =>
-		new(status, session, session?.SteamId ?? 0, playerNetworkId, null);
+		new(status, session, session?.RegisteredSteamId ?? 0, playerNetworkId, null);
 
 	public static NativeRangeResult ValidatePositionRange(ServerSession session, ulong expectedSteamId,
 		System.Numerics.Vector3 worldPosition, int maxDistance)
@@ -337,7 +336,7 @@ public static partial class ServerWorld
 				return RangeResult(sourceStatus.Value, session);
 			if (first != second)
 				return RangeResult(NativeRangeStatus.BindingChanged, session);
-			return RangeResult(within ? NativeRangeStatus.Within : NativeRangeStatus.Beyond,
+			return RangeResult(within ? NativeRangeStatus.Accepted : NativeRangeStatus.Rejected,
 				session, first.PlayerNetworkId);
 		}
 		catch (Exception exception)
@@ -382,7 +381,7 @@ public static partial class ServerWorld
 				return RangeResult(status.Value, session);
 			if (currentTarget.Pointer != targetPointer)
 				return RangeResult(NativeRangeStatus.BindingChanged, session);
-			return RangeResult(within ? NativeRangeStatus.Within : NativeRangeStatus.Beyond,
+			return RangeResult(within ? NativeRangeStatus.Accepted : NativeRangeStatus.Rejected,
 				session, first.PlayerNetworkId);
 		}
 		catch (Exception exception)
@@ -409,7 +408,7 @@ public static partial class ServerWorld
 		}
 		connection = ServerSessions.ResolveCurrent(session);
 		if (connection == null)
-			return ServerSessions.HooksInstalled ? NativeRangeStatus.ConnectionChanged : NativeRangeStatus.Unavailable;
+			return ServerSessions.HooksInstalled ? NativeRangeStatus.SessionUnavailable : NativeRangeStatus.Unavailable;
 		IntPtr connectionPointer = connection.Pointer;
 		uint connectionId = connection.ConnectionId;
 		var udp = connection._udp;

@@ -335,7 +335,7 @@ public static class ServerWorldLocators
 
             mayHaveQueued = true;
             // Targets only the server, so the request goes through the server's own handling.
-            WorldObjectLocator.SetStateNetwork(newState, wireId, GlobalTargets.OnlyServer);
+            WorldObjectLocator.SetStateNetwork((int)newState, wireId, GlobalTargets.OnlyServer);
             return WorldLocatorChangeStatus.Queued;
         }
         catch (Exception error)

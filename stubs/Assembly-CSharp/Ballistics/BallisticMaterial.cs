@@ -7,7 +7,7 @@ namespace Ballistics
         public BallisticMaterial(nint pointer) : base(pointer) { }
         public BallisticMaterial() : base(global::System.IntPtr.Zero) { }
         public bool doNotTriggerSpawningOfProjectileImpactObjects;
-        public object impactObject;
+        public global::UnityEngine.MonoBehaviour impactObject;
         public float energyLossPerUnit;
         public bool stopOnImpact;
         public float spread;

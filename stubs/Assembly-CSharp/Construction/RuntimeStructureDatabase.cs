@@ -7,7 +7,7 @@ namespace Construction
         public RuntimeStructureDatabase(nint pointer) : base(pointer) { }
         public RuntimeStructureDatabase() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool TryGetStructure(int arg0, int arg1, out global::Construction.Structure arg2) { arg2 = default!; return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool TryGetInstance(out object arg0) { arg0 = default!; return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool TryGetInstance(out global::Construction.RuntimeStructureDatabase arg0) { arg0 = default!; return default!; }
         public static bool IsLoadingSave { get; set; }
         public static bool IsLoadingPrefab { get; set; }
         public static global::Il2CppSystem.Collections.Generic.List<global::Construction.IStructure> DirtiedStructureCache { get; set; }

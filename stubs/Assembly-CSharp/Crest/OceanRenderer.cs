@@ -6,9 +6,9 @@ namespace Crest
     {
         public OceanRenderer(nint pointer) : base(pointer) { }
         public OceanRenderer() : base(global::System.IntPtr.Zero) { }
-        public static global::UnityEngine.Object _Instance_k__BackingField;
-        public global::UnityEngine.Object Root { get; set; }
-        public object _CollisionProvider_k__BackingField;
+        public static global::Crest.OceanRenderer _Instance_k__BackingField;
+        public global::UnityEngine.Transform Root { get; set; }
+        public global::Sons.Wind.ICollProvider _CollisionProvider_k__BackingField;
         public float CurrentTime { get; set; }
         public global::UnityEngine.Object _timeProvider;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _timeProviderDefault;

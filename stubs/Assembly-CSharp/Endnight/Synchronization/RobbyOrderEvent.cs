@@ -2,20 +2,17 @@
 #nullable disable
 namespace Endnight.Synchronization
 {
-    public partial class RobbyOrderEvent : global::Il2CppSystem.Object
+    public partial class RobbyOrderEvent : global::Bolt.Event
     {
         public RobbyOrderEvent(nint pointer) : base(pointer) { }
         public RobbyOrderEvent() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FreeStorage() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GettargetNetworkIdValue() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetplayerEntityNetworkIdValue() {  return default!; }
         public int orderEventType;
         public int orderType;
         public int orderSubType1;
         public int orderSubType2;
-        public int Targets { get; set; }
         public object playerEntity;
         public object target;
-        public object RaisedBy { get; set; }
     }
 }

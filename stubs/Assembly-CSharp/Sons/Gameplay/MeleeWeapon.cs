@@ -6,8 +6,8 @@ namespace Sons.Gameplay
     {
         public MeleeWeapon(nint pointer) : base(pointer) { }
         public MeleeWeapon() : base(global::System.IntPtr.Zero) { }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _cachedImpactData;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _ownerActor;
+        public global::MeleeImpactData _cachedImpactData;
+        public global::Sons.Ai.Vail.VailActor _ownerActor;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnTriggerEnter(global::UnityEngine.Collider arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEnable() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetDamage(float arg0) {  }

@@ -8,10 +8,10 @@ namespace Sons.Gameplay
         public PickUp() : base(global::System.IntPtr.Zero) { }
         public int _itemId;
         public global::Sons.Inventory.ItemInstance _ItemInstance_k__BackingField;
-        public global::Il2CppSystem.Object _amount;
+        public global::Sons.Gameplay.PickUp.AmountRange _amount;
         public int _amountToAdd;
         public bool _infinite;
-        public object _additionalItems;
+        public global::Il2CppSystem.Collections.Generic.List<global::Il2CppSystem.Object> _additionalItems;
         public object _spawnOnPickup;
         public object _spawnAfterPickupPrefab;
         public object _spawnAfterPickupPrefab2;
@@ -21,7 +21,7 @@ namespace Sons.Gameplay
         public bool _isBeingDestroyed;
         public bool _isCollected;
         public bool _Used_k__BackingField;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _destroyTarget;
+        public global::UnityEngine.GameObject _destroyTarget;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetDynamic(bool arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetItemInstance(global::Sons.Inventory.ItemInstance arg0, bool arg1) {  }
         public bool _forceDisabled;

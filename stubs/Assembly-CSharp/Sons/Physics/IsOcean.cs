@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Physics
 {
-    public partial class IsOcean : global::Il2CppSystem.Object
+    public partial class IsOcean : global::UnityEngine.MonoBehaviour
     {
         public IsOcean(nint pointer) : base(pointer) { }
         public IsOcean() : base(global::System.IntPtr.Zero) { }

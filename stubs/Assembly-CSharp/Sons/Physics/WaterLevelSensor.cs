@@ -31,7 +31,7 @@ namespace Sons.Physics
         public object _waterAndBlockerMask;
         public int _oceanInteraction;
         public float _objectWidth;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object RayCastWaterLevel(global::UnityEngine.Vector3 arg0, global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Collider> arg1, int arg2, int arg3, ref float arg4, ref float arg5, ref global::UnityEngine.Vector3 arg6, ref float arg7, ref global::UnityEngine.Collider arg8) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool RayCastWaterLevel(global::UnityEngine.Vector3 arg0, global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Collider> arg1, int arg2, int arg3, ref float arg4, ref float arg5, ref global::UnityEngine.Vector3 arg6, ref float arg7, ref global::UnityEngine.Collider arg8) {  return default!; }
         public int Length { get; set; }
     }
 }

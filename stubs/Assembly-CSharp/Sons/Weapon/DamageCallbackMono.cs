@@ -6,7 +6,7 @@ namespace Sons.Weapon
     {
         public DamageCallbackMono(nint pointer) : base(pointer) { }
         public DamageCallbackMono() : base(global::System.IntPtr.Zero) { }
-        public object _impactReceivers;
+        public global::Il2CppSystem.MulticastDelegate _impactReceivers;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _impactValidateOverrideCallback;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _breakReceivers;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _blockReceivers;

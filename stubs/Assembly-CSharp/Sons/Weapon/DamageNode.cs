@@ -6,7 +6,7 @@ namespace Sons.Weapon
     {
         public DamageNode(nint pointer) : base(pointer) { }
         public DamageNode() : base(global::System.IntPtr.Zero) { }
-        public object _nodeMap;
+        public global::Sons.Weapon.DamageNodeMap _nodeMap;
         public string _name;
         public global::UnityEngine.Object _collider;
         public global::UnityEngine.Object _parentDamageNode;

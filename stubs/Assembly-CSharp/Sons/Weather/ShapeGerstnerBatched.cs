@@ -6,9 +6,9 @@ namespace Sons.Weather
     {
         public ShapeGerstnerBatched(nint pointer) : base(pointer) { }
         public ShapeGerstnerBatched() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object SampleHeight(ref global::UnityEngine.Vector3 arg0, float arg1, ref float arg2) {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetSurfaceVelocity(ref global::UnityEngine.Vector3 arg0, float arg1, ref global::UnityEngine.Vector3 arg2) {  return default!; }
-        public global::UnityEngine.Object _spectrum;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool SampleHeight(ref global::UnityEngine.Vector3 arg0, float arg1, ref float arg2) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool GetSurfaceVelocity(ref global::UnityEngine.Vector3 arg0, float arg1, ref global::UnityEngine.Vector3 arg2) {  return default!; }
+        public global::Sons.Gameplay.DayCycle.OceanWaveSpectrum _spectrum;
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<float> _wavelengths;
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<float> _amplitudes;
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<float> _angleDegs;

@@ -8,6 +8,6 @@ namespace Sons.Ai.Vail
         public MeleeWeapon() : base(global::System.IntPtr.Zero) { }
         public int _animStateHash;
         public bool _enabled;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _gameObject;
+        public global::UnityEngine.GameObject _gameObject;
     }
 }

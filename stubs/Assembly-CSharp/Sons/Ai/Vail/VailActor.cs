@@ -30,7 +30,7 @@ namespace Sons.Ai.Vail
         public global::Sons.Ai.Vail.VailActorTypeId TypeId { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Ai.Vail.Group GetActiveGroup() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Ai.Vail.Thought GetActiveThought() {  return default!; }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _meleeWeapons;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Ai.Vail.MeleeWeapon> _meleeWeapons;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsDead() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsDying() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsRobbyInjured() {  return default!; }

@@ -6,9 +6,9 @@ namespace Sons.Ai.Vail
     {
         public VailWorldSimulation(nint pointer) : base(pointer) { }
         public VailWorldSimulation() : base(global::System.IntPtr.Zero) { }
-        public static global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _instance;
+        public static global::Sons.Ai.Vail.VailWorldSimulation _instance;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void AddActor() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoveActor() {  }
-        public object TimeInHours { get; set; }
+        public float TimeInHours { get; set; }
     }
 }

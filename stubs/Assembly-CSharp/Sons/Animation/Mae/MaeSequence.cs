@@ -6,7 +6,7 @@ namespace Sons.Animation.Mae
     {
         public MaeSequence(nint pointer) : base(pointer) { }
         public MaeSequence() : base(global::System.IntPtr.Zero) { }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _target;
+        public global::IMaeAnimator _target;
         public bool _InUse_k__BackingField;
         public bool _ended;
         public bool _interrupted;

@@ -6,7 +6,7 @@ namespace Sons.Multiplayer.Client
     {
         public CoopPlayerRemoteSetup(nint pointer) : base(pointer) { }
         public CoopPlayerRemoteSetup() : base(global::System.IntPtr.Zero) { }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _playerAnimator;
+        public global::UnityEngine.Animator _playerAnimator;
         public global::BoltEntity entity;
         public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _visibilityLinkedGameObjects;
         public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _activeLinkedObjects;
