@@ -14,7 +14,7 @@ namespace Sons.StatSystem
         public float _heightOffset;
         public float _groundAngleMaxConstruction;
         public global::UnityEngine.LayerMask _smoothedLayerMask;
-        public object _collFlags;
+        public global::UnityEngine.CollisionFlags _collFlags;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FixedUpdate() {  }
         public bool AnyPointBelow { get; set; }
         public global::Bolt.NetworkStorage _collCheck;
