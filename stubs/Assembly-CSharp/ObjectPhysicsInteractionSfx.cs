@@ -8,12 +8,12 @@ public partial class ObjectPhysicsInteractionSfx : global::UnityEngine.MonoBehav
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ValidateRigidBody() {  }
     public int _contactPointCount;
     public int _inWaterCount;
-    public object _requiredVelocityToTriggerSfx;
+    public float _requiredVelocityToTriggerSfx;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RefreshVelocityCache() {  }
-    public object _velocitySqrMagnitudeCache;
-    public object _physicsSfxData;
+    public float _velocitySqrMagnitudeCache;
+    public global::PhysicsSfxData _physicsSfxData;
     public bool _isAnItem;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetItemData() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Items.Core.ItemData GetItemData() {  return default!; }
     public static string MouseoverEventPath { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PlayEvent(string arg0, global::UnityEngine.Vector3 arg1) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnCollisionEnter(global::UnityEngine.Collision arg0) {  }

@@ -30,13 +30,13 @@ public partial class PlayerStructurePlaceAction : global::UnityEngine.MonoBehavi
         public SinglePlaceOperation(nint pointer) : base(pointer) { }
         public SinglePlaceOperation() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CheckIfPlacementSpaceIsValid(global::Sons.Crafting.Structures.StructureCraftingNode arg0, float arg1) {  }
-        public object _dynamicOverrideRecipe;
-        public object _screwOverrideRecipe;
-        public object _freeformOverrideRecipe;
-        public object _recipe;
+        public global::Sons.Crafting.Structures.StructureRecipe _dynamicOverrideRecipe;
+        public global::Sons.Crafting.Structures.StructureRecipe _screwOverrideRecipe;
+        public global::Sons.Crafting.Structures.StructureRecipe _freeformOverrideRecipe;
+        public global::Sons.Crafting.Structures.StructureRecipe _recipe;
         public float _placementBoundsThreshold;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetOverlapsLayerMask() {  return default!; }
-        public object _overlapCastResults;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::UnityEngine.Collider> _overlapCastResults;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool Method_Private_Boolean_Collider_Boolean_IReadOnlyList_1_Int32_0(object arg0, bool arg1, global::Il2CppSystem.Collections.Generic.IReadOnlyList<int> arg2) {  return default!; }
     }
 }

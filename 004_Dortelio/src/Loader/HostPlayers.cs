@@ -28,13 +28,13 @@ internal static class HostPlayers
         if (!Host.IsServer)
         {
             HostCommands.Respond(request, false, "Player queries need a dedicated server.",
-                error: "unavailable");
+                errorCode: "unavailable");
             return;
         }
         if (!ServerSessions.HooksInstalled)
         {
             HostCommands.Respond(request, false, "Player sessions are not being tracked yet.",
-                error: "not-ready");
+                errorCode: "not-ready");
             return;
         }
 

@@ -393,14 +393,12 @@ namespace Dortelio.Loader
 
             var outcome = ServerSaves.SaveNow();
 
-            if (outcome != ServerSaveRequestStatus.Requested)
+            if (outcome != ServerSaveRequestStatus.Queued)
             {
                 // Busy statuses are reported to the requester only; they are not recorded as
                 // failed saves.
                 var busy = outcome == ServerSaveRequestStatus.NotReady
-                    || outcome == ServerSaveRequestStatus.SaveInProgress
-                    || outcome == ServerSaveRequestStatus.AutosaveRunning
-                    || outcome == ServerSaveRequestStatus.LoadInProgress;
+                    || outcome == ServerSaveRequestStatus.AlreadyQueued;
 
                 Fail(save, busy ? "not-ready" : "failed", Describe(outcome), record: !busy);
                 return;

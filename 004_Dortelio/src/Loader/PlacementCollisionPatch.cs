@@ -153,10 +153,10 @@ namespace Dortelio.Loader
             StructureCraftingNode node,
             float foundationHeight)
         {
-            List<BoxCollider> colliders = node.GetColliders();
-            IEnumerable<BoxCollider> autoFoundationTriggers = node.GetComponent<IAutoFoundationExtendTriggersProvider>()
+            Il2CppSystem.Collections.Generic.List<BoxCollider> colliders = node.GetColliders();
+            Il2CppSystem.Collections.Generic.IEnumerable<BoxCollider> autoFoundationTriggers = node.GetComponent<IAutoFoundationExtendTriggersProvider>()
                 ?.GetExtendTriggers()
-                ?.Cast<IEnumerable<BoxCollider>>();
+                ?.Cast<Il2CppSystem.Collections.Generic.IEnumerable<BoxCollider>>();
             StructureRecipe recipe = Recipe(operation);
             bool freeForm = recipe._useFreeFormStructures &&
                             recipe._category == StructureRecipe.CategoryType.FreeFormNode;
@@ -171,7 +171,7 @@ namespace Dortelio.Loader
 
             // Read the recipe state on each pass: the native method stores the override
             // selected for the exact matched buildable before checking collision.
-            List<BoxCollider>.Enumerator colliderEnumerator = colliders.GetEnumerator();
+            Il2CppSystem.Collections.Generic.List<BoxCollider>.Enumerator colliderEnumerator = colliders.GetEnumerator();
             while (colliderEnumerator.MoveNext())
             {
                 BoxCollider collider = colliderEnumerator.Current;

@@ -289,10 +289,10 @@ internal static class PreviewStageProbe
                 _lastDetail = "Test image written to " + file + " (" + facts + ").";
                 RuntimeEntryPoint.LogSource?.LogMessage("Preview stage test: " + _lastDetail);
             }
-            catch (Exception error)
+            catch (Exception exception)
             {
                 _lastStatus = "CHECK";
-                _lastDetail = "The test image could not be written: " + error.Message;
+                _lastDetail = "The test image could not be written: " + exception.Message;
                 RuntimeEntryPoint.LogSource?.LogWarning(_lastDetail);
             }
         });

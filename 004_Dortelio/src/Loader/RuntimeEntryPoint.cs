@@ -122,7 +122,7 @@ internal static partial class RuntimeEntryPoint
                 AddStartupWarning);
             TraceCompat("TryInitializeRedLoaderUnitySupport");
             // When Unity task callbacks are available, the scene hooks here and the driver below
-            // are skipped, and native mods are told not to publish their ready state themselves.
+            // are skipped, and native mods are deferred because the loader owns no driver.
             bool useUnityTaskCallbacks;
             using (Timings.Measure("loader.unity", "native-support-probe"))
             {
@@ -144,7 +144,7 @@ internal static partial class RuntimeEntryPoint
                 TraceCompat("InstallSceneHooks returned");
             }
             TraceCompat("Creating SdkEntryPoint");
-            SdkEntryPoint sdkEntryPoint = LegacyLifecycleBridge.CreateSdkEntryPoint();
+            SonsSdk.SdkEntryPoint sdkEntryPoint = LegacyLifecycleBridge.CreateSdkEntryPoint();
             TraceCompat("LegacyLifecycleBridge.PublishPreModsLoaded");
             LegacyLifecycleBridge.PublishPreModsLoaded();
             TraceCompat("LoadRedLoaderMods");
@@ -372,7 +372,7 @@ internal static partial class RuntimeEntryPoint
             using (Timings.Measure("loader.native", "mod-hosting"))
             {
                 Modding.PublishModInventory(modInventory);
-                ModRuntime.Load(modInventory, publishReadyState: !useUnityTaskCallbacks);
+                ModRuntime.Load(modInventory, ownedDriverActive: !useUnityTaskCallbacks);
             }
             // Capabilities are marked ready only after all hooks and native mods are in, so
             // readers never see Ready with a partial hook set.
@@ -400,7 +400,7 @@ internal static partial class RuntimeEntryPoint
             LoaderState.Write(
                 useUnityTaskCallbacks,
                 legacyResult,
-                reason: null,
+                startupError: null,
                 StartupWarnings);
             TraceCompat("RuntimeEntryPoint.LoadCore completed");
             // Ready is set before the BepInEx notifications. If one of them throws, the catch

@@ -17,13 +17,13 @@ using SonsSdk.Attributes;
 using TheForest.Utils;
 using TheForest.World;
 using UnityEngine;
-using BoltNetwork = global::BoltNetwork;
 using HarmonyLib;
 using Object = UnityEngine.Object;
 using BoltInternal;
 using UdpKit.Platform;
 
 namespace Dortelio.Sons;
+using BoltNetwork = global::BoltNetwork;
 using Environment = System.Environment;
 
 public static class ServerTime

@@ -11,7 +11,12 @@ public enum Precipitation
     None,
     Light,
     Medium,
-    Heavy
+    Heavy,
+    // ServerWeather names the same four native selections by weather.
+    Clear = None,
+    Rain = Light,
+    Storm = Medium,
+    Snow = Heavy
 }
 
 /// <summary>

@@ -20,7 +20,7 @@ public partial struct ProfilerRecorder : IDisposable
         _running = (options & ProfilerRecorderOptions.StartImmediately) != 0;
     }
 
-    public ProfilerRecorderHandle handle => _handle;
+    public ulong handle => _handle.handle;
 
     public bool Valid => _handle.Valid;
 

@@ -6,8 +6,8 @@ namespace Unity.Profiling;
 [StructLayout(LayoutKind.Sequential)]
 public partial struct ProfilerRecorderSample
 {
-    private long value;
-    private long count;
+    public long value;
+    public long count;
     private long refValue;
 
     public ProfilerRecorderSample(long value, long count)

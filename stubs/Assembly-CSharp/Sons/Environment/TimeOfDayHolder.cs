@@ -11,11 +11,11 @@ namespace Sons.Environment
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object GetTimeOfDayDelta() {  return default!; }
         public global::TimeOfDay _timeOfDay;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool MatchesLock(object arg0) {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object SetDirect(int arg0, int arg1, int arg2, int arg3, int arg4, bool arg5, float arg6, object arg7, bool arg8) {  return default!; }
-        public static object _connections;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool SetDirect(int arg0, int arg1, int arg2, int arg3, int arg4, bool arg5, float arg6, object arg7, bool arg8) {  return default!; }
+        public static global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.MonoBehaviour> _connections;
         public static global::Il2CppSystem.Action OnTimeJumpComplete { get; set; }
         public bool _usingOverrideTime;
-        public object _jumpTime;
+        public global::System.TimeSpan? _jumpTime;
         public bool _jumpTimeStarted;
         public float _holdTime;
         public global::TimeOfDay _overrideTimeOfDay;

@@ -8,7 +8,7 @@ namespace TheForest.World
         public WeatherSystem() : base(global::System.IntPtr.Zero) { }
         public static global::TheForest.World.WeatherSystem Instance { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ForceRain(int arg0) {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object GetRainTypes() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::UnityEngine.Object GetRainTypes() {  return default!; }
         public object _wetnessOverrides;
         public float _wetnessCurrent;
         public object _cloudState;
@@ -18,9 +18,9 @@ namespace TheForest.World
         public static global::UnityEngine.Object _rainTypesCache;
         public float _triggerSnowAtDepth;
         public bool _rainBlocked;
-        public object _cloudManager;
+        public global::UnityEngine.MonoBehaviour _cloudManager;
         public int RainDiceRoll { get; set; }
-        public object _rainStartTime;
+        public global::TimeOfDay _rainStartTime;
         public float _activeRainDurationSeconds;
         public float _baseTimeToWaitBeforeCheckingForRain;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ShouldSnow(bool arg0) {  }
@@ -30,7 +30,7 @@ namespace TheForest.World
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StartRaining(global::TheForest.World.WeatherSystem.RainType arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StopRaining() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CheckForRainToSnow() {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void set_IsSnowing(bool arg0) {  }
+        public bool IsSnowing { get => _isSnowing; [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] set => _isSnowing = value; }
         public object CurrentRainType { get; set; }
         public object CloudStateValue { get; set; }
         public partial class RainType : global::Il2CppSystem.Object

@@ -104,7 +104,7 @@ public partial class List<T> : IList<T>, System.Collections.Generic.IEnumerable<
         _version++;
     }
 
-    public new System.Collections.Generic.List<T>.Enumerator GetEnumerator() => _list.GetEnumerator();
+    public new Enumerator GetEnumerator() => new(_list.GetEnumerator());
 
     System.Collections.Generic.IEnumerator<T> System.Collections.Generic.IEnumerable<T>.GetEnumerator() => _list.GetEnumerator();
 

@@ -15,7 +15,7 @@ namespace Sons.Crafting.Structures
         public bool _useOverridePlacementSize;
         public float _overridePlacementSize;
         public bool _useGameObjectTagBlackListFilter;
-        public object _gameObjectTagBlackListIds;
+        public global::Il2CppSystem.Collections.Generic.List<int> _gameObjectTagBlackListIds;
         public object _ingredients;
         public int Id { get; set; }
         public string _displayName;
