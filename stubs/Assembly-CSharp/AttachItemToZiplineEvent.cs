@@ -1,6 +1,6 @@
 // Stand-in for Assembly-CSharp (AttachItemToZiplineEvent): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class AttachItemToZiplineEvent : global::Il2CppSystem.Object
+public partial class AttachItemToZiplineEvent : global::Bolt.Event
 {
     public AttachItemToZiplineEvent(nint pointer) : base(pointer) { }
     public AttachItemToZiplineEvent() : base(global::System.IntPtr.Zero) { }

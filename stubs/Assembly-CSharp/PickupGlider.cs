@@ -1,14 +1,14 @@
 // Stand-in for Assembly-CSharp (PickupGlider): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class PickupGlider : global::Il2CppSystem.Object
+public partial class PickupGlider : global::Bolt.Event
 {
     public PickupGlider(nint pointer) : base(pointer) { }
     public PickupGlider() : base(global::System.IntPtr.Zero) { }
     public bool dropGlider;
-    public object gliderId;
+    public global::Bolt.PrefabId gliderId;
     public global::UnityEngine.Vector3 dropPos;
-    public global::UnityEngine.Vector3 dropRot;
+    public global::UnityEngine.Quaternion dropRot;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GettargetEntityNetworkIdValue() {  return default!; }
     public global::UnityEngine.Vector3 targetVelocity;
-    public object targetEntity;
+    public global::BoltEntity targetEntity;
 }

@@ -4,7 +4,7 @@ public partial class ProjectileInfo : global::Il2CppSystem.Object
 {
     public ProjectileInfo(nint pointer) : base(pointer) { }
     public ProjectileInfo() : base(global::System.IntPtr.Zero) { }
-    public object hitMask;
+    public global::UnityEngine.LayerMask hitMask;
     public float muzzleDamage;
     public float maxSpeed;
     public float weight;

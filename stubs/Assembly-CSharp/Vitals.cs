@@ -61,7 +61,7 @@ public partial class Vitals : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Start() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public float SetHealth() {  return default!; }
-    public object ThirstSettings { get; set; }
+    public global::Sons.StatSystem.ThirstSettings ThirstSettings { get; set; }
     public object Health { get; set; }
     public object Sickness { get; set; }
     public object Stamina { get; set; }

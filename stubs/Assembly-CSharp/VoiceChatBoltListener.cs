@@ -6,7 +6,7 @@ public partial class VoiceChatBoltListener : global::Il2CppSystem.Object
     public VoiceChatBoltListener() : base(global::System.IntPtr.Zero) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SendVoiceData(global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> arg0, int arg1, global::BoltConnection arg2, ulong arg3, bool arg4) {  }
     public static global::UdpKit.UdpChannelName _voiceChannel;
-    public object _talkingPlayers;
+    public global::TalkingPlayers _talkingPlayers;
     public float _positionalVoiceAreaOfInterest;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::Il2CppSystem.Collections.Generic.IEnumerable<global::Endnight.Utilities.PlayerLocation> GetOtherPlayersInAreaOfInterest(global::BoltEntity arg0, float arg1) {  return default!; }
     public global::Il2CppSystem.Object _voicePlayer;

@@ -16,7 +16,7 @@ public partial class BoltConnection : global::Il2CppSystem.Object
     public object _remoteFrameDiff;
     public object _packetsReceived;
     public global::Bolt.EntityChannel _entityChannel;
-    public object _channels;
+    public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::BoltChannel> _channels;
     public int? RemoteFrame { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PacketReceived(global::UdpKit.UdpPacket udpPacket) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send() {  }

@@ -1,5 +1,5 @@
 using Bolt;
-using EntityChannel;
+using CommandChannel = Bolt.EntityChannel.CommandChannel;
 using System.Reflection;
 using UdpKit;
 using Pkt = Bolt.Packet;

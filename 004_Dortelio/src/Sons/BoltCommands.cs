@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Threading;
 using Bolt;
 using Dortelio.Loader;
+using HarmonyLib;
 
 namespace Dortelio.Sons
 {

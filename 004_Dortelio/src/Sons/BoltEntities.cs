@@ -286,14 +286,14 @@ public static class BoltEntities
             // Checks run in priority order: any exception first, then a skipped original, then a
             // missing snapshot. Only after those is equality tested.
             var outcome = __exception is not null
-                ? BoltEntityOutcome.ObserverFailed
+                ? BoltEntityOutcome.Faulted
                 : !__state.Returned
                     ? BoltEntityOutcome.Skipped
                     : __state.Before is null || __state.After is null
-                        ? BoltEntityOutcome.SnapshotUnavailable
+                        ? BoltEntityOutcome.ReturnedSnapshotUnavailable
                         : __state.Before == __state.After
-                            ? BoltEntityOutcome.Unchanged
-                            : BoltEntityOutcome.Changed;
+                            ? BoltEntityOutcome.ReturnedUnchanged
+                            : BoltEntityOutcome.ReturnedChanged;
             var observation = new BoltEntityChange(
                 __state.Operation,
                 __state.Depth,

@@ -351,14 +351,14 @@ public sealed class BoltMigrationCoordinator : IDisposable
 
     private void PrepareSource(Transaction transaction)
     {
-        // Player adapters first take admission protection. Wait returns quietly, and Advance
+        // Player adapters first take admission protection. Pending returns quietly, and Advance
         // retries preparation on later Updates because Session is still null.
         if (transaction.Adapter is PlayerMigrationAdapter playerAdapter)
         {
             var admission = playerAdapter.BeginSourceAdmissionProtection(transaction.Native!.Entity, transaction.Peer, transaction.Request.RequestedPlan, out var admissionDetail);
             if (admission != BoltMigrationAdmission.Ready)
             {
-                if (admission != BoltMigrationAdmission.Wait)
+                if (admission != BoltMigrationAdmission.Pending)
                 {
                     Fail(transaction, admissionDetail);
                 }
@@ -410,7 +410,7 @@ public sealed class BoltMigrationCoordinator : IDisposable
             return false;
         }
         if (admitted == BoltMigrationAdmission.Ready) return true;
-        if (admitted != BoltMigrationAdmission.Wait) Fail(transaction, string.IsNullOrWhiteSpace(detail) ? "The adapter rejected migration admission." : detail);
+        if (admitted != BoltMigrationAdmission.Pending) Fail(transaction, string.IsNullOrWhiteSpace(detail) ? "The adapter rejected migration admission." : detail);
         return false;
     }
 
@@ -794,7 +794,7 @@ public sealed class BoltMigrationCoordinator : IDisposable
         {
             var admission = replacementAdmission.ReadReplacementAdmission(replacement, transaction.Role, transaction.Snapshot, out var admissionDetail);
             if (!Check(transaction)) return;
-            if (admission == BoltMigrationAdmission.Wait) return;
+            if (admission == BoltMigrationAdmission.Pending) return;
             if (admission != BoltMigrationAdmission.Ready) { Fail(transaction, $"Replica initialization rejected: {admissionDetail}"); return; }
         }
         if (!Check(transaction)) return;
@@ -824,7 +824,7 @@ public sealed class BoltMigrationCoordinator : IDisposable
         {
             return false;
         }
-        if (admission == BoltMigrationAdmission.Wait)
+        if (admission == BoltMigrationAdmission.Pending)
         {
             return false;
         }
@@ -851,7 +851,7 @@ public sealed class BoltMigrationCoordinator : IDisposable
         {
             return;
         }
-        // TryResumeParticipant runs only from ReferencesRepaired. When activation returns Wait, a
+        // TryResumeParticipant runs only from ReferencesRepaired. When activation returns Pending, a
         // later pass finds Completed and goes straight to activation.
         if (transaction.Session!.Status == BoltMigrationStatus.ReferencesRepaired &&
             !transaction.Session.TryResumeParticipant(
@@ -888,7 +888,7 @@ public sealed class BoltMigrationCoordinator : IDisposable
         {
             return false;
         }
-        if (admission == BoltMigrationAdmission.Wait)
+        if (admission == BoltMigrationAdmission.Pending)
         {
             return false;
         }
@@ -914,13 +914,13 @@ public sealed class BoltMigrationCoordinator : IDisposable
             if (!Check(transaction)) return;
             transaction.RetirementPossible = true;
             // The source gets the aggregate readiness last because for it this receipt authorizes
-            // retirement. Every other participant must already hold it. NotSent means nothing
+            // retirement. Every other participant must already hold it. Rejected means nothing
             // reached the source, so a clean abort is still allowed. Any other non-queued result
             // stays unconfirmed.
             var aggregate = BoltMigrationTransport.SendReceipt(transaction.Peer, ready);
             if (aggregate != BoltMigrationSendResult.Queued)
             {
-                if (aggregate == BoltMigrationSendResult.NotSent)
+                if (aggregate == BoltMigrationSendResult.Rejected)
                 {
                     transaction.RetirementPossible = false;
                 }

@@ -405,9 +405,9 @@ public static class BoltMigrationReferences
                 if (!_run.Matches() || !replacementBinding.Matches() || _reentered)
                     return Finish(replacementWritten ? BoltMigrationMutationResult.Unconfirmed : BoltMigrationMutationResult.Rejected,
                         "The replacement or network role changed before completion.", out detail);
-                // Verified only when there were no slots. Any written slot yields at most
-                // BestEffort, because Unity-side references are not touched.
-                return Finish(views.Length == 0 ? BoltMigrationMutationResult.Verified : BoltMigrationMutationResult.BestEffort,
+                // Unchanged only when there were no slots. Any written slot yields Applied, though
+                // Unity-side references are not touched.
+                return Finish(views.Length == 0 ? BoltMigrationMutationResult.Unchanged : BoltMigrationMutationResult.Applied,
                     views.Length == 0 ? "No explicit reference slots were registered." :
                         "Registered Bolt references repaired; Unity cached references and parenting are not covered.", out detail);
             }
@@ -434,7 +434,7 @@ public static class BoltMigrationReferences
 
     private static bool OnSelectedThread()
     {
-        var state = ClientEnrollment.TryRead(null, out _);
+        var state = ClientEnrollment.TryRead((ControlPeer)null!, out _);
         return state == EnrollmentReadStatus.PeerUnavailable;
     }
 

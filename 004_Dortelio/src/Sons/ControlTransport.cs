@@ -324,7 +324,7 @@ public static partial class ControlTransport
                 if (_run != null)
                     throw new InvalidOperationException("The negotiation channel was already registered for this start.");
             }
-            var channel = BoltNetwork.CreateStreamChannel(ChannelName, UdpChannelMode.Reliable, 1);
+            var channel = BoltNetwork.CreateStreamChannel(ChannelName, UdpChannelMode.RELIABLE, 1);
             lock (Gate)
             {
                 _run = new Run(socket.Pointer, channel);

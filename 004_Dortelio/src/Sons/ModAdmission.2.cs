@@ -340,7 +340,7 @@ namespace Dortelio.Sons
         {
             ValidateString(id, MaxIdScalars);
             ValidateString(version, MaxVersionScalars);
-            if (state is not Loader.ModActivationState.Discovered and not
+            if (state is not Loader.ModActivationState.NativeNotActivated and not
                     Loader.ModActivationState.NativeDeferred and not
                     Loader.ModActivationState.NativeActive and not
                     Loader.ModActivationState.NativeFailed and not

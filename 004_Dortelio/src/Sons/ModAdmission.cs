@@ -137,7 +137,7 @@ public static class ModAdmission
         // Same bounding as RecordObservation. Releases share the sequence counter with admissions.
         if (Recent.Count == MaxRecentObservations && sequence < Recent.Keys.First()) return;
         Recent[sequence] = new(peer.PeerId, true, ModAdmissionState.Admitted,
-            nameof(ModAdmissionRejection.HostNotParticipating), null, [], connectionEnded);
+            nameof(EnrollmentState.HostNotParticipating), null, [], connectionEnded);
         if (Recent.Count > MaxRecentObservations) Recent.Remove(Recent.Keys.First());
     }
 

@@ -4,5 +4,9 @@ namespace FMOD
 {
     public partial struct ATTRIBUTES_3D
     {
+        public global::FMOD.VECTOR position;
+        public global::FMOD.VECTOR velocity;
+        public global::FMOD.VECTOR forward;
+        public global::FMOD.VECTOR up;
     }
 }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class EventChannel : global::Il2CppSystem.Object
+    public partial class EventChannel : global::BoltChannel
     {
         public EventChannel(nint pointer) : base(pointer) { }
         public EventChannel() : base(global::System.IntPtr.Zero) { }

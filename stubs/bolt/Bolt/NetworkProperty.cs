@@ -10,7 +10,7 @@ namespace Bolt
         public global::Bolt.NetworkObj_Meta PropertyMeta { get; set; }
         public int OffsetStorage { get; set; }
         public int OffsetProperties { get; set; }
-        public object Interpolation { get; set; }
+        public global::Bolt.PropertyInterpolationSettings Interpolation { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Read() {  }
     }
 }

@@ -9,7 +9,7 @@ namespace Sons.Events
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void Register(global::Il2CppSystem.Object arg0, global::System.Action<global::Il2CppSystem.Object> arg1) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void Register(global::Il2CppSystem.Object arg0, global::Sons.Events.EventRegistry.SubscriberCallback arg1) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void Register(object arg0, global::System.Action<global::Il2CppSystem.Object> arg1) {  }
-        public partial class SubscriberCallback : global::Il2CppSystem.Object
+        public partial class SubscriberCallback : global::Il2CppSystem.MulticastDelegate
         {
             public SubscriberCallback(nint pointer) : base(pointer) { }
             public SubscriberCallback() : base(global::System.IntPtr.Zero) { }

@@ -14,7 +14,7 @@ namespace Sons.StatSystem
         public float _defaultValue;
         public float _fadeRate;
         public float _regenRate;
-        public object _fadeRateMethod;
+        public global::Il2CppSystem.Func<float> _fadeRateMethod;
         public string _statName;
     }
 }

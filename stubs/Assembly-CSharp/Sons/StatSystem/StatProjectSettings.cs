@@ -2,11 +2,11 @@
 #nullable disable
 namespace Sons.StatSystem
 {
-    public partial class StatProjectSettings : global::Il2CppSystem.Object
+    public partial class StatProjectSettings : global::UnityEngine.ScriptableObject
     {
         public StatProjectSettings(nint pointer) : base(pointer) { }
         public StatProjectSettings() : base(global::System.IntPtr.Zero) { }
-        public static object _instance;
+        public static global::Sons.StatSystem.StatProjectSettings _instance;
         public static bool _initialized;
     }
 }

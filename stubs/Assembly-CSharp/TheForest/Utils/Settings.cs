@@ -11,7 +11,7 @@ namespace TheForest.Utils
             public GameSettings(nint pointer) : base(pointer) { }
             public GameSettings() : base(global::System.IntPtr.Zero) { }
             public static bool InitDone { get; set; }
-            public static object Survival { get; set; }
+            public static global::TheForest.Utils.Settings.SurvivalSettings Survival { get; set; }
         }
     }
 }

@@ -4,11 +4,12 @@ namespace FMOD.Studio
 {
     public partial struct PARAMETER_DESCRIPTION
     {
-        public object id;
+        public global::FMOD.Studio.PARAMETER_ID id;
         public float minimum;
         public float maximum;
         public float defaultvalue;
         public global::FMOD.Studio.PARAMETER_FLAGS flags;
         public string name;
+        public global::FMOD.Studio.PARAMETER_TYPE type;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Assembly-CSharp (InstantiateFlags): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for bolt (InstantiateFlags): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
 public partial class InstantiateFlags : global::Il2CppSystem.Object
 {

@@ -1,4 +1,4 @@
-// Stand-in for Assembly-CSharp (IFactory): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for bolt (IFactory): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
 public partial class IFactory : global::Il2CppSystem.Object
 {
