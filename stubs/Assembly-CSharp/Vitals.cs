@@ -61,7 +61,7 @@ public partial class Vitals : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Start() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public float SetHealth() {  return default!; }
-    public object ThirstSettings { get; set; }
+    public global::Sons.StatSystem.ThirstSettings ThirstSettings { get; set; }
     public global::Sons.StatSystem.Stat Health { get; set; }
     public global::Sons.StatSystem.Stat Sickness { get; set; }
     public global::Sons.StatSystem.Stat Stamina { get; set; }
