@@ -6,17 +6,17 @@ public partial class Vitals : global::UnityEngine.MonoBehaviour
     public Vitals() : base(global::System.IntPtr.Zero) { }
     public bool _hasDied;
     public global::BreathingData LungBreathing { get; set; }
-    public global::Sons.StatSystem.Stat _health;
+    public global::Sons.StatSystem.HealthStat _health;
     public int _lowHealthThreshold;
-    public global::Sons.StatSystem.Stat _sickness;
+    public global::Sons.StatSystem.SicknessStat _sickness;
     public float _targetHealth;
     public global::Sons.StatSystem.StatsManager _statsManager;
-    public global::Sons.StatSystem.Stat _strength;
-    public global::Sons.StatSystem.Stat _vitality;
-    public global::Sons.StatSystem.Stat _stamina;
-    public global::Sons.StatSystem.Stat _hydration;
-    public global::Sons.StatSystem.Stat _fullness;
-    public global::Sons.StatSystem.Stat _rested;
+    public global::StrengthStat _strength;
+    public global::VitalityStat _vitality;
+    public global::StaminaStat _stamina;
+    public global::HydrationStat _hydration;
+    public global::FullnessStat _fullness;
+    public global::RestedStat _rested;
     public global::Sons.Items.Core.StatRecipe _activeCookingBuffRecipe;
     public object _cookingRecipeDatabase;
     public float _hydrationDrainBuffModifier;
@@ -61,14 +61,14 @@ public partial class Vitals : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Start() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public float SetHealth() {  return default!; }
-    public object ThirstSettings { get; set; }
-    public object Health { get; set; }
-    public object Sickness { get; set; }
-    public object Stamina { get; set; }
-    public object Vitality { get; set; }
-    public object Hydration { get; set; }
-    public object Fullness { get; set; }
-    public object Rested { get; set; }
-    public object Strength { get; set; }
-    public object Temperature { get; set; }
+    public global::Sons.StatSystem.ThirstSettings ThirstSettings { get; set; }
+    public global::Sons.StatSystem.Stat Health { get; set; }
+    public global::Sons.StatSystem.Stat Sickness { get; set; }
+    public global::Sons.StatSystem.Stat Stamina { get; set; }
+    public global::Sons.StatSystem.Stat Vitality { get; set; }
+    public global::Sons.StatSystem.Stat Hydration { get; set; }
+    public global::Sons.StatSystem.Stat Fullness { get; set; }
+    public global::Sons.StatSystem.Stat Rested { get; set; }
+    public global::Sons.StatSystem.Stat Strength { get; set; }
+    public global::TemperatureStat Temperature { get; set; }
 }
