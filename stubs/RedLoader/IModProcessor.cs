@@ -6,5 +6,5 @@ public partial interface IModProcessor
 {
     List<ModBase> LoadPlugins();
 
-    void InitAfterUnity(bool createModManagerUi);
+    void InitAfterUnity(bool createModManagerUi = true);
 }

@@ -43,15 +43,22 @@ public abstract partial class MelonEventBase<T> where T : Delegate
         Disposed = true;
     }
 
+    /// <summary>The subscribers of one invocation, each to be run with InvokeSubscriber.</summary>
+    public MelonEventSubscriber[] BeginInvocation() => GetSubscribers();
+
+    /// <summary>Runs one subscriber of an invocation with the caller's call; a one-shot subscriber is removed first.</summary>
+    public void InvokeSubscriber(MelonEventSubscriber subscriber, Action<T> call)
+    {
+        if (subscriber.unsubscribeOnFirstInvocation)
+            Unsubscribe(subscriber.del);
+        call(subscriber.del);
+    }
+
     /// <summary>Runs every subscriber with the caller's call; one-shot subscribers are removed first.</summary>
     protected void Run(Action<T> call)
     {
-        foreach (var subscriber in GetSubscribers())
-        {
-            if (subscriber.unsubscribeOnFirstInvocation)
-                Unsubscribe(subscriber.del);
-            call(subscriber.del);
-        }
+        foreach (var subscriber in BeginInvocation())
+            InvokeSubscriber(subscriber, call);
     }
 
     public sealed partial class MelonEventSubscriber(T del, int priority, bool unsubscribeOnFirstInvocation)

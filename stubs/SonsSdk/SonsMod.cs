@@ -6,9 +6,8 @@ using SUI;
 
 namespace SonsSdk;
 
-public abstract partial class SonsMod : ModBase
+public abstract partial class SonsMod : ModTypeBase<SonsMod>
 {
-    /// <summary>The registered mods that are SonsMods, in registration order.</summary>
     /// <summary>The manifest the host read for this mod.</summary>
     public ManifestData? Manifest { get; set; }
 
@@ -31,8 +30,6 @@ public abstract partial class SonsMod : ModBase
 
     /// <summary>The mod's [AssetBundle] classes, linked to their references by the host.</summary>
     public List<AssetBundleAttribute> AssetBundleAttrs { get; set; } = new();
-
-    public static IReadOnlyList<SonsMod> RegisteredMods => RegisteredMelons.OfType<SonsMod>().ToList();
 
     /// <summary>
     /// The mod's [ModPanelAction] methods, each taking the clicked button, keyed by the attribute's

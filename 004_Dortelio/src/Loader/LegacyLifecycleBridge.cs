@@ -56,7 +56,7 @@ internal static class LegacyLifecycleBridge
 
         // Published as not initialized first, so the state is defined even when the host skips
         // SonsSdk.
-        LegacyRedLoaderCompatibility.PublishSonsSdkShimState(hostResult, null, initialized: false);
+        LegacyRedLoaderCompatibility.PublishSonsSdkShimState(hostResult, null, initializationCompleted: false);
         if (hostResult is not null && hostResult.InitializeSonsSdk)
         {
             // Ignored once startup has failed. The finally block refreshes the relay and loader
@@ -71,7 +71,7 @@ internal static class LegacyLifecycleBridge
                 var warning = exception is null
                     ? null
                     : "Shared SonsSdk initialization failed: " + DescribeFailure(exception);
-                LegacyRedLoaderCompatibility.PublishSonsSdkShimState(hostResult, warning, initialized: true);
+                LegacyRedLoaderCompatibility.PublishSonsSdkShimState(hostResult, warning, initializationCompleted: true);
                 try
                 {
                     if (warning is not null)
@@ -103,7 +103,7 @@ internal static class LegacyLifecycleBridge
                 SdkEvents.OnSdkInitializationCompleted.Subscribe(OnSdkInitializationCompleted, int.MinValue);
             }
 
-            var createModManagerUi = LegacyRedLoaderCompatibilityPatches.IsRedLoaderModsButtonEnabled();
+            var createModManagerUi = LegacyRedLoaderCompatibility.IsRedLoaderModsButtonEnabled();
             RuntimeEntryPoint.TraceCompat("processor.InitAfterUnity legacy-manager=" + createModManagerUi);
 
             using (Timings.Measure("loader.sonssdk", "post-unity-init"))
@@ -152,7 +152,7 @@ internal static class LegacyLifecycleBridge
             LegacyRedLoaderCompatibility.PublishSonsSdkShimState(
                 hostResult,
                 initializationError,
-                initialized: false);
+                initializationCompleted: false);
         }
     }
 
@@ -164,7 +164,7 @@ internal static class LegacyLifecycleBridge
     internal static void PublishUpdate()
     {
         // Queued coroutines are drained before OnUpdate listeners run.
-        UnityLifecycle.InvokeLifecycle("RedLoader.Coroutines", LegacyRedLoaderCompatibility.DrainQueuedCoroutines);
+        UnityLifecycle.InvokeLifecycle("RedLoader.Coroutines", () => LegacyRedLoaderCompatibility.DrainQueuedCoroutines());
         GlobalEvents.OnUpdate.Invoke();
     }
 

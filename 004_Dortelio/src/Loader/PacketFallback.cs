@@ -1,7 +1,7 @@
 using RedLoader;
 using RedLoader.Unity.IL2CPP;
 using SonsSdk.Networking;
-using SonsSdk.Networking.Packets;
+using static SonsSdk.Networking.Packets;
 using TheForest.Utils;
 using UdpKit;
 using UnityEngine.Assertions;

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Reflection;
 using System.Collections;
 using HarmonyLib;
-using Harmony;
 using SonsSdk;
 using RedLoader;
 using RedLoader.Utils;

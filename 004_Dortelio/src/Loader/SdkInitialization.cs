@@ -337,7 +337,7 @@ internal sealed class SdkInitialization : ISdkInitializationDriver
         {
             if (!LoaderEnvironment.IsDedicatedServer)
             {
-                GlobalInput.Init();
+                SonsSdk.GlobalInput.Init();
 
                 operation = "modal dialogs";
                 GenericModalDialog.Setup();
@@ -352,7 +352,7 @@ internal sealed class SdkInitialization : ISdkInitializationDriver
             operation = "world records";
             Dortelio.Sons.WorldRecords.Initialize();
             operation = "game managers";
-            GameManagers.Init();
+            SonsSdk.GameManagers.Init();
             operation = "network packets";
             SonsSdk.Networking.Packets.Init();
             operation = "entities";

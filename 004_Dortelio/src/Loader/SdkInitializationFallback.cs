@@ -467,7 +467,7 @@ internal sealed class SdkInitializationFallback : ISdkInitializationDriver
     {
         if (!LoaderEnvironment.IsDedicatedServer)
         {
-            GlobalInput.Init();
+            SonsSdk.GlobalInput.Init();
             GenericModalDialog.Setup();
             TooltipProvider.Setup();
             SonsUiTools.Init();
@@ -475,7 +475,7 @@ internal sealed class SdkInitializationFallback : ISdkInitializationDriver
 
         SonsSaveTools.Init();
         Dortelio.Sons.WorldRecords.Initialize();
-        GameManagers.Init();
+        SonsSdk.GameManagers.Init();
         SonsSdk.Networking.Packets.Init();
         SonsSdk.Networking.EntityManager.Init();
         SonsSdk.AssetImporting.AssetImportingInitializer.Init();

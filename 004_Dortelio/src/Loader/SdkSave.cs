@@ -339,7 +339,7 @@ internal sealed class SdkSave : ISdkSaveDriver
         {
             // Any failure to read the id counts as unknown. Serialize treats an unknown id as
             // having no usable cache.
-            try { return Sons.Gameplay.GameSetup.GameSetupManager.GetSelectedSaveId(); }
+            try { return global::Sons.Gameplay.GameSetup.GameSetupManager.GetSelectedSaveId(); }
             catch (Exception) { return null; }
         }
 

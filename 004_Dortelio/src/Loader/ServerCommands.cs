@@ -26,7 +26,7 @@ internal sealed class ServerCommands : ISdkServerCommandDriver {
     // Lookup is case-insensitive; Name keeps the registered casing for the log.
     string commandName = command.ToLowerInvariant();
     // Re-registering replaces the old command, including its permission.
-    if (Commands.TryGetValue(commandName, out Command? existingCommand))
+    if (Commands.TryGetValue(commandName, out var existingCommand))
       RuntimeEntryPoint.LogSource?.LogWarning(
         "Server command /" + commandName + " was registered again; " +
         existingCommand.Permission + " permission replaced by " + permission + ".");

@@ -7,7 +7,7 @@ namespace Sons.Crafting.Structures
         public StructureRecipe(nint pointer) : base(pointer) { }
         public StructureRecipe() : base(global::System.IntPtr.Zero) { }
         public global::UnityEngine.GameObject _builtPrefab;
-        public bool _structureNodePrefab;
+        public global::UnityEngine.GameObject _structureNodePrefab;
         public int _id;
         public bool _useFreeFormStructures;
         public object _category;

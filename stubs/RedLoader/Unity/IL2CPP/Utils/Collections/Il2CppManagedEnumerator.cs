@@ -8,9 +8,16 @@ public partial class Il2CppManagedEnumerator : Il2CppSystem.Collections.IEnumera
 {
     private readonly IManagedEnumeratorDriver _driver;
 
+    /// <summary>The wrapped managed enumerator.</summary>
+    public readonly IEnumerator enumerator;
+
+    /// <summary>The value boxers made so far, by value type.</summary>
+    public static readonly Dictionary<Type, Func<object?, Il2CppSystem.Object>?> boxers = new();
+
     public Il2CppManagedEnumerator(IEnumerator enumerator)
     {
         ArgumentNullException.ThrowIfNull(enumerator);
+        this.enumerator = enumerator;
         _driver = ManagedEnumeratorDriverFactory.Create(enumerator);
     }
 
@@ -21,4 +28,8 @@ public partial class Il2CppManagedEnumerator : Il2CppSystem.Collections.IEnumera
     public override bool MoveNext() => _driver.MoveNext();
 
     public override void Reset() => _driver.Reset();
+
+    /// <summary>The boxer that turns a value of the type into an engine object, made by the host's fallback driver.</summary>
+    public static Func<object?, Il2CppSystem.Object>? GetValueBoxer(Type type) =>
+        FallbackDrivers.Create<IManagedEnumeratorFallback>("RedManagedEnumeratorFallback").GetValueBoxer(type);
 }
