@@ -45,7 +45,7 @@ namespace Sons.Input
         {
             public InputMapping(nint pointer) : base(pointer) { }
             public InputMapping() : base(global::System.IntPtr.Zero) { }
-            public static object @default;
+            public static InputMapping @default;
         }
         public partial class SonsInput : global::Il2CppSystem.Object
         {
