@@ -567,7 +567,7 @@ public sealed partial class PlayerInventoryAuthority : IDisposable
         detail = "A provisioned idle StrictCombat rebreather account with available tank capacity is required.";
         // A refill is queued only for a provisioned, world-native tank that is not yet full.
         if (acceptedAir == null || !acceptedAir.IsProvisioned || acceptedAir.Air >= acceptedAir.Capacity ||
-            acceptedAir.RefillMode != Combat.StrictCombatOwnedRebreatherRefillMode.WorldNative) return false;
+            acceptedAir.RefillMode != Combat.StrictCombatRebreatherRefillMode.None) return false;
         return QueuePowerSupply(transaction, rebreatherKey, canisterKey, 469, acceptedAir, out detail);
     }
 }

@@ -272,7 +272,7 @@ namespace Dortelio.Sons
                 && MutationEnforcement != null && MutationEnforcement.CanQueue && !MutationEnforcement.HasPendingCustody && !HasPendingNativePowerSupply
                 && _requestCraftDatabase != null && _craftRouteDatabase is not null && _craftRouteDatabase.Pointer == _requestCraftDatabase.Pointer
                 && _authorizeCraftRecipe != null && CraftEffectsOwnerCurrent(), "Variant crafting account is not idle and bound.");
-            var recipe = InventoryCraftRecipe.Capture(_requestCraftDatabase, index, requireVariant: true);
+            var recipe = InventoryCraftRecipe.Capture(_requestCraftDatabase, index, variants: true);
             NativeCraftRequire(recipe.IsVariant && recipe.Fingerprint == fingerprint, "Variant recipe definition differs.");
             _busy = true;
             bool authorized;
@@ -348,7 +348,7 @@ namespace Dortelio.Sons
                         input.BeforeQuantity,
                         input.Modules,
                         input.Record.Item == null ? null : PlayerInventoryBaseline.CaptureModuleState(input.Record.Item),
-                        ingredient.Reusable ? CraftVariantDisposition.Tool : CraftVariantDisposition.Ingredient);
+                        ingredient.Reusable ? CraftVariantDisposition.ReturnReusable : CraftVariantDisposition.Consume);
                 }
                 var sources = new List<int>();
                 var reusedKeys = new HashSet<ulong>();
@@ -381,7 +381,7 @@ namespace Dortelio.Sons
                         // quantity 1 of 1 with a live instance. reusedKeys.Add also stops two
                         // results from claiming the same instance.
                         NativeCraftRequire(input.Quantity == 1 && input.Before == 1 && inputs[source].Record.Item != null
-                            && input.Disposition == CraftVariantDisposition.Ingredient && reusedKeys.Add(input.Key)
+                            && input.Disposition == CraftVariantDisposition.Consume && reusedKeys.Add(input.Key)
                             && Array.FindLastIndex(variantInputs, row => row.Id == id) == source,
                             "Result reuse requires one exact ingredient instance, not repeated outputs or a reusable tool.");
                         // sources is still empty only at position 0, so only the first result may
@@ -393,7 +393,7 @@ namespace Dortelio.Sons
                             NativeCraftRequire(mod != null && !mod.WasCollected && CraftVariant.Weapon(inputs[source].Record.Item).IsWeaponModCompatible(mod), "Weapon modification is not compatible with its retained ingredient.");
                         }
                         // A changed disposition keeps this input out of the ingredient debit.
-                        variantInputs[source] = input with { Disposition = weapon ? CraftVariantDisposition.RetainedWeaponResult : CraftVariantDisposition.ToolIngredientResult };
+                        variantInputs[source] = input with { Disposition = weapon ? CraftVariantDisposition.Ingredient : CraftVariantDisposition.Result };
                     }
                     else
                     {
@@ -407,7 +407,7 @@ namespace Dortelio.Sons
                 {
                     // Only plain ingredients are subtracted. Reused results and tools keep their
                     // quantity, so a retained item is neither added nor removed from the totals.
-                    if (input.Disposition == CraftVariantDisposition.Ingredient) { acknowledgedQuantities[input.Id] -= input.Quantity; }
+                    if (input.Disposition == CraftVariantDisposition.Consume) { acknowledgedQuantities[input.Id] -= input.Quantity; }
                 }
                 foreach (var pair in acknowledgedQuantities)
                 {
@@ -588,7 +588,7 @@ namespace Dortelio.Sons
                 }
                 foreach (var input in plan.Inputs)
                 {
-                    if (input.Disposition == CraftVariantDisposition.Ingredient)
+                    if (input.Disposition == CraftVariantDisposition.Consume)
                     {
                         var record = _items[input.Key];
                         record.Quantity -= input.Quantity;
@@ -658,7 +658,7 @@ namespace Dortelio.Sons
             {
                 // Expected quantity is Before minus the consumed amount for ingredients only.
                 // Consumed must be true exactly when that reaches 0.
-                var quantity = input.Before - (input.Disposition == CraftVariantDisposition.Ingredient ? input.Quantity : 0);
+                var quantity = input.Before - (input.Disposition == CraftVariantDisposition.Consume ? input.Quantity : 0);
                 if (!_items.TryGetValue(input.Key, out var item) || !item.IdentityCurrent() || item.Quantity != quantity || item.Consumed != (quantity == 0)
                     || item.HeldSlot >= 0 || item.Clothing || item.ArmourSlot >= 0)
                 {

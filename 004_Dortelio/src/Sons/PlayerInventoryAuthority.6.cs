@@ -7,7 +7,6 @@ using Sons.Inventory;
 using Sons.Items.Core;
 using Sons.Multiplayer;
 using Sons.Save;
-using Sons.SaveSystem;
 using SonsSdk;
 using UnityEngine;
 

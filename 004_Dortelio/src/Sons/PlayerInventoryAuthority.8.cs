@@ -1,28 +1,17 @@
 using System.Runtime.CompilerServices;
 using Bolt;
-using Bolt.Extensions;
 using UdpKit;
 using Sons;
 using Sons.Ai.Vail;
 using Sons.Atmosphere;
 using Sons.Areas;
-using Sons.Areas.Caves;
-using Sons.Construction.Pieces;
-using Sons.Construction.Utilities;
-using Sons.Cooking;
 using Sons.Environment;
-using Sons.Gameplay.Chalk;
 using Sons.Gameplay.StatusEffects;
-using Sons.Gui.Construction;
 using Sons.Crafting;
-using Sons.Electricity.Logic;
 using Sons.Inventory;
 using Sons.Items;
-using Sons.Items.Around;
 using Sons.Items.Core;
-using Sons.Items.Modules;
 using Sons.Physics;
-using Sons.Gui.Readable;
 using UnityEngine;
 
 namespace Dortelio.Sons
@@ -1006,9 +995,9 @@ namespace Dortelio.Sons
             internal readonly EquipmentState Equipment;
             internal readonly List<NativeCraftOutput> Outputs;
             /// <summary>
-            /// A new reservation always starts at ConsumePending.
+            /// A new reservation always starts at Reserved.
             /// </summary>
-            internal CraftState State = CraftState.ConsumePending;
+            internal CraftState State = CraftState.Reserved;
             internal int Removed;
             internal int Delivered;
             internal bool Awaiting;

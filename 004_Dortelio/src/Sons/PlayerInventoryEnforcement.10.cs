@@ -11,7 +11,6 @@ using RedLoader;
 using SonsSdk;
 using TheForest.Items;
 using TheForest.Items.Special;
-using TheForest.Items.Core;
 using TheForest.Items.Inventory;
 using TheForest.Utils;
 using UnityEngine;
@@ -56,7 +55,7 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
                 (intent.IsStow ? receipt.IsEquipmentStow : receipt.IsEquipmentEquip))
             {
                 intent.Receipt = receipt;
-                intent.StateValue = receipt.Applied ? EquipmentIntentState.Confirmed : EquipmentIntentState.Refused;
+                intent.StateValue = receipt.Applied ? EquipmentIntentState.Settled : EquipmentIntentState.Refused;
                 intent.Detail = receipt.Applied
                     ? "Exact native custody and server equipment publication settled."
                     : "Equipment was refused before the reserved native mutation.";
@@ -150,7 +149,7 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
         {
             // A source still before its load count whose root is alive is never replaced by a new
             // capture.
-            if (_heldOnlySource is { Load: SaveLifecycle.State.BeforeLoadCount } &&
+            if (_heldOnlySource is { } existing && existing.Load == SaveLifecycle.State.BeforeLoadCount &&
                 HeldOnlySource.Live(_heldOnlySource.Root)) return false;
             if (!PlayerHeldOnlyAuthority.Snapshot.TryCaptureSource(plan, lifecycle, inventory,
                     out var snapshot, out detail) ||

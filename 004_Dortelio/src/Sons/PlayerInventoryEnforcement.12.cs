@@ -22,7 +22,7 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
         // to decide.
         if (!run)
             CaptureHeldIntent(
-                __instance, PlayerHeldOnlyAuthority.MutationKind.FullLoad,
+                __instance, PlayerHeldOnlyAuthority.MutationKind.Settings,
                 __instance._heldItemId, null, false, false, false, null,
                 -1, null, __0, false);
         return run;
@@ -249,7 +249,8 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
         int[] _craftSourceBefore;
         CraftEffectsSnapshot _craftSourceEffects;
         PlayerCraftFrame _craftSourceRequest, _craftSourceReply, _craftServerRequest, _craftServerReply;
-        NativeCraftRequestReceipt _craftSourceReceipt, _craftRequestReceipt;
+        NativeCraftRequestReceipt _craftSourceReceipt;
+        NativeCraftRequestReceipt? _craftRequestReceipt;
         CraftEffectTransfer _craftEffectsIncoming;
         nint _craftSourceCounter, _craftSourceCounterData;
         bool[] _craftServerReceived;
@@ -261,7 +262,7 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
         bool _craftEffectsReplyPending, _craftEffectsTransportBound, _craftMatBindings;
         bool _craftAnimationStarted, _craftPresentationAttempted, _craftStartingNative, _craftBeginPermit;
         bool _craftCompleting, _craftResultsPlaced, _craftIngredientsCleared, _craftRevealed;
-        static bool _craftHooksInstalled;
+        static bool _craftHooksInstalled, _craftHooksAttempted;
         // Crafting variants.
         CraftVariantExchange _craftVariant;
         VariantAssembly _variantAssembly;
@@ -277,7 +278,7 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
         InventoryStorage.RequestRouter _worldRouter;
         InventoryStorage _worldIntentTransfer;
         PlayerWorldFrame _worldSourceRequest, _worldSourceReply, _worldServerRequest, _worldServerReply;
-        NativeWorldIntentReceipt _worldIntentReceipt;
+        NativeWorldIntentReceipt? _worldIntentReceipt;
         ulong _worldNextRequest, _worldLastRequest, _worldProgress;
         long _worldStarted, _worldSent;
         bool _worldSourcePending, _worldServerPending, _worldReserving, _worldRetired;

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using Bolt;
-using Bolt.Utils;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Injection;
 using RedLoader;
@@ -169,6 +168,21 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
 
         unique = data._eachInstanceIsUnique;
         return true;
+    }
+
+    /// <summary>
+    /// The stowed units of an id that still sit in the native bucket: the tracked stowed count less
+    /// every undebited mat item and result of that id, which crafting took out of storage onto the
+    /// mat. A count that would go negative is refused.
+    /// </summary>
+    private bool TryReadCraftPhysicalStoredCount(int itemId, long stowed, out long physicalStored)
+    {
+        physicalStored = stowed;
+        foreach (var item in _craftMat)
+            if (!item.Debited && item.Source.Entry.ItemId == itemId && Stowed(item.Source.Entry)) physicalStored--;
+        foreach (var item in _craftResults)
+            if (!item.Debited && item.Source.Entry.ItemId == itemId && Stowed(item.Source.Entry)) physicalStored--;
+        return physicalStored >= 0;
     }
 
     /// <summary>

@@ -482,6 +482,23 @@ namespace Dortelio.Sons
             _unregisteredModules.Add(module.Pointer);
         }
 
+        /// <summary>
+        /// The native call that takes one module's listener off the updater event. Gap: the first
+        /// commit keeps no name, address or hash pin for it, so it is found and checked by its
+        /// managed signature only.
+        /// </summary>
+        private static System.Reflection.MethodInfo QualifyModuleUnregister()
+        {
+            var method = HarmonyLib.AccessTools.Method(typeof(global::Sons.Inventory.ItemInstanceModule),
+                nameof(global::Sons.Inventory.ItemInstanceModule.UnregisterFromUpdater), Type.EmptyTypes);
+            if (method == null || method.IsStatic || method.ReturnType != typeof(void))
+                throw new MissingMethodException("Native module unregister boundary is absent or its signature differs.");
+            return method;
+        }
+
+        private static void UnregisterNativeModule(global::Sons.Inventory.ItemInstanceModule module,
+            System.Reflection.MethodInfo unregister) => unregister.Invoke(module, null);
+
         internal void ReleaseDetachedModules(global::Sons.Inventory.ItemInstance item)
         {
             if (!OnThread || _authority == null)

@@ -125,7 +125,7 @@ public sealed partial class PlayerInventoryEnforcement : System.IDisposable {
 			if (source.Entry.EquipmentSlot >= 0 &&
 				stored.ItemId == source.Entry.ItemId &&
 				stored.EquipmentSlot == source.Entry.EquipmentSlot &&
-				((Il2CppInterop.Runtime.Arrays.Il2CppArrayBase<global::Sons.Inventory.ItemInstance>)_inventory._equipmentSlots)[stored.EquipmentSlot]?.Pointer ==
+				((Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::Sons.Inventory.ItemInstance>)_inventory._equipmentSlots)[stored.EquipmentSlot]?.Pointer ==
 					((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)source.Instance).Pointer) {
 				sourceSlot = slot;
 				break;

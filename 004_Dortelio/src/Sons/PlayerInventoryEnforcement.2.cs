@@ -24,6 +24,21 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable {
         _craftUiPending ||
         _craftEffectsReplyPending ||
         HasNativeCraftMatCustody;
+    /// <summary>
+    /// Installs the crafting mat, completion and variant hooks once, after the inventory hooks and
+    /// only on a recognized game build, as the power patches do. Gap: the first commit keeps no
+    /// native boundary (target method, address and hash pins) for any crafting hook, so a
+    /// recognized build reports the hooks unavailable and the craft UI route stays unbound, since
+    /// TryBindCraftingRoute needs _craftHooksInstalled.
+    /// </summary>
+    internal static void InstallCraftingPatches(Dortelio.Loader.HarmonySupportSnapshot support, Action<string> warning) {
+        if (_craftHooksAttempted) return;
+        // Set before the checks, so patching is attempted at most once.
+        _craftHooksAttempted = true;
+        if (!_hooksInstalled || support?.SafeForHarmonyPatches != true ||
+            !Dortelio.Loader.GameBuild.IsRecognized || Environment.CurrentManagedThreadId != _hookThread) return;
+        warning?.Invoke("Crafting custody hooks unavailable: no native crafting boundary is recorded for this game build.");
+    }
     public bool TryBindCraftingRoute(global::Sons.Crafting.CraftingSystem crafting, out string detail) {
         detail = "Craft UI route needs installed native hooks, a closed quiescent retained inventory, and exact initialized crafting state.";
         // Binding requires the local client (no authority), installed hooks, no pending custody

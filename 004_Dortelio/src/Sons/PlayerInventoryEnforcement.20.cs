@@ -12,15 +12,10 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using PathologicalGames;
 using Sons.Ai.Vail;
 using Sons.Areas;
-using Sons.Gameplay.Crafting;
 using Sons.Gameplay.GameSetup;
 using Sons.Gameplay.StatusEffects;
 using Sons.Inventory;
-using Sons.Inventory.Api;
-using Sons.Items.Api;
 using Sons.Items.Core;
-using Sons.Items.Harvest;
-using Sons.Items.Unpack;
 using Sons.Multiplayer;
 using Sons.Physics;
 using Sons.Save;
@@ -29,7 +24,6 @@ using SonsSdk;
 using TheForest.Buildings.Interfaces;
 using TheForest.Items.Inventory;
 using TheForest.Items.Special;
-using TheForest.Items.World.Interfaces;
 using TheForest.UI;
 using TheForest.Utils;
 using Color = UnityEngine.Color;
@@ -489,7 +483,7 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
         /// object still live and still the local player's. Drop forces must equal the baseline
         /// profile.
         /// </summary>
-        internal bool Lifetime(bool bound, bool requireGameplay = true)
+        internal bool Lifetime(bool bound = true, bool requireGameplay = true)
         {
             if (Thread != Environment.CurrentManagedThreadId || IsDisposed || FailureReason != null
                                                               || Load != SaveLifecycle.State.BeforeLoadCount

@@ -6,21 +6,16 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using Il2CppInterop.Runtime.InteropTypes.Fields;
 using SonsSdk;
-using SonsSdk.Enums.GameSetup;
 using HarmonyLib;
-using Endnight.Net;
 using Dortelio.Loader;
 using PathologicalGames;
 using Sons.Animation.Mae;
-using Sons.Areas.Flooding;
 using Sons.Gameplay.GameSetup;
 using Sons.Gui;
-using Sons.Gui.Input_Hints;
 using Sons.Input;
 using Sons.Item;
 using Sons.Items.Core;
 using Sons.Save;
-using Sons.Save.Creation.Utils;
 using Sons.Weapon;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -526,7 +521,7 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
 
 	void SendPower(in PowerFrame frame)
 	{
-		Span<byte> payload = stackalloc byte[PowerWire.Size];
+		Span<byte> payload = stackalloc byte[PowerWire.Length];
 		PowerWire.Write(frame, payload);
 		var sent = Datagrams.Send(_bridge.Peer, payload);
 		// A full window is tolerated because PumpPower keeps resending.

@@ -343,7 +343,7 @@ namespace Dortelio.Sons
             Span<byte> payload = stackalloc byte[256];
             PlayerCraftWire.Write(in frame, payload);
             DatagramSendResult result = Datagrams.Send(_bridge.Peer, payload);
-            if (result == DatagramSendResult.Sent) return true;
+            if (result == DatagramSendResult.Queued) return true;
             // WindowFull is only back-pressure and is retried later. Any other failure faults the
             // endpoint.
             if (result != DatagramSendResult.WindowFull)
@@ -667,7 +667,7 @@ namespace Dortelio.Sons
                 QualifyBoundary(method, (typeof(void), field, size, hash), false);
                 qualified[item] = (method, patch);
             }
-            MethodInfo drop = AccessTools.Method(typeof(InventoryLayout), nameof(InventoryLayout.DropItemInternal),
+            MethodInfo drop = AccessTools.Method(typeof(TheForest.Items.Inventory.PlayerInventory), nameof(TheForest.Items.Inventory.PlayerInventory.DropItemInternal),
                 new[] { typeof(int), typeof(global::Sons.Inventory.ItemInstance), typeof(bool), typeof(GameObject).MakeByRefType(), typeof(int) });
             // Parameter 3 must be out to line up with the prefix's ref GameObject __3.
             if (drop == null || !drop.IsStatic || drop.ReturnType != typeof(void) ||

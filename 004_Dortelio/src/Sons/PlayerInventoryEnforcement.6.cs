@@ -7,7 +7,6 @@ using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Sons.Gameplay;
 using Sons.Inventory;
-using Sons.Localization;
 using Sons.Player;
 using Steamworks;
 using TheForest.Player.Actions;

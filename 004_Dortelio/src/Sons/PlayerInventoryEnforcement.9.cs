@@ -11,8 +11,6 @@ using RedLoader;
 using Sons.Crafting;
 using Sons.Inventory;
 using Sons.Save;
-using Sons.Events.Variables;
-using Sons.Networking;
 using TheForest.Items;
 using TheForest.Items.Inventory;
 using TheForest.Utils;

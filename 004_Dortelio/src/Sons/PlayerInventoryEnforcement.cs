@@ -25,6 +25,93 @@ static PlayerInventoryEnforcement CraftOwner(CraftingSystem crafting)=>crafting!
 static bool EnterCraft(CraftingSystem crafting,bool runOriginal,out PlayerInventoryEnforcement owner,out bool owned){owner=CraftOwner(crafting);owned=owner!=null;if(owned)owner._craftNativeEntries++;return runOriginal;}
 bool CraftMatCurrent()=>_craftMat.TrueForAll(item=>item.Current())&&_craftResults.TrueForAll(item=>item.Current());
 int MatCount(ulong key)=>_craftMat.FindAll(item=>item.Source.Entry.Key==key).Count;
+// The native mat stage this guard opened, the unit it admitted and that unit's stored slot.
+InventoryLayoutItemGroup _matStage;CraftMatItem _matStaged;int _matStagedSlot=-1;
+/// <summary>
+/// The mat is idle when the bound source is current, no craft, completion or native entry is
+/// running, and every staged item and result still reads back exactly.
+/// </summary>
+bool CraftMatIdle()=>OnThread&&!IsDisposed&&!IsFaulted&&!_busy&&_matStage==null&&!_craftUiPending&&!_craftCompleting&&_craftNativeEntries==0&&_craftProxyEntries==0&&CraftSourceCurrent()&&CraftMatCurrent();
+/// <summary>
+/// Native close stashes the mat; it may run only while no craft exchange, effect reply or queued
+/// continuation depends on the mat. A guard with no bound craft source never holds it.
+/// </summary>
+bool CanCloseNativeCraftInventory=>_craftSource==null||CraftMatIdle()&&!CraftVariantPending&&!_craftEffectsReplyPending&&_craftContinuations.Count==0;
+/// <summary>
+/// A route binds only over an empty mat: no staged item, result, open stage or armed removal may
+/// be left from an earlier source, and the live crafting system must have both layout lists.
+/// </summary>
+void BindCraftMatDispatcher()
+{var crafting=CraftingSystem._Instance_k__BackingField;if(HasNativeCraftMatCustody||_matStage!=null||_craftMatRemoveCount!=0||crafting?._ingredientLayoutItemGroups==null||crafting._craftingResultLayoutItemGroups==null)
+throw new InvalidOperationException("Craft mat dispatch needs an empty mat and live native layout groups.");_matStaged=null;_matStagedSlot=-1;_craftMatRemoveId=0;}
+/// <summary>
+/// Opens one native mat stage for a group of the guarded inventory, only while the mat is idle.
+/// The stage holds _busy until FinishNativeMatStage closes it.
+/// </summary>
+bool BeginNativeMatStage(InventoryLayoutItemGroup group)
+{if(!CraftMatIdle()||CraftVariantPending||_craftEffectsReplyPending||group==null||group.WasCollected||!group||!Unchanged())return false;_matStage=group;_matStaged=null;_matStagedSlot=-1;_busy=true;return true;}
+/// <summary>
+/// Credits the one native unit the open stage adds to the mat. It must be a stowed unit of the
+/// stage's item not already on the mat (the exact instance for unique items). The stored slot is
+/// recorded and a removal permit armed for exactly that unit.
+/// </summary>
+bool AdmitNativeMatIngredient(ItemInstance item)
+{if(_matStage==null||!_busy||_matStaged!=null||item==null||item.WasCollected||item._itemID!=_matStage._itemId)return false;
+var source=_sourceItems.Find(entry=>entry.Entry.ItemId==item._itemID&&Stowed(entry.Entry)&&entry.Quantity>MatCount(entry.Entry.Key)&&(entry.Instance==null||entry.Instance.Pointer==item.Pointer));
+if(source==null)return false;int slot=FindStoredEntry(_currentSnapshot,source.Entry.ItemId,source.Instance);if(slot<0)return false;
+var staged=new CraftMatItem(source,item,false);staged.Capture();_craftMat.Add(staged);_matStaged=staged;_matStagedSlot=slot;
+_permitId=source.Entry.ItemId;_permitQuantity=1;_permitInstance=source.Instance?.Pointer??(nint)0;_permit=true;return true;}
+/// <summary>
+/// Closes the stage. An admitted unit must have consumed its removal permit and left exactly its
+/// recorded slot; a stage that admitted nothing must leave storage unchanged. Anything else faults.
+/// </summary>
+void FinishNativeMatStage(bool runOriginal,Exception exception)
+{var staged=_matStaged;int slot=_matStagedSlot;bool unobserved=_permit;_matStage=null;_matStaged=null;_matStagedSlot=-1;_permit=false;_busy=false;
+try{if(exception!=null)throw new InvalidOperationException("Native mat staging threw: "+exception.Message);
+if(staged==null){if(!Unchanged())throw new InvalidOperationException("Unadmitted mat staging changed native storage.");return;}
+var confirmed=PlayerInventoryBaseline.CaptureRetained(_baseline.Plan);
+if(!runOriginal||unobserved||!staged.Current()||!_currentSnapshot.ConfirmsRemoval(confirmed,slot,1,staged.Source.Instance,0))throw new InvalidOperationException("Native mat staging did not confirm its exact unit.");
+_currentSnapshot=confirmed;}
+catch(Exception ex){Fail("Craft mat custody is uncertain: "+ex.Message);}}
+/// <summary>
+/// Takes quantity visuals of an id off the native mat through the armed removal permit, which
+/// BeforeMatRemove consumes; a permit left armed means the removal went unobserved.
+/// </summary>
+void RemoveCraftMatVisual(int id,int quantity)
+{if(quantity<=0)return;_craftMatRemoveId=id;_craftMatRemoveCount=quantity;
+try{_craftSource.RemoveIngredient(id,quantity);if(_craftMatRemoveCount!=0)throw new InvalidOperationException("Native mat removal permit was not observed.");}
+finally{_craftMatRemoveCount=0;}}
+/// <summary>
+/// Moves one undebited mat item or result back into native storage: its visual leaves the mat,
+/// the native add runs under the add permit, and the stored view becomes the new snapshot. The
+/// caller holds _busy and checks the readback.
+/// </summary>
+void ReturnCraftMatItem(CraftMatItem item,bool result)
+{if(item==null||item.Debited||!item.Current())throw new InvalidOperationException("Mat item custody is not exact.");int id=item.Source.Entry.ItemId;
+if(result){if(item.Layout==null||item.Layout.WasCollected)throw new InvalidOperationException("Result layout is unavailable.");item.Layout.gameObject.SetActive(false);}
+else RemoveCraftMatVisual(id,1);
+bool added;_managerAddPermit=true;try{added=item.Source.Instance!=null?_manager.TryAddItem(item.Native,false):_manager.TryAddItems(id,1,false);}finally{_managerAddPermit=false;}
+if(!added)throw new InvalidOperationException("Native storage declined the returned mat item.");
+(result?_craftResults:_craftMat).Remove(item);_currentSnapshot=PlayerInventoryBaseline.CaptureRetained(_baseline.Plan);}
+/// <summary>
+/// Returns every undebited mat ingredient (all), or the last staged one of itemId, while the mat
+/// is idle. Any step that cannot be confirmed faults the guard.
+/// </summary>
+void ReturnCraftIngredients(int itemId,bool all)
+{if(!CraftMatIdle())return;_busy=true;
+try{for(int i=_craftMat.Count-1;i>=0;i--){var item=_craftMat[i];if(item.Debited||!all&&item.Source.Entry.ItemId!=itemId)continue;ReturnCraftMatItem(item,false);if(!all)break;}
+if(!Unchanged()||!CraftMatCurrent())throw new InvalidOperationException("Ingredient return readback differs.");}
+catch(Exception ex){Fail("Craft ingredient custody is uncertain: "+ex.Message);}finally{_busy=false;}}
+/// <summary>
+/// A server Remove whose key names an undebited staged ingredient debits it in place: the unit left
+/// native storage when it was staged, so only the ledger moves. It must be the next reserved row,
+/// at that row's transaction. Returns false when the key is not on the mat.
+/// </summary>
+bool TryApplyCraftMatRemoval(in PlayerInventoryFrame frame,out bool applied)
+{applied=false;ulong key=frame.Key;var items=_craftMat.FindAll(item=>!item.Debited&&item.Source.Entry.Key==key);if(items.Count==0)return false;var source=items[0].Source;
+if(!_craftUiPending||_craftSourceRows==null||_craftDebitIndex>=_craftSourceRows.Length||!CraftMatCurrent())return true;var row=_craftSourceRows[_craftDebitIndex];
+if(row.InstanceKey!=key||row.Quantity!=frame.Quantity||frame.Transaction!=_craftSourceReceipt.FirstNativeTransaction+(ulong)_craftDebitIndex||!Stowed(source.Entry)||source.Entry.ItemId!=frame.ItemId||source.Quantity!=frame.BeforeQuantity||frame.Quantity>items.Count)return true;
+source.Quantity-=frame.Quantity;for(int i=0;i<frame.Quantity;i++)items[i].Debited=true;_craftDebitIndex++;applied=true;return true;}
 internal bool TryApplyCraftMatPerishable(in PlayerInventoryFrame frame,out bool applied)
 {applied=false;ulong key=frame.Key;var source=_craftMat.Find(item=>item.Source.Entry.Key==key)??_craftResults.Find(item=>item.Source.Entry.Key==key);if(source==null)return false;
 // Returns true whenever the key names a staged mat or result, even when nothing is applied. Only

@@ -254,7 +254,7 @@ public sealed partial class PlayerInventoryEnforcement
                 ++_nextEquipRequest, selected.Entry.Key, selected.Entry.ItemId, 1, destination,
                 PlayerInventoryMessage.EquipRequest, PlayerInventoryWire.HashModules(
                     PlayerInventoryBaseline.CaptureModules(selected.Instance)))
-            { AcceptanceFlags = (byte)((memorizePrevious ? 1 : 0) | (forceFirstLook ? 2 : 0)) };
+            { EquipmentOptions = (byte)((memorizePrevious ? 1 : 0) | (forceFirstLook ? 2 : 0)) };
             _requestingEquip = true; _equipRequestStarted = Stopwatch.GetTimestamp(); _equipRequestSent = 0;
             Detail = "Exact native equip intent captured; no custody or presentation write is authorized yet.";
         }
@@ -391,7 +391,7 @@ public sealed partial class PlayerInventoryEnforcement
                 _baseline.Plan.Id, _baseline.Plan.Generation, _bridge!.NetworkId, _baseline.Fingerprint, transaction,
                 selected.Entry.Key, selected.Entry.ItemId, 1, selected.Quantity,
                 PlayerInventoryMessage.ConsumeRequest),
-                transaction, numbers);
+                transaction, numbers, default);
             _requestingIntake = true;
             _intakeStarted = Stopwatch.GetTimestamp();
             _intakeSent = 0;

@@ -6,6 +6,7 @@ namespace Sons.Crafting
     {
         public float _timeUntilNextAllowedCraft;
         public global::UnityEngine.Events.UnityEvent<int> OnReuseIngredientEvent;
+        public void RemoveIngredient(int itemId, int count) { }
         public bool HasSatisfiedRecipeWithCurrentIngredients(out global::Sons.Crafting.CraftingRecipe recipe) { recipe = null; return false; }
     }
 }

@@ -5,5 +5,6 @@ namespace Sons.Inventory
     public partial class ItemInstanceModule
     {
         public global::Sons.Inventory.ItemInstanceModule.SaveData GetSaveData() => new();
+        public void UnregisterFromUpdater() { }
     }
 }

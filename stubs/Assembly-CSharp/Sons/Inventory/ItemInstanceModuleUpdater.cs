@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class ItemInstanceModuleUpdater : global::Il2CppSystem.Object
+    public partial class ItemInstanceModuleUpdater : global::UnityEngine.MonoBehaviour
     {
         public ItemInstanceModuleUpdater(nint pointer) : base(pointer) { }
         public ItemInstanceModuleUpdater() : base(global::System.IntPtr.Zero) { }

@@ -19,7 +19,7 @@ namespace Sons.Wearable.Clothing
         {
             public ClothingHookupData(nint pointer) : base(pointer) { }
             public ClothingHookupData() : base(global::System.IntPtr.Zero) { }
-            public global::UnityEngine.Object ClothingPiece { get; set; }
+            public global::Sons.Wearable.Clothing.ClothingPiece ClothingPiece { get; set; }
             public global::Sons.Inventory.ItemInstance ItemInstance { get; set; }
             public object Slot { get; set; }
         }
