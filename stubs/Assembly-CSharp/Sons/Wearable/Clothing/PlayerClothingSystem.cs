@@ -8,7 +8,7 @@ namespace Sons.Wearable.Clothing
         public PlayerClothingSystem() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsWearingItem(int arg0) {  return default!; }
         public global::Il2CppSystem.Collections.Generic.List<int> _clothingIdsCurrentlyLoading;
-        public object _delayedBlendShapeDataToApply;
+        public global::Il2CppSystem.Collections.Generic.List<global::Il2CppSystem.Object> _delayedBlendShapeDataToApply;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Wearable.Clothing.PlayerClothingSystem.ClothingHookupData> _clothingHookupData;
         public global::Il2CppSystem.Collections.Generic.List<int> _itemIdsToAddBackToInventory;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Inventory.ItemInstance> _itemInstancesToAddBackToInventory;
