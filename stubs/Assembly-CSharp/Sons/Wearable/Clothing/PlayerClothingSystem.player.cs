@@ -4,7 +4,7 @@ namespace Sons.Wearable.Clothing
 {
     public partial class PlayerClothingSystem
     {
-        public global::Il2CppSystem.Delegate OnClothingUnequipped { get; set; }
+        public global::Il2CppSystem.Action<int, global::Sons.Inventory.ItemInstance> OnClothingUnequipped { get; set; }
         public partial class ClothingHookupData
         {
             public global::UnityEngine.GameObject Instance { get; set; }

@@ -4,6 +4,6 @@ namespace Sons.Wearable.Race
 {
     public partial class PlayerRaceSystem
     {
-        public global::Il2CppSystem.Delegate OnRaceChanged { get; set; }
+        public global::Il2CppSystem.Action<global::PlayerRace.Race> OnRaceChanged { get; set; }
     }
 }

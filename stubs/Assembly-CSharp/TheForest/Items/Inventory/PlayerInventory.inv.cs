@@ -7,6 +7,5 @@ namespace TheForest.Items.Inventory
         public global::UnityEngine.Events.UnityEvent<global::Sons.Inventory.ItemInstance, int> OnItemEquippedEvent { get; set; }
         public global::UnityEngine.Events.UnityEvent<global::Sons.Inventory.ItemInstance, int> OnItemUnequippedEvent { get; set; }
         public global::UnityEngine.Events.UnityEvent<global::Sons.Inventory.ItemInstance, int> OnItemAddedEvent { get; set; }
-        public global::Il2CppSystem.Action<int, global::Sons.Items.Core.EquipmentSlot, global::Sons.Items.Core.EquipmentSlot> OnItemTransferredToSlot { get; set; }
     }
 }
