@@ -1,4 +1,4 @@
-// Stand-in for Assembly-CSharp (Sons.Wearable.Race.PlayerRaceSystem): the race event the equipment publisher subscribes to.
+// Stand-in for Assembly-CSharp (Sons.Wearable.Race.PlayerRaceSystem): the player helper's members; plain fields, no game logic.
 #nullable disable
 namespace Sons.Wearable.Race
 {
