@@ -1,6 +1,6 @@
 // Stand-in for Assembly-CSharp (ContainerItemSpawnerData): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class ContainerItemSpawnerData : global::Il2CppSystem.Object
+public partial class ContainerItemSpawnerData : global::UnityEngine.ScriptableObject
 {
     public ContainerItemSpawnerData(nint pointer) : base(pointer) { }
     public ContainerItemSpawnerData() : base(global::System.IntPtr.Zero) { }

@@ -1,12 +1,8 @@
 // Stand-in for Assembly-CSharp (CraftingResultLayoutItemGroup): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class CraftingResultLayoutItemGroup : global::UnityEngine.MonoBehaviour
+public partial class CraftingResultLayoutItemGroup : global::LayoutItemGroup<global::CraftingResultLayoutItem>
 {
     public CraftingResultLayoutItemGroup(nint pointer) : base(pointer) { }
     public CraftingResultLayoutItemGroup() : base(global::System.IntPtr.Zero) { }
-    public global::Il2CppSystem.Object _layoutItems;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryAddItem(global::Sons.Inventory.ItemInstance arg0, int arg1, int arg2) {  return default!; }
-    public bool _isOneToOneCollection;
-    public global::UnityEngine.Object _itemData;
-    public int _itemId;
 }

@@ -1,6 +1,6 @@
 // Stand-in for Assembly-CSharp (DestroyPickUp): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class DestroyPickUp : global::Il2CppSystem.Object
+public partial class DestroyPickUp : global::Bolt.Event
 {
     public DestroyPickUp(nint pointer) : base(pointer) { }
     public DestroyPickUp() : base(global::System.IntPtr.Zero) { }

@@ -7,13 +7,13 @@ public partial class DropItem : global::Bolt.Event
     public int ItemCount { get; set; }
     public global::Bolt.PrefabId PrefabId { get; set; }
     public global::UnityEngine.Vector3 Position { get; set; }
-    public global::UnityEngine.Vector3 Rotation { get; set; }
+    public global::UnityEngine.Quaternion Rotation { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetPreSpawnedNetworkIdValue() {  return default!; }
     public bool AvoidImpacts { get; set; }
     public bool ShouldDespawn { get; set; }
     public bool IsKinematic { get; set; }
     public global::Il2CppSystem.Object ItemInstance { get; set; }
-    public object Velocity { get; set; }
-    public object Torque { get; set; }
-    public object PreSpawned { get; set; }
+    public global::UnityEngine.Vector3 Velocity { get; set; }
+    public global::UnityEngine.Vector3 Torque { get; set; }
+    public global::BoltEntity PreSpawned { get; set; }
 }

@@ -4,5 +4,5 @@ public partial class IScrewStructureSaveID : global::Il2CppSystem.Object
 {
     public IScrewStructureSaveID(nint pointer) : base(pointer) { }
     public IScrewStructureSaveID() : base(global::System.IntPtr.Zero) { }
-    public object SaveId { get; set; }
+    public int? SaveId { get; set; }
 }

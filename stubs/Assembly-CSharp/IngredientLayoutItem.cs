@@ -1,8 +1,7 @@
 // Stand-in for Assembly-CSharp (IngredientLayoutItem): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class IngredientLayoutItem : global::UnityEngine.MonoBehaviour
+public partial class IngredientLayoutItem : global::LayoutItem
 {
     public IngredientLayoutItem(nint pointer) : base(pointer) { }
     public IngredientLayoutItem() : base(global::System.IntPtr.Zero) { }
-    public bool IsHighlighted { get; set; }
 }

@@ -1,12 +1,9 @@
 // Stand-in for Assembly-CSharp (IngredientLayoutItemGroup): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class IngredientLayoutItemGroup : global::UnityEngine.MonoBehaviour
+public partial class IngredientLayoutItemGroup : global::LayoutItemGroup<global::IngredientLayoutItem>
 {
     public IngredientLayoutItemGroup(nint pointer) : base(pointer) { }
     public IngredientLayoutItemGroup() : base(global::System.IntPtr.Zero) { }
-    public int _itemId;
-    public global::Il2CppSystem.Collections.Generic.List<global::IngredientLayoutItem> _layoutItems;
-    public bool _isOneToOneCollection;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnRemoveItemFromMat(object arg0) {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetItemData() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Items.Core.ItemData GetItemData() { return _itemData; }
 }

@@ -6,6 +6,6 @@ public partial class SpawnLootItemEvent : global::Il2CppSystem.Object
     public SpawnLootItemEvent() : base(global::System.IntPtr.Zero) { }
     public int ItemId { get; set; }
     public bool Dynamic { get; set; }
-    public object Position { get; set; }
-    public object Rotation { get; set; }
+    public global::UnityEngine.Vector3 Position { get; set; }
+    public global::UnityEngine.Quaternion Rotation { get; set; }
 }

@@ -7,7 +7,7 @@ public partial class StructureCraftingNodeCreate : global::Bolt.Event
     public global::Bolt.PrefabId PrefabId { get; set; }
     public bool PlaceBuilt { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetParentNetworkIdValue() {  return default!; }
-    public object Position { get; set; }
-    public object Rotation { get; set; }
+    public global::UnityEngine.Vector3 Position { get; set; }
+    public global::UnityEngine.Quaternion Rotation { get; set; }
     public object TreeId { get; set; }
 }

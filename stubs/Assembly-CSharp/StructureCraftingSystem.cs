@@ -4,7 +4,7 @@ public partial class StructureCraftingSystem : global::UnityEngine.MonoBehaviour
 {
     public StructureCraftingSystem(nint pointer) : base(pointer) { }
     public StructureCraftingSystem() : base(global::System.IntPtr.Zero) { }
-    public object _activeStructureNodes;
+    public global::Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.Structures.StructureCraftingNode> _activeStructureNodes;
     public global::Sons.Crafting.CraftingRecipeDatabase _recipeDatabase;
     public bool InBuildMode { get; set; }
     public global::Sons.Crafting.Structures.StructureCraftingNode ActiveStructureNode { get; set; }

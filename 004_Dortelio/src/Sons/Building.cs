@@ -3275,7 +3275,7 @@ namespace Dortelio.Sons
         {
             // __runOriginal is false when another prefix skipped the native method. This is kept
             // distinct from a normal return so a receipt never reports work that did not run.
-            if (__state != null) __state.Outcome = __runOriginal ? ConstructionCallOutcome.ReturnedNormally : ConstructionCallOutcome.RanOriginalFalse;
+            if (__state != null) __state.Outcome = __runOriginal ? ConstructionCallOutcome.Returned : ConstructionCallOutcome.Skipped;
         }
         /// <summary>
         /// Harmony finalizer. It pops this call's scope even when the original threw, so later
@@ -3290,7 +3290,7 @@ namespace Dortelio.Sons
             // Every node captured under this scope gets the same outcome. A thrown exception
             // outranks whatever the postfix recorded.
             foreach (var node in __state.Nodes)
-                node.PlacementCallOutcome = __exception != null ? ConstructionCallOutcome.ThrewException : __state.Outcome;
+                node.PlacementCallOutcome = __exception != null ? ConstructionCallOutcome.Faulted : __state.Outcome;
             return __exception;
         }
     }

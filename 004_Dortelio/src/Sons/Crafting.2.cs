@@ -470,7 +470,7 @@ namespace Dortelio.Sons
         {
             // Before the native call a failure is reported as Refused, because nothing native was
             // attempted yet.
-            Finish(_attempted ? CraftingExecutionOutcome.Failed : CraftingExecutionOutcome.Refused, detail);
+            Finish(_attempted ? CraftingExecutionOutcome.Unconfirmed : CraftingExecutionOutcome.Refused, detail);
         }
 
         private void Finish(CraftingExecutionOutcome outcome, string detail)

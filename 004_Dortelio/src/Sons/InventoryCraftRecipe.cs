@@ -123,7 +123,7 @@ internal sealed class InventoryCraftRecipe
         Require(GameBuild.IsRecognized, "Crafting requires the recognized native game build.");
         Require(database is not null && !database.WasCollected && database,
             "The server recipe database is unavailable.");
-        List<CraftingRecipe>? recipes = database._recipes;
+        Il2CppSystem.Collections.Generic.List<CraftingRecipe>? recipes = database._recipes;
         Require(recipes is not null && !recipes.WasCollected &&
                 recipes.Count is > 0 and <= 4096 && index >= 0 && index < recipes.Count,
             "The server recipe index is unavailable or out of bounds.");
@@ -134,8 +134,8 @@ internal sealed class InventoryCraftRecipe
                 CraftingRecipe.Type.UpdateArrow or
                 CraftingRecipe.Type.Modify,
             "Unknown native crafting recipe type.");
-        List<CraftingIngredient>? sourceIngredients = recipe._ingredients;
-        List<CraftingRecipe.ResultingItem>? sourceResults = recipe._resultingItems;
+        Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.CraftingIngredient>? sourceIngredients = recipe._ingredients;
+        Il2CppSystem.Collections.Generic.List<CraftingRecipe.ResultingItem>? sourceResults = recipe._resultingItems;
         Require(sourceIngredients is not null && !sourceIngredients.WasCollected &&
                 sourceIngredients.Count is > 0 and <= MaximumRows &&
                 sourceResults is not null && !sourceResults.WasCollected &&
@@ -148,7 +148,7 @@ internal sealed class InventoryCraftRecipe
         var seen = new System.Collections.Generic.HashSet<int>();
         for (int i = 0; i < ingredients.Length; i++)
         {
-            CraftingIngredient? entry = sourceIngredients[i];
+            global::Sons.Crafting.CraftingIngredient? entry = sourceIngredients[i];
             Require(entry is not null && !entry.WasCollected && entry.ItemId > 0 &&
                     entry.Count > 0 && seen.Add(entry.ItemId),
                 "Duplicate or invalid ingredient row.");
@@ -189,9 +189,9 @@ internal sealed class InventoryCraftRecipe
             (Recipe._containerItemData is null ? IntPtr.Zero : Recipe._containerItemData.Pointer) != _variantContainer ||
             (Recipe._weaponMod is null ? IntPtr.Zero : Recipe._weaponMod.Pointer) != _variantMod)
             return false;
-        List<CraftingRecipe>? recipes = Database._recipes;
-        List<CraftingIngredient>? currentIngredients = Recipe._ingredients;
-        List<CraftingRecipe.ResultingItem>? currentResults = Recipe._resultingItems;
+        Il2CppSystem.Collections.Generic.List<CraftingRecipe>? recipes = Database._recipes;
+        Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.CraftingIngredient>? currentIngredients = Recipe._ingredients;
+        Il2CppSystem.Collections.Generic.List<CraftingRecipe.ResultingItem>? currentResults = Recipe._resultingItems;
         // Index is checked against the current count before indexing, since the list may have
         // shrunk. Index is never negative because Capture rejects that.
         if (recipes is null || recipes.WasCollected || recipes.Pointer != _recipes ||
@@ -211,7 +211,7 @@ internal sealed class InventoryCraftRecipe
         // Rows are compared by position, so reordering ingredients or results counts as a change.
         for (int i = 0; i < Ingredients.Length; i++)
         {
-            CraftingIngredient? entry = currentIngredients[i];
+            global::Sons.Crafting.CraftingIngredient? entry = currentIngredients[i];
             if (entry is null || entry.WasCollected || entry.ItemId != Ingredients[i].Id ||
                 entry.Count != Ingredients[i].Quantity ||
                 entry.IsReusable != Ingredients[i].Reusable)

@@ -17,12 +17,12 @@ namespace Dortelio.Sons;
 
 public static class InventoryDeath {
     /// <summary>
-    /// Relies on the enum's declaration order: every member declared from HealthZero through
-    /// PickupReadyPublication counts as valid.
+    /// Relies on the enum's declaration order: every member declared from DeathRemoveAll through
+    /// Deserialize counts as valid.
     /// </summary>
     internal static bool Valid(InventoryDeathBoundary boundary)
-        => boundary is >= InventoryDeathBoundary.HealthZero
-            and <= InventoryDeathBoundary.PickupReadyPublication;
+        => boundary is >= InventoryDeathBoundary.DeathRemoveAll
+            and <= InventoryDeathBoundary.Deserialize;
     /// <summary>
     /// Compares native identity by pointer, not by wrapper reference. Two nulls are the same, and a
     /// collected wrapper never matches anything.

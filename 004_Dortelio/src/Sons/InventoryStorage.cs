@@ -14,7 +14,6 @@ using Sons.Crafting.Structures;
 using Sons.Gameplay;
 using Sons.Inventory;
 using Sons.Items.Core;
-using TheForest.Buildings.Interfaces;
 using TheForest.Items.Utils;
 using UnityEngine;
 

@@ -425,7 +425,7 @@ public static class ModuleStorage
     {
         // The peer must both require and offer the module storage capability bit.
         return peer?.IsCurrent == true && !RetiredPeers.ContainsKey(peer.PeerId) && ClientEnrollment.ModuleStorageSelected && ClientEnrollment.AllowsGameTraffic(peer) &&
-            ClientEnrollment.TryRead(peer, out var peerSnapshot) == ControlResult.Success &&
+            ClientEnrollment.TryRead(peer, out var peerSnapshot) == EnrollmentReadStatus.Success &&
             (peerSnapshot.RequiredCapabilities & ProtocolCapability) != 0 &&
             (peerSnapshot.OfferedCapabilities & ProtocolCapability) != 0;
     }

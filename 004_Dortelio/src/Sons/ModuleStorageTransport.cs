@@ -788,6 +788,117 @@ internal sealed partial class ModuleStorageTransport : IDisposable
         }
     }
 
+    /// <summary>
+    /// Sends at most one frame for the peer: a pending ack or completion first, then the head
+    /// message's due fragment. Returns false when nothing more should be sent this tick.
+    /// </summary>
+    bool Pump(PeerState state, long now, ref bool awaitingAck, ref int sendAttempts)
+    {
+        if (state.Stopped || sendAttempts <= 0)
+        {
+            return false;
+        }
+        Span<byte> frame = stackalloc byte[HeaderBytes + FragmentBytes];
+        var inbound = state.Incoming;
+        if (inbound != null && inbound.AckPending)
+        {
+            uint mask = 0;
+            for (var bit = 0; bit < WindowFragments && inbound.Base + bit < inbound.Count; bit++)
+            {
+                if (inbound.Seen[inbound.Base + bit])
+                {
+                    mask |= 1u << bit;
+                }
+            }
+            WriteHeader(frame, new Header(FrameKind.Ack, inbound.Id, inbound.Bytes.Length, inbound.Base, mask));
+            if (!SendFrame(state, frame[..HeaderBytes], ref sendAttempts))
+            {
+                return false;
+            }
+            inbound.AckPending = false;
+            return true;
+        }
+        foreach (var completion in state.ReceivedCompletions)
+        {
+            if (!completion.Pending)
+            {
+                continue;
+            }
+            WriteHeader(frame, new Header(FrameKind.Complete, completion.Id, completion.Length,
+                FragmentCount(completion.Length), 0));
+            if (!SendFrame(state, frame[..HeaderBytes], ref sendAttempts))
+            {
+                return false;
+            }
+            completion.Pending = false;
+            return true;
+        }
+        if (awaitingAck || !state.Outgoing.TryPeek(out var outbound))
+        {
+            return false;
+        }
+        var index = FindDueFragment(outbound, now);
+        if (index < 0)
+        {
+            awaitingAck = true;
+            return false;
+        }
+        var resend = outbound.Base == outbound.Count;
+        if (!resend && index == outbound.Next)
+        {
+            // A new fragment reuses a ring slot, so its attempt count starts again.
+            outbound.Attempts[index % WindowFragments] = 0;
+        }
+        var attempts = resend ? outbound.LastAttempts : outbound.Attempts[index % WindowFragments];
+        if (attempts >= MaxAttempts)
+        {
+            Stop(state, "SendAttemptsExceeded");
+            return false;
+        }
+        var length = FragmentLength(outbound.Bytes.Length, index);
+        WriteHeader(frame, new Header(FrameKind.Data, outbound.Id, outbound.Bytes.Length, index, 0));
+        outbound.Bytes.AsSpan(index * FragmentBytes, length).CopyTo(frame[HeaderBytes..]);
+        if (!SendFrame(state, frame[..(HeaderBytes + length)], ref sendAttempts))
+        {
+            return false;
+        }
+        if (resend)
+        {
+            outbound.LastAttempts++;
+        }
+        else
+        {
+            outbound.SentAt[index % WindowFragments] = now;
+            outbound.Attempts[index % WindowFragments]++;
+            if (index == outbound.Next)
+            {
+                outbound.Next++;
+            }
+        }
+        outbound.LastSent = now;
+        return true;
+    }
+
+    bool SendFrame(PeerState state, ReadOnlySpan<byte> frame, ref int sendAttempts)
+    {
+        sendAttempts--;
+        var result = Datagrams.Send(state.Peer, frame);
+        switch (result)
+        {
+            case DatagramSendResult.Queued:
+                return true;
+            case DatagramSendResult.WindowFull:
+                return false;
+            case DatagramSendResult.PeerUnavailable:
+            case DatagramSendResult.NotEnrolled:
+                Stop(state, "PeerUnavailable");
+                return false;
+            default:
+                Stop(state, "SendFailed: " + result);
+                return false;
+        }
+    }
+
     static int FindDueFragment(Outbound outgoing, long now)
     {
         if (outgoing == null)

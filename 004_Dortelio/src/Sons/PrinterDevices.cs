@@ -154,7 +154,7 @@ public static class PrinterDevices {
         // Refuses nesting: only one invocation may be active per thread, and none may start while
         // Current is running its callback.
         if (_invocation != null || _authorizing || stillAuthorized == null ||
-            (operation != PrinterOperation.RecipeSelect && operation != PrinterOperation.PrintStart))
+            (operation != PrinterOperation.RecipeSelection && operation != PrinterOperation.PrintStart))
             return Rejected("Printer command context is unavailable.");
         var invocation = new Invocation(device!, player, session, host, operation, recipeId, stillAuthorized);
         var sent = false;
@@ -177,17 +177,17 @@ public static class PrinterDevices {
             // Set before the native call so that an exception from here on reports Queued with
             // unknown effects, not Rejected.
             sent = true;
-            if (operation == PrinterOperation.RecipeSelect) device!.Laptop.SetCurrentBlueprintIdRemotely(recipeId!.Value);
+            if (operation == PrinterOperation.RecipeSelection) device!.Laptop.SetCurrentBlueprintIdRemotely(recipeId!.Value);
             else device!.Laptop.StartPrint(true);
             // State is re-read after the call, and success is reported only for a state that can
             // be observed: the requested recipe selected, or a job printing or paused.
             if (TryRead(device, out var observed, out _)) {
-                var observable = operation == PrinterOperation.RecipeSelect
+                var observable = operation == PrinterOperation.RecipeSelection
                     ? observed!.SelectedRecipeId == recipeId
                     : observed!.IsPrinting || observed.IsPaused;
                 if (observable)
                     return new(PrinterDeviceReceiptStatus.NativeObserved,
-                        operation == PrinterOperation.RecipeSelect
+                        operation == PrinterOperation.RecipeSelection
                             ? "Native recipe selection observed; peer delivery is unconfirmed."
                             : "Native print activity observed; resin debit, peer delivery and production completion are unconfirmed.",
                         observed);

@@ -6,7 +6,6 @@ using Construction.Multiplayer;
 using HarmonyLib;
 using Dortelio.Loader;
 using Sons.Crafting.Structures;
-using Sons.Multiplayer.Coop;
 using UnityEngine;
 
 namespace Dortelio.Sons;
@@ -234,8 +233,8 @@ public static partial class ServerConstruction
     {
         if (__state is not null)
             __state.Outcome = __runOriginal
-                ? ConstructionCallOutcome.Handled
-                : ConstructionCallOutcome.Suppressed;
+                ? ConstructionCallOutcome.Returned
+                : ConstructionCallOutcome.Skipped;
     }
 
     private static Exception? FinishCompletion(Exception? __exception, CompletionScope? __state)
@@ -382,8 +381,8 @@ public static partial class ServerConstruction
     {
         if (__state is not null)
             __state.Outcome = __runOriginal
-                ? ConstructionCallOutcome.Handled
-                : ConstructionCallOutcome.Suppressed;
+                ? ConstructionCallOutcome.Returned
+                : ConstructionCallOutcome.Skipped;
     }
 
     private static Exception? FinishCompletionDeployment(
@@ -441,8 +440,8 @@ public static partial class ServerConstruction
     {
         if (__state is not null)
             __state.Outcome = __runOriginal
-                ? ConstructionCallOutcome.Handled
-                : ConstructionCallOutcome.Suppressed;
+                ? ConstructionCallOutcome.Returned
+                : ConstructionCallOutcome.Skipped;
     }
 
     private static Exception? FinishCompletionRegistration(

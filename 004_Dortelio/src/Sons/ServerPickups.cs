@@ -348,6 +348,31 @@ public abstract class PickupRequest
 
 public sealed partial class PickupDestroyRequest : PickupRequest
 {
+    /// <summary>
+    /// The pickup entity's network ID's packed value is used as the requested pickup ID. The entity
+    /// is read for its type name and text; a failed read leaves both null.
+    /// </summary>
+    internal PickupDestroyRequest(DestroyPickUp source)
+        : base(source, source.GetPickUpEntityNetworkIdValue().PackedValue)
+    {
+        ClaimedPlayerNetworkId = source.GetPlayerNetworkIdValue().PackedValue;
+        RequestedItemId = source.ItemId;
+        RequestedSiblingId = source.SiblingId;
+        RequestedFakeDrop = source.FakeDrop;
+        try
+        {
+            var entity = source.PickUpEntity;
+            RequestedPickupEntityTypeName = entity?.GetType().FullName;
+            RequestedPickupEntityTypeNameReadSucceeded = true;
+            RequestedPickupEntityText = entity?.ToString();
+        }
+        catch (Exception)
+        {
+            RequestedPickupEntityTypeName = null;
+            RequestedPickupEntityText = null;
+        }
+    }
+
     public ulong ClaimedPlayerNetworkId { get; }
     public int RequestedItemId { get; }
     public int RequestedSiblingId { get; }

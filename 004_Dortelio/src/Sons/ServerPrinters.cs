@@ -124,7 +124,7 @@ public static class ServerPrinters {
                 return false;
             forward = Publish(new PrinterRequest(
                 setRecipe == null ? PrinterOperation.PrintStart : PrinterOperation.RecipeSelection,
-                source == null ? PrinterOrigin.ServerLocalInteraction : PrinterOrigin.ClientRemote,
+                source == null ? PrinterOrigin.ServerLocalInteraction : PrinterOrigin.RemoteDispatch,
                 session,
                 setRecipe != null
                     ? setRecipe.GetTargetNetworkIdValue().PackedValue

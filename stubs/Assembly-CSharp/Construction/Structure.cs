@@ -7,7 +7,7 @@ namespace Construction
         public Structure(nint pointer) : base(pointer) { }
         public Structure() : base(global::System.IntPtr.Zero) { }
         public ushort TypeID { get; set; }
-        public uint? InstanceID { get; set; }
+        public uint InstanceID { get; set; }
         public global::UnityEngine.Transform ElementRoot { get; set; }
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<global::Construction.Structure> _structures;
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::Directions> Supporting { get; set; }

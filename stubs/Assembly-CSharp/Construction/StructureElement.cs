@@ -6,7 +6,7 @@ namespace Construction
     {
         public StructureElement(nint pointer) : base(pointer) { }
         public StructureElement() : base(global::System.IntPtr.Zero) { }
-        public bool _profile;
+        public global::Construction.Templates.ElementProfile _profile;
         public global::UnityEngine.Vector3 _size;
     }
 }

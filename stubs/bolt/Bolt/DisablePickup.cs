@@ -2,7 +2,7 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class DisablePickup : global::Il2CppSystem.Object
+    public partial class DisablePickup : global::Bolt.Event
     {
         public DisablePickup(nint pointer) : base(pointer) { }
         public DisablePickup() : base(global::System.IntPtr.Zero) { }

@@ -6,7 +6,7 @@ namespace Bolt
     {
         public EntityBehaviour(nint pointer) : base(pointer) { }
         public EntityBehaviour() : base(global::System.IntPtr.Zero) { }
-        public global::Bolt.Entity entity;
+        public global::BoltEntity entity;
         public object state;
         public global::BoltEntity _entity;
     }

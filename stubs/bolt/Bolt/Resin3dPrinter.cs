@@ -10,9 +10,9 @@ namespace Bolt
         public bool IsPaused { get; set; }
         public float PrintJobPercentComplete { get; set; }
         public bool HasCompletedPrintsOnTheBed { get; set; }
-        public global::UnityEngine.Object _connectedLaptop;
+        public global::Bolt.Resin3dPrinterLaptop _connectedLaptop;
         public global::BoltEntity entity;
-        public object CurrentResinVolume { get; set; }
-        public object MaxResinVolume { get; set; }
+        public float CurrentResinVolume { get; set; }
+        public float MaxResinVolume { get; set; }
     }
 }

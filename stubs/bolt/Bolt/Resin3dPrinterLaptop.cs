@@ -2,19 +2,18 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class Resin3dPrinterLaptop : global::UnityEngine.MonoBehaviour
+    public partial class Resin3dPrinterLaptop : global::Bolt.EntityBehaviour
     {
         public Resin3dPrinterLaptop(nint pointer) : base(pointer) { }
         public Resin3dPrinterLaptop() : base(global::System.IntPtr.Zero) { }
-        public object _availableBlueprints;
+        public global::Il2CppSystem.Collections.Generic.List<global::Bolt.Resin3dPrinterBlueprint> _availableBlueprints;
         public int _currentBlueprintIndex;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsValidBlueprintForGameMode(int arg0) {  return default!; }
         public bool _isBusy;
-        public object _printerState;
+        public global::Bolt.PrinterState _printerState;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetCurrentBlueprintIdRemotely(int arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StartPrint(bool arg0) {  }
-        public global::UnityEngine.Object _connectedPrinter;
-        public global::BoltEntity entity;
+        public global::Bolt.Resin3dPrinter _connectedPrinter;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnCycle3dPrints(global::UnityEngine.InputSystem.InputAction.CallbackContext arg0) {  }
     }
 }

@@ -6,7 +6,7 @@ namespace Construction.Templates
     {
         public ElementProfile(nint pointer) : base(pointer) { }
         public ElementProfile() : base(global::System.IntPtr.Zero) { }
-        public object _id;
+        public ushort _id;
         public bool _middleHoleProfile;
         public float _extremityToSnapPositionOffset;
         public bool _ignoreInElementsCount;

@@ -6,8 +6,8 @@ namespace Sons.Crafting
     {
         public CraftingRecipe(nint pointer) : base(pointer) { }
         public CraftingRecipe() : base(global::System.IntPtr.Zero) { }
-        public global::Il2CppSystem.Object _ingredients;
-        public global::Il2CppSystem.Object _resultingItems;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.CraftingIngredient> _ingredients;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.CraftingRecipe.ResultingItem> _resultingItems;
         public bool _forceNewItemInstance;
         public global::Sons.Crafting.CraftingRecipe.Type _recipeType;
         public bool _useContainerDataForResultingItems;
@@ -16,15 +16,15 @@ namespace Sons.Crafting
         public string _animationStateName;
         public string _craftCompleteAudioEvent;
         public string _duringCraftJingleAudioEvent;
-        public object _arrowUpgradeType;
+        public global::Sons.Items.Core.ArrowUpgradeItemData.Type _arrowUpgradeType;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GenerateResultingItemList() {  }
         public object _generatedResultingItems;
         public string Name { get; set; }
         public bool HasCustomName { get; set; }
         public string LocalizationId { get; set; }
         public bool ForceNewItemInstance { get; set; }
-        public object Ingredients { get; set; }
-        public object RecipeType { get; set; }
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.CraftingIngredient> Ingredients { get; set; }
+        public global::Sons.Crafting.CraftingRecipe.Type RecipeType { get; set; }
         public partial class ResultingItem : global::Il2CppSystem.Object
         {
             public ResultingItem(nint pointer) : base(pointer) { }

@@ -6,7 +6,7 @@ namespace Sons.Crafting
     {
         public CraftingRecipeDatabase(nint pointer) : base(pointer) { }
         public CraftingRecipeDatabase() : base(global::System.IntPtr.Zero) { }
-        public global::Il2CppSystem.Object _recipes;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.CraftingRecipe> _recipes;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetRecipeById(int arg0, out global::Sons.Crafting.Structures.StructureRecipe arg1) { arg1 = default!; return default!; }
     }
 }

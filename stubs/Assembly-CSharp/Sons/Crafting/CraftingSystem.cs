@@ -20,10 +20,10 @@ namespace Sons.Crafting
         public global::UnityEngine.Transform _ingredientLayoutGroups;
         public global::UnityEngine.Transform _craftingResultLayoutGroups;
         public bool _inCreativeMode;
-        public object _CurrentIngredients_k__BackingField;
-        public object _recipeDatabase;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.CraftingIngredient> _CurrentIngredients_k__BackingField;
+        public global::Sons.Crafting.CraftingRecipeDatabase _recipeDatabase;
         public object _waitForCogTutorialCompletion;
         public bool _playerState;
-        public static object Instance { get; set; }
+        public static global::Sons.Crafting.CraftingSystem Instance { get => _Instance_k__BackingField; set => _Instance_k__BackingField = value; }
     }
 }

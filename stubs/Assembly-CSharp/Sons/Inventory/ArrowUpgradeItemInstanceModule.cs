@@ -6,8 +6,8 @@ namespace Sons.Inventory
     {
         public ArrowUpgradeItemInstanceModule(nint pointer) : base(pointer) { }
         public ArrowUpgradeItemInstanceModule() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetType(object arg0) {  }
-        public object _upgradeType;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetType(global::Sons.Items.Core.ArrowUpgradeItemData.Type arg0) { _upgradeType = arg0; }
+        public global::Sons.Items.Core.ArrowUpgradeItemData.Type _upgradeType;
         public global::Il2CppSystem.Object _data;
     }
 }

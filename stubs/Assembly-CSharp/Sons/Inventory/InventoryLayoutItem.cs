@@ -2,12 +2,11 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class InventoryLayoutItem : global::UnityEngine.MonoBehaviour
+    public partial class InventoryLayoutItem : global::LayoutItem
     {
         public InventoryLayoutItem(nint pointer) : base(pointer) { }
         public InventoryLayoutItem() : base(global::System.IntPtr.Zero) { }
         public bool _isInitialized;
-        public global::Sons.Inventory.ItemInstance ItemInstance { get; set; }
         public bool _isValidCraftingIngredient;
         public bool _interactionBlocked;
         public bool _doNotSnap;

@@ -2,17 +2,13 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class InventoryLayoutItemGroup : global::UnityEngine.MonoBehaviour
+    public partial class InventoryLayoutItemGroup : global::LayoutItemGroup<global::Sons.Inventory.InventoryLayoutItem>
     {
         public InventoryLayoutItemGroup(nint pointer) : base(pointer) { }
         public InventoryLayoutItemGroup() : base(global::System.IntPtr.Zero) { }
-        public int _itemId;
         public global::TheForest.Items.Inventory.PlayerInventory _inventory;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetItemData() {  return default!; }
-        public bool _isOneToOneCollection;
-        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Inventory.InventoryLayoutItem> _layoutItems;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Items.Core.ItemData GetItemData() { return _itemData; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnAddItemToMat(object arg0) {  }
-        public global::Sons.Items.Core.ItemData _itemData;
         public bool _isInfiniteGroupCount;
         public bool _alwaysShowIfOwned;
         public bool _startDisabled;

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class ItemStorageAddItemEvent : global::Il2CppSystem.Object
+    public partial class ItemStorageAddItemEvent : global::Bolt.Event
     {
         public ItemStorageAddItemEvent(nint pointer) : base(pointer) { }
         public ItemStorageAddItemEvent() : base(global::System.IntPtr.Zero) { }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Inventory
 {
-    public partial class ItemStorageRemoveItemEvent : global::Il2CppSystem.Object
+    public partial class ItemStorageRemoveItemEvent : global::Bolt.Event
     {
         public ItemStorageRemoveItemEvent(nint pointer) : base(pointer) { }
         public ItemStorageRemoveItemEvent() : base(global::System.IntPtr.Zero) { }

@@ -65,8 +65,8 @@ public partial class Dictionary<TKey, TValue> : Object, System.Collections.Gener
         _items.Clear();
     }
 
-    public System.Collections.Generic.IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() =>
-        _items.Select(p => new KeyValuePair<TKey, TValue>(p.Key, p.Value)).GetEnumerator();
+    public Enumerator GetEnumerator() =>
+        new(_items.Select(p => new KeyValuePair<TKey, TValue>(p.Key, p.Value)).GetEnumerator());
 
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }

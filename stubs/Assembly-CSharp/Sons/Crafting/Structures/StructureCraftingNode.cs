@@ -13,12 +13,12 @@ namespace Sons.Crafting.Structures
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetColliders() {  return default!; }
         public bool _isActive;
         public bool _hasRuntimeIngredients;
-        public bool entity;
+        public global::BoltEntity entity;
         public global::StructureCraftingSystem _structureCraftingSystem;
         public global::Sons.Crafting.Structures.StructureRecipe Recipe { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ShowGhost() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ShowGhost(bool arg0) {  }
-        public object OnStructureComplete { get; set; }
+        public global::Il2CppSystem.Action OnStructureComplete { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StructureCompleted() {  }
         public partial class CraftingIngredientLink : global::Il2CppSystem.Object
         {

@@ -16,7 +16,7 @@ namespace Sons.Crafting.Structures
         public float _overridePlacementSize;
         public bool _useGameObjectTagBlackListFilter;
         public object _gameObjectTagBlackListIds;
-        public object _ingredients;
+        public global::Il2CppSystem.Collections.Generic.List<global::StructureCraftingRecipeIngredient> _ingredients;
         public int Id { get; set; }
         public string _displayName;
         public bool _hybridFreeFormAndScrew;

@@ -48,7 +48,7 @@ namespace TheForest.Items.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void DropItemInternal(int arg0, global::Sons.Inventory.ItemInstance arg1, bool arg2, ref global::UnityEngine.GameObject arg3, int arg4) {  }
         public object _equipmentSlotsIds;
         public bool IsWeaponBurning { get; set; }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _projectileItemInstances;
+        public global::Il2CppSystem.Collections.Generic.Dictionary<int, global::Sons.Inventory.ItemInstance> _projectileItemInstances;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool HasRoomFor(int arg0, int arg1) {  return default!; }
         public global::IHeldOnlyItemController _HeldOnlyItemController_k__BackingField;
         public global::Sons.Inventory.InventoryCameraController CameraController { get; set; }
