@@ -9,7 +9,7 @@ public partial class IPlayerState : global::Il2CppSystem.Object
     public int Dying { get; set; }
     public bool RadioIsOn { get; set; }
     public int RadioTrackHash { get; set; }
-    public global::UnityEngine.Transform Transform { get; set; }
+    public global::Bolt.NetworkTransform Transform { get; set; }
     public global::Bolt.NetworkArray_Integer PlayerArmourIds { get; set; }
     public global::Bolt.NetworkArray_Integer HeldItems { get; set; }
     public global::Bolt.NetworkArray_Integer PlayerClothingIds { get; set; }
@@ -34,12 +34,12 @@ public partial class IPlayerState : global::Il2CppSystem.Object
     public bool onRaft;
     public bool zipLineAttach;
     public bool HeadIsUnderwater { get; set; }
-    public object spineBlendX;
-    public object clampSpine;
-    public object tiredFloat;
-    public object coldFloat;
-    public object treeHeightBlend;
-    public object rightHandActive;
+    public float spineBlendX;
+    public bool clampSpine;
+    public float tiredFloat;
+    public float coldFloat;
+    public float treeHeightBlend;
+    public bool rightHandActive;
     public bool HasBackpack { get; set; }
     public bool IsGoldArmorPlated { get; set; }
     public int RightHandHeldItemId { get; set; }
@@ -51,13 +51,13 @@ public partial class IPlayerState : global::Il2CppSystem.Object
     public float inWaterBlend;
     public bool inWater;
     public int caveMask;
-    public object Expression { get; set; }
-    public object RightHandHeldItemIdFloat { get; set; }
-    public object LeftHandItemIsInactive { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RaftTransform() {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void HeadVR() {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RightHandVR() {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LeftHandVR() {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ConnectedTransform() {  }
+    public int Expression { get; set; }
+    public float RightHandHeldItemIdFloat { get; set; }
+    public bool LeftHandItemIsInactive { get; set; }
+    public global::Bolt.NetworkTransform RaftTransform { get; set; }
+    public global::Bolt.NetworkTransform HeadVR { get; set; }
+    public global::Bolt.NetworkTransform RightHandVR { get; set; }
+    public global::Bolt.NetworkTransform LeftHandVR { get; set; }
+    public global::Bolt.NetworkTransform ConnectedTransform { get; set; }
     public object OnknockBackTrigger { get; set; }
 }

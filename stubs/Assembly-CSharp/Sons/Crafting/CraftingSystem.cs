@@ -23,7 +23,7 @@ namespace Sons.Crafting
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.CraftingIngredient> _CurrentIngredients_k__BackingField;
         public global::Sons.Crafting.CraftingRecipeDatabase _recipeDatabase;
         public object _waitForCogTutorialCompletion;
-        public bool _playerState;
+        public global::Sons.Player.PlayerState _playerState;
         public static global::Sons.Crafting.CraftingSystem Instance { get => _Instance_k__BackingField; set => _Instance_k__BackingField = value; }
     }
 }

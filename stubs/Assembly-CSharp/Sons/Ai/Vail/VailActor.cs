@@ -15,7 +15,6 @@ namespace Sons.Ai.Vail
         public global::Sons.Animation.Mae.MaeSequence _activeActionInstance;
         public global::Sons.Ai.Vail.VailActor.ActiveStimuliInfo _activeStimuli;
         public global::Sons.Weapon.DamageController _damageController;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsInvoking() {  return default!; }
         public int UniqueId { get; set; }
         public global::Sons.Ai.Vail.Thought _activeThought;
         public global::UnityEngine.Animator _animator;
@@ -30,7 +29,7 @@ namespace Sons.Ai.Vail
         public global::Sons.Ai.Vail.VailActorTypeId TypeId { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Ai.Vail.Group GetActiveGroup() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Ai.Vail.Thought GetActiveThought() {  return default!; }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _meleeWeapons;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Ai.Vail.MeleeWeapon> _meleeWeapons;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsDead() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsDying() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsRobbyInjured() {  return default!; }
