@@ -18,7 +18,7 @@ namespace Sons.Crafting.Structures
         public global::Sons.Crafting.Structures.StructureRecipe Recipe { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ShowGhost() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ShowGhost(bool arg0) {  }
-        public object OnStructureComplete { get; set; }
+        public global::Il2CppSystem.Action OnStructureComplete { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StructureCompleted() {  }
         public partial class CraftingIngredientLink : global::Il2CppSystem.Object
         {
