@@ -1,0 +1,12 @@
+// Stand-in for Assembly-CSharp (Sons.Wearable.Clothing.PlayerClothingSystem): the player helper's members; plain fields, no game logic.
+#nullable disable
+namespace Sons.Wearable.Clothing
+{
+    public partial class PlayerClothingSystem
+    {
+        public partial class ClothingHookupData
+        {
+            public global::UnityEngine.GameObject Instance { get; set; }
+        }
+    }
+}
