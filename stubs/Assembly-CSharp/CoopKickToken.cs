@@ -1,6 +1,6 @@
 // Stand-in for Assembly-CSharp (CoopKickToken): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class CoopKickToken : global::Il2CppSystem.Object
+public partial class CoopKickToken : global::Bolt.IProtocolToken
 {
     public CoopKickToken(nint pointer) : base(pointer) { }
     public CoopKickToken() : base(global::System.IntPtr.Zero) { }

@@ -1,9 +1,8 @@
 // Stand-in for Assembly-CSharp (FreeFormStructureRejected): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
-public partial class FreeFormStructureRejected : global::Il2CppSystem.Object
+public partial class FreeFormStructureRejected : global::Bolt.Event
 {
     public FreeFormStructureRejected(nint pointer) : base(pointer) { }
     public FreeFormStructureRejected() : base(global::System.IntPtr.Zero) { }
     public int PlaceActionNum { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send() {  }
 }

@@ -4,5 +4,5 @@ public partial class MultiplayerPlayerRoleData : global::Il2CppSystem.Object
 {
     public MultiplayerPlayerRoleData(nint pointer) : base(pointer) { }
     public MultiplayerPlayerRoleData() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetData(ulong arg0, out object arg1) { arg1 = default!; return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetData(ulong arg0, out global::MultiplayerPlayerRoleData.PlayerData arg1) { arg1 = default!; return default!; }
 }

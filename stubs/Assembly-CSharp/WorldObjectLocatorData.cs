@@ -4,8 +4,8 @@ public partial class WorldObjectLocatorData : global::UnityEngine.MonoBehaviour
 {
     public WorldObjectLocatorData(nint pointer) : base(pointer) { }
     public WorldObjectLocatorData() : base(global::System.IntPtr.Zero) { }
-    public object _lod0Prefab;
-    public object _lod1Prefab;
-    public object _lod2Prefab;
+    public global::UnityEngine.GameObject _lod0Prefab;
+    public global::UnityEngine.GameObject _lod1Prefab;
+    public global::UnityEngine.GameObject _lod2Prefab;
     public global::Sons.Items.Core.ArrowUpgradeItemData.Type _type;
 }

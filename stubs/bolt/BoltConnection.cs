@@ -11,17 +11,17 @@ public partial class BoltConnection : global::Il2CppSystem.Object
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Disconnect() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Disconnect(global::Bolt.IProtocolToken arg0) {  }
     public global::Il2CppSystem.Object DisconnectToken { get; set; }
-    public object _remoteFrameActual;
-    public object _remoteFrameEstimated;
-    public object _remoteFrameDiff;
-    public object _packetsReceived;
+    public int _remoteFrameActual;
+    public int _remoteFrameEstimated;
+    public int _remoteFrameDiff;
+    public int _packetsReceived;
     public global::Bolt.EntityChannel _entityChannel;
     public object _channels;
     public int? RemoteFrame { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PacketReceived(global::UdpKit.UdpPacket udpPacket) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PacketDelivered(global::Bolt.Packet packet) {  }
-    public object ConnectToken { get; set; }
-    public object BitsPerSecondIn { get; set; }
-    public object BitsPerSecondOut { get; set; }
+    public global::Bolt.IProtocolToken ConnectToken { get; set; }
+    public int BitsPerSecondIn { get; set; }
+    public int BitsPerSecondOut { get; set; }
 }

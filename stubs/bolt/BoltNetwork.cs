@@ -11,7 +11,7 @@ public partial class BoltNetwork : global::Il2CppSystem.Object
     public static bool isRunning;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::UdpKit.UdpChannelName CreateStreamChannel(string arg0, global::UdpKit.UdpChannelMode arg1, int arg2) {  return default!; }
     public static int frame;
-    public static object clients;
+    public static global::Il2CppSystem.Collections.Generic.IEnumerable<global::BoltConnection> clients;
     public static global::BoltConnection server;
     public static int serverFrame;
     public static bool isConnected;

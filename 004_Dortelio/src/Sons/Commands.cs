@@ -138,7 +138,7 @@ public static class Commands
 
     private static void CheckLegacyName(string name)
     {
-        var legacy = ServerCommands.Commands;
+        var legacy = SonsSdk.Networking.ServerCommands.Commands;
         if (legacy is not null)
         {
             foreach (var candidate in legacy.Keys)

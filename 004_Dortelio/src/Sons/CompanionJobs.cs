@@ -926,9 +926,9 @@ namespace Dortelio.Sons
             var kind = get != null ? CompanionOrderKind.Get
                 : order.TryCast<global::Sons.Gameplay.Robby.RobbyBuildOrder>() != null ? CompanionOrderKind.Build
                 : order.TryCast<global::Sons.Gameplay.Robby.RobbyStayOrder>() != null ? CompanionOrderKind.Stay
-                : order.TryCast<global::Sons.Gameplay.Robby.RobbyClearOrder>() != null ? CompanionOrderKind.Clear
-                : order.TryCast<global::Sons.Gameplay.Robby.RobbyMaintainOrder>() != null ? CompanionOrderKind.Maintain
-                : CompanionOrderKind.Unknown;
+                : order.TryCast<global::Sons.Gameplay.Robby.RobbyClearOrder>() != null ? CompanionOrderKind.ClearArea
+                : order.TryCast<global::Sons.Gameplay.Robby.RobbyMaintainOrder>() != null ? CompanionOrderKind.MaintainBase
+                : CompanionOrderKind.Other;
             var name = CopyOrderText(order._itemName, out var nameTruncated);
             var itemType = CopyOrderText(get?._itemType, out var typeTruncated);
             return new CompanionRunningOrderSnapshot(kind, name, nameTruncated, order._enabled,

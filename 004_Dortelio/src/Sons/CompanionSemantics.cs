@@ -67,11 +67,11 @@ public sealed class CompanionRequest
         // Every status not listed here, such as Valid or DecisionClosed, is treated as not
         // invalid.
         return status is CompanionValidationStatus.PlayerMismatch
-            or CompanionValidationStatus.UnknownTarget
-            or CompanionValidationStatus.NotTamed
-            or CompanionValidationStatus.NotOwner
-            or CompanionValidationStatus.Dead
-            or CompanionValidationStatus.SemanticallyInvalid;
+            or CompanionValidationStatus.TargetNotServerOwned
+            or CompanionValidationStatus.InvalidRouting
+            or CompanionValidationStatus.InvalidEvent
+            or CompanionValidationStatus.InvalidOrder
+            or CompanionValidationStatus.InvalidSubtype;
     }
 
     /// <summary>

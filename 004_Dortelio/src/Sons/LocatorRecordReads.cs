@@ -594,7 +594,7 @@ public static class LocatorRecordReads
             int index)
         {
             if (index < 0) return null;
-            if (membership == LocatorRecordMembership.OrdinaryWorldId)
+            if (membership == LocatorRecordMembership.Grouped)
             {
                 var groups = Cache._groups;
                 if (groups is null || groups.WasCollected || index >= groups.Count) return null;

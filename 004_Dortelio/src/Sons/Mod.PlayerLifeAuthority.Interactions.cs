@@ -51,7 +51,7 @@ public sealed partial class PlayerLifeAuthority
         // owner instead of leaving the drop half done.
         if (kind == PlayerHeldOnlyAuthority.MutationKind.KnockDownDrop
             && HasPendingDowningDrop
-            && Settings.Cheats.GodModeEnabled)
+            && Cheats.GodModeEnabled)
         {
             return Fault(
                 "GodMode changed after the lethal transition was accepted; " +

@@ -1,3 +1,6 @@
+using Dortelio.Loader;
+using UnityEngine;
+
 namespace Dortelio.Sons;
 
 /// <summary>
@@ -181,7 +184,7 @@ public sealed partial class PlayerLifeAuthority : IDisposable
         // Built before the native writes so it records the burn time left at the stop and the time
         // elapsed since the timeline began.
         var receipt = new PlayerLifeBurnFrame(
-            PlayerLifeBurnMessage.Command,
+            PlayerLifeBurnMessage.Commit,
             Migration,
             _bridge.Plan.Generation,
             ActorNetworkId,
@@ -708,7 +711,7 @@ public sealed partial class PlayerLifeAuthority : IDisposable
                 detail = "Exact stat damage settled; the actor remains alive.";
                 return true;
             }
-            if (Settings.Cheats.GodModeEnabled)
+            if (Cheats.GodModeEnabled)
             {
                 // GodMode keeps the actor alive; the survival owner
                 // acknowledges the bypassed death.

@@ -112,7 +112,7 @@ internal sealed class PartRenderer
         Clone.sharedMaterials = new Il2CppReferenceArray<Material>(shared);
         for (int slot = materials.Length; slot < Owned.Length; slot++)
             if (PreviewStage.Live(Owned[slot]))
-                Object.Destroy(Owned[slot]);
+                UnityEngine.Object.Destroy(Owned[slot]);
         Materials = sourceMaterials;
         Owned = owned;
         return true;

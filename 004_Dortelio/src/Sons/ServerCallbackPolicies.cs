@@ -17,6 +17,18 @@ public sealed class ActorItemRequest
 
     internal ActorItemRequest(PlayerRequestActorItem source)
         : this(source, ActorItemOperation.Request, source.GetActorNetworkIdValue().PackedValue, source.ItemId, source.Amount) { }
+    internal ActorItemRequest(PlayerGiveActorItem source)
+        : this(source, ActorItemOperation.Give, source.GetActorNetworkIdValue().PackedValue, source.ItemId, source.Amount)
+    {
+        // The sent item instance is described by type name and text; its item id is read only
+        // when it is an item-instance token.
+        var sent = source.ItemInstance;
+        HasItemInstanceToken = sent is not null;
+        try { RequestedInstanceItemId = sent?.TryCast<global::Sons.Inventory.ItemInstanceBoltDataToken>()?.ItemInstance?._itemID; }
+        catch (Exception) { }
+        (RequestedItemInstanceTypeName, RequestedItemInstanceTypeNameReadSucceeded,
+            RequestedItemInstanceText, RequestedItemInstanceTextReadSucceeded) = CaptureDescription(sent);
+    }
     private ActorItemRequest(Event source, ActorItemOperation operation, ulong actorNetworkId, int itemId, int amount)
     {
         BoltConnection? connection = source.RaisedBy;

@@ -9,7 +9,7 @@ using Dortelio.Loader;
 using Newtonsoft.Json;
 using RedLoader;
 using Sons.Ai.Vail;
-using Sons.Gameplay.Robby;
+using static Sons.Gameplay.Robby;
 using Sons.Gameplay;
 using Sons.Multiplayer;
 using Sons;

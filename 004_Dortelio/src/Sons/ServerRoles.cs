@@ -85,7 +85,7 @@ public static class ServerRoles
             // Once the native call may have changed the record, exceptional or incomplete outcomes
             // must be reported as uncertain.
             mutationAttempted = true;
-            manager.SetRoleValue(gameSteamId, role);
+            manager.SetRoleValue(gameSteamId, (global::Sons.Multiplayer.PlayerRoles)role);
             // Confirms that the same store instances are still current and hold the new role. If
             // the singletons were replaced, the outcome cannot be confirmed.
             var afterStatus = ReadCurrentRecord(gameSteamId, out var freshManager, out var freshData, out after);
@@ -161,7 +161,7 @@ public static class ServerRoles
             // account.
             if (record is null || record.WasCollected || record._playerSteamId != gameSteamId)
                 return StoredRoleReadStatus.RoleDataUnavailable;
-            role = record._playerRole;
+            role = (GameRole)record._playerRole;
         }
 
         // The instance and child could be replaced between the lookup and record copy.

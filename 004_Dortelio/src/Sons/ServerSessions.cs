@@ -144,7 +144,7 @@ public static class ServerSessions
 			{
 				// ResolveCurrent disables tracking when it throws, so HooksInstalled is read again
 				// to report Unavailable rather than a missing connection.
-				return HooksInstalled ? DisconnectResult.LiveConnectionUnavailable : DisconnectResult.Unavailable;
+				return HooksInstalled ? DisconnectResult.SessionUnavailable : DisconnectResult.Unavailable;
 			}
 
 			// A session gets at most one disconnect request while tracked; Retire and RetireAll
@@ -1252,7 +1252,7 @@ public static class ServerSessions
 			var connection = ResolveCurrent(session);
 			if (connection is null)
 			{
-				status = HooksInstalled ? IdentityReadStatus.LiveConnectionUnavailable : IdentityReadStatus.Unavailable;
+				status = HooksInstalled ? IdentityReadStatus.SessionUnavailable : IdentityReadStatus.Unavailable;
 				return false;
 			}
 
@@ -1282,7 +1282,7 @@ public static class ServerSessions
 			// again before their data is returned.
 			if (!HooksInstalled || !session.IsCurrent)
 			{
-				status = HooksInstalled ? IdentityReadStatus.LiveConnectionUnavailable : IdentityReadStatus.Unavailable;
+				status = HooksInstalled ? IdentityReadStatus.SessionUnavailable : IdentityReadStatus.Unavailable;
 				return false;
 			}
 
@@ -1291,7 +1291,7 @@ public static class ServerSessions
 				snapshot = new ServerIdentitySnapshot(
 					session,
 					gameSteamId,
-					dedicated ? IdentitySource.DedicatedRegistration : IdentitySource.ListenHost,
+					dedicated ? IdentitySource.DedicatedRegistration : IdentitySource.TransportEndpoint,
 					registeredSteamId,
 					roleStatus,
 					storedRole,
@@ -1341,7 +1341,7 @@ public static class ServerSessions
 			throw new InvalidOperationException("The role record no longer matches the requested identity.");
 		}
 
-		role = playerData._playerRole;
+		role = (GameRole)playerData._playerRole;
 		return RoleDataStatus.Present;
 	}
 
@@ -1465,7 +1465,7 @@ public static class ServerSessions
 			var connection = ResolveCurrent(session);
 			if (connection is null)
 			{
-				status = HooksInstalled ? ConnectionReadStatus.LiveConnectionUnavailable : ConnectionReadStatus.Unavailable;
+				status = HooksInstalled ? ConnectionReadStatus.SessionUnavailable : ConnectionReadStatus.Unavailable;
 				return false;
 			}
 
@@ -1497,7 +1497,7 @@ public static class ServerSessions
 				|| currentConnection.Pointer != connection.Pointer
 				|| currentConnection.ConnectionId != session.ConnectionId)
 			{
-				status = HooksInstalled ? ConnectionReadStatus.LiveConnectionUnavailable : ConnectionReadStatus.Unavailable;
+				status = HooksInstalled ? ConnectionReadStatus.SessionUnavailable : ConnectionReadStatus.Unavailable;
 				return false;
 			}
 
@@ -1602,7 +1602,7 @@ public static class ServerSessions
 			var connection = ResolveCurrent(session);
 			if (connection is null)
 			{
-				status = HooksInstalled ? ConnectionReadStatus.LiveConnectionUnavailable : ConnectionReadStatus.Unavailable;
+				status = HooksInstalled ? ConnectionReadStatus.SessionUnavailable : ConnectionReadStatus.Unavailable;
 				return false;
 			}
 
@@ -1666,7 +1666,7 @@ public static class ServerSessions
 				|| currentConnection.Pointer != connection.Pointer
 				|| currentConnection.ConnectionId != session.ConnectionId)
 			{
-				status = HooksInstalled ? ConnectionReadStatus.LiveConnectionUnavailable : ConnectionReadStatus.Unavailable;
+				status = HooksInstalled ? ConnectionReadStatus.SessionUnavailable : ConnectionReadStatus.Unavailable;
 				return false;
 			}
 
@@ -1756,12 +1756,12 @@ public static class ServerSessions
 		// failed sub-read likewise leaves its part null.
 		if (session.IsCurrent)
 		{
-			if (ClientEnrollment.TryRead(session, out var readEnrollment) == ConnectionReadStatus.Success)
+			if (ClientEnrollment.TryRead(session, out var readEnrollment) == EnrollmentReadStatus.Success)
 			{
 				enrollment = readEnrollment;
 			}
 
-			if (ModAdmission.TryRead(session, out var readMod) == ConnectionReadStatus.Success)
+			if (ModAdmission.TryRead(session, out var readMod) == ModAdmissionReadStatus.Success)
 			{
 				modAdmission = readMod;
 			}
@@ -1859,7 +1859,7 @@ public static class ServerSessions
 			// Set before the write, so an exception from SetRoleValue or from the verification
 			// reports UpdateUncertain rather than Failed.
 			roleValueMutationEntered = true;
-			roles.SetRoleValue(observed.GameSteamId, role);
+			roles.SetRoleValue(observed.GameSteamId, (global::Sons.Multiplayer.PlayerRoles)role);
 
 			// The write counts as done only when a fresh read shows the same identity with the new
 			// role stored.

@@ -72,8 +72,8 @@ public static class WorldLocatorReads
 
             // Both tables are required. If either is missing or collected, the read fails with
             // StateDataUnavailable.
-            IReadOnlyDictionary<WorldLocatorId, WorldObjectState> states = saveData.GetStates();
-            IReadOnlyDictionary<WorldLocatorId, WorldObjectState> unapplied = saveData.GetUnappliedStates();
+            var states = saveData.GetStates();
+            var unapplied = saveData.GetUnappliedStates();
             if (states is null || states.WasCollected || unapplied is null || unapplied.WasCollected)
             {
                 status = WorldLocatorReadStatus.StateDataUnavailable;

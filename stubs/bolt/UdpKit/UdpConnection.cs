@@ -14,9 +14,9 @@ namespace UdpKit
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send(global::UdpKit.UdpPacket arg0) {  }
         public bool IsConnected { get; set; }
         public object State { get; set; }
-        public object RecvTime { get; set; }
-        public object NetworkPing { get; set; }
-        public object AliasedPing { get; set; }
-        public object EndPoint { get; set; }
+        public uint RecvTime { get; set; }
+        public float NetworkPing { get; set; }
+        public float AliasedPing { get; set; }
+        public global::UdpKit.UdpEndPoint EndPoint { get; set; }
     }
 }

@@ -10,9 +10,9 @@ namespace UdpKit
         public global::UdpKit.UdpPipeConfig StreamPipeConfig { get; set; }
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> sendBuffer;
         public global::UdpKit.UdpConfig Config { get; set; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetCurrentTime() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public uint GetCurrentTime() {  return default!; }
         public object State { get; set; }
         public global::UdpKit.UdpSocketMode Mode { get; set; }
-        public object PlatformSocket { get; set; }
+        public global::UdpKit.UdpPlatformSocket PlatformSocket { get; set; }
     }
 }

@@ -12,7 +12,7 @@ namespace Endnight.Synchronization
         public int orderType;
         public int orderSubType1;
         public int orderSubType2;
-        public object playerEntity;
-        public object target;
+        public global::BoltEntity playerEntity;
+        public global::BoltEntity target;
     }
 }

@@ -6,8 +6,8 @@ namespace Sons.Atmosphere
     {
         public SeasonsManager(nint pointer) : base(pointer) { }
         public SeasonsManager() : base(global::System.IntPtr.Zero) { }
-        public static global::UnityEngine.Behaviour _Instance_k__BackingField;
-        public object _activeSeason;
+        public static global::Sons.Atmosphere.SeasonsManager _Instance_k__BackingField;
+        public int _activeSeason;
         public global::SeasonProperties _springProperties;
         public object _summerProperties;
         public object _fallProperties;

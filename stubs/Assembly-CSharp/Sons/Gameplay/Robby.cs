@@ -6,14 +6,14 @@ namespace Sons.Gameplay
     {
         public Robby(nint pointer) : base(pointer) { }
         public Robby() : base(global::System.IntPtr.Zero) { }
-        public object _orderData;
-        public object _activeOrder;
-        public object _activeOverride;
-        public object _currentOrderOverride;
+        public global::Sons.Gameplay.Robby.RobbyOrderData _orderData;
+        public global::Sons.Gameplay.Robby.RunningRobbyOrder _activeOrder;
+        public global::Sons.Ai.Vail.VailControllerOverride _activeOverride;
+        public global::Sons.Ai.Vail.VailControllerOverride _currentOrderOverride;
         public bool _waitingForOrders;
-        public object _interactingPlayer;
+        public global::Sons.Ai.Vail.StimuliTypes.PlayerStimuli _interactingPlayer;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ServerGiveOrders(global::Sons.Gameplay.Robby.OrderType arg0, int arg1, int arg2, global::UnityEngine.Transform arg3) {  }
-        public object _orderCompleteStimuliInstance;
+        public global::UnityEngine.MonoBehaviour _orderCompleteStimuliInstance;
         public global::UnityEngine.Component _followTransform;
         public global::Sons.Ai.Vail.StimuliTypes.RobbyDropStimuli _dropStimuliInstance;
         public global::Sons.Ai.Vail.VailActor _actor;
@@ -41,25 +41,24 @@ namespace Sons.Gameplay
             ClearArea,
             MaintainBase,
         }
-        public partial class RobbyBuildOrder : global::Il2CppSystem.Object
+        public partial class RobbyBuildOrder : global::Sons.Gameplay.Robby.RobbyOrder
         {
             public RobbyBuildOrder(nint pointer) : base(pointer) { }
             public RobbyBuildOrder() : base(global::System.IntPtr.Zero) { }
         }
-        public partial class RobbyClearOrder : global::Il2CppSystem.Object
+        public partial class RobbyClearOrder : global::Sons.Gameplay.Robby.RobbyOrder
         {
             public RobbyClearOrder(nint pointer) : base(pointer) { }
             public RobbyClearOrder() : base(global::System.IntPtr.Zero) { }
         }
-        public partial class RobbyGetOrder : global::Il2CppSystem.Object
+        public partial class RobbyGetOrder : global::Sons.Gameplay.Robby.RobbyOrder
         {
             public RobbyGetOrder(nint pointer) : base(pointer) { }
             public RobbyGetOrder() : base(global::System.IntPtr.Zero) { }
-            public string _itemName;
             public bool _restartAfterExpire;
             public global::Sons.Ai.Vail.VailControllerOverride _controllerOverride;
         }
-        public partial class RobbyMaintainOrder : global::Il2CppSystem.Object
+        public partial class RobbyMaintainOrder : global::Sons.Gameplay.Robby.RobbyOrder
         {
             public RobbyMaintainOrder(nint pointer) : base(pointer) { }
             public RobbyMaintainOrder() : base(global::System.IntPtr.Zero) { }
@@ -71,7 +70,7 @@ namespace Sons.Gameplay
             public string _itemName;
             public bool _enabled;
         }
-        public partial class RobbyStayOrder : global::Il2CppSystem.Object
+        public partial class RobbyStayOrder : global::Sons.Gameplay.Robby.RobbyOrder
         {
             public RobbyStayOrder(nint pointer) : base(pointer) { }
             public RobbyStayOrder() : base(global::System.IntPtr.Zero) { }

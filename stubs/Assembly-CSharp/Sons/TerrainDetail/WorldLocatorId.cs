@@ -6,6 +6,6 @@ namespace Sons.TerrainDetail
     {
         public WorldLocatorId(nint pointer) : base(pointer) { }
         public WorldLocatorId() : base(global::System.IntPtr.Zero) { }
-        public object _bytes;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> _bytes;
     }
 }

@@ -6,10 +6,10 @@ namespace Sons.TerrainDetail
     {
         public WorldObjectLocatorGroup(nint pointer) : base(pointer) { }
         public WorldObjectLocatorGroup() : base(global::System.IntPtr.Zero) { }
-        public object _uids;
-        public object _positions;
-        public object _rotations;
-        public object _scales;
-        public object _locatorDataCacheIndexes;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.TerrainDetail.WorldLocatorId> _uids;
+        public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Vector3> _positions;
+        public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Quaternion> _rotations;
+        public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Vector3> _scales;
+        public global::Il2CppSystem.Collections.Generic.List<int> _locatorDataCacheIndexes;
     }
 }

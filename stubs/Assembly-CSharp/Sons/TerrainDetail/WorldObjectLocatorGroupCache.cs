@@ -6,9 +6,9 @@ namespace Sons.TerrainDetail
     {
         public WorldObjectLocatorGroupCache(nint pointer) : base(pointer) { }
         public WorldObjectLocatorGroupCache() : base(global::System.IntPtr.Zero) { }
-        public object _locatorDataAssetCache;
-        public object _groups;
-        public object _ungroupedWorldIds;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _ungrouped;
+        public global::Il2CppSystem.Collections.Generic.List<global::WorldObjectLocatorData> _locatorDataAssetCache;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.TerrainDetail.WorldObjectLocatorGroupCache.GroupEntry> _groups;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.TerrainDetail.WorldObjectLocatorGroup> _ungroupedWorldIds;
+        public global::Sons.TerrainDetail.WorldObjectLocatorGroup _ungrouped;
     }
 }

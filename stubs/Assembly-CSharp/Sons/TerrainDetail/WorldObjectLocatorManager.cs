@@ -6,8 +6,8 @@ namespace Sons.TerrainDetail
     {
         public WorldObjectLocatorManager(nint pointer) : base(pointer) { }
         public WorldObjectLocatorManager() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool TryGetInstance(out object arg0) { arg0 = default!; return default!; }
-        public static object _locatorHolders;
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool TryGetInstance(out global::Sons.TerrainDetail.WorldObjectLocatorManager arg0) { arg0 = default!; return default!; }
+        public static global::Il2CppSystem.Collections.Generic.Dictionary<global::Sons.TerrainDetail.WorldLocatorId, global::Sons.TerrainDetail.WorldObjectLocatorHolder> _locatorHolders;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::Sons.TerrainDetail.WorldObjectLocatorGroupCache GetCache() {  return default!; }
     }
 }

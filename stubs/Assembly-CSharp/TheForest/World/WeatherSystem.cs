@@ -30,7 +30,7 @@ namespace TheForest.World
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StartRaining(global::TheForest.World.WeatherSystem.RainType arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StopRaining() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CheckForRainToSnow() {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void set_IsSnowing(bool arg0) {  }
+        public bool IsSnowing { get; [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] set; }
         public object CurrentRainType { get; set; }
         public object CloudStateValue { get; set; }
         public partial class RainType : global::Il2CppSystem.Object

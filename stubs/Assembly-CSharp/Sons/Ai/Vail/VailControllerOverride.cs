@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Ai.Vail
 {
-    public partial class VailControllerOverride : global::Il2CppSystem.Object
+    public partial class VailControllerOverride : global::UnityEngine.ScriptableObject
     {
         public VailControllerOverride(nint pointer) : base(pointer) { }
         public VailControllerOverride() : base(global::System.IntPtr.Zero) { }

@@ -6,8 +6,8 @@ namespace Sons.Ai.Vail.StimuliTypes
     {
         public RobbyDropStimuli(nint pointer) : base(pointer) { }
         public RobbyDropStimuli() : base(global::System.IntPtr.Zero) { }
-        public object _targetIsHolder;
-        public object _stopMoveDistance;
+        public bool _targetIsHolder;
+        public float _stopMoveDistance;
         public global::UnityEngine.Component _dropTarget;
     }
 }
