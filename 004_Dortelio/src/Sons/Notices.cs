@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -762,12 +763,15 @@ namespace Dortelio.Sons
         public NoticeDeliveryStatus Status { get; }
         public DateTimeOffset ObservedAt { get; }
         /// <summary>
-        /// Delivered, Failed, SendFailed and Expired are final.
+        /// Every status after the client accepted the notice is final: shown, expired, evicted,
+        /// failed to display, timed out, or the peer or channel gone.
         /// </summary>
         public bool IsTerminal
         {
-            get { return Status is NoticeDeliveryStatus.Delivered or NoticeDeliveryStatus.Failed
-                || Status is NoticeDeliveryStatus.SendFailed or NoticeDeliveryStatus.Expired; }
+            get { return Status is NoticeDeliveryStatus.ClientHudInvoked or NoticeDeliveryStatus.ClientExpired
+                or NoticeDeliveryStatus.ClientQueueEvicted or NoticeDeliveryStatus.ClientDisplayFailed
+                || Status is NoticeDeliveryStatus.TimedOut or NoticeDeliveryStatus.PeerUnavailable
+                or NoticeDeliveryStatus.Unavailable; }
         }
     }
 

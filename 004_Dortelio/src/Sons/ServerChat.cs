@@ -130,7 +130,7 @@ public static class ServerChat
             if (!BoltNetwork.isServer || chat.RaisedBy is null) return DispatchVerdict.Forward;
             // Messages with this prefix bypass policy. IsPlainTextValid refuses the same prefix,
             // so SendToSession never produces one.
-            if (chat.Message?.StartsWith("\x1eSolmeRel.Notice:", StringComparison.Ordinal) is true)
+            if (chat.Message?.StartsWith(NoticeProtocol.Prefix, StringComparison.Ordinal) is true)
                 return DispatchVerdict.Forward;
             return ApplyGameChat(chat) ? DispatchVerdict.Forward : DispatchVerdict.Reject;
         }
@@ -404,7 +404,7 @@ public static class ServerChat
         // Length counts UTF-16 units. 512 units pass and 513 fail, and a surrogate pair uses two
         // of them.
         if (string.IsNullOrEmpty(text) || text.Length > MaxMessageLength
-            || text.StartsWith("\x1eSolmeRel.Notice:", StringComparison.Ordinal))
+            || text.StartsWith(NoticeProtocol.Prefix, StringComparison.Ordinal))
             return false;
         for (var i = 0; i < text.Length; i++)
         {

@@ -6,6 +6,6 @@ namespace Sons.Ai.Vail
     {
         public Priority(nint pointer) : base(pointer) { }
         public Priority() : base(global::System.IntPtr.Zero) { }
-        public static object Ignored { get; set; }
+        public static global::Sons.Ai.Vail.Priority Ignored { get; set; }
     }
 }

@@ -8,6 +8,6 @@ namespace Sons.Ai.Vail
         public State() : base(global::System.IntPtr.Zero) { }
         public int _id;
         public string _name;
-        public static object World { get; set; }
+        public static global::Sons.Ai.Vail.State World { get; set; }
     }
 }

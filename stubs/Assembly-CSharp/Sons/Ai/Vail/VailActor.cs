@@ -23,10 +23,10 @@ namespace Sons.Ai.Vail
         public global::Sons.Ai.Vail.MonoBehaviourStimuli _capturedStimuli;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Ai.Vail.MonoBehaviourStimuli> _recentlySeenStimuli;
         public global::VailStatsManager _statsManager;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetState() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Ai.Vail.State GetState() {  return default!; }
         public object _activeGroup;
         public bool _isFollowingSequence;
-        public object _nextInSequence;
+        public global::Il2CppSystem.Collections.Generic.List<global::Il2CppSystem.Object> _nextInSequence;
         public global::Sons.Ai.Vail.VailActorTypeId TypeId { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Ai.Vail.Group GetActiveGroup() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Ai.Vail.Thought GetActiveThought() {  return default!; }
@@ -40,7 +40,7 @@ namespace Sons.Ai.Vail
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void PerformAction(global::Sons.Ai.Vail.Group arg0, global::Sons.Ai.Vail.IStimuli arg1, global::Sons.Ai.Vail.Thought arg2, bool arg3) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ChooseNextAction(global::Sons.Ai.Vail.Priority arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Deactivate(bool arg0) {  }
-        public object CurrentThoughtPriority { get; set; }
+        public global::Sons.Ai.Vail.Priority CurrentThoughtPriority { get; set; }
         public partial class ActiveStimuliInfo : global::Il2CppSystem.Object
         {
             public ActiveStimuliInfo(nint pointer) : base(pointer) { }
