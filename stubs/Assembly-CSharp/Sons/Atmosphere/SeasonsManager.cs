@@ -7,7 +7,7 @@ namespace Sons.Atmosphere
         public SeasonsManager(nint pointer) : base(pointer) { }
         public SeasonsManager() : base(global::System.IntPtr.Zero) { }
         public static global::Sons.Atmosphere.SeasonsManager _Instance_k__BackingField;
-        public int _activeSeason;
+        public object _activeSeason;
         public global::SeasonProperties _springProperties;
         public object _summerProperties;
         public object _fallProperties;

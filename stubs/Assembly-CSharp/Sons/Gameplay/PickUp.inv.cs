@@ -1,4 +1,4 @@
-// Stand-in for Assembly-CSharp (Sons.Gameplay.PickUp): the amount range a pickup grants; plain fields.
+// Stand-in for Assembly-CSharp (Sons.Gameplay.PickUp): the pickup amount range the held-item and storage routes read.
 #nullable disable
 namespace Sons.Gameplay
 {
