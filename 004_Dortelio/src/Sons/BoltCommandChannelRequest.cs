@@ -1,10 +1,10 @@
 using Bolt;
-using CommandChannel = Bolt.EntityChannel.CommandChannel;
 using System.Reflection;
 using UdpKit;
 using Pkt = Bolt.Packet;
 
 namespace Dortelio.Sons;
+using CommandChannel = Bolt.EntityChannel.CommandChannel;
 
 /// <summary>
 /// Exposes a live command-channel request only on the thread and within the receive

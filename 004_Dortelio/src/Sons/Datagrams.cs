@@ -8,6 +8,7 @@ using HarmonyLib;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Dortelio.Loader;
+using SonsSdk.Networking;
 using static SonsSdk.Networking.Packets;
 using UdpKit;
 

@@ -530,19 +530,18 @@ public sealed class GolfCartOccupantSlotSnapshot
         ReferenceStatus = referenceStatus;
         // Null for either flag counts as "not true" here, so the first test only passes when
         // neither local source reports a connection and the reference is unresolved. The stricter
-        // inner test decides between two outcomes. NoLocalSource needs both flags to be definitely
-        // false and the status to be NoReference. Any null or other status gives
-        // ZeroWithUnavailableSource instead. Example: localConnected null, hasLocalActor false and
-        // NoReference gives ZeroWithUnavailableSource, while false, false and NoReference gives
-        // NoLocalSource.
+        // inner test decides between two outcomes. NoConnectionObserved needs both flags to be
+        // definitely false and the status to be NoReference. Any null or other status gives
+        // Unknown instead. Example: localConnected null, hasLocalActor false and NoReference gives
+        // Unknown, while false, false and NoReference gives NoConnectionObserved.
         Connection = !localConnected.GetValueOrDefault() &&
             !hasLocalActor.GetValueOrDefault() &&
             referenceStatus != GolfCartSlotReferenceStatus.Resolved
             ? localConnected == false && hasLocalActor == false &&
                 referenceStatus == GolfCartSlotReferenceStatus.NoReference
-                ? GolfCartConnectionObservation.NoLocalSource
-                : GolfCartConnectionObservation.ZeroWithUnavailableSource
-            : GolfCartConnectionObservation.Available;
+                ? GolfCartConnectionObservation.NoConnectionObserved
+                : GolfCartConnectionObservation.Unknown
+            : GolfCartConnectionObservation.ConnectionObserved;
     }
 
     public int SlotIndex { get; }

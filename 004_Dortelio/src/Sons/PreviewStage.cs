@@ -256,7 +256,7 @@ public sealed class PreviewStage : IDisposable
             float.IsFinite(options.QualityScale) ? options.QualityScale : 1f,
             0.5f, 1.25f);
         _continuousMaxHz = Math.Clamp(options.ContinuousMaxHz, 1, 60);
-        _lightRig = options.LightRig;
+        _lightRig = options.LightRig.GetValueOrDefault();
         _volumeOverridesRequested = options.VolumeOverrides;
     }
 

@@ -2,10 +2,10 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class EntityBehaviour<T0> : global::Bolt.EntityBehaviour
+    public partial class EntityBehaviour<T0> : global::Bolt.EntityBehaviour where T0 : global::Il2CppSystem.Object
     {
         public EntityBehaviour(nint pointer) : base(pointer) { }
         public EntityBehaviour() : base(global::System.IntPtr.Zero) { }
-        public new object state;
+        public new T0 state;
     }
 }

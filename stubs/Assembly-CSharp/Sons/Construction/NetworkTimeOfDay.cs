@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Construction
 {
-    public partial class NetworkTimeOfDay : global::Il2CppSystem.Object
+    public partial class NetworkTimeOfDay : global::Bolt.EntityBehaviour<global::Sons.Interfaces.ITimeOfDayState>
     {
         public NetworkTimeOfDay(nint pointer) : base(pointer) { }
         public NetworkTimeOfDay() : base(global::System.IntPtr.Zero) { }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Item
 {
-    public partial class CoopWeatherProxy : global::Il2CppSystem.Object
+    public partial class CoopWeatherProxy : global::Bolt.EntityBehaviour<global::Sons.Interfaces.IWeatherState>
     {
         public CoopWeatherProxy(nint pointer) : base(pointer) { }
         public CoopWeatherProxy() : base(global::System.IntPtr.Zero) { }
