@@ -7,47 +7,25 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Endnight.Multiplayer;
 using HarmonyLib;
 using Newtonsoft.Json;
-using Pathfinding.RVO;
 using PathologicalGames;
 using RedLoader;
 using Sons.Ai.Vail;
-using Sons.Animation.Common;
 using Sons.Animation.Mae;
 using Sons.Atmosphere;
-using Sons.Atmosphere.DayCycle;
-using Sons.Audio;
-using Sons.Cutscene;
-using Sons.AWS;
-using Sons.Cooking;
 using Sons.Interfaces;
 using Sons.Events;
 using Sons.Gameplay.GameSetup;
 using Sons.Gui;
-using Sons.Gui.Dynamic;
 using Sons.Gui.Input;
 using Sons.Input;
 using Sons.Inventory;
-using Sons.Item.Info;
 using Sons.Items.Core;
 using Sons.Multiplayer;
-using Sons.NetworkScenes;
-using Sons.NetworkScenes.SonsScenes;
 using Sons.Physics;
 using Sons.Save;
 using Sons.Settings;
-using Sons.Shadow.SwampDroid;
-using Sons.Vehicles;
-using Sons.Vehicles.AerialVehicle;
-using Sons.Vehicles.Anim;
-using Sons.Vehicles.AerialVehicle.OpenWorld;
-using Sons.Vehicles.Boat;
-using Sons.Vehicles.Electric;
-using Sons.Vehicles.GolfCart;
-using Sons.Vehicles.Hoverboard;
-using Sons.Vehicles.Vehicle.Engine;
 using Sons.Weapon;
 using SonsSdk;
 using TheForest.Utils;
@@ -55,9 +33,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using MMessageBoxButton = MessageBoxButtons.ButtonId;
-using Piki;
-using Sons.Ai.Vail.Sense;
 
 
 namespace Dortelio.Sons;
@@ -385,7 +360,7 @@ public static partial class VehiclePreservation
                     _custody.QuarantineSaving();
                 }
                 detail = Failure(operation + (audited ? " unconfirmed; keep writers held" : " rejected"), exception);
-                return audited ? BoltMigrationMutationResult.Uncertain : BoltMigrationMutationResult.Rejected;
+                return audited ? BoltMigrationMutationResult.Unconfirmed : BoltMigrationMutationResult.Rejected;
             }
             finally { _busy = false; }
         }

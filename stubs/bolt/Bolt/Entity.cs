@@ -7,7 +7,7 @@ namespace Bolt
         public Entity(nint pointer) : base(pointer) { }
         public Entity() : base(global::System.IntPtr.Zero) { }
         public bool IsOwner { get; set; }
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase Serializer { get; set; }
+        public global::Bolt.IEntitySerializer Serializer { get; set; }
         public global::UnityEngine.Object UnityObject { get; set; }
         public global::Bolt.NetworkId NetworkId { get; set; }
         public bool IsAttached { get; set; }
@@ -27,8 +27,8 @@ namespace Bolt
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Simulate() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ExecuteCommand() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ExecuteCommand(global::Bolt.Command arg0, bool arg1) {  }
-        public object LastFrameReceived { get; set; }
-        public object UpdateRate { get; set; }
+        public int LastFrameReceived { get; set; }
+        public int UpdateRate { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void TakeControl() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ReleaseControl() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Detach() {  }

@@ -1,9 +1,9 @@
-// Stand-in for Il2Cppmscorlib (Il2CppSystem.Collections.Generic.List<T>.Enumerator): the list's own enumerator, over the managed one.
+// Stand-in for Il2Cppmscorlib (Il2CppSystem.Collections.Generic.List<T>.Enumerator): the list's own enumerator type, over the managed one.
 namespace Il2CppSystem.Collections.Generic;
 
 public partial class List<T>
 {
-    public struct Enumerator
+    public partial class Enumerator
     {
         private System.Collections.Generic.List<T>.Enumerator _inner;
 
