@@ -11,4 +11,19 @@ public partial class ScrewStructureRegistration(GameObject gameObject, int recip
     public int recipeId = recipeId;
 
     public string recipeName = recipeName;
+/// <summary>One custom screw structure: the prefab it builds, its recipe id and recipe name.</summary>
+public partial class ScrewStructureRegistration
+{
+    public ScrewStructureRegistration(GameObject prefab, int recipeId, string recipeName)
+    {
+        this.prefab = prefab;
+        this.recipeId = recipeId;
+        this.recipeName = recipeName;
+    }
+
+    public GameObject prefab;
+
+    public int recipeId;
+
+    public string recipeName;
 }
