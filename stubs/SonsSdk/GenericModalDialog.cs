@@ -12,6 +12,14 @@ namespace SonsSdk;
 /// </summary>
 public partial class GenericModalDialog : MonoBehaviour
 {
+    public GenericModalDialog(IntPtr pointer) : base(pointer)
+    {
+    }
+
+    public GenericModalDialog()
+    {
+    }
+
     public static GenericModalDialog? Instance;
 
     public Canvas? _canvas;
@@ -28,35 +36,6 @@ public partial class GenericModalDialog : MonoBehaviour
     public Image? _background;
     public GameObject? _inputField;
     public GameObject? _gamepadMenuHelper;
-/// The SDK's reusable modal dialog, cloned from the game's dialog by the modal dialog driver. The
-/// option and cancel buttons raise the matching events; the driver clears them between showings.
-/// </summary>
-public partial class GenericModalDialog : MonoBehaviour
-{
-    public GenericModalDialog(IntPtr pointer) : base(pointer)
-    {
-    }
-
-    public GenericModalDialog()
-    {
-    }
-
-    public static GenericModalDialog? Instance { get; set; }
-
-    public Canvas _canvas = null!;
-    public Component _titleTextObject = null!;
-    public TextMeshProUGUI _contentTextObject = null!;
-    public Component _cancelTextObject = null!;
-    public Component _option1TextObject = null!;
-    public Component _option2TextObject = null!;
-    public Component _option3TextObject = null!;
-    public Button _option1Button = null!;
-    public Button _option2Button = null!;
-    public Button _option3Button = null!;
-    public Button _cancelButton = null!;
-    public GameObject? _background;
-    public TMP_InputField? _inputField;
-    public Component? _gamepadMenuHelper;
 
     public event Action? OnOption1;
     public event Action? OnOption2;
@@ -75,27 +54,6 @@ public partial class GenericModalDialog : MonoBehaviour
     {
         Driver?.SetOption1(this, text, action);
         return this;
-    public string Title { get; private set; } = string.Empty;
-
-    public string Message { get; private set; } = string.Empty;
-
-    /// <summary>Builds the shared dialog through the installed modal dialog driver.</summary>
-    public static void Setup() => Driver.Setup();
-
-    public void SetData(string title, string message)
-    {
-        Title = title ?? string.Empty;
-        Message = message ?? string.Empty;
-        if (_contentTextObject) _contentTextObject.text = Message;
-    }
-
-    /// <summary>Hides the option and cancel buttons until a driver sets them again.</summary>
-    public void ResetGui()
-    {
-        foreach (Button button in new[] { _option1Button, _option2Button, _option3Button })
-        {
-            if (button) button.gameObject.SetActive(false);
-        }
     }
 
     public void ClearCallbacks()
@@ -132,14 +90,4 @@ public partial class GenericModalDialog : MonoBehaviour
     public void Option3Clicked() => Driver?.Complete(this, OnOption3!);
 
     public void CancelClicked() => Driver?.Complete(this, OnCancel!);
-    public void Option1Clicked() => Driver.Complete(this, OnOption1!);
-
-    public void Option2Clicked() => Driver.Complete(this, OnOption2!);
-
-    public void Option3Clicked() => Driver.Complete(this, OnOption3!);
-
-    public void CancelClicked() => Driver.Complete(this, OnCancel!);
-
-    private static ISdkModalDialogDriver Driver =>
-        SdkEvents.LifecycleDriver?.Dialogs ?? RedLoader.FallbackDrivers.Create<ISdkModalDialogDriver>("ModalFallback");
 }

@@ -3,14 +3,6 @@ using UnityEngine;
 
 namespace SonsSdk.Building;
 
-/// <summary>A custom blueprint: the built structure's object and the recipe made for it.</summary>
-public partial class ScrewStructureRegistration(GameObject gameObject, int recipeId, string recipeName)
-{
-    public GameObject gameObject = gameObject;
-
-    public int recipeId = recipeId;
-
-    public string recipeName = recipeName;
 /// <summary>One custom screw structure: the prefab it builds, its recipe id and recipe name.</summary>
 public partial class ScrewStructureRegistration
 {

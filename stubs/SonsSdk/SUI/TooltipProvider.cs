@@ -22,8 +22,9 @@ public static partial class TooltipProvider
     public static SUI.BackgroundDefinition CardButtonBg =>
         new(SUI.ColorFromString("#1a1a1acc"), SUI.GetBackgroundSprite(EBackground.DarkGrey), Image.Type.Sliced);
 
-    /// <summary>The driver the SDK installed for tooltips.</summary>
-    public static SonsSdk.ISdkTooltipDriver? Driver { get; set; }
+    /// <summary>The tooltip driver of the installed SDK lifecycle, else the host's fallback.</summary>
+    private static SonsSdk.ISdkTooltipDriver Driver =>
+        SonsSdk.SdkEvents.LifecycleDriver?.Tooltips ?? RedLoader.FallbackDrivers.Create<SonsSdk.ISdkTooltipDriver>("TooltipFallback");
 
     public static void Setup() => Driver?.Setup();
 
