@@ -1,4 +1,4 @@
-// Stand-in for bolt (PropertyExtrapolationSettings): a transform property's extrapolation settings; plain fields, no game logic.
+// Stand-in for bolt (PropertyExtrapolationSettings): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
 public partial class PropertyExtrapolationSettings : global::Il2CppSystem.Object
 {
@@ -8,5 +8,5 @@ public partial class PropertyExtrapolationSettings : global::Il2CppSystem.Object
     public int MaxFrames { get; set; }
     public float ErrorTolerance { get; set; }
     public float SnapMagnitude { get; set; }
-    public global::Bolt.ExtrapolationVelocityModes VelocityMode { get; set; }
+    public global::Sons.Gameplay.StatusEffects.ExtrapolationVelocityModes VelocityMode { get; set; }
 }

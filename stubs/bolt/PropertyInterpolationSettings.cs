@@ -1,4 +1,4 @@
-// Stand-in for bolt (PropertyInterpolationSettings): a transform property's interpolation settings; plain fields, no game logic.
+// Stand-in for bolt (PropertyInterpolationSettings): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
 public partial class PropertyInterpolationSettings : global::Il2CppSystem.Object
 {

@@ -1,4 +1,4 @@
-// Stand-in for bolt (PropertyQuaternionCompression): a transform property's rotation compression; plain fields, no game logic.
+// Stand-in for bolt (PropertyQuaternionCompression): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
 public partial class PropertyQuaternionCompression : global::Il2CppSystem.Object
 {

@@ -212,8 +212,8 @@ public sealed partial class PlayerInventoryAuthority : IDisposable
         // downgraded to Unconfirmed, and the authority faults.
         if (_craftEffectsAwaitingSource && _nativeCraftReceipt is CraftReceipt receipt)
         {
-            receipt.State = CraftState.Unconfirmed;
-            receipt.Detail = "Inventory retired before source craft effects were acknowledged; no replay or refund.";
+            receipt = receipt with { State = CraftState.Unconfirmed,
+            Detail = "Inventory retired before source craft effects were acknowledged; no replay or refund." };
             _nativeCraftReceipt = receipt;
             Fault(receipt.Detail);
         }
@@ -567,7 +567,7 @@ public sealed partial class PlayerInventoryAuthority : IDisposable
         detail = "A provisioned idle StrictCombat rebreather account with available tank capacity is required.";
         // A refill is queued only for a provisioned, world-native tank that is not yet full.
         if (acceptedAir == null || !acceptedAir.IsProvisioned || acceptedAir.Air >= acceptedAir.Capacity ||
-            acceptedAir.RefillMode != Combat.StrictCombatOwnedRebreatherRefillMode.WorldNative) return false;
+            acceptedAir.RefillMode != Combat.StrictCombatRebreatherRefillMode.None) return false;
         return QueuePowerSupply(transaction, rebreatherKey, canisterKey, 469, acceptedAir, out detail);
     }
 }

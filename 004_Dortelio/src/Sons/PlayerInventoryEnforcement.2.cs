@@ -24,6 +24,21 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable {
         _craftUiPending ||
         _craftEffectsReplyPending ||
         HasNativeCraftMatCustody;
+    /// <summary>
+    /// Installs the crafting mat, completion and variant hooks once, after the inventory hooks and
+    /// only on a recognized game build, as the power patches do. Gap: the first commit keeps no
+    /// native boundary (target method, address and hash pins) for any crafting hook, so a
+    /// recognized build reports the hooks unavailable and the craft UI route stays unbound, since
+    /// TryBindCraftingRoute needs _craftHooksInstalled.
+    /// </summary>
+    internal static void InstallCraftingPatches(Dortelio.Loader.HarmonySupportSnapshot support, Action<string> warning) {
+        if (_craftHooksAttempted) return;
+        // Set before the checks, so patching is attempted at most once.
+        _craftHooksAttempted = true;
+        if (!_hooksInstalled || support?.SafeForHarmonyPatches != true ||
+            !Dortelio.Loader.GameBuild.IsRecognized || Environment.CurrentManagedThreadId != _hookThread) return;
+        warning?.Invoke("Crafting custody hooks unavailable: no native crafting boundary is recorded for this game build.");
+    }
     public bool TryBindCraftingRoute(global::Sons.Crafting.CraftingSystem crafting, out string detail) {
         detail = "Craft UI route needs installed native hooks, a closed quiescent retained inventory, and exact initialized crafting state.";
         // Binding requires the local client (no authority), installed hooks, no pending custody
@@ -229,13 +244,13 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable {
         if (recipe < 0) return;
         InventoryCraftRecipe captured = InventoryCraftRecipe.Capture(database, recipe, true);
         if (!CanPresentCraft(captured)) return;
-        Il2CppSystem.Collections.Generic.List<CraftingIngredient> ingredients = _craftSource._CurrentIngredients_k__BackingField;
+        Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.CraftingIngredient> ingredients = _craftSource._CurrentIngredients_k__BackingField;
         if (ingredients == null || ingredients.WasCollected || ingredients.Count != captured.Ingredients.Length) return;
         Dictionary<int, InventoryCraftRecipe.Ingredient> required = new();
         foreach (InventoryCraftRecipe.Ingredient ingredient in captured.Ingredients) required.Add(ingredient.Id, ingredient);
         // Each required id is removed once matched, so a repeated mat id or an extra ingredient
         // fails the match.
-        foreach (CraftingIngredient ingredient in ingredients)
+        foreach (global::Sons.Crafting.CraftingIngredient ingredient in ingredients)
             if (ingredient == null || ingredient.WasCollected || !required.Remove(ingredient.ItemId, out InventoryCraftRecipe.Ingredient match) ||
                 ingredient.Count != match.Quantity || ingredient.IsReusable != match.Reusable) return;
         List<CraftIngredient> authoritativeRows = new();

@@ -12,15 +12,10 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using PathologicalGames;
 using Sons.Ai.Vail;
 using Sons.Areas;
-using Sons.Gameplay.Crafting;
 using Sons.Gameplay.GameSetup;
 using Sons.Gameplay.StatusEffects;
 using Sons.Inventory;
-using Sons.Inventory.Api;
-using Sons.Items.Api;
 using Sons.Items.Core;
-using Sons.Items.Harvest;
-using Sons.Items.Unpack;
 using Sons.Multiplayer;
 using Sons.Physics;
 using Sons.Save;
@@ -29,7 +24,6 @@ using SonsSdk;
 using TheForest.Buildings.Interfaces;
 using TheForest.Items.Inventory;
 using TheForest.Items.Special;
-using TheForest.Items.World.Interfaces;
 using TheForest.UI;
 using TheForest.Utils;
 using Color = UnityEngine.Color;
@@ -43,6 +37,12 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
 {
     /// <summary>The fixed header ends with the 32-byte phase digest at bytes 88..120.</summary>
     private const int VariantHeader = 120;
+    /// <summary>A fragment fills one datagram: the header plus at most 136 body bytes.</summary>
+    private const int VariantBody = Datagrams.MaxPayloadBytes - VariantHeader;
+    // Gap: no use fixes these values. The magic only has to differ from the other datagram
+    // magics; the bounds cap a source-bound and a server-bound variant message.
+    private const uint CraftVariantMagic = 0x5643504D; // "MPCV"
+    private const int VariantMaximumBytes = 1024 * 1024, VariantRequestMaximumBytes = 64 * 1024;
     private sealed record VariantMessage(int RecipeIndex = 0, string RecipeFingerprint = null,
         CraftIngredient[] Selections = null,
         CraftVariantPlan Plan = null, string Digest = null);
@@ -483,7 +483,7 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
         /// object still live and still the local player's. Drop forces must equal the baseline
         /// profile.
         /// </summary>
-        internal bool Lifetime(bool bound, bool requireGameplay = true)
+        internal bool Lifetime(bool bound = true, bool requireGameplay = true)
         {
             if (Thread != Environment.CurrentManagedThreadId || IsDisposed || FailureReason != null
                                                               || Load != SaveLifecycle.State.BeforeLoadCount
@@ -513,7 +513,7 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
                 return false;
             }
 
-            HeldOnlyItemController.ControllerItemData[] current = Controller._heldOnlyItems;
+            var current = Controller._heldOnlyItems;
             // The held-only catalog must be the same native array. Each entry, item id and
             // renderer array must be unchanged in identity and capacity.
             if (current == null || current.WasCollected || current.Pointer != _catalog

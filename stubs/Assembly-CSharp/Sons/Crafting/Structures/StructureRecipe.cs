@@ -7,7 +7,7 @@ namespace Sons.Crafting.Structures
         public StructureRecipe(nint pointer) : base(pointer) { }
         public StructureRecipe() : base(global::System.IntPtr.Zero) { }
         public global::UnityEngine.GameObject _builtPrefab;
-        public bool _structureNodePrefab;
+        public global::UnityEngine.GameObject _structureNodePrefab;
         public int _id;
         public bool _useFreeFormStructures;
         public object _category;
@@ -15,8 +15,8 @@ namespace Sons.Crafting.Structures
         public bool _useOverridePlacementSize;
         public float _overridePlacementSize;
         public bool _useGameObjectTagBlackListFilter;
-        public object _gameObjectTagBlackListIds;
-        public object _ingredients;
+        public global::Il2CppSystem.Collections.Generic.List<int> _gameObjectTagBlackListIds;
+        public global::Il2CppSystem.Collections.Generic.List<global::StructureCraftingRecipeIngredient> _ingredients;
         public int Id { get; set; }
         public string _displayName;
         public bool _hybridFreeFormAndScrew;

@@ -15,8 +15,8 @@ namespace Sons.Wearable.Armour
         public global::Sons.Wearable.Clothing.PlayerClothingSystem _clothingSystem;
         public global::Il2CppSystem.Action<global::ArmourPiece, global::WearableSlots> OnArmourBroken { get; set; }
         public bool _techArmourComplete;
-        public global::Il2CppSystem.Delegate OnArmourEquipped { get; set; }
-        public global::Il2CppSystem.Delegate OnArmourUnequipped { get; set; }
+        public global::Il2CppSystem.Action<global::ArmourPiece, global::WearableSlots> OnArmourEquipped { get; set; }
+        public global::Il2CppSystem.Action<global::ArmourPiece, global::WearableSlots> OnArmourUnequipped { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Start() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EquipToNextAvailableSlot() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EquipToSlot() {  }

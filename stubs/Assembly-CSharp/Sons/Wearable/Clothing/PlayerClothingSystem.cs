@@ -10,16 +10,16 @@ namespace Sons.Wearable.Clothing
         public global::Il2CppSystem.Collections.Generic.List<int> _clothingIdsCurrentlyLoading;
         public global::Il2CppSystem.Collections.Generic.List<global::Il2CppSystem.Object> _delayedBlendShapeDataToApply;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Wearable.Clothing.PlayerClothingSystem.ClothingHookupData> _clothingHookupData;
-        public object _itemIdsToAddBackToInventory;
-        public object _itemInstancesToAddBackToInventory;
-        public object _cachedClothingPriorToGoldenArmour;
+        public global::Il2CppSystem.Collections.Generic.List<int> _itemIdsToAddBackToInventory;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Inventory.ItemInstance> _itemInstancesToAddBackToInventory;
+        public global::Il2CppSystem.Collections.Generic.List<int> _cachedClothingPriorToGoldenArmour;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ApplyBlendShapeWeight(int arg0, int arg1, int arg2, int arg3) {  }
-        public global::Il2CppSystem.Delegate OnClothingEquipped { get; set; }
+        public global::Il2CppSystem.Action<int, global::Sons.Inventory.ItemInstance> OnClothingEquipped { get; set; }
         public partial class ClothingHookupData : global::Il2CppSystem.Object
         {
             public ClothingHookupData(nint pointer) : base(pointer) { }
             public ClothingHookupData() : base(global::System.IntPtr.Zero) { }
-            public global::UnityEngine.Object ClothingPiece { get; set; }
+            public global::Sons.Wearable.Clothing.ClothingPiece ClothingPiece { get; set; }
             public global::Sons.Inventory.ItemInstance ItemInstance { get; set; }
             public object Slot { get; set; }
         }
