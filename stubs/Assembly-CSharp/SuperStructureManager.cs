@@ -4,7 +4,7 @@ public partial class SuperStructureManager : global::UnityEngine.MonoBehaviour
 {
     public SuperStructureManager(nint pointer) : base(pointer) { }
     public SuperStructureManager() : base(global::System.IntPtr.Zero) { }
-    public static object _instance;
+    public static global::SuperStructureManager _instance;
     public static bool _skipRoomCalculations;
-    public object _allSuperStructures;
+    public global::Il2CppSystem.Collections.Generic.List<global::Construction.SuperStructure> _allSuperStructures;
 }

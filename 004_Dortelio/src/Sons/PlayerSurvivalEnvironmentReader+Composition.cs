@@ -93,11 +93,11 @@ namespace Dortelio.Sons
 
             OceanHeight ocean = null;
             WaterColumn volume = null;
-            // The ocean height is used only in OceanHeight mode. Otherwise, or with no ocean
+            // The ocean height is used only in Include mode. Otherwise, or with no ocean
             // volumes, a non-ocean volume is read when coverage reports one. With neither, both
-            // stay null and the relation is Dry.
+            // stay null and the relation is NoApplicableLoadedVolume.
             if (coverage.OceanVolumeCount > 0
-                && _waterSettings.OceanMode == PlayerOceanSurfaceMode.OceanHeight)
+                && _waterSettings.OceanMode == OceanWaterMode.Include)
             {
                 if (!ServerWorld.TryReadOceanHeight(point, _water.ObjectWidth, out ocean, out status))
                 {
@@ -120,8 +120,8 @@ namespace Dortelio.Sons
 
             float? surface = ocean?.Height ?? volume?.Height;
             var relation = surface == null
-                ? PlayerWaterRelation.Dry
-                : point.Y < surface.Value ? PlayerWaterRelation.Submerged : PlayerWaterRelation.Surface;
+                ? PlayerWaterRelation.NoApplicableLoadedVolume
+                : point.Y < surface.Value ? PlayerWaterRelation.BelowSurface : PlayerWaterRelation.AtOrAboveSurface;
             observation = new WaterObservation(coverage, ocean, volume, relation);
             detail = "Loaded point-water geometry sampled; native contact history and complete loading are not established.";
             return true;

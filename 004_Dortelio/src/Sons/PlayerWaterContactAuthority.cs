@@ -406,7 +406,7 @@ public sealed class PlayerWaterContactAuthority
     }
 
     private int PlayerCarrierStateType() =>
-        _entity._entity?.Serializer is Bolt.NetworkState state ? state.Meta.TypeId.Value : 0;
+        _entity._entity?.Serializer?.TryCast<Bolt.NetworkState>() is { } state ? state.Meta.TypeId.Value : 0;
 
     private static int[]? Indices(Il2CppSystem.Collections.Generic.List<Collider>? list, List<Collider> colliders,
         List<WaterColliderIdentity> identities, Il2CppSystem.Collections.Generic.List<Collider>? ocean)

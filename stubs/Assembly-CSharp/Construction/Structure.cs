@@ -13,6 +13,6 @@ namespace Construction
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::Directions> Supporting { get; set; }
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::Directions> SupportedBy { get; set; }
         public int LinkedStructureCount { get; set; }
-        public object SuperStructure { get; set; }
+        public global::Construction.SuperStructure SuperStructure { get; set; }
     }
 }
