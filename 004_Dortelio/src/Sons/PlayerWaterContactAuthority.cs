@@ -346,7 +346,7 @@ public sealed class PlayerWaterContactAuthority
         {
             if (IsDisposed || FailureReason != null || Environment.CurrentManagedThreadId != _thread ||
                 !Live(_sensor) || _sensor.GetInstanceID() != _sensorId || !Live(Carrier.Entity) ||
-                !Same(_sensor.GetComponentInParent<BoltEntity>(true), Carrier.Entity) || _sensor.enabled != IsActive)
+                !Same(_sensor.GetComponentInParent<BoltEntity>(true), Carrier.Entity) || _sensor.enabled != (IsActive && _autoUpdate))
             {
                 FailureReason ??= "The carrier's native water sensor changed.";
                 throw new InvalidOperationException(FailureReason);
