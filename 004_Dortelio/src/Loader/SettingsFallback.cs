@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using RedLoader;
 using SonsSdk;
 using SUI;
-using SUI.SettingsRegistry;
+using static SUI.SettingsRegistry;
 using UnityEngine;
 using TMPro;
 

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace SUI;
 
-public partial class SPanelOptions : SUiElement<SPanelOptions>
+public partial class SPanelOptions : SContainerOptions
 {
     public SPanelOptions(GameObject root) : base(root)
     {
@@ -11,17 +11,9 @@ public partial class SPanelOptions : SUiElement<SPanelOptions>
 
     public int SortingOrder { get; private set; }
 
-    public Color BackgroundColor { get; private set; }
-
     public SPanelOptions OverrideSorting(int order)
     {
         SortingOrder = order;
-        return this;
-    }
-
-    public SPanelOptions Background(Color color)
-    {
-        BackgroundColor = color;
         return this;
     }
 

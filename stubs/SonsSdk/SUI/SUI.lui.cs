@@ -75,7 +75,12 @@ public static partial class SUI
     public static SPanelOptions? GetPanel(string id) => TryGetPanel(id, out var panel) ? panel : null;
 
     /// <summary>Shows or hides a registered panel; null when no panel has the id.</summary>
-    public static SPanelOptions? TogglePanel(string id, bool show) => GetPanel(id)?.Active(show);
+    public static SPanelOptions? TogglePanel(string id, bool show)
+    {
+        var panel = GetPanel(id);
+        panel?.Active(show);
+        return panel;
+    }
 
     /// <summary>Switches the viewport's own event system on or off.</summary>
     public static void SetEventSystemActive(bool active)

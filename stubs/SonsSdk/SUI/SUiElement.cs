@@ -43,7 +43,7 @@ public partial class SUiElement
 /// <summary>
 /// The fluent layout calls, each returning the element itself.
 /// </summary>
-public partial class SUiElement<T> : SUiElement where T : SUiElement<T>
+public partial class SUiElement<T> : SUiElement
 {
     public SUiElement(GameObject root) : base(root)
     {
@@ -52,60 +52,60 @@ public partial class SUiElement<T> : SUiElement where T : SUiElement<T>
     public T Dock(EDockType dock)
     {
         DockType = dock;
-        return (T)this;
+        return (T)(object)this;
     }
 
     public T Anchor(AnchorType anchor)
     {
         AnchorType = anchor;
-        return (T)this;
+        return (T)(object)this;
     }
 
     public T Size(float width, float height)
     {
         SizeDelta = new Vector2(width, height);
-        return (T)this;
+        return (T)(object)this;
     }
 
     public T Position(float? x, float? y)
     {
         Offset = new Vector2(x ?? Offset.x, y ?? Offset.y);
-        return (T)this;
+        return (T)(object)this;
     }
 
     public T Pivot(float? x, float? y)
     {
         PivotPoint = new Vector2(x ?? 0.5f, y ?? 0.5f);
-        return (T)this;
+        return (T)(object)this;
     }
 
     public T Margin(float left, float right, float top, float bottom)
     {
         Margins = new Vector4(left, right, top, bottom);
-        return (T)this;
+        return (T)(object)this;
     }
 
     public T PHeight(float height)
     {
         PreferredHeight = height;
-        return (T)this;
+        return (T)(object)this;
     }
 
     public T MHeight(float height)
     {
         MinHeight = height;
-        return (T)this;
+        return (T)(object)this;
     }
 
     public T FlexHeight(float height)
     {
         FlexibleHeight = height;
-        return (T)this;
+        return (T)(object)this;
     }
 
     public T Active(bool active)
     {
         Root.SetActive(active);
-        return (T)this;
+        return (T)(object)this;
     }
 }

@@ -32,19 +32,19 @@ public partial class SUiElement<T>
     public T Name(string name)
     {
         Root.name = name;
-        return (T)this;
+        return (T)(object)this;
     }
 
     public T PWidth(float width)
     {
         PreferredWidth = width;
-        return (T)this;
+        return (T)(object)this;
     }
 
     public T FlexWidth(float width)
     {
         FlexibleWidth = width;
-        return (T)this;
+        return (T)(object)this;
     }
 
     /// <summary>Puts a tooltip on the element: the tooltip driver shows it while the pointer is over it.</summary>
@@ -52,40 +52,46 @@ public partial class SUiElement<T>
     {
         var info = Root.GetComponent<TooltipInfo>() ?? Root.AddComponent<TooltipInfo>();
         info.Text = text;
-        return (T)this;
+        return (T)(object)this;
+    }
+
+    public T Background(Color color)
+    {
+        BackgroundImage.color = color;
+        return (T)(object)this;
     }
 
     public T Background(SUI.BackgroundDefinition background)
     {
         background.ApplyTo(BackgroundImage);
-        return (T)this;
+        return (T)(object)this;
     }
 
     /// <summary>Tints the background with a hex colour, keeping its sprite.</summary>
     public T Background(string hexColor)
     {
         BackgroundImage.color = SUI.ColorFromString(hexColor);
-        return (T)this;
+        return (T)(object)this;
     }
 
     public T Material(Material? material)
     {
         BackgroundImage.material = material;
-        return (T)this;
+        return (T)(object)this;
     }
 
     /// <summary>The background sprite's pixels-per-unit multiplier.</summary>
     public T Ppu(float multiplier)
     {
         BackgroundImage.pixelsPerUnitMultiplier = multiplier;
-        return (T)this;
+        return (T)(object)this;
     }
 
     /// <summary>Adds a child and returns the element, for chaining.</summary>
     public new T Add(SUiElement child)
     {
         base.Add(child);
-        return (T)this;
+        return (T)(object)this;
     }
 
     /// <summary>container - child: adds the child to the container and returns the container.</summary>

@@ -5,7 +5,7 @@ namespace SUI;
 /// An element that shows a value. Bound to an Observable, it shows the observable's value as it
 /// changes, and a change made in the control is written back to the observable.
 /// </summary>
-public partial class SUiElement<T, TValue> : SUiElement<T> where T : SUiElement<T, TValue>
+public partial class SUiElement<T, TValue> : SUiElement<T>
 {
     private Observable<TValue>? _bound;
 
@@ -19,7 +19,7 @@ public partial class SUiElement<T, TValue> : SUiElement<T> where T : SUiElement<
     public T Value(TValue value)
     {
         Show(value);
-        return (T)this;
+        return (T)(object)this;
     }
 
     /// <summary>Follows the observable from now on, replacing any earlier binding.</summary>
@@ -29,7 +29,7 @@ public partial class SUiElement<T, TValue> : SUiElement<T> where T : SUiElement<
         _bound = observable;
         observable.OnValueChanged += Show;
         Show(observable.Value);
-        return (T)this;
+        return (T)(object)this;
     }
 
     public void Unbind()
