@@ -10,7 +10,7 @@ namespace Sons.Crafting.Structures
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.Structures.StructureCraftingNode.CraftingIngredientLink> _craftingIngredientLinks;
         public bool _pendingDestroy;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsStructureComplete() {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetColliders() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.BoxCollider> GetColliders() {  return default!; }
         public bool _isActive;
         public bool _hasRuntimeIngredients;
         public global::BoltEntity entity;
@@ -18,7 +18,7 @@ namespace Sons.Crafting.Structures
         public global::Sons.Crafting.Structures.StructureRecipe Recipe { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ShowGhost() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ShowGhost(bool arg0) {  }
-        public object OnStructureComplete { get; set; }
+        public global::Il2CppSystem.Action OnStructureComplete { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StructureCompleted() {  }
         public partial class CraftingIngredientLink : global::Il2CppSystem.Object
         {
