@@ -1,4 +1,5 @@
 // Stand-in for SonsSdk (SonsSdk.GenericModalDialog): only the members Dortelio calls.
+using Sons.Gui;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -6,62 +7,45 @@ using UnityEngine.UI;
 namespace SonsSdk;
 
 /// <summary>
-/// The SDK's reusable modal dialog, cloned from the game's dialog by the modal dialog driver. The
-/// option and cancel buttons raise the matching events; the driver clears them between showings.
+/// The SDK's message box, cloned from the game's dialog by the modal driver: a title, a message,
+/// up to three options and a cancel button, each with the handlers added for the current showing.
 /// </summary>
 public partial class GenericModalDialog : MonoBehaviour
 {
-    public GenericModalDialog(IntPtr pointer) : base(pointer)
-    {
-    }
+    public static GenericModalDialog? Instance;
 
-    public GenericModalDialog()
-    {
-    }
-
-    public static GenericModalDialog? Instance { get; set; }
-
-    public Canvas _canvas = null!;
-    public Component _titleTextObject = null!;
-    public TextMeshProUGUI _contentTextObject = null!;
-    public Component _cancelTextObject = null!;
-    public Component _option1TextObject = null!;
-    public Component _option2TextObject = null!;
-    public Component _option3TextObject = null!;
-    public Button _option1Button = null!;
-    public Button _option2Button = null!;
-    public Button _option3Button = null!;
-    public Button _cancelButton = null!;
-    public GameObject? _background;
-    public TMP_InputField? _inputField;
-    public Component? _gamepadMenuHelper;
+    public Canvas? _canvas;
+    public LinkTextGui? _titleTextObject;
+    public TextMeshProUGUI? _contentTextObject;
+    public LinkTextGui? _cancelTextObject;
+    public LinkTextGui? _option1TextObject;
+    public LinkTextGui? _option2TextObject;
+    public LinkTextGui? _option3TextObject;
+    public Button? _option1Button;
+    public Button? _option2Button;
+    public Button? _option3Button;
+    public Button? _cancelButton;
+    public Image? _background;
+    public GameObject? _inputField;
+    public GameObject? _gamepadMenuHelper;
 
     public event Action? OnOption1;
     public event Action? OnOption2;
     public event Action? OnOption3;
     public event Action? OnCancel;
 
-    public string Title { get; private set; } = string.Empty;
+    /// <summary>The driver the SDK installed for dialogs.</summary>
+    public static ISdkModalDialogDriver? Driver { get; set; }
 
-    public string Message { get; private set; } = string.Empty;
+    public static void Setup() => Driver?.Setup();
 
-    /// <summary>Builds the shared dialog through the installed modal dialog driver.</summary>
-    public static void Setup() => Driver.Setup();
+    /// <summary>Shows the shared dialog with this title and message.</summary>
+    public static GenericModalDialog? ShowDialog(string title, string message) => Driver?.Show(title, message);
 
-    public void SetData(string title, string message)
+    public GenericModalDialog SetOption1(string text, Action action)
     {
-        Title = title ?? string.Empty;
-        Message = message ?? string.Empty;
-        if (_contentTextObject) _contentTextObject.text = Message;
-    }
-
-    /// <summary>Hides the option and cancel buttons until a driver sets them again.</summary>
-    public void ResetGui()
-    {
-        foreach (Button button in new[] { _option1Button, _option2Button, _option3Button })
-        {
-            if (button) button.gameObject.SetActive(false);
-        }
+        Driver?.SetOption1(this, text, action);
+        return this;
     }
 
     public void ClearCallbacks()
@@ -72,14 +56,30 @@ public partial class GenericModalDialog : MonoBehaviour
         OnCancel = null;
     }
 
-    public void Option1Clicked() => Driver.Complete(this, OnOption1!);
+    /// <summary>Hides the options and the input field until a showing sets them.</summary>
+    public void ResetGui()
+    {
+        foreach (var button in new[] { _option1Button, _option2Button, _option3Button })
+        {
+            if (button)
+                button!.gameObject.SetActive(false);
+        }
+        if (_inputField)
+            _inputField!.SetActive(false);
+    }
 
-    public void Option2Clicked() => Driver.Complete(this, OnOption2!);
+    public void SetData(string title, string message)
+    {
+        _titleTextObject?.SetText(title);
+        if (_contentTextObject)
+            _contentTextObject!.text = message;
+    }
 
-    public void Option3Clicked() => Driver.Complete(this, OnOption3!);
+    public void Option1Clicked() => Driver?.Complete(this, OnOption1!);
 
-    public void CancelClicked() => Driver.Complete(this, OnCancel!);
+    public void Option2Clicked() => Driver?.Complete(this, OnOption2!);
 
-    private static ISdkModalDialogDriver Driver =>
-        SdkEvents.LifecycleDriver?.Dialogs ?? RedLoader.FallbackDrivers.Create<ISdkModalDialogDriver>("ModalFallback");
+    public void Option3Clicked() => Driver?.Complete(this, OnOption3!);
+
+    public void CancelClicked() => Driver?.Complete(this, OnCancel!);
 }
