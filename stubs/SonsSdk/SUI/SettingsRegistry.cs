@@ -13,11 +13,14 @@ public static partial class SettingsRegistry
 {
     public static readonly Dictionary<string, SettingsEntry> SettingsEntries = new(StringComparer.Ordinal);
 
-    /// <summary>The driver that builds, opens and saves settings pages.</summary>
-    public static ISdkSettingsRegistrationDriver? Driver { get; set; }
+    /// <summary>The settings driver of the installed SDK lifecycle, else the host's fallback.</summary>
+    public static ISdkSettingsRegistrationDriver Driver =>
+        SonsSdk.SdkEvents.LifecycleDriver?.Settings ?? FallbackDriver;
 
-    /// <summary>The driver for the per-setting parts (headers, spacing, visibility, input limits).</summary>
-    public static ISdkSettingsFallbackDriver? FallbackDriver { get; set; }
+    /// <summary>The host's fallback settings driver, which also places headers and spacing, shows and
+    /// hides rows, and limits text input.</summary>
+    public static ISdkSettingsFallbackDriver FallbackDriver =>
+        RedLoader.FallbackDrivers.Create<ISdkSettingsFallbackDriver>("SettingsFallback");
 
     public static SettingsEntry? GetEntry(string id) =>
         id != null && SettingsEntries.TryGetValue(id, out var entry) ? entry : null;
@@ -54,19 +57,19 @@ public static partial class SettingsRegistry
         /// <summary>The category dividers and whether each category is shown.</summary>
         public Dictionary<string, (SLabelDividerOptions divider, bool show)>? _dividers;
 
-        public void ParentTo(Transform parent) => Driver?.ParentEntry(this, parent);
+        public void ParentTo(Transform parent) => Driver.ParentEntry(this, parent);
 
-        public void Unparent() => Driver?.UnparentEntry(this);
+        public void Unparent() => Driver.UnparentEntry(this);
 
-        public void Save() => Driver?.SaveEntry(this);
+        public void Save() => Driver.SaveEntry(this);
 
-        public void InvokeCallbacks() => Driver?.InvokeEntryCallbacks(this);
+        public void InvokeCallbacks() => Driver.InvokeEntryCallbacks(this);
 
-        public bool CheckForChanges() => Driver?.CheckEntryForChanges(this) ?? false;
+        public bool CheckForChanges() => Driver.CheckEntryForChanges(this);
 
-        public void RevertSettings() => Driver?.RevertEntry(this);
+        public void RevertSettings() => Driver.RevertEntry(this);
 
-        public void ToggleCategory(string identifier, bool show) => Driver?.ToggleEntryCategory(this, identifier, show);
+        public void ToggleCategory(string identifier, bool show) => Driver.ToggleEntryCategory(this, identifier, show);
 
         /// <summary>The control shown for a config entry, or null when the page has none for it.</summary>
         public SUiElement? GetWrappedElementForEntry(ConfigEntry entry) =>
@@ -89,8 +92,8 @@ public static partial class SettingsRegistry
             WrappedElement = wrappedElement;
             HeaderInfo = headerInfo;
             SpacingInfo = spacingInfo;
-            FallbackDriver?.CreateConfigSpacing(this);
-            FallbackDriver?.CreateConfigHeader(this);
+            FallbackDriver.CreateConfigSpacing(this);
+            FallbackDriver.CreateConfigHeader(this);
         }
 
         public ConfigEntry ConfigEntry { get; }
@@ -117,6 +120,6 @@ public static partial class SettingsRegistry
             }
         }
 
-        public void RefreshVisibility() => FallbackDriver?.RefreshConfigVisibility(this);
+        public void RefreshVisibility() => FallbackDriver.RefreshConfigVisibility(this);
     }
 }

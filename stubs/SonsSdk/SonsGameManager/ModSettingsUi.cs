@@ -32,16 +32,16 @@ public static partial class ModSettingsUi
         new(global::SUI.SUI.ColorFromString("#796C4E"),
             global::SUI.SUI.GetBackgroundSprite(EBackground.klei_btn_ui_hover), Image.Type.Sliced);
 
-    public static void Create() => SettingsRegistry.Driver?.CreatePanel();
+    public static void Create() => SettingsRegistry.Driver.CreatePanel();
 
     /// <summary>Opens the page of a mod; false when it could not be opened.</summary>
     public static bool TryOpen(string id, Action<bool> onClosed) =>
-        SettingsRegistry.Driver?.TryOpenPanel(id, onClosed) ?? false;
+        SettingsRegistry.Driver.TryOpenPanel(id, onClosed);
 
     /// <summary>Closes the open page and gives control back to its owner.</summary>
-    public static void Close() => SettingsRegistry.Driver?.ClosePanel(true);
+    public static void Close() => SettingsRegistry.Driver.ClosePanel(true);
 
-    public static void RevertSettings() => SettingsRegistry.Driver?.RevertPanel();
+    public static void RevertSettings() => SettingsRegistry.Driver.RevertPanel();
 
     /// <summary>Lets the driver see each frame while the panel exists (Escape closes the page).</summary>
     public static void SubscribeEvents()
@@ -50,5 +50,5 @@ public static partial class ModSettingsUi
         GlobalEvents.OnUpdate.Subscribe(Update);
     }
 
-    private static void Update() => SettingsRegistry.Driver?.UpdatePanel();
+    private static void Update() => SettingsRegistry.Driver.UpdatePanel();
 }
