@@ -15,6 +15,12 @@ public static partial class CustomBlueprintManager
 
     public static readonly Dictionary<int, ScrewStructureRegistration> LoadedObjects = new();
 
+    /// <summary>The recipes made for the loaded blueprints, by recipe id.</summary>
+    public static readonly Dictionary<int, StructureRecipe> ProcessedObjects = new();
+
+    /// <summary>When a blueprint's crafting node was made.</summary>
+    public static readonly RedLoader.MelonEvent<StructureCraftingNode> OnCraftingNodeCreated = new();
+
     /// <summary>On a dedicated server, materials are not processed.</summary>
     public static bool ServerMode => RedLoader.Utils.LoaderEnvironment.IsDedicatedServer;
 
@@ -29,6 +35,8 @@ public static partial class CustomBlueprintManager
     public static void OnGameActivated() => Driver.OnGameActivated();
 
     public static void TryRegister(ScrewStructureRegistration registration) => Driver.TryRegister(registration);
+
+    public static void SetupObjectAsCraftingNode(ScrewStructureRegistration registration) => Driver.SetupObjectAsCraftingNode(registration);
 
     public static bool AddRecipeToDatabase(StructureRecipe recipe) => Driver.AddRecipeToDatabase(recipe);
 
