@@ -737,4 +737,205 @@ namespace Dortelio.Sons
         public ItemModuleSnapshot Snapshot { get; }
         public int Count { get; }
     }
+
+    /// <summary>
+    /// Item registration state for mods. Planning reads the item catalog only; this build
+    /// registers no runtime items, so every published item is one the native database holds.
+    /// </summary>
+    public static class ItemRegistration
+    {
+        public const string ServiceKey = "solmerel.sons.itemRegistration";
+        private static readonly object SyncRoot = new object();
+        private static readonly IReadOnlyList<string> DefinitionKindNames = Array.AsReadOnly(
+            Enum.GetNames(typeof(ItemRegistrationKind)));
+        private static readonly IReadOnlyList<string> AssetReferenceKindNames = Array.AsReadOnly(new[] { "none" });
+        private static ItemRegistrationSnapshot _state;
+        private static bool _initialized;
+
+        public static bool RuntimeItemRegistrationEnabled
+        {
+            get { return false; }
+        }
+
+        public static IReadOnlyList<string> SupportedDefinitionKinds
+        {
+            get { return DefinitionKindNames; }
+        }
+
+        public static IReadOnlyList<string> SupportedAssetReferenceKinds
+        {
+            get { return AssetReferenceKindNames; }
+        }
+
+        public static ItemRegistrationSnapshot State
+        {
+            get
+            {
+                lock (SyncRoot)
+                {
+                    return _state ??= ItemRegistrationSnapshot.CreateUnknown();
+                }
+            }
+        }
+
+        internal static void Initialize()
+        {
+            // Guarded so the scene and world handlers are subscribed only once.
+            if (_initialized)
+            {
+                return;
+            }
+
+            _initialized = true;
+            GameRuntime.SceneChanged += (SceneEvent _) => Refresh();
+            GameRuntime.WorldChanged += (WorldEvent _) => Refresh();
+            Publish(ItemRegistrationSnapshot.CreateUnknown());
+        }
+
+        public static ItemRegistrationSnapshot Refresh()
+        {
+            GameState game = GameRuntime.State;
+            ItemCatalogSnapshot catalog = ItemCatalog.Catalog;
+            var catalogReady = catalog != null && catalog.Ready;
+            var unknown = ItemRegistrationSnapshot.CreateUnknown();
+            var value = new ItemRegistrationSnapshot(
+                ServiceKey,
+                DateTimeOffset.UtcNow.ToString("O"),
+                catalogReady,
+                catalog == null ? "PENDING" : (catalogReady ? "READY" : catalog.Status),
+                catalog == null
+                    ? "Sons item catalog has not refreshed yet."
+                    : (catalogReady
+                        ? "Item registration planning is available through the Dortelio item catalog."
+                        : catalog.Detail),
+                game == null ? "" : game.SceneName,
+                game == null ? "" : game.SceneKind,
+                game != null && game.IsInWorld,
+                catalogReady,
+                catalog == null ? "PENDING" : catalog.Status,
+                catalog == null ? 0 : catalog.PublishedItemCount,
+                true,
+                RuntimeItemRegistrationEnabled,
+                Array.Empty<CustomItemDefinitionSnapshot>(),
+                0,
+                SupportedDefinitionKinds,
+                SupportedAssetReferenceKinds,
+                unknown.MaxRegisteredItemDefinitionCount,
+                unknown.MaxItemKeyLength,
+                unknown.MaxDisplayNameLength,
+                0,
+                0,
+                0,
+                unknown.LastPlanKind,
+                unknown.LastPlanStatus,
+                unknown.LastPlanDetail,
+                unknown.LastPlanReason,
+                "",
+                "",
+                0,
+                0);
+            Publish(value);
+            return value;
+        }
+
+        private static void Publish(ItemRegistrationSnapshot snapshot)
+        {
+            lock (SyncRoot)
+            {
+                _state = snapshot ?? ItemRegistrationSnapshot.CreateUnknown();
+                Dortelio.Loader.Modding.SetService(ServiceKey, _state);
+            }
+        }
+
+        /// <summary>
+        /// True while the native database publishes this exact definition object under its id.
+        /// </summary>
+        internal static bool IsPublishedRuntimeItem(GCore.ItemData item)
+        {
+            if (!Crafting.CraftExecutionLive(item) || item._id <= 0)
+            {
+                return false;
+            }
+
+            var published = GCore.ItemDatabaseManager.ItemById(item._id);
+            return Crafting.CraftExecutionLive(published) && published.Pointer == item.Pointer;
+        }
+
+        /// <summary>
+        /// A module matches a record when the record's module id names the module's own built-in
+        /// family. Modules outside the ten supported families match nothing.
+        /// </summary>
+        internal static bool NativeModuleRecordMatches(ItemInstanceModule module, ItemInstanceModule.SaveData record)
+        {
+            if (module == null || module.WasCollected || record == null || record.WasCollected)
+            {
+                return false;
+            }
+
+            return ModuleFamily(module) is { } family && (int)family == record.ModuleId;
+        }
+
+        /// <summary>
+        /// Checks an item instance's module composition: a live instance whose definition is
+        /// current, one to ten modules, each of a supported family and none repeated. With
+        /// requirePublished the definition must also be published (see IsPublishedRuntimeItem).
+        /// </summary>
+        internal static bool ValidateAuthoredModuleInstance(ItemInstance instance, bool requirePublished, out string status)
+        {
+            if (instance == null || instance.WasCollected || instance._itemID <= 0)
+            {
+                status = "A live native item instance is required.";
+                return false;
+            }
+
+            var definition = instance.Data;
+            if (!Crafting.CraftExecutionLive(definition) || definition.Id != instance._itemID)
+            {
+                status = "The item instance's native definition is unavailable or changed.";
+                return false;
+            }
+
+            if (requirePublished && !IsPublishedRuntimeItem(definition))
+            {
+                status = "The item definition is not published in the current native database.";
+                return false;
+            }
+
+            var modules = instance._modules;
+            if (modules == null || modules.WasCollected || modules.Count > 10)
+            {
+                status = "The item instance's module list is unavailable or exceeds ten modules.";
+                return false;
+            }
+
+            var seen = new HashSet<ItemInstance.ItemInstanceModuleType>();
+            for (var index = 0; index < modules.Count; index++)
+            {
+                var module = modules[index];
+                if (module == null || module.WasCollected || ModuleFamily(module) is not { } family || !seen.Add(family))
+                {
+                    status = "The item instance carries an unsupported or repeated module.";
+                    return false;
+                }
+            }
+
+            status = "The item instance's modules are supported built-in families.";
+            return true;
+        }
+
+        private static ItemInstance.ItemInstanceModuleType? ModuleFamily(ItemInstanceModule module)
+        {
+            if (module.TryCast<BloodRevealItemInstanceModule>() != null) return ItemInstance.ItemInstanceModuleType.BloodReveal;
+            if (module.TryCast<DismemberedLimbItemInstanceModule>() != null) return ItemInstance.ItemInstanceModuleType.DismemberedLimb;
+            if (module.TryCast<GPSLocatorItemInstanceModule>() != null) return ItemInstance.ItemInstanceModuleType.GPSLocator;
+            if (module.TryCast<PerishableItemInstanceModule>() != null) return ItemInstance.ItemInstanceModuleType.Perishable;
+            if (module.TryCast<RangedWeaponItemInstanceModule>() != null) return ItemInstance.ItemInstanceModuleType.RangedWeapon;
+            if (module.TryCast<StructureElementItemInstanceModule>() != null) return ItemInstance.ItemInstanceModuleType.StructureElement;
+            if (module.TryCast<VisualVariantItemInstanceModule>() != null) return ItemInstance.ItemInstanceModuleType.VisualVariant;
+            if (module.TryCast<VolumeContainerItemInstanceModule>() != null) return ItemInstance.ItemInstanceModuleType.VolumeContainer;
+            if (module.TryCast<ItemPlatingItemInstanceModule>() != null) return ItemInstance.ItemInstanceModuleType.ItemPlating;
+            if (module.TryCast<ArrowUpgradeItemInstanceModule>() != null) return ItemInstance.ItemInstanceModuleType.ArrowUpgrade;
+            return null;
+        }
+    }
 }

@@ -2,12 +2,12 @@
 #nullable disable
 namespace Construction.Multiplayer
 {
-    public partial class FreeFormSystemNetworkProxyClient : global::Il2CppSystem.Object
+    public partial class FreeFormSystemNetworkProxyClient : global::UnityEngine.MonoBehaviour
     {
         public FreeFormSystemNetworkProxyClient(nint pointer) : base(pointer) { }
         public FreeFormSystemNetworkProxyClient() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void RequestAllStructuresData() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LateUpdate() {  }
-        public static object LocallyAnticipatedStructures { get; set; }
+        public static global::LocallyAnticipatedStructures LocallyAnticipatedStructures { get; set; }
     }
 }

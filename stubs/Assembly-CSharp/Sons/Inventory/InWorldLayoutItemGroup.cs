@@ -10,8 +10,8 @@ namespace Sons.Inventory
         public int _itemId;
         public bool _validateArrowType;
         public bool _mustBeFacingInteraction;
-        public object _facingThreshold;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _interactionCollider;
+        public float _facingThreshold;
+        public global::UnityEngine.Collider _interactionCollider;
         public bool _disableInteraction;
         public bool _bypassPlayerInventoryUpdate;
         public bool _forceEquip;

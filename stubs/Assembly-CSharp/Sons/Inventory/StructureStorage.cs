@@ -12,6 +12,6 @@ namespace Sons.Inventory
         public global::Il2CppSystem.Func<global::Sons.Inventory.ItemInstance, bool> ValidateItemPlacementCallback { get; set; }
         public int StorageSlotIndex { get; set; }
         public global::Il2CppSystem.Action<int> OnStorageContentsChanged { get; set; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object ValidateItemPlacement(global::Sons.Inventory.ItemInstance arg0) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool ValidateItemPlacement(global::Sons.Inventory.ItemInstance arg0) {  return default!; }
     }
 }

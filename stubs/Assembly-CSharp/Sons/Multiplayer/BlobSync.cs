@@ -6,7 +6,7 @@ namespace Sons.Multiplayer
     {
         public BlobSync(nint pointer) : base(pointer) { }
         public BlobSync() : base(global::System.IntPtr.Zero) { }
-        public static object Transport { get; set; }
-        public static object ChannelSerializer { get; set; }
+        public static global::Sons.BlobNetworking.BlobTransport Transport { get; set; }
+        public static global::Il2CppSystem.Collections.Generic.Dictionary<byte, global::Il2CppSystem.Object> ChannelSerializer { get; set; }
     }
 }
