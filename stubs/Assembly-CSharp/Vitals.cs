@@ -18,7 +18,7 @@ public partial class Vitals : global::UnityEngine.MonoBehaviour
     public global::FullnessStat _fullness;
     public global::RestedStat _rested;
     public global::Sons.Items.Core.StatRecipe _activeCookingBuffRecipe;
-    public object _cookingRecipeDatabase;
+    public global::Sons.Items.Core.StatRecipeDatabase _cookingRecipeDatabase;
     public float _hydrationDrainBuffModifier;
     public float _fullnessDrainBuffModifier;
     public float _restedDrainBuffModifier;

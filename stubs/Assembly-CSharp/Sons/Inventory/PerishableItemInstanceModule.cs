@@ -15,7 +15,7 @@ namespace Sons.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Inventory.ItemInstanceModule.SaveData GetSaveData() {  return default!; }
         public object _itemObject;
         public new int ItemId { get; set; }
-        public global::Il2CppSystem.Object _data;
+        public global::Sons.Items.Core.PerishableItemData _data;
         public global::Sons.Items.Core.PerishableItemData.StateData CurrentStateData { get; set; }
         public float TimeRemainingInState { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public new void Update() {  }

@@ -26,10 +26,9 @@ namespace Sons.Items.Core
         public bool _hasFirstLook;
         public bool _playFirstLookAtBeforeEveryEquip;
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<global::Sons.Items.Core.AnimatorVariables> _equippedAnimVars;
-        public static global::Sons.Items.Core.StatEffect.Types Types { get; set; }
-        public global::Sons.Items.Core.ArrowUpgradeItemData.Type _type;
-        public object _volumeContainerData;
-        public object _perishableData;
+        public global::Sons.Items.Core.ItemData.Types _type;
+        public global::Sons.Items.Core.VolumeContainerItemData _volumeContainerData;
+        public global::Sons.Items.Core.PerishableItemData _perishableData;
         public bool _isVolumeContainer;
         public bool _isPerishable;
         public global::UnityEngine.Object _pickupPrefab;
@@ -45,6 +44,6 @@ namespace Sons.Items.Core
         public bool IsPerishable { get; set; }
         public bool CanBePlated { get; set; }
         public bool HasVisualVariant { get; set; }
-        public global::Il2CppSystem.Object _usedStatEffect;
+        public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Sons.Items.Core.StatEffect> _usedStatEffect;
     }
 }

@@ -6,6 +6,6 @@ namespace Sons.Items.Core
     {
         public ItemDatabase(nint pointer) : base(pointer) { }
         public ItemDatabase() : base(global::System.IntPtr.Zero) { }
-        public object _statRecipesData;
+        public global::Sons.Items.Core.StatRecipeDatabase _statRecipesData;
     }
 }

@@ -6,6 +6,6 @@ namespace Sons.Items.Core
     {
         public ItemType(nint pointer) : base(pointer) { }
         public ItemType() : base(global::System.IntPtr.Zero) { }
-        public static global::Sons.Items.Core.ArrowUpgradeItemData.Type edible;
+        public static global::Sons.Items.Core.ItemData.Types edible = global::Sons.Items.Core.ItemData.Types.Edible;
     }
 }

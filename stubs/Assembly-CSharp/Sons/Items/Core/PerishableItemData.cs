@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Items.Core
 {
-    public partial class PerishableItemData : global::Il2CppSystem.Object
+    public partial class PerishableItemData : global::UnityEngine.ScriptableObject
     {
         public PerishableItemData(nint pointer) : base(pointer) { }
         public PerishableItemData() : base(global::System.IntPtr.Zero) { }

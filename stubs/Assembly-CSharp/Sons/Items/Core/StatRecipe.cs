@@ -11,6 +11,6 @@ namespace Sons.Items.Core
         public static float CookingBuffDurationToSeconds { get; set; }
         public bool _isACookingBuff;
         public float _cookingBuffDuration;
-        public object _hashId;
+        public int _hashId;
     }
 }

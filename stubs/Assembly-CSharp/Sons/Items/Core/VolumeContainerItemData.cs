@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Items.Core
 {
-    public partial class VolumeContainerItemData : global::Il2CppSystem.Object
+    public partial class VolumeContainerItemData : global::UnityEngine.ScriptableObject
     {
         public VolumeContainerItemData(nint pointer) : base(pointer) { }
         public VolumeContainerItemData() : base(global::System.IntPtr.Zero) { }
