@@ -467,7 +467,7 @@ public sealed class PlayerCarrier : IDisposable
         }
         for (var i = 0; i < _serverVitalStats.Length; i++)
         {
-            var expected = i switch
+            Stat expected = i switch
             {
                 0 => _serverVitals._health,
                 1 => _serverVitals._sickness,

@@ -538,10 +538,9 @@ public static partial class VehiclePreservation
             Require(
                 transformId != 0,
                 "A seated ghost transform replicator identity is unavailable.");
-            pairs.Add(new(
-                networkId,
-                vail.TryCast<global::Sons.AnimatorHelpers.Vail.VailAnimationFacade>() ?? throw new System.InvalidOperationException("A seated Vail facade is unavailable."),
-                transformId));
+            _ = vail.TryCast<global::Sons.AnimatorHelpers.Vail.VailAnimationFacade>() ?? throw new System.InvalidOperationException("A seated Vail facade is unavailable.");
+            // A retained occupant is paired with itself, as ResolveOccupant pairs a named one.
+            pairs.Add(new(entity, entity));
             return entity;
         }
         for (var slot = 0; slot < 4; slot++)
