@@ -15,7 +15,7 @@ namespace Sons.Gameplay
         public bool _distanceActivated;
         public bool _setToKinematic;
         public int _currentZoomLevel;
-        public object _terrainAudioType;
+        public global::TerrainUtils.AudioTextureType _terrainAudioType;
         public global::UnityEngine.Quaternion _activeWaterLevelSensorOffsetRotation;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EnableShoveInteractions() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DisableShoveInteractions() {  }
