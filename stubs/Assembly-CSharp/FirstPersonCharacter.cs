@@ -48,12 +48,12 @@ public partial class FirstPersonCharacter : global::UnityEngine.MonoBehaviour
     public global::UnityEngine.Object setup;
     public float crouchHeight;
     public float _crouchColliderCenter;
-    public global::Il2CppSystem.Object _swimmingJumpTimer;
+    public global::Endnight.Utilities.Timer.AutoTimer _swimmingJumpTimer;
     public bool _blockWaterJump;
     public float _swimSpeed;
     public float _swimSpeedMultiplier;
-    public object maxDiveVelocity;
-    public object _edgeWaterJumpMultiplier;
+    public float maxDiveVelocity;
+    public float _edgeWaterJumpMultiplier;
     public float _walkSpeed;
     public float _runSpeed;
     public float _strafeSpeed;
@@ -91,7 +91,7 @@ public partial class FirstPersonCharacter : global::UnityEngine.MonoBehaviour
     public bool _forceStopRun;
     public bool doingClampInput;
     public bool _terrainColliderContact;
-    public object _velocity;
+    public global::UnityEngine.Vector3 _velocity;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FixedUpdate() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetTargetVelocity() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnJumpInput(bool arg0) {  }
