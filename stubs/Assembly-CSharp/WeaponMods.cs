@@ -4,7 +4,7 @@ public partial class WeaponMods : global::UnityEngine.MonoBehaviour
 {
     public WeaponMods(nint pointer) : base(pointer) { }
     public WeaponMods() : base(global::System.IntPtr.Zero) { }
-    public object _modLocations;
+    public global::Il2CppSystem.Collections.Generic.List<global::WeaponMods.ModLink> _modLocations;
     public int Count { get; set; }
     public int Length { get; set; }
     public global::WeaponMods this[int index] { get => default!; set { } }

@@ -1,8 +1,5 @@
 using System;
 using System.Threading;
-using RFG.BulletBallistics;
-using Sons.Gameplay.Player;
-using Sons.Gui.Hud;
 using Sons.Items;
 using Sons.Wearable;
 using Sons.Wearable.Armour;

@@ -1,5 +1,4 @@
 using System;
-using Endnight.Rendering;
 using Il2CppInterop.Runtime.InteropTypes;
 using Sons.Weapon;
 using UnityEngine;

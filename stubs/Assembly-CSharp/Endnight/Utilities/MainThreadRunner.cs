@@ -9,8 +9,8 @@ namespace Endnight.Utilities
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void RemoveFromUpdate(ref int arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void RemoveFromFixedUpdate(ref int arg0) {  }
         public static global::Endnight.Utilities.MainThreadRunner _instance;
-        public object _fixedUpdateActions;
-        public object _fixedUpdateActionKeys;
+        public global::Il2CppSystem.Collections.Generic.List<global::Endnight.Utilities.MainThreadRunner.ActionLink> _fixedUpdateActions;
+        public global::Il2CppSystem.Collections.Generic.List<int> _fixedUpdateActionKeys;
         public partial class ActionLink : global::Il2CppSystem.Object
         {
             public ActionLink(nint pointer) : base(pointer) { }

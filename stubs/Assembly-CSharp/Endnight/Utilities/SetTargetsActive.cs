@@ -2,12 +2,12 @@
 #nullable disable
 namespace Endnight.Utilities
 {
-    public partial class SetTargetsActive : global::Il2CppSystem.Object
+    public partial class SetTargetsActive : global::UnityEngine.MonoBehaviour
     {
         public SetTargetsActive(nint pointer) : base(pointer) { }
         public SetTargetsActive() : base(global::System.IntPtr.Zero) { }
-        public object _targets;
-        public object _triggerEvent;
+        public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.GameObject> _targets;
+        public global::Endnight.Utilities.SetTargetsActive.Events _triggerEvent;
         public bool _mirrorTrigger;
     }
 }

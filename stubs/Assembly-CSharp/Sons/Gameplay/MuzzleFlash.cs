@@ -7,13 +7,13 @@ namespace Sons.Gameplay
         public MuzzleFlash(nint pointer) : base(pointer) { }
         public MuzzleFlash() : base(global::System.IntPtr.Zero) { }
         public global::UnityEngine.GameObject _particlesInstance;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _particlesPrefab;
+        public global::UnityEngine.GameObject _particlesPrefab;
         public bool _hideTempVisual;
         public bool _attached;
         public bool _linkedDestroy;
         public bool _autoFire;
         public float _particleLifetime;
         public float _detachAfter;
-        public object _tempVisual;
+        public global::UnityEngine.GameObject _tempVisual;
     }
 }

@@ -7,7 +7,7 @@ namespace Sons.Inventory
         public ItemInstanceManager(nint pointer) : base(pointer) { }
         public ItemInstanceManager() : base(global::System.IntPtr.Zero) { }
         public global::Il2CppSystem.Collections.Generic.Dictionary<int, global::Sons.Inventory.ItemInstanceManager.Items> _itemsMap;
-        public global::Il2CppSystem.Action ItemsRemovedEvent { get; set; }
+        public global::Il2CppSystem.Action<int, int> ItemsRemovedEvent { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object TryAddItems(int arg0, int arg1, bool arg2) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryAddItem(global::Sons.Inventory.ItemInstance arg0, bool arg1) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int RemoveItems(int arg0, int arg1, bool arg2) {  return default!; }

@@ -17,7 +17,7 @@ namespace Sons.Player
         public global::UnityEngine.GameObject _playerBase;
         public global::Sons.Animation.AnimationEventReceiver _playerAnimEventReceiver;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void MatchLocalTransforms(global::UnityEngine.Transform arg0, global::UnityEngine.Transform arg1) {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppSystem.Object GetPropDefinitionForItem(int arg0, object arg1) {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Player.InventoryProps.PropDefinition GetPropDefinitionForItem(int arg0, object arg1) {  return default!; }
         public global::Il2CppSystem.Action<int, bool> OnHeldItemRemoved { get; set; }
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Player.InventoryProps.PropDefinition> _propDefinitions;
         public global::Il2CppSystem.Action<global::UnityEngine.GameObject, global::Sons.Player.InventoryProps.PropDefinition, global::Sons.Inventory.ItemInstance> OnHeldItemInitialized { get; set; }

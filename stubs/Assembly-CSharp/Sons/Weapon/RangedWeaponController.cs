@@ -28,10 +28,10 @@ namespace Sons.Weapon
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsLocalPlayer() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsItemIdle() {  return default!; }
         public global::UnityEngine.Animator _playerAnimator;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _muzzleFlashPrefab;
-        public object _muzzleFlashInstance;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _ammoSpawn;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase _ammoEmpty;
+        public global::Sons.Gameplay.MuzzleFlash _muzzleFlashPrefab;
+        public global::Sons.Gameplay.MuzzleFlash _muzzleFlashInstance;
+        public global::UnityEngine.GameObject _ammoSpawn;
+        public global::UnityEngine.GameObject _ammoEmpty;
         public string _gunShotAudioEvent;
         public global::UnityEngine.Vector3 _casingVelocity;
         public global::UnityEngine.Vector3 _casingAngularVelocity;

@@ -6,10 +6,10 @@ namespace Sons.Wearable.Armour
     {
         public PlayerArmourSystem(nint pointer) : base(pointer) { }
         public PlayerArmourSystem() : base(global::System.IntPtr.Zero) { }
-        public object _armourSlotOrder;
+        public global::Il2CppSystem.Collections.Generic.List<global::WearableSlots> _armourSlotOrder;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Wearable.Armour.PlayerArmourSystem.ArmourSlotData> _armourSlotData;
-        public object _goldenArmourGeneralDamageMultiplier;
-        public object _goldenArmourDemonicDamageMultiplier;
+        public float _goldenArmourGeneralDamageMultiplier;
+        public float _goldenArmourDemonicDamageMultiplier;
         public int _nextAvailableArmourSlotIndex;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryUnequipSlot(global::WearableSlots arg0, bool destroy) {  return default!; }
         public global::Sons.Wearable.Clothing.PlayerClothingSystem _clothingSystem;

@@ -16,7 +16,7 @@ namespace TheForest.Items.Inventory
         public object _equipSequenceRight;
         public bool _IsThrowing_k__BackingField;
         public bool _IsInQuickSelect_k__BackingField;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetEquipped(int arg0, out object arg1) { arg1 = default!; return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetEquipped(int arg0, out global::Sons.Inventory.ItemInstance arg1) { arg1 = default!; return default!; }
         public global::Sons.Inventory.ItemInstanceManager _itemInstanceManager;
         public global::UnityEngine.Events.UnityEvent<global::Sons.Inventory.ItemInstance, int> OnItemRemovedEvent { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool AddItem(int arg0, int arg1, bool arg2, bool arg3, global::Sons.Inventory.ItemInstance arg4) {  return default!; }
