@@ -5,7 +5,7 @@ public partial class AnimationSyncData : global::Il2CppSystem.Object
     public AnimationSyncData(nint pointer) : base(pointer) { }
     public AnimationSyncData() : base(global::System.IntPtr.Zero) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool Validate(global::UnityEngine.Animator arg0, global::UnityEngine.Animator arg1, ref string arg2) {  return default!; }
-    public object _syncParameters;
+    public global::Il2CppSystem.Collections.Generic.List<string> _syncParameters;
     public int _driverLayer;
     public int _driverState;
     public int _targetLayer;

@@ -103,7 +103,7 @@ public partial class PlayerAnimatorControl : global::UnityEngine.MonoBehaviour
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void cancelAnimatorActions() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void GetWaterLevel(ref float arg0, ref global::UnityEngine.Vector3 arg1, ref global::UnityEngine.Vector3 arg2) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int smoothEnableLayerNew(global::Il2CppSystem.Collections.IEnumerator arg0) {  return default!; }
-    public object OnActionInterrupted { get; set; }
+    public global::Il2CppSystem.Action OnActionInterrupted { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppSystem.Collections.IEnumerator smoothEnableLayerNew(int arg0) {  return default!; }
     public partial class _FinalizeSledding_d__393 : global::Il2CppSystem.Object
     {

@@ -16,4 +16,5 @@ public enum StrictCombatAmmoProjectionStatus
     UnsupportedContext,
     Busy,
     MutationUncertain,
+    Failed,
 }

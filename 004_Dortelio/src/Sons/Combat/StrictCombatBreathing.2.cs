@@ -15,6 +15,7 @@ public enum StrictCombatBreathingProjectionStatus
     UnsupportedContext,
     Busy,
     MutationUncertain,
+    InjectionFailed,
 }
 
 /// <summary>

@@ -187,7 +187,7 @@ public static class StrictCombatBreathingProtocol
             || !StrictCombatProtocol.IsValidReceipt(receipt)
             || (breathing.IsProvisioned
                 && (receipt.State.LifeGeneration == 0
-                    || receipt.State.LifeStage == StrictCombatLifeStage.Unknown)))
+                    || receipt.State.LifeStage == StrictCombatLifeStage.Uninitialized)))
             return false;
         var output = destination[..ReceiptLength];
         output.Clear();
@@ -232,7 +232,7 @@ public static class StrictCombatBreathingProtocol
             state = StrictCombatOwnedBreathingState.Unprovisioned;
         }
         else if (parsed.State.LifeGeneration == 0
-                 || parsed.State.LifeStage == StrictCombatLifeStage.Unknown
+                 || parsed.State.LifeStage == StrictCombatLifeStage.Uninitialized
                  || !StrictCombatOwnedBreathingState.TryCreate(
                  BinaryPrimitives.ReadUInt64LittleEndian(source[8..]),
                  BitConverter.Int64BitsToDouble(BinaryPrimitives.ReadInt64LittleEndian(source[16..])),

@@ -2329,20 +2329,20 @@ public sealed class StrictCombatClient
             if (barrier == null || barrier.IsRetired)
             { ClearWeaponInput(); return _weaponInputStatus = StrictCombatWeaponInputStatus.BarrierRequired; }
             if (!barrier.Capture.IsHeldCurrent(in binding, in state, true))
-            { ClearWeaponInput(); return _weaponInputStatus = StrictCombatWeaponInputStatus.UnsupportedContext; }
+            { ClearWeaponInput(); return _weaponInputStatus = StrictCombatWeaponInputStatus.ContextChanged; }
             if (!_hasWeaponInput) return _weaponInputStatus = StrictCombatWeaponInputStatus.Ready;
             // A clock that goes backwards also expires the input.
             if (now < _weaponInputStarted || now - _weaponInputStarted >= WeaponInputLifetimeMs)
             { ClearWeaponInput(); return _weaponInputStatus = StrictCombatWeaponInputStatus.Expired; }
             if (!WeaponInputMatches(in binding, in state, now) ||
                 !barrier.Capture.CanReadInput(_weaponInputAction, in binding, in state))
-            { ClearWeaponInput(); return _weaponInputStatus = StrictCombatWeaponInputStatus.UnsupportedContext; }
+            { ClearWeaponInput(); return _weaponInputStatus = StrictCombatWeaponInputStatus.ContextChanged; }
             Vector3 direction = _weaponInputDirection;
             StrictCombatAction action = _weaponInputAction;
             // The buffered input must also match _state, not just the snapshot read above.
             if (!_state.HasBinding || !_state.HasSnapshot ||
                 !WeaponInputMatches(_state.Binding, _state.Snapshot, now))
-            { ClearWeaponInput(); return _weaponInputStatus = StrictCombatWeaponInputStatus.UnsupportedContext; }
+            { ClearWeaponInput(); return _weaponInputStatus = StrictCombatWeaponInputStatus.ContextChanged; }
             if (!_state.TryBegin(action, now, direction.x, direction.y, direction.z))
                 return _weaponInputStatus = StrictCombatWeaponInputStatus.Rejected;
             // Fire intents are remembered for shot presentation before the buffer is cleared.

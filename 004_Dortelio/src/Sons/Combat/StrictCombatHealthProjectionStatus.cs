@@ -16,4 +16,5 @@ public enum StrictCombatHealthProjectionStatus
     NativeStateUnavailable,
     Busy,
     MutationUncertain,
+    Failed,
 }

@@ -49,7 +49,7 @@ public readonly struct StrictCombatImpactAudio
         ImpactSequence != 0UL && float.IsFinite(Position.X) &&
         float.IsFinite(Position.Y) && float.IsFinite(Position.Z) &&
         Sound >= BallisticImpactSound.HardSurface &&
-        Sound <= BallisticImpactSound.SoftSurface;
+        Sound <= BallisticImpactSound.Wood;
 }
 
 public static class StrictCombatImpactAudioProtocol

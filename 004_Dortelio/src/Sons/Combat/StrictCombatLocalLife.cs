@@ -798,7 +798,7 @@ namespace Dortelio.Sons.Combat
                     // at least 1 s after going down.
                     if (state.LifeStage == StrictCombatLifeStage.Dead) return StrictCombatLocalLifeStatus.RespawnRequired;
                     return !_controlsRepeated ? StrictCombatLocalLifeStatus.Pending :
-                        _wrote ? StrictCombatLocalLifeStatus.Applied :
+                        _wrote ? StrictCombatLocalLifeStatus.Presented :
                         StrictCombatLocalLifeStatus.AlreadyCurrent;
                 }
 
@@ -864,7 +864,7 @@ namespace Dortelio.Sons.Combat
                 }
                 RequireCurrent();
                 return _phase != Phase.Alive ? StrictCombatLocalLifeStatus.Pending :
-                    _wrote ? StrictCombatLocalLifeStatus.Applied :
+                    _wrote ? StrictCombatLocalLifeStatus.Presented :
                     StrictCombatLocalLifeStatus.AlreadyCurrent;
             }
             catch (Exception)

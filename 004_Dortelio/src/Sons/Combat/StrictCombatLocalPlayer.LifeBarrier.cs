@@ -47,7 +47,7 @@ internal sealed partial class StrictCombatLocalPlayer
                         in binding,
                         in state,
                         frame)
-                    ? StrictCombatHealthProjectionStatus.AlreadyApplied
+                    ? StrictCombatHealthProjectionStatus.AlreadyCurrent
                     : StrictCombatHealthProjectionStatus.Unavailable;
             }
             if (!owner.IsCurrentHealthProjection(

@@ -412,7 +412,7 @@ internal sealed class StrictCombatLocalWeapon
             if (_ammo._currentCount == state.Magazine)
             {
                 return owner.IsCurrentAmmoProjection(this, barrier, in binding, in state, frame)
-                    ? StrictCombatAmmoProjectionStatus.AlreadyProjected
+                    ? StrictCombatAmmoProjectionStatus.AlreadyCurrent
                     : StrictCombatAmmoProjectionStatus.Unavailable;
             }
             if (!owner.IsCurrentAmmoProjection(this, barrier, in binding, in state, frame))

@@ -16,4 +16,5 @@ public enum StrictCombatRebreatherProjectionStatus
     UnsupportedContext,
     Busy,
     MutationUncertain,
+    Failed,
 }

@@ -60,7 +60,7 @@ namespace Dortelio.Sons.Combat
                 includeWear && rebreather.IsProvisioned && !rebreather.HasWearState ||
                 !StrictCombatProtocol.IsValidReceipt(receipt) ||
                 rebreather.IsProvisioned &&
-                    (receipt.State.LifeGeneration == 0 || receipt.State.LifeStage == StrictCombatLifeStage.Unavailable))
+                    (receipt.State.LifeGeneration == 0 || receipt.State.LifeStage == StrictCombatLifeStage.Uninitialized))
                 return false;
 
             Span<byte> value = destination.Slice(0, ReceiptLength);
@@ -173,7 +173,7 @@ namespace Dortelio.Sons.Combat
             {
                 // Repeats the writer's precondition on the nested receipt's life state.
                 if (readReceipt.State.LifeGeneration == 0 ||
-                    readReceipt.State.LifeStage == StrictCombatLifeStage.Unavailable)
+                    readReceipt.State.LifeStage == StrictCombatLifeStage.Uninitialized)
                     return false;
                 ulong revision = BinaryPrimitives.ReadUInt64LittleEndian(
                     source.Slice(HeaderSize + 4));

@@ -97,7 +97,7 @@ namespace Dortelio.Sons.Combat
             (byte)Result <= 8 &&
             Resources != null &&
             (!Resources.IsProvisioned || CurrentLifeGeneration != 0) &&
-            (Result != StrictCombatRebreatherRefillResult.Refilled ||
+            (Result != StrictCombatRebreatherRefillResult.Accepted ||
                 CurrentLifeGeneration == Request.LifeGeneration &&
                 Resources.IsProvisioned &&
                 Request.ExpectedRevision < ulong.MaxValue &&

@@ -91,7 +91,7 @@ namespace Dortelio.Sons.Combat
             Resources != null &&
             (!Resources.IsProvisioned ||
                 (CurrentLifeGeneration != 0 && Resources.HasWearState)) &&
-            (Result != StrictCombatRebreatherWearResult.Changed ||
+            (Result != StrictCombatRebreatherWearResult.Accepted ||
                 CurrentLifeGeneration == Request.LifeGeneration &&
                 Resources.IsProvisioned &&
                 Resources.IsWorn == Request.IsWorn &&

@@ -110,14 +110,14 @@ public readonly struct StrictCombatRespawnReport
     public Guid OperationId { get; }
     public StrictCombatRespawnPlacement Placement { get; }
     /// <summary>
-    /// Relies on the placement enum declaring AlreadyVisible through Teleported as one contiguous
+    /// Relies on the placement enum declaring Placed through Uncertain as one contiguous
     /// range.
     /// </summary>
     public bool IsValid =>
         Request.IsValid &&
         OperationId != Guid.Empty &&
-        Placement is >= StrictCombatRespawnPlacement.AlreadyVisible and
-            <= StrictCombatRespawnPlacement.Teleported;
+        Placement is >= StrictCombatRespawnPlacement.Placed and
+            <= StrictCombatRespawnPlacement.Uncertain;
 }
 
 public readonly struct StrictCombatRespawnOutcome
@@ -145,15 +145,15 @@ public readonly struct StrictCombatRespawnOutcome
         {
             if (!Request.IsValid || OperationId == Guid.Empty ||
                 Result is < StrictCombatRespawnResult.Committed or
-                > StrictCombatRespawnResult.Cancelled) return false;
+                > StrictCombatRespawnResult.Uncertain) return false;
 
-            // Builds an Applied Respawn receipt so the shared receipt validation also checks
+            // Builds an Accepted Respawn receipt so the shared receipt validation also checks
             // State.
             var receipt = new StrictCombatReceipt(
                 Request.Binding.Epoch,
                 1UL,
                 StrictCombatAction.Respawn,
-                StrictCombatResult.Applied,
+                StrictCombatResult.Accepted,
                 0UL,
                 State);
             if (!StrictCombatProtocol.IsValidReceipt(in receipt)) return false;

@@ -16,4 +16,5 @@ public enum StrictCombatWeaponInputStatus
     ContextChanged,
     WrongThread,
     BarrierRequired,
+    Rejected,
 }

@@ -10,7 +10,7 @@ namespace Sons.Gui
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object SetShowHud(bool arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object SetShowInWorldUi(bool arg0) {  return default!; }
         public static global::Sons.Gui.UiManager _instance;
-        public object _elements;
+        public global::Il2CppSystem.Collections.Generic.List<global::Sons.Gui.UiElement> _elements;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Gui.UiElement FindElement(string arg0, object arg1) {  return default!; }
     }
 }

@@ -6,7 +6,7 @@ namespace Sons.Input
     {
         public InputSystem(nint pointer) : base(pointer) { }
         public InputSystem() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void GetButtonDown(global::Sons.Input.InputSystem.Action arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetButtonDown(global::Sons.Input.InputSystem.Action arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GetState(object arg0) {  return default!; }
         public static global::Sons.Input.SonsInputMapping _sonsInputMapping;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object SetRangedWeaponAimingState(bool arg0) {  return default!; }
@@ -38,8 +38,8 @@ namespace Sons.Input
             public Actions() : base(global::System.IntPtr.Zero) { }
             public static global::Sons.Input.InputSystem.Action Run { get; set; }
             public static global::Sons.Input.InputSystem.Action Vertical { get; set; }
-            public static object PrimaryAction { get; set; }
-            public static object Reload { get; set; }
+            public static global::Sons.Input.InputSystem.Action PrimaryAction { get; set; }
+            public static global::Sons.Input.InputSystem.Action Reload { get; set; }
         }
         public partial class InputMapping : global::Il2CppSystem.Object
         {

@@ -63,7 +63,7 @@ namespace TheForest.Items.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool StashHeldItems(bool arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool EquipPreviousLeftHandItem() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool EquipPreviousRightHandItem() {  return default!; }
-        public object OnStashHeldItems { get; set; }
+        public global::Il2CppSystem.Action OnStashHeldItems { get; set; }
         public global::Il2CppSystem.Action<bool> OnRightHandItemLit { get; set; }
         public partial class _EquipSequence_d__190 : global::Il2CppSystem.Object
         {
