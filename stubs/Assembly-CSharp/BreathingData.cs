@@ -9,5 +9,5 @@ public partial class BreathingData : global::Il2CppSystem.Object
     public float CurrentRebreatherAir { get; set; }
     public float MaxLungAirCapacity { get; set; }
     public float CurrentLungAir { get; set; }
-    public object MaxLungAirCapacityFinal { get; set; }
+    public float MaxLungAirCapacityFinal { get; set; }
 }

@@ -4,5 +4,5 @@ public partial class ItemPlatingRendererUpdater : global::UnityEngine.MonoBehavi
 {
     public ItemPlatingRendererUpdater(nint pointer) : base(pointer) { }
     public ItemPlatingRendererUpdater() : base(global::System.IntPtr.Zero) { }
-    public object _renderers;
+    public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Renderer> _renderers;
 }

@@ -4,5 +4,5 @@ public partial class VisualVariantController : global::UnityEngine.MonoBehaviour
 {
     public VisualVariantController(nint pointer) : base(pointer) { }
     public VisualVariantController() : base(global::System.IntPtr.Zero) { }
-    public object _visuals;
+    public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::VisualVariantController.Visual> _visuals;
 }

@@ -226,7 +226,7 @@ public sealed class PlayerSurvivalSettings
             }
 
             // This order must match the property indexes, the encoded order and the mask bits.
-            var vitalStats = new[]
+            var vitalStats = new global::Sons.StatSystem.Stat[]
             {
                 vitals._health,
                 vitals._sickness,

@@ -12,4 +12,6 @@ public enum StrictCombatAction : byte
     Reload = 3,
     Fire = 4,
     ReadState = 5,
+    Respawn = 6,
+    Load = 7,
 }

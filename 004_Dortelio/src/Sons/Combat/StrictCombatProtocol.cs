@@ -51,7 +51,7 @@ public readonly struct StrictCombatIntent
             // TryReadIntent casts a raw byte to the action, so the range check is what rejects
             // unknown actions.
             if (Epoch == Guid.Empty || Sequence == 0 ||
-                Action < StrictCombatAction.ReadState || Action > StrictCombatAction.Load)
+                Action < StrictCombatAction.EquipPistol || Action > StrictCombatAction.Load)
             {
                 return false;
             }
@@ -505,7 +505,7 @@ public static class StrictCombatProtocol
     {
         // ShotPending and EffectFailed are only accepted as outcomes of Fire.
         if (value.Epoch == Guid.Empty || value.Sequence == 0 ||
-            value.Action < StrictCombatAction.ReadState ||
+            value.Action < StrictCombatAction.EquipPistol ||
             value.Action > StrictCombatAction.Load ||
             value.Result > StrictCombatResult.GenerationOverflow ||
             ((value.Result == StrictCombatResult.ShotPending ||
