@@ -16,7 +16,7 @@ namespace TheForest.Items.Inventory
         public object _equipSequenceRight;
         public bool _IsThrowing_k__BackingField;
         public bool _IsInQuickSelect_k__BackingField;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetEquipped(int arg0, out object arg1) { arg1 = default!; return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetEquipped(int arg0, out global::Sons.Inventory.ItemInstance arg1) { arg1 = default!; return default!; }
         public global::Sons.Inventory.ItemInstanceManager _itemInstanceManager;
         public global::UnityEngine.Events.UnityEvent<global::Sons.Inventory.ItemInstance, int> OnItemRemovedEvent { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool AddItem(int arg0, int arg1, bool arg2, bool arg3, global::Sons.Inventory.ItemInstance arg4) {  return default!; }
@@ -62,7 +62,7 @@ namespace TheForest.Items.Inventory
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool StashHeldItems(bool arg0) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool EquipPreviousLeftHandItem() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool EquipPreviousRightHandItem() {  return default!; }
-        public object OnStashHeldItems { get; set; }
+        public global::Il2CppSystem.Action OnStashHeldItems { get; set; }
         public global::Il2CppSystem.Action<bool> OnRightHandItemLit { get; set; }
         public partial class _EquipSequence_d__190 : global::Il2CppSystem.Object
         {
