@@ -8,12 +8,6 @@ namespace Bolt
         public NetworkTransform() : base(global::System.IntPtr.Zero) { }
         public global::Il2CppSystem.Object Clamper { get; set; }
         public static partial class __c { public static global::Il2CppSystem.Object __9__14_0; }
-        public partial class __c : global::Il2CppSystem.Object
-        {
-            public __c(nint pointer) : base(pointer) { }
-            public __c() : base(global::System.IntPtr.Zero) { }
-            public static global::Il2CppSystem.Delegate __9__14_0;
-        }
         public global::UnityEngine.Transform Simulate { get; set; }
         public global::UnityEngine.Transform Render { get; set; }
         public global::Bolt.DoubleBuffer<global::UnityEngine.Vector3> RenderDoubleBufferPosition { get; set; }

@@ -8,10 +8,8 @@ namespace Sons.Gameplay.ZipLines
         public ZiplineHook() : base(global::System.IntPtr.Zero) { }
         public global::UnityEngine.Rigidbody _rigidbody;
         public global::BoltEntity entity;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase OnDetached { get; set; }
         public global::Il2CppSystem.Action OnDetachRequested { get; set; }
         public global::Il2CppSystem.Delegate OnDetached { get; set; }
-        public global::Il2CppSystem.Object OnDetachRequested { get; set; }
         public float _delayImpactCheckTime;
         public global::UnityEngine.RigidbodyInterpolation _originalInterpolation;
         public bool HasReachedDestination { get; set; }
