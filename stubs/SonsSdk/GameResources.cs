@@ -18,8 +18,4 @@ public static partial class GameResources
     public static readonly Dictionary<string, TMP_FontAsset> Fonts = new();
 
     public static void Load() => RedLoader.FallbackDrivers.Invoke("SdkResources", "Load");
-
-    public static Material? GetMaterial(string name) => Materials.GetValueOrDefault(name);
-
-    public static TMP_FontAsset? GetFont(string name) => Fonts.GetValueOrDefault(name);
 }

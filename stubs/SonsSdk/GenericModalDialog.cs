@@ -42,17 +42,18 @@ public partial class GenericModalDialog : MonoBehaviour
     public event Action? OnOption3;
     public event Action? OnCancel;
 
-    /// <summary>The driver the SDK installed for dialogs.</summary>
-    public static ISdkModalDialogDriver? Driver { get; set; }
+    /// <summary>The dialog driver of the installed SDK lifecycle, else the host's fallback.</summary>
+    private static ISdkModalDialogDriver Driver =>
+        SdkEvents.LifecycleDriver?.Dialogs ?? RedLoader.FallbackDrivers.Create<ISdkModalDialogDriver>("ModalFallback");
 
-    public static void Setup() => Driver?.Setup();
+    public static void Setup() => Driver.Setup();
 
     /// <summary>Shows the shared dialog with this title and message.</summary>
-    public static GenericModalDialog? ShowDialog(string title, string message) => Driver?.Show(title, message);
+    public static GenericModalDialog? ShowDialog(string title, string message) => Driver.Show(title, message);
 
     public GenericModalDialog SetOption1(string text, Action action)
     {
-        Driver?.SetOption1(this, text, action);
+        Driver.SetOption1(this, text, action);
         return this;
     }
 
@@ -83,11 +84,11 @@ public partial class GenericModalDialog : MonoBehaviour
             _contentTextObject!.text = message;
     }
 
-    public void Option1Clicked() => Driver?.Complete(this, OnOption1!);
+    public void Option1Clicked() => Driver.Complete(this, OnOption1!);
 
-    public void Option2Clicked() => Driver?.Complete(this, OnOption2!);
+    public void Option2Clicked() => Driver.Complete(this, OnOption2!);
 
-    public void Option3Clicked() => Driver?.Complete(this, OnOption3!);
+    public void Option3Clicked() => Driver.Complete(this, OnOption3!);
 
-    public void CancelClicked() => Driver?.Complete(this, OnCancel!);
+    public void CancelClicked() => Driver.Complete(this, OnCancel!);
 }

@@ -7,8 +7,9 @@ namespace Sons.Gameplay.ZipLines
         public ZiplineHook(nint pointer) : base(pointer) { }
         public ZiplineHook() : base(global::System.IntPtr.Zero) { }
         public global::UnityEngine.Rigidbody _rigidbody;
-        public global::Il2CppSystem.Delegate OnDetached { get; set; }
+        public global::BoltEntity entity;
         public global::Il2CppSystem.Action OnDetachRequested { get; set; }
+        public global::Il2CppSystem.Delegate OnDetached { get; set; }
         public float _delayImpactCheckTime;
         public global::UnityEngine.RigidbodyInterpolation _originalInterpolation;
         public bool HasReachedDestination { get; set; }
