@@ -1,4 +1,4 @@
-// Stand-in for SonsSdk (its Unity object extensions: parenting, child lookup, lookup by name, colour alpha): only the members Dortelio calls.
+// Stand-in for SonsSdk (its Unity object extensions: hide flags, parenting, child lookup, lookup by name, colour alpha): only the members Dortelio calls.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
@@ -6,6 +6,13 @@ namespace SonsSdk;
 
 public static partial class UnityObjectExtensions
 {
+    /// <summary>Hides the object from the hierarchy and from saves, and returns it.</summary>
+    public static T HideAndDontSave<T>(this T obj) where T : UnityEngine.Object
+    {
+        obj.hideFlags = HideFlags.HideAndDontSave;
+        return obj;
+    }
+
     public static void SetParent(this GameObject gameObject, Transform parent, bool worldPositionStays = false) =>
         gameObject.transform.SetParent(parent, worldPositionStays);
 

@@ -952,8 +952,8 @@ internal static class MenuViewBuilder
                 Intent = new MenuIntent
                 {
                     Kind = collapse
-                        ? MenuIntentKind.ExpandRows
-                        : MenuIntentKind.CollapseRows,
+                        ? MenuIntentKind.Expand
+                        : MenuIntentKind.Collapse,
                     Key = expandKey
                 }
             });

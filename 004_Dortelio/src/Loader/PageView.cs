@@ -328,7 +328,7 @@ internal sealed class PageView
             Tone = tone,
             Control = section.Collapsible ? new MenuControl { Kind = MenuControlKind.Open, Editable = true } : MenuControl.None,
             Intent = section.Collapsible
-                ? new MenuIntent { Kind = section.Collapsed ? MenuIntentKind.ExpandSection : MenuIntentKind.CollapseSection, Key = section.Key }
+                ? new MenuIntent { Kind = section.Collapsed ? MenuIntentKind.Expand : MenuIntentKind.Collapse, Key = section.Key }
                 : MenuIntent.None
         };
     }

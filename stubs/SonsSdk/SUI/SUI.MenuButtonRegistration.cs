@@ -10,13 +10,13 @@ public static partial class SUI
     {
         public MenuButtonRegistration(Func<SUiElement> generator, string id, ESonsScene scene, int index)
         {
-            Generator = generator;
+            ElementFactory = generator;
             Id = id;
             Scene = scene;
             Index = index;
         }
 
-        public Func<SUiElement> Generator { get; }
+        public Func<SUiElement> ElementFactory { get; }
 
         public string Id { get; }
 

@@ -1,6 +1,7 @@
 // Stand-in for SUI (SUI.SUI: the prefabs, background sprites, element factories and panel switches): only the members Dortelio calls.
 using System.Globalization;
 using RedLoader;
+using SonsSdk;
 using UnityEngine;
 
 namespace SUI;
@@ -55,6 +56,8 @@ public static partial class SUI
 
     public static SLabelDividerOptions SLabelDivider => new(new GameObject("SLabelDivider"));
 
+    public static SKeybindOptions SKeybind => new(new GameObject("SKeybind"));
+
     /// <summary>The sprite loaded for a background, or null before the bundle content is in.</summary>
     public static Sprite? GetBackgroundSprite(EBackground background) =>
         BackgroundSprites.TryGetValue(background, out var sprite) ? sprite : null;
@@ -85,9 +88,35 @@ public static partial class SUI
     /// <summary>Switches the viewport's own event system on or off.</summary>
     public static void SetEventSystemActive(bool active)
     {
-        if (_eventSystemObject)
-            _eventSystemObject!.SetActive(active);
+        if (SdkEvents.LifecycleDriver?.UiViewport is { } viewport)
+            viewport.SetEventSystemActive(active);
+        else
+            UiFallbackDriver.SetEventSystemActive(active);
     }
+
+    /// <summary>Builds the prefabs, the background sprites and the viewport once the game's UI is up.</summary>
+    public static void InitPrefabs() => UiFallbackDriver.InitPrefabs(SdkEvents.LifecycleDriver!);
+
+    /// <summary>Builds the canvas SUI panels hang under.</summary>
+    public static void CreateViewport()
+    {
+        if (SdkEvents.LifecycleDriver?.UiViewport is { } viewport)
+            viewport.Create();
+        else
+            UiFallbackDriver.CreateViewport();
+    }
+
+    /// <summary>A scene finished loading: the mod menu buttons of its menu are placed.</summary>
+    public static void OnSonsScene(ESonsScene scene)
+    {
+        if (SdkEvents.LifecycleDriver?.MenuButtons is { } buttons)
+            buttons.OnSceneInitialized(scene);
+        else
+            UiFallbackDriver.OnSceneInitialized(scene);
+    }
+
+    /// <summary>The host's fallback UI driver.</summary>
+    private static ISdkUiFallbackDriver UiFallbackDriver => FallbackDrivers.Create<ISdkUiFallbackDriver>("UiFallback");
 
     /// <summary>
     /// Loads the sprites SUI draws its backgrounds with. The stand-in has no asset bundle: each

@@ -106,6 +106,9 @@ public static partial class SettingsRegistry
 
         public SettingsUiSpacing? SpacingInfo { get; }
 
+        /// <summary>The setting's config category, which its divider on the page is named after.</summary>
+        public string CategoryName => ConfigEntry.Category?.DisplayName ?? string.Empty;
+
         /// <summary>The header and spacing elements placed above the row.</summary>
         public List<SUiElement> HeaderElements { get; } = new();
 

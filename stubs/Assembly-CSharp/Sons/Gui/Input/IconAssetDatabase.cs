@@ -6,6 +6,6 @@ namespace Sons.Gui.Input
     {
         public IconAssetDatabase(nint pointer) : base(pointer) { }
         public IconAssetDatabase() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public object GetIcon(string arg0, out bool arg1) { arg1 = default!; return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.GameObject GetIcon(string arg0, out bool arg1) { arg1 = default!; return default!; }
     }
 }
