@@ -479,5 +479,144 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable {
     static bool BlockInventoryBoolean(TheForest.Items.Inventory.PlayerInventory __instance,
         ref bool __result, out bool __state) { EnterWriter(out __state);
         if (!ProtectsInventory(__instance)) return true; __result = false; return false; }
+
+    // The permit hooks InstallHarmonyPatches names. A protected writer runs only when one armed,
+    // single-use permit admits it: this guard's removal or grant permits, a world-storage variant
+    // permit, or the reserved native equipment transfer. The finalizers hand the native outcome
+    // to the transfer that admitted it and restore the writer depth.
+    readonly record struct WriterPermit(bool Entered, bool Admitted);
+    static bool Protected(global::Sons.Inventory.ItemInstanceManager manager) =>
+        ProtectsManager(manager) || InventoryStorage.IsManagerHeld(manager);
+    static EquipmentTransfer NativeEquip => _guard is { } guard && guard.OnThread ? guard._nativeEquip : null;
+    static bool GuardManager(global::Sons.Inventory.ItemInstanceManager manager, out PlayerInventoryEnforcement guard) {
+        guard = _guard; return guard != null && guard.OnThread && manager != null && manager.Pointer == guard._manager?.Pointer; }
+    static bool BeforeAddStack(global::Sons.Inventory.ItemInstanceManager __instance, int __0, int __1,
+        ref bool __result, out bool __state) { EnterWriter(out __state);
+        if (!Protected(__instance)) return true;
+        // A stacked grant credits exactly one unit of the prepared item under the manager permit.
+        if (GuardManager(__instance, out var guard) && guard._managerAddPermit && !guard._grantUnique &&
+            __0 == guard._incomingGrant.ItemId && __1 == 1 && _writerDepth == guard._grantDepth + 2) {
+            guard._managerAddPermit = false; return true; }
+        __result = false; return false; }
+    static bool BeforeAddInstance(global::Sons.Inventory.ItemInstanceManager __instance,
+        global::Sons.Inventory.ItemInstance __0, bool __1, ref bool __result, out WriterPermit __state) {
+        EnterWriter(out bool entered); __state = new(entered, false);
+        if (InventoryStorage.PermitWorldVariantAddition(__instance, __0, __1) || !Protected(__instance)) return true;
+        if (GuardManager(__instance, out var guard) && guard._managerAddPermit && guard._grantUnique &&
+            __0 != null && __0.Pointer == guard._grantNative?.Pointer && _writerDepth == guard._grantDepth + 2) {
+            guard._managerAddPermit = false; return true; }
+        if (NativeEquip?.TryPermitAddInstance(__instance, __0, __1, _writerDepth) == true) {
+            __state = new(entered, true); return true; }
+        __result = false; return false; }
+    static Exception AfterAddInstance(Exception __exception, bool __runOriginal, bool __result, WriterPermit __state) {
+        if (__state.Admitted) NativeEquip?.ObserveAddInstance(true, __runOriginal, __result, __exception);
+        return AfterWriter(__exception, __state.Entered); }
+    static bool BeforeRemoveStack(global::Sons.Inventory.ItemInstanceManager __instance, int __0, int __1, bool __2,
+        ref int __result, out bool __state) { EnterWriter(out __state);
+        if (!Protected(__instance)) return true;
+        // The armed removal permit names an id and count with no instance; running consumes it.
+        if (GuardManager(__instance, out var guard) && guard._permit && guard._permitInstance == IntPtr.Zero &&
+            guard._permitId == __0 && guard._permitQuantity == __1) { guard._permit = false; return true; }
+        if (NativeEquip?.TryPermitRemoveRemainder(__instance, __0, __1, __2, _writerDepth) == true) return true;
+        __result = 0; return false; }
+    static Exception AfterRemoveStack(Exception __exception, bool __state) => AfterWriter(__exception, __state);
+    static bool BeforeRemoveInstance(global::Sons.Inventory.ItemInstanceManager __instance,
+        global::Sons.Inventory.ItemInstance __0, ref bool __result, out WriterPermit __state) {
+        EnterWriter(out bool entered); __state = new(entered, false);
+        if (InventoryStorage.PermitWorldVariantRemoval(__instance, __0) || !Protected(__instance)) return true;
+        if (GuardManager(__instance, out var guard) && guard._permit && __0 != null &&
+            guard._permitInstance != IntPtr.Zero && guard._permitInstance == __0.Pointer &&
+            guard._permitId == __0._itemID && guard._permitQuantity == 1) { guard._permit = false; return true; }
+        if (NativeEquip?.TryPermitRemoveInstance(__instance, __0, _writerDepth) == true) {
+            __state = new(entered, true); return true; }
+        __result = false; return false; }
+    static Exception AfterRemoveInstance(Exception __exception, bool __runOriginal, bool __result, WriterPermit __state) {
+        if (__state.Admitted) NativeEquip?.ObserveRemoveInstance(true, __runOriginal, __result, __exception);
+        return AfterWriter(__exception, __state.Entered); }
+    static bool BeforeAddInventory(TheForest.Items.Inventory.PlayerInventory __instance, int __0, int __1,
+        bool __2, bool __3, global::Sons.Inventory.ItemInstance __4, ref bool __result, out WriterPermit __state) {
+        EnterWriter(out bool entered); __state = new(entered, false);
+        if (!ProtectsInventory(__instance)) return true;
+        var guard = _guard;
+        // The prepared grant adds its one unit, the exact granted instance, under the inventory
+        // permit; the manager step below it takes the manager permit.
+        if (guard != null && guard.OnThread && guard._inventoryAddPermit && __instance.Pointer == guard._inventory?.Pointer &&
+            __0 == guard._incomingGrant.ItemId && __1 == 1 && __4?.Pointer == guard._grantNative?.Pointer &&
+            _writerDepth == guard._grantDepth + 1) { guard._inventoryAddPermit = false; return true; }
+        if (NativeEquip?.TryPermitAddItem(__instance, __0, __1, __2, __3, __4, _writerDepth) == true) {
+            __state = new(entered, true); return true; }
+        __result = false; return false; }
+    static Exception AfterAddInventory(Exception __exception, bool __runOriginal, bool __result, WriterPermit __state) {
+        if (__state.Admitted) NativeEquip?.ObserveAddItem(true, __runOriginal, __result, __exception);
+        return AfterWriter(__exception, __state.Entered); }
+    static bool BeforeRemoveInventory(TheForest.Items.Inventory.PlayerInventory __instance, int __0, int __1,
+        bool __2, bool __3, bool __4, global::Sons.Inventory.ItemInstance __5, bool __6,
+        ref bool __result, out WriterPermit __state) {
+        EnterWriter(out bool entered); __state = new(entered, false);
+        if (!ProtectsInventory(__instance)) return true;
+        if (NativeEquip?.TryPermitRemoveItem(__instance, __0, __1, __2, __3, __4, __5, __6, _writerDepth) == true) {
+            __state = new(entered, true); return true; }
+        __result = false; return false; }
+    static Exception AfterRemoveInventory(Exception __exception, bool __runOriginal, bool __result, WriterPermit __state) {
+        if (__state.Admitted) NativeEquip?.ObserveRemoveItem(true, __runOriginal, __result, __exception);
+        return AfterWriter(__exception, __state.Entered); }
+    // Equipping by id carries no custody, so a protected inventory never runs it.
+    static bool BeforeEquipById(TheForest.Items.Inventory.PlayerInventory __instance, ref bool __result,
+        out bool __state) => BlockInventoryBoolean(__instance, ref __result, out __state);
+    static bool BeforeEquipExact(TheForest.Items.Inventory.PlayerInventory __instance,
+        global::Sons.Inventory.ItemInstance __0, bool __1, bool __2,
+        Il2CppSystem.Nullable<global::Sons.Items.Core.EquipmentSlot> __3, bool __4, bool __5,
+        ref bool __result, out bool __state) { EnterWriter(out __state);
+        if (!ProtectsInventory(__instance)) return true;
+        if (NativeEquip?.TryPermitEquip(__instance, __0, __1, __2, __3 != null && __3.HasValue, __4, __5, _writerDepth) == true)
+            return true;
+        __result = false; return false; }
+    static bool BeforeUnequip(TheForest.Items.Inventory.PlayerInventory __instance,
+        global::Sons.Items.Core.EquipmentSlot __0, bool __1, bool __2, bool __3, bool __4, bool __5, bool __6,
+        out WriterPermit __state) {
+        EnterWriter(out bool entered); __state = new(entered, false);
+        if (!ProtectsInventory(__instance)) return true;
+        if (NativeEquip?.TryPermitUnequip(__instance, __0, __1, __2, __3, __4, __5, __6, _writerDepth) == true) {
+            __state = new(entered, true); return true; }
+        return false; }
+    static Exception AfterUnequip(Exception __exception, bool __runOriginal, WriterPermit __state) {
+        if (__state.Admitted) NativeEquip?.ObserveUnequip(true, __runOriginal, __exception);
+        return AfterWriter(__exception, __state.Entered); }
+    // A protected inventory never drops from storage through the native drop; the output stays empty.
+    static bool BlockDrop(TheForest.Items.Inventory.PlayerInventory __instance, ref UnityEngine.GameObject __1,
+        out bool __state) { EnterWriter(out __state);
+        if (!ProtectsInventory(__instance)) return true; __1 = null; return false; }
+    // The native add-item event for the guarded player is taken over by the prepared grant; the
+    // native handler never adds to a protected inventory on its own.
+    static bool BeforeNativeGrant(PlayerAddItem __0, out bool __state) { EnterWriter(out __state);
+        var guard = _guard;
+        if (guard == null || !ProtectsInventory(LocalPlayer.Inventory)) return true;
+        try { guard.AcceptNativeGrant(__0); }
+        catch (Exception error) { guard.Fail("Native grant handling failed: " + error.Message); }
+        return false; }
+    // Eating or drinking a protected item becomes an intake request to the server; the native
+    // action does not run.
+    static bool BeforePlainIntake(global::Sons.Inventory.InventoryEdibleItem __instance,
+        global::Sons.Inventory.ItemInstance __0, out bool __state) { EnterWriter(out __state);
+        var guard = _guard;
+        if (guard == null || !ProtectsInventory(LocalPlayer.Inventory)) return true;
+        try { guard.RequestPlainIntake(__instance, __0, __0?.Data?._eachInstanceIsUnique == true); }
+        catch (Exception error) { guard.Fail("Plain intake request failed: " + error.Message); }
+        return false; }
+    // Each step of the reserved equip coroutine runs only when the transfer admits it; a refused
+    // step ends the coroutine.
+    static bool BeforeEquipSequence(TheForest.Items.Inventory.PlayerInventory._EquipSequence_d__190 __instance,
+        ref bool __result, out WriterPermit __state) {
+        __state = default;
+        var guard = _guard;
+        if (guard == null || __instance?.__4__this == null || __instance.__4__this.Pointer != guard._inventory?.Pointer)
+            return true;
+        if (NativeEquip?.TryEnterEquipSequence(__instance, _writerDepth) == true) {
+            EnterWriter(out bool entered); __state = new(entered, true); return true; }
+        __result = false; return false; }
+    static Exception AfterEquipSequence(TheForest.Items.Inventory.PlayerInventory._EquipSequence_d__190 __instance,
+        Exception __exception, bool __runOriginal, bool __result, WriterPermit __state) {
+        if (__state.Admitted) NativeEquip?.ExitEquipSequence(__instance, __runOriginal, __result, __exception);
+        return AfterWriter(__exception, __state.Entered); }
 }
 }
