@@ -14,7 +14,7 @@ public partial class TimingLogger(string name, bool start = false)
 
     public void Start() => _stopwatch.Restart();
 
-    public void Stop(string message)
+    public void Stop(string message = "Done")
     {
         _stopwatch.Stop();
         RLog.Msg(System.Drawing.Color.Orange, "[" + Name + "] " + message + " took " + _stopwatch.ElapsedMilliseconds + "ms");

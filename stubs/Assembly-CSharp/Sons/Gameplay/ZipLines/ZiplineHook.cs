@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Gameplay.ZipLines
 {
-    public partial class ZiplineHook : global::UnityEngine.MonoBehaviour
+    public partial class ZiplineHook : global::Bolt.EntityBehaviour
     {
         public ZiplineHook(nint pointer) : base(pointer) { }
         public ZiplineHook() : base(global::System.IntPtr.Zero) { }
@@ -10,6 +10,8 @@ namespace Sons.Gameplay.ZipLines
         public global::BoltEntity entity;
         public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase OnDetached { get; set; }
         public global::Il2CppSystem.Action OnDetachRequested { get; set; }
+        public global::Il2CppSystem.Delegate OnDetached { get; set; }
+        public global::Il2CppSystem.Object OnDetachRequested { get; set; }
         public float _delayImpactCheckTime;
         public global::UnityEngine.RigidbodyInterpolation _originalInterpolation;
         public bool HasReachedDestination { get; set; }
