@@ -5,5 +5,5 @@ public partial class ElectricDeviceScrewStructure : global::UnityEngine.MonoBeha
     public ElectricDeviceScrewStructure(nint pointer) : base(pointer) { }
     public ElectricDeviceScrewStructure() : base(global::System.IntPtr.Zero) { }
     public global::Sons.Crafting.Structures.StructureRecipe _recipe;
-    public object _device;
+    public global::Sons.Electricity.ElectricDevice _device;
 }

@@ -6,26 +6,25 @@ public partial class PlayerStructurePlaceAction : global::UnityEngine.MonoBehavi
     public PlayerStructurePlaceAction() : base(global::System.IntPtr.Zero) { }
     public bool InPlacementMode { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void EnterPlacementMode(global::Sons.Crafting.Structures.StructureRecipe arg0, bool arg1, bool arg2, global::UnityEngine.Vector3 arg3) {  }
-    public global::Il2CppSystem.Object _activePlaceOperation;
+    public global::PlayerStructurePlaceAction.IPlaceOperation _activePlaceOperation;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnCancelPlacement() {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnPlaceStructureNode() {  }
-    public object _inventory;
+    public global::TheForest.Items.Inventory.PlayerInventory _inventory;
     public global::StructureCraftingSystem _structureCraftingSystem;
     public partial class IPlaceOperation : global::Il2CppSystem.Object
     {
         public IPlaceOperation(nint pointer) : base(pointer) { }
         public IPlaceOperation() : base(global::System.IntPtr.Zero) { }
     }
-    public partial class MultiplePlaceOperation : global::Il2CppSystem.Object
+    public partial class MultiplePlaceOperation : global::PlayerStructurePlaceAction.IPlaceOperation
     {
         public MultiplePlaceOperation(nint pointer) : base(pointer) { }
         public MultiplePlaceOperation() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool CanLockPoint() {  return default!; }
-        public global::Il2CppSystem.Object Recipe { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LockPoint(global::UnityEngine.InputSystem.InputAction.CallbackContext arg0) {  }
-        public object _points;
+        public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.Vector3> _points;
     }
-    public partial class SinglePlaceOperation : global::Il2CppSystem.Object
+    public partial class SinglePlaceOperation : global::PlayerStructurePlaceAction.IPlaceOperation
     {
         public SinglePlaceOperation(nint pointer) : base(pointer) { }
         public SinglePlaceOperation() : base(global::System.IntPtr.Zero) { }

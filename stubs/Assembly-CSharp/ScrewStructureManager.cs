@@ -4,6 +4,6 @@ public partial class ScrewStructureManager : global::UnityEngine.MonoBehaviour
 {
     public ScrewStructureManager(nint pointer) : base(pointer) { }
     public ScrewStructureManager() : base(global::System.IntPtr.Zero) { }
-    public global::Sons.Crafting.CraftingRecipeDatabase _database;
+    public global::Sons.Crafting.Structures.StructureRecipeDatabase _database;
     public global::Il2CppSystem.Collections.Generic.List<global::IScrewStructure> _structures;
 }

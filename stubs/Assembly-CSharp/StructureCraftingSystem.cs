@@ -5,7 +5,7 @@ public partial class StructureCraftingSystem : global::UnityEngine.MonoBehaviour
     public StructureCraftingSystem(nint pointer) : base(pointer) { }
     public StructureCraftingSystem() : base(global::System.IntPtr.Zero) { }
     public global::Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.Structures.StructureCraftingNode> _activeStructureNodes;
-    public global::Sons.Crafting.CraftingRecipeDatabase _recipeDatabase;
+    public global::Sons.Crafting.Structures.StructureRecipeDatabase _recipeDatabase;
     public bool InBuildMode { get; set; }
     public global::Sons.Crafting.Structures.StructureCraftingNode ActiveStructureNode { get; set; }
     public bool InstantBuild { get; set; }

@@ -20,7 +20,7 @@ namespace Construction
         public bool IsLocked { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void LoadStructuresFromData(global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Il2CppSystem.Collections.Generic.List<global::Construction.RuntimeStructureDatabase.StructureData>> arg0, ref global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Construction.Structure>> arg1, bool arg2) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ExecutePendingActions() {  }
-        public static object StructureGenerators { get; set; }
+        public static global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Il2CppSystem.Object> StructureGenerators { get; set; }
         public partial class RegisterStructureAction : global::Il2CppSystem.Object
         {
             public RegisterStructureAction(nint pointer) : base(pointer) { }

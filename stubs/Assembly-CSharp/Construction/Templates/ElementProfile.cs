@@ -10,6 +10,6 @@ namespace Construction.Templates
         public bool _middleHoleProfile;
         public float _extremityToSnapPositionOffset;
         public bool _ignoreInElementsCount;
-        public object Prefab { get; set; }
+        public global::Construction.StructureElement Prefab { get; set; }
     }
 }

@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Crafting
 {
-    public partial class BlueprintBookPageData : global::Il2CppSystem.Object
+    public partial class BlueprintBookPageData : global::UnityEngine.ScriptableObject
     {
         public BlueprintBookPageData(nint pointer) : base(pointer) { }
         public BlueprintBookPageData() : base(global::System.IntPtr.Zero) { }

@@ -7,8 +7,8 @@ namespace Sons.Electricity
         public Wire(nint pointer) : base(pointer) { }
         public Wire() : base(global::System.IntPtr.Zero) { }
         public object _PowerGrid_k__BackingField;
-        public object _connectedWires;
-        public object _connectedPowerSources;
-        public object _connectedDevices;
+        public global::Il2CppSystem.Collections.Generic.List<global::Il2CppSystem.Object> _connectedWires;
+        public global::Il2CppSystem.Collections.Generic.List<global::Il2CppSystem.Object> _connectedPowerSources;
+        public global::Il2CppSystem.Collections.Generic.List<global::Il2CppSystem.Object> _connectedDevices;
     }
 }

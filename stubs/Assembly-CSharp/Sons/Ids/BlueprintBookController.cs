@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Ids
 {
-    public partial class BlueprintBookController : global::Il2CppSystem.Object
+    public partial class BlueprintBookController : global::UnityEngine.MonoBehaviour
     {
         public BlueprintBookController(nint pointer) : base(pointer) { }
         public BlueprintBookController() : base(global::System.IntPtr.Zero) { }

@@ -28,7 +28,7 @@ namespace Sons.Crafting.Structures
             public int AppliedCount { get; set; }
             public int TotalCount { get; set; }
             public int RemainingCount { get; set; }
-            public object Ingredients { get; set; }
+            public global::Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.Structures.StructureCraftingNodeIngredient> Ingredients { get; set; }
         }
     }
 }
