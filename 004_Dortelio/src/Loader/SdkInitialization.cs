@@ -11,6 +11,7 @@ using SonsSdk.Attributes;
 using SonsSdk.Building;
 using SonsSdk.Networking;
 using SonsSdk.Private;
+using SUI;
 
 namespace Dortelio.Loader;
 

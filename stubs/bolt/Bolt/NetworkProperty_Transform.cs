@@ -10,8 +10,8 @@ namespace Bolt
         public static int ROTATION { get; set; }
         public static int VELOCITY { get; set; }
         public new long OffsetStorage { get; set; }
-        public bool PositionMask { get; set; }
-        public bool RotationMask { get; set; }
+        public int PositionMask { get; set; }
+        public int RotationMask { get; set; }
         public bool PositionEnabled { get; set; }
         public bool RotationEnabled { get; set; }
         public global::PropertyVectorCompressionSettings PositionCompression { get; set; }
