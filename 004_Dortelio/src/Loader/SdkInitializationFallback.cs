@@ -6,6 +6,7 @@ using RedLoader.Utils;
 using SonsSdk;
 using SonsSdk.Attributes;
 using SonsSdk.Private;
+using SUI;
 using System.Collections;
 
 namespace Dortelio.Loader;
