@@ -8,5 +8,5 @@ public partial class PropertyExtrapolationSettings : global::Il2CppSystem.Object
     public int MaxFrames { get; set; }
     public float ErrorTolerance { get; set; }
     public float SnapMagnitude { get; set; }
-    public global::Sons.Gameplay.StatusEffects.ExtrapolationVelocityModes VelocityMode { get; set; }
+    public global::Bolt.ExtrapolationVelocityModes VelocityMode { get; set; }
 }

@@ -21,7 +21,6 @@ using Sons.Atmosphere;
 using Sons.Construction;
 using Sons.Gameplay;
 using Sons.Gameplay.GameSetup;
-using Sons.Gameplay.StatusEffects;
 using Sons.Gameplay.Swimming;
 using Sons.Interfaces;
 using Sons.Item;

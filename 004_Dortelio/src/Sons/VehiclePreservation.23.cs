@@ -14,7 +14,6 @@ using Il2CppSystem.Runtime.Serialization;
 using RedLoader;
 using Sons.Areas;
 using Sons.Gameplay;
-using Sons.Gameplay.StatusEffects;
 using Sons.Gameplay.Swimming;
 using Sons.Inventory;
 using Sons.Physics;

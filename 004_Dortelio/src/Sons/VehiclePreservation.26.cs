@@ -21,7 +21,6 @@ using Sons.Areas;
 using Sons.Construction;
 using Sons.Environment;
 using Sons.Gameplay.GameSetup;
-using Sons.Gameplay.StatusEffects;
 using Sons.Input;
 using Sons.Interfaces;
 using Sons.Inventory;

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Bolt;
 using Sons.Ai.Vail;
-using Sons.Gameplay.StatusEffects;
 using UnityEngine;
 
 namespace Dortelio.Sons

@@ -1,4 +1,4 @@
-// Stand-in for bolt (the velocity modes of a transform property's extrapolation; the callers import them from Sons.Gameplay.StatusEffects): only the members Dortelio calls.
+// Stand-in for Assembly-CSharp (Sons.Gameplay.StatusEffects.ExtrapolationVelocityModes): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
 namespace Sons.Gameplay.StatusEffects
 {
