@@ -3,6 +3,6 @@
 public partial class WorldObjectLocator : global::Il2CppSystem.Object
 {
     public WorldObjectLocator(nint pointer) : base(pointer) { }
-    public WorldObjectLocator() : base(global::System.IntPtr.Zero) { }
+    public WorldObjectLocator() : base() { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void SetStateNetwork(int arg0, global::Sons.TerrainDetail.WorldLocatorId arg1, global::Bolt.GlobalTargets arg2) {  }
 }

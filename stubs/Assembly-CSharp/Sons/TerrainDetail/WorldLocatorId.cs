@@ -5,7 +5,7 @@ namespace Sons.TerrainDetail
     public partial class WorldLocatorId : global::Il2CppSystem.Object
     {
         public WorldLocatorId(nint pointer) : base(pointer) { }
-        public WorldLocatorId() : base(global::System.IntPtr.Zero) { }
+        public WorldLocatorId() : base() { }
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> _bytes;
     }
 }

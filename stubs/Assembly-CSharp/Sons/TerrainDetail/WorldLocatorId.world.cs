@@ -4,7 +4,7 @@ namespace Sons.TerrainDetail
 {
     public partial class WorldLocatorId
     {
-        public WorldLocatorId(global::Il2CppSystem.Guid guid) : base(global::System.IntPtr.Zero)
+        public WorldLocatorId(global::Il2CppSystem.Guid guid) : base()
         {
             var bytes = new byte[12];
             global::System.BitConverter.TryWriteBytes(new global::System.Span<byte>(bytes, 0, 4), guid._a);

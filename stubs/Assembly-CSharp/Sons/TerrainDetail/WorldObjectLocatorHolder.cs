@@ -5,7 +5,7 @@ namespace Sons.TerrainDetail
     public partial class WorldObjectLocatorHolder : global::UnityEngine.MonoBehaviour
     {
         public WorldObjectLocatorHolder(nint pointer) : base(pointer) { }
-        public WorldObjectLocatorHolder() : base(global::System.IntPtr.Zero) { }
+        public WorldObjectLocatorHolder() : base() { }
         public global::WorldObjectLocator _locator;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::WorldObjectLocator GetLocator() { return _locator; }
     }

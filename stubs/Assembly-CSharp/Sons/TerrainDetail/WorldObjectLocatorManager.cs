@@ -5,8 +5,8 @@ namespace Sons.TerrainDetail
     public partial class WorldObjectLocatorManager : global::UnityEngine.MonoBehaviour
     {
         public WorldObjectLocatorManager(nint pointer) : base(pointer) { }
-        public WorldObjectLocatorManager() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool TryGetInstance(out global::Sons.TerrainDetail.WorldObjectLocatorManager arg0) { arg0 = default!; return default!; }
+        public WorldObjectLocatorManager() : base() { }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool TryGetInstance(out global::Sons.TerrainDetail.WorldObjectLocatorManager arg0) { arg0 = _instance; return arg0 != null; }
         public static global::Il2CppSystem.Collections.Generic.Dictionary<global::Sons.TerrainDetail.WorldLocatorId, global::Sons.TerrainDetail.WorldObjectLocatorHolder> _locatorHolders;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::Sons.TerrainDetail.WorldObjectLocatorGroupCache GetCache() {  return default!; }
     }

@@ -4,6 +4,7 @@ namespace Sons.TerrainDetail
 {
     public partial class WorldObjectLocatorManager
     {
+        public static global::Sons.TerrainDetail.WorldObjectLocatorManager _instance;
         public global::Sons.TerrainDetail.WorldObjectLocatorSaveData _saveData;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetHolder(global::Sons.TerrainDetail.WorldLocatorId id, out global::Sons.TerrainDetail.WorldObjectLocatorHolder holder)
         {
