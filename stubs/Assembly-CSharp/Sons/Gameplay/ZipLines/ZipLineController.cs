@@ -2,7 +2,7 @@
 #nullable disable
 namespace Sons.Gameplay.ZipLines
 {
-    public partial class ZipLineController : global::UnityEngine.MonoBehaviour
+    public partial class ZipLineController : global::Bolt.EntityBehaviour
     {
         public ZipLineController(nint pointer) : base(pointer) { }
         public ZipLineController() : base(global::System.IntPtr.Zero) { }
