@@ -4,6 +4,8 @@ namespace Sons.Gameplay.StatusEffects
 {
     public enum ExtrapolationVelocityModes
     {
+        // 0: an extrapolation that needs no velocity source.
+        None,
         RIGIDBODY,
         RIGIDBODY2D,
         CHARACTER_CONTROLLER,
