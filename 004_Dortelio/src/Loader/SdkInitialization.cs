@@ -11,6 +11,7 @@ using SonsSdk.Attributes;
 using SonsSdk.Building;
 using SonsSdk.Networking;
 using SonsSdk.Private;
+using SUI;
 
 namespace Dortelio.Loader;
 
@@ -337,7 +338,7 @@ internal sealed class SdkInitialization : ISdkInitializationDriver
         {
             if (!LoaderEnvironment.IsDedicatedServer)
             {
-                GlobalInput.Init();
+                SonsSdk.GlobalInput.Init();
 
                 operation = "modal dialogs";
                 GenericModalDialog.Setup();
@@ -352,7 +353,7 @@ internal sealed class SdkInitialization : ISdkInitializationDriver
             operation = "world records";
             Dortelio.Sons.WorldRecords.Initialize();
             operation = "game managers";
-            GameManagers.Init();
+            SonsSdk.GameManagers.Init();
             operation = "network packets";
             SonsSdk.Networking.Packets.Init();
             operation = "entities";

@@ -6,6 +6,7 @@ using RedLoader.Utils;
 using SonsSdk;
 using SonsSdk.Attributes;
 using SonsSdk.Private;
+using SUI;
 using System.Collections;
 
 namespace Dortelio.Loader;
@@ -467,7 +468,7 @@ internal sealed class SdkInitializationFallback : ISdkInitializationDriver
     {
         if (!LoaderEnvironment.IsDedicatedServer)
         {
-            GlobalInput.Init();
+            SonsSdk.GlobalInput.Init();
             GenericModalDialog.Setup();
             TooltipProvider.Setup();
             SonsUiTools.Init();
@@ -475,7 +476,7 @@ internal sealed class SdkInitializationFallback : ISdkInitializationDriver
 
         SonsSaveTools.Init();
         Dortelio.Sons.WorldRecords.Initialize();
-        GameManagers.Init();
+        SonsSdk.GameManagers.Init();
         SonsSdk.Networking.Packets.Init();
         SonsSdk.Networking.EntityManager.Init();
         SonsSdk.AssetImporting.AssetImportingInitializer.Init();
