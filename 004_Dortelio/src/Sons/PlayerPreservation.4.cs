@@ -11,7 +11,6 @@ using Il2CppInterop.Runtime.Runtime;
 using Sons.Ai.Vail;
 using Sons.Animation.Mae;
 using Sons.Gameplay.GameSetup;
-using Sons.Gameplay.StatusEffects;
 using Sons.Save;
 using Sons.Weapon;
 using SonsSdk;

@@ -10,8 +10,6 @@ namespace Sons.Gameplay.ZipLines
         public global::BoltEntity entity;
         public global::Il2CppSystem.Action OnDetachRequested { get; set; }
         public global::Il2CppSystem.Delegate OnDetached { get; set; }
-        public global::Il2CppSystem.Delegate OnDetached { get; set; }
-        public global::Il2CppSystem.Action OnDetachRequested { get; set; }
         public float _delayImpactCheckTime;
         public global::UnityEngine.RigidbodyInterpolation _originalInterpolation;
         public bool HasReachedDestination { get; set; }

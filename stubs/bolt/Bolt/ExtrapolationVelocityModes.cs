@@ -1,6 +1,6 @@
-// Stand-in for Assembly-CSharp (Sons.Gameplay.StatusEffects.ExtrapolationVelocityModes): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for bolt (Bolt.ExtrapolationVelocityModes): the velocity source of a transform property's extrapolation.
 #nullable disable
-namespace Sons.Gameplay.StatusEffects
+namespace Bolt
 {
     public enum ExtrapolationVelocityModes
     {
