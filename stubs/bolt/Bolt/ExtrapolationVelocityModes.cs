@@ -1,6 +1,6 @@
-// Stand-in for bolt (the velocity modes of a transform property's extrapolation; the callers import them from Sons.Gameplay.StatusEffects): only the members Dortelio calls.
+// Stand-in for bolt (Bolt.ExtrapolationVelocityModes): the velocity source of a transform property's extrapolation.
 #nullable disable
-namespace Sons.Gameplay.StatusEffects
+namespace Bolt
 {
     public enum ExtrapolationVelocityModes
     {
