@@ -6,7 +6,6 @@ using Sons.Ai.Vail;
 using Sons.Atmosphere;
 using Sons.Areas;
 using Sons.Environment;
-using Sons.Gameplay.StatusEffects;
 using Sons.Crafting;
 using Sons.Inventory;
 using Sons.Items;

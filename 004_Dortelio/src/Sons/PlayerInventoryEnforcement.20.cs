@@ -13,7 +13,6 @@ using PathologicalGames;
 using Sons.Ai.Vail;
 using Sons.Areas;
 using Sons.Gameplay.GameSetup;
-using Sons.Gameplay.StatusEffects;
 using Sons.Inventory;
 using Sons.Items.Core;
 using Sons.Multiplayer;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Sons.Gameplay.StatusEffects;
 using Sons.Inventory;
 using Sons.Items.Core;
 using Sons.Save;
