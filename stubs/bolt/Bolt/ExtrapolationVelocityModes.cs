@@ -1,9 +1,10 @@
-// Stand-in for bolt (Bolt.ExtrapolationVelocityModes): only the members Dortelio calls.
+// Stand-in for bolt (Bolt.ExtrapolationVelocityModes): the velocity source of a transform property's extrapolation.
+#nullable disable
 namespace Bolt
 {
-    /// <summary>None is 0: a transform whose extrapolation needs no velocity source.</summary>
     public enum ExtrapolationVelocityModes
     {
+        // 0: an extrapolation that needs no velocity source.
         None,
         RIGIDBODY,
         RIGIDBODY2D,
