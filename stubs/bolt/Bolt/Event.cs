@@ -16,6 +16,6 @@ namespace Bolt
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FreeStorage() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send() {  }
         public global::Bolt.ReliabilityModes Reliability { get; set; }
-        public object SourceConnection { get; set; }
+        public global::BoltConnection SourceConnection { get; set; }
     }
 }

@@ -14,7 +14,6 @@ namespace Sons.Gameplay.ZipLines
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Gameplay.ZipLines.ZiplineHook CreateAndAttachToHook(global::UnityEngine.Transform arg0, global::Sons.Gameplay.ZipLines.ZipLineAnchor arg1, bool arg2, bool arg3, float arg4) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void DetachRiderFromHook(global::UnityEngine.Transform arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Sons.Gameplay.ZipLines.ZipLineAnchor GetDestinationAnchor(global::UnityEngine.Vector3 arg0, global::UnityEngine.Vector3 arg1) {  return default!; }
-        public global::BoltEntity entity;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Gameplay.ZipLines.ZiplineHook> _hooks;
         public bool _shouldDaisiyChainZipline;
         public bool _connectingToAnotherZipline;

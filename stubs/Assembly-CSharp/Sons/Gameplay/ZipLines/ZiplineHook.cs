@@ -7,7 +7,6 @@ namespace Sons.Gameplay.ZipLines
         public ZiplineHook(nint pointer) : base(pointer) { }
         public ZiplineHook() : base(global::System.IntPtr.Zero) { }
         public global::UnityEngine.Rigidbody _rigidbody;
-        public global::BoltEntity entity;
         public global::Il2CppSystem.Action OnDetachRequested { get; set; }
         public global::Il2CppSystem.Delegate OnDetached { get; set; }
         public float _delayImpactCheckTime;
