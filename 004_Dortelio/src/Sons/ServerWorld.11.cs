@@ -11,7 +11,6 @@ using Sons.Ai.Vail;
 using Sons.Animation.Mae;
 using Sons.Gameplay;
 using Sons.Gameplay.GameSetup;
-using Sons.Gameplay.StatusEffects;
 using Sons.Item;
 using Sons.Input;
 using Sons.Save;

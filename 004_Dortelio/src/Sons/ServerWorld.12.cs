@@ -14,7 +14,6 @@ using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using PathologicalGames;
 using RedLoader;
-using Sons.Gameplay.StatusEffects;
 using Sons.Gui;
 using Sons.Input;
 using Sons.Inventory;

@@ -4,7 +4,6 @@ using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using RedLoader;
 using Sons.Gameplay.GameSetup;
-using Sons.Gameplay.StatusEffects;
 using Sons.Input;
 using Sons.Items.Core;
 using Sons.Multiplayer;
