@@ -11,6 +11,4 @@ public partial class HitPlayer : global::Bolt.Event
     public float BurnTime { get; set; }
     public global::UnityEngine.Vector3 AttackerPos { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::HitPlayer Create(global::BoltEntity arg0, global::EntityTargets arg1) {  return new HitPlayer(); }
-    public object SourceConnection { get; set; }
-    public global::Bolt.ReliabilityModes Reliability { get; set; }
 }
