@@ -19,6 +19,17 @@ public abstract partial class ConfigEntry
 
     public ConfigCategory Category { get; set; } = null!;
 
+    /// <summary>The lowest value a numeric entry's control offers; null when unset.</summary>
+    public float? Min { get; set; }
+
+    /// <summary>The highest value a numeric entry's control offers; null when unset.</summary>
+    public float? Max { get; set; }
+
+    /// <summary>The values a string entry can take; empty when it is free text.</summary>
+    public List<string> Options { get; set; } = new();
+
+    public bool HasOptions => Options.Count > 0;
+
     /// <summary>Category identifier and entry identifier, as "Category.Entry".</summary>
     public string FullPath => (Category?.Identifier ?? string.Empty) + "." + Identifier;
 

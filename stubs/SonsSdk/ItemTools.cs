@@ -3,6 +3,13 @@ namespace SonsSdk;
 
 public static partial class ItemTools
 {
+    /// <summary>The object the player holds for the item; null for an unknown item or one not held.</summary>
+    public static UnityEngine.GameObject? GetHeldPrefab(int itemId)
+    {
+        var item = global::Sons.Items.Core.ItemDatabaseManager.ItemById(itemId);
+        return item != null && item._heldPrefab ? item._heldPrefab.gameObject : null;
+    }
+
     /// <summary>Item hooks that mods add before a world exists; they are applied when it starts.</summary>
     public static partial class ItemHookAdder
     {

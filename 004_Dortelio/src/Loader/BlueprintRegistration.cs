@@ -75,9 +75,9 @@ internal sealed class BlueprintRegistration : ISdkBlueprintRegistrationDriver
     {
         ArgumentNullException.ThrowIfNull(registration);
         InitializePrefabs();
-        var recipe = CreateNewRecipe(registration.recipeId, registration.recipeName, null, registration.gameObject);
-        PrepareBuiltStructure(registration.gameObject, recipe);
-        var node = CreateCraftingNode(registration.gameObject.transform);
+        var recipe = CreateNewRecipe(registration.recipeId, registration.recipeName, null, registration.prefab);
+        PrepareBuiltStructure(registration.prefab, recipe);
+        var node = CreateCraftingNode(registration.prefab.transform);
         node._recipe = recipe;
         recipe._structureNodePrefab = node.gameObject;
         SetupRecipeIngredients(recipe);

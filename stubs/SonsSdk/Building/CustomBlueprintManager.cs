@@ -40,6 +40,8 @@ public static partial class CustomBlueprintManager
 
     public static bool AddRecipeToDatabase(StructureRecipe recipe) => Driver.AddRecipeToDatabase(recipe);
 
+    public static void InitRecipeLocalization(StructureRecipe recipe) => Driver.InitRecipeLocalization(recipe);
+
     public static void InitObjectInteraction(StructureCraftingNode node) => Driver.InitObjectInteraction(node);
 
     public static StructureCraftingNode CreateCraftingNode(Transform transformToWrap, int? ingredientItemId = null) =>

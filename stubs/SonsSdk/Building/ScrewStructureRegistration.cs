@@ -4,9 +4,9 @@ using UnityEngine;
 namespace SonsSdk.Building;
 
 /// <summary>A custom blueprint: the built structure's object and the recipe made for it.</summary>
-public partial class ScrewStructureRegistration(GameObject gameObject, int recipeId, string recipeName)
+public partial class ScrewStructureRegistration(GameObject prefab, int recipeId, string recipeName)
 {
-    public GameObject gameObject = gameObject;
+    public GameObject prefab = prefab;
 
     public int recipeId = recipeId;
 
