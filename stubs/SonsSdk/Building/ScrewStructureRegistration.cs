@@ -3,12 +3,19 @@ using UnityEngine;
 
 namespace SonsSdk.Building;
 
-/// <summary>A custom blueprint: the built structure's object and the recipe made for it.</summary>
-public partial class ScrewStructureRegistration(GameObject prefab, int recipeId, string recipeName)
+/// <summary>One custom screw structure: the prefab it builds, its recipe id and recipe name.</summary>
+public partial class ScrewStructureRegistration
 {
-    public GameObject prefab = prefab;
+    public ScrewStructureRegistration(GameObject prefab, int recipeId, string recipeName)
+    {
+        this.prefab = prefab;
+        this.recipeId = recipeId;
+        this.recipeName = recipeName;
+    }
 
-    public int recipeId = recipeId;
+    public GameObject prefab;
 
-    public string recipeName = recipeName;
+    public int recipeId;
+
+    public string recipeName;
 }
