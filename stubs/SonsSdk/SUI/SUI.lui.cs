@@ -1,6 +1,7 @@
 // Stand-in for SUI (SUI.SUI: the prefabs, background sprites, element factories and panel switches): only the members Dortelio calls.
 using System.Globalization;
 using RedLoader;
+using SonsSdk;
 using UnityEngine;
 
 namespace SUI;
@@ -55,6 +56,8 @@ public static partial class SUI
 
     public static SLabelDividerOptions SLabelDivider => new(new GameObject("SLabelDivider"));
 
+    public static SKeybindOptions SKeybind => new(new GameObject("SKeybind"));
+
     /// <summary>The sprite loaded for a background, or null before the bundle content is in.</summary>
     public static Sprite? GetBackgroundSprite(EBackground background) =>
         BackgroundSprites.TryGetValue(background, out var sprite) ? sprite : null;
@@ -75,14 +78,45 @@ public static partial class SUI
     public static SPanelOptions? GetPanel(string id) => TryGetPanel(id, out var panel) ? panel : null;
 
     /// <summary>Shows or hides a registered panel; null when no panel has the id.</summary>
-    public static SPanelOptions? TogglePanel(string id, bool show) => GetPanel(id)?.Active(show);
+    public static SPanelOptions? TogglePanel(string id, bool show)
+    {
+        var panel = GetPanel(id);
+        panel?.Active(show);
+        return panel;
+    }
 
     /// <summary>Switches the viewport's own event system on or off.</summary>
     public static void SetEventSystemActive(bool active)
     {
-        if (_eventSystemObject)
-            _eventSystemObject!.SetActive(active);
+        if (SdkEvents.LifecycleDriver?.UiViewport is { } viewport)
+            viewport.SetEventSystemActive(active);
+        else
+            UiFallbackDriver.SetEventSystemActive(active);
     }
+
+    /// <summary>Builds the prefabs, the background sprites and the viewport once the game's UI is up.</summary>
+    public static void InitPrefabs() => UiFallbackDriver.InitPrefabs(SdkEvents.LifecycleDriver!);
+
+    /// <summary>Builds the canvas SUI panels hang under.</summary>
+    public static void CreateViewport()
+    {
+        if (SdkEvents.LifecycleDriver?.UiViewport is { } viewport)
+            viewport.Create();
+        else
+            UiFallbackDriver.CreateViewport();
+    }
+
+    /// <summary>A scene finished loading: the mod menu buttons of its menu are placed.</summary>
+    public static void OnSonsScene(ESonsScene scene)
+    {
+        if (SdkEvents.LifecycleDriver?.MenuButtons is { } buttons)
+            buttons.OnSceneInitialized(scene);
+        else
+            UiFallbackDriver.OnSceneInitialized(scene);
+    }
+
+    /// <summary>The host's fallback UI driver.</summary>
+    private static ISdkUiFallbackDriver UiFallbackDriver => FallbackDrivers.Create<ISdkUiFallbackDriver>("UiFallback");
 
     /// <summary>
     /// Loads the sprites SUI draws its backgrounds with. The stand-in has no asset bundle: each

@@ -24,6 +24,6 @@ namespace Sons.Crafting
         public global::Sons.Crafting.CraftingRecipeDatabase _recipeDatabase;
         public object _waitForCogTutorialCompletion;
         public global::Sons.Player.PlayerState _playerState;
-        public static global::Sons.Crafting.CraftingSystem Instance { get; set; }
+        public static global::Sons.Crafting.CraftingSystem Instance { get => _Instance_k__BackingField; set => _Instance_k__BackingField = value; }
     }
 }

@@ -2,14 +2,14 @@
 #nullable disable
 namespace Sons.Gameplay.ZipLines
 {
-    public partial class ZiplineHook : global::UnityEngine.MonoBehaviour
+    public partial class ZiplineHook : global::Bolt.EntityBehaviour
     {
         public ZiplineHook(nint pointer) : base(pointer) { }
         public ZiplineHook() : base(global::System.IntPtr.Zero) { }
         public global::UnityEngine.Rigidbody _rigidbody;
         public global::BoltEntity entity;
-        public global::Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase OnDetached { get; set; }
         public global::Il2CppSystem.Action OnDetachRequested { get; set; }
+        public global::Il2CppSystem.Delegate OnDetached { get; set; }
         public float _delayImpactCheckTime;
         public global::UnityEngine.RigidbodyInterpolation _originalInterpolation;
         public bool HasReachedDestination { get; set; }
