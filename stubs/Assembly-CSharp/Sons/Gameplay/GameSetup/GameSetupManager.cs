@@ -7,7 +7,7 @@ namespace Sons.Gameplay.GameSetup
         public GameSetupManager(nint pointer) : base(pointer) { }
         public GameSetupManager() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::Sons.Gameplay.GameSetup.SurvivalSetting GetConsumableEffectsSetting() {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static uint? GetSelectedSaveId() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static uint? GetSelectedSaveId() {  return SelectedSaveId; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool GameLoadedFromSave() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object GetSaveGameType() {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::Sons.Gameplay.GameSetup.SurvivalSetting GetColdPenaltiesSetting() {  return default!; }
