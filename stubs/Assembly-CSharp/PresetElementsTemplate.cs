@@ -4,6 +4,6 @@ public partial class PresetElementsTemplate : global::UnityEngine.MonoBehaviour
 {
     public PresetElementsTemplate(nint pointer) : base(pointer) { }
     public PresetElementsTemplate() : base(global::System.IntPtr.Zero) { }
-    public object _elementsTr;
-    public object _elementsOverride;
+    public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::UnityEngine.Transform> _elementsTr;
+    public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<global::Construction.StructureElement> _elementsOverride;
 }

@@ -30,7 +30,6 @@ using global::Construction;
 using global::UnityGLTF;
 using global::Construction.Templates;
 using global::SonsSdk.Networking;
-using global::SonsSdk.UnityUtils;
 using Endnight.Types;
 using System.Text.Json;
 
@@ -539,7 +538,7 @@ namespace Dortelio.Sons
                     runtimeBookIntegrationEnabled: RuntimeBookIntegrationEnabled,
                     supportedPlanKinds: SupportedPlanKindNames,
                     supportedBlueprintFileExtensions: BlueprintFileExtensions,
-                    maxRegisteredBlueprints: MaxBlueprintDefinitionCount,
+                    maxBlueprintDefinitionCount: MaxBlueprintDefinitionCount,
                     maxBlueprintIdLength: MaxBlueprintIdLength,
                     planRequestCount: _planRequestCount,
                     acceptedPlanCount: _acceptedPlanCount,
@@ -1072,22 +1071,20 @@ namespace Dortelio.Sons
             return new MenuContentSnapshot(
                 "Sons Building",
                 "Dortelio building and blueprint planning gate.",
-                CreateGateSection(snapshot),
-                CreateBlueprintSection(snapshot),
-                CreateActivitySection(snapshot));
+                new[] { CreateGateSection(snapshot), CreateBlueprintSection(snapshot), CreateActivitySection(snapshot) });
         }
 
         private static MenuSectionSnapshot CreateGateSection(BuildingSnapshot snapshot)
         {
             return new MenuSectionSnapshot(
-                "Building Gate",
+                "Building Gate", new[] {
                 Row("Service", snapshot.ServiceKey, snapshot.Status, "Dortelio building and blueprint planning snapshot."),
                 Row("Planning", snapshot.PlanningEnabled ? "Enabled" : "Disabled", snapshot.PlanningEnabled ? "READY" : "CHECK", "Mods can validate blueprint and placement intent."),
                 Row("Runtime Placement", snapshot.RuntimePlacementEnabled ? "Available" : "Unavailable", snapshot.RuntimePlacementEnabled ? "READY" : "INFO", "Explicit actions revalidate the local player and native construction state on the Unity thread."),
                 Row("Book Integration", snapshot.RuntimeBookIntegrationEnabled ? "Available" : "Unavailable", snapshot.RuntimeBookIntegrationEnabled ? "READY" : "INFO", "Explicit book pages require native recipes, caller artwork and a loaded book database."),
                 Row("Scene", string.IsNullOrWhiteSpace(snapshot.SceneName) ? snapshot.SceneKind : snapshot.SceneName, snapshot.IsInWorld ? "READY" : "INFO", "In-world " + snapshot.IsInWorld + "."),
                 Row("Item Catalog", snapshot.ItemCatalogPublishedCount + " items", snapshot.ItemCatalogReady ? "READY" : snapshot.ItemCatalogStatus, "Blueprint item ids are validated against Dortelio SDK Items."),
-                Row("Supported", string.Join(", ", snapshot.SupportedPlanKinds), "INFO", "Current Dortelio building plan kinds."));
+                Row("Supported", string.Join(", ", snapshot.SupportedPlanKinds), "INFO", "Current Dortelio building plan kinds.") });
         }
 
         private static MenuSectionSnapshot CreateBlueprintSection(BuildingSnapshot snapshot)
@@ -1126,14 +1123,14 @@ namespace Dortelio.Sons
         private static MenuSectionSnapshot CreateActivitySection(BuildingSnapshot snapshot)
         {
             return new MenuSectionSnapshot(
-                "Plan Activity",
+                "Plan Activity", new[] {
                 Row("Plans", snapshot.PlanRequestCount + " requested", "INFO", snapshot.AcceptedPlanCount + " accepted, " + snapshot.RejectedPlanCount + " rejected."),
                 Row("Last Plan", snapshot.LastPlanKind + " / " + snapshot.LastPlanStatus, snapshot.LastPlanStatus, snapshot.LastPlanDetail),
                 Row("Last Blueprint", LastBlueprint(snapshot), "INFO", "Last planned blueprint identity."),
                 Row("Last Item", snapshot.LastPlanBlueprintItemId <= 0 ? "none" : snapshot.LastPlanBlueprintItemId.ToString(), "INFO", "Last planned blueprint item id."),
                 Row("Last Recipe", snapshot.LastPlanRecipeId <= 0 ? "none" : snapshot.LastPlanRecipeId.ToString(), "INFO", "Last planned recipe id."),
                 Row("Last File", string.IsNullOrWhiteSpace(snapshot.LastPlanRelativePath) ? "none" : snapshot.LastPlanRelativePath, "INFO", "Last planned blueprint file."),
-                Row("Last Reason", snapshot.LastPlanReason, snapshot.LastPlanStatus, "Last building plan reason code."));
+                Row("Last Reason", snapshot.LastPlanReason, snapshot.LastPlanStatus, "Last building plan reason code.") });
         }
 
         private static string LastBlueprint(BuildingSnapshot snapshot)

@@ -8,6 +8,6 @@ namespace Sons.Inventory
         public ArrowUpgradeItemInstanceModule() : base(global::System.IntPtr.Zero) { }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetType(global::Sons.Items.Core.ArrowUpgradeItemData.Type arg0) { _upgradeType = arg0; }
         public global::Sons.Items.Core.ArrowUpgradeItemData.Type _upgradeType;
-        public global::Il2CppSystem.Object _data;
+        public global::Sons.Inventory.ArrowUpgradeItemInstanceModule.UpgradeData _data;
     }
 }

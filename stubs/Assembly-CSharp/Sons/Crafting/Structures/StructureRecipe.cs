@@ -21,7 +21,7 @@ namespace Sons.Crafting.Structures
         public string _displayName;
         public bool _hybridFreeFormAndScrew;
         public int _boltPrefabId;
-        public object _placeMode;
+        public global::Sons.Crafting.Structures.StructureRecipe.PlaceModeType _placeMode;
         public bool _dynamicParentRecipeOverride;
         public bool _screwParentRecipeOverride;
         public bool _freeformParentRecipeOverride;
@@ -34,13 +34,11 @@ namespace Sons.Crafting.Structures
             public CategoryType() : base(global::System.IntPtr.Zero) { }
             public static object FreeFormNode { get; set; }
         }
-        public partial class PlaceModeType : global::Il2CppSystem.Object
+        public enum PlaceModeType
         {
-            public PlaceModeType(nint pointer) : base(pointer) { }
-            public PlaceModeType() : base(global::System.IntPtr.Zero) { }
-            public static global::Sons.Crafting.Structures.StructureRecipe.PlaceModeType StructurePlacement { get; set; }
-            public static global::Sons.Crafting.Structures.StructureRecipe.PlaceModeType MultipleStructurePointPlacement { get; set; }
-            public static global::Sons.Crafting.Structures.StructureRecipe.PlaceModeType FreeFormPlacement { get; set; }
+            StructurePlacement,
+            MultipleStructurePointPlacement,
+            FreeFormPlacement,
         }
     }
 }
