@@ -18,7 +18,6 @@ using global::Sons.Environment;
 using global::Sons.Events;
 using global::Sons.Gameplay;
 using global::Sons.Gameplay.GameSetup;
-using global::Sons.Gameplay.StatusEffects;
 using global::Sons.Gui;
 using global::Sons.Input;
 using global::Sons.Interfaces;
