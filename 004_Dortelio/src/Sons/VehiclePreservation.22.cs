@@ -120,6 +120,21 @@ public static partial class VehiclePreservation
         internal static MethodInfo Float(string name, int rva, int length, string hash, System.Type[] args) =>
             Qualify(typeof(FloatController), name, typeof(void), rva, length, hash, args);
 
+        private static bool _installAttempted;
+
+        /// <summary>
+        /// Tried once. Only a recognized build may patch, and no native boundary (rva, length,
+        /// SHA-256) of the cart's own lifecycle methods is recorded, so nothing is patched and
+        /// Installed stays false: preparation keeps refusing carts.
+        /// </summary>
+        internal static void Install(Dortelio.Loader.HarmonySupportSnapshot support, Action<string> warning)
+        {
+            if (_installAttempted) return;
+            _installAttempted = true;
+            if (support?.SafeForHarmonyPatches != true || !Dortelio.Loader.GameBuild.IsRecognized) return;
+            warning?.Invoke("Cart lifecycle hooks unavailable: no native cart lifecycle boundary is recorded for this game build.");
+        }
+
         /// <summary>
         /// Detours the shared float setters once, on the first preparation. The frame is kept so
         /// that preparation on the arming frame is refused; a failure stays the reported reason.

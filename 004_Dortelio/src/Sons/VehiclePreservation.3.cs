@@ -507,6 +507,17 @@ public static partial class VehiclePreservation
         finally { _busy = false; }
     }
 
+    /// <summary>
+    /// Whether a seated ghost's action machine is the exact native Vail player action. No
+    /// qualification of that class is recorded, so every action machine is refused.
+    /// </summary>
+    private static bool TryQualifyPlayerAction(global::Il2CppSystem.Object? action, out nint pointer, out string detail)
+    {
+        pointer = action is null || action.WasCollected ? 0 : action.Pointer;
+        detail = "No native qualification of the Vail player action is recorded for this game build.";
+        return false;
+    }
+
     private static VehicleOccupantReplacement[] CaptureRetainedOccupantPairs(Binding binding)
     {
         var pairs = new System.Collections.Generic.List<VehicleOccupantReplacement>();
