@@ -58,6 +58,7 @@ namespace Dortelio.Loader
         private static long _savingSince;
         private static long _lastQueued;
         private static Timer? _heartbeat;
+        private static int _changed;
         private static int _crashed;
         private static string? _stopping;
         private static string? _lastState;
@@ -196,6 +197,8 @@ namespace Dortelio.Loader
             _heartbeat?.Dispose();
             _heartbeat = null;
         }
+
+        internal static void MarkChanged() => Volatile.Write(ref _changed, 1);
 
         internal static void SetSaving(bool saving)
         {
