@@ -32,11 +32,7 @@ internal enum MenuIntentKind
     Collapse,
     OpenConfigFile,
     OpenLiveSettings,
-    OpenModActions,
-    ExpandRows,
-    CollapseRows,
-    ExpandSection,
-    CollapseSection
+    OpenModActions
 }
 
 /// <summary>

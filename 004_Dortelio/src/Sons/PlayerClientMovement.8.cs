@@ -14,7 +14,6 @@ using Sons.Gui;
 using Sons.Input;
 using Sons.Multiplayer;
 using Sons.Multiplayer.Client;
-using TheForest.Buildings.Interfaces;
 using TheForest.Utils;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -20,7 +20,6 @@ using Sons.Physics;
 using Sons.Save;
 using RedLoader;
 using SonsSdk;
-using TheForest.Buildings.Interfaces;
 using TheForest.Items.Inventory;
 using TheForest.Items.Special;
 using TheForest.UI;
