@@ -13,7 +13,7 @@ using Object = UnityEngine.Object;
 
 namespace Dortelio.Loader
 {
-    sealed partial class ModActions
+    sealed class ModActions
     {
     /// <summary>
     /// Caches per mod type whether it declares any panel action, so the reflection scan runs once
@@ -139,6 +139,30 @@ namespace Dortelio.Loader
         {
             _current.Close(true);
         }
+    }
+
+    /// <summary>
+    /// Returns true whenever a panel was open at the start of the call, even if it closed during
+    /// it.
+    /// </summary>
+    internal static bool Update()
+    {
+        ModActions panel = _current;
+        if (panel == null)
+        {
+            return false;
+        }
+
+        if (!panel.IsValid())
+        {
+            panel.Close(false);
+        }
+        else if (InputBindings.IsPressed("openacai.ui.back"))
+        {
+            panel.Close(true);
+        }
+
+        return true;
     }
 
     void CreatePanel(string title)
