@@ -83,6 +83,21 @@ public sealed class RuntimeConsoleTests
         }
     }
 
+    [Fact]
+    public void GameRoutesAnswerThroughTheHub()
+    {
+        _ = LoaderGame.Root;
+        long after = ConsoleHub.Read(long.MaxValue, 1).LastId;
+        RuntimeConsole.Execute(new ConsoleSubmission("version", false));
+        ConsoleEntry version = WaitForHostLine(after);
+        Assert.StartsWith("Dortelio ", version.Message);
+        Assert.Contains(" · game ", version.Message);
+
+        after = version.Id;
+        RuntimeConsole.Execute(new ConsoleSubmission("players", false));
+        Assert.Equal("Player sessions are not being tracked yet.", WaitForHostLine(after).Message);
+    }
+
     private static ConsoleEntry WaitForHostLine(long after)
     {
         ConsoleEntry? found = null;
