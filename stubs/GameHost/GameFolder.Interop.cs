@@ -19,14 +19,15 @@ public sealed partial class GameFolder
 
     /// <summary>
     /// Writes what interop generation reads, where missing: GameAssembly under this platform's
-    /// library name, global-metadata.dat, the game's managed assemblies in Managed (a closed set
+    /// library name (the native stand-in where the build made one), global-metadata.dat, the game's managed assemblies in Managed (a closed set
     /// with its own mscorlib, as Cpp2IL yields them) and the Unity base libraries ZIP made from the
     /// engine stand-in in payload/core.
     /// </summary>
     public GameFolder LayOutInterop(string payload)
     {
         string suffix = OperatingSystem.IsWindows() ? "dll" : OperatingSystem.IsMacOS() ? "dylib" : "so";
-        WriteIfMissing(Path.Combine(Root, "GameAssembly." + suffix), Encoding.ASCII.GetBytes("MZ"));
+        string native = Path.Combine(payload, "native", "GameAssembly." + suffix);
+        WriteIfMissing(Path.Combine(Root, "GameAssembly." + suffix), File.Exists(native) ? File.ReadAllBytes(native) : Encoding.ASCII.GetBytes("MZ"));
         Directory.CreateDirectory(Path.GetDirectoryName(MetadataFile)!);
         WriteIfMissing(MetadataFile, [0xAF, 0x1B, 0xB1, 0xFA]);
         if (!Directory.Exists(ManagedPath)) WriteManagedAssemblies(ManagedPath);

@@ -6,7 +6,7 @@ namespace GameHost;
 /// <summary>
 /// A game folder as the installed game and loader leave it: the game executable, its data folder
 /// with the Unity version in globalgamemanagers, GameAssembly.dll, BepInEx/core with the
-/// stand-ins, and Dortelio/Runtime with the Dortelio assemblies.
+/// stand-ins (and the native Dobby stand-in), and Dortelio/Runtime with the Dortelio assemblies.
 /// </summary>
 public sealed partial class GameFolder
 {
@@ -54,6 +54,7 @@ public sealed partial class GameFolder
         WriteIfMissing(Path.Combine(Root, "BepInEx", "config", "BepInEx.cfg"),
             Encoding.UTF8.GetBytes("[IL2CPP]\nUnityBaseLibrariesSource = " + LocalLibrarySource + "\n"));
         CopyAssemblies(Path.Combine(payload, "core"), BepInExCorePath);
+        CopyAssemblies(Path.Combine(payload, "native"), BepInExCorePath, "dobby.*");
         CopyAssemblies(Path.Combine(payload, "Runtime"), RuntimePath);
         return this;
     }
@@ -63,11 +64,11 @@ public sealed partial class GameFolder
         if (!File.Exists(path)) File.WriteAllBytes(path, content);
     }
 
-    private static void CopyAssemblies(string from, string to)
+    private static void CopyAssemblies(string from, string to, string pattern = "*.dll")
     {
         Directory.CreateDirectory(to);
         if (!Directory.Exists(from)) return;
-        foreach (string file in Directory.EnumerateFiles(from, "*.dll"))
+        foreach (string file in Directory.EnumerateFiles(from, pattern))
         {
             string target = Path.Combine(to, Path.GetFileName(file));
             if (!File.Exists(target)) File.Copy(file, target);

@@ -1,5 +1,6 @@
 // Stand-in for the game's own part of the process: the engine's first scene change, frames, console and chat lines, and the quit, played through the engine stand-in by name.
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 namespace GameHost;
 
@@ -22,6 +23,7 @@ public static partial class GamePlay
         Type debug = EngineType("UnityEngine.CoreModule", "UnityEngine.Debug");
 
         Call(sceneManager, "SetBuildScenes", new object[] { Scenes });
+        NativeSceneChange();
         Call(sceneManager, "LoadScene", Scenes[0]);
         object active = Call(sceneManager, "GetActiveScene")!;
         Console.WriteLine("GameHost: first scene change: active scene " + active.GetType().GetProperty("name")!.GetValue(active));
@@ -35,7 +37,7 @@ public static partial class GamePlay
         Console.WriteLine("GameHost: ran " + Frames + " frames");
 
         Call(debug, "Log", (object)"GameHost: the game writes a log line.");
-        ConsoleLine("status");
+        ConsoleLine("status", loop);
         ChatLine("hello from the host");
 
         Call(loop, "Quit");
@@ -43,10 +45,29 @@ public static partial class GamePlay
     }
 
     /// <summary>
-    /// A command typed into the Dortelio console: it goes into the console hub's queue, where the
-    /// loader's console takes it once the loader runs.
+    /// The engine's side of a scene change: it invokes SceneManager.Internal_ActiveSceneChanged
+    /// through the game's il2cpp_runtime_invoke export, where a loader can hook its start. A
+    /// GameAssembly that is no loadable native library gets no call.
     /// </summary>
-    private static void ConsoleLine(string line)
+    private static unsafe void NativeSceneChange()
+    {
+        string suffix = OperatingSystem.IsWindows() ? "dll" : OperatingSystem.IsMacOS() ? "dylib" : "so";
+        if (!NativeLibrary.TryLoad(Path.Combine(Environment.CurrentDirectory, "GameAssembly." + suffix), out IntPtr runtime)) return;
+        var classFromName = (delegate* unmanaged[Cdecl]<IntPtr, byte*, byte*, IntPtr>)NativeLibrary.GetExport(runtime, "il2cpp_class_from_name");
+        var methodFromName = (delegate* unmanaged[Cdecl]<IntPtr, byte*, int, IntPtr>)NativeLibrary.GetExport(runtime, "il2cpp_class_get_method_from_name");
+        var invoke = (delegate* unmanaged[Cdecl]<IntPtr, IntPtr, void**, IntPtr*, IntPtr>)NativeLibrary.GetExport(runtime, "il2cpp_runtime_invoke");
+        IntPtr method;
+        fixed (byte* ns = "UnityEngine.SceneManagement"u8, type = "SceneManager"u8, name = "Internal_ActiveSceneChanged"u8)
+            method = methodFromName(classFromName(IntPtr.Zero, ns, type), name, 2);
+        IntPtr exception = IntPtr.Zero;
+        invoke(method, IntPtr.Zero, null, &exception);
+    }
+
+    /// <summary>
+    /// A command typed into the Dortelio console: it goes into the console hub's queue, where the
+    /// loader's console takes it on a frame once the loader runs and answers as "Host".
+    /// </summary>
+    private static void ConsoleLine(string line, Type loop)
     {
         Type? hub = Loaded("Dortelio.Diagnostics")?.GetType("Dortelio.Diagnostics.ConsoleHub");
         if (hub == null)
@@ -54,10 +75,23 @@ public static partial class GamePlay
             Console.WriteLine("GameHost: console line \"" + line + "\" not sent: the console hub is not loaded");
             return;
         }
+        MethodInfo read = hub.GetMethod("Read")!;
+        object snapshot = read.Invoke(null, new object[] { long.MaxValue, 1 })!;
+        long after = (long)snapshot.GetType().GetProperty("LastId")!.GetValue(snapshot)!;
         object?[] arguments = { line, false, null };
         bool queued = (bool)hub.GetMethod("TrySubmit", new[] { typeof(string), typeof(bool), typeof(string).MakeByRefType() })!
             .Invoke(null, arguments)!;
         Console.WriteLine("GameHost: console line \"" + line + "\": " + (queued ? "queued" : "refused") + Detail(arguments[2] as string));
+        for (int frame = 0; queued && frame < Frames * 5; frame++)
+        {
+            Call(loop, "Frame", FrameTime);
+            snapshot = read.Invoke(null, new object[] { after, 256 })!;
+            object? answer = ((Array)snapshot.GetType().GetProperty("Entries")!.GetValue(snapshot)!).Cast<object>()
+                .FirstOrDefault(entry => (string?)entry.GetType().GetProperty("Source")!.GetValue(entry) == "Host");
+            if (answer == null) { Thread.Sleep(10); continue; }
+            Console.WriteLine("GameHost: console answered: " + answer.GetType().GetProperty("Message")!.GetValue(answer));
+            return;
+        }
     }
 
     /// <summary>A chat line the local player sends through the game's chat box.</summary>

@@ -80,8 +80,9 @@ public static partial class Program
         using (JsonDocument adapter = JsonDocument.Parse(File.ReadAllText(adapterState)))
         {
             JsonElement document = adapter.RootElement;
-            Console.WriteLine("GameHost: chainloader adapter: " + (Text(document, "openAcaiDirectCoreInvocationArmed") == "True"
-                ? "direct core armed" : "BepInEx IL2CPP chainloader fallback" + Suffix(Text(document, "chainloaderPortPlanDetail"))));
+            Console.WriteLine("GameHost: chainloader adapter: " + (Text(document, "openAcaiDirectCoreInvocationExecuted") == "True" ? "direct core executed"
+                : Text(document, "openAcaiDirectCoreInvocationArmed") == "True" ? "direct core armed"
+                : "BepInEx IL2CPP chainloader fallback" + Suffix(Text(document, "chainloaderPortPlanDetail"))));
             // The hook state file where the adapter names it, else where the preloader wrote it.
             string named = Text(document, "runtimeInvokeHookStateFile");
             string? hookState = File.Exists(named) ? named : Directory.EnumerateFiles(Path.Combine(game.Root, "BepInEx", "plugins"),

@@ -4,9 +4,9 @@ namespace Dortelio.Tests.Bootstrap;
 
 /// <summary>
 /// The start as GameHost runs a fresh game: every preloader phase on the generated interop output,
-/// the chainloader adapter, then the game's own part. The stand-in GameAssembly is no loadable
-/// native library, so the adapter takes the BepInEx IL2CPP chainloader fallback, whose hook is not
-/// armed, and no plugin starts.
+/// the chainloader adapter, then the game's own part. The game folder carries the native
+/// GameAssembly and Dobby stand-ins, so the adapter arms its direct core trigger on
+/// il2cpp_runtime_invoke and the engine's first scene change starts the loader.
 /// </summary>
 public class GameStartTests
 {
@@ -27,23 +27,22 @@ public class GameStartTests
     }
 
     [Fact]
-    public void WithoutALoadableGameAssemblyTheFallbackChainloaderStartsNoPlugin()
+    public void TheFirstSceneChangeRunsTheLoaderCoreThroughTheHookedRuntimeInvoke()
     {
-        using var run = new GameRun(interop: true).Start();
+        using var run = new GameRun(interop: true);
+        string plugins = Path.Combine(run.Game.Root, "BepInEx", "plugins", "Fixture");
+        Directory.CreateDirectory(plugins);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "BepInExPluginFixture.dll"), Path.Combine(plugins, "BepInExPluginFixture.dll"));
+        run.Start(("DORTELIO_HOST_STATUS", "1"));
 
         JsonElement adapter = run.State(AdapterState);
-        Assert.Equal("Dortelio chainloader port readiness is incomplete: GameAssembly, il2cpp_runtime_invoke",
-            adapter.GetProperty("chainloaderPortPlanDetail").GetString());
-        Assert.False(adapter.GetProperty("openAcaiDirectCoreInvocationArmed").GetBoolean());
-        Assert.True(adapter.GetProperty("bepInExIl2CppChainloaderInstanceUsed").GetBoolean());
-        string hookState = Directory.EnumerateFiles(Path.Combine(run.Game.Root, "BepInEx", "plugins"), "*il2cpp-hook-state.json",
-            SearchOption.AllDirectories).Single();
-        JsonElement hook = JsonDocument.Parse(File.ReadAllText(hookState)).RootElement;
-        Assert.Equal("game-assembly-missing", hook.GetProperty("status").GetString());
-        Assert.False(hook.GetProperty("chainloaderExecuted").GetBoolean());
-        // The scene change reaches no hook, so the loader never starts and its console stays closed.
-        Assert.Contains("GameHost: IL2CPP chainloader: plugins loaded: 0", run.Output);
-        Assert.Contains("GameHost: Dortelio.Loader not loaded", run.Output);
-        Assert.Contains("GameHost: console line \"status\": refused (Commands are unavailable until the Loader is ready.)", run.Output);
+        Assert.True(adapter.GetProperty("openAcaiDirectCoreInvocationExecuted").GetBoolean());
+        Assert.False(adapter.GetProperty("bepInExIl2CppChainloaderInstanceUsed").GetBoolean());
+        Assert.Equal("Internal_ActiveSceneChanged", adapter.GetProperty("directCoreTriggerMethod").GetString());
+        Assert.Contains("GameHost: chainloader adapter: direct core executed", run.Output);
+        Assert.Contains("GameHost: Dortelio.Loader loaded", run.Output);
+        Assert.Equal("fixture.plugin\n", File.ReadAllText(Path.Combine(plugins, "loaded.log")));
+        // The loader's console takes the queued line on a frame and answers it (host commands opted in).
+        Assert.Contains("GameHost: console answered: Dortelio Loader: 1 mod. · ready", run.Output);
     }
 }
