@@ -33,6 +33,10 @@ public class GameStartTests
         string plugins = Path.Combine(run.Game.Root, "BepInEx", "plugins", "Fixture");
         Directory.CreateDirectory(plugins);
         File.Copy(Path.Combine(AppContext.BaseDirectory, "BepInExPluginFixture.dll"), Path.Combine(plugins, "BepInExPluginFixture.dll"));
+        string mod = Path.Combine(run.Game.Root, "Dortelio", "Mods", "good");
+        Directory.CreateDirectory(mod);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "NativeModFixture.dll"), Path.Combine(mod, "NativeModFixture.dll"));
+        File.WriteAllText(Path.Combine(mod, "openacai.mod.json"), """{"id":"fixture.good","version":"1.0.0","assembly":"NativeModFixture","entryType":"NativeModFixture.Mod","entryMethod":"Boot","lifecycle":"Load,Enable","lifecycleMethods":"Load=Load,Enable=Enable"}""");
         run.Start(("DORTELIO_HOST_STATUS", "1"));
 
         JsonElement adapter = run.State(AdapterState);
@@ -42,7 +46,25 @@ public class GameStartTests
         Assert.Contains("GameHost: chainloader adapter: direct core executed", run.Output);
         Assert.Contains("GameHost: Dortelio.Loader loaded", run.Output);
         Assert.Equal("fixture.plugin\n", File.ReadAllText(Path.Combine(plugins, "loaded.log")));
+        Assert.Equal("Boot\nLoad\nEnable\n", File.ReadAllText(Path.Combine(mod, "hooks.log")));
         // The loader's console takes the queued line on a frame and answers it (host commands opted in).
-        Assert.Contains("GameHost: console answered: Dortelio Loader: 1 mod. · ready", run.Output);
+        Assert.Contains("GameHost: console answered: Dortelio Loader: 2 mods. · ready", run.Output);
+    }
+
+    [Fact]
+    public void WithoutADetourLibraryTheTriggerCannotBeArmedAndTheFallbackStartsNoPlugin()
+    {
+        using var run = new GameRun(interop: true);
+        File.Delete(Path.Combine(run.Game.BepInExCorePath, "dobby.so"));
+        run.Start();
+
+        JsonElement adapter = run.State(AdapterState);
+        Assert.StartsWith("Dortelio direct core invocation trigger setup failed: No native detour provider is available.",
+            adapter.GetProperty("directCoreInvocationFallbackReason").GetString());
+        Assert.True(adapter.GetProperty("bepInExIl2CppChainloaderInstanceUsed").GetBoolean());
+        // The compatibility chainloader cannot patch the export either, so the scene change starts nothing.
+        Assert.Contains("openacai-il2cpp-hook-state.json: runtime-invoke-patch-failed", run.Output);
+        Assert.Contains("GameHost: Dortelio.Loader not loaded", run.Output);
+        Assert.Contains("GameHost: console line \"status\": refused (Commands are unavailable until the Loader is ready.)", run.Output);
     }
 }
