@@ -1,0 +1,241 @@
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
+using System.Runtime.Loader;
+using Bolt;
+using Dortelio.Loader;
+using Dortelio.Sons;
+using HarmonyLib;
+
+namespace Dortelio.Tests.World;
+
+/// <summary>
+/// The server world's placement policies, through the first commit's ServerFreeForm and
+/// ServerWorldPlacements as the loader installs them on its game thread (with Harmony support
+/// reading safe), and its placement reads. A second prefix owned by "sonssdk_harmony" stands where
+/// other mods patch the same receivers and records whether the game's own handler still runs after
+/// the policy prefix.
+/// </summary>
+[Collection(ProcessCollection.Name)]
+public sealed class PlacementTests
+{
+    private const ulong Steam = 76561198000000001UL;
+
+    private static readonly HarmonySupportSnapshot Safe = new(null, "", "", "", "", null,
+        Array.Empty<HarmonyDependencySnapshot>(), true, true, true, true, false, false, false,
+        "test", Array.Empty<string>());
+
+    private static readonly List<bool> GameRuns = new();
+    private static readonly List<string> Warnings = new();
+
+    private static void Observe(bool __runOriginal) => GameRuns.Add(__runOriginal);
+
+    private static void ObserveReceiver(Type type, Type eventType) =>
+        new Harmony("sonssdk_harmony").Patch(AccessTools.Method(type, "OnEvent", [eventType]),
+            prefix: new HarmonyMethod(typeof(PlacementTests), nameof(Observe)) { priority = Priority.Last });
+
+    /// <summary>The loader start's part for placement, run on the game thread as the test process loads.</summary>
+    internal static void InstallOnGameThread()
+    {
+        ServerWorld.Initialize();
+        ServerFreeForm.InstallHarmonyPatches(Safe, Warnings.Add);
+        ServerFreeForm.InstallHarmonyPatches(null!, Warnings.Add);
+        ServerWorldPlacements.InstallHarmonyPatches(Safe, Warnings.Add);
+        ObserveReceiver(typeof(FreeFormSystemNetworkProxyServer), typeof(FreeFormRequestAllData));
+        ObserveReceiver(typeof(FreeFormSystemNetworkProxyBase), typeof(FreeFormPlaceElement));
+        ObserveReceiver(typeof(CoopServerCallbacks), typeof(PlaceDryingFood));
+        ObserveReceiver(typeof(CoopServerCallbacks), typeof(DropVailActorEvent));
+    }
+
+    private static void OnOtherThread(Action action)
+    {
+        var other = new Thread(() => action());
+        other.Start();
+        other.Join();
+    }
+
+    [Fact]
+    public void FreeFormPoliciesRunOnTheLoaderThreadOnTheHostAndTheFirstRejectionStopsTheGame()
+    {
+        // The stand-in runtime has no native classes for the replication events, so the authority
+        // guard fails and says so once; the two policy hooks still install, and only once.
+        Assert.Equal((FreeFormHookStatus.Installed, FreeFormHookStatus.Failed, FreeFormHookStatus.Installed),
+            (ServerFreeForm.State.Status, ServerFreeForm.State.AuthorityGuardStatus, ServerFreeForm.State.SnapshotRequestStatus));
+        Assert.StartsWith("Free-form construction authority guard failed: ", Assert.Single(Warnings));
+
+        FreeFormSnapshotRequest? kept = null;
+        var later = 0;
+        var placements = 0;
+        Action<FreeFormSnapshotRequest> veto = request => { kept = request; request.Reject(); };
+        Action<FreeFormSnapshotRequest> after = _ => later++;
+        Action<FreeFormRequest> placing = _ => placements++;
+        var server = new FreeFormSystemNetworkProxyServer();
+        var proxy = new FreeFormSystemNetworkProxyBase();
+        GameThread.Run(() =>
+        {
+            GameRuns.Clear();
+            ServerFreeForm.SnapshotRequested += veto;
+            ServerFreeForm.SnapshotRequested += after;
+            ServerFreeForm.Receiving += placing;
+            try
+            {
+                // On the host a snapshot request meets the handlers in order; the first rejection
+                // skips the rest and the game's handler.
+                BoltNetwork.isServer = true;
+                server.OnEvent(new FreeFormRequestAllData());
+                // A placement off the loader thread is refused even on the host, before any capture.
+                OnOtherThread(() => proxy.OnEvent(new FreeFormPlaceElement()));
+                // Off the host neither policy applies: the requests pass untouched, unread.
+                BoltNetwork.isServer = false;
+                server.OnEvent(new FreeFormRequestAllData());
+                proxy.OnEvent(new FreeFormPlaceElement());
+            }
+            finally
+            {
+                ServerFreeForm.SnapshotRequested -= veto;
+                ServerFreeForm.SnapshotRequested -= after;
+                ServerFreeForm.Receiving -= placing;
+                BoltNetwork.isServer = false;
+            }
+        });
+
+        Assert.Equal(new[] { false, false, true, true }, GameRuns);
+        Assert.Equal((0, 0), (placements, later));
+        // The decision closed with the dispatch: the rejection stands and none can be added.
+        Assert.True(kept!.IsRejected);
+        Assert.False(GameThread.Run(kept.Reject));
+        Assert.Null(kept.SourceSession);
+    }
+
+    [Fact]
+    public void WorldPlacementRequestsCarryTheClientValuesAndAFailedReadOrHandlerRejects()
+    {
+        Assert.Equal((WorldPlacementHookStatus.Installed, WorldPlacementHookStatus.Installed),
+            (ServerWorldPlacements.State.DryingFoodStatus, ServerWorldPlacements.State.ActorDropStatus));
+        var food = new List<DryingFoodPlacementRequest>();
+        ActorDropRequest? drop = null;
+        Action<DryingFoodPlacementRequest> keep = food.Add;
+        Action<ActorDropRequest> broken = request => { drop = request; throw new InvalidOperationException("policy"); };
+        var callbacks = new CoopServerCallbacks();
+        GameThread.Run(() =>
+        {
+            GameRuns.Clear();
+            ServerWorldPlacements.PlacingDryingFood += keep;
+            ServerWorldPlacements.DroppingActor += broken;
+            try
+            {
+                BoltNetwork.isServer = true;
+                callbacks.OnEvent(new PlaceDryingFood
+                {
+                    Position = new(4f, 5f, 6f), Rotation = new(0f, .6f, 0f, .8f), PrefabId = new PrefabId { Value = 12 },
+                    DecayState = 2
+                });
+                // The prefab id is read unguarded: a request whose prefab id cannot be read is
+                // refused before any handler sees it.
+                callbacks.OnEvent(new PlaceDryingFood { Position = new(1f, 1f, 1f) });
+                callbacks.OnEvent(new DropVailActorEvent { TypeId = 3, VariationId = 1, State = 2, AreaMask = 8 });
+            }
+            finally
+            {
+                ServerWorldPlacements.PlacingDryingFood -= keep;
+                ServerWorldPlacements.DroppingActor -= broken;
+                BoltNetwork.isServer = false;
+            }
+        });
+
+        var placed = Assert.Single(food);
+        Assert.Equal((new System.Numerics.Vector3(4f, 5f, 6f), new System.Numerics.Quaternion(0f, .6f, 0f, .8f), 12, (int?)2),
+            (placed.RequestedPosition, placed.RequestedRotation, placed.RequestedPrefabId, placed.RequestedDecayState));
+        Assert.False(placed.IsRejected);
+        Assert.Null(placed.RegisteredSteamId);
+        // A throwing handler rejects the drop, and the closed request keeps that decision.
+        Assert.Equal((3, 1, 2, 8), (drop!.RequestedTypeId, drop.RequestedVariationId, drop.RequestedState, drop.RequestedAreaMask));
+        Assert.True(drop.IsRejected);
+        Assert.False(GameThread.Run(drop.Reject));
+        Assert.Equal(new[] { true, false, false }, GameRuns);
+    }
+
+    [Fact]
+    public void PlacementReadsNeedTheWorldThreadAHostAndARequestOpenForDecision()
+    {
+        var (geometry, structure, progress, requirements, client) = GameThread.Run(() =>
+        {
+            BoltNetwork.isRunning = BoltNetwork.isServer = true;
+            global::Sons.Multiplayer.GameServerManager.HasDedicatedState = true;
+            try
+            {
+                ServerWorld.TryResolveFreeFormGeometry(null!, Steam, out var pose, out var geometry);
+                Assert.Null(pose);
+                ServerWorld.TryResolveFreeFormStructure(null!, Steam, FreeFormSelectionKind.Target, out _, out var structure);
+                // No entity carries the asked id (nor ever id 0).
+                ServerWorld.TryReadBlueprintProgress(42UL, out var read, out var progress);
+                Assert.Null(read);
+                ServerWorld.TryReadBlueprintRequirements(0UL, out _, out var requirements);
+                BoltNetwork.isServer = false;
+                ServerWorld.TryResolveFreeFormTargetElement(null!, Steam, out _, out var client);
+                return (geometry, structure, progress, requirements, client);
+            }
+            finally
+            {
+                BoltNetwork.isRunning = BoltNetwork.isServer = false;
+                global::Sons.Multiplayer.GameServerManager.HasDedicatedState = false;
+            }
+        });
+        var offThread = PlacementReadStatus.Success;
+        OnOtherThread(() => ServerWorld.TryResolveFreeFormGeometry(null!, Steam, out _, out offThread));
+
+        Assert.Equal((PlacementReadStatus.InvalidRequest, PlacementReadStatus.InvalidRequest, PlacementReadStatus.NotServer),
+            (geometry, structure, client));
+        Assert.Equal((WorldReadStatus.EntityUnavailable, WorldReadStatus.EntityUnavailable), (progress, requirements));
+        Assert.Equal(PlacementReadStatus.WrongThread, offThread);
+    }
+}
+
+/// <summary>
+/// One thread stands for the game's main thread for the whole test process: the loader start's
+/// placement install and the client enrollment take it as their owner. The install is queued as the
+/// test process loads this assembly, and no assembly loads into another context until it is done:
+/// Harmony finds each patch method again by module identity and token among all loaded assemblies,
+/// and the loader start test loads a second copy of the loader in its own context, after which a
+/// patch may call the other copy's prefix.
+/// </summary>
+internal static class GameThread
+{
+    private static readonly BlockingCollection<Action> Work = new();
+    private static readonly ManualResetEventSlim Installed = new();
+    private static int _id;
+
+    [ModuleInitializer]
+    internal static void Start()
+    {
+        var thread = new Thread(() =>
+        {
+            foreach (var item in Work.GetConsumingEnumerable()) item();
+        }) { IsBackground = true, Name = "Game" };
+        thread.Start();
+        _id = thread.ManagedThreadId;
+        Work.Add(() =>
+        {
+            try { PlacementTests.InstallOnGameThread(); }
+            finally { Installed.Set(); }
+        });
+        AppDomain.CurrentDomain.AssemblyLoad += (_, loaded) =>
+        {
+            if (Environment.CurrentManagedThreadId != _id &&
+                AssemblyLoadContext.GetLoadContext(loaded.LoadedAssembly) != AssemblyLoadContext.Default)
+                Installed.Wait();
+        };
+    }
+
+    internal static void Run(Action body) => Run(() => { body(); return true; });
+
+    internal static T Run<T>(Func<T> body)
+    {
+        var done = new TaskCompletionSource<T>();
+        Work.Add(() =>
+        {
+            try { done.SetResult(body()); }
+            catch (Exception error) { done.SetException(error); }
+        });
+        return done.Task.GetAwaiter().GetResult();
+    }
+}
