@@ -20,7 +20,7 @@ public sealed class PlacementTests
 {
     private const ulong Steam = 76561198000000001UL;
 
-    private static readonly HarmonySupportSnapshot Safe = new(null, "", "", "", "", null,
+    internal static readonly HarmonySupportSnapshot Safe = new(null, "", "", "", "", null,
         Array.Empty<HarmonyDependencySnapshot>(), true, true, true, true, false, false, false,
         "test", Array.Empty<string>());
 
