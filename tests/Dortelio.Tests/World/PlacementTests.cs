@@ -82,10 +82,11 @@ public sealed class PlacementTests
                 // skips the rest and the game's handler.
                 BoltNetwork.isServer = true;
                 server.OnEvent(new FreeFormRequestAllData());
-                // A placement off the loader thread is refused even on the host, before any capture.
-                OnOtherThread(() => proxy.OnEvent(new FreeFormPlaceElement()));
-                // Off the host neither policy applies: the requests pass untouched, unread.
+                // A placement off the loader thread is refused even off the host.
                 BoltNetwork.isServer = false;
+                OnOtherThread(() => proxy.OnEvent(new FreeFormPlaceElement()));
+                // On the loader thread off the host neither policy applies: the requests pass
+                // untouched, unread.
                 server.OnEvent(new FreeFormRequestAllData());
                 proxy.OnEvent(new FreeFormPlaceElement());
             }
@@ -155,7 +156,7 @@ public sealed class PlacementTests
     }
 
     [Fact]
-    public void PlacementReadsNeedTheWorldThreadAHostAndARequestOpenForDecision()
+    public void PlacementReadsNeedTheWorldThreadAHostAndARequest()
     {
         var (geometry, structure, progress, requirements, client) = GameThread.Run(() =>
         {
