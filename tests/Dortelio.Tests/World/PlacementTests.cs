@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
-using System.Runtime.Loader;
 using Bolt;
 using Dortelio.Loader;
 using Dortelio.Sons;
@@ -194,16 +193,11 @@ public sealed class PlacementTests
 /// <summary>
 /// One thread stands for the game's main thread for the whole test process: the loader start's
 /// placement install and the client enrollment take it as their owner. The install is queued as the
-/// test process loads this assembly, and no assembly loads into another context until it is done:
-/// Harmony finds each patch method again by module identity and token among all loaded assemblies,
-/// and the loader start test loads a second copy of the loader in its own context, after which a
-/// patch may call the other copy's prefix.
+/// test process loads this assembly, before any test can claim those owners on its own thread.
 /// </summary>
 internal static class GameThread
 {
     private static readonly BlockingCollection<Action> Work = new();
-    private static readonly ManualResetEventSlim Installed = new();
-    private static int _id;
 
     [ModuleInitializer]
     internal static void Start()
@@ -213,18 +207,7 @@ internal static class GameThread
             foreach (var item in Work.GetConsumingEnumerable()) item();
         }) { IsBackground = true, Name = "Game" };
         thread.Start();
-        _id = thread.ManagedThreadId;
-        Work.Add(() =>
-        {
-            try { PlacementTests.InstallOnGameThread(); }
-            finally { Installed.Set(); }
-        });
-        AppDomain.CurrentDomain.AssemblyLoad += (_, loaded) =>
-        {
-            if (Environment.CurrentManagedThreadId != _id &&
-                AssemblyLoadContext.GetLoadContext(loaded.LoadedAssembly) != AssemblyLoadContext.Default)
-                Installed.Wait();
-        };
+        Work.Add(PlacementTests.InstallOnGameThread);
     }
 
     internal static void Run(Action body) => Run(() => { body(); return true; });
