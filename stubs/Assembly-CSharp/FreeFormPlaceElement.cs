@@ -40,5 +40,5 @@ public partial class FreeFormPlaceElement : global::Bolt.Event
     public int HeldOnlyItemCount { get; set; }
     public object PickupEntity { get; set; }
     public object SendingPlayerEntity { get; set; }
-    public object TreeID { get; set; }
+    public global::System.Guid TreeID { get; set; }
 }

@@ -57,16 +57,16 @@ public sealed class PlacementTests
     {
         // The stand-in runtime has no native classes for the replication events, so the authority
         // guard fails and says so once; the two policy hooks still install, and only once.
-        Assert.Equal((FreeFormHookStatus.Installed, FreeFormHookStatus.Failed, FreeFormHookStatus.Installed),
-            (ServerFreeForm.State.Status, ServerFreeForm.State.AuthorityGuardStatus, ServerFreeForm.State.SnapshotRequestStatus));
+        Assert.Equal((FreeFormHookStatus.Installed, FreeFormHookStatus.Failed, FreeFormHookStatus.Installed), GameThread.Run(() =>
+            (ServerFreeForm.State.Status, ServerFreeForm.State.AuthorityGuardStatus, ServerFreeForm.State.SnapshotRequestStatus)));
         Assert.StartsWith("Free-form construction authority guard failed: ", Assert.Single(Warnings));
 
         FreeFormSnapshotRequest? kept = null;
         var later = 0;
-        var placements = 0;
+        var placements = new List<FreeFormRequest>();
         Action<FreeFormSnapshotRequest> veto = request => { kept = request; request.Reject(); };
         Action<FreeFormSnapshotRequest> after = _ => later++;
-        Action<FreeFormRequest> placing = _ => placements++;
+        Action<FreeFormRequest> placing = request => { placements.Add(request); request.Reject(); };
         var server = new FreeFormSystemNetworkProxyServer();
         var proxy = new FreeFormSystemNetworkProxyBase();
         GameThread.Run(() =>
@@ -81,6 +81,9 @@ public sealed class PlacementTests
                 // skips the rest and the game's handler.
                 BoltNetwork.isServer = true;
                 server.OnEvent(new FreeFormRequestAllData());
+                // A placement on the host reaches the handlers with the client's values; rejected,
+                // the game's handler does not run.
+                proxy.OnEvent(new FreeFormPlaceElement { ItemID = 7, PlacePosition = new(1f, 2f, 3f), TreeID = Guid.Empty });
                 // A placement off the loader thread is refused even off the host.
                 BoltNetwork.isServer = false;
                 OnOtherThread(() => proxy.OnEvent(new FreeFormPlaceElement()));
@@ -98,8 +101,10 @@ public sealed class PlacementTests
             }
         });
 
-        Assert.Equal(new[] { false, false, true, true }, GameRuns);
-        Assert.Equal((0, 0), (placements, later));
+        Assert.Equal(new[] { false, false, false, true, true }, GameRuns);
+        Assert.Equal(0, later);
+        FreeFormRequest placed = Assert.Single(placements);
+        Assert.Equal((7, new System.Numerics.Vector3(1f, 2f, 3f)), (placed.RequestedItemId, placed.RequestedPosition));
         // The decision closed with the dispatch: the rejection stands and none can be added.
         Assert.True(kept!.IsRejected);
         Assert.False(GameThread.Run(kept.Reject));
@@ -109,8 +114,8 @@ public sealed class PlacementTests
     [Fact]
     public void WorldPlacementRequestsCarryTheClientValuesAndAFailedReadOrHandlerRejects()
     {
-        Assert.Equal((WorldPlacementHookStatus.Installed, WorldPlacementHookStatus.Installed),
-            (ServerWorldPlacements.State.DryingFoodStatus, ServerWorldPlacements.State.ActorDropStatus));
+        Assert.Equal((WorldPlacementHookStatus.Installed, WorldPlacementHookStatus.Installed), GameThread.Run(() =>
+            (ServerWorldPlacements.State.DryingFoodStatus, ServerWorldPlacements.State.ActorDropStatus)));
         var food = new List<DryingFoodPlacementRequest>();
         ActorDropRequest? drop = null;
         Action<DryingFoodPlacementRequest> keep = food.Add;
