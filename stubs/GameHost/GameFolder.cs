@@ -11,6 +11,7 @@ namespace GameHost;
 public sealed partial class GameFolder
 {
     public const string ExecutableName = "SonsOfTheForest.exe";
+    public const string ServerExecutableName = "SonsOfTheForestDS.exe";
     public const string UnityVersion = "2022.3.62f1";
     /// <summary>
     /// Where the bootstrap's reader takes the version from in globalgamemanagers (it tries 20, then 48).
@@ -18,14 +19,17 @@ public sealed partial class GameFolder
     public const int UnityVersionOffset = 48;
     public const string LocalLibrarySource = "http://127.0.0.1/unity-libs/{VERSION}.zip";
 
-    public GameFolder(string root)
+    /// <summary>With server, the folder is the game's dedicated server.</summary>
+    public GameFolder(string root, bool server = false)
     {
         Root = Path.GetFullPath(root);
+        Server = server;
     }
 
     public string Root { get; }
-    public string ExecutablePath => Path.Combine(Root, ExecutableName);
-    public string DataPath => Path.Combine(Root, Path.GetFileNameWithoutExtension(ExecutableName) + "_Data");
+    public bool Server { get; }
+    public string ExecutablePath => Path.Combine(Root, Server ? ServerExecutableName : ExecutableName);
+    public string DataPath => Path.Combine(Root, Path.GetFileNameWithoutExtension(ExecutablePath) + "_Data");
     public string BepInExCorePath => Path.Combine(Root, "BepInEx", "core");
     public string RuntimePath => Path.Combine(Root, "Dortelio", "Runtime");
     public string BootstrapPath => Path.Combine(RuntimePath, "Dortelio.Bootstrap.dll");

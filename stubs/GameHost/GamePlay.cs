@@ -1,4 +1,5 @@
 // Stand-in for the game's own part of the process: the engine's first scene change, frames, console and chat lines, and the quit, played through the engine stand-in by name.
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
@@ -16,7 +17,8 @@ public static partial class GamePlay
     public const int Frames = 120;
     public const float FrameTime = 1f / 60f;
 
-    public static void Run()
+    /// <summary>With the admin's host token, a dedicated server also takes a command over its TCP channel.</summary>
+    public static void Run(string? token = null)
     {
         Type sceneManager = EngineType("UnityEngine.CoreModule", "UnityEngine.SceneManagement.SceneManager");
         Type loop = EngineType("UnityEngine.CoreModule", "UnityEngine.PlayerLoopHost");
@@ -38,6 +40,8 @@ public static partial class GamePlay
 
         Call(debug, "Log", (object)"GameHost: the game writes a log line.");
         ConsoleLine("status", loop);
+        string? port = Environment.GetEnvironmentVariable("DORTELIO_HOST_PORT");
+        if (token != null && port != null) TcpLine("status", int.Parse(port), token, loop);
         ChatLine("hello from the host");
 
         Call(loop, "Quit");
@@ -92,6 +96,23 @@ public static partial class GamePlay
             Console.WriteLine("GameHost: console answered: " + answer.GetType().GetProperty("Message")!.GetValue(answer));
             return;
         }
+    }
+
+    /// <summary>
+    /// An admin's command over the host's TCP channel on 127.0.0.1: the token line first, then the
+    /// command; the loader runs it on a frame and answers on the channel.
+    /// </summary>
+    private static void TcpLine(string line, int port, string token, Type loop)
+    {
+        using var client = new TcpClient("127.0.0.1", port);
+        using var reader = new StreamReader(client.GetStream());
+        using var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\n" };
+        writer.WriteLine(token);
+        Console.WriteLine("GameHost: TCP channel: " + reader.ReadLine());
+        writer.WriteLine("#host " + line);
+        Task<string?> answer = reader.ReadLineAsync();
+        for (int frame = 0; !answer.Wait(10) && frame < Frames * 5; frame++) Call(loop, "Frame", FrameTime);
+        Console.WriteLine("GameHost: TCP answered: " + (answer.IsCompleted ? answer.Result : "nothing"));
     }
 
     /// <summary>A chat line the local player sends through the game's chat box.</summary>

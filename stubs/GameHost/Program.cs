@@ -6,9 +6,9 @@ namespace GameHost;
 public static partial class Program
 {
     /// <summary>
-    /// GameHost [--game DIR]. Without --game a fresh folder "Game" beside GameHost.dll is laid
-    /// out; a given folder that already holds the game executable is used as it is, any other is
-    /// laid out. Exit code 0 when Doorstop.Entrypoint.Start returned and the game's part ran, 1 when
+    /// GameHost [--game DIR] [--server]. Without --game a fresh folder "Game" beside GameHost.dll is
+    /// laid out; a given folder that already holds the game executable is used as it is, any other is
+    /// laid out. With --server the game is its dedicated server. Exit code 0 when Doorstop.Entrypoint.Start returned and the game's part ran, 1 when
     /// either threw.
     /// </summary>
     public static int Main(string[] args)
@@ -17,7 +17,9 @@ public static partial class Program
         string root = given >= 0 && given + 1 < args.Length ? args[given + 1] : Path.Combine(AppContext.BaseDirectory, "Game");
         if (given < 0 && Directory.Exists(root)) Directory.Delete(root, true);
 
-        GameFolder game = new GameFolder(root);
+        GameFolder game = new GameFolder(root, args.Contains("--server"));
+        // The server admin's token, read before the loader takes it out of the environment.
+        string? token = Environment.GetEnvironmentVariable("DORTELIO_HOST_TOKEN");
         if (!File.Exists(game.ExecutablePath)) game.LayOut(GameFolder.DefaultPayload).LayOutInterop(GameFolder.DefaultPayload);
         Console.WriteLine("GameHost: game folder " + game.Root);
         DoorstopHost.SetEnvironment(game);
@@ -38,7 +40,7 @@ public static partial class Program
         {
             try
             {
-                GamePlay.Run();
+                GamePlay.Run(token);
             }
             catch (Exception ex)
             {

@@ -17,10 +17,13 @@ internal sealed class GameRun : IDisposable
         "DOORSTOP_DLL_SEARCH_DIRS", "DOORSTOP_INVOKE_DLL_PATH"
     };
 
-    /// <summary>With interop, the folder also holds what interop generation reads, as GameHost lays out a fresh game.</summary>
-    internal GameRun(bool interop = false)
+    /// <summary>
+    /// With interop, the folder also holds what interop generation reads, as GameHost lays out a fresh
+    /// game; with server, it is the game's dedicated server.
+    /// </summary>
+    internal GameRun(bool interop = false, bool server = false)
     {
-        Game = new GameFolder(Path.Combine(Path.GetTempPath(), "dortelio-game-" + Guid.NewGuid().ToString("N")))
+        Game = new GameFolder(Path.Combine(Path.GetTempPath(), "dortelio-game-" + Guid.NewGuid().ToString("N")), server)
             .LayOut(GameFolder.DefaultPayload);
         if (interop) Game.LayOutInterop(GameFolder.DefaultPayload);
     }
@@ -41,6 +44,7 @@ internal sealed class GameRun : IDisposable
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "GameHost.dll"));
         start.ArgumentList.Add("--game");
         start.ArgumentList.Add(Game.Root);
+        if (Game.Server) start.ArgumentList.Add("--server");
         foreach (string name in ClearedVariables) start.Environment.Remove(name);
         foreach (var (name, value) in environment) start.Environment[name] = value;
         using Process process = Process.Start(start)!;

@@ -52,6 +52,21 @@ public class GameStartTests
     }
 
     [Fact]
+    public void ADedicatedServerAnswersItsAdminOverTheTokenProtectedTcpChannel()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var run = new GameRun(interop: true, server: true).Start(("DORTELIO_HOST_PORT", port.ToString()),
+            ("DORTELIO_HOST_TOKEN", "admin-token-0123456789"));
+
+        Assert.Contains("GameHost: TCP channel: {\"id\":null,\"command\":\"auth\",\"ok\":true", run.Output);
+        Assert.Contains("GameHost: TCP answered: {\"id\":\"host\",\"command\":\"status\",\"ok\":true", run.Output);
+        Assert.Contains("\"dedicatedServer\":true", run.Output);
+    }
+
+    [Fact]
     public void WithoutADetourLibraryTheTriggerCannotBeArmedAndTheFallbackStartsNoPlugin()
     {
         using var run = new GameRun(interop: true);
