@@ -65,6 +65,9 @@ static int protect(uint8_t* at, int length, int flags)
 EXPORT int DobbyPrepare(void* target, void* replacement, void** trampoline)
 {
     Hook* hook = find(NULL);
+#if !defined(__x86_64__)
+    return -1;
+#endif
     if (target == NULL || replacement == NULL || find(target) != NULL || hook == NULL) return -1;
     int length = 0;
     while (length < JUMP_SIZE)
