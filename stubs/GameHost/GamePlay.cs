@@ -24,6 +24,8 @@ public static partial class GamePlay
         Type loop = EngineType("UnityEngine.CoreModule", "UnityEngine.PlayerLoopHost");
         Type debug = EngineType("UnityEngine.CoreModule", "UnityEngine.Debug");
 
+        // The engine reports the version the game folder was built with.
+        EngineType("UnityEngine.CoreModule", "UnityEngine.Application").GetProperty("unityVersion")!.SetValue(null, GameFolder.UnityVersion);
         Call(sceneManager, "SetBuildScenes", new object[] { Scenes });
         NativeSceneChange();
         Call(sceneManager, "LoadScene", Scenes[0]);
