@@ -1,14 +1,18 @@
-/* Stand-in for Dobby, the native inline-hook library the preloader loads as "dobby" (x86-64 only).
+/* Stand-in for Dobby, the native inline-hook library the preloader loads as "dobby" (x86-64 and aarch64).
  * DobbyPrepare copies the target's first whole instructions into a trampoline that jumps back after them,
  * DobbyCommit writes an absolute jump to the replacement over them, DobbyDestroy puts them back. An
- * instruction it cannot move (a relative branch or a RIP-relative operand) makes DobbyPrepare refuse. */
+ * instruction it cannot move (a relative branch or a RIP/PC-relative operand) makes DobbyPrepare refuse. */
 #include <stdint.h>
 #include <string.h>
 #include <sys/mman.h>
 #include <unistd.h>
 
 #define EXPORT __attribute__((visibility("default")))
+#if defined(__aarch64__)
+#define JUMP_SIZE 16
+#else
 #define JUMP_SIZE 14
+#endif
 #define MAX_HOOKS 64
 
 typedef struct Hook { uint8_t* target; void* replacement; uint8_t* trampoline; uint8_t saved[32]; int length; int committed; } Hook;
@@ -21,6 +25,26 @@ static Hook* find(void* target)
     return NULL;
 }
 
+#if defined(__aarch64__)
+/* ldr x17, #8; br x17; followed by the address. */
+static void write_jump(uint8_t* at, const void* to)
+{
+    const uint32_t code[2] = { 0x58000051, 0xD61F0220 };
+    memcpy(at, code, sizeof code);
+    memcpy(at + 8, &to, sizeof to);
+}
+
+/* Length of one instruction (4) that runs the same at another address, or 0 for a PC-relative one:
+ * ADR/ADRP, B/BL, B.cond, CBZ/CBNZ, TBZ/TBNZ and the literal loads. */
+static int instruction_length(const uint8_t* code)
+{
+    uint32_t op;
+    memcpy(&op, code, sizeof op);
+    if ((op & 0x1F000000) == 0x10000000 || (op & 0x7C000000) == 0x14000000 || (op & 0xFF000000) == 0x54000000
+        || (op & 0x7C000000) == 0x34000000 || (op & 0x3B000000) == 0x18000000) return 0;
+    return 4;
+}
+#else
 /* jmp qword [rip+0] followed by the address. */
 static void write_jump(uint8_t* at, const void* to)
 {
@@ -55,6 +79,7 @@ static int instruction_length(const uint8_t* code)
     p += mod == 1 ? 1 : mod == 2 ? 4 : 0;
     return (int)(p + immediate - code);
 }
+#endif
 
 static int protect(uint8_t* at, int length, int flags)
 {
@@ -65,7 +90,7 @@ static int protect(uint8_t* at, int length, int flags)
 EXPORT int DobbyPrepare(void* target, void* replacement, void** trampoline)
 {
     Hook* hook = find(NULL);
-#if !defined(__x86_64__)
+#if !defined(__x86_64__) && !defined(__aarch64__)
     return -1;
 #endif
     if (target == NULL || replacement == NULL || find(target) != NULL || hook == NULL) return -1;
@@ -80,6 +105,7 @@ EXPORT int DobbyPrepare(void* target, void* replacement, void** trampoline)
     if (code == MAP_FAILED) return -1;
     memcpy(code, target, (size_t)length);
     write_jump(code + length, (uint8_t*)target + length);
+    __builtin___clear_cache((char*)code, (char*)code + length + JUMP_SIZE);
     if (mprotect(code, (size_t)sysconf(_SC_PAGESIZE), PROT_READ | PROT_EXEC) != 0) { munmap(code, (size_t)sysconf(_SC_PAGESIZE)); return -1; }
     *hook = (Hook){ target, replacement, code, { 0 }, length, 0 };
     memcpy(hook->saved, target, (size_t)length);
