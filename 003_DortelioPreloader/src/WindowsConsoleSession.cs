@@ -26,6 +26,7 @@ internal sealed partial class WindowsConsoleSession : IDisposable
 
 	internal void Attach()
 	{
+		Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 		_originalHandle = GetStdHandle(StandardOutput);
 		if (_originalHandle != IntPtr.Zero && _originalHandle != new IntPtr(-1))
 			OriginalOutput = new SafeFileHandle(_originalHandle, false);
