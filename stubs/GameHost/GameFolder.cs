@@ -6,7 +6,9 @@ namespace GameHost;
 /// <summary>
 /// A game folder as the installed game and loader leave it: the game executable, its data folder
 /// with the Unity version in globalgamemanagers, GameAssembly.dll, BepInEx/core with the
-/// stand-ins (and the native Dobby stand-in), and Dortelio/Runtime with the Dortelio assemblies.
+/// stand-ins (and the native Dobby stand-in), Dortelio/Runtime with the Dortelio assemblies, and the
+/// Loader's BepInEx plugin folder BepInEx/plugins/OpenACAILoader with Dortelio.Loader.dll, which the
+/// compatibility chainloader starts as the plugin com.solmerel.sotf.endnightloader.
 /// </summary>
 public sealed partial class GameFolder
 {
@@ -33,6 +35,11 @@ public sealed partial class GameFolder
     public string BepInExCorePath => Path.Combine(Root, "BepInEx", "core");
     public string RuntimePath => Path.Combine(Root, "Dortelio", "Runtime");
     public string BootstrapPath => Path.Combine(RuntimePath, "Dortelio.Bootstrap.dll");
+    /// <summary>
+    /// The folder the bootstrap's resolvers probe and the preloader writes its hook state to; the
+    /// native mode's direct core loads the Loader from Dortelio/Runtime instead.
+    /// </summary>
+    public string LoaderPluginPath => Path.Combine(Root, "BepInEx", "plugins", "OpenACAILoader");
 
     /// <summary>
     /// The payload that the build puts beside this assembly: payload/core and payload/Runtime.
@@ -60,6 +67,7 @@ public sealed partial class GameFolder
         CopyAssemblies(Path.Combine(payload, "core"), BepInExCorePath);
         CopyAssemblies(Path.Combine(payload, "native"), BepInExCorePath, "dobby.*");
         CopyAssemblies(Path.Combine(payload, "Runtime"), RuntimePath);
+        CopyAssemblies(Path.Combine(payload, "Runtime"), LoaderPluginPath, "Dortelio.Loader.dll");
         return this;
     }
 

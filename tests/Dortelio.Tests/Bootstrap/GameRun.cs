@@ -32,6 +32,28 @@ internal sealed class GameRun : IDisposable
     internal int ExitCode { get; private set; }
     internal string Output { get; private set; } = "";
     internal string TraceLog => File.ReadAllText(Path.Combine(Game.Root, "solmerel-bootstrap.log"));
+    internal string PluginFolder => Path.Combine(Game.Root, "BepInEx", "plugins", "Fixture");
+    internal string ModFolder => Path.Combine(Game.Root, "Dortelio", "Mods", "good");
+
+    /// <summary>
+    /// The folder the running Loader was loaded from: its assembly resolver searches there first.
+    /// </summary>
+    internal string LoaderFolder => State("openacai-loader-state.json").GetProperty("assemblyResolver")
+        .GetProperty("searchDirectories")[0].GetProperty("path").GetString()!;
+
+    /// <summary>
+    /// Lays in the fixture BepInEx plugin (BepInEx/plugins/Fixture) and the fixture native mod
+    /// (Dortelio/Mods/good, with its Load and Enable lifecycle).
+    /// </summary>
+    internal GameRun WithFixtures()
+    {
+        Directory.CreateDirectory(PluginFolder);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "BepInExPluginFixture.dll"), Path.Combine(PluginFolder, "BepInExPluginFixture.dll"));
+        Directory.CreateDirectory(ModFolder);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "NativeModFixture.dll"), Path.Combine(ModFolder, "NativeModFixture.dll"));
+        File.WriteAllText(Path.Combine(ModFolder, "openacai.mod.json"), """{"id":"fixture.good","version":"1.0.0","assembly":"NativeModFixture","entryType":"NativeModFixture.Mod","entryMethod":"Boot","lifecycle":"Load,Enable","lifecycleMethods":"Load=Load,Enable=Enable"}""");
+        return this;
+    }
 
     internal GameRun Start(params (string Name, string Value)[] environment)
     {

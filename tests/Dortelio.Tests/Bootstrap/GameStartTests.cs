@@ -29,15 +29,7 @@ public class GameStartTests
     [Fact]
     public void TheFirstSceneChangeRunsTheLoaderCoreThroughTheHookedRuntimeInvoke()
     {
-        using var run = new GameRun(interop: true);
-        string plugins = Path.Combine(run.Game.Root, "BepInEx", "plugins", "Fixture");
-        Directory.CreateDirectory(plugins);
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "BepInExPluginFixture.dll"), Path.Combine(plugins, "BepInExPluginFixture.dll"));
-        string mod = Path.Combine(run.Game.Root, "Dortelio", "Mods", "good");
-        Directory.CreateDirectory(mod);
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "NativeModFixture.dll"), Path.Combine(mod, "NativeModFixture.dll"));
-        File.WriteAllText(Path.Combine(mod, "openacai.mod.json"), """{"id":"fixture.good","version":"1.0.0","assembly":"NativeModFixture","entryType":"NativeModFixture.Mod","entryMethod":"Boot","lifecycle":"Load,Enable","lifecycleMethods":"Load=Load,Enable=Enable"}""");
-        run.Start(("DORTELIO_HOST_STATUS", "1"));
+        using var run = new GameRun(interop: true).WithFixtures().Start(("DORTELIO_HOST_STATUS", "1"));
 
         JsonElement adapter = run.State(AdapterState);
         Assert.True(adapter.GetProperty("openAcaiDirectCoreInvocationExecuted").GetBoolean());
@@ -45,8 +37,10 @@ public class GameStartTests
         Assert.Equal("Internal_ActiveSceneChanged", adapter.GetProperty("directCoreTriggerMethod").GetString());
         Assert.Contains("GameHost: chainloader adapter: direct core executed", run.Output);
         Assert.Contains("GameHost: Dortelio.Loader loaded", run.Output);
-        Assert.Equal("fixture.plugin\n", File.ReadAllText(Path.Combine(plugins, "loaded.log")));
-        Assert.Equal("Boot\nLoad\nEnable\n", File.ReadAllText(Path.Combine(mod, "hooks.log")));
+        // The Loader runs from the direct core's copy in Dortelio/Runtime, not from its plugin copy in BepInEx/plugins/OpenACAILoader.
+        Assert.Equal(run.Game.RuntimePath, run.LoaderFolder);
+        Assert.Equal("fixture.plugin\n", File.ReadAllText(Path.Combine(run.PluginFolder, "loaded.log")));
+        Assert.Equal("Boot\nLoad\nEnable\n", File.ReadAllText(Path.Combine(run.ModFolder, "hooks.log")));
         // The loader's console takes the queued line on a frame and answers it (host commands opted in).
         Assert.Contains("GameHost: console answered: Dortelio Loader: 2 mods. · ready", run.Output);
     }
