@@ -751,6 +751,10 @@ namespace Dortelio.Sons
         private static readonly IReadOnlyList<string> AssetReferenceKindNames = Array.AsReadOnly(new[] { "none" });
         private static ItemRegistrationSnapshot _state;
         private static bool _initialized;
+        private static int _planRequestCount;
+        private static int _acceptedPlanCount;
+        private static int _rejectedPlanCount;
+        private static ItemRegistrationPlan _lastPlan;
 
         public static bool RuntimeItemRegistrationEnabled
         {
@@ -778,6 +782,139 @@ namespace Dortelio.Sons
             }
         }
 
+        /// <summary>
+        /// Checks a definition against the item catalog and the published limits, counts the plan
+        /// and publishes it as the last plan. Planning only: nothing is registered and no game state
+        /// changes.
+        /// </summary>
+        public static ItemRegistrationPlan Plan(CustomItemDefinition definition)
+        {
+            var snapshot = State;
+            var kind = definition?.Kind ?? ItemRegistrationKind.CustomItem;
+            var modId = definition == null ? "" : SaveData.NormalizeModId(definition.ModId);
+            var itemKey = definition?.ItemKey.Trim() ?? "";
+            var displayName = definition?.DisplayName.Trim() ?? "";
+            var itemId = definition?.ItemId ?? 0;
+            var baseItemId = definition?.BaseItemId ?? 0;
+            var assetReferenceKind = String.IsNullOrWhiteSpace(definition?.AssetReferenceKind) ? "none" : definition.AssetReferenceKind.Trim();
+            var accepted = false;
+            var status = "CHECK";
+            string reason;
+            string detail;
+            ItemSnapshot baseItem = null;
+
+            if (definition == null)
+            {
+                reason = "missing-definition";
+                detail = "An item definition is required.";
+            }
+            else if (!Enum.IsDefined(kind))
+            {
+                reason = "unsupported-definition-kind";
+                detail = "Unsupported Dortelio item definition kind.";
+            }
+            else if (String.IsNullOrWhiteSpace(definition.ModId))
+            {
+                reason = "missing-mod-id";
+                detail = "A mod id is required for Dortelio item ownership.";
+            }
+            else if (itemId <= 0)
+            {
+                reason = "invalid-item-id";
+                detail = "A positive item id is required.";
+            }
+            else if (itemKey.Length == 0 || itemKey.Length > snapshot.MaxItemKeyLength)
+            {
+                reason = itemKey.Length == 0 ? "missing-item-key" : "item-key-too-long";
+                detail = "An item key of 1 to " + snapshot.MaxItemKeyLength + " characters is required.";
+            }
+            else if (displayName.Length == 0 || displayName.Length > snapshot.MaxDisplayNameLength)
+            {
+                reason = displayName.Length == 0 ? "missing-display-name" : "display-name-too-long";
+                detail = "A display name of 1 to " + snapshot.MaxDisplayNameLength + " characters is required.";
+            }
+            else if (!SupportedAssetReferenceKinds.Contains(assetReferenceKind, StringComparer.OrdinalIgnoreCase))
+            {
+                reason = "unsupported-asset-reference-kind";
+                detail = "Supported asset reference kinds: " + String.Join(", ", SupportedAssetReferenceKinds) + ".";
+            }
+            else if (kind == ItemRegistrationKind.BaseItemClone && baseItemId <= 0)
+            {
+                reason = "missing-base-item";
+                detail = "A base item clone requires a positive base item id.";
+            }
+            else if (baseItemId > 0 && !ItemCatalog.TryFindItem(baseItemId, out baseItem))
+            {
+                reason = "unknown-base-item";
+                detail = "Base item id " + baseItemId + " was not found in the Dortelio item catalog.";
+            }
+            else if (ItemCatalog.TryFindItem(itemId, out var existing))
+            {
+                reason = "catalog-collision";
+                detail = "Item id " + itemId + " is already the catalog's '" + existing.DisplayName + "'.";
+            }
+            else if (snapshot.RegisteredDefinitions.Any(registered => registered.ItemId == itemId ||
+                (String.Equals(registered.ModId, modId, StringComparison.OrdinalIgnoreCase) &&
+                    String.Equals(registered.ItemKey, itemKey, StringComparison.OrdinalIgnoreCase))))
+            {
+                reason = "definition-collision";
+                detail = "Item id " + itemId + " or key '" + itemKey + "' is already registered.";
+            }
+            else if (snapshot.RegisteredDefinitionCount >= snapshot.MaxRegisteredItemDefinitionCount)
+            {
+                reason = "definition-limit";
+                detail = "At most " + snapshot.MaxRegisteredItemDefinitionCount + " item definitions can be registered.";
+            }
+            else
+            {
+                // Accepted means the definition validated; this build registers no runtime items,
+                // and without a ready catalog a collision with a native item is not yet excluded.
+                accepted = true;
+                status = snapshot.ItemCatalogReady ? "VALIDATED" : "DEFERRED";
+                reason = snapshot.ItemCatalogReady ? "runtime-registration-disabled" : "item-catalog-not-ready";
+                detail = snapshot.ItemCatalogReady
+                    ? "Plan validated only. This build registers no runtime items."
+                    : "Dortelio accepted the item plan, but the item catalog is not ready, so catalog collisions are unconfirmed.";
+            }
+
+            var plan = new ItemRegistrationPlan(
+                kind,
+                kind.ToString(),
+                modId,
+                itemId,
+                itemKey,
+                displayName,
+                definition?.ItemType ?? "",
+                baseItemId,
+                baseItem?.DisplayName ?? "",
+                definition?.CanBeSpawned == true,
+                definition?.CanBeHotKeyed == true,
+                assetReferenceKind,
+                definition?.AssetReference ?? "",
+                definition?.Tags,
+                accepted,
+                accepted && RuntimeItemRegistrationEnabled && snapshot.ItemCatalogReady,
+                RuntimeItemRegistrationEnabled,
+                status,
+                reason,
+                detail,
+                DateTimeOffset.UtcNow.ToString("O"));
+            RecordPlan(plan);
+            Refresh();
+            return plan;
+        }
+
+        private static void RecordPlan(ItemRegistrationPlan plan)
+        {
+            lock (SyncRoot)
+            {
+                _planRequestCount++;
+                if (plan.Accepted) _acceptedPlanCount++;
+                else _rejectedPlanCount++;
+                _lastPlan = plan;
+            }
+        }
+
         internal static void Initialize()
         {
             // Guarded so the scene and world handlers are subscribed only once.
@@ -798,6 +935,12 @@ namespace Dortelio.Sons
             ItemCatalogSnapshot catalog = ItemCatalog.Catalog;
             var catalogReady = catalog != null && catalog.Ready;
             var unknown = ItemRegistrationSnapshot.CreateUnknown();
+            int requests, accepted, rejected;
+            ItemRegistrationPlan last;
+            lock (SyncRoot)
+            {
+                requests = _planRequestCount; accepted = _acceptedPlanCount; rejected = _rejectedPlanCount; last = _lastPlan;
+            }
             var value = new ItemRegistrationSnapshot(
                 ServiceKey,
                 DateTimeOffset.UtcNow.ToString("O"),
@@ -823,17 +966,17 @@ namespace Dortelio.Sons
                 unknown.MaxRegisteredItemDefinitionCount,
                 unknown.MaxItemKeyLength,
                 unknown.MaxDisplayNameLength,
-                0,
-                0,
-                0,
-                unknown.LastPlanKind,
-                unknown.LastPlanStatus,
-                unknown.LastPlanDetail,
-                unknown.LastPlanReason,
-                "",
-                "",
-                0,
-                0);
+                requests,
+                accepted,
+                rejected,
+                last?.DefinitionKindName ?? unknown.LastPlanKind,
+                last?.Status ?? unknown.LastPlanStatus,
+                last?.Detail ?? unknown.LastPlanDetail,
+                last?.ReasonCode ?? unknown.LastPlanReason,
+                last?.ModId ?? "",
+                last?.ItemKey ?? "",
+                last?.ItemId ?? 0,
+                last?.BaseItemId ?? 0);
             Publish(value);
             return value;
         }

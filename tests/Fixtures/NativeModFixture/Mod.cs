@@ -1,8 +1,12 @@
+using Dortelio.Sons;
+
 namespace NativeModFixture;
 
 /// <summary>
 /// A native Dortelio mod for the Loader tests: each hook appends its name to hooks.log beside the
-/// assembly, so a test can read which hooks ran and in what order.
+/// assembly, so a test can read which hooks ran and in what order. On Enable it plans one good and
+/// one refused item through ItemRegistration and writes both plans and the published counts to
+/// items.log beside it.
 /// </summary>
 public static class Mod
 {
@@ -10,8 +14,20 @@ public static class Mod
 
     public static void Load() => Record("Load");
 
-    public static void Enable() => Record("Enable");
+    public static void Enable()
+    {
+        Record("Enable");
+        ItemRegistrationPlan good = ItemRegistration.Plan(new CustomItemDefinition("fixture.good", 990001, "fixture.lantern", "Fixture Lantern"));
+        ItemRegistrationPlan refused = ItemRegistration.Plan(new CustomItemDefinition("fixture.good", 990002, "fixture.lantern-" + new string('x', 100), "Fixture Long Key"));
+        ItemRegistrationSnapshot state = ItemRegistration.State;
+        Write("items.log", $"good: {good.Accepted} {good.Status} {good.ReasonCode}\n" +
+            $"refused: {refused.Accepted} {refused.Status} {refused.ReasonCode}\n" +
+            $"counts: {state.PlanRequestCount} {state.AcceptedPlanCount} {state.RejectedPlanCount}\n" +
+            $"last: {state.LastPlanKind} {state.LastPlanStatus} {state.LastPlanReason} {state.LastPlanModId} {state.LastPlanItemId} {state.LastPlanItemKey.Length}\n");
+    }
 
-    private static void Record(string hook) =>
-        File.AppendAllText(Path.Combine(Path.GetDirectoryName(typeof(Mod).Assembly.Location)!, "hooks.log"), hook + "\n");
+    private static void Record(string hook) => Write("hooks.log", hook + "\n");
+
+    private static void Write(string file, string text) =>
+        File.AppendAllText(Path.Combine(Path.GetDirectoryName(typeof(Mod).Assembly.Location)!, file), text);
 }
