@@ -37,10 +37,13 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
     private const int VariantHeader = 120;
     /// <summary>A fragment fills one datagram: the header plus at most 136 body bytes.</summary>
     private const int VariantBody = Datagrams.MaxPayloadBytes - VariantHeader;
-    // Gap: no use fixes these values. The magic only has to differ from the other datagram
-    // magics; the bounds cap a source-bound and a server-bound variant message.
+    // The magic only has to differ from the other datagram magics. The bounds cap a source-bound
+    // and a server-bound variant message. The server accepts 64 KiB; the source's bound is what
+    // the pump delivers before the 8-second pre-commit timeout: 8 fragments of VariantBody (136)
+    // bytes a frame, and at most 8 in flight a peer, page 64 KiB in 482 fragments (61 frames or
+    // round trips, inside 8 seconds from 8 frames a second), where 1 MiB needs 7,711 (964).
     private const uint CraftVariantMagic = 0x5643504D; // "MPCV"
-    private const int VariantMaximumBytes = 1024 * 1024, VariantRequestMaximumBytes = 64 * 1024;
+    private const int VariantMaximumBytes = 64 * 1024, VariantRequestMaximumBytes = 64 * 1024;
     private sealed record VariantMessage(int RecipeIndex = 0, string RecipeFingerprint = null,
         CraftIngredient[] Selections = null,
         CraftVariantPlan Plan = null, string Digest = null);

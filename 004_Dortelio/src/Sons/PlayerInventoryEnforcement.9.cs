@@ -125,9 +125,10 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
     {
         byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(message);
         int length = bytes.Length;
-        // An empty message or one over VariantMaximumBytes cannot be fragmented within the
-        // receiver's total bounds.
-        CraftVariant.Require(length > 0 && length <= VariantMaximumBytes, "Variant message exceeds its bounded custody envelope.");
+        // An empty message or one over the receiver's bound (the server's for the source, the
+        // source's for the server) cannot be fragmented within the receiver's total bounds.
+        CraftVariant.Require(length > 0 && length <= (_authority is null ? VariantRequestMaximumBytes : VariantMaximumBytes),
+            "Variant message exceeds its bounded custody envelope.");
         _variantSend = bytes;
         // The receiver compares this hash with the reassembled bytes before acting on them.
         _variantSendHash = System.Security.Cryptography.SHA256.HashData(bytes);
