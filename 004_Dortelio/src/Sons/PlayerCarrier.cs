@@ -111,6 +111,7 @@ public sealed class PlayerCarrier : IDisposable
 
     public PlayerCarrierProfile Profile { get; }
     public BoltEntity Entity => _entity;
+    internal BoltPlayerSetup Setup => _setup;
     public Rigidbody? Body { get; private set; }
     public CapsuleCollider? PrimaryCollider { get; private set; }
     public RigidBodyCollisionFlags? Contacts { get; private set; }

@@ -95,6 +95,8 @@ public sealed class PlayerMigrationAdapter : IBoltPlayerMigrationAdapter
     private PlayerLifeRoute _lifeRoute;
     private PlayerArmourRoute _armourRoute;
     private PlayerHeldOnlyRoute _heldOnlyRoute;
+    private PlayerCombatIngress _combatIngress;
+    private PlayerNativeZiplineRoute _ziplineRoute;
     private bool _inventoryBindingAttempted;
     private bool _inventoryBound;
     private PlayerClientMovement _sourceMovement;
@@ -1549,6 +1551,19 @@ public sealed class PlayerMigrationAdapter : IBoltPlayerMigrationAdapter
             FailInventoryBinding(detail);
             return BoltMigrationAdmission.Rejected;
         }
+        // The restored carrier's native hits are retained for the destination from here on.
+        if (Role == BoltMigrationRole.Destination
+            && !PlayerCombatIngress.TryBind(
+                _bridge!,
+                _carrier!.Setup,
+                HarmonySupport.CreateState(),
+                null,
+                out _combatIngress,
+                out detail))
+        {
+            FailInventoryBinding(detail);
+            return BoltMigrationAdmission.Rejected;
+        }
         if (Role == BoltMigrationRole.Source
             && (!_sourceInventory!.TryBindWaterActionOwner(
                     _bridge!,
@@ -1757,6 +1772,9 @@ public sealed class PlayerMigrationAdapter : IBoltPlayerMigrationAdapter
                 // terminal; a transient native/copy admission failure
                 // remains Unconfirmed. The hold cannot own a faulted menu.
                 Require(_carrier!.TryResumePresentation(_bridge, out detail), detail);
+                // Zipline proposals are admitted on the active ground motor; the route retires
+                // with the bridge.
+                Require(PlayerNativeZiplineRoute.TryCreate(this, _serverMovement!, out _ziplineRoute, out detail), detail);
             }
             else
             {
@@ -1918,6 +1936,8 @@ public sealed class PlayerMigrationAdapter : IBoltPlayerMigrationAdapter
         _serverHeldOnly?.Dispose();
         _serverArmour?.Dispose();
         _serverInventory?.Dispose();
+        // Accepted hits stay retained until drained; a drained ingress gives up its carrier.
+        if (_combatIngress?.PendingCount == 0) _combatIngress.Dispose();
         Detail = "Player bridge retired; native source custody and lifecycle holds were not released.";
     }
 
