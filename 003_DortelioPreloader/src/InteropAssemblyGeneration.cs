@@ -1,3 +1,4 @@
+using System.IO.MemoryMappedFiles;
 using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
 using System.Runtime.InteropServices;
@@ -6,15 +7,20 @@ using AsmResolver.DotNet.Code.Cil;
 using AsmResolver.DotNet.Signatures;
 using AsmResolver.PE.DotNet.Cil;
 using AsmResolver.PE.DotNet.Metadata.Tables;
+using Il2CppInterop.Common.Attributes;
 using Il2CppInterop.Common.Maps;
+using Il2CppInterop.Common.XrefScans;
+using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
 
 namespace Dortelio.Preloader;
 
 /// <summary>
 /// Turns the dummy assemblies into interop assemblies: one generated assembly per dummy assembly,
-/// one wrapper type per original type with its class pointer, field pointers and method
-/// wrappers, then the method bodies, the assemblies and the two method databases in OutputDir.
+/// one wrapper type per original type (obfuscated names replaced, then renamed by the rename map)
+/// with its class pointer, field pointers, field accessors, method wrappers, properties and the
+/// static constructor that looks them up in the game's runtime, then the method bodies, the native
+/// xref scan (with ScanMethodRefs), the assemblies and the two method databases in OutputDir.
 /// </summary>
 internal static class InteropAssemblyGeneration
 {
@@ -37,7 +43,10 @@ internal static class InteropAssemblyGeneration
         InteropNativeNavMeshTypes.Prepare(options, game, unity);
         InteropNativeEventDebuggerTypes.Prepare(options, game, unity);
         InteropNativeStyleEnumType.Prepare(options, game, unity);
-        var context = new InteropRewriteContext(options, unity);
+        var context = new InteropRewriteContext(options, unity)
+        {
+            ObfuscatedTypeNames = InteropTypeDeobfuscation.Rename(options, game.Assemblies),
+        };
         var report = new InteropRestorationReport();
 
         foreach (var original in game.Assemblies)
@@ -60,12 +69,14 @@ internal static class InteropAssemblyGeneration
         restoration.Restore(context);
         restoration.FillBodies();
         InteropMethodBodies.Generate(context);
+        var scan = new InteropScanState();
+        var xrefs = options.GameAssemblyPath is null ? [] : ScanXrefs(context, options.GameAssemblyPath, scan);
 
         Directory.CreateDirectory(options.OutputDir);
         foreach (var assembly in context.Assemblies)
             assembly.NewAssembly.Write(Path.Combine(options.OutputDir, assembly.NewAssembly.Name + ".dll"));
         WriteAddressMap(context, options.OutputDir);
-        WriteXrefCache(options.OutputDir);
+        WriteXrefCache(options.OutputDir, scan.MetadataInitRva, xrefs);
         if (options.RestorationReportPath is not null)
             report.Write(options.RestorationReportPath);
     }
@@ -98,7 +109,22 @@ internal static class InteropAssemblyGeneration
             | (enclosing is null ? TypeAttributes.Public : TypeAttributes.NestedPublic);
         if (original.IsInterface)
             attributes &= ~TypeAttributes.Abstract;
-        var type = new TypeDefinition(enclosing is null ? GetNewNamespace(original.Namespace) : null, original.Name, attributes);
+        var ns = enclosing is null ? GetNewNamespace(original.Namespace) : null;
+        var name = original.Name!.Value;
+        // An obfuscated type takes its stable name; the rename map names it by its original
+        // namespace (or new enclosing type) and that name, and may give it a namespace too.
+        if (assembly.GlobalContext.ObfuscatedTypeNames.TryGetValue(original, out var stable))
+        {
+            name = stable;
+            if (assembly.GlobalContext.Options.RenameMap.TryGetValue((enclosing?.FullName ?? original.Namespace?.Value) + "." + stable, out var renamed))
+            {
+                var dot = renamed.LastIndexOf('.');
+                if (dot >= 0 && enclosing is null)
+                    ns = GetNewNamespace(renamed[..dot]);
+                name = renamed[(dot + 1)..];
+            }
+        }
+        var type = new TypeDefinition(ns, name, attributes);
         foreach (var parameter in original.GenericParameters)
             type.GenericParameters.Add(new GenericParameter(InteropNaming.MakeValidInSource(parameter.Name),
                 InteropTypeReferences.StripValueTypeConstraint(parameter.Attributes)));
@@ -200,6 +226,9 @@ internal static class InteropAssemblyGeneration
             target.Fields.Add(pointer);
             var fieldContext = new InteropFieldContext(type, field, field.Name!) { PointerField = pointer };
             type.AddField(fieldContext);
+            // A blittable struct keeps its instance fields; every other field is read and written natively.
+            if (field.IsStatic || type.ComputedTypeSpecifics != InteropTypeContext.TypeSpecifics.BlittableStruct)
+                AddFieldAccessor(fieldContext, pointer);
         }
 
         var index = 0;
@@ -252,6 +281,175 @@ internal static class InteropAssemblyGeneration
             conversion.CilMethodBody.Instructions.Add(CilOpCodes.Ret);
             target.Methods.Add(conversion);
         }
+
+        // The original properties keep their metadata over the wrapped accessors.
+        foreach (var property in original.Properties)
+        {
+            var getter = property.GetMethod is null ? null : type.TryGetMethodByOldMethod(property.GetMethod)?.NewMethod;
+            var setter = property.SetMethod is null ? null : type.TryGetMethodByOldMethod(property.SetMethod)?.NewMethod;
+            var propertyType = InteropTypeReferences.Rewrite(assembly, property.Signature!.ReturnType);
+            var indices = property.Signature.ParameterTypes.Select(index => InteropTypeReferences.Rewrite(assembly, index)).ToArray();
+            target.Properties.Add(new PropertyDefinition(property.Name, property.Attributes, property.Signature.HasThis
+                ? PropertySignature.CreateInstance(propertyType, indices)
+                : PropertySignature.CreateStatic(propertyType, indices)) { GetMethod = getter, SetMethod = setter });
+        }
+        AddStaticConstructor(type);
+    }
+
+    /// <summary>
+    /// The property named as the field that reads and writes it through the runtime's field
+    /// get/set with the field pointer: a value type as it is stored, a string or wrapped object
+    /// through its object pointer. A field holding a generic parameter or a struct kept as a
+    /// wrapper class gets none.
+    /// </summary>
+    private static void AddFieldAccessor(InteropFieldContext field, FieldDefinition pointer)
+    {
+        var type = field.DeclaringType;
+        var imports = type.AssemblyContext.Imports;
+        var importer = imports.Module.DefaultImporter;
+        var original = field.OriginalField.Signature!.FieldType;
+        var fieldType = InteropTypeReferences.Rewrite(type.AssemblyContext, original);
+        var isStatic = field.OriginalField.IsStatic;
+        var raw = InteropTypeReferences.IsValueType(fieldType) || fieldType is PointerTypeSignature;
+        if (fieldType is GenericParameterSignature || original.IsValueType && !raw)
+            return;
+        IFieldDescriptor pointerRef = type.NewType.GenericParameters.Count == 0
+            ? pointer
+            : new MemberReference(type.SelfSubstitutedRef, pointer.Name, pointer.Signature);
+        var attributes = MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | (isStatic ? MethodAttributes.Static : 0);
+        var factory = imports.Module.CorLibTypeFactory;
+
+        MethodDefinition Accessor(string name, TypeSignature returnType)
+        {
+            var method = new MethodDefinition(name, attributes, isStatic ? MethodSignature.CreateStatic(returnType) : MethodSignature.CreateInstance(returnType))
+            {
+                CilMethodBody = new CilMethodBody(),
+            };
+            type.NewType.Methods.Add(method);
+            if (!isStatic)
+            {
+                method.CilMethodBody!.Instructions.Add(CilOpCodes.Ldarg_0);
+                method.CilMethodBody.Instructions.Add(CilOpCodes.Call, imports.IL2CPP_Il2CppObjectBaseToPtrNotNull.Value);
+            }
+            method.CilMethodBody!.Instructions.Add(CilOpCodes.Ldsfld, pointerRef);
+            return method;
+        }
+        IMethodDescriptor Runtime(string name) => importer.ImportMethod(typeof(IL2CPP).GetMethod(name)!);
+
+        var getter = Accessor("get_" + field.UnmangledName, fieldType);
+        var value = new CilLocalVariable(raw ? fieldType : factory.IntPtr);
+        getter.CilMethodBody!.LocalVariables.Add(value);
+        var body = getter.CilMethodBody.Instructions;
+        body.Add(CilOpCodes.Ldloca, value);
+        body.Add(CilOpCodes.Conv_U);
+        body.Add(CilOpCodes.Call, Runtime(isStatic ? nameof(IL2CPP.il2cpp_field_static_get_value) : nameof(IL2CPP.il2cpp_field_get_value)));
+        if (raw)
+            body.Add(CilOpCodes.Ldloc, value);
+        else
+            InteropNativeValues.EmitPointerToObject(body, original, fieldType, type, value);
+        body.Add(CilOpCodes.Ret);
+
+        var setter = Accessor("set_" + field.UnmangledName, factory.Void);
+        var parameter = InteropMethodDeclarations.AddParameter(setter, fieldType, "value");
+        body = setter.CilMethodBody!.Instructions;
+        // A value passes its address; an object pointer is passed from a local.
+        if (raw)
+        {
+            body.Add(CilOpCodes.Ldarga, parameter);
+            body.Add(CilOpCodes.Conv_U);
+        }
+        else
+        {
+            InteropNativeValues.EmitObjectToPointer(body, original, fieldType, type, isStatic ? 0 : 1, false, true, false, false, out _);
+            var objectPointer = new CilLocalVariable(factory.IntPtr);
+            setter.CilMethodBody.LocalVariables.Add(objectPointer);
+            body.Add(CilOpCodes.Stloc, objectPointer);
+            body.Add(CilOpCodes.Ldloca, objectPointer);
+            body.Add(CilOpCodes.Conv_U);
+        }
+        body.Add(CilOpCodes.Call, Runtime(isStatic ? nameof(IL2CPP.il2cpp_field_static_set_value) : nameof(IL2CPP.il2cpp_field_set_value)));
+        body.Add(CilOpCodes.Ret);
+        type.NewType.Properties.Add(new PropertyDefinition(field.UnmangledName, 0, isStatic
+            ? PropertySignature.CreateStatic(fieldType)
+            : PropertySignature.CreateInstance(fieldType)) { GetMethod = getter, SetMethod = setter });
+    }
+
+    /// <summary>
+    /// The static constructor: the class by assembly file, namespace and name (a nested class by
+    /// name within its enclosing class) into Il2CppClassPointerStore and NativeClassPtr, the
+    /// class's init, then each field pointer by name and each method pointer by name and
+    /// parameters.
+    /// </summary>
+    private static void AddStaticConstructor(InteropTypeContext type)
+    {
+        var original = type.OriginalType!;
+        var imports = type.AssemblyContext.Imports;
+        var importer = imports.Module.DefaultImporter;
+        var factory = imports.Module.CorLibTypeFactory;
+        IMethodDescriptor Runtime(string name) => importer.ImportMethod(typeof(IL2CPP).GetMethod(name)!);
+        IFieldDescriptor Own(IFieldDescriptor field) => type.NewType.GenericParameters.Count == 0
+            ? field
+            : new MemberReference(type.SelfSubstitutedRef, field.Name, (FieldSignature)field.Signature!);
+        IFieldDescriptor Store(ITypeDescriptor owner) => new MemberReference(
+            importer.ImportType(imports.Il2CppClassPointerStore.MakeGenericInstanceType(owner.ToTypeSignature()).ToTypeDefOrRef()),
+            "NativeClassPtr", new FieldSignature(factory.IntPtr));
+        var classPointer = Own(type.ClassPointerFieldRef!);
+
+        var constructor = new MethodDefinition(".cctor",
+            MethodAttributes.Private | MethodAttributes.Static | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RuntimeSpecialName,
+            MethodSignature.CreateStatic(factory.Void)) { CilMethodBody = new CilMethodBody() };
+        var body = constructor.CilMethodBody!.Instructions;
+        if (original.DeclaringType is { } declaring)
+        {
+            // Reading the enclosing class's store runs its static constructor first.
+            var enclosing = type.AssemblyContext.GetContextForOriginalType(declaring).NewType;
+            body.Add(CilOpCodes.Ldsfld, Store(enclosing.GenericParameters.Count == 0
+                ? enclosing
+                : new GenericInstanceTypeSignature(enclosing, false, enclosing.GenericParameters
+                    .Select((_, index) => (TypeSignature)new GenericParameterSignature(GenericParameterType.Type, index)).ToArray())));
+            body.Add(CilOpCodes.Ldstr, original.Name!.Value);
+            body.Add(CilOpCodes.Call, Runtime(nameof(IL2CPP.GetIl2CppNestedType)));
+        }
+        else
+        {
+            body.Add(CilOpCodes.Ldstr, $"{original.DeclaringModule!.Assembly!.Name}.dll");
+            body.Add(CilOpCodes.Ldstr, original.Namespace?.Value ?? "");
+            body.Add(CilOpCodes.Ldstr, original.Name!.Value);
+            body.Add(CilOpCodes.Call, Runtime(nameof(IL2CPP.GetIl2CppClass)));
+        }
+        body.Add(CilOpCodes.Dup);
+        body.Add(CilOpCodes.Stsfld, Store(type.SelfSubstitutedRef));
+        body.Add(CilOpCodes.Stsfld, classPointer);
+        body.Add(CilOpCodes.Ldsfld, classPointer);
+        body.Add(CilOpCodes.Call, imports.IL2CPP_il2cpp_runtime_class_init.Value);
+        foreach (var field in type.Fields)
+        {
+            body.Add(CilOpCodes.Ldsfld, classPointer);
+            body.Add(CilOpCodes.Ldstr, field.OriginalField.Name!.Value);
+            body.Add(CilOpCodes.Call, Runtime(nameof(IL2CPP.GetIl2CppField)));
+            body.Add(CilOpCodes.Stsfld, Own(field.PointerField!));
+        }
+        foreach (var method in type.Methods.Where(method => method.NonGenericMethodInfoPointerField is not null))
+        {
+            var signature = method.OriginalMethod!.Signature!;
+            body.Add(CilOpCodes.Ldsfld, classPointer);
+            body.Add(method.OriginalMethod.GenericParameters.Count != 0 ? CilOpCodes.Ldc_I4_1 : CilOpCodes.Ldc_I4_0);
+            body.Add(CilOpCodes.Ldstr, method.OriginalMethod.Name!.Value);
+            body.Add(CilOpCodes.Ldstr, signature.ReturnType.FullName);
+            body.Add(CilOpCodes.Ldc_I4, signature.ParameterTypes.Count);
+            body.Add(CilOpCodes.Newarr, factory.String.ToTypeDefOrRef());
+            for (var index = 0; index < signature.ParameterTypes.Count; index++)
+            {
+                body.Add(CilOpCodes.Dup);
+                body.Add(CilOpCodes.Ldc_I4, index);
+                body.Add(CilOpCodes.Ldstr, signature.ParameterTypes[index].FullName);
+                body.Add(CilOpCodes.Stelem_Ref);
+            }
+            body.Add(CilOpCodes.Call, Runtime(nameof(IL2CPP.GetIl2CppMethod)));
+            body.Add(CilOpCodes.Stsfld, Own(method.NonGenericMethodInfoPointerField!));
+        }
+        body.Add(CilOpCodes.Ret);
+        type.NewType.Methods.Add(constructor);
     }
 
     /// <summary>The (IntPtr pointer) constructor every wrapper passes on to its base.</summary>
@@ -338,14 +536,86 @@ internal static class InteropAssemblyGeneration
     }
 
     /// <summary>
-    /// MethodXrefScanCache.db with its header and no records: native cross-references are not
-    /// scanned for this output.
+    /// Maps GameAssembly and scans each method that has a native file offset, up to the next
+    /// method's start: its cross-references become its records, the metadata scanner (set up on
+    /// the first such method) reads its metadata init token and flag, and after all of them each
+    /// method's callers become its ref records; each method's CachedScanResults attribute names its
+    /// ranges. The callers, the methods called and the metadata init RVA go to the scan state.
     /// </summary>
-    private static void WriteXrefCache(string outputDirectory)
+    private static unsafe List<MethodXrefScanCache.MethodData> ScanXrefs(InteropRewriteContext context, string gameAssemblyPath, InteropScanState state)
     {
-        var header = new MethodXrefScanCache.FileHeader { Magic = XrefCacheMagic, Version = 1 };
-        var bytes = new byte[Marshal.SizeOf<MethodXrefScanCache.FileHeader>()];
-        MemoryMarshal.Write(bytes, in header);
-        File.WriteAllBytes(Path.Combine(outputDirectory, "MethodXrefScanCache.db"), bytes);
+        var records = new List<MethodXrefScanCache.MethodData>();
+        var methods = context.Assemblies.SelectMany(assembly => assembly.Types).SelectMany(type => type.Methods)
+            .Where(method => method.FileOffset != 0).ToList();
+        if (methods.Count == 0)
+            return records;
+        var length = new FileInfo(gameAssemblyPath).Length;
+        using var file = MemoryMappedFile.CreateFromFile(gameAssemblyPath, FileMode.Open, null, 0, MemoryMappedFileAccess.Read);
+        using var view = file.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read);
+        byte* start = null;
+        view.SafeMemoryMappedViewHandle.AcquirePointer(ref start);
+        try
+        {
+            var metadata = new InteropMetadataScanner(context, (nint)start, length);
+            var starts = methods.Select(method => method.FileOffset).Distinct().Order().ToList();
+            var callers = new Dictionary<long, List<XrefInstance>>();
+            var ranges = new Dictionary<InteropMethodContext, (int Start, int End, long Token, long Flag)>();
+            foreach (var method in methods)
+            {
+                var next = starts.BinarySearch(method.FileOffset) + 1;
+                var end = next < starts.Count ? starts[next] : length;
+                var (flag, token) = metadata.Read(method);
+                var first = records.Count;
+                // Addresses in the mapping become RVAs through the method's offset and RVA.
+                var shift = (long)start + method.FileOffset - method.Rva;
+                foreach (var xref in InteropXrefScanner.Scan(InteropXrefScanner.CreateDecoder((nint)(start + method.FileOffset), (int)(end - method.FileOffset))))
+                {
+                    var found = (long)xref.FoundAt - shift;
+                    records.Add(new() { Type = xref.Type, Address = (long)xref.Pointer - shift, FoundAt = found });
+                    if (xref.Type == XrefType.Method)
+                        (callers.TryGetValue((long)xref.Pointer - shift, out var list) ? list : callers[(long)xref.Pointer - shift] = [])
+                            .Add(new XrefInstance(XrefType.Method, (nint)method.Rva, (nint)found));
+                }
+                ranges[method] = (first, records.Count, token, flag);
+            }
+            foreach (var (method, range) in ranges)
+            {
+                var refStart = records.Count;
+                foreach (var caller in callers.GetValueOrDefault(method.Rva) ?? [])
+                    records.Add(new() { Type = caller.Type, Address = caller.Pointer, FoundAt = caller.FoundAt });
+                var module = method.DeclaringType.AssemblyContext.Imports.Module;
+                var factory = module.CorLibTypeFactory;
+                CustomAttributeNamedArgument Named(string name, TypeSignature type, object value) =>
+                    new(CustomAttributeArgumentMemberType.Field, name, type, new CustomAttributeArgument(type, value));
+                method.NewMethod.CustomAttributes.Add(new CustomAttribute(
+                    (ICustomAttributeType)module.DefaultImporter.ImportMethod(typeof(CachedScanResultsAttribute).GetConstructor(Type.EmptyTypes)!),
+                    new CustomAttributeSignature([], [
+                        Named(nameof(CachedScanResultsAttribute.RefRangeStart), factory.Int32, refStart),
+                        Named(nameof(CachedScanResultsAttribute.RefRangeEnd), factory.Int32, records.Count),
+                        Named(nameof(CachedScanResultsAttribute.XrefRangeStart), factory.Int32, range.Start),
+                        Named(nameof(CachedScanResultsAttribute.XrefRangeEnd), factory.Int32, range.End),
+                        Named(nameof(CachedScanResultsAttribute.MetadataInitTokenRva), factory.Int64, range.Token),
+                        Named(nameof(CachedScanResultsAttribute.MetadataInitFlagRva), factory.Int64, range.Flag),
+                    ])));
+            }
+            state.Publish(callers, [.. callers.Keys], metadata.MetadataInitRva);
+        }
+        finally
+        {
+            view.SafeMemoryMappedViewHandle.ReleasePointer();
+        }
+        return records;
+    }
+
+    /// <summary>
+    /// MethodXrefScanCache.db: its header with the metadata init RVA, then the scan's records
+    /// (none where native cross-references are not scanned).
+    /// </summary>
+    private static void WriteXrefCache(string outputDirectory, long metadataInitRva, List<MethodXrefScanCache.MethodData> records)
+    {
+        var header = new MethodXrefScanCache.FileHeader { Magic = XrefCacheMagic, Version = 1, InitMethodMetadataRva = metadataInitRva };
+        using var stream = File.Create(Path.Combine(outputDirectory, "MethodXrefScanCache.db"));
+        stream.Write(MemoryMarshal.AsBytes(new ReadOnlySpan<MethodXrefScanCache.FileHeader>(in header)));
+        stream.Write(MemoryMarshal.AsBytes(CollectionsMarshal.AsSpan(records)));
     }
 }

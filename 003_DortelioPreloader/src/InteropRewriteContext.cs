@@ -24,6 +24,9 @@ internal sealed class InteropRewriteContext
 
     internal InteropAssemblyMetadata UnityAssemblies { get; }
 
+    /// <summary>The stable names of the original types whose names are obfuscated.</summary>
+    internal IReadOnlyDictionary<TypeDefinition, string> ObfuscatedTypeNames { get; init; } = new Dictionary<TypeDefinition, string>();
+
     internal IEnumerable<InteropAssemblyContext> Assemblies => assembliesByName.Values;
 
     internal InteropAssemblyContext CorLib => GetAssemblyByName("mscorlib");

@@ -1,38 +1,172 @@
-/* Stand-in for the game's native GameAssembly (the IL2CPP runtime): only the exports the start calls. It knows
- * one class, UnityEngine.SceneManagement.SceneManager, with the method the engine invokes when the active scene
- * changes; no managed body runs behind il2cpp_runtime_invoke. Built -O0 so each export starts with plain
- * prologue instructions that a detour can move. */
+/* Stand-in for the game's native GameAssembly (the IL2CPP runtime): only the exports the start and the generated
+ * interop assemblies call. It knows the assemblies, classes, fields and methods the stand-in game's metadata lists
+ * (global-metadata.dat under a *_Data/il2cpp_data/Metadata folder beside this library: the magic, then one
+ * tab-separated line per assembly, class, field and method, as GameHost's GameFolder writes it); an object is zeroed
+ * memory of its class's instance size whose fields are read and written at their offsets; no managed body runs
+ * behind il2cpp_runtime_invoke. Built -O0 so each export starts with plain prologue instructions that a detour can
+ * move. */
+#define _GNU_SOURCE
+#include <dlfcn.h>
+#include <glob.h>
 #include <stddef.h>
+#include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
 
 #define EXPORT __attribute__((visibility("default")))
 
-typedef struct Il2CppClass { const char* namespaze; const char* name; } Il2CppClass;
+/* An assembly and its image are one record. */
+typedef struct Il2CppImage { const char* name; } Il2CppImage;
+typedef struct Il2CppClass
+{
+    const Il2CppImage* image; const char* namespaze; const char* name; const struct Il2CppClass* declaring;
+    size_t instance_size, static_size; char* static_fields;
+} Il2CppClass;
+typedef struct FieldInfo { const char* name; Il2CppClass* parent; size_t offset, size; int is_static; } FieldInfo;
 typedef struct MethodInfo { const char* name; const Il2CppClass* klass; int parameters; } MethodInfo;
 
-static const Il2CppClass SceneManager = { "UnityEngine.SceneManagement", "SceneManager" };
-static const MethodInfo Methods[] = { { "Internal_ActiveSceneChanged", &SceneManager, 2 } };
+static Il2CppImage* images;
+static Il2CppClass* classes;
+static FieldInfo* fields;
+static MethodInfo* methods;
+static size_t image_count, class_count, field_count, method_count;
+static int domain;
 
 /* The runtime writes its own log lines through this callback; the stand-in has none to write. */
 static void (*log_callback)(const char* message);
+
+/* Reads the metadata once: the text after the 4-byte magic, kept in memory so the names point into it. */
+static void load(void)
+{
+    static int loaded;
+    Dl_info self;
+    glob_t found;
+    char pattern[4096];
+    if (loaded) return;
+    loaded = 1;
+    if (!dladdr((void*)&load, &self)) return;
+    const char* slash = strrchr(self.dli_fname, '/');
+    snprintf(pattern, sizeof pattern, "%.*s*_Data/il2cpp_data/Metadata/global-metadata.dat",
+        slash ? (int)(slash - self.dli_fname + 1) : 0, self.dli_fname);
+    if (glob(pattern, 0, NULL, &found) != 0) return;
+    FILE* file = fopen(found.gl_pathv[0], "rb");
+    globfree(&found);
+    if (!file) return;
+    fseek(file, 0, SEEK_END);
+    long length = ftell(file);
+    char* text = calloc(length + 1, 1);
+    fseek(file, 0, SEEK_SET);
+    length = (long)fread(text, 1, length, file);
+    fclose(file);
+    size_t lines = 1;
+    for (long i = 0; i < length; i++) lines += text[i] == '\n';
+    images = calloc(lines, sizeof *images);
+    classes = calloc(lines, sizeof *classes);
+    fields = calloc(lines, sizeof *fields);
+    methods = calloc(lines, sizeof *methods);
+    char* rest = length > 4 ? text + 4 : "";
+    for (char* line; (line = strsep(&rest, "\n")) != NULL;)
+    {
+        char* part[7] = { 0 };
+        for (int i = 0; i < 7 && line; i++) part[i] = strsep(&line, "\t");
+        if (!part[1]) continue;
+        if (strcmp(part[0], "assembly") == 0)
+            images[image_count++].name = part[1];
+        else if (strcmp(part[0], "class") == 0 && image_count && part[5])
+        {
+            long declaring = atol(part[3]);
+            classes[class_count++] = (Il2CppClass){ &images[image_count - 1], part[1], part[2],
+                declaring >= 0 ? &classes[declaring] : NULL, strtoul(part[4], NULL, 10), strtoul(part[5], NULL, 10), NULL };
+        }
+        else if (strcmp(part[0], "field") == 0 && class_count && part[4])
+            fields[field_count++] = (FieldInfo){ part[1], &classes[class_count - 1], strtoul(part[2], NULL, 10),
+                strtoul(part[3], NULL, 10), atoi(part[4]) };
+        else if (strcmp(part[0], "method") == 0 && class_count && part[2])
+            methods[method_count++] = (MethodInfo){ part[1], &classes[class_count - 1], atoi(part[2]) };
+    }
+}
 
 EXPORT void il2cpp_register_log_callback(void (*method)(const char* message))
 {
     log_callback = method;
 }
 
-EXPORT const Il2CppClass* il2cpp_class_from_name(const void* image, const char* namespaze, const char* name)
+EXPORT void* il2cpp_domain_get(void)
 {
-    (void)image;
-    return strcmp(namespaze, SceneManager.namespaze) == 0 && strcmp(name, SceneManager.name) == 0 ? &SceneManager : NULL;
+    return &domain;
+}
+
+/* The name with or without ".dll". */
+EXPORT const Il2CppImage* il2cpp_domain_assembly_open(const void* domain, const char* name)
+{
+    (void)domain;
+    load();
+    for (size_t i = 0; i < image_count; i++)
+    {
+        size_t length = strlen(name);
+        if (strcmp(images[i].name, name) == 0 || (strncmp(images[i].name, name, length) == 0 && strcmp(images[i].name + length, ".dll") == 0))
+            return &images[i];
+    }
+    return NULL;
+}
+
+EXPORT const Il2CppImage* il2cpp_assembly_get_image(const Il2CppImage* assembly)
+{
+    return assembly;
+}
+
+/* A top-level class; without an image, that of any assembly. */
+EXPORT const Il2CppClass* il2cpp_class_from_name(const Il2CppImage* image, const char* namespaze, const char* name)
+{
+    load();
+    for (size_t i = 0; i < class_count; i++)
+        if (!classes[i].declaring && (!image || classes[i].image == image)
+            && strcmp(classes[i].namespaze, namespaze) == 0 && strcmp(classes[i].name, name) == 0)
+            return &classes[i];
+    return NULL;
+}
+
+/* The iterator holds the nested class returned last. */
+EXPORT const Il2CppClass* il2cpp_class_get_nested_types(const Il2CppClass* klass, const Il2CppClass** iter)
+{
+    for (size_t i = *iter ? (size_t)(*iter - classes) + 1 : 0; i < class_count; i++)
+        if (classes[i].declaring == klass)
+            return *iter = &classes[i];
+    return NULL;
+}
+
+EXPORT const char* il2cpp_class_get_name(const Il2CppClass* klass)
+{
+    return klass->name;
+}
+
+EXPORT const char* il2cpp_class_get_namespace(const Il2CppClass* klass)
+{
+    return klass->namespaze;
+}
+
+/* Class init makes the class's static storage. */
+EXPORT void il2cpp_runtime_class_init(Il2CppClass* klass)
+{
+    if (klass && !klass->static_fields)
+        klass->static_fields = calloc(klass->static_size + 1, 1);
+}
+
+EXPORT const FieldInfo* il2cpp_class_get_field_from_name(const Il2CppClass* klass, const char* name)
+{
+    for (size_t i = 0; i < field_count; i++)
+        if (fields[i].parent == klass && strcmp(fields[i].name, name) == 0)
+            return &fields[i];
+    return NULL;
 }
 
 /* argsCount -1 takes any parameter count, as in the runtime. */
 EXPORT const MethodInfo* il2cpp_class_get_method_from_name(const Il2CppClass* klass, const char* name, int argsCount)
 {
-    for (size_t i = 0; i < sizeof Methods / sizeof Methods[0]; i++)
-        if (Methods[i].klass == klass && strcmp(Methods[i].name, name) == 0 && (argsCount < 0 || argsCount == Methods[i].parameters))
-            return &Methods[i];
+    load();
+    for (size_t i = 0; i < method_count; i++)
+        if (methods[i].klass == klass && strcmp(methods[i].name, name) == 0 && (argsCount < 0 || argsCount == methods[i].parameters))
+            return &methods[i];
     return NULL;
 }
 
@@ -41,7 +175,49 @@ EXPORT const char* il2cpp_method_get_name(const MethodInfo* method)
     return method ? method->name : NULL;
 }
 
-/* The scene manager's methods return void, so the result is always null and no exception is raised. */
+/* An object starts with its class. */
+EXPORT void* il2cpp_object_new(const Il2CppClass* klass)
+{
+    void* object = calloc(klass->instance_size > sizeof klass ? klass->instance_size : sizeof klass, 1);
+    *(const Il2CppClass**)object = klass;
+    return object;
+}
+
+EXPORT const Il2CppClass* il2cpp_object_get_class(void* obj)
+{
+    return *(const Il2CppClass**)obj;
+}
+
+/* No method is overridden. */
+EXPORT const MethodInfo* il2cpp_object_get_virtual_method(void* obj, const MethodInfo* method)
+{
+    (void)obj;
+    return method;
+}
+
+EXPORT void il2cpp_field_get_value(void* obj, const FieldInfo* field, void* value)
+{
+    memcpy(value, (char*)obj + field->offset, field->size);
+}
+
+EXPORT void il2cpp_field_set_value(void* obj, const FieldInfo* field, void* value)
+{
+    memcpy((char*)obj + field->offset, value, field->size);
+}
+
+EXPORT void il2cpp_field_static_get_value(const FieldInfo* field, void* value)
+{
+    il2cpp_runtime_class_init(field->parent);
+    memcpy(value, field->parent->static_fields + field->offset, field->size);
+}
+
+EXPORT void il2cpp_field_static_set_value(const FieldInfo* field, void* value)
+{
+    il2cpp_runtime_class_init(field->parent);
+    memcpy(field->parent->static_fields + field->offset, value, field->size);
+}
+
+/* No managed body runs, so the result is always null and no exception is raised. */
 EXPORT void* il2cpp_runtime_invoke(const MethodInfo* method, void* obj, void** params, void** exc)
 {
     (void)method; (void)obj; (void)params;

@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Text;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
 
 namespace GameHost;
 
@@ -19,8 +20,9 @@ public sealed partial class GameFolder
 
     /// <summary>
     /// Writes what interop generation reads, where missing: GameAssembly under this platform's
-    /// library name (the native stand-in where the build made one), global-metadata.dat, the game's managed assemblies in Managed (a closed set
-    /// with its own mscorlib, as Cpp2IL yields them) and the Unity base libraries ZIP made from the
+    /// library name (the native stand-in where the build made one), the game's managed assemblies in Managed (a closed set
+    /// with its own mscorlib, as Cpp2IL yields them; each one kept where the folder already holds it), global-metadata.dat
+    /// listing what they hold for the native stand-in, and the Unity base libraries ZIP made from the
     /// engine stand-in in payload/core.
     /// </summary>
     public GameFolder LayOutInterop(string payload)
@@ -28,9 +30,9 @@ public sealed partial class GameFolder
         string suffix = OperatingSystem.IsWindows() ? "dll" : OperatingSystem.IsMacOS() ? "dylib" : "so";
         string native = Path.Combine(payload, "native", "GameAssembly." + suffix);
         WriteIfMissing(Path.Combine(Root, "GameAssembly." + suffix), File.Exists(native) ? File.ReadAllBytes(native) : Encoding.ASCII.GetBytes("MZ"));
+        WriteManagedAssemblies(ManagedPath);
         Directory.CreateDirectory(Path.GetDirectoryName(MetadataFile)!);
-        WriteIfMissing(MetadataFile, [0xAF, 0x1B, 0xB1, 0xFA]);
-        if (!Directory.Exists(ManagedPath)) WriteManagedAssemblies(ManagedPath);
+        if (!File.Exists(MetadataFile)) File.WriteAllBytes(MetadataFile, [0xAF, 0x1B, 0xB1, 0xFA, .. Encoding.UTF8.GetBytes(Metadata(ManagedPath))]);
         Directory.CreateDirectory(Path.GetDirectoryName(UnityLibrariesArchive)!);
         string engine = Path.Combine(payload, "core", "UnityEngine.CoreModule.dll");
         if (!File.Exists(UnityLibrariesArchive) && File.Exists(engine))
@@ -43,14 +45,15 @@ public sealed partial class GameFolder
 
     /// <summary>
     /// mscorlib (Object, ValueType, Void, RuntimeTypeHandle, the delegate bases and Action) and UnityEngine.CoreModule
-    /// with UnityEngine.Object and the scene manager whose Internal_ActiveSceneChanged the
-    /// chainloader waits for.
+    /// with UnityEngine.Object (its m_CachedPtr field), the Scene struct and the scene manager whose
+    /// Internal_ActiveSceneChanged(Scene, Scene) the chainloader waits for; each where missing.
     /// </summary>
     private static void WriteManagedAssemblies(string directory)
     {
         Directory.CreateDirectory(directory);
-        using (AssemblyDefinition corlib = NewAssembly("mscorlib"))
+        if (!File.Exists(Path.Combine(directory, "mscorlib.dll")))
         {
+            using AssemblyDefinition corlib = NewAssembly("mscorlib");
             ModuleDefinition module = corlib.MainModule;
             TypeDefinition objectType = AddType(module, "System", "Object", null);
             TypeDefinition valueType = AddType(module, "System", "ValueType", objectType, TypeAttributes.Abstract);
@@ -66,6 +69,7 @@ public sealed partial class GameFolder
                 });
             corlib.Write(Path.Combine(directory, "mscorlib.dll"));
         }
+        if (File.Exists(Path.Combine(directory, "UnityEngine.CoreModule.dll"))) return;
 
         using AssemblyDefinition unity = NewAssembly("UnityEngine.CoreModule");
         ModuleDefinition unityModule = unity.MainModule;
@@ -76,9 +80,72 @@ public sealed partial class GameFolder
         TypeDefinition engineObject = AddType(unityModule, "UnityEngine", "Object", objectReference);
         engineObject.Methods.Add(Method(".ctor", voidReference, MethodAttributes.SpecialName | MethodAttributes.RTSpecialName,
             new MethodReference(".ctor", voidReference, objectReference) { HasThis = true }));
-        AddType(unityModule, "UnityEngine.SceneManagement", "SceneManager", objectReference, TypeAttributes.Sealed).Methods.Add(
-            Method("Internal_ActiveSceneChanged", voidReference, MethodAttributes.Static, null));
+        engineObject.Fields.Add(new FieldDefinition("m_CachedPtr", FieldAttributes.Private, unityModule.TypeSystem.IntPtr));
+        TypeDefinition scene = AddType(unityModule, "UnityEngine.SceneManagement", "Scene",
+            new TypeReference("System", "ValueType", unityModule, corlibName), TypeAttributes.Sealed | TypeAttributes.SequentialLayout);
+        scene.Fields.Add(new FieldDefinition("m_Handle", FieldAttributes.Private, unityModule.TypeSystem.Int32));
+        MethodDefinition sceneChanged = Method("Internal_ActiveSceneChanged", voidReference, MethodAttributes.Static, null);
+        sceneChanged.Parameters.Add(new ParameterDefinition("previousActiveScene", ParameterAttributes.None, scene));
+        sceneChanged.Parameters.Add(new ParameterDefinition("newActiveScene", ParameterAttributes.None, scene));
+        AddType(unityModule, "UnityEngine.SceneManagement", "SceneManager", objectReference, TypeAttributes.Sealed).Methods.Add(sceneChanged);
         unity.Write(Path.Combine(directory, "UnityEngine.CoreModule.dll"));
+    }
+
+    /// <summary>
+    /// What the native stand-in answers by name, one tab-separated line each: per managed assembly
+    /// "assembly file", per class (an enclosing class before its nested ones) "class namespace name
+    /// enclosing-index instance-size static-size", then its fields "field name offset size static" and
+    /// methods "method name parameter-count". An instance starts with a two-pointer header and its base
+    /// class's fields; each field follows the last at its own size (static ones in the class's static storage).
+    /// </summary>
+    private static string Metadata(string directory)
+    {
+        var resolver = new DefaultAssemblyResolver();
+        resolver.AddSearchDirectory(directory);
+        var sizes = new Dictionary<string, int>();
+        int header = 2 * IntPtr.Size;
+        int FieldSize(TypeReference type) => type.MetadataType switch
+        {
+            MetadataType.Boolean or MetadataType.SByte or MetadataType.Byte => 1,
+            MetadataType.Char or MetadataType.Int16 or MetadataType.UInt16 => 2,
+            MetadataType.Int32 or MetadataType.UInt32 or MetadataType.Single => 4,
+            MetadataType.ValueType when type.Resolve() is { } value =>
+                value.IsEnum ? FieldSize(value.GetEnumUnderlyingType()) : InstanceSize(value) - header,
+            _ => IntPtr.Size,
+        };
+        int InstanceSize(TypeDefinition type)
+        {
+            string key = type.Module.Assembly.Name.Name + ":" + type.FullName;
+            if (sizes.TryGetValue(key, out int size)) return size;
+            size = type.IsValueType || type.BaseType?.Resolve() is not { } parent ? header : InstanceSize(parent);
+            return sizes[key] = size + type.Fields.Where(field => !field.IsStatic).Sum(field => FieldSize(field.FieldType));
+        }
+
+        var text = new StringBuilder();
+        var index = new Dictionary<TypeDefinition, int>();
+        foreach (string path in Directory.EnumerateFiles(directory, "*.dll").Order(StringComparer.Ordinal))
+        {
+            using AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(path, new ReaderParameters { AssemblyResolver = resolver });
+            text.Append("assembly\t").Append(Path.GetFileName(path)).Append('\n');
+            foreach (TypeDefinition type in assembly.MainModule.GetTypes().Where(type => type.Name != "<Module>"))
+            {
+                var members = new StringBuilder();
+                int instance = InstanceSize(type) - type.Fields.Where(field => !field.IsStatic).Sum(field => FieldSize(field.FieldType)), statics = 0;
+                foreach (FieldDefinition field in type.Fields)
+                {
+                    int size = FieldSize(field.FieldType);
+                    members.Append($"field\t{field.Name}\t{(field.IsStatic ? statics : instance)}\t{size}\t{(field.IsStatic ? 1 : 0)}\n");
+                    if (field.IsStatic) statics += size;
+                    else instance += size;
+                }
+                foreach (MethodDefinition method in type.Methods)
+                    members.Append($"method\t{method.Name}\t{method.Parameters.Count}\n");
+                text.Append($"class\t{(type.IsNested ? "" : type.Namespace)}\t{type.Name}\t{(type.IsNested ? index[type.DeclaringType] : -1)}\t{instance}\t{statics}\n")
+                    .Append(members);
+                index[type] = index.Count;
+            }
+        }
+        return text.ToString();
     }
 
     private static AssemblyDefinition NewAssembly(string name) =>

@@ -274,6 +274,18 @@ public static unsafe partial class IL2CPP
         return il2cpp_class_from_name(il2cpp_assembly_get_image(assembly), namespaceName, className);
     }
 
+    /// <summary>The field of that name on the class, or zero.</summary>
+    public static IntPtr GetIl2CppField(IntPtr clazz, string fieldName) =>
+        clazz == IntPtr.Zero ? IntPtr.Zero : il2cpp_class_get_field_from_name(clazz, fieldName);
+
+    /// <summary>
+    /// The method of that name on the class taking as many parameters as argTypes names, or zero. The
+    /// runtime's lookup by name tells overloads apart by their parameter count only; the generic flag
+    /// and the type names say which method the generated code means.
+    /// </summary>
+    public static IntPtr GetIl2CppMethod(IntPtr clazz, bool isGeneric, string methodName, string returnTypeName, params string[] argTypes) =>
+        clazz == IntPtr.Zero ? IntPtr.Zero : il2cpp_class_get_method_from_name(clazz, methodName, argTypes.Length);
+
     /// <summary>The nested class of that name, or zero.</summary>
     public static IntPtr GetIl2CppNestedType(IntPtr enclosingType, string nestedTypeName)
     {

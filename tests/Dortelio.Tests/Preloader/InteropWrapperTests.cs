@@ -1,0 +1,75 @@
+using System.IO.Compression;
+using System.Reflection;
+using System.Runtime.Loader;
+using Dortelio.Tests.Bootstrap;
+using GameHost;
+
+namespace Dortelio.Tests.Preloader;
+
+/// <summary>
+/// The wrappers the start generates, loaded as a game loads them: beside the Il2CppInterop
+/// runtime of the game folder, whose "GameAssembly" is the folder's native runtime stand-in.
+/// </summary>
+public sealed class InteropWrapperTests
+{
+    [Fact]
+    public void LoadingAWrapperLooksUpItsClassFieldsAndMethodsAndItsFieldsLiveNatively()
+    {
+        using var run = new GameRun(interop: true).Start();
+        var game = new GameContext(run.Game);
+        var runtime = game.Type("Il2CppInterop.Runtime", "Il2CppInterop.Runtime.IL2CPP");
+        IntPtr Ask(string export, params object[] arguments) => (IntPtr)runtime.GetMethod(export)!.Invoke(null, arguments)!;
+        IntPtr Static(Type type, string field) => (IntPtr)type.GetField(field, BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!;
+        var objectClass = Ask("il2cpp_class_from_name", IntPtr.Zero, "UnityEngine", "Object");
+        var sceneManagerClass = Ask("il2cpp_class_from_name", IntPtr.Zero, "UnityEngine.SceneManagement", "SceneManager");
+        var engineObject = game.Type("UnityEngine.CoreModule", "UnityEngine.Object");
+        var sceneManager = game.Type("UnityEngine.CoreModule", "UnityEngine.SceneManagement.SceneManager");
+
+        Assert.NotEqual(IntPtr.Zero, objectClass);
+        Assert.Equal(objectClass, game.Type("Il2CppInterop.Runtime", "Il2CppInterop.Runtime.Il2CppClassPointerStore")
+            .GetMethod("GetNativeClassPointer")!.Invoke(null, [engineObject]));
+        Assert.Equal(objectClass, Static(engineObject, "NativeClassPtr"));
+        Assert.Equal(Ask("il2cpp_class_get_field_from_name", objectClass, "m_CachedPtr"), Static(engineObject, "NativeFieldInfoPtr_m_CachedPtr"));
+        Assert.NotEqual(IntPtr.Zero, Static(sceneManager, "NativeMethodInfoPtr_Internal_ActiveSceneChanged_0"));
+        Assert.Equal(Ask("il2cpp_class_get_method_from_name", sceneManagerClass, "Internal_ActiveSceneChanged", 2),
+            Static(sceneManager, "NativeMethodInfoPtr_Internal_ActiveSceneChanged_0"));
+        // new UnityEngine.Object() makes a native object; a second wrapper over its pointer reads what the first wrote.
+        var written = Activator.CreateInstance(engineObject)!;
+        var cachedPtr = engineObject.GetProperty("m_CachedPtr")!;
+        cachedPtr.SetValue(written, (IntPtr)0x5EED);
+        var pointer = (IntPtr)engineObject.GetProperty("Pointer")!.GetValue(written)!;
+        Assert.Equal(objectClass, Ask("il2cpp_object_get_class", pointer));
+        Assert.Equal((IntPtr)0x5EED, cachedPtr.GetValue(Activator.CreateInstance(engineObject, pointer)));
+    }
+
+    [Fact]
+    public void TheRenameMapRenamesAnObfuscatedTypeInTheOutput()
+    {
+        using var run = new GameRun(interop: true);
+        TestAssemblies.Library(run.Game.ManagedPath, "Game", "QWERTYUIOPA");
+        var bepInEx = Path.Combine(run.Game.Root, "BepInEx");
+        File.AppendAllText(Path.Combine(bepInEx, "config", "BepInEx.cfg"), "UnhollowerDeobfuscationRegex = ^[A-Z]{11}$\n");
+        // The obfuscated public class (in no namespace) deriving System.Object is named ObjectPublicUnique.
+        using (var map = new StreamWriter(new GZipStream(File.Create(Path.Combine(bepInEx, "DeobfuscationMap.csv.gz")), CompressionLevel.Optimal)))
+            map.WriteLine(".ObjectPublicUnique;Game.Player");
+        run.Start();
+
+        using var output = Mono.Cecil.AssemblyDefinition.ReadAssembly(Path.Combine(bepInEx, "interop", "Game.dll"));
+        var player = output.MainModule.GetType("Game.Player");
+        Assert.Contains(player.Methods, method => method.Name == "Touch");
+        Assert.DoesNotContain(output.MainModule.Types, type => type.Name == "QWERTYUIOPA");
+    }
+
+    /// <summary>The game folder's interop output and BepInEx/core, with its GameAssembly as the native runtime.</summary>
+    private sealed class GameContext(GameFolder game) : AssemblyLoadContext("game-" + Guid.NewGuid().ToString("N"))
+    {
+        internal Type Type(string assembly, string name) => LoadFromAssemblyName(new AssemblyName(assembly)).GetType(name, true)!;
+
+        protected override Assembly? Load(AssemblyName name) =>
+            new[] { "interop", "core" }.Select(folder => Path.Combine(game.Root, "BepInEx", folder, name.Name + ".dll"))
+                .FirstOrDefault(File.Exists) is { } path ? LoadFromAssemblyPath(path) : null;
+
+        protected override IntPtr LoadUnmanagedDll(string name) =>
+            name == "GameAssembly" ? LoadUnmanagedDllFromPath(Path.Combine(game.Root, "GameAssembly.so")) : IntPtr.Zero;
+    }
+}
