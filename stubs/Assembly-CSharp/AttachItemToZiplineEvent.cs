@@ -4,7 +4,8 @@ public partial class AttachItemToZiplineEvent : global::Bolt.Event
 {
     public AttachItemToZiplineEvent(nint pointer) : base(pointer) { }
     public AttachItemToZiplineEvent() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetZiplineNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetZiplineNetworkIdValue() { return TargetZiplineNetworkId; }
+    public global::Bolt.NetworkId TargetZiplineNetworkId { get; set; }
     public int? ItemId { get; set; }
     public global::UnityEngine.Vector3 Position { get; set; }
     public global::UnityEngine.Vector3 Direction { get; set; }

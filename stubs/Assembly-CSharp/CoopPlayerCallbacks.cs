@@ -5,4 +5,6 @@ public partial class CoopPlayerCallbacks : global::Il2CppSystem.Object
     public CoopPlayerCallbacks(nint pointer) : base(pointer) { }
     public CoopPlayerCallbacks() : base(global::System.IntPtr.Zero) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEvent(global::PlayerAddItem evnt) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEvent(global::DestroyPickUp evnt) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEvent(global::Bolt.DisablePickup evnt) {  }
 }

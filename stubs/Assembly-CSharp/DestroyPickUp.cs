@@ -4,5 +4,6 @@ public partial class DestroyPickUp : global::Bolt.Event
 {
     public DestroyPickUp(nint pointer) : base(pointer) { }
     public DestroyPickUp() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetPickUpEntityNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetPickUpEntityNetworkIdValue() { return PickUpEntityNetworkId; }
+    public global::Bolt.NetworkId PickUpEntityNetworkId { get; set; }
 }

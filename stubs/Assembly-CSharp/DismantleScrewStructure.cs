@@ -4,5 +4,6 @@ public partial class DismantleScrewStructure : global::Bolt.Event
 {
     public DismantleScrewStructure(nint pointer) : base(pointer) { }
     public DismantleScrewStructure() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetStructureNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetStructureNetworkIdValue() { return TargetStructureNetworkId; }
+    public global::Bolt.NetworkId TargetStructureNetworkId { get; set; }
 }

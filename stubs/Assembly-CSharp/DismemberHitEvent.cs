@@ -4,14 +4,15 @@ public partial class DismemberHitEvent : global::Bolt.Event
 {
     public DismemberHitEvent(nint pointer) : base(pointer) { }
     public DismemberHitEvent() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() { return TargetNetworkId; }
+    public global::Bolt.NetworkId TargetNetworkId { get; set; }
     public float Damage { get; set; }
     public int PartId { get; set; }
     public global::ImpactType ImpactType { get; set; }
     public global::UnityEngine.Vector3 PartPosition { get; set; }
     public global::UnityEngine.Quaternion PartRotation { get; set; }
-    public object Direction { get; set; }
-    public object SubImpactType { get; set; }
+    public int Direction { get; set; }
+    public int SubImpactType { get; set; }
     public global::UnityEngine.Vector3 ImpactPos { get; set; }
     public global::UnityEngine.Vector3 ImpactDir { get; set; }
 }

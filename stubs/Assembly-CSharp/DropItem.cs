@@ -8,7 +8,8 @@ public partial class DropItem : global::Bolt.Event
     public global::Bolt.PrefabId PrefabId { get; set; }
     public global::UnityEngine.Vector3 Position { get; set; }
     public global::UnityEngine.Quaternion Rotation { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetPreSpawnedNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetPreSpawnedNetworkIdValue() { return PreSpawnedNetworkId; }
+    public global::Bolt.NetworkId PreSpawnedNetworkId { get; set; }
     public bool AvoidImpacts { get; set; }
     public bool ShouldDespawn { get; set; }
     public bool IsKinematic { get; set; }

@@ -8,7 +8,8 @@ public partial class FreeFormPlaceElement : global::Bolt.Event
     public int ModuleID { get; set; }
     public int ItemID { get; set; }
     public int TargetElementTransformIndex { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetPickupEntityNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetPickupEntityNetworkIdValue() { return PickupEntityNetworkId; }
+    public global::Bolt.NetworkId PickupEntityNetworkId { get; set; }
     public int PlacementMode { get; set; }
     public global::UnityEngine.Vector3 PlacePosition { get; set; }
     public global::UnityEngine.Vector3 PlaceAxis { get; set; }
@@ -35,7 +36,8 @@ public partial class FreeFormPlaceElement : global::Bolt.Event
     public bool IsInvalid { get; set; }
     public int PlaceActionNum { get; set; }
     public bool IsPlacing { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetSendingPlayerEntityNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetSendingPlayerEntityNetworkIdValue() { return SendingPlayerEntityNetworkId; }
+    public global::Bolt.NetworkId SendingPlayerEntityNetworkId { get; set; }
     public int AnticipatedStructuresFlags { get; set; }
     public int HeldOnlyItemCount { get; set; }
     public object PickupEntity { get; set; }

@@ -5,4 +5,6 @@ public partial class FreeFormSystemNetworkProxyServer : global::Il2CppSystem.Obj
     public FreeFormSystemNetworkProxyServer(nint pointer) : base(pointer) { }
     public FreeFormSystemNetworkProxyServer() : base(global::System.IntPtr.Zero) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEvent(global::FreeFormRequestAllData evnt) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEvent(global::StructureCraftingNodeCreate evnt) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnEvent(global::DismantleScrewStructure evnt) {  }
 }

@@ -7,6 +7,7 @@ public partial class GolfCartConnectSlotEvent : global::Bolt.Event
     public bool Disconnect { get; set; }
     public int SlotIndex { get; set; }
     public global::BoltEntity OccupiedEntity { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetOccupiedEntityNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetOccupiedEntityNetworkIdValue() { return OccupiedEntityNetworkId; }
+    public global::Bolt.NetworkId OccupiedEntityNetworkId { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::GolfCartConnectSlotEvent Create(global::BoltEntity entity) {  return new GolfCartConnectSlotEvent(); }
 }

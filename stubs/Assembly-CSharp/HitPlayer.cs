@@ -4,7 +4,8 @@ public partial class HitPlayer : global::Bolt.Event
 {
     public HitPlayer(nint pointer) : base(pointer) { }
     public HitPlayer() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() { return TargetNetworkId; }
+    public global::Bolt.NetworkId TargetNetworkId { get; set; }
     public int Damage { get; set; }
     public int ImpactType { get; set; }
     public float Weight { get; set; }

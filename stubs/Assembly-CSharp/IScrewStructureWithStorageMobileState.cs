@@ -4,5 +4,6 @@ public partial class IScrewStructureWithStorageMobileState : global::Il2CppSyste
 {
     public IScrewStructureWithStorageMobileState(nint pointer) : base(pointer) { }
     public IScrewStructureWithStorageMobileState() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTranslationControllerNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTranslationControllerNetworkIdValue() { return TranslationControllerNetworkId; }
+    public global::Bolt.NetworkId TranslationControllerNetworkId { get; set; }
 }

@@ -4,6 +4,7 @@ public partial class ItemPlatingStructureActivateEvent : global::Bolt.Event
 {
     public ItemPlatingStructureActivateEvent(nint pointer) : base(pointer) { }
     public ItemPlatingStructureActivateEvent() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() { return TargetNetworkId; }
+    public global::Bolt.NetworkId TargetNetworkId { get; set; }
     public object Target { get; set; }
 }

@@ -8,7 +8,8 @@ public partial class PickupGlider : global::Bolt.Event
     public global::Bolt.PrefabId gliderId;
     public global::UnityEngine.Vector3 dropPos;
     public global::UnityEngine.Quaternion dropRot;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GettargetEntityNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GettargetEntityNetworkIdValue() { return targetEntityNetworkId; }
+    public global::Bolt.NetworkId targetEntityNetworkId { get; set; }
     public global::UnityEngine.Vector3 targetVelocity;
     public global::BoltEntity targetEntity;
 }

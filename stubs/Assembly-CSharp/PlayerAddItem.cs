@@ -9,5 +9,6 @@ public partial class PlayerAddItem : global::Bolt.Event
     public int Amount { get; set; }
     public global::Bolt.IProtocolToken ItemInstance { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public new void Send() {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetPlayerNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetPlayerNetworkIdValue() { return PlayerNetworkId; }
+    public global::Bolt.NetworkId PlayerNetworkId { get; set; }
 }

@@ -4,7 +4,8 @@ public partial class PlayerHealed : global::Bolt.Event
 {
     public PlayerHealed(nint pointer) : base(pointer) { }
     public PlayerHealed() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetHealTargetNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetHealTargetNetworkIdValue() { return HealTargetNetworkId; }
+    public global::Bolt.NetworkId HealTargetNetworkId { get; set; }
     public int HealingItemId { get; set; }
     public global::BoltEntity HealTarget { get; set; }
 }

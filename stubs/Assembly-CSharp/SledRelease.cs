@@ -4,8 +4,10 @@ public partial class SledRelease : global::Bolt.Event
 {
     public SledRelease(nint pointer) : base(pointer) { }
     public SledRelease() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetPlayerNetworkIdValue() {  return default!; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetSledNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetPlayerNetworkIdValue() { return PlayerNetworkId; }
+    public global::Bolt.NetworkId PlayerNetworkId { get; set; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetSledNetworkIdValue() { return SledNetworkId; }
+    public global::Bolt.NetworkId SledNetworkId { get; set; }
     public global::UnityEngine.Vector3 Position { get; set; }
     public global::UnityEngine.Quaternion Rotation { get; set; }
 }

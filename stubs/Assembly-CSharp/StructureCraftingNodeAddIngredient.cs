@@ -4,7 +4,8 @@ public partial class StructureCraftingNodeAddIngredient : global::Bolt.Event
 {
     public StructureCraftingNodeAddIngredient(nint pointer) : base(pointer) { }
     public StructureCraftingNodeAddIngredient() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() { return TargetNetworkId; }
+    public global::Bolt.NetworkId TargetNetworkId { get; set; }
     public int IngredientId { get; set; }
     public int Amount { get; set; }
     public new int Targets { get; set; }

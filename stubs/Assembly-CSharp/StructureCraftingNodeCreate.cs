@@ -6,7 +6,8 @@ public partial class StructureCraftingNodeCreate : global::Bolt.Event
     public StructureCraftingNodeCreate() : base(global::System.IntPtr.Zero) { }
     public global::Bolt.PrefabId PrefabId { get; set; }
     public bool PlaceBuilt { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetParentNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetParentNetworkIdValue() { return ParentNetworkId; }
+    public global::Bolt.NetworkId ParentNetworkId { get; set; }
     public global::UnityEngine.Vector3 Position { get; set; }
     public global::UnityEngine.Quaternion Rotation { get; set; }
     public object TreeId { get; set; }

@@ -4,7 +4,8 @@ public partial class VailHitEvent : global::Bolt.Event
 {
     public VailHitEvent(nint pointer) : base(pointer) { }
     public VailHitEvent() : base(global::System.IntPtr.Zero) { }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() { return TargetNetworkId; }
+    public global::Bolt.NetworkId TargetNetworkId { get; set; }
     public float Damage { get; set; }
     public int DamageNodeId { get; set; }
     public float Weight { get; set; }
@@ -17,8 +18,8 @@ public partial class VailHitEvent : global::Bolt.Event
     public float StatusDuration { get; set; }
     public bool Blocked { get; set; }
     public bool BlockedByArmor { get; set; }
-    public object Direction { get; set; }
-    public object SubImpactType { get; set; }
+    public int Direction { get; set; }
+    public int SubImpactType { get; set; }
     public global::UnityEngine.Vector3 Velocity { get; set; }
     public global::UnityEngine.Vector3 SenderDir { get; set; }
 }

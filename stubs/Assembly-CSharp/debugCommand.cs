@@ -6,5 +6,6 @@ public partial class debugCommand : global::Bolt.Event
     public debugCommand() : base(global::System.IntPtr.Zero) { }
     public string input;
     public string input2;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GettargetNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GettargetNetworkIdValue() { return targetNetworkId; }
+    public global::Bolt.NetworkId targetNetworkId { get; set; }
 }

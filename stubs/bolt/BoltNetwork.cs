@@ -17,5 +17,5 @@ public partial class BoltNetwork : global::Il2CppSystem.Object
     public static bool isConnected;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void Destroy(global::UnityEngine.GameObject arg0) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Instantiate() {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Instantiate(global::UnityEngine.GameObject arg0, bool arg1, global::UnityEngine.Vector3 arg2, global::UnityEngine.Quaternion arg3) {  }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::BoltEntity Instantiate(global::UnityEngine.GameObject arg0, bool arg1, global::UnityEngine.Vector3 arg2, global::UnityEngine.Quaternion arg3) {  return default!; }
 }

@@ -118,7 +118,8 @@ public partial class PlayerState : global::Bolt.NetworkState
     public global::BoltEntity RaftEntity { get; set; }
     public new global::Bolt.Entity Entity { get; set; }
     public string name;
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetRaftEntityNetworkIdValue() {  return default!; }
+    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetRaftEntityNetworkIdValue() { return RaftEntityNetworkId; }
+    public global::Bolt.NetworkId RaftEntityNetworkId { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public int GetCrafted(int arg0) {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool Get(string arg0, bool arg1) {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void IncCrafted(int arg0) {  }

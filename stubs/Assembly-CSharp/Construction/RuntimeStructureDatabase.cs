@@ -27,6 +27,7 @@ namespace Construction
             public RegisterStructureAction() : base(global::System.IntPtr.Zero) { }
             public global::Construction.Structure Structure { get; set; }
             [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Execute() {  }
+            [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Execute(global::Construction.RuntimeStructureDatabase arg0) {  }
         }
         public partial class StructureData : global::Il2CppSystem.Object
         {

@@ -1,7 +1,7 @@
-// Stand-in for Il2Cppmscorlib (Il2CppSystem.Collections.IEnumerator): a wrapped enumerator (a class, as the interop makes it).
+// Stand-in for Il2Cppmscorlib (Il2CppSystem.Collections.IEnumerator): a wrapped enumerator (a class, as the interop makes it), disposable as the generic one the callers cast.
 namespace Il2CppSystem.Collections;
 
-public partial class IEnumerator : Object
+public partial class IEnumerator : IDisposable
 {
     private readonly System.Collections.IEnumerator? _managed;
 
@@ -13,7 +13,7 @@ public partial class IEnumerator : Object
     {
     }
 
-    public IEnumerator(System.Collections.IEnumerator managed)
+    public IEnumerator(System.Collections.IEnumerator managed) : base(managed as System.IDisposable)
     {
         _managed = managed;
     }

@@ -9,7 +9,11 @@ public partial class IDisposable : Object
     {
     }
 
-    public IDisposable(System.IDisposable managed)
+    protected IDisposable()
+    {
+    }
+
+    public IDisposable(System.IDisposable? managed)
     {
         _managed = managed;
     }

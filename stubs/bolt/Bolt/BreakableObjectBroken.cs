@@ -6,6 +6,7 @@ namespace Bolt
     {
         public BreakableObjectBroken(nint pointer) : base(pointer) { }
         public BreakableObjectBroken() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetEntityNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetEntityNetworkIdValue() { return EntityNetworkId; }
+        public global::Bolt.NetworkId EntityNetworkId { get; set; }
     }
 }

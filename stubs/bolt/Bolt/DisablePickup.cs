@@ -6,7 +6,8 @@ namespace Bolt
     {
         public DisablePickup(nint pointer) : base(pointer) { }
         public DisablePickup() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetEntityNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetEntityNetworkIdValue() { return EntityNetworkId; }
+        public global::Bolt.NetworkId EntityNetworkId { get; set; }
         public int Num { get; set; }
     }
 }

@@ -9,7 +9,8 @@ namespace Bolt
         public global::UnityEngine.Vector3 Position { get; set; }
         public global::UnityEngine.Quaternion Rotation { get; set; }
         public global::Bolt.PrefabId PrefabId { get; set; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetParentNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetParentNetworkIdValue() { return ParentNetworkId; }
+        public global::Bolt.NetworkId ParentNetworkId { get; set; }
         public int? DecayState { get; set; }
     }
 }

@@ -6,7 +6,8 @@ namespace Bolt
     {
         public PlayerRequestActorItem(nint pointer) : base(pointer) { }
         public PlayerRequestActorItem() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetActorNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetActorNetworkIdValue() { return ActorNetworkId; }
+        public global::Bolt.NetworkId ActorNetworkId { get; set; }
         public int ItemId { get; set; }
         public int Amount { get; set; }
     }

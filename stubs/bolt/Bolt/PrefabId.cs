@@ -1,11 +1,10 @@
-// Stand-in for bolt (Bolt.PrefabId): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for bolt (Bolt.PrefabId): only the members Dortelio calls; the prefab id value type, its value kept as given.
 #nullable disable
 namespace Bolt
 {
-    public partial class PrefabId : global::Il2CppSystem.Object
+    public partial record struct PrefabId
     {
-        public PrefabId(nint pointer) : base(pointer) { }
-        public PrefabId() : base(global::System.IntPtr.Zero) { }
+        public PrefabId(int arg0) { Value = arg0; }
         public int Value { get; set; }
     }
 }

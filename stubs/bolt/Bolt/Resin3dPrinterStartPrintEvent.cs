@@ -6,6 +6,7 @@ namespace Bolt
     {
         public Resin3dPrinterStartPrintEvent(nint pointer) : base(pointer) { }
         public Resin3dPrinterStartPrintEvent() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() { return TargetNetworkId; }
+        public global::Bolt.NetworkId TargetNetworkId { get; set; }
     }
 }

@@ -6,7 +6,8 @@ namespace Bolt
     {
         public StorageContainerOpened(nint pointer) : base(pointer) { }
         public StorageContainerOpened() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetContainerEntityNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetContainerEntityNetworkIdValue() { return ContainerEntityNetworkId; }
+        public global::Bolt.NetworkId ContainerEntityNetworkId { get; set; }
         public int? ContentsSeed { get; set; }
     }
 }

@@ -6,7 +6,8 @@ namespace Bolt
     {
         public StructureHitEvent(nint pointer) : base(pointer) { }
         public StructureHitEvent() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() { return TargetNetworkId; }
+        public global::Bolt.NetworkId TargetNetworkId { get; set; }
         public float Damage { get; set; }
         public int ImpactType { get; set; }
         public float Radius { get; set; }

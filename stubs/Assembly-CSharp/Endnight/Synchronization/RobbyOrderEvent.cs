@@ -6,8 +6,10 @@ namespace Endnight.Synchronization
     {
         public RobbyOrderEvent(nint pointer) : base(pointer) { }
         public RobbyOrderEvent() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GettargetNetworkIdValue() {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetplayerEntityNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GettargetNetworkIdValue() { return targetNetworkId; }
+        public global::Bolt.NetworkId targetNetworkId { get; set; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetplayerEntityNetworkIdValue() { return playerEntityNetworkId; }
+        public global::Bolt.NetworkId playerEntityNetworkId { get; set; }
         public int orderEventType;
         public int orderType;
         public int orderSubType1;

@@ -1,4 +1,4 @@
-// Stand-in for Assembly-CSharp (Endnight.Types.SingletonBehaviour): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (Endnight.Types.SingletonBehaviour): only the members Dortelio calls; the instance the game creates, no game logic.
 #nullable disable
 namespace Endnight.Types
 {
@@ -6,7 +6,9 @@ namespace Endnight.Types
     {
         public SingletonBehaviour(nint pointer) : base(pointer) { }
         public SingletonBehaviour() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool TryGetInstance(out T0 arg0) { arg0 = default!; return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool TryGetInstance(out T0 arg0) { arg0 = _instance; return arg0 != null; }
+        /// <summary>The engine's Awake: the first instance the game creates becomes the singleton.</summary>
+        public void Awake() { if (_instance != null) return; _instance = (T0)(object)this; HasInstance = true; }
         public static T0 _instance;
         public static bool HasInstance { get; set; }
     }

@@ -8,5 +8,7 @@ namespace Endnight.Types
         public SingletonBoltBehaviour() : base(global::System.IntPtr.Zero) { }
         public static T0 _instance;
         public static bool TryGetInstance(out T0 instance) { instance = _instance; return instance != null; }
+        /// <summary>The engine's Awake: the first instance the game creates becomes the singleton.</summary>
+        public void Awake() { if (_instance == null) _instance = (T0)(object)this; }
     }
 }

@@ -8,7 +8,7 @@ namespace Sons.Characters
         public VailWorldEvents() : base(global::System.IntPtr.Zero) { }
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Characters.VailWorldEvents.QueuedEvent> _queuedEvents;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Update() {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RunEvent(global::Sons.Characters.VailWorldEventData.EventBase arg0, float arg1, int arg2, global::UnityEngine.Transform arg3) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool RunEvent(global::Sons.Characters.VailWorldEventData.EventBase arg0, float arg1, int arg2, global::UnityEngine.Transform arg3) {  return default!; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RunEventNow(global::Sons.Characters.VailWorldEventData.EventBase arg0) {  }
         public partial class QueuedEvent : global::Il2CppSystem.Object
         {

@@ -24,8 +24,11 @@ namespace Sons.Gameplay
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void SetInjuredState(global::Sons.Gameplay.Robby.InjuredState arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ServerStartTakingOrders(global::Sons.Ai.Vail.StimuliTypes.PlayerStimuli arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnGiveOrderServer(global::Sons.Gameplay.Robby.OrderType arg0, int arg1, int arg2, global::UnityEngine.Transform arg3) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnGiveOrderServer(global::OrderType arg0, int arg1, int arg2, global::UnityEngine.Transform arg3) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RunOrder(global::Sons.Gameplay.Robby.RobbyOrder arg0, global::UnityEngine.Transform arg1, int arg2) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StartFollowOrder(global::UnityEngine.Transform arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnOrderCompleted(bool arg0) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void OnOrderRefused(global::UnityEngine.Transform arg0) {  }
         public enum InjuredState
         {
             None,

@@ -8,7 +8,8 @@ namespace Sons.Inventory
         public ItemStorageRemoveItemEvent() : base(global::System.IntPtr.Zero) { }
         public int Count { get; set; }
         public int ItemId { get; set; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() { return TargetNetworkId; }
+        public global::Bolt.NetworkId TargetNetworkId { get; set; }
         public global::Bolt.IProtocolToken ItemInstance { get; set; }
         public int StorageSlotIndex { get; set; }
     }

@@ -20,6 +20,7 @@ namespace Sons.Crafting.Structures
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ShowGhost(bool arg0) {  }
         public global::Il2CppSystem.Action OnStructureComplete { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StructureCompleted() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StructureCompleted(bool arg0) {  }
         public partial class CraftingIngredientLink : global::Il2CppSystem.Object
         {
             public CraftingIngredientLink(nint pointer) : base(pointer) { }

@@ -6,7 +6,8 @@ namespace Sons.Multiplayer.Client
     {
         public updateMecanimRemoteState(nint pointer) : base(pointer) { }
         public updateMecanimRemoteState() : base(global::System.IntPtr.Zero) { }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() { return TargetNetworkId; }
+        public global::Bolt.NetworkId TargetNetworkId { get; set; }
         public global::BoltEntity Target { get; set; }
         public int layer;
         public int hash;
