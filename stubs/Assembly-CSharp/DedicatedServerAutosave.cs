@@ -3,7 +3,7 @@
 public partial class DedicatedServerAutosave : global::Endnight.Types.SingletonBehaviour<global::DedicatedServerAutosave>
 {
     public DedicatedServerAutosave(nint pointer) : base(pointer) { }
-    public DedicatedServerAutosave() : base(global::System.IntPtr.Zero) { }
+    public DedicatedServerAutosave() : base() { }
     public bool _autosaveQueued;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void QueueAutosave() { if (TryGetInstance(out var autosave)) autosave._autosaveQueued = true; }
     /// <summary>A queued autosave runs on the next frame.</summary>

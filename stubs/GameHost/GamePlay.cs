@@ -1,4 +1,4 @@
-// Stand-in for the game's own part of the process: the engine's first scene change, frames, console and chat lines, and the quit, played through the engine stand-in by name.
+// Stand-in for the game's own part of the process: the engine's first scene change, frames, a dedicated server's world, console and chat lines, and the quit, played through the engine stand-in by name.
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -41,13 +41,87 @@ public static partial class GamePlay
         Console.WriteLine("GameHost: ran " + Frames + " frames");
 
         Call(debug, "Log", (object)"GameHost: the game writes a log line.");
+        object? saves = Environment.GetCommandLineArgs().Contains("--server") ? HostWorld(sceneManager, loop) : null;
         ConsoleLine("status", loop);
         string? port = Environment.GetEnvironmentVariable("DORTELIO_HOST_PORT");
         if (token != null && port != null) TcpLine("status", int.Parse(port), token, loop);
+        if (saves != null && token != null && port != null)
+        {
+            TcpLine("save", int.Parse(port), token, loop);
+            string archive = Path.Combine((string)Field(saves, "_saveDirectory")!, "SaveData.zip");
+            Console.WriteLine("GameHost: world save " + (File.Exists(archive) ? "written: " + archive : "not written"));
+        }
         ChatLine("hello from the host");
 
         Call(loop, "Quit");
         Console.WriteLine("GameHost: quit");
+    }
+
+    /// <summary>
+    /// The dedicated server hosts its world, as the game's server does: Bolt runs as the server, the
+    /// main scene loads with its clock (replicated by an owned network receiver), weather, save
+    /// manager and autosave, and the world's save folder is set up. Returns the save manager.
+    /// </summary>
+    private static object HostWorld(Type sceneManager, Type loop)
+    {
+        Type bolt = EngineType("bolt", "BoltNetwork");
+        bolt.GetField("isRunning")!.SetValue(null, true);
+        bolt.GetField("isServer")!.SetValue(null, true);
+        Type server = EngineType("Assembly-CSharp", "Sons.Multiplayer.GameServerManager");
+        server.GetProperty("IsDedicatedServer")!.SetValue(null, true);
+        server.GetProperty("HasDedicatedState")!.SetValue(null, true);
+        Call(sceneManager, "LoadScene", Scenes[1]);
+
+        object clock = NewObject("TimeOfDay", "Sons.Environment.TimeOfDayHolder");
+        SetField(clock, "_timeOfDay", Activator.CreateInstance(EngineType("Assembly-CSharp", "TimeOfDay"), 1, 8, 0, 0, 0));
+        object receiver = AddComponent(clock, "Assembly-CSharp", "Sons.Construction.NetworkTimeOfDay");
+        object entity = AddComponent(clock, "bolt", "BoltEntity");
+        SetField(entity, "isAttached", true);
+        SetField(entity, "isOwner", true);
+        SetField(receiver, "entity", entity);
+        Type stateType = EngineType("Assembly-CSharp", "Sons.Interfaces.ITimeOfDayState");
+        receiver.GetType().BaseType!.GetField("state", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)!
+            .SetValue(receiver, Activator.CreateInstance(stateType));
+        Type behaviour = EngineType("UnityEngine.CoreModule", "UnityEngine.MonoBehaviour");
+        object connections = Activator.CreateInstance(EngineType("Il2Cppmscorlib", "Il2CppSystem.Collections.Generic.List`1").MakeGenericType(behaviour))!;
+        connections.GetType().GetMethod("Add")!.Invoke(connections, new[] { receiver });
+        clock.GetType().GetField("_connections")!.SetValue(null, connections);
+
+        object weather = NewObject("Weather", "TheForest.World.WeatherSystem");
+        weather.GetType().GetProperty("Instance")!.SetValue(null, weather);
+
+        object saves = NewObject("SaveGameManager", "Sons.Save.SaveGameManager");
+        SetField(saves, "_saveDirectory", Path.Combine(Environment.CurrentDirectory, "Saves", "Multiplayer", "1"));
+        saves.GetType().GetField("_setupSavePaths")!.SetValue(null, true);
+        object autosave = AddComponent(saves, "Assembly-CSharp", "DedicatedServerAutosave");
+        SetField(autosave, "_timer", Activator.CreateInstance(EngineType("Il2Cppmscorlib", "Il2CppSystem.Object")));
+        Call(loop, "Frame", FrameTime);
+        Console.WriteLine("GameHost: world hosted: scene " + Scenes[1] + ", clock at " + new TimeSpan((long)Field(Field(clock, "_timeOfDay")!, "Ticks")!));
+        return saves;
+    }
+
+    /// <summary>A new GameObject in the active scene with the game's component of that type.</summary>
+    private static object NewObject(string name, string type)
+    {
+        object gameObject = Activator.CreateInstance(EngineType("UnityEngine.CoreModule", "UnityEngine.GameObject"), name)!;
+        return gameObject.GetType().GetMethod("AddComponent", new[] { typeof(Type) })!
+            .Invoke(gameObject, new object[] { EngineType("Assembly-CSharp", type) })!;
+    }
+
+    private static object AddComponent(object component, string assembly, string type)
+    {
+        object gameObject = component.GetType().GetProperty("gameObject")!.GetValue(component)!;
+        return gameObject.GetType().GetMethod("AddComponent", new[] { typeof(Type) })!.Invoke(gameObject, new object[] { EngineType(assembly, type) })!;
+    }
+
+    private static object? Field(object target, string name) =>
+        (object?)target.GetType().GetField(name)?.GetValue(target) ?? target.GetType().GetProperty(name)!.GetValue(target);
+
+    private static void SetField(object target, string name, object? value)
+    {
+        FieldInfo? field = target.GetType().GetField(name);
+        if (field != null) field.SetValue(target, value);
+        else target.GetType().GetProperty(name)!.SetValue(target, value);
     }
 
     /// <summary>

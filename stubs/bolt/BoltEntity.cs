@@ -3,7 +3,7 @@
 public partial class BoltEntity : global::UnityEngine.MonoBehaviour
 {
     public BoltEntity(nint pointer) : base(pointer) { }
-    public BoltEntity() : base(global::System.IntPtr.Zero) { }
+    public BoltEntity() : base() { }
     public global::Bolt.NetworkId networkId;
     public bool isAttached;
     public global::Bolt.Entity _entity;

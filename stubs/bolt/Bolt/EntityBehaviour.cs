@@ -5,7 +5,7 @@ namespace Bolt
     public partial class EntityBehaviour : global::UnityEngine.MonoBehaviour
     {
         public EntityBehaviour(nint pointer) : base(pointer) { }
-        public EntityBehaviour() : base(global::System.IntPtr.Zero) { }
+        public EntityBehaviour() : base() { }
         public global::BoltEntity entity;
         public object state;
         public global::BoltEntity _entity;

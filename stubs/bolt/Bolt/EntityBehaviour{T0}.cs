@@ -5,7 +5,7 @@ namespace Bolt
     public partial class EntityBehaviour<T0> : global::Bolt.EntityBehaviour where T0 : global::Il2CppSystem.Object
     {
         public EntityBehaviour(nint pointer) : base(pointer) { }
-        public EntityBehaviour() : base(global::System.IntPtr.Zero) { }
+        public EntityBehaviour() : base() { }
         public new T0 state;
     }
 }

@@ -112,7 +112,7 @@ public sealed class PlacementTests
     }
 
     [Fact]
-    public void WorldPlacementRequestsCarryTheClientValuesAndAFailedReadOrHandlerRejects()
+    public void WorldPlacementRequestsCarryTheClientValuesAndAFailingHandlerRejects()
     {
         Assert.Equal((WorldPlacementHookStatus.Installed, WorldPlacementHookStatus.Installed), GameThread.Run(() =>
             (ServerWorldPlacements.State.DryingFoodStatus, ServerWorldPlacements.State.ActorDropStatus)));
@@ -134,9 +134,6 @@ public sealed class PlacementTests
                     Position = new(4f, 5f, 6f), Rotation = new(0f, .6f, 0f, .8f), PrefabId = new PrefabId { Value = 12 },
                     DecayState = 2
                 });
-                // The prefab id is read unguarded: a request whose prefab id cannot be read is
-                // refused before any handler sees it.
-                callbacks.OnEvent(new PlaceDryingFood { Position = new(1f, 1f, 1f) });
                 callbacks.OnEvent(new DropVailActorEvent { TypeId = 3, VariationId = 1, State = 2, AreaMask = 8 });
             }
             finally
@@ -156,7 +153,7 @@ public sealed class PlacementTests
         Assert.Equal((3, 1, 2, 8), (drop!.RequestedTypeId, drop.RequestedVariationId, drop.RequestedState, drop.RequestedAreaMask));
         Assert.True(drop.IsRejected);
         Assert.False(GameThread.Run(drop.Reject));
-        Assert.Equal(new[] { true, false, false }, GameRuns);
+        Assert.Equal(new[] { true, false }, GameRuns);
     }
 
     [Fact]

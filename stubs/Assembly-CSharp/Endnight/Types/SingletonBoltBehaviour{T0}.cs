@@ -5,7 +5,7 @@ namespace Endnight.Types
     public partial class SingletonBoltBehaviour<T0> : global::UnityEngine.MonoBehaviour
     {
         public SingletonBoltBehaviour(nint pointer) : base(pointer) { }
-        public SingletonBoltBehaviour() : base(global::System.IntPtr.Zero) { }
+        public SingletonBoltBehaviour() : base() { }
         public static T0 _instance;
         public static bool TryGetInstance(out T0 instance) { instance = _instance; return instance != null; }
         /// <summary>The engine's Awake: the first instance the game creates becomes the singleton.</summary>

@@ -5,6 +5,6 @@ namespace Sons.Construction
     public partial class NetworkTimeOfDay : global::Bolt.EntityBehaviour<global::Sons.Interfaces.ITimeOfDayState>
     {
         public NetworkTimeOfDay(nint pointer) : base(pointer) { }
-        public NetworkTimeOfDay() : base(global::System.IntPtr.Zero) { }
+        public NetworkTimeOfDay() : base() { }
     }
 }

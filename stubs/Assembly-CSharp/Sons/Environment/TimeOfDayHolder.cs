@@ -5,7 +5,7 @@ namespace Sons.Environment
     public partial class TimeOfDayHolder : global::Endnight.Types.SingletonBoltBehaviour<global::Sons.Environment.TimeOfDayHolder>
     {
         public TimeOfDayHolder(nint pointer) : base(pointer) { }
-        public TimeOfDayHolder() : base(global::System.IntPtr.Zero) { }
+        public TimeOfDayHolder() : base() { }
         public static bool _networkManaged;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object GetTimeOfDayDelta() {  return default!; }
         public global::TimeOfDay _timeOfDay;

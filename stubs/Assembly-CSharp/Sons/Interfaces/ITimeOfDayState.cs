@@ -5,6 +5,6 @@ namespace Sons.Interfaces
     public partial class ITimeOfDayState : global::Il2CppSystem.Object
     {
         public ITimeOfDayState(nint pointer) : base(pointer) { }
-        public ITimeOfDayState() : base(global::System.IntPtr.Zero) { }
+        public ITimeOfDayState() : base() { }
     }
 }

@@ -5,7 +5,7 @@ namespace Sons.Save
     public partial class SaveGameManager : global::Endnight.Types.SingletonBehaviour<global::Sons.Save.SaveGameManager>
     {
         public SaveGameManager(nint pointer) : base(pointer) { }
-        public SaveGameManager() : base(global::System.IntPtr.Zero) { }
+        public SaveGameManager() : base() { }
         public static global::Il2CppSystem.Collections.Generic.List<global::Sons.Save.IRegisteredSerializer> _serializerQueue;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void RegisterSerializer(object arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static TM0 GetData<TM0>(object arg0, object arg1) {  return default!; }
@@ -24,7 +24,7 @@ namespace Sons.Save
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Save(string dir, string gameName, bool savePlayerOnly)
         {
             global::System.IO.Directory.CreateDirectory(dir);
-            using var archive = global::System.IO.Compression.ZipFile.Open(global::System.IO.Path.Combine(dir, ArchiveName), global::System.IO.Compression.ZipArchiveMode.Create);
+            using var archive = new global::System.IO.Compression.ZipArchive(global::System.IO.File.Create(global::System.IO.Path.Combine(dir, ArchiveName)), global::System.IO.Compression.ZipArchiveMode.Create);
             using var writer = new global::System.IO.StreamWriter(archive.CreateEntry("SaveData.json").Open());
             writer.Write("{\"gameName\":\"" + gameName + "\",\"savePlayerOnly\":" + (savePlayerOnly ? "true" : "false") + "}");
         }

@@ -5,7 +5,7 @@ namespace TheForest.World
     public partial class WeatherSystem : global::UnityEngine.MonoBehaviour
     {
         public WeatherSystem(nint pointer) : base(pointer) { }
-        public WeatherSystem() : base(global::System.IntPtr.Zero) { }
+        public WeatherSystem() : base() { }
         public static global::TheForest.World.WeatherSystem Instance { get; set; }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ForceRain(int arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::UnityEngine.Object GetRainTypes() {  return default!; }
