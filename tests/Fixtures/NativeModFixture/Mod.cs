@@ -6,7 +6,9 @@ namespace NativeModFixture;
 /// A native Dortelio mod for the Loader tests: each hook appends its name to hooks.log beside the
 /// assembly, so a test can read which hooks ran and in what order. On Enable it plans one good and
 /// one refused item through ItemRegistration and writes both plans and the published counts to
-/// items.log beside it.
+/// items.log beside it. Once a dedicated server's world scene is initialized (on the game thread),
+/// it sets the time of day to a bad hour and then a good one, reads the world's clock back, asks for
+/// the configured autosave and writes the results to world.log beside it.
 /// </summary>
 public static class Mod
 {
@@ -24,6 +26,16 @@ public static class Mod
             $"refused: {refused.Accepted} {refused.Status} {refused.ReasonCode}\n" +
             $"counts: {state.PlanRequestCount} {state.AcceptedPlanCount} {state.RejectedPlanCount}\n" +
             $"last: {state.LastPlanKind} {state.LastPlanStatus} {state.LastPlanReason} {state.LastPlanModId} {state.LastPlanItemId} {state.LastPlanItemKey.Length}\n");
+        GameRuntime.SceneChanged += OnSceneChanged;
+    }
+
+    private static void OnSceneChanged(SceneEvent scene)
+    {
+        if (scene.Phase != "Initialized" || scene.SceneKind != "Game") return;
+        ServerTimeStatus bad = ServerTime.SetTimeOfDay(25);
+        ServerTimeStatus good = ServerTime.SetTimeOfDay(18, 30);
+        string clock = EnvironmentReads.TryReadClock(out ClockSnapshot? snapshot, out EnvironmentReadStatus read) ? snapshot!.GameTime.ToString() : read.ToString();
+        Write("world.log", $"time 25:00: {bad}\ntime 18:30: {good}\nclock: {clock}\nsave: {ServerSaves.RequestConfiguredAutosave()}\n");
     }
 
     private static void Record(string hook) => Write("hooks.log", hook + "\n");
