@@ -140,7 +140,7 @@ public static class InputBindings
             _focusReleaseFrame = null;
             Keybinds.Clear();
             SetKeybindNoLock(KeybindSnapshot.Create(
-                id: "solmerel.mods.toggle",
+                id: KeybindIds.ToggleModsMenu,
                 displayName: "Toggle Mods Menu",
                 category: "Dortelio Loader",
                 key: KeyCode.F6,
@@ -149,7 +149,7 @@ public static class InputBindings
                 suppressWhenDortelioUiVisible: false,
                 tooltip: "Open or close the Dortelio mods menu."));
             SetKeybindNoLock(KeybindSnapshot.Create(
-                id: "solmerel.ui.back",
+                id: KeybindIds.Back,
                 displayName: "Back",
                 category: "Dortelio Loader",
                 key: KeyCode.Escape,

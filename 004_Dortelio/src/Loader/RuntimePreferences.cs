@@ -361,8 +361,8 @@ namespace Dortelio.Loader
         /// </summary>
         private static void ApplyNoLock()
         {
-            InputBindings.SetEnabled("solmerel.mods.toggle", _modsMenuHotkeyEnabled);
-            InputBindings.SetEnabled("solmerel.ui.back", _backHotkeyEnabled);
+            InputBindings.SetEnabled(KeybindIds.ToggleModsMenu, _modsMenuHotkeyEnabled);
+            InputBindings.SetEnabled(KeybindIds.Back, _backHotkeyEnabled);
         }
 
         private static string BoolString(bool value)
