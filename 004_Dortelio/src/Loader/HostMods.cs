@@ -289,13 +289,7 @@ internal static class HostMods
     private static object Describe(ModFacts mod, IReadOnlyList<HostModLoad> loads, string? root)
     {
         string? loader = LoaderName(mod.LoaderType);
-        string? fullPath = FullPath(mod.AssemblyPath);
-        // The latest record for the same full path wins. Failing that, the latest record with the
-        // same id is used, provided its loader matches or is null.
-        HostModLoad? load = fullPath is null ? null : loads.LastOrDefault(item =>
-            string.Equals(FullPath(item.AssemblyPath), fullPath, StringComparison.OrdinalIgnoreCase));
-        load ??= string.IsNullOrEmpty(mod.Id) ? null : loads.LastOrDefault(item =>
-            string.Equals(item.Id, mod.Id, StringComparison.OrdinalIgnoreCase) && (item.Loader is null || item.Loader == loader));
+        HostModLoad? load = LatestLoad(loads, mod.Id, mod.LoaderType, mod.AssemblyPath);
         // Status comes from the record. Without one, a disabled mod reports "skipped" and an
         // enabled one reports null.
         string? status = load?.Status ?? (mod.Enabled ? null : "skipped");
@@ -320,6 +314,21 @@ internal static class HostMods
             client = ClientRequirement(mod, manifest),
             installSource = mod.InstallSource
         };
+    }
+
+    /// <summary>
+    /// The load result a mod's listing reads. The latest record for the same full path wins.
+    /// Failing that, the latest record with the same id is used, provided its loader matches or is
+    /// null.
+    /// </summary>
+    internal static HostModLoad? LatestLoad(IReadOnlyList<HostModLoad> loads, string? id, string? loaderType, string? assemblyPath)
+    {
+        string? loader = LoaderName(loaderType);
+        string? fullPath = FullPath(assemblyPath);
+        HostModLoad? load = fullPath is null ? null : loads.LastOrDefault(item =>
+            string.Equals(FullPath(item.AssemblyPath), fullPath, StringComparison.OrdinalIgnoreCase));
+        return load ?? (string.IsNullOrEmpty(id) ? null : loads.LastOrDefault(item =>
+            string.Equals(item.Id, id, StringComparison.OrdinalIgnoreCase) && (item.Loader is null || item.Loader == loader)));
     }
 
     internal static string? LoaderName(string? loaderType)

@@ -245,8 +245,11 @@ internal static class MenuViewBuilder
         providers ??= [];
         ModInventoryEntry[] entries = inventory?.Entries ?? [];
         ModInventorySummary? summary = inventory?.Summary;
+        IReadOnlyList<HostModLoad> loads = HostMods.LoadResults;
+        // A discovery problem, or a recorded load that failed.
         ModInventoryEntry[] issues = entries
-            .Where(entry => !string.IsNullOrWhiteSpace(entry.IssueCode))
+            .Where(entry => !string.IsNullOrWhiteSpace(entry.IssueCode)
+                || HostMods.LatestLoad(loads, entry.Id, entry.LoaderType, entry.AssemblyPath)?.Status == "failed")
             .OrderBy(entry => entry.DisplayName, StringComparer.OrdinalIgnoreCase)
             .ToArray();
         // These indexes follow the FilterChips order: 0 all, 1 Dortelio-native, 4 libraries, 5

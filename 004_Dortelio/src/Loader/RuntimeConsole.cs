@@ -130,14 +130,20 @@ internal static class RuntimeConsole
         ConsoleHub.SetRuntime(summary, mods, commands);
     }
 
-    /// <summary>One line a mod: name, version, loader and status.</summary>
+    /// <summary>One line a mod: name, version, loader and status; a recorded load result gives the status and its error.</summary>
     private static string[] ModLines()
     {
         ModInventoryEntry[] entries = LoaderState.CurrentInventory?.Entries ?? Array.Empty<ModInventoryEntry>();
+        IReadOnlyList<HostModLoad> loads = HostMods.LoadResults;
         return entries
             .Where(entry => entry is not null)
-            .Select(entry => entry.DisplayName + (string.IsNullOrEmpty(entry.Version) ? "" : " " + entry.Version)
-                + " · " + entry.LoaderType + " · " + entry.Status + (string.IsNullOrEmpty(entry.Issue) ? "" : " · " + entry.Issue))
+            .Select(entry =>
+            {
+                HostModLoad? load = HostMods.LatestLoad(loads, entry.Id, entry.LoaderType, entry.AssemblyPath);
+                string? issue = load?.Error ?? entry.Issue;
+                return entry.DisplayName + (string.IsNullOrEmpty(entry.Version) ? "" : " " + entry.Version)
+                    + " · " + entry.LoaderType + " · " + (load?.Status ?? entry.Status) + (string.IsNullOrEmpty(issue) ? "" : " · " + issue);
+            })
             .ToArray();
     }
 }
