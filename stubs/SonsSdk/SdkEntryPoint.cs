@@ -15,9 +15,16 @@ public partial class SdkEntryPoint : IModProcessor
 
     public List<ModBase> LoadPlugins() => new(ModBase.RegisteredMelons);
 
+    /// <summary>
+    /// The SDK's start: the registered lifecycle driver sets the SDK's events up at the late start
+    /// and builds the SDK's UI once the SDK is initialized.
+    /// </summary>
     public void InitAfterUnity(bool createModManagerUi)
     {
         InitializedAfterUnity = true;
         CreatedModManagerUi = createModManagerUi;
+        if (SdkEvents.LifecycleDriver is not { } driver) return;
+        GlobalEvents.OnApplicationLateStart.Subscribe(driver.OnApplicationLateStart, 0, true);
+        SdkEvents.OnSdkInitialized.Subscribe(() => driver.OnSdkInitialized(createModManagerUi), 0, true);
     }
 }

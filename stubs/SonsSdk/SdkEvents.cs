@@ -150,28 +150,30 @@ public static partial class SdkEvents
         public static void ApplyPatch(MethodInfo target, string prefixName, string postfixName, ref SaveHookPatchState state) =>
             EventFallback.ApplySavePatch(target, prefixName, postfixName, ref state);
 
-        private static void BeforeLoad(string directory, SaveGameType saveGameType)
+        // The patches take the saving methods' arguments by position (Harmony's __0, __1, __2), so they
+        // bind whatever the game names its parameters.
+        private static void BeforeLoad(string __0, SaveGameType __1)
         {
-            if (_lifecycleDriver != null) _lifecycleDriver.BeforeLoad(directory, saveGameType);
-            else EventFallback.BeforeLoad(directory, saveGameType);
+            if (_lifecycleDriver != null) _lifecycleDriver.BeforeLoad(__0, __1);
+            else EventFallback.BeforeLoad(__0, __1);
         }
 
-        private static void AfterLoad(string directory, SaveGameType saveGameType)
+        private static void AfterLoad(string __0, SaveGameType __1)
         {
-            if (_lifecycleDriver != null) _lifecycleDriver.AfterLoad(directory, saveGameType);
-            else EventFallback.AfterLoad(directory, saveGameType);
+            if (_lifecycleDriver != null) _lifecycleDriver.AfterLoad(__0, __1);
+            else EventFallback.AfterLoad(__0, __1);
         }
 
-        private static void BeforeSave(string directory, string gameName, bool savePlayerOnly)
+        private static void BeforeSave(string __0, string __1, bool __2)
         {
-            if (_lifecycleDriver != null) _lifecycleDriver.BeforeSave(directory, gameName, savePlayerOnly);
-            else EventFallback.BeforeSave(directory, gameName, savePlayerOnly);
+            if (_lifecycleDriver != null) _lifecycleDriver.BeforeSave(__0, __1, __2);
+            else EventFallback.BeforeSave(__0, __1, __2);
         }
 
-        private static void AfterSave(string directory, string gameName, bool savePlayerOnly)
+        private static void AfterSave(string __0, string __1, bool __2)
         {
-            if (_lifecycleDriver != null) _lifecycleDriver.AfterSave(directory, gameName, savePlayerOnly);
-            else EventFallback.AfterSave(directory, gameName, savePlayerOnly);
+            if (_lifecycleDriver != null) _lifecycleDriver.AfterSave(__0, __1, __2);
+            else EventFallback.AfterSave(__0, __1, __2);
         }
     }
 }
