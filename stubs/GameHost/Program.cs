@@ -53,7 +53,7 @@ public static partial class Program
     }
 
     /// <summary>
-    /// Prints the status of each state file the bootstrap wrote, and the preloader phases.
+    /// Prints the status of each state file the bootstrap and the loader wrote, and the preloader phases.
     /// </summary>
     private static void Report(GameFolder game)
     {
@@ -62,7 +62,10 @@ public static partial class Program
         {
             using JsonDocument state = JsonDocument.Parse(File.ReadAllText(file));
             JsonElement document = state.RootElement;
-            Console.WriteLine("GameHost: " + Path.GetFileName(file) + ": " + Text(document, "status") + Suffix(Text(document, "detail")));
+            // The loader's state file carries no status, only its startup error (null once the loader started).
+            Console.WriteLine("GameHost: " + Path.GetFileName(file) + ": " + (document.TryGetProperty("status", out _)
+                ? Text(document, "status") + Suffix(Text(document, "detail"))
+                : "startupError: " + (Text(document, "startupError") is { Length: > 0 } error ? error : "none")));
             if (!document.TryGetProperty("phases", out JsonElement phases) || phases.ValueKind != JsonValueKind.Array) continue;
             foreach (JsonElement phase in phases.EnumerateArray())
                 Console.WriteLine("GameHost:   " + Text(phase, "name") + ": " + Text(phase, "status") +
