@@ -100,8 +100,11 @@ public static partial class Program
         var plugins = instance?.GetType().GetProperty("Plugins")?.GetValue(instance) as System.Collections.IDictionary;
         Console.WriteLine("GameHost: IL2CPP chainloader: " + (instance == null ? "none" : "plugins loaded: " + (plugins?.Count ?? 0) +
             (plugins is { Count: > 0 } ? Suffix(string.Join(", ", plugins.Keys.Cast<object>())) : "")));
-        bool loader = AppDomain.CurrentDomain.GetAssemblies().Any(assembly => assembly.GetName().Name == "Dortelio.Loader");
-        Console.WriteLine("GameHost: Dortelio.Loader " + (loader ? "loaded" : "not loaded"));
+        // One line a loaded copy of the Loader, with the file it came from.
+        string[] loaders = AppDomain.CurrentDomain.GetAssemblies().Where(assembly => assembly.GetName().Name == "Dortelio.Loader")
+            .Select(assembly => assembly.Location).ToArray();
+        foreach (string location in loaders) Console.WriteLine("GameHost: Dortelio.Loader loaded from " + location);
+        if (loaders.Length == 0) Console.WriteLine("GameHost: Dortelio.Loader not loaded");
     }
 
     private static void ReportHookState(string hookState, string named)

@@ -36,8 +36,9 @@ public class GameStartTests
         Assert.False(adapter.GetProperty("bepInExIl2CppChainloaderInstanceUsed").GetBoolean());
         Assert.Equal("Internal_ActiveSceneChanged", adapter.GetProperty("directCoreTriggerMethod").GetString());
         Assert.Contains("GameHost: chainloader adapter: direct core executed", run.Output);
-        Assert.Contains("GameHost: Dortelio.Loader loaded", run.Output);
-        // The Loader runs from the direct core's copy in Dortelio/Runtime, not from its plugin copy in BepInEx/plugins/OpenACAILoader.
+        // One copy of the Loader runs, the direct core's in Dortelio/Runtime, not its plugin copy in BepInEx/plugins/OpenACAILoader.
+        Assert.Equal("GameHost: Dortelio.Loader loaded from " + Path.Combine(run.Game.RuntimePath, "Dortelio.Loader.dll"),
+            Assert.Single(run.Output.Split('\n'), line => line.StartsWith("GameHost: Dortelio.Loader loaded", StringComparison.Ordinal)).TrimEnd());
         Assert.Equal(run.Game.RuntimePath, run.LoaderFolder);
         Assert.Equal("fixture.plugin\n", File.ReadAllText(Path.Combine(run.PluginFolder, "loaded.log")));
         Assert.Equal("Boot\nLoad\nEnable\n", File.ReadAllText(Path.Combine(run.ModFolder, "hooks.log")));
