@@ -1,7 +1,8 @@
-// Stand-in for Assembly-CSharp (FreeFormLargeBatchFinished): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (FreeFormLargeBatchFinished): only the members Dortelio calls; plain fields, no game logic; a native class of the runtime.
 #nullable disable
-public partial class FreeFormLargeBatchFinished : global::Il2CppSystem.Object
+public partial class FreeFormLargeBatchFinished : global::Bolt.Event
 {
     public FreeFormLargeBatchFinished(nint pointer) : base(pointer) { }
-    public FreeFormLargeBatchFinished() : base(global::System.IntPtr.Zero) { }
+    static FreeFormLargeBatchFinished() => global::NativeGameClass.Register<FreeFormLargeBatchFinished>();
+    public FreeFormLargeBatchFinished() : base(global::NativeGameClass.New<FreeFormLargeBatchFinished>()) { }
 }

@@ -1,7 +1,8 @@
-// Stand-in for Assembly-CSharp (FreeFormStructureCascadeRepositionSupported): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (FreeFormStructureCascadeRepositionSupported): only the members Dortelio calls; plain fields, no game logic; a native class of the runtime.
 #nullable disable
-public partial class FreeFormStructureCascadeRepositionSupported : global::Il2CppSystem.Object
+public partial class FreeFormStructureCascadeRepositionSupported : global::Bolt.Event
 {
     public FreeFormStructureCascadeRepositionSupported(nint pointer) : base(pointer) { }
-    public FreeFormStructureCascadeRepositionSupported() : base(global::System.IntPtr.Zero) { }
+    static FreeFormStructureCascadeRepositionSupported() => global::NativeGameClass.Register<FreeFormStructureCascadeRepositionSupported>();
+    public FreeFormStructureCascadeRepositionSupported() : base(global::NativeGameClass.New<FreeFormStructureCascadeRepositionSupported>()) { }
 }

@@ -1,7 +1,8 @@
-// Stand-in for Assembly-CSharp (FreeFormStructureCreationValidated): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (FreeFormStructureCreationValidated): only the members Dortelio calls; plain fields, no game logic; a native class of the runtime.
 #nullable disable
-public partial class FreeFormStructureCreationValidated : global::Il2CppSystem.Object
+public partial class FreeFormStructureCreationValidated : global::Bolt.Event
 {
     public FreeFormStructureCreationValidated(nint pointer) : base(pointer) { }
-    public FreeFormStructureCreationValidated() : base(global::System.IntPtr.Zero) { }
+    static FreeFormStructureCreationValidated() => global::NativeGameClass.Register<FreeFormStructureCreationValidated>();
+    public FreeFormStructureCreationValidated() : base(global::NativeGameClass.New<FreeFormStructureCreationValidated>()) { }
 }

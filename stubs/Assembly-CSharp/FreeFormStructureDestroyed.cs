@@ -1,7 +1,8 @@
-// Stand-in for Assembly-CSharp (FreeFormStructureDestroyed): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (FreeFormStructureDestroyed): only the members Dortelio calls; plain fields, no game logic; a native class of the runtime.
 #nullable disable
-public partial class FreeFormStructureDestroyed : global::Il2CppSystem.Object
+public partial class FreeFormStructureDestroyed : global::Bolt.Event
 {
     public FreeFormStructureDestroyed(nint pointer) : base(pointer) { }
-    public FreeFormStructureDestroyed() : base(global::System.IntPtr.Zero) { }
+    static FreeFormStructureDestroyed() => global::NativeGameClass.Register<FreeFormStructureDestroyed>();
+    public FreeFormStructureDestroyed() : base(global::NativeGameClass.New<FreeFormStructureDestroyed>()) { }
 }

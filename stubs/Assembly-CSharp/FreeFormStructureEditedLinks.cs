@@ -1,7 +1,8 @@
-// Stand-in for Assembly-CSharp (FreeFormStructureEditedLinks): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (FreeFormStructureEditedLinks): only the members Dortelio calls; plain fields, no game logic; a native class of the runtime.
 #nullable disable
-public partial class FreeFormStructureEditedLinks : global::Il2CppSystem.Object
+public partial class FreeFormStructureEditedLinks : global::Bolt.Event
 {
     public FreeFormStructureEditedLinks(nint pointer) : base(pointer) { }
-    public FreeFormStructureEditedLinks() : base(global::System.IntPtr.Zero) { }
+    static FreeFormStructureEditedLinks() => global::NativeGameClass.Register<FreeFormStructureEditedLinks>();
+    public FreeFormStructureEditedLinks() : base(global::NativeGameClass.New<FreeFormStructureEditedLinks>()) { }
 }

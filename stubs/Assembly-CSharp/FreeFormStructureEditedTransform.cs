@@ -1,7 +1,8 @@
-// Stand-in for Assembly-CSharp (FreeFormStructureEditedTransform): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (FreeFormStructureEditedTransform): only the members Dortelio calls; plain fields, no game logic; a native class of the runtime.
 #nullable disable
-public partial class FreeFormStructureEditedTransform : global::Il2CppSystem.Object
+public partial class FreeFormStructureEditedTransform : global::Bolt.Event
 {
     public FreeFormStructureEditedTransform(nint pointer) : base(pointer) { }
-    public FreeFormStructureEditedTransform() : base(global::System.IntPtr.Zero) { }
+    static FreeFormStructureEditedTransform() => global::NativeGameClass.Register<FreeFormStructureEditedTransform>();
+    public FreeFormStructureEditedTransform() : base(global::NativeGameClass.New<FreeFormStructureEditedTransform>()) { }
 }

@@ -1,7 +1,8 @@
-// Stand-in for Assembly-CSharp (FreeFormStructureInsertedElement): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (FreeFormStructureInsertedElement): only the members Dortelio calls; plain fields, no game logic; a native class of the runtime.
 #nullable disable
-public partial class FreeFormStructureInsertedElement : global::Il2CppSystem.Object
+public partial class FreeFormStructureInsertedElement : global::Bolt.Event
 {
     public FreeFormStructureInsertedElement(nint pointer) : base(pointer) { }
-    public FreeFormStructureInsertedElement() : base(global::System.IntPtr.Zero) { }
+    static FreeFormStructureInsertedElement() => global::NativeGameClass.Register<FreeFormStructureInsertedElement>();
+    public FreeFormStructureInsertedElement() : base(global::NativeGameClass.New<FreeFormStructureInsertedElement>()) { }
 }

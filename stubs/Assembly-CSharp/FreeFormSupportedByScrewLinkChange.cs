@@ -1,7 +1,8 @@
-// Stand-in for Assembly-CSharp (FreeFormSupportedByScrewLinkChange): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (FreeFormSupportedByScrewLinkChange): only the members Dortelio calls; plain fields, no game logic; a native class of the runtime.
 #nullable disable
-public partial class FreeFormSupportedByScrewLinkChange : global::Il2CppSystem.Object
+public partial class FreeFormSupportedByScrewLinkChange : global::Bolt.Event
 {
     public FreeFormSupportedByScrewLinkChange(nint pointer) : base(pointer) { }
-    public FreeFormSupportedByScrewLinkChange() : base(global::System.IntPtr.Zero) { }
+    static FreeFormSupportedByScrewLinkChange() => global::NativeGameClass.Register<FreeFormSupportedByScrewLinkChange>();
+    public FreeFormSupportedByScrewLinkChange() : base(global::NativeGameClass.New<FreeFormSupportedByScrewLinkChange>()) { }
 }

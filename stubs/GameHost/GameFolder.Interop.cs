@@ -32,7 +32,8 @@ public sealed partial class GameFolder
         WriteIfMissing(Path.Combine(Root, "GameAssembly." + suffix), File.Exists(native) ? File.ReadAllBytes(native) : Encoding.ASCII.GetBytes("MZ"));
         WriteManagedAssemblies(ManagedPath);
         Directory.CreateDirectory(Path.GetDirectoryName(MetadataFile)!);
-        if (!File.Exists(MetadataFile)) File.WriteAllBytes(MetadataFile, [0xAF, 0x1B, 0xB1, 0xFA, .. Encoding.UTF8.GetBytes(Metadata(ManagedPath))]);
+        if (!File.Exists(MetadataFile)) File.WriteAllBytes(MetadataFile, [0xAF, 0x1B, 0xB1, 0xFA,
+            .. Encoding.UTF8.GetBytes(Metadata(ManagedPath) + NativeGameClasses(Path.Combine(payload, "core", "Assembly-CSharp.dll")))]);
         Directory.CreateDirectory(Path.GetDirectoryName(UnityLibrariesArchive)!);
         string engine = Path.Combine(payload, "core", "UnityEngine.CoreModule.dll");
         if (!File.Exists(UnityLibrariesArchive) && File.Exists(engine))
@@ -145,6 +146,22 @@ public sealed partial class GameFolder
                 index[type] = index.Count;
             }
         }
+        return text.ToString();
+    }
+
+    /// <summary>
+    /// The game stand-in's classes that live in the runtime (those whose static constructor registers
+    /// their native class, as a generated wrapper's does), listed under Assembly-CSharp.dll with an
+    /// object header and no fields; none where the stand-in is missing.
+    /// </summary>
+    private static string NativeGameClasses(string game)
+    {
+        if (!File.Exists(game)) return "";
+        using AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(game);
+        var text = new StringBuilder("assembly\tAssembly-CSharp.dll\n");
+        foreach (TypeDefinition type in assembly.MainModule.Types.Where(type => type.GetStaticConstructor()?.Body.Instructions
+            .Any(instruction => instruction.Operand is MethodReference { Name: "Register", DeclaringType.Name: "NativeGameClass" }) == true))
+            text.Append($"class\t{type.Namespace}\t{type.Name}\t-1\t{2 * IntPtr.Size}\t0\n");
         return text.ToString();
     }
 

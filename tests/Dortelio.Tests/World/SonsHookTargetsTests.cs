@@ -5,9 +5,9 @@ namespace Dortelio.Tests.World;
 
 /// <summary>
 /// The Sons hook installers as the loader start runs them, on its game thread, with Harmony support
-/// reading safe: every target they bind is on the stand-in game, so none warns of a missing target or
-/// a binding; only the build pin and the two hooks that need the IL2CPP runtime's native classes say why
-/// they stay off.
+/// reading safe, beside the native runtime stand-in that knows the game's event classes: every target
+/// they bind is on the stand-in game, so none warns of a missing target or a binding; only the build pin
+/// says why its fixes stay off.
 /// </summary>
 [Collection(ProcessCollection.Name)]
 public sealed class SonsHookTargetsTests
@@ -42,26 +42,24 @@ public sealed class SonsHookTargetsTests
         ServerDismemberHits.InstallHarmonyPatches, ServerNotices.InstallHarmonyPatches,
     };
 
-    [Fact]
-    public void EveryInstallerBindsItsTargetsAndOnlyTheGatesAndNativeClassesKeepHooksOff()
+    /// <summary>
+    /// Runs the installers once on the game thread (later calls install nothing) and hands back their
+    /// warnings' first lines but for the build pin's refusals, and the companion and construction
+    /// authority hooks' states.
+    /// </summary>
+    internal static string[] InstallAll() => GameThread.Run(() =>
     {
-        var warnings = GameThread.Run(() =>
-        {
-            var said = new List<string>();
-            foreach (var installer in Installers) installer(PlacementTests.Safe, said.Add);
-            return said;
-        });
+        var said = new List<string>();
+        foreach (var installer in Installers) installer(PlacementTests.Safe, said.Add);
+        return said.Select(warning => warning.Split(Environment.NewLine)[0])
+            .Where(warning => !warning.Contains("skipped for an unrecognized game build", StringComparison.Ordinal))
+            .Append($"{ServerCompanions.ObservationState.Status} {CompanionJobs.State.Status} {ServerFreeForm.State.AuthorityGuardStatus}")
+            .ToArray();
+    });
 
-        // The build pin's refusals (said by the fixes not yet tried in this process) aside, only the
-        // two hooks that need the runtime's native event classes stay off.
-        Assert.Equal(
-            [
-                "Named-state request hooks failed: System.InvalidOperationException: The native ChangeIdObjectState class is unavailable.",
-                "Server loot spawn policy hook failed: System.InvalidOperationException: The native SpawnLootItemEvent class is unavailable.",
-            ],
-            warnings.Select(warning => warning.Split(Environment.NewLine)[0])
-                .Where(warning => !warning.Contains("skipped for an unrecognized game build", StringComparison.Ordinal)));
-        Assert.Equal((CompanionHookStatus.Installed, CompanionHookStatus.Installed),
-            (ServerCompanions.ObservationState.Status, CompanionJobs.State.Status));
+    [Fact]
+    public void EveryInstallerBindsItsTargetsWithTheRuntimesEventClassesAndOnlyTheBuildPinKeepsHooksOff()
+    {
+        Assert.Equal(["Installed Installed Installed"], NativeGameWorld.Run<string[]>(typeof(SonsHookTargetsTests), nameof(InstallAll)));
     }
 }

@@ -1,0 +1,33 @@
+using System.Reflection;
+using System.Runtime.Loader;
+using Dortelio.Tests.Bootstrap;
+
+namespace Dortelio.Tests.World;
+
+/// <summary>
+/// This test assembly and the game's stand-ins loaded once more beside a laid-out game folder's native
+/// runtime stand-in (its GameAssembly), as InteropWrapperTests loads the wrappers: there the game's event
+/// classes are the runtime's and an event the game creates is a native object. A scenario is a static
+/// method of this assembly run in that copy; it hands back only framework values.
+/// </summary>
+internal sealed class NativeGameWorld : AssemblyLoadContext
+{
+    private static readonly Lazy<NativeGameWorld> World = new(() => new NativeGameWorld(new GameRun(interop: true).Game.Root));
+    /// <summary>The test framework and the patching libraries stay those of the test process.</summary>
+    private static readonly string[] Shared = ["xunit", "0Harmony", "MonoMod", "Mono.Cecil"];
+
+    private readonly string _root;
+
+    private NativeGameWorld(string root) : base("native-game") => _root = root;
+
+    internal static T Run<T>(Type type, string scenario) =>
+        (T)World.Value.LoadFromAssemblyName(type.Assembly.GetName()).GetType(type.FullName!, true)!
+            .GetMethod(scenario, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(null, null)!;
+
+    protected override Assembly? Load(AssemblyName name) =>
+        Shared.Any(name.Name!.StartsWith) ? null
+            : Path.Combine(AppContext.BaseDirectory, name.Name + ".dll") is var path && File.Exists(path) ? LoadFromAssemblyPath(path) : null;
+
+    protected override IntPtr LoadUnmanagedDll(string name) =>
+        name == "GameAssembly" ? LoadUnmanagedDllFromPath(Path.Combine(_root, "GameAssembly.so")) : IntPtr.Zero;
+}
