@@ -10,5 +10,5 @@ public partial class StructureCraftingNodeCreate : global::Bolt.Event
     public global::Bolt.NetworkId ParentNetworkId { get; set; }
     public global::UnityEngine.Vector3 Position { get; set; }
     public global::UnityEngine.Quaternion Rotation { get; set; }
-    public object TreeId { get; set; }
+    public global::System.Guid TreeId { get; set; }
 }

@@ -8,7 +8,7 @@ namespace Dortelio.Tests.World;
 /// This test assembly and the game's stand-ins loaded once more beside a laid-out game folder's native
 /// runtime stand-in (its GameAssembly), as InteropWrapperTests loads the wrappers: there the game's event
 /// classes are the runtime's and an event the game creates is a native object. A scenario is a static
-/// method of this assembly run in that copy; it hands back only framework values.
+/// method of this assembly run in that copy; it takes and hands back only framework values.
 /// </summary>
 internal sealed class NativeGameWorld : AssemblyLoadContext
 {
@@ -20,9 +20,9 @@ internal sealed class NativeGameWorld : AssemblyLoadContext
 
     private NativeGameWorld(string root) : base("native-game") => _root = root;
 
-    internal static T Run<T>(Type type, string scenario) =>
+    internal static T Run<T>(Type type, string scenario, params object[] arguments) =>
         (T)World.Value.LoadFromAssemblyName(type.Assembly.GetName()).GetType(type.FullName!, true)!
-            .GetMethod(scenario, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(null, null)!;
+            .GetMethod(scenario, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(null, arguments)!;
 
     protected override Assembly? Load(AssemblyName name) =>
         Shared.Any(name.Name!.StartsWith) ? null

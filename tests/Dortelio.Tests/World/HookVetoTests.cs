@@ -1,0 +1,132 @@
+using System.Reflection;
+using Bolt;
+using Dortelio.Sons;
+using HarmonyLib;
+using Endnight.Synchronization;
+using Sons.Inventory;
+using Sons.Multiplayer;
+
+namespace Dortelio.Tests.World;
+
+/// <summary>
+/// A veto handler of each Sons hook family, subscribed as a mod subscribes, sees the request when the
+/// game calls its receiver as the game does (on the host, on the loader's game thread, the hooks installed
+/// by the loader start's installers with Harmony support reading safe), and the game's own receiver is
+/// skipped: a prefix owned by "sonssdk_harmony" after the hooks records whether the original still runs.
+/// The families that know their events by the runtime's native class run beside the runtime stand-in.
+/// </summary>
+[Collection(ProcessCollection.Name)]
+public sealed class HookVetoTests
+{
+    private static readonly List<bool> GameRuns = new();
+    private static readonly HashSet<MethodBase> Observed = new();
+
+    private sealed record Family(MethodInfo Receiver, Func<Action<object>, Action> Veto, Action Call);
+
+    private static MethodInfo On(Type receiver, Type argument, string name = "OnEvent") => AccessTools.Method(receiver, name, [argument]);
+
+    private static MethodInfo Dispatch => AccessTools.Method(typeof(EventDispatcher), nameof(EventDispatcher.Dispatch), [typeof(Event)]);
+
+    /// <summary>Subscribes a handler that records the request and rejects it; hands back the unsubscription.</summary>
+    private static Action Veto<T>(Action<Action<T>> add, Action<Action<T>> remove, Action<object> see, Func<T, bool> reject)
+    {
+        Action<T> handler = request => { see(request!); reject(request); };
+        add(handler);
+        return () => remove(handler);
+    }
+
+    private static readonly Dictionary<string, Family> Families = new()
+    {
+        ["pickups"] = new(On(typeof(CoopPlayerCallbacks), typeof(DestroyPickUp)),
+            see => Veto<PickupDestroyRequest>(h => ServerPickups.Destroying += h, h => ServerPickups.Destroying -= h, see, r => r.Reject()),
+            () => new CoopPlayerCallbacks().OnEvent(new DestroyPickUp())),
+        ["storage"] = new(On(typeof(CoopServerCallbacks), typeof(ItemStorageAddItemEvent)),
+            see => Veto<StorageRequest>(h => ServerStorage.Receiving += h, h => ServerStorage.Receiving -= h, see, r => r.Reject()),
+            () => new CoopServerCallbacks().OnEvent(new ItemStorageAddItemEvent())),
+        ["actor items"] = new(On(typeof(CoopServerCallbacks), typeof(PlayerGiveActorItem)),
+            see => Veto<ActorItemRequest>(h => ServerActorItems.Giving += h, h => ServerActorItems.Giving -= h, see, r => r.Reject()),
+            () => new CoopServerCallbacks().OnEvent(new PlayerGiveActorItem())),
+        ["interactions"] = new(On(typeof(CoopServerCallbacks), typeof(ItemPlatingStructureActivateEvent)),
+            see => Veto<ItemPlatingActivationRequest>(h => ServerInteractions.ActivatingItemPlatingStructure += h,
+                h => ServerInteractions.ActivatingItemPlatingStructure -= h, see, r => r.Reject()),
+            () => new CoopServerCallbacks().OnEvent(new ItemPlatingStructureActivateEvent())),
+        ["transports"] = new(On(typeof(CoopServerCallbacks), typeof(AttachItemToZiplineEvent)),
+            see => Veto<ZiplineItemRequest>(h => ServerTransports.AttachingZiplineItem += h, h => ServerTransports.AttachingZiplineItem -= h, see, r => r.Reject()),
+            () => new CoopServerCallbacks().OnEvent(new AttachItemToZiplineEvent())),
+        ["world objects"] = new(On(typeof(CoopServerCallbacks), typeof(StorageContainerOpened)),
+            see => Veto<WorldObjectRequest>(h => ServerWorldObjects.Receiving += h, h => ServerWorldObjects.Receiving -= h, see, r => r.Reject()),
+            () => new CoopServerCallbacks().OnEvent(new StorageContainerOpened())),
+        ["construction"] = new(On(typeof(FreeFormSystemNetworkProxyServer), typeof(StructureCraftingNodeCreate)),
+            see => Veto<BlueprintPlacementRequest>(h => ServerConstruction.BlueprintPlacing += h, h => ServerConstruction.BlueprintPlacing -= h, see, r => r.Reject()),
+            () => new FreeFormSystemNetworkProxyServer().OnEvent(new StructureCraftingNodeCreate())),
+        ["companions"] = new(Dispatch,
+            see => Veto<CompanionRequest>(h => ServerCompanions.Receiving += h, h => ServerCompanions.Receiving -= h, see, r => r.Reject()),
+            () => EventDispatcher.Dispatch(new RobbyOrderEvent { RaisedBy = new BoltConnection() })),
+        ["admin requests"] = new(On(typeof(CoopServerCallbacks), typeof(AdminCommand)),
+            see => Veto<AdminRequest>(h => ServerAdminRequests.Receiving += h, h => ServerAdminRequests.Receiving -= h, see, r => r.Reject()),
+            () => new CoopServerCallbacks().OnEvent(new AdminCommand())),
+        ["named states"] = new(Dispatch,
+            see => Veto<NamedStateRequest>(h => ServerNamedStates.Changing += h, h => ServerNamedStates.Changing -= h, see, r => r.Reject()),
+            () =>
+            {
+                IdObject.NamedKeys = new[] { "door" };
+                EventDispatcher.Dispatch(new ChangeIdObjectState { StateValue = 1 });
+            }),
+        ["loot spawns"] = new(Dispatch,
+            see => Veto<LootSpawnRequest>(h => ServerLootSpawns.Receiving += h, h => ServerLootSpawns.Receiving -= h, see, r => r.Reject()),
+            () => EventDispatcher.Dispatch(new SpawnLootItemEvent { ItemId = 7 })),
+    };
+
+    private static void Observe(bool __runOriginal) => GameRuns.Add(__runOriginal);
+
+    /// <summary>
+    /// The family's veto on the host, on the game thread: how many requests the handler saw and
+    /// whether the game's receiver still ran.
+    /// </summary>
+    internal static string Vetoed(string name)
+    {
+        var family = Families[name];
+        SonsHookTargetsTests.InstallAll();
+        return GameThread.Run(() =>
+        {
+            if (Observed.Add(family.Receiver))
+                new Harmony("sonssdk_harmony").Patch(family.Receiver,
+                    prefix: new HarmonyMethod(typeof(HookVetoTests), nameof(Observe)) { priority = Priority.Last });
+            var seen = new List<object>();
+            var (server, running) = (BoltNetwork.isServer, BoltNetwork.isRunning);
+            (BoltNetwork.isServer, BoltNetwork.isRunning) = (true, true);
+            GameRuns.Clear();
+            var unsubscribe = family.Veto(seen.Add);
+            try { family.Call(); }
+            finally
+            {
+                unsubscribe();
+                (BoltNetwork.isServer, BoltNetwork.isRunning) = (server, running);
+            }
+            return $"seen {seen.Count}, game ran {string.Join(",", GameRuns)}";
+        });
+    }
+
+    [Theory]
+    [InlineData("pickups")]
+    [InlineData("storage")]
+    [InlineData("actor items")]
+    [InlineData("interactions")]
+    [InlineData("transports")]
+    [InlineData("world objects")]
+    [InlineData("construction")]
+    [InlineData("companions")]
+    [InlineData("admin requests")]
+    public void AVetoHandlerSeesItsRequestAndTheGamesReceiverIsSkipped(string family)
+    {
+        Assert.Equal("seen 1, game ran False", Vetoed(family));
+    }
+
+    [Theory]
+    [InlineData("named states")]
+    [InlineData("loot spawns")]
+    public void BesideTheRuntimeAVetoHandlerOfANativeClassFamilySeesItsRequest(string family)
+    {
+        Assert.Equal("seen 1, game ran False", NativeGameWorld.Run<string>(typeof(HookVetoTests), nameof(Vetoed), family));
+    }
+}
