@@ -2,7 +2,7 @@
 #nullable disable
 namespace Bolt
 {
-    public partial class Resin3dPrinterSetRecipeIdEvent : global::Il2CppSystem.Object
+    public partial class Resin3dPrinterSetRecipeIdEvent : global::Bolt.Event
     {
         public Resin3dPrinterSetRecipeIdEvent(nint pointer) : base(pointer) { }
         public Resin3dPrinterSetRecipeIdEvent() : base(global::System.IntPtr.Zero) { }

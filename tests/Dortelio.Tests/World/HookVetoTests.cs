@@ -65,6 +65,42 @@ public sealed class HookVetoTests
         ["admin requests"] = new(On(typeof(CoopServerCallbacks), typeof(AdminCommand)),
             see => Veto<AdminRequest>(h => ServerAdminRequests.Receiving += h, h => ServerAdminRequests.Receiving -= h, see, r => r.Reject()),
             () => new CoopServerCallbacks().OnEvent(new AdminCommand())),
+        ["item drops"] = new(On(typeof(CoopServerCallbacks), typeof(DropItem)),
+            see => Veto<ItemDropRequest>(h => ServerItemDrops.Receiving += h, h => ServerItemDrops.Receiving -= h, see, r => r.Reject()),
+            () => new CoopServerCallbacks().OnEvent(new DropItem())),
+        ["tree spawns"] = new(On(typeof(CoopServerCallbacks), typeof(SpawnCutTree)),
+            see => Veto<TreeSpawnRequest>(h => ServerTreeSpawns.Receiving += h, h => ServerTreeSpawns.Receiving -= h, see, r => r.Reject()),
+            () => new CoopServerCallbacks().OnEvent(new SpawnCutTree())),
+        ["structure hits"] = new(On(typeof(CoopServerCallbacks), typeof(StructureHitEvent)),
+            see => Veto<StructureHitRequest>(h => ServerStructureHits.Receiving += h, h => ServerStructureHits.Receiving -= h, see, r => r.Reject()),
+            () => new CoopServerCallbacks().OnEvent(new StructureHitEvent())),
+        ["vail hits"] = new(On(typeof(CoopServerCallbacks), typeof(VailHitEvent)),
+            see => Veto<VailHitRequest>(h => ServerVailHits.Receiving += h, h => ServerVailHits.Receiving -= h, see, r => r.Reject()),
+            () => new CoopServerCallbacks().OnEvent(new VailHitEvent())),
+        ["dismember hits"] = new(On(typeof(CoopServerCallbacks), typeof(DismemberHitEvent)),
+            see => Veto<DismemberHitRequest>(h => ServerDismemberHits.Receiving += h, h => ServerDismemberHits.Receiving -= h, see, r => r.Reject()),
+            () => new CoopServerCallbacks().OnEvent(new DismemberHitEvent())),
+        ["chat"] = new(Dispatch,
+            see => Veto<ChatRequest>(h => ServerChat.Receiving += h, h => ServerChat.Receiving -= h, see, r => r.Reject()),
+            () => EventDispatcher.Dispatch(new ChatEvent { RaisedBy = new BoltConnection() })),
+        ["vehicles"] = new(Dispatch,
+            see => Veto<SledGrabRequest>(h => ServerVehicles.SledGrabbing += h, h => ServerVehicles.SledGrabbing -= h, see, r => r.Reject()),
+            () => EventDispatcher.Dispatch(new SledGrab { RaisedBy = new BoltConnection() })),
+        ["inventory"] = new(Dispatch,
+            see => Veto<InventoryRequest>(h => ServerInventory.Receiving += h, h => ServerInventory.Receiving -= h, see, r => r.Reject()),
+            () => EventDispatcher.Dispatch(new PlayerAddItem { RaisedBy = new BoltConnection() })),
+        ["sleep"] = new(Dispatch,
+            see => Veto<SleepRequest>(h => ServerSleep.Receiving += h, h => ServerSleep.Receiving -= h, see, r => r.Reject()),
+            () => EventDispatcher.Dispatch(new Sleep { RaisedBy = new BoltConnection() })),
+        ["player hits"] = new(Dispatch,
+            see => Veto<PlayerHitRequest>(h => ServerPlayerHits.Receiving += h, h => ServerPlayerHits.Receiving -= h, see, r => r.Reject()),
+            () => EventDispatcher.Dispatch(new HitPlayer { RaisedBy = new BoltConnection() })),
+        ["player revives"] = new(Dispatch,
+            see => Veto<PlayerReviveRequest>(h => ServerPlayerRevives.Receiving += h, h => ServerPlayerRevives.Receiving -= h, see, r => r.Reject()),
+            () => EventDispatcher.Dispatch(new PlayerHealed { RaisedBy = new BoltConnection() })),
+        ["printers"] = new(Dispatch,
+            see => Veto<PrinterRequest>(h => ServerPrinters.Receiving += h, h => ServerPrinters.Receiving -= h, see, r => r.Reject()),
+            () => EventDispatcher.Dispatch(new Resin3dPrinterSetRecipeIdEvent())),
         ["named states"] = new(Dispatch,
             see => Veto<NamedStateRequest>(h => ServerNamedStates.Changing += h, h => ServerNamedStates.Changing -= h, see, r => r.Reject()),
             () =>
@@ -117,6 +153,18 @@ public sealed class HookVetoTests
     [InlineData("construction")]
     [InlineData("companions")]
     [InlineData("admin requests")]
+    [InlineData("item drops")]
+    [InlineData("tree spawns")]
+    [InlineData("structure hits")]
+    [InlineData("vail hits")]
+    [InlineData("dismember hits")]
+    [InlineData("chat")]
+    [InlineData("vehicles")]
+    [InlineData("inventory")]
+    [InlineData("sleep")]
+    [InlineData("player hits")]
+    [InlineData("player revives")]
+    [InlineData("printers")]
     public void AVetoHandlerSeesItsRequestAndTheGamesReceiverIsSkipped(string family)
     {
         Assert.Equal("seen 1, game ran False", Vetoed(family));

@@ -24,9 +24,23 @@ internal sealed class NativeGameWorld : AssemblyLoadContext
         (T)World.Value.LoadFromAssemblyName(type.Assembly.GetName()).GetType(type.FullName!, true)!
             .GetMethod(scenario, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(null, arguments)!;
 
-    protected override Assembly? Load(AssemblyName name) =>
-        Shared.Any(name.Name!.StartsWith) ? null
-            : Path.Combine(AppContext.BaseDirectory, name.Name + ".dll") is var path && File.Exists(path) ? LoadFromAssemblyPath(path) : null;
+    /// <summary>
+    /// Each copy gets a module version id of its own: Harmony finds a patch method again by its module's
+    /// id, so a copy under the test process's id would stand in for the test process's patches.
+    /// </summary>
+    protected override Assembly? Load(AssemblyName name)
+    {
+        string path = Path.Combine(AppContext.BaseDirectory, name.Name + ".dll");
+        if (Shared.Any(name.Name!.StartsWith) || !File.Exists(path)) return null;
+        byte[] image = File.ReadAllBytes(path);
+        using (var reader = new System.Reflection.PortableExecutable.PEReader(new MemoryStream(image)))
+        {
+            var metadata = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(reader);
+            byte[] id = metadata.GetGuid(metadata.GetModuleDefinition().Mvid).ToByteArray();
+            Guid.NewGuid().ToByteArray().CopyTo(image, image.AsSpan().IndexOf(id));
+        }
+        return LoadFromStream(new MemoryStream(image));
+    }
 
     protected override IntPtr LoadUnmanagedDll(string name) =>
         name == "GameAssembly" ? LoadUnmanagedDllFromPath(Path.Combine(_root, "GameAssembly.so")) : IntPtr.Zero;
