@@ -59,6 +59,9 @@ public sealed class HookVetoTests
         ["construction"] = new(On(typeof(FreeFormSystemNetworkProxyServer), typeof(StructureCraftingNodeCreate)),
             see => Veto<BlueprintPlacementRequest>(h => ServerConstruction.BlueprintPlacing += h, h => ServerConstruction.BlueprintPlacing -= h, see, r => r.Reject()),
             () => new FreeFormSystemNetworkProxyServer().OnEvent(new StructureCraftingNodeCreate())),
+        ["construction ingredients"] = new(Dispatch,
+            see => Veto<BlueprintIngredientRequest>(h => ServerConstruction.IngredientAdding += h, h => ServerConstruction.IngredientAdding -= h, see, r => r.Reject()),
+            () => EventDispatcher.Dispatch(new StructureCraftingNodeAddIngredient { RaisedBy = new BoltConnection() })),
         ["companions"] = new(Dispatch,
             see => Veto<CompanionRequest>(h => ServerCompanions.Receiving += h, h => ServerCompanions.Receiving -= h, see, r => r.Reject()),
             () => EventDispatcher.Dispatch(new RobbyOrderEvent { RaisedBy = new BoltConnection() })),
@@ -151,6 +154,7 @@ public sealed class HookVetoTests
     [InlineData("transports")]
     [InlineData("world objects")]
     [InlineData("construction")]
+    [InlineData("construction ingredients")]
     [InlineData("companions")]
     [InlineData("admin requests")]
     [InlineData("item drops")]

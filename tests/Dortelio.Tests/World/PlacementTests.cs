@@ -55,8 +55,9 @@ public sealed class PlacementTests
     [Fact]
     public void FreeFormPoliciesRunOnTheLoaderThreadOnTheHostAndTheFirstRejectionStopsTheGame()
     {
-        // The stand-in runtime has no native classes for the replication events, so the authority
-        // guard fails and says so once; the two policy hooks still install, and only once.
+        // No runtime stand-in is loaded in this process, so the replication events have no native
+        // classes and the authority guard fails and says so once; the two policy hooks still install,
+        // and only once.
         Assert.Equal((FreeFormHookStatus.Installed, FreeFormHookStatus.Failed, FreeFormHookStatus.Installed), GameThread.Run(() =>
             (ServerFreeForm.State.Status, ServerFreeForm.State.AuthorityGuardStatus, ServerFreeForm.State.SnapshotRequestStatus)));
         Assert.StartsWith("Free-form construction authority guard failed: ", Assert.Single(Warnings));
