@@ -23,7 +23,7 @@ public sealed class HookVetoTests
 
     private sealed record Family(MethodInfo Receiver, Func<Action<object>, Action> Veto, Action Call);
 
-    private static MethodInfo On(Type receiver, Type argument, string name = "OnEvent") => AccessTools.Method(receiver, name, [argument]);
+    private static MethodInfo On(Type receiver, Type argument) => AccessTools.Method(receiver, "OnEvent", [argument]);
 
     private static MethodInfo Dispatch => AccessTools.Method(typeof(EventDispatcher), nameof(EventDispatcher.Dispatch), [typeof(Event)]);
 
@@ -114,6 +114,8 @@ public sealed class HookVetoTests
         ["loot spawns"] = new(Dispatch,
             see => Veto<LootSpawnRequest>(h => ServerLootSpawns.Receiving += h, h => ServerLootSpawns.Receiving -= h, see, r => r.Reject()),
             () => EventDispatcher.Dispatch(new SpawnLootItemEvent { ItemId = 7 })),
+        ["construction authority"] = new(Dispatch, _ => () => { },
+            () => EventDispatcher.Dispatch(new FreeFormStructureCreated { RaisedBy = new BoltConnection() })),
     };
 
     private static void Observe(bool __runOriginal) => GameRuns.Add(__runOriginal);
@@ -180,5 +182,11 @@ public sealed class HookVetoTests
     public void BesideTheRuntimeAVetoHandlerOfANativeClassFamilySeesItsRequest(string family)
     {
         Assert.Equal("seen 1, game ran False", NativeGameWorld.Run<string>(typeof(HookVetoTests), nameof(Vetoed), family));
+    }
+
+    [Fact]
+    public void BesideTheRuntimeTheHostRefusesAConstructionReplicationEventThatAPeerRaised()
+    {
+        Assert.Equal("seen 0, game ran False", NativeGameWorld.Run<string>(typeof(HookVetoTests), nameof(Vetoed), "construction authority"));
     }
 }

@@ -12,7 +12,13 @@ namespace Dortelio.Tests.World;
 /// </summary>
 internal sealed class NativeGameWorld : AssemblyLoadContext
 {
-    private static readonly Lazy<NativeGameWorld> World = new(() => new NativeGameWorld(new GameRun(interop: true).Game.Root));
+    private static readonly Lazy<NativeGameWorld> World = new(() =>
+    {
+        var game = new GameRun(interop: true);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => game.Dispose();
+        return new NativeGameWorld(game.Game.Root);
+    });
+
     /// <summary>The test framework and the patching libraries stay those of the test process.</summary>
     private static readonly string[] Shared = ["xunit", "0Harmony", "MonoMod", "Mono.Cecil"];
 
