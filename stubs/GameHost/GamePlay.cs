@@ -27,6 +27,9 @@ public static partial class GamePlay
         // The engine reports the version the game folder was built with.
         EngineType("UnityEngine.CoreModule", "UnityEngine.Application").GetProperty("unityVersion")!.SetValue(null, GameFolder.UnityVersion);
         Call(sceneManager, "SetBuildScenes", new object[] { Scenes });
+        // The game's scenes hold the game's objects: they come to exist as each scene loads.
+        PropertyInfo content = sceneManager.GetProperty("SceneContent")!;
+        content.SetValue(null, EngineType("Assembly-CSharp", "Sons.Loading+SonsSceneManager").GetMethod("LoadContent")!.CreateDelegate(content.PropertyType));
         NativeSceneChange();
         Call(sceneManager, "LoadScene", Scenes[0]);
         object active = Call(sceneManager, "GetActiveScene")!;
@@ -93,6 +96,7 @@ public static partial class GamePlay
         object saves = NewObject("SaveGameManager", "Sons.Save.SaveGameManager");
         SetField(saves, "_saveDirectory", Path.Combine(Environment.CurrentDirectory, "Saves", "Multiplayer", "1"));
         saves.GetType().GetField("_setupSavePaths")!.SetValue(null, true);
+        saves.GetType().GetField("_activeSaveGameType")!.SetValue(null, Enum.Parse(EngineType("Assembly-CSharp", "Sons.Save.SaveGameType"), "Multiplayer"));
         object autosave = AddComponent(saves, "Assembly-CSharp", "DedicatedServerAutosave");
         SetField(autosave, "_timer", Activator.CreateInstance(EngineType("Il2Cppmscorlib", "Il2CppSystem.Object")));
         Call(loop, "Frame", FrameTime);

@@ -14,9 +14,9 @@ public partial class RedloaderModSerializer : Il2CppSystem.Object
     {
     }
 
-    public RedloaderModSerializer() : base(IntPtr.Zero)
-    {
-    }
+    /// <summary>An injected class's constructor: the object gets its own pointer, as the game's objects have.</summary>
+    public RedloaderModSerializer() : base(Il2CppInterop.Runtime.Injection.ClassInjector.DerivedConstructorPointer<RedloaderModSerializer>()) =>
+        Il2CppInterop.Runtime.Injection.ClassInjector.DerivedConstructorBody(this);
 
     public string Name => "Mod";
 

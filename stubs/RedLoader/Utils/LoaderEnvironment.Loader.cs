@@ -8,8 +8,8 @@ public static partial class LoaderEnvironment
     /// <summary>The RedLoader API version this stand-in provides.</summary>
     public static string RedloaderVersion => "0.9.0";
 
-    /// <summary>Mods/_Blueprints: the GLTF blueprints the SDK loads at start.</summary>
-    public static string BlueprintDirectory => Path.Combine(ModsDirectory, "_Blueprints");
+    /// <summary>Mods/_Blueprints: the GLTF blueprints the SDK loads at start; the loader makes the folder.</summary>
+    public static string BlueprintDirectory => Directory.CreateDirectory(Path.Combine(ModsDirectory, "_Blueprints")).FullName;
 
     /// <summary>Mods/&lt;assembly name&gt;: the folder beside a mod's assembly that holds its data.</summary>
     public static PathObject GetModDataPath(Assembly assembly) => new PathObject(ModsDirectory) / (assembly.GetName().Name ?? "");

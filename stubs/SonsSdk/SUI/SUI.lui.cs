@@ -120,7 +120,8 @@ public static partial class SUI
 
     /// <summary>
     /// Loads the sprites SUI draws its backgrounds with. The stand-in has no asset bundle: each
-    /// background gets an empty sprite of its name, so lookups and themes find a live object.
+    /// background gets an empty sprite of its name, so lookups and themes find a live object, and the
+    /// colour wheel a blank object with its control.
     /// </summary>
     public static void InitBundleContentForFallback()
     {
@@ -134,6 +135,8 @@ public static partial class SUI
             SpriteBackground400ppu = NewSprite("background400ppu");
         if (!SpriteBackground)
             SpriteBackground = NewSprite("background");
+        if (!_colorWheelPrefab)
+            _colorWheelPrefab = new GameObject("ColorWheel", typeof(ColorWheelControl));
     }
 
     /// <summary>Logs the background sprites that were loaded.</summary>

@@ -33,6 +33,9 @@ public partial class SceneManager
 
     public static UnityAction<Scene, Scene>? activeSceneChanged { get; set; }
 
+    /// <summary>The game's scene files: makes the objects a scene holds as it loads, before sceneLoaded (the host sets it).</summary>
+    public static Action<Scene>? SceneContent { get; set; }
+
     public static int sceneCount
     {
         get
@@ -129,6 +132,7 @@ public partial class SceneManager
             var scene = new Scene(handle);
             _active = handle;
             foreach (var h in old) Unload(h);
+            SceneContent?.Invoke(scene);
             Internal_SceneLoaded(scene, mode);
             if (previous != scene) Internal_ActiveSceneChanged(previous, scene);
             return scene;
@@ -136,6 +140,7 @@ public partial class SceneManager
         else
         {
             var scene = new Scene(Create(sceneName, BuildIndexOf(sceneName)));
+            SceneContent?.Invoke(scene);
             Internal_SceneLoaded(scene, mode);
             return scene;
         }

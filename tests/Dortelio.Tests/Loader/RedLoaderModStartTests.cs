@@ -6,7 +6,7 @@ namespace Dortelio.Tests.Loader;
 public class RedLoaderModStartTests
 {
     [Fact]
-    public void TheSdksStartReachesTheModWhichOpensAScreenWithoutAnEventSystemOfItsOwn()
+    public void TheSdksStartReachesTheModWhichOpensAScreenWithoutAnEventSystemOfItsOwnAndSeesTheSdkInitialized()
     {
         using var run = new GameRun(interop: true);
         string mods = Path.Combine(run.Game.Root, "Mods");
@@ -15,6 +15,6 @@ public class RedLoaderModStartTests
         File.WriteAllText(Path.Combine(mods, "RedFixture", "manifest.json"), """{"id":"fixture.red","name":"Red Fixture","version":"1.0.0","type":"Mod"}""");
         run.Start();
 
-        Assert.Equal("OnSonsSceneInitialized TitleScene\nscreen opened\n", File.ReadAllText(Path.Combine(mods, "events.log")));
+        Assert.Equal("OnSonsSceneInitialized TitleScene\nscreen opened\nOnSdkInitialized\n", File.ReadAllText(Path.Combine(mods, "events.log")));
     }
 }

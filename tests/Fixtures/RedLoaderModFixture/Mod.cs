@@ -5,13 +5,14 @@ namespace RedLoaderModFixture;
 
 /// <summary>
 /// A RedLoader-style mod for the Loader tests: it appends the SDK events it sees to events.log
-/// beside the assembly; on the title scene it opens a Dortelio screen, adding no EventSystem of its
-/// own, and logs how the open went.
+/// beside the assembly (the title scene's initialization and the SDK's); on the title scene it opens
+/// a Dortelio screen, adding no EventSystem of its own, and logs how the open went.
 /// </summary>
 public sealed class Mod : SonsMod
 {
     public override void OnInitializeMelon()
     {
+        SdkEvents.OnSdkInitialized.Subscribe(() => Record("OnSdkInitialized"));
         SdkEvents.OnSonsSceneInitialized.Subscribe(scene =>
         {
             Record("OnSonsSceneInitialized " + scene);

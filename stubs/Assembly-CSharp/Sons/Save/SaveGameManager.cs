@@ -10,7 +10,7 @@ namespace Sons.Save
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void RegisterSerializer(object arg0) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static TM0 GetData<TM0>(object arg0, object arg1) {  return default!; }
         public static bool _setupSavePaths;
-        public static object _activeSaveGameType;
+        public static global::Sons.Save.SaveGameType _activeSaveGameType;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void RegisterSerializer(object arg0, bool arg1) {  }
         public bool _loadingInProgress;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static TM0 Deserialize<TM0>(string arg0) {  return default!; }

@@ -1,13 +1,10 @@
-// Stand-in for Assembly-CSharp (Sons.Save.SaveGameType): only the members Dortelio calls; plain fields, no game logic.
-#nullable disable
+// Stand-in for Assembly-CSharp (Sons.Save.SaveGameType): only the members Dortelio calls; the kind of save a game is.
 namespace Sons.Save
 {
-    public partial class SaveGameType : global::Il2CppSystem.Object
+    public enum SaveGameType
     {
-        public SaveGameType(nint pointer) : base(pointer) { }
-        public SaveGameType() : base(global::System.IntPtr.Zero) { }
-        public static object MultiplayerClient { get; set; }
-        public static object SinglePlayer { get; set; }
-        public static object Multiplayer { get; set; }
+        SinglePlayer,
+        Multiplayer,
+        MultiplayerClient,
     }
 }

@@ -7,8 +7,8 @@ namespace Sons.Ai.Vail
         public VailWorldSimulation(nint pointer) : base(pointer) { }
         public VailWorldSimulation() : base(global::System.IntPtr.Zero) { }
         public static global::Sons.Ai.Vail.VailWorldSimulation _instance;
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void AddActor() {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoveActor() {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void AddActor(global::WorldSimActor actor, bool onLoad) {  }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoveActor(global::WorldSimActor removeActor) {  }
         public float TimeInHours { get; set; }
     }
 }
