@@ -7,8 +7,8 @@ namespace GameHost;
 
 /// <summary>
 /// What the game does once the native host returns from Doorstop.Entrypoint.Start: the engine
-/// loads its first scene (the active scene changes), runs frames, takes a console line and a chat
-/// line, and quits. The engine and game stand-ins are reached by name, so the copies the bootstrap
+/// loads its first scene (the active scene changes), runs frames, takes console lines (status, mods)
+/// and a chat line, and quits. The engine and game stand-ins are reached by name, so the copies the bootstrap
 /// loaded from the game folder are the ones that run, as in the game.
 /// </summary>
 public static partial class GamePlay
@@ -46,6 +46,7 @@ public static partial class GamePlay
         Call(debug, "Log", (object)"GameHost: the game writes a log line.");
         object? saves = Environment.GetCommandLineArgs().Contains("--server") ? HostWorld(sceneManager, loop) : null;
         ConsoleLine("status", loop);
+        ConsoleLine("mods", loop);
         string? port = Environment.GetEnvironmentVariable("DORTELIO_HOST_PORT");
         if (token != null && port != null) TcpLine("status", int.Parse(port), token, loop);
         if (saves != null && token != null && port != null)
