@@ -1,4 +1,4 @@
-// Stand-in for Assembly-CSharp (Sons.Loading): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (Sons.Loading): only the members Dortelio calls; plain fields, and the title and options menu scenes' objects made as they load; no game logic.
 #nullable disable
 namespace Sons
 {
