@@ -7,8 +7,8 @@ namespace GameHost;
 
 /// <summary>
 /// What the game does once the native host returns from Doorstop.Entrypoint.Start: the engine
-/// loads its first scene (the active scene changes), runs frames, takes a console line and a chat
-/// line, and quits. The engine and game stand-ins are reached by name, so the copies the bootstrap
+/// loads its first scene (the active scene changes), runs frames, takes console lines (status, mods)
+/// and a chat line, and quits. The engine and game stand-ins are reached by name, so the copies the bootstrap
 /// loaded from the game folder are the ones that run, as in the game.
 /// </summary>
 public static partial class GamePlay
@@ -27,6 +27,9 @@ public static partial class GamePlay
         // The engine reports the version the game folder was built with.
         EngineType("UnityEngine.CoreModule", "UnityEngine.Application").GetProperty("unityVersion")!.SetValue(null, GameFolder.UnityVersion);
         Call(sceneManager, "SetBuildScenes", new object[] { Scenes });
+        // The game's scenes hold the game's objects: they come to exist as each scene loads.
+        PropertyInfo content = sceneManager.GetProperty("SceneContent")!;
+        content.SetValue(null, EngineType("Assembly-CSharp", "Sons.Loading+SonsSceneManager").GetMethod("LoadContent")!.CreateDelegate(content.PropertyType));
         NativeSceneChange();
         Call(sceneManager, "LoadScene", Scenes[0]);
         object active = Call(sceneManager, "GetActiveScene")!;
@@ -43,6 +46,7 @@ public static partial class GamePlay
         Call(debug, "Log", (object)"GameHost: the game writes a log line.");
         object? saves = Environment.GetCommandLineArgs().Contains("--server") ? HostWorld(sceneManager, loop) : null;
         ConsoleLine("status", loop);
+        ConsoleLine("mods", loop);
         string? port = Environment.GetEnvironmentVariable("DORTELIO_HOST_PORT");
         if (token != null && port != null) TcpLine("status", int.Parse(port), token, loop);
         if (saves != null && token != null && port != null)
@@ -93,6 +97,7 @@ public static partial class GamePlay
         object saves = NewObject("SaveGameManager", "Sons.Save.SaveGameManager");
         SetField(saves, "_saveDirectory", Path.Combine(Environment.CurrentDirectory, "Saves", "Multiplayer", "1"));
         saves.GetType().GetField("_setupSavePaths")!.SetValue(null, true);
+        saves.GetType().GetField("_activeSaveGameType")!.SetValue(null, Enum.Parse(EngineType("Assembly-CSharp", "Sons.Save.SaveGameType"), "Multiplayer"));
         object autosave = AddComponent(saves, "Assembly-CSharp", "DedicatedServerAutosave");
         SetField(autosave, "_timer", Activator.CreateInstance(EngineType("Il2Cppmscorlib", "Il2CppSystem.Object")));
         Call(loop, "Frame", FrameTime);
