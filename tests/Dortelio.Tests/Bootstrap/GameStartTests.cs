@@ -47,7 +47,7 @@ public class GameStartTests
     }
 
     [Fact]
-    public void ADedicatedServerAnswersItsAdminOverTheTokenProtectedTcpChannel()
+    public void ADedicatedServerHostsAWorldThatTheAdminSavesAndAnswersItsAdminOverTheTokenProtectedTcpChannel()
     {
         var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         listener.Start();
@@ -59,6 +59,11 @@ public class GameStartTests
         Assert.Contains("GameHost: TCP channel: {\"id\":null,\"command\":\"auth\",\"ok\":true", run.Output);
         Assert.Contains("GameHost: TCP answered: {\"id\":\"host\",\"command\":\"status\",\"ok\":true", run.Output);
         Assert.Contains("\"dedicatedServer\":true", run.Output);
+        // The server hosts a world as the game's server does: the main scene with its clock, whose day the host
+        // reads, and the admin's save has the game write the world's save archive.
+        Assert.Contains("GameHost: world hosted: scene SonsMain, clock at 1.08:00:00", run.Output);
+        Assert.Contains("\"world\":{\"slot\":null,\"day\":1,", run.Output);
+        Assert.Contains("GameHost: world save written: " + Path.Combine(run.Game.Root, "Saves", "Multiplayer", "1", "SaveData.zip"), run.Output);
     }
 
     [Fact]
