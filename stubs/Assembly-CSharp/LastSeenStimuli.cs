@@ -3,7 +3,7 @@
 public partial class LastSeenStimuli : global::Il2CppSystem.Object
 {
     public LastSeenStimuli(nint pointer) : base(pointer) { }
-    public LastSeenStimuli() : base(global::System.IntPtr.Zero) { }
+    public LastSeenStimuli() : base() { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::UnityEngine.Vector3 Position() {  return default!; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public float TimeSinceSeen() {  return default!; }
 }

@@ -3,6 +3,6 @@
 public partial class ThoughtAction : global::Il2CppSystem.Object
 {
     public ThoughtAction(nint pointer) : base(pointer) { }
-    public ThoughtAction() : base(global::System.IntPtr.Zero) { }
+    public ThoughtAction() : base() { }
     public global::Sons.Animation.Mae.MaeSequence _sequence;
 }

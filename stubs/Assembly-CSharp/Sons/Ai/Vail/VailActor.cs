@@ -5,7 +5,7 @@ namespace Sons.Ai.Vail
     public partial class VailActor : global::UnityEngine.MonoBehaviour
     {
         public VailActor(nint pointer) : base(pointer) { }
-        public VailActor() : base(global::System.IntPtr.Zero) { }
+        public VailActor() : base() { }
         public global::Sons.Ai.Vail.VailActorNetworked _actorNetworked;
         public object _id;
         public int _worldSimUniqueId;

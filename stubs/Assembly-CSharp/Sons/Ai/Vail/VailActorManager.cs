@@ -5,7 +5,7 @@ namespace Sons.Ai.Vail
     public partial class VailActorManager : global::UnityEngine.MonoBehaviour
     {
         public VailActorManager(nint pointer) : base(pointer) { }
-        public VailActorManager() : base(global::System.IntPtr.Zero) { }
+        public VailActorManager() : base() { }
         public static global::Sons.Ai.Vail.VailActorManager _instance;
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Ai.Vail.VailActor> _activeActors;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoveActorInternal(global::Sons.Ai.Vail.VailActor arg0) {  }

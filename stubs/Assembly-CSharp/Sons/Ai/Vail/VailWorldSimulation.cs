@@ -5,7 +5,7 @@ namespace Sons.Ai.Vail
     public partial class VailWorldSimulation : global::UnityEngine.MonoBehaviour
     {
         public VailWorldSimulation(nint pointer) : base(pointer) { }
-        public VailWorldSimulation() : base(global::System.IntPtr.Zero) { }
+        public VailWorldSimulation() : base() { }
         public static global::Sons.Ai.Vail.VailWorldSimulation _instance;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void AddActor(global::WorldSimActor actor, bool onLoad) {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void RemoveActor(global::WorldSimActor removeActor) {  }

@@ -5,7 +5,7 @@ namespace Sons.Animation.Mae
     public partial class MaeSequence : global::UnityEngine.MonoBehaviour
     {
         public MaeSequence(nint pointer) : base(pointer) { }
-        public MaeSequence() : base(global::System.IntPtr.Zero) { }
+        public MaeSequence() : base() { }
         public global::IMaeAnimator _target;
         public bool _InUse_k__BackingField;
         public bool _ended;
