@@ -3,8 +3,15 @@ using Bolt;
 using Dortelio.Sons;
 using HarmonyLib;
 using Endnight.Synchronization;
+using Sons.Ai.Vail;
+using Sons.Characters;
+using Sons.Characters.VailWorldEventData;
 using Sons.Inventory;
 using Sons.Multiplayer;
+using Sons.Weapon;
+using BoxCollider = UnityEngine.BoxCollider;
+using GameObject = UnityEngine.GameObject;
+using Priority = HarmonyLib.Priority;
 
 namespace Dortelio.Tests.World;
 
@@ -114,6 +121,40 @@ public sealed class HookVetoTests
         ["loot spawns"] = new(Dispatch,
             see => Veto<LootSpawnRequest>(h => ServerLootSpawns.Receiving += h, h => ServerLootSpawns.Receiving -= h, see, r => r.Reject()),
             () => EventDispatcher.Dispatch(new SpawnLootItemEvent { ItemId = 7 })),
+        ["npc searches"] = new(AccessTools.Method(typeof(VailActor), nameof(VailActor.PerformAction)),
+            see => Veto<NpcSearchRequest>(h => ServerNpcSearch.Considering += h, h => ServerNpcSearch.Considering -= h, see,
+                r => r.TryCountActiveSearches(10f, out _, out _) && r.TryDefer()),
+            () =>
+            {
+                var (manager, lastSeen) = (VailActorManager._instance, new LastSeenStimuli());
+                var actor = new GameObject("npc").AddComponent<VailActor>();
+                actor._activeStimuli = new VailActor.ActiveStimuliInfo { _stimuli = new IStimuli(lastSeen.Pointer) };
+                VailActorManager._instance = new GameObject("actors").AddComponent<VailActorManager>();
+                VailActorManager._instance._activeActors = new() { actor };
+                var thought = new Thought { _stimuliQuery = new StimuliQueryLostSight(), _stimuliQueryType = "Lost Sight", _stimuliTargetId = "Groups/Enemy",
+                    _action = new ThoughtAction { _sequence = new GameObject("RunToAndSearch").AddComponent<global::Sons.Animation.Mae.MaeSequence>() } };
+                try { new GameObject("CombatLostSightOfEnemy").AddComponent<Group>().TryRunThought(thought, actor, false, false); }
+                finally { VailActorManager._instance = manager; GC.KeepAlive(lastSeen); }
+            }),
+        ["npc search parties"] = new(AccessTools.Method(typeof(VailWorldEvents), nameof(VailWorldEvents.RunEvent)),
+            see => Veto<NpcPartyRequest>(h => ServerNpcParties.Considering += h, h => ServerNpcParties.Considering -= h, see, r => r.TryDefer()),
+            () =>
+            {
+                var (simulation, party) = (VailWorldSimulation._instance, new SearchPartyEvent());
+                VailWorldSimulation._instance = new GameObject("simulation").AddComponent<VailWorldSimulation>();
+                var events = new GameObject("events").AddComponent<VailWorldEvents>();
+                events._queuedEvents = new() { new VailWorldEvents.QueuedEvent { _event = new EventBase(party.Pointer) } };
+                try { events.Update(); }
+                finally { VailWorldSimulation._instance = simulation; GC.KeepAlive(party); }
+            }),
+        ["npc melee impacts"] = new(AccessTools.Method(typeof(DamageNode), nameof(DamageNode.OnImpact)),
+            see => Veto<MeleeImpactRequest>(h => ServerMeleeImpacts.Receiving += h, h => ServerMeleeImpacts.Receiving -= h, see, r => r.Reject()),
+            () =>
+            {
+                var limb = new GameObject("limb").AddComponent<BoxCollider>();
+                limb.gameObject.AddComponent<DamageNode>();
+                new GameObject("weapon").AddComponent<global::Sons.Gameplay.MeleeWeapon>().OnTriggerEnter(limb);
+            }),
         ["construction authority"] = new(Dispatch, _ => () => { },
             () => EventDispatcher.Dispatch(new FreeFormStructureCreated { RaisedBy = new BoltConnection() })),
     };
@@ -174,6 +215,20 @@ public sealed class HookVetoTests
     public void AVetoHandlerSeesItsRequestAndTheGamesReceiverIsSkipped(string family)
     {
         Assert.Equal("seen 1, game ran False", Vetoed(family));
+    }
+
+    /// <summary>
+    /// The NPC families are reached from the game's own AI and world logic: a deferred search leaves its
+    /// thought unrun; the search-party and melee hooks read the current world record before their
+    /// handlers, and world records are not kept without the save lifecycle's world start or load.
+    /// </summary>
+    [Theory]
+    [InlineData("npc searches", "seen 1, game ran ")]
+    [InlineData("npc search parties", "seen 0, game ran True")]
+    [InlineData("npc melee impacts", "seen 0, game ran True")]
+    public void AVetoHandlerOfAnNpcFamilySeesItsRequestAsFarAsTheWorldRecordsLetIt(string family, string outcome)
+    {
+        Assert.Equal(outcome, Vetoed(family));
     }
 
     [Theory]
