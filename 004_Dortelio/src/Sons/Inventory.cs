@@ -38,7 +38,7 @@ public static class Inventory
     /// Order here fixes the entry order of TryCaptureEquipmentSlots, and only these six public
     /// slots can be stowed. Public Eyes maps to the native EyesWorn slot.
     /// </summary>
-    private static readonly (ItemEquipmentSlot PublicSlot, global::Sons.Items.Core.EquipmentSlot NativeSlot)[]
+    internal static readonly (ItemEquipmentSlot PublicSlot, global::Sons.Items.Core.EquipmentSlot NativeSlot)[]
         CapturedEquipmentSlots =
         {
             (ItemEquipmentSlot.RightHand, global::Sons.Items.Core.EquipmentSlot.RightHand),

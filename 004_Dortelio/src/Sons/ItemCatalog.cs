@@ -1,4 +1,3 @@
-using Il2CppInterop.Runtime.InteropTypes;
 using Dortelio.Loader;
 using Sons.Items.Core;
 using UnityEngine;
@@ -98,13 +97,13 @@ public static class ItemCatalog
             foreach (var pair in items)
             {
                 var data = pair.Value;
-                if (!Live(data) || !Live(data.PickupPrefab))
+                if (!Crafting.CraftExecutionLive(data) || !Crafting.CraftExecutionLive(data.PickupPrefab))
                 {
                     continue;
                 }
 
                 var entity = data.PickupPrefab.GetComponent<BoltEntity>();
-                if (Live(entity) && entity.prefabId.Value == prefabId)
+                if (Crafting.CraftExecutionLive(entity) && entity.prefabId.Value == prefabId)
                 {
                     itemId = data._id;
                     matches += 1;
@@ -154,7 +153,7 @@ public static class ItemCatalog
             var snapshots = new List<ItemSnapshot>();
             foreach (var pair in items)
             {
-                if (Live(pair.Value))
+                if (Crafting.CraftExecutionLive(pair.Value))
                 {
                     snapshots.Add(ReadItem(pair.Value));
                 }
@@ -222,20 +221,20 @@ public static class ItemCatalog
             data._canBeSpawned,
             data._isLegacyItem,
             data._alwaysLoadStashedFromSaves,
-            Live(data._heldPrefab),
-            Live(data.PickupPrefab),
-            Live(data._propPrefab),
+            Crafting.CraftExecutionLive(data._heldPrefab),
+            Crafting.CraftExecutionLive(data.PickupPrefab),
+            Crafting.CraftExecutionLive(data._propPrefab),
             tags,
             ReadEquipment(data));
     }
 
     private static ItemEquipmentSnapshot ReadEquipment(ItemData data)
     {
-        // Native slots are matched to Dortelio's by name; a native slot Dortelio does not name
-        // reads as unknown rather than as a wrong slot.
-        ItemEquipmentSlot? slot = Enum.TryParse(data._equipmentSlot.ToString(), out ItemEquipmentSlot parsed)
-            ? parsed
-            : null;
+        // Native slots are matched to Dortelio's through Inventory's slot table; a native slot
+        // Dortelio does not name reads as unknown rather than as a wrong slot.
+        ItemEquipmentSlot? slot = null;
+        foreach (var (publicSlot, nativeSlot) in Inventory.CapturedEquipmentSlots)
+            if (nativeSlot == data._equipmentSlot) slot = publicSlot;
         ItemQuickSelectSlot? quickSelect = data._allowQuickSelect && Enum.IsDefined(typeof(ItemQuickSelectSlot), data._quickSelectSlot)
             ? (ItemQuickSelectSlot)data._quickSelectSlot
             : null;
@@ -248,10 +247,5 @@ public static class ItemCatalog
             data._preventEquipFromInventoryView,
             data._firstLookRequiresBothHands,
             float.IsFinite(data._leftHandWidePoseBlend) ? data._leftHandWidePoseBlend : null);
-    }
-
-    private static bool Live(Il2CppObjectBase value)
-    {
-        return value != null && !value.WasCollected && (value is not UnityEngine.Object unity || unity);
     }
 }

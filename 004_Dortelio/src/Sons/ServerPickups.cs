@@ -349,8 +349,8 @@ public abstract class PickupRequest
 public sealed partial class PickupDestroyRequest : PickupRequest
 {
     /// <summary>
-    /// The pickup entity's network ID's packed value is used as the requested pickup ID. The entity
-    /// is read for its type name and text; a failed read leaves both null.
+    /// The pickup entity's network ID's packed value is used as the requested pickup ID. The pickup
+    /// and player entities are read for their type name and text through CaptureDescription.
     /// </summary>
     internal PickupDestroyRequest(DestroyPickUp source)
         : base(source, source.GetPickUpEntityNetworkIdValue().PackedValue)
@@ -359,18 +359,14 @@ public sealed partial class PickupDestroyRequest : PickupRequest
         RequestedItemId = source.ItemId;
         RequestedSiblingId = source.SiblingId;
         RequestedFakeDrop = source.FakeDrop;
-        try
-        {
-            var entity = source.PickUpEntity;
-            RequestedPickupEntityTypeName = entity?.GetType().FullName;
-            RequestedPickupEntityTypeNameReadSucceeded = true;
-            RequestedPickupEntityText = entity?.ToString();
-        }
-        catch (Exception)
-        {
-            RequestedPickupEntityTypeName = null;
-            RequestedPickupEntityText = null;
-        }
+        object? pickupEntity = null, playerEntity = null;
+        bool pickupEntityRead = false, playerEntityRead = false;
+        try { pickupEntity = source.PickUpEntity; pickupEntityRead = true; } catch (Exception) { }
+        try { playerEntity = source.Player; playerEntityRead = true; } catch (Exception) { }
+        (RequestedPickupEntityTypeName, RequestedPickupEntityTypeNameReadSucceeded,
+            RequestedPickupEntityText, RequestedPickupEntityTextReadSucceeded) = CaptureDescription(pickupEntity, pickupEntityRead);
+        (ClaimedPlayerEntityTypeName, ClaimedPlayerEntityTypeNameReadSucceeded,
+            ClaimedPlayerEntityText, ClaimedPlayerEntityTextReadSucceeded) = CaptureDescription(playerEntity, playerEntityRead);
     }
 
     public ulong ClaimedPlayerNetworkId { get; }
