@@ -402,11 +402,7 @@ internal static class InteropAssemblyGeneration
         if (original.DeclaringType is { } declaring)
         {
             // Reading the enclosing class's store runs its static constructor first.
-            var enclosing = type.AssemblyContext.GetContextForOriginalType(declaring).NewType;
-            body.Add(CilOpCodes.Ldsfld, Store(enclosing.GenericParameters.Count == 0
-                ? enclosing
-                : new GenericInstanceTypeSignature(enclosing, false, enclosing.GenericParameters
-                    .Select((_, index) => (TypeSignature)new GenericParameterSignature(GenericParameterType.Type, index)).ToArray())));
+            body.Add(CilOpCodes.Ldsfld, Store(type.AssemblyContext.GetContextForOriginalType(declaring).SelfSubstitutedRef));
             body.Add(CilOpCodes.Ldstr, original.Name!.Value);
             body.Add(CilOpCodes.Call, Runtime(nameof(IL2CPP.GetIl2CppNestedType)));
         }

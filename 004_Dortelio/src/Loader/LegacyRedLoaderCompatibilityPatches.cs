@@ -12,8 +12,6 @@ internal static class LegacyRedLoaderCompatibilityPatches
 {
     private static bool _hostedModPatchesInstalled;
 
-    internal static bool HostedModPatchesInstalled => _hostedModPatchesInstalled;
-
     /// <summary>Runs once: the caller's flag turns true on the first call and stays so.</summary>
     internal static void InstallRedLoaderCompatibilityPatches(Action<string> addStartupWarning, ref bool installed)
     {

@@ -10,8 +10,6 @@ internal static class SettingsStartup
 {
     private static bool _installAttempted;
 
-    internal static bool InstallAttempted => _installAttempted;
-
     internal static void InstallHarmonyPatches(HarmonySupportSnapshot support, Action<string> warning)
     {
         if (_installAttempted)
