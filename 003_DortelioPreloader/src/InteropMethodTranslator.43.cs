@@ -230,6 +230,11 @@ internal sealed partial class InteropMethodTranslator {
     private struct ReferenceFlowAnalyzer {
         internal IList<CilInstruction> code;
         internal HashSet<CilInstruction> boundaries;
+
+        internal ReferenceFlowAnalyzer(IList<CilInstruction> code) {
+            this.code = code;
+            boundaries = new(ReferenceEqualityComparer.Instance);
+        }
     }
 
     private struct Located {
@@ -245,6 +250,12 @@ internal sealed partial class InteropMethodTranslator {
         internal List<CilInstruction> source;
         internal HashSet<CilInstruction> entries;
         internal List<(int From, int To)> edges;
+
+        internal TryGraph(List<CilInstruction> source) {
+            this.source = source;
+            entries = new(ReferenceEqualityComparer.Instance);
+            edges = new();
+        }
     }
 
     private struct LinearScanner {
@@ -261,6 +272,8 @@ internal sealed partial class InteropMethodTranslator {
 
     private struct ScopedTypeInterpreter {
         internal MethodSpecification? specification;
+
+        internal ScopedTypeInterpreter(MethodSpecification? specification) => this.specification = specification;
     }
 
     private struct ReferenceFailureState {
