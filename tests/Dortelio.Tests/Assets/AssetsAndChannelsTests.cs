@@ -1,5 +1,6 @@
 using Dortelio.Sons;
 using Dortelio.Tests.Loader;
+using Dortelio.Tests.World;
 
 namespace Dortelio.Tests.Assets;
 
@@ -52,9 +53,7 @@ public sealed class AssetsAndChannelsTests
         Sons.Assets.Initialize();
 
         AssetLoadResult? offThread = null;
-        var other = new Thread(() => Sons.Assets.TryBeginLoadAudioClip(ModId, "music.bank", out offThread));
-        other.Start();
-        other.Join();
+        PlacementTests.OnOtherThread(() => Sons.Assets.TryBeginLoadAudioClip(ModId, "music.bank", out offThread));
         Assert.Contains("initialized Unity lifecycle thread", offThread!.Detail);
 
         Assert.False(Sons.Assets.TryBeginLoadAudioClip(ModId, "sfx/none.wav", out AssetLoadResult missing));

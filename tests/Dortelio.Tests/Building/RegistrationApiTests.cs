@@ -1,5 +1,6 @@
 using Dortelio.Sons;
 using Dortelio.Tests.Loader;
+using Dortelio.Tests.World;
 
 namespace Dortelio.Tests.Building;
 
@@ -71,9 +72,7 @@ public sealed class RegistrationApiTests
             ModuleStorage.RegisterContainer("tests.mod", "box-" + index);
         Assert.Throws<InvalidOperationException>(() => ModuleStorage.RegisterContainer("tests.mod", "one-too-many"));
         string offThread = "";
-        var other = new Thread(() => ModuleStorage.TryOpen("tests.mod", "box-0", out _, out offThread));
-        other.Start();
-        other.Join();
+        PlacementTests.OnOtherThread(() => ModuleStorage.TryOpen("tests.mod", "box-0", out _, out offThread));
         Assert.Equal("Module inventory registration requires the initialized Unity thread.", offThread);
 
         // A load stages the saved containers; the next save writes them back unchanged.

@@ -21,9 +21,7 @@ public sealed class InventoryEnforcementTests
         Assert.False(GameBuild.IsRecognized);
         // Harmony support reads as safe, so only the build check stands between the installers
         // and the game; they run in the order RuntimeEntryPoint calls them, twice.
-        var support = new HarmonySupportSnapshot(null, "", "", "", "", null,
-            Array.Empty<HarmonyDependencySnapshot>(), true, true, true, true, false, false, false,
-            "test", Array.Empty<string>());
+        var support = Dortelio.Tests.World.PlacementTests.Safe;
         var warnings = new List<string>();
         for (var pass = 0; pass < 2; pass++)
         {

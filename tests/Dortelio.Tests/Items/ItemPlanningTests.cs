@@ -16,12 +16,7 @@ public sealed class ItemPlanningTests
     [Fact]
     public void AModLoadedFromTheStartPlansAGoodAndARefusedItemAndReadsTheCountsBack()
     {
-        using var run = new GameRun(interop: true);
-        string mod = Path.Combine(run.Game.Root, "Dortelio", "Mods", "good");
-        Directory.CreateDirectory(mod);
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "NativeModFixture.dll"), Path.Combine(mod, "NativeModFixture.dll"));
-        File.WriteAllText(Path.Combine(mod, "openacai.mod.json"), """{"id":"fixture.good","version":"1.0.0","assembly":"NativeModFixture","entryType":"NativeModFixture.Mod","entryMethod":"Boot","lifecycle":"Load,Enable","lifecycleMethods":"Load=Load,Enable=Enable"}""");
-        run.Start();
+        using var run = new GameRun(interop: true).WithFixtures().Start();
 
         Assert.Equal(0, run.ExitCode);
         // The stand-in game loads no item database, so the good plan waits on the catalog.
@@ -29,7 +24,7 @@ public sealed class ItemPlanningTests
             "refused: False CHECK item-key-too-long\n" +
             "counts: 2 1 1\n" +
             "last: CustomItem CHECK item-key-too-long fixture.good 990002 116\n",
-            File.ReadAllText(Path.Combine(mod, "items.log")));
+            File.ReadAllText(Path.Combine(run.ModFolder, "items.log")));
     }
 
     [Theory]

@@ -18,9 +18,7 @@ public sealed class ConfigEditorTests : IDisposable
     [Fact]
     public void FriendlyEditIsSavedIntoTheFileAndLeavesTheEditorClean()
     {
-        string path = Write("speed.cfg", "[General]\nSpeed = 1\nName = fast\n");
-        MenuState.OpenConfig(Entry(path), 64 * 1024);
-        ConfigSettingSnapshot speed = MenuState.FriendlySettings.Single(setting => setting.Key == "Speed");
+        ConfigSettingSnapshot speed = OpenSpeed("[General]\nSpeed = 1\nName = fast\n", out string path);
 
         MenuState.SetFriendlyDraft(speed, "2");
         Assert.True(MenuState.IsConfigDirty);
@@ -35,9 +33,7 @@ public sealed class ConfigEditorTests : IDisposable
     [Fact]
     public void TypingTheOldValueBackOrRevertingDropsTheEdit()
     {
-        string path = Write("speed.cfg", "[General]\nSpeed = 1\n");
-        MenuState.OpenConfig(Entry(path), 64 * 1024);
-        ConfigSettingSnapshot speed = MenuState.FriendlySettings.Single(setting => setting.Key == "Speed");
+        ConfigSettingSnapshot speed = OpenSpeed("[General]\nSpeed = 1\n", out _);
 
         MenuState.SetFriendlyDraft(speed, "5");
         MenuState.SetFriendlyDraft(speed, "1");
@@ -63,11 +59,13 @@ public sealed class ConfigEditorTests : IDisposable
         Assert.False(File.Exists(Path.Combine(_folder, "missing.cfg")));
     }
 
-    private string Write(string name, string text)
+    /// <summary>Writes speed.cfg, opens it in the editor and hands back its Speed setting.</summary>
+    private ConfigSettingSnapshot OpenSpeed(string text, out string path)
     {
-        string path = Path.Combine(_folder, name);
+        path = Path.Combine(_folder, "speed.cfg");
         File.WriteAllText(path, text);
-        return path;
+        MenuState.OpenConfig(Entry(path), 64 * 1024);
+        return MenuState.FriendlySettings.Single(setting => setting.Key == "Speed");
     }
 
     private static ModInventoryEntry Entry(string configPath) => new()

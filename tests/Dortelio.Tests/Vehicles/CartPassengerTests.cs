@@ -43,9 +43,7 @@ public sealed class CartPassengerTests
 
         // Any other thread is turned away at the entry with the call's own default detail.
         string offApply = "", offComplete = "";
-        var other = new Thread(() => (offApply, offComplete) = (Apply(), Complete()));
-        other.Start();
-        other.Join();
+        PlacementTests.OnOtherThread(() => (offApply, offComplete) = (Apply(), Complete()));
         Assert.Equal("An active migrated passenger and its exact received exit are required.", offApply);
         Assert.Equal("Wait for the exact native passenger continuation to finish.", offComplete);
     }

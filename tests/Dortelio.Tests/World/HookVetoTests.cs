@@ -4,12 +4,8 @@ using Dortelio.Sons;
 using HarmonyLib;
 using Endnight.Synchronization;
 using Sons.Ai.Vail;
-using Sons.Characters;
-using Sons.Characters.VailWorldEventData;
 using Sons.Inventory;
 using Sons.Multiplayer;
-using Sons.Weapon;
-using BoxCollider = UnityEngine.BoxCollider;
 using GameObject = UnityEngine.GameObject;
 using Priority = HarmonyLib.Priority;
 
@@ -136,25 +132,6 @@ public sealed class HookVetoTests
                 try { new GameObject("CombatLostSightOfEnemy").AddComponent<Group>().TryRunThought(thought, actor, false, false); }
                 finally { VailActorManager._instance = manager; GC.KeepAlive(lastSeen); }
             }),
-        ["npc search parties"] = new(AccessTools.Method(typeof(VailWorldEvents), nameof(VailWorldEvents.RunEvent)),
-            see => Veto<NpcPartyRequest>(h => ServerNpcParties.Considering += h, h => ServerNpcParties.Considering -= h, see, r => r.TryDefer()),
-            () =>
-            {
-                var (simulation, party) = (VailWorldSimulation._instance, new SearchPartyEvent());
-                VailWorldSimulation._instance = new GameObject("simulation").AddComponent<VailWorldSimulation>();
-                var events = new GameObject("events").AddComponent<VailWorldEvents>();
-                events._queuedEvents = new() { new VailWorldEvents.QueuedEvent { _event = new EventBase(party.Pointer) } };
-                try { events.Update(); }
-                finally { VailWorldSimulation._instance = simulation; GC.KeepAlive(party); }
-            }),
-        ["npc melee impacts"] = new(AccessTools.Method(typeof(DamageNode), nameof(DamageNode.OnImpact)),
-            see => Veto<MeleeImpactRequest>(h => ServerMeleeImpacts.Receiving += h, h => ServerMeleeImpacts.Receiving -= h, see, r => r.Reject()),
-            () =>
-            {
-                var limb = new GameObject("limb").AddComponent<BoxCollider>();
-                limb.gameObject.AddComponent<DamageNode>();
-                new GameObject("weapon").AddComponent<global::Sons.Gameplay.MeleeWeapon>().OnTriggerEnter(limb);
-            }),
         ["construction authority"] = new(Dispatch, _ => () => { },
             () => EventDispatcher.Dispatch(new FreeFormStructureCreated { RaisedBy = new BoltConnection() })),
     };
@@ -217,18 +194,11 @@ public sealed class HookVetoTests
         Assert.Equal("seen 1, game ran False", Vetoed(family));
     }
 
-    /// <summary>
-    /// The NPC families are reached from the game's own AI and world logic: a deferred search leaves its
-    /// thought unrun; the search-party and melee hooks read the current world record before their
-    /// handlers, and world records are not kept without the save lifecycle's world start or load.
-    /// </summary>
-    [Theory]
-    [InlineData("npc searches", "seen 1, game ran ")]
-    [InlineData("npc search parties", "seen 0, game ran True")]
-    [InlineData("npc melee impacts", "seen 0, game ran True")]
-    public void AVetoHandlerOfAnNpcFamilySeesItsRequestAsFarAsTheWorldRecordsLetIt(string family, string outcome)
+    /// <summary>The NPC search family is reached from the game's own AI: a deferred search leaves its thought unrun.</summary>
+    [Fact]
+    public void AVetoHandlerOfTheNpcSearchFamilyDefersTheSearchAndTheThoughtIsNotRun()
     {
-        Assert.Equal(outcome, Vetoed(family));
+        Assert.Equal("seen 1, game ran ", Vetoed("npc searches"));
     }
 
     [Theory]

@@ -32,10 +32,14 @@ public sealed class PlacementTests
         new Harmony("sonssdk_harmony").Patch(AccessTools.Method(type, "OnEvent", [eventType]),
             prefix: new HarmonyMethod(typeof(PlacementTests), nameof(Observe)) { priority = Priority.Last });
 
-    /// <summary>The loader start's part for placement, run on the game thread as the test process loads.</summary>
+    /// <summary>
+    /// The loader start's part for placement and the world locator reads, run on the game thread as the
+    /// test process loads.
+    /// </summary>
     internal static void InstallOnGameThread()
     {
         ServerWorld.Initialize();
+        WorldLocatorReads.Initialize();
         ServerFreeForm.InstallHarmonyPatches(Safe, Warnings.Add);
         ServerFreeForm.InstallHarmonyPatches(null!, Warnings.Add);
         ServerWorldPlacements.InstallHarmonyPatches(Safe, Warnings.Add);
@@ -45,7 +49,7 @@ public sealed class PlacementTests
         ObserveReceiver(typeof(CoopServerCallbacks), typeof(DropVailActorEvent));
     }
 
-    private static void OnOtherThread(Action action)
+    internal static void OnOtherThread(Action action)
     {
         var other = new Thread(() => action());
         other.Start();
@@ -195,7 +199,7 @@ public sealed class PlacementTests
 
 /// <summary>
 /// One thread stands for the game's main thread for the whole test process: the loader start's
-/// placement install and the client enrollment take it as their owner. The install is queued as the
+/// placement install, the world locator reads and the client enrollment take it as their owner. The install is queued as the
 /// test process loads this assembly, before any test can claim those owners on its own thread.
 /// </summary>
 internal static class GameThread

@@ -46,13 +46,11 @@ public sealed class ServerWorldTests
         // The first thread to initialise owns the world; a thread started afterwards never does.
         ServerWorld.Initialize();
         NativeRangeResult position = null!, structure = null!;
-        var other = new Thread(() =>
+        PlacementTests.OnOtherThread(() =>
         {
             position = ServerWorld.ValidatePositionRange(null!, Steam, new(1f, 2f, 3f), 10);
             structure = ServerWorld.ValidateStructureHitRange(null!, Steam, 42UL, 5f);
         });
-        other.Start();
-        other.Join();
 
         Assert.Equal(NativeRangeStatus.WrongThread, position.Status);
         Assert.Equal(NativeRangeStatus.WrongThread, structure.Status);

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using Dortelio.Sons;
 using Sons.TerrainDetail;
 using UnityEngine;
@@ -9,7 +8,7 @@ namespace Dortelio.Tests.World;
 /// A world locator is read by its Guid through the first commit's WorldLocatorReads: the registered
 /// locator's state and position from the manager's holders, and the recorded and unapplied states from
 /// the save tables, all under the canonical 12-byte id. Reads are confined to the thread that initialised
-/// them, so every read here runs on one owner thread.
+/// them, so every read here runs on the test process's game thread.
 /// </summary>
 [Collection(ProcessCollection.Name)]
 public sealed class WorldLocatorReadsTests
@@ -19,7 +18,7 @@ public sealed class WorldLocatorReadsTests
     [Fact]
     public void ARegisteredLocatorReadsItsStatesAndPositionUnderTheCanonicalId()
     {
-        var (snapshot, status, manager) = OwnerThread.Run(() =>
+        var (snapshot, status, manager) = GameThread.Run(() =>
         {
             var manager = Manager(out var saveData);
             var id = WorldLocatorReads.CreateLookupId(Tree, out _);
@@ -45,7 +44,7 @@ public sealed class WorldLocatorReadsTests
     [Fact]
     public void IdsThatDifferOnlyInTheirLastFourBytesReadTheSameLocator()
     {
-        var (first, second) = OwnerThread.Run(() =>
+        var (first, second) = GameThread.Run(() =>
         {
             var manager = Manager(out var saveData);
             saveData._states[WorldLocatorReads.CreateLookupId(Tree, out _)] = Game(WorldLocatorState.Cleared);
@@ -63,7 +62,7 @@ public sealed class WorldLocatorReadsTests
     [Fact]
     public void AnUnknownLocatorIsASuccessfulReadThatObservesNothing()
     {
-        var (snapshot, status) = OwnerThread.Run(() =>
+        var (snapshot, status) = GameThread.Run(() =>
         {
             var manager = Manager(out _);
             WorldLocatorReads.TryRead(Guid.NewGuid(), out var snapshot, out var status);
@@ -79,7 +78,7 @@ public sealed class WorldLocatorReadsTests
     [Fact]
     public void AHolderWhoseLocatorReportsAnotherIdIsUnavailable()
     {
-        var (snapshot, status) = OwnerThread.Run(() =>
+        var (snapshot, status) = GameThread.Run(() =>
         {
             var manager = Manager(out _);
             var id = WorldLocatorReads.CreateLookupId(Tree, out _);
@@ -97,7 +96,7 @@ public sealed class WorldLocatorReadsTests
     [Fact]
     public void MissingManagerOrSaveTablesAreReportedBeforeAnyLookup()
     {
-        var (noManager, noTables) = OwnerThread.Run(() =>
+        var (noManager, noTables) = GameThread.Run(() =>
         {
             WorldObjectLocatorManager._instance = null;
             WorldLocatorReads.TryRead(Tree, out _, out var noManager);
@@ -115,7 +114,7 @@ public sealed class WorldLocatorReadsTests
     [Fact]
     public void ReadsOffTheOwnerThreadAreRefused()
     {
-        OwnerThread.Run(() => 0);
+        GameThread.Run(() => 0);
 
         Assert.False(WorldLocatorReads.TryRead(Tree, out var snapshot, out var status));
         Assert.Equal(WorldLocatorReadStatus.WrongThread, status);
@@ -146,34 +145,5 @@ public sealed class WorldLocatorReadsTests
         holder._locator = new WorldObjectLocator { UniqueId = id, Position = position, _state = state };
         WorldObjectLocatorManager._locatorHolders[id] = holder;
         return holder;
-    }
-
-    /// <summary>One thread for every read, started once; WorldLocatorReads takes it as its owner.</summary>
-    private static class OwnerThread
-    {
-        private static readonly BlockingCollection<Action> Work = Start();
-
-        internal static T Run<T>(Func<T> body)
-        {
-            var done = new TaskCompletionSource<T>();
-            Work.Add(() =>
-            {
-                try { done.SetResult(body()); }
-                catch (Exception error) { done.SetException(error); }
-            });
-            return done.Task.GetAwaiter().GetResult();
-        }
-
-        private static BlockingCollection<Action> Start()
-        {
-            var work = new BlockingCollection<Action>();
-            var thread = new Thread(() =>
-            {
-                WorldLocatorReads.Initialize();
-                foreach (var item in work.GetConsumingEnumerable()) item();
-            }) { IsBackground = true, Name = "World locator owner" };
-            thread.Start();
-            return work;
-        }
     }
 }
