@@ -4,6 +4,5 @@ public partial class CraftingResultLayoutItemGroup : global::LayoutItemGroup<glo
 {
     public CraftingResultLayoutItemGroup(nint pointer) : base(pointer) { }
     public CraftingResultLayoutItemGroup() : base(global::System.IntPtr.Zero) { }
-    public global::Il2CppSystem.Collections.Generic.List<global::CraftingResultLayoutItem> _layoutItems;
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryAddItem(global::Sons.Inventory.ItemInstance arg0, int arg1, int arg2) {  return default!; }
 }

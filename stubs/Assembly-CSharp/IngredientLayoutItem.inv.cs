@@ -1,7 +1,6 @@
-// Stand-in for Assembly-CSharp (IngredientLayoutItem): the instance an ingredient layout entry shows.
+// Stand-in for Assembly-CSharp (IngredientLayoutItem): setting the instance an ingredient layout entry shows (LayoutItem holds it).
 #nullable disable
 public partial class IngredientLayoutItem
 {
-    public global::Sons.Inventory.ItemInstance ItemInstance { get; set; }
     public void SetItemInstance(global::Sons.Inventory.ItemInstance instance) => ItemInstance = instance;
 }

@@ -5,6 +5,4 @@ public partial class ItemRemoveFromPlayer : global::Bolt.Event
     public ItemRemoveFromPlayer(nint pointer) : base(pointer) { }
     public ItemRemoveFromPlayer() : base(global::System.IntPtr.Zero) { }
     public int ItemId { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send() {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FreeStorage() {  }
 }
