@@ -9,7 +9,7 @@ namespace Sons.Environment
         public static bool _networkManaged;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static object GetTimeOfDayDelta() {  return default!; }
         public global::TimeOfDay _timeOfDay;
-        private static object _lock;
+        public static object _lock;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool MatchesLock(object arg0) => Equals(_lock, arg0);
         /// <summary>Sets the clock to the given day (negative: the current one) and time (negative milliseconds: none).</summary>
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static bool SetDirect(int arg0, int arg1, int arg2, int arg3, int arg4, bool arg5, float arg6, object arg7, bool arg8)

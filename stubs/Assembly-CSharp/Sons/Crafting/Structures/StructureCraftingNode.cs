@@ -10,7 +10,7 @@ namespace Sons.Crafting.Structures
         public global::Il2CppSystem.Collections.Generic.List<global::Sons.Crafting.Structures.StructureCraftingNode.CraftingIngredientLink> _craftingIngredientLinks;
         public bool _pendingDestroy;
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool IsStructureComplete() {  return default!; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.BoxCollider> GetColliders() {  return default!; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Il2CppSystem.Collections.Generic.List<global::UnityEngine.BoxCollider> GetColliders() {  return _colliders; }
         public bool _isActive;
         public bool _hasRuntimeIngredients;
         public global::BoltEntity entity;
