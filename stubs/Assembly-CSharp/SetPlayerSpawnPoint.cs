@@ -7,6 +7,4 @@ public partial class SetPlayerSpawnPoint : global::Bolt.Event
     public global::UnityEngine.Vector3 Position { get; set; }
     public global::UnityEngine.Quaternion Rotation { get; set; }
     public int Race { get; set; }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void Send() {  }
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void FreeStorage() {  }
 }
