@@ -142,7 +142,10 @@ internal static class MenuState
         }
         else if (string.Equals(filterProviderId, "openacai.menu.mods.issues", StringComparison.OrdinalIgnoreCase))
         {
-            filtered = entries.Where(entry => !string.IsNullOrWhiteSpace(entry.IssueCode));
+            // A discovery problem, or a recorded load that failed.
+            IReadOnlyList<HostModLoad> loads = HostMods.LoadResults;
+            filtered = entries.Where(entry => !string.IsNullOrWhiteSpace(entry.IssueCode)
+                || HostMods.LatestLoad(loads, entry.Id, entry.LoaderType, entry.AssemblyPath)?.Status == "failed");
         }
         else if (
             string.Equals(filterProviderId, "openacai.menu.mods.credits", StringComparison.OrdinalIgnoreCase) ||

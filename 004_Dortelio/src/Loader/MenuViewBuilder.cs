@@ -245,11 +245,7 @@ internal static class MenuViewBuilder
         providers ??= [];
         ModInventoryEntry[] entries = inventory?.Entries ?? [];
         ModInventorySummary? summary = inventory?.Summary;
-        IReadOnlyList<HostModLoad> loads = HostMods.LoadResults;
-        // A discovery problem, or a recorded load that failed.
-        ModInventoryEntry[] issues = entries
-            .Where(entry => !string.IsNullOrWhiteSpace(entry.IssueCode)
-                || HostMods.LatestLoad(loads, entry.Id, entry.LoaderType, entry.AssemblyPath)?.Status == "failed")
+        ModInventoryEntry[] issues = MenuState.FilterEntries(entries, FilterChips[5])
             .OrderBy(entry => entry.DisplayName, StringComparer.OrdinalIgnoreCase)
             .ToArray();
         // These indexes follow the FilterChips order: 0 all, 1 Dortelio-native, 4 libraries, 5
@@ -1083,10 +1079,13 @@ internal static class MenuViewBuilder
 
     private static MenuRow ModRow(ModInventoryEntry entry, bool showHosted)
     {
-        MenuTone tone = MenuText.EntryTone(entry);
+        // A recorded load that failed shows FAILED and its error, in the tone an issue gets.
+        HostModLoad? failed = HostMods.LatestLoad(HostMods.LoadResults, entry.Id, entry.LoaderType, entry.AssemblyPath);
+        if (failed?.Status != "failed") failed = null;
+        MenuTone tone = failed is null ? MenuText.EntryTone(entry) : MenuTone.Warn;
         // With showHosted false, an Info-tone status is blanked. The home issue list passes true
         // and "last visited" passes false.
-        string status = !showHosted && tone == MenuTone.Info ? "" :
+        string status = failed is not null ? "FAILED" : !showHosted && tone == MenuTone.Info ? "" :
             MenuText.NotableStatus(MenuText.StatusText(entry));
         return new MenuRow
         {
@@ -1096,7 +1095,7 @@ internal static class MenuViewBuilder
             Value = MenuText.VersionText(entry),
             Status = status,
             Tone = tone,
-            Detail = MenuText.DetailText(entry),
+            Detail = failed?.Error ?? MenuText.DetailText(entry),
             Tooltip = $"{entry.DisplayName} - {MenuText.TypeText(entry)}",
             Control = new MenuControl
             {

@@ -145,7 +145,7 @@ internal static class MenuText
 
         ModInventoryEntry[] entries = inventory.Entries ?? Array.Empty<ModInventoryEntry>();
         int libraries = entries.Count(entry => ModLoaderTypes.IsLibrary(entry.LoaderType));
-        int issues = entries.Count(entry => !string.IsNullOrWhiteSpace(entry.IssueCode));
+        int issues = MenuState.FilterEntries(entries, MenuViewBuilder.FilterChips[5]).Length;
         return prefix + "  |  " +
             Counted(entries.Length - libraries, "mod", "mods") + ", " +
             Counted(libraries, "library", "libraries") + ", " +

@@ -32,7 +32,7 @@ public sealed class ModsMenuHotkeyTests
     }
 
     /// <summary>A new frame in which the key goes down, and the menu's update of that frame.</summary>
-    private static void Press(KeyCode key)
+    internal static void Press(KeyCode key)
     {
         PlayerLoopHost.Frame(1f / 60f);
         Input.SetKey(key, true);
