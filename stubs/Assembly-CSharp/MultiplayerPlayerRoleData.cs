@@ -3,7 +3,7 @@
 public partial class MultiplayerPlayerRoleData : global::Il2CppSystem.Object
 {
     public MultiplayerPlayerRoleData(nint pointer) : base(pointer) { }
-    public MultiplayerPlayerRoleData() : base(global::System.IntPtr.Zero) { }
+    public MultiplayerPlayerRoleData() : base() { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public bool TryGetData(ulong arg0, out global::MultiplayerPlayerRoleData.PlayerData arg1) { arg1 = null; foreach (var record in _players) if (record._playerSteamId == arg0) { arg1 = record; return true; } return false; }
     public global::Il2CppSystem.Collections.Generic.List<global::MultiplayerPlayerRoleData.PlayerData> _players = new();
 }

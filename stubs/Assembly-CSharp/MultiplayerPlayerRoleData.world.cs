@@ -5,7 +5,7 @@ public partial class MultiplayerPlayerRoleData
     public partial class PlayerData : global::Il2CppSystem.Object
     {
         public PlayerData(nint pointer) : base(pointer) { }
-        public PlayerData() : base(global::System.IntPtr.Zero) { }
+        public PlayerData() : base() { }
         public ulong _playerSteamId;
         public global::Sons.Multiplayer.PlayerRoles _playerRole;
     }

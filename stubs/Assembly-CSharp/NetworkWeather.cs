@@ -3,6 +3,6 @@
 public partial class NetworkWeather : global::Bolt.EntityBehaviour<global::Sons.Interfaces.IWeatherState>
 {
     public NetworkWeather(nint pointer) : base(pointer) { }
-    public NetworkWeather() : base(global::System.IntPtr.Zero) { }
+    public NetworkWeather() : base() { }
     public bool _isServer;
 }

@@ -30,6 +30,7 @@ public static partial class GamePlay
         // The game's scenes hold the game's objects: they come to exist as each scene loads.
         PropertyInfo content = sceneManager.GetProperty("SceneContent")!;
         content.SetValue(null, EngineType("Assembly-CSharp", "Sons.Loading+SonsSceneManager").GetMethod("LoadContent")!.CreateDelegate(content.PropertyType));
+        StartAudio();
         NativeSceneChange();
         Call(sceneManager, "LoadScene", Scenes[0]);
         object active = Call(sceneManager, "GetActiveScene")!;
@@ -63,8 +64,9 @@ public static partial class GamePlay
 
     /// <summary>
     /// The dedicated server hosts its world, as the game's server does: Bolt runs as the server, the
-    /// main scene loads with its clock (replicated by an owned network receiver), weather, save
-    /// manager and autosave, and the world's save folder is set up. Returns the save manager.
+    /// main scene loads with its clock (replicated by an owned network receiver), weather (clouds,
+    /// rain types, seasons, an owned publisher), players' roles, save manager and autosave, the
+    /// world's setup (a multiplayer save) and its save folder. Returns the save manager.
     /// </summary>
     private static object HostWorld(Type sceneManager, Type loop)
     {
@@ -91,13 +93,39 @@ public static partial class GamePlay
         connections.GetType().GetMethod("Add")!.Invoke(connections, new[] { receiver });
         clock.GetType().GetField("_connections")!.SetValue(null, connections);
 
+        // The weather with its cloud manager, rain types and the start time of its last rain (none yet), the seasons, and the weather replicated by
+        // an owned server publisher (the wind manager's receiver).
         object weather = NewObject("Weather", "TheForest.World.WeatherSystem");
         weather.GetType().GetProperty("Instance")!.SetValue(null, weather);
+        SetField(weather, "_cloudManager", AddComponent(weather, "UnityEngine.CoreModule", "UnityEngine.MonoBehaviour"));
+        SetField(weather, "_rainStartTime", Activator.CreateInstance(EngineType("Assembly-CSharp", "TimeOfDay")));
+        weather.GetType().GetField("_rainTypesCache")!.SetValue(null, Activator.CreateInstance(EngineType("UnityEngine.CoreModule", "UnityEngine.ScriptableObject")));
+        object seasons = NewObject("Seasons", "Sons.Atmosphere.SeasonsManager");
+        seasons.GetType().GetProperty("Instance")!.SetValue(null, seasons);
+        object publisher = AddComponent(weather, "Assembly-CSharp", "NetworkWeather");
+        object weatherEntity = AddComponent(publisher, "bolt", "BoltEntity");
+        SetField(weatherEntity, "isAttached", true);
+        SetField(weatherEntity, "isOwner", true);
+        SetField(publisher, "entity", weatherEntity);
+        SetField(publisher, "_isServer", true);
+        publisher.GetType().BaseType!.GetField("state", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)!
+            .SetValue(publisher, Activator.CreateInstance(EngineType("Assembly-CSharp", "Sons.Interfaces.IWeatherState")));
+        object receivers = Activator.CreateInstance(connections.GetType())!;
+        receivers.GetType().GetMethod("Add")!.Invoke(receivers, new[] { publisher });
+        EngineType("Assembly-CSharp", "Sons.Atmosphere.WindManager").GetProperty("Receivers")!.SetValue(null, receivers);
+
+        // The players' roles the server keeps (none stored yet), and the world's setup: a multiplayer save, no cheats.
+        object roles = NewObject("PlayerRoles", "MultiplayerPlayerRoles");
+        SetField(roles, "_playerRoleData", Activator.CreateInstance(EngineType("Assembly-CSharp", "MultiplayerPlayerRoleData")));
+        Type setup = EngineType("Assembly-CSharp", "Sons.Gameplay.GameSetup.GameSetupManager");
+        object multiplayer = Enum.Parse(EngineType("Assembly-CSharp", "Sons.Save.SaveGameType"), "Multiplayer");
+        setup.GetField("WorldSaveGameType")!.SetValue(null, multiplayer);
+        setup.GetField("WorldMultiplayerCheats")!.SetValue(null, false);
 
         object saves = NewObject("SaveGameManager", "Sons.Save.SaveGameManager");
         SetField(saves, "_saveDirectory", Path.Combine(Environment.CurrentDirectory, "Saves", "Multiplayer", "1"));
         saves.GetType().GetField("_setupSavePaths")!.SetValue(null, true);
-        saves.GetType().GetField("_activeSaveGameType")!.SetValue(null, Enum.Parse(EngineType("Assembly-CSharp", "Sons.Save.SaveGameType"), "Multiplayer"));
+        saves.GetType().GetField("_activeSaveGameType")!.SetValue(null, multiplayer);
         object autosave = AddComponent(saves, "Assembly-CSharp", "DedicatedServerAutosave");
         SetField(autosave, "_timer", Activator.CreateInstance(EngineType("Il2Cppmscorlib", "Il2CppSystem.Object")));
         Call(loop, "Frame", FrameTime);

@@ -10,5 +10,7 @@ namespace FMOD
         ERR_UNINITIALIZED,
         ERR_STUDIO_UNINITIALIZED,
         ERR_NOTREADY,
+        ERR_FILE_NOTFOUND,
+        ERR_FORMAT,
     }
 }

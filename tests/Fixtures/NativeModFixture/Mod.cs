@@ -27,6 +27,7 @@ public static class Mod
             $"counts: {state.PlanRequestCount} {state.AcceptedPlanCount} {state.RejectedPlanCount}\n" +
             $"last: {state.LastPlanKind} {state.LastPlanStatus} {state.LastPlanReason} {state.LastPlanModId} {state.LastPlanItemId} {state.LastPlanItemKey.Length}\n");
         GameRuntime.SceneChanged += OnSceneChanged;
+        GameRuntime.SceneChanged += Audio.OnSceneChanged;
     }
 
     private static void OnSceneChanged(SceneEvent scene)
@@ -36,6 +37,7 @@ public static class Mod
         ServerTimeStatus good = ServerTime.SetTimeOfDay(18, 30);
         string clock = EnvironmentReads.TryReadClock(out ClockSnapshot? snapshot, out EnvironmentReadStatus read) ? snapshot!.GameTime.ToString() : read.ToString();
         Write("world.log", $"time 25:00: {bad}\ntime 18:30: {good}\nclock: {clock}\nsave: {ServerSaves.RequestConfiguredAutosave()}\n");
+        WorldRules.Run();
     }
 
     private static void Record(string hook) => Write("hooks.log", hook + "\n");

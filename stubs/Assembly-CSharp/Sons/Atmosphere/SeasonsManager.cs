@@ -5,7 +5,7 @@ namespace Sons.Atmosphere
     public partial class SeasonsManager : global::UnityEngine.MonoBehaviour
     {
         public SeasonsManager(nint pointer) : base(pointer) { }
-        public SeasonsManager() : base(global::System.IntPtr.Zero) { }
+        public SeasonsManager() : base() { }
         public static global::Sons.Atmosphere.SeasonsManager _Instance_k__BackingField;
         public object _activeSeason;
         public global::SeasonProperties _springProperties;

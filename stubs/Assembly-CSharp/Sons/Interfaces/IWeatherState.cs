@@ -5,6 +5,6 @@ namespace Sons.Interfaces
     public partial class IWeatherState : global::Il2CppSystem.Object
     {
         public IWeatherState(nint pointer) : base(pointer) { }
-        public IWeatherState() : base(global::System.IntPtr.Zero) { }
+        public IWeatherState() : base() { }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Assembly-CSharp (TheForest.World.WeatherSystem): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (TheForest.World.WeatherSystem): only the members Dortelio calls; plain fields (the cloud state and rain type behind their properties), a forced rain rolled; no game logic.
 #nullable disable
 namespace TheForest.World
 {
@@ -7,14 +7,15 @@ namespace TheForest.World
         public WeatherSystem(nint pointer) : base(pointer) { }
         public WeatherSystem() : base() { }
         public static global::TheForest.World.WeatherSystem Instance { get; set; }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ForceRain(int arg0) {  }
-        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::UnityEngine.Object GetRainTypes() {  return default!; }
+        /// <summary>Rain of the forced type is rolled and clouds grow toward it; the clear type (0) leaves the sky idle.</summary>
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void ForceRain(int arg0) { RainDiceRoll = arg0; _cloudState = arg0 == 0 ? 0 : 1; }
+        [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static global::UnityEngine.Object GetRainTypes() => _rainTypesCache;
         public global::Il2CppSystem.Collections.Generic.List<global::TheForest.World.WeatherSystemWetnessOverride> _wetnessOverrides;
         public float _wetnessCurrent;
         public int _cloudState;
         public bool _isSnowing;
         public global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<float> _rainIntensities;
-        public object _currentRainType;
+        public int _currentRainType;
         public static global::UnityEngine.Object _rainTypesCache;
         public float _triggerSnowAtDepth;
         public bool _rainBlocked;
@@ -31,8 +32,8 @@ namespace TheForest.World
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StopRaining() {  }
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void CheckForRainToSnow() {  }
         public bool IsSnowing { get => _isSnowing; [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] set => _isSnowing = value; }
-        public object CurrentRainType { get; set; }
-        public object CloudStateValue { get; set; }
+        public int CurrentRainType { get => _currentRainType; set => _currentRainType = value; }
+        public int CloudStateValue { get => _cloudState; set => _cloudState = value; }
         public partial class RainType : global::Il2CppSystem.Object
         {
             public RainType(nint pointer) : base(pointer) { }

@@ -4,6 +4,10 @@ namespace FMOD.Studio
 {
     public enum LOADING_STATE
     {
+        UNLOADING,
+        UNLOADED,
+        LOADING,
         LOADED,
+        ERROR,
     }
 }
