@@ -1,4 +1,4 @@
-// Stand-in for Assembly-CSharp (MultiplayerPlayerRoles): only the members Dortelio calls; a role set or cleared changes the record in the role data; no game logic.
+// Stand-in for Assembly-CSharp (MultiplayerPlayerRoles): only the members Dortelio calls; the roles singleton (the first one made); a role set or cleared changes the record in the role data; no game logic.
 #nullable disable
 public partial class MultiplayerPlayerRoles : global::Endnight.Types.SingletonBehaviour<global::MultiplayerPlayerRoles>
 {

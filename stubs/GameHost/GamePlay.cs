@@ -93,8 +93,8 @@ public static partial class GamePlay
         connections.GetType().GetMethod("Add")!.Invoke(connections, new[] { receiver });
         clock.GetType().GetField("_connections")!.SetValue(null, connections);
 
-        // The weather with its cloud manager, rain types and the start time of its last rain (none yet), the seasons, and the weather replicated by
-        // an owned server publisher (the wind manager's receiver).
+        // The weather with its cloud manager, rain types and the start time of its last rain (none yet), the
+        // seasons, and the weather replicated by an owned server publisher (the wind manager's receiver).
         object weather = NewObject("Weather", "TheForest.World.WeatherSystem");
         weather.GetType().GetProperty("Instance")!.SetValue(null, weather);
         SetField(weather, "_cloudManager", AddComponent(weather, "UnityEngine.CoreModule", "UnityEngine.MonoBehaviour"));
