@@ -45,9 +45,12 @@ public sealed partial class GameFolder
     }
 
     /// <summary>
-    /// mscorlib (Object, ValueType, Void, RuntimeTypeHandle, the delegate bases and Action) and UnityEngine.CoreModule
-    /// with UnityEngine.Object (its m_CachedPtr field), the Scene struct and the scene manager whose
-    /// Internal_ActiveSceneChanged(Scene, Scene) the chainloader waits for; each where missing.
+    /// mscorlib (Object, ValueType, Void, RuntimeTypeHandle, the delegate bases and Action, the primitives
+    /// Int32, IntPtr, Byte, Single and Char, String and Exception), UnityEngine.CoreModule with UnityEngine.Object
+    /// (its m_CachedPtr field), the Scene struct, the scene manager whose Internal_ActiveSceneChanged(Scene,
+    /// Scene) the chainloader waits for, the jobs' TransformAccess and Color32, and
+    /// UnityEngine.ParticleSystemModule with NativeParticleData and its nested Array3 and Array4; each where
+    /// missing.
     /// </summary>
     private static void WriteManagedAssemblies(string directory)
     {
@@ -68,16 +71,64 @@ public sealed partial class GameFolder
                 {
                     ImplAttributes = MethodImplAttributes.Runtime | MethodImplAttributes.Managed,
                 });
+            // A primitive holds its one value; IntPtr's is a pointer.
+            TypeDefinition Primitive(string name) =>
+                AddType(module, "System", name, valueType, TypeAttributes.Sealed | TypeAttributes.SequentialLayout);
+            TypeDefinition int32 = Primitive("Int32");
+            int32.Fields.Add(new FieldDefinition("m_value", FieldAttributes.Private, int32));
+            Primitive("IntPtr").Fields.Add(new FieldDefinition("m_value", FieldAttributes.Private, new PointerType(voidType)));
+            TypeDefinition byteType = Primitive("Byte");
+            byteType.Fields.Add(new FieldDefinition("m_value", FieldAttributes.Private, byteType));
+            TypeDefinition single = Primitive("Single");
+            single.Fields.Add(new FieldDefinition("m_value", FieldAttributes.Private, single));
+            TypeDefinition charType = Primitive("Char");
+            charType.Fields.Add(new FieldDefinition("m_value", FieldAttributes.Private, charType));
+            TypeDefinition stringType = AddType(module, "System", "String", objectType, TypeAttributes.Sealed);
+            stringType.Fields.Add(new FieldDefinition("_stringLength", FieldAttributes.Private, int32));
+            stringType.Fields.Add(new FieldDefinition("_firstChar", FieldAttributes.Private, charType));
+            TypeDefinition exception = AddType(module, "System", "Exception", objectType);
+            exception.Fields.Add(new FieldDefinition("_message", FieldAttributes.Assembly, stringType));
+            exception.Methods.Add(Method(".ctor", voidType, MethodAttributes.SpecialName | MethodAttributes.RTSpecialName,
+                objectType.Methods.Single(method => method.IsConstructor)));
             corlib.Write(Path.Combine(directory, "mscorlib.dll"));
+        }
+        AssemblyNameReference corlibName = new("mscorlib", new Version(1, 0, 0, 0));
+        if (!File.Exists(Path.Combine(directory, "UnityEngine.ParticleSystemModule.dll")))
+        {
+            // A particle system's data: its count, then the columns as float and untyped pointers.
+            using AssemblyDefinition particles = NewAssembly("UnityEngine.ParticleSystemModule");
+            ModuleDefinition particleModule = particles.MainModule;
+            particleModule.AssemblyReferences.Add(corlibName);
+            TypeReference valueTypeReference = new("System", "ValueType", particleModule, corlibName);
+            TypeReference floats = new PointerType(particleModule.TypeSystem.Single), untyped = new PointerType(particleModule.TypeSystem.Void);
+            TypeDefinition data = AddType(particleModule, "UnityEngine.ParticleSystemJobs", "NativeParticleData", valueTypeReference,
+                TypeAttributes.Sealed | TypeAttributes.SequentialLayout);
+            TypeDefinition Columns(string name, params string[] axes)
+            {
+                TypeDefinition columns = new("", name, TypeAttributes.NestedPublic | TypeAttributes.Sealed | TypeAttributes.SequentialLayout, valueTypeReference);
+                data.NestedTypes.Add(columns);
+                foreach (string axis in axes) columns.Fields.Add(new FieldDefinition(axis, FieldAttributes.Assembly, floats));
+                return columns;
+            }
+            TypeDefinition array3 = Columns("Array3", "x", "y", "z"), array4 = Columns("Array4", "x", "y", "z", "w");
+            data.Fields.Add(new FieldDefinition("count", FieldAttributes.Assembly, particleModule.TypeSystem.Int32));
+            foreach (string name in new[] { "positions", "velocities", "axisOfRotations", "rotations", "rotationalSpeeds", "sizes" })
+                data.Fields.Add(new FieldDefinition(name, FieldAttributes.Assembly, array3));
+            foreach (string name in new[] { "startColors", "aliveTimePercent", "inverseStartLifetimes", "randomSeeds" })
+                data.Fields.Add(new FieldDefinition(name, FieldAttributes.Assembly, untyped));
+            data.Fields.Add(new FieldDefinition("customData1", FieldAttributes.Assembly, array4));
+            data.Fields.Add(new FieldDefinition("customData2", FieldAttributes.Assembly, array4));
+            data.Fields.Add(new FieldDefinition("meshIndices", FieldAttributes.Assembly, untyped));
+            particles.Write(Path.Combine(directory, "UnityEngine.ParticleSystemModule.dll"));
         }
         if (File.Exists(Path.Combine(directory, "UnityEngine.CoreModule.dll"))) return;
 
         using AssemblyDefinition unity = NewAssembly("UnityEngine.CoreModule");
         ModuleDefinition unityModule = unity.MainModule;
-        AssemblyNameReference corlibName = new("mscorlib", new Version(1, 0, 0, 0));
         unityModule.AssemblyReferences.Add(corlibName);
         TypeReference objectReference = new("System", "Object", unityModule, corlibName);
         TypeReference voidReference = new("System", "Void", unityModule, corlibName, true);
+        TypeReference valueReference = new("System", "ValueType", unityModule, corlibName);
         TypeDefinition engineObject = AddType(unityModule, "UnityEngine", "Object", objectReference);
         engineObject.Methods.Add(Method(".ctor", voidReference, MethodAttributes.SpecialName | MethodAttributes.RTSpecialName,
             new MethodReference(".ctor", voidReference, objectReference) { HasThis = true }));
@@ -89,63 +140,93 @@ public sealed partial class GameFolder
         sceneChanged.Parameters.Add(new ParameterDefinition("previousActiveScene", ParameterAttributes.None, scene));
         sceneChanged.Parameters.Add(new ParameterDefinition("newActiveScene", ParameterAttributes.None, scene));
         AddType(unityModule, "UnityEngine.SceneManagement", "SceneManager", objectReference, TypeAttributes.Sealed).Methods.Add(sceneChanged);
+        TypeDefinition access = AddType(unityModule, "UnityEngine.Jobs", "TransformAccess", valueReference,
+            TypeAttributes.Sealed | TypeAttributes.SequentialLayout);
+        access.Fields.Add(new FieldDefinition("hierarchy", FieldAttributes.Assembly, unityModule.TypeSystem.IntPtr));
+        access.Fields.Add(new FieldDefinition("index", FieldAttributes.Assembly, unityModule.TypeSystem.Int32));
+        // The channels share their storage with one int, as Color32's 4-byte alignment has it.
+        TypeDefinition color = AddType(unityModule, "UnityEngine", "Color32", valueReference, TypeAttributes.Sealed | TypeAttributes.ExplicitLayout);
+        color.Fields.Add(new FieldDefinition("rgba", FieldAttributes.Private, unityModule.TypeSystem.Int32) { Offset = 0 });
+        foreach (var (channel, offset) in new[] { ("r", 0), ("g", 1), ("b", 2), ("a", 3) })
+            color.Fields.Add(new FieldDefinition(channel, FieldAttributes.Public, unityModule.TypeSystem.Byte) { Offset = offset });
         unity.Write(Path.Combine(directory, "UnityEngine.CoreModule.dll"));
     }
 
     /// <summary>
     /// What the native stand-in answers by name, one tab-separated line each: per managed assembly
     /// "assembly file", per class (an enclosing class before its nested ones) "class namespace name
-    /// enclosing-index instance-size static-size", then its fields "field name offset size static" and
-    /// methods "method name parameter-count". An instance starts with a two-pointer header and its base
-    /// class's fields; each field follows the last at its own size (static ones in the class's static storage).
+    /// enclosing-index instance-size static-size parent-index alignment", then its fields "field name offset
+    /// size attributes type" and methods "method name parameter-count". An index counts the classes of
+    /// all assemblies in order. An instance starts with a two-pointer header and its base class's fields
+    /// (a value's fields start after the header too: the offsets are those of its boxed form); each field
+    /// follows the last at its own alignment, or at its explicit offset, and a value's size is rounded to
+    /// its alignment (static fields go in the class's static storage). A field's type is its element type
+    /// code and the index of the class it names ("8:12"), or for a pointer "15>" and the pointed-to type.
     /// </summary>
     private static string Metadata(string directory)
     {
         var resolver = new DefaultAssemblyResolver();
         resolver.AddSearchDirectory(directory);
-        var sizes = new Dictionary<string, int>();
+        var layouts = new Dictionary<string, (int Size, int Alignment)>();
         int header = 2 * IntPtr.Size;
-        int FieldSize(TypeReference type) => type.MetadataType switch
+        string Key(TypeDefinition type) => type.Module.Assembly.Name.Name + ":" + type.FullName;
+        (int Size, int Alignment) FieldLayout(TypeReference type) => type.MetadataType switch
         {
-            MetadataType.Boolean or MetadataType.SByte or MetadataType.Byte => 1,
-            MetadataType.Char or MetadataType.Int16 or MetadataType.UInt16 => 2,
-            MetadataType.Int32 or MetadataType.UInt32 or MetadataType.Single => 4,
+            MetadataType.Boolean or MetadataType.SByte or MetadataType.Byte => (1, 1),
+            MetadataType.Char or MetadataType.Int16 or MetadataType.UInt16 => (2, 2),
+            MetadataType.Int32 or MetadataType.UInt32 or MetadataType.Single => (4, 4),
             MetadataType.ValueType when type.Resolve() is { } value =>
-                value.IsEnum ? FieldSize(value.GetEnumUnderlyingType()) : InstanceSize(value) - header,
-            _ => IntPtr.Size,
+                value.IsEnum ? FieldLayout(value.GetEnumUnderlyingType()) : (Layout(value).Size - header, Layout(value).Alignment),
+            _ => (IntPtr.Size, IntPtr.Size),
         };
-        int InstanceSize(TypeDefinition type)
+        // The instance size and alignment, and the offset of each instance field.
+        (int Size, int Alignment) Layout(TypeDefinition type, Dictionary<FieldDefinition, int>? offsets = null)
         {
-            string key = type.Module.Assembly.Name.Name + ":" + type.FullName;
-            if (sizes.TryGetValue(key, out int size)) return size;
-            size = type.IsValueType || type.BaseType?.Resolve() is not { } parent ? header : InstanceSize(parent);
-            return sizes[key] = size + type.Fields.Where(field => !field.IsStatic).Sum(field => FieldSize(field.FieldType));
+            if (offsets == null && layouts.TryGetValue(Key(type), out var known)) return known;
+            int end = type.IsValueType || type.BaseType?.Resolve() is not { } parent ? header : Layout(parent).Size, alignment = 1;
+            foreach (FieldDefinition field in type.Fields.Where(field => !field.IsStatic))
+            {
+                var (size, fieldAlignment) = FieldLayout(field.FieldType);
+                int offset = type.IsExplicitLayout ? header + field.Offset : (end + fieldAlignment - 1) / fieldAlignment * fieldAlignment;
+                if (offsets != null) offsets[field] = offset;
+                end = Math.Max(end, offset + size);
+                alignment = Math.Max(alignment, fieldAlignment);
+            }
+            if (type.IsValueType) end = header + Math.Max(1, (end - header + alignment - 1) / alignment * alignment);
+            return layouts[Key(type)] = (end, alignment);
         }
 
+        var assemblies = Directory.EnumerateFiles(directory, "*.dll").Order(StringComparer.Ordinal)
+            .Select(path => AssemblyDefinition.ReadAssembly(path, new ReaderParameters { AssemblyResolver = resolver })).ToList();
+        var index = assemblies.SelectMany(assembly => assembly.MainModule.GetTypes().Where(type => type.Name != "<Module>"))
+            .Select((type, position) => (Key(type), position)).ToDictionary();
+        int ClassIndex(TypeReference? type) => type?.Resolve() is { } definition && index.TryGetValue(Key(definition), out int position) ? position : -1;
+        string TypeText(TypeReference type) => type is PointerType pointer
+            ? $"{(int)MetadataType.Pointer}>{TypeText(pointer.ElementType)}"
+            : $"{(int)type.MetadataType}:{ClassIndex(type)}";
+
         var text = new StringBuilder();
-        var index = new Dictionary<TypeDefinition, int>();
-        foreach (string path in Directory.EnumerateFiles(directory, "*.dll").Order(StringComparer.Ordinal))
+        foreach (AssemblyDefinition assembly in assemblies)
         {
-            using AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(path, new ReaderParameters { AssemblyResolver = resolver });
-            text.Append("assembly\t").Append(Path.GetFileName(path)).Append('\n');
+            text.Append("assembly\t").Append(Path.GetFileName(assembly.MainModule.FileName)).Append('\n');
             foreach (TypeDefinition type in assembly.MainModule.GetTypes().Where(type => type.Name != "<Module>"))
             {
-                var members = new StringBuilder();
-                int instance = InstanceSize(type) - type.Fields.Where(field => !field.IsStatic).Sum(field => FieldSize(field.FieldType)), statics = 0;
+                var offsets = new Dictionary<FieldDefinition, int>();
+                var (instance, alignment) = Layout(type, offsets);
+                text.Append($"class\t{(type.IsNested ? "" : type.Namespace)}\t{type.Name}\t{(type.IsNested ? index[Key(type.DeclaringType)] : -1)}\t{instance}\t")
+                    .Append($"{type.Fields.Where(field => field.IsStatic).Sum(field => FieldLayout(field.FieldType).Size)}\t{ClassIndex(type.BaseType)}\t{alignment}\n");
+                int statics = 0;
                 foreach (FieldDefinition field in type.Fields)
                 {
-                    int size = FieldSize(field.FieldType);
-                    members.Append($"field\t{field.Name}\t{(field.IsStatic ? statics : instance)}\t{size}\t{(field.IsStatic ? 1 : 0)}\n");
+                    int size = FieldLayout(field.FieldType).Size;
+                    text.Append($"field\t{field.Name}\t{(field.IsStatic ? statics : offsets[field])}\t{size}\t{(int)field.Attributes}\t{TypeText(field.FieldType)}\n");
                     if (field.IsStatic) statics += size;
-                    else instance += size;
                 }
                 foreach (MethodDefinition method in type.Methods)
-                    members.Append($"method\t{method.Name}\t{method.Parameters.Count}\n");
-                text.Append($"class\t{(type.IsNested ? "" : type.Namespace)}\t{type.Name}\t{(type.IsNested ? index[type.DeclaringType] : -1)}\t{instance}\t{statics}\n")
-                    .Append(members);
-                index[type] = index.Count;
+                    text.Append($"method\t{method.Name}\t{method.Parameters.Count}\n");
             }
         }
+        assemblies.ForEach(assembly => assembly.Dispose());
         return text.ToString();
     }
 
@@ -161,7 +242,7 @@ public sealed partial class GameFolder
         var text = new StringBuilder("assembly\tAssembly-CSharp.dll\n");
         foreach (TypeDefinition type in assembly.MainModule.Types.Where(type => type.GetStaticConstructor()?.Body.Instructions
             .Any(instruction => instruction.Operand is MethodReference { Name: "Register", DeclaringType.Name: "NativeGameClass" }) == true))
-            text.Append($"class\t{type.Namespace}\t{type.Name}\t-1\t{2 * IntPtr.Size}\t0\n");
+            text.Append($"class\t{type.Namespace}\t{type.Name}\t-1\t{2 * IntPtr.Size}\t0\t-1\t1\n");
         return text.ToString();
     }
 

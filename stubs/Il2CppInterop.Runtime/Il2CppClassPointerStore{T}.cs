@@ -8,6 +8,22 @@ public static partial class Il2CppClassPointerStore<T>
 {
     public static IntPtr NativeClassPtr;
 
-    /// <summary>A generated type sets its class in its own static constructor, so the first read runs that.</summary>
-    static Il2CppClassPointerStore() => RuntimeHelpers.RunClassConstructor(typeof(T).TypeHandle);
+    /// <summary>
+    /// A generated type sets its class in its own static constructor, so the first read runs that. The CLR's
+    /// primitives and string, and the Il2CppSystem wrappers of mscorlib, take the runtime's mscorlib class of
+    /// their name (none where the runtime is not loaded).
+    /// </summary>
+    static Il2CppClassPointerStore()
+    {
+        RuntimeHelpers.RunClassConstructor(typeof(T).TypeHandle);
+        if (NativeClassPtr != IntPtr.Zero || !(typeof(T).IsPrimitive || typeof(T) == typeof(string) || typeof(T).Namespace == "Il2CppSystem"))
+            return;
+        try
+        {
+            NativeClassPtr = IL2CPP.GetIl2CppClass("mscorlib.dll", "System", typeof(T).Name);
+        }
+        catch (DllNotFoundException)
+        {
+        }
+    }
 }

@@ -7,7 +7,8 @@ namespace Il2CppInterop.Runtime.InteropTypes;
 /// <summary>
 /// Managed wrapper over an object pointer. In the stand-in runtime an object made in managed code gets a
 /// pointer of its own (a weak GC handle), so a wrapper built later from that pointer finds the object again
-/// and Cast/TryCast answer by the object's real type.
+/// and Cast/TryCast answer by the object's real type; a native object casts to a wrapper whose class the runtime
+/// says it is or derives from.
 /// </summary>
 public partial class Il2CppObjectBase
 {
@@ -61,6 +62,12 @@ public partial class Il2CppObjectBase
     {
         if (this is T self)
             return self;
-        return FromPointer(_pointer) as T;
+        if (_pointer == IntPtr.Zero || Objects.ContainsKey(_pointer))
+            return FromPointer(_pointer) as T;
+        // A native object: a new T over it where the runtime says its class is T's class or derives from it.
+        var klass = Il2CppClassPointerStore<T>.NativeClassPtr;
+        return klass != IntPtr.Zero && IL2CPP.il2cpp_class_is_assignable_from(klass, ObjectClass)
+            ? (T)Activator.CreateInstance(typeof(T), _pointer)!
+            : null;
     }
 }

@@ -6,6 +6,8 @@ namespace UnityEngine.Jobs;
 [StructLayout(LayoutKind.Explicit, Size = 16)]
 public partial struct TransformAccess
 {
+    static TransformAccess() => NativeEngineClass.Register<TransformAccess>("UnityEngine.CoreModule.dll");
+
     [FieldOffset(0)]
     public IntPtr hierarchy;
 

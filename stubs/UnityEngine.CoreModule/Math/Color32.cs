@@ -3,6 +3,8 @@ namespace UnityEngine;
 
 public partial struct Color32 : IEquatable<Color32>
 {
+    static Color32() => NativeEngineClass.Register<Color32>("UnityEngine.CoreModule.dll");
+
     public byte r;
     public byte g;
     public byte b;

@@ -6,9 +6,13 @@ namespace UnityEngine.ParticleSystemJobs;
 [StructLayout(LayoutKind.Explicit, Size = 256)]
 public partial struct NativeParticleData
 {
+    static NativeParticleData() => NativeEngineClass.Register<NativeParticleData>("UnityEngine.ParticleSystemModule.dll");
+
     [StructLayout(LayoutKind.Explicit, Size = 24)]
     public partial struct Array3
     {
+        static Array3() => NativeEngineClass.Register<Array3>("UnityEngine.ParticleSystemModule.dll");
+
         [FieldOffset(0)]
         public IntPtr x;
 
@@ -22,6 +26,8 @@ public partial struct NativeParticleData
     [StructLayout(LayoutKind.Explicit, Size = 32)]
     public partial struct Array4
     {
+        static Array4() => NativeEngineClass.Register<Array4>("UnityEngine.ParticleSystemModule.dll");
+
         [FieldOffset(0)]
         public IntPtr x;
 

@@ -7,8 +7,8 @@ namespace Dortelio.Tests.Jobs;
 
 /// <summary>
 /// A mod's Unity jobs go through Dortelio.Jobs: registration of the producer, the job scheduler and
-/// the producer callback, which checks the native layout before it reads engine memory. The stand-in
-/// runtime has no native classes, so that check refuses and the job's Execute never runs.
+/// the producer callback, which checks the native layout before it reads engine memory. The test
+/// process loads no game runtime, so its classes are unknown, that check refuses and the job's Execute never runs.
 /// </summary>
 [Collection(ProcessCollection.Name)]
 public sealed class UnityJobTests
