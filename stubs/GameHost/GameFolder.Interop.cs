@@ -33,7 +33,7 @@ public sealed partial class GameFolder
         WriteManagedAssemblies(ManagedPath);
         Directory.CreateDirectory(Path.GetDirectoryName(MetadataFile)!);
         if (!File.Exists(MetadataFile)) File.WriteAllBytes(MetadataFile, [0xAF, 0x1B, 0xB1, 0xFA,
-            .. Encoding.UTF8.GetBytes(Metadata(ManagedPath) + NativeGameClasses(Path.Combine(payload, "core", "Assembly-CSharp.dll")))]);
+            .. Encoding.UTF8.GetBytes(Metadata(ManagedPath, Path.Combine(payload, "core", "Assembly-CSharp.dll")))]);
         Directory.CreateDirectory(Path.GetDirectoryName(UnityLibrariesArchive)!);
         string engine = Path.Combine(payload, "core", "UnityEngine.CoreModule.dll");
         if (!File.Exists(UnityLibrariesArchive) && File.Exists(engine))
@@ -162,8 +162,9 @@ public sealed partial class GameFolder
     /// follows the last at its own alignment, or at its explicit offset, and a value's size is rounded to
     /// its alignment (static fields go in the class's static storage). A field's type is its element type
     /// code and the index of the class it names ("8:12"), or for a pointer "15>" and the pointed-to type.
+    /// The game stand-in's native classes follow.
     /// </summary>
-    private static string Metadata(string directory)
+    private static string Metadata(string directory, string game)
     {
         var resolver = new DefaultAssemblyResolver();
         resolver.AddSearchDirectory(directory);
@@ -227,22 +228,32 @@ public sealed partial class GameFolder
             }
         }
         assemblies.ForEach(assembly => assembly.Dispose());
-        return text.ToString();
+        return text.Append(NativeGameClasses(game, index.Count, index.GetValueOrDefault("mscorlib:System.Object", -1))).ToString();
     }
 
     /// <summary>
     /// The game stand-in's classes that live in the runtime (those whose static constructor registers
     /// their native class, as a generated wrapper's does), listed under Assembly-CSharp.dll with an
-    /// object header and no fields; none where the stand-in is missing.
+    /// object header and no fields, after their base classes from other assemblies (Bolt.Event under
+    /// bolt.dll), whose parent is System.Object; the first class listed takes index first. None where the
+    /// stand-in is missing.
     /// </summary>
-    private static string NativeGameClasses(string game)
+    private static string NativeGameClasses(string game, int first, int objectClass)
     {
         if (!File.Exists(game)) return "";
         using AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(game);
-        var text = new StringBuilder("assembly\tAssembly-CSharp.dll\n");
-        foreach (TypeDefinition type in assembly.MainModule.Types.Where(type => type.GetStaticConstructor()?.Body.Instructions
-            .Any(instruction => instruction.Operand is MethodReference { Name: "Register", DeclaringType.Name: "NativeGameClass" }) == true))
-            text.Append($"class\t{type.Namespace}\t{type.Name}\t-1\t{2 * IntPtr.Size}\t0\t-1\t1\n");
+        var listed = assembly.MainModule.Types.Where(type => type.GetStaticConstructor()?.Body.Instructions
+            .Any(instruction => instruction.Operand is MethodReference { Name: "Register", DeclaringType.Name: "NativeGameClass" }) == true).ToList();
+        var bases = listed.Select(type => type.BaseType).Where(type => type.Scope.Name != assembly.Name.Name && type.Namespace != "Il2CppSystem")
+            .DistinctBy(type => type.FullName).OrderBy(type => type.Scope.Name, StringComparer.Ordinal).ToList();
+        var names = bases.Select(type => type.FullName).Concat(listed.Select(type => type.FullName)).ToList();
+        int Parent(TypeReference type) => names.IndexOf(type.FullName) is var at and >= 0 ? first + at : objectClass;
+        var text = new StringBuilder();
+        foreach (TypeReference type in bases)
+            text.Append($"assembly\t{type.Scope.Name}.dll\nclass\t{type.Namespace}\t{type.Name}\t-1\t{2 * IntPtr.Size}\t0\t{objectClass}\t1\n");
+        text.Append("assembly\tAssembly-CSharp.dll\n");
+        foreach (TypeDefinition type in listed)
+            text.Append($"class\t{type.Namespace}\t{type.Name}\t-1\t{2 * IntPtr.Size}\t0\t{Parent(type.BaseType)}\t1\n");
         return text.ToString();
     }
 
