@@ -31,9 +31,9 @@ typedef struct Il2CppClass
 typedef struct Il2CppType { void* data; uint32_t bits; } Il2CppType;
 typedef struct FieldInfo { const char* name; Il2CppClass* parent; size_t offset, size; const Il2CppType* type; } FieldInfo;
 typedef struct Il2CppString { const Il2CppClass* klass; void* monitor; int32_t length; uint16_t chars[]; } Il2CppString;
+typedef struct MethodInfo { const char* name; const Il2CppClass* klass; int parameters; } MethodInfo;
 
 enum { TYPE_PTR = 0x0f, TYPE_VALUETYPE = 0x11, HEADER = 2 * sizeof(void*) };
-typedef struct MethodInfo { const char* name; const Il2CppClass* klass; int parameters; } MethodInfo;
 
 static Il2CppImage* images;
 static Il2CppClass* classes;
