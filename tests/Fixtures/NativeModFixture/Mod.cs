@@ -28,6 +28,7 @@ public static class Mod
             $"last: {state.LastPlanKind} {state.LastPlanStatus} {state.LastPlanReason} {state.LastPlanModId} {state.LastPlanItemId} {state.LastPlanItemKey.Length}\n");
         GameRuntime.SceneChanged += OnSceneChanged;
         GameRuntime.SceneChanged += Audio.OnSceneChanged;
+        Runtime.Check();
     }
 
     private static void OnSceneChanged(SceneEvent scene)
