@@ -1,9 +1,10 @@
-// Stand-in for Assembly-CSharp (DismemberHitEvent): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (DismemberHitEvent): only the members Dortelio calls; plain fields, no game logic; a native class of the runtime.
 #nullable disable
 public partial class DismemberHitEvent : global::Bolt.Event
 {
     public DismemberHitEvent(nint pointer) : base(pointer) { }
-    public DismemberHitEvent() : base(global::System.IntPtr.Zero) { }
+    static DismemberHitEvent() => global::NativeGameClass.Register<DismemberHitEvent>();
+    public DismemberHitEvent() : base(global::NativeGameClass.New<DismemberHitEvent>()) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() { return TargetNetworkId; }
     public global::Bolt.NetworkId TargetNetworkId { get; set; }
     public float Damage { get; set; }

@@ -1,9 +1,10 @@
-// Stand-in for Assembly-CSharp (DropItem): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (DropItem): only the members Dortelio calls; plain fields, no game logic; a native class of the runtime.
 #nullable disable
 public partial class DropItem : global::Bolt.Event
 {
     public DropItem(nint pointer) : base(pointer) { }
-    public DropItem() : base(global::System.IntPtr.Zero) { }
+    static DropItem() => global::NativeGameClass.Register<DropItem>();
+    public DropItem() : base(global::NativeGameClass.New<DropItem>()) { }
     public int ItemCount { get; set; }
     public global::Bolt.PrefabId PrefabId { get; set; }
     public global::UnityEngine.Vector3 Position { get; set; }

@@ -1,9 +1,10 @@
-// Stand-in for Assembly-CSharp (FreeFormPlaceElement): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (FreeFormPlaceElement): only the members Dortelio calls; plain fields, no game logic; a native class of the runtime.
 #nullable disable
 public partial class FreeFormPlaceElement : global::Bolt.Event
 {
     public FreeFormPlaceElement(nint pointer) : base(pointer) { }
-    public FreeFormPlaceElement() : base(global::System.IntPtr.Zero) { }
+    static FreeFormPlaceElement() => global::NativeGameClass.Register<FreeFormPlaceElement>();
+    public FreeFormPlaceElement() : base(global::NativeGameClass.New<FreeFormPlaceElement>()) { }
     public int DBVersion { get; set; }
     public int ModuleID { get; set; }
     public int ItemID { get; set; }

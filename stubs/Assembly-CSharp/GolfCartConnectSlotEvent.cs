@@ -1,9 +1,10 @@
-// Stand-in for Assembly-CSharp (GolfCartConnectSlotEvent): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (GolfCartConnectSlotEvent): only the members Dortelio calls; plain fields, no game logic; a native class of the runtime.
 #nullable disable
 public partial class GolfCartConnectSlotEvent : global::Bolt.Event
 {
     public GolfCartConnectSlotEvent(nint pointer) : base(pointer) { }
-    public GolfCartConnectSlotEvent() : base(global::System.IntPtr.Zero) { }
+    static GolfCartConnectSlotEvent() => global::NativeGameClass.Register<GolfCartConnectSlotEvent>();
+    public GolfCartConnectSlotEvent() : base(global::NativeGameClass.New<GolfCartConnectSlotEvent>()) { }
     public bool Disconnect { get; set; }
     public int SlotIndex { get; set; }
     public global::BoltEntity OccupiedEntity { get; set; }

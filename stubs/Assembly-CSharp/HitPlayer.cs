@@ -1,9 +1,10 @@
-// Stand-in for Assembly-CSharp (HitPlayer): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (HitPlayer): only the members Dortelio calls; plain fields, no game logic; a native class of the runtime.
 #nullable disable
 public partial class HitPlayer : global::Bolt.Event
 {
     public HitPlayer(nint pointer) : base(pointer) { }
-    public HitPlayer() : base(global::System.IntPtr.Zero) { }
+    static HitPlayer() => global::NativeGameClass.Register<HitPlayer>();
+    public HitPlayer() : base(global::NativeGameClass.New<HitPlayer>()) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() { return TargetNetworkId; }
     public global::Bolt.NetworkId TargetNetworkId { get; set; }
     public int Damage { get; set; }

@@ -1,8 +1,9 @@
-// Stand-in for Assembly-CSharp (ItemRemoveFromPlayer): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (ItemRemoveFromPlayer): only the members Dortelio calls; plain fields, no game logic; a native class of the runtime.
 #nullable disable
 public partial class ItemRemoveFromPlayer : global::Bolt.Event
 {
     public ItemRemoveFromPlayer(nint pointer) : base(pointer) { }
-    public ItemRemoveFromPlayer() : base(global::System.IntPtr.Zero) { }
+    static ItemRemoveFromPlayer() => global::NativeGameClass.Register<ItemRemoveFromPlayer>();
+    public ItemRemoveFromPlayer() : base(global::NativeGameClass.New<ItemRemoveFromPlayer>()) { }
     public int ItemId { get; set; }
 }

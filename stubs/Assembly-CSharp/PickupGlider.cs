@@ -1,9 +1,10 @@
-// Stand-in for Assembly-CSharp (PickupGlider): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (PickupGlider): only the members Dortelio calls; plain fields, no game logic; a native class of the runtime.
 #nullable disable
 public partial class PickupGlider : global::Bolt.Event
 {
     public PickupGlider(nint pointer) : base(pointer) { }
-    public PickupGlider() : base(global::System.IntPtr.Zero) { }
+    static PickupGlider() => global::NativeGameClass.Register<PickupGlider>();
+    public PickupGlider() : base(global::NativeGameClass.New<PickupGlider>()) { }
     public bool dropGlider;
     public global::Bolt.PrefabId gliderId;
     public global::UnityEngine.Vector3 dropPos;

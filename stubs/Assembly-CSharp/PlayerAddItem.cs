@@ -1,9 +1,10 @@
-// Stand-in for Assembly-CSharp (PlayerAddItem): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (PlayerAddItem): only the members Dortelio calls; plain fields, no game logic; a native class of the runtime.
 #nullable disable
 public partial class PlayerAddItem : global::Bolt.Event
 {
     public PlayerAddItem(nint pointer) : base(pointer) { }
-    public PlayerAddItem() : base(global::System.IntPtr.Zero) { }
+    static PlayerAddItem() => global::NativeGameClass.Register<PlayerAddItem>();
+    public PlayerAddItem() : base(global::NativeGameClass.New<PlayerAddItem>()) { }
     public global::BoltEntity Player { get; set; }
     public int ItemId { get; set; }
     public int Amount { get; set; }

@@ -1,9 +1,10 @@
-// Stand-in for Assembly-CSharp (StructureCraftingNodeCreate): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (StructureCraftingNodeCreate): only the members Dortelio calls; plain fields, no game logic; a native class of the runtime.
 #nullable disable
 public partial class StructureCraftingNodeCreate : global::Bolt.Event
 {
     public StructureCraftingNodeCreate(nint pointer) : base(pointer) { }
-    public StructureCraftingNodeCreate() : base(global::System.IntPtr.Zero) { }
+    static StructureCraftingNodeCreate() => global::NativeGameClass.Register<StructureCraftingNodeCreate>();
+    public StructureCraftingNodeCreate() : base(global::NativeGameClass.New<StructureCraftingNodeCreate>()) { }
     public global::Bolt.PrefabId PrefabId { get; set; }
     public bool PlaceBuilt { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetParentNetworkIdValue() { return ParentNetworkId; }

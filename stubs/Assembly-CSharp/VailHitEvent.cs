@@ -1,9 +1,10 @@
-// Stand-in for Assembly-CSharp (VailHitEvent): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (VailHitEvent): only the members Dortelio calls; plain fields, no game logic; a native class of the runtime.
 #nullable disable
 public partial class VailHitEvent : global::Bolt.Event
 {
     public VailHitEvent(nint pointer) : base(pointer) { }
-    public VailHitEvent() : base(global::System.IntPtr.Zero) { }
+    static VailHitEvent() => global::NativeGameClass.Register<VailHitEvent>();
+    public VailHitEvent() : base(global::NativeGameClass.New<VailHitEvent>()) { }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public global::Bolt.NetworkId GetTargetNetworkIdValue() { return TargetNetworkId; }
     public global::Bolt.NetworkId TargetNetworkId { get; set; }
     public float Damage { get; set; }

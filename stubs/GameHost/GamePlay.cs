@@ -196,13 +196,14 @@ public static partial class GamePlay
         Console.WriteLine("GameHost: TCP answered: " + (answer.IsCompleted ? answer.Result : "nothing"));
     }
 
-    /// <summary>A chat line the local player sends through the game's chat box.</summary>
+    /// <summary>A chat line the local player sends through the game's chat box; then the other end's events arrive.</summary>
     private static void ChatLine(string line)
     {
         Type chatBox = EngineType("Assembly-CSharp", "TheForest.UI.Multiplayer.ChatBox");
         object chat = Activator.CreateInstance(chatBox)!;
         chatBox.GetMethod("SendLine", new[] { typeof(string) })!.Invoke(chat, new object[] { line });
         Console.WriteLine("GameHost: chat line \"" + line + "\" sent");
+        ReceiveEvents();
     }
 
     private static Assembly? Loaded(string name) =>

@@ -3,7 +3,7 @@
 public partial class BoltConnection : global::Il2CppSystem.Object
 {
     public BoltConnection(nint pointer) : base(pointer) { }
-    public BoltConnection() : base(global::System.IntPtr.Zero) { }
+    public BoltConnection() : base() { }
     public uint ConnectionId { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public void StreamBytes(global::UdpKit.UdpChannelName arg0, global::Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> arg1) {  }
     public global::UdpKit.UdpConnection _udp;

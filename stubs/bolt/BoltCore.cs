@@ -5,7 +5,7 @@ public partial class BoltCore : global::Il2CppSystem.Object
     public BoltCore(nint pointer) : base(pointer) { }
     public BoltCore() : base(global::System.IntPtr.Zero) { }
     public static global::UdpKit.UdpSocket _udpSocket;
-    public static global::BoltDoubleList<global::BoltConnection> _connections;
+    public static global::BoltDoubleList<global::BoltConnection> _connections = new();
     public static global::IPrefabPool PrefabPool { get; set; }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void Detach(global::BoltEntity arg0, object arg1) {  }
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] public static void Destroy(global::BoltEntity arg0, object arg1) {  }

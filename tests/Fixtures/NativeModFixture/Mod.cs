@@ -27,6 +27,7 @@ public static class Mod
             $"counts: {state.PlanRequestCount} {state.AcceptedPlanCount} {state.RejectedPlanCount}\n" +
             $"last: {state.LastPlanKind} {state.LastPlanStatus} {state.LastPlanReason} {state.LastPlanModId} {state.LastPlanItemId} {state.LastPlanItemKey.Length}\n");
         GameRuntime.SceneChanged += OnSceneChanged;
+        Events.Start();
     }
 
     private static void OnSceneChanged(SceneEvent scene)

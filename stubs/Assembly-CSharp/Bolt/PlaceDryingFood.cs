@@ -1,11 +1,12 @@
-// Stand-in for bolt (Bolt.PlaceDryingFood): only the members Dortelio calls; plain fields, no game logic.
+// Stand-in for Assembly-CSharp (Bolt.PlaceDryingFood, a Bolt event of the game, a native class of the runtime): only the members Dortelio calls; plain fields, no game logic.
 #nullable disable
 namespace Bolt
 {
     public partial class PlaceDryingFood : global::Bolt.Event
     {
         public PlaceDryingFood(nint pointer) : base(pointer) { }
-        public PlaceDryingFood() : base(global::System.IntPtr.Zero) { }
+        static PlaceDryingFood() => global::NativeGameClass.Register<PlaceDryingFood>();
+        public PlaceDryingFood() : base(global::NativeGameClass.New<PlaceDryingFood>()) { }
         public global::UnityEngine.Vector3 Position { get; set; }
         public global::UnityEngine.Quaternion Rotation { get; set; }
         public global::Bolt.PrefabId PrefabId { get; set; }
