@@ -7,9 +7,10 @@ using HarmonyLib;
 namespace NativeModFixture;
 
 /// <summary>
-/// The fixture mod's part on game events. On Enable (on the game thread) it runs the Sons session, chat and
-/// player-revive hook installers again with Harmony support reading safe, as the tests do: the start ran them
-/// with its own support, which keeps them off, so their one-shot marks are cleared first. A veto handler
+/// The fixture mod's part on game events, in the start's process only: there the Loader's start ran the Sons
+/// hook installers with its own Harmony support, which keeps them off (the chat hook reads Disabled). On Enable
+/// (on the game thread) it runs the session, chat and player-revive installers again with Harmony support
+/// reading safe, as the tests do, their one-shot marks cleared first. A veto handler
 /// refuses a heal with item 2 and a chat line that says "refuse"; the chat command fixture.echo answers in
 /// game chat. Each request the handlers see, each command completed and whether the game's dispatch of each
 /// event still ran (seen after it) go to events.log beside the assembly.
@@ -18,6 +19,7 @@ internal static class Events
 {
     internal static void Start()
     {
+        if (ServerChat.State.Status != ServerChatHookStatus.Disabled) return;
         ConstructorInfo snapshot = typeof(HarmonySupportSnapshot).GetConstructors(BindingFlags.Instance | BindingFlags.NonPublic).Single();
         object safe = snapshot.Invoke([null, "", "", "", "", null, Array.CreateInstance(snapshot.GetParameters()[6].ParameterType.GetGenericArguments()[0], 0),
             true, true, true, true, false, false, false, "fixture", Array.Empty<string>()]);
