@@ -29,6 +29,7 @@ public static class Mod
         GameRuntime.SceneChanged += OnSceneChanged;
         GameRuntime.SceneChanged += Audio.OnSceneChanged;
         Runtime.Check();
+        Events.Start();
     }
 
     private static void OnSceneChanged(SceneEvent scene)
