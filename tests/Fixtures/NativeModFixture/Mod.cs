@@ -8,7 +8,9 @@ namespace NativeModFixture;
 /// one refused item through ItemRegistration and writes both plans and the published counts to
 /// items.log beside it. Once a dedicated server's world scene is initialized (on the game thread),
 /// it sets the time of day to a bad hour and then a good one, reads the world's clock back, asks for
-/// the configured autosave and writes the results to world.log beside it.
+/// the configured autosave and writes the results to world.log beside it, then sets the weather and a
+/// stored role (WorldRules, rules.log). Its other parts: Audio (audio.log), Runtime (runtime.log) and
+/// Events (events.log).
 /// </summary>
 public static class Mod
 {
