@@ -33,6 +33,9 @@ internal static class LoaderGame
         File.WriteAllBytes(executable, []);
         BepInEx.Paths.SetExecutablePath(executable);
         RedLoader.Utils.LoaderEnvironment.SetExecutablePath(executable, []);
+        // In the game the preloader has run before the Loader, so its assembly (which the fixture mod
+        // references) is already loaded, whichever test runs first.
+        _ = typeof(Dortelio.Preloader.InteropGenericValueSupport).Assembly;
 
         string fixture = Path.Combine(AppContext.BaseDirectory, "NativeModFixture.dll");
         Write(root, "Mods/RedFoo/manifest.json", """{"id":"RedFoo","name":"Red Foo","version":"1.0.0","author":"Tester","type":"Mod"}""");
