@@ -135,7 +135,7 @@ internal static class MenuViewBuilder
                     Kind = MenuNavKind.Mod,
                     Label = entry.DisplayName,
                     Detail = MenuText.VersionText(entry),
-                    Tone = MenuText.EntryTone(entry),
+                    Tone = MenuText.LoadTone(entry),
                     Depth = 1,
                     Collapsed = !searching && modChildren.Count > 0
                         && state.IsCollapsed(key, false),
@@ -1080,9 +1080,8 @@ internal static class MenuViewBuilder
     private static MenuRow ModRow(ModInventoryEntry entry, bool showHosted)
     {
         // A recorded load that failed shows FAILED and its error, in the tone an issue gets.
-        HostModLoad? failed = HostMods.LatestLoad(HostMods.LoadResults, entry.Id, entry.LoaderType, entry.AssemblyPath);
-        if (failed?.Status != "failed") failed = null;
-        MenuTone tone = failed is null ? MenuText.EntryTone(entry) : MenuTone.Warn;
+        HostModLoad? failed = MenuText.FailedLoad(entry);
+        MenuTone tone = MenuText.LoadTone(entry);
         // With showHosted false, an Info-tone status is blanked. The home issue list passes true
         // and "last visited" passes false.
         string status = failed is not null ? "FAILED" : !showHosted && tone == MenuTone.Info ? "" :

@@ -50,6 +50,14 @@ internal static class MenuText
         return "INFO";
     }
 
+    /// <summary>The entry's latest recorded load, where it failed.</summary>
+    internal static HostModLoad? FailedLoad(ModInventoryEntry entry) =>
+        HostMods.LatestLoad(HostMods.LoadResults, entry.Id, entry.LoaderType, entry.AssemblyPath) is { Status: "failed" } load ? load : null;
+
+    /// <summary>The entry's tone; a failed load takes the tone an issue gets (Bad stays Bad, else Warn).</summary>
+    internal static MenuTone LoadTone(ModInventoryEntry entry) =>
+        FailedLoad(entry) is null || EntryTone(entry) is MenuTone.Bad ? EntryTone(entry) : MenuTone.Warn;
+
     internal static MenuTone EntryTone(ModInventoryEntry? entry)
     {
         string status = entry?.Status ?? "";

@@ -26,7 +26,8 @@ public sealed class ModLoadResultsTests
             Assert.Equal(["Needy", error], Beside(error));
             Assert.Equal(MenuWidgets.ToneColor(MenuTone.Warn), Text(text => text.text == "FAILED").color);
             Text(text => text.text == "Issues  2").GetComponentInParent<Button>().Press();
-            Assert.Equal(["fixture.shadowed", "Needy"], MenuViewBuilder.BuildNav().SelectMany(item => item.Children).Where(item => item.Kind == MenuNavKind.Mod).Select(item => item.Label));
+            Assert.Equal([("fixture.shadowed", MenuTone.Warn), ("Needy", MenuTone.Warn)], MenuViewBuilder.BuildNav().SelectMany(item => item.Children)
+                .Where(item => item.Kind == MenuNavKind.Mod).Select(item => (item.Label, item.Tone)));
         }
         finally
         {
