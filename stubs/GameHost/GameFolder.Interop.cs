@@ -45,8 +45,9 @@ public sealed partial class GameFolder
     }
 
     /// <summary>
-    /// mscorlib (Object, ValueType, Void, RuntimeTypeHandle, the delegate bases and Action, the primitives
-    /// Int32, IntPtr, Byte, Single and Char, String and Exception), UnityEngine.CoreModule with UnityEngine.Object
+    /// mscorlib (Object, ValueType, Void, RuntimeTypeHandle, the delegate bases and Action, the CLR primitives,
+    /// String, Exception, Array (the array classes' parent) and Type with RuntimeType (the runtime's type objects)),
+    /// UnityEngine.CoreModule with UnityEngine.Object
     /// (its m_CachedPtr field), the Scene struct, the scene manager whose Internal_ActiveSceneChanged(Scene,
     /// Scene) the chainloader waits for, the jobs' TransformAccess and Color32, and
     /// UnityEngine.ParticleSystemModule with NativeParticleData and its nested Array3 and Array4; each where
@@ -71,18 +72,21 @@ public sealed partial class GameFolder
                 {
                     ImplAttributes = MethodImplAttributes.Runtime | MethodImplAttributes.Managed,
                 });
-            // A primitive holds its one value; IntPtr's is a pointer.
-            TypeDefinition Primitive(string name) =>
-                AddType(module, "System", name, valueType, TypeAttributes.Sealed | TypeAttributes.SequentialLayout);
+            // A primitive holds its one value; IntPtr's and UIntPtr's is a pointer.
+            TypeDefinition Primitive(string name, TypeReference? value = null)
+            {
+                TypeDefinition primitive = AddType(module, "System", name, valueType, TypeAttributes.Sealed | TypeAttributes.SequentialLayout);
+                primitive.Fields.Add(new FieldDefinition("m_value", FieldAttributes.Private, value ?? primitive));
+                return primitive;
+            }
             TypeDefinition int32 = Primitive("Int32");
-            int32.Fields.Add(new FieldDefinition("m_value", FieldAttributes.Private, int32));
-            Primitive("IntPtr").Fields.Add(new FieldDefinition("m_value", FieldAttributes.Private, new PointerType(voidType)));
-            TypeDefinition byteType = Primitive("Byte");
-            byteType.Fields.Add(new FieldDefinition("m_value", FieldAttributes.Private, byteType));
-            TypeDefinition single = Primitive("Single");
-            single.Fields.Add(new FieldDefinition("m_value", FieldAttributes.Private, single));
+            Primitive("IntPtr", new PointerType(voidType));
+            Primitive("UIntPtr", new PointerType(voidType));
+            Primitive("Byte");
+            Primitive("Single");
             TypeDefinition charType = Primitive("Char");
-            charType.Fields.Add(new FieldDefinition("m_value", FieldAttributes.Private, charType));
+            foreach (string name in new[] { "Boolean", "SByte", "Int16", "UInt16", "UInt32", "Int64", "UInt64", "Double" })
+                Primitive(name);
             TypeDefinition stringType = AddType(module, "System", "String", objectType, TypeAttributes.Sealed);
             stringType.Fields.Add(new FieldDefinition("_stringLength", FieldAttributes.Private, int32));
             stringType.Fields.Add(new FieldDefinition("_firstChar", FieldAttributes.Private, charType));
@@ -90,6 +94,8 @@ public sealed partial class GameFolder
             exception.Fields.Add(new FieldDefinition("_message", FieldAttributes.Assembly, stringType));
             exception.Methods.Add(Method(".ctor", voidType, MethodAttributes.SpecialName | MethodAttributes.RTSpecialName,
                 objectType.Methods.Single(method => method.IsConstructor)));
+            AddType(module, "System", "Array", objectType, TypeAttributes.Abstract | TypeAttributes.Serializable);
+            AddType(module, "System", "RuntimeType", AddType(module, "System", "Type", objectType, TypeAttributes.Abstract), TypeAttributes.Sealed);
             corlib.Write(Path.Combine(directory, "mscorlib.dll"));
         }
         AssemblyNameReference corlibName = new("mscorlib", new Version(1, 0, 0, 0));
@@ -155,13 +161,15 @@ public sealed partial class GameFolder
     /// <summary>
     /// What the native stand-in answers by name, one tab-separated line each: per managed assembly
     /// "assembly file", per class (an enclosing class before its nested ones) "class namespace name
-    /// enclosing-index instance-size static-size parent-index alignment", then its fields "field name offset
-    /// size attributes type" and methods "method name parameter-count". An index counts the classes of
-    /// all assemblies in order. An instance starts with a two-pointer header and its base class's fields
+    /// enclosing-index instance-size static-size parent-index alignment attributes type-code", then its fields
+    /// "field name offset size attributes type" and methods "method name parameter-count attributes
+    /// implementation-attributes token generic(0/1) return-type parameter-types" (the parameter types
+    /// space-separated). An index counts the classes of all assemblies in order. An instance starts with a two-pointer header and its base class's fields
     /// (a value's fields start after the header too: the offsets are those of its boxed form); each field
     /// follows the last at its own alignment, or at its explicit offset, and a value's size is rounded to
-    /// its alignment (static fields go in the class's static storage). A field's type is its element type
-    /// code and the index of the class it names ("8:12"), or for a pointer "15>" and the pointed-to type.
+    /// its alignment (static fields go in the class's static storage). A type is its element type code and
+    /// the index of the class it names ("8:12"), for a pointer "15>" and the pointed-to type, for a vector
+    /// "29>" and the element type, for another array "20,rank>" and the element type; "&" leads a byref one.
     /// The game stand-in's native classes follow.
     /// </summary>
     private static string Metadata(string directory, string game)
@@ -202,9 +210,14 @@ public sealed partial class GameFolder
         var index = assemblies.SelectMany(assembly => assembly.MainModule.GetTypes().Where(type => type.Name != "<Module>"))
             .Select((type, position) => (Key(type), position)).ToDictionary();
         int ClassIndex(TypeReference? type) => type?.Resolve() is { } definition && index.TryGetValue(Key(definition), out int position) ? position : -1;
-        string TypeText(TypeReference type) => type is PointerType pointer
-            ? $"{(int)MetadataType.Pointer}>{TypeText(pointer.ElementType)}"
-            : $"{(int)type.MetadataType}:{ClassIndex(type)}";
+        string TypeText(TypeReference type) => type switch
+        {
+            ByReferenceType byReference => "&" + TypeText(byReference.ElementType),
+            PointerType pointer => $"{(int)MetadataType.Pointer}>{TypeText(pointer.ElementType)}",
+            ArrayType { IsVector: true } vector => $"29>{TypeText(vector.ElementType)}",
+            ArrayType array => $"{(int)MetadataType.Array},{array.Rank}>{TypeText(array.ElementType)}",
+            _ => $"{(int)type.MetadataType}:{ClassIndex(type)}",
+        };
 
         var text = new StringBuilder();
         foreach (AssemblyDefinition assembly in assemblies)
@@ -215,7 +228,8 @@ public sealed partial class GameFolder
                 var offsets = new Dictionary<FieldDefinition, int>();
                 var (instance, alignment) = Layout(type, offsets);
                 text.Append($"class\t{(type.IsNested ? "" : type.Namespace)}\t{type.Name}\t{(type.IsNested ? index[Key(type.DeclaringType)] : -1)}\t{instance}\t")
-                    .Append($"{type.Fields.Where(field => field.IsStatic).Sum(field => FieldLayout(field.FieldType).Size)}\t{ClassIndex(type.BaseType)}\t{alignment}\n");
+                    .Append($"{type.Fields.Where(field => field.IsStatic).Sum(field => FieldLayout(field.FieldType).Size)}\t{ClassIndex(type.BaseType)}\t{alignment}\t")
+                    .Append($"{(int)type.Attributes}\t{(int)type.MetadataType}\n");
                 int statics = 0;
                 foreach (FieldDefinition field in type.Fields)
                 {
@@ -224,7 +238,9 @@ public sealed partial class GameFolder
                     if (field.IsStatic) statics += size;
                 }
                 foreach (MethodDefinition method in type.Methods)
-                    text.Append($"method\t{method.Name}\t{method.Parameters.Count}\n");
+                    text.Append($"method\t{method.Name}\t{method.Parameters.Count}\t{(int)method.Attributes}\t{(int)method.ImplAttributes}\t")
+                        .Append($"{method.MetadataToken.ToUInt32()}\t{(method.HasGenericParameters ? 1 : 0)}\t{TypeText(method.ReturnType)}\t")
+                        .Append(string.Join(' ', method.Parameters.Select(parameter => TypeText(parameter.ParameterType)))).Append('\n');
             }
         }
         assemblies.ForEach(assembly => assembly.Dispose());
@@ -235,13 +251,15 @@ public sealed partial class GameFolder
     /// The game stand-in's classes that live in the runtime (those whose static constructor registers
     /// their native class, as a generated wrapper's does), listed under Assembly-CSharp.dll with an
     /// object header and no fields, after their base classes from other assemblies (Bolt.Event under
-    /// bolt.dll), whose parent is System.Object; the first class listed takes index first. None where the
-    /// stand-in is missing.
+    /// bolt.dll), whose parent is System.Object, each with its attributes (a base's as its assembly beside the
+    /// stand-in defines it); the first class listed takes index first. None where the stand-in is missing.
     /// </summary>
     private static string NativeGameClasses(string game, int first, int objectClass)
     {
         if (!File.Exists(game)) return "";
-        using AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(game);
+        var resolver = new DefaultAssemblyResolver();
+        resolver.AddSearchDirectory(Path.GetDirectoryName(game));
+        using AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(game, new ReaderParameters { AssemblyResolver = resolver });
         var listed = assembly.MainModule.Types.Where(type => type.GetStaticConstructor()?.Body.Instructions
             .Any(instruction => instruction.Operand is MethodReference { Name: "Register", DeclaringType.Name: "NativeGameClass" }) == true).ToList();
         var bases = listed.Select(type => type.BaseType).Where(type => type.Scope.Name != assembly.Name.Name && type.Namespace != "Il2CppSystem")
@@ -250,10 +268,12 @@ public sealed partial class GameFolder
         int Parent(TypeReference type) => names.IndexOf(type.FullName) is var at and >= 0 ? first + at : objectClass;
         var text = new StringBuilder();
         foreach (TypeReference type in bases)
-            text.Append($"assembly\t{type.Scope.Name}.dll\nclass\t{type.Namespace}\t{type.Name}\t-1\t{2 * IntPtr.Size}\t0\t{objectClass}\t1\n");
+            text.Append($"assembly\t{type.Scope.Name}.dll\nclass\t{type.Namespace}\t{type.Name}\t-1\t{2 * IntPtr.Size}\t0\t{objectClass}\t1\t")
+                .Append($"{(int)type.Resolve().Attributes}\t{(int)MetadataType.Class}\n");
         text.Append("assembly\tAssembly-CSharp.dll\n");
         foreach (TypeDefinition type in listed)
-            text.Append($"class\t{type.Namespace}\t{type.Name}\t-1\t{2 * IntPtr.Size}\t0\t{Parent(type.BaseType)}\t1\n");
+            text.Append($"class\t{type.Namespace}\t{type.Name}\t-1\t{2 * IntPtr.Size}\t0\t{Parent(type.BaseType)}\t1\t")
+                .Append($"{(int)type.Attributes}\t{(int)MetadataType.Class}\n");
         return text.ToString();
     }
 
