@@ -164,7 +164,8 @@ public sealed partial class GameFolder
     /// enclosing-index instance-size static-size parent-index alignment attributes type-code", then its fields
     /// "field name offset size attributes type" and methods "method name parameter-count attributes
     /// implementation-attributes token generic(0/1) return-type parameter-types" (the parameter types
-    /// space-separated). An index counts the classes of all assemblies in order. An instance starts with a two-pointer header and its base class's fields
+    /// space-separated). An index counts the classes of all assemblies in order. An instance starts with a
+    /// two-pointer header and its base class's fields
     /// (a value's fields start after the header too: the offsets are those of its boxed form); each field
     /// follows the last at its own alignment, or at its explicit offset, and a value's size is rounded to
     /// its alignment (static fields go in the class's static storage). A type is its element type code and
