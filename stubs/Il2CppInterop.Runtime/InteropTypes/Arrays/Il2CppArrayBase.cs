@@ -4,8 +4,8 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays;
 /// <summary>Base of the array wrappers: an array object with a length.</summary>
 public abstract partial class Il2CppArrayBase : Il2CppObjectBase
 {
-    /// <summary>A new array owned by managed code.</summary>
-    protected Il2CppArrayBase()
+    /// <summary>An array object at the pointer (zero for one the subclass gives a pointer of its own).</summary>
+    protected Il2CppArrayBase(IntPtr pointer) : base(pointer)
     {
     }
 

@@ -3,6 +3,11 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 public partial class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
 {
+    /// <summary>A wrapper over the runtime array at the pointer.</summary>
+    public Il2CppReferenceArray(IntPtr pointer) : base(pointer)
+    {
+    }
+
     public Il2CppReferenceArray(long size) : base(size)
     {
     }

@@ -3,6 +3,11 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 public partial class Il2CppStringArray : Il2CppArrayBase<string?>
 {
+    /// <summary>A wrapper over the runtime array at the pointer.</summary>
+    public Il2CppStringArray(IntPtr pointer) : base(pointer)
+    {
+    }
+
     public Il2CppStringArray(long size) : base(size)
     {
     }

@@ -3,6 +3,11 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 public partial class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
 {
+    /// <summary>A wrapper over the runtime array at the pointer.</summary>
+    public Il2CppStructArray(IntPtr pointer) : base(pointer)
+    {
+    }
+
     public Il2CppStructArray(long size) : base(size)
     {
     }
