@@ -5,7 +5,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays;
 public abstract partial class Il2CppArrayBase : Il2CppObjectBase
 {
     /// <summary>An array object at the pointer (zero for one the subclass gives a pointer of its own).</summary>
-    protected Il2CppArrayBase(IntPtr pointer) : base(pointer)
+    private protected Il2CppArrayBase(IntPtr pointer) : base(pointer)
     {
     }
 

@@ -1,5 +1,6 @@
 // Stand-in for Il2CppInterop.Runtime (Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<T>): only the members Dortelio calls.
 using System.Collections;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -16,7 +17,7 @@ public abstract unsafe partial class Il2CppArrayBase<T> : Il2CppArrayBase, IList
     private readonly T[]? _items;
 
     /// <summary>A wrapper over the runtime array at the pointer.</summary>
-    protected Il2CppArrayBase(IntPtr pointer) : base(pointer)
+    private protected Il2CppArrayBase(IntPtr pointer) : base(pointer)
     {
     }
 
@@ -72,7 +73,8 @@ public abstract unsafe partial class Il2CppArrayBase<T> : Il2CppArrayBase, IList
             return null;
         if (FromPointer(pointer) is null && Il2CppClassPointerStore<T>.NativeClassPtr != IntPtr.Zero)
             return (Il2CppArrayBase<T>)Activator.CreateInstance(typeof(T) == typeof(string) ? typeof(Il2CppStringArray)
-                : (typeof(T).IsValueType ? typeof(Il2CppStructArray<>) : typeof(Il2CppReferenceArray<>)).MakeGenericType(typeof(T)), pointer)!;
+                : (typeof(T).IsValueType ? typeof(Il2CppStructArray<>) : typeof(Il2CppReferenceArray<>)).MakeGenericType(typeof(T)),
+                BindingFlags.Instance | BindingFlags.NonPublic, null, [pointer], null)!;
         return FromPointer(pointer) as Il2CppArrayBase<T>
             ?? throw new InvalidCastException("The pointer is not an array of " + typeof(T).Name + ".");
     }

@@ -3,8 +3,8 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 public partial class Il2CppStringArray : Il2CppArrayBase<string?>
 {
-    /// <summary>A wrapper over the runtime array at the pointer.</summary>
-    public Il2CppStringArray(IntPtr pointer) : base(pointer)
+    /// <summary>A wrapper over the runtime array at the pointer (not public, so an int size binds to the size constructor).</summary>
+    internal Il2CppStringArray(IntPtr pointer) : base(pointer)
     {
     }
 

@@ -3,8 +3,8 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 public partial class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
 {
-    /// <summary>A wrapper over the runtime array at the pointer.</summary>
-    public Il2CppStructArray(IntPtr pointer) : base(pointer)
+    /// <summary>A wrapper over the runtime array at the pointer (not public, so an int size binds to the size constructor).</summary>
+    internal Il2CppStructArray(IntPtr pointer) : base(pointer)
     {
     }
 
