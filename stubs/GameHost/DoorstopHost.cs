@@ -21,6 +21,10 @@ public static partial class DoorstopHost
         Environment.SetEnvironmentVariable("DOORSTOP_DLL_SEARCH_DIRS", game.RuntimePath);
         Environment.SetEnvironmentVariable("DOORSTOP_INVOKE_DLL_PATH", game.BootstrapPath);
         Environment.CurrentDirectory = game.Root;
+        // The game process has its GameAssembly loaded, so an import of it by name from any assembly finds that
+        // library, as a loaded module is found by name.
+        AssemblyLoadContext.Default.ResolvingUnmanagedDll += (_, name) =>
+            name == "GameAssembly" && NativeLibrary.TryLoad(game.NativeGameAssembly, out nint library) ? library : 0;
     }
 
     /// <summary>

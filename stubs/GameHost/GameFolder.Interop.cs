@@ -11,6 +11,8 @@ public sealed partial class GameFolder
 {
     public string ManagedPath => Path.Combine(DataPath, "Managed");
     public string MetadataFile => Path.Combine(DataPath, "il2cpp_data", "Metadata", "global-metadata.dat");
+    public string NativeGameAssembly => Path.Combine(Root, "GameAssembly." + NativeSuffix);
+    private static string NativeSuffix => OperatingSystem.IsWindows() ? "dll" : OperatingSystem.IsMacOS() ? "dylib" : "so";
 
     /// <summary>
     /// The ZIP the preloader takes offline from BepInEx/unity-libs: the configured source names
@@ -27,9 +29,8 @@ public sealed partial class GameFolder
     /// </summary>
     public GameFolder LayOutInterop(string payload)
     {
-        string suffix = OperatingSystem.IsWindows() ? "dll" : OperatingSystem.IsMacOS() ? "dylib" : "so";
-        string native = Path.Combine(payload, "native", "GameAssembly." + suffix);
-        WriteIfMissing(Path.Combine(Root, "GameAssembly." + suffix), File.Exists(native) ? File.ReadAllBytes(native) : Encoding.ASCII.GetBytes("MZ"));
+        string native = Path.Combine(payload, "native", "GameAssembly." + NativeSuffix);
+        WriteIfMissing(NativeGameAssembly, File.Exists(native) ? File.ReadAllBytes(native) : Encoding.ASCII.GetBytes("MZ"));
         WriteManagedAssemblies(ManagedPath);
         Directory.CreateDirectory(Path.GetDirectoryName(MetadataFile)!);
         if (!File.Exists(MetadataFile)) File.WriteAllBytes(MetadataFile, [0xAF, 0x1B, 0xB1, 0xFA,
