@@ -209,7 +209,8 @@ internal static class InteropAssemblyGeneration
         else
         {
             // System.Object's wrapper roots the hierarchy on Il2CppObjectBase; a struct that is not
-            // blittable wraps a boxed native value.
+            // blittable wraps a boxed native value. A wrapper is a class of its pointer, laid out as its base.
+            target.Attributes &= ~TypeAttributes.LayoutMask;
             target.BaseType = original.BaseType is null || original.IsInterface
                 ? (original.FullName == "System.Object" || original.IsInterface
                     ? importer.ImportType(typeof(Il2CppObjectBase))
