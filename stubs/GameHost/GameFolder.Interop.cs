@@ -49,7 +49,8 @@ public sealed partial class GameFolder
     /// String, Exception, Array (the array classes' parent) and Type with RuntimeType (the runtime's type objects)),
     /// UnityEngine.CoreModule with UnityEngine.Object
     /// (its m_CachedPtr field), the Scene struct, the scene manager whose Internal_ActiveSceneChanged(Scene,
-    /// Scene) the chainloader waits for, the jobs' TransformAccess and Color32, and
+    /// Scene) the chainloader waits for, the jobs' TransformAccess and Color32, the GlobalKeyword value (a string
+    /// field, so the interop boxes it) and Debug.LogFormat (a params array), and
     /// UnityEngine.ParticleSystemModule with NativeParticleData and its nested Array3 and Array4; each where
     /// missing.
     /// </summary>
@@ -155,6 +156,26 @@ public sealed partial class GameFolder
         color.Fields.Add(new FieldDefinition("rgba", FieldAttributes.Private, unityModule.TypeSystem.Int32) { Offset = 0 });
         foreach (var (channel, offset) in new[] { ("r", 0), ("g", 1), ("b", 2), ("a", 3) })
             color.Fields.Add(new FieldDefinition(channel, FieldAttributes.Public, unityModule.TypeSystem.Byte) { Offset = offset });
+        // A global shader keyword: its name and index, made by its constructor or Create; its name read back.
+        TypeDefinition keyword = AddType(unityModule, "UnityEngine.Rendering", "GlobalKeyword", valueReference,
+            TypeAttributes.Sealed | TypeAttributes.SequentialLayout);
+        keyword.Fields.Add(new FieldDefinition("m_Name", FieldAttributes.Assembly | FieldAttributes.InitOnly, unityModule.TypeSystem.String));
+        keyword.Fields.Add(new FieldDefinition("m_Index", FieldAttributes.Assembly | FieldAttributes.InitOnly, unityModule.TypeSystem.UInt32));
+        MethodDefinition keywordConstructor = Method(".ctor", voidReference, MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, null);
+        MethodDefinition create = Method("Create", keyword, MethodAttributes.Static, null);
+        foreach (MethodDefinition method in new[] { keywordConstructor, create })
+            method.Parameters.Add(new ParameterDefinition("name", ParameterAttributes.None, unityModule.TypeSystem.String));
+        keyword.Methods.Add(keywordConstructor);
+        keyword.Methods.Add(Method("get_name", unityModule.TypeSystem.String, MethodAttributes.SpecialName, null));
+        keyword.Methods.Add(create);
+        // The log's formatted message, its arguments a params array.
+        MethodDefinition logFormat = Method("LogFormat", voidReference, MethodAttributes.Static, null);
+        logFormat.Parameters.Add(new ParameterDefinition("format", ParameterAttributes.None, unityModule.TypeSystem.String));
+        ParameterDefinition arguments = new("args", ParameterAttributes.None, new ArrayType(objectReference));
+        arguments.CustomAttributes.Add(new CustomAttribute(new MethodReference(".ctor", voidReference,
+            new TypeReference("System", "ParamArrayAttribute", unityModule, corlibName)) { HasThis = true }));
+        logFormat.Parameters.Add(arguments);
+        AddType(unityModule, "UnityEngine", "Debug", objectReference).Methods.Add(logFormat);
         unity.Write(Path.Combine(directory, "UnityEngine.CoreModule.dll"));
     }
 
