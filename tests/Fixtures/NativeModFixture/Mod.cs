@@ -9,8 +9,8 @@ namespace NativeModFixture;
 /// items.log beside it. Once a dedicated server's world scene is initialized (on the game thread),
 /// it sets the time of day to a bad hour and then a good one, reads the world's clock back, asks for
 /// the configured autosave and writes the results to world.log beside it, then sets the weather and a
-/// stored role (WorldRules, rules.log). Its other parts: Audio (audio.log), Runtime (runtime.log) and
-/// Events (events.log).
+/// stored role (WorldRules, rules.log). Its other parts: Audio (audio.log), Runtime (runtime.log), Generated
+/// (generated.log) and Events (events.log).
 /// </summary>
 public static class Mod
 {
@@ -31,6 +31,7 @@ public static class Mod
         GameRuntime.SceneChanged += OnSceneChanged;
         GameRuntime.SceneChanged += Audio.OnSceneChanged;
         Runtime.Check();
+        Generated.Check();
         Events.Start();
     }
 
