@@ -10,7 +10,7 @@ namespace NativeModFixture;
 /// it sets the time of day to a bad hour and then a good one, reads the world's clock back, asks for
 /// the configured autosave and writes the results to world.log beside it, then sets the weather and a
 /// stored role (WorldRules, rules.log). Its other parts: Audio (audio.log), Runtime (runtime.log), Arrays
-/// (arrays.log) and Events (events.log).
+/// (arrays.log), Generated (generated.log) and Events (events.log).
 /// </summary>
 public static class Mod
 {
@@ -32,6 +32,7 @@ public static class Mod
         GameRuntime.SceneChanged += Audio.OnSceneChanged;
         Runtime.Check();
         Arrays.Check();
+        Generated.Check();
         Events.Start();
     }
 
