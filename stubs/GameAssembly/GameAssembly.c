@@ -7,8 +7,9 @@
  * string is an object of System.String with its length and UTF-16 characters after the header; an array is an object
  * of its array class (made on demand per element class, rank and boundedness, parent System.Array) with its bounds,
  * length and items after the header; a GC handle is an index + 1 into a table whose target reads back until freed; a
- * method's class, flags, token, return and parameter types are those its metadata line lists; no managed body runs
- * behind il2cpp_runtime_invoke. Built -O0 so each export starts with plain prologue instructions that a detour can
+ * method's class, flags, token, return and parameter types are those its metadata line lists; il2cpp_runtime_invoke
+ * answers mscorlib System.Array's runtime calls (creating, reading and writing an array, its length, rank and bounds)
+ * from the array's memory and runs no other body. Built -O0 so each export starts with plain prologue instructions that a detour can
  * move. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -691,10 +692,81 @@ EXPORT void* il2cpp_field_get_value_object(const FieldInfo* field, void* obj)
     return klass && il2cpp_class_is_valuetype(klass) ? il2cpp_value_box(klass, at) : *(void**)at;
 }
 
-/* No managed body runs, so the result is always null and no exception is raised. */
+/* The length and lower bound of an array's dimension: a vector's are its length and 0. */
+static Il2CppArrayBounds array_bounds(const Il2CppArray* array, uint32_t dimension)
+{
+    return array->bounds ? array->bounds[dimension] : (Il2CppArrayBounds){ array->max_length, 0 };
+}
+
+/* An index outside an array or its rank: a System.Exception object is the exception, the result null. */
+static void* out_of_range(void** exc)
+{
+    if (exc) *exc = il2cpp_object_new(il2cpp_class_from_name(il2cpp_get_corlib(), "System", "Exception"));
+    return NULL;
+}
+
+/* mscorlib's System.Array members that end in the runtime's own array support, answered from the array's memory.
+ * CreateInstance(Type, Int32[] lengths, Int32[] lowerBounds) makes an array as il2cpp_array_new_full does (a vector
+ * for rank 1 with lower bound 0), of the class the RuntimeType object holds after its header; GetValue(Int32[]) and
+ * SetValue(Object, Int32[]) read and write the item at the indices (row-major, each less its lower bound), a value
+ * type's boxed and unboxed (null zeroes it); get_Length, get_Rank, GetLength, GetLowerBound and GetUpperBound(Int32)
+ * give a boxed Int32. */
+static void* array_method(const MethodInfo* method, Il2CppArray* array, void** params, void** exc)
+{
+    const char* name = method->name;
+    if (strcmp(name, "CreateInstance") == 0 && method->parameters == 3)
+    {
+        const Il2CppArray* lengths = params[1], * lower_bounds = params[2];
+        size_t rank = lengths->max_length, sizes[rank + 1], lows[rank + 1];
+        for (size_t i = 0; i < rank; i++)
+        {
+            sizes[i] = (size_t)((const int32_t*)lengths->items)[i];
+            lows[i] = (size_t)((const int32_t*)lower_bounds->items)[i];
+        }
+        const Il2CppClass* element = il2cpp_class_from_type(*(const Il2CppType**)((char*)params[0] + HEADER));
+        return il2cpp_array_new_full(il2cpp_bounded_array_class_get(element, (uint32_t)rank, rank && lows[0] != 0), sizes, lows);
+    }
+    if ((strcmp(name, "GetValue") == 0 && method->parameters == 1) || (strcmp(name, "SetValue") == 0 && method->parameters == 2))
+    {
+        const Il2CppArray* indices = params[method->parameters - 1];
+        const Il2CppClass* element = array->klass->element_class;
+        size_t index = 0, size = (size_t)il2cpp_class_array_element_size(element);
+        for (uint32_t i = 0; i < array->klass->rank; i++)
+        {
+            Il2CppArrayBounds bounds = array_bounds(array, i);
+            size_t at = (size_t)((int64_t)((const int32_t*)indices->items)[i] - bounds.lower_bound);
+            if (at >= bounds.length) return out_of_range(exc);
+            index = index * bounds.length + at;
+        }
+        char* item = array->items + index * size;
+        bool value_type = il2cpp_class_is_valuetype(element);
+        if (method->parameters == 1) return value_type ? il2cpp_value_box(element, item) : *(void**)item;
+        if (!value_type) *(void**)item = params[0];
+        else if (params[0]) memcpy(item, il2cpp_object_unbox(params[0]), size);
+        else memset(item, 0, size);
+        return NULL;
+    }
+    bool dimensional = method->parameters == 1 && (strcmp(name, "GetLength") == 0 || strcmp(name, "GetLowerBound") == 0
+        || strcmp(name, "GetUpperBound") == 0);
+    int32_t dimension = dimensional ? *(const int32_t*)params[0] : 0, value;
+    if (dimensional && (dimension < 0 || (uint32_t)dimension >= array->klass->rank)) return out_of_range(exc);
+    if (strcmp(name, "get_Length") == 0 && method->parameters == 0) value = (int32_t)array->max_length;
+    else if (strcmp(name, "get_Rank") == 0 && method->parameters == 0) value = (int32_t)array->klass->rank;
+    else if (dimensional)
+    {
+        Il2CppArrayBounds bounds = array_bounds(array, (uint32_t)dimension);
+        value = strcmp(name, "GetLength") == 0 ? (int32_t)bounds.length
+            : bounds.lower_bound + (strcmp(name, "GetUpperBound") == 0 ? (int32_t)bounds.length - 1 : 0);
+    }
+    else return NULL;
+    return il2cpp_value_box(il2cpp_class_from_name(il2cpp_get_corlib(), "System", "Int32"), &value);
+}
+
+/* mscorlib's System.Array members are the runtime's own (array_method); any other method runs no body: its result is
+ * null and no exception is raised. */
 EXPORT void* il2cpp_runtime_invoke(const MethodInfo* method, void* obj, void** params, void** exc)
 {
-    (void)method; (void)obj; (void)params;
     if (exc) *exc = NULL;
-    return NULL;
+    return method && method->klass == il2cpp_class_from_name(il2cpp_get_corlib(), "System", "Array")
+        ? array_method(method, obj, params, exc) : NULL;
 }
