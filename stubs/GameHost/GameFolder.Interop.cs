@@ -47,13 +47,16 @@ public sealed partial class GameFolder
 
     /// <summary>
     /// mscorlib (Object, ValueType, Void, RuntimeTypeHandle, the delegate bases and Action, the CLR primitives,
-    /// String, Exception, Array (the array classes' parent) and Type with RuntimeType (the runtime's type objects)),
+    /// String, Exception, Array (the array classes' parent, with its shape and by-index items: CreateInstance,
+    /// GetValue, SetValue, get_Length, get_Rank, GetLength, GetLowerBound, GetUpperBound) and Type with RuntimeType
+    /// (the runtime's type objects)),
     /// UnityEngine.CoreModule with UnityEngine.Object
     /// (its m_CachedPtr field), the Scene struct, the scene manager whose Internal_ActiveSceneChanged(Scene,
     /// Scene) the chainloader waits for, the jobs' TransformAccess and Color32, the GlobalKeyword value (a string
     /// field, so the interop boxes it) and Debug.LogFormat (a params array), and
-    /// UnityEngine.ParticleSystemModule with NativeParticleData and its nested Array3 and Array4; each where
-    /// missing.
+    /// UnityEngine.ParticleSystemModule with NativeParticleData and its nested Array3 and Array4, and
+    /// UnityEngine.TerrainModule with TerrainData (an engine object) and its GetHeights and SetHeights (a float[,]
+    /// heights array); each where missing.
     /// </summary>
     private static void WriteManagedAssemblies(string directory)
     {
@@ -96,8 +99,23 @@ public sealed partial class GameFolder
             exception.Fields.Add(new FieldDefinition("_message", FieldAttributes.Assembly, stringType));
             exception.Methods.Add(Method(".ctor", voidType, MethodAttributes.SpecialName | MethodAttributes.RTSpecialName,
                 objectType.Methods.Single(method => method.IsConstructor)));
-            AddType(module, "System", "Array", objectType, TypeAttributes.Abstract | TypeAttributes.Serializable);
+            TypeDefinition array = AddType(module, "System", "Array", objectType, TypeAttributes.Abstract | TypeAttributes.Serializable);
             AddType(module, "System", "RuntimeType", AddType(module, "System", "Type", objectType, TypeAttributes.Abstract), TypeAttributes.Sealed);
+            // An array's shape and its items by index, whatever its rank.
+            void ArrayMethod(string name, TypeReference returns, MethodAttributes extra, params (string Name, TypeReference Type)[] parameters)
+            {
+                MethodDefinition method = Method(name, returns, extra, null);
+                foreach (var (parameter, type) in parameters) method.Parameters.Add(new ParameterDefinition(parameter, ParameterAttributes.None, type));
+                array.Methods.Add(method);
+            }
+            TypeReference indices = new ArrayType(int32);
+            ArrayMethod("CreateInstance", array, MethodAttributes.Static, ("elementType", module.GetType("System.Type")), ("lengths", indices), ("lowerBounds", indices));
+            ArrayMethod("GetValue", objectType, 0, ("indices", indices));
+            ArrayMethod("SetValue", voidType, 0, ("value", objectType), ("indices", indices));
+            ArrayMethod("get_Length", int32, MethodAttributes.SpecialName);
+            ArrayMethod("get_Rank", int32, MethodAttributes.SpecialName);
+            foreach (string name in new[] { "GetLength", "GetLowerBound", "GetUpperBound" })
+                ArrayMethod(name, int32, 0, ("dimension", int32));
             corlib.Write(Path.Combine(directory, "mscorlib.dll"));
         }
         AssemblyNameReference corlibName = new("mscorlib", new Version(1, 0, 0, 0));
@@ -128,6 +146,27 @@ public sealed partial class GameFolder
             data.Fields.Add(new FieldDefinition("customData2", FieldAttributes.Assembly, array4));
             data.Fields.Add(new FieldDefinition("meshIndices", FieldAttributes.Assembly, untyped));
             particles.Write(Path.Combine(directory, "UnityEngine.ParticleSystemModule.dll"));
+        }
+        if (!File.Exists(Path.Combine(directory, "UnityEngine.TerrainModule.dll")))
+        {
+            // Terrain data, an engine object whose heights come and go as a rectangular array.
+            using AssemblyDefinition terrain = NewAssembly("UnityEngine.TerrainModule");
+            ModuleDefinition terrainModule = terrain.MainModule;
+            terrainModule.AssemblyReferences.Add(corlibName);
+            AssemblyNameReference engineName = new("UnityEngine.CoreModule", new Version(1, 0, 0, 0));
+            terrainModule.AssemblyReferences.Add(engineName);
+            TypeDefinition data = AddType(terrainModule, "UnityEngine", "TerrainData", new TypeReference("UnityEngine", "Object", terrainModule, engineName),
+                TypeAttributes.Sealed);
+            TypeReference heights = new ArrayType(terrainModule.TypeSystem.Single, 2), int32 = terrainModule.TypeSystem.Int32;
+            MethodDefinition getHeights = Method("GetHeights", heights, 0, null), setHeights = Method("SetHeights", terrainModule.TypeSystem.Void, 0, null);
+            foreach (string name in new[] { "xBase", "yBase", "width", "height" })
+                getHeights.Parameters.Add(new ParameterDefinition(name, ParameterAttributes.None, int32));
+            setHeights.Parameters.Add(new ParameterDefinition("xBase", ParameterAttributes.None, int32));
+            setHeights.Parameters.Add(new ParameterDefinition("yBase", ParameterAttributes.None, int32));
+            setHeights.Parameters.Add(new ParameterDefinition("heights", ParameterAttributes.None, heights));
+            data.Methods.Add(getHeights);
+            data.Methods.Add(setHeights);
+            terrain.Write(Path.Combine(directory, "UnityEngine.TerrainModule.dll"));
         }
         if (File.Exists(Path.Combine(directory, "UnityEngine.CoreModule.dll"))) return;
 
