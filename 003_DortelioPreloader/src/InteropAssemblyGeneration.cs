@@ -69,6 +69,7 @@ internal static class InteropAssemblyGeneration
         restoration.Restore(context);
         restoration.FillBodies();
         InteropMethodBodies.Generate(context);
+        InteropRectangularArraySupport.Complete(context);
         var scan = new InteropScanState();
         var xrefs = options.GameAssemblyPath is null ? [] : ScanXrefs(context, options.GameAssemblyPath, scan);
 
@@ -104,11 +105,10 @@ internal static class InteropAssemblyGeneration
 
     private static void DeclareType(InteropAssemblyContext assembly, TypeDefinition original, TypeDefinition? enclosing)
     {
-        // Interfaces become classes, since wrappers of native objects cannot implement them.
-        var attributes = (original.Attributes & ~(TypeAttributes.Interface | TypeAttributes.VisibilityMask))
+        // Interfaces and abstract classes become plain classes, since a native object of any class is wrapped by
+        // its declared type.
+        var attributes = (original.Attributes & ~(TypeAttributes.Interface | TypeAttributes.VisibilityMask | TypeAttributes.Abstract))
             | (enclosing is null ? TypeAttributes.Public : TypeAttributes.NestedPublic);
-        if (original.IsInterface)
-            attributes &= ~TypeAttributes.Abstract;
         var ns = enclosing is null ? GetNewNamespace(original.Namespace) : null;
         var name = original.Name!.Value;
         // An obfuscated type takes its stable name; the rename map names it by its original
