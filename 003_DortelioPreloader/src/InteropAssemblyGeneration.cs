@@ -51,6 +51,13 @@ internal static class InteropAssemblyGeneration
 
         foreach (var original in game.Assemblies)
             DeclareAssembly(context, original);
+        // The generated assemblies resolve each other through one resolver, as the inputs do.
+        var generated = context.Assemblies.FirstOrDefault()?.NewAssembly.ManifestModule!.MetadataResolver;
+        foreach (var assembly in context.Assemblies)
+        {
+            generated!.AssemblyResolver.AddToCache(assembly.NewAssembly, assembly.NewAssembly);
+            assembly.NewAssembly.ManifestModule!.MetadataResolver = generated;
+        }
         foreach (var assembly in context.Assemblies)
             foreach (var type in assembly.Types)
                 ComputeSpecifics(context, type);
