@@ -51,7 +51,8 @@ public sealed partial class GameFolder
     /// UnityEngine.CoreModule with UnityEngine.Object
     /// (its m_CachedPtr field), the Scene struct, the scene manager whose Internal_ActiveSceneChanged(Scene,
     /// Scene) the chainloader waits for, the jobs' TransformAccess and Color32, the GlobalKeyword value (a string
-    /// field, so the interop boxes it) and Debug.LogFormat (a params array), and
+    /// field, so the interop boxes it) and an object holding one, Debug.LogFormat (a params array), each method
+    /// with its RVA, and
     /// UnityEngine.ParticleSystemModule with NativeParticleData and its nested Array3 and Array4; each where
     /// missing.
     /// </summary>
@@ -169,6 +170,11 @@ public sealed partial class GameFolder
         keyword.Methods.Add(keywordConstructor);
         keyword.Methods.Add(Method("get_name", unityModule.TypeSystem.String, MethodAttributes.SpecialName, null));
         keyword.Methods.Add(create);
+        // An engine object holding a keyword: its field and constructor (its name and NameOf are not shipped).
+        TypeDefinition setting = AddType(unityModule, "UnityEngine.Rendering", "GlobalKeywordSetting", objectReference, TypeAttributes.Sealed);
+        setting.Fields.Add(new FieldDefinition("keyword", FieldAttributes.Public, keyword));
+        setting.Methods.Add(Method(".ctor", voidReference, MethodAttributes.SpecialName | MethodAttributes.RTSpecialName,
+            new MethodReference(".ctor", voidReference, objectReference) { HasThis = true }));
         // The log's formatted message, its arguments a params array.
         MethodDefinition logFormat = Method("LogFormat", voidReference, MethodAttributes.Static, null);
         logFormat.Parameters.Add(new ParameterDefinition("format", ParameterAttributes.None, unityModule.TypeSystem.String));
@@ -177,6 +183,18 @@ public sealed partial class GameFolder
             new TypeReference("System", "ParamArrayAttribute", unityModule, corlibName)) { HasThis = true }));
         logFormat.Parameters.Add(arguments);
         AddType(unityModule, "UnityEngine", "Debug", objectReference).Methods.Add(logFormat);
+        // Each method has native code at the RVA Cpp2IL's AddressAttribute records on it (no file offset: the
+        // native stand-in holds no method code to scan), one 16-byte slot per method in order; the attribute derives from
+        // Object, as this mscorlib has no Attribute.
+        TypeDefinition address = AddType(unityModule, "Cpp2ILInjected", "AddressAttribute", objectReference);
+        address.Fields.Add(new FieldDefinition("RVA", FieldAttributes.Public, unityModule.TypeSystem.String));
+        address.Methods.Add(Method(".ctor", voidReference, MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, null));
+        foreach (var (method, slot) in unityModule.GetTypes().SelectMany(type => type.Methods).Select((method, slot) => (method, slot)).ToList())
+        {
+            CustomAttribute rva = new(address.Methods[0]);
+            rva.Fields.Add(new CustomAttributeNamedArgument("RVA", new CustomAttributeArgument(unityModule.TypeSystem.String, $"0x{0x1000 + slot * 16:X}")));
+            method.CustomAttributes.Add(rva);
+        }
         unity.Write(Path.Combine(directory, "UnityEngine.CoreModule.dll"));
     }
 
