@@ -1,6 +1,5 @@
 using System.Reflection;
 using System.Runtime.Loader;
-using Dortelio.Preloader;
 using Il2CppInterop.Runtime;
 
 namespace NativeModFixture;
@@ -8,9 +7,10 @@ namespace NativeModFixture;
 /// <summary>
 /// What the fixture mod asks of the generated wrappers of the game's UnityEngine.CoreModule (BepInEx/interop's,
 /// loaded beside this mod): Debug.LogFormat with a null params array, which its wrapper replaces by a new empty
-/// array; and the GlobalKeyword value, whose constructor, get_name and Create pass InteropNativeValueStorage's
-/// constructor, method and static-method checks (get_name refused as a static method) and are then called through
-/// their wrappers, with whether the runtime's GC handle table is as before them (their pinned arguments released).
+/// array; and the GlobalKeyword value, made in place and its name read at a native field by the restored bodies of
+/// GlobalKeywordSetting.Set and its name getter, whose generated adapters pass InteropNativeValueStorage's constructor
+/// and method checks (each leaving the native method it validated in its validation field), with whether the
+/// runtime's GC handle table is as before them (their pinned arguments released).
 /// Writes generated.log beside the assembly, one line each (a failure as its exception type and message).
 /// </summary>
 public static class Generated
@@ -20,7 +20,7 @@ public static class Generated
         Assembly unity = new InteropContext(Path.Combine(BepInEx.Paths.BepInExRootPath, "interop"))
             .LoadFromAssemblyName(new AssemblyName("UnityEngine.CoreModule"));
         File.WriteAllText(Path.Combine(Path.GetDirectoryName(typeof(Generated).Assembly.Location)!, "generated.log"),
-            $"params: {Try(() => Params(unity))}\nvalue: {Try(() => Value(unity.GetType("UnityEngine.Rendering.GlobalKeyword", true)!))}\n");
+            $"params: {Try(() => Params(unity))}\nvalue: {Try(() => Value(unity))}\n");
     }
 
     private static string Params(Assembly unity)
@@ -29,28 +29,23 @@ public static class Generated
         return "LogFormat returned";
     }
 
-    private static string Value(Type keyword)
+    private static string Value(Assembly unity)
     {
-        nint Pointer(string field) => (nint)keyword.GetField(field, BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
-        // As a generated call does: the check returns the method and caches it as validated.
-        string Checked(string check, nint method, params object[] facts)
-        {
-            object[] arguments = [method, .. facts, (nint)0];
-            object result = typeof(InteropNativeValueStorage).GetMethod(check)!.MakeGenericMethod(keyword).Invoke(null, arguments)!;
-            return $"{check} {(nint)result == method && (nint)arguments[^1] == method}";
-        }
-        nint constructor = Pointer("NativeMethodInfoPtr__ctor_0"), name = Pointer("NativeMethodInfoPtr_get_name_1"), create = Pointer("NativeMethodInfoPtr_Create_2");
-        string checks = $"{Checked("Constructor", constructor, 1)}, {Checked("Method", name, "get_name", 0)}, {Checked("StaticMethod", create, "Create", 1)}, " +
-            $"get_name as static: {Try(() => Checked("StaticMethod", name, "get_name", 0))}";
-
+        Type keyword = unity.GetType("UnityEngine.Rendering.GlobalKeyword", true)!, setting = unity.GetType("UnityEngine.Rendering.GlobalKeywordSetting", true)!;
+        nint Pointer(string prefix) => (nint)keyword.GetFields(BindingFlags.NonPublic | BindingFlags.Static)
+            .Single(field => field.Name.StartsWith(prefix, StringComparison.Ordinal)).GetValue(null)!;
         nint probe = IL2CPP.il2cpp_gchandle_new(IL2CPP.ManagedStringToIl2Cpp("probe"), false);
         IL2CPP.il2cpp_gchandle_free(probe);
-        object value = Activator.CreateInstance(keyword, "fixture")!;
-        object? read = keyword.GetMethod("get_name")!.Invoke(value, null);
-        object? created = keyword.GetMethod("Create")!.Invoke(null, ["fixture"]);
+        object holder = Activator.CreateInstance(setting)!;
+        object? made = setting.GetMethod("NameOf")!.Invoke(null, ["fixture"]);
+        object? name = setting.GetMethod("get_name")!.Invoke(holder, null);
         nint next = IL2CPP.il2cpp_gchandle_new(IL2CPP.ManagedStringToIl2Cpp("probe"), false);
         IL2CPP.il2cpp_gchandle_free(next);
-        return $"{checks}; new {value.GetType().Name}, name {read ?? "null"}, Create {created ?? "null"}; pins released {next == probe}";
+        // An adapter's check leaves the native method it validated in the adapter's validation field.
+        bool Checked(string adapter, string method) => Pointer(adapter) is not 0 and var validated && validated == Pointer(method);
+        return $"constructor checked {Checked("__DortelioInvokeValueConstructor_", "NativeMethodInfoPtr__ctor_")}, " +
+            $"get_name checked {Checked("__DortelioInvokeValueMethod_", "NativeMethodInfoPtr_get_name_")}; " +
+            $"NameOf {made ?? "null"}, name {name ?? "null"}; pins released {next == probe}";
     }
 
     private static string Try(Func<string> check)
