@@ -8,7 +8,7 @@ namespace NativeModFixture;
 /// What the fixture mod asks of the generated wrappers of the game's UnityEngine.CoreModule (BepInEx/interop's,
 /// loaded beside this mod): Debug.LogFormat with a null params array, which its wrapper replaces by a new empty
 /// array; and the GlobalKeyword value, made in place and its name read at a native field by the restored bodies of
-/// GlobalKeywordSetting.Set and its name getter, whose generated adapters pass InteropNativeValueStorage's constructor
+/// GlobalKeywordSetting.NameOf and its name getter, whose generated adapters pass InteropNativeValueStorage's constructor
 /// and method checks (each leaving the native method it validated in its validation field), with whether the
 /// runtime's GC handle table is as before them (their pinned arguments released).
 /// Writes generated.log beside the assembly, one line each (a failure as its exception type and message).
