@@ -9,8 +9,8 @@
  * length and items after the header; a GC handle is an index + 1 into a table whose target reads back until freed; a
  * method's class, flags, token, return and parameter types are those its metadata line lists; il2cpp_runtime_invoke
  * answers mscorlib System.Array's runtime calls (creating, reading and writing an array, its length, rank and bounds)
- * from the array's memory and runs no other body. Built -O0 so each export starts with plain prologue instructions that a detour can
- * move. */
+ * from the array's memory and runs no other body. Built -O0 so each export starts with plain prologue instructions
+ * that a detour can move. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <glob.h>
