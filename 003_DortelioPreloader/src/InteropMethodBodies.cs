@@ -613,7 +613,7 @@ internal sealed class InteropMethodBodies {
         arrayAvailable.Instruction = body.Add(CilOpCodes.Nop);
 
         var arrayBase = imports.Il2CppArrayBase.MakeGenericInstanceType(
-            new GenericParameterSignature(GenericParameterType.Method, 0));
+            new GenericParameterSignature(GenericParameterType.Type, 0));
         body.Add(CilOpCodes.Call, module.DefaultImporter.ImportMethod(new MemberReference(
             arrayType.ToTypeDefOrRef(),
             "WrapNativeGenericArrayPointer",

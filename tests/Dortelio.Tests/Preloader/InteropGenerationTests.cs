@@ -84,6 +84,39 @@ public sealed class InteropGenerationTests : IDisposable
     }
 
     [Fact]
+    public void ANullParamsArrayOfAGenericElementIsWrappedOverTheArrayTypesParameter()
+    {
+        using (var game = Mono.Cecil.AssemblyDefinition.CreateAssembly(new("Bags", new Version(1, 0, 0, 0)), "Bags", Mono.Cecil.ModuleKind.Dll))
+        {
+            var module = game.MainModule;
+            var corlib = new Mono.Cecil.AssemblyNameReference("mscorlib", new Version(1, 0, 0, 0));
+            module.AssemblyReferences.Add(corlib);
+            var bag = new Mono.Cecil.TypeDefinition("", "Bag`1", Mono.Cecil.TypeAttributes.Public | Mono.Cecil.TypeAttributes.Class,
+                new Mono.Cecil.TypeReference("System", "Object", module, corlib));
+            bag.GenericParameters.Add(new Mono.Cecil.GenericParameter("T", bag));
+            var take = new Mono.Cecil.MethodDefinition("Take", Mono.Cecil.MethodAttributes.Public | Mono.Cecil.MethodAttributes.Static,
+                new Mono.Cecil.TypeReference("System", "Void", module, corlib, true));
+            var items = new Mono.Cecil.ParameterDefinition("items", default, new Mono.Cecil.ArrayType(bag.GenericParameters[0]));
+            var paramArray = new Mono.Cecil.TypeReference("System", "ParamArrayAttribute", module, corlib);
+            items.CustomAttributes.Add(new Mono.Cecil.CustomAttribute(new Mono.Cecil.MethodReference(".ctor", take.ReturnType, paramArray) { HasThis = true }));
+            take.Parameters.Add(items);
+            take.Body.GetILProcessor().Emit(Mono.Cecil.Cil.OpCodes.Ret);
+            bag.Methods.Add(take);
+            module.Types.Add(bag);
+            game.Write(Path.Combine(_run.Game.DataPath, "Managed", "Bags.dll"));
+        }
+
+        _run.Start();
+
+        using var resolver = new Mono.Cecil.DefaultAssemblyResolver();
+        resolver.AddSearchDirectory(Path.Combine(BepInExRoot, "core"));
+        using var bags = Mono.Cecil.AssemblyDefinition.ReadAssembly(Path.Combine(Interop, "Bags.dll"), new() { AssemblyResolver = resolver });
+        var wrap = bags.MainModule.GetType("Bag`1").Methods.Single(method => method.Name == "Take").Body.Instructions
+            .Select(instruction => instruction.Operand).OfType<Mono.Cecil.MethodReference>().Single(method => method.Name == "WrapNativeGenericArrayPointer");
+        Assert.NotNull(wrap.Resolve());
+    }
+
+    [Fact]
     public void SecondStartReusesTheCache()
     {
         _run.Start();
