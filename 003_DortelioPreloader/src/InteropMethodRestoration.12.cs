@@ -97,10 +97,10 @@ internal sealed partial class InteropMethodRestoration
         string[] aliases = ["Handle", "Width", "Height", "RefreshNumerator", "RefreshDenominator",
             "WorkX", "WorkY", "WorkWidth", "WorkHeight", "Name"];
         var importer = imports.Module.DefaultImporter;
-        // Every alias name must exist on the generated DisplayInfo type; First throws if one is
-        // absent.
-        var aliasReferences = aliases.Select(name => consoleDisplayOwner.NewType.Fields.First(field => field.Name == name)
-            .ImportWith(importer)).ToArray();
+        // Every alias name must exist as a public field of the native screen info type read by the
+        // converter.
+        var aliasReferences = aliases.Select(name => importer.ImportField(
+            typeof(Il2CppInterop.Runtime.Injection.NativeScreenInfo).GetField(name)!)).ToArray();
         // A leaf and its alias must have identical types so the copy needs no conversion. For
         // example, RefreshNumerator must be UInt32 like numerator.
         for (var index = 0; index < sourcePaths.Length; index++)
@@ -124,8 +124,7 @@ internal sealed partial class InteropMethodRestoration
         // may exist yet.
         if ((consoleScreenOwner.TryGetRestoredManagedMethod(screenLayoutImpl) is { } existingConverter
                 ? convertMethods.Length != 1 || existingConverter.CilMethodBody is null ||
-                  !existingConverter.CilMethodBody.Instructions.Any(instruction => instruction.Operand is IMethodDescriptor
-                      { DeclaringType.FullName: "System.ArgumentNullException", Name: ".ctor" })
+                  !existingConverter.CilMethodBody.Instructions.Any(instruction => instruction.Operand == convertMethods[0])
                 : convertMethods.Length != 0))
         {
             return true;
