@@ -282,7 +282,7 @@ internal sealed partial class InteropMethodRestoration
         }
         var wrappedType = resolver.Resolve(source.Signature!.FieldType);
         var accessors = owner.NewType.Properties
-            .Where(property => ReferenceEquals(property.DeclaringType, owner) &&
+            .Where(property => ReferenceEquals(property.DeclaringType, owner.NewType) &&
                 property.Name == field.OriginalField.Name)
             .ToArray();
         // Exactly one property of the field's name must exist, and its list type must resolve.
@@ -298,7 +298,7 @@ internal sealed partial class InteropMethodRestoration
             GenericParameters.Count: 0,
             DeclaringType: var declaring,
             MetadataToken.Table: TableIndex.Method
-        } && ReferenceEquals(declaring, owner) && owner.TryGetMethodByUnityAssemblyMethod(method) != null;
+        } && ReferenceEquals(declaring, owner.NewType) && owner.TryGetMethodByUnityAssemblyMethod(method) != null;
         return Accessor(getter) && Accessor(setter) &&
             SignatureComparer.Default.Equals(getter!.Signature,
                 MethodSignature.CreateInstance(wrappedType)) &&
