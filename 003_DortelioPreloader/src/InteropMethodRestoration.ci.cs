@@ -167,7 +167,7 @@ internal sealed partial class InteropMethodRestoration
 			|| (object)storedBuilder.GenericType.Resolve() != owner
 			|| storedBuilder.TypeArguments.Count != 1
 			|| storedBuilder.TypeArguments[0] is not GenericParameterSignature returnedElement
-			|| returnedElement.ParameterType != GenericParameterType.Method
+			|| returnedElement.ParameterType != GenericParameterType.Type
 			|| returnedElement.Index != 0
 			|| source.Signature.ParameterTypes[0] is not GenericInstanceTypeSignature predicateWrapper
 			|| predicateWrapper.IsValueType
@@ -177,7 +177,7 @@ internal sealed partial class InteropMethodRestoration
 		}
 
 		string predicateAssembly = InteropRestoredTypeSupport.GetAssemblyName(predicateWrapper);
-		// The predicate must be the core library's Func<T, bool>, where T is the same method-level
+		// The predicate must be the core library's Func<T, bool>, where T is the same type-level
 		// parameter as the returned builder's argument.
 		if (predicateAssembly is not ("netstandard" or "mscorlib")
 			|| predicateWrapper.TypeArguments.Count != 2
