@@ -85,13 +85,13 @@ internal sealed partial class InteropMethodTranslator
         signature.ParameterTypes.Count == 0 && InteropDelegateContracts.HasStandardConvention(signature);
 
     /// <summary>
-    /// Only a reference to the method's first generic parameter (ref !!0) is accepted, not a
-    /// type-level parameter.
+    /// Only a reference to the type's first generic parameter (ref !0) is accepted, not a
+    /// method-level parameter.
     /// </summary>
     private static bool IsSpanElementReference(TypeSignature type) =>
         type is ByReferenceTypeSignature reference &&
         reference.BaseType is GenericParameterSignature element &&
-        element.ParameterType == GenericParameterType.Method && element.Index == 0;
+        element.ParameterType == GenericParameterType.Type && element.Index == 0;
 
     private static bool IsNativeSpanLength(
         IMethodDescriptor method,
