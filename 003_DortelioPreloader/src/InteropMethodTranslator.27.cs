@@ -269,10 +269,10 @@ internal sealed partial class InteropMethodTranslator
     }
 
     /// <summary>
-    /// The payload must be the first generic parameter of a method ("!!0"), not a type parameter.
+    /// The payload must be the first generic parameter of the type ("!0"), not a method parameter.
     /// </summary>
     private static bool IsAnimationPayload(TypeSignature type) =>
-        type is GenericParameterSignature { ParameterType: GenericParameterType.Method, Index: 0 };
+        type is GenericParameterSignature { ParameterType: GenericParameterType.Type, Index: 0 };
 
     private static bool IsAnimationJobType(ITypeDescriptor? type, string name) =>
         type?.FullName == name &&
