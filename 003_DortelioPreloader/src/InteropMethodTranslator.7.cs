@@ -244,7 +244,7 @@ internal sealed partial class InteropMethodTranslator
             || !InteropDelegateContracts.HasStandardConvention(method.Signature)
             || !IsManagedCollectionMember(contract,method)
             || !storageOwner || resolvedReceiver is null
-            || !TryGetStackValue(prefix,0,out StackValue receiverAddress)
+            || !TryGetStackValue(prefix,method.Signature.ParameterTypes.Count,out StackValue receiverAddress)
             || receiverAddress.Type is not ByReferenceTypeSignature emittedReceiver
             || !SignatureComparer.Default.Equals(emittedReceiver.BaseType,receiver))
         {

@@ -1,8 +1,10 @@
 using System.IO.Compression;
 using System.Reflection;
 using System.Runtime.Loader;
+using System.Text.Json;
 using Dortelio.Tests.Bootstrap;
 using GameHost;
+using Cecil = Mono.Cecil;
 
 namespace Dortelio.Tests.Preloader;
 
@@ -58,6 +60,58 @@ public sealed class InteropWrapperTests
         var player = output.MainModule.GetType("Game.Player");
         Assert.Contains(player.Methods, method => method.Name == "Touch");
         Assert.DoesNotContain(output.MainModule.Types, type => type.Name == "QWERTYUIOPA");
+    }
+
+    [Fact]
+    public void AConstrainedCollectionCallWithAnArgumentIsTranslated()
+    {
+        using var run = new GameRun(interop: true);
+        // A Unity library holding only the class Item and "public static bool Has<T>(T items, Item item) where T : List<Item>",
+        // whose body calls items.Contains(item) on the receiver's address with a constrained prefix.
+        AddUnityLibrary(run, "UnityEngine.BagModule", module =>
+        {
+            var netstandard = new Cecil.AssemblyNameReference("netstandard", new Version(2, 1, 0, 0))
+                { PublicKeyToken = Convert.FromHexString("CC7B13FFCD2DDD51") };
+            module.AssemblyReferences.Add(netstandard);
+            var item = new Cecil.TypeDefinition("UnityEngine", "Item", Cecil.TypeAttributes.Public, module.TypeSystem.Object);
+            module.Types.Add(item);
+            var list = new Cecil.TypeReference("System.Collections.Generic", "List`1", module, netstandard);
+            list.GenericParameters.Add(new("T", list));
+            var items = new Cecil.GenericInstanceType(list) { GenericArguments = { item } };
+            var contains = new Cecil.MethodReference("Contains", module.TypeSystem.Boolean, items) { HasThis = true };
+            contains.Parameters.Add(new(list.GenericParameters[0]));
+            var has = new Cecil.MethodDefinition("Has", Cecil.MethodAttributes.Public | Cecil.MethodAttributes.Static, module.TypeSystem.Boolean);
+            has.GenericParameters.Add(new("T", has) { Constraints = { new(items) } });
+            has.Parameters.Add(new("items", Cecil.ParameterAttributes.None, has.GenericParameters[0]));
+            has.Parameters.Add(new("item", Cecil.ParameterAttributes.None, item));
+            var il = has.Body.GetILProcessor();
+            il.Emit(Cecil.Cil.OpCodes.Ldarga_S, has.Parameters[0]);
+            il.Emit(Cecil.Cil.OpCodes.Ldarg_1);
+            il.Emit(Cecil.Cil.OpCodes.Constrained, has.GenericParameters[0]);
+            il.Emit(Cecil.Cil.OpCodes.Callvirt, contains);
+            il.Emit(Cecil.Cil.OpCodes.Ret);
+            var bag = new Cecil.TypeDefinition("UnityEngine", "Bag", Cecil.TypeAttributes.Public | Cecil.TypeAttributes.Abstract
+                | Cecil.TypeAttributes.Sealed, module.TypeSystem.Object) { Methods = { has } };
+            module.Types.Add(bag);
+        });
+        run.Start();
+
+        using var report = JsonDocument.Parse(File.ReadAllText(Path.Combine(run.Game.Root, "BepInEx", "interop.restoration.json")));
+        Assert.Equal("managed-body-translated", report.RootElement.GetProperty("methods").EnumerateArray()
+            .Single(entry => entry.GetProperty("method").GetString()!.Contains("UnityEngine.Bag::Has")).GetProperty("outcome").GetString());
+    }
+
+    /// <summary>Writes a Unity library whose types fill adds, and adds it to the game's Unity base libraries ZIP.</summary>
+    private static void AddUnityLibrary(GameRun run, string name, Action<Cecil.ModuleDefinition> fill)
+    {
+        var path = Path.Combine(run.Game.Root, name + ".dll");
+        using (var library = Cecil.AssemblyDefinition.CreateAssembly(new(name, new Version(1, 0, 0, 0)), name, Cecil.ModuleKind.Dll))
+        {
+            fill(library.MainModule);
+            library.Write(path);
+        }
+        using var archive = ZipFile.Open(run.Game.UnityLibrariesArchive, ZipArchiveMode.Update);
+        archive.CreateEntryFromFile(path, Path.GetFileName(path));
     }
 
     /// <summary>The game folder's interop output and BepInEx/core, with its GameAssembly as the native runtime.</summary>
