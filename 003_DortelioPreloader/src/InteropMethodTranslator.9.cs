@@ -435,12 +435,12 @@ internal sealed partial class InteropMethodTranslator
         {
             return this.RejectConstrainedCall(out translated);
         }
-        // Exactly one virtual, non-newslot method with the same name and signature must exist on
-        // the receiver. With none or several, the direct target would be guessed, so the call is
-        // rejected.
+        // Exactly one virtual method with the same name and signature must exist on the receiver,
+        // and for GetHashCode it must not be newslot. With none or several, the direct target
+        // would be guessed, so the call is rejected.
         MethodDefinition[] implementations = receiverDefinition.Methods
             .Where(candidate => candidate.IsVirtual
-                && !candidate.IsNewSlot
+                && (!translatesHashCode || !candidate.IsNewSlot)
                 && candidate.Name == method.Name
                 && SignatureComparer.Default.Equals(
                     candidate.Signature,
