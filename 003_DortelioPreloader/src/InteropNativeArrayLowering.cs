@@ -9,15 +9,15 @@ namespace Dortelio.Preloader;
 internal static class InteropNativeArrayLowering
 {
 	internal const string ArrayName = "Unity.Collections.NativeArray`1";
-	internal const string ReadOnlyName = "Unity.Collections.NativeArray`1/ReadOnly";
-	const string EnumeratorName = "Unity.Collections.NativeArray`1/Enumerator";
-	const string ReadOnlyEnumeratorName = "Unity.Collections.NativeArray`1/ReadOnly/Enumerator";
+	internal const string ReadOnlyName = "Unity.Collections.NativeArray`1+ReadOnly";
+	const string EnumeratorName = "Unity.Collections.NativeArray`1+Enumerator";
+	const string ReadOnlyEnumeratorName = "Unity.Collections.NativeArray`1+ReadOnly+Enumerator";
 	internal const string CoreModule = "UnityEngine.CoreModule";
 	internal const string AnimationModule = "UnityEngine.AnimationModule";
 	internal const string SceneHandle = "UnityEngine.Animations.PropertySceneHandle";
 	internal const string StreamHandle = "UnityEngine.Animations.PropertyStreamHandle";
 	internal const string SliceName = "Unity.Collections.NativeSlice`1";
-	const string SliceEnumeratorName = $"{SliceName}/Enumerator";
+	const string SliceEnumeratorName = $"{SliceName}+Enumerator";
 
 	/// <summary>
 	/// Accepts NativeArray&lt;T&gt; or its ReadOnly view from the core module. T must be a stripped
@@ -168,7 +168,7 @@ internal static class InteropNativeArrayLowering
 	static bool IsElementParameter(TypeSignature type) =>
 		type is GenericParameterSignature
 		{
-			ParameterType: GenericParameterType.Method,
+			ParameterType: GenericParameterType.Type,
 			Index: 0,
 		};
 
