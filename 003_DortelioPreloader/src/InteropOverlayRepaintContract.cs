@@ -363,7 +363,7 @@ internal static class InteropOverlayRepaintContract
                 TypeArguments.Count: 1
             } enumerator ||
             !IsCoreType(enumerator.GenericType.ToTypeSignature(),
-                "System.Collections.Generic.List`1/Enumerator") ||
+                "System.Collections.Generic.List`1+Enumerator") ||
             enumerator.TypeArguments[0].FullName != "UnityEngine.UIElements.Panel" ||
             enumerator.TypeArguments[0].Resolve()?.DeclaringModule != method.DeclaringModule ||
             body.LocalVariables[1].VariableType.FullName != "UnityEngine.UIElements.BaseRuntimePanel" ||
