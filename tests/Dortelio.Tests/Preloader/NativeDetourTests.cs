@@ -1,4 +1,7 @@
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text.Json;
+using BepInEx.Unity.IL2CPP.Hook;
 using Dortelio.Preloader;
 
 namespace Dortelio.Tests.Preloader;
@@ -13,6 +16,9 @@ public sealed class NativeDetourTests : IDisposable
     private readonly PreloaderGame _game = new();
 
     private delegate void Callback();
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    private delegate int Add(int a, int b);
 
     [Fact]
     public void WithoutDobbyOrFunchookCreationFailsNamingBoth()
@@ -37,6 +43,26 @@ public sealed class NativeDetourTests : IDisposable
         Assert.Throws<ArgumentOutOfRangeException>(() => NativeDetourCompatibility.Create(0, (Callback)(static () => { })));
 
         Assert.Equal(failures, JsonSerializer.SerializeToElement(NativeDetourFactory.CreateState()).GetProperty("failureCount").GetInt32());
+    }
+
+    [Fact]
+    public void ATrampolineMethodBuiltFromASignatureRunsTheOriginalCode()
+    {
+        Add original = static (a, b) => a + b;
+        nint originalCode = Marshal.GetFunctionPointerForDelegate(original);
+        // A provider whose trampoline is the original code itself.
+        var provider = new DobbyLibrary((nint target, nint replacement, out nint trampoline) => { trampoline = originalCode; return 0; }, static _ => 0, static _ => 0);
+        var detour = (INativeDetour)Activator.CreateInstance(typeof(NativeDetourCompatibility), BindingFlags.NonPublic | BindingFlags.Instance, null,
+            [new NativeDetour(0x3000, (Add)(static (a, b) => -1), provider), typeof(Add).GetMethod("Invoke")!], null)!;
+        try
+        {
+            Assert.Equal(5, detour.GenerateTrampoline(typeof(Add).GetMethod("Invoke")).Invoke(null, [2, 3]));
+        }
+        finally
+        {
+            detour.Dispose();
+            GC.KeepAlive(original);
+        }
     }
 
     public void Dispose() => _game.Dispose();
