@@ -176,7 +176,7 @@ internal static class InteropRestoredManagedDelegateSupport
             switch (type)
             {
                 case GenericParameterSignature generic:
-                    if (generic.ParameterType != GenericParameterType.Method ||
+                    if (generic.ParameterType != GenericParameterType.Type ||
                         (uint)generic.Index >= (uint)owner.GenericParameters.Count) return false;
                     var declared = owner.GenericParameters[generic.Index].Attributes & GenericParameterAttributes.VarianceMask;
                     // An invariant type parameter fits any position. A variant one fits only the

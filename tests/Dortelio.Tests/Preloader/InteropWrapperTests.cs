@@ -63,6 +63,35 @@ public sealed class InteropWrapperTests
     }
 
     [Fact]
+    public void AUnityDelegateWithVariantTypeParametersIsRestored()
+    {
+        using var run = new GameRun(interop: true);
+        // A Unity library holding only "public delegate TOutput Mapper<in TInput, out TOutput>(TInput input)".
+        AddUnityLibrary(run, "UnityEngine.VarianceModule", module =>
+        {
+            var mapper = new Cecil.TypeDefinition("UnityEngine", "Mapper`2", Cecil.TypeAttributes.Public | Cecil.TypeAttributes.Sealed,
+                module.ImportReference(typeof(MulticastDelegate)));
+            mapper.GenericParameters.Add(new("TInput", mapper) { Attributes = Cecil.GenericParameterAttributes.Contravariant });
+            mapper.GenericParameters.Add(new("TOutput", mapper) { Attributes = Cecil.GenericParameterAttributes.Covariant });
+            var constructor = new Cecil.MethodDefinition(".ctor", Cecil.MethodAttributes.Public | Cecil.MethodAttributes.SpecialName
+                | Cecil.MethodAttributes.RTSpecialName, module.TypeSystem.Void) { ImplAttributes = Cecil.MethodImplAttributes.Runtime };
+            constructor.Parameters.Add(new("object", Cecil.ParameterAttributes.None, module.TypeSystem.Object));
+            constructor.Parameters.Add(new("method", Cecil.ParameterAttributes.None, module.TypeSystem.IntPtr));
+            var invoke = new Cecil.MethodDefinition("Invoke", Cecil.MethodAttributes.Public | Cecil.MethodAttributes.NewSlot
+                | Cecil.MethodAttributes.Virtual, mapper.GenericParameters[1]) { ImplAttributes = Cecil.MethodImplAttributes.Runtime };
+            invoke.Parameters.Add(new("input", Cecil.ParameterAttributes.None, mapper.GenericParameters[0]));
+            mapper.Methods.Add(constructor);
+            mapper.Methods.Add(invoke);
+            module.Types.Add(mapper);
+        });
+        run.Start();
+
+        using var output = Cecil.AssemblyDefinition.ReadAssembly(Path.Combine(run.Game.Root, "BepInEx", "interop", "UnityEngine.VarianceModule.dll"));
+        var restored = Assert.Single(output.MainModule.Types, type => type.FullName == "UnityEngine.Mapper`2");
+        Assert.Equal("TOutput", restored.Methods.Single(method => method.Name == "Invoke").ReturnType.FullName);
+    }
+
+    [Fact]
     public void AConstrainedCollectionCallWithAnArgumentIsTranslated()
     {
         using var run = new GameRun(interop: true);
