@@ -62,7 +62,7 @@ internal sealed class Tooltips : ISdkTooltipDriver
             createdObjects.Add(container.Root);
             container
                 .Pivot(0.0f, 0.0f)
-                .Anchor(AnchorType.MiddleLeft)
+                .Anchor(AnchorType.BottomLeft)
                 .Position (0, 0)
                 .Size    (400, 100)
                 .Background(TooltipProvider.CardButtonBg);
@@ -182,7 +182,7 @@ internal sealed class Tooltips : ISdkTooltipDriver
 
         TooltipProvider._tooltipRect.anchoredPosition = new(
             mousePosition.x * (1920 / (float)Screen.width),
-            mousePosition.y * (1080 / (float)Screen.height)
+            mousePosition.y * (1920 / (float)Screen.width)
         );
 
         var textWidth = TooltipProvider._textRect.rect.width;
