@@ -3098,9 +3098,10 @@ namespace Dortelio.Sons
                 if (!FiniteVector(outerForward) || !float.IsFinite(toWall)) return false;
                 // An outer neighbour facing the other way mirrors left and right before its stairs
                 // slot is read.
+                var outerSide = side;
                 if (toWall < 0f)
-                    side = side == Directions.Right ? Directions.Left : Directions.Right;
-                var stairsSlot = side == Directions.Left ? 5 : 4;
+                    outerSide = side == Directions.Right ? Directions.Left : Directions.Right;
+                var stairsSlot = outerSide == Directions.Left ? 5 : 4;
                 var actualStairs = outerNeighbor._structures[stairsSlot];
                 if (!actualStairs || actualStairs.GetIl2CppType().Pointer != Il2CppType.Of<HalfStairsStructure>().Pointer) continue;
                 var stairsTransform = actualStairs.transform;
