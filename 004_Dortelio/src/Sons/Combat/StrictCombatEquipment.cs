@@ -195,9 +195,10 @@ internal sealed class StrictCombatEquipmentTransfer
             _inventory._currentEquipState != PlayerInventory.HandEquipState.Equipped ||
             _inventory._equipSequenceRight != null ||
             _inventory._IsThrowing_k__BackingField || _inventory._IsInQuickSelect_k__BackingField ||
-            _source.Life.Stats._playerIsDowned || _source.Life.Stats._dyingState != PlayerStats.DyingState.Alive ||
+            (_requireEquipped || !_returnForCancellation) &&
+            (_source.Life.Stats._playerIsDowned || _source.Life.Stats._dyingState != PlayerStats.DyingState.Alive ||
             _source.Life.Stats._healing || _source.Life.Stats._isHealing ||
-            _source.Life.Stats._respawning || _source.Life.Vitals._hasDied ||
+            _source.Life.Stats._respawning || _source.Life.Vitals._hasDied) ||
             !Same(_slots, _inventory._equipmentSlots) || !Same(_next, _inventory._equipmentSlotsNext) ||
             _slots.Length <= 1 || _next.Length <= 1 ||
             _slots[0] is not null || _slots[1] is not null ||
