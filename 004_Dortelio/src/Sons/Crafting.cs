@@ -1260,7 +1260,7 @@ namespace Dortelio.Sons
                 // overflowing.
                 RequireCraftTransfer(
                     mat0 < int.MaxValue
-                        && (uniqueInstances
+                        && (!uniqueInstances
                             || rows0.Count < ingredientGroup._layoutItems.Count)
                         && scope.System.CanHoldMoreOfIngredient(itemId),
                     "The native mat must permit this ingredient and have a free slot for a unique instance.");
