@@ -1498,7 +1498,7 @@ internal sealed class InventoryStorage
         // A pickup spawned from the PickUps pool is refused. With no pool registry or pool,
         // nothing qualifies.
         return pools != null && !pools.WasCollected && pools.TryGetValue("PickUps", out var pool) && Live(pool) &&
-            !pool.IsSpawned(pickup._destroyTarget.transform);
+            Live(pickup._destroyTarget) && !pool.IsSpawned(pickup._destroyTarget.transform);
     }
 
     // The vanilla destroy path raises its server-owned respawn timer. It remains one native request.

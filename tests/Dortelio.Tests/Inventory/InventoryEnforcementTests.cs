@@ -143,4 +143,27 @@ public sealed class InventoryEnforcementTests
         foreach (var bytes in new[] { receipt, flag, reserved, version, good[..^1] })
             Assert.False(PlayerEquipmentWire.TryRead(bytes, out _));
     }
+
+    [Fact]
+    public void APlainPickupWithoutADestroyTargetIsRefusedForWorldAuthority()
+    {
+        // Components made here get a pointer of their own, as objects of a live game do.
+        static T Native<T>(T value) where T : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
+        {
+            Il2CppInterop.Runtime.Injection.ClassInjector.DerivedConstructorBody(value);
+            return value;
+        }
+        var pickup = Native(new UnityEngine.GameObject("stick").AddComponent<global::Sons.Gameplay.PickUp>());
+        pickup._itemId = 392;
+        pickup._amount = Native(new global::Sons.Gameplay.PickUp.AmountRange { _min = 1, _max = 1 });
+        var pools = PathologicalGames.PoolManager.Pools;
+        PathologicalGames.PoolManager.Pools = new();
+        PathologicalGames.PoolManager.Pools.Add("PickUps",
+            Native(new UnityEngine.GameObject("pool").AddComponent<PathologicalGames.SpawnPool>()));
+        try
+        {
+            Assert.False(InventoryStorage.TryDescribeVariantPickup(pickup, false, out _, out _));
+        }
+        finally { PathologicalGames.PoolManager.Pools = pools; }
+    }
 }
