@@ -483,6 +483,7 @@ namespace Dortelio.Sons
             if (_command != null) Fail("Armour source retired with an accepted transaction still retained.");
             IsDisposed = true;
             _bridge.Retired -= Dispose;
+            Owners.Remove(this);
             if (_observerAdded)
             {
                 try
