@@ -560,7 +560,7 @@ public sealed class PlayerFlightGlider : IDisposable
             var velocity = _body.velocity;
             // This uses the same per-60 Hz fade as Fade. A speed below 0.01 (squared magnitude
             // below 1e-4) snaps to rest.
-            velocity -= velocity * (1 - _settings.VelocityFade) * (dt * 60f);
+            velocity -= velocity * Mathf.Min(1f, (1 - _settings.VelocityFade) * (dt * 60f));
             if (velocity.sqrMagnitude < 1e-4f) velocity = Vector3.zero;
             var candidate = new PlayerFlightGliderState(Fade(_state.Heading, _settings.HeadingFade, dt), Fade(_state.ForwardMomentum, _settings.ForwardMomentumFade, dt),
                 _state.Pitch, Fade(_state.Tilt, _settings.TiltFade, dt));
@@ -666,10 +666,10 @@ public sealed class PlayerFlightGlider : IDisposable
     private static readonly Dictionary<IntPtr, PlayerFlightGlider> Active = new Dictionary<IntPtr, PlayerFlightGlider>();
     /// <summary>
     /// The fade is scaled so that rate applies once per 60 Hz frame. For example, rate 0.9 with dt
-    /// 1/60 removes 10% (10 becomes 9), and with dt 1/30 it removes 20% (10 becomes 8). Results
-    /// below 1e-4 in magnitude snap to 0.
+    /// 1/60 removes 10% (10 becomes 9), and with dt 1/30 it removes 20% (10 becomes 8). A long
+    /// frame removes at most all of it. Results below 1e-4 in magnitude snap to 0.
     /// </summary>
-    private static float Fade(float value, float rate, float dt) => Mathf.Abs(value -= value * (1 - rate) * (dt * 60f)) < 1e-4f ? 0f : value;
+    private static float Fade(float value, float rate, float dt) => Mathf.Abs(value -= value * Mathf.Min(1f, (1 - rate) * (dt * 60f))) < 1e-4f ? 0f : value;
     private static bool Valid(HangGliderSettings s) => Alive(s) && s.ShapedPitchFactorCurve != null && !s.ShapedPitchFactorCurve.WasCollected
         && Positive(s.MinMaxPitch) && Positive(s.MinMaxTilt) && Positive(s.HeightFromGroundDisconnect) && Nonnegative(s.BaseDownPitchForce) && Nonnegative(s.ConstantDownForce)
         && Nonnegative(s.UpPitchDownForce) && Nonnegative(s.ConstantForwardForce) && Nonnegative(s.HeadingInputRate) && Nonnegative(s.PitchInputRate) && Nonnegative(s.TiltInputRate)
