@@ -109,7 +109,7 @@ public sealed partial class PlayerInventoryAuthority : IDisposable
         detail = "An authenticated quiet drop and exact server-selected plain source key are required.";
         // A quiet drop needs a stack record (no Item instance) of a plain definition, and removes
         // exactly one.
-        if (!Ready(out _) || request is null || request.WasCollected || request.ItemCount != 1 ||
+        if (!Ready(out _) || _worldTransfer != null || request is null || request.WasCollected || request.ItemCount != 1 ||
             MutationEnforcement is null || !_items.TryGetValue(instanceKey, out var source) ||
             source.Item is not null || !PlainStorageDefinition(source.Id) ||
             !TryQueueEnforcedRemoval(transaction, instanceKey, 1, out detail)) return false;
