@@ -478,6 +478,7 @@ namespace Dortelio.Sons
                 MutationEnforcement is not { CanQueue: true } ||
                 !Fresh(transaction) ||
                 _pending is not null ||
+                _grant is not null ||
                 _items.ContainsKey(transaction) ||
                 _items.Count >= MaximumIssuedItems ||
                 id <= 0 ||
