@@ -394,10 +394,10 @@ namespace Dortelio.Sons
                     {
                         _transforms.Add(new TransformReference(read, write, source, target));
                     }
-                    Reference(() => _activeValue?.TryCast<MonoBehaviourStimuli>()?.transform,
+                    Reference(() => _active._stimuli?.TryCast<MonoBehaviourStimuli>()?.transform,
                         value => { if (value != null) _active._stimuli = value.GetComponent<MonoBehaviourStimuli>().Cast<IStimuli>(); });
-                    Reference(() => _activeSource?.transform, value => _active._stimuliSource = value?.GetComponent<MonoBehaviourStimuli>());
-                    Reference(() => _captured?.transform, value => actor._capturedStimuli = value?.GetComponent<MonoBehaviourStimuli>());
+                    Reference(() => _active._stimuliSource?.transform, value => _active._stimuliSource = value?.GetComponent<MonoBehaviourStimuli>());
+                    Reference(() => actor._capturedStimuli?.transform, value => actor._capturedStimuli = value?.GetComponent<MonoBehaviourStimuli>());
                     Reference(() => _captured != null && _captured._transform != null ? _captured._transform.transform : null,
                         value => { if (value != null) _captured._transform = value.GetComponent<Collider>(); });
                     Reference(() => _active._lastKnownLocation, value => _active._lastKnownLocation = value);
