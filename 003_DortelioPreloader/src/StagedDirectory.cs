@@ -445,7 +445,7 @@ internal static class InteropManagedCollectionLowering
             "System.Collections.Generic.Stack`1" => typeof(Stack<>),
             "System.Collections.Generic.Stack`1/Enumerator" => typeof(Stack<>.Enumerator),
             "System.Collections.Generic.List`1" => typeof(List<>),
-            "System.Collections.Generic.List`1/Enumerator" => typeof(List<>.Enumerator),
+            "System.Collections.Generic.List`1+Enumerator" => typeof(List<>.Enumerator),
             _ => null,
         };
         // The signature's value-type flag must match the runtime type. For example,
