@@ -365,9 +365,9 @@ internal static class LegacyRedLoaderCompatibility
 	internal static string CreateCompatibilityStartedMessage(RedLoaderHostResult hostResult)
 	{
 		// A null result reports zero counts. A count of exactly 1 drops the plural "s".
-		int num = hostResult?.HostedCount ?? 0;
-		int num2 = hostResult?.DiscoveredCount ?? 0;
-		return $"RedLoader compatibility active. Hosted {num} RedLoader mod{((num == 1) ? "" : "s")} from {LoaderEnvironment.ModsDirectory}; discovered {num2} RedLoader/SonsSdk candidate{((num2 == 1) ? "" : "s")} across Mods and Libs.";
+		int hosted = hostResult?.HostedCount ?? 0;
+		int discovered = hostResult?.DiscoveredCount ?? 0;
+		return $"RedLoader compatibility active. Hosted {hosted} RedLoader mod{((hosted == 1) ? "" : "s")} from {LoaderEnvironment.ModsDirectory}; discovered {discovered} RedLoader/SonsSdk candidate{((discovered == 1) ? "" : "s")} across Mods and Libs.";
 	}
 
 	private static string FormatLog(string name, string text)
@@ -519,13 +519,13 @@ internal static class LegacyRedLoaderCompatibility
 		{
 			return;
 		}
-		int num;
+		int queued;
 		lock (_queuedCoroutineLock)
 		{
 			_queuedCoroutineStarts.Enqueue(routine);
-			num = _queuedCoroutineStarts.Count;
+			queued = _queuedCoroutineStarts.Count;
 		}
-		RuntimeEntryPoint.TraceCompat($"Queued RedLoader coroutine start; queued count = {num}");
+		RuntimeEntryPoint.TraceCompat($"Queued RedLoader coroutine start; queued count = {queued}");
 	}
 
 	/// <summary>
@@ -536,13 +536,13 @@ internal static class LegacyRedLoaderCompatibility
 	/// </summary>
 	internal static int DrainQueuedCoroutines()
 	{
-		int num;
+		int queued;
 		lock (_queuedCoroutineLock)
 		{
-			num = _queuedCoroutineStarts.Count;
+			queued = _queuedCoroutineStarts.Count;
 		}
-		int num2 = 0;
-		for (int i = num; i > 0; i--)
+		int started = 0;
+		for (int i = queued; i > 0; i--)
 		{
 			if (!IsSupportModuleReady())
 			{
@@ -563,7 +563,7 @@ internal static class LegacyRedLoaderCompatibility
 			{
 				if (RedLoader.Coroutines.Start(enumerator) != null)
 				{
-					num2++;
+					started++;
 				}
 			}
 			catch (Exception ex)
@@ -572,11 +572,11 @@ internal static class LegacyRedLoaderCompatibility
 				RuntimeEntryPoint.TraceCompat("Queued RedLoader coroutine failed: " + ex);
 			}
 		}
-		if (num2 > 0)
+		if (started > 0)
 		{
-			RuntimeEntryPoint.TraceCompat($"Started {num2} queued RedLoader coroutine(s).");
+			RuntimeEntryPoint.TraceCompat($"Started {started} queued RedLoader coroutine(s).");
 		}
-		return num2;
+		return started;
 	}
 
 	/// <summary>
