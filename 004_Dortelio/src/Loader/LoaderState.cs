@@ -93,7 +93,7 @@ internal static class LoaderState
             var hostedModState = LoadedMods.TryCapture(out var loadedModsSnapshot);
             // True only outside a dedicated server, with no startup error, and with the "sons.sdk"
             // shim enabled, ready and not failed.
-            var astroneerSdkReady = !LoaderEnvironment.IsDedicatedServer && startupError == null &&
+            var sonsSdkReady = !LoaderEnvironment.IsDedicatedServer && startupError == null &&
                 LoaderRuntime.CompatibilityShims.TryGetValue("sons.sdk", out var shimState) &&
                 shimState.Enabled && shimState.Ready && !shimState.Failed;
             // Queue copies the graph at once. Everything below, including the two host-state
@@ -139,7 +139,7 @@ internal static class LoaderState
                     load_mod = true,
                     xue_ui_compatibility = true,
                     runtime_wait_helpers = startupError == null && mods.Count > 0,
-                    sons_sdk_bridge = (astroneerSdkReady),
+                    sons_sdk_bridge = sonsSdkReady,
                     python_modkit_bridge = true,
                     low_level_bridge = false
                 },
