@@ -132,7 +132,7 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
             data._canNotBeStored || data._maxAmount < 1)
             return false;
 
-        long quantity = 0, stoweq = 0;
+        long quantity = 0, stowed = 0;
         foreach (var item in _sourceItems)
         {
             // Keys are the server ledger's identities; repeated local objects are invalid.
@@ -141,16 +141,16 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
             if (item.Quantity == 0 || item.Entry.ItemId != frame.ItemId)
                 continue;
             quantity += item.Quantity;
-            if (Stowed(item.Entry)) stoweq += item.Quantity;
+            if (Stowed(item.Entry)) stowed += item.Quantity;
         }
         // The server's stowed count must equal the locally tracked stowed count. Stowed plus
         // equipped must also stay below the item maximum. For example, with a maximum of 5, four
         // tracked units refuse the grant.
-        if (stoweq != frame.BeforeQuantity || quantity >= data._maxAmount ||
+        if (stowed != frame.BeforeQuantity || quantity >= data._maxAmount ||
             _inventory.AmountOf(frame.ItemId, true, true) >= data._maxAmount)
             return false;
         if (!TryReadCraftPhysicalStoredCount(
-                frame.ItemId, stoweq, out long physicalStored))
+                frame.ItemId, stowed, out long physicalStored))
             return false;
         // The native bucket count must equal the physical stored count. With no bucket, that count
         // must be zero. int.MaxValue is refused so the added unit cannot overflow, and a negative
@@ -160,7 +160,7 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
             if (target == null || target.WasCollected ||
                 target.Count != physicalStored ||
                 target.Count == int.MaxValue ||
-                target.MaxCount >= 0 && stoweq >= target.MaxCount)
+                target.MaxCount >= 0 && stowed >= target.MaxCount)
                 return false;
         }
         else if (physicalStored != 0)
