@@ -88,11 +88,11 @@ namespace Dortelio.Sons.Combat
             _root = _props._playerTransform;
             _base = _props._playerBase;
             _baseTransform = _base.transform;
-            var fovals = _animator.GetComponentsInChildren<global::Sons.FieldOfView.FovManager>(true);
+            var fovManagers = _animator.GetComponentsInChildren<global::Sons.FieldOfView.FovManager>(true);
             // Exactly one FOV manager must exist under the animator, counting inactive children.
             // Zero or several are rejected instead of picking one.
-            if (fovals == null || fovals.Length != 1 || !Live(fovals[0])) throw new InvalidOperationException("The captured player has no unique field-of-view manager.");
-            _fov = fovals[0];
+            if (fovManagers == null || fovManagers.Length != 1 || !Live(fovManagers[0])) throw new InvalidOperationException("The captured player has no unique field-of-view manager.");
+            _fov = fovManagers[0];
             var controller = reservation.Controller;
             var weapon = reservation.Weapon;
             _renderer = controller.GetComponent<global::Sons.Items.Core.ItemRenderable>();
