@@ -71,10 +71,10 @@ namespace Dortelio.Loader
             foreach (TypeDefinition ancestor in ancestry)
                 foreach (CustomAttribute attribute in ancestor.CustomAttributes)
                 {
-                    string? type2 = attribute.AttributeType.FullName;
-                    if (type2 == typeof(BepInProcess).FullName)
+                    string? attributeName = attribute.AttributeType.FullName;
+                    if (attributeName == typeof(BepInProcess).FullName)
                         processes.Add(new((string?)attribute.ConstructorArguments[0].Value));
-                    else if (type2 == typeof(BepInDependency).FullName)
+                    else if (attributeName == typeof(BepInDependency).FullName)
                     {
                         string? dependencyId = (string?)attribute.ConstructorArguments[0].Value;
                         object? dependencyArgument = attribute.ConstructorArguments[1].Value;
@@ -84,7 +84,7 @@ namespace Dortelio.Loader
                             ? new(dependencyId, minimumVersion)
                             : new(dependencyId, (BepInDependency.DependencyFlags)dependencyArgument!));
                     }
-                    else if (type2 == typeof(BepInIncompatibility).FullName)
+                    else if (attributeName == typeof(BepInIncompatibility).FullName)
                         incompatibilities.Add(new((string?)attribute.ConstructorArguments[0].Value));
                 }
 
