@@ -24,9 +24,9 @@ sealed partial class InteropMethodTranslator
             var instruction = instructions[index];
             if (scopedParameters is not null)
             {
-                int index2 = ForwardedArgumentIndex(instruction, sourceMethod!);
-                if (index2 >= 0 && index2 < scopedParameters.Length &&
-                    scopedParameters[index2] is { } parameter)
+                int argumentIndex = ForwardedArgumentIndex(instruction, sourceMethod!);
+                if (argumentIndex >= 0 && argumentIndex < scopedParameters.Length &&
+                    scopedParameters[argumentIndex] is { } parameter)
                 {
                     referenceProducers.Add(instruction, parameter);
                     continue;
