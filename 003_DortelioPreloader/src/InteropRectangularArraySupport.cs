@@ -244,22 +244,22 @@ internal static class InteropRectangularArraySupport
 			{
 				return false;
 			}
-			AsmResolver.DotNet.TypeDefinition type0 = definition.OriginalType;
+			AsmResolver.DotNet.TypeDefinition originalType = definition.OriginalType;
 			required.Add(definition.AssemblyContext);
-			identity = definition.AssemblyContext.OriginalAssembly.FullName + ":" + type0.FullName;
+			identity = definition.AssemblyContext.OriginalAssembly.FullName + ":" + originalType.FullName;
 			if (type is not AsmResolver.DotNet.Signatures.GenericInstanceTypeSignature instance)
 			{
 				// A generic definition used without arguments is open and is rejected.
-				return type0.GenericParameters.Count == 0;
+				return originalType.GenericParameters.Count == 0;
 			}
 			if (instance.TypeArguments.Count == 0 ||
-				instance.TypeArguments.Count != type0.GenericParameters.Count)
+				instance.TypeArguments.Count != originalType.GenericParameters.Count)
 			{
 				return false;
 			}
 			// Nullable<T> is accepted only when T is a non-nullable native value type that is not
 			// an array.
-			if (type0.FullName == "System.Nullable`1" && definition.AssemblyContext == context.CorLib)
+			if (originalType.FullName == "System.Nullable`1" && definition.AssemblyContext == context.CorLib)
 			{
 				AsmResolver.DotNet.Signatures.TypeSignature value = instance.TypeArguments.Count == 1
 					? instance.TypeArguments[0] : null;
