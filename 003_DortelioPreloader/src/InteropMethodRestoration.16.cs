@@ -151,22 +151,22 @@ internal sealed partial class InteropMethodRestoration
                             {
                                 // The new method is a public instance void with one method generic
                                 // parameter. Names are copied from the source.
-                                var result0 = new MethodDefinition ( source.Name, MethodAttributes.Public | MethodAttributes.HideBySig, MethodSignature.CreateInstance ( imports.Module!.CorLibTypeFactory.Void, 1 ) ) { CilMethodBody = new ( ) };
-                                result0.GenericParameters.Add ( new ( source.GenericParameters [ 0 ].Name, GenericParameterAttributes.NonVariant ) );
-                                InteropMethodDeclarations.AddParameter ( result0, result, source.Parameters [ 0 ].Name, default(ParameterAttributes) );
-                                InteropMethodDeclarations.AddParameter ( result0, predicate, source.Parameters [ 1 ].Name, default(ParameterAttributes) );
-                                if ( !InteropMethodTranslator.ValidateGenericSignature ( source, result0, owner, imports, out var rejection ) )
+                                var restoredMethod = new MethodDefinition ( source.Name, MethodAttributes.Public | MethodAttributes.HideBySig, MethodSignature.CreateInstance ( imports.Module!.CorLibTypeFactory.Void, 1 ) ) { CilMethodBody = new ( ) };
+                                restoredMethod.GenericParameters.Add ( new ( source.GenericParameters [ 0 ].Name, GenericParameterAttributes.NonVariant ) );
+                                InteropMethodDeclarations.AddParameter ( restoredMethod, result, source.Parameters [ 0 ].Name, default(ParameterAttributes) );
+                                InteropMethodDeclarations.AddParameter ( restoredMethod, predicate, source.Parameters [ 1 ].Name, default(ParameterAttributes) );
+                                if ( !InteropMethodTranslator.ValidateGenericSignature ( source, restoredMethod, owner, imports, out var rejection ) )
                                 {
                                     entry.Set ( "signature-rejected", "managed-generic-contract", rejection );
                                 }
-                                else if ( !owner.NewType.Methods.Any ( method => method.Name == result0.Name && SignatureComparer.Default.Equals ( method.Signature?.InstantiateGenericTypes ( GenericContext.FromMethod ( method ) ), result0.Signature ) ) )
+                                else if ( !owner.NewType.Methods.Any ( method => method.Name == restoredMethod.Name && SignatureComparer.Default.Equals ( method.Signature?.InstantiateGenericTypes ( GenericContext.FromMethod ( method ) ), restoredMethod.Signature ) ) )
                                 {
                                     var materialized = new CilLocalVariable ( resolvedSelector );
-                                    result0.CilMethodBody.LocalVariables.Add ( materialized );
+                                    restoredMethod.CilMethodBody.LocalVariables.Add ( materialized );
                                     // The local is read inside the finally, so it is
                                     // zero-initialised and never left undefined for the verifier.
-                                    result0.CilMethodBody.InitializeLocals = true;
-                                    var il = result0.CilMethodBody.Instructions;
+                                    restoredMethod.CilMethodBody.InitializeLocals = true;
+                                    var il = restoredMethod.CilMethodBody.Instructions;
                                     // Argument 1 is the result list and argument 2 is the
                                     // predicate. The factory turns them into the selector that the
                                     // native traversal takes.
@@ -193,7 +193,7 @@ internal sealed partial class InteropMethodRestoration
                                     // The try covers the three instructions from ldarg.0 through
                                     // leave. The finally covers ldloc, KeepAlive and endfinally,
                                     // and the handler ends at the ret that leave targets.
-                                    result0.CilMethodBody.ExceptionHandlers.Add ( new CilExceptionHandler
+                                    restoredMethod.CilMethodBody.ExceptionHandlers.Add ( new CilExceptionHandler
                                     {
                                         HandlerType = CilExceptionHandlerType.Finally,
                                         TryStart = tryStart.CreateLabel ( ),
@@ -201,9 +201,9 @@ internal sealed partial class InteropMethodRestoration
                                         HandlerStart = fault.CreateLabel ( ),
                                         HandlerEnd = exit.CreateLabel ( )
                                     } );
-                                    owner.NewType.Methods.Add ( result0 );
-                                    owner.AddRestoredManagedMethod ( source, result0 );
-                                    completedBodies.Add ( (result0, entry) );
+                                    owner.NewType.Methods.Add ( restoredMethod );
+                                    owner.AddRestoredManagedMethod ( source, restoredMethod );
+                                    completedBodies.Add ( (restoredMethod, entry) );
                                     entry.Set ( "restored-uquery-projection", null, "Typed projection over the action traversal; result order, deferred null failures and re-entrant cleanup preserved." );
                                 }
                             }
