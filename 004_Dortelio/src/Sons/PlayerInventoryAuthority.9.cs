@@ -76,8 +76,8 @@ public sealed partial class PlayerInventoryAuthority:IDisposable{
   public FlashlightPower(ItemRecord item,VolumeModule module,FlashlightPowerCapture capture,float charge,double time){
    Item=item;Module=module;Capture=capture;
    // Data and Callback are zero when the module has no data or no volume event.
-   VolumeItem data=module._data;Data=(IntPtr)(data==null?IntPtr.Zero:data.Pointer);
-   UnityEvent<float> callback=module.OnVolumeChanged;Callback=(IntPtr)(callback==null?IntPtr.Zero:callback.Pointer);
+   VolumeItem data=module._data;Data=data==null?IntPtr.Zero:data.Pointer;
+   UnityEvent<float> callback=module.OnVolumeChanged;Callback=callback==null?IntPtr.Zero:callback.Pointer;
    // Revision starts at 1 while the acknowledged revision is 0, so new power state begins
    // unacknowledged.
    Charge=charge;Time=time;Revision=1;AcknowledgedCharge=capture.Charge;
@@ -91,7 +91,7 @@ public sealed partial class PlayerInventoryAuthority:IDisposable{
   internal readonly float Capacity;
   internal readonly int BeforeQuantity;
   internal readonly StrictCombatOwnedRebreatherState Air;
-  public PendingPowerSupply(ulong transaction,ItemRecord powered,ItemRecord supply,VolumeModule module,int beforeQuantity,StrictCombatOwnedRebreatherState air){Transaction=transaction;Powered=powered;Supply=supply;Module=module;VolumeItem data=module._data;Data=(IntPtr)(data==null?IntPtr.Zero:data.Pointer);Capacity=module._MaxVolume_k__BackingField;BeforeQuantity=beforeQuantity;Air=air;}
+  public PendingPowerSupply(ulong transaction,ItemRecord powered,ItemRecord supply,VolumeModule module,int beforeQuantity,StrictCombatOwnedRebreatherState air){Transaction=transaction;Powered=powered;Supply=supply;Module=module;VolumeItem data=module._data;Data=data==null?IntPtr.Zero:data.Pointer;Capacity=module._MaxVolume_k__BackingField;BeforeQuantity=beforeQuantity;Air=air;}
  }
  private sealed partial class NativeCraftReservation{
   public NativeCraftReservation(ulong transaction,ulong lastTransaction,InventoryCraftRecipe recipe,NativeCraftInput[] inputs,EquipmentState equipment){Transaction=transaction;LastTransaction=lastTransaction;Recipe=recipe;Inputs=inputs;Equipment=equipment;}

@@ -23,7 +23,7 @@ internal readonly record struct PlayerStatValues : IEquatable<PlayerStatValues>
     /// byte. For example, Downed with dying state 2 is 0x20 | (2 &lt;&lt; 16) = 0x00020020.
     /// </summary>
     internal const uint LifeMask = HasDied | Downed | Respawning |
-                                   FinalDeath | ((uint)0xFFu << 16);
+                                   FinalDeath | (0xFFu << 16);
     /// <summary>
     /// Bits 8 to 15 and 24 to 31 are never allowed, so IsValid rejects any Flags that sets them.
     /// </summary>
