@@ -26,9 +26,9 @@ internal sealed partial class InteropMethodTranslator
 		// can be mapped in the second pass.
 		foreach (CilInstruction instruction in original)
 		{
-			CilInstruction copy2 = new CilInstruction(instruction.OpCode, instruction.Operand);
-			mapped.Add(instruction, copy2);
-			copy.Add(copy2);
+			CilInstruction copiedInstruction = new CilInstruction(instruction.OpCode, instruction.Operand);
+			mapped.Add(instruction, copiedInstruction);
+			copy.Add(copiedInstruction);
 			// Each copy gets fresh locals for the bridge locals recorded at these instructions, so
 			// two copies never share those variables.
 			if (exceptionBridgeLocals != null && exceptionBridgeLocals.TryGetValue(instruction, out var sources))
@@ -41,32 +41,32 @@ internal sealed partial class InteropMethodTranslator
 				}
 			}
 		}
-		foreach (CilInstruction instruction2 in original)
+		foreach (CilInstruction instruction in original)
 		{
-			if (instruction2.Operand is ICilLabel label)
+			if (instruction.Operand is ICilLabel label)
 			{
-				if (!TryMapLabel(instruction2, label, out var copied2, mapped, originalEnd, copiedEnd))
+				if (!TryMapLabel(instruction, label, out var copiedLabel, mapped, originalEnd, copiedEnd))
 				{
 					return false;
 				}
-				mapped[instruction2].Operand = copied2;
+				mapped[instruction].Operand = copiedLabel;
 			}
-			else if (instruction2.Operand is IReadOnlyList<ICilLabel> labels)
+			else if (instruction.Operand is IReadOnlyList<ICilLabel> labels)
 			{
 				List<ICilLabel> targets = new List<ICilLabel>(labels.Count);
 				foreach (ICilLabel targetLabel in labels)
 				{
-					if (!TryMapLabel(instruction2, targetLabel, out var copied3, mapped, originalEnd, copiedEnd))
+					if (!TryMapLabel(instruction, targetLabel, out var copiedTarget, mapped, originalEnd, copiedEnd))
 					{
 						return false;
 					}
-					targets.Add(copied3);
+					targets.Add(copiedTarget);
 				}
-				mapped[instruction2].Operand = targets;
+				mapped[instruction].Operand = targets;
 			}
-			else if (instruction2.Operand is CilLocalVariable local && locals.TryGetValue(local, out var copiedLocal))
+			else if (instruction.Operand is CilLocalVariable local && locals.TryGetValue(local, out var copiedLocal))
 			{
-				mapped[instruction2].Operand = copiedLocal;
+				mapped[instruction].Operand = copiedLocal;
 			}
 		}
 		foreach (CilExceptionHandler child in children)
@@ -196,11 +196,11 @@ internal sealed partial class InteropMethodTranslator
 			copiedClauses.Add(clause);
 			children.Add(handler);
 		}
-		for (int left2 = 0; left2 < copiedClauses.Count; left2++)
+		for (int left = 0; left < copiedClauses.Count; left++)
 		{
-			for (int right2 = left2 + 1; right2 < copiedClauses.Count; right2++)
+			for (int right = left + 1; right < copiedClauses.Count; right++)
 			{
-				if (!ValidateCatchNesting(copiedClauses[left2], copiedClauses[right2]))
+				if (!ValidateCatchNesting(copiedClauses[left], copiedClauses[right]))
 				{
 					return false;
 				}
@@ -253,13 +253,13 @@ internal sealed partial class InteropMethodTranslator
 					return right.Index < left.Index || BadLayout();
 				}
 			}
-			bool disjoint2 = true;
+			bool disjoint = true;
 			CatchRange[] regions = left.Regions;
 			foreach (CatchRange region in regions)
 			{
-				disjoint2 &= !right.Overlaps(region);
+				disjoint &= !right.Overlaps(region);
 			}
-			if (disjoint2)
+			if (disjoint)
 			{
 				return true;
 			}
