@@ -528,8 +528,7 @@ internal sealed partial class InteropMethodTranslator
 				width = 0;
 				break;
 			}
-			int width2 = width;
-			if (width2 == 0)
+			if (width == 0)
 			{
 				continue;
 			}
@@ -537,9 +536,9 @@ internal sealed partial class InteropMethodTranslator
 			DataSegment? data = definition?.FieldRva as DataSegment;
 			// The field's data must be exactly count * width bytes. For example, 3 shorts need 6
 			// bytes.
-			if (definition?.IsStatic == true && data != null && data.Data.Length == count * width2)
+			if (definition?.IsStatic == true && data != null && data.Data.Length == count * width)
 			{
-				arrayInitializers.Add(ldtoken, new ArrayInitializer(source, storage!.Value, width2, data.Data));
+				arrayInitializers.Add(ldtoken, new ArrayInitializer(source, storage!.Value, width, data.Data));
 				arrayInitializerCalls.Add(call);
 			}
 		}
