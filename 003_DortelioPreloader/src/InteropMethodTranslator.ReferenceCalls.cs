@@ -162,7 +162,7 @@ internal sealed partial class InteropMethodTranslator
         };
         // Starts as the open method and is replaced by the instantiated one for generic calls, so
         // parameter comparisons use the real types.
-        IMethodDescriptor native2 = nativeCandidate.NewMethod;
+        IMethodDescriptor nativeMethod = nativeCandidate.NewMethod;
         if (specification is not null)
         {
             call.MethodArguments = new TypeSignature[specification.Signature!.TypeArguments.Count];
@@ -175,12 +175,12 @@ internal sealed partial class InteropMethodTranslator
                 if (call.MethodArguments[index] is null)
                     return false;
             }
-            native2 = nativeCandidate.NewMethod.MakeGenericInstanceMethod(call.MethodArguments);
-            if (!ValidateManagedMethodUse(nativeCandidate.NewMethod, native2))
+            nativeMethod = nativeCandidate.NewMethod.MakeGenericInstanceMethod(call.MethodArguments);
+            if (!ValidateManagedMethodUse(nativeCandidate.NewMethod, nativeMethod))
                 return false;
         }
         var originalContext = GenericContext.FromMethod(method);
-        var nativeContext = GenericContext.FromMethod(native2);
+        var nativeContext = GenericContext.FromMethod(nativeMethod);
 
         // A source type is resolved into the generated module; a generated one is kept as it is.
         bool TryConvert(TypeSignature type, out TypeSignature? converted, bool source)
@@ -201,20 +201,20 @@ internal sealed partial class InteropMethodTranslator
         var hasNativeReference = false;
         for (var index = 0; index < nativeParameters; index++)
         {
-            var original2 = original.ParameterTypes[index].InstantiateGenericTypes(originalContext);
+            var originalParameter = original.ParameterTypes[index].InstantiateGenericTypes(originalContext);
             // A by-ref is stripped before conversion and re-applied for the ABI comparison.
             // References records which parameters were by-ref.
-            var abiBase = original2 is ByReferenceTypeSignature byReference ? byReference.BaseType : original2;
+            var abiBase = originalParameter is ByReferenceTypeSignature byReference ? byReference.BaseType : originalParameter;
             if (!TryConvert(abiBase, out call.Parameters[index]!, source: true))
                 return false;
-            call.References[index] = original2 is ByReferenceTypeSignature;
-            var abiType = original2 is ByReferenceTypeSignature ? call.Parameters[index].MakeByReferenceType() : call.Parameters[index];
-            var native3 = nativeCandidate.NewMethod.Parameters[index].ParameterType.InstantiateGenericTypes(nativeContext);
+            call.References[index] = originalParameter is ByReferenceTypeSignature;
+            var abiType = originalParameter is ByReferenceTypeSignature ? call.Parameters[index].MakeByReferenceType() : call.Parameters[index];
+            var nativeParameter = nativeCandidate.NewMethod.Parameters[index].ParameterType.InstantiateGenericTypes(nativeContext);
             // The only accepted mismatch is a by-ref T[] on a generic reference-origin argument
             // whose native side is a by-ref Il2CppArrayBase of resolved T.
-            if (!SignatureComparer.Default.Equals(native3, abiType))
-                if (consumed[index + nativeReceivers] is null || specification is null || original2 is not ByReferenceTypeSignature { BaseType: SzArrayTypeSignature expectedArray }
-                    || native3 is not ByReferenceTypeSignature { BaseType: GenericInstanceTypeSignature nativeArray }
+            if (!SignatureComparer.Default.Equals(nativeParameter, abiType))
+                if (consumed[index + nativeReceivers] is null || specification is null || originalParameter is not ByReferenceTypeSignature { BaseType: SzArrayTypeSignature expectedArray }
+                    || nativeParameter is not ByReferenceTypeSignature { BaseType: GenericInstanceTypeSignature nativeArray }
                     || !SignatureComparer.Default.Equals(nativeArray.GenericType, imports.Il2CppArrayBase.ToTypeDefOrRef())
                     || nativeArray.TypeArguments.Count != 1
                     || !SignatureComparer.Default.Equals(nativeArray.TypeArguments[0], resolver.Resolve(expectedArray.BaseType)))
@@ -224,7 +224,7 @@ internal sealed partial class InteropMethodTranslator
             var transfer = consumed[index + nativeReceivers];
             if (transfer is not null)
             {
-                if (original2 is not ByReferenceTypeSignature { BaseType: var referencedSource }
+                if (originalParameter is not ByReferenceTypeSignature { BaseType: var referencedSource }
                     || !TryGetWritableCallLocation(transfer, referencedSource, out _, true, true, true))
                     return false;
                 call.NativeReferences[index] = true;
@@ -234,11 +234,11 @@ internal sealed partial class InteropMethodTranslator
             {
                 // Depth counts from the stack top. With 3 parameters, index 0 is at depth 2 and
                 // index 2 is at depth 0.
-                if (!NativeValueArgumentMatches(instruction, nativeParameters - index - 1, original2))
+                if (!NativeValueArgumentMatches(instruction, nativeParameters - index - 1, originalParameter))
                     return false;
                 // A null literal for a generic parameter not known to be a reference type is
                 // rejected.
-                if (original2 is GenericParameterSignature generic && TryGetStackValue(instruction, nativeParameters - index - 1, out var argument) && argument.IsNull && !IsReferenceGeneric(generic))
+                if (originalParameter is GenericParameterSignature generic && TryGetStackValue(instruction, nativeParameters - index - 1, out var argument) && argument.IsNull && !IsReferenceGeneric(generic))
                     return false;
             }
         }
