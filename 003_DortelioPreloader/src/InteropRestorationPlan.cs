@@ -710,13 +710,13 @@ internal sealed class InteropRestorationPlan {
             }
             if (type.GenericParameters.Count != 0 || type.BaseType?.ToTypeSignature() is not TypeDefOrRefSignature baseSignature)
                 return false;
-            var base0 = FindSource(InteropRestoredTypeSupport.GetAssemblyName(baseSignature)!, baseSignature.FullName);
-            if (base0 is null || base0.Existing is not null || base0.Type.IsSealed || base0.Type.GenericParameters.Count != 0)
+            var baseSource = FindSource(InteropRestoredTypeSupport.GetAssemblyName(baseSignature)!, baseSignature.FullName);
+            if (baseSource is null || baseSource.Existing is not null || baseSource.Type.IsSealed || baseSource.Type.GenericParameters.Count != 0)
                 return false;
             seen ??= new(ReferenceEqualityComparer.Instance);
             if (!seen.Add(type)) return false;
-            firstManagedBase ??= base0;
-            current = base0;
+            firstManagedBase ??= baseSource;
+            current = baseSource;
         }
     }
 
