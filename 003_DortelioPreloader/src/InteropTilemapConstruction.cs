@@ -218,15 +218,15 @@ internal static class InteropTilemapConstruction
 
         // Token 0x06000016 is the internal parameterless constructor. Its body must only call
         // object's constructor and return, with no locals or handlers.
-        var source0 = unityType.Methods.FirstOrDefault(method => method.MetadataToken.ToInt32() == 0x06000016);
-        if (!IsSourceConstructor(source0, MethodAttributes.Assembly, 0)
-            || source0!.CilMethodBody!.LocalVariables.Count != 0
-            || source0.CilMethodBody.ExceptionHandlers.Count != 0
-            || source0.CilMethodBody.InitializeLocals)
+        var internalConstructor = unityType.Methods.FirstOrDefault(method => method.MetadataToken.ToInt32() == 0x06000016);
+        if (!IsSourceConstructor(internalConstructor, MethodAttributes.Assembly, 0)
+            || internalConstructor!.CilMethodBody!.LocalVariables.Count != 0
+            || internalConstructor.CilMethodBody.ExceptionHandlers.Count != 0
+            || internalConstructor.CilMethodBody.InitializeLocals)
         {
             return false;
         }
-        var initialize = source0.CilMethodBody.Instructions;
+        var initialize = internalConstructor.CilMethodBody.Instructions;
         if (!initialize.Select(instruction => instruction.OpCode.Code).SequenceEqual(new[]
             {
                 CilCode.Ldarg_0, CilCode.Call, CilCode.Nop, CilCode.Nop, CilCode.Ret,
@@ -281,7 +281,7 @@ internal static class InteropTilemapConstruction
             || !SignatureComparer.Default.Equals(
                 equality.Signature,
                 MethodSignature.CreateStatic(unityType.DeclaringModule.CorLibTypeFactory.Boolean, equality.DeclaringType.ToTypeSignature(), equality.DeclaringType.ToTypeSignature()))
-            || owner.TryGetMethodByUnityAssemblyMethod(source0) is not { OriginalMethod: { IsConstructor: true, IsStatic: false } originalConstructor } constructorMap
+            || owner.TryGetMethodByUnityAssemblyMethod(internalConstructor) is not { OriginalMethod: { IsConstructor: true, IsStatic: false } originalConstructor } constructorMap
             || constructorMap.NonGenericMethodInfoPointerField is null
             || originalConstructor.DeclaringType != owningType
             || constructorMap.NewMethod is not { } newDefault
