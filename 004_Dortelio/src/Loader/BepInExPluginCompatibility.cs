@@ -1742,8 +1742,8 @@ namespace Dortelio.Loader
                     return BepInExBaseChainMetadata.Missing("External base assembly '" + resolvedPath + "' did not expose metadata.");
                 }
 
-                var reader2 = peReader.GetMetadataReader();
-                var baseTypeHandle = FindTypeDefinition(reader2, externalTypeName);
+                var externalReader = peReader.GetMetadataReader();
+                var baseTypeHandle = FindTypeDefinition(externalReader, externalTypeName);
                 if (baseTypeHandle.IsNil)
                 {
                     return BepInExBaseChainMetadata.Missing("External base type '" + externalTypeName + "' was not found in resolved assembly metadata.");
@@ -1755,8 +1755,8 @@ namespace Dortelio.Loader
                 // at depth 1 and BasePlugin matches at depth 2. The resolved file's own directory
                 // becomes the base for resolving its references.
                 var result = FindBaseTypeInDefinitionChain(
-                    reader2,
-                    reader2.GetTypeDefinition(baseTypeHandle),
+                    externalReader,
+                    externalReader.GetTypeDefinition(baseTypeHandle),
                     Path.GetDirectoryName(resolvedPath),
                     match,
                     visited,
