@@ -110,8 +110,8 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
                 _hasIncomingGrant = true;
                 _lastReply = default;
                 _started = Stopwatch.GetTimestamp();
-                var ready2 = frame with { Kind = PlayerInventoryMessage.GrantReady };
-                Send(in ready2, true);
+                var grantReady = frame with { Kind = PlayerInventoryMessage.GrantReady };
+                Send(in grantReady, true);
                 return true;
         }
         return false;
