@@ -150,15 +150,15 @@ public static partial class PlayerPreservation
                 lease.Phase = ClimbLeasePhase.Releasing;
                 Validate(true, true);
                 AnimationData preRelease = CaptureClimbSnapshot();
-                var transform0 = _entity.transform;
-                Vector3 position = transform0.position; Quaternion rotation = transform0.rotation;
+                var entityTransform = _entity.transform;
+                Vector3 position = entityTransform.position; Quaternion rotation = entityTransform.rotation;
                 RequireClimbMutationCurrent();
                 mutationBegun = true;
                 Animator.applyRootMotion = false; RequireClimbMutationCurrent();
                 Animator.updateMode = lease.UpdateMode; RequireClimbMutationCurrent();
                 Animator.cullingMode = lease.CullingMode;
                 RestoreClimbSnapshot(preRelease, false, lease.UpdateMode, lease.CullingMode);
-                Require(position.Equals(transform0.position) && rotation.Equals(transform0.rotation),
+                Require(position.Equals(entityTransform.position) && rotation.Equals(entityTransform.rotation),
                     "Ground animation restoration moved the actor outside its physics consumer.");
                 lease.Phase = ClimbLeasePhase.Released; _climbLease = null;
                 Validate(true, true);
