@@ -29,7 +29,7 @@ public static partial class ServerWorld
         if (count < 0) return NpcStateReadStatus.DamageNodeUnavailable;
         // Maps with more than 256 rows are refused instead of scanned. A negative count is treated
         // as unreadable.
-        if (count > 256) return NpcStateReadStatus.LookupLimitExceeded;
+        if (count > MaximumNpcStateLookupEntries) return NpcStateReadStatus.LookupLimitExceeded;
 
         var name = node._name;
         for (var index = 0; index < count; index++)
@@ -393,7 +393,7 @@ public static partial class ServerWorld
             // One 64-slot native buffer is allocated lazily and reused by every sweep. Hits are
             // copied out of it before returning, because the next sweep overwrites it.
             var buffer = _collisionSweepHits
-                ?? (_collisionSweepHits = new Il2CppStructArray<RaycastHit>(64));
+                ?? (_collisionSweepHits = new Il2CppStructArray<RaycastHit>(MaximumCollisionSweepHitsPerQuery));
             var count = physicsScene.SphereCast(
                 new UnityEngine.Vector3(origin.X, origin.Y, origin.Z),
                 radius,
@@ -412,7 +412,7 @@ public static partial class ServerWorld
 
             // A full buffer means more hits may have been dropped. The snapshot is still built,
             // but the call returns false so callers do not treat the list as complete.
-            var truncated = count == 64;
+            var truncated = count == MaximumSphereSweepHitsPerQuery;
             snapshot = new SphereSweep(world, worldId, origin, end, radius, layerMask, triggers, hits, truncated);
             status = truncated
                 ? CollisionReadStatus.LimitReached
@@ -454,7 +454,7 @@ public static partial class ServerWorld
 
         // A count outside 0..64 cannot have come from the 64-slot buffer, so it is a failure
         // rather than a stale read.
-        if (count < 0 || count > 64)
+        if (count < 0 || count > MaximumCollisionSweepHitsPerQuery)
         {
             status = CollisionReadStatus.Failed;
             return false;
@@ -569,7 +569,7 @@ public static partial class ServerWorld
             var physicsScene = Physics.defaultPhysicsScene;
             if (!physicsScene.IsValid()) return CollisionUnavailable(out status);
             var buffer = _collisionSweepHits
-                ?? (_collisionSweepHits = new Il2CppStructArray<RaycastHit>(64));
+                ?? (_collisionSweepHits = new Il2CppStructArray<RaycastHit>(MaximumCollisionSweepHitsPerQuery));
             var first = new UnityEngine.Vector3(point0.X, point0.Y, point0.Z);
             var second = new UnityEngine.Vector3(point1.X, point1.Y, point1.Z);
             var castDirection = new UnityEngine.Vector3(direction.X, direction.Y, direction.Z);
@@ -613,7 +613,7 @@ public static partial class ServerWorld
                     out status))
                 return false;
 
-            var truncated = count == 64;
+            var truncated = count == MaximumCapsuleSweepHitsPerQuery;
             snapshot = new CapsuleSweep(
                 world,
                 worldId,
@@ -687,7 +687,7 @@ public static partial class ServerWorld
             var physicsScene = Physics.defaultPhysicsScene;
             if (!physicsScene.IsValid()) return CollisionUnavailable(out status);
             var buffer = _collisionSweepHits
-                ?? (_collisionSweepHits = new Il2CppStructArray<RaycastHit>(64));
+                ?? (_collisionSweepHits = new Il2CppStructArray<RaycastHit>(MaximumCollisionSweepHitsPerQuery));
             var unityCenter = new UnityEngine.Vector3(center.X, center.Y, center.Z);
             var unityHalfExtents = new UnityEngine.Vector3(halfExtents.X, halfExtents.Y, halfExtents.Z);
             var unityOrientation = new UnityEngine.Quaternion(
@@ -723,7 +723,7 @@ public static partial class ServerWorld
                     out status))
                 return false;
 
-            var truncated = count == 64;
+            var truncated = count == MaximumBoxSweepHitsPerQuery;
             snapshot = new BoxSweep(
                 world,
                 worldId,

@@ -40,7 +40,7 @@ public static partial class ServerWorld
             status = CheckPlacementContext(request);
             if (status != PlacementReadStatus.Success) return false;
             // A zero Steam id is rejected, and maximumEntries must lie in 1..64.
-            if (expectedSteamId == 0 || maximumEntries is < 1 or > 64)
+            if (expectedSteamId == 0 || maximumEntries is < 1 or > MaximumFreeFormStructureLinkEntries)
             {
                 status = PlacementReadStatus.InvalidArgument;
                 return false;
@@ -600,7 +600,7 @@ public static partial class ServerWorld
         // slots 2 to 5 have no actor.
         var count = Math.Max(cartBinding.SlotCount,
             Math.Max(isLocalConnectedLength ?? 0, localActorsLength ?? 0));
-        values = new GolfCartOccupantSlotValues[Math.Min(count, 32)];
+        values = new GolfCartOccupantSlotValues[Math.Min(count, MaximumGolfCartOccupantSlots)];
         for (var index = 0; index < values.Length; index++)
         {
             bool? localConnected = index < (isLocalConnectedLength ?? 0)

@@ -147,7 +147,7 @@ public static partial class ServerWorld
 			}
 			// Caps the quadratic duplicate scan below. At 64 tiles that is at most 2016 pair
 			// checks.
-			if (length > 64)
+			if (length > global::Dortelio.Sons.ServerWorld.MaximumTerrainCandidates)
 			{
 				status = CollisionReadStatus.BufferFull;
 				return false;

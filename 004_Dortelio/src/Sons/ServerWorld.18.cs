@@ -235,7 +235,7 @@ public static partial class ServerWorld
                 // The scan is capped at 256 entries. A larger list fails with its own status
                 // rather than being walked. With count 300 the result is LookupLimitExceeded even
                 // if a health stat is at index 0.
-                if (count > 256)
+                if (count > MaximumNpcStateLookupEntries)
                     return NpcStateReadStatus.LookupLimitExceeded;
 
                 IntPtr healthClass =

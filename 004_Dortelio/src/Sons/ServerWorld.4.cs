@@ -31,7 +31,7 @@ namespace Dortelio.Sons
                 // searchRadius must lie in (0, 4]. An empty tag is invalid, while a null tag
                 // places no tag constraint.
                 if (!Finite(position) || !float.IsFinite(searchRadius) || searchRadius <= 0f ||
-                    searchRadius > 4f ||
+                    searchRadius > MaximumWaterSearchRadius ||
                     waterLayerMask == 0 || (requiredTag is not null && requiredTag.Length == 0))
                 {
                     status = CollisionReadStatus.InvalidQuery;
@@ -68,8 +68,8 @@ namespace Dortelio.Sons
 
                 // The buffers are created once and reused. They are rebuilt here only after a
                 // failed release dropped them.
-                _waterOverlaps ??= new Il2CppReferenceArray<Collider>(32);
-                _waterColumns ??= new Il2CppSystem.Collections.Generic.List<Collider>(32);
+                _waterOverlaps ??= new Il2CppReferenceArray<Collider>(MaximumWaterColliders);
+                _waterColumns ??= new Il2CppSystem.Collections.Generic.List<Collider>(MaximumWaterColliders);
 
                 var overlapPoint = new Vector3(position.X, position.Y, position.Z);
                 var candidateCount = Physics.OverlapSphereNonAlloc(
@@ -83,7 +83,7 @@ namespace Dortelio.Sons
                 // OverlapSphereNonAlloc stores at most the buffer length, so a count of 32 may
                 // mean colliders were dropped. A possibly truncated set is reported as BufferFull
                 // instead of being read.
-                if (candidateCount >= 32)
+                if (candidateCount >= MaximumWaterColliders)
                 {
                     status = CollisionReadStatus.BufferFull;
                     return false;

@@ -104,7 +104,7 @@ public static partial class ServerWorld
             }
             // Shared buffer of 32. ReadMuzzleOverlap treats a full buffer as a failure rather than
             // trusting a possibly truncated list.
-            _muzzleOverlaps ??= new Il2CppReferenceArray<Collider>(32);
+            _muzzleOverlaps ??= new Il2CppReferenceArray<Collider>(MaximumMuzzleOverlaps);
             var first = new Vector3(muzzle.X, muzzle.Y, muzzle.Z);
             var ray = new Vector3(origin.X, origin.Y, origin.Z);
             if (!ReadMuzzleOverlap(firstCenter, first, radius, layerMask,
@@ -254,7 +254,7 @@ public static partial class ServerWorld
         // A negative count is not a usable result and leaves the status Failed.
         if (count < 0) return false;
         // 32 hits fill the buffer and more may have been dropped, so the read is rejected.
-        if (count >= 32)
+        if (count >= MaximumMuzzleOverlaps)
         {
             status = CollisionReadStatus.BufferFull;
             return false;

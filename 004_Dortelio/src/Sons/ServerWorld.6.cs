@@ -259,7 +259,7 @@ public static partial class ServerWorld
             _ballisticReads=0;
         }
         status=BallisticReadStatus.LimitReached;
-        if(_ballisticReads>=32)
+        if(_ballisticReads>=MaximumBallisticReadsPerFrame)
             return false;
         _ballisticReads++;
         return true;

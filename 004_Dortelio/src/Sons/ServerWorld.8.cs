@@ -365,7 +365,7 @@ namespace Dortelio.Sons
                 int pickupCount = pickups.Length;
                 // More than 64 pickups under one root is rejected as ambiguous instead of being
                 // scanned.
-                if (pickupCount > 64) { status = PickupReadStatus.AmbiguousHierarchy; return false; }
+                if (pickupCount > MaximumPickupHierarchyEntries) { status = PickupReadStatus.AmbiguousHierarchy; return false; }
                 // Without includeInactive this finds only an active pickup, so primary is null
                 // when every pickup under the root is inactive. The fallback below then accepts a
                 // lone inactive pickup and rejects two or more as ambiguous.
@@ -584,7 +584,7 @@ namespace Dortelio.Sons
                 // maximumResults must lie in 1..256. radius is checked only when a centre is
                 // given. A radius of 0 keeps only actors exactly on the centre.
                 if (maximumResults < 1 ||
-                    maximumResults > 256 ||
+                    maximumResults > MaximumActiveNpcEntries ||
                     center.HasValue && (!Finite(center.Value) || !float.IsFinite(radius) || radius < 0f))
                 {
                     status = ActiveNpcReadStatus.InvalidQuery;

@@ -762,12 +762,12 @@ namespace Dortelio.Sons
             // Names of 128 characters or fewer, and null, pass through unchanged without touching
             // truncated. The flag is only ever set, never cleared, so one flag can collect
             // truncation across several names.
-            if (name == null || name.Length <= 128)
+            if (name == null || name.Length <= MaximumNpcStateNameLength)
             {
                 return name;
             }
             truncated = true;
-            int length = 128;
+            int length = MaximumNpcStateNameLength;
             // Shortening by one more character avoids splitting a surrogate pair at the
             // 128-character cut. Such a name is returned as 127 characters.
             if (char.IsHighSurrogate(name[length - 1]) &&
@@ -1003,7 +1003,7 @@ namespace Dortelio.Sons
             {
                 return NpcStateReadStatus.DamageNodeUnavailable;
             }
-            if (count > 256)
+            if (count > MaximumNpcStateLookupEntries)
             {
                 return NpcStateReadStatus.LookupLimitExceeded;
             }

@@ -46,17 +46,17 @@ public static partial class ServerWorld
 			var scene = Physics.defaultPhysicsScene;
 			if (!scene.IsValid())
 				return CollisionUnavailable(out status);
-			_ballisticExitHits ??= new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<RaycastHit>(32);
+			_ballisticExitHits ??= new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<RaycastHit>(MaximumBallisticExitHits);
 			int count = scene.Raycast(new UnityEngine.Vector3(nextPosition.X, nextPosition.Y, nextPosition.Z),
 				segment, _ballisticExitHits, maxDistance, layerMask,
 				triggers == CollisionTriggers.Collide ? QueryTriggerInteraction.Collide :
 				QueryTriggerInteraction.Ignore);
-			if (count < 0 || count > 32)
+			if (count < 0 || count > MaximumBallisticExitHits)
 			{
 				status = CollisionReadStatus.Failed;
 				return false;
 			}
-			if (count == 32)
+			if (count == MaximumBallisticExitHits)
 			{
 				status = CollisionReadStatus.BufferFull;
 				return false;
