@@ -401,7 +401,7 @@ internal static class LegacyRedLoaderCompatibility
 			redLoaderRuntimeErrorCount = _redLoaderRuntimeErrorCount;
 			// TickCount64 is monotonic, so wall-clock changes do not affect the interval.
 			long tickCount = Environment.TickCount64;
-			if (redLoaderRuntimeErrorCount > 20 && tickCount - _lastRuntimeIssueTraceTicks < 1000)
+			if (redLoaderRuntimeErrorCount > RuntimeIssueTraceBurst && tickCount - _lastRuntimeIssueTraceTicks < RuntimeIssueTraceIntervalMs)
 			{
 				_untracedRuntimeIssueCount++;
 				return;
