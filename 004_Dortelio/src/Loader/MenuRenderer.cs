@@ -1325,14 +1325,14 @@ namespace Dortelio.Loader
             _chromeTooltips[_search.gameObject.GetInstanceID()] =
                 "SEARCH - Filter mods and pages by name, ID, author, source, or setting.";
             CreateChips(nav);
-            _navScroll = MenuScroll.Create(nav, "NavScroll", 44f, primary: true);
+            _navScroll = MenuScroll.Create(nav, "NavScroll", MenuScroll.NavPitch, primary: true);
             Grow(_navScroll.Root);
             _nav = new NavView(_navScroll.Content, OnNavClick);
 
             RectTransform pane = Pane(body, "PagePane", backed: false);
             MenuWidgets.Flexible(pane.gameObject, 1f);
             CreateJumpBar(pane);
-            _pageScroll = MenuScroll.Create(pane, "PageScroll", 60f, primary: true);
+            _pageScroll = MenuScroll.Create(pane, "PageScroll", MenuScroll.PagePitch, primary: true);
             _pageScroll.Primary = true;
             Grow(_pageScroll.Root);
             _page = new PageView(_pageScroll.Content, OnRowIntent);
