@@ -18,7 +18,7 @@ namespace Dortelio.Sons
             {
                 // An outstanding power supply blocks new activity. Only a supply with id 527 is
                 // completed here, and any fault that results is forwarded passively.
-                if (_powerSupply.Supply.Id == 527) TryCompletePowerSupply(out _, out _, out _, out _);
+                if (_powerSupply.Supply.Id == InventoryPower.BatteryItemId) TryCompletePowerSupply(out _, out _, out _, out _);
                 if (IsFaulted) MutationEnforcement.FailPassive(Detail);
                 return;
             }
@@ -55,7 +55,7 @@ namespace Dortelio.Sons
                     {
                         // Only a stored stack of id 527 can be taken. Held, worn, armour and
                         // consumed entries are skipped.
-                        foreach (var candidate in _items.Values) if (candidate.Id == 527 && !candidate.Consumed && candidate.Quantity >= 1 && candidate.HeldSlot < 0 && !candidate.Clothing && candidate.ArmourSlot < 0)
+                        foreach (var candidate in _items.Values) if (candidate.Id == InventoryPower.BatteryItemId && !candidate.Consumed && candidate.Quantity >= 1 && candidate.HeldSlot < 0 && !candidate.Clothing && candidate.ArmourSlot < 0)
                         {
                             // The next transaction is _lastTransaction + 1, so ulong.MaxValue is
                             // refused rather than wrapping to zero.

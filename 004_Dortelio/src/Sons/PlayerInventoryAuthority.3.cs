@@ -558,7 +558,7 @@ public sealed partial class PlayerInventoryAuthority : IDisposable
         detail = "An active admitted flashlight at its native refill threshold is required.";
         if (HasPendingNativePowerProjection || !TryReadFlashlightPower(flashlightKey, out FlashlightPowerState state)) return false;
         if (!state.NeedsBattery) { detail = "The flashlight has no admitted native-threshold battery demand."; return false; }
-        return QueuePowerSupply(transaction, flashlightKey, batteryKey, 527, null, out detail);
+        return QueuePowerSupply(transaction, flashlightKey, batteryKey, InventoryPower.BatteryItemId, null, out detail);
     }
 
     public bool TryQueueRebreatherCanister(ulong transaction, ulong rebreatherKey, ulong canisterKey,
@@ -568,6 +568,6 @@ public sealed partial class PlayerInventoryAuthority : IDisposable
         // A refill is queued only for a provisioned, world-native tank that is not yet full.
         if (acceptedAir == null || !acceptedAir.IsProvisioned || acceptedAir.Air >= acceptedAir.Capacity ||
             acceptedAir.RefillMode != Combat.StrictCombatRebreatherRefillMode.None) return false;
-        return QueuePowerSupply(transaction, rebreatherKey, canisterKey, 469, acceptedAir, out detail);
+        return QueuePowerSupply(transaction, rebreatherKey, canisterKey, InventoryPower.AirCanisterItemId, acceptedAir, out detail);
     }
 }

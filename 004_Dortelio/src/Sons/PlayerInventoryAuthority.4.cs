@@ -53,7 +53,7 @@ namespace Dortelio.Sons
                 // Supply id 527 requires a current flashlight row that needs a battery. Any other
                 // id requires powered id 444 and a rebreather state whose capacity equals the
                 // module's.
-                if (supplyId == 527)
+                if (supplyId == InventoryPower.BatteryItemId)
                 {
                     if (!_flashlightPower.TryGetValue(poweredKey, out var current)
                         || !FlashlightCurrent(current)
@@ -62,7 +62,7 @@ namespace Dortelio.Sons
                         return false;
                     }
                 }
-                else if (powered.Id != 444 || air == null || air.Capacity != module._MaxVolume_k__BackingField)
+                else if (powered.Id != InventoryPower.RebreatherItemId || air == null || air.Capacity != module._MaxVolume_k__BackingField)
                 {
                     return false;
                 }
