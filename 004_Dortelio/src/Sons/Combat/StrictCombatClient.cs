@@ -2172,7 +2172,7 @@ public sealed class StrictCombatClient
         {
             if (now - _respawnStarted >= 30000) FailRespawn();
         }
-        else if (now - _respawnStarted >= 15000)
+        else if (now - _respawnStarted >= StrictCombatRespawnProtocol.MaximumLifetimeMs)
             _respawnStatus = StrictCombatRespawnClientStatus.Expired;
     }
     private void FailRespawn()
