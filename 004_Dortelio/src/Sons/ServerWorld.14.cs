@@ -214,20 +214,18 @@ public static partial class ServerWorld
 			{
 				return false;
 			}
-			TerrainCandidate[] candidates = _candidates;
-			foreach (TerrainCandidate terrainCandidate in candidates)
+			foreach (TerrainCandidate terrainCandidate in _candidates)
 			{
-				bool flag = false;
-				TerrainCandidate[] candidates2 = other._candidates;
-				foreach (TerrainCandidate other2 in candidates2)
+				bool matched = false;
+				foreach (TerrainCandidate otherCandidate in other._candidates)
 				{
-					if (terrainCandidate.Matches(other2))
+					if (terrainCandidate.Matches(otherCandidate))
 					{
-						flag = true;
+						matched = true;
 						break;
 					}
 				}
-				if (!flag)
+				if (!matched)
 				{
 					return false;
 				}
