@@ -485,9 +485,9 @@ public static partial class ServerWorld
 				_value = value;
 				// The pointer and ID are kept only if the object is live at capture. A present but
 				// dead object therefore stores a zero pointer and is never Valid.
-				bool flag = global::Dortelio.Sons.ServerWorld.LiveBallisticObject(value);
-				_pointer = (flag ? ((Il2CppObjectBase)value).Pointer : IntPtr.Zero);
-				InstanceId = (flag ? value.GetInstanceID() : 0);
+				bool live = global::Dortelio.Sons.ServerWorld.LiveBallisticObject(value);
+				_pointer = (live ? ((Il2CppObjectBase)value).Pointer : IntPtr.Zero);
+				InstanceId = (live ? value.GetInstanceID() : 0);
 			}
 
 			internal bool Matches(UnityEngine.Object current)
