@@ -254,8 +254,7 @@ internal sealed partial class InteropMethodTranslator
 				}
 			}
 			bool disjoint = true;
-			CatchRange[] regions = left.Regions;
-			foreach (CatchRange region in regions)
+			foreach (CatchRange region in left.Regions)
 			{
 				disjoint &= !right.Overlaps(region);
 			}
