@@ -193,13 +193,13 @@ internal static class CompatibilityPluginCatalog
                     .ToArray();
                 var error = $"Could not load [{plugin}] because it is incompatible with: {string.Join(", ", incompatibilities)}";
                 dependencyErrors.Add(error);
-                Logger.Log(LogLevel.Error, (object)error);
+                Logger.Log(LogLevel.Error, error);
             }
             else if (TargetsWrongVersion(plugin, currentVersion))
             {
                 var message = $"Plugin [{plugin}] targets a wrong version of BepInEx ({plugin.TargettedBepInExVersion}) and might not work until you update";
                 dependencyErrors.Add(message);
-                Logger.Log(LogLevel.Warning, (object)message);
+                Logger.Log(LogLevel.Warning, message);
             }
         }
 

@@ -244,14 +244,14 @@ internal static class LegacyRedLoaderCompatibility
 		if (Environment.Version.Major >= 10)
 		{
 			RedLoader.Unity.IL2CPP.UnityEngine.GlobalBehaviour.UseExternalLifecycle();
-			RuntimeEntryPoint.LogSource?.LogInfo((object)("Using the Dortelio compatibility driver for RedLoader on " + CurrentDotnetLabel() + "."));
+			RuntimeEntryPoint.LogSource?.LogInfo("Using the Dortelio compatibility driver for RedLoader on " + CurrentDotnetLabel() + ".");
 			return false;
 		}
 		try
 		{
 			InvokeNonPublicStatic("RedLoader.Support.SceneHandler, RedLoader", "Init");
 			RedLoader.Unity.IL2CPP.UnityEngine.GlobalBehaviour.Init();
-			RuntimeEntryPoint.LogSource.LogInfo((object)"RedLoader Unity support initialized through native SceneHandler/GlobalBehaviour.");
+			RuntimeEntryPoint.LogSource.LogInfo("RedLoader Unity support initialized through native SceneHandler/GlobalBehaviour.");
 			return true;
 		}
 		catch (Exception value)
