@@ -681,5 +681,5 @@ public static partial class ServerWorld
             SourceSession,
             ControllerSession);
     }
-    private static readonly Bounds[] WaterBounds = new Bounds[32];
+    private static readonly Bounds[] WaterBounds = new Bounds[MaximumWaterColliders];
 }

@@ -588,7 +588,7 @@ namespace Dortelio.Sons
                 }
                 if (!Physics.defaultPhysicsScene.IsValid()) return CollisionUnavailable(out status);
                 _waterOverlaps ??= new Il2CppReferenceArray<Collider>(
-                    32);
+                    MaximumWaterColliders);
 
                 var overlapPoint = new Vector3(position.X, position.Y, position.Z);
                 var matchCount = Physics.OverlapSphereNonAlloc(

@@ -376,7 +376,7 @@ public static partial class ServerWorld
             if(!LiveBallisticObject(prefab))
                 return false;
             Il2CppArrayBase<RangedWeapon> weapons=prefab.GetComponentsInChildren<RangedWeapon>(true);
-            if(weapons==null||weapons.WasCollected||weapons.Length==0||weapons.Length>16)
+            if(weapons==null||weapons.WasCollected||weapons.Length==0||weapons.Length>MaximumWeaponComponents)
                 return false;
             RangedWeapon weapon=null;
             for(int i=0;i<weapons.Length;i++)
@@ -394,7 +394,7 @@ public static partial class ServerWorld
             if(weapon==null)
                 return false;
             Il2CppArrayBase<RangedWeaponController> controllers=prefab.GetComponentsInChildren<RangedWeaponController>(true);
-            if(controllers==null||controllers.WasCollected||controllers.Length==0||controllers.Length>16)
+            if(controllers==null||controllers.WasCollected||controllers.Length==0||controllers.Length>MaximumWeaponComponents)
                 return false;
             // Controllers bound to another weapon are skipped. An unbound controller is kept only
             // as a fallback, and it is used only when it is the prefab's single controller. Two

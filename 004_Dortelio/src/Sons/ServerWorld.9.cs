@@ -539,7 +539,7 @@ namespace Dortelio.Sons
         {
             network = null;
             actor = null;
-            Transform[] stack = new Transform[256];
+            Transform[] stack = new Transform[MaximumNpcStateLookupEntries];
             stack[0] = root;
             int stackCount = 1;
             int visited = 0;
@@ -570,7 +570,7 @@ namespace Dortelio.Sons
                 // The number of VailActorNetworked components examined across the whole walk is
                 // capped at 256. With 250 already examined, a node holding 7 more fails with
                 // LookupLimitExceeded.
-                if (views.Length > 256 - lookups)
+                if (views.Length > MaximumNpcStateLookupEntries - lookups)
                 {
                     return NpcStateReadStatus.LookupLimitExceeded;
                 }
@@ -607,7 +607,7 @@ namespace Dortelio.Sons
                 // Capping children at 256 - visited - stackCount keeps every push inside the
                 // 256-slot stack and bounds the walk to 256 nodes in total. For example, with 10
                 // nodes visited and 5 still stacked, a node may have at most 241 children.
-                if (children > 256 - visited - stackCount)
+                if (children > MaximumNpcStateLookupEntries - visited - stackCount)
                 {
                     return NpcStateReadStatus.LookupLimitExceeded;
                 }

@@ -25,7 +25,7 @@ public static partial class ServerWorld
 		{
 			if (!TryCollisionContext(out var world, out int attempt, out status))
 				return false;
-			if (surfaces.Length == 0 || surfaces.Length > 16 || layerMask == 0 ||
+			if (surfaces.Length == 0 || surfaces.Length > MaximumRetainedBallisticSurfaces || layerMask == 0 ||
 				(triggers != CollisionTriggers.Ignore && triggers != CollisionTriggers.Collide) ||
 				!TrySegment(nextPosition, currentPosition, out var segment, out float maxDistance))
 			{
