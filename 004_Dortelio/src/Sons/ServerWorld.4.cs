@@ -599,7 +599,7 @@ namespace Dortelio.Sons
                     status = CollisionReadStatus.Failed;
                     return false;
                 }
-                if (matchCount >= 32)
+                if (matchCount >= MaximumWaterColliders)
                 {
                     status = CollisionReadStatus.BufferFull;
                     return false;

@@ -603,7 +603,7 @@ namespace Dortelio.Sons
                 // At most 256 actors are inspected, whatever maximumResults is. With 300 active
                 // actors the last 44 are never looked at. The snapshot carries both count and
                 // inspect, so that gap stays visible.
-                int inspect = Math.Min(count, 256);
+                int inspect = Math.Min(count, MaximumActiveNpcEntries);
                 var items = new List<ActiveNpcObservation>(Math.Min(inspect, maximumResults));
                 var seen = new HashSet<int>();
                 int invalid = 0, matching = 0;
