@@ -232,7 +232,7 @@ internal static class HostMods
         }
         // Count is the number already included, so the 129th eligible package and every one after
         // it are excluded.
-        return count < 128 ? null : "package limit reached";
+        return count < ModRequirements.MaxPackages ? null : "package limit reached";
     }
 
     private static string WriteRequirements(string name, IEnumerable<ModFacts> packages)
