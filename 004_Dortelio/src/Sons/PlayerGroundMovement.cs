@@ -1491,12 +1491,12 @@ public sealed class PlayerGroundMovement : IDisposable
 				// Entering requires a profile radius of exactly 0.328, a crouched height of at
 				// least twice the larger of the two radii, and a contact offset below 0.328. The
 				// current capsule must also be clear at that radius.
-				if (profile.PlayerColliderRadius != 0.328f ||
+				if (profile.PlayerColliderRadius != PlayerSled.RidingRadius ||
 					_nativeCapsule.CrouchingHeight < 2f *
-						Math.Max(_nativeCapsule.Radius, 0.328f) ||
-					_swimProfile.ContactOffset >= 0.328f ||
+						Math.Max(_nativeCapsule.Radius, PlayerSled.RidingRadius) ||
+					_swimProfile.ContactOffset >= PlayerSled.RidingRadius ||
 					!NativeCapsuleClear(_swimCapsule.height, _swimCapsule.center,
-						0.328f))
+						PlayerSled.RidingRadius))
 				{ detail = "The native riding radius has no verified clearance."; return false; }
 			}
 			// The prior crouch state is kept for the default exit.

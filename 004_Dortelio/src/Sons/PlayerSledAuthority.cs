@@ -171,7 +171,7 @@ public sealed class PlayerSledAuthority
         // capsule. The animator must be tagged shellRide but not already in the shellRide-to-idle
         // state.
         if (!ValidGeometry(geometry) || !PlayerSled.Valid(environment) || !PlayerSled.Valid(previousState) ||
-            profile.PlayerColliderRadius != 0.328f || profile.PrimaryHeight != geometry.CrouchingHeight ||
+            profile.PlayerColliderRadius != PlayerSled.RidingRadius || profile.PrimaryHeight != geometry.CrouchingHeight ||
             profile.PrimaryCenterY != geometry.CrouchingCenter.y ||
             environment.BaseStateTagHash != global::Sons.Animation.AnimationHashes.shellRideHash ||
             environment.BaseStateShortNameHash == global::Sons.Animation.AnimationHashes.shellRideToIdleHash)
@@ -201,8 +201,8 @@ public sealed class PlayerSledAuthority
             authority._capsuleProgress = 0f;
             // The expected radius is updated before the capsule is resized, so the Current check
             // that follows compares against the new radius.
-            authority._expectedRadius = 0.328f;
-            authority._capsule.radius = 0.328f;
+            authority._expectedRadius = PlayerSled.RidingRadius;
+            authority._capsule.radius = PlayerSled.RidingRadius;
             if (!authority.Current())
                 return authority.Fail("Sled entry lost its carrier after changing radius.", out detail);
             detail = "Server sled entry started; advance capsule transition during Update and riding physics during FixedUpdate.";
@@ -221,7 +221,7 @@ public sealed class PlayerSledAuthority
         float.IsFinite(profile.Radius) && profile.Radius > 0f &&
         float.IsFinite(profile.StandingHeight) && float.IsFinite(profile.CrouchingHeight) &&
         profile.StandingHeight >= profile.CrouchingHeight &&
-        profile.CrouchingHeight >= 2f * MathF.Max(profile.Radius, 0.328f) &&
+        profile.CrouchingHeight >= 2f * MathF.Max(profile.Radius, PlayerSled.RidingRadius) &&
         PlayerSled.Finite(profile.StandingCenter) && PlayerSled.Finite(profile.CrouchingCenter) &&
         profile.StandingCenter.x == 0f && profile.StandingCenter.z == 0f &&
         profile.CrouchingCenter.x == 0f && profile.CrouchingCenter.z == 0f;
@@ -508,7 +508,7 @@ public sealed class PlayerSledAuthority
                 return false;
             // A full transition takes 0.18 s, which is about 11 frames at 60 fps. Progress clamps
             // at exactly 1 so TryCompleteExit can compare for equality.
-            float progress = Mathf.Min(1f, _capsuleProgress + delta / 0.18f);
+            float progress = Mathf.Min(1f, _capsuleProgress + delta / PlayerSled.CapsuleTransitionSeconds);
             bool entering = Phase == PlayerSledPhase.Entering;
             // Alpha runs from 0 to 1 on entry (standing to primary) and from 1 to 0 on exit
             // (primary to standing).
