@@ -539,7 +539,7 @@ namespace Dortelio.Sons
         {
             network = null;
             actor = null;
-            Transform[] stack = new Transform[256];
+            Transform[] stack = new Transform[MaximumNpcStateLookupEntries];
             stack[0] = root;
             int stackCount = 1;
             int visited = 0;
@@ -570,7 +570,7 @@ namespace Dortelio.Sons
                 // The number of VailActorNetworked components examined across the whole walk is
                 // capped at 256. With 250 already examined, a node holding 7 more fails with
                 // LookupLimitExceeded.
-                if (views.Length > 256 - lookups)
+                if (views.Length > MaximumNpcStateLookupEntries - lookups)
                 {
                     return NpcStateReadStatus.LookupLimitExceeded;
                 }
@@ -607,7 +607,7 @@ namespace Dortelio.Sons
                 // Capping children at 256 - visited - stackCount keeps every push inside the
                 // 256-slot stack and bounds the walk to 256 nodes in total. For example, with 10
                 // nodes visited and 5 still stacked, a node may have at most 241 children.
-                if (children > 256 - visited - stackCount)
+                if (children > MaximumNpcStateLookupEntries - visited - stackCount)
                 {
                     return NpcStateReadStatus.LookupLimitExceeded;
                 }
@@ -762,12 +762,12 @@ namespace Dortelio.Sons
             // Names of 128 characters or fewer, and null, pass through unchanged without touching
             // truncated. The flag is only ever set, never cleared, so one flag can collect
             // truncation across several names.
-            if (name == null || name.Length <= 128)
+            if (name == null || name.Length <= MaximumNpcStateNameLength)
             {
                 return name;
             }
             truncated = true;
-            int length = 128;
+            int length = MaximumNpcStateNameLength;
             // Shortening by one more character avoids splitting a surrogate pair at the
             // 128-character cut. Such a name is returned as 127 characters.
             if (char.IsHighSurrogate(name[length - 1]) &&
@@ -1003,7 +1003,7 @@ namespace Dortelio.Sons
             {
                 return NpcStateReadStatus.DamageNodeUnavailable;
             }
-            if (count > 256)
+            if (count > MaximumNpcStateLookupEntries)
             {
                 return NpcStateReadStatus.LookupLimitExceeded;
             }

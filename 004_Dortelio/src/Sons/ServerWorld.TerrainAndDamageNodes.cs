@@ -147,7 +147,7 @@ public static partial class ServerWorld
 			}
 			// Caps the quadratic duplicate scan below. At 64 tiles that is at most 2016 pair
 			// checks.
-			if (length > 64)
+			if (length > global::Dortelio.Sons.ServerWorld.MaximumTerrainCandidates)
 			{
 				status = CollisionReadStatus.BufferFull;
 				return false;
@@ -214,20 +214,18 @@ public static partial class ServerWorld
 			{
 				return false;
 			}
-			TerrainCandidate[] candidates = _candidates;
-			foreach (TerrainCandidate terrainCandidate in candidates)
+			foreach (TerrainCandidate terrainCandidate in _candidates)
 			{
-				bool flag = false;
-				TerrainCandidate[] candidates2 = other._candidates;
-				foreach (TerrainCandidate other2 in candidates2)
+				bool matched = false;
+				foreach (TerrainCandidate otherCandidate in other._candidates)
 				{
-					if (terrainCandidate.Matches(other2))
+					if (terrainCandidate.Matches(otherCandidate))
 					{
-						flag = true;
+						matched = true;
 						break;
 					}
 				}
-				if (!flag)
+				if (!matched)
 				{
 					return false;
 				}
@@ -487,9 +485,9 @@ public static partial class ServerWorld
 				_value = value;
 				// The pointer and ID are kept only if the object is live at capture. A present but
 				// dead object therefore stores a zero pointer and is never Valid.
-				bool flag = global::Dortelio.Sons.ServerWorld.LiveBallisticObject(value);
-				_pointer = (flag ? ((Il2CppObjectBase)value).Pointer : IntPtr.Zero);
-				InstanceId = (flag ? value.GetInstanceID() : 0);
+				bool live = global::Dortelio.Sons.ServerWorld.LiveBallisticObject(value);
+				_pointer = (live ? ((Il2CppObjectBase)value).Pointer : IntPtr.Zero);
+				InstanceId = (live ? value.GetInstanceID() : 0);
 			}
 
 			internal bool Matches(UnityEngine.Object current)
