@@ -248,7 +248,7 @@ namespace Dortelio.Preloader
 
             TypeSignature owner = method.DeclaringType?.ToTypeSignature();
             if (owner is not GenericInstanceTypeSignature array || array.GenericType.FullName is not (
-                    "Unity.Collections.NativeArray`1" or "Unity.Collections.NativeArray`1/ReadOnly") ||
+                    "Unity.Collections.NativeArray`1" or "Unity.Collections.NativeArray`1+ReadOnly") ||
                 InteropRestoredTypeSupport.GetAssemblyName(owner) != "UnityEngine.CoreModule")
             {
                 return false;
@@ -376,7 +376,7 @@ namespace Dortelio.Preloader
             // which becomes the array output.
             if (source is not GenericInstanceTypeSignature { IsValueType: true, TypeArguments.Count: 1 } instance ||
                 instance.GenericType.FullName != (readOnly
-                    ? "Unity.Collections.NativeArray`1/ReadOnly" : "Unity.Collections.NativeArray`1") ||
+                    ? "Unity.Collections.NativeArray`1+ReadOnly" : "Unity.Collections.NativeArray`1") ||
                 InteropRestoredTypeSupport.GetAssemblyName(source) != "UnityEngine.CoreModule" ||
                 !InteropNativeArrayLowering.HasArrayLayout(instance.GenericType.Resolve(), readOnly) ||
                 InteropRestorationPlan.For(context).GetNativeIdentityRejection(source) is not null ||
