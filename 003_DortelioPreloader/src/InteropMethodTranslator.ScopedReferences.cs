@@ -77,10 +77,10 @@ namespace Dortelio.Preloader
 			}
 			// first must remain the earliest emitted instruction, since it is what the original
 			// instruction translates to.
-			AsmResolver.PE.DotNet.Cil.CilInstruction instructionLdnull = EmitAddressOwner(location);
+			AsmResolver.PE.DotNet.Cil.CilInstruction ownerStart = EmitAddressOwner(location);
 			if (first == null)
 			{
-				first = instructionLdnull;
+				first = ownerStart;
 			}
 			if (location.Owner == null)
 			{
@@ -129,13 +129,13 @@ namespace Dortelio.Preloader
 			// check.
 			if (location.SourceElement is AsmResolver.DotNet.Signatures.GenericParameterSignature)
 			{
-				AsmResolver.DotNet.IMethodDefOrRef modelReference2 = (AsmResolver.DotNet.IMethodDefOrRef)(object)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceStorage).GetMethod("Validate"));
-				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(modelReference2, [location.Element]));
+				AsmResolver.DotNet.IMethodDefOrRef storageValidate = (AsmResolver.DotNet.IMethodDefOrRef)(object)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceStorage).GetMethod("Validate"));
+				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(storageValidate, [location.Element]));
 			}
 			else if (IsNativeAggregateLocation(location))
 			{
-				AsmResolver.DotNet.IMethodDefOrRef modelReference3 = (AsmResolver.DotNet.IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceAggregate).GetMethod("Validate"));
-				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(modelReference3, [location.Element]));
+				AsmResolver.DotNet.IMethodDefOrRef aggregateValidate = (AsmResolver.DotNet.IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceAggregate).GetMethod("Validate"));
+				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(aggregateValidate, [location.Element]));
 			}
 			return first;
 		}
@@ -182,88 +182,88 @@ namespace Dortelio.Preloader
 				return result;
 			}
 			AsmResolver.PE.DotNet.Cil.CilCode code = instruction.OpCode.Code;
-			InteropMethodTranslator.AddressOperation location2 = use.Location;
+			InteropMethodTranslator.AddressOperation useLocation = use.Location;
 			AsmResolver.DotNet.Signatures.TypeSignature typeSignature = imports.Module.DefaultImporter.ImportTypeSignature(typeof(Dortelio.Preloader.InteropReferenceLocation));
-			AsmResolver.DotNet.Code.Cil.CilLocalVariable carrier2 = AddArrayLocal(typeSignature);
-			AsmResolver.DotNet.Code.Cil.CilLocalVariable carrierValue2 = null;
-			AsmResolver.PE.DotNet.Cil.CilInstruction result2 = body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Nop);
-			if (IsNativeAggregateLocation(location2) && (use.CopySource != null || code == AsmResolver.PE.DotNet.Cil.CilCode.Initobj))
+			AsmResolver.DotNet.Code.Cil.CilLocalVariable useCarrier = AddArrayLocal(typeSignature);
+			AsmResolver.DotNet.Code.Cil.CilLocalVariable useValue = null;
+			AsmResolver.PE.DotNet.Cil.CilInstruction first = body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Nop);
+			if (IsNativeAggregateLocation(useLocation) && (use.CopySource != null || code == AsmResolver.PE.DotNet.Cil.CilCode.Initobj))
 			{
-				AsmResolver.DotNet.Code.Cil.CilLocalVariable variable = null;
+				AsmResolver.DotNet.Code.Cil.CilLocalVariable sourceCarrier = null;
 				// The source location is popped first because it sits above the destination. The
 				// helper then copies or clears the whole aggregate in one call.
 				if (use.CopySource != null)
 				{
-					variable = AddArrayLocal(typeSignature);
-					body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, variable);
+					sourceCarrier = AddArrayLocal(typeSignature);
+					body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, sourceCarrier);
 				}
-				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, carrier2);
-				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldloc, carrier2);
-				if (variable != null)
+				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, useCarrier);
+				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldloc, useCarrier);
+				if (sourceCarrier != null)
 				{
-					body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldloc, variable);
+					body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldloc, sourceCarrier);
 				}
-				AsmResolver.DotNet.IMethodDefOrRef modelReference = (AsmResolver.DotNet.IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceAggregate).GetMethod((variable == null) ? "Initialize" : "Copy"));
-				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(modelReference, [location2.Element]));
-				return result2;
+				AsmResolver.DotNet.IMethodDefOrRef modelReference = (AsmResolver.DotNet.IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceAggregate).GetMethod((sourceCarrier == null) ? "Initialize" : "Copy"));
+				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(modelReference, [useLocation.Element]));
+				return first;
 			}
 			if (use.CopySource != null)
 			{
 				// The stack holds the destination and then the source. The source is read through
 				// its own location into a value local, and the write below stores it, so a copy
 				// becomes a read followed by a write.
-				AsmResolver.DotNet.Code.Cil.CilLocalVariable variable2 = AddArrayLocal(typeSignature);
-				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, variable2);
-				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, carrier2);
-				EmitReferenceAccess(use.CopySource, variable2, null);
-				carrierValue2 = AddArrayLocal(location2.Element);
-				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, carrierValue2);
+				AsmResolver.DotNet.Code.Cil.CilLocalVariable sourceCarrier = AddArrayLocal(typeSignature);
+				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, sourceCarrier);
+				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, useCarrier);
+				EmitReferenceAccess(use.CopySource, sourceCarrier, null);
+				useValue = AddArrayLocal(useLocation.Element);
+				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, useValue);
 			}
 			else
 			{
 				if (IsScopedReferenceWrite(code))
 				{
-					carrierValue2 = AddArrayLocal(location2.Element);
+					useValue = AddArrayLocal(useLocation.Element);
 					if (code != AsmResolver.PE.DotNet.Cil.CilCode.Initobj)
 					{
-						EmitArrayStoreConversion(ArrayStorageType(location2.SourceElement));
-						body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, carrierValue2);
+						EmitArrayStoreConversion(ArrayStorageType(useLocation.SourceElement));
+						body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, useValue);
 					}
 				}
-				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, carrier2);
+				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, useCarrier);
 				if (code == AsmResolver.PE.DotNet.Cil.CilCode.Initobj)
 				{
 					// Initobj becomes a write of a default value. The local is cleared on every
 					// run, so a write inside a loop never reuses a value from an earlier pass.
-					body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldloca, carrierValue2);
-					body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Initobj, location2.Element.ToTypeDefOrRef());
+					body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldloca, useValue);
+					body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Initobj, useLocation.Element.ToTypeDefOrRef());
 				}
 			}
-			EmitReferenceAccess(location2, carrier2, carrierValue2);
+			EmitReferenceAccess(useLocation, useCarrier, useValue);
 			if (code == AsmResolver.PE.DotNet.Cil.CilCode.Ldfld)
 			{
-				AsmResolver.DotNet.Code.Cil.CilLocalVariable result3 = AddArrayLocal(location2.Element);
-				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, result3);
+				AsmResolver.DotNet.Code.Cil.CilLocalVariable readValue = AddArrayLocal(useLocation.Element);
+				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, readValue);
 				// Value-type elements are loaded by address so the original ldfld can be
 				// translated against the copy. A null from TranslateField means failure, and the
 				// use is abandoned.
-				body.Add(location2.Element.IsValueType ? AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldloca : AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldloc, result3);
+				body.Add(useLocation.Element.IsValueType ? AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldloca : AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldloc, readValue);
 				if (TranslateField(AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldfld, (AsmResolver.DotNet.IFieldDescriptor)instruction.Operand) == null)
 				{
 					return null;
 				}
 				// The keep-alive comes after the field read so it covers the whole access.
-				if (!location2.Element.IsValueType)
+				if (!useLocation.Element.IsValueType)
 				{
-					EmitAddressKeepAlive(result3);
+					EmitAddressKeepAlive(readValue);
 				}
 			}
-			else if (carrierValue2 == null)
+			else if (useValue == null)
 			{
 				// Only reads get a conversion, since a write leaves nothing on the stack.
 				EmitReferenceLoadConversion(code);
 			}
-			return result2;
+			return first;
 		}
 
 		private void EmitReferenceAccess(InteropMethodTranslator.AddressOperation location, AsmResolver.DotNet.Code.Cil.CilLocalVariable carrier, AsmResolver.DotNet.Code.Cil.CilLocalVariable carrierValue)
@@ -286,8 +286,8 @@ namespace Dortelio.Preloader
 				{
 					body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldloc, carrierValue);
 				}
-				AsmResolver.DotNet.IMethodDefOrRef modelReference2 = (AsmResolver.DotNet.IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(((IsNativeReferenceValue(location) ? typeof(Dortelio.Preloader.InteropNativeReferenceObject) : typeof(Dortelio.Preloader.InteropNativeReferenceValue)).GetMethod((carrierValue == null) ? "Read" : "Write")));
-				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(modelReference2, [location.Element]));
+				AsmResolver.DotNet.IMethodDefOrRef valueAccessor = (AsmResolver.DotNet.IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(((IsNativeReferenceValue(location) ? typeof(Dortelio.Preloader.InteropNativeReferenceObject) : typeof(Dortelio.Preloader.InteropNativeReferenceValue)).GetMethod((carrierValue == null) ? "Read" : "Write")));
+				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(valueAccessor, [location.Element]));
 				return;
 			}
 			if (location.OwnerType != null)
@@ -446,18 +446,18 @@ namespace Dortelio.Preloader
 			{
 				return false;
 			}
-			int FinalLoadIndex = returnStart + 1;
-			if (instructions[FinalLoadIndex].OpCode.Code == AsmResolver.PE.DotNet.Cil.CilCode.Br || instructions[FinalLoadIndex].OpCode.Code == AsmResolver.PE.DotNet.Cil.CilCode.Br_S)
+			int finalLoadIndex = returnStart + 1;
+			if (instructions[finalLoadIndex].OpCode.Code == AsmResolver.PE.DotNet.Cil.CilCode.Br || instructions[finalLoadIndex].OpCode.Code == AsmResolver.PE.DotNet.Cil.CilCode.Br_S)
 			{
 				// Labels are compared against the nop-free list, so a branch whose target is a
 				// nop does not match.
-				if (instructions[FinalLoadIndex].Operand is not AsmResolver.PE.DotNet.Cil.CilInstructionLabel label || label.Instruction != instructions[FinalLoadIndex + 1])
+				if (instructions[finalLoadIndex].Operand is not AsmResolver.PE.DotNet.Cil.CilInstructionLabel label || label.Instruction != instructions[finalLoadIndex + 1])
 				{
 					return false;
 				}
-				FinalLoadIndex++;
+				finalLoadIndex++;
 			}
-			return instructions.Length == FinalLoadIndex + 2 && IsForwardedReturnLocal(instructions[FinalLoadIndex], locals[0], store: false) && instructions[FinalLoadIndex + 1].OpCode.Code == AsmResolver.PE.DotNet.Cil.CilCode.Ret;
+			return instructions.Length == finalLoadIndex + 2 && IsForwardedReturnLocal(instructions[finalLoadIndex], locals[0], store: false) && instructions[finalLoadIndex + 1].OpCode.Code == AsmResolver.PE.DotNet.Cil.CilCode.Ret;
 		}
 
 		private static bool IsForwardedReturnLocal(AsmResolver.PE.DotNet.Cil.CilInstruction instruction, AsmResolver.DotNet.Code.Cil.CilLocalVariable local, bool store)
