@@ -129,7 +129,7 @@ namespace Dortelio.Preloader
 			// check.
 			if (location.SourceElement is AsmResolver.DotNet.Signatures.GenericParameterSignature)
 			{
-				AsmResolver.DotNet.IMethodDefOrRef storageValidate = (AsmResolver.DotNet.IMethodDefOrRef)(object)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceStorage).GetMethod("Validate"));
+				AsmResolver.DotNet.IMethodDefOrRef storageValidate = (AsmResolver.DotNet.IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceStorage).GetMethod("Validate"));
 				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(storageValidate, [location.Element]));
 			}
 			else if (IsNativeAggregateLocation(location))
@@ -146,7 +146,7 @@ namespace Dortelio.Preloader
 			// flag are pushed here.
 			AsmResolver.PE.DotNet.Cil.CilInstruction result = body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldstr, location.NativeFieldPointerName);
 			body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldc_I4, location.ReadOnly != false ? 1 : 0);
-			AsmResolver.DotNet.IMethodDefOrRef modelReference = (AsmResolver.DotNet.IMethodDefOrRef)(object)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceStorage).GetMethod("Field"));
+			AsmResolver.DotNet.IMethodDefOrRef modelReference = (AsmResolver.DotNet.IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceStorage).GetMethod("Field"));
 			body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(modelReference, [
 				location.OwnerType,
 				location.Element
@@ -356,7 +356,7 @@ namespace Dortelio.Preloader
 			// non-virtual, non-generic, unsynchronized member of the same value type whose
 			// call-site signature matches its definition. seen ends the walk on a cycle such as A
 			// calling B calling A.
-			while (current is not AsmResolver.DotNet.MethodSpecification && current.Resolve() is AsmResolver.DotNet.MethodDefinition sourceMethod && seen.Add(sourceMethod) && sourceMethod.DeclaringType == declaringType && !sourceMethod.IsConstructor && !sourceMethod.IsVirtual && !sourceMethod.IsAbstract && sourceMethod.GenericParameters.Count == 0 && sourceMethod.Signature.GenericParameterCount == 0 && sourceMethod.IsStatic != sourceMethod.Signature.HasThis && InteropDelegateContracts.HasStandardConvention(sourceMethod.Signature) && AsmResolver.DotNet.Signatures.SignatureComparer.Default.Equals(current.Signature, sourceMethod.Signature) && (sourceMethod.ImplAttributes & AsmResolver.PE.DotNet.Metadata.Tables.MethodImplAttributes.Synchronized) == (AsmResolver.PE.DotNet.Metadata.Tables.MethodImplAttributes)0)
+			while (current is not AsmResolver.DotNet.MethodSpecification && current.Resolve() is AsmResolver.DotNet.MethodDefinition sourceMethod && seen.Add(sourceMethod) && sourceMethod.DeclaringType == declaringType && !sourceMethod.IsConstructor && !sourceMethod.IsVirtual && !sourceMethod.IsAbstract && sourceMethod.GenericParameters.Count == 0 && sourceMethod.Signature.GenericParameterCount == 0 && sourceMethod.IsStatic != sourceMethod.Signature.HasThis && InteropDelegateContracts.HasStandardConvention(sourceMethod.Signature) && AsmResolver.DotNet.Signatures.SignatureComparer.Default.Equals(current.Signature, sourceMethod.Signature) && (sourceMethod.ImplAttributes & AsmResolver.PE.DotNet.Metadata.Tables.MethodImplAttributes.Synchronized) == 0)
 			{
 				if ((sourceMethod.ImplAttributes & AsmResolver.PE.DotNet.Metadata.Tables.MethodImplAttributes.InternalCall) != 0)
 				{
