@@ -127,7 +127,7 @@ internal sealed partial class InteropMethodTranslator {
         // isField is true only for ldsflda, meaning a static field address.
         var isField = instruction.OpCode.Code == CilCode.Ldsflda;
         var declaring = resolver.ResolveRaw(field.DeclaringType.ToTypeSignature(), field.Signature.HasThis); var resolved = declaring?.Resolve(); if (resolved == null) return false;
-        var typeContext = this.context.GetContextForNewType(resolved);
+        var typeContext = context.GetContextForNewType(resolved);
         // Fields match by name and full type name. More than one match makes SingleOrDefault
         // throw.
         var mapped = typeContext.Fields.SingleOrDefault(candidate => candidate.OriginalField.Name == field.Name && candidate.OriginalField.Signature.FieldType.FullName == field.Signature.FieldType.FullName);

@@ -212,25 +212,25 @@ internal sealed partial class InteropMethodTranslator
         target.CilMethodBody.LocalVariables.Add(local);
         // Clearing the locals first makes this handle local the method's only local variable.
         target.CilMethodBody.InitializeLocals = true;
-        this.body.Add(CilOpCodes.Ldarg_0);
-        this.body.Add(CilOpCodes.Ldfld, this.imports.Module.DefaultImporter.ImportField(handleField));
-        this.body.Add(CilOpCodes.Stloc, local);
-        this.body.Add(CilOpCodes.Ldloca, local);
+        body.Add(CilOpCodes.Ldarg_0);
+        body.Add(CilOpCodes.Ldfld, imports.Module.DefaultImporter.ImportField(handleField));
+        body.Add(CilOpCodes.Stloc, local);
+        body.Add(CilOpCodes.Ldloca, local);
         // Passes the handle's address as a native int. SetJobData also passes the address of its
         // value argument.
-        this.body.Add(CilOpCodes.Conv_I);
-        var set = this.sourceMethod.Name == "SetJobData";
+        body.Add(CilOpCodes.Conv_I);
+        var set = sourceMethod.Name == "SetJobData";
         if (set)
         {
-            this.body.Add(CilOpCodes.Ldarga, target.Parameters[0]);
+            body.Add(CilOpCodes.Ldarga, target.Parameters[0]);
         }
 
         // Read or Write is instantiated over the target's own generic parameter T, so the copy
         // uses the job struct's size.
-        var method = this.imports.Module.DefaultImporter.ImportMethod(typeof(InteropNativeAnimationSupport).GetMethod(set ? "Write" : "Read"))
-            .MakeGenericInstanceMethod(new GenericParameterSignature(this.imports.Module, GenericParameterType.Method, 0));
-        this.body.Add(CilOpCodes.Call, method);
-        this.body.Add(CilOpCodes.Ret);
+        var method = imports.Module.DefaultImporter.ImportMethod(typeof(InteropNativeAnimationSupport).GetMethod(set ? "Write" : "Read"))
+            .MakeGenericInstanceMethod(new GenericParameterSignature(imports.Module, GenericParameterType.Method, 0));
+        body.Add(CilOpCodes.Call, method);
+        body.Add(CilOpCodes.Ret);
         return true;
     }
 

@@ -15,27 +15,27 @@ internal sealed partial class InteropMethodTranslator
 {
     private void InitializeFixedArrayBuffer(InteropMethodTranslator.FixedNativeArrayBuffer plan)
     {
-      plan.Owner = this.AddArrayLocal(plan.OwnerType);
-      plan.Index = this.AddArrayLocal((TypeSignature) this.imports.Module.CorLibTypeFactory.Int32);
-      plan.Handle = this.AddArrayLocal((TypeSignature) this.imports.Module.CorLibTypeFactory.IntPtr);
-      plan.Data = this.AddArrayLocal((TypeSignature) this.imports.Module.CorLibTypeFactory.IntPtr);
+      plan.Owner = AddArrayLocal(plan.OwnerType);
+      plan.Index = AddArrayLocal((TypeSignature) imports.Module.CorLibTypeFactory.Int32);
+      plan.Handle = AddArrayLocal((TypeSignature) imports.Module.CorLibTypeFactory.IntPtr);
+      plan.Data = AddArrayLocal((TypeSignature) imports.Module.CorLibTypeFactory.IntPtr);
       if (plan.OutputAddress != null)
       {
-        this.locals[plan.SourcePin].VariableType = (TypeSignature) this.imports.Module.CorLibTypeFactory.IntPtr;
-        plan.OutputPin = this.AddArrayLocal(((ITypeDescriptor) ((ITypeDescriptor) plan.OutputElement).MakeByReferenceType()).MakePinnedType());
+        locals[plan.SourcePin].VariableType = (TypeSignature) imports.Module.CorLibTypeFactory.IntPtr;
+        plan.OutputPin = AddArrayLocal(((ITypeDescriptor) ((ITypeDescriptor) plan.OutputElement).MakeByReferenceType()).MakePinnedType());
       }
       // Locals start zeroed, so a finally that runs before the pin sees a zero handle and a null
       // owner.
-      this.target.CilMethodBody.InitializeLocals = true;
-      this.fixedArrayBuffer = plan;
+      target.CilMethodBody.InitializeLocals = true;
+      fixedArrayBuffer = plan;
     }
 
     private bool ProvesUnmanagedBufferElement(GenericParameterSignature signature)
     {
       // Only method type parameters whose index lies within the source method's list qualify.
-      if (signature.ParameterType != GenericParameterType.Method || signature.Index >= this.sourceMethod.GenericParameters.Count)
+      if (signature.ParameterType != GenericParameterType.Method || signature.Index >= sourceMethod.GenericParameters.Count)
         return false;
-      GenericParameter genericParameter = this.sourceMethod.GenericParameters[signature.Index];
+      GenericParameter genericParameter = sourceMethod.GenericParameters[signature.Index];
       // The C# compiler encodes an unmanaged constraint as the struct flag plus a ValueType
       // constraint carrying a required UnmanagedType modifier. The assembly-name check keeps a
       // same-named type from another assembly from counting.
@@ -195,16 +195,16 @@ internal sealed partial class InteropMethodTranslator
       if (instruction == fixedArrayBuffer.PointerConversion)
       {
         // Only the opcode is copied; the operand is not.
-        copy = this.body.Add(instruction.OpCode);
+        copy = body.Add(instruction.OpCode);
         return true;
       }
       if (instruction == fixedArrayBuffer.OutputAddress)
       {
         // Storing the address in the pinned byref local keeps its target fixed until the release
         // clears OutputPin. Conv.u turns it back into an unmanaged pointer for the following code.
-        copy = this.body.Add(CilOpCodes.Stloc, fixedArrayBuffer.OutputPin);
-        this.body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.OutputPin);
-        this.body.Add(CilOpCodes.Conv_U);
+        copy = body.Add(CilOpCodes.Stloc, fixedArrayBuffer.OutputPin);
+        body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.OutputPin);
+        body.Add(CilOpCodes.Conv_U);
         return true;
       }
       if (instruction == fixedArrayBuffer.OffsetLoad)
@@ -212,15 +212,15 @@ internal sealed partial class InteropMethodTranslator
         // ElementAddress<T>(handle, index, count) replaces the whole offset expression. The six
         // recorded operations become nops, so each still has a copy and the stack shape is
         // unchanged.
-        copy = this.body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.Handle);
-        this.body.Add(CilOpCodes.Ldarg, this.TargetParameter(fixedArrayBuffer.OffsetParameter));
-        this.body.Add(CilOpCodes.Ldloc, this.locals[fixedArrayBuffer.OffsetCount]);
-        this.body.Add(CilOpCodes.Call, (IMethodDescriptor) ((IMethodDefOrRef) this.imports.Module.DefaultImporter.ImportMethod((MethodBase) typeof (InteropNativeArrayBuffer).GetMethod("ElementAddress"))).MakeGenericInstanceMethod(fixedArrayBuffer.Element));
+        copy = body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.Handle);
+        body.Add(CilOpCodes.Ldarg, TargetParameter(fixedArrayBuffer.OffsetParameter));
+        body.Add(CilOpCodes.Ldloc, locals[fixedArrayBuffer.OffsetCount]);
+        body.Add(CilOpCodes.Call, (IMethodDescriptor) ((IMethodDefOrRef) imports.Module.DefaultImporter.ImportMethod((MethodBase) typeof (InteropNativeArrayBuffer).GetMethod("ElementAddress"))).MakeGenericInstanceMethod(fixedArrayBuffer.Element));
         return true;
       }
       if (fixedArrayBuffer.OffsetOperations.Contains(instruction))
       {
-        copy = this.body.Add(CilOpCodes.Nop);
+        copy = body.Add(CilOpCodes.Nop);
         return true;
       }
       if (instruction == fixedArrayBuffer.Producer)
@@ -228,21 +228,21 @@ internal sealed partial class InteropMethodTranslator
         // The producer leaves the owner and then the index on the stack, with the index on top, so
         // they are stored in reverse. Pin writes the data pointer, which takes the place of the
         // original address, and returns the handle that is kept for release.
-        copy = this.body.Add(CilOpCodes.Stloc, fixedArrayBuffer.Index);
-        this.body.Add(CilOpCodes.Stloc, fixedArrayBuffer.Owner);
-        this.EmitArrayBoundsCheck(fixedArrayBuffer.Owner, fixedArrayBuffer.Index);
-        this.body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.Owner);
-        this.body.Add(CilOpCodes.Ldloca, fixedArrayBuffer.Data);
-        this.body.Add(CilOpCodes.Call, (IMethodDescriptor) ((IMethodDefOrRef) this.imports.Module.DefaultImporter.ImportMethod((MethodBase) typeof (InteropNativeArrayBuffer).GetMethod(fixedArrayBuffer.GenericElement ? "PinGeneric" : "Pin"))).MakeGenericInstanceMethod(fixedArrayBuffer.Element));
-        this.body.Add(CilOpCodes.Stloc, fixedArrayBuffer.Handle);
-        this.body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.Data);
+        copy = body.Add(CilOpCodes.Stloc, fixedArrayBuffer.Index);
+        body.Add(CilOpCodes.Stloc, fixedArrayBuffer.Owner);
+        EmitArrayBoundsCheck(fixedArrayBuffer.Owner, fixedArrayBuffer.Index);
+        body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.Owner);
+        body.Add(CilOpCodes.Ldloca, fixedArrayBuffer.Data);
+        body.Add(CilOpCodes.Call, (IMethodDescriptor) ((IMethodDefOrRef) imports.Module.DefaultImporter.ImportMethod((MethodBase) typeof (InteropNativeArrayBuffer).GetMethod(fixedArrayBuffer.GenericElement ? "PinGeneric" : "Pin"))).MakeGenericInstanceMethod(fixedArrayBuffer.Element));
+        body.Add(CilOpCodes.Stloc, fixedArrayBuffer.Handle);
+        body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.Data);
         return true;
       }
       if (!fixedArrayBuffer.Clears.Contains(instruction))
         return false;
       // The original clearing store still runs and is followed at once by a release.
-      copy = this.body.Add(CilOpCodes.Stloc, this.locals[fixedArrayBuffer.SourcePin]);
-      this.EmitFixedArrayRelease(fixedArrayBuffer);
+      copy = body.Add(CilOpCodes.Stloc, locals[fixedArrayBuffer.SourcePin]);
+      EmitFixedArrayRelease(fixedArrayBuffer);
       return true;
     }
 
@@ -251,38 +251,38 @@ internal sealed partial class InteropMethodTranslator
     {
       // The first emitted instruction is returned so the caller can use it as the finally
       // handler's start label.
-      CilInstruction cilInstruction = this.body.Add(CilOpCodes.Ldloc, plan.Handle);
-      this.body.Add(CilOpCodes.Call, this.imports.Module.DefaultImporter.ImportMethod((MethodBase) typeof (InteropNativeValueStorage).GetMethod("ReleaseArgument")));
-      this.body.Add(CilOpCodes.Ldc_I4_0);
-      this.body.Add(CilOpCodes.Conv_I);
+      CilInstruction cilInstruction = body.Add(CilOpCodes.Ldloc, plan.Handle);
+      body.Add(CilOpCodes.Call, imports.Module.DefaultImporter.ImportMethod((MethodBase) typeof (InteropNativeValueStorage).GetMethod("ReleaseArgument")));
+      body.Add(CilOpCodes.Ldc_I4_0);
+      body.Add(CilOpCodes.Conv_I);
       // The handle is zeroed because the finally block releases again after any earlier release at
       // a clear, and it then gets zero rather than the already-released handle.
-      this.body.Add(CilOpCodes.Stloc, plan.Handle);
+      body.Add(CilOpCodes.Stloc, plan.Handle);
       // The keep-alive comes before the owner is nulled, so the array stays reachable until the
       // release has run.
-      this.EmitAddressKeepAlive(plan.Owner);
-      this.body.Add(CilOpCodes.Ldnull);
-      this.body.Add(CilOpCodes.Stloc, plan.Owner);
+      EmitAddressKeepAlive(plan.Owner);
+      body.Add(CilOpCodes.Ldnull);
+      body.Add(CilOpCodes.Stloc, plan.Owner);
       if (plan.OutputPin != null)
       {
-        this.body.Add(CilOpCodes.Ldc_I4_0);
-        this.body.Add(CilOpCodes.Conv_U);
-        this.body.Add(CilOpCodes.Stloc, plan.OutputPin);
+        body.Add(CilOpCodes.Ldc_I4_0);
+        body.Add(CilOpCodes.Conv_U);
+        body.Add(CilOpCodes.Stloc, plan.OutputPin);
       }
       return cilInstruction;
     }
 
     private void CompleteFixedArrayBuffer()
     {
-      if (this.fixedArrayBuffer == null)
+      if (fixedArrayBuffer == null)
         return;
-      CilLocalVariable result = ((MethodSignatureBase) this.target.Signature).ReturnType.ElementType != ElementType.Void ? this.AddArrayLocal(((MethodSignatureBase) this.target.Signature).ReturnType) : (CilLocalVariable) null;
+      CilLocalVariable result = ((MethodSignatureBase) target.Signature).ReturnType.ElementType != ElementType.Void ? AddArrayLocal(((MethodSignatureBase) target.Signature).ReturnType) : (CilLocalVariable) null;
       CilInstructionLabel exit = new CilInstructionLabel();
       // The label binds the instruction that is first before the rets are rewritten.
-      CilInstructionLabel tryStart = new CilInstructionLabel(this.body[0]);
+      CilInstructionLabel tryStart = new CilInstructionLabel(body[0]);
       // ToArray snapshots the rets because the loop inserts into body. Ret is not allowed inside a
       // protected region, so each one becomes a leave to exit.
-      foreach (CilInstruction ret in ((IEnumerable<CilInstruction>) this.body).Where<CilInstruction>((Func<CilInstruction, bool>) (item => item.OpCode.Code == CilCode.Ret)).ToArray<CilInstruction>())
+      foreach (CilInstruction ret in ((IEnumerable<CilInstruction>) body).Where<CilInstruction>((Func<CilInstruction, bool>) (item => item.OpCode.Code == CilCode.Ret)).ToArray<CilInstruction>())
       {
         if (result == null)
         {
@@ -295,17 +295,17 @@ internal sealed partial class InteropMethodTranslator
           // reloaded at exit.
           ret.OpCode = CilOpCodes.Stloc;
           ret.Operand = (object) result;
-          this.body.Insert(this.body.IndexOf(ret) + 1, new CilInstruction(CilOpCodes.Leave, (object) exit));
+          body.Insert(body.IndexOf(ret) + 1, new CilInstruction(CilOpCodes.Leave, (object) exit));
         }
       }
-      CilInstructionLabel handlerStart = new CilInstructionLabel(this.EmitFixedArrayRelease(this.fixedArrayBuffer));
-      this.body.Add(CilOpCodes.Endfinally);
+      CilInstructionLabel handlerStart = new CilInstructionLabel(EmitFixedArrayRelease(fixedArrayBuffer));
+      body.Add(CilOpCodes.Endfinally);
       // Exit sits after endfinally, outside the protected region, so ret is legal there.
-      exit.Instruction = result != null ? this.body.Add(CilOpCodes.Ldloc, result) : this.body.Add(CilOpCodes.Nop);
-      this.body.Add(CilOpCodes.Ret);
+      exit.Instruction = result != null ? body.Add(CilOpCodes.Ldloc, result) : body.Add(CilOpCodes.Nop);
+      body.Add(CilOpCodes.Ret);
       // The try spans from the first instruction up to the release code. The handler runs from
       // there to exit, so the buffer is released on every normal and exceptional exit.
-      this.target.CilMethodBody.ExceptionHandlers.Add(new CilExceptionHandler()
+      target.CilMethodBody.ExceptionHandlers.Add(new CilExceptionHandler()
       {
         HandlerType = CilExceptionHandlerType.Finally,
         TryStart = (ICilLabel) tryStart,

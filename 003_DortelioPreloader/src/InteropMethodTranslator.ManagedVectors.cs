@@ -28,7 +28,7 @@ internal sealed partial class InteropMethodTranslator
         // the prefix belongs to another translator and false is returned.
         if (instruction.OpCode.FlowControl == CilFlowControl.Meta)
         {
-            CilInstructionCollection instructions = this.sourceMethod!.CilMethodBody!.Instructions;
+            CilInstructionCollection instructions = sourceMethod!.CilMethodBody!.Instructions;
             int prefixIndex   = instructions.IndexOf(instruction);
             int vectorIndex = prefixIndex + 1;
             while (vectorIndex < instructions.Count
@@ -37,7 +37,7 @@ internal sealed partial class InteropMethodTranslator
                 vectorIndex++;
             }
             if (vectorIndex >= instructions.Count
-                || !this.TryGetManagedVectorSource(
+                || !TryGetManagedVectorSource(
                     instructions[vectorIndex],
                     out _,
                     out _))
@@ -49,25 +49,25 @@ internal sealed partial class InteropMethodTranslator
             if (instruction.OpCode.Code != CilCode.Readonly
                 || prefixIndex != vectorIndex - 1
                 || instructions[vectorIndex].OpCode.Code != CilCode.Ldelema
-                || !this.ValidateManagedVectorInstruction(
+                || !ValidateManagedVectorInstruction(
                     instructions[vectorIndex],
                     out _))
             {
-                translated = this.FailInstruction(
+                translated = FailInstruction(
                     "unsupported-managed-vector-prefix",
                     "Only a single readonly. prefix immediately preceding an exact CLR-vector ldelema is supported.");
                 return true;
             }
-            translated = this.body.Add(CilOpCodes.Readonly);
+            translated = body.Add(CilOpCodes.Readonly);
             return true;
         }
-        if (!this.TryGetManagedVectorSource(instruction, out _, out _))
+        if (!TryGetManagedVectorSource(instruction, out _, out _))
         {
             return false;
         }
         // A failed validation still returns true with a null result, so the instruction counts as
         // handled and no other translator rewrites it.
-        if (!this.ValidateManagedVectorInstruction(instruction, out TypeSignature element))
+        if (!ValidateManagedVectorInstruction(instruction, out TypeSignature element))
         {
             return true;
         }
@@ -77,10 +77,10 @@ internal sealed partial class InteropMethodTranslator
             or CilCode.Ldelema
             or CilCode.Ldelem
             or CilCode.Stelem
-            ? this.body.Add(
+            ? body.Add(
                 instruction.OpCode,
-                this.imports.Module.DefaultImporter.ImportTypeSignature(element).ToTypeDefOrRef())
-            : this.body.Add(instruction.OpCode);
+                imports.Module.DefaultImporter.ImportTypeSignature(element).ToTypeDefOrRef())
+            : body.Add(instruction.OpCode);
         return true;
     }
 
@@ -107,7 +107,7 @@ internal sealed partial class InteropMethodTranslator
         {
             int depth = ManagedVectorOperandDepth(instruction.OpCode.Code);
             if (depth.CompareTo(0) < 0
-                || !this.TryGetStackValue(instruction, depth, out StackValue source))
+                || !TryGetStackValue(instruction, depth, out StackValue source))
             {
                 sourceVector = null!;
                 return false;
@@ -115,7 +115,7 @@ internal sealed partial class InteropMethodTranslator
             sourceVector = source.Type;
         }
         return InteropManagedVectorLowering.TryGetElement(
-            this.context,
+            context,
             sourceVector,
             out sourceElement);
     }
@@ -158,12 +158,12 @@ internal sealed partial class InteropMethodTranslator
         out TypeSignature element)
     {
         element = null!;
-        if (!this.TryGetManagedVectorSource(
+        if (!TryGetManagedVectorSource(
             instruction,
             out TypeSignature sourceVector,
             out TypeSignature? sourceElement))
         {
-            return this.Fail(
+            return Fail(
                 "unsupported-managed-vector-signature",
                 "The source CLR vector is not proven.",
                 instruction);
@@ -180,12 +180,12 @@ internal sealed partial class InteropMethodTranslator
             and not CilCode.Ldelema
             && !ArrayOpcodeMatches(code, sourceElement, elementType))
         {
-            return this.Fail(
+            return Fail(
                 "unsupported-managed-vector-opcode",
                 "The element opcode must match the CLR vector's value, enum or reference storage.",
                 instruction);
         }
-        if (!this.ValidateManagedVectorPrefix(instruction))
+        if (!ValidateManagedVectorPrefix(instruction))
         {
             return false;
         }
@@ -195,10 +195,10 @@ internal sealed partial class InteropMethodTranslator
         // opcodes must find the same vector and element on the actual stack operand.
         if (code == CilCode.Newarr)
         {
-            resolvedVector = this.resolver.Resolve(sourceVector);
-            element = this.resolver.Resolve(sourceElement);
+            resolvedVector = resolver.Resolve(sourceVector);
+            element = resolver.Resolve(sourceElement);
         }
-        else if (!this.TryGetArrayOperand(
+        else if (!TryGetArrayOperand(
             instruction,
             ManagedVectorOperandDepth(code),
             out SzArrayTypeSignature actualSource,
@@ -207,7 +207,7 @@ internal sealed partial class InteropMethodTranslator
             || !SignatureComparer.Default.Equals(actualSource, sourceVector)
             || !SignatureComparer.Default.Equals(actualSource.BaseType, sourceElement))
         {
-            return this.Fail(
+            return Fail(
                 "unsupported-managed-vector-signature",
                 "The actual source vector and resolved element types are not proven.",
                 instruction);
@@ -227,7 +227,7 @@ internal sealed partial class InteropMethodTranslator
                     } recoveredElement
                 && !recoveredElement.Equals(ArrayStorageType(element))))
         {
-            return this.Fail(
+            return Fail(
                 "unsupported-managed-vector-signature",
                 "The resolved vector must preserve its element's value or reference representation.",
                 instruction);
@@ -246,7 +246,7 @@ internal sealed partial class InteropMethodTranslator
                     operandType.ToTypeSignature(),
                     sourceElement))
             {
-                return this.Fail(
+                return Fail(
                     "unsupported-managed-vector-element",
                     "The explicit element operand must exactly match the source vector element.",
                     instruction);
@@ -257,12 +257,12 @@ internal sealed partial class InteropMethodTranslator
         // top, because the newarr depth is -1.
         bool storesValue = ManagedVectorOperandDepth(code) == 2;
         // An index or length must be a non-null Int32 or native integer.
-        if (!this.TryGetStackValue(instruction, storesValue ? 1 : 0, out StackValue index)
+        if (!TryGetStackValue(instruction, storesValue ? 1 : 0, out StackValue index)
             || index.IsNull
             || NumericStackValue(index.Type).Type?.ElementType is not
                 (ElementType.I4 or ElementType.I))
         {
-            return this.Fail(
+            return Fail(
                 "unsupported-managed-vector-index",
                 "The vector length or index must be a proven Int32 or native integer.",
                 instruction);
@@ -272,18 +272,18 @@ internal sealed partial class InteropMethodTranslator
             // null can only be stored into reference elements. A non-null value must resolve.
             // Value-type elements need a matching stored value, and reference elements need a
             // proven assignment.
-            if (!this.TryGetStackValue(instruction, 0, out StackValue value)
+            if (!TryGetStackValue(instruction, 0, out StackValue value)
                 || (value.IsNull
                     ? element.IsValueType
-                    : this.resolver.Resolve(value.Type) is null
+                    : resolver.Resolve(value.Type) is null
                         || (element.IsValueType
-                            ? !this.ArrayValueMatches(value, sourceElement, code)
+                            ? !ArrayValueMatches(value, sourceElement, code)
                             : !InteropManagedVectorLowering.CanAssignElement(
-                                this.context,
+                                context,
                                 value.Type,
                                 sourceElement))))
             {
-                return this.Fail(
+                return Fail(
                     "unsupported-managed-vector-store",
                     "The stored value must have a proven CLR assignment to the vector element.",
                     instruction);
@@ -301,12 +301,12 @@ internal sealed partial class InteropMethodTranslator
             Instruction: { } target
         } && ReferenceEquals(target, instruction);
 
-        bool RejectInterior() => this.Fail(
+        bool RejectInterior() => Fail(
             "unsupported-managed-vector-prefix-boundary",
             "A branch or exception boundary cannot enter or split readonly. ldelema.",
             instruction);
 
-        CilMethodBody sourceBody = this.sourceMethod!.CilMethodBody!;
+        CilMethodBody sourceBody = sourceMethod!.CilMethodBody!;
         CilInstructionCollection bodyInstructions = sourceBody.Instructions;
         int index = bodyInstructions.IndexOf(instruction);
         // With no preceding prefix there is nothing to check.
@@ -320,7 +320,7 @@ internal sealed partial class InteropMethodTranslator
             || (index > 1 && bodyInstructions[index - 2].OpCode.FlowControl ==
                 CilFlowControl.Meta))
         {
-            return this.Fail(
+            return Fail(
                 "unsupported-managed-vector-prefix",
                 "Only a single readonly. prefix is supported on CLR-vector ldelema.",
                 instruction);
@@ -364,7 +364,7 @@ internal sealed partial class InteropMethodTranslator
     {
         translated = null;
         if (!InteropNativeArrayLowering.TryGetStorage(
-                this.context,
+                context,
                 receiver,
                 out _,
                 out Type? storageDefinition))
@@ -379,19 +379,19 @@ internal sealed partial class InteropMethodTranslator
             || !((CallingConventionSignature)method.Signature).HasThis
             || method.Signature.GenericParameterCount != 0
             || method.Signature.ParameterTypes.Count != 0
-            || !this.TryGetStackValue(prefix, 0, out StackValue receiverPointer)
+            || !TryGetStackValue(prefix, 0, out StackValue receiverPointer)
             || receiverPointer.Type is not ByReferenceTypeSignature receiverByReference
             || !SignatureComparer.Default.Equals(
                 receiverByReference.BaseType,
                 receiver))
         {
-            return this.RejectConstrainedCall(out translated);
+            return RejectConstrainedCall(out translated);
         }
 
         bool translatesHashCode = method.Name == "GetHashCode";
         if (translatesHashCode)
         {
-            CorLibTypeFactory corLibrary = this.sourceMethod!
+            CorLibTypeFactory corLibrary = sourceMethod!
                 .DeclaringModule!.CorLibTypeFactory;
             // GetHashCode is limited to array and slice storage. The declaration must be Object's
             // public, virtual, non-abstract GetHashCode returning Int32.
@@ -417,7 +417,7 @@ internal sealed partial class InteropMethodTranslator
                     resolvedMethod.Signature,
                     method.Signature))
             {
-                return this.RejectConstrainedCall(out translated);
+                return RejectConstrainedCall(out translated);
             }
         }
         else if (method.Name != "Dispose"
@@ -433,7 +433,7 @@ internal sealed partial class InteropMethodTranslator
                         contract.ToTypeSignature(),
                         method.DeclaringType)))
         {
-            return this.RejectConstrainedCall(out translated);
+            return RejectConstrainedCall(out translated);
         }
         // Exactly one virtual method with the same name and signature must exist on the receiver,
         // and for GetHashCode it must not be newslot. With none or several, the direct target
@@ -448,7 +448,7 @@ internal sealed partial class InteropMethodTranslator
             .ToArray();
         if (implementations.Length != 1)
         {
-            return this.RejectConstrainedCall(out translated);
+            return RejectConstrainedCall(out translated);
         }
         MethodDefinition implementation = implementations[0];
         // A GetHashCode target must be a plain IL override. It is also rejected when an explicit
@@ -461,20 +461,20 @@ internal sealed partial class InteropMethodTranslator
             || receiverDefinition.MethodImplementations.Any(
                 contract => contract.Body is { } declaration
                     && IsInheritedObjectGetHashCode(
-                        this.sourceMethod!.DeclaringModule!,
+                        sourceMethod!.DeclaringModule!,
                         declaration))))
         {
-            return this.RejectConstrainedCall(out translated);
+            return RejectConstrainedCall(out translated);
         }
         // The prefix becomes a nop. The call instruction is mapped to a direct reference to the
         // receiver's own implementation.
-        this.constrainedValueCalls.Add(
+        constrainedValueCalls.Add(
             call,
             new MemberReference(
                 receiver.ToTypeDefOrRef(),
                 implementation.Name,
                 implementation.Signature));
-        translated = this.body.Add(CilOpCodes.Nop);
+        translated = body.Add(CilOpCodes.Nop);
         return true;
     }
 
@@ -484,7 +484,7 @@ internal sealed partial class InteropMethodTranslator
     /// </summary>
     private bool RejectConstrainedCall(out CilInstruction? translated)
     {
-        translated = this.FailInstruction(
+        translated = FailInstruction(
             "native-array-constrained-call",
             "A constrained call on native array storage requires Object.GetHashCode or IDisposable.Dispose with one exact implementation.");
         return true;
@@ -511,30 +511,30 @@ internal sealed partial class InteropMethodTranslator
         translated = null;
         // The specialised lowerings are tried first. The general path below returns false only
         // when the declaring type is not native storage, and every other outcome is handled here.
-        if (this.TryTranslateNativeSliceView(code, method, out translated))
+        if (TryTranslateNativeSliceView(code, method, out translated))
         {
             return true;
         }
-        if (this.TryTranslateNativeSliceUtility(code, method, out translated))
+        if (TryTranslateNativeSliceUtility(code, method, out translated))
         {
             return true;
         }
-        if (this.TryTranslateNativeArrayValue(code, method, out translated))
+        if (TryTranslateNativeArrayValue(code, method, out translated))
         {
             return true;
         }
-        if (this.TryTranslateNativeArrayView(code, method, out translated))
+        if (TryTranslateNativeArrayView(code, method, out translated))
         {
             return true;
         }
-        if (this.TryTranslateNativeArrayPointer(code, method, out translated))
+        if (TryTranslateNativeArrayPointer(code, method, out translated))
         {
             return true;
         }
         TypeSignature? source = method.DeclaringType?.ToTypeSignature();
         if (source is null
             || !InteropNativeArrayLowering.TryGetStorage(
-                this.context,
+                context,
                 source,
                 out TypeSignature nativeElement,
                 out Type? storageDefinition))
@@ -548,15 +548,15 @@ internal sealed partial class InteropMethodTranslator
             || physicalMethod is not { IsPublic: true, IsAbstract: false, IsPInvokeImpl: false, HasMethodBody: true }
             || !InteropDelegateContracts.HasStandardConvention(method.Signature))
         {
-            translated = this.FailInstruction(
+            translated = FailInstruction(
                 "native-array-storage-call",
                 "This array operation has no direct CLR storage contract.");
             return true;
         }
 
-        if (this.resolver.Resolve(source) is not GenericInstanceTypeSignature genericSource)
+        if (resolver.Resolve(source) is not GenericInstanceTypeSignature genericSource)
         {
-            return this.RejectNativeArrayMethod(out translated);
+            return RejectNativeArrayMethod(out translated);
         }
 
         // Return and parameter types are instantiated with the call's own generic context and then
@@ -571,11 +571,11 @@ internal sealed partial class InteropMethodTranslator
         if (instantiatedReturn is null
             || instantiatedParameters.Any(parameter => parameter is null))
         {
-            return this.RejectNativeArrayMethod(out translated);
+            return RejectNativeArrayMethod(out translated);
         }
         TypeSignature?[] methodArguments = method is MethodSpecification specification
             ? [.. specification.Signature!.TypeArguments
-                .Select(argument => this.resolver.Resolve(argument))]
+                .Select(argument => resolver.Resolve(argument))]
             : [];
         // This Dispose overload is accepted only as a non-generic instance IL method on array
         // storage that takes one JobHandle and returns the same JobHandle. The handle type then
@@ -599,7 +599,7 @@ internal sealed partial class InteropMethodTranslator
                 || !HasStorageJobHandleLayout(instantiatedParameters[0]!)
                 || !SignatureComparer.Default.Equals(instantiatedReturn, instantiatedParameters[0]))
             {
-                return this.RejectNativeArrayMethod(out translated);
+                return RejectNativeArrayMethod(out translated);
             }
             methodArguments = [instantiatedParameters[0]];
         }
@@ -610,7 +610,7 @@ internal sealed partial class InteropMethodTranslator
                 GenericParameterAttributes.NotNullableValueTypeConstraint
                     | GenericParameterAttributes.DefaultConstructorConstraint)))
         {
-            return this.RejectNativeArrayMethod(out translated);
+            return RejectNativeArrayMethod(out translated);
         }
 
         // Candidates come from the CLR storage type through reflection. Constructors are used for
@@ -635,7 +635,7 @@ internal sealed partial class InteropMethodTranslator
             {
                 continue;
             }
-            IMethodDescriptor imported = this.imports.Module.DefaultImporter.ImportMethod(candidate);
+            IMethodDescriptor imported = imports.Module.DefaultImporter.ImportMethod(candidate);
             // The imported member is re-declared on the resolved generic source instance, so its
             // signature is read under that instantiation.
             IMethodDescriptor callTarget = new MemberReference(
@@ -657,15 +657,15 @@ internal sealed partial class InteropMethodTranslator
             // resolved arbitrarily.
             if (matched is not null)
             {
-                return this.RejectNativeArrayMethod(out translated);
+                return RejectNativeArrayMethod(out translated);
             }
             matched = callTarget;
         }
         if (matched is null)
         {
-            return this.RejectNativeArrayMethod(out translated);
+            return RejectNativeArrayMethod(out translated);
         }
-        translated = this.body.Add(code, this.imports.Module.DefaultImporter.ImportMethod(matched));
+        translated = body.Add(code, imports.Module.DefaultImporter.ImportMethod(matched));
         return true;
     }
 

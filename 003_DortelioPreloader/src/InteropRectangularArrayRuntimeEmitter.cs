@@ -341,7 +341,7 @@ internal sealed class InteropRectangularArrayRuntimeEmitter
         var indices = EmitVector(method, dimension => body.Add(CilOpCodes.Ldarg, method.Parameters[dimension]));
         var value = Local(method, nativeObject);
         var result = Local(method, wrapper.Element);
-        body.Add(CilOpCodes.Ldarg_0); body.Add(CilOpCodes.Ldloc, indices); body.Add(CilOpCodes.Call, this.get);
+        body.Add(CilOpCodes.Ldarg_0); body.Add(CilOpCodes.Ldloc, indices); body.Add(CilOpCodes.Call, get);
         body.Add(CilOpCodes.Stloc, value); body.Add(CilOpCodes.Ldloc, value);
         body.Add(CilOpCodes.Call, ValueBridge("UnboxAny", wrapper.Element));
         body.Add(CilOpCodes.Stloc, result);
@@ -367,7 +367,7 @@ internal sealed class InteropRectangularArrayRuntimeEmitter
         body.Add(CilOpCodes.Stloc, boxed);
         if (wrapper.IsReferenceElement) EmitReferenceStoreCheck(body, boxed);
         body.Add(CilOpCodes.Ldarg_0); body.Add(CilOpCodes.Ldloc, boxed); body.Add(CilOpCodes.Ldloc, indices);
-        body.Add(CilOpCodes.Call, this.set);
+        body.Add(CilOpCodes.Call, set);
         KeepAlive(body, boxed);
         KeepAlive(body, indices);
         KeepThisAlive(body);
@@ -418,9 +418,9 @@ internal sealed class InteropRectangularArrayRuntimeEmitter
         for (var index = 0; index < wrapper.Rank; index++)
         {
             body.Add(CilOpCodes.Ldarg, method.Parameters[index]); body.Add(CilOpCodes.Conv_I8);
-            body.Add(CilOpCodes.Ldarg_0); body.Add(CilOpCodes.Ldc_I4, index); body.Add(CilOpCodes.Call, this.getLowerBound);
+            body.Add(CilOpCodes.Ldarg_0); body.Add(CilOpCodes.Ldc_I4, index); body.Add(CilOpCodes.Call, getLowerBound);
             body.Add(CilOpCodes.Conv_I8); body.Add(CilOpCodes.Sub);
-            body.Add(CilOpCodes.Ldarg_0); body.Add(CilOpCodes.Ldc_I4, index); body.Add(CilOpCodes.Call, this.getLength);
+            body.Add(CilOpCodes.Ldarg_0); body.Add(CilOpCodes.Ldc_I4, index); body.Add(CilOpCodes.Call, getLength);
             body.Add(CilOpCodes.Conv_U8);
             var valid = new CilInstructionLabel();
             // The index minus the lower bound is compared unsigned against the length, so one

@@ -38,7 +38,7 @@ internal sealed class InteropUnstripTypeResolver
 	/// Leaves the signature unimported. Use Resolve when it must be referenced from imports.Module.
 	/// </summary>
 	internal TypeSignature? ResolveRaw(TypeSignature type, bool useSystemCorlibPrimitives = true)
-		=> this.ResolveCore(type, useSystemCorlibPrimitives, out _);
+		=> ResolveCore(type, useSystemCorlibPrimitives, out _);
 
 	/// <summary>
 	/// Runs a full resolution only for its reason. A null result does not by itself prove the type
@@ -46,7 +46,7 @@ internal sealed class InteropUnstripTypeResolver
 	/// </summary>
 	internal string? GetRejectionReason(TypeSignature type)
 	{
-		this.ResolveCore(type, useSystemCorlibPrimitives: true, out string? reason);
+		ResolveCore(type, useSystemCorlibPrimitives: true, out string? reason);
 		return reason;
 	}
 
@@ -54,18 +54,18 @@ internal sealed class InteropUnstripTypeResolver
 	{
 		// ContainsSpan returns a nullable answer, so an unknown result rejects the field just like
 		// a definite span does.
-		if (InteropSpanLowering.ContainsSpan(this.context, type) is not false) return null;
+		if (InteropSpanLowering.ContainsSpan(context, type) is not false) return null;
 		// Field storage keeps only the address, so any pointer becomes IntPtr without resolving
 		// its pointee.
 		if (type is PointerTypeSignature) return imports.Module.CorLibTypeFactory.IntPtr;
 		if (type is not CustomModifierTypeSignature modified)
-			return this.Resolve(type);
+			return Resolve(type);
 		Type? modifier = InteropRestoredTypeSupport.GetModifierType(modified.ModifierType);
 		// Recursing with field-storage rules keeps a modified pointer as IntPtr under its
 		// modifier. Both the modifier and the base must map, or the field is rejected.
-		TypeSignature? storage = this.ResolveFieldStorage(modified.BaseType);
+		TypeSignature? storage = ResolveFieldStorage(modified.BaseType);
 		return modifier is not null && storage is not null
-			? new CustomModifierTypeSignature(this.imports.Module.DefaultImporter.ImportType(modifier), modified.IsRequired, storage)
+			? new CustomModifierTypeSignature(imports.Module.DefaultImporter.ImportType(modifier), modified.IsRequired, storage)
 			: null;
 	}
 
@@ -85,9 +85,9 @@ internal sealed class InteropUnstripTypeResolver
 
 		// A collection contract is resolved as its lowered storage type, not as the wrapper
 		// definition.
-		if (InteropManagedCollectionLowering.TryGetContract(this.context, type, out _, out Type? runtimeContract))
+		if (InteropManagedCollectionLowering.TryGetContract(context, type, out _, out Type? runtimeContract))
 		{
-			TypeSignature? contractStorage = this.ResolveCore(type, true, out reason);
+			TypeSignature? contractStorage = ResolveCore(type, true, out reason);
 			return contractStorage is null ? null : imports.Module.DefaultImporter.ImportTypeSignature(contractStorage);
 		}
 
@@ -106,16 +106,16 @@ internal sealed class InteropUnstripTypeResolver
 			// definition is non-null here, since each test above only passes on a non-null
 			// definition. A managed-only interface is accepted only if it still restores to an
 			// interface.
-			if (definition.IsInterface && InteropRestorationPlan.For(this.context).IsManagedOnlyDefinition(type))
+			if (definition.IsInterface && InteropRestorationPlan.For(context).IsManagedOnlyDefinition(type))
 			{
-				TypeSignature? interfaceConstraint = this.ResolveCore(type, true, out reason);
+				TypeSignature? interfaceConstraint = ResolveCore(type, true, out reason);
 				if (interfaceConstraint?.Resolve()?.IsInterface is true)
 					return imports.Module.DefaultImporter.ImportTypeSignature(interfaceConstraint);
 			}
 			reason = "native-generic-constraint-contract: " + type.FullName + ". An IL2CPP interface or delegate wrapper is not the corresponding CLR constraint.";
 			return null;
 		}
-		TypeSignature? constraint = this.ResolveCore(type, true, out reason);
+		TypeSignature? constraint = ResolveCore(type, true, out reason);
 		return constraint is null ? null : imports.Module.DefaultImporter.ImportTypeSignature(constraint);
 	}
 
@@ -145,14 +145,14 @@ internal sealed class InteropUnstripTypeResolver
 		{
 			// Span checks come before resolving the element, so a span element is rejected even if
 			// it would resolve.
-			if (InteropSpanLowering.ContainsSpan(this.context, array.BaseType) is not false)
+			if (InteropSpanLowering.ContainsSpan(context, array.BaseType) is not false)
 			{
 				reason = "ref-like-array-element: Span storage cannot be placed in an array.";
 				return null;
 			}
 			if (array is not SzArrayTypeSignature)
 			{
-				return InteropRectangularArraySupport.TryResolve(this.context, this.imports, array, out TypeSignature? rectangular, out reason)
+				return InteropRectangularArraySupport.TryResolve(context, imports, array, out TypeSignature? rectangular, out reason)
 					? rectangular
 					: null;
 			}
@@ -160,9 +160,9 @@ internal sealed class InteropUnstripTypeResolver
 			if (element is null) return null;
 			// Elements with a managed vector lowering stay plain CLR arrays. Everything else must
 			// pass the native identity check and becomes an Il2Cpp array wrapper.
-			if (InteropManagedVectorLowering.TryGetElement(this.context, array, out TypeSignature? structuredElement))
+			if (InteropManagedVectorLowering.TryGetElement(context, array, out TypeSignature? structuredElement))
 			{
-				if (InteropNativeArrayLowering.IsStrippedHandle(this.context, structuredElement!) &&
+				if (InteropNativeArrayLowering.IsStrippedHandle(context, structuredElement!) &&
 					!InteropNativeArrayLowering.HasHandleLayout(element.Resolve(), structuredElement!.FullName))
 				{
 					reason = "managed-handle-vector-layout: The restored element layout is unavailable.";
@@ -170,7 +170,7 @@ internal sealed class InteropUnstripTypeResolver
 				}
 				return element.MakeSzArrayType();
 			}
-			reason = InteropRestorationPlan.For(this.context).GetNativeIdentityRejection(array.BaseType);
+			reason = InteropRestorationPlan.For(context).GetNativeIdentityRejection(array.BaseType);
 			if (reason is not null) return null;
 			return element.FullName == "System.String"
 				? imports.Il2CppStringArray
@@ -183,7 +183,7 @@ internal sealed class InteropUnstripTypeResolver
 		{
 			// Checked before resolving the pointee, so managed-only storage is rejected even when
 			// the pointee itself resolves.
-			if (InteropRestorationPlan.For(this.context).ContainsManagedOnlyStorage(pointer.BaseType))
+			if (InteropRestorationPlan.For(context).ContainsManagedOnlyStorage(pointer.BaseType))
 			{
 				reason = "managed-storage-native-pointer: A restored managed container has no native pointer layout.";
 				return null;
@@ -193,7 +193,7 @@ internal sealed class InteropUnstripTypeResolver
 		}
 		if (type is PinnedTypeSignature pinned)
 		{
-			if (InteropSpanLowering.ContainsSpan(this.context, pinned.BaseType) is not false)
+			if (InteropSpanLowering.ContainsSpan(context, pinned.BaseType) is not false)
 			{
 				reason = "ref-like-pinned-storage: Pin the backing buffer, not a span descriptor.";
 				return null;
@@ -211,35 +211,35 @@ internal sealed class InteropUnstripTypeResolver
 				reason = "unsupported-custom-modifier: " + modified.ModifierType.FullName;
 				return null;
 			}
-			return new CustomModifierTypeSignature(this.imports.Module.DefaultImporter.ImportType(modifier), modified.IsRequired, modifiedBase);
+			return new CustomModifierTypeSignature(imports.Module.DefaultImporter.ImportType(modifier), modified.IsRequired, modifiedBase);
 		}
 		if (type is GenericInstanceTypeSignature generic)
 		{
 			// Lowerings are tried in a fixed order: dictionary, collection, segment, span, native
 			// array. The first match decides the storage.
-			if (InteropManagedDictionaryLowering.TryGetStorage(this.context, generic, out TypeSignature? keyArgument, out TypeSignature? valueArgument, out Type? dictionaryRuntimeType))
+			if (InteropManagedDictionaryLowering.TryGetStorage(context, generic, out TypeSignature? keyArgument, out TypeSignature? valueArgument, out Type? dictionaryRuntimeType))
 			{
-				TypeSignature? loweredKey = this.ResolveCore(keyArgument!, true, out reason);
+				TypeSignature? loweredKey = ResolveCore(keyArgument!, true, out reason);
 				if (loweredKey is null) return null;
-				TypeSignature? loweredValue = this.ResolveCore(valueArgument!, true, out reason);
-				return loweredValue is null ? null : new GenericInstanceTypeSignature(this.imports.Module.DefaultImporter.ImportType(dictionaryRuntimeType!), dictionaryRuntimeType!.IsValueType, loweredKey, loweredValue);
+				TypeSignature? loweredValue = ResolveCore(valueArgument!, true, out reason);
+				return loweredValue is null ? null : new GenericInstanceTypeSignature(imports.Module.DefaultImporter.ImportType(dictionaryRuntimeType!), dictionaryRuntimeType!.IsValueType, loweredKey, loweredValue);
 			}
-			if (InteropManagedCollectionLowering.TryGetStorage(this.context, generic, out TypeSignature? structuredElement, out Type? collectionRuntimeType))
+			if (InteropManagedCollectionLowering.TryGetStorage(context, generic, out TypeSignature? structuredElement, out Type? collectionRuntimeType))
 			{
-				if (InteropNativeArrayLowering.IsStrippedHandle(this.context, structuredElement!))
-					return this.ResolveHandleContainer(structuredElement!, collectionRuntimeType!, collectionRuntimeType!.IsValueType, "managed-collection-element-layout: The restored element layout is unavailable.", out reason);
+				if (InteropNativeArrayLowering.IsStrippedHandle(context, structuredElement!))
+					return ResolveHandleContainer(structuredElement!, collectionRuntimeType!, collectionRuntimeType!.IsValueType, "managed-collection-element-layout: The restored element layout is unavailable.", out reason);
 
-				TypeSignature? loweredElement = this.ResolveCore(structuredElement!, true, out reason);
-				return loweredElement is null ? null : new GenericInstanceTypeSignature(this.imports.Module.DefaultImporter.ImportType(collectionRuntimeType!), collectionRuntimeType!.IsValueType, loweredElement);
+				TypeSignature? loweredElement = ResolveCore(structuredElement!, true, out reason);
+				return loweredElement is null ? null : new GenericInstanceTypeSignature(imports.Module.DefaultImporter.ImportType(collectionRuntimeType!), collectionRuntimeType!.IsValueType, loweredElement);
 			}
-			if (InteropArraySegmentLowering.TryGetStorage(this.context, generic, out TypeSignature? segmentElement, out Type? segmentRuntimeType))
-				return this.ResolveHandleContainer(segmentElement!, segmentRuntimeType!, true, "managed-array-segment-element-layout: The restored element layout is unavailable.", out reason);
-			if (InteropSpanLowering.TryGetSpan(this.context, generic, out TypeSignature? spanElement, out Type? spanRuntimeType))
-				return this.ResolveHandleContainer(spanElement!, spanRuntimeType!, true, "managed-span-element-layout: The restored element layout is unavailable.", out reason);
-			if (InteropNativeArrayLowering.TryGetStorage(this.context, generic, out TypeSignature? nativeArrayElement, out Type? nativeArrayRuntimeType))
-				return this.ResolveHandleContainer(nativeArrayElement!, nativeArrayRuntimeType!, true, "native-array-storage-element-layout: The restored handle layout is unavailable.", out reason);
+			if (InteropArraySegmentLowering.TryGetStorage(context, generic, out TypeSignature? segmentElement, out Type? segmentRuntimeType))
+				return ResolveHandleContainer(segmentElement!, segmentRuntimeType!, true, "managed-array-segment-element-layout: The restored element layout is unavailable.", out reason);
+			if (InteropSpanLowering.TryGetSpan(context, generic, out TypeSignature? spanElement, out Type? spanRuntimeType))
+				return ResolveHandleContainer(spanElement!, spanRuntimeType!, true, "managed-span-element-layout: The restored element layout is unavailable.", out reason);
+			if (InteropNativeArrayLowering.TryGetStorage(context, generic, out TypeSignature? nativeArrayElement, out Type? nativeArrayRuntimeType))
+				return ResolveHandleContainer(nativeArrayElement!, nativeArrayRuntimeType!, true, "native-array-storage-element-layout: The restored handle layout is unavailable.", out reason);
 
-			TypeSignature? definitionType = this.ResolveCore(generic.GenericType.ToTypeSignature(), true, out reason);
+			TypeSignature? definitionType = ResolveCore(generic.GenericType.ToTypeSignature(), true, out reason);
 			if (definitionType is null) return null;
 			// A definition that fails to resolve also lands here, because a null count never
 			// equals the argument count.
@@ -249,16 +249,16 @@ internal sealed class InteropUnstripTypeResolver
 				return null;
 			}
 			GenericInstanceTypeSignature instance = new(definitionType.ToTypeDefOrRef(), InteropTypeReferences.IsValueType(definitionType));
-			InteropRestorationPlan plan = InteropRestorationPlan.For(this.context);
+			InteropRestorationPlan plan = InteropRestorationPlan.For(context);
 			bool managedOnlyDefinition = plan.IsManagedOnlyDefinition(generic.GenericType.ToTypeSignature());
 			foreach (TypeSignature argument in generic.TypeArguments)
 			{
-				if (InteropSpanLowering.ContainsSpan(this.context, argument) is not false)
+				if (InteropSpanLowering.ContainsSpan(context, argument) is not false)
 				{
 					reason = "ref-like-generic-argument: This generic storage has no span lifetime contract.";
 					return null;
 				}
-				TypeSignature? resolvedArg = this.ResolveCore(argument, true, out reason);
+				TypeSignature? resolvedArg = ResolveCore(argument, true, out reason);
 				if (resolvedArg is null)
 					return null;
 				// Managed-only definitions may take arguments that have no native identity. Any
@@ -284,13 +284,13 @@ internal sealed class InteropUnstripTypeResolver
 			// The declaring type is resolved first. The nested type is then looked up by full name
 			// in the declaring type's restored assembly, falling back to its simple name among the
 			// nested types.
-			TypeDefinition? declaring = this.ResolveCore(type.DeclaringType.ToTypeSignature(), true, out reason)?.Resolve();
+			TypeDefinition? declaring = ResolveCore(type.DeclaringType.ToTypeSignature(), true, out reason)?.Resolve();
 			if (declaring is null) return null;
-			TypeDefinition? resolvedNested = this.context.GetContextForNewAssembly(declaring.DeclaringModule!.Assembly!)
+			TypeDefinition? resolvedNested = context.GetContextForNewAssembly(declaring.DeclaringModule!.Assembly!)
 				.TryGetTypeByName(type.FullName)?.NewType
 				?? declaring.NestedTypes.FirstOrDefault(candidate => candidate.Name == (Utf8String?)type.Name);
 			if (resolvedNested is not null) return resolvedNested.ToTypeSignature();
-			reason = InteropRestorationPlan.For(this.context).GetRejectionReason(type);
+			reason = InteropRestorationPlan.For(context).GetRejectionReason(type);
 			return null;
 
 		}
@@ -311,23 +311,23 @@ internal sealed class InteropUnstripTypeResolver
 		// context order wins. Only after that comes the exact assembly lookup.
 		if (assemblyName == "UnityEngine")
 		{
-			foreach (InteropAssemblyContext assemblyContext in this.context.Assemblies)
+			foreach (InteropAssemblyContext assemblyContext in context.Assemblies)
 			{
 				if (!InteropNaming.StartsWith(assemblyContext.NewAssembly.Name, "UnityEngine")) continue;
 				TypeDefinition? existing = assemblyContext.TryGetTypeByName(type.FullName)?.NewType;
 				if (existing is not null) return existing.ToTypeSignature();
 			}
 		}
-		TypeDefinition? definition = this.context.TryGetTypeByName(assemblyName, type.FullName)?.NewType;
+		TypeDefinition? definition = context.TryGetTypeByName(assemblyName, type.FullName)?.NewType;
 		if (definition is not null) return definition.ToTypeSignature();
 
-		reason = InteropRestorationPlan.For(this.context).GetRejectionReason(type);
+		reason = InteropRestorationPlan.For(context).GetRejectionReason(type);
 		return null;
 	}
 
 	private TypeSignature? ResolveHandleContainer(TypeSignature sourceElement, Type runtimeType, bool isValueType, string layoutRejection, out string? reason)
 	{
-		TypeSignature? element = this.ResolveCore(sourceElement, true, out reason);
+		TypeSignature? element = ResolveCore(sourceElement, true, out reason);
 		if (element is null || !InteropNativeArrayLowering.HasHandleLayout(element.Resolve(), sourceElement.FullName))
 		{
 			// A reason from resolving the element is kept. The layout message is used only when
