@@ -16,12 +16,12 @@ internal sealed partial class InteropMethodTranslator
     private void InitializeFixedArrayBuffer(InteropMethodTranslator.FixedNativeArrayBuffer plan)
     {
       plan.Owner = AddArrayLocal(plan.OwnerType);
-      plan.Index = AddArrayLocal((TypeSignature) imports.Module.CorLibTypeFactory.Int32);
-      plan.Handle = AddArrayLocal((TypeSignature) imports.Module.CorLibTypeFactory.IntPtr);
-      plan.Data = AddArrayLocal((TypeSignature) imports.Module.CorLibTypeFactory.IntPtr);
+      plan.Index = AddArrayLocal(imports.Module.CorLibTypeFactory.Int32);
+      plan.Handle = AddArrayLocal(imports.Module.CorLibTypeFactory.IntPtr);
+      plan.Data = AddArrayLocal(imports.Module.CorLibTypeFactory.IntPtr);
       if (plan.OutputAddress != null)
       {
-        locals[plan.SourcePin].VariableType = (TypeSignature) imports.Module.CorLibTypeFactory.IntPtr;
+        locals[plan.SourcePin].VariableType = imports.Module.CorLibTypeFactory.IntPtr;
         plan.OutputPin = AddArrayLocal(((ITypeDescriptor) ((ITypeDescriptor) plan.OutputElement).MakeByReferenceType()).MakePinnedType());
       }
       // Locals start zeroed, so a finally that runs before the pin sees a zero handle and a null
@@ -39,7 +39,7 @@ internal sealed partial class InteropMethodTranslator
       // The C# compiler encodes an unmanaged constraint as the struct flag plus a ValueType
       // constraint carrying a required UnmanagedType modifier. The assembly-name check keeps a
       // same-named type from another assembly from counting.
-      return (genericParameter.Attributes & AsmResolver.PE.DotNet.Metadata.Tables.GenericParameterAttributes.NotNullableValueTypeConstraint) != 0 && genericParameter.Constraints.Any<GenericParameterConstraint>((Func<GenericParameterConstraint, bool>) (constraint => constraint.Constraint?.ToTypeSignature() is CustomModifierTypeSignature modifierTypeSignature && modifierTypeSignature.IsRequired && InteropRestoredGenericSupport.GetIntrinsicConstraint(((TypeSpecificationSignature) modifierTypeSignature).BaseType) == typeof (ValueType) && ((IFullNameProvider) modifierTypeSignature.ModifierType).FullName == "System.Runtime.InteropServices.UnmanagedType" && InteropRestoredTypeSupport.GetAssemblyName(((ITypeDescriptor) modifierTypeSignature.ModifierType).ToTypeSignature()) is "mscorlib" or "netstandard" or "System.Runtime.InteropServices" or "System.Runtime" or "System.Private.CoreLib"));
+      return (genericParameter.Attributes & AsmResolver.PE.DotNet.Metadata.Tables.GenericParameterAttributes.NotNullableValueTypeConstraint) != 0 && genericParameter.Constraints.Any<GenericParameterConstraint>(constraint => constraint.Constraint?.ToTypeSignature() is CustomModifierTypeSignature modifierTypeSignature && modifierTypeSignature.IsRequired && InteropRestoredGenericSupport.GetIntrinsicConstraint(modifierTypeSignature.BaseType) == typeof (ValueType) && modifierTypeSignature.ModifierType.FullName == "System.Runtime.InteropServices.UnmanagedType" && InteropRestoredTypeSupport.GetAssemblyName(modifierTypeSignature.ModifierType.ToTypeSignature()) is "mscorlib" or "netstandard" or "System.Runtime.InteropServices" or "System.Runtime" or "System.Private.CoreLib");
     }
 
     private bool TryFindFixedPointerCall(
@@ -99,11 +99,11 @@ internal sealed partial class InteropMethodTranslator
             TypeSignature returnType = method.Signature.ReturnType.InstantiateGenericTypes(generic);
             // No pointer, byref or function pointer may enter or leave the call beyond the first
             // argument, so the address cannot outlive the pin.
-            if (!(returnType is PointerTypeSignature) && !(returnType is ByReferenceTypeSignature) && !(returnType is FunctionPointerTypeSignature) && !((IEnumerable<TypeSignature>) method.Signature.ParameterTypes).Skip<TypeSignature>(1).Any<TypeSignature>((Func<TypeSignature, bool>) (type =>
+            if (!(returnType is PointerTypeSignature) && !(returnType is ByReferenceTypeSignature) && !(returnType is FunctionPointerTypeSignature) && !method.Signature.ParameterTypes.Skip<TypeSignature>(1).Any<TypeSignature>(type =>
             {
               TypeSignature type2 = type.InstantiateGenericTypes(generic);
               return type2 is PointerTypeSignature || type2 is ByReferenceTypeSignature || type2 is FunctionPointerTypeSignature;
-            })))
+            }))
             {
               callPosition = position;
               return true;
@@ -155,7 +155,7 @@ internal sealed partial class InteropMethodTranslator
       if (load + 9 < instructions.Count)
       {
         CilInstruction indexLoad = instructions[load + 1];
-        if (indexLoad != null && indexLoad.OpCode.Code == CilCode.Ldarg && indexLoad.Operand is Parameter parameter && parameter.ParameterType.ElementType == ElementType.I4 && instructions[load + 2].OpCode.Code == CilCode.Conv_I && instructions[load + 3] is CilInstruction sizeOf && sizeOf.OpCode.Code == CilCode.Sizeof && sizeOf.Operand is ITypeDefOrRef sizeType && SignatureComparer.Default.Equals(sizeType.ToTypeSignature(), element) && instructions[load + 4].OpCode.Code == CilCode.Mul && instructions[load + 5].OpCode.Code == CilCode.Add && instructions[load + 6] is CilInstruction conversion && conversion.OpCode.Code == CilCode.Call && conversion.Operand is IMethodDescriptor conversionMethod && !(((IFullNameProvider) ((IMemberDescriptor) conversionMethod).DeclaringType).FullName != "System.IntPtr") && !(conversionMethod.Name != "op_Explicit") && !conversionMethod.Signature.HasThis && conversionMethod.Signature.ParameterTypes.Count == 1 && !(conversionMethod.Signature.ReturnType.FullName != "System.IntPtr") && conversionMethod.Signature.ParameterTypes[0] is PointerTypeSignature pointerTypeSignature && pointerTypeSignature.BaseType is TypeSignature baseType && baseType.ElementType == ElementType.Void && instructions[load + 7] is CilInstruction layoutLoad && layoutLoad.OpCode.Code == CilCode.Ldloc && layoutLoad.Operand is CilLocalVariable layout && !(layout.VariableType.FullName != "UnityEngine.RenderInstancedDataLayout") && instructions[load + 8] is CilInstruction countLoad && countLoad.OpCode.Code == CilCode.Ldloc && countLoad.Operand is CilLocalVariable count && count.VariableType.ElementType == ElementType.U4 && instructions[load + 9] is CilInstruction renderCall && renderCall.OpCode.Code == CilCode.Call && renderCall.Operand is IMethodDescriptor renderMethod && !(((IFullNameProvider) ((IMemberDescriptor) renderMethod).DeclaringType).FullName != "UnityEngine.Graphics") && !(renderMethod.Name != "Internal_RenderMeshInstanced") && !(InteropRestoredTypeSupport.GetAssemblyName(((IMemberDescriptor) renderMethod).DeclaringType.ToTypeSignature()) != "UnityEngine.CoreModule") && !renderMethod.Signature.HasThis && InteropDelegateContracts.HasStandardConvention(renderMethod.Signature) && renderMethod.Signature.ReturnType.ElementType == ElementType.Void && ((IEnumerable<TypeSignature>) renderMethod.Signature.ParameterTypes).Select<TypeSignature, string>((Func<TypeSignature, string>) (type => type.FullName)).SequenceEqual<string>((IEnumerable<string>) new string[6]
+        if (indexLoad != null && indexLoad.OpCode.Code == CilCode.Ldarg && indexLoad.Operand is Parameter parameter && parameter.ParameterType.ElementType == ElementType.I4 && instructions[load + 2].OpCode.Code == CilCode.Conv_I && instructions[load + 3] is CilInstruction sizeOf && sizeOf.OpCode.Code == CilCode.Sizeof && sizeOf.Operand is ITypeDefOrRef sizeType && SignatureComparer.Default.Equals(sizeType.ToTypeSignature(), element) && instructions[load + 4].OpCode.Code == CilCode.Mul && instructions[load + 5].OpCode.Code == CilCode.Add && instructions[load + 6] is CilInstruction conversion && conversion.OpCode.Code == CilCode.Call && conversion.Operand is IMethodDescriptor conversionMethod && !(conversionMethod.DeclaringType.FullName != "System.IntPtr") && !(conversionMethod.Name != "op_Explicit") && !conversionMethod.Signature.HasThis && conversionMethod.Signature.ParameterTypes.Count == 1 && !(conversionMethod.Signature.ReturnType.FullName != "System.IntPtr") && conversionMethod.Signature.ParameterTypes[0] is PointerTypeSignature pointerTypeSignature && pointerTypeSignature.BaseType is TypeSignature baseType && baseType.ElementType == ElementType.Void && instructions[load + 7] is CilInstruction layoutLoad && layoutLoad.OpCode.Code == CilCode.Ldloc && layoutLoad.Operand is CilLocalVariable layout && !(layout.VariableType.FullName != "UnityEngine.RenderInstancedDataLayout") && instructions[load + 8] is CilInstruction countLoad && countLoad.OpCode.Code == CilCode.Ldloc && countLoad.Operand is CilLocalVariable count && count.VariableType.ElementType == ElementType.U4 && instructions[load + 9] is CilInstruction renderCall && renderCall.OpCode.Code == CilCode.Call && renderCall.Operand is IMethodDescriptor renderMethod && !(renderMethod.DeclaringType.FullName != "UnityEngine.Graphics") && !(renderMethod.Name != "Internal_RenderMeshInstanced") && !(InteropRestoredTypeSupport.GetAssemblyName(renderMethod.DeclaringType.ToTypeSignature()) != "UnityEngine.CoreModule") && !renderMethod.Signature.HasThis && InteropDelegateContracts.HasStandardConvention(renderMethod.Signature) && renderMethod.Signature.ReturnType.ElementType == ElementType.Void && renderMethod.Signature.ParameterTypes.Select<TypeSignature, string>(type => type.FullName).SequenceEqual<string>(new string[6]
         {
           "UnityEngine.RenderParams",
           "UnityEngine.Mesh",
@@ -188,7 +188,7 @@ internal sealed partial class InteropMethodTranslator
 
     private bool TryTranslateFixedArrayBuffer(CilInstruction instruction, out CilInstruction copy)
     {
-      copy = (CilInstruction) null;
+      copy = null;
       InteropMethodTranslator.FixedNativeArrayBuffer fixedArrayBuffer = this.fixedArrayBuffer;
       if (fixedArrayBuffer == null)
         return false;
@@ -215,7 +215,7 @@ internal sealed partial class InteropMethodTranslator
         copy = body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.Handle);
         body.Add(CilOpCodes.Ldarg, TargetParameter(fixedArrayBuffer.OffsetParameter));
         body.Add(CilOpCodes.Ldloc, locals[fixedArrayBuffer.OffsetCount]);
-        body.Add(CilOpCodes.Call, (IMethodDescriptor) ((IMethodDefOrRef) imports.Module.DefaultImporter.ImportMethod((MethodBase) typeof (InteropNativeArrayBuffer).GetMethod("ElementAddress"))).MakeGenericInstanceMethod(fixedArrayBuffer.Element));
+        body.Add(CilOpCodes.Call, ((IMethodDefOrRef) imports.Module.DefaultImporter.ImportMethod(typeof (InteropNativeArrayBuffer).GetMethod("ElementAddress"))).MakeGenericInstanceMethod(fixedArrayBuffer.Element));
         return true;
       }
       if (fixedArrayBuffer.OffsetOperations.Contains(instruction))
@@ -233,7 +233,7 @@ internal sealed partial class InteropMethodTranslator
         EmitArrayBoundsCheck(fixedArrayBuffer.Owner, fixedArrayBuffer.Index);
         body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.Owner);
         body.Add(CilOpCodes.Ldloca, fixedArrayBuffer.Data);
-        body.Add(CilOpCodes.Call, (IMethodDescriptor) ((IMethodDefOrRef) imports.Module.DefaultImporter.ImportMethod((MethodBase) typeof (InteropNativeArrayBuffer).GetMethod(fixedArrayBuffer.GenericElement ? "PinGeneric" : "Pin"))).MakeGenericInstanceMethod(fixedArrayBuffer.Element));
+        body.Add(CilOpCodes.Call, ((IMethodDefOrRef) imports.Module.DefaultImporter.ImportMethod(typeof (InteropNativeArrayBuffer).GetMethod(fixedArrayBuffer.GenericElement ? "PinGeneric" : "Pin"))).MakeGenericInstanceMethod(fixedArrayBuffer.Element));
         body.Add(CilOpCodes.Stloc, fixedArrayBuffer.Handle);
         body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.Data);
         return true;
@@ -252,7 +252,7 @@ internal sealed partial class InteropMethodTranslator
       // The first emitted instruction is returned so the caller can use it as the finally
       // handler's start label.
       CilInstruction cilInstruction = body.Add(CilOpCodes.Ldloc, plan.Handle);
-      body.Add(CilOpCodes.Call, imports.Module.DefaultImporter.ImportMethod((MethodBase) typeof (InteropNativeValueStorage).GetMethod("ReleaseArgument")));
+      body.Add(CilOpCodes.Call, imports.Module.DefaultImporter.ImportMethod(typeof (InteropNativeValueStorage).GetMethod("ReleaseArgument")));
       body.Add(CilOpCodes.Ldc_I4_0);
       body.Add(CilOpCodes.Conv_I);
       // The handle is zeroed because the finally block releases again after any earlier release at
@@ -276,26 +276,26 @@ internal sealed partial class InteropMethodTranslator
     {
       if (fixedArrayBuffer == null)
         return;
-      CilLocalVariable result = ((MethodSignatureBase) target.Signature).ReturnType.ElementType != ElementType.Void ? AddArrayLocal(((MethodSignatureBase) target.Signature).ReturnType) : (CilLocalVariable) null;
+      CilLocalVariable result = target.Signature.ReturnType.ElementType != ElementType.Void ? AddArrayLocal(target.Signature.ReturnType) : null;
       CilInstructionLabel exit = new CilInstructionLabel();
       // The label binds the instruction that is first before the rets are rewritten.
       CilInstructionLabel tryStart = new CilInstructionLabel(body[0]);
       // ToArray snapshots the rets because the loop inserts into body. Ret is not allowed inside a
       // protected region, so each one becomes a leave to exit.
-      foreach (CilInstruction ret in ((IEnumerable<CilInstruction>) body).Where<CilInstruction>((Func<CilInstruction, bool>) (item => item.OpCode.Code == CilCode.Ret)).ToArray<CilInstruction>())
+      foreach (CilInstruction ret in body.Where<CilInstruction>(item => item.OpCode.Code == CilCode.Ret).ToArray<CilInstruction>())
       {
         if (result == null)
         {
           ret.OpCode = CilOpCodes.Leave;
-          ret.Operand = (object) exit;
+          ret.Operand = exit;
         }
         else
         {
           // Leave empties the evaluation stack, so a return value is parked in result first and
           // reloaded at exit.
           ret.OpCode = CilOpCodes.Stloc;
-          ret.Operand = (object) result;
-          body.Insert(body.IndexOf(ret) + 1, new CilInstruction(CilOpCodes.Leave, (object) exit));
+          ret.Operand = result;
+          body.Insert(body.IndexOf(ret) + 1, new CilInstruction(CilOpCodes.Leave, exit));
         }
       }
       CilInstructionLabel handlerStart = new CilInstructionLabel(EmitFixedArrayRelease(fixedArrayBuffer));
@@ -308,10 +308,10 @@ internal sealed partial class InteropMethodTranslator
       target.CilMethodBody.ExceptionHandlers.Add(new CilExceptionHandler()
       {
         HandlerType = CilExceptionHandlerType.Finally,
-        TryStart = (ICilLabel) tryStart,
-        TryEnd = (ICilLabel) handlerStart,
-        HandlerStart = (ICilLabel) handlerStart,
-        HandlerEnd = (ICilLabel) exit
+        TryStart = tryStart,
+        TryEnd = handlerStart,
+        HandlerStart = handlerStart,
+        HandlerEnd = exit
       });
     }
 }
