@@ -101,8 +101,8 @@ internal sealed partial class InteropMethodTranslator
             // argument, so the address cannot outlive the pin.
             if (!(returnType is PointerTypeSignature) && !(returnType is ByReferenceTypeSignature) && !(returnType is FunctionPointerTypeSignature) && !method.Signature.ParameterTypes.Skip<TypeSignature>(1).Any<TypeSignature>(type =>
             {
-              TypeSignature type2 = type.InstantiateGenericTypes(generic);
-              return type2 is PointerTypeSignature || type2 is ByReferenceTypeSignature || type2 is FunctionPointerTypeSignature;
+              TypeSignature instantiated = type.InstantiateGenericTypes(generic);
+              return instantiated is PointerTypeSignature || instantiated is ByReferenceTypeSignature || instantiated is FunctionPointerTypeSignature;
             }))
             {
               callPosition = position;
@@ -251,7 +251,7 @@ internal sealed partial class InteropMethodTranslator
     {
       // The first emitted instruction is returned so the caller can use it as the finally
       // handler's start label.
-      CilInstruction cilInstruction = body.Add(CilOpCodes.Ldloc, plan.Handle);
+      CilInstruction first = body.Add(CilOpCodes.Ldloc, plan.Handle);
       body.Add(CilOpCodes.Call, imports.Module.DefaultImporter.ImportMethod(typeof (InteropNativeValueStorage).GetMethod("ReleaseArgument")));
       body.Add(CilOpCodes.Ldc_I4_0);
       body.Add(CilOpCodes.Conv_I);
@@ -269,7 +269,7 @@ internal sealed partial class InteropMethodTranslator
         body.Add(CilOpCodes.Conv_U);
         body.Add(CilOpCodes.Stloc, plan.OutputPin);
       }
-      return cilInstruction;
+      return first;
     }
 
     private void CompleteFixedArrayBuffer()
