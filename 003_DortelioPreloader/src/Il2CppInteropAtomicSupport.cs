@@ -124,28 +124,28 @@ internal static class InteropAtomicBridge
         MethodSignature signature = source.Signature!;
         int required = source.Name == "CompareExchange" ? 3 : 2;
         if (signature.ParameterTypes.Count != required ||
-            signature.ParameterTypes[0] is not ByReferenceTypeSignature source0)
+            signature.ParameterTypes[0] is not ByReferenceTypeSignature location)
         {
             return false;
         }
 
         bool generic = signature.GenericParameterCount == 1 &&
-            IsMethodParameter(source0.BaseType);
+            IsMethodParameter(location.BaseType);
         if (!generic &&
             (signature.GenericParameterCount != 0 ||
-             source0.BaseType is not CorLibTypeSignature objectReference ||
+             location.BaseType is not CorLibTypeSignature objectReference ||
              objectReference.ElementType != ElementType.Object))
         {
             return false;
         }
 
-        if (!SignatureComparer.Default.Equals(source0.BaseType, signature.ReturnType))
+        if (!SignatureComparer.Default.Equals(location.BaseType, signature.ReturnType))
         {
             return false;
         }
         for (int i = 1; i < required; i++)
         {
-            if (!SignatureComparer.Default.Equals(source0.BaseType, signature.ParameterTypes[i]))
+            if (!SignatureComparer.Default.Equals(location.BaseType, signature.ParameterTypes[i]))
             {
                 return false;
             }
@@ -161,7 +161,7 @@ internal static class InteropAtomicBridge
         }
         else
         {
-            element = source0.BaseType;
+            element = location.BaseType;
         }
         return true;
     }

@@ -50,13 +50,13 @@ public static class InteropAnimationStreamBoundary
         }
 
         // True only for a void return type.
-        bool void32 = signature.ReturnType is CorLibTypeSignature c &&
+        bool returnsVoid = signature.ReturnType is CorLibTypeSignature c &&
             c.ElementType == ElementType.Void;
         // Parameter counts are exact, and non-void cases check their own return element type.
         return ((string?)original.Name) switch
         {
             "CopyAnimationStreamMotionInternal_Injected" =>
-                void32 && parameters.Count == 2 &&
+                returnsVoid && parameters.Count == 2 &&
                 IsValueReference(parameters[1], StreamName, AnimationModule),
             "GetDeltaTime_Injected" => parameters.Count == 1 &&
                 signature.ReturnType is CorLibTypeSignature f &&
@@ -66,13 +66,13 @@ public static class InteropAnimationStreamBoundary
                 b.ElementType == ElementType.Boolean,
             "GetVelocity_Injected" or "SetVelocity_Injected" or
             "GetAngularVelocity_Injected" or "SetAngularVelocity_Injected" or
-            "GetRootMotionPosition_Injected" => void32 && parameters.Count == 2 &&
+            "GetRootMotionPosition_Injected" => returnsVoid && parameters.Count == 2 &&
                 IsValueReference(parameters[1], "UnityEngine.Vector3", CoreModule),
-            "GetRootMotionRotation_Injected" => void32 && parameters.Count == 2 &&
+            "GetRootMotionRotation_Injected" => returnsVoid && parameters.Count == 2 &&
                 IsValueReference(parameters[1], "UnityEngine.Quaternion", CoreModule),
             "GetInputStreamCount_Injected" => parameters.Count == 1 &&
                 signature.ReturnType is CorLibTypeSignature i && i.ElementType == ElementType.I4,
-            "InternalGetInputStream_Injected" => void32 && parameters.Count == 3 &&
+            "InternalGetInputStream_Injected" => returnsVoid && parameters.Count == 3 &&
                 parameters[1] is CorLibTypeSignature rawIndex &&
                 rawIndex.ElementType == ElementType.I4 &&
                 IsValueReference(parameters[2], StreamName, AnimationModule),
@@ -81,10 +81,10 @@ public static class InteropAnimationStreamBoundary
                 index.ElementType == ElementType.I4 &&
                 signature.ReturnType is CorLibTypeSignature weight &&
                 weight.ElementType == ElementType.R4,
-            "GetHumanStream_Injected" => void32 && parameters.Count == 2 &&
+            "GetHumanStream_Injected" => returnsVoid && parameters.Count == 2 &&
                 IsValueReference(parameters[1], HumanName, AnimationModule),
             "InternalReadSceneTransforms_Injected" or
-            "InternalWriteSceneTransforms_Injected" => void32 && parameters.Count == 1,
+            "InternalWriteSceneTransforms_Injected" => returnsVoid && parameters.Count == 1,
             _ => false,
         };
     }
