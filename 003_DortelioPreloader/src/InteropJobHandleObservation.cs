@@ -56,14 +56,14 @@ internal sealed class InteropJobHandleObservation
             original.Signature!.GenericParameterCount != 0 ||
             ((CallingConventionSignature)original.Signature).HasThis != !original.IsStatic ||
             (directCall && !original.IsStatic) || !HandleLayout(owner.NewType!)) return null;
-        var inputs = ((MethodSignatureBase)original.Signature).ParameterTypes;
+        var inputs = original.Signature.ParameterTypes;
         int count = inputs.Count;
-        bool value = ((MethodSignatureBase)original.Signature).ReturnType.ElementType == ElementType.Void;
-        bool outHandle = IsHandle(((MethodSignatureBase)original.Signature).ReturnType);
+        bool value = original.Signature.ReturnType.ElementType == ElementType.Void;
+        bool outHandle = IsHandle(original.Signature.ReturnType);
         // The rebuilt target must keep the shape of the original. A handle return must stay a
         // handle, and a void return must stay void.
-        if ((outHandle && !IsHandle(((MethodSignatureBase)target.Signature!).ReturnType)) ||
-            (value && ((MethodSignatureBase)target.Signature!).ReturnType.ElementType != ElementType.Void)) return null;
+        if ((outHandle && !IsHandle(target.Signature!.ReturnType)) ||
+            (value && target.Signature!.ReturnType.ElementType != ElementType.Void)) return null;
         Inputs kind;
         int identityCount = count, outIndex = -1;
         bool directContainer = false;
@@ -288,7 +288,7 @@ internal static class InteropManagedJobContracts
     {
         // The parameter count tells the Schedule overloads apart. Three parameters mean
         // IJobParticleSystem, and four mean the parallel-for form.
-        string? contract = (method.DeclaringType!.FullName, (string?)method.Name, ((MethodSignatureBase)method.Signature!).ParameterTypes.Count) switch
+        string? contract = (method.DeclaringType!.FullName, (string?)method.Name, method.Signature!.ParameterTypes.Count) switch
         {
             ("UnityEngine.ParticleSystemJobs.IParticleSystemJobExtensions", "Schedule", 3) => "IJobParticleSystem",
             ("UnityEngine.ParticleSystemJobs.IParticleSystemJobExtensions", "Schedule", 4) => "IJobParticleSystemParallelFor",

@@ -233,7 +233,7 @@ internal sealed partial class InteropMethodRestoration
 			|| !selectorPart.IsValueType
 			|| selectorPart.FullName != "UnityEngine.UIElements.StyleSelectorPart"
 			|| selectorPart.Resolve()?.DeclaringModule != source.DeclaringModule
-			|| ((IMemberDescriptor)wrapperConstructor).DeclaringType?.ToTypeSignature() is not GenericInstanceTypeSignature predicateWrapperCreation
+			|| wrapperConstructor.DeclaringType?.ToTypeSignature() is not GenericInstanceTypeSignature predicateWrapperCreation
 			|| predicateWrapperCreation.IsValueType
 			|| predicateWrapperCreation.GenericType.Name != "PredicateWrapper`1"
 			|| predicateWrapperCreation.GenericType.DeclaringType?.FullName != "UnityEngine.UIElements.UQuery"

@@ -26,7 +26,7 @@ internal sealed partial class InteropMethodTranslator {
         if (restored == null && !TryGetNativeValueConstructor(method, out _, out generated)) return false;
         // Returns true with translated still null.
         if (!NativeMethodStorageCompatible(code, method)) return true;
-        var parameters = ((MethodSignatureBase)method.Signature!).ParameterTypes
+        var parameters = method.Signature!.ParameterTypes
             .Select(parameter => parameter.InstantiateGenericTypes(GenericContext.FromMethod(method))).ToArray();
         // Depth counts from the top of the stack, so the last parameter sits at depth 0. With
         // three parameters, index 0 is checked at depth 2.
@@ -80,7 +80,7 @@ internal sealed partial class InteropMethodTranslator {
             call.ValueMethod = generated; call.NativeReferences = new bool[call.Parameters.Length];
         }
         for (var index = 0; index < call.Parameters.Length; index++) {
-            var parameter = ((MethodSignatureBase)method.Signature!).ParameterTypes[index].InstantiateGenericTypes(GenericContext.FromMethod(method));
+            var parameter = method.Signature!.ParameterTypes[index].InstantiateGenericTypes(GenericContext.FromMethod(method));
             var origin = consumed[index + firstArgument];
             if (parameter is ByReferenceTypeSignature byRef) {
                 if (origin is not null) {
@@ -248,7 +248,7 @@ internal sealed partial class InteropMethodTranslator {
             return TranslateMethod(code, method);
         if (method.Name == ".ctor") return TranslateNativeValueConstructor(code, method);
         var alignment = body.Add(CilOpCodes.Nop);
-        var parameters = ((MethodSignatureBase)method.Signature!).ParameterTypes
+        var parameters = method.Signature!.ParameterTypes
             .Select(type => type.InstantiateGenericTypes(GenericContext.FromMethod(method))).ToArray();
         if (!EmitNativeValueReceiver(owner!, parameters, out var receiver, allowValue: false) ||
             TranslateMethod(code, method) is null) return null;

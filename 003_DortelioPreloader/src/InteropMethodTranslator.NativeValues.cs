@@ -183,13 +183,13 @@ internal sealed partial class InteropMethodTranslator
         {
             string hash = factory.ManagedContexts[i] ? nameof(Il2CppInterop.Runtime.Injection.NativeSharedMemory.GetManagedContextHash)
                 : nameof(Il2CppInterop.Runtime.Injection.NativeSharedMemory.GetNativeContextHash);
-            IMethodDefOrRef hashMethod = (IMethodDefOrRef)importer.ImportMethod((MethodBase)typeof(Il2CppInterop.Runtime.Injection.NativeSharedMemory).GetMethod(hash));
+            IMethodDefOrRef hashMethod = (IMethodDefOrRef)importer.ImportMethod(typeof(Il2CppInterop.Runtime.Injection.NativeSharedMemory).GetMethod(hash));
             body.Add(CilOpCodes.Call, hashMethod.MakeGenericInstanceMethod(factory.Contexts[i]));
         }
         // With a single context, a zero 64-bit value takes the place of the second hash.
         if (factory.Contexts.Length == 1) body.Add(CilOpCodes.Ldc_I8, 0L);
         body.Add(CilOpCodes.Ldloc, alignment);
-        IMethodDefOrRef create = (IMethodDefOrRef)importer.ImportMethod((MethodBase)typeof(Il2CppInterop.Runtime.Injection.NativeSharedMemory).GetMethod(nameof(Il2CppInterop.Runtime.Injection.NativeSharedMemory.CreateSharedStatic)));
+        IMethodDefOrRef create = (IMethodDefOrRef)importer.ImportMethod(typeof(Il2CppInterop.Runtime.Injection.NativeSharedMemory).GetMethod(nameof(Il2CppInterop.Runtime.Injection.NativeSharedMemory.CreateSharedStatic)));
         body.Add(CilOpCodes.Call, create.MakeGenericInstanceMethod(factory.Storage, factory.Value));
         return true;
     }
@@ -202,7 +202,7 @@ internal sealed partial class InteropMethodTranslator
         CilInstruction SizeCall(string name, TypeSignature argument)
         {
             var importer = imports.Module.DefaultImporter;
-            return body.Add(CilOpCodes.Call, ((IMethodDefOrRef)importer.ImportMethod((MethodBase)
+            return body.Add(CilOpCodes.Call, ((IMethodDefOrRef)importer.ImportMethod(
                 typeof(InteropGenericValueSupport).GetMethod(name)!)).MakeGenericInstanceMethod(argument));
         }
         TypeSignature storage = InteropRestoredTypeSupport.StorageType(source);
@@ -375,7 +375,7 @@ internal sealed partial class InteropMethodTranslator
         }
         // The nop gives the expansion a fixed start, since the instructions that follow may vary.
         CilInstruction start = body.Add(CilOpCodes.Nop);
-        if (!EmitNativeValueReceiver(((IMemberDescriptor)method).DeclaringType.ToTypeSignature(), parameters,
+        if (!EmitNativeValueReceiver(method.DeclaringType.ToTypeSignature(), parameters,
                 out CilLocalVariable payload, false)) return null;
         call.Receiver = call.Owner;
         EmitReferenceCall(call);

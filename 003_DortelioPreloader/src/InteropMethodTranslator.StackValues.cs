@@ -174,7 +174,7 @@ internal sealed partial class InteropMethodTranslator
                 {
                     var pushedType = instruction.OpCode.Code == CilCode.Newobj
                         ? method.DeclaringType?.ToTypeSignature()
-                        : ((MethodSignatureBase?)method.Signature)?.ReturnType
+                        : method.Signature?.ReturnType
                             .InstantiateGenericTypes(GenericContext.FromMethod(method));
                     if (TryGetReadonlyReference(pushedType, out var readonlySource))
                         pushedType = readonlySource;

@@ -57,7 +57,7 @@ internal static class InteropNativeCallStubs
         {
             ImplAttributes = MethodImplAttributes.Runtime | MethodImplAttributes.Managed,
         });
-        var returnType = ((MethodSignatureBase)target.Signature!).ReturnType;
+        var returnType = target.Signature!.ReturnType;
         // Value-type results keep their type. Every other return crosses as IntPtr and is
         // converted back in FillBody.
         var invoke = new MethodDefinition(

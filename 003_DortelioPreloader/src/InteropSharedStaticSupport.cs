@@ -48,13 +48,13 @@ internal static class InteropSharedStaticSupport
 
         // The instantiation must supply exactly as many type arguments as the signature declares.
         if (specification.Signature!.TypeArguments.Count != method.Signature.GenericParameterCount ||
-            ((MethodSignatureBase)method.Signature).ParameterTypes.Count != 1 ||
-            ((MethodSignatureBase)method.Signature).ParameterTypes[0] is not CorLibTypeSignature { ElementType: ElementType.I4 })
+            method.Signature.ParameterTypes.Count != 1 ||
+            method.Signature.ParameterTypes[0] is not CorLibTypeSignature { ElementType: ElementType.I4 })
         {
             return false;
         }
 
-        if (((IMemberDescriptor)method).DeclaringType?.ToTypeSignature() is not GenericInstanceTypeSignature instanceType ||
+        if (method.DeclaringType?.ToTypeSignature() is not GenericInstanceTypeSignature instanceType ||
             instanceType.GenericType.FullName != StorageName ||
             instanceType.TypeArguments.Count != 1 ||
             InteropRestoredTypeSupport.GetAssemblyName(instanceType) != "UnityEngine.CoreModule")
@@ -70,7 +70,7 @@ internal static class InteropSharedStaticSupport
             !IsFactoryDefinition(definition) ||
             !HasStorageField(definition.DeclaringType!) ||
             !SignatureComparer.Default.Equals(
-                ((MethodSignatureBase)method.Signature).ReturnType.InstantiateGenericTypes(
+                method.Signature.ReturnType.InstantiateGenericTypes(
                     GenericContext.FromType(instanceType)),
                 instanceType))
         {
@@ -101,12 +101,12 @@ internal static class InteropSharedStaticSupport
             parameter =>
                 parameter.Attributes == GenericParameterAttributes.NonVariant &&
                 parameter.Constraints.Count == 0) &&
-        ((MethodSignatureBase)method.Signature).ParameterTypes.Count == 1 &&
-        ((MethodSignatureBase)method.Signature).ParameterTypes[0] is CorLibTypeSignature
+        method.Signature.ParameterTypes.Count == 1 &&
+        method.Signature.ParameterTypes[0] is CorLibTypeSignature
         {
             ElementType: ElementType.I4,
         } &&
-        ((MethodSignatureBase)method.Signature).ReturnType is GenericInstanceTypeSignature
+        method.Signature.ReturnType is GenericInstanceTypeSignature
         {
             GenericType.FullName: StorageName,
             TypeArguments.Count: 1,
@@ -166,9 +166,9 @@ internal static class InteropSharedStaticSupport
             ((CallingConventionSignature)target.Signature!).HasThis &&
             original.Signature.GenericParameterCount == 0 &&
             target.Signature.GenericParameterCount == 0 &&
-            ((MethodSignatureBase)original.Signature).ParameterTypes.Count == 0 &&
-            ((MethodSignatureBase)target.Signature).ParameterTypes.Count == 0 &&
-            ((MethodSignatureBase)original.Signature).ReturnType is ByReferenceTypeSignature
+            original.Signature.ParameterTypes.Count == 0 &&
+            target.Signature.ParameterTypes.Count == 0 &&
+            original.Signature.ReturnType is ByReferenceTypeSignature
             {
                 BaseType: GenericParameterSignature
                 {
@@ -176,7 +176,7 @@ internal static class InteropSharedStaticSupport
                     Index: 0,
                 },
             } &&
-            ((MethodSignatureBase)target.Signature).ReturnType is ByReferenceTypeSignature
+            target.Signature.ReturnType is ByReferenceTypeSignature
             {
                 BaseType: GenericParameterSignature
                 {
@@ -193,10 +193,10 @@ internal static class InteropSharedStaticSupport
             !((CallingConventionSignature)target.Signature!).HasThis &&
             target.Signature.GenericParameterCount == arity &&
             target.GenericParameters.Count == arity &&
-            ((MethodSignatureBase)target.Signature).ParameterTypes.Count == 1 &&
-            ((MethodSignatureBase)target.Signature).ParameterTypes[0] is CorLibTypeSignature { ElementType: ElementType.I4 } &&
+            target.Signature.ParameterTypes.Count == 1 &&
+            target.Signature.ParameterTypes[0] is CorLibTypeSignature { ElementType: ElementType.I4 } &&
             SignatureComparer.Default.Equals(
-                ((MethodSignatureBase)target.Signature).ReturnType,
+                target.Signature.ReturnType,
                 type.SelfSubstitutedRef!.ToTypeSignature());
         if (!access && !factory)
         {
