@@ -50,7 +50,7 @@ namespace Dortelio.Preloader
 			InteropMethodTranslator.AddressOperation returnedOwnerField;
 			if ((returnedOwnerField = location.ReturnedOwnerField) != null)
 			{
-				AsmResolver.DotNet.IMethodDefOrRef modelReference;
+				AsmResolver.DotNet.IMethodDefOrRef helper;
 				if (location.ReturnedMethodPointerName != null)
 				{
 					first = body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldstr, location.ReturnedMethodPointerName);
@@ -58,8 +58,8 @@ namespace Dortelio.Preloader
 					body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldstr, location.NativeFieldPointerName);
 					// The method, owner field and field pointer names are resolved by Acquire, and
 					// its result is returned directly without building a location below.
-					modelReference = (AsmResolver.DotNet.IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceReturn).GetMethod("Acquire"));
-					body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(modelReference, [
+					helper = (AsmResolver.DotNet.IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceReturn).GetMethod("Acquire"));
+					body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(helper, [
 						returnedOwnerField.OwnerType,
 						returnedOwnerField.Element,
 						location.Element
@@ -71,8 +71,8 @@ namespace Dortelio.Preloader
 					// Without a method pointer, the owner field's location is read to obtain the
 					// owner object, and first stays at the start of that sequence.
 					first = EmitNestedReferenceProducer(returnedOwnerField);
-					modelReference = (AsmResolver.DotNet.IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceObject).GetMethod("Read"));
-					body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(modelReference, [returnedOwnerField.Element]));
+					helper = (AsmResolver.DotNet.IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceObject).GetMethod("Read"));
+					body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(helper, [returnedOwnerField.Element]));
 				}
 			}
 			// first must remain the earliest emitted instruction, since it is what the original
@@ -146,8 +146,8 @@ namespace Dortelio.Preloader
 			// flag are pushed here.
 			AsmResolver.PE.DotNet.Cil.CilInstruction result = body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldstr, location.NativeFieldPointerName);
 			body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldc_I4, location.ReadOnly != false ? 1 : 0);
-			AsmResolver.DotNet.IMethodDefOrRef modelReference = (AsmResolver.DotNet.IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceStorage).GetMethod("Field"));
-			body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(modelReference, [
+			AsmResolver.DotNet.IMethodDefOrRef helper = (AsmResolver.DotNet.IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceStorage).GetMethod("Field"));
+			body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(helper, [
 				location.OwnerType,
 				location.Element
 			]));
@@ -183,8 +183,8 @@ namespace Dortelio.Preloader
 			}
 			AsmResolver.PE.DotNet.Cil.CilCode code = instruction.OpCode.Code;
 			InteropMethodTranslator.AddressOperation useLocation = use.Location;
-			AsmResolver.DotNet.Signatures.TypeSignature typeSignature = imports.Module.DefaultImporter.ImportTypeSignature(typeof(Dortelio.Preloader.InteropReferenceLocation));
-			AsmResolver.DotNet.Code.Cil.CilLocalVariable useCarrier = AddArrayLocal(typeSignature);
+			AsmResolver.DotNet.Signatures.TypeSignature locationType = imports.Module.DefaultImporter.ImportTypeSignature(typeof(Dortelio.Preloader.InteropReferenceLocation));
+			AsmResolver.DotNet.Code.Cil.CilLocalVariable useCarrier = AddArrayLocal(locationType);
 			AsmResolver.DotNet.Code.Cil.CilLocalVariable useValue = null;
 			AsmResolver.PE.DotNet.Cil.CilInstruction first = body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Nop);
 			if (IsNativeAggregateLocation(useLocation) && (use.CopySource != null || code == AsmResolver.PE.DotNet.Cil.CilCode.Initobj))
@@ -194,7 +194,7 @@ namespace Dortelio.Preloader
 				// helper then copies or clears the whole aggregate in one call.
 				if (use.CopySource != null)
 				{
-					sourceCarrier = AddArrayLocal(typeSignature);
+					sourceCarrier = AddArrayLocal(locationType);
 					body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, sourceCarrier);
 				}
 				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, useCarrier);
@@ -203,8 +203,8 @@ namespace Dortelio.Preloader
 				{
 					body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldloc, sourceCarrier);
 				}
-				AsmResolver.DotNet.IMethodDefOrRef modelReference = (AsmResolver.DotNet.IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceAggregate).GetMethod((sourceCarrier == null) ? "Initialize" : "Copy"));
-				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(modelReference, [useLocation.Element]));
+				AsmResolver.DotNet.IMethodDefOrRef helper = (AsmResolver.DotNet.IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceAggregate).GetMethod((sourceCarrier == null) ? "Initialize" : "Copy"));
+				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(helper, [useLocation.Element]));
 				return first;
 			}
 			if (use.CopySource != null)
@@ -212,7 +212,7 @@ namespace Dortelio.Preloader
 				// The stack holds the destination and then the source. The source is read through
 				// its own location into a value local, and the write below stores it, so a copy
 				// becomes a read followed by a write.
-				AsmResolver.DotNet.Code.Cil.CilLocalVariable sourceCarrier = AddArrayLocal(typeSignature);
+				AsmResolver.DotNet.Code.Cil.CilLocalVariable sourceCarrier = AddArrayLocal(locationType);
 				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, sourceCarrier);
 				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Stloc, useCarrier);
 				EmitReferenceAccess(use.CopySource, sourceCarrier, null);
@@ -275,8 +275,8 @@ namespace Dortelio.Preloader
 				{
 					body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Ldloc, carrierValue);
 				}
-				AsmResolver.DotNet.IMethodDefOrRef modelReference = (AsmResolver.DotNet.IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceAggregate).GetMethod((carrierValue == null) ? "Read" : "Write"));
-				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(modelReference, [location.Element]));
+				AsmResolver.DotNet.IMethodDefOrRef aggregateAccessor = (AsmResolver.DotNet.IMethodDefOrRef)imports.Module.DefaultImporter.ImportMethod(typeof(Dortelio.Preloader.InteropNativeReferenceAggregate).GetMethod((carrierValue == null) ? "Read" : "Write"));
+				body.Add(AsmResolver.PE.DotNet.Cil.CilOpCodes.Call, AsmResolver.DotNet.MethodExtensions.MakeGenericInstanceMethod(aggregateAccessor, [location.Element]));
 				return;
 			}
 			if (location.UsesNativeValueAccess)
@@ -344,9 +344,9 @@ namespace Dortelio.Preloader
 			{
 				return false;
 			}
-			InteropTypeContext interopTypeContext = context.TryGetAssemblyByName((string)declaringType.DeclaringModule.Assembly.Name)?.TryGetTypeByName(declaringType.FullName);
+			InteropTypeContext typeContext = context.TryGetAssemblyByName((string)declaringType.DeclaringModule.Assembly.Name)?.TryGetTypeByName(declaringType.FullName);
 			// The type needs an interop context whose resolved type is exactly the new type.
-			if (interopTypeContext?.OriginalType == null || resolver.ResolveRaw(declaringType.ToTypeSignature(), true)?.Resolve() != interopTypeContext.NewType)
+			if (typeContext?.OriginalType == null || resolver.ResolveRaw(declaringType.ToTypeSignature(), true)?.Resolve() != typeContext.NewType)
 			{
 				return false;
 			}
@@ -367,7 +367,7 @@ namespace Dortelio.Preloader
 				}
 				// Only a method with a restored body that purely forwards its arguments continues
 				// the chain.
-				if (interopTypeContext.TryGetRestoredBody(sourceMethod) == null || !TryGetArgumentForwarder(sourceMethod, out current))
+				if (typeContext.TryGetRestoredBody(sourceMethod) == null || !TryGetArgumentForwarder(sourceMethod, out current))
 				{
 					return false;
 				}
