@@ -397,7 +397,7 @@ internal static class InteropAssemblyGeneration
         IMethodDescriptor Runtime(string name) => importer.ImportMethod(typeof(IL2CPP).GetMethod(name)!);
         IFieldDescriptor Own(IFieldDescriptor field) => type.NewType.GenericParameters.Count == 0
             ? field
-            : new MemberReference(type.SelfSubstitutedRef, field.Name, (FieldSignature)field.Signature!);
+            : new MemberReference(type.SelfSubstitutedRef, field.Name, field.Signature!);
         IFieldDescriptor Store(ITypeDescriptor owner) => new MemberReference(
             importer.ImportType(imports.Il2CppClassPointerStore.MakeGenericInstanceType(owner.ToTypeSignature()).ToTypeDefOrRef()),
             "NativeClassPtr", new FieldSignature(factory.IntPtr));

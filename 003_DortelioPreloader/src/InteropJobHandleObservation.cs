@@ -50,11 +50,11 @@ internal sealed class InteropJobHandleObservation
         InteropNativeValueArgumentPins pins,
         bool directCall = false)
     {
-        bool core = ((AssemblyDescriptor)original.DeclaringModule!.Assembly!).Name == "UnityEngine.CoreModule";
+        bool core = original.DeclaringModule!.Assembly!.Name == "UnityEngine.CoreModule";
         if (!core || original.DeclaringType!.FullName != HandleName || original.GenericParameters.Count != 0 ||
             !InteropDelegateContracts.HasStandardConvention(original.Signature!) ||
             original.Signature!.GenericParameterCount != 0 ||
-            ((CallingConventionSignature)original.Signature).HasThis != !original.IsStatic ||
+            original.Signature.HasThis != !original.IsStatic ||
             (directCall && !original.IsStatic) || !HandleLayout(owner.NewType!)) return null;
         var inputs = original.Signature.ParameterTypes;
         int count = inputs.Count;
@@ -255,7 +255,7 @@ internal static class InteropManagedJobContracts
         // Only static methods with one generic parameter and a body count here, and only if they
         // have no counterpart among the Unity assembly's methods.
         if (!method.IsStatic || method.GenericParameters.Count != 1 || !method.HasMethodBody || owner.TryGetMethodByUnityAssemblyMethod(method) != null) return false;
-        string? assemblyName = ((AssemblyDescriptor)method.DeclaringModule!.Assembly!).Name;
+        string? assemblyName = method.DeclaringModule!.Assembly!.Name;
         var contract = assemblyName switch
         {
             "UnityEngine.CoreModule" when method.DeclaringType!.FullName == "UnityEngine.Jobs.IJobParallelForTransformExtensions" && ((string?)method.Name is "GetReflectionData" or "Schedule" or "ScheduleByRef" or "ScheduleReadOnly" or "ScheduleReadOnlyByRef") => ("UnityEngine.Jobs.IJobParallelForTransform", "UnityEngine.Jobs.IJobParallelForTransformExtensions/TransformParallelForLoopStruct`1"),

@@ -453,7 +453,7 @@ internal sealed partial class InteropMethodTranslator
         var mappedImplementingType = FindMappedSourceOwner(receiver);
         var mappedSlot = mappedImplementingType is null
             ? null
-            : new MemberReference(receiver.ToTypeDefOrRef(), originalImplementation!.Name, (MemberSignature)originalImplementation.Signature!);
+            : new MemberReference(receiver.ToTypeDefOrRef(), originalImplementation!.Name, originalImplementation.Signature!);
         if (mappedImplementingType != mappedType || mappedSlot is null || FindMappedNativeMethod(mappedSlot, mappedType) != mappedImplementation)
         {
             return false;

@@ -152,10 +152,10 @@ internal sealed partial class InteropMethodTranslator
 
         GenericContext sourceContext = GenericContext.FromMethod(source);
         GenericContext rewrittenContext = GenericContext.FromMethod(rewritten);
-        TypeSignature sourceResult = ((MethodSignature)source.Signature!).ReturnType
+        TypeSignature sourceResult = source.Signature!.ReturnType
             .InstantiateGenericTypes(sourceContext);
         TypeSignature? resultInterop = resolver.Resolve(sourceResult);
-        TypeSignature rewrittenResult = ((MethodSignature)rewritten.Signature!).ReturnType
+        TypeSignature rewrittenResult = rewritten.Signature!.ReturnType
             .InstantiateGenericTypes(rewrittenContext);
         if (resultInterop is null)
         {
@@ -179,12 +179,12 @@ internal sealed partial class InteropMethodTranslator
         }
 
         // With three parameters, index 0 is at depth 2 and index 2 at depth 0.
-        for (int index = 0; index < ((MethodSignature)source.Signature!).ParameterTypes.Count; index++)
+        for (int index = 0; index < source.Signature!.ParameterTypes.Count; index++)
         {
-            TypeSignature sourceParameter = ((MethodSignature)source.Signature!).ParameterTypes[index]
+            TypeSignature sourceParameter = source.Signature!.ParameterTypes[index]
                 .InstantiateGenericTypes(sourceContext);
             TypeSignature? interopParameter = resolver.Resolve(sourceParameter);
-            TypeSignature rewrittenParameter = ((MethodSignature)rewritten.Signature!)
+            TypeSignature rewrittenParameter = rewritten.Signature!
                 .ParameterTypes[index].InstantiateGenericTypes(rewrittenContext);
             if (interopParameter is null
                 || (!SignatureComparer.Default.Equals(interopParameter, rewrittenParameter)
@@ -192,7 +192,7 @@ internal sealed partial class InteropMethodTranslator
                 || !ArgumentCompatible(
                     sourceParameter,
                     rewrittenParameter,
-                    ((MethodSignature)source.Signature!).ParameterTypes.Count - index - 1,
+                    source.Signature!.ParameterTypes.Count - index - 1,
                     false))
             {
                 return Fail(
@@ -205,11 +205,11 @@ internal sealed partial class InteropMethodTranslator
 
         // Newobj has no receiver on the stack, so only ordinary calls with a this parameter check
         // depth ParameterTypes.Count.
-        if (code.Code != CilCode.Newobj && ((CallingConventionSignature)source.Signature!).HasThis
+        if (code.Code != CilCode.Newobj && source.Signature!.HasThis
             && !ArgumentCompatible(
                 source.DeclaringType!.ToTypeSignature(),
                 rewritten.DeclaringType!.ToTypeSignature(),
-                ((MethodSignature)source.Signature!).ParameterTypes.Count,
+                source.Signature!.ParameterTypes.Count,
                 true))
         {
             return Fail(

@@ -209,7 +209,7 @@ internal sealed partial class InteropMethodTranslator
         body.Add(byRef ? CilOpCodes.Ldarg : CilOpCodes.Ldarga, target.Parameters[0]);
         body.Add(CilOpCodes.Call, reference.ImportMethod(
             new MemberReference(ownerType.NewType, managedGetter.Name,
-                (MemberSignature)managedGetter.Signature!)
+                managedGetter.Signature!)
                 .MakeGenericInstanceMethod(genericPayload)));
         for (int p = 1; p < argumentCount; p++)
         {

@@ -376,7 +376,7 @@ internal sealed partial class InteropMethodTranslator
         if (method is MethodSpecification
             || receiverDefinition is null
             || !InteropDelegateContracts.HasStandardConvention(method.Signature)
-            || !((CallingConventionSignature)method.Signature).HasThis
+            || !method.Signature.HasThis
             || method.Signature.GenericParameterCount != 0
             || method.Signature.ParameterTypes.Count != 0
             || !TryGetStackValue(prefix, 0, out StackValue receiverPointer)
@@ -585,7 +585,7 @@ internal sealed partial class InteropMethodTranslator
         {
             if (code.Code != CilCode.Call || storageDefinition != typeof(InteropNativeArrayStorage<>)
                 || physicalMethod.IsStatic
-                || !((CallingConventionSignature)method.Signature).HasThis
+                || !method.Signature.HasThis
                 || physicalMethod.ImplAttributes != MethodImplAttributes.IL
                 || method is MethodSpecification
                 || physicalMethod.GenericParameters.Count != 0

@@ -135,7 +135,7 @@ namespace Dortelio.Preloader
                 // The open storage method is re-parented onto the resolved array instance, so its
                 // type parameter binds to that array's element.
                 translated = body.Add(CilOpCodes.Call,
-                    new MemberReference((IMemberRefParent)arraySignature.ToTypeDefOrRef(),
+                    new MemberReference(arraySignature.ToTypeDefOrRef(),
                         storageMethod.Name, storageMethod.Signature));
                 return true;
             }
@@ -155,7 +155,7 @@ namespace Dortelio.Preloader
             storageMethod = imports.Module.DefaultImporter.ImportMethod(
                 typeof(InteropNativeArrayStorage<>).GetMethod("GetUnsafePtr")!);
             body.Add(CilOpCodes.Call,
-                new MemberReference((IMemberRefParent)arraySignature.ToTypeDefOrRef(),
+                new MemberReference(arraySignature.ToTypeDefOrRef(),
                     storageMethod.Name, storageMethod.Signature));
             // Leaves an unsigned native integer on the stack, the form the void* return had at the
             // call site.
@@ -211,7 +211,7 @@ namespace Dortelio.Preloader
                         : "ReinterpretLoadProxy",
                         BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public);
                     IMethodDescriptor proxyImport = imports.Module.DefaultImporter.ImportMethod(proxyDefinition);
-                    IMethodDescriptor proxyMethod = new MemberReference((IMemberRefParent)arraySignature.ToTypeDefOrRef(),
+                    IMethodDescriptor proxyMethod = new MemberReference(arraySignature.ToTypeDefOrRef(),
                         proxyImport.Name, proxyImport.Signature).MakeGenericInstanceMethod(proxyType);
                     // The proxy is used only when its substituted signature matches the call
                     // exactly. Otherwise the call falls through to the failure.
@@ -340,7 +340,7 @@ namespace Dortelio.Preloader
                 }
                 IMethodDescriptor import = imports.Module.DefaultImporter.ImportMethod(definitionCandidate);
                 IMethodDescriptor candidateMethod = new MemberReference(
-                    (IMemberRefParent)resolvedArray.ToTypeDefOrRef(), import.Name, import.Signature)
+                    resolvedArray.ToTypeDefOrRef(), import.Name, import.Signature)
                     .MakeGenericInstanceMethod(elementType, proxyType);
                 if (!MatchesSubstitutedCallSignature(candidateMethod, resolvedReturn, operands))
                 {

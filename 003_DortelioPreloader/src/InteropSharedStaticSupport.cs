@@ -35,7 +35,7 @@ internal static class InteropSharedStaticSupport
         if (method is not MethodSpecification specification ||
             method.Name != "GetOrCreate" ||
             !InteropDelegateContracts.HasStandardConvention(method.Signature) ||
-            ((CallingConventionSignature)method.Signature!).HasThis)
+            method.Signature!.HasThis)
         {
             return false;
         }
@@ -93,7 +93,7 @@ internal static class InteropSharedStaticSupport
         method.DeclaringType!.FullName == StorageName &&
         method.Name == "GetOrCreate" &&
         method.IsStatic &&
-        !((CallingConventionSignature)method.Signature!).HasThis &&
+        !method.Signature!.HasThis &&
         InteropDelegateContracts.HasStandardConvention(method.Signature) &&
         method.Signature.GenericParameterCount is 1 or 2 &&
         method.GenericParameters.Count == method.Signature.GenericParameterCount &&
@@ -162,8 +162,8 @@ internal static class InteropSharedStaticSupport
         var access =
             original.Name == "get_Data" &&
             !original.IsStatic &&
-            ((CallingConventionSignature)original.Signature!).HasThis &&
-            ((CallingConventionSignature)target.Signature!).HasThis &&
+            original.Signature!.HasThis &&
+            target.Signature!.HasThis &&
             original.Signature.GenericParameterCount == 0 &&
             target.Signature.GenericParameterCount == 0 &&
             original.Signature.ParameterTypes.Count == 0 &&
@@ -190,7 +190,7 @@ internal static class InteropSharedStaticSupport
         // parameter, and return the self-substituted generated type.
         var factory =
             IsFactoryDefinition(original) &&
-            !((CallingConventionSignature)target.Signature!).HasThis &&
+            !target.Signature!.HasThis &&
             target.Signature.GenericParameterCount == arity &&
             target.GenericParameters.Count == arity &&
             target.Signature.ParameterTypes.Count == 1 &&

@@ -37,7 +37,7 @@ internal static class InteropWebRequestConstruction
         var type = source?.DeclaringType!;
         // Maps the three MethodDef tokens to 0 (no arguments), 1 (Uri) or 2 (Uri, string). A null
         // source reads as token 0, which gives -1.
-        int kind = (int)(source?.MetadataToken.ToInt32() ?? 0) switch
+        int kind = (source?.MetadataToken.ToInt32() ?? 0) switch
         {
             0x06000091 => 0,
             0x06000093 => 1,
