@@ -189,7 +189,6 @@ internal sealed partial class InteropMethodTranslator
     private bool TryTranslateFixedArrayBuffer(CilInstruction instruction, out CilInstruction copy)
     {
       copy = null;
-      InteropMethodTranslator.FixedNativeArrayBuffer fixedArrayBuffer = this.fixedArrayBuffer;
       if (fixedArrayBuffer == null)
         return false;
       if (instruction == fixedArrayBuffer.PointerConversion)
