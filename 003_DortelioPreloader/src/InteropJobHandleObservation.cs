@@ -50,20 +50,20 @@ internal sealed class InteropJobHandleObservation
         InteropNativeValueArgumentPins pins,
         bool directCall = false)
     {
-        bool core = ((AssemblyDescriptor)original.DeclaringModule!.Assembly!).Name == "UnityEngine.CoreModule";
+        bool core = original.DeclaringModule!.Assembly!.Name == "UnityEngine.CoreModule";
         if (!core || original.DeclaringType!.FullName != HandleName || original.GenericParameters.Count != 0 ||
             !InteropDelegateContracts.HasStandardConvention(original.Signature!) ||
             original.Signature!.GenericParameterCount != 0 ||
-            ((CallingConventionSignature)original.Signature).HasThis != !original.IsStatic ||
+            original.Signature.HasThis != !original.IsStatic ||
             (directCall && !original.IsStatic) || !HandleLayout(owner.NewType!)) return null;
-        var inputs = ((MethodSignatureBase)original.Signature).ParameterTypes;
+        var inputs = original.Signature.ParameterTypes;
         int count = inputs.Count;
-        bool value = ((MethodSignatureBase)original.Signature).ReturnType.ElementType == ElementType.Void;
-        bool outHandle = IsHandle(((MethodSignatureBase)original.Signature).ReturnType);
+        bool value = original.Signature.ReturnType.ElementType == ElementType.Void;
+        bool outHandle = IsHandle(original.Signature.ReturnType);
         // The rebuilt target must keep the shape of the original. A handle return must stay a
         // handle, and a void return must stay void.
-        if ((outHandle && !IsHandle(((MethodSignatureBase)target.Signature!).ReturnType)) ||
-            (value && ((MethodSignatureBase)target.Signature!).ReturnType.ElementType != ElementType.Void)) return null;
+        if ((outHandle && !IsHandle(target.Signature!.ReturnType)) ||
+            (value && target.Signature!.ReturnType.ElementType != ElementType.Void)) return null;
         Inputs kind;
         int identityCount = count, outIndex = -1;
         bool directContainer = false;
@@ -255,7 +255,7 @@ internal static class InteropManagedJobContracts
         // Only static methods with one generic parameter and a body count here, and only if they
         // have no counterpart among the Unity assembly's methods.
         if (!method.IsStatic || method.GenericParameters.Count != 1 || !method.HasMethodBody || owner.TryGetMethodByUnityAssemblyMethod(method) != null) return false;
-        string? assemblyName = ((AssemblyDescriptor)method.DeclaringModule!.Assembly!).Name;
+        string? assemblyName = method.DeclaringModule!.Assembly!.Name;
         var contract = assemblyName switch
         {
             "UnityEngine.CoreModule" when method.DeclaringType!.FullName == "UnityEngine.Jobs.IJobParallelForTransformExtensions" && ((string?)method.Name is "GetReflectionData" or "Schedule" or "ScheduleByRef" or "ScheduleReadOnly" or "ScheduleReadOnlyByRef") => ("UnityEngine.Jobs.IJobParallelForTransform", "UnityEngine.Jobs.IJobParallelForTransformExtensions/TransformParallelForLoopStruct`1"),
@@ -288,7 +288,7 @@ internal static class InteropManagedJobContracts
     {
         // The parameter count tells the Schedule overloads apart. Three parameters mean
         // IJobParticleSystem, and four mean the parallel-for form.
-        string? contract = (method.DeclaringType!.FullName, (string?)method.Name, ((MethodSignatureBase)method.Signature!).ParameterTypes.Count) switch
+        string? contract = (method.DeclaringType!.FullName, (string?)method.Name, method.Signature!.ParameterTypes.Count) switch
         {
             ("UnityEngine.ParticleSystemJobs.IParticleSystemJobExtensions", "Schedule", 3) => "IJobParticleSystem",
             ("UnityEngine.ParticleSystemJobs.IParticleSystemJobExtensions", "Schedule", 4) => "IJobParticleSystemParallelFor",

@@ -15,31 +15,31 @@ internal sealed partial class InteropMethodTranslator
 {
     private void InitializeFixedArrayBuffer(InteropMethodTranslator.FixedNativeArrayBuffer plan)
     {
-      plan.Owner = this.AddArrayLocal(plan.OwnerType);
-      plan.Index = this.AddArrayLocal((TypeSignature) this.imports.Module.CorLibTypeFactory.Int32);
-      plan.Handle = this.AddArrayLocal((TypeSignature) this.imports.Module.CorLibTypeFactory.IntPtr);
-      plan.Data = this.AddArrayLocal((TypeSignature) this.imports.Module.CorLibTypeFactory.IntPtr);
+      plan.Owner = AddArrayLocal(plan.OwnerType);
+      plan.Index = AddArrayLocal(imports.Module.CorLibTypeFactory.Int32);
+      plan.Handle = AddArrayLocal(imports.Module.CorLibTypeFactory.IntPtr);
+      plan.Data = AddArrayLocal(imports.Module.CorLibTypeFactory.IntPtr);
       if (plan.OutputAddress != null)
       {
-        this.locals[plan.SourcePin].VariableType = (TypeSignature) this.imports.Module.CorLibTypeFactory.IntPtr;
-        plan.OutputPin = this.AddArrayLocal(((ITypeDescriptor) ((ITypeDescriptor) plan.OutputElement).MakeByReferenceType()).MakePinnedType());
+        locals[plan.SourcePin].VariableType = imports.Module.CorLibTypeFactory.IntPtr;
+        plan.OutputPin = AddArrayLocal(((ITypeDescriptor) ((ITypeDescriptor) plan.OutputElement).MakeByReferenceType()).MakePinnedType());
       }
       // Locals start zeroed, so a finally that runs before the pin sees a zero handle and a null
       // owner.
-      this.target.CilMethodBody.InitializeLocals = true;
-      this.fixedArrayBuffer = plan;
+      target.CilMethodBody.InitializeLocals = true;
+      fixedArrayBuffer = plan;
     }
 
     private bool ProvesUnmanagedBufferElement(GenericParameterSignature signature)
     {
       // Only method type parameters whose index lies within the source method's list qualify.
-      if (signature.ParameterType != GenericParameterType.Method || signature.Index >= this.sourceMethod.GenericParameters.Count)
+      if (signature.ParameterType != GenericParameterType.Method || signature.Index >= sourceMethod.GenericParameters.Count)
         return false;
-      GenericParameter genericParameter = this.sourceMethod.GenericParameters[signature.Index];
+      GenericParameter genericParameter = sourceMethod.GenericParameters[signature.Index];
       // The C# compiler encodes an unmanaged constraint as the struct flag plus a ValueType
       // constraint carrying a required UnmanagedType modifier. The assembly-name check keeps a
       // same-named type from another assembly from counting.
-      return (genericParameter.Attributes & AsmResolver.PE.DotNet.Metadata.Tables.GenericParameterAttributes.NotNullableValueTypeConstraint) != 0 && genericParameter.Constraints.Any<GenericParameterConstraint>((Func<GenericParameterConstraint, bool>) (constraint => constraint.Constraint?.ToTypeSignature() is CustomModifierTypeSignature modifierTypeSignature && modifierTypeSignature.IsRequired && InteropRestoredGenericSupport.GetIntrinsicConstraint(((TypeSpecificationSignature) modifierTypeSignature).BaseType) == typeof (ValueType) && ((IFullNameProvider) modifierTypeSignature.ModifierType).FullName == "System.Runtime.InteropServices.UnmanagedType" && InteropRestoredTypeSupport.GetAssemblyName(((ITypeDescriptor) modifierTypeSignature.ModifierType).ToTypeSignature()) is "mscorlib" or "netstandard" or "System.Runtime.InteropServices" or "System.Runtime" or "System.Private.CoreLib"));
+      return (genericParameter.Attributes & AsmResolver.PE.DotNet.Metadata.Tables.GenericParameterAttributes.NotNullableValueTypeConstraint) != 0 && genericParameter.Constraints.Any<GenericParameterConstraint>(constraint => constraint.Constraint?.ToTypeSignature() is CustomModifierTypeSignature modifierTypeSignature && modifierTypeSignature.IsRequired && InteropRestoredGenericSupport.GetIntrinsicConstraint(modifierTypeSignature.BaseType) == typeof (ValueType) && modifierTypeSignature.ModifierType.FullName == "System.Runtime.InteropServices.UnmanagedType" && InteropRestoredTypeSupport.GetAssemblyName(modifierTypeSignature.ModifierType.ToTypeSignature()) is "mscorlib" or "netstandard" or "System.Runtime.InteropServices" or "System.Runtime" or "System.Private.CoreLib");
     }
 
     private bool TryFindFixedPointerCall(
@@ -99,11 +99,11 @@ internal sealed partial class InteropMethodTranslator
             TypeSignature returnType = method.Signature.ReturnType.InstantiateGenericTypes(generic);
             // No pointer, byref or function pointer may enter or leave the call beyond the first
             // argument, so the address cannot outlive the pin.
-            if (!(returnType is PointerTypeSignature) && !(returnType is ByReferenceTypeSignature) && !(returnType is FunctionPointerTypeSignature) && !((IEnumerable<TypeSignature>) method.Signature.ParameterTypes).Skip<TypeSignature>(1).Any<TypeSignature>((Func<TypeSignature, bool>) (type =>
+            if (!(returnType is PointerTypeSignature) && !(returnType is ByReferenceTypeSignature) && !(returnType is FunctionPointerTypeSignature) && !method.Signature.ParameterTypes.Skip<TypeSignature>(1).Any<TypeSignature>(type =>
             {
-              TypeSignature type2 = type.InstantiateGenericTypes(generic);
-              return type2 is PointerTypeSignature || type2 is ByReferenceTypeSignature || type2 is FunctionPointerTypeSignature;
-            })))
+              TypeSignature instantiated = type.InstantiateGenericTypes(generic);
+              return instantiated is PointerTypeSignature || instantiated is ByReferenceTypeSignature || instantiated is FunctionPointerTypeSignature;
+            }))
             {
               callPosition = position;
               return true;
@@ -155,7 +155,7 @@ internal sealed partial class InteropMethodTranslator
       if (load + 9 < instructions.Count)
       {
         CilInstruction indexLoad = instructions[load + 1];
-        if (indexLoad != null && indexLoad.OpCode.Code == CilCode.Ldarg && indexLoad.Operand is Parameter parameter && parameter.ParameterType.ElementType == ElementType.I4 && instructions[load + 2].OpCode.Code == CilCode.Conv_I && instructions[load + 3] is CilInstruction sizeOf && sizeOf.OpCode.Code == CilCode.Sizeof && sizeOf.Operand is ITypeDefOrRef sizeType && SignatureComparer.Default.Equals(sizeType.ToTypeSignature(), element) && instructions[load + 4].OpCode.Code == CilCode.Mul && instructions[load + 5].OpCode.Code == CilCode.Add && instructions[load + 6] is CilInstruction conversion && conversion.OpCode.Code == CilCode.Call && conversion.Operand is IMethodDescriptor conversionMethod && !(((IFullNameProvider) ((IMemberDescriptor) conversionMethod).DeclaringType).FullName != "System.IntPtr") && !(conversionMethod.Name != "op_Explicit") && !conversionMethod.Signature.HasThis && conversionMethod.Signature.ParameterTypes.Count == 1 && !(conversionMethod.Signature.ReturnType.FullName != "System.IntPtr") && conversionMethod.Signature.ParameterTypes[0] is PointerTypeSignature pointerTypeSignature && pointerTypeSignature.BaseType is TypeSignature baseType && baseType.ElementType == ElementType.Void && instructions[load + 7] is CilInstruction layoutLoad && layoutLoad.OpCode.Code == CilCode.Ldloc && layoutLoad.Operand is CilLocalVariable layout && !(layout.VariableType.FullName != "UnityEngine.RenderInstancedDataLayout") && instructions[load + 8] is CilInstruction countLoad && countLoad.OpCode.Code == CilCode.Ldloc && countLoad.Operand is CilLocalVariable count && count.VariableType.ElementType == ElementType.U4 && instructions[load + 9] is CilInstruction renderCall && renderCall.OpCode.Code == CilCode.Call && renderCall.Operand is IMethodDescriptor renderMethod && !(((IFullNameProvider) ((IMemberDescriptor) renderMethod).DeclaringType).FullName != "UnityEngine.Graphics") && !(renderMethod.Name != "Internal_RenderMeshInstanced") && !(InteropRestoredTypeSupport.GetAssemblyName(((IMemberDescriptor) renderMethod).DeclaringType.ToTypeSignature()) != "UnityEngine.CoreModule") && !renderMethod.Signature.HasThis && InteropDelegateContracts.HasStandardConvention(renderMethod.Signature) && renderMethod.Signature.ReturnType.ElementType == ElementType.Void && ((IEnumerable<TypeSignature>) renderMethod.Signature.ParameterTypes).Select<TypeSignature, string>((Func<TypeSignature, string>) (type => type.FullName)).SequenceEqual<string>((IEnumerable<string>) new string[6]
+        if (indexLoad != null && indexLoad.OpCode.Code == CilCode.Ldarg && indexLoad.Operand is Parameter parameter && parameter.ParameterType.ElementType == ElementType.I4 && instructions[load + 2].OpCode.Code == CilCode.Conv_I && instructions[load + 3] is CilInstruction sizeOf && sizeOf.OpCode.Code == CilCode.Sizeof && sizeOf.Operand is ITypeDefOrRef sizeType && SignatureComparer.Default.Equals(sizeType.ToTypeSignature(), element) && instructions[load + 4].OpCode.Code == CilCode.Mul && instructions[load + 5].OpCode.Code == CilCode.Add && instructions[load + 6] is CilInstruction conversion && conversion.OpCode.Code == CilCode.Call && conversion.Operand is IMethodDescriptor conversionMethod && !(conversionMethod.DeclaringType.FullName != "System.IntPtr") && !(conversionMethod.Name != "op_Explicit") && !conversionMethod.Signature.HasThis && conversionMethod.Signature.ParameterTypes.Count == 1 && !(conversionMethod.Signature.ReturnType.FullName != "System.IntPtr") && conversionMethod.Signature.ParameterTypes[0] is PointerTypeSignature pointerTypeSignature && pointerTypeSignature.BaseType is TypeSignature baseType && baseType.ElementType == ElementType.Void && instructions[load + 7] is CilInstruction layoutLoad && layoutLoad.OpCode.Code == CilCode.Ldloc && layoutLoad.Operand is CilLocalVariable layout && !(layout.VariableType.FullName != "UnityEngine.RenderInstancedDataLayout") && instructions[load + 8] is CilInstruction countLoad && countLoad.OpCode.Code == CilCode.Ldloc && countLoad.Operand is CilLocalVariable count && count.VariableType.ElementType == ElementType.U4 && instructions[load + 9] is CilInstruction renderCall && renderCall.OpCode.Code == CilCode.Call && renderCall.Operand is IMethodDescriptor renderMethod && !(renderMethod.DeclaringType.FullName != "UnityEngine.Graphics") && !(renderMethod.Name != "Internal_RenderMeshInstanced") && !(InteropRestoredTypeSupport.GetAssemblyName(renderMethod.DeclaringType.ToTypeSignature()) != "UnityEngine.CoreModule") && !renderMethod.Signature.HasThis && InteropDelegateContracts.HasStandardConvention(renderMethod.Signature) && renderMethod.Signature.ReturnType.ElementType == ElementType.Void && renderMethod.Signature.ParameterTypes.Select<TypeSignature, string>(type => type.FullName).SequenceEqual<string>(new string[6]
         {
           "UnityEngine.RenderParams",
           "UnityEngine.Mesh",
@@ -188,23 +188,22 @@ internal sealed partial class InteropMethodTranslator
 
     private bool TryTranslateFixedArrayBuffer(CilInstruction instruction, out CilInstruction copy)
     {
-      copy = (CilInstruction) null;
-      InteropMethodTranslator.FixedNativeArrayBuffer fixedArrayBuffer = this.fixedArrayBuffer;
+      copy = null;
       if (fixedArrayBuffer == null)
         return false;
       if (instruction == fixedArrayBuffer.PointerConversion)
       {
         // Only the opcode is copied; the operand is not.
-        copy = this.body.Add(instruction.OpCode);
+        copy = body.Add(instruction.OpCode);
         return true;
       }
       if (instruction == fixedArrayBuffer.OutputAddress)
       {
         // Storing the address in the pinned byref local keeps its target fixed until the release
         // clears OutputPin. Conv.u turns it back into an unmanaged pointer for the following code.
-        copy = this.body.Add(CilOpCodes.Stloc, fixedArrayBuffer.OutputPin);
-        this.body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.OutputPin);
-        this.body.Add(CilOpCodes.Conv_U);
+        copy = body.Add(CilOpCodes.Stloc, fixedArrayBuffer.OutputPin);
+        body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.OutputPin);
+        body.Add(CilOpCodes.Conv_U);
         return true;
       }
       if (instruction == fixedArrayBuffer.OffsetLoad)
@@ -212,15 +211,15 @@ internal sealed partial class InteropMethodTranslator
         // ElementAddress<T>(handle, index, count) replaces the whole offset expression. The six
         // recorded operations become nops, so each still has a copy and the stack shape is
         // unchanged.
-        copy = this.body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.Handle);
-        this.body.Add(CilOpCodes.Ldarg, this.TargetParameter(fixedArrayBuffer.OffsetParameter));
-        this.body.Add(CilOpCodes.Ldloc, this.locals[fixedArrayBuffer.OffsetCount]);
-        this.body.Add(CilOpCodes.Call, (IMethodDescriptor) ((IMethodDefOrRef) this.imports.Module.DefaultImporter.ImportMethod((MethodBase) typeof (InteropNativeArrayBuffer).GetMethod("ElementAddress"))).MakeGenericInstanceMethod(fixedArrayBuffer.Element));
+        copy = body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.Handle);
+        body.Add(CilOpCodes.Ldarg, TargetParameter(fixedArrayBuffer.OffsetParameter));
+        body.Add(CilOpCodes.Ldloc, locals[fixedArrayBuffer.OffsetCount]);
+        body.Add(CilOpCodes.Call, ((IMethodDefOrRef) imports.Module.DefaultImporter.ImportMethod(typeof (InteropNativeArrayBuffer).GetMethod("ElementAddress"))).MakeGenericInstanceMethod(fixedArrayBuffer.Element));
         return true;
       }
       if (fixedArrayBuffer.OffsetOperations.Contains(instruction))
       {
-        copy = this.body.Add(CilOpCodes.Nop);
+        copy = body.Add(CilOpCodes.Nop);
         return true;
       }
       if (instruction == fixedArrayBuffer.Producer)
@@ -228,21 +227,21 @@ internal sealed partial class InteropMethodTranslator
         // The producer leaves the owner and then the index on the stack, with the index on top, so
         // they are stored in reverse. Pin writes the data pointer, which takes the place of the
         // original address, and returns the handle that is kept for release.
-        copy = this.body.Add(CilOpCodes.Stloc, fixedArrayBuffer.Index);
-        this.body.Add(CilOpCodes.Stloc, fixedArrayBuffer.Owner);
-        this.EmitArrayBoundsCheck(fixedArrayBuffer.Owner, fixedArrayBuffer.Index);
-        this.body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.Owner);
-        this.body.Add(CilOpCodes.Ldloca, fixedArrayBuffer.Data);
-        this.body.Add(CilOpCodes.Call, (IMethodDescriptor) ((IMethodDefOrRef) this.imports.Module.DefaultImporter.ImportMethod((MethodBase) typeof (InteropNativeArrayBuffer).GetMethod(fixedArrayBuffer.GenericElement ? "PinGeneric" : "Pin"))).MakeGenericInstanceMethod(fixedArrayBuffer.Element));
-        this.body.Add(CilOpCodes.Stloc, fixedArrayBuffer.Handle);
-        this.body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.Data);
+        copy = body.Add(CilOpCodes.Stloc, fixedArrayBuffer.Index);
+        body.Add(CilOpCodes.Stloc, fixedArrayBuffer.Owner);
+        EmitArrayBoundsCheck(fixedArrayBuffer.Owner, fixedArrayBuffer.Index);
+        body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.Owner);
+        body.Add(CilOpCodes.Ldloca, fixedArrayBuffer.Data);
+        body.Add(CilOpCodes.Call, ((IMethodDefOrRef) imports.Module.DefaultImporter.ImportMethod(typeof (InteropNativeArrayBuffer).GetMethod(fixedArrayBuffer.GenericElement ? "PinGeneric" : "Pin"))).MakeGenericInstanceMethod(fixedArrayBuffer.Element));
+        body.Add(CilOpCodes.Stloc, fixedArrayBuffer.Handle);
+        body.Add(CilOpCodes.Ldloc, fixedArrayBuffer.Data);
         return true;
       }
       if (!fixedArrayBuffer.Clears.Contains(instruction))
         return false;
       // The original clearing store still runs and is followed at once by a release.
-      copy = this.body.Add(CilOpCodes.Stloc, this.locals[fixedArrayBuffer.SourcePin]);
-      this.EmitFixedArrayRelease(fixedArrayBuffer);
+      copy = body.Add(CilOpCodes.Stloc, locals[fixedArrayBuffer.SourcePin]);
+      EmitFixedArrayRelease(fixedArrayBuffer);
       return true;
     }
 
@@ -251,67 +250,67 @@ internal sealed partial class InteropMethodTranslator
     {
       // The first emitted instruction is returned so the caller can use it as the finally
       // handler's start label.
-      CilInstruction cilInstruction = this.body.Add(CilOpCodes.Ldloc, plan.Handle);
-      this.body.Add(CilOpCodes.Call, this.imports.Module.DefaultImporter.ImportMethod((MethodBase) typeof (InteropNativeValueStorage).GetMethod("ReleaseArgument")));
-      this.body.Add(CilOpCodes.Ldc_I4_0);
-      this.body.Add(CilOpCodes.Conv_I);
+      CilInstruction first = body.Add(CilOpCodes.Ldloc, plan.Handle);
+      body.Add(CilOpCodes.Call, imports.Module.DefaultImporter.ImportMethod(typeof (InteropNativeValueStorage).GetMethod("ReleaseArgument")));
+      body.Add(CilOpCodes.Ldc_I4_0);
+      body.Add(CilOpCodes.Conv_I);
       // The handle is zeroed because the finally block releases again after any earlier release at
       // a clear, and it then gets zero rather than the already-released handle.
-      this.body.Add(CilOpCodes.Stloc, plan.Handle);
+      body.Add(CilOpCodes.Stloc, plan.Handle);
       // The keep-alive comes before the owner is nulled, so the array stays reachable until the
       // release has run.
-      this.EmitAddressKeepAlive(plan.Owner);
-      this.body.Add(CilOpCodes.Ldnull);
-      this.body.Add(CilOpCodes.Stloc, plan.Owner);
+      EmitAddressKeepAlive(plan.Owner);
+      body.Add(CilOpCodes.Ldnull);
+      body.Add(CilOpCodes.Stloc, plan.Owner);
       if (plan.OutputPin != null)
       {
-        this.body.Add(CilOpCodes.Ldc_I4_0);
-        this.body.Add(CilOpCodes.Conv_U);
-        this.body.Add(CilOpCodes.Stloc, plan.OutputPin);
+        body.Add(CilOpCodes.Ldc_I4_0);
+        body.Add(CilOpCodes.Conv_U);
+        body.Add(CilOpCodes.Stloc, plan.OutputPin);
       }
-      return cilInstruction;
+      return first;
     }
 
     private void CompleteFixedArrayBuffer()
     {
-      if (this.fixedArrayBuffer == null)
+      if (fixedArrayBuffer == null)
         return;
-      CilLocalVariable result = ((MethodSignatureBase) this.target.Signature).ReturnType.ElementType != ElementType.Void ? this.AddArrayLocal(((MethodSignatureBase) this.target.Signature).ReturnType) : (CilLocalVariable) null;
+      CilLocalVariable result = target.Signature.ReturnType.ElementType != ElementType.Void ? AddArrayLocal(target.Signature.ReturnType) : null;
       CilInstructionLabel exit = new CilInstructionLabel();
       // The label binds the instruction that is first before the rets are rewritten.
-      CilInstructionLabel tryStart = new CilInstructionLabel(this.body[0]);
+      CilInstructionLabel tryStart = new CilInstructionLabel(body[0]);
       // ToArray snapshots the rets because the loop inserts into body. Ret is not allowed inside a
       // protected region, so each one becomes a leave to exit.
-      foreach (CilInstruction ret in ((IEnumerable<CilInstruction>) this.body).Where<CilInstruction>((Func<CilInstruction, bool>) (item => item.OpCode.Code == CilCode.Ret)).ToArray<CilInstruction>())
+      foreach (CilInstruction ret in body.Where<CilInstruction>(item => item.OpCode.Code == CilCode.Ret).ToArray<CilInstruction>())
       {
         if (result == null)
         {
           ret.OpCode = CilOpCodes.Leave;
-          ret.Operand = (object) exit;
+          ret.Operand = exit;
         }
         else
         {
           // Leave empties the evaluation stack, so a return value is parked in result first and
           // reloaded at exit.
           ret.OpCode = CilOpCodes.Stloc;
-          ret.Operand = (object) result;
-          this.body.Insert(this.body.IndexOf(ret) + 1, new CilInstruction(CilOpCodes.Leave, (object) exit));
+          ret.Operand = result;
+          body.Insert(body.IndexOf(ret) + 1, new CilInstruction(CilOpCodes.Leave, exit));
         }
       }
-      CilInstructionLabel handlerStart = new CilInstructionLabel(this.EmitFixedArrayRelease(this.fixedArrayBuffer));
-      this.body.Add(CilOpCodes.Endfinally);
+      CilInstructionLabel handlerStart = new CilInstructionLabel(EmitFixedArrayRelease(fixedArrayBuffer));
+      body.Add(CilOpCodes.Endfinally);
       // Exit sits after endfinally, outside the protected region, so ret is legal there.
-      exit.Instruction = result != null ? this.body.Add(CilOpCodes.Ldloc, result) : this.body.Add(CilOpCodes.Nop);
-      this.body.Add(CilOpCodes.Ret);
+      exit.Instruction = result != null ? body.Add(CilOpCodes.Ldloc, result) : body.Add(CilOpCodes.Nop);
+      body.Add(CilOpCodes.Ret);
       // The try spans from the first instruction up to the release code. The handler runs from
       // there to exit, so the buffer is released on every normal and exceptional exit.
-      this.target.CilMethodBody.ExceptionHandlers.Add(new CilExceptionHandler()
+      target.CilMethodBody.ExceptionHandlers.Add(new CilExceptionHandler()
       {
         HandlerType = CilExceptionHandlerType.Finally,
-        TryStart = (ICilLabel) tryStart,
-        TryEnd = (ICilLabel) handlerStart,
-        HandlerStart = (ICilLabel) handlerStart,
-        HandlerEnd = (ICilLabel) exit
+        TryStart = tryStart,
+        TryEnd = handlerStart,
+        HandlerStart = handlerStart,
+        HandlerEnd = exit
       });
     }
 }

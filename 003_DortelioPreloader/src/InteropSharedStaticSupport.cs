@@ -35,7 +35,7 @@ internal static class InteropSharedStaticSupport
         if (method is not MethodSpecification specification ||
             method.Name != "GetOrCreate" ||
             !InteropDelegateContracts.HasStandardConvention(method.Signature) ||
-            ((CallingConventionSignature)method.Signature!).HasThis)
+            method.Signature!.HasThis)
         {
             return false;
         }
@@ -48,13 +48,13 @@ internal static class InteropSharedStaticSupport
 
         // The instantiation must supply exactly as many type arguments as the signature declares.
         if (specification.Signature!.TypeArguments.Count != method.Signature.GenericParameterCount ||
-            ((MethodSignatureBase)method.Signature).ParameterTypes.Count != 1 ||
-            ((MethodSignatureBase)method.Signature).ParameterTypes[0] is not CorLibTypeSignature { ElementType: ElementType.I4 })
+            method.Signature.ParameterTypes.Count != 1 ||
+            method.Signature.ParameterTypes[0] is not CorLibTypeSignature { ElementType: ElementType.I4 })
         {
             return false;
         }
 
-        if (((IMemberDescriptor)method).DeclaringType?.ToTypeSignature() is not GenericInstanceTypeSignature instanceType ||
+        if (method.DeclaringType?.ToTypeSignature() is not GenericInstanceTypeSignature instanceType ||
             instanceType.GenericType.FullName != StorageName ||
             instanceType.TypeArguments.Count != 1 ||
             InteropRestoredTypeSupport.GetAssemblyName(instanceType) != "UnityEngine.CoreModule")
@@ -70,7 +70,7 @@ internal static class InteropSharedStaticSupport
             !IsFactoryDefinition(definition) ||
             !HasStorageField(definition.DeclaringType!) ||
             !SignatureComparer.Default.Equals(
-                ((MethodSignatureBase)method.Signature).ReturnType.InstantiateGenericTypes(
+                method.Signature.ReturnType.InstantiateGenericTypes(
                     GenericContext.FromType(instanceType)),
                 instanceType))
         {
@@ -93,7 +93,7 @@ internal static class InteropSharedStaticSupport
         method.DeclaringType!.FullName == StorageName &&
         method.Name == "GetOrCreate" &&
         method.IsStatic &&
-        !((CallingConventionSignature)method.Signature!).HasThis &&
+        !method.Signature!.HasThis &&
         InteropDelegateContracts.HasStandardConvention(method.Signature) &&
         method.Signature.GenericParameterCount is 1 or 2 &&
         method.GenericParameters.Count == method.Signature.GenericParameterCount &&
@@ -101,12 +101,12 @@ internal static class InteropSharedStaticSupport
             parameter =>
                 parameter.Attributes == GenericParameterAttributes.NonVariant &&
                 parameter.Constraints.Count == 0) &&
-        ((MethodSignatureBase)method.Signature).ParameterTypes.Count == 1 &&
-        ((MethodSignatureBase)method.Signature).ParameterTypes[0] is CorLibTypeSignature
+        method.Signature.ParameterTypes.Count == 1 &&
+        method.Signature.ParameterTypes[0] is CorLibTypeSignature
         {
             ElementType: ElementType.I4,
         } &&
-        ((MethodSignatureBase)method.Signature).ReturnType is GenericInstanceTypeSignature
+        method.Signature.ReturnType is GenericInstanceTypeSignature
         {
             GenericType.FullName: StorageName,
             TypeArguments.Count: 1,
@@ -162,13 +162,13 @@ internal static class InteropSharedStaticSupport
         var access =
             original.Name == "get_Data" &&
             !original.IsStatic &&
-            ((CallingConventionSignature)original.Signature!).HasThis &&
-            ((CallingConventionSignature)target.Signature!).HasThis &&
+            original.Signature!.HasThis &&
+            target.Signature!.HasThis &&
             original.Signature.GenericParameterCount == 0 &&
             target.Signature.GenericParameterCount == 0 &&
-            ((MethodSignatureBase)original.Signature).ParameterTypes.Count == 0 &&
-            ((MethodSignatureBase)target.Signature).ParameterTypes.Count == 0 &&
-            ((MethodSignatureBase)original.Signature).ReturnType is ByReferenceTypeSignature
+            original.Signature.ParameterTypes.Count == 0 &&
+            target.Signature.ParameterTypes.Count == 0 &&
+            original.Signature.ReturnType is ByReferenceTypeSignature
             {
                 BaseType: GenericParameterSignature
                 {
@@ -176,7 +176,7 @@ internal static class InteropSharedStaticSupport
                     Index: 0,
                 },
             } &&
-            ((MethodSignatureBase)target.Signature).ReturnType is ByReferenceTypeSignature
+            target.Signature.ReturnType is ByReferenceTypeSignature
             {
                 BaseType: GenericParameterSignature
                 {
@@ -190,13 +190,13 @@ internal static class InteropSharedStaticSupport
         // parameter, and return the self-substituted generated type.
         var factory =
             IsFactoryDefinition(original) &&
-            !((CallingConventionSignature)target.Signature!).HasThis &&
+            !target.Signature!.HasThis &&
             target.Signature.GenericParameterCount == arity &&
             target.GenericParameters.Count == arity &&
-            ((MethodSignatureBase)target.Signature).ParameterTypes.Count == 1 &&
-            ((MethodSignatureBase)target.Signature).ParameterTypes[0] is CorLibTypeSignature { ElementType: ElementType.I4 } &&
+            target.Signature.ParameterTypes.Count == 1 &&
+            target.Signature.ParameterTypes[0] is CorLibTypeSignature { ElementType: ElementType.I4 } &&
             SignatureComparer.Default.Equals(
-                ((MethodSignatureBase)target.Signature).ReturnType,
+                target.Signature.ReturnType,
                 type.SelfSubstitutedRef!.ToTypeSignature());
         if (!access && !factory)
         {
