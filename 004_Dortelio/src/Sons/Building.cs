@@ -3085,7 +3085,7 @@ namespace Dortelio.Sons
                 !NativeHalfStairsFrameMatches(wall.transform)) return false;
             var wallForward = wall.transform.forward;
             if (!FiniteVector(wallForward)) return false;
-            var end10 = wallForward * (end == Directions.RightToLeft ? 1f : -1f);
+            var endDirection = wallForward * (end == Directions.RightToLeft ? 1f : -1f);
             var completedBottom = true;
             for (var outer = 0; outer < 2; outer++)
             {
@@ -3107,7 +3107,7 @@ namespace Dortelio.Sons
                 var stairsTransform = actualStairs.transform;
                 if (!NativeHalfStairsFrameMatches(stairsTransform)) return false;
                 var stairsForward = stairsTransform.forward;
-                var aligned = Vector3.Dot(end10, stairsForward);
+                var aligned = Vector3.Dot(endDirection, stairsForward);
                 if (!FiniteVector(stairsForward) || !float.IsFinite(aligned)) return false;
                 float height;
                 if (aligned < 0f)
