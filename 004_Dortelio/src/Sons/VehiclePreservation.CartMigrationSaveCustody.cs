@@ -184,22 +184,22 @@ public static partial class VehiclePreservation
                 "Save import requires the exact replacement role after source destruction.");
             _targetWriters = CartWriterHooks.RequireExistingHold(target);
             var saveState = ReadCartSaveRecord(target.Saver._itemState);
-            var tmp = FindOwner(target.Saver);
+            var slot = FindOwner(target.Saver);
             // Replacement must be fresh: DataLength -1, same item, different identity. The
             // destination must also have a temporary registration to release.
-            Require((tmp >= 0 || !destination) && !SameIdentity(saveState, transfer.Record)
+            Require((slot >= 0 || !destination) && !SameIdentity(saveState, transfer.Record)
                 && saveState.ItemId == transfer.Record.ItemId && saveState.DataLength == -1,
                 "Replacement must have its own proven fresh temporary registration.");
-            if (tmp >= 0)
+            if (slot >= 0)
             {
-                var tmpState = ReadCartSaveRecord(_records[tmp]);
+                var slotState = ReadCartSaveRecord(_records[slot]);
                 // The registered record must be a separate object from the saver's live state. It
                 // must equal that state except for pose, and its pose must match the transform.
-                Require(_records[tmp].Pointer != target.Saver._itemState.Pointer
-                    && tmpState == saveState with { Position = tmpState.Position, Rotation = tmpState.Rotation }
-                    && tmpState.Position == V(target.Saver.transform.position)
-                    && tmpState.Rotation == V(target.Saver.transform.eulerAngles)
-                    && FindIdentity(saveState) == tmp, "Replacement registration is not a unique unsaved native registration.");
+                Require(_records[slot].Pointer != target.Saver._itemState.Pointer
+                    && slotState == saveState with { Position = slotState.Position, Rotation = slotState.Rotation }
+                    && slotState.Position == V(target.Saver.transform.position)
+                    && slotState.Rotation == V(target.Saver.transform.eulerAngles)
+                    && FindIdentity(saveState) == slot, "Replacement registration is not a unique unsaved native registration.");
             }
             else Require(FindIdentity(saveState) < 0, "Unregistered replacement collides with a saved identity.");
             _imported = MaterializeCartSaveRecord(transfer.Record);
@@ -208,18 +208,18 @@ public static partial class VehiclePreservation
             target.Saver.SetSaveActive(false);
             // The replacement is unregistered before the reserved slot is dropped, so the import
             // never sees two claims on the registry.
-            if (tmp >= 0) _manager.UnregisterItemInternal(target.Saver, true);
+            if (slot >= 0) _manager.UnregisterItemInternal(target.Saver, true);
             Require(FindOwner(target.Saver) < 0 && FindIdentity(saveState) < 0,
                 "Temporary replacement save registration was not released.");
             if (_reserved != null)
             {
-                tmp = FindIdentity(_registered);
-                Require(tmp >= 0 && _savers[tmp] is null && _records[tmp].Pointer == _reserved.Pointer,
+                slot = FindIdentity(_registered);
+                Require(slot >= 0 && _savers[slot] is null && _records[slot].Pointer == _reserved.Pointer,
                     "Reserved slot changed during replacement unregister.");
                 // Both lists lose the same index together, keeping the equal-count rule that
                 // RequireRegistry checks.
-                _savers.RemoveAt(tmp);
-                _records.RemoveAt(tmp);
+                _savers.RemoveAt(slot);
+                _records.RemoveAt(slot);
             }
             // Checked again after the removals, right before the imported record goes live.
             Require(FindIdentity(transfer.Record) < 0, "Imported save identity was claimed during binding.");
