@@ -756,11 +756,11 @@ namespace Dortelio.Sons
         private static ItemTokenData ReadItemToken(
             BinaryReader reader)
         {
-            byte flag = reader.ReadByte();
-            if (flag == 0)
+            byte discriminator = reader.ReadByte();
+            if (discriminator == 0)
                 return null;
             Require(
-                flag == 1,
+                discriminator == 1,
                 "Item token discriminator is unsupported.");
             int itemId = reader.ReadInt32();
             int bytes = reader.ReadInt32();
