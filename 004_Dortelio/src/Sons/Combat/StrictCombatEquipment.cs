@@ -34,8 +34,7 @@ internal sealed class StrictCombatEquipmentTransfer
         _objects = _props._gameObjectInstances;
         _item = source.Item; _data = _item._data; _manager = _inventory._itemInstanceManager;
         _items = _manager._itemsMap;
-        // 355 is the same value as ItemId.
-        if (!_items.TryGetValue(355, out _entry)) throw new InvalidOperationException("The captured pistol is not stored.");
+        if (!_items.TryGetValue(ItemId, out _entry)) throw new InvalidOperationException("The captured pistol is not stored.");
         _instances = _entry.UniqueInstances; _slots = _inventory._equipmentSlots;
         _next = _inventory._equipmentSlotsNext; _removed = _manager.ItemsRemovedEvent;
         _inventoryRemovedEvent = Pointer(_inventory.OnItemRemovedEvent);
