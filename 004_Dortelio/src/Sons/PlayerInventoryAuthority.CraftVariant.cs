@@ -143,7 +143,7 @@ namespace Dortelio.Sons
                 {
                     throw new InvalidOperationException("Supply receipt or powered-item custody no longer matches its reservation.");
                 }
-                if (supply.Id == 527)
+                if (supply.Id == InventoryPower.BatteryItemId)
                 {
                     // The indexer throws if the flashlight row vanished, and the catch turns that
                     // into a fault.

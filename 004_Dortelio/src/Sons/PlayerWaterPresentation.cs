@@ -837,7 +837,7 @@ internal sealed partial class PlayerWaterPresentation : IDisposable
             if (animation._isSwimmingUnderwater)
             {
                 bool flag = animation._divingStarted;
-                if (flag && inventory.HasInSlot(global::Sons.Items.Core.EquipmentSlot.Accessory, 444) &&
+                if (flag && inventory.HasInSlot(global::Sons.Items.Core.EquipmentSlot.Accessory, InventoryPower.RebreatherItemId) &&
                     inventory._equipmentSlots[2].ItemObject
                             .TryGetComponentInChildren<global::Sons.Gameplay.RebreatherController>(
                                 out var rebreatherController, false) && !rebreatherController._mouthpieceIsLowered)
@@ -899,8 +899,8 @@ internal sealed partial class PlayerWaterPresentation : IDisposable
         var vertical = _sourceCharacter._velocity;
         vertical.y = 0f;
         _sourceCharacter._velocity = vertical;
-        if (inventory.Owns(444, null) && TheForest.Utils.LocalPlayer.IsInCaves)
-            inventory.TryEquip(444, false, true, false);
+        if (inventory.Owns(InventoryPower.RebreatherItemId, null) && TheForest.Utils.LocalPlayer.IsInCaves)
+            inventory.TryEquip(InventoryPower.RebreatherItemId, false, true, false);
     }
 
     void InvokeNativeSwimmingEntry()
