@@ -159,7 +159,7 @@ internal sealed class InventoryCraftRecipe
             CraftingRecipe.ResultingItem? item = sourceResults[i];
             // Result ids are limited to 1..2047, and each must resolve to a storable item
             // definition with a positive max amount.
-            Require(item is not null && !item.WasCollected && item.Id is > 0 and <= 2047,
+            Require(item is not null && !item.WasCollected && item.Id is > 0 and <= ServerInventory.MaxItemId,
                 "Invalid native result item.");
             ItemData? definition = ItemDatabaseManager.ItemById(item.Id);
             Require(definition is not null && !definition.WasCollected && definition &&

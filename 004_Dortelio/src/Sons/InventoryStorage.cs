@@ -1135,7 +1135,7 @@ internal sealed class InventoryStorage
     {
         item = null; modules = null;
         // Ids outside 1..2047 are refused before any database lookup.
-        if (id is < 1 or > 2047) return false;
+        if (id is < 1 or > ServerInventory.MaxItemId) return false;
         var data = ItemDatabaseManager.ItemById(id);
         if (!Live(data) || data.Id != id || data._eachInstanceIsUnique || data._canNotBeStored || data._maxAmount < 1) return false;
         // A fresh instance serves as escrow. It must have no modules, so its serialized modules
@@ -1591,7 +1591,7 @@ internal sealed class InventoryStorage
     internal static bool StorableWorldItem(ItemInstance? item)
     {
         // Plain items must have no modules; only unique items may carry up to 32.
-        return item is { WasCollected: false } && item._itemID is > 0 and <= 2047 && Live(item.Data) && item.Data.Id == item._itemID &&
+        return item is { WasCollected: false } && item._itemID is > 0 and <= ServerInventory.MaxItemId && Live(item.Data) && item.Data.Id == item._itemID &&
             !item.Data._canNotBeStored && item.Data._maxAmount > 0 && item._modules is { WasCollected: false } && item._modules.Count >= 0 && item._modules.Count <= 32 &&
             (item.Data._eachInstanceIsUnique || item._modules.Count == 0);
     }

@@ -660,7 +660,7 @@ namespace Dortelio.Sons
                 Require(float.IsFinite(document.DropProfile.Force) && document.DropProfile.Force >= 0f && float.IsFinite(document.DropProfile.UpForce), "Invalid native held drop force configuration.");
                 var identifiers = new HashSet<int>();
                 // Ids must lie in 1..2047, capacities in 1..8192, and each id may appear once.
-                foreach (CatalogItem item in document.Catalog) Require(item.ItemId > 0 && item.ItemId <= 2047 && item.HeldCapacity > 0 && item.HeldCapacity <= 8192 && identifiers.Add(item.ItemId), "Held-only catalog contains invalid or ambiguous definitions.");
+                foreach (CatalogItem item in document.Catalog) Require(item.ItemId > 0 && item.ItemId <= ServerInventory.MaxItemId && item.HeldCapacity > 0 && item.HeldCapacity <= 8192 && identifiers.Add(item.ItemId), "Held-only catalog contains invalid or ambiguous definitions.");
                 HeldState state = document.State; int capacity = Capacity(document.Catalog, state.ItemId);
                 // An ItemId of 0 or -1 has capacity 0, so Count must also be 0. Amount must equal
                 // the derived value, Modules and ModuleState are present together or not at all,

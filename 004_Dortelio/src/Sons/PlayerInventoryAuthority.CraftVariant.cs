@@ -366,7 +366,7 @@ namespace Dortelio.Sons
                 foreach (var id in actual)
                 {
                     var definition = ItemDatabaseManager.ItemById(id);
-                    NativeCraftRequire(definition != null && !definition.WasCollected && definition && id > 0 && id <= 2047
+                    NativeCraftRequire(definition != null && !definition.WasCollected && definition && id > 0 && id <= ServerInventory.MaxItemId
                         && !definition._canNotBeStored && definition._maxAmount > 0, "Variant result has no storable native definition.");
                     // Tool recipes and forced new instances never reuse an input. Otherwise the
                     // first input with the same id is the candidate.

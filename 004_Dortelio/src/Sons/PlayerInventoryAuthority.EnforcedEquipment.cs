@@ -482,7 +482,7 @@ namespace Dortelio.Sons
                 _items.ContainsKey(transaction) ||
                 _items.Count >= MaximumIssuedItems ||
                 id <= 0 ||
-                id > 2047)
+                id > ServerInventory.MaxItemId)
             {
                 return false;
             }

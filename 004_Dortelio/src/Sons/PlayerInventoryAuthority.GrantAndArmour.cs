@@ -65,7 +65,7 @@ namespace Dortelio.Sons
 			if (MutationEnforcement != null) return TryQueueEnforcedGrant(transaction, itemId, out detail);
 			detail = "A fresh server grant/key and idle current account are required.";
 			// Item IDs are accepted only from 1 to 2047.
-			if (!Ready(out BoltEntity target) || !Fresh(transaction) || _pending != null || itemId <= 0 || itemId > 2047 ||
+			if (!Ready(out BoltEntity target) || !Fresh(transaction) || _pending != null || itemId <= 0 || itemId > ServerInventory.MaxItemId ||
 				_items.ContainsKey(transaction) || _items.Count >= MaximumIssuedItems) return false;
 			_busy = true; PlayerAddItem request = null; bool delivered = false;
 			try

@@ -124,7 +124,7 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
     private bool GrantCapacity(in PlayerInventoryFrame frame, out bool unique)
     {
         unique = false;
-        if (frame.ItemId <= 0 || frame.ItemId > 2047 || _sourceItems.Count >= 8192)
+        if (frame.ItemId <= 0 || frame.ItemId > ServerInventory.MaxItemId || _sourceItems.Count >= 8192)
             return false;
         var data = ItemDatabaseManager.ItemById(frame.ItemId);
         if (data == null || data.WasCollected || !data ||

@@ -62,7 +62,7 @@ internal static class PlayerWorldWire
         // ItemId must be 1-2047. Grants carry no Key; other actions need a Key and a nonzero
         // BeforeQuantity. Only Drop has World 0. Pickup and Drop use Slot -1; other actions use
         // 0-11.
-        if (intent.ItemId is <= 0 or > 2047 || intent.BeforeQuantity < 0 ||
+        if (intent.ItemId is <= 0 or > ServerInventory.MaxItemId || intent.BeforeQuantity < 0 ||
             (intent.IsGrant ? intent.Key != 0 : intent.Key == 0 || intent.BeforeQuantity == 0) ||
             (intent.Action == InventoryStorage.TransferKind.Drop ? intent.World != 0 : intent.World == 0) ||
             (intent.Action is InventoryStorage.TransferKind.Pickup or InventoryStorage.TransferKind.Drop ? intent.Slot != -1 : intent.Slot is < 0 or > 11))
