@@ -507,7 +507,7 @@ public static class ServerCompanions
             }
             var entity = __instance.GetComponentInParent<BoltEntity>();
             // Only the owner's copy of the companion is observed; proxies are skipped.
-            if (entity is null || entity.WasCollected || !entity || !entity.isAttached || !(bool)entity.isOwner)
+            if (entity is null || entity.WasCollected || !entity || !entity.isAttached || !entity.isOwner)
             {
                 return;
             }
@@ -674,7 +674,7 @@ public static class ServerCompanions
             var entity = captured.Entity;
             var companion = captured.Companion;
             if (entity is null || entity.WasCollected || !entity || !entity.isAttached ||
-                !(bool)entity.isOwner || companion is null || companion.WasCollected || !companion)
+                !entity.isOwner || companion is null || companion.WasCollected || !companion)
             {
                 return CompanionReadStatus.TargetUnavailable;
             }
