@@ -174,8 +174,8 @@ internal sealed class BlueprintFallback : ISdkBlueprintFallbackDriver
         else
         {
             // Instantiate once so we can examine it and create a crafting node
-            var obj = recipe._builtPrefab.Instantiate(false);
-            var node = CustomBlueprintManager.CreateCraftingNode(obj.transform);
+            var builtInstance = recipe._builtPrefab.Instantiate(false);
+            var node = CustomBlueprintManager.CreateCraftingNode(builtInstance.transform);
             recipe._structureNodePrefab = node.gameObject;
         }
     }
