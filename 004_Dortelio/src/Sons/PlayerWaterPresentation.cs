@@ -836,13 +836,13 @@ internal sealed partial class PlayerWaterPresentation : IDisposable
             animation._underWaterGroup.SetActive(false);
             if (animation._isSwimmingUnderwater)
             {
-                bool flag = animation._divingStarted;
-                if (flag && inventory.HasInSlot(global::Sons.Items.Core.EquipmentSlot.Accessory, InventoryPower.RebreatherItemId) &&
+                bool reequipHands = animation._divingStarted;
+                if (reequipHands && inventory.HasInSlot(global::Sons.Items.Core.EquipmentSlot.Accessory, InventoryPower.RebreatherItemId) &&
                     inventory._equipmentSlots[2].ItemObject
                             .TryGetComponentInChildren<global::Sons.Gameplay.RebreatherController>(
                                 out var rebreatherController, false) && !rebreatherController._mouthpieceIsLowered)
-                    flag = false;
-                if (flag)
+                    reequipHands = false;
+                if (reequipHands)
                 {
                     if (animation._divingStashedLeft) { animation._divingStashedLeft = false;
                         inventory.EquipPreviousLeftHandItem(false); }
