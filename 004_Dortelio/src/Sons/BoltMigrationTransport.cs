@@ -207,7 +207,7 @@ public static partial class BoltMigrationTransport
             // A prepare request carries its own capability mask; snapshots and receipts use
             // RequiredCapabilities.
             ulong requiredCapabilities = prepare is {} request
-                ? (ulong)request.RequiredCapabilities
+                ? request.RequiredCapabilities
                 : RequiredCapabilities;
             // The peer is resolved and sized before the buffer is allocated, so refused sends
             // allocate nothing.

@@ -110,7 +110,7 @@ public sealed partial class PlayerInventoryEnforcement
                 if (previous is null || previous.WasCollected || previous.Length != 6 || Inventory.RightHandItem is not null || Inventory._equipmentSlotsNext is null ||
                     Inventory._equipmentSlotsNext.WasCollected || Inventory._equipmentSlotsNext.Length != 6 || Inventory._equipmentSlotsNext[1] is not null || Inventory._equipmentSlotsNext[0] is not null) return false;
                 // An empty left hand that still remembers a previous-left item is refused here.
-                if (Inventory.LeftHandItem is null && previous[(int)SlotIndex.LeftHand] is not null)
+                if (Inventory.LeftHandItem is null && previous[SlotIndex.LeftHand] is not null)
                 {
                     detail = "Last-item previous-left restoration needs the two-hand compound owner.";
                     return false;
@@ -118,7 +118,7 @@ public sealed partial class PlayerInventoryEnforcement
                 // The left item must be live and one-handed so the right hand can be restored
                 // beside it.
                 if (Inventory.LeftHandItem is not null && (!Live(Inventory.LeftHandItem.Data) || Inventory.LeftHandItem.Data._requiresBothHands)) return false;
-                var donor = previous[(int)SlotIndex.RightHand];
+                var donor = previous[SlotIndex.RightHand];
                 // Without a donor, only an owned lantern makes the restore valid.
                 if (donor is null && !Inventory.Owns(SlotIndex.Lantern))
                 {
