@@ -410,7 +410,7 @@ public static partial class ServerWorld
         }
         var count = terrains.Length;
         // More than 64 active terrains is reported as BufferFull rather than scanned.
-        if (count > 64)
+        if (count > MaximumTerrainCandidates)
         {
             status = CollisionReadStatus.BufferFull;
             return false;
