@@ -360,7 +360,7 @@ public static class ModAdmission
         // Chunks are 208 bytes, so offset 416 is chunk 2. A chunk at or past the end of the
         // current four-chunk window rejects the peer. A chunk before the window is treated as a
         // retransmission below.
-        var chunk = frame.Offset / 208;
+        var chunk = frame.Offset / ModAdmissionWire.MaxData;
         if (frame.Total != incoming.Bytes.Length || chunk >= incoming.WindowStart + WindowChunks)
         {
             Reject(entry, ModAdmissionRejection.InvalidMessage, true);
@@ -385,7 +385,7 @@ public static class ModAdmission
             if (!incoming.Received[index]) return;
         }
         incoming.WindowStart = nextStart;
-        var acknowledged = Math.Min(nextStart * 208, frame.Total);
+        var acknowledged = Math.Min(nextStart * ModAdmissionWire.MaxData, frame.Total);
         if (!Send(entry, ModAdmissionWire.WriteAck(entry.Nonce, expected, acknowledged, frame.Total))) return;
         // The stream completes only after its final ack was sent. A failed send has already
         // rejected the entry.
@@ -498,7 +498,7 @@ public static class ModAdmission
             if (!Send(entry, ModAdmissionWire.WriteData(entry.Nonce, outgoing.Stream, offset, outgoing.Bytes)))
                 return;
             // The last chunk may be short, so SentThrough never passes Bytes.Length.
-            outgoing.SentThrough += Math.Min(208, outgoing.Bytes.Length - offset);
+            outgoing.SentThrough += Math.Min(ModAdmissionWire.MaxData, outgoing.Bytes.Length - offset);
         }
     }
 
@@ -567,7 +567,7 @@ public static class ModAdmission
         /// </summary>
         internal int WindowEnd => Math.Min(
             Bytes.Length,
-            Acknowledged + 208 * WindowChunks);
+            Acknowledged + ModAdmissionWire.MaxData * WindowChunks);
     }
 
     private sealed class Incoming
@@ -580,7 +580,7 @@ public static class ModAdmission
         {
             Bytes = new byte[total];
             // This rounds up: a 500-byte total needs three chunks, and the last holds 84 bytes.
-            Received = new bool[(total + 208 - 1) / 208];
+            Received = new bool[(total + ModAdmissionWire.MaxData - 1) / ModAdmissionWire.MaxData];
         }
     }
 }
