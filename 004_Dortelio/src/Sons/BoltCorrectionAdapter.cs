@@ -128,7 +128,7 @@ public sealed class BoltCorrectionServer :
         try
         {
             if (!Current()) { Retire(); return false; }
-            Span<byte> packet = stackalloc byte[64];
+            Span<byte> packet = stackalloc byte[BoltCorrectionProtocol.MessageLength];
             if (!BoltCorrectionProtocol.TryWriteCorrection(
                     in _latest, packet, out int length)) { Retire(); return false; }
             _lastSend = now;
@@ -340,7 +340,7 @@ public sealed class BoltCorrectionClient :
         if (IsRetired || LastResult == BoltCorrectionApplyResult.None) return;
         try
         {
-            Span<byte> packet = stackalloc byte[64];
+            Span<byte> packet = stackalloc byte[BoltCorrectionProtocol.MessageLength];
             if (BoltCorrectionProtocol.TryWriteReceipt(
                     in _last, LastResult, packet, out int length))
             {

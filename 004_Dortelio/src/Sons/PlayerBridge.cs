@@ -196,7 +196,7 @@ public sealed class PlayerBridge : IDisposable
             if (_server || !MatchesGroundInput(input) || !Matches(input.MigrationId, input.Generation,
                 input.NetworkId) || input.Sequence <= _sentSequence) return DatagramSendResult.InvalidPayload;
             var now = Stopwatch.GetTimestamp();
-            Span<byte> packet = stackalloc byte[80];
+            Span<byte> packet = stackalloc byte[PlayerBridgeProtocol.InputLength];
             if (!PlayerBridgeProtocol.TryWriteInput(input, packet, out var written))
                 return DatagramSendResult.InvalidPayload;
             if (!ReserveCredit(now, ref _lastSend, ref _sendCredit, 2))
@@ -224,7 +224,7 @@ public sealed class PlayerBridge : IDisposable
                 state.NetworkId) || state.Sequence <= _sentSequence || state.InputSequence != _simulatedInputSequence ||
                 state.InputSequence <= _acknowledgedInputSequence) return DatagramSendResult.InvalidPayload;
             var now = Stopwatch.GetTimestamp();
-            Span<byte> packet = stackalloc byte[96];
+            Span<byte> packet = stackalloc byte[PlayerBridgeProtocol.StateLength];
             if (!PlayerBridgeProtocol.TryWriteState(state, packet, out var written))
                 return DatagramSendResult.InvalidPayload;
             if (!ReserveCredit(now, ref _lastSend, ref _sendCredit, 2))
@@ -681,7 +681,7 @@ public sealed class PlayerBridge : IDisposable
             if (_server || input.Key != _movementModeKey || !Matches(motion.MigrationId,
                 motion.Generation, motion.NetworkId) || motion.Sequence <= _sentSequence ||
                 motion.Sequence <= _movementInputFloor) return DatagramSendResult.InvalidPayload;
-            Span<byte> packet = stackalloc byte[96];
+            Span<byte> packet = stackalloc byte[PlayerBridgeProtocol.NativeInputLength];
             if (!PlayerBridgeProtocol.TryWriteNativeInput(input, packet, out var written))
                 return DatagramSendResult.InvalidPayload;
             if (!ReserveCredit(Stopwatch.GetTimestamp(), ref _lastSend, ref _sendCredit, 2))
@@ -719,7 +719,7 @@ public sealed class PlayerBridge : IDisposable
                 motion.InputSequence != _simulatedInputSequence || motion.InputSequence <= _acknowledgedInputSequence ||
                 (PlayerBridgeProtocol.IsCartMode(state.Key.Mode) && !_simulatedNativeInput.SeatSettled))
                 return DatagramSendResult.InvalidPayload;
-            Span<byte> packet = stackalloc byte[112];
+            Span<byte> packet = stackalloc byte[PlayerBridgeProtocol.NativeStateLength];
             if (!PlayerBridgeProtocol.TryWriteNativeState(state, packet, out var written))
                 return DatagramSendResult.InvalidPayload;
             if (!ReserveCredit(Stopwatch.GetTimestamp(), ref _lastSend, ref _sendCredit, 2))
@@ -1073,7 +1073,7 @@ public sealed class PlayerBridge : IDisposable
             { kind = PlayerBridgeProtocol.ModeTransitionPacketKind.Ack; proposal = _modeProposal;
                 decision = _modeApproval.Decision; }
             else return;
-            Span<byte> packet = stackalloc byte[88];
+            Span<byte> packet = stackalloc byte[PlayerBridgeProtocol.ModeTransitionLength];
             if (!PlayerBridgeProtocol.TryWriteModeTransition(kind, proposal, decision, packet, out var written))
             { Dispose(); return; }
             // The next send time is set before sending, so a failed attempt still waits the full

@@ -309,7 +309,7 @@ public sealed partial class PlayerClientMovement : IDisposable
         if (Thread.CurrentThread.ManagedThreadId != _thread || _disposed || _sendingNative
             || !_bridge.IsGameplayActive || _nativeMode == null || state.Key != _nativeMode.Key
             || !_bridge.IsCommittedMovementMode(state.Key)) return false;
-        Span<byte> packet = stackalloc byte[112];
+        Span<byte> packet = stackalloc byte[PlayerBridgeProtocol.NativeStateLength];
         var motion = state.Motion;
         // Acknowledgements at or below the floor belong to an earlier prediction epoch. They are
         // dropped without being queued and are not treated as errors.

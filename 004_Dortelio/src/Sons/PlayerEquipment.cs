@@ -674,7 +674,7 @@ namespace Dortelio.Sons
         private void Send(in PlayerEquipmentFrame frame, long now)
         {
             if (_disposed || _bridge?.IsGameplayActive != true) return;
-            Span<byte> buffer = stackalloc byte[60];
+            Span<byte> buffer = stackalloc byte[PlayerEquipmentWire.Length];
             PlayerEquipmentWire.Write(in frame, buffer);
             // _lastSend advances even when the transport fails, so retries keep their spacing.
             _lastSend = now; _hasSent = true;

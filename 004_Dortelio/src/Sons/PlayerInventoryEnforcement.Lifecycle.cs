@@ -150,8 +150,8 @@ public sealed partial class PlayerInventoryEnforcement : IDisposable
 
 
         readonly byte[] _intakeSendBytes = new byte[480];
-        readonly byte[] _intakeAssembly = new byte[348], _intakeAssemblyHash = new byte[32];
-        readonly byte[] _intakeLastBytes = new byte[348], _intakeLastHash = new byte[32];
+        readonly byte[] _intakeAssembly = new byte[PlayerConsumptionWire.Length], _intakeAssemblyHash = new byte[32];
+        readonly byte[] _intakeLastBytes = new byte[PlayerConsumptionWire.Length], _intakeLastHash = new byte[32];
         readonly List<CraftMatItem> _craftMat = new(), _craftResults = new();
         readonly Dictionary<IntPtr, Il2CppSystem.Collections.IEnumerator> _craftContinuations = new();
         readonly Dictionary<ulong, SourceFlashlightPower> _sourcePower = new();

@@ -340,7 +340,7 @@ namespace Dortelio.Sons
         {
             if (_bridge?.IsGameplayActive != true) return false;
             // Every craft frame is written into a fixed 256-byte stack buffer.
-            Span<byte> payload = stackalloc byte[256];
+            Span<byte> payload = stackalloc byte[PlayerCraftWire.Length];
             PlayerCraftWire.Write(in frame, payload);
             DatagramSendResult result = Datagrams.Send(_bridge.Peer, payload);
             if (result == DatagramSendResult.Queued) return true;

@@ -423,7 +423,7 @@ namespace Dortelio.Sons
         private void SendWorld(in PlayerWorldFrame frame)
         {
             if (_bridge?.IsGameplayActive != true || _worldRetired) return;
-            Span<byte> bytes = stackalloc byte[160];
+            Span<byte> bytes = stackalloc byte[PlayerWorldWire.Length];
             PlayerWorldWire.Write(in frame, bytes);
             switch (Datagrams.Send(_bridge.Peer, bytes))
             {
@@ -457,7 +457,7 @@ namespace Dortelio.Sons
                 {
                     try
                     {
-                        Span<byte> bytes = stackalloc byte[160];
+                        Span<byte> bytes = stackalloc byte[PlayerWorldWire.Length];
                         PlayerWorldWire.Write(in _worldServerReply, bytes);
                         Datagrams.Send(_bridge.Peer, bytes);
                     }
@@ -709,7 +709,7 @@ namespace Dortelio.Sons
             // 0.
             if (frame != _intakeEncodedFrame)
             {
-                Span<byte> encoded = stackalloc byte[348];
+                Span<byte> encoded = stackalloc byte[PlayerConsumptionWire.Length];
                 PlayerConsumptionWire.Write(in frame, encoded);
                 Span<byte> hash = stackalloc byte[32];
                 SHA256.HashData(encoded, hash);

@@ -243,7 +243,7 @@ namespace Dortelio.Sons
             sentAt = 0;
             // The whole fixed buffer is sent, not only the bytes Write filled. Each frame must fit
             // its buffer: 96 bytes here, 256 for snapshots, 64 for forced-drop frames.
-            Span<byte> payload = stackalloc byte[96];
+            Span<byte> payload = stackalloc byte[PlayerLifeFrame.Length];
             frame.Write(payload);
             sentAt = SendPayload(payload, "Life transport unavailable: ");
         }
@@ -251,7 +251,7 @@ namespace Dortelio.Sons
         private void SendValues(in PlayerLifeValuesFrame values, out long sentAt)
         {
             sentAt = 0;
-            Span<byte> payload = stackalloc byte[256];
+            Span<byte> payload = stackalloc byte[PlayerLifeValuesFrame.Length];
             values.Write(payload);
             sentAt = SendPayload(payload, "Life snapshot transport unavailable: ");
         }
@@ -259,7 +259,7 @@ namespace Dortelio.Sons
         private void SendBurning(in PlayerLifeBurnFrame receipt, out long sentAt)
         {
             sentAt = 0;
-            Span<byte> payload = stackalloc byte[96];
+            Span<byte> payload = stackalloc byte[PlayerLifeBurnFrame.Length];
             receipt.Write(payload);
             sentAt = SendPayload(payload, "Burning receipt transport unavailable: ");
         }
@@ -699,7 +699,7 @@ namespace Dortelio.Sons
         private void SendForcedDrop(in PlayerLifeDropFrame frame, out long sentAt)
         {
             sentAt = 0;
-            Span<byte> payload = stackalloc byte[64];
+            Span<byte> payload = stackalloc byte[PlayerLifeDropFrame.Length];
             frame.Write(payload);
             sentAt = SendPayload(payload, "Forced life/water transport unavailable: ");
         }

@@ -98,7 +98,7 @@ public sealed class PlayerMotionHistory
         if (_invalidated) return PlayerCorrectionStatus.Unavailable;
         if (_pending.Ticket != 0) return PlayerCorrectionStatus.CorrectionPending;
         // The 96-byte buffer is only used so TryWriteState can confirm the state is encodable.
-        Span<byte> exact = stackalloc byte[96];
+        Span<byte> exact = stackalloc byte[PlayerBridgeProtocol.StateLength];
         if (state.MigrationId != _migrationId || state.Generation != _generation || state.NetworkId != _networkId ||
             !float.IsFinite(maximumPositionCorrection) || maximumPositionCorrection < 0 ||
             !float.IsFinite(maximumVelocityCorrection) || maximumVelocityCorrection < 0 ||

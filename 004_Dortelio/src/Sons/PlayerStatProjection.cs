@@ -234,7 +234,7 @@ internal sealed class PlayerStatProjection : IDisposable
             _bridge.Plan.Id, _bridge.Plan.Generation, _bridge.NetworkId,
             _sendSequence + 1, life, intake, values);
         // The serialized frame must fit within these 256 bytes.
-        Span<byte> payload = stackalloc byte[256];
+        Span<byte> payload = stackalloc byte[PlayerStatFrame.Length];
         frame.Write(payload);
         DatagramSendResult result = Datagrams.Send(_bridge.Peer, payload);
         // Nothing is recorded on WindowFull, so the same sequence number is reused and the next

@@ -676,7 +676,7 @@ internal sealed partial class PlayerWaterPresentation : IDisposable
     void SendSwimmingTransition(PlayerWaterTransitionMessage kind, PlayerWaterTransitionKey key,
         out long sent)
     {
-        sent = 0; Span<byte> payload = stackalloc byte[64];
+        sent = 0; Span<byte> payload = stackalloc byte[PlayerWaterTransitionFrame.Length];
         new PlayerWaterTransitionFrame(kind, key).Write(payload);
         var result = Datagrams.Send(_bridge.Peer, payload);
         // WindowFull is a soft refusal with a zero send time. Any other result that is not Sent is

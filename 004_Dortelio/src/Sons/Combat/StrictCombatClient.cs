@@ -1971,7 +1971,7 @@ public sealed class StrictCombatClient
             // A repeated outcome is accepted only if it equals the stored outcome re-encoded into
             // this buffer. SequenceEqual compares against all 152 bytes, not just the written
             // prefix, so the payload must also be exactly 152 bytes long.
-            Span<byte> wire = stackalloc byte[152];
+            Span<byte> wire = stackalloc byte[StrictCombatRespawnProtocol.OutcomeLength];
             return StrictCombatRespawnProtocol.TryWriteOutcome(_respawnOutcome, wire, out _) &&
                 message.Payload.Span.SequenceEqual(wire);
         }
