@@ -2185,8 +2185,7 @@ namespace Dortelio.Sons
                 attempted = true;
                 SonsSdk.Building.CustomBlueprintManager.TryRegister(created.Registration);
                 blueprint = created;
-                var prepared = PrepareBlueprintCore(created, ref attempted);
-                return prepared;
+                return PrepareBlueprintCore(created, ref attempted);
             }
             catch (Exception exception)
             {
