@@ -64,7 +64,7 @@ internal static class ModDependencies
         }
         // The mod's own id is validated only when a declaration exists. Mods without one pass
         // whatever their id.
-        if (!IsValidText(modId, 96))
+        if (!IsValidText(modId, ModHost.MaxModIdLength))
         {
             var issue = "A native mod declaring dependencies must have an unmodified, nonblank id of at most 96 characters, without control characters or surrounding whitespace.";
             return Invalid(issue);
@@ -139,7 +139,7 @@ internal static class ModDependencies
                 }
                 if (property.Name.Equals("id", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (!TryReadText(property.Value, 96, out identifier))
+                    if (!TryReadText(property.Value, ModHost.MaxModIdLength, out identifier))
                     {
                         var issue = "A required native dependency id must be nonblank text of at most 96 characters, without control characters or surrounding whitespace.";
                         return Invalid(issue);
