@@ -143,7 +143,7 @@ namespace Dortelio.Sons
                 {
                     throw new InvalidOperationException("Supply receipt or powered-item custody no longer matches its reservation.");
                 }
-                if (supply.Id == 527)
+                if (supply.Id == InventoryPower.BatteryItemId)
                 {
                     // The indexer throws if the flashlight row vanished, and the catch turns that
                     // into a fault.
@@ -366,7 +366,7 @@ namespace Dortelio.Sons
                 foreach (var id in actual)
                 {
                     var definition = ItemDatabaseManager.ItemById(id);
-                    NativeCraftRequire(definition != null && !definition.WasCollected && definition && id > 0 && id <= 2047
+                    NativeCraftRequire(definition != null && !definition.WasCollected && definition && id > 0 && id <= ServerInventory.MaxItemId
                         && !definition._canNotBeStored && definition._maxAmount > 0, "Variant result has no storable native definition.");
                     // Tool recipes and forced new instances never reuse an input. Otherwise the
                     // first input with the same id is the candidate.

@@ -676,7 +676,7 @@ internal sealed partial class PlayerWaterPresentation : IDisposable
     void SendSwimmingTransition(PlayerWaterTransitionMessage kind, PlayerWaterTransitionKey key,
         out long sent)
     {
-        sent = 0; Span<byte> payload = stackalloc byte[64];
+        sent = 0; Span<byte> payload = stackalloc byte[PlayerWaterTransitionFrame.Length];
         new PlayerWaterTransitionFrame(kind, key).Write(payload);
         var result = Datagrams.Send(_bridge.Peer, payload);
         // WindowFull is a soft refusal with a zero send time. Any other result that is not Sent is
@@ -836,13 +836,13 @@ internal sealed partial class PlayerWaterPresentation : IDisposable
             animation._underWaterGroup.SetActive(false);
             if (animation._isSwimmingUnderwater)
             {
-                bool flag = animation._divingStarted;
-                if (flag && inventory.HasInSlot(global::Sons.Items.Core.EquipmentSlot.Accessory, 444) &&
+                bool reequipHands = animation._divingStarted;
+                if (reequipHands && inventory.HasInSlot(global::Sons.Items.Core.EquipmentSlot.Accessory, InventoryPower.RebreatherItemId) &&
                     inventory._equipmentSlots[2].ItemObject
                             .TryGetComponentInChildren<global::Sons.Gameplay.RebreatherController>(
                                 out var rebreatherController, false) && !rebreatherController._mouthpieceIsLowered)
-                    flag = false;
-                if (flag)
+                    reequipHands = false;
+                if (reequipHands)
                 {
                     if (animation._divingStashedLeft) { animation._divingStashedLeft = false;
                         inventory.EquipPreviousLeftHandItem(false); }
@@ -899,8 +899,8 @@ internal sealed partial class PlayerWaterPresentation : IDisposable
         var vertical = _sourceCharacter._velocity;
         vertical.y = 0f;
         _sourceCharacter._velocity = vertical;
-        if (inventory.Owns(444, null) && TheForest.Utils.LocalPlayer.IsInCaves)
-            inventory.TryEquip(444, false, true, false);
+        if (inventory.Owns(InventoryPower.RebreatherItemId, null) && TheForest.Utils.LocalPlayer.IsInCaves)
+            inventory.TryEquip(InventoryPower.RebreatherItemId, false, true, false);
     }
 
     void InvokeNativeSwimmingEntry()
