@@ -124,8 +124,7 @@ internal static class InteropTypeReferences
             // Object and Attribute map to the types generated for mscorlib, not to the runtime
             // ones.
             var originalType = assembly.GlobalContext.GetAssemblyByName("mscorlib").GetTypeByName(type.FullName).NewType;
-            var corlibType = module.DefaultImporter.ImportType(originalType).ToTypeSignature();
-            return corlibType;
+            return module.DefaultImporter.ImportType(originalType).ToTypeSignature();
         }
 
         var resolvedType = type.Resolve();
@@ -144,8 +143,7 @@ internal static class InteropTypeReferences
             throw new InvalidDataException($"Cannot resolve interop type {type.FullName} from {type.Scope} while rewriting {assembly.OriginalAssembly.Name}.");
         }
         var newTypeDef = assembly.GlobalContext.GetNewAssemblyForOriginal(resolvedType.DeclaringModule!.Assembly!).GetContextForOriginalType(resolvedType).NewType;
-        var importedType = module.DefaultImporter.ImportType(newTypeDef).ToTypeSignature();
-        return importedType;
+        return module.DefaultImporter.ImportType(newTypeDef).ToTypeSignature();
     }
 
     internal static InteropTypeContext.TypeSpecifics Classify(InteropRewriteContext context, TypeSignature type)
