@@ -99,6 +99,23 @@ public sealed class PlayerWaterTests
         Assert.True(PlayerWaterContactAuthority.ValidPresentationContact(bolt));
     }
 
+    [Fact]
+    public void ContactSnapshotsWithAnOutOfRangeFlagByteImportAsFalse()
+    {
+        var state = new WaterSensorContinuation(12, 11, 10, 0, 0, .5f, true, false, false, true, false, 0, 0x10, 0x01, 0x11,
+            .3f, 4.5f, 1.25f, 1f, 0f, System.Numerics.Vector3.UnitY, default, default, default, System.Numerics.Quaternion.Identity,
+            System.Numerics.Vector3.One, false, default, default, false, false, false, true);
+        var runtime = new WaterContactRuntimeState(false, false, Array.Empty<WaterColliderIdentity>(), -1, -1, null!, null!,
+            null!, null!, 0f, null!, null!, 0f);
+        var bytes = new PlayerWaterContactSnapshot(42, 3, 5, state, null!, [], [], [], null, ["Water"], -1, runtime).Export();
+        Assert.True(PlayerWaterContactSnapshot.TryImport(bytes, out _));
+
+        // InWater follows the fixed prefix, five frame and interval fields and the stay offset.
+        bytes[44] = 2;
+        Assert.False(PlayerWaterContactSnapshot.TryImport(bytes, out var snapshot));
+        Assert.Null(snapshot);
+    }
+
     private static byte[] Configuration(int oceanMode, string? tag, int combined = 0x11, float enter = .5f, float exit = -.2f)
     {
         var bytes = new byte[PlayerWaterConfiguration.EncodedLength];
