@@ -2879,7 +2879,7 @@ public sealed class PreviewStage : IDisposable
         }
         for (Transform? node = renderer.transform; node != null; node = node.parent)
         {
-            if (!node.gameObject.activeSelf)
+            if (!node.gameObject.activeSelf && node.Pointer != root.Pointer)
             {
                 return false;
             }
