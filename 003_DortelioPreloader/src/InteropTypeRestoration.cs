@@ -24,7 +24,8 @@ internal static class InteropTypeRestoration
         foreach (AssemblyDefinition original in context.UnityAssemblies.Assemblies)
         {
             // An assembly with no generated counterpart gets an empty one, so that its types can
-            // still be restored into it.
+            // still be restored into it. It joins the generated assemblies' shared resolver, so calls
+            // into it resolve.
             InteropAssemblyContext? assembly = context.TryGetAssemblyByName(original.Name!);
             if (assembly is null)
             {
@@ -33,6 +34,9 @@ internal static class InteropTypeRestoration
                     Modules = { new ModuleDefinition(original.ManifestModule!.Name) }
                 });
                 context.AddAssemblyContext(original.Name!, assembly);
+                var shared = context.CorLib.NewAssembly.ManifestModule!.MetadataResolver;
+                shared.AssemblyResolver.AddToCache(assembly.NewAssembly, assembly.NewAssembly);
+                assembly.NewAssembly.ManifestModule!.MetadataResolver = shared;
             }
             foreach (TypeDefinition type in original.ManifestModule!.TopLevelTypes)
             {

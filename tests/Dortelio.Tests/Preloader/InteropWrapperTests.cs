@@ -130,6 +130,40 @@ public sealed class InteropWrapperTests
             .Single(entry => entry.GetProperty("method").GetString()!.Contains("UnityEngine.Bag::Has")).GetProperty("outcome").GetString());
     }
 
+    [Fact]
+    public void ABodyCallingARejectedMethodOfAnotherRestoredLibraryIsPartial()
+    {
+        using var run = new GameRun(interop: true);
+        // Neither library is in the game. Low.Broken calls a method no assembly holds; High.Caller calls Low.Broken.
+        AddUnityLibrary(run, "UnityEngine.LowModule", module =>
+        {
+            var broken = new Cecil.MethodDefinition("Broken", Cecil.MethodAttributes.Public | Cecil.MethodAttributes.Static, module.TypeSystem.Void);
+            broken.Body.GetILProcessor().Emit(Cecil.Cil.OpCodes.Call, new Cecil.MethodReference("Gone", module.TypeSystem.Void,
+                new Cecil.TypeReference("UnityEngine", "Missing", module, module)));
+            broken.Body.GetILProcessor().Emit(Cecil.Cil.OpCodes.Ret);
+            module.Types.Add(new Cecil.TypeDefinition("UnityEngine", "Low", Cecil.TypeAttributes.Public | Cecil.TypeAttributes.Abstract
+                | Cecil.TypeAttributes.Sealed, module.TypeSystem.Object) { Methods = { broken } });
+        });
+        AddUnityLibrary(run, "UnityEngine.HighModule", module =>
+        {
+            var low = new Cecil.AssemblyNameReference("UnityEngine.LowModule", new Version(1, 0, 0, 0));
+            module.AssemblyReferences.Add(low);
+            var caller = new Cecil.MethodDefinition("Caller", Cecil.MethodAttributes.Public | Cecil.MethodAttributes.Static, module.TypeSystem.Void);
+            caller.Body.GetILProcessor().Emit(Cecil.Cil.OpCodes.Call, new Cecil.MethodReference("Broken", module.TypeSystem.Void,
+                new Cecil.TypeReference("UnityEngine", "Low", module, low)));
+            caller.Body.GetILProcessor().Emit(Cecil.Cil.OpCodes.Ret);
+            module.Types.Add(new Cecil.TypeDefinition("UnityEngine", "High", Cecil.TypeAttributes.Public | Cecil.TypeAttributes.Abstract
+                | Cecil.TypeAttributes.Sealed, module.TypeSystem.Object) { Methods = { caller } });
+        });
+        run.Start();
+
+        using var report = JsonDocument.Parse(File.ReadAllText(Path.Combine(run.Game.Root, "BepInEx", "interop.restoration.json")));
+        var entry = report.RootElement.GetProperty("methods").EnumerateArray()
+            .Single(entry => entry.GetProperty("method").GetString()!.Contains("UnityEngine.High::Caller"));
+        Assert.Equal("managed-body-partial", entry.GetProperty("outcome").GetString());
+        Assert.Equal("restored-dependency-unavailable", entry.GetProperty("reason").GetString());
+    }
+
     /// <summary>Writes a Unity library whose types fill adds, and adds it to the game's Unity base libraries ZIP.</summary>
     private static void AddUnityLibrary(GameRun run, string name, Action<Cecil.ModuleDefinition> fill)
     {
