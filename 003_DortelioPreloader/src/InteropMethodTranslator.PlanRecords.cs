@@ -147,7 +147,7 @@ internal sealed partial class InteropMethodTranslator
 
     private sealed record ScopedCallDraft(InteropTypeContext Type, MethodDefinition Source, string Shape, MethodDefinition Adapter);
 
-    private sealed record SharedStaticFactory(
+    private sealed partial record SharedStaticFactory(
         TypeSignature Storage,
         TypeSignature Value,
         TypeSignature[] Contexts,
