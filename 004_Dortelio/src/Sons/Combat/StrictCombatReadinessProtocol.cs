@@ -51,8 +51,8 @@ public readonly struct StrictCombatReadinessResponse
     public ulong CurrentRevision { get; }
 
     /// <summary>
-    /// Ready requires the current revision to have caught up. With observed 5, current 4 cannot be
-    /// Ready, but current 5 or 7 can.
+    /// Accepted requires the current revision to have caught up. With observed 5, current 4 cannot
+    /// be Accepted, but current 5 or 7 can.
     /// </summary>
     public bool IsValid =>
         Request.IsValid && Result <= StrictCombatReadinessResult.GenerationOverflow &&
